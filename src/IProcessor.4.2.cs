@@ -1,0 +1,13 @@
+namespace DentalHelperLib
+{
+    using DentalConfig;
+    using DentalData;
+    using DentalServices;
+    using System;
+    using System.Windows.Media.Media3D;
+    using Xceed.Wpf.Toolkit;
+
+    public partial class IProcessor : IIProcessor, IDisposable
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace DentalHelperLib
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public class ProcessorMustRunInWizardAttribute : System.Attribute
+    {
+    }
+}

@@ -1,0 +1,14 @@
+using DentalData;
+using System;
+
+namespace DentalHelperLib
+{
+    [Serializable]
+    public class ThreadQueueKeepAliveToken
+    {
+        public ThreadQueueKeepAliveToken()
+        {
+
+        }
+    }
+}

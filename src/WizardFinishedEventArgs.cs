@@ -1,0 +1,22 @@
+using System.Threading.Tasks;
+using System.Windows;
+
+namespace DentalHelperLib;
+
+public delegate void ProcessorControlFinishedEventHandler(object sender, ProcessorControlFinishedEventArgs e);
+public delegate void ProcessorControlLaunchEventHandler(object sender, ProcessorControlLaunchEventArgs e);
+/// <summary>
+/// cancel is passed by ref, so with several subscribers each sees the value set by the one before
+/// it.
+/// </summary>
+public delegate void ProcessorLaunchCheckPossibilityHandler(object sender, ProcessorArgs pargs, ref bool cancel);
+public delegate void ProcessorLaunchEventHandler(object sender, ProcessorLaunchEventArgs e);
+public delegate void ProcessorRemoveAllProcessorsThatCouldNotBeLaunchedRightNowEvenIfApplicableHandler(System.Collections.Generic.List<IProcessor> processors, System.Collections.Generic.List<DentalData.Tooth> Teeth);
+public delegate void WizardFinishedEventHandler(object sender, WizardFinishedEventArgs e);
+public interface ProcessorLauncher
+{
+    /// <summary>
+    /// Results arrive asynchronously, so callers await the returned event args.
+    /// </summary>
+    Task<ProcessorControlLaunchEventArgs> LaunchProcessor(object sender, ProcessorArgs byProcessorArgs);
+}
