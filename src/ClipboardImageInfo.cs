@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 using System.Windows.Interop;
-using DentalConfig.Logging;
 using System.Windows;
 using System.Drawing.Imaging;
 using DentalConfig.Utils;

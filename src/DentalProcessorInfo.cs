@@ -4,7 +4,6 @@ using System.Xml.Serialization;
 using System.Diagnostics.CodeAnalysis;
 using System.Windows.Media.Imaging;
 using DentalProcessors.Models;
-using DentalHelperLib.DentalProcessor;
 using welnodor;
 
 namespace DentalHelperLib

@@ -4,7 +4,7 @@ using System.Linq;
 using DentalData;
 using System.Windows;
 using System.Windows.Controls;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalBaseDotNet;
 using System.IO;
 using System.Drawing;

@@ -6,10 +6,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
 using DentalGUIHelper;
-using DentalHelperLib.WPF.Hierarchy;
 using DentalData;
-using DentalData.Processors.Models.Interface;
-using DentalHelperLib.WPF.Main;
 using EnumerableExtensions;
 
 namespace DentalHelperLib

@@ -7,7 +7,6 @@ using System.IO;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows;
-using DentalConfig.Ext;
 using DentalConfig.Utils;
 
 namespace DentalHelperLib

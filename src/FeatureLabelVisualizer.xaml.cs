@@ -7,7 +7,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 
 namespace DentalHelperLib
 {

@@ -1,6 +1,6 @@
 using DentalConfig;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using System;
 using System.Linq;
 

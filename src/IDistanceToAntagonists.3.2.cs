@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using DentalBaseDotNet;
 using DentalData;
-using ExoNetBinarySerialization;
 
 namespace DentalHelperLib
 {

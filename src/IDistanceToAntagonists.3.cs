@@ -11,7 +11,7 @@ using DentalConfig;
 using DentalConfig.Config;
 using DentalConfigControl;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalData.ToothRoot;
 using GalaSoft.MvvmLight.Threading;
 

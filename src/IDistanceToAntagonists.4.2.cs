@@ -11,10 +11,7 @@ using System.Diagnostics.CodeAnalysis;
 
 using DentalData;
 using DentalBaseDotNet;
-using DentalData.ExtensionMethods;
 using DentalConfig;
-using DentalConfig.Logging;
-using AddOnAntagonistsAndArticulator;
 using System.Runtime.CompilerServices;
 
 

@@ -7,24 +7,11 @@ using DentalConfig;
 using DentalConfigControl;
 using DentalData;
 using DentalServices;
-using DentalServices.Meshes;
-using DentalServices.Meshes.Mesh3D;
-using DentalServices.Meshes.Mesh3D.Contracts;
-using DentalServices.Ray;
-using DentalServices.RayObject;
-using DentalServices.SimilarityTransform3D;
 using DentalHelperLib;
-using DentalHelperLib.TextureStuff;
 using DentalProcessors.Models.Interface;
 using System.IO;
 using System.Xml.Linq;
-using DentalHelperLib.Common.FileSystem;
-using DentalHelperLib.Colors;
 
-using AlphaFS;
-using Directory = AlphaFS.Directory;
-using File = AlphaFS.File;
-using Path = AlphaFS.Path;
 using DentalHelperLib.Ortho;
 
 namespace DentalHelperLib

@@ -10,16 +10,8 @@ using System.Diagnostics.CodeAnalysis;
 
 using welnodor.Maintenance;
 using DentalBaseDotNet;
-using DentalBaseDotNet.Tools;
-using DentalBaseDotNet.Transformations;
-using DentalBaseDotNet.Geometry;
-using DentalBaseDotNet.Events;
-using DentalBaseDotNet.FeatureLabelMesh;
 using DentalData;
 using DentalConfig;
-using DentalBaseDotNet.DataTransferObjects;
-using DentalServices.Aggregates.CadProcessing.DataTransferObjects;
-using DentalData.Static;
 using Newtonsoft.Json;
 
 namespace DentalHelperLib

@@ -1,6 +1,5 @@
 using DentalBaseDotNet;
 using DentalData;
-using SevenZip;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

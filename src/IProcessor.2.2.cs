@@ -9,7 +9,6 @@ namespace DentalHelperLib
     using System;
     using System.Windows;
     using System.Windows.Media.Media3D;
-    using Xceed.Wpf.Toolkit;
 
     public partial class IProcessor: IIProcessor, IDisposable
     {

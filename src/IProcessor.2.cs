@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using welnodor.Maintenance;
 using System.Xml.Serialization;
-using Xceed.Wpf.Toolkit;
 using DentalBaseDotNet;
 using DentalData;
 using DentalConfig;

@@ -25,8 +25,6 @@ namespace DentalHelperLib
     using System.Windows.Markup;
     using System.Windows.Media.Media3D;
     using System.Xml.Serialization;
-    using Xceed.Wpf.Toolkit;
-    using Xceed.Wpf.Toolkit.PropertyGrid.Editors;
 
     public partial class IProcessor : IIProcessor, IDisposable
     {

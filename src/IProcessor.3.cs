@@ -15,7 +15,7 @@ namespace DentalHelperLib
   /// <summary>
   /// Base of the processors that work on the teeth. The PrepareAction, the UpdateAction and the FinalizeAction functions are executed on the teeth the processor applies to.
   /// </summary>
-  public partial class IProcessor : DentalBaseDotNet.IIProcessor, IDisposable
+  public partial class IProcessor : DentalProcessors.Models.Interface.IIProcessor, IDisposable
   {
     #region RunFunctionOnObjects
     public static List<TResult> RunFunctionOnObjects3<T1, T2, T3, TResult>(List<Tuple<T1, T2, T3>> objects, Func<T1, T2, T3, TResult> delegateToRunOnEachObject)

@@ -5,7 +5,6 @@ namespace DentalHelperLib
     using DentalServices;
     using System;
     using System.Windows.Media.Media3D;
-    using Xceed.Wpf.Toolkit;
 
     public partial class IProcessor : IIProcessor, IDisposable
     {

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
-using DentalServices.ThreadSafeSystem;
 
 namespace DentalHelperLib
 {

@@ -3,15 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Windows;
-using AppHost.WPF.Utilities;
 using DentalBaseDotNet;
-using DentalBaseDotNet.Messages;
 using DentalConfig;
 using DentalData;
-using DentalData.ForeignData;
-using DentalData.TreatmentModels;
-using DentalData.UniversalDataBinaryLoader;
-using DentalData.UniversalDataBinaryLoader.MemoryComparampleProfessional;
 using DentalHelperLib;
 
 namespace DentalHelperLib

@@ -4,7 +4,6 @@ namespace DentalHelperLib
     using DentalConfig;
     using DentalData;
     using DentalServices;
-    using ExoNetBinarySerialization;
     using PdfSharp.Pdf.IO;
     using PdfSharp.Xps;
     using System;
@@ -27,8 +26,6 @@ namespace DentalHelperLib
     using System.Windows.Markup;
     using System.Windows.Media.Media3D;
     using System.Xml.Serialization;
-    using Xceed.Wpf.Toolkit;
-    using Xceed.Wpf.Toolkit.PropertyGrid.Editors;
 
     public partial class IProcessor : IIProcessor, IDisposable
     {

@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 using DentalConfig;
 using DentalGUIHelper;
@@ -7,7 +8,7 @@ namespace DentalHelperLib;
 /// <summary>
 /// Handlers receive the whole settings object, not just the value that changed.
 /// </summary>
-public delegate void RenderEffectSettingsChangedHandler(RenderEffectSettings.RenderEffectSettings settings);
+public delegate void RenderEffectSettingsChangedHandler(DentalConfig.RenderEffectSettings.RenderEffectSettings settings);
 
 /// <summary>
 /// Combines the hotkey, help, tooltip and control-host contracts with IDisposable, so an

@@ -1,7 +1,8 @@
+using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading.Tasks;
 using DentalBaseDotNet;
-using DentalBaseDotNet.Interface;
 using DentalData;
 
 namespace DentalHelperLib;

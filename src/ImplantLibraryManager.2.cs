@@ -11,7 +11,7 @@ using System.Runtime.CompilerServices;
 using static DentalData.ImplantLibraryFilter;
 using System.IO;
 using DentalData.ImplantPlanning;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalData.LibraryPartInfoNS;
 using DentalData.ImplantLibraryUtility;
 

@@ -6,7 +6,7 @@ using System.Runtime.CompilerServices;
 using DentalBaseDotNet;
 using DentalConfig.Utils;
 using DentalData;
-using DentalData.ImplantLibraryUtility;
+using static DentalData.ImplantLibraryUtility;
 using DentalData.ImplantPlanning;
 using DentalData.LibraryPartInfoNS;
 

@@ -13,22 +13,15 @@ using System.Windows.Media.Media3D;
 using System.Windows.Threading;
 using DentalBaseDotNet;
 using DentalConfig;
-using DentalConfig.Utils.Benchmarks;
 using DentalConfigControl;
 using DentalData;
-using DentalData.ImmediateLoadSurgery;
 using DentalData.ImplantPlanning;
-using DentalData.LibraryManagement;
 using DentalData.LibraryServices;
-using DentalData.Render;
 using DentalData.SurgicalGuide;
-using DentalData.SurgicalGuideData;
-using DentalData.SurgicalGuideData.Specialized;
-using DentalServices.RegistrationOfRelatedData;
-using DentalServices.Services;
 
 namespace DentalHelperLib
 {
+using static DentalData.SurgicalGuideData;
     public static partial class ImplantPlanningHelper
     {
         #region Synchronize changed meshdata in main scene with helping scene

@@ -1,7 +1,6 @@
 using ImplantPlanningInfoFile;
 using DentalConfig;
 using DentalProcessors.Models.Interface;
-using RegistrationLib;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -9,15 +9,8 @@ using DentalBaseDotNet;
 using DentalConfig;
 using DentalConfig.Utils;
 using DentalData;
-using DentalData.Config;
-using DentalData.Utils;
-using DentalData.Application;
-using ExoPlatformBase.Base;
-using ExoProtocol.Utils;
+using static DentalData.Config;
 using ImplantPlanningInfoFile;
-using DentalConfig.ErrorCodes;
-using DentalData.Utils.Math;
-using DentalData.Disease;
 
 /// <summary>
 /// This class manages the import of an ImplantPlanningInformation file

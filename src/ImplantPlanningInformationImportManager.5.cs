@@ -1,14 +1,9 @@
 using Alphaleonis.Win32.Filesystem;
 using DentalBaseDotNet;
 using DentalConfig;
-using DentalConfig.EventArgs;
-using DentalConfig.Extensions;
 using DentalConfig.Utils;
 using DentalData;
-using DentalData.Delegates;
 using DentalData.ImplantPlanning;
-using DentalData.IntraOralScanner;
-using DentalData.Utils;
 using DentalGUIHelper;
 using System;
 using System.Collections.Generic;

@@ -5,11 +5,8 @@ using System.Linq;
 using Alphaleonis.Win32.Filesystem;
 using DentalData;
 using DentalConfig;
-using DentalHelperLib.Properties;
-using DentalConfig.Extensions;
 using DentalBaseDotNet;
 using ImplantPlanningInfoFile;
-using DentalConfig.Components;
 using DentalConfig.Utils;
 
 namespace DentalHelperLib
@@ -17,21 +14,9 @@ namespace DentalHelperLib
     using Path = Alphaleonis.Win32.Filesystem.Path;
     using File = Alphaleonis.Win32.Filesystem.File;
     using Directory = Alphaleonis.Win32.Filesystem.Directory;
-    using DentalConfig.Native;
 
     public partial class ImplantPlanningInformationImportManager
     {
-        public enum ImportStates
-        {
-            SkipVirtualToothExtractionMeshInformationImport,
-            PerformVirtualToothExtractionMeshInformationImport,
-            SkipModifiedJawScanFromPlanningAndGuideDesignImport,
-            SkipModifiedJawScanFromGuideDesignImport,
-            PerformModifiedJawScanFromGuideDesignImport,
-            SkipComponentLocationApplication,
-            ApplyComponentLocation,
-            ProceedWithImport
-        }
 
         #region MethodsForMeshLevelInformationImportFromImplantPlanningFile
         public void ImportModifiedJawScanFromPlanningOrGuideDesignIfRequested(Jaw jaw, Scene scene, ImplantPlanningInfo ipi, bool isDualJawGuideDesignRequested)

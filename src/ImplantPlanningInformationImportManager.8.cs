@@ -8,27 +8,15 @@ using System.Windows.Media.Media3D;
 using System.Linq;
 using Color = System.Windows.Media.Color;
 
-using WindowsApplication = DentalData.WindowsApplication;
 
 using DentalData;
-using ToothType = DentalData.ToothType;
 using ImplantJaw = DentalData.Jaw;
-using OpenToothGraphComponents;
 
 using DentalServices;
-using DentalBase;
 
 using DentalConfig;
-using DentalData.Extensions;
-using DentalConfig.Implants;
-using DentalConfig.Impressions;
-using DentalProcessors.Planning;
-using DentalProcessors.ToothProcessors;
-using DentalProcessors.Exceptions;
 
-using DentalProcessors.Import.ImplantPlanningInfoFile;
 
-using Selection = DentalData.Selection;
 
 namespace DentalHelperLib
 {

@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Windows;
 using DentalBaseDotNet;
-using DentalConfig.Utils.FileUtil;
+using static DentalConfig.Utils.FileUtil;
 using DentalData;
 using DentalData.ImplantPlanning;
 using DentalHelperLib.ImplantPlanning;

@@ -6,13 +6,11 @@ using System.Windows;
 using Alphaleonis.Win32.Filesystem;
 using DentalConfig;
 using DentalBaseDotNet;
-using DentalBaseDotNet.Interfaces;
 using DentalData;
 using DentalData.ImplantPlanning;
 using DentalHelperLib.ImplantPlanning;
 using DentalHelperLib.SurgicalGuide;
-using DentalManager;
-using DentalConfig.Utils.FileUtil;
+using static DentalConfig.Utils.FileUtil;
 
 namespace DentalHelperLib
 {

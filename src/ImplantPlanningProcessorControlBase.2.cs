@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalData.ImplantPlanning;
 using DentalData.ModelBasedPlanning;
 using DentalData.Processor;

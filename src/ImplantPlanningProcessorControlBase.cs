@@ -1,13 +1,9 @@
 using System.Linq;
 using DentalBaseDotNet;
-using DentalBaseDotNet.Visualization.Solveren;
 using DentalConfig;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalData.ImplantPlanning;
-using DentalData.Interfaces;
-using DentalProcessors.Solveren.Processors;
-using DentalProcessors.ImplantPlanning;
 using DentalServices;
 using System;
 using System.Threading.Tasks;

@@ -1,8 +1,6 @@
 using DentalBaseDotNet;
 using DentalData;
 using DentalData.ImplantPlanning;
-using DentalProcessors.Utils;
-using DentalServices.SurgicalService;
 using System.Diagnostics;
 namespace DentalHelperLib
 {

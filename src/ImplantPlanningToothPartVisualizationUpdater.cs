@@ -1,13 +1,11 @@
 using System.Linq;
 
 using DentalBaseDotNet;
-using DentalBaseDotNet.Visualization;
 
 using DentalConfig;
 
 using DentalData;
-using DentalData.Config;
-using DentalData.Enums;
+using static DentalData.Config;
 using DentalData.ImplantPlanning;
 
 namespace DentalHelperLib {

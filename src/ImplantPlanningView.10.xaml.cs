@@ -10,20 +10,14 @@ using DentalBaseDotNet;
 using DentalData.ImplantPlanning;
 using System.Windows.Forms;
 
-using DentalBaseDotNet.Tools;
-using DentalBaseDotNet.RenderObjects;
 using System.Windows.Controls.Primitives;
 using DentalConfig;
-using DentalData.ObjReader;
 using System.Windows.Media.Media3D;
 
 using DentalGUIHelper;
 using static DentalBaseDotNet.VoxelationObject;
 using Color = System.Windows.Media.Color;
-using DentalBaseDotNet.DentalContour;
 using Vec3 = DentalBaseDotNet.Vec3;
-using Vec2 = DentalBaseDotNet.Vec2;
-using Matrix = DentalBaseDotNet.Matrix;
 
 namespace DentalHelperLib
 {

@@ -1,33 +1,19 @@
 using System.Windows;
 using System.Windows.Controls;
-using CameraTypes = DentalHelperLib.Enums.CameraTypes;
-using PlaneType = DentalHelperLib.Enums.PlaneType;
-using StlSolidTypes = DentalHelperLib.Enums.StlSolidTypes;
 using FrameworkElement = System.Windows.FrameworkElement;
-using Mat4 = DentalBaseDotNet.Mat4;
 using Point = System.Windows.Point;
 using Vec3 = DentalBaseDotNet.Vec3;
 using System.Windows.Media.Media3D;
 using Vec4 = DentalBaseDotNet.Vec4;
 using System.Printing;
 using DentalData;
-using DentalData.Model;
 using DentalBaseDotNet;
-using Xceed.Wpf.Toolkit;
-using DentalHelperLib.Implant_Library;
-using DentalHelperLib.Export.SilCAM;
 using Point3D = System.Windows.Media.Media3D.Point3D;
 using Vector3D = System.Windows.Media.Media3D.Vector3D;
 using System.Collections.Concurrent;
-using DentalHelperLib.Enums;
-using DentalHelperLib.Various;
-using DentalHelperLib.Windows;
 using System.Windows.Media.Animation;
-using WVec4 = System.Windows.Media.Media3D.Vector4D;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
-using DentalHelperLib.Dental_Exo_Model;
-using DentalHelperLib.Implant_Library_Menu;
 
 namespace DentalHelperLib
 {

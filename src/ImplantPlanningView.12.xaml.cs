@@ -11,15 +11,9 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using DentalBaseDotNet;
 using DentalConfig;
-using DentalConfig.ConfigEnum;
-using DentalConfiguration;
 using DentalData;
 using DentalData.ImplantPlanning;
-using DentalData.Media;
 using DentalGUIHelper;
-using IxviLorCommon.Helper;
-using MathHelper;
-using Xceed.Wpf.Toolkit;
 
 namespace DentalHelperLib
 {

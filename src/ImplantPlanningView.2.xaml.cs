@@ -10,13 +10,11 @@ using DentalConfig;
 using DentalConfig.UI;
 using DentalData;
 using DentalGUIHelper;
-using Xceed.Wpf.Toolkit.PropertyGrid;
 using static DentalData.Config;
 using Color = System.Drawing.Color;
 using Cursor = System.Windows.Forms.Cursor;
 using Cursors = System.Windows.Input.Cursors;
 using Forms = System.Windows.Forms;
-using Message = DentalBaseDotNet.Message;
 using Viewer = DentalBaseDotNet.Viewer;
 using MouseEventArgs = System.Windows.Forms.MouseEventArgs;
 

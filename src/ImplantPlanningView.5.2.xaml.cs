@@ -20,15 +20,10 @@ using DentalBaseDotNet;
 using static DentalBaseDotNet.VoxelationObject;
 
 using DentalData;
-using DentalData.Implant;
 using DentalData.ImplantPlanning;
-using DentalData.ToothTreatmentPlanning;
 
 using DentalGUIHelper;
-using StatusTextExceptionHandling;
-using StatusTextDisplay;
 
-using GenericToolHelper;
 
 namespace DentalHelperLib
 {

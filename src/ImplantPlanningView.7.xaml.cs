@@ -10,15 +10,12 @@ using DentalHelper;
 using DentalServices;
 using System.Windows;
 using System.Windows.Threading;
-using DentalHelper.Properties;
 using System.Linq;
 using System.Runtime.CompilerServices;
 
 using DentalConfig;
-using DentalConfigControl.UserControls;
 using System.Diagnostics;
 using System.ComponentModel.Design;
-using DentalHelperLib.Views.ImplantPlanning;
 using Padding = System.Windows.Forms.Padding;
 
 

@@ -6,12 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using DentalData.ImplantPlanning;
 
-using AAA = DentalHelperLib.AppAnalytics;
-using DentalBaseDotNet.TreatmentDocumentation;
-using ExoNetBinarySerialization;
-using DentalData.OrthoPlanning;
-using DentalData.ImplantPlanning.ImplantPlanningHelpers;
-using DentalData.SplineCurveBase;
 using System.Diagnostics;
 
 namespace DentalHelperLib

@@ -12,7 +12,7 @@ using System.Windows.Threading;
 using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalData.ImplantPlanning;
 using DentalGUIHelper;
 using DentalHelperLib.ImplantPlanning;

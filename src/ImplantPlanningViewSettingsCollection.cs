@@ -1,4 +1,4 @@
-using DentalBaseDotNet.VoxelationObject;
+using static DentalBaseDotNet.VoxelationObject;
 
 namespace DentalHelperLib {
 	/// <summary>

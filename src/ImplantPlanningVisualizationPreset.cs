@@ -1,4 +1,4 @@
-using DentalBaseDotNet.VoxelationObject;
+using static DentalBaseDotNet.VoxelationObject;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,5 @@
 using System.Windows.Media;
 
-using DentalBase;
 using DentalData;
 
 using DentalConfig;

@@ -2,7 +2,7 @@ using DentalBaseDotNet;
 using DentalConfig;
 using DentalConfig.Utils;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalData.JawMovementFileFormats;
 using System;
 using System.IO;

@@ -50,20 +50,6 @@ namespace DentalHelperLib
     /// </summary>
     public delegate void DistanceToAntagonistsModeChangedEventHandler(IDistanceToAntagonists currentlyActiveControl, 
         DentalData.IDistanceToAntagonistVisualizationMode currentMode); 
-    public interface IDistanceToAntagonists
-    {
-        /// <summary>
-        /// Uses the host-closed signature, so handlers receive ControlHostClosedEventArgs.
-        /// </summary>
-        event ControlHostClosedHandler DistanceToAntagonistsClosed;
-
-        event DistanceToAntagonistsModeChangedEventHandler DistanceToAntagonistsModeChangedEvent;
-
-        /// <summary>
-        /// Update all marker of the main and secondary scene, if possible.
-        /// </summary>
-        void UpdateMarkersInMeasurableScenes();
-    }
 
 
 

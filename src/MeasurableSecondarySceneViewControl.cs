@@ -2,7 +2,6 @@ using DentalBaseDotNet;
 using DentalConfig;
 using DentalConfig.UI;
 using DentalData;
-using DentalHelperLib.UI;
 using DentalServices;
 using System;
 using System.Collections.Concurrent;

@@ -5,7 +5,7 @@ using System.Linq;
 using System.IO;
 using DentalData;
 using DentalBaseDotNet;
-using DentalConfig.Utils.FileUtil;
+using static DentalConfig.Utils.FileUtil;
 
 namespace DentalHelperLib
 {

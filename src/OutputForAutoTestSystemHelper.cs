@@ -6,7 +6,7 @@ using Alphaleonis.Win32.Filesystem;
 
 using DentalHelperLib.FileUtils;
 
-using DentalConfig.Utils.FileUtil;
+using static DentalConfig.Utils.FileUtil;
 using DentalData;
 using DentalBaseDotNet;
 using welnodor;

@@ -1,5 +1,4 @@
 using DentalBaseDotNet;
-using DentalBaseDotNet.RenderLists;
 using DentalConfig;
 using DentalData;
 using static DentalData.Config;

@@ -10,7 +10,6 @@ using System.Xml.Serialization;
 using DentalHelper;
 
 using DentalData;
-using DentalProcessors.Processing;
 
 using GalaSoft.MvvmLight.Messaging;
 

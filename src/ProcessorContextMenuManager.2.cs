@@ -1,7 +1,7 @@
 using DentalConfig;
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalData.Database;
 using Microsoft.Win32;
 using System;

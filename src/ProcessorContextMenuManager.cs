@@ -8,9 +8,7 @@ using DentalData;
 using DentalBaseDotNet;
 using DentalConfig;
 using DentalGUIHelper;
-using DentalHelperLib.DentalProcessor;
 using DentalProcessors;
-using DentalData.NameHandling;
 using static DentalConfig.ConfigBase;
 
 namespace DentalHelperLib

@@ -1,14 +1,11 @@
 using DentalBaseDotNet;
 using DentalConfig;
 using DentalConfig.Ioc;
-using DentalConfig.Utils.Benchmarks;
-using DentalConfig.Utils.Json;
 using DentalData;
 using DentalHelperLib;
 using DentalProcessors;
 using DentalProcessors.Models.Interface;
 using DentalProcessors.Models.Interface.Services;
-using DentalServices.GenericServices;
 using welnodor;
 using Newtonsoft.Json;
 using System;

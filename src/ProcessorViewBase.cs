@@ -15,7 +15,6 @@ using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
 using DentalGUIHelper;
-using DentalHelperLib.DentalProcessor;
 using welnodor.Maintenance;
 
 namespace DentalHelperLib;

@@ -1,7 +1,5 @@
 using DentalConfig;
-using DentalConfig.ApplicationMonitoring;
 using DentalConfig.Ioc;
-using DentalConfig.Services.ApplicationMonitoring;
 using DentalData;
 using System;
 

@@ -7,7 +7,7 @@ using System.Threading;
 using DentalBaseDotNet;
 
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 
 using DentalConfig;
 

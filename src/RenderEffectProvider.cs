@@ -1,5 +1,5 @@
 using DentalBaseDotNet;
-using DentalBaseDotNet.Utils;
+using DentalBaseDotNetCSharp;
 using DentalConfig;
 using DentalConfig.RenderEffectSettings;
 using DentalConfig.Utils;

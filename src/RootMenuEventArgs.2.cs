@@ -1,4 +1,3 @@
-using DentalHelperLib.MenuViewModel;
 using System.Windows;
 
 namespace DentalHelperLib;

@@ -14,8 +14,6 @@ using DentalBaseDotNet;
 using DentalConfig;
 using DentalConfig.RenderEffectSettings;
 using DentalData;
-using ExoNetBinarySerialization;
-using ExoNetBinarySerialization.Extensions;
 using static DentalData.Config;
 
 using Application = System.Windows.Application;

@@ -1,5 +1,5 @@
 using System;
-using DentalData.Config;
+using static DentalData.Config;
 
 namespace DentalHelperLib
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 
 namespace DentalHelperLib
 {

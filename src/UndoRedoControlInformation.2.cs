@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DentalBaseDotNet;
-using DentalData.Config;
+using static DentalData.Config;
 
 namespace DentalHelperLib
 {

@@ -1,6 +1,6 @@
 using DentalBaseDotNet;
 using DentalConfig.Ioc;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalProcessors.Models.Interface.Services;
 using System;
 using System.Collections.Generic;

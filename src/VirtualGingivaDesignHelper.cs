@@ -1,5 +1,5 @@
 using DentalBaseDotNet;
-using DentalData.Config;
+using static DentalData.Config;
 using DentalData;
 using System;
 using System.Collections.Concurrent;

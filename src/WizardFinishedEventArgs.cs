@@ -20,3 +20,7 @@ public interface ProcessorLauncher
     /// </summary>
     Task<ProcessorControlLaunchEventArgs> LaunchProcessor(object sender, ProcessorArgs byProcessorArgs);
 }
+
+public class WizardFinishedEventArgs : System.EventArgs
+{
+}

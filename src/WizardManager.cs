@@ -14,38 +14,24 @@ using DentalProcessors;
 using DentalProcessors.Models.Interface;
 
 using DentalGUIHelper;
-using DentalHelper.Util;
-using DentalHelperLib.DentalProcessor;
 using DentalHelperLib.Util;
 
-using Dental;
 
 using System.Linq;
 
 using DentalConfig;
 using DentalConfig.Utils;
-using DentalConfig.Utils.Threading.Tasks;
 
-using DentalProcessors.ViewModels.BIS_GV;
-using DentalProcessors.ViewModels.BIS_GV.GV_Tooth_Selection.Wizard;
-using DentalProcessors.ViewModels.BIS_HW;
-using DentalProcessors.ViewModels.General;
-using DentalProcessors.ViewModels.INS;
-using DentalProcessors.ViewModels.Provisory;
-using DentalProcessors.Wizard;
 
 using DentalServices;
-using DentalServices.Scan;
 
 using EnumerableExtensions;
 
 using DentalConfig.Services.UI;
-using DentalGUIHelper.Services;
 
 using System.Diagnostics;
 using System.Windows.Threading;
 using DentalBaseDotNet;
-using DentalProcessors.ViewModels;
 using System.Windows.Media;
 
 using Application = System.Windows.Application;
@@ -137,7 +123,7 @@ namespace DentalHelperLib
         // now this is the control of the active processor
         private IProcessorViewModel m_currentcontrol;
 
-        private DentalHelperLib.DentalProcessor.DentalToolWindow hotKeysListToolWindow;
+        private DentalHelperLib.DentalToolWindow hotKeysListToolWindow;
 
         private IProcessorView _view;
 

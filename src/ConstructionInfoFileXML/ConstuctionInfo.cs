@@ -9,7 +9,7 @@ using DentalConfig;
 using DentalBaseDotNet;
 
 using DentalData;
-using DentalData.ModelBuilderSettings;
+using static DentalData.ModelBuilderSettings;
 
 namespace ConstructionInfoFileXML
 {

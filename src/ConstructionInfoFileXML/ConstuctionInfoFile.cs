@@ -6,7 +6,6 @@ using System.Xml.Serialization;
 using DentalBaseDotNet;
 using DentalData;
 using DentalHelperLib;
-using DentalConfig.Extensions;
 
 namespace ConstructionInfoFileXML
 {

@@ -9,12 +9,13 @@ using Alphaleonis.Win32.Filesystem;
 using DentalBaseDotNet;
 
 using DentalConfig;
-using DentalConfig.Utils.FileUtil;
+using static DentalConfig.Utils.FileUtil;
 
 using DicomInfoFileXML;
 
 using File = Alphaleonis.Win32.Filesystem.File;
 using Path = Alphaleonis.Win32.Filesystem.Path;
+using DicomInfo = DicomInfoFileXML.DicomInfo;
 
 namespace DentalData
 {

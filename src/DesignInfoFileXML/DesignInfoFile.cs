@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using welnodor;
 using DentalHelperLib;
 using DentalConfig;

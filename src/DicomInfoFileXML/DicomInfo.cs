@@ -12,7 +12,7 @@ namespace DicomInfoFileXML
 	/// </summary>
 	[Serializable]
 	[GenerateXmlSerializerInclude]
-	public class DicomInfo
+	public partial class DicomInfo
 	{
 		public string MachineName;
 		public string DicomSelectedSeriesUID;

@@ -1,17 +1,13 @@
 using System.ComponentModel;
-using ExoSERIAL.Interfaces;
 using System.Drawing;
 using System.Windows.Forms;
 using DentalBaseDotNet;
-using DentalBaseDotNet.ExtensionMethods;
 using DentalData;
 using DentalData.ImplantPlanning;
-using DentalHelperLib.Explorer3;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using DentalData.ExtensionMethods.ImplantPlanning;
 using DentalConfig;
 
 namespace DentalHelperLib.ImplantPlanning

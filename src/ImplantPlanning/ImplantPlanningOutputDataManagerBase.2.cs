@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
 using DentalConfig;
-using DentalConfig.Utils.FileUtil;
+using static DentalConfig.Utils.FileUtil;
 using DentalData;
 
 namespace DentalHelperLib.ImplantPlanning;

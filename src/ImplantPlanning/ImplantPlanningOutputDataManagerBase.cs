@@ -1,5 +1,5 @@
 using DentalConfig;
-using DentalConfig.Utils.FileUtil;
+using static DentalConfig.Utils.FileUtil;
 using DentalData;
 using static DentalData.ScreenshotItemInformation;
 using System;

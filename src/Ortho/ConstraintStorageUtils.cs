@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using DentalBaseDotNet;
-using DentalConfig.Extensions;
 using DentalData;
 using DentalServices;
 

@@ -1,5 +1,4 @@
 using DentalBaseDotNet;
-using DentalConfig.Extensions;
 using DentalData;
 using DentalServices;
 using System;

@@ -1,6 +1,6 @@
 using DentalBaseDotNet;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using System.Xml.Serialization;
 
 namespace DentalHelperLib.Ortho

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Xml.Serialization;
 using DentalConfig;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 
 namespace DentalHelperLib.Ortho
 {

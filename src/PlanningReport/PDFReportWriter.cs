@@ -14,7 +14,6 @@ using DentalBaseDotNet;
 using DentalConfig;
 using DentalConfig.Utils;
 using DentalHelperLib.PlanningReport.Interfaces;
-using Welnodor.Reporting.Business.Style;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using PdfSharp.Xps;

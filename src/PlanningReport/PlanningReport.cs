@@ -3,7 +3,6 @@ using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
 using DentalHelperLib.PlanningReport.Interfaces;
-using Welnodor.Reporting.Business.Style;
 using System;
 using System.Collections.Generic;
 using System.Linq;

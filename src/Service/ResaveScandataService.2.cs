@@ -6,7 +6,7 @@ using DentalConfig.Services.UI;
 using DentalConfig.Utils;
 using DentalConfig.Utils.FileUtils;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,11 +1,9 @@
 using DentalBaseDotNet;
 using DentalConfig;
-using DentalConfig.Extensions;
 using DentalConfig.Services.UI;
 using DentalConfig.Utils;
-using DentalConfig.Utils.FileUtils;
 using DentalData;
-using DentalData.Config;
+using static DentalData.Config;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -4,8 +4,6 @@ using DentalConfig.Utils;
 using static DentalConfig.Utils.FileUtil;
 using DentalData;
 using DentalData.ImplantPlanning;
-using DentalData.PlanningResult;
-using DentalGUIHelper.CustomUI;
 using DentalHelperLib.ImplantPlanning;
 using DentalHelperLib.PlanningReport;
 using DentalHelperLib.SurgicalGuide.SurgicalGuideReport;

@@ -10,7 +10,6 @@ using DentalConfig;
 using DentalConfig.MathUtils;
 using DentalData;
 using DentalData.ImplantPlanning;
-using DentalHelperLib.ImplantPlanning.DentalViewerControlImplantPlanning;
 using Brush = System.Windows.Media.Brush;
 using Brushes = System.Windows.Media.Brushes;
 using Color = System.Drawing.Color;

@@ -1,0 +1,12 @@
+using System;
+
+namespace ImplantPlanningInfoFile
+{
+    /// <summary>
+    /// The root of the .implantPlanningInfo file.
+    /// </summary>
+    [Serializable]
+    public partial class ImplantPlanningInfo
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for the host program's DentalBaseDotNet.ContextMenuWheelHandler; it declares what DentalHelperLib uses of it.
+namespace DentalBaseDotNet
+{
+    public class ContextMenuWheelHandler
+    {
+    }
+}

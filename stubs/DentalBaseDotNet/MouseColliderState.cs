@@ -1,0 +1,43 @@
+// Stand-in for the host program's DentalBaseDotNet.MouseColliderState; it declares what DentalHelperLib uses of it.
+namespace DentalBaseDotNet
+{
+    public enum MouseColliderState
+    {
+        Always,
+        BoundingBoxIsCollider,
+        Box,
+        Collidable,
+        ColliderInvisible,
+        Disable,
+        Disabled,
+        Enabled,
+        FORCEOFF,
+        FORCEON,
+        ForceOff,
+        FullMesh,
+        IntersectionTest,
+        MouseCollider,
+        MouseInteractionProhibited,
+        NOT_MOUSE_COLLIDER,
+        Never,
+        NeverIsMouseCollider,
+        No,
+        NoColliding,
+        NoIntersection,
+        NoMouseCollider,
+        NonCollidable,
+        NonCollider,
+        NotPickable,
+        OFF,
+        ON,
+        Off,
+        Pickable,
+        RaySelectableOnly,
+        SilentMouseCollider,
+        UsedForExternalPickingForMeasurementPointPlacement,
+        Visible,
+        always,
+        disabled,
+        enabled
+    }
+}

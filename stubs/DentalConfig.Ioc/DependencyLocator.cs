@@ -1,0 +1,7 @@
+// Stand-in for the host program's DentalConfig.Ioc.DependencyLocator; it declares what DentalHelperLib uses of it.
+namespace DentalConfig.Ioc
+{
+    public class DependencyLocator
+    {
+    }
+}

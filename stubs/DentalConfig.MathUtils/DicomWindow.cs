@@ -1,0 +1,7 @@
+// Stand-in for the host program's DentalConfig.MathUtils.DicomWindow; it declares what DentalHelperLib uses of it.
+namespace DentalConfig.MathUtils
+{
+    public class DicomWindow
+    {
+    }
+}

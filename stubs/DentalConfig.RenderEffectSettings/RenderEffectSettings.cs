@@ -1,0 +1,7 @@
+// Stand-in for the host program's DentalConfig.RenderEffectSettings.RenderEffectSettings; it declares what DentalHelperLib uses of it.
+namespace DentalConfig.RenderEffectSettings
+{
+    public class RenderEffectSettings
+    {
+    }
+}

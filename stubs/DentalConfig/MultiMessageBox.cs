@@ -1,0 +1,8 @@
+// Stand-in for the host program's DentalConfig.MultiMessageBox; it declares what DentalHelperLib uses of it.
+namespace DentalConfig
+{
+    public class MultiMessageBox
+    {
+        public class AdditionalOptions { }
+    }
+}

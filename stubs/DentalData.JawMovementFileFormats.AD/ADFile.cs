@@ -1,0 +1,7 @@
+// Stand-in for the host program's DentalData.JawMovementFileFormats.AD.ADFile; it declares what DentalHelperLib uses of it.
+namespace DentalData.JawMovementFileFormats.AD
+{
+    public class ADFile
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for the host program's DentalData.PrinterPresetXML.MaterialPreset; it declares what DentalHelperLib uses of it.
+namespace DentalData.PrinterPresetXML
+{
+    public class MaterialPreset
+    {
+    }
+}

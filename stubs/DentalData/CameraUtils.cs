@@ -1,0 +1,12 @@
+// Stand-in for the host program's DentalData.CameraUtils; it declares what DentalHelperLib uses of it.
+namespace DentalData
+{
+    public class CameraUtils
+    {
+        public class ViewModeChangeByUserLock : System.IDisposable
+        {
+            public ViewModeChangeByUserLock() { }
+            public void Dispose() { }
+        }
+    }
+}

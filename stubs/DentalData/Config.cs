@@ -1,0 +1,8 @@
+// Stand-in for the host program's DentalData.Config: the static entry to the host's settings and libraries.
+namespace DentalData
+{
+    public static partial class Config
+    {
+        public static ApplicationSettingsProviderCAD ApplicationSettings { get; set; } = new ApplicationSettingsProviderCAD();
+    }
+}

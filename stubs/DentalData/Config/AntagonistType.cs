@@ -1,0 +1,11 @@
+// Stand-in for the host program's DentalData.Config.AntagonistType; it declares what DentalHelperLib uses of it.
+namespace DentalData
+{
+    public static partial class Config
+    {
+        public enum AntagonistType
+        {
+            DigitizerOnDigitizerBlanarcharBohnenkampResinPlateRegistrationWithoutColorsSimulated
+        }
+    }
+}

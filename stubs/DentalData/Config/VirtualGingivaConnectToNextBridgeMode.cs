@@ -1,0 +1,21 @@
+// Stand-in for the host program's DentalData.Config.VirtualGingivaConnectToNextBridgeMode; it declares what DentalHelperLib uses of it.
+namespace DentalData
+{
+    public static partial class Config
+    {
+        public enum VirtualGingivaConnectToNextBridgeMode
+        {
+            ConnectToParallelJoin,
+            ConnectToPrimaryJoin,
+            ConnectToScrewJoin,
+            ConnectToSecondaryJoin,
+            ConnectToStarJoin,
+            ConnectToStarScrewJoin,
+            ConnectToStarSecondaryJoin,
+            DoNotConnect,
+            DoNotConnectToNext,
+            DoNotConnectToPrevious,
+            VirtualTreatmentPlanningGingiva
+        }
+    }
+}

@@ -1,0 +1,44 @@
+// Stand-in for the host program's DentalData.JawType; it declares what DentalHelperLib uses of it.
+namespace DentalData
+{
+    public enum JawType
+    {
+        BOTH,
+        BOTH_JAWS,
+        Both,
+        BothJaws,
+        DUALJAWPLANNING,
+        Dual,
+        DualJaw,
+        FullLowerJaw,
+        FullUpperJaw,
+        ImplantPlanningDualJaw,
+        ImplantPlanningLowerJaw,
+        L,
+        LOWERJAW,
+        LOWER_JAW,
+        Lower,
+        LowerJaw,
+        MOVING,
+        Mandible,
+        NOT_SET,
+        None,
+        NotAssigned,
+        STATIC,
+        U,
+        UPPERJAW,
+        UPPER_JAW,
+        Unidentified,
+        Unknown,
+        Upper,
+        UpperJaw,
+        both,
+        error,
+        global,
+        lower,
+        mandible,
+        maxilla,
+        unspecified,
+        upper
+    }
+}

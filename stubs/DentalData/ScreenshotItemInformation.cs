@@ -1,0 +1,15 @@
+// Stand-in for the host program's DentalData.ScreenshotItemInformation; it declares what DentalHelperLib uses of it.
+namespace DentalData
+{
+    public class ScreenshotItemInformation
+    {
+        public enum ScreenshotExportTargets
+        {
+            None,
+            PDFUserScreenshotTab,
+            Scene,
+            SurgicalGuide,
+            Undefined
+        }
+    }
+}

@@ -1,0 +1,8 @@
+// Stand-in for the host program's DentalData.SmileDesign; it declares what DentalHelperLib uses of it.
+namespace DentalData
+{
+    public class SmileDesign
+    {
+        public static class Helpers { }
+    }
+}

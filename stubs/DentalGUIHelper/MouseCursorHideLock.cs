@@ -1,0 +1,7 @@
+// Stand-in for the host program's DentalGUIHelper.MouseCursorHideLock; it declares what DentalHelperLib uses of it.
+namespace DentalGUIHelper
+{
+    public class MouseCursorHideLock
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for the host program's DentalProcessors.Models.Interface.Services.ISetProcessorInfoService; it declares what DentalHelperLib uses of it.
+namespace DentalProcessors.Models.Interface.Services
+{
+    public interface ISetProcessorInfoService
+    {
+    }
+}

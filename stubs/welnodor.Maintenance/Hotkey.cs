@@ -1,0 +1,7 @@
+// Stand-in for the host program's welnodor.Maintenance.Hotkey; it declares what DentalHelperLib uses of it.
+namespace welnodor.Maintenance
+{
+    public class Hotkey
+    {
+    }
+}
