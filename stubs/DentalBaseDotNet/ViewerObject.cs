@@ -26,5 +26,7 @@ namespace DentalBaseDotNet
         protected virtual void Dispose(bool disposing)
         {
         }
+        public string FileName { get; set; }
+        public bool IsConfidential { get; set; }
     }
 }

@@ -3,5 +3,11 @@ namespace DentalConfig
 {
     public class ConfigBase
     {
+        public static DentalData.Translation Translation { get; set; } = new DentalData.Translation();
+        public static IconProvider Icon { get; set; } = new IconProvider();
+        public class ColorParams : DentalConfig.ColorParams
+        {
+        }
+        public static bool HasHardShutdownStarted { get; set; }
     }
 }

@@ -3,5 +3,10 @@ namespace DentalConfig
 {
     public class IconProvider
     {
+        public System.Drawing.Bitmap GetBitmap(string name, bool forMenu = false, System.Windows.DpiScale? dpiScale = null) { return null; }
+        public System.Drawing.Bitmap AddMarginToIcon(System.Drawing.Bitmap icon, int left, int top, int right, int bottom) { return icon; }
+        public System.Drawing.Bitmap ColorizeIcon(System.Drawing.Bitmap icon, System.Drawing.Color color) { return icon; }
+        public System.Drawing.Bitmap AddFrameToIcon(System.Drawing.Bitmap icon, int width, System.Drawing.Color color, bool invert) { return icon; }
+        public System.Drawing.Bitmap RecolorIcon(System.Drawing.Bitmap icon, System.Drawing.Color color) { return icon; }
     }
 }
