@@ -23,6 +23,46 @@ namespace DentalHelperLib
 
         public AsyncOperationWatchDog WatchDog { get; private set; }
 
+        public bool AsyncEnabled { get; set; } = true;
+
+        public IProcessor.ProcessorAsyncSettings AsyncSettings { get; set; }
+
+        public IBusyControl BusyControl { get; set; }
+
+        public IAsyncAwaitHelperControl HelperControl { get; set; }
+
+        public bool IsRunning { get; private set; }
+
+        public bool IsRunningGUIState { get; private set; }
+
+        public bool Rejected { get; private set; }
+
+        public TemporaryRenderCopies renderCopies { get; set; }
+
+        public event EventHandler<AsyncToggledEventArgs> OnIsRunningChanged;
+
+        public event EventHandler<WatchDogResetEventArgs> OnWatchDogReset;
+
+        public void ToggleAllOtherControls(System.Windows.Controls.UserControl control, System.Windows.Controls.UserControl exceptThisControl, bool enable = false)
+        {
+        }
+
+        public void cancelWait(bool reject, bool setPrinter_DoNotUse = false, bool logAsyncWarnings = true)
+        {
+            Rejected = reject;
+        }
+
+        public Task cancelWaitAsync(bool reject, bool setPrinter_DoNotUse = false, bool logAsyncWarnings = true)
+        {
+            cancelWait(reject, setPrinter_DoNotUse, logAsyncWarnings);
+            return Task.CompletedTask;
+        }
+
+        public Task DelayUntilCompletion(int pollIntervalMilliseconds)
+        {
+            return Task.CompletedTask;
+        }
+
         public Task<T> callFuncAsync<T>(Func<T> value)
         {
             return Task.Run(value);

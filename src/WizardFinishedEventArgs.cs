@@ -21,6 +21,21 @@ public interface ProcessorLauncher
     Task<ProcessorControlLaunchEventArgs> LaunchProcessor(object sender, ProcessorArgs byProcessorArgs);
 }
 
+/// <summary>
+/// What the wizard hands to OnWizardFinished: the step it ended on, the history of steps, the step
+/// that would come next, and how it ended.
+/// </summary>
 public class WizardFinishedEventArgs : System.EventArgs
 {
+    public IProcessor LastProcessor { get; set; }
+
+    public System.Collections.Generic.List<IProcessor> Processors { get; set; }
+
+    public System.Type NextProcessorType { get; set; }
+
+    public bool WizardEndedAutomatically { get; set; }
+
+    public System.Exception ErrorException { get; set; }
+
+    public bool CloseSoftwareByWizardNow { get; set; }
 }

@@ -545,7 +545,7 @@ namespace DentalHelperLib
             int favoredPriority = 0;
             Type disfavoredNext = null;
             if (m_currentprocessor != null)
-                m_currentprocessor.GetFavoredDisfavoredNextProcessors(out favoredNext, out disfavoredNext, LastProcessors.Cast<IIProcessor>().ToList());
+                m_currentprocessor.GetFavoredDisfavoredNextProcessors(out favoredNext, out disfavoredNext);
 
             bool restartProcessorFound = false;
             int bestPriority = 0;
@@ -961,7 +961,7 @@ namespace DentalHelperLib
                                 if (!m_currentprocessor.AsyncSettings.ShowBusyControlWhileRunning)
                                     m_currentcontrol.AsyncAwaitHelper.OnIsRunningChanged += AsyncAwaitHelper_OnIsRunningChanged_ActivateGUI;
 
-                                using (var keepBusyLock = new ProcessorViewBase.IProcessorControlKeepBusyControlActiveLock(this.View, keepBusyWithNullNeedsOnlyOneInstanceForEachProcessorTrue: false))
+                                using (var keepBusyLock = new ProcessorViewBase.IProcessorControlKeepBusyControlActiveLock(this.View, isAcceptOrPrepare: false))
                                 {
                                     // Captured before the await, because m_currentcontrol may be
                                     // replaced while the prepare is running.
@@ -1703,7 +1703,7 @@ namespace DentalHelperLib
             // without a control are undone below.
             if (!Config.ApplicationSettings.UseNonInteractiveControlIfNoInteractivityRequired || m_currentprocessor.InteractivityRequired || m_currentprocessor._IsLastSceneOpenedWizardProcessor)
                 if (!m_currentprocessor.WasSecretlyAddedToWizardHistory || !m_currentprocessor.MaySkipOnWizardBackDueToSecretlyAddedWizardStep || Config.ApplicationSettings.WizardManagerSecretlyAddedProcessorsShowControlOnWizardBack)
-                    m_currentcontrol = ProcessorFactory.CreateControlForExistingProcessor(m_currentprocessor, new EventHandler<ProcessorStatusChangedEventArgs>(status_Changed));
+                    m_currentcontrol = ProcessorFactory.CreateControlForExistingProcessor(m_currentprocessor, new EventHandler<ProcessorStatusChangedEventArgs>(status_Changed), false);
 
             if (m_currentcontrol != null)
             {

@@ -10,5 +10,6 @@ namespace DentalBaseDotNet
         public Viewer Viewer { get; set; }
         public Ray RayGlobal { get; set; }
         public object Tag { get; set; }
+        public double DistanceToRayOriginIfApplicable { get; set; } = double.NaN;
     }
 }

@@ -3,5 +3,6 @@ namespace DentalBaseDotNet
 {
     public struct Ray
     {
+        public bool isValid { get; set; }
     }
 }

@@ -3,5 +3,7 @@ namespace DentalBaseDotNet
 {
     public class ToothSorter
     {
+        public static int TOOTH_NUMBER_TO_EXTENDED(int toothNumber) { return toothNumber; }
+        public static void SortTeethAlongJaw(System.Collections.Generic.List<DentalData.Tooth> teeth) { }
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the host program's DentalBaseDotNet.Viewer; it declares what DentalHelperLib uses of it.
 namespace DentalBaseDotNet
 {
-    public class Viewer
+    public class Viewer : System.Windows.Forms.UserControl
     {
         public class ContextMenusDisabledLock : System.IDisposable
         {
@@ -21,5 +21,15 @@ namespace DentalBaseDotNet
         public enum ButtonBorderStyle { None }
         public enum ButtonTags { None }
         public class ButtonTextStorage { }
+        public virtual void EnforceDrawNow() { }
+        public System.Collections.Generic.List<ObjectPartInfo> castRay(Ray ray, bool sortByDistance, bool onlyMouseColliders, bool onlyVisible, double minDistance, double maxDistance, bool considerRenderDepthOffsets) { return new System.Collections.Generic.List<ObjectPartInfo>(); }
+        public bool IsMouseViewIsActivated { get; set; }
+        public int ObjectsUnderCursorCount { get; set; }
+        public Ray MouseRay { get; set; }
+        public int FreeformButtons { get; set; }
+        public ulong GetLastMouseDownMilliseconds(bool left, bool right, bool middle) { return 0; }
+        public ulong GetLastMouseViewModeTimeInMs() { return 0; }
+        public void SetTouchScreenButtonStateAllOff() { }
+        public static int CustomerID { get; set; }
     }
 }

@@ -3,5 +3,8 @@ namespace DentalBaseDotNet
 {
     public class WeakReferenceT<T>
     {
+        private readonly System.WeakReference _reference;
+        public WeakReferenceT(T target) { _reference = new System.WeakReference(target); }
+        public T Target { get { return (T)_reference.Target; } }
     }
 }

@@ -3,7 +3,7 @@ namespace DentalConfig
 {
     public class ConfigBase
     {
-        public static DentalData.Translation Translation { get; set; } = new DentalData.Translation();
+        public static TranslationProvider Translation { get; set; } = new TranslationProvider();
         public static IconProvider Icon { get; set; } = new IconProvider();
         public class ColorParams : DentalConfig.ColorParams
         {

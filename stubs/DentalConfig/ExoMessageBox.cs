@@ -3,5 +3,6 @@ namespace DentalConfig
 {
     public class ExoMessageBox
     {
+        public static System.Windows.MessageBoxResult Show(string message, string title = null, System.Windows.MessageBoxButton button = System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage image = System.Windows.MessageBoxImage.None) { return System.Windows.MessageBoxResult.None; }
     }
 }

@@ -5,5 +5,10 @@ namespace DentalConfig
     {
         public static System.Drawing.Font DefaultMenuItemFontHeadline { get; set; } = System.Drawing.SystemFonts.MenuFont;
         public static System.Drawing.Font DefaultMenuItemFontHeadlineBold { get; set; } = System.Drawing.SystemFonts.MenuFont;
+        public class MenuItemHeadlineTag
+        {
+            public MenuItemHeadlineTag(bool isHeadline) { IsHeadline = isHeadline; }
+            public bool IsHeadline { get; }
+        }
     }
 }

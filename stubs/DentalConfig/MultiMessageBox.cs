@@ -4,5 +4,6 @@ namespace DentalConfig
     public class MultiMessageBox
     {
         public class AdditionalOptions { }
+        public static int Show(string messageKey, string[] optionKeys) { return -1; }
     }
 }

@@ -3,5 +3,7 @@ namespace DentalConfig
 {
     public class VisualTreeConfigurator
     {
+        public static void Walk(System.Windows.DependencyObject root) { }
+        public static void DoWPFRedrawEvents(System.Windows.Threading.DispatcherPriority priority, bool force) { }
     }
 }

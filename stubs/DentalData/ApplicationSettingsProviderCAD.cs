@@ -18,5 +18,36 @@ namespace DentalData
         public bool MenuScaleByDpi { get; set; }
         public bool ShowMenuItemFilter { get; set; }
         public string OutputDisabledFileExtensionMarker { get; set; }
+        public bool ActivateInternalUnsupportedCommands { get; set; }
+        public bool HideProcessorsInContextMenuThatWouldBeForbiddenToLaunch { get; set; }
+        public int? MenuItemHeightToolStripHeaderTopBottomPadding { get; set; }
+        public bool PrefetchProcessorPrioritiesAllowMultiThreaded { get; set; }
+        public bool ProcessorContextMenuMultiThreading { get; set; }
+        public double ShortcutToggleOpacity { get; set; }
+        public bool ShowExpertMenu { get; set; }
+        public bool ShowHideObjectsWithMouseButtonClicks { get; set; }
+        public bool ShowHideObjectsWithMouseButtonClicksConsiderDisabledMouseColliderParts { get; set; }
+        public bool ShowHideObjectsWithMouseButtonClicksConsiderDisabledMouseColliderPartsConsiderRenderDepthOffsets { get; set; }
+        public bool ShowHideObjectsWithMouseButtonClicksConsiderDisabledMouseColliderPartsRequireTriangles { get; set; }
+        public int ShowHideObjectsWithMouseButtonClicksShowNotificationCount { get; set; }
+        public int ShowHideObjectsWithMouseButtonClicksShowOpaqueNotificationCount { get; set; }
+        public int ShowHideObjectsWithMouseButtonClicksShowTransparentNotificationCount { get; set; }
+        public bool ShowHideObjectsWithMouseButtonClicksUseMiddle { get; set; }
+        public string ShowHideObjectsWithMouseButtonDisplayString { get; set; }
+        public bool ShowViewerInternalObjectsForDebugging { get; set; }
+        public bool SmileDesignDisableAllContextMenuProcessors { get; set; }
+        public bool AutoExit { get; set; }
+        public bool AutoRun { get; set; }
+        public bool AutoRunBenchmark { get; set; }
+        public int AutoRunRepeatCount { get; set; }
+        public bool AutoRunRespectAutoExitWhenWizardIsDone { get; set; }
+        public int? AutoRunWizardSteps { get; set; }
+        public bool DontAskUserOnCloseAndSaveSceneAutomatically { get; set; }
+        public string ErrorReportingWriteToFileAndExitForUnitTests { get; set; }
+        public bool UseNonInteractiveControlIfNoInteractivityRequired { get; set; }
+        public bool WizardManagerDebugAsyncTasksRunning { get; set; }
+        public int WizardManagerDebugAsyncTasksRunning_NumberOfAsyncTasksToWarn { get; set; }
+        public bool WizardManagerSecretlyAddedProcessorsRepeatLastOpenedWizardStep { get; set; }
+        public bool WizardManagerSecretlyAddedProcessorsShowControlOnWizardBack { get; set; }
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the host program's DentalData.ControlWithDefaultTextStyle; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class ControlWithDefaultTextStyle
+    public class ControlWithDefaultTextStyle : System.Windows.Controls.ContentControl
     {
     }
 }

@@ -3,5 +3,6 @@ namespace DentalData
 {
     public class SmileDesignInterfaceHelper
     {
+        public static bool IsSmileDesignOpen { get; set; }
     }
 }

@@ -9,5 +9,13 @@ namespace DentalData
             public void Dispose() { }
         }
         public struct ToothAxisBackupToken { }
+        public int ToothNumber { get; set; }
+        public bool IsUpper { get; set; }
+        public bool IsLower { get; set; }
+        public bool IsMultidie { get; set; }
+        public bool Selected { get; set; }
+        public Jaw Jaw { get; set; }
+        public System.Collections.Generic.List<ToothPart> Parts { get; set; } = new System.Collections.Generic.List<ToothPart>();
+        public System.Collections.Generic.List<ToothPart> GetAllPartsByType(ToothPartTypeCollection types) { return Parts.FindAll(p => types.Contains(p.PartType)); }
     }
 }

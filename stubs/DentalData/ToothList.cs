@@ -3,5 +3,6 @@ namespace DentalData
 {
     public class ToothList
     {
+        public static string ToothNumbersForDisplay(System.Collections.Generic.List<Tooth> teeth, bool shortForm) { return string.Join(", ", teeth.ConvertAll(t => t.ToothNumber.ToString())); }
     }
 }

@@ -4,5 +4,11 @@ namespace DentalData
     public class ToothPart : DentalBaseDotNet.ViewerObject
     {
         public System.Collections.Generic.List<Tooth> Teeth { get; set; } = new System.Collections.Generic.List<Tooth>();
+        public ToothPartType PartType { get; set; }
+        public bool? IsUnregistered { get; set; }
+        public bool IsUpper { get; set; }
+        public bool IsLower { get; set; }
+        public Jaw Jaw { get; set; }
+        public Tooth Tooth { get; set; }
     }
 }

@@ -1,7 +1,15 @@
 // Stand-in for the host program's DentalData.ToothPartType; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class ToothPartType
+    public enum ToothPartType
     {
+        BaseGingiva,
+        BaseLowerJaw,
+        BaseUpperJaw,
+        Gingiva,
+        GingivaDividerLeft,
+        GingivaDividerRight,
+        MarkerToothSelectedOverlay,
+        NailOrCoating
     }
 }

@@ -3,5 +3,9 @@ namespace DentalGUIHelper
 {
     public interface IHotKeysButtonHost
     {
+        System.Collections.Generic.List<welnodor.Maintenance.Hotkey> HotKeys { get; }
+        object HotKeysButtonCustomContent { get; }
+        string HotKeysButtonCustomContentTitle { get; }
+        bool HotKeysPopupMovable { get; }
     }
 }

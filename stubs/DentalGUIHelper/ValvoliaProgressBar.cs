@@ -1,7 +1,7 @@
 // Stand-in for the host program's DentalGUIHelper.ValvoliaProgressBar; it declares what DentalHelperLib uses of it.
 namespace DentalGUIHelper
 {
-    public class ValvoliaProgressBar
+    public class ValvoliaProgressBar : System.Windows.Controls.ProgressBar
     {
     }
 }

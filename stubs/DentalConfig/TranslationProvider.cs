@@ -1,7 +1,7 @@
-// Stand-in for the host program's DentalData.Translation; it declares what DentalHelperLib uses of it.
-namespace DentalData
+// Stand-in for the host program's translation table behind ConfigBase.Translation; it hands back what a caller put in, and the key itself where nothing was put.
+namespace DentalConfig
 {
-    public class Translation : DentalConfig.ITranslationProvider
+    public class TranslationProvider : ITranslationProvider
     {
         private readonly System.Collections.Generic.Dictionary<string, string> _entries = new System.Collections.Generic.Dictionary<string, string>();
         public string this[string key]
