@@ -34,8 +34,8 @@ public class ProcessorViewStatistics : IProcessorViewStatistics
 
     public ProcessorViewStatistics(string processorViewTypeName, string processorTypeName, bool? IsInsideWizard, IApplicationIdleMonitorService applicationIdleMonitorService = null, IApplicationStatisticsService applicationStatisticsService = null)
     {
-        ArgumentException.ThrowIfNullOrEmpty(processorViewTypeName, "processorViewTypeName");
-        ArgumentException.ThrowIfNullOrEmpty(processorTypeName, "processorTypeName");
+        if (string.IsNullOrEmpty(processorViewTypeName)) throw new ArgumentException("The value cannot be null or empty.", "processorViewTypeName");
+        if (string.IsNullOrEmpty(processorTypeName)) throw new ArgumentException("The value cannot be null or empty.", "processorTypeName");
         _applicationIdleMonitorService = applicationIdleMonitorService ?? DependencyLocator.GetDependency<IApplicationIdleMonitorService>();
         _applicationStatisticsService = applicationStatisticsService ?? DependencyLocator.GetDependency<IApplicationStatisticsService>();
         _processorControlTypeStatisticsString = ProcessorTypeStatisticsStringGenerateFromTypeNameWithControl(processorTypeName, processorViewTypeName);

@@ -31,5 +31,16 @@ namespace DentalBaseDotNet
         public ulong GetLastMouseViewModeTimeInMs() { return 0; }
         public void SetTouchScreenButtonStateAllOff() { }
         public static int CustomerID { get; set; }
+        public ContextMenusDisabledLock GetContextMenusDisabledLock() { return new ContextMenusDisabledLock(this); }
+        public SuppressUserInputLock GetSuppressUserInputLock() { return new SuppressUserInputLock(this); }
+        public DentalConfig.ViewerCamera Camera { get; set; } = new DentalConfig.ViewerCamera();
+        public System.Collections.Generic.List<ViewerObject> ViewerObjects { get; set; } = new System.Collections.Generic.List<ViewerObject>();
+        public static System.Collections.Generic.List<Viewer> Viewers { get; set; }
+        public bool TouchScreenAutoResetToggleButtonsOnLostFocus { get; set; }
+        public bool SetTouchScreenButtonDescriptionFromFreeformSettingsAutomatically { get; set; }
+        public int TouchScreenButtonVisibilityByDefault { get; set; }
+        public void SetTouchScreenButtonDescription(string shiftDescription, string ctrlDescription) { }
+        public void TouchScreenResetTouchDownFingerDataNow() { }
+        public void SetTouchScreenButtonActivationStates(DentalData.TouchScreenButtonActivationStates shiftButton, DentalData.TouchScreenButtonActivationStates ctrlButton) { }
     }
 }

@@ -41,5 +41,7 @@ namespace DentalBaseDotNet
         public string Name { get; set; }
         public string NameShort { get; set; }
         public bool FreeformingAllowed { get; set; }
+        public virtual void Refresh(bool vertices, bool normals, bool colors, bool textures) { }
+        public virtual RetVal Backup_StoreData(bool synchronize) { return RetVal.ERROR_NO_CHANGES_SINCE_LAST_BACKUP; }
     }
 }

@@ -3,5 +3,6 @@ namespace DentalConfig.Ioc
 {
     public class DependencyLocator
     {
+        public static T GetDependency<T>() { return default(T); }
     }
 }

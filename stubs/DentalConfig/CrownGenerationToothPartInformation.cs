@@ -3,5 +3,6 @@ namespace DentalConfig
 {
     public class CrownGenerationToothPartInformation
     {
+        public static bool IsCrownGenerationToothPart(DentalData.ToothPart toothPart) { return false; }
     }
 }

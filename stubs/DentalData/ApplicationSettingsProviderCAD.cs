@@ -49,5 +49,7 @@ namespace DentalData
         public int WizardManagerDebugAsyncTasksRunning_NumberOfAsyncTasksToWarn { get; set; }
         public bool WizardManagerSecretlyAddedProcessorsRepeatLastOpenedWizardStep { get; set; }
         public bool WizardManagerSecretlyAddedProcessorsShowControlOnWizardBack { get; set; }
+        public string AppDir { get; set; }
+        public int SoftwareInteractionStatisticsInMeshMetaDataAllowed { get; set; }
     }
 }

@@ -1,12 +1,13 @@
 // Stand-in for the host program's DentalData.CameraUtils; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class CameraUtils
+    public static class CameraUtils
     {
         public class ViewModeChangeByUserLock : System.IDisposable
         {
             public ViewModeChangeByUserLock() { }
             public void Dispose() { }
         }
+        public static ViewModeChangeByUserLock GetViewModeChangeByUserLock(this DentalConfig.ViewerCamera camera) { return new ViewModeChangeByUserLock(); }
     }
 }

@@ -3,5 +3,6 @@ namespace DentalData
 {
     public interface IApplicationStatisticsService
     {
+        void StatisticsLogUsage(string keyword);
     }
 }

@@ -25,5 +25,8 @@ namespace DentalData
         public bool ThreadLockJawEnable() { return true; }
         public void ThreadLockJawDisable() { }
         public System.Windows.Threading.Dispatcher Dispatcher { get; set; }
+        public System.IDisposable ToothSelectionDisabledLock() { return new DentalConfig.DisposableAction(() => { }, "ToothSelectionDisabledLock"); }
+        public System.Collections.Generic.List<ToothPart> AllParts { get { var parts = new System.Collections.Generic.List<ToothPart>(); foreach (var t in Teeth) foreach (var p in t.Parts) if (!parts.Contains(p)) parts.Add(p); return parts; } }
+        public System.Collections.Generic.List<ToothPart> AllPartsOfType(ToothPartType type) { return AllParts.FindAll(p => p.PartType == type); }
     }
 }

@@ -13,5 +13,8 @@ namespace DentalData
         public event OnContextMenuBeforePerformLayoutEvent OnContextMenuBeforePerformLayout;
         public event OnMouseUpObjectEvent OnMouseUpObject;
         public bool VisualizeSelectedDisabled { get; set; }
+        public ViewMoveType KeyboardViewMove { get; set; }
+        public bool IsUsingD3DInterop { get; set; }
+        public bool? IsFreeformingDisallowedGrayOutEnabled { get; set; }
     }
 }

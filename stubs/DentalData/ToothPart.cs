@@ -10,5 +10,11 @@ namespace DentalData
         public bool IsLower { get; set; }
         public Jaw Jaw { get; set; }
         public Tooth Tooth { get; set; }
+        public bool UseVertexColoring { get; set; }
+        private readonly System.Collections.Generic.Dictionary<string, object> _meshData = new System.Collections.Generic.Dictionary<string, object>();
+        public int? GetMeshData_Int(string key) { object value; return _meshData.TryGetValue(key, out value) ? (int?)value : null; }
+        public void SetMeshData_Int(string key, int value) { _meshData[key] = value; }
+        public System.Collections.Generic.List<int> GetMeshData_IntArray(string key) { object value; return _meshData.TryGetValue(key, out value) ? new System.Collections.Generic.List<int>((System.Collections.Generic.List<int>)value) : null; }
+        public void SetMeshData_IntArray(string key, System.Collections.Generic.IEnumerable<int> value) { _meshData[key] = new System.Collections.Generic.List<int>(value); }
     }
 }

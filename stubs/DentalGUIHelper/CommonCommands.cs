@@ -3,5 +3,6 @@ namespace DentalGUIHelper
 {
     public class CommonCommands
     {
+        public static System.Windows.Input.ICommand WindowPreviewMouseDown { get; set; } = new RelayCommand(o => { });
     }
 }

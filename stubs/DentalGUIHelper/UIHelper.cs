@@ -3,5 +3,6 @@ namespace DentalGUIHelper
 {
     public class UIHelper
     {
+        public static System.Collections.Generic.List<T> FindElementsOfClassTypeInVisualTreeAsT<T>(System.Windows.DependencyObject root) where T : System.Windows.DependencyObject { return new System.Collections.Generic.List<T>(); }
     }
 }

@@ -3,5 +3,8 @@ namespace welnodor.Maintenance
 {
     public class HotkeyDefinition
     {
+        public System.Windows.Input.Key Key { get; set; }
+        public System.Windows.Input.ICommand HotkeyCommand { get; set; }
+        public bool TryToHandle(System.Windows.Input.Key key) { return false; }
     }
 }

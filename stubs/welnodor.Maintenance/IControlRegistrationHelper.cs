@@ -3,5 +3,7 @@ namespace welnodor.Maintenance
 {
     public interface IControlRegistrationHelper
     {
+        void Register(object control);
+        void Unregister(object control);
     }
 }

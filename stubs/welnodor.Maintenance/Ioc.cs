@@ -3,5 +3,8 @@ namespace welnodor.Maintenance
 {
     public class Ioc
     {
+        public class DependencyLocator : DentalConfig.Ioc.DependencyLocator
+        {
+        }
     }
 }

@@ -3,5 +3,7 @@ namespace welnodor.Maintenance
 {
     public class SessionEventsHelper
     {
+        public static void Initialize(object subscriber) { }
+        public static bool shouldSubscriberContentBeDestroyed(object subscriber) { return false; }
     }
 }
