@@ -21,6 +21,17 @@ namespace DentalHelperLib
             public AsyncOperationWatchDog NewWatchDog { get; set; }
         }
 
+        private readonly System.Windows.Threading.Dispatcher _dispatcher;
+
+        public AsyncAwaitHelper()
+        {
+        }
+
+        public AsyncAwaitHelper(System.Windows.Threading.Dispatcher dispatcher)
+        {
+            _dispatcher = dispatcher;
+        }
+
         public AsyncOperationWatchDog WatchDog { get; private set; }
 
         public bool AsyncEnabled { get; set; } = true;

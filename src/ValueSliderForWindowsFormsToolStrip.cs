@@ -21,6 +21,15 @@ namespace DentalHelperLib {
             ValueChanged?.Invoke(this, e);
         }
 
+        /// <summary>
+        /// Hosts a new ValueSlider through an ElementHost and passes its value changes on.
+        /// </summary>
+        public ValueSliderForWindowsFormsToolStrip() : base(new System.Windows.Forms.Integration.ElementHost()) {
+            vs = new ValueSlider();
+            ((System.Windows.Forms.Integration.ElementHost)Control).Child = vs;
+            vs.ValueChanged += vs_ValueChanged;
+        }
+
         public void ConfigureSlider(double minValue, double maxValue, double? currentValue, bool raiseEventChanged, double? CustomStepSize = null, int? CustomDecimals = null) => vs.ConfigureSlider(minValue, maxValue, currentValue, raiseEventChanged, CustomStepSize, CustomDecimals);
         
         

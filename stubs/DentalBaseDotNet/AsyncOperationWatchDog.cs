@@ -3,5 +3,13 @@ namespace DentalBaseDotNet
 {
     public class AsyncOperationWatchDog
     {
+        public int MainStepCount { get; set; }
+        public int ProgressMainStep { get; set; }
+        public string MainStepLabel { get; set; }
+        public int SubStepCount { get; set; }
+        public int ProgressSubStep { get; set; }
+        public string SubStepLabel { get; set; }
+        public event System.EventHandler OnStepChanged;
+        public void ResetProgress() { ProgressMainStep = 0; ProgressSubStep = 0; }
     }
 }

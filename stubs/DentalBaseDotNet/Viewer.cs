@@ -42,5 +42,6 @@ namespace DentalBaseDotNet
         public void SetTouchScreenButtonDescription(string shiftDescription, string ctrlDescription) { }
         public void TouchScreenResetTouchDownFingerDataNow() { }
         public void SetTouchScreenButtonActivationStates(DentalData.TouchScreenButtonActivationStates shiftButton, DentalData.TouchScreenButtonActivationStates ctrlButton) { }
+        public static bool CustomerDisableOutputWriting { get; set; }
     }
 }

@@ -43,5 +43,8 @@ namespace DentalBaseDotNet
         public bool FreeformingAllowed { get; set; }
         public virtual void Refresh(bool vertices, bool normals, bool colors, bool textures) { }
         public virtual RetVal Backup_StoreData(bool synchronize) { return RetVal.ERROR_NO_CHANGES_SINCE_LAST_BACKUP; }
+        public bool? IsFreeformingDisallowedGrayOutEnabled { get; set; }
+        public virtual void updateIlluminationColorToObject3d() { }
+        public Matrix4 MatrixToWorld { get; set; }
     }
 }

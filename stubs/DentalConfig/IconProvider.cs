@@ -8,5 +8,6 @@ namespace DentalConfig
         public System.Drawing.Bitmap ColorizeIcon(System.Drawing.Bitmap icon, System.Drawing.Color color) { return icon; }
         public System.Drawing.Bitmap AddFrameToIcon(System.Drawing.Bitmap icon, int width, System.Drawing.Color color, bool invert) { return icon; }
         public System.Drawing.Bitmap RecolorIcon(System.Drawing.Bitmap icon, System.Drawing.Color color) { return icon; }
+        public System.Windows.Media.Imaging.BitmapSource this[string name] { get { return null; } }
     }
 }

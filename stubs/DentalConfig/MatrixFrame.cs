@@ -3,5 +3,7 @@ namespace DentalConfig
 {
     public class MatrixFrame
     {
+        public MatrixFrame(DentalBaseDotNet.Matrix4 matrix) { Matrix = matrix; }
+        public DentalBaseDotNet.Matrix4 Matrix { get; }
     }
 }

@@ -3,5 +3,7 @@ namespace DentalConfig
 {
     public class Track
     {
+        private readonly System.Collections.Generic.SortedDictionary<int, MatrixFrame> _frames = new System.Collections.Generic.SortedDictionary<int, MatrixFrame>();
+        public void Insert(int time, MatrixFrame frame) { _frames[time] = frame; }
     }
 }

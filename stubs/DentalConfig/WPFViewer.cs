@@ -1,7 +1,7 @@
 // Stand-in for the host program's DentalConfig.WPFViewer; it declares what DentalHelperLib uses of it.
 namespace DentalConfig
 {
-    public class WPFViewer
+    public class WPFViewer : System.Windows.Controls.UserControl
     {
     }
 }

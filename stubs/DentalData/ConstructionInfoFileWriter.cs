@@ -3,5 +3,11 @@ namespace DentalData
 {
     public class ConstructionInfoFileWriter
     {
+        public enum InfoType
+        {
+            BillOfMaterial,
+            TripodBuilderInfo
+        }
+        public static System.Collections.Generic.List<ToothPart> FindPartsThatNeedToBeResavedBeforeConstructionInfoExportIsPossible(Jaw jaw, InfoType infoType, System.Collections.Generic.List<ToothPart> partsToBeSaved, bool includeAlreadySaved) { return new System.Collections.Generic.List<ToothPart>(); }
     }
 }

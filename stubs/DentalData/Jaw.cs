@@ -1,7 +1,7 @@
 // Stand-in for the host program's DentalData.Jaw; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class Jaw
+    public class Jaw : IJaw
     {
         public class SmileDesignSettings
         {
@@ -28,5 +28,8 @@ namespace DentalData
         public System.IDisposable ToothSelectionDisabledLock() { return new DentalConfig.DisposableAction(() => { }, "ToothSelectionDisabledLock"); }
         public System.Collections.Generic.List<ToothPart> AllParts { get { var parts = new System.Collections.Generic.List<ToothPart>(); foreach (var t in Teeth) foreach (var p in t.Parts) if (!parts.Contains(p)) parts.Add(p); return parts; } }
         public System.Collections.Generic.List<ToothPart> AllPartsOfType(ToothPartType type) { return AllParts.FindAll(p => p.PartType == type); }
+        public event OnCheckSaveScenePossibilityEventHandler OnCheckSaveScenePossibility;
+        public event System.EventHandler OnSaveSceneStart;
+        public event System.EventHandler OnSaveSceneEnd;
     }
 }

@@ -16,5 +16,6 @@ namespace DentalData
         public void SetMeshData_Int(string key, int value) { _meshData[key] = value; }
         public System.Collections.Generic.List<int> GetMeshData_IntArray(string key) { object value; return _meshData.TryGetValue(key, out value) ? new System.Collections.Generic.List<int>((System.Collections.Generic.List<int>)value) : null; }
         public void SetMeshData_IntArray(string key, System.Collections.Generic.IEnumerable<int> value) { _meshData[key] = new System.Collections.Generic.List<int>(value); }
+        public string SaveFileName { get; set; }
     }
 }
