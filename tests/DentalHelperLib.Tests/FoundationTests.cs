@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
+using System.Xml.Serialization;
 using System.Threading.Tasks;
 using DentalBaseDotNet;
 using DentalHelperLib.Service;
@@ -102,6 +104,22 @@ namespace DentalHelperLib.Tests
             Assert.True(double.IsNaN(BasicsHelper.Math.Clamp(double.NaN, 0, 1)));
             Assert.Equal(2.0, BasicsHelper.Math.MaxNullable(null, 2));
             Assert.Null(BasicsHelper.Math.MaxNullable(null, null));
+        }
+    
+        [Fact]
+        public void GroupSelectorModelsReadBackTheirItemsAndAnEmptyDocumentAsEmptyLists()
+        {
+            var serializer = new XmlSerializer(typeof(GroupSelectorOrthoObjects));
+            var objects = new GroupSelectorOrthoObjects();
+            objects.OrthoObjects.Add(new GroupSelectorItem { Name = "Upper", Icon = "upper.png" });
+            var writer = new StringWriter();
+            serializer.Serialize(writer, objects);
+
+            var read = (GroupSelectorOrthoObjects)serializer.Deserialize(new StringReader(writer.ToString()));
+            Assert.Equal(("Upper", "", "upper.png"), (read.OrthoObjects[0].Name, read.OrthoObjects[0].NameAfterTranslation, read.OrthoObjects[0].Icon));
+
+            var empty = (GroupSelectorGroupOrder)new XmlSerializer(typeof(GroupSelectorGroupOrder)).Deserialize(new StringReader("<GroupSelectorGroupOrder />"));
+            Assert.Empty(empty.GroupSelectorGroups);
         }
     }
 }
