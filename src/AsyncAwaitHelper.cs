@@ -23,6 +23,8 @@ namespace DentalHelperLib
 
         public AsyncOperationWatchDog WatchDog { get; private set; }
 
+        public bool CancellationPending => WatchDog != null && WatchDog.CancellationPending;
+
         public Task<T> callFuncAsync<T>(Func<T> value)
         {
             return Task.Run(value);

@@ -163,6 +163,56 @@ namespace DentalHelperLib
             TextureLightingOverrideSettingsBaseType.Text = "";
         }
 
+        /// <summary>
+        /// Makes the row's entry the edited one and shows its numeric properties in the controls
+        /// of the Other tab; property updates are held back while the controls are loaded.
+        /// </summary>
+        private void ColorFileDataGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            _propertyUpdatesEnabled = false;
+            viewModel.SelectedEntry = ColorFileDataGrid.SelectedItem as PrimaryColorFileEntry;
+            ResetOtherValues();
+            if (viewModel.SelectedEntry != null)
+            {
+                foreach (ColorFileEntry property in viewModel.SelectedEntry.NumericProperties)
+                {
+                    ShowNumericProperty(property);
+                }
+            }
+            _propertyUpdatesEnabled = true;
+        }
+
+        private void ShowNumericProperty(ColorFileEntry property)
+        {
+            var invariant = System.Globalization.CultureInfo.InvariantCulture;
+            foreach (FrameworkElement control in new FrameworkElement[] { OpacitySlider, Shine, BackSideColorScaling, LightingOverrideAmbient, LightingOverrideDiffuse, LightingOverrideSpecular, LightingOverrideShine, LigthingOverrideMode, TextureWhiteMode, TextureLightingOverrideSettingsBaseType })
+            {
+                if (control.Tag?.ToString() != property.Keyword)
+                    continue;
+
+                if (control is ValueSlider slider && double.TryParse(property.Value, System.Globalization.NumberStyles.Float, invariant, out double number))
+                    slider.Value = number;
+                else if (control is ComboBox cb && int.TryParse(property.Value, out int index))
+                    cb.SelectedIndex = index;
+                else if (control is ToggleButton button && bool.TryParse(property.Value, out bool isChecked))
+                    button.IsChecked = isChecked;
+                else if (control is TextBox tb)
+                    tb.Text = property.Value;
+            }
+        }
+
+        /// <summary>
+        /// Selects the row of the clicked edit button and opens the colour editor on it.
+        /// </summary>
+        private void EditButton_Click(object sender, RoutedEventArgs e)
+        {
+            if ((sender as FrameworkElement)?.DataContext is PrimaryColorFileEntry entry)
+            {
+                ColorFileDataGrid.SelectedItem = entry;
+            }
+            viewModel.EditColorEntryCommand.Execute(null);
+        }
+
         private void ActionButton_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
             if (!(sender is Button button))

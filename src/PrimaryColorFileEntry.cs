@@ -94,13 +94,9 @@ namespace DentalHelperLib
             OnPropertyChanged(nameof(ColorProperties));
         }
 
-        /// <summary>
-        /// Raises ColorProperties rather than NumericProperties, so listeners to NumericProperties
-        /// are not told about item edits.
-        /// </summary>
         private void NumericPropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
-            OnPropertyChanged(nameof(ColorProperties));
+            OnPropertyChanged(nameof(NumericProperties));
         }
 
         /// <summary>

@@ -13,6 +13,7 @@ using DentalConfig;
 using DentalConfig.Utils;
 using DentalData;
 using static DentalData.Config;
+using static DentalData.ScreenshotItemInformation;
 using DentalGUIHelper;
 using Image = System.Drawing.Image;
 using ColorConverter = System.Windows.Media.ColorConverter;

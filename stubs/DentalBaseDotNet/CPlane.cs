@@ -3,5 +3,14 @@ namespace DentalBaseDotNet
 {
     public struct CPlane
     {
+        public Vec3 Normal;
+
+        public Vec3 Point;
+
+        public CPlane(Vec3 normal, Vec3 point)
+        {
+            Normal = normal;
+            Point = point;
+        }
     }
 }

@@ -26,5 +26,7 @@ namespace DentalBaseDotNet
         protected virtual void Dispose(bool disposing)
         {
         }
+
+        public bool Wireframe { get; set; }
     }
 }

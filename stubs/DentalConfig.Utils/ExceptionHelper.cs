@@ -3,5 +3,14 @@ namespace DentalConfig.Utils
 {
     public class ExceptionHelper
     {
+        public static string GetExceptionMessageIncludingInnerExceptions(System.Exception exception)
+        {
+            var messages = new System.Collections.Generic.List<string>();
+            for (var e = exception; e != null; e = e.InnerException)
+            {
+                messages.Add(e.Message);
+            }
+            return string.Join(" -> ", messages);
+        }
     }
 }

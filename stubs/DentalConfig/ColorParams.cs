@@ -3,5 +3,12 @@ namespace DentalConfig
 {
     public class ColorParams
     {
+        /// <summary>The colour definitions the host has loaded; a caller puts them here.</summary>
+        public System.Collections.Generic.List<DentalData.ColorDefinition> ColorDefinitions { get; } = new System.Collections.Generic.List<DentalData.ColorDefinition>();
+
+        public System.Collections.Generic.List<DentalData.ColorDefinition> GetAllColorDefinitionsWithPrefix(string prefix)
+        {
+            return ColorDefinitions.FindAll(d => d.Type != null && d.Type.StartsWith(prefix));
+        }
     }
 }

@@ -3,5 +3,10 @@ namespace DentalConfig
 {
     public class ConfigBase
     {
+        public static IconProvider Icon { get; set; } = new IconProvider();
+
+        public static ColorParams ColorParams { get; set; } = new ColorParams();
+
+        public static DentalData.Translation Translation { get; set; } = new DentalData.Translation();
     }
 }

@@ -3,5 +3,22 @@ namespace DentalConfig
 {
     public class ErrorReporting
     {
+        public static System.Collections.Generic.List<string> SessionEventLog { get; } = new System.Collections.Generic.List<string>();
+
+        public static System.Collections.Generic.Dictionary<string, string> MetaData { get; } = new System.Collections.Generic.Dictionary<string, string>();
+
+        public static void AddSessionEvent(string sessionEvent)
+        {
+            SessionEventLog.Add(sessionEvent);
+        }
+
+        public static void HandleException(System.Exception exception, bool showToUser)
+        {
+        }
+
+        public static string GetMetaData(string key)
+        {
+            return MetaData.TryGetValue(key, out string value) ? value : null;
+        }
     }
 }

@@ -3,5 +3,9 @@ namespace DentalConfig
 {
     public class ExoMessageBox
     {
+        public static System.Windows.MessageBoxResult Show(string messageBoxText)
+        {
+            return System.Windows.MessageBoxResult.None;
+        }
     }
 }

@@ -3,5 +3,12 @@ namespace DentalConfig
 {
     public class IconProvider
     {
+        /// <summary>The icons the host has loaded, by index; a caller puts them here.</summary>
+        public System.Collections.Generic.Dictionary<string, System.Drawing.Bitmap> Bitmaps { get; } = new System.Collections.Generic.Dictionary<string, System.Drawing.Bitmap>();
+
+        public System.Drawing.Bitmap GetBitmap(string index)
+        {
+            return Bitmaps.TryGetValue(index, out System.Drawing.Bitmap bitmap) ? bitmap : null;
+        }
     }
 }

@@ -7,5 +7,33 @@ namespace DentalData
         {
             public class MouthShadingSettings { }
         }
+
+        public string DesignGUID { get; set; }
+
+        public DentalConfig.ScreenshotsSettings ScreenshotsData { get; set; }
+
+        public System.Collections.Generic.List<DicomObject> DicomHeadScans { get; set; } = new System.Collections.Generic.List<DicomObject>();
+
+        /// <summary>The jaw's tooth parts; a caller puts them here.</summary>
+        public System.Collections.Generic.List<ToothPart> AllParts { get; set; } = new System.Collections.Generic.List<ToothPart>();
+
+        public System.Collections.Generic.List<ToothPart> AllPartsOfType(ToothPartType type)
+        {
+            return AllParts.FindAll(p => p.PartType == type);
+        }
+
+        public event System.EventHandler OnSaveSceneStart;
+
+        public event System.EventHandler OnSaveSceneEnd;
+
+        public void OnSaveSceneStartInvokeEventHandler(object sender, System.EventArgs e)
+        {
+            OnSaveSceneStart?.Invoke(sender, e);
+        }
+
+        public void OnSaveSceneEndInvokeEventHandler(object sender, System.EventArgs e)
+        {
+            OnSaveSceneEnd?.Invoke(sender, e);
+        }
     }
 }

@@ -9,5 +9,7 @@ namespace DentalData
             public void Dispose() { }
         }
         public struct ToothAxisBackupToken { }
+
+        public int ToothNumber { get; set; }
     }
 }

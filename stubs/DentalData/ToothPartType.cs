@@ -1,7 +1,8 @@
 // Stand-in for the host program's DentalData.ToothPartType; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class ToothPartType
+    public enum ToothPartType
     {
+        Implant,
     }
 }

@@ -3,5 +3,8 @@ namespace DentalGUIHelper
 {
     public class SolverenNotification
     {
+        public static void Show(string message, string title, System.Windows.MessageBoxImage image)
+        {
+        }
     }
 }
