@@ -24,6 +24,8 @@ namespace DentalBaseDotNet
         /// <summary>The axis scaled by its half extent.</summary>
         public Vec3 GetAxis(int index)
         {
+            if (Axes == null)
+                return new Vec3();
             return Axes[index] * AxisLengths[index];
         }
 

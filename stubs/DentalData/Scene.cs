@@ -1,7 +1,7 @@
 // Stand-in for the host program's DentalData.Scene; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class Scene : System.Windows.Forms.UserControl
+    public class Scene : System.IDisposable
     {
         public class TemporaryHideChildWindows : System.IDisposable
         {
@@ -62,6 +62,14 @@ namespace DentalData
         public System.Drawing.Bitmap DrawToImage(DentalBaseDotNet.Vec3 origin, DentalBaseDotNet.Vec3 axisX, DentalBaseDotNet.Vec3 axisY, int resolution)
         {
             return null;
+        }
+
+        public System.Drawing.Size Size { get; set; }
+
+        public System.Drawing.Color BackColor { get; set; }
+
+        public void Dispose()
+        {
         }
     }
 }

@@ -1,18 +1,32 @@
+using System.Collections.Generic;
 using Xunit;
 
 namespace DentalHelperLib.Tests
 {
     public class Part5_ColorFileTests
     {
+        // The colour file manager writes an entry back whenever the entry reports a change; an edit of
+        // a child property must reach the entry, and the backup taken at selection must not follow it.
         [Fact]
-        public void Probe()
+        public void ChildEditsNotifyTheEntryAndTheBackupCloneStaysApart()
         {
-            Inner(false);
-        }
+            var specular = new ColorFileEntry("#FFFFFF", "ColorSpecular");
+            var opacity = new ColorFileEntry("1.0", "Opacity");
+            var entry = new PrimaryColorFileEntry("#ff8000", "ToothPartType.Crown", new List<ColorFileEntry> { specular }, new List<ColorFileEntry> { opacity });
+            var backup = entry.Clone();
+            var changed = new List<string>();
+            entry.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
 
-        static void Inner(bool b)
-        {
-            if (b) DentalGUIHelper.SolverenNotification.Show("a", "b", System.Windows.MessageBoxImage.Information);
+            specular.Value = "#000000";
+            opacity.Value = "0.500";
+            entry.NumericProperties.Add(new ColorFileEntry("2", "Shine"));
+            entry.NumericProperties[1].Value = "3";
+
+            Assert.Equal("#FF8000", entry.Value);
+            Assert.Equal(new[] { "ColorProperties", "NumericProperties", "NumericProperties", "NumericProperties" }, changed);
+            Assert.Equal("#FFFFFF", backup.ColorProperties[0].Value);
+            Assert.Equal("1.0", backup.NumericProperties[0].Value);
+            Assert.Single(backup.NumericProperties);
         }
     }
 }
