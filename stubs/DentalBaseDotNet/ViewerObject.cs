@@ -28,5 +28,7 @@ namespace DentalBaseDotNet
         }
         public string FileName { get; set; }
         public bool IsConfidential { get; set; }
+
+        public bool Wireframe { get; set; }
     }
 }

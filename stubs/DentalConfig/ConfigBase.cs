@@ -9,5 +9,7 @@ namespace DentalConfig
         {
         }
         public static bool HasHardShutdownStarted { get; set; }
+
+        public static ColorParams ColorParams { get; set; } = new ColorParams();
     }
 }

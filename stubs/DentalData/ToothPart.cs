@@ -4,5 +4,18 @@ namespace DentalData
     public class ToothPart : DentalBaseDotNet.ViewerObject
     {
         public System.Collections.Generic.List<Tooth> Teeth { get; set; } = new System.Collections.Generic.List<Tooth>();
+        public ToothPartType PartType { get; set; }
+
+        public bool Visible { get; set; }
+
+        public DentalBaseDotNet.Vec3 Location { get; set; }
+
+        public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; }
+
+        public DentalBaseDotNet.Vec3 AxisMesial { get; set; }
+
+        public DentalBaseDotNet.OBox3 BoundingBoxO { get; set; }
+
+        public Tooth Tooth { get; set; }
     }
 }
