@@ -219,30 +219,11 @@ namespace DentalBaseDotNet
         public override bool Equals(object obj) => obj is Matrix4 o && isEqual(o);
 
         public override int GetHashCode() => M[0].GetHashCode() ^ M[5].GetHashCode() ^ M[10].GetHashCode();
-        /// <summary>Row-major elements; points are row vectors (p * M), the translation is the fourth row.</summary>
-        public double[] m;
 
+        /// <summary>The 16 values row by row.</summary>
         public Matrix4(double m00, double m01, double m02, double m03, double m10, double m11, double m12, double m13, double m20, double m21, double m22, double m23, double m30, double m31, double m32, double m33)
         {
             m = new[] { m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33 };
-        }
-
-        public Vec3 MultDirMatrix(Vec3 v)
-        {
-            double[] e = m ?? Identity.m;
-            return new Vec3(v.x * e[0] + v.y * e[4] + v.z * e[8], v.x * e[1] + v.y * e[5] + v.z * e[9], v.x * e[2] + v.y * e[6] + v.z * e[10]);
-        }
-
-        public Vec3 MultVecMatrix(Vec3 v)
-        {
-            double[] e = m ?? Identity.m;
-            return MultDirMatrix(v) + new Vec3(e[12], e[13], e[14]);
-        }
-
-        /// <summary>Maps the unit axes onto the given axes and the origin onto origin.</summary>
-        public static Matrix4 TransformationToCoordinateSystem(Vec3 axisX, Vec3 axisY, Vec3 axisZ, Vec3 origin)
-        {
-            return new Matrix4(axisX.x, axisX.y, axisX.z, 0, axisY.x, axisY.y, axisY.z, 0, axisZ.x, axisZ.y, axisZ.z, 0, origin.x, origin.y, origin.z, 1);
         }
     }
 }

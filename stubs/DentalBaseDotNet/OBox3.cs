@@ -74,56 +74,44 @@ namespace DentalBaseDotNet
             return true;
         }
 
-        /// <summary>Unit directions of the three box axes.</summary>
-        public Vec3[] Axes;
-
-        public OBox3(Vec3 center, Vec3 axis0, Vec3 axis1, Vec3 axis2)
-        {
-            axis0.Normalize();
-            axis1.Normalize();
-            axis2.Normalize();
-            Center = center;
-            Axes = new[] { axis0, axis1, axis2 };
-            AxisLengths = new double[3];
-        }
-
-        /// <summary>The axis scaled by its half extent.</summary>
-        public Vec3 GetAxis(int index)
-        {
-            if (Axes == null)
-                return new Vec3();
-            return Axes[index] * AxisLengths[index];
-        }
-
-        public Vec3[] GetCorners()
-        {
-            var corners = new Vec3[8];
-            for (int i = 0; i < 8; i++)
-            {
-                corners[i] = Center + GetAxis(0) * ((i & 1) == 0 ? -1 : 1) + GetAxis(1) * ((i & 2) == 0 ? -1 : 1) + GetAxis(2) * ((i & 4) == 0 ? -1 : 1);
-            }
-            return corners;
-        }
+        public Vec3[] GetCorners() => Corners.ToArray();
 
         /// <summary>Grows the box along its own axes until it holds every corner of the other box.</summary>
         public void ExtendBy(OBox3 other)
         {
-            double[] min = { -AxisLengths[0], -AxisLengths[1], -AxisLengths[2] };
-            double[] max = { AxisLengths[0], AxisLengths[1], AxisLengths[2] };
-            foreach (Vec3 corner in other.GetCorners())
+            if (other.IsEmpty)
+            {
+                return;
+            }
+            if (IsEmpty)
+            {
+                this = other;
+                return;
+            }
+            var unit = new Vec3[3];
+            double[] min = new double[3], max = new double[3];
+            for (int a = 0; a < 3; a++)
+            {
+                unit[a] = GetAxis(a).GetNormalized();
+                max[a] = GetAxis(a).Length;
+                min[a] = -max[a];
+            }
+            foreach (Vec3 corner in other.Corners)
             {
                 for (int a = 0; a < 3; a++)
                 {
-                    double d = (corner - Center).Dot(Axes[a]);
+                    double d = (corner - center).Dot(unit[a]);
                     min[a] = System.Math.Min(min[a], d);
                     max[a] = System.Math.Max(max[a], d);
                 }
             }
+            Vec3 c = center;
             for (int a = 0; a < 3; a++)
             {
-                Center = Center + Axes[a] * ((min[a] + max[a]) * 0.5);
-                AxisLengths[a] = (max[a] - min[a]) * 0.5;
+                c = c + unit[a] * ((min[a] + max[a]) * 0.5);
+                axes[a] = unit[a] * ((max[a] - min[a]) * 0.5);
             }
+            center = c;
         }
 
         /// <summary>Extent of the box along a direction, measured from origin.</summary>

@@ -114,40 +114,5 @@ namespace DentalBaseDotNet
 
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", x, y, z);
 
-        public void Normalize()
-        {
-            double length = Length;
-            if (length > 0)
-            {
-                x /= length;
-                y /= length;
-                z /= length;
-            }
-        }
-
-        public Vec3 Cross(Vec3 other)
-        {
-            return new Vec3(y * other.z - z * other.y, z * other.x - x * other.z, x * other.y - y * other.x);
-        }
-
-        public double Dot(Vec3 other)
-        {
-            return x * other.x + y * other.y + z * other.z;
-        }
-
-        public static Vec3 operator *(Vec3 a, double factor)
-        {
-            return new Vec3(a.x * factor, a.y * factor, a.z * factor);
-        }
-
-        public static Vec3 operator *(double factor, Vec3 a)
-        {
-            return new Vec3(a.x * factor, a.y * factor, a.z * factor);
-        }
-
-        public static Vec3 operator /(Vec3 a, double divisor)
-        {
-            return new Vec3(a.x / divisor, a.y / divisor, a.z / divisor);
-        }
     }
 }

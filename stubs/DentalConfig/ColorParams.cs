@@ -9,9 +9,9 @@ namespace DentalConfig
         public static System.Windows.Media.Color GetColorWPFFromXamlOrConfig(string xamlName, string configName) { return default(System.Windows.Media.Color); }
         public static System.Windows.Media.Color GetColorWPFFreeformFromXamlOrConfig(string xamlName, string configName) { return default(System.Windows.Media.Color); }
         /// <summary>The colour definitions the host has loaded; a caller puts them here.</summary>
-        public System.Collections.Generic.List<DentalData.ColorDefinition> ColorDefinitions { get; } = new System.Collections.Generic.List<DentalData.ColorDefinition>();
+        public static System.Collections.Generic.List<DentalData.ColorDefinition> ColorDefinitions { get; } = new System.Collections.Generic.List<DentalData.ColorDefinition>();
 
-        public System.Collections.Generic.List<DentalData.ColorDefinition> GetAllColorDefinitionsWithPrefix(string prefix)
+        public static System.Collections.Generic.List<DentalData.ColorDefinition> GetAllColorDefinitionsWithPrefix(string prefix)
         {
             return ColorDefinitions.FindAll(d => d.Type != null && d.Type.StartsWith(prefix));
         }

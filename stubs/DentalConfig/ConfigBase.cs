@@ -10,6 +10,5 @@ namespace DentalConfig
         }
         public static bool HasHardShutdownStarted { get; set; }
 
-        public static ColorParams ColorParams { get; set; } = new ColorParams();
     }
 }
