@@ -36,8 +36,6 @@ namespace DentalHelperLib
 
         public bool AsyncEnabled { get; set; } = true;
 
-        public IProcessor.ProcessorAsyncSettings AsyncSettings { get; set; }
-
         public IBusyControl BusyControl { get; set; }
 
         public IAsyncAwaitHelperControl HelperControl { get; set; }
@@ -47,8 +45,6 @@ namespace DentalHelperLib
         public bool IsRunningGUIState { get; private set; }
 
         public bool Rejected { get; private set; }
-
-        public TemporaryRenderCopies renderCopies { get; set; }
 
         public event EventHandler<AsyncToggledEventArgs> OnIsRunningChanged;
 
@@ -73,6 +69,8 @@ namespace DentalHelperLib
         {
             return Task.CompletedTask;
         }
+
+        public bool CancellationPending => WatchDog != null && WatchDog.CancellationPending;
 
         public Task<T> callFuncAsync<T>(Func<T> value)
         {

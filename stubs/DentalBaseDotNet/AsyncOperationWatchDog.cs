@@ -11,5 +11,14 @@ namespace DentalBaseDotNet
         public string SubStepLabel { get; set; }
         public event System.EventHandler OnStepChanged;
         public void ResetProgress() { ProgressMainStep = 0; ProgressSubStep = 0; }
+        private volatile bool cancellationPending;
+
+        /// <summary>True once CancelAsync was called: long operations poll it and stop.</summary>
+        public bool CancellationPending => cancellationPending;
+
+        public void CancelAsync()
+        {
+            cancellationPending = true;
+        }
     }
 }

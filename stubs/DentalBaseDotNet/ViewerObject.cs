@@ -46,5 +46,7 @@ namespace DentalBaseDotNet
         public bool? IsFreeformingDisallowedGrayOutEnabled { get; set; }
         public virtual void updateIlluminationColorToObject3d() { }
         public Matrix4 MatrixToWorld { get; set; }
+
+        public bool Wireframe { get; set; }
     }
 }

@@ -9,5 +9,6 @@ namespace DentalConfig
         {
         }
         public static bool HasHardShutdownStarted { get; set; }
+
     }
 }

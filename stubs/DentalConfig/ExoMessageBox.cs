@@ -4,5 +4,9 @@ namespace DentalConfig
     public class ExoMessageBox
     {
         public static System.Windows.MessageBoxResult Show(string message, string title = null, System.Windows.MessageBoxButton button = System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage image = System.Windows.MessageBoxImage.None) { return System.Windows.MessageBoxResult.None; }
+        public static System.Windows.MessageBoxResult Show(string messageBoxText)
+        {
+            return System.Windows.MessageBoxResult.None;
+        }
     }
 }

@@ -9,5 +9,12 @@ namespace DentalConfig
         public System.Drawing.Bitmap AddFrameToIcon(System.Drawing.Bitmap icon, int width, System.Drawing.Color color, bool invert) { return icon; }
         public System.Drawing.Bitmap RecolorIcon(System.Drawing.Bitmap icon, System.Drawing.Color color) { return icon; }
         public System.Windows.Media.Imaging.BitmapSource this[string name] { get { return null; } }
+        /// <summary>The icons the host has loaded, by index; a caller puts them here.</summary>
+        public System.Collections.Generic.Dictionary<string, System.Drawing.Bitmap> Bitmaps { get; } = new System.Collections.Generic.Dictionary<string, System.Drawing.Bitmap>();
+
+        public System.Drawing.Bitmap GetBitmap(string index)
+        {
+            return Bitmaps.TryGetValue(index, out System.Drawing.Bitmap bitmap) ? bitmap : null;
+        }
     }
 }

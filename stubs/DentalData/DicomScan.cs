@@ -1,9 +1,26 @@
 // Stand-in for the host program's DentalData.DicomScan; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class DicomScan : DentalBaseDotNet.ViewerObject
+    public class DicomScan : DicomObject
     {
-        public bool StippleAlpha { get; set; }
         public void RaiseOnVisibilityChanged() { }
+        public DicomScan(Scene scene)
+        {
+        }
+
+        public object CurrentWindow { get; set; }
+
+        public bool IsAddedToViewer { get; set; }
+
+        public DentalBaseDotNet.VoxelationObject.VisualizationMode VisualizationType { get; set; }
+
+        public bool StippleAlpha { get; set; }
+
+        public DentalBaseDotNet.VoxelationObject Object3D { get; private set; }
+
+        public void SetObject3D(DentalBaseDotNet.VoxelationObject voxelationObject)
+        {
+            Object3D = voxelationObject;
+        }
     }
 }

@@ -10,6 +10,7 @@ namespace DentalData
         GingivaDividerLeft,
         GingivaDividerRight,
         MarkerToothSelectedOverlay,
-        NailOrCoating
+        NailOrCoating,
+        Implant,
     }
 }
