@@ -3,5 +3,6 @@ namespace DentalConfig
 {
     public class ProcessFactory
     {
+        public static void Start(string fileName) { }
     }
 }

@@ -3,5 +3,6 @@ namespace DentalConfig
 {
     public class StringListUtils
     {
+        public static void WhitelistFilter(ref System.Collections.Generic.List<string> list, System.Text.RegularExpressions.Regex restriction) { }
     }
 }
