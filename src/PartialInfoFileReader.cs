@@ -16,6 +16,7 @@ using GalaSoft.MvvmLight.Messaging;
 using EnumerableExtensions;
 
 using ConstructionInfoFileXML;
+using Tooth = ConstructionInfoFileXML.Tooth;
 using System.Reflection;
 using DentalBaseDotNet;
 using DentalConfig.Utils;
@@ -515,7 +516,7 @@ namespace DentalHelperLib
                           }
                         }
 		                    if (copyErrorFields.Count > 0 && DentalData.Config.ApplicationSettings.PartialFrameworkImportToothInfosSessionLog && DentalData.Config.ApplicationSettings.PartialFrameworkImportConsiderUsedReconstructionSessionLog) {
-		                      ErrorReporting.AddSessionEvent("PartialFrameworkImportConsiderUsedReconstructionErrorCopyToothInfoPropertyMissing(PInfoFile=\"" + cInfoFileName + "\", PartType=\"" + cFile.PartType + "\", UsedReconstructionFileName=\"" + ri.FileName + "\", Usage=\"" + ri.Usage + "\", PartialFrameworkContainsToothModel="+isToothModel+", PartialFrameworkContainsTelescope="+isTelescope+", ErrorCopyingToothInfoPropertiesMissing=\"" + string.Join(';', copyErrorFields) + "\")");
+		                      ErrorReporting.AddSessionEvent("PartialFrameworkImportConsiderUsedReconstructionErrorCopyToothInfoPropertyMissing(PInfoFile=\"" + cInfoFileName + "\", PartType=\"" + cFile.PartType + "\", UsedReconstructionFileName=\"" + ri.FileName + "\", Usage=\"" + ri.Usage + "\", PartialFrameworkContainsToothModel="+isToothModel+", PartialFrameworkContainsTelescope="+isTelescope+", ErrorCopyingToothInfoPropertiesMissing=\"" + string.Join(";", copyErrorFields) + "\")");
                         }
 		                    }
 		                    catch (Exception exc) {

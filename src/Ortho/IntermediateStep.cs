@@ -192,7 +192,7 @@ namespace DentalHelperLib.Ortho
                 {
                     char separator = System.IO.Path.DirectorySeparatorChar;
                     var arr = path.Split(separator).TakeLast(numOfElements);
-                    string newPath = string.Join(separator, arr);
+                    string newPath = string.Join(separator.ToString(), arr);
                     if (newPath.Length < path.Length)
                         return $"...{separator}{newPath}";
                     return newPath;

@@ -12,7 +12,7 @@ namespace DentalHelperLib.Ortho
         /// Parses with the invariant culture, so "1.5" reads the same under any locale. The value
         /// is 0 on failure.
         /// </summary>
-        public static bool TryReadNextAttributeFloat(string data, string attributeKey, string nextKey, int startIndex,
+        public static bool TryReadNextAttributeFloat(this string data, string attributeKey, string nextKey, int startIndex,
             out int nextStartIndex, out float value)
         {
             value = 0;
@@ -21,7 +21,7 @@ namespace DentalHelperLib.Ortho
                    && float.TryParse(yacValueResult, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
         }
 
-        public static bool TryReadNextAttributeInt(string data, string attributeKey, string nextKey, int startIndex,
+        public static bool TryReadNextAttributeInt(this string data, string attributeKey, string nextKey, int startIndex,
             out int nextStartIndex, out int value)
         {
             value = 0;
@@ -33,7 +33,7 @@ namespace DentalHelperLib.Ortho
         /// <summary>
         /// An empty next key makes the value run to the end of data.
         /// </summary>
-        public static bool TryReadLastAttributeToothNumberFdiList(string data, string attributeKey, int startIndex,
+        public static bool TryReadLastAttributeToothNumberFdiList(this string data, string attributeKey, int startIndex,
             out List<int> toothNumbersFdi)
         {
             return TryReadNextAttributeToothNumberFdiList(data, attributeKey, string.Empty, startIndex,
@@ -69,7 +69,7 @@ namespace DentalHelperLib.Ortho
             return true;
         }
 
-        public static bool TryReadLastAttributeEnum<EnumType>(string data, string attributeKey, int startIndex,
+        public static bool TryReadLastAttributeEnum<EnumType>(this string data, string attributeKey, int startIndex,
             ref EnumType value) where EnumType : struct, Enum
         {
             return TryReadNextAttributeEnum(data, attributeKey, string.Empty, startIndex, out _, ref value);
@@ -98,7 +98,7 @@ namespace DentalHelperLib.Ortho
         /// ";nextKey=", or to the end of data when nextKey is empty. For "a=1;b=2" with key a, next
         /// b and start 0, the value is "1" and nextStartIndex is 4, just past the ';'.
         /// </summary>
-        public static bool TryReadNextAttributeString(string data, string attributeKey, string nextKey, int startIndex,
+        public static bool TryReadNextAttributeString(this string data, string attributeKey, string nextKey, int startIndex,
             out int nextStartIndex, out string value)
         {
             nextStartIndex = -1;

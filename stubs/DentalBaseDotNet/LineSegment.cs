@@ -3,5 +3,19 @@ namespace DentalBaseDotNet
 {
     public struct LineSegment
     {
+        public Vec3 Start;
+        public Vec3 End;
+        public LineSegment(Vec3 start, Vec3 end) { Start = start; End = end; }
+        // Intersection with a plane; outside the segment it counts only when infinite is set.
+        public bool Intersect(CPlane plane, ref Vec3 result, bool infinite)
+        {
+            Vec3 d = End - Start;
+            double den = d.Dot(plane.Normal);
+            if (den == 0) return false;
+            double t = (plane.Point - Start).Dot(plane.Normal) / den;
+            if (!infinite && (t < 0 || t > 1)) return false;
+            result = Start + d * t;
+            return true;
+        }
     }
 }

@@ -21,5 +21,10 @@ namespace DentalBaseDotNet
         public enum ButtonBorderStyle { None }
         public enum ButtonTags { None }
         public class ButtonTextStorage { }
+        // Customer licence flags of the engine: plain settings a caller sets.
+        public static int CustomerID { get; set; }
+        public static bool CustomerPPU { get; set; }
+        public static bool CustomerOutputEncrypted { get; set; }
+        public static bool CustomerDisableOutputWriting { get; set; }
     }
 }

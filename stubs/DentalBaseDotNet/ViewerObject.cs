@@ -26,5 +26,25 @@ namespace DentalBaseDotNet
         protected virtual void Dispose(bool disposing)
         {
         }
+        public string Name { get; set; }
+        public Matrix4 MatrixToWorld { get; set; } = Matrix4.Identity;
+        public Matrix4 MatrixFromWorld => MatrixToWorld.Inverse();
+        public bool IsDisposedViewerObject { get; set; }
+        public bool IsAddedToViewer { get; set; }
+        public int TriangleCount { get; set; }
+        public OBox3 BoundingBoxO { get; set; }
+        public double Opacity { get; set; } = 1;
+        public bool Visible { get; set; } = true;
+        public MouseColliderState IsMouseCollider { get; set; }
+        public ViewerObject ChildObjectParent { get; set; }
+        public void ChildObjectRemove(ViewerObject child) { if (child != null && child.ChildObjectParent == this) child.ChildObjectParent = null; }
+        // Moves the mesh: a data holder keeps the new placement in MatrixToWorld.
+        public void ApplyTransformationToMeshRelative(Matrix4 m) { MatrixToWorld = m * MatrixToWorld; }
+        // Engine work (the mesh itself): plain stand-in.
+        public void SetMeshToPointCloud(System.Collections.Generic.IEnumerable<Vec3> points) { }
+        // Engine work (writing the mesh): plain stand-in that writes nothing and reports failure.
+        public bool SaveToFile(MeshFileFormat format, string fileName) { return false; }
+        // Engine work (bounding box of the mesh): no mesh here, so the box stays empty.
+        public OBox3 GetBoundingBoxO_XY(Vec3 axisZ, Vec3 axisX) { return new OBox3(); }
     }
 }

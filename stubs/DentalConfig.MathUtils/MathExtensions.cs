@@ -1,7 +1,8 @@
 // Stand-in for the host program's DentalConfig.MathUtils.MathExtensions; it declares what DentalHelperLib uses of it.
 namespace DentalConfig.MathUtils
 {
-    public class MathExtensions
+    public static class MathExtensions
     {
+        public static double Clamp(this double value, double min, double max) { return value < min ? min : value > max ? max : value; }
     }
 }

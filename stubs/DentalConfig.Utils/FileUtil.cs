@@ -3,5 +3,10 @@ namespace DentalConfig.Utils
 {
     public class FileUtil
     {
+        // Long-path helper: paths on this machine need no UNC prefix.
+        public static class FileIOLongPath
+        {
+            public static string MakeUNC(string path) { return path; }
+        }
     }
 }

@@ -3,5 +3,7 @@ namespace DentalConfig
 {
     public class ExoMessageBox
     {
+        // No message box here: plain stand-in, nothing is shown.
+        public static void Show(string text) { }
     }
 }

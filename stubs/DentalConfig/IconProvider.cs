@@ -3,5 +3,7 @@ namespace DentalConfig
 {
     public class IconProvider
     {
+        // No icon files here: every icon is missing.
+        public System.Windows.Media.ImageSource this[string name] => null;
     }
 }

@@ -3,6 +3,16 @@ namespace DentalConfig
 {
     public class MultiMessageBox
     {
-        public class AdditionalOptions { }
+        public class AdditionalOptions
+        {
+            public string DetailsContent { get; set; }
+            public string DetailsTextHeader { get; set; }
+            public bool DoItForAllCheckBox { get; set; }
+            public string DoItForAllCheckBoxDisplayStringOrNulForDefault { get; set; }
+            public string DoItForAllCheckBoxDisplayStringOrNulForDefaultToolTip { get; set; }
+            public bool DoItForAllCheckBoxResult { get; set; }
+        }
+        // No message box here: plain stand-in, nothing is shown and no option is chosen (-1).
+        public static int Show(string title, string text, System.Windows.Window owner, System.Collections.Generic.List<DentalData.MultiMessageBoxItemData> items, object unused, System.Windows.MessageBoxImage image, AdditionalOptions options) { return -1; }
     }
 }

@@ -3,5 +3,7 @@ namespace DentalConfig
 {
     public class SolverenMessageBox
     {
+        // No message box here: plain stand-in, nothing is shown and nothing is chosen.
+        public static System.Windows.MessageBoxResult Show(string text, string title, System.Windows.MessageBoxButton buttons, System.Windows.MessageBoxImage image) { return System.Windows.MessageBoxResult.None; }
     }
 }

@@ -3,5 +3,8 @@ namespace DentalData
 {
     public class ConstraintBounds
     {
+        public float Min { get; set; }
+        public float Max { get; set; }
+        public ConstraintBounds(float min, float max) { Min = min; Max = max; }
     }
 }

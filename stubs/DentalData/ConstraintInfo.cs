@@ -3,5 +3,11 @@ namespace DentalData
 {
     public class ConstraintInfo
     {
+        public System.Collections.Generic.List<int> TeethFdi { get; set; }
+        public string ConstraintName { get; set; }
+        public int ConstraintId { get; set; }
+        public ConstraintBounds Bounds { get; set; }
+        public float Value { get; set; }
+        public ConstraintInfo(System.Collections.Generic.List<int> teethFdi, string constraintName, int constraintId, ConstraintBounds bounds, float value) { TeethFdi = teethFdi; ConstraintName = constraintName; ConstraintId = constraintId; Bounds = bounds; Value = value; }
     }
 }

@@ -1,7 +1,17 @@
 // Stand-in for the host program's DentalData.ConstructionParam; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class ConstructionParam
+    public enum ConstructionParam
     {
+        None,
+        AdaptedPartMinimumRequiredDistanceOnReductionFace,
+        AdaptedPartMinimumRequiredDistanceOnReductionFaceAtRestorativePlacementInOrtho,
+        BarDesignMode,
+        FiposEngine,
+        OrthoMoveableToothAsInteger,
+        ThimbleGingivaDesignAllowed,
+        VirtualGingivaBottomDesignMode,
+        VirtualGingivaConnectToNextWaxupMode,
+        VirtualGingivaDesignMode,
     }
 }

@@ -3,5 +3,7 @@ namespace DentalData
 {
     public class MovementRegisterInfo
     {
+        // The three points of the register plane.
+        public System.Collections.Generic.List<DentalBaseDotNet.Vec3> Plane;
     }
 }

@@ -3,5 +3,9 @@ namespace DentalData
 {
     public class MultiMessageBoxItemData
     {
+        public string Text { get; set; }
+        public string HelpText { get; set; }
+        public System.Windows.Media.ImageSource Icon { get; set; }
+        public MultiMessageBoxItemData(string text, string helpText, System.Windows.Media.ImageSource icon) { Text = text; HelpText = helpText; Icon = icon; }
     }
 }

@@ -3,5 +3,6 @@ namespace DentalData
 {
     public class MultiMessageBoxWithOptionsResult<T>
     {
+        public int Result { get; set; } = -1;
     }
 }

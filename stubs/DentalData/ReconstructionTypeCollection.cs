@@ -1,7 +1,24 @@
 // Stand-in for the host program's DentalData.ReconstructionTypeCollection; it declares what DentalHelperLib uses of it.
+using System.Collections.Generic;
+using System.Linq;
+
 namespace DentalData
 {
-    public class ReconstructionTypeCollection
+    // A set of reconstruction types; the host's named sets are settable, empty until a caller fills them.
+    public class ReconstructionTypeCollection : List<ReconstructionType>
     {
+        public ReconstructionTypeCollection() { }
+        public ReconstructionTypeCollection(params ReconstructionType[] types) : base(types) { }
+        public ReconstructionTypeCollection(IEnumerable<ReconstructionType> types) : base(types) { }
+        public ReconstructionTypeCollection Join(ReconstructionType t) => new ReconstructionTypeCollection(this.Concat(new[] { t }).Distinct());
+        public ReconstructionTypeCollection Join(IEnumerable<ReconstructionType> t) => new ReconstructionTypeCollection(this.Concat(t).Distinct());
+        public static ReconstructionTypeCollection Bars { get; set; } = new ReconstructionTypeCollection();
+        public static ReconstructionTypeCollection HealthyToothOrPreviouslyReconstructedTooth { get; set; } = new ReconstructionTypeCollection();
+        public static ReconstructionTypeCollection Inlays { get; set; } = new ReconstructionTypeCollection();
+        public static ReconstructionTypeCollection None { get; set; } = new ReconstructionTypeCollection();
+        public static ReconstructionTypeCollection Pontics { get; set; } = new ReconstructionTypeCollection();
+        public static ReconstructionTypeCollection TeethWithReconstructions { get; set; } = new ReconstructionTypeCollection();
+        public static ReconstructionTypeCollection TeethWithoutReconstruction { get; set; } = new ReconstructionTypeCollection();
+        public static ReconstructionTypeCollection Waxups { get; set; } = new ReconstructionTypeCollection();
     }
 }

@@ -1,4 +1,9 @@
 // Stand-in for the host program's DentalData.Tooth; it declares what DentalHelperLib uses of it.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DentalBaseDotNet;
+
 namespace DentalData
 {
     public class Tooth
@@ -9,5 +14,65 @@ namespace DentalData
             public void Dispose() { }
         }
         public struct ToothAxisBackupToken { }
+        // FDI number (11..48).
+        public int ToothNumber { get; set; }
+        public int ToothNumberOrMultidieID => ToothNumber;
+        public Jaw Jaw { get; set; }
+        public bool? IsUpper => ToothNumber > 0 ? ToothNumber / 10 == 1 || ToothNumber / 10 == 2 : (bool?)null;
+        // Position in the quadrant: 1 (central incisor) .. 8.
+        public int PositionInQuadrant => ToothNumber % 10;
+        public ReconstructionType ReconstructionType { get; set; }
+        public ImplantType ImplantType { get; set; }
+        public bool ImplantTypeHasAbutment { get; set; }
+        public bool ImplantTypeIsScrewRetained { get; set; }
+        public bool ConnectToDistalNeighbor { get; set; }
+        public bool ConnectToMesialNeighbor { get; set; }
+        public Vec3 AxisInsertion { get; set; }
+        public Vec3 AxisEndoCrownPost { get; set; }
+        public List<ToothPart> Parts { get; } = new List<ToothPart>();
+        public ToothPart this[ToothPartType type] => Parts.FirstOrDefault(p => p.PartType == type);
+        public void AddPart(ToothPart part) { if (part == null || Parts.Contains(part)) return; Parts.Add(part); part.Tooth = this; }
+        public void RemovePart(ToothPart part) { if (Parts.Remove(part) && part.Tooth == this) part.Tooth = null; }
+        public ToothPart GetPartByType(IEnumerable<ToothPartType> types) => types.Select(t => this[t]).FirstOrDefault(p => p != null);
+        public List<ToothPart> GetPartsOfTypes(IEnumerable<ToothPartType> types) => Parts.Where(p => types.Contains(p.PartType)).ToList();
+        // Construction parameters: values set on the tooth; an unset one reads as NaN.
+        public Dictionary<ConstructionParam, double> ConstructionParams { get; } = new Dictionary<ConstructionParam, double>();
+        public void SetConstructionParam(ConstructionParam p, double value) => ConstructionParams[p] = value;
+        public double? GetConstructionParamIfSet(ConstructionParam p, bool useDefault) => ConstructionParams.TryGetValue(p, out double v) ? v : (double?)null;
+        public double GetConstructionParam(ConstructionParam p, bool useDefault) => GetConstructionParamIfSet(p, useDefault) ?? double.NaN;
+        public int GetConstructionParamAsInteger(ConstructionParam p, int defaultValue) => ConstructionParams.TryGetValue(p, out double v) && !double.IsNaN(v) ? (int)Math.Round(v) : defaultValue;
+        public T GetConstructionParamAsEnum<T>(ConstructionParam p, T defaultValue) where T : struct, Enum => ConstructionParams.TryGetValue(p, out double v) && !double.IsNaN(v) ? (T)Enum.ToObject(typeof(T), (int)Math.Round(v)) : defaultValue;
+        public void SetConstructionParamAsEnum<T>(ConstructionParam p, T value) where T : struct, Enum => ConstructionParams[p] = Convert.ToInt32(value);
+        // FDI neighbours: same quadrant one position apart, or the two central incisors of a jaw.
+        public bool IsNeighbor(Tooth other, bool unused)
+        {
+            if (other == null) return false;
+            int q1 = ToothNumber / 10, q2 = other.ToothNumber / 10;
+            if (q1 == q2) return Math.Abs(PositionInQuadrant - other.PositionInQuadrant) == 1;
+            return PositionInQuadrant == 1 && other.PositionInQuadrant == 1 && (q1 + q2 == 3 || q1 + q2 == 7);
+        }
+        // Jaw navigation of the engine: plain stand-in (no neighbour found).
+        public Tooth GetNextInDistalDir(ReconstructionTypeCollection skip) { return null; }
+        public Tooth GetNextInMesialDir(ReconstructionTypeCollection skip) { return null; }
+        // Part choice of the engine: plain stand-in, no part is chosen.
+        public ToothPart PartOfHighestLevelSingleTooth(bool unused) { return null; }
+        public Vec3 AxisMesial { get; set; }
+        public Vec3? EstimatedAxisMesialFromScanData { get; set; }
+        // Axis estimation of the engine: plain stand-in, no axis (NaN).
+        public Vec3 CalculateAxisBuccal(Vec3 axisMesial, Vec3 axisOcclusal) { return Vec3.NaN; }
+        // Next FDI number along the arch: 18..11, 21..28 (upper), 38..31, 41..48 (lower); 0 after the last.
+        public static int TOOTH_NUMBER_NEXT(int n)
+        {
+            int q = n / 10, p = n % 10;
+            if (q == 1 || q == 3) return p > 1 ? n - 1 : (q + 1) * 10 + 1;
+            return p < 8 ? n + 1 : 0;
+        }
+        // Extended numbering: a position 1..16 along the arch (from 18 or 38), plus 100 for the lower jaw.
+        public static int TOOTH_NUMBER_TO_EXTENDED(int n)
+        {
+            int q = n / 10, p = n % 10;
+            int pos = (q == 1 || q == 3) ? 9 - p : 8 + p;
+            return (q >= 3 ? 100 : 0) + pos;
+        }
     }
 }

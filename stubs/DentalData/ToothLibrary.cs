@@ -3,5 +3,8 @@ namespace DentalData
 {
     public class ToothLibrary
     {
+        public string Name { get; set; }
+        // Library lookup of the engine: plain stand-in, no library is loaded here.
+        public static ToothLibrary FindToothLibraryByTooth(Tooth tooth) { return null; }
     }
 }

@@ -1,7 +1,14 @@
 // Stand-in for the host program's DentalData.ToothList; it declares what DentalHelperLib uses of it.
+using System.Collections.Generic;
+using System.Linq;
+
 namespace DentalData
 {
-    public class ToothList
+    public class ToothList : List<Tooth>
     {
+        public ToothList() { }
+        public ToothList(IEnumerable<Tooth> teeth) : base(teeth) { }
+        public static string ToothNumbersForDisplay(IEnumerable<Tooth> teeth) => string.Join(", ", teeth.Select(t => t.ToothNumber));
+        public static string ToothNumbersForFileNames(IEnumerable<Tooth> teeth) => string.Join("_", teeth.Select(t => t.ToothNumber));
     }
 }

@@ -1,7 +1,66 @@
 // Stand-in for the host program's DentalData.ToothPart; it declares what DentalHelperLib uses of it.
+using System.Collections.Generic;
+using System.Linq;
+using DentalBaseDotNet;
+
 namespace DentalData
 {
-    public class ToothPart
+    public class ToothPart : ViewerObject
     {
+        public ToothPart() { }
+        public ToothPart(ToothPartType partType, Scene scene) { PartType = partType; }
+        public ToothPartType PartType { get; set; }
+        public Tooth Tooth { get; set; }
+        public List<Tooth> Teeth { get; set; } = new List<Tooth>();
+        public Jaw Jaw { get; set; }
+        public bool? IsUpper { get; set; }
+        public bool? IsLower => IsUpper.HasValue ? !IsUpper.Value : (bool?)null;
+        public Vec3 Location { get; set; }
+        public Vec3 AxisOcclusal { get; set; }
+        public Vec3 AxisMesial { get; set; }
+        public string FileName { get; set; }
+        public string SaveFileName { get; set; }
+        public bool IsUnregistered { get; set; }
+        public int WasCreatedByEngineBuild { get; set; }
+        public string HashFromFileOnLoad { get; set; }
+        // Names of the processors that ran on this part, with their counts.
+        public Dictionary<string, int> ProcessorsUsed { get; set; } = new Dictionary<string, int>();
+        public bool GetProcessorsUsed(string processorTypeName) => GetProcessorsUsedCount(processorTypeName) > 0;
+        public int GetProcessorsUsedCount(string processorTypeName) => ProcessorsUsed.TryGetValue(processorTypeName, out int n) ? n : 0;
+        // Engine work (writing the mesh): plain stand-in that writes nothing and reports failure.
+        public bool SaveToFileForProduction(string fileName, System.Threading.CancellationToken cancellationToken) { return false; }
+        // Engine work (colouring): plain stand-in.
+        public void SetColorAndOpacityByType() { }
+        // Engine work (axes from the mesh): plain stand-in.
+        public void UpdateMesialAndOcclusalAxisFromMetaData(Tooth tooth) { }
+        public static string GenerateUserConsolidatedReadableStringForListOfToothParts(IEnumerable<ToothPart> parts, string separator) => string.Join(separator, parts.Select(p => p.Name));
+
+        // The mesh meta-data: named values kept with the mesh; setting null removes the entry.
+        private readonly Dictionary<string, object> _meshData = new Dictionary<string, object>();
+        private void SetMeshData(string key, object value) { lock (_meshData) { if (value == null) _meshData.Remove(key); else _meshData[key] = value; } }
+        private T GetMeshData<T>(string key) where T : class { lock (_meshData) { return _meshData.TryGetValue(key, out object v) ? v as T : null; } }
+        private T? GetMeshDataValue<T>(string key) where T : struct { lock (_meshData) { return _meshData.TryGetValue(key, out object v) && v is T t ? t : (T?)null; } }
+        public IEnumerable<string> GetMeshDataKeys() { lock (_meshData) { return _meshData.Keys.ToList(); } }
+        public void SetMeshData_String(string key, string value) => SetMeshData(key, value);
+        public string GetMeshData_String(string key) => GetMeshData<string>(key);
+        public void SetMeshData_Int(string key, int? value) => SetMeshData(key, value);
+        public int? GetMeshData_Int(string key) => GetMeshDataValue<int>(key);
+        public void SetMeshData_Double(string key, double? value) => SetMeshData(key, value);
+        public double? GetMeshData_Double(string key) => GetMeshDataValue<double>(key);
+        public void SetMeshData_Matrix4(string key, Matrix4? value) => SetMeshData(key, value);
+        public Matrix4? GetMeshData_Matrix4(string key) => GetMeshDataValue<Matrix4>(key);
+        public void SetMeshData_Point(string key, Vec3? value, bool inLocalCoordinates = false) => SetMeshData(key, value);
+        public Vec3? GetMeshData_Point(string key, bool inLocalCoordinates = false) => GetMeshDataValue<Vec3>(key);
+        public void SetMeshData_Direction(string key, Vec3? value, bool inLocalCoordinates = false, bool normalize = false) => SetMeshData(key, value);
+        public Vec3? GetMeshData_Direction(string key, bool inLocalCoordinates = false) => GetMeshDataValue<Vec3>(key);
+        public void SetMeshData_IntArray(string key, IEnumerable<int> value) => SetMeshData(key, value?.ToList());
+        public List<int> GetMeshData_IntArray(string key) => GetMeshData<List<int>>(key)?.ToList();
+        public int? GetMeshData_IntArraySize(string key) => GetMeshData<List<int>>(key)?.Count;
+        public void SetMeshData_PointArray(string key, IEnumerable<Vec3> value, bool inLocalCoordinates = false) => SetMeshData(key, value?.ToList());
+        public List<Vec3> GetMeshData_PointArray(string key, bool inLocalCoordinates = false) => GetMeshData<List<Vec3>>(key)?.ToList();
+        public void SetMeshData_DirectionArray(string key, IEnumerable<Vec3> value, bool inLocalCoordinates = false, bool normalize = false) => SetMeshData(key, value?.ToList());
+        public List<Vec3> GetMeshData_DirectionArray(string key, bool inLocalCoordinates = false) => GetMeshData<List<Vec3>>(key)?.ToList();
+        // The SHA hash of the file the mesh was loaded from, as stored under the key.
+        public bool GetMeshData_HashSHAFromFile(string key, out string hash) { hash = GetMeshData_String(key); return hash != null; }
     }
 }

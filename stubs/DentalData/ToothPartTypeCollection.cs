@@ -1,7 +1,30 @@
 // Stand-in for the host program's DentalData.ToothPartTypeCollection; it declares what DentalHelperLib uses of it.
+using System.Collections.Generic;
+using System.Linq;
+
 namespace DentalData
 {
-    public class ToothPartTypeCollection
+    // A set of part types; the host's named sets are settable, empty until a caller fills them.
+    public class ToothPartTypeCollection : List<ToothPartType>
     {
+        public ToothPartTypeCollection() { }
+        public ToothPartTypeCollection(params ToothPartType[] types) : base(types) { }
+        public ToothPartTypeCollection(IEnumerable<ToothPartType> types) : base(types) { }
+        public ToothPartTypeCollection Join(ToothPartType t) => new ToothPartTypeCollection(this.Concat(new[] { t }).Distinct());
+        public ToothPartTypeCollection Join(IEnumerable<ToothPartType> t) => new ToothPartTypeCollection(this.Concat(t).Distinct());
+        public ToothPartTypeCollection Minus(IEnumerable<ToothPartType> t) => new ToothPartTypeCollection(this.Except(t));
+        public static ToothPartTypeCollection Adapted { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection AnatomicParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection BarPartsWithMerged { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection Bottoms { get; set; } = new ToothPartTypeCollection();
+        public static Dictionary<ToothPartType, ToothPartType> MapVirtualPreparationBaseSegmentationPartsToPreparation { get; set; } = new Dictionary<ToothPartType, ToothPartType>();
+        public static ToothPartTypeCollection OrthoParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection OrthoPartsForAnOrthoRestorativePlan { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection OrthoPlanRestorativeToothModels { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection Preparations { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection PreparationsOrAbutmentSupports { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection SplitDentureInputPartsForCurve { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ToothModelToothPartTypes { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection VirtualPreparationBaseSegmentationParts { get; set; } = new ToothPartTypeCollection();
     }
 }

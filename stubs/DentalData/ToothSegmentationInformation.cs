@@ -3,5 +3,7 @@ namespace DentalData
 {
     public class ToothSegmentationInformation
     {
+        public DentalBaseDotNet.Vec3 Position { get; set; }
+        public int ToothNumber { get; set; }
     }
 }

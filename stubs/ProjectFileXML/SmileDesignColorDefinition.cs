@@ -3,5 +3,11 @@ namespace ProjectFileXML
 {
     public class SmileDesignColorDefinition
     {
+        public class SmileDesignColor
+        {
+            public string Keyword;
+            public string Color;
+        }
+        public System.Collections.Generic.List<SmileDesignColor> SmileDesignColors;
     }
 }

@@ -3,5 +3,7 @@ namespace welnodor.Maintenance
 {
     public class ExoAppInfo
     {
+        // Usage statistics: plain stand-in, nothing is logged.
+        public static void StatisticsLogUsage(string usage) { }
     }
 }
