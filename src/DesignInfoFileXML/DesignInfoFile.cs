@@ -45,7 +45,7 @@ namespace DesignInfoFileXML
             return HasAnyToothModel;
         }
 
-        private void AddToothModel(Tooth tooth, ToothPart tp, Matrix4 transformationMatrix)
+        internal void AddToothModel(Tooth tooth, ToothPart tp, Matrix4 transformationMatrix)
         {
             // A NaN, infinite or zero matrix would make the stored placement useless, so such a
             // tooth is skipped. The debugger break only helps notice this while debugging.

@@ -3,5 +3,14 @@ namespace DentalBaseDotNet
 {
     public class AsyncOperationWatchDog
     {
+        private volatile bool cancellationPending;
+
+        /// <summary>True once CancelAsync was called: long operations poll it and stop.</summary>
+        public bool CancellationPending => cancellationPending;
+
+        public void CancelAsync()
+        {
+            cancellationPending = true;
+        }
     }
 }

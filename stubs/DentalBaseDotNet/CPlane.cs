@@ -4,12 +4,24 @@ namespace DentalBaseDotNet
     public struct CPlane
     {
         public Vec3 Normal;
+
         public Vec3 Point;
-        public CPlane(Vec3 normal, Vec3 point) { Normal = normal.GetNormalized(); Point = point; }
+
+        public CPlane(Vec3 normal, Vec3 point)
+        {
+            Normal = normal;
+            Point = point;
+        }
         public CPlane(Vec3 normal, double distanceFromOrigin) { Normal = normal.GetNormalized(); Point = Normal * distanceFromOrigin; }
         public bool IsValid => !Normal.isNaN_Or_Infinity && !Point.isNaN_Or_Infinity && !Normal.isZeroVector;
-        public Vec3 projectVector(Vec3 v) => v - Normal * v.Dot(Normal);
-        public CPlane GetTransformed(Matrix4 m) => new CPlane(m.Inverse().MultDirTransposed(Normal), m.Mult(Point));
-        public double DistanceToOrigin => Point.Dot(Normal);
+        public double DistanceToOrigin => Point.Dot(Normal.GetNormalized());
+        public Vec3 projectVector(Vec3 v) { Vec3 n = Normal.GetNormalized(); return v - n * v.Dot(n); }
+        // A plane moves with its point; its normal with the inverse transposed linear part.
+        public CPlane GetTransformed(Matrix4 m)
+        {
+            Matrix4 inv = m.Inverse();
+            Vec3 n = new Vec3(inv[0, 0] * Normal.x + inv[1, 0] * Normal.y + inv[2, 0] * Normal.z, inv[0, 1] * Normal.x + inv[1, 1] * Normal.y + inv[2, 1] * Normal.z, inv[0, 2] * Normal.x + inv[1, 2] * Normal.y + inv[2, 2] * Normal.z);
+            return new CPlane(n.GetNormalized(), m.Mult(Point));
+        }
     }
 }

@@ -3,5 +3,6 @@ namespace DentalBaseDotNet
 {
     public class ContextMenuWheelHandler
     {
+        public static void OnMouseWheel(object sender, System.Windows.Forms.MouseEventArgs e) { }
     }
 }

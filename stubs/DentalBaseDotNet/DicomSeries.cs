@@ -3,5 +3,6 @@ namespace DentalBaseDotNet
 {
     public class DicomSeries
     {
+        public System.Collections.Generic.List<DentalData.DicomImage> Images { get; set; } = new System.Collections.Generic.List<DentalData.DicomImage>();
     }
 }

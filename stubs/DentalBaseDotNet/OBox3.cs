@@ -1,56 +1,166 @@
-// Stand-in for the host program's DentalBaseDotNet.OBox3; it declares what DentalHelperLib uses of it.
+// Stand-in for the host program's DentalBaseDotNet.OBox3: an oriented box, a center and three half-axis vectors.
+using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace DentalBaseDotNet
 {
-    // Oriented box: centre and three half-axes (direction times half extent); the default box is empty.
+    [Serializable]
     public struct OBox3
     {
-        private bool _filled;
-        private Vec3 _center;
-        private Vec3 _a0;
-        private Vec3 _a1;
-        private Vec3 _a2;
-        public OBox3(Vec3 center, Vec3 a0, Vec3 a1, Vec3 a2) { _filled = true; _center = center; _a0 = a0; _a1 = a1; _a2 = a2; }
+        private Vec3 center;
+        private Vec3[] axes;
+
+        public OBox3(Vec3 center, Vec3 halfAxis0, Vec3 halfAxis1, Vec3 halfAxis2)
+        {
+            this.center = center;
+            axes = new[] { halfAxis0, halfAxis1, halfAxis2 };
+        }
+
+        public static OBox3 EmptyBox => new OBox3(Vec3.NaN, Vec3.NaN, Vec3.NaN, Vec3.NaN);
+
+        public bool IsEmpty => axes == null || center.isNaN;
+
+        public Vec3 Center => center;
+
+        /// <summary>The half-axis vector i (0, 1 or 2); its length is half the box's extent along it.</summary>
+        public Vec3 GetAxis(int i) => axes == null ? Vec3.NaN : axes[i];
+
+        /// <summary>The full extents along the three axes.</summary>
+        public double[] AxisLengths => new[] { GetAxis(0).Length * 2, GetAxis(1).Length * 2, GetAxis(2).Length * 2 };
+
+        /// <summary>From the corner (-,-,-) to the corner (+,+,+).</summary>
+        public Vec3 Diagonal => (GetAxis(0) + GetAxis(1) + GetAxis(2)) * 2;
+
+        public double DiagonalLength => Diagonal.Length;
+
+        public List<Vec3> Corners
+        {
+            get
+            {
+                var list = new List<Vec3>();
+                for (int i = 0; i < 8; i++)
+                {
+                    list.Add(center + GetAxis(0) * ((i & 1) == 0 ? -1 : 1) + GetAxis(1) * ((i & 2) == 0 ? -1 : 1) + GetAxis(2) * ((i & 4) == 0 ? -1 : 1));
+                }
+                return list;
+            }
+        }
+
+        public OBox3 GetTransformed(Matrix4 m)
+        {
+            if (IsEmpty)
+            {
+                return this;
+            }
+            return new OBox3(m.Mult(center), m.MultDirMatrix(GetAxis(0)), m.MultDirMatrix(GetAxis(1)), m.MultDirMatrix(GetAxis(2)));
+        }
+
+        public bool Contains(Vec3 p)
+        {
+            if (IsEmpty)
+            {
+                return false;
+            }
+            Vec3 d = p - center;
+            for (int i = 0; i < 3; i++)
+            {
+                Vec3 a = GetAxis(i);
+                double l = a.SquareLength;
+                if (l > 0 && Math.Abs(d.Dot(a)) > l * (1 + 1e-12))
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        public Vec3[] GetCorners() => Corners.ToArray();
+
+        /// <summary>Grows the box along its own axes until it holds every corner of the other box.</summary>
+        public void ExtendBy(OBox3 other)
+        {
+            if (other.IsEmpty)
+            {
+                return;
+            }
+            if (IsEmpty)
+            {
+                this = other;
+                return;
+            }
+            var unit = new Vec3[3];
+            double[] min = new double[3], max = new double[3];
+            for (int a = 0; a < 3; a++)
+            {
+                unit[a] = GetAxis(a).GetNormalized();
+                max[a] = GetAxis(a).Length;
+                min[a] = -max[a];
+            }
+            foreach (Vec3 corner in other.Corners)
+            {
+                for (int a = 0; a < 3; a++)
+                {
+                    double d = (corner - center).Dot(unit[a]);
+                    min[a] = System.Math.Min(min[a], d);
+                    max[a] = System.Math.Max(max[a], d);
+                }
+            }
+            Vec3 c = center;
+            for (int a = 0; a < 3; a++)
+            {
+                c = c + unit[a] * ((min[a] + max[a]) * 0.5);
+                axes[a] = unit[a] * ((max[a] - min[a]) * 0.5);
+            }
+            center = c;
+        }
+
+        /// <summary>Extent of the box along a direction, measured from origin.</summary>
+        public void GetSpan(Vec3 direction, out double start, out double end, Vec3 origin)
+        {
+            start = double.MaxValue;
+            end = double.MinValue;
+            foreach (Vec3 corner in GetCorners())
+            {
+                double d = (corner - origin).Dot(direction);
+                start = System.Math.Min(start, d);
+                end = System.Math.Max(end, d);
+            }
+        }
         // Axis-parallel box around the points.
         public OBox3(IEnumerable<Vec3> points) : this(points, Vec3.AxisZ) { }
         // Box around the points with its third axis along the given direction.
         public OBox3(IEnumerable<Vec3> points, Vec3 axis)
         {
-            this = new OBox3();
-            var pts = points?.ToList() ?? new List<Vec3>();
+            center = Vec3.NaN;
+            axes = null;
+            var pts = System.Linq.Enumerable.ToList(points ?? new List<Vec3>());
             if (pts.Count == 0) return;
             Vec3 z = axis.isZeroVector || axis.isNaN_Or_Infinity ? Vec3.AxisZ : axis.GetNormalized();
-            Vec3 x = System.Math.Abs(z.x) < 0.9 ? Vec3.AxisX : Vec3.AxisY;
+            Vec3 x = Math.Abs(z.x) < 0.9 ? Vec3.AxisX : Vec3.AxisY;
             x = (x - z * x.Dot(z)).GetNormalized();
             Vec3 y = z.Cross(x);
             var ax = new[] { x, y, z };
-            var mid = new double[3]; var half = new double[3];
-            for (int i = 0; i < 3; i++) { double lo = pts.Min(p => p.Dot(ax[i])), hi = pts.Max(p => p.Dot(ax[i])); mid[i] = (lo + hi) / 2; half[i] = (hi - lo) / 2; }
-            _filled = true;
-            _center = x * mid[0] + y * mid[1] + z * mid[2];
-            _a0 = x * half[0]; _a1 = y * half[1]; _a2 = z * half[2];
-        }
-        public bool IsEmpty => !_filled;
-        public Vec3 Center => _filled ? _center : Vec3.NaN;
-        public Vec3 GetAxis(int i) => i == 0 ? _a0 : i == 1 ? _a1 : _a2;
-        public IEnumerable<Vec3> Corners
-        {
-            get { if (!_filled) yield break; for (int i = 0; i < 8; i++) yield return _center + _a0 * ((i & 1) == 0 ? -1 : 1) + _a1 * ((i & 2) == 0 ? -1 : 1) + _a2 * ((i & 4) == 0 ? -1 : 1); }
+            var mid = new double[3];
+            var half = new double[3];
+            for (int i = 0; i < 3; i++)
+            {
+                double lo = double.MaxValue, hi = double.MinValue;
+                foreach (Vec3 p in pts) { double d = p.Dot(ax[i]); lo = Math.Min(lo, d); hi = Math.Max(hi, d); }
+                mid[i] = (lo + hi) / 2;
+                half[i] = (hi - lo) / 2;
+            }
+            center = x * mid[0] + y * mid[1] + z * mid[2];
+            axes = new[] { x * half[0], y * half[1], z * half[2] };
         }
         public IEnumerable<LineSegment> Edges
         {
-            get { var c = Corners.ToArray(); if (c.Length == 0) yield break; for (int i = 0; i < 8; i++) for (int b = 1; b < 8; b <<= 1) if ((i & b) == 0) yield return new LineSegment(c[i], c[i | b]); }
+            get
+            {
+                var c = Corners;
+                if (IsEmpty) yield break;
+                for (int i = 0; i < 8; i++) for (int b = 1; b < 8; b <<= 1) if ((i & b) == 0) yield return new LineSegment(c[i], c[i | b]);
+            }
         }
-        public OBox3 GetTransformed(Matrix4 m) => _filled ? new OBox3(m.Mult(_center), m.MultDirMatrix(_a0), m.MultDirMatrix(_a1), m.MultDirMatrix(_a2)) : this;
-        // Grows this box (keeping its axes) so that it holds the other box too.
-        public void ExtendBy(OBox3 other, bool unused)
-        {
-            if (other.IsEmpty) return;
-            if (IsEmpty) { this = other; return; }
-            Vec3 a = _a2.isZeroVector ? Vec3.AxisZ : _a2;
-            this = new OBox3(Corners.Concat(other.Corners), a);
-        }
+        public void ExtendBy(OBox3 other, bool unused) { ExtendBy(other); }
     }
 }

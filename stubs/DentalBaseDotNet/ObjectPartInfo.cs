@@ -3,5 +3,14 @@ namespace DentalBaseDotNet
 {
     public class ObjectPartInfo
     {
+        public ObjectPartInfo() { }
+        public ObjectPartInfo(ViewerObject obj) { this.obj = obj; }
+        public ViewerObject obj { get; set; }
+        public ViewerObject ViewerObject { get { return obj; } }
+        public Viewer Viewer { get; set; }
+        public Ray RayGlobal { get; set; }
+        public object Tag { get; set; }
+        public Vec3 LocationLocal { get; set; }
+        public Vec3 LocationGlobal { get; set; }
     }
 }

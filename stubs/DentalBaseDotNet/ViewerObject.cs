@@ -26,6 +26,10 @@ namespace DentalBaseDotNet
         protected virtual void Dispose(bool disposing)
         {
         }
+        public string FileName { get; set; }
+        public bool IsConfidential { get; set; }
+
+        public bool Wireframe { get; set; }
         public string Name { get; set; }
         public Matrix4 MatrixToWorld { get; set; } = Matrix4.Identity;
         public Matrix4 MatrixFromWorld => MatrixToWorld.Inverse();

@@ -26,6 +26,11 @@ namespace DentalBaseDotNet
             constabc,
             curved,
             fbdtde,
+            ShadedX,
+        }
+
+        public VoxelationObject(DentalData.Scene scene, DentalData.DicomObject dicomObject)
+        {
         }
     }
 }

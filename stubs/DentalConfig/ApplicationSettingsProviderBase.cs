@@ -3,5 +3,6 @@ namespace DentalConfig
 {
     public class ApplicationSettingsProviderBase
     {
+        public bool? IsDPIAwarePerMonitor { get; set; }
     }
 }

@@ -5,6 +5,11 @@ namespace DentalConfig
     {
         public static DentalData.Translation Translation { get; set; } = new DentalData.Translation();
         public static IconProvider Icon { get; set; } = new IconProvider();
+        public class ColorParams : DentalConfig.ColorParams
+        {
+        }
+        public static bool HasHardShutdownStarted { get; set; }
+
         public static System.Xml.Serialization.XmlSerializer GetXmlSerializer(System.Type type) { return new System.Xml.Serialization.XmlSerializer(type); }
     }
 }

@@ -3,12 +3,23 @@ namespace DentalConfig
 {
     public class ErrorReporting
     {
-        // The session event log: events are kept in memory.
         public static System.Collections.Generic.List<string> SessionEventLog { get; } = new System.Collections.Generic.List<string>();
-        public static void AddSessionEvent(string text) { lock (SessionEventLog) SessionEventLog.Add(text); }
-        public static void HandleException(System.Exception exception, bool silent) { AddSessionEvent("Exception: " + exception?.Message); }
-        // Meta data of the error reports: none is set here.
-        public static string GetMetaData(string key) { return null; }
-        public static void HandleException(System.Exception exception, bool silent, string details) { AddSessionEvent("Exception: " + exception?.Message + " (" + details + ")"); }
+
+        public static System.Collections.Generic.Dictionary<string, string> MetaData { get; } = new System.Collections.Generic.Dictionary<string, string>();
+
+        public static void AddSessionEvent(string sessionEvent)
+        {
+            SessionEventLog.Add(sessionEvent);
+        }
+
+        public static void HandleException(System.Exception exception, bool writeToLogOnly)
+        {
+        }
+
+        public static string GetMetaData(string key)
+        {
+            return MetaData.TryGetValue(key, out string value) ? value : null;
+        }
+        public static void HandleException(System.Exception exception, bool writeToLogOnly, string details) { AddSessionEvent("Exception: " + exception?.Message + " (" + details + ")"); }
     }
 }

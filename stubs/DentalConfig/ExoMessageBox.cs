@@ -3,7 +3,9 @@ namespace DentalConfig
 {
     public class ExoMessageBox
     {
-        // No message box here: plain stand-in, nothing is shown.
-        public static void Show(string text) { }
+        public static System.Windows.MessageBoxResult Show(string messageBoxText)
+        {
+            return System.Windows.MessageBoxResult.None;
+        }
     }
 }

@@ -3,5 +3,7 @@ namespace DentalConfig
 {
     public class ExoToolStripRenderer
     {
+        public static System.Drawing.Font DefaultMenuItemFontHeadline { get; set; } = System.Drawing.SystemFonts.MenuFont;
+        public static System.Drawing.Font DefaultMenuItemFontHeadlineBold { get; set; } = System.Drawing.SystemFonts.MenuFont;
     }
 }

@@ -3,5 +3,8 @@ namespace DentalConfig
 {
     public interface ITranslationProvider
     {
+        string this[string key] { get; }
+        bool TryTranslate(string key, ref string translation);
+        string StringFormat(string key, params object[] args);
     }
 }

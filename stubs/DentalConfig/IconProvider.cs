@@ -3,6 +3,18 @@ namespace DentalConfig
 {
     public class IconProvider
     {
+        public System.Drawing.Bitmap GetBitmap(string name, bool forMenu = false, System.Windows.DpiScale? dpiScale = null) { return null; }
+        public System.Drawing.Bitmap AddMarginToIcon(System.Drawing.Bitmap icon, int left, int top, int right, int bottom) { return icon; }
+        public System.Drawing.Bitmap ColorizeIcon(System.Drawing.Bitmap icon, System.Drawing.Color color) { return icon; }
+        public System.Drawing.Bitmap AddFrameToIcon(System.Drawing.Bitmap icon, int width, System.Drawing.Color color, bool invert) { return icon; }
+        public System.Drawing.Bitmap RecolorIcon(System.Drawing.Bitmap icon, System.Drawing.Color color) { return icon; }
+        /// <summary>The icons the host has loaded, by index; a caller puts them here.</summary>
+        public System.Collections.Generic.Dictionary<string, System.Drawing.Bitmap> Bitmaps { get; } = new System.Collections.Generic.Dictionary<string, System.Drawing.Bitmap>();
+
+        public System.Drawing.Bitmap GetBitmap(string index)
+        {
+            return Bitmaps.TryGetValue(index, out System.Drawing.Bitmap bitmap) ? bitmap : null;
+        }
         // No icon files here: every icon is missing.
         public System.Windows.Media.ImageSource this[string name] => null;
     }

@@ -10,7 +10,7 @@ namespace DentalConfig
             public bool DoItForAllCheckBox { get; set; }
             public string DoItForAllCheckBoxDisplayStringOrNulForDefault { get; set; }
             public string DoItForAllCheckBoxDisplayStringOrNulForDefaultToolTip { get; set; }
-            public bool DoItForAllCheckBoxResult { get; set; }
+            public bool? DoItForAllCheckBoxResult { get; set; }
         }
         // No message box here: plain stand-in, nothing is shown and no option is chosen (-1).
         public static int Show(string title, string text, System.Windows.Window owner, System.Collections.Generic.List<DentalData.MultiMessageBoxItemData> items, object unused, System.Windows.MessageBoxImage image, AdditionalOptions options) { return -1; }

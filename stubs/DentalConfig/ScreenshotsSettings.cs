@@ -3,5 +3,6 @@ namespace DentalConfig
 {
     public class ScreenshotsSettings
     {
+        public System.Collections.Generic.List<DentalData.ScreenshotItemInformation> Screenshots { get; set; } = new System.Collections.Generic.List<DentalData.ScreenshotItemInformation>();
     }
 }

@@ -3,5 +3,6 @@ namespace DentalConfig
 {
     public class SolverenSystemHelper
     {
+        public static bool DpiAdvancedWindowsOperatingSystemFunctionalsSupported { get; set; }
     }
 }

@@ -3,5 +3,13 @@ namespace DentalConfig
 {
     public class ViewerCamera
     {
+        public enum ViewMode { perspective, orthographic }
+
+        public ViewMode CurrentViewMode { get; set; }
+
+        public void SetViewMode(ViewMode viewMode)
+        {
+            CurrentViewMode = viewMode;
+        }
     }
 }

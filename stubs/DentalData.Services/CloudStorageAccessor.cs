@@ -3,5 +3,7 @@ namespace DentalData.Services
 {
     public class CloudStorageAccessor
     {
+        // Cloud upload: plain stand-in, nothing is requested.
+        public static void WriteCloudStorageUploadRequestIfEnabled(DentalData.Jaw jaw, string reason, System.Collections.Generic.IEnumerable<string> fileNames) { }
     }
 }

@@ -3,5 +3,7 @@ namespace DentalData.Services
 {
     public class ProstheticToothSet
     {
+        // Tooth-set choice of the host: plain stand-in, no choice known.
+        public static bool? UseDuplicateDentureToothWorkflow(DentalData.Tooth tooth) { return null; }
     }
 }

@@ -1,8 +1,62 @@
 // Stand-in for the host program's DentalData.ApplicationSettingsProviderCAD; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class ApplicationSettingsProviderCAD
+    public class ApplicationSettingsProviderCAD : DentalConfig.ApplicationSettingsProviderBase
     {
+        public static int CustomerID { get; set; }
+        public int MenuItemHeight { get; set; }
+        public bool MenuItemDropdownPostponeTranslationAndStyle { get; set; }
+        public bool MenuItemImageUseCache { get; set; }
+        public bool ColorizeMenuIcons { get; set; }
+        public int MenuIconFrameColorCount { get; set; }
+        public double MenuColorsDarkThemeTargetContrast { get; set; }
+        public bool ColorizeMenuIconFrames { get; set; }
+        public int MenuIconFrameWidth { get; set; }
+        public bool InvertIconsInMenu { get; set; }
+        public bool RecolorMenuIcons { get; set; }
+        public bool MenuItemCenterText { get; set; }
+        public bool MenuScaleByDpi { get; set; }
+        public bool ShowMenuItemFilter { get; set; }
+        public string OutputDisabledFileExtensionMarker { get; set; }
+        public string WebViewExportDir { get; set; }
+
+        public bool ToolbarShowDefaultViewsZoomsToFullScene { get; set; }
+
+        public double DefaultViewAngle1 { get; set; }
+
+        public double DefaultViewAngle2 { get; set; }
+
+        public double DefaultViewAngle3 { get; set; }
+
+        public double DefaultViewAngle4 { get; set; }
+
+        public double DefaultViewAngle5 { get; set; }
+
+        public double DefaultViewAngle6 { get; set; }
+
+        public bool WebViewMeshSimplificationEnabled { get; set; }
+
+        public double WebViewMeshSimplificationFirstQuality { get; set; }
+
+        public double WebViewMeshSimplificationFirstEdgeLength { get; set; }
+
+        public double WebViewMeshSimplificationSecondQuality { get; set; }
+
+        public double WebViewMeshSimplificationSecondEdgeLength { get; set; }
+
+        public double WebViewMeshSimplificationSecondEdgeLengthColorTexture2D { get; set; }
+
+        public string LanguageId { get; set; }
+
+        public bool WebViewExportTruSmile { get; set; }
+
+        public bool WebViewExportScreenshots { get; set; }
+
+        public int WebViewDicomImageExportImageCountPerImplant { get; set; }
+
+        public double WebViewDicomImageExportSpaceAroundImplant { get; set; }
+
+        public double WebViewDicomImageExportImageResolutionFactor { get; set; }
         public bool AutoImporterTimerEnabled { get; set; }
         public int AutoImporterTimerMilliseconds { get; set; }
         public bool AutoImporterUseFileSystemWatcher { get; set; }
@@ -17,7 +71,6 @@ namespace DentalData
         public bool BarSplitDentureDesignAllowForThimbleGingiva { get; set; }
         public bool BarSplitDentureDesignAllowForVirtualGingiva { get; set; }
         public bool ChairsideMode { get; set; }
-        public static int CustomerID { get; set; }
         public bool DebugConstructionParamBackups { get; set; }
         public int DicomDataSelectionHistoryMaxCount { get; set; }
         public int DicomDataSelectionHistoryMaxDays { get; set; }

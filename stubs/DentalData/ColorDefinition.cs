@@ -3,5 +3,10 @@ namespace DentalData
 {
     public class ColorDefinition
     {
+        public string Type { get; set; }
+
+        public string Color { get; set; }
+
+        public float Opacity { get; set; }
     }
 }

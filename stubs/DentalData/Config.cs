@@ -1,8 +1,9 @@
 // Stand-in for the host program's DentalData.Config: the static entry to the host's settings and libraries.
 namespace DentalData
 {
-    public static partial class Config
+    public partial class Config : DentalConfig.ConfigBase
     {
         public static ApplicationSettingsProviderCAD ApplicationSettings { get; set; } = new ApplicationSettingsProviderCAD();
+        public static void DoHandleNewDentalBaseErrorsThatHappenedMeanwhile() { }
     }
 }

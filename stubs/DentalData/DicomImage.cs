@@ -3,5 +3,6 @@ namespace DentalData
 {
     public class DicomImage
     {
+        public double[] Spacing { get; set; }
     }
 }

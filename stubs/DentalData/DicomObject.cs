@@ -3,5 +3,12 @@ namespace DentalData
 {
     public class DicomObject
     {
+        public DentalBaseDotNet.DicomSeries LoadedSeries { get; set; }
+
+        public DentalBaseDotNet.Matrix4 MatrixToWorld { get; set; }
+
+        public void SetClipPlane(int index, DentalBaseDotNet.CPlane plane)
+        {
+        }
     }
 }

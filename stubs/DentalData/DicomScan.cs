@@ -1,7 +1,25 @@
 // Stand-in for the host program's DentalData.DicomScan; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class DicomScan
+    public class DicomScan : DicomObject
     {
+        public DicomScan(Scene scene)
+        {
+        }
+
+        public object CurrentWindow { get; set; }
+
+        public bool IsAddedToViewer { get; set; }
+
+        public DentalBaseDotNet.VoxelationObject.VisualizationMode VisualizationType { get; set; }
+
+        public bool StippleAlpha { get; set; }
+
+        public DentalBaseDotNet.VoxelationObject Object3D { get; private set; }
+
+        public void SetObject3D(DentalBaseDotNet.VoxelationObject voxelationObject)
+        {
+            Object3D = voxelationObject;
+        }
     }
 }

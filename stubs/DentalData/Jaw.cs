@@ -12,6 +12,34 @@ namespace DentalData
             public class MouthShadingSettings { }
             public Dictionary<string, System.Drawing.Color> colors;
         }
+
+        public string DesignGUID { get; set; }
+
+        public DentalConfig.ScreenshotsSettings ScreenshotsData { get; set; }
+
+        public System.Collections.Generic.List<DicomObject> DicomHeadScans { get; set; } = new System.Collections.Generic.List<DicomObject>();
+
+        /// <summary>The jaw's tooth parts; a caller puts them here.</summary>
+        public System.Collections.Generic.List<ToothPart> AllParts { get; set; } = new System.Collections.Generic.List<ToothPart>();
+
+        public System.Collections.Generic.List<ToothPart> AllPartsOfType(ToothPartType type)
+        {
+            return AllParts.FindAll(p => p.PartType == type);
+        }
+
+        public event System.EventHandler OnSaveSceneStart;
+
+        public event System.EventHandler OnSaveSceneEnd;
+
+        public void OnSaveSceneStartInvokeEventHandler(object sender, System.EventArgs e)
+        {
+            OnSaveSceneStart?.Invoke(sender, e);
+        }
+
+        public void OnSaveSceneEndInvokeEventHandler(object sender, System.EventArgs e)
+        {
+            OnSaveSceneEnd?.Invoke(sender, e);
+        }
         // Text files that are stored with the scene for debugging.
         public class SceneFileDebugInformationStore
         {
@@ -21,28 +49,23 @@ namespace DentalData
         public ToothList Teeth { get; set; } = new ToothList();
         public IEnumerable<Tooth> UpperTeeth => Teeth.Where(t => t.IsUpper == true);
         public IEnumerable<Tooth> LowerTeeth => Teeth.Where(t => t.IsUpper == false);
-        // Parts that belong to the jaw but to no tooth.
-        public List<ToothPart> Parts { get; set; } = new List<ToothPart>();
-        public List<ToothPart> AllPartsOfType(ToothPartType type) => AllParts().Where(p => p.PartType == type).ToList();
-        public List<ToothPart> AllPartsOfTypes(IEnumerable<ToothPartType> types) => AllParts().Where(p => types.Contains(p.PartType)).ToList();
+        public List<ToothPart> AllPartsOfTypes(IEnumerable<ToothPartType> types) => AllParts.Where(p => types.Contains(p.PartType)).ToList();
         public List<ToothPart> GetAllPartsByTypeOrderedByTypeList(params ToothPartType[] types) => types.SelectMany(t => AllPartsOfType(t)).ToList();
-        private IEnumerable<ToothPart> AllParts() => Teeth.SelectMany(t => t.Parts).Concat(Parts).Distinct();
         public string ProjectDir { get; set; }
         public string ProjectName { get; set; }
         public string ConstructionInfoFile { get; set; }
         public string ModelInfoFile { get; set; }
         public string ScanInfoFile { get; set; }
-        public string DesignGUID { get; set; }
-        public Vec3 AxisNasal { get; set; }
+        public Vec3? AxisNasal { get; set; }
         public bool AxisNasalIsDefinedExplictely { get; set; }
         public bool HasArticulatorDataAlignmentAssumed { get; set; }
         public bool? SmileDesignWasStartedOnce { get; set; }
         public SmileDesignSettings smileDesignSettings { get; set; }
         public SceneFileDebugInformationStore SceneFileDebugInformation { get; } = new SceneFileDebugInformationStore();
         public DicomInfo DicomInfo { get; set; }
-        public List<DicomScan> DicomHeadScans { get; set; } = new List<DicomScan>();
         public DentalConfig.ImplantPlanningData ImplantPlanningData { get; set; }
         public System.Windows.Threading.Dispatcher Dispatcher { get; set; }
         public bool? OverdentureWorkflowTriggeredByUser { get; set; }
+        public List<ToothPart> AllPartsOfType(IEnumerable<ToothPartType> types) => AllPartsOfTypes(types);
     }
 }

@@ -1,7 +1,9 @@
 // Stand-in for the host program's DentalData.JawMovementLock; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class JawMovementLock
+    public class JawMovementLock : System.IDisposable
     {
+        // Blocks jaw movement while held: plain stand-in (nothing moves here).
+        public void Dispose() { }
     }
 }

@@ -1,12 +1,75 @@
 // Stand-in for the host program's DentalData.Scene; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class Scene
+    public class Scene : System.IDisposable
     {
         public class TemporaryHideChildWindows : System.IDisposable
         {
             public TemporaryHideChildWindows(Scene scene) { }
             public void Dispose() { }
+        }
+
+        public int TouchScreenButtonVisibilityByDefault { get; set; }
+
+        public DentalConfig.ViewerCamera Camera { get; set; } = new DentalConfig.ViewerCamera();
+
+        public ViewDefinition ViewDefinition { get; set; }
+
+        public System.Collections.Generic.List<ViewDefinition> CustomViews { get; set; } = new System.Collections.Generic.List<ViewDefinition>();
+
+        public DentalBaseDotNet.OBox3 SceneBox { get; set; }
+
+        public DentalBaseDotNet.Vec3 ViewAxisRight { get; set; }
+
+        public DentalBaseDotNet.Vec3 ViewAxisUp { get; set; }
+
+        public DentalBaseDotNet.Vec3 ViewAxisZ { get; set; }
+
+        public DentalBaseDotNet.Vec3 ViewPosition { get; set; }
+
+        public Scene ViewerSharingParent { get; set; }
+
+        /// <summary>Engine: the host computes the view axes for a default view angle; the stand-in knows none.</summary>
+        public bool GetDefaultViewByAngleValue(double angle, bool zoomToFullScene, bool animate, bool keepCenter, double margin, out DentalBaseDotNet.Vec3 axisRight, out DentalBaseDotNet.Vec3 axisUp, out DentalBaseDotNet.Vec3 axisLook)
+        {
+            axisRight = ViewAxisRight;
+            axisUp = ViewAxisUp;
+            axisLook = ViewAxisZ;
+            return false;
+        }
+
+        public void SetViewAxes(DentalBaseDotNet.Vec3 axisRight, DentalBaseDotNet.Vec3 axisUp, DentalBaseDotNet.Vec3 axisLook)
+        {
+            ViewAxisRight = axisRight;
+            ViewAxisUp = axisUp;
+            ViewAxisZ = axisLook;
+        }
+
+        public void ZoomToFullScene(bool immediately)
+        {
+        }
+
+        public DentalBaseDotNet.ViewerObject AddBoxMarker(DentalBaseDotNet.OBox3 box, System.Drawing.Color color)
+        {
+            return new DentalBaseDotNet.ViewerObject();
+        }
+
+        public void Initialize()
+        {
+        }
+
+        /// <summary>Engine: renders a region of the scene; the stand-in renders nothing.</summary>
+        public System.Drawing.Bitmap DrawToImage(DentalBaseDotNet.Vec3 origin, DentalBaseDotNet.Vec3 axisX, DentalBaseDotNet.Vec3 axisY, int resolution)
+        {
+            return null;
+        }
+
+        public System.Drawing.Size Size { get; set; }
+
+        public System.Drawing.Color BackColor { get; set; }
+
+        public void Dispose()
+        {
         }
     }
 }

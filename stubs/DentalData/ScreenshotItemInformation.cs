@@ -11,5 +11,11 @@ namespace DentalData
             SurgicalGuide,
             Undefined
         }
+
+        public string Caption { get; set; }
+
+        public byte[] ScreenshotData { get; set; }
+
+        public ScreenshotExportTargets ExportTargets { get; set; }
     }
 }

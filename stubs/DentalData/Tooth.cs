@@ -14,7 +14,7 @@ namespace DentalData
             public void Dispose() { }
         }
         public struct ToothAxisBackupToken { }
-        // FDI number (11..48).
+
         public int ToothNumber { get; set; }
         public int ToothNumberOrMultidieID => ToothNumber;
         public Jaw Jaw { get; set; }
@@ -58,6 +58,7 @@ namespace DentalData
         public ToothPart PartOfHighestLevelSingleTooth(bool unused) { return null; }
         public Vec3 AxisMesial { get; set; }
         public Vec3? EstimatedAxisMesialFromScanData { get; set; }
+        public Vec3? AxisOcclusalForSegmentationFromScanDataOnly { get; set; }
         // Axis estimation of the engine: plain stand-in, no axis (NaN).
         public Vec3 CalculateAxisBuccal(Vec3 axisMesial, Vec3 axisOcclusal) { return Vec3.NaN; }
         // Next FDI number along the arch: 18..11, 21..28 (upper), 38..31, 41..48 (lower); 0 after the last.

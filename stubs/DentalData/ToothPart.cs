@@ -5,24 +5,35 @@ using DentalBaseDotNet;
 
 namespace DentalData
 {
-    public class ToothPart : ViewerObject
+    public class ToothPart : DentalBaseDotNet.ViewerObject
     {
+        public System.Collections.Generic.List<Tooth> Teeth { get; set; } = new System.Collections.Generic.List<Tooth>();
+        public ToothPartType PartType { get; set; }
+
+        public bool Visible { get; set; }
+
+        public DentalBaseDotNet.Vec3 Location { get; set; }
+
+        public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; }
+
+        public DentalBaseDotNet.Vec3 AxisMesial { get; set; }
+
+        public DentalBaseDotNet.OBox3 BoundingBoxO { get; set; }
+
+        public Tooth Tooth { get; set; }
         public ToothPart() { }
         public ToothPart(ToothPartType partType, Scene scene) { PartType = partType; }
-        public ToothPartType PartType { get; set; }
-        public Tooth Tooth { get; set; }
-        public List<Tooth> Teeth { get; set; } = new List<Tooth>();
         public Jaw Jaw { get; set; }
         public bool? IsUpper { get; set; }
         public bool? IsLower => IsUpper.HasValue ? !IsUpper.Value : (bool?)null;
-        public Vec3 Location { get; set; }
-        public Vec3 AxisOcclusal { get; set; }
-        public Vec3 AxisMesial { get; set; }
-        public string FileName { get; set; }
         public string SaveFileName { get; set; }
         public bool IsUnregistered { get; set; }
         public int WasCreatedByEngineBuild { get; set; }
         public string HashFromFileOnLoad { get; set; }
+        public Scene Scene { get; set; }
+        // Point search on the mesh is engine work: plain stand-in, nothing is found.
+        public void InitMeshAcceleratorsForPointSearch() { }
+        public ObjectPartInfo findNearestPoint(Vec3 point, double maxDistance) { return null; }
         // Names of the processors that ran on this part, with their counts.
         public Dictionary<string, int> ProcessorsUsed { get; set; } = new Dictionary<string, int>();
         public bool GetProcessorsUsed(string processorTypeName) => GetProcessorsUsedCount(processorTypeName) > 0;

@@ -3,6 +3,7 @@ namespace DentalData
 {
     public enum ToothPartType
     {
+        Implant,
         Abutment,
         AbutmentLibrary,
         Antagonist,

@@ -1,10 +1,28 @@
 // Stand-in for the host program's DentalData.Translation; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class Translation
+    public class Translation : DentalConfig.ITranslationProvider
     {
-        // No translation tables here: a key reads as itself.
-        public string this[string key] => key;
-        public string StringFormat(string key, params object[] args) => args == null || args.Length == 0 ? key : key + ": " + string.Join(", ", args);
+        private readonly System.Collections.Generic.Dictionary<string, string> _entries = new System.Collections.Generic.Dictionary<string, string>();
+        public string this[string key]
+        {
+            get { string value; return key != null && _entries.TryGetValue(key, out value) ? value : key; }
+            set { _entries[key] = value; }
+        }
+        public bool TryTranslate(string key, ref string translation)
+        {
+            string value;
+            if (key == null || !_entries.TryGetValue(key, out value)) return false;
+            translation = value;
+            return true;
+        }
+        public string StringFormat(string key, params object[] args) { return string.Format(this[key], args); }
+        public string GetBestTranslationOrLast(string[] keys)
+        {
+            foreach (var key in keys) { string value; if (key != null && _entries.TryGetValue(key, out value)) return value; }
+            return keys.Length > 0 ? keys[keys.Length - 1] : null;
+        }
+        /// <summary>The host's translated texts by key; a caller puts them here.</summary>
+        public System.Collections.Generic.Dictionary<string, string> Texts { get; } = new System.Collections.Generic.Dictionary<string, string>();
     }
 }

@@ -3,5 +3,10 @@ namespace DentalData
 {
     public class ViewDefinition
     {
+        public string Name { get; set; }
+
+        public DentalBaseDotNet.Vec3 ViewCenter { get; set; }
+
+        public double ZoomFactor { get; set; }
     }
 }

@@ -3,7 +3,8 @@ namespace DentalGUIHelper
 {
     public class SolverenNotification
     {
-        // No notification window here: plain stand-in, nothing is shown.
-        public static void Show(string text, string title, System.Windows.MessageBoxImage image) { }
+        public static void Show(string message, string title, System.Windows.MessageBoxImage image)
+        {
+        }
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the host program's DentalData.Config.VirtualGingivaConnectToNextBridgeMode; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public static partial class Config
+    public partial class Config
     {
         public enum VirtualGingivaConnectToNextBridgeMode
         {
