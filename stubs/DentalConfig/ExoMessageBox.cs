@@ -3,9 +3,10 @@ namespace DentalConfig
 {
     public class ExoMessageBox
     {
-        public static System.Windows.MessageBoxResult Show(string messageBoxText)
+        // No message box here: nothing is shown. The one-text calls never read a result, so none is given
+        // (and no WPF type is on the path of callers that run without WPF).
+        public static void Show(string messageBoxText)
         {
-            return System.Windows.MessageBoxResult.None;
         }
     }
 }
