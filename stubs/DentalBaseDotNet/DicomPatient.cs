@@ -3,5 +3,7 @@ namespace DentalBaseDotNet
 {
     public class DicomPatient
     {
+        public string PatientName { get; set; }
+        public System.Collections.Generic.List<DicomStudy> Studies { get; set; } = new System.Collections.Generic.List<DicomStudy>();
     }
 }

@@ -4,5 +4,8 @@ namespace DentalBaseDotNet
     public class DicomSeries
     {
         public System.Collections.Generic.List<DentalData.DicomImage> Images { get; set; } = new System.Collections.Generic.List<DentalData.DicomImage>();
+        public string UID { get; set; }
+        public DicomStudy Study { get; set; }
+        public DentalConfig.MathUtils.DicomWindow FullRangeWindow { get; set; }
     }
 }

@@ -3,5 +3,7 @@ namespace DentalBaseDotNet
 {
     public class DicomStudy
     {
+        public DicomPatient Patient { get; set; }
+        public System.Collections.Generic.List<DicomSeries> Series { get; set; } = new System.Collections.Generic.List<DicomSeries>();
     }
 }

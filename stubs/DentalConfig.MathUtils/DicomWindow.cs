@@ -3,5 +3,8 @@ namespace DentalConfig.MathUtils
 {
     public class DicomWindow
     {
+        public double Min { get; set; }
+        public double Max { get; set; }
+        public double Width => Max - Min;
     }
 }

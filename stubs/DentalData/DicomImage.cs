@@ -4,5 +4,7 @@ namespace DentalData
     public class DicomImage
     {
         public double[] Spacing { get; set; }
+        public string UID { get; set; }
+        public string ImageFileName { get; set; }
     }
 }

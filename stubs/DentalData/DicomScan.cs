@@ -7,7 +7,7 @@ namespace DentalData
         {
         }
 
-        public object CurrentWindow { get; set; }
+        public DentalConfig.MathUtils.DicomWindow CurrentWindow { get; set; }
 
         public bool IsAddedToViewer { get; set; }
 
@@ -21,5 +21,11 @@ namespace DentalData
         {
             Object3D = voxelationObject;
         }
+        public DicomDataIssuesInformation DicomDataIssues { get; set; }
+        public bool HasAnyDetectedDicomDataIssues => DicomDataIssues != null;
+        public int DisabledVisualizationTypes { get; set; }
+        // Change notifications of the engine: plain stand-in.
+        public void NotifyParametersChanged() { }
+        public void InvokeVisualizationParameterChangedEvent() { }
     }
 }

@@ -1,8 +1,9 @@
 // Stand-in for the host program's DentalData.DicomVisualizationRestrictions; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public enum DicomVisualizationRestrictions
+    // Bit masks of disabled DICOM visualisation modes (one bit per VoxelationObject.VisualizationMode value).
+    public static class DicomVisualizationRestrictions
     {
-        NoRestrictions
+        public const int NoRestrictions = 0;
     }
 }
