@@ -11,5 +11,7 @@ namespace DentalBaseDotNet
         public Ray RayGlobal { get; set; }
         public object Tag { get; set; }
         public double DistanceToRayOriginIfApplicable { get; set; } = double.NaN;
+        public Vec3 LocationLocal { get; set; }
+        public Vec3 LocationGlobal { get; set; }
     }
 }

@@ -22,5 +22,12 @@ namespace DentalData
         {
             Object3D = voxelationObject;
         }
+
+        public DicomDataIssuesInformation DicomDataIssues { get; set; }
+        public bool HasAnyDetectedDicomDataIssues => DicomDataIssues != null;
+        public int DisabledVisualizationTypes { get; set; }
+        // Change notifications of the engine: plain stand-in.
+        public void NotifyParametersChanged() { }
+        public void InvokeVisualizationParameterChangedEvent() { }
     }
 }

@@ -4,5 +4,6 @@ namespace welnodor.Maintenance
     public class ExoAppInfo
     {
         public static void StatisticsLogUsage(string keyword) { }
+        // Usage statistics: plain stand-in, nothing is logged.
     }
 }
