@@ -1,7 +1,7 @@
 // Stand-in for the host program's DentalConfig.Utils.ColorUtil; it declares what DentalHelperLib uses of it.
 namespace DentalConfig.Utils
 {
-    public class ColorUtil
+    public static class ColorUtil
     {
         public static string ColorToHexCode(System.Windows.Media.Color color)
         {
@@ -50,6 +50,16 @@ namespace DentalConfig.Utils
                 new System.Windows.Media.GradientStop(ColorFromHSL(hue, saturation, 0.5), 0.5),
                 new System.Windows.Media.GradientStop(ColorFromHSL(hue, saturation, 1), 1)
             };
+        }
+        public static System.Windows.Media.Color ToWPFColor(this System.Drawing.Color c)
+        {
+            return System.Windows.Media.Color.FromArgb(c.A, c.R, c.G, c.B);
+        }
+
+        // The host adjusts the luminance for contrast against the background: plain stand-in, the colour is kept.
+        public static System.Drawing.Color GetLuminanceAdjustedColorForBackground(System.Drawing.Color background, System.Drawing.Color color, double minimumContrast)
+        {
+            return color;
         }
     }
 }

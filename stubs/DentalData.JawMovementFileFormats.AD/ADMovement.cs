@@ -3,5 +3,6 @@ namespace DentalData.JawMovementFileFormats.AD
 {
     public class ADMovement
     {
+        public System.Collections.Generic.List<ADMovementEntry> Path { get; set; }
     }
 }

@@ -3,5 +3,8 @@ namespace DentalData.JawMovementFileFormats.AD
 {
     public class ADMovementEntry
     {
+        public DentalBaseDotNet.Vec3 Left { get; set; }
+        public DentalBaseDotNet.Vec3 Right { get; set; }
+        public DentalBaseDotNet.Vec3 Ant { get; set; }
     }
 }
