@@ -275,5 +275,89 @@ namespace DentalHelperLib.Tests
             Assert.Equal("Torque", c.ConstraintName);
             Assert.Equal(1f, c.Bounds.Max);
         }
+
+        // J15 rules: the reader's flag parsing, and the search for the .partialInfo of a saved file finds nothing when every candidate is refused.
+        [Fact]
+        public void PartialInfoFlagsAndSearchForTheInfoFileOfASavedFile()
+        {
+            Assert.True(PartialInfoFileReader.ParseBooleanFromBoolOrInt("TRUE"));
+            Assert.False(PartialInfoFileReader.ParseBooleanFromBoolOrInt("0"));
+            Assert.Null(PartialInfoFileReader.ParseBooleanFromBoolOrInt(" 1"));
+            string saved = Path.Combine(_dir, "case-partialframework_cad.stl");
+            File.WriteAllText(saved, "solid");
+            var info = new PartialInfoFileXML.PartialInfo();
+            info.PartialFileList.Add(new PartialInfoFileXML.PartialFile { FileName = "case-partialframework_cad.stl" });
+            WriteXml(Path.Combine(_dir, "case.partialInfo"), info);
+            string found = "unchanged";
+
+            Assert.Null(PartialInfoFileReader.FindConstructionInfoFileForSavedFile(saved, ref found));
+            Assert.Equal("unchanged", found);
+            Assert.Null(PartialInfoFileReader.FindConstructionInfoFileForSavedFile(Path.Combine(_dir, "missing.stl"), ref found));
+        }
+
+        // J29 error path: a file that is no construction info fails with the file named.
+        [Fact]
+        public void AutoTestLoaderNamesTheFileThatFailed()
+        {
+            string file = Path.Combine(_dir, "broken.constructionInfo");
+            File.WriteAllText(file, "<Other/>");
+
+            var e = Assert.Throws<Exception>(() => OutputForAutoTestSystemHelper.LoadConstructionInfo(file));
+            Assert.Contains(file, e.Message);
+        }
+
+        // J27 rules: interdental distances travel with their step; the older bare-number form takes its type from the distance.
+        [Fact]
+        public void InterdentalDistancesAreRestoredWithTheirStep()
+        {
+            var tp = new ToothPart();
+            var step = new IntermediateStep { Name = "Step" };
+            step.AddOrUpdateObjectPosition(tp, Matrix4.Identity);
+            step.InterdentalDistances = new List<InterdentalDistance> { new InterdentalDistance(11, 21, 0.25f, Solveren.Rpc.Exoortho.V1.InterdentalDistanceType.TryingToAdjustDistance) };
+            var manager = new DataManager();
+            manager.StoreStepsInMeshData(new List<IntermediateStep> { step });
+            tp.SetMeshData_String("Ortho_InterdentalDistance_0_12_13", "-0.1");
+
+            var d = manager.RestoreStepsFromMeshData(new[] { tp })[0].InterdentalDistances.OrderBy(x => x.ToothFdi1).ToList();
+
+            Assert.Equal(2, d.Count);
+            Assert.Equal(0.25f, d[0].Distance);
+            Assert.Equal(Solveren.Rpc.Exoortho.V1.InterdentalDistanceType.TryingToAdjustDistance, d[0].DistanceType);
+            Assert.Equal(Solveren.Rpc.Exoortho.V1.InterdentalDistanceType.DistanceTooSmall, d[1].DistanceType);
+        }
+
+        // J27 rules: no stored count reads as no constraints; an entry that cannot be parsed is skipped.
+        [Fact]
+        public void ConstraintsWithoutCountOrUnreadableAreLeftOut()
+        {
+            var tp = new ToothPart();
+            Assert.Null(tp.ReadConstraints(4));
+            tp.StoreConstraints(new List<ConstraintInfo>
+            {
+                new ConstraintInfo(new List<int> { 11 }, "Tip", 1, new ConstraintBounds(0, 2), 1f),
+                new ConstraintInfo(new List<int> { 21 }, "Torque", 2, new ConstraintBounds(-1, 1), 0f),
+            }, 4);
+            tp.SetMeshData_String("Ortho_Constraint_4_0", "constraintId=x;constraintName=Tip");
+
+            var read = tp.ReadConstraints(4);
+
+            Assert.Equal("Torque", read.Single().ConstraintName);
+        }
+
+        // J27 rules: the key=value reader of the mesh-data strings.
+        [Fact]
+        public void MeshDataAttributeReaderRules()
+        {
+            const string data = "a=1;b=2.5;c=11,21";
+            Assert.True(data.TryReadNextAttributeInt("a", "b", 0, out int next, out int a));
+            Assert.True(data.TryReadNextAttributeFloat("b", "c", next, out next, out float b));
+            Assert.True(data.TryReadLastAttributeToothNumberFdiList("c", next, out List<int> teeth));
+            Assert.Equal(1, a);
+            Assert.Equal(2.5f, b);
+            Assert.Equal(new[] { 11, 21 }, teeth);
+            Assert.False(data.TryReadNextAttributeString("b", "c", 0, out _, out _));
+            Assert.False(data.TryReadNextAttributeString("a", "x", 0, out _, out _));
+            Assert.False("c=11,x".TryReadLastAttributeToothNumberFdiList("c", 0, out _));
+        }
     }
 }
