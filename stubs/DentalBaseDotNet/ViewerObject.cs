@@ -38,7 +38,7 @@ namespace DentalBaseDotNet
         public int TriangleCount { get; set; }
         public OBox3 BoundingBoxO { get; set; }
         public double Opacity { get; set; } = 1;
-        public bool Visible { get; set; } = true;
+        public bool Visible { get; set; }
         public MouseColliderState IsMouseCollider { get; set; }
         public ViewerObject ChildObjectParent { get; set; }
         public void ChildObjectRemove(ViewerObject child) { if (child != null && child.ChildObjectParent == this) child.ChildObjectParent = null; }

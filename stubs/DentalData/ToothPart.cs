@@ -10,7 +10,7 @@ namespace DentalData
         public System.Collections.Generic.List<Tooth> Teeth { get; set; } = new System.Collections.Generic.List<Tooth>();
         public ToothPartType PartType { get; set; }
 
-        public bool Visible { get; set; }
+        public new bool Visible { get => base.Visible; set => base.Visible = value; }
 
         public DentalBaseDotNet.Vec3 Location { get; set; }
 
@@ -18,7 +18,7 @@ namespace DentalData
 
         public DentalBaseDotNet.Vec3 AxisMesial { get; set; }
 
-        public DentalBaseDotNet.OBox3 BoundingBoxO { get; set; }
+        public new DentalBaseDotNet.OBox3 BoundingBoxO { get => base.BoundingBoxO; set => base.BoundingBoxO = value; }
 
         public Tooth Tooth { get; set; }
         public ToothPart() { }

@@ -359,5 +359,22 @@ namespace DentalHelperLib.Tests
             Assert.False(data.TryReadNextAttributeString("a", "x", 0, out _, out _));
             Assert.False("c=11,x".TryReadLastAttributeToothNumberFdiList("c", 0, out _));
         }
+
+        // J17: the DICOM registration object boxes all its scans together and shows or hides them; without scans the box is empty.
+        [Fact]
+        public void DicomRegistrationObjectBoxesItsScans()
+        {
+            var reg = new RegisterDicomProcessorRegistrationObject();
+            Assert.True(reg.ComputeOrientedBoundingBox().IsEmpty);
+            reg.Scans.Add(new ToothPart { BoundingBoxO = new OBox3(Vec3.Zero, Vec3.AxisX, Vec3.AxisY, Vec3.AxisZ) });
+            reg.Scans.Add(new ToothPart { BoundingBoxO = new OBox3(new Vec3(4, 0, 0), Vec3.AxisX, Vec3.AxisY, Vec3.AxisZ) });
+
+            var box = reg.ComputeOrientedBoundingBox();
+            reg.SetVisibility(true);
+
+            Assert.True(box.Contains(new Vec3(-1, 0, 0)) && box.Contains(new Vec3(5, 0, 0)));
+            Assert.False(box.Contains(new Vec3(6, 0, 0)));
+            Assert.All(reg.Scans, s => Assert.True(s.Visible));
+        }
     }
 }
