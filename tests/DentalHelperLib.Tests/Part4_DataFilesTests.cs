@@ -60,6 +60,42 @@ namespace DentalHelperLib.Tests
             Assert.Equal("ByFileDialogOrOtherMethods(1)", sf.LoadedBy);
         }
 
+        private static ToothPart PlacedScan(Jaw jaw, Matrix4 placement)
+        {
+            var tooth = new Tooth { ToothNumber = 11, Jaw = jaw };
+            var scan = new ToothPart { PartType = ToothPartType.Scan_1, TriangleCount = 1, Jaw = jaw, MatrixToWorld = placement, Tooth = tooth };
+            scan.Teeth.Add(tooth);
+            scan.SetMeshData_Matrix4("LoadToothPartMatrix", Matrix4.Identity);
+            tooth.AddPart(scan);
+            jaw.Teeth.Add(tooth);
+            return scan;
+        }
+
+        // J14 rule: the jaw's front-teeth direction travels with the scan file in the scan's own coordinates and is taken
+        // over on import by a jaw without an explicit one (matched by tooth number and part type).
+        [Fact]
+        public void ImportedScanInfoGivesTheFrontTeethDirectionBack()
+        {
+            Config.ApplicationSettings.ImportScanInfo_AxisNasalFromDirectionToFrontTeeth = true;
+            Matrix4 placement = Matrix4.Rotation(Vec3.AxisZ, 0.5) * Matrix4.Translation(new Vec3(3, 0, 0));
+            var exporting = new Jaw { AxisNasal = Vec3.AxisY, AxisNasalIsDefinedExplictely = true };
+            var info = new ConstructionInfoFileXML.ScanInfo();
+            info.ScanFiles.Add(DentalData.ScanInfoWriter.CreateScanFile(PlacedScan(exporting, placement)));
+            string file = Path.Combine(_dir, "case.scanInfo");
+            WriteXml(file, info);
+            var importing = new Jaw();
+            PlacedScan(importing, placement);
+            var explicitJaw = new Jaw { AxisNasal = Vec3.AxisX, AxisNasalIsDefinedExplictely = true };
+            PlacedScan(explicitJaw, placement);
+
+            var read = DentalData.ScanInfoWriter.ImportScanInfo(file);
+            DentalData.ScanInfoWriter.ImportScanInfoMarginsToExistingProject(importing, read);
+            DentalData.ScanInfoWriter.ImportScanInfoMarginsToExistingProject(explicitJaw, read);
+
+            Assert.True(importing.AxisNasal.Value.isAlmostEqual_SinglePrecision(Vec3.AxisY));
+            Assert.Equal(Vec3.AxisX, explicitJaw.AxisNasal);
+        }
+
         // J14 error paths: no file name, a missing file and a file that is no XML all give null.
         [Fact]
         public void ImportScanInfoGivesNullForMissingOrBrokenFiles()
