@@ -412,5 +412,18 @@ namespace DentalHelperLib.Tests
             Assert.False(box.Contains(new Vec3(6, 0, 0)));
             Assert.All(reg.Scans, s => Assert.True(s.Visible));
         }
+
+        // J27 rule: a step shows where it came from by the last two elements of its file path.
+        [Fact]
+        public void StepFileOriginShowsTheLastTwoPathElements()
+        {
+            char sep = Path.DirectorySeparatorChar;
+            var step = new IntermediateStep { FileOrigin = string.Join(sep.ToString(), "", "plans", "case", "step1.stl") };
+            var shortStep = new IntermediateStep { FileOrigin = "case" + sep + "step1.stl" };
+
+            Assert.Equal("..." + sep + "case" + sep + "step1.stl", step.FileOriginForDisplay);
+            Assert.Equal("case" + sep + "step1.stl", shortStep.FileOriginForDisplay);
+            Assert.Equal("", new IntermediateStep().FileOriginForDisplay);
+        }
     }
 }
