@@ -3,12 +3,13 @@ namespace DentalConfig
 {
     public class ExoMessageBox
     {
-        public static System.Windows.MessageBoxResult Show(string message, string title = null, System.Windows.MessageBoxButton button = System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage image = System.Windows.MessageBoxImage.None) { return System.Windows.MessageBoxResult.None; }
-        public static System.Windows.MessageBoxResult Show(string messageBoxText)
-        {
-            return System.Windows.MessageBoxResult.None;
-        }
         // No message box here: nothing is shown. The one-text calls never read a result, so none is given
-        // (and no WPF type is on the path of callers that run without WPF).
+        // (and no WPF type is on the path of callers that run without WPF: Mono finds this overload
+        // first, before it would read the signature below).
+        public static void Show(string messageBoxText)
+        {
+        }
+
+        public static System.Windows.MessageBoxResult Show(string message, string title = null, System.Windows.MessageBoxButton button = System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage image = System.Windows.MessageBoxImage.None) { return System.Windows.MessageBoxResult.None; }
     }
 }
