@@ -2,6 +2,7 @@ using DentalBaseDotNet;
 using DentalConfig;
 using DentalData;
 using static DentalData.Config;
+using static DentalData.ScreenshotItemInformation;
 using Newtonsoft.Json;
 using PdfSharp;
 using PdfSharp.Drawing;
@@ -489,7 +490,7 @@ namespace DentalHelperLib
 					// where the 3D content is not activated.
 					XForm form = new XForm(annotation.Owner, XUnit.FromPoint(annotation.Rectangle.Width), XUnit.FromPoint(annotation.Rectangle.Height));
 					XGraphics gfx = XGraphics.FromForm(form);
-					XImage img = JpgImageEncode(Viewer.ScreenshotHuge(numTiles, numTiles, ColorParams.GetColor("PDF2DImageBackground")), settings.ImageQuality);
+					XImage img = JpgImageEncode(Viewer.ScreenshotHuge(numTiles, numTiles, Config.ColorParams.GetColor("PDF2DImageBackground")), settings.ImageQuality);
 					double imgRatio = (double)img.PointWidth / (double)img.PointHeight;
 					double annRatio = annotation.Rectangle.Width / annotation.Rectangle.Height;
 					RectangleF dstRect = new RectangleF(0.0F, 0.0F, (float)annotation.Rectangle.Width, (float)annotation.Rectangle.Height);
@@ -615,7 +616,7 @@ namespace DentalHelperLib
 				// count of views drawn so far. A skipped view therefore leaves its cell empty.
 				xRect.Location = new XPoint((i % numberOfItemsPerLine) * size.Width + settings.PageBorderSize, (i / numberOfItemsPerLine) * size.Height + settings.PageBorderSize);
 				Viewer.EnforceDrawNow();
-				XImage img = JpgImageEncode(Viewer.ScreenshotHuge(numTilesX, numTilesY, ColorParams.GetColor("PDF2DImageBackground")), settings.ImageQuality);
+				XImage img = JpgImageEncode(Viewer.ScreenshotHuge(numTilesX, numTilesY, Config.ColorParams.GetColor("PDF2DImageBackground")), settings.ImageQuality);
 
 				XGraphics gfx = XGraphics.FromPdfPage(document.Pages[index]);
 				gfx.DrawImage(img, xRect);

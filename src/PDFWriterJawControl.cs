@@ -8,7 +8,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using DentalConfig;
 using DentalData;
-using PDFWriter;
+using Settings = DentalHelperLib.PDFWriter.Settings;
 
 namespace DentalHelperLib
 {

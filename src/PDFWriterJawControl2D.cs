@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using DentalConfig;
 using DentalData;
-using PDFWriter;
+using Settings = DentalHelperLib.PDFWriter.Settings;
 
 namespace DentalHelperLib
 {

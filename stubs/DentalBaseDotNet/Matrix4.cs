@@ -48,5 +48,15 @@ namespace DentalBaseDotNet
         {
             return new Matrix4(axisX.x, axisX.y, axisX.z, 0, axisY.x, axisY.y, axisY.z, 0, axisZ.x, axisZ.y, axisZ.z, 0, origin.x, origin.y, origin.z, 1);
         }
+
+        public static Matrix4 Rotation(Vec3 axis, double angle)
+        {
+            return Rotation(axis, angle, new Vec3());
+        }
+
+        public Vec3 Mult(Vec3 v)
+        {
+            return MultVecMatrix(v);
+        }
     }
 }

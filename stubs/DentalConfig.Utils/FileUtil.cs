@@ -3,5 +3,56 @@ namespace DentalConfig.Utils
 {
     public class FileUtil
     {
+        /// <summary>Long-path (\\?\) forms of paths.</summary>
+        public static class FileIOLongPath
+        {
+            public const string UNCMarker = @"\\?\";
+
+            public static string MakeUNC(string path)
+            {
+                if (path == null || path.StartsWith(UNCMarker))
+                    return path;
+                if (path.StartsWith(@"\\"))
+                    return UNCMarker + @"UNC\" + path.Substring(2);
+                return UNCMarker + path;
+            }
+
+            public static string RemoveUNCMarker(string path)
+            {
+                if (path == null || !path.StartsWith(UNCMarker))
+                    return path;
+                if (path.StartsWith(UNCMarker + @"UNC\"))
+                    return @"\\" + path.Substring(UNCMarker.Length + 4);
+                return path.Substring(UNCMarker.Length);
+            }
+        }
+
+        /// <summary>Moves source over destination, retrying while another process holds either file.</summary>
+        public static void ReplaceOrMoveAFileWithRetriesForFileSharingViolations(string source, string destination, bool keepSource, int retries, int delayMilliseconds, bool throwOnFailure)
+        {
+            for (int attempt = 0; ; attempt++)
+            {
+                try
+                {
+                    if (System.IO.File.Exists(destination))
+                        System.IO.File.Delete(destination);
+                    if (keepSource)
+                        System.IO.File.Copy(source, destination);
+                    else
+                        System.IO.File.Move(source, destination);
+                    return;
+                }
+                catch (System.IO.IOException)
+                {
+                    if (attempt >= retries)
+                    {
+                        if (throwOnFailure)
+                            throw;
+                        return;
+                    }
+                    System.Threading.Thread.Sleep(delayMilliseconds);
+                }
+            }
+        }
     }
 }

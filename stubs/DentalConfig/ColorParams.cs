@@ -10,5 +10,13 @@ namespace DentalConfig
         {
             return ColorDefinitions.FindAll(d => d.Type != null && d.Type.StartsWith(prefix));
         }
+
+        /// <summary>The host's named colours; a caller puts them here.</summary>
+        public System.Collections.Generic.Dictionary<string, System.Drawing.Color> Colors { get; } = new System.Collections.Generic.Dictionary<string, System.Drawing.Color>();
+
+        public System.Drawing.Color GetColor(string name)
+        {
+            return Colors.TryGetValue(name, out System.Drawing.Color color) ? color : System.Drawing.Color.Empty;
+        }
     }
 }

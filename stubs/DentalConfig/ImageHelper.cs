@@ -3,5 +3,16 @@ namespace DentalConfig
 {
     public class ImageHelper
     {
+        public static System.Windows.Media.Imaging.BitmapSource ConvertToWpfImage(byte[] imageData)
+        {
+            if (imageData == null)
+                return null;
+            var image = new System.Windows.Media.Imaging.BitmapImage();
+            image.BeginInit();
+            image.StreamSource = new System.IO.MemoryStream(imageData);
+            image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+            image.EndInit();
+            return image;
+        }
     }
 }

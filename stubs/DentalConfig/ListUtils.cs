@@ -3,5 +3,9 @@ namespace DentalConfig
 {
     public class ListUtils
     {
+        public static string ListAsString<T>(System.Collections.Generic.IEnumerable<T> list, string separator)
+        {
+            return string.Join(separator, list);
+        }
     }
 }

@@ -3,5 +3,10 @@ namespace DentalConfig
 {
     public class ProcessFactory
     {
+        /// <summary>Host: opens a file with its program; the stand-in opens nothing.</summary>
+        public static System.Diagnostics.Process Start(string fileName)
+        {
+            return null;
+        }
     }
 }

@@ -3,5 +3,14 @@ namespace DentalConfig
 {
     public class SolverenMessageBox
     {
+        public static System.Windows.MessageBoxResult Show(string messageBoxText, string caption, System.Windows.MessageBoxButton button, System.Windows.MessageBoxImage icon)
+        {
+            return System.Windows.MessageBoxResult.None;
+        }
+
+        public static System.Windows.MessageBoxResult Show(string messageBoxText, string caption)
+        {
+            return System.Windows.MessageBoxResult.None;
+        }
     }
 }

@@ -3,7 +3,7 @@ namespace DentalConfig
 {
     public class ViewerCamera
     {
-        public enum ViewMode { perspective, orthographic }
+        public enum ViewMode { perspective, orthographic, Binocular }
 
         public ViewMode CurrentViewMode { get; set; }
 

@@ -3,5 +3,14 @@ namespace DentalConfig
 {
     public class VisualTreeConfigurator
     {
+        /// <summary>Host: applies the theme's settings to a control tree; nothing to apply here.</summary>
+        public static void Walk(System.Windows.DependencyObject root)
+        {
+        }
+
+        /// <summary>Host: lets pending WPF rendering run; nothing pending here.</summary>
+        public static void DoWPFRedrawEvents(System.Windows.Threading.DispatcherPriority priority, bool waitForRender)
+        {
+        }
     }
 }

@@ -42,5 +42,13 @@ namespace DentalData
         public double WebViewDicomImageExportSpaceAroundImplant { get; set; }
 
         public double WebViewDicomImageExportImageResolutionFactor { get; set; }
+
+        public bool PDFSaveKeepWindowTopMost { get; set; }
+
+        public string VendorProductName { get; set; }
+
+        public string VendorProductVersion { get; set; }
+
+        public bool UseLetterFormatInsteadOfA4 { get; set; }
     }
 }

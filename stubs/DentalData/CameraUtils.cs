@@ -8,5 +8,10 @@ namespace DentalData
             public ViewModeChangeByUserLock() { }
             public void Dispose() { }
         }
+
+        public class TemporaryViewSetupGuard : DentalData.TemporaryViewSetupGuard
+        {
+            public TemporaryViewSetupGuard(DentalConfig.ViewerCamera camera) : base(camera) { }
+        }
     }
 }

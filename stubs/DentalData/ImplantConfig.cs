@@ -3,5 +3,6 @@ namespace DentalData
 {
     public class ImplantConfig
     {
+        public string DisplayInformationDescriptorForSelected { get; set; }
     }
 }

@@ -35,5 +35,21 @@ namespace DentalData
         {
             OnSaveSceneEnd?.Invoke(sender, e);
         }
+
+        public string PatientName { get; set; }
+
+        public string PatientNameForDisplay { get; set; }
+
+        public string PracticeName { get; set; }
+
+        public string ProjectName { get; set; }
+
+        public string ProjectDir { get; set; }
+
+        public string ProjectFile { get; set; }
+
+        public System.DateTime? LastModificationTimeProject { get; set; }
+
+        public System.Collections.Generic.List<Tooth> Teeth { get; set; } = new System.Collections.Generic.List<Tooth>();
     }
 }

@@ -6,6 +6,8 @@ namespace DentalData
         public class TemporaryHideChildWindows : System.IDisposable
         {
             public TemporaryHideChildWindows(Scene scene) { }
+            public TemporaryHideChildWindows(System.Windows.Window window, bool keepTopMost) { }
+            public void DisposeTopmostProperty() { }
             public void Dispose() { }
         }
 
@@ -45,7 +47,7 @@ namespace DentalData
             ViewAxisZ = axisLook;
         }
 
-        public void ZoomToFullScene(bool immediately)
+        public void ZoomToFullScene(bool immediately = false)
         {
         }
 
@@ -70,6 +72,26 @@ namespace DentalData
 
         public void Dispose()
         {
+        }
+
+        public int ViewWidth { get; set; }
+
+        public int ViewHeight { get; set; }
+
+        public void EnforceDrawNow()
+        {
+        }
+
+        /// <summary>Engine: exports the scene as U3D; the stand-in has no meshes to export.</summary>
+        public byte[] CreateU3D(System.Collections.Generic.Dictionary<DentalBaseDotNet.ViewerObject, System.Collections.Generic.List<string>> treePathes)
+        {
+            return null;
+        }
+
+        /// <summary>Engine: renders a tiled screenshot; the stand-in renders nothing.</summary>
+        public System.Drawing.Bitmap ScreenshotHuge(int tilesX, int tilesY, System.Drawing.Color backgroundColor)
+        {
+            return null;
         }
     }
 }

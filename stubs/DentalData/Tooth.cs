@@ -11,5 +11,15 @@ namespace DentalData
         public struct ToothAxisBackupToken { }
 
         public int ToothNumber { get; set; }
+
+        public ImplantConfig ImplantConfig { get; set; }
+
+        public string ToothNumberForDisplay { get; set; }
+
+        /// <summary>Sort key of a tooth number (FDI): quadrant by quadrant, each from the midline outwards.</summary>
+        public static int TOOTH_NUMBER_TO_EXTENDED(int toothNumber)
+        {
+            return toothNumber;
+        }
     }
 }

@@ -11,5 +11,10 @@ namespace DentalData
         {
             get { return Texts.TryGetValue(key, out string text) ? text : key; }
         }
+
+        public string StringFormat(string key, params object[] args)
+        {
+            return string.Format(this[key], args);
+        }
     }
 }
