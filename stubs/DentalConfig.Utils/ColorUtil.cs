@@ -51,5 +51,10 @@ namespace DentalConfig.Utils
                 new System.Windows.Media.GradientStop(ColorFromHSL(hue, saturation, 1), 1)
             };
         }
+
+        public static System.Windows.Media.Color ToWPFColor(System.Drawing.Color color)
+        {
+            return System.Windows.Media.Color.FromArgb(color.A, color.R, color.G, color.B);
+        }
     }
 }

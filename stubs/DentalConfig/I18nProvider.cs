@@ -3,5 +3,12 @@ namespace DentalConfig
 {
     public class I18nProvider
     {
+        /// <summary>The dental notation the host uses (e.g. FDI); a caller sets it.</summary>
+        public static string UsedDentalNotation { get; set; }
+
+        public static string GetUsedDentalNotationAsString()
+        {
+            return UsedDentalNotation;
+        }
     }
 }

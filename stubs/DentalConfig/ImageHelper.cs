@@ -3,7 +3,7 @@ namespace DentalConfig
 {
     public class ImageHelper
     {
-        public static System.Windows.Media.Imaging.BitmapSource ConvertToWpfImage(byte[] imageData)
+        public static System.Windows.Media.Imaging.BitmapImage ConvertToWpfImage(byte[] imageData)
         {
             if (imageData == null)
                 return null;
@@ -13,6 +13,17 @@ namespace DentalConfig
             image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
             image.EndInit();
             return image;
+        }
+
+        public static System.Windows.Media.Imaging.BitmapImage ConvertToWpfImage(System.Drawing.Image image)
+        {
+            if (image == null)
+                return null;
+            using (var stream = new System.IO.MemoryStream())
+            {
+                image.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                return (System.Windows.Media.Imaging.BitmapImage)ConvertToWpfImage(stream.ToArray());
+            }
         }
     }
 }

@@ -3,5 +3,8 @@ namespace DentalData.ImplantPlanning
 {
     public class ApplicationSettingsProviderImplantPlanning
     {
+        public static ApplicationSettingsProviderImplantPlanning Instance { get; set; } = new ApplicationSettingsProviderImplantPlanning();
+
+        public bool HideSignatureFieldOnCoverPageOfSurgicalGuideReport { get; set; }
     }
 }

@@ -3,5 +3,6 @@ namespace DentalData.ImplantPlanning
 {
     public interface IImplantInformation
     {
+        int ToothNumber { get; }
     }
 }

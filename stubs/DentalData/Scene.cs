@@ -93,5 +93,9 @@ namespace DentalData
         {
             return null;
         }
+
+        public void ClearScene()
+        {
+        }
     }
 }

@@ -180,7 +180,7 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport
             // The signature cell is green only when the implant was signed and its signature
             // stayed consistent after import. Otherwise it is red.
             AddTextCellEntry(grid, ++rowIndex, column, item.ImplantSignedInfoText, item.ImplantWasSigned && !item.HasInconsistentImplantSignatureAfterImport, footnotePrefix, item.ImplantWasSigned && !item.HasInconsistentImplantSignatureAfterImport ? Brushes.Green : Brushes.Red);
-            AddImageCellEntry(grid, ++rowIndex, column, item.ImplantImage, item.ImplantReferenceColor, item.ImplantWasSigned, isImplantImage: true);
+            AddImageCellEntry(grid, ++rowIndex, column, item.ImplantImage, item.ImplantReferenceColor, item.ImplantWasSigned, isImplant: true);
 
             // This skips the sleeve section header row.
             ++rowIndex;
