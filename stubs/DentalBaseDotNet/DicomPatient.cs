@@ -3,5 +3,12 @@ namespace DentalBaseDotNet
 {
     public class DicomPatient
     {
+        public string PatientName { get; set; }
+
+        public string ID { get; set; }
+
+        public System.DateTime? BirthDate { get; set; }
+
+        public string Sex { get; set; }
     }
 }

@@ -4,5 +4,19 @@ namespace DentalBaseDotNet
     public class DicomSeries
     {
         public System.Collections.Generic.List<DentalData.DicomImage> Images { get; set; } = new System.Collections.Generic.List<DentalData.DicomImage>();
+
+        public DicomStudy Study { get; set; }
+
+        public string UID { get; set; }
+
+        public string Modality { get; set; }
+
+        public string Description { get; set; }
+
+        public string ImageType { get; set; }
+
+        public int ImageCount { get; set; }
+
+        public System.DateTime? DateTime { get; set; }
     }
 }

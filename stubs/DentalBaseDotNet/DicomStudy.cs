@@ -3,5 +3,12 @@ namespace DentalBaseDotNet
 {
     public class DicomStudy
     {
+        public DicomPatient Patient { get; set; }
+
+        public string Description { get; set; }
+
+        public string AccessionNumber { get; set; }
+
+        public System.DateTime? DateTime { get; set; }
     }
 }

@@ -3,5 +3,20 @@ namespace DentalConfigControl.Resources
 {
     public class DicomInformationItemForImplantPlanningReport
     {
+        public DicomInformationItemForImplantPlanningReport(string label, string valueOfPatientScan, string valueOfStaticJawProsthesisScan, string valueOfMovingJawProsthesisScan)
+        {
+            Label = label;
+            ValueOfPatientScan = valueOfPatientScan;
+            ValueOfStaticJawProsthesisScan = valueOfStaticJawProsthesisScan;
+            ValueOfMovingJawProsthesisScan = valueOfMovingJawProsthesisScan;
+        }
+
+        public string Label { get; }
+
+        public string ValueOfPatientScan { get; }
+
+        public string ValueOfStaticJawProsthesisScan { get; }
+
+        public string ValueOfMovingJawProsthesisScan { get; }
     }
 }

@@ -10,5 +10,7 @@ namespace DentalData
         public void SetClipPlane(int index, DentalBaseDotNet.CPlane plane)
         {
         }
+
+        public bool HasAnyDetectedDicomDataIssues { get; set; }
     }
 }

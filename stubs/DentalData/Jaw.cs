@@ -51,5 +51,9 @@ namespace DentalData
         public System.DateTime? LastModificationTimeProject { get; set; }
 
         public System.Collections.Generic.List<Tooth> Teeth { get; set; } = new System.Collections.Generic.List<Tooth>();
+
+        public string Notes { get; set; }
+
+        public DentalConfig.ImplantPlanningData ImplantPlanningData { get; set; }
     }
 }
