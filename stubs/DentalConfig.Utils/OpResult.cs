@@ -1,19 +1,17 @@
-// Stand-in for the host program's DentalConfig.Utils.OpResult; it declares what DentalHelperLib uses of it.
+// Stand-in for the host program's DentalConfig.Utils.OpResult: the outcome of an operation, success or the errors that stopped it.
 namespace DentalConfig.Utils
 {
-    public class OpResult<T>
+    public class OpResult<T> : OpResult
+    {
+        public T Value { get; set; }
+    }
+
+    public class OpResult
     {
         public bool Success { get; set; }
 
-        public T Value { get; set; }
+        public System.Collections.Generic.List<System.Exception> Errors { get; set; } = new System.Collections.Generic.List<System.Exception>();
 
-        public System.Collections.Generic.List<string> Errors { get; set; } = new System.Collections.Generic.List<string>();
-
-        public System.Exception Exception { get; set; }
-    }
-
-    public static class OpResult
-    {
         public static OpResult<T> FromSuccess<T>(T value)
         {
             return new OpResult<T> { Success = true, Value = value };
@@ -22,14 +20,14 @@ namespace DentalConfig.Utils
         public static OpResult<T> FromError<T>(string error)
         {
             var result = new OpResult<T>();
-            result.Errors.Add(error);
+            result.Errors.Add(new System.Exception(error));
             return result;
         }
 
         public static OpResult<T> FromError<T>(System.Exception exception)
         {
-            var result = new OpResult<T> { Exception = exception };
-            result.Errors.Add(exception.Message);
+            var result = new OpResult<T>();
+            result.Errors.Add(exception);
             return result;
         }
     }

@@ -3,5 +3,6 @@ namespace DentalData.ImplantPlanning
 {
     public class ImplantLibraryEntry
     {
+        public string DisplayInformation { get; set; }
     }
 }

@@ -3,5 +3,6 @@ namespace DentalData.ImplantPlanning
 {
     public class ImplantSubtypeConfig
     {
+        public string DisplayInformation { get; set; }
     }
 }

@@ -3,5 +3,6 @@ namespace DentalData.ImplantPlanning
 {
     public class ImplantTypeConfig
     {
+        public string DisplayInformation { get; set; }
     }
 }

@@ -21,5 +21,15 @@ namespace DentalData
         {
             return toothNumber;
         }
+
+        public ImplantConfigSetup ImplantConfigSetup { get; set; }
+
+        /// <summary>The parts of this tooth; a caller puts them here.</summary>
+        public System.Collections.Generic.List<ToothPart> Parts { get; set; } = new System.Collections.Generic.List<ToothPart>();
+
+        public ToothPart this[ToothPartType type]
+        {
+            get { return Parts.Find(p => p.PartType == type); }
+        }
     }
 }

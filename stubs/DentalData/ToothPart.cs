@@ -1,7 +1,7 @@
 // Stand-in for the host program's DentalData.ToothPart; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class ToothPart
+    public class ToothPart : DentalBaseDotNet.ViewerObject
     {
         public ToothPartType PartType { get; set; }
 

@@ -4,5 +4,9 @@ namespace DentalData
     public enum ToothPartType
     {
         Implant,
+
+        Abutment,
+
+        Interface,
     }
 }
