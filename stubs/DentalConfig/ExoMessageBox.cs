@@ -3,9 +3,8 @@ namespace DentalConfig
 {
     public class ExoMessageBox
     {
-        public static System.Windows.MessageBoxResult Show(string messageBoxText)
+        public static void Show(string messageBoxText)
         {
-            return System.Windows.MessageBoxResult.None;
         }
     }
 }
