@@ -18,9 +18,9 @@ namespace DentalHelperLib
     {
         private ColorFileManagerViewModel viewModel;
         /// <summary>
-        /// Stays false in the code shown, so the property handlers below send nothing to the view
-        /// model until it is set. This also keeps ResetOtherValues from pushing defaults back into
-        /// the editor.
+        /// False until an entry is selected and while its values are loaded into the controls, so
+        /// the property handlers below send nothing to the view model then. This also keeps
+        /// ResetOtherValues from pushing defaults back into the editor.
         /// </summary>
         private bool _propertyUpdatesEnabled = false;
 
