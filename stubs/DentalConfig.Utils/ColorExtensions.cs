@@ -7,5 +7,10 @@ namespace DentalConfig.Utils
         {
             return new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(color.A, color.R, color.G, color.B));
         }
+
+        public static System.Windows.Media.Color ToWPFColor(this System.Drawing.Color color)
+        {
+            return System.Windows.Media.Color.FromArgb(color.A, color.R, color.G, color.B);
+        }
     }
 }

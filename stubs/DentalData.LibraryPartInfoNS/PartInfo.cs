@@ -3,5 +3,16 @@ namespace DentalData.LibraryPartInfoNS
 {
     public class PartInfo
     {
+        public string PartName { get; set; }
+
+        public bool PartNameSpecified { get; set; }
+
+        public string PartNumber { get; set; }
+
+        public string PartComment { get; set; }
+
+        public bool PartCommentSpecified { get; set; }
+
+        public string Manufacturer { get; set; }
     }
 }

@@ -3,5 +3,19 @@ namespace DentalData.LibraryServices
 {
     public class ImplantDriverLibrary
     {
+        public ImplantDriverLibrary(string kitLibraryPath)
+        {
+            KitLibraryPath = kitLibraryPath;
+        }
+
+        /// <summary>The kit components of the library by identifier; a caller puts them here.</summary>
+        public System.Collections.Generic.Dictionary<string, DentalData.SurgicalGuide.ISurgicalKitComponent> Items { get; } = new System.Collections.Generic.Dictionary<string, DentalData.SurgicalGuide.ISurgicalKitComponent>();
+
+        public string KitLibraryPath { get; }
+
+        public DentalData.SurgicalGuide.ISurgicalKitComponent GetLibraryItemFromIdentifier(string identifier)
+        {
+            return identifier != null && Items.TryGetValue(identifier, out var item) ? item : null;
+        }
     }
 }

@@ -3,5 +3,20 @@ namespace DentalData.LibraryServices
 {
     public class ProtocolStep
     {
+        public string DrillIdentifier { get; set; }
+
+        public bool DrillIdentifierSpecified { get; set; }
+
+        public string DrillHandleIdentifier { get; set; }
+
+        public bool DrillHandleIdentifierSpecified { get; set; }
+
+        public string TissuePunchIdentifier { get; set; }
+
+        public bool TissuePunchIdentifierSpecified { get; set; }
+
+        public string ImplantDriverIdentifier { get; set; }
+
+        public bool ImplantDriverIdentifierSpecified { get; set; }
     }
 }

@@ -3,5 +3,12 @@ namespace DentalData.SurgicalGuide
 {
     public interface ISurgicalKitComponent
     {
+        System.Drawing.Color? ReferenceColor { get; }
+
+        bool ReferenceColorSpecified { get; }
+
+        System.Drawing.Color? ReferenceColor2 { get; }
+
+        bool ReferenceColor2Specified { get; }
     }
 }

@@ -6,5 +6,7 @@ namespace DentalData
         public static ApplicationSettingsProviderCAD ApplicationSettings { get; set; } = new ApplicationSettingsProviderCAD();
 
         public static DentalConfig.ColorParams ColorParams => DentalConfig.ConfigBase.ColorParams;
+
+        public static string KitLibrary { get; set; }
     }
 }

@@ -3,5 +3,12 @@ namespace DentalData
 {
     public class SurgicalGuideDesignInformation
     {
+        public ToothPart PartUsedForGuideDesign { get; set; }
+
+        public bool DefineGingivaContactSurface { get; set; }
+
+        public bool SaveModifiedSurgicalGuideBaseMeshDuringOutputGeneration { get; set; }
+
+        public string ChecksumAtFirstSelectionAsBaseMesh { get; set; }
     }
 }

@@ -8,5 +8,13 @@ namespace DentalData
         Abutment,
 
         Interface,
+
+        Drill,
+
+        DrillHandle,
+
+        TissuePunch,
+
+        ImplantDriver,
     }
 }
