@@ -5,5 +5,10 @@ namespace DentalConfig
     {
         // No message box here: plain stand-in, nothing is shown and nothing is chosen.
         public static System.Windows.MessageBoxResult Show(string text, string title, System.Windows.MessageBoxButton buttons, System.Windows.MessageBoxImage image) { return System.Windows.MessageBoxResult.None; }
+
+        public static System.Windows.MessageBoxResult Show(string messageBoxText, string caption)
+        {
+            return System.Windows.MessageBoxResult.None;
+        }
     }
 }

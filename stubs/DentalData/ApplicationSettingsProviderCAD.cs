@@ -183,5 +183,13 @@ namespace DentalData
         public bool VirtualGingivaForbiddenForInlaysOnlaysVeneersByDefault { get; set; }
         public bool VirtualWaxupBottomAllowOnlyForMockupToothInChairsideMode { get; set; }
         public bool VirtualWaxupVirtualWaxupBottomAfterWaxupPreparation { get; set; }
+
+        public bool PDFSaveKeepWindowTopMost { get; set; }
+
+        public string VendorProductName { get; set; }
+
+        public string VendorProductVersion { get; set; }
+
+        public bool UseLetterFormatInsteadOfA4 { get; set; }
     }
 }

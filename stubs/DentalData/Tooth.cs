@@ -78,5 +78,11 @@ namespace DentalData
             int pos = (q == 1 || q == 3) ? 9 - p : 8 + p;
             return (q >= 3 ? 100 : 0) + pos;
         }
+
+        public ImplantConfig ImplantConfig { get; set; }
+
+        public string ToothNumberForDisplay { get; set; }
+
+        public ImplantConfigSetup ImplantConfigSetup { get; set; }
     }
 }

@@ -72,6 +72,5 @@ namespace DentalData
         public List<Vec3> GetMeshData_DirectionArray(string key, bool inLocalCoordinates = false) => GetMeshData<List<Vec3>>(key)?.ToList();
         // The SHA hash of the file the mesh was loaded from, as stored under the key.
         public bool GetMeshData_HashSHAFromFile(string key, out string hash) { hash = GetMeshData_String(key); return hash != null; }
-
     }
 }
