@@ -44,6 +44,11 @@ namespace DentalHelperLib
             public bool IsWarningOverdrilling => Type == ImplantAndDrillProtocolDrillCheckResultType.Overdrilling;
 
             public bool IsWarningUnderdrilling => Type == ImplantAndDrillProtocolDrillCheckResultType.Underdrilling;
+
+            /// <summary>
+            /// One line for the session log.
+            /// </summary>
+            public string IssueTraceMessage => "ImplantAndDrillProtocolDrillCheckResult(Type=" + Type + ", ToothNumber=" + Tooth?.ToothNumber + ", T=" + T + ", TForced=" + TForced + ", Distance=" + Distance + ")";
         }
     }
 }

@@ -345,7 +345,7 @@ namespace DentalHelperLib
                     // both sides of the comparison use the same format.
                     ImportedToothModel.SetMeshData_HashSHAFromFile(ToothModelAbsoluteFileName, "ToothModelFileHashSHA", true);
                     string ToothModelFilenameHashSHA = string.Empty;
-                    ImportedToothModel.GetMeshData_HashSHAFromFile("ToothModelFileHashSHA", ref ToothModelFilenameHashSHA);
+                    ImportedToothModel.GetMeshData_HashSHAFromFile("ToothModelFileHashSHA", out ToothModelFilenameHashSHA);
                     if (!toothModel.ToothModelFilenameHashSHASpecified || toothModel.ToothModelFilenameHashSHA != ToothModelFilenameHashSHA)
                     {
                         // A stored hash that is shorter than the new one is still accepted when a

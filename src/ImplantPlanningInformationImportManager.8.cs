@@ -103,7 +103,8 @@ namespace DentalHelperLib
             Ok,
             Missing,
             Invalid,
-            Skip
+            Skip,
+            Cancel
         }
         #endregion
 

@@ -124,6 +124,8 @@ namespace DentalHelperLib
 		public bool? DicomRegistrationMeshVisible = null;
 		public bool? PanoramicCurveVisible = null;
 		public bool? ImplantTextObjectsVisible = null;
+		public bool? AnchorPinTextObjectsVisible = null;
+		public float? ShowDicomInStippleAlpha = null;
 		public bool? ImplantDirectionObjectsVisible = null;
 		public bool? DentalMarkupObjectsVisible = null;
 	}

@@ -10,5 +10,15 @@ namespace DentalHelperLib.FileUtils
         public CacheInvalidException(string message) : base(message)
         {
         }
+
+        public CacheInvalidException(string message, object validConfig) : base(message)
+        {
+            ValidConfig = validConfig;
+        }
+
+        /// <summary>
+        /// The configuration that is valid now, for one retry; null when there is none.
+        /// </summary>
+        public object ValidConfig { get; }
     }
 }

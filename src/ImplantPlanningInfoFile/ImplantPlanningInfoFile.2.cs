@@ -430,6 +430,7 @@ namespace ImplantPlanningInfoFile
         /// describes the geometry that was used.
         /// </summary>
         public bool MeshWasEditedAfterLoading;
+        public bool MeshWasTransformedAfterSceneOrientationFix;
     }
 
     /// <summary>

@@ -35,6 +35,8 @@ namespace ImplantPlanningInfoFile
         public Matrix4? DicomCoordinatesToScanCoordinatesTransformation;
         public Matrix4? ScanCoordinatesToDicomCoordinatesTransformation;
         public List<AdditionalObjectToTransformAfterRegistration> AdditionalObjectsToTransformAfterRegistration;
+        public Matrix4? SceneOrientationTransformationAfterCTAlignment;
+        public bool? AllowBoneSupportedGuideWithoutPerformedAndPreciseRegistration;
         /// <summary>
         /// Created up front so readers of ThreePointAlignmentRegistration get an object, unless a
         /// caller or the deserializer assigns null.
@@ -55,6 +57,8 @@ namespace ImplantPlanningInfoFile
         /// </summary>
         [XmlIgnore]
         public bool AdditionalObjectsToTransformAfterRegistrationSpecified { get { return (AdditionalObjectsToTransformAfterRegistration != null) && (AdditionalObjectsToTransformAfterRegistration.Count > 0); } }
+        [XmlIgnore]
+        public bool SceneOrientationTransformationAfterCTAlignmentSpecified { get { return SceneOrientationTransformationAfterCTAlignment.HasValue; } }
 
         public ThreePointAlignmentRegistration ThreePointAlignmentRegistration
         {

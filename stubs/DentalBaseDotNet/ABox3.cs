@@ -3,5 +3,8 @@ namespace DentalBaseDotNet
 {
     public struct ABox3
     {
+        public Vec3 Min { get; set; }
+        public Vec3 Max { get; set; }
+        public Vec3 Extends => Max - Min;
     }
 }

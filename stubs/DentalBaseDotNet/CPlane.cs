@@ -3,5 +3,6 @@ namespace DentalBaseDotNet
 {
     public struct CPlane
     {
+        public bool IsValid { get; set; }
     }
 }

@@ -3,5 +3,11 @@ namespace DentalBaseDotNet
 {
     public struct OBox3
     {
+        public Vec3 Center { get; set; }
+        public Vec3 GetAxis(int index) => index == 0 ? AxisX : index == 1 ? AxisY : AxisZ;
+        public Vec3 AxisX { get; set; }
+        public Vec3 AxisY { get; set; }
+        public Vec3 AxisZ { get; set; }
+        public OBox3 GetTransformed(Matrix4 m) => new OBox3 { Center = m * Center, AxisX = m.MultDirMatrix(AxisX), AxisY = m.MultDirMatrix(AxisY), AxisZ = m.MultDirMatrix(AxisZ) };
     }
 }

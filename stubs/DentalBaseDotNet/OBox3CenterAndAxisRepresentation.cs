@@ -3,5 +3,11 @@ namespace DentalBaseDotNet
 {
     public struct OBox3CenterAndAxisRepresentation
     {
+        public OBox3 GetOBox3() => new OBox3 { Center = Center, AxisX = AxisX, AxisY = AxisY, AxisZ = AxisZ };
+        public Vec3 Center { get; set; }
+        public Vec3 AxisX { get; set; }
+        public Vec3 AxisY { get; set; }
+        public Vec3 AxisZ { get; set; }
+        public OBox3CenterAndAxisRepresentation(OBox3 box) { Center = box.Center; AxisX = box.AxisX; AxisY = box.AxisY; AxisZ = box.AxisZ; }
     }
 }

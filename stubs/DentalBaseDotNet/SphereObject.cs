@@ -3,5 +3,8 @@ namespace DentalBaseDotNet
 {
     public class SphereObject
     {
+        public SphereObject(DentalData.Scene scene, Vec3 center, double radius) { }
+        public double RadiusRelativeToViewMaximum { get; set; }
+        public void Dispose() { }
     }
 }

@@ -1,7 +1,9 @@
 // Stand-in for the host program's DentalBaseDotNet.TextObject; it declares what DentalHelperLib uses of it.
 namespace DentalBaseDotNet
 {
-    public class TextObject
+    public class TextObject : ViewerObject
     {
+        public string Text { get; set; }
+        public bool Visible { get; set; }
     }
 }

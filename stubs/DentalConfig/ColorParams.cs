@@ -3,5 +3,6 @@ namespace DentalConfig
 {
     public class ColorParams
     {
+        public System.Drawing.Color GetColor(string name) { return System.Drawing.Color.Empty; }
     }
 }

@@ -3,5 +3,6 @@ namespace DentalConfig
 {
     public class Crypto
     {
+        public static class XMLSignatures { public static bool VerifyXml(System.Xml.XmlDocument document, System.Security.Cryptography.RSA key) { return false; } }
     }
 }

@@ -3,5 +3,7 @@ namespace DentalConfig
 {
     public class ErrorReporting
     {
+        public static void AddSessionEvent(string message) { }
+        public static void HandleException(System.Exception exception, bool showDialog = false, string additionalInformation = null) { }
     }
 }

@@ -1,7 +1,32 @@
 // Stand-in for the host program's DentalConfig.ImplantPlanningData; it declares what DentalHelperLib uses of it.
+using System.Collections.Generic;
+
 namespace DentalConfig
 {
     public class ImplantPlanningData
     {
+        public static bool AreTwoMatricesEqual(DentalBaseDotNet.Matrix4 a, DentalBaseDotNet.Matrix4 b) { return a == b; }
+        public IReadOnlyList<DentalData.ImplantPlanning.BoneReductionMaskInformation> LowerJawBoneReductionMasks { get; set; }
+        public IReadOnlyList<DentalData.ImplantPlanning.BoneReductionMaskInformation> UpperJawBoneReductionMasks { get; set; }
+        public Dictionary<DentalData.ImplantPlanning.AnchorPin, DentalBaseDotNet.TextObject> AnchorPinTextObjects { get; set; }
+        public Dictionary<DentalData.ImplantPlanning.PlanningImplant, DentalBaseDotNet.TextObject> ImplantTextObjects { get; set; }
+        public static int ImplantPlanningSplineType { get; set; }
+        public string DicomHeadScanFullHash { get; set; }
+        public List<string> DicomSeriesImageUIDs { get; set; }
+        public DentalBaseDotNet.SplineCurveDrawingInterface ImplantJawRidgeSplineCurve { get; set; }
+        public bool IsDualJawPlanning { get; set; }
+        public DentalBaseDotNet.Vec3 JawAxisFront { get; set; }
+        public DentalBaseDotNet.Vec3 JawAxisTop { get; set; }
+        public DentalBaseDotNet.CPlane JawPlane { get; set; }
+        public DentalBaseDotNet.Vec3 JawPlanePosition { get; set; }
+        public bool JawRidgeSplineCurveAvailable { get; set; }
+        public double SafetyDistanceAnchorPins { get; set; }
+        public double SafetyDistanceInvasiveParts { get; set; }
+        public DentalData.JawType SelectedJawForPlanning { get; set; }
+        public bool UsageOfDrillProtocolsWithAllowedOverdrilling { get; set; }
+        public List<string> UsedDicomSeriesUID { get; set; } = new List<string>();
+        public bool UserAcceptedUsageOfProtocolsWithAllowedOverdrillingAboveSafetyDistance { get; set; }
+        public bool UserAcceptedUsageOfProtocolsWithAllowedUnderdrilling { get; set; }
+        public bool? UserDecidedToPlanOnUpperJaw { get; set; }
     }
 }

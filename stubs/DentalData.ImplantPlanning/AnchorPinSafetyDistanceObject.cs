@@ -1,7 +1,7 @@
 // Stand-in for the host program's DentalData.ImplantPlanning.AnchorPinSafetyDistanceObject; it declares what DentalHelperLib uses of it.
 namespace DentalData.ImplantPlanning
 {
-    public class AnchorPinSafetyDistanceObject
+    public class AnchorPinSafetyDistanceObject : DentalData.ToothPart
     {
     }
 }

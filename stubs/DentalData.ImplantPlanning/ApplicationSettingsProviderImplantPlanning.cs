@@ -3,5 +3,9 @@ namespace DentalData.ImplantPlanning
 {
     public class ApplicationSettingsProviderImplantPlanning
     {
+        public static ApplicationSettingsProviderImplantPlanning Instance { get; set; } = new ApplicationSettingsProviderImplantPlanning();
+        public double ToothPartRenderDepthOffsetProsthesisBottom { get; set; }
+        public double ImplantPlanningInitialSafetyDistanceAnchorPins { get; set; }
+        public bool StartImplantPlanningInInspectionMode { get; set; }
     }
 }

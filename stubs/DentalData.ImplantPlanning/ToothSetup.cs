@@ -3,5 +3,8 @@ namespace DentalData.ImplantPlanning
 {
     public class ToothSetup
     {
+        public ImplantType ImplantType { get; set; }
+        public ReconstructionType ReconstructionType { get; set; }
+        public int ToothNumberFDI { get; set; }
     }
 }

@@ -3,5 +3,8 @@ namespace DentalData.LibraryPartInfoNS
 {
     public class LibraryPartInfo
     {
+        public object Clone() => MemberwiseClone();
+        public static string FileExtension { get; set; } = ".partInfo";
+        public bool HashOnLoadMatchesFileOnDisk(string fileName) { return false; }
     }
 }

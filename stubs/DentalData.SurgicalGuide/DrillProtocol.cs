@@ -3,5 +3,8 @@ namespace DentalData.SurgicalGuide
 {
     public class DrillProtocol
     {
+        public bool IsSigned { get; set; }
+        public void LoadToTooth(DentalData.Tooth tooth) { }
+        public void RemoveFromTooth() { }
     }
 }

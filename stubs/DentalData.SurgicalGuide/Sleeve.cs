@@ -3,5 +3,23 @@ namespace DentalData.SurgicalGuide
 {
     public class Sleeve
     {
+        public bool IsSigned { get; set; }
+        public bool AllFileSignaturesMatch(object partInfos = null) { return false; }
+        public bool AllPartInfosAreSigned() { return false; }
+        public DentalBaseDotNet.Vec3? AxisAsymmetricInCurrentScene { get; set; }
+        public DentalBaseDotNet.Vec3? AxisOcclusalInCurrentScene { get; set; }
+        public DentalBaseDotNet.Vec3? AxisRotationMarkerInCurrentScene { get; set; }
+        public DentalBaseDotNet.Vec3? ReferencePointInCurrentScene { get; set; }
+        public bool? HasDrillProtocol { get; set; }
+        public float? ManualRotationAngle { get; set; }
+        public float? PositionOffset { get; set; }
+        public string SleeveKeyword { get; set; }
+        public string SleeveHeightKeyword { get; set; }
+        public string SleeveInnerRadiusKeyword { get; set; }
+        public void LoadSleeveToTooth(DentalData.Tooth tooth, PositionProperty position, float? offset, float? rotation, object sleeveHeight, DentalBaseDotNet.Vec3 rotationVector) { }
+        public void LoadSleeveFullDrillProtocolToTooth(DentalData.Tooth tooth, string kitKeyword, DentalData.ImplantConfig implantConfig, DrillProtocol drillProtocol, float? rotation, object sleeveHeight, DentalBaseDotNet.Vec3 rotationVector) { }
+        public void RemoveFromTooth() { }
+        public bool SleeveInnerRadiusKeywordSpecified => SleeveInnerRadiusKeyword != null;
+        public bool SleeveHeightKeywordSpecified => SleeveHeightKeyword != null;
     }
 }

@@ -3,5 +3,9 @@ namespace DentalData.SurgicalGuide
 {
     public class SurgicalGuideConfiguration
     {
+        public Sleeve Sleeve { get; set; }
+        public Kit SurgicalKitData { get; set; }
+        public DrillProtocol DrillProtocol { get; set; }
+        public SurgicalGuideConfiguration CloneShallow() => (SurgicalGuideConfiguration)MemberwiseClone();
     }
 }

@@ -4,5 +4,9 @@ namespace DentalData
     public static partial class Config
     {
         public static ApplicationSettingsProviderCAD ApplicationSettings { get; set; } = new ApplicationSettingsProviderCAD();
+        public static DentalConfig.ColorParams ColorParams { get; set; } = new DentalConfig.ColorParams();
+        public static DentalData.SurgicalGuide.SurgicalGuideLibrary KitLibrary { get; set; } = new DentalData.SurgicalGuide.SurgicalGuideLibrary();
+        public static DentalData.SurgicalGuide.SurgicalGuideLibrary ProtocolLibrary { get; set; } = new DentalData.SurgicalGuide.SurgicalGuideLibrary();
+        public static DentalData.SurgicalGuide.SurgicalGuideLibrary SleeveLibrary { get; set; } = new DentalData.SurgicalGuide.SurgicalGuideLibrary();
     }
 }

@@ -3,5 +3,6 @@ namespace DentalData
 {
     public class DentalProjectImporter
     {
+        public static ToothPart GetToothModelOrPonticModelThatWasLoadedAutomaticallyByDentalProjectFileReader(Tooth tooth) { return null; }
     }
 }

@@ -3,5 +3,6 @@ namespace DentalData
 {
     public class FileIOLongPath
     {
+        public static string RemoveUNCMarker(string path) => path != null && path.StartsWith(@"\\?\") ? path.Substring(4) : path;
     }
 }

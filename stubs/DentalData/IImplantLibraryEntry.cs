@@ -3,5 +3,6 @@ namespace DentalData
 {
     public interface IImplantLibraryEntry
     {
+        bool IsOrContainsEntryWithRequiredParts(ToothPartType type);
     }
 }

@@ -1,7 +1,27 @@
 // Stand-in for the host program's DentalData.ImplantConfig; it declares what DentalHelperLib uses of it.
+using System.Collections.Generic;
+
 namespace DentalData
 {
     public class ImplantConfig
     {
+        public string CAMDescriptorForSelected { get; set; }
+        public bool ConfigurationEquals(ImplantConfig other, bool compareSelection = false) { return ReferenceEquals(this, other); }
+        public string GetFilenameOfTheMeshUsedFor(ToothPartType type) { return null; }
+        public bool IsSigned { get; set; }
+        public ToothPart LoadImplantPart(Scene scene, ToothPartType type) { return null; }
+        public ToothPart LoadImplantPartFromCompatibleImplantConfig(Scene scene, ToothPartType type, ImplantConfig newConfig, ToothPart loadedPart) { return null; }
+        public double SelectedBoneHeightOffset { get; set; }
+        public double SelectedBoneLevelToCatalogOffset { get; set; }
+        public List<string> SelectedImplantConnectionIDs { get; set; } = new List<string>();
+        public string SelectedImplantID { get; set; }
+        public DentalData.ImplantPlanning.ImplantLibraryEntry SelectedLibraryEntry { get; set; }
+        public DentalBaseDotNet.Matrix4? SelectedMatrixToSecondaryConnection { get; set; }
+        public DentalBaseDotNet.Vec3 SelectedSecondaryConnectionAxisImplantOrientation { get; set; }
+        public DentalBaseDotNet.Vec3 SelectedSecondaryConnectionAxisOcclusal { get; set; }
+        public DentalBaseDotNet.Vec3 SelectedSecondaryConnectionReferencePoint { get; set; }
+        public void SetSelectedRecursive(IImplantLibraryEntry entry) { }
+        public string SelectedStockAbutmentSupportFileName { get; set; }
+        public string SelectedFixationSupportFilename { get; set; }
     }
 }

@@ -3,5 +3,8 @@ namespace DentalData
 {
     public class ImplantConfigSet
     {
+        public ImplantConfigSet(ImplantConfig implantConfig, ToothPart toothPartLoadedFromThisConfig) { ImplantConfig = implantConfig; ToothPartLoadedFromThisConfig = toothPartLoadedFromThisConfig; }
+        public ImplantConfig ImplantConfig { get; set; }
+        public ToothPart ToothPartLoadedFromThisConfig { get; set; }
     }
 }

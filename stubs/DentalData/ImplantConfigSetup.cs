@@ -1,7 +1,18 @@
 // Stand-in for the host program's DentalData.ImplantConfigSetup; it declares what DentalHelperLib uses of it.
+using System.Collections.Generic;
+
 namespace DentalData
 {
     public class ImplantConfigSetup
     {
+        private readonly ImplantConfigSetList _currentImplantConfigSetup = new ImplantConfigSetList();
+        public ImplantConfigSetList CurrentImplantConfigSetup => _currentImplantConfigSetup;
+        public class ImplantConfigSetList : List<ImplantConfigSet> { public new IEnumerable<ImplantConfigSet> Reverse() { for (int i = Count - 1; i >= 0; i--) yield return this[i]; } }
+        public ImplantConfigSet TopMost => CurrentImplantConfigSetup.Count > 0 ? CurrentImplantConfigSetup[CurrentImplantConfigSetup.Count - 1] : null;
+        public ImplantConfig GetConfig(ToothPartType type) => _currentImplantConfigSetup.Find(c => c.ToothPartLoadedFromThisConfig != null && c.ToothPartLoadedFromThisConfig.PartType == type)?.ImplantConfig;
+        public bool IsAbutmentSupportPartOfSetup => _currentImplantConfigSetup.Exists(c => c.ToothPartLoadedFromThisConfig != null && (c.ToothPartLoadedFromThisConfig.PartType == ToothPartType.AbutmentSupport || c.ToothPartLoadedFromThisConfig.PartType == ToothPartType.StockAbutmentSupport));
+        public List<ImplantConfigSet> AddConfigToCorrectPositionAndReturnIncompatibleConfigs(ImplantConfigSet configSet) { _currentImplantConfigSetup.Add(configSet); return new List<ImplantConfigSet>(); }
+        public List<ImplantConfigSet> RemoveConfigAndReturnIncompatibleConfigs(ImplantConfigSet configSet) { _currentImplantConfigSetup.Remove(configSet); return new List<ImplantConfigSet>(); }
+        public List<ImplantConfigSet> ReplaceConfigAndReturnIncompatibleConfigs(ImplantConfigSet configSet) { _currentImplantConfigSetup.RemoveAll(c => c.ToothPartLoadedFromThisConfig != null && configSet.ToothPartLoadedFromThisConfig != null && c.ToothPartLoadedFromThisConfig.PartType == configSet.ToothPartLoadedFromThisConfig.PartType); _currentImplantConfigSetup.Add(configSet); return new List<ImplantConfigSet>(); }
     }
 }

@@ -1,7 +1,17 @@
 // Stand-in for the host program's DentalData.SurgicalGuideData; it declares what DentalHelperLib uses of it.
+using System.Collections.Generic;
+
 namespace DentalData
 {
     public class SurgicalGuideData
     {
+        public DentalData.SurgicalGuide.LoadedToothPartsAfterImplantPlanningInformationImport LoadedToothPartsAfterImportInformation { get; set; } = new DentalData.SurgicalGuide.LoadedToothPartsAfterImplantPlanningInformationImport();
+        public bool HasAcceptedJawboneHashMismatchAfterImplantPlanningInformationImport { get; set; }
+        public bool InconsistenciesDuringImplantPlanningImportButUserContinued { get; set; }
+        public Dictionary<Tooth, SurgicalGuideConfigurationAfterImplantPlanningInformationImport> OriginalPlannedAndImportedSurgicalGuideConfigurations { get; } = new Dictionary<Tooth, SurgicalGuideConfigurationAfterImplantPlanningInformationImport>();
+        public List<Tooth> TeethWithInconsistentImportedImplants { get; } = new List<Tooth>();
+        public SurgicalGuideDesignInformationPerJaw SurgicalGuideDesignInformation { get; set; } = new SurgicalGuideDesignInformationPerJaw();
+        public class SurgicalGuideDesignInformationPerJaw { public Dictionary<JawType, SurgicalGuideDesignInformationOfJaw> Entries { get; } = new Dictionary<JawType, SurgicalGuideDesignInformationOfJaw>(); public SurgicalGuideDesignInformationOfJaw GetForJaw(JawType jawType) => Entries.TryGetValue(jawType, out var info) ? info : null; }
+        public class SurgicalGuideDesignInformationOfJaw { public ToothPart PartUsedForGuideDesign { get; set; } }
     }
 }

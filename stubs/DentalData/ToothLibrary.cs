@@ -3,5 +3,7 @@ namespace DentalData
 {
     public class ToothLibrary
     {
+        public static ToothLibrary FindToothLibraryByTooth(Tooth tooth) { return null; }
+        public string Name { get; set; }
     }
 }

@@ -1,7 +1,22 @@
 // Stand-in for the host program's DentalData.ToothPartTypeCollection; it declares what DentalHelperLib uses of it.
+using System.Collections.Generic;
+
 namespace DentalData
 {
-    public class ToothPartTypeCollection
+    public class ToothPartTypeCollection : System.Collections.Generic.HashSet<ToothPartType>
     {
+        public ToothPartTypeCollection(params ToothPartType[] types) : base(types) { }
+        public ToothPartTypeCollection Minus(ToothPartTypeCollection other) { var r = new ToothPartTypeCollection(); r.UnionWith(this); r.ExceptWith(other); return r; }
+        public ToothPartTypeCollection Minus(ToothPartType type) { var r = new ToothPartTypeCollection(); r.UnionWith(this); r.Remove(type); return r; }
+        public static ToothPartTypeCollection AllowedInImplantPlanningsSecondaryViews { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection CriticalPartsInSurgicalGuideSelectBaseMeshProcessor { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ImplantPartsToLoadFromLibrary { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection InvasiveImplantPlanningParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection LoadAbutmentSupportForPlannedImplantsModifiedPartsBeforeAccept { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection SurgicalGuideDesignDeleteableByDeleteConstructedPartsProcessor { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection SurgicalGuideRelatedLibraryParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ToothModelToothPartTypes { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ToothPartsToAssignToNewTeethThatWereAddedInImplantPlanningImport { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection Unsegmented { get; set; } = new ToothPartTypeCollection();
     }
 }

@@ -3,5 +3,7 @@ namespace DentalData
 {
     public class Translation
     {
+        public string this[string key] => key;
+        public string StringFormat(string key, object[] args) => string.Format(this[key], args);
     }
 }

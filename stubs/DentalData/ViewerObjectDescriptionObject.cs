@@ -1,7 +1,7 @@
 // Stand-in for the host program's DentalData.ViewerObjectDescriptionObject; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class ViewerObjectDescriptionObject
+    public class ViewerObjectDescriptionObject : DentalBaseDotNet.TextObject
     {
     }
 }

@@ -3,5 +3,6 @@ namespace DentalGUIHelper
 {
     public class ExoNotification
     {
+        public static void Show(string key, string title, System.Windows.MessageBoxImage image, bool autoClose) { }
     }
 }

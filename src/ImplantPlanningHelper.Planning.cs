@@ -1,0 +1,211 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DentalBaseDotNet;
+using DentalData;
+using DentalData.ImplantPlanning;
+using ImplantPlanningInfo = ImplantPlanningInfoFile.ImplantPlanningInfo;
+
+namespace DentalHelperLib
+{
+    /// <summary>
+    /// State and helpers of the implant planning that the import, the library manager and the
+    /// planning steps share (no views involved).
+    /// </summary>
+    public static partial class ImplantPlanningHelper
+    {
+        /// <summary>
+        /// The jaw the implant planning works on.
+        /// </summary>
+        public static Jaw Jaw { get; set; }
+
+        /// <summary>
+        /// The anchor pins on the planning jaw (empty without a jaw).
+        /// </summary>
+        public static List<AnchorPin> AnchorPins
+        {
+            get { return Jaw == null ? new List<AnchorPin>() : Jaw.AllParts.OfType<AnchorPin>().ToList(); }
+        }
+
+        /// <summary>
+        /// The planned implants on the planning jaw (empty without a jaw).
+        /// </summary>
+        public static List<PlanningImplant> PlanningImplants
+        {
+            get { return Jaw == null ? new List<PlanningImplant>() : Jaw.AllParts.OfType<PlanningImplant>().ToList(); }
+        }
+
+        /// <summary>
+        /// While true, no secondary (DICOM) view of the planning is opened.
+        /// </summary>
+        public static bool DisallowOpeningOfSecondaryViews { get; set; }
+
+        /// <summary>
+        /// The .implantPlanningInfo file named on the command line, if any.
+        /// </summary>
+        public static string ImplantPlanningInfoFilePassedAsCommandLineFile { get; set; }
+
+        /// <summary>
+        /// Long-path ("\\?\" and "\\?\UNC\") prefixes are taken off, because the mesh and report
+        /// writers do not accept them.
+        /// </summary>
+        public static string RemoveUNCMarkerDueToIncompatibility(string path)
+        {
+            if (string.IsNullOrEmpty(path))
+                return path;
+            if (path.StartsWith(@"\\?\UNC\", StringComparison.OrdinalIgnoreCase))
+                return @"\\" + path.Substring(8);
+            if (path.StartsWith(@"\\?\", StringComparison.Ordinal))
+                return path.Substring(4);
+            return path;
+        }
+
+        /// <summary>
+        /// The planning infos imported into the jaw, in import order.
+        /// </summary>
+        public static List<ImplantPlanningInfo> GetImplantPlanningInfoList(Jaw jaw)
+        {
+            var list = jaw?.ImportedImplantPlanningInformationObject as List<object>;
+            return list == null ? new List<ImplantPlanningInfo>() : list.OfType<ImplantPlanningInfo>().ToList();
+        }
+
+        /// <summary>
+        /// The planning info imported first into the planning jaw, or null.
+        /// </summary>
+        public static ImplantPlanningInfo GetImportedIPIFileForStaticJaw()
+        {
+            return GetImplantPlanningInfoList(Jaw).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// The second planning info of a dual-jaw import, or null.
+        /// </summary>
+        public static ImplantPlanningInfo GetImportedIPIFileForMovingJaw()
+        {
+            return GetImplantPlanningInfoList(Jaw).Skip(1).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// SHA-256 file hash of the registration object that the planning registered with: the
+        /// available registration object whose checksum is the one used for registration. Null when
+        /// the file names none.
+        /// </summary>
+        public static string GetSHA256FileHashOfRegistrationObjectFromImportedIPIFile(ImplantPlanningInfo ipi)
+        {
+            var registration = ipi?.DicomRegistrationInformation;
+            if (registration?.AvailableDicomRegistrationObjects == null || registration.RegistrationObjectChecksumUsedForRegistration == null)
+                return null;
+            var used = registration.AvailableDicomRegistrationObjects.FirstOrDefault(o => string.Equals(o.RegistrationObjectChecksum, registration.RegistrationObjectChecksumUsedForRegistration, StringComparison.InvariantCultureIgnoreCase));
+            return used?.SHA256FileHash;
+        }
+
+        public static string GetSHA256FileHashOfRegistrationObjectUsedForPlanningInStaticJaw()
+        {
+            return GetSHA256FileHashOfRegistrationObjectFromImportedIPIFile(GetImportedIPIFileForStaticJaw());
+        }
+
+        public static string GetSHA256FileHashOfRegistrationObjectUsedForPlanningInMovingJaw()
+        {
+            return GetSHA256FileHashOfRegistrationObjectFromImportedIPIFile(GetImportedIPIFileForMovingJaw());
+        }
+
+        /// <summary>
+        /// Checksum of the mesh of the part (null without a part).
+        /// </summary>
+        public static string GetChecksumOfMesh(ToothPart toothPart)
+        {
+            return toothPart?.GetMeshChecksum();
+        }
+
+        /// <summary>
+        /// True when planned implants sit on upper and on lower teeth of the jaw.
+        /// </summary>
+        public static bool IsImplantPlanningInLowerAndUpperJaw(Jaw jaw)
+        {
+            if (jaw == null)
+                return false;
+            return jaw.Teeth.Any(t => t.IsUpper == true && t.Parts.Any(p => p is PlanningImplant))
+                && jaw.Teeth.Any(t => t.IsLower == true && t.Parts.Any(p => p is PlanningImplant));
+        }
+
+        /// <summary>
+        /// Marks the teeth of the given jaw half as antagonists of the planning.
+        /// </summary>
+        public static void SetJawAsAntagonist(Jaw jaw, JawType jawType)
+        {
+            jaw?.SetJawAsAntagonist(jawType);
+        }
+
+        /// <summary>
+        /// The library signature of the config must hold now and must have held when its part was
+        /// loaded (the part's file still has the hash it had on load). Anything that cannot be
+        /// verified counts as invalid.
+        /// </summary>
+        public static bool CheckImplantPartLibrarySignatureNowAndOnLoad(ImplantConfig config, ToothPart loadedPart)
+        {
+            if (config == null || loadedPart == null || !config.IsSigned)
+                return false;
+            return loadedPart.HashFromFileOnLoad_IsStillEqualTo(loadedPart.FileName);
+        }
+
+        /// <summary>
+        /// As CheckImplantPartLibrarySignatureNowAndOnLoad, without a loaded part to compare.
+        /// </summary>
+        public static bool CheckImplantPartLibrarySignatureNowAndOnLoadWithoutCheckForPartInfos(ImplantConfig config)
+        {
+            return config != null && config.IsSigned;
+        }
+
+        /// <summary>
+        /// Builds the spline curve through the points, transformed by the matrix.
+        /// </summary>
+        public static SplineCurveDrawingInterface GenerateSplineCurveFromPointList(Scene scene, List<Vec3> points, System.Drawing.Color color, int splineType, Matrix4 transformation)
+        {
+            var curve = new SplineCurveDrawingInterface(scene, splineType) { Color = color };
+            if (points != null)
+            {
+                foreach (var point in points)
+                    curve.AddControlPoint(transformation * point);
+            }
+            return curve;
+        }
+
+        /// <summary>
+        /// Angle in degrees between the occlusal axes of two parts.
+        /// </summary>
+        public static double CalculateAngleBetweenToothParts(ToothPart tp1, ToothPart tp2, bool useSecondaryConnection)
+        {
+            Vec3 a = tp1.AxisOcclusal.GetNormalized();
+            Vec3 b = tp2.AxisOcclusal.GetNormalized();
+            return Math.Acos(Math.Max(-1, Math.Min(1, a.Dot(b)))) * 180.0 / Math.PI;
+        }
+
+        /// <summary>
+        /// Rebuilds the collision hull and the safety-distance object of the implant (engine work).
+        /// </summary>
+        public static void UpdateCollisionHullAndSafetyDistanceObject(PlanningImplant implant, ViewerObject collisionHull, ViewerObject safetyDistanceObject)
+        {
+            implant?.UpdateCollisionHullAndSafetyDistanceObject();
+        }
+
+        /// <summary>
+        /// Writes each anchor pin's index into its text object on the planning jaw.
+        /// </summary>
+        public static void UpdateAnchorPinTextObjects()
+        {
+            var textObjects = Jaw?.ImplantPlanningData?.AnchorPinTextObjects;
+            if (textObjects == null)
+                return;
+            foreach (KeyValuePair<AnchorPin, TextObject> pair in textObjects)
+                pair.Value.Text = pair.Key.PinIndex;
+        }
+
+        /// <summary>
+        /// True for a part that was extracted virtually in the planning.
+        /// </summary>
+        public static bool IsToothPartVirtuallyExtracted(ToothPart toothPart)
+        {
+            return toothPart != null && toothPart.IsVirtuallyExtracted;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for the host program's extension methods on string and double in DentalConfig; it declares what DentalHelperLib uses of them.
+namespace DentalConfig
+{
+    public static class StringAndNumberExtensions
+    {
+        public static bool IsNullOrEmpty(this string value) => string.IsNullOrEmpty(value);
+        public static double Clamp(this double value, double min, double max) => value < min ? min : value > max ? max : value;
+    }
+}
