@@ -1,0 +1,194 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Serialization;
+using DentalBaseDotNet;
+using DentalData;
+using DentalData.ImplantPlanning;
+using DentalHelperLib;
+using ImplantPlanningInfoFile;
+using Xunit;
+
+namespace DentalHelperLib.Tests
+{
+    /// <summary>
+    /// Part 7: the .implantPlanningInfo import (J59) and the implant library manager (J60).
+    /// </summary>
+    public class Part7_ImplantPlanningTests : IDisposable
+    {
+        private readonly string _dir;
+
+        public Part7_ImplantPlanningTests()
+        {
+            _dir = Path.Combine(Path.GetTempPath(), "part7-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(_dir);
+            ImplantLibrary.LibDir = _dir;
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_dir, true);
+        }
+
+        private static ImplantPlanningInfo MakePlanning(string projectGuid, int? compatibilityVersion)
+        {
+            return new ImplantPlanningInfo
+            {
+                ProjectName = "Case",
+                ProjectGUID = projectGuid,
+                CurrentImplantPlanningInfoCompatibilityVersionCAD = compatibilityVersion,
+                JawThatWasUsedForPlanning = "lower",
+                GeneralToothInformation = new List<DentalData.ImplantPlanning.ToothSetup> { new DentalData.ImplantPlanning.ToothSetup { ToothNumberFDI = 36 } },
+                ImplantInfos = new List<ImplantInfo> { new ImplantInfo { ToothNumberFDI = 36, ImplantLibraryEntryDescriptor = "Implant 4.1 : 10" } },
+                AnchorPinInfos = new List<AnchorPinInfo> { new AnchorPinInfo { ID = 2, AnchorPinLibraryEntryDescriptor = "Pin 1.5" } },
+            };
+        }
+
+        private string Write(ImplantPlanningInfo planning, string name)
+        {
+            string file = Path.Combine(_dir, name + ".implantPlanningInfo");
+            using (var writer = new StreamWriter(file))
+            {
+                new XmlSerializer(typeof(ImplantPlanningInfo)).Serialize(writer, planning);
+            }
+            return file;
+        }
+
+        [Fact]
+        public void J59_PlanningFileOfTheProjectIsFoundAndLoaded()
+        {
+            string file = Write(MakePlanning("guid-1", 1), "case-lowerjaw");
+            Write(MakePlanning("guid-2", 1), "other-lowerjaw");
+            var manager = ImplantPlanningInformationImportManager.Instance;
+
+            List<string> found = manager.CollectAndReturnImplantPlanningFilesInProjectFolderForProjectGUID(_dir, "guid-1");
+            ImplantPlanningInfo loaded = manager.LoadImplantPlanningInformationFromFile(found.Single());
+
+            Assert.Equal(file, found.Single());
+            Assert.Equal("guid-1", loaded.ProjectGUID);
+            Assert.Equal(1, loaded.CurrentImplantPlanningInfoCompatibilityVersionCAD);
+            Assert.Equal(36, loaded.ImplantInfos.Single().ToothNumberFDI);
+            Assert.Equal(2, loaded.AnchorPinInfos.Single().ID);
+            Assert.Equal(36, loaded.GeneralToothInformation.Single().ToothNumberFDI);
+        }
+
+        [Fact]
+        public void J59_MissingOrBrokenFileLoadsAsNull()
+        {
+            string broken = Path.Combine(_dir, "broken.implantPlanningInfo");
+            File.WriteAllText(broken, "<ImplantPlanningInfo><ProjectGUID>");
+            var manager = ImplantPlanningInformationImportManager.Instance;
+
+            Assert.Null(manager.LoadImplantPlanningInformationFromFile(Path.Combine(_dir, "none.implantPlanningInfo")));
+            Assert.Null(manager.LoadImplantPlanningInformationFromFile(broken));
+        }
+
+        [Fact]
+        public void J59_UnsignedFileIsRefusedBySignatureCheck()
+        {
+            string file = Write(MakePlanning("guid-1", 1), "case-lowerjaw");
+            var manager = ImplantPlanningInformationImportManager.Instance;
+            ImplantPlanningInfo planning = manager.LoadImplantPlanningInformationFromFile(file);
+
+            var state = manager.CheckImplantPlanningInfoFileToImport(new Jaw(), new Scene(), planning, file);
+
+            Assert.Equal(ImplantPlanningInformationImportManager.ImportStates.SkipImportBecauseOfInconsistency, state);
+        }
+
+        [Fact]
+        public void J59_FileOfUnknownCompatibilityVersionIsSkipped()
+        {
+            string file = Write(MakePlanning("guid-1", 2), "case-lowerjaw");
+            var manager = ImplantPlanningInformationImportManager.Instance;
+
+            var state = manager.CheckImplantPlanningInfoFileToImport(new Jaw(), new Scene(), manager.LoadImplantPlanningInformationFromFile(file), file);
+
+            Assert.Equal(ImplantPlanningInformationImportManager.ImportStates.SkipImportBecauseOfIncompatibleCAD, state);
+        }
+
+        [Fact]
+        public void J59_AnchorPinsOfThePlanningAreAppliedToTheJaw()
+        {
+            DentalData.Config.ApplicationSettings.ImplantPlanningMode = true;
+            var scene = new Scene();
+            var jaw = new Jaw();
+            var tooth = new Tooth(36);
+            jaw.AddTooth(tooth);
+            ImplantPlanningInfo planning = MakePlanning("guid-1", 1);
+            var pinState = new ImportedAnchorPinLibraryState(tooth, scene) { PlannedAnchorPinConfigCAMDescriptor = "Pin 1.5", PlannedAnchorPinConfig = new ImplantConfig() };
+            // The host's delegate that creates the pin on the tooth.
+            ImplantPlanningInformationImportManager.CreateAnchorPinDelegate createPin = (config, artificialTooth, s, j, isUpper, exception) =>
+            {
+                var pin = new AnchorPin { SafetyDistanceObject = new AnchorPinSafetyDistanceObject(), FixationConfig = config };
+                artificialTooth.AddPart(pin);
+                return pin;
+            };
+
+            ImplantPlanningInformationImportManager.Instance.AddAnchorPinPartsFromImportedImplantPlanningInformationToScene(jaw, scene, planning,
+                new List<ImportedAnchorPinLibraryState> { pinState }, createPin);
+
+            AnchorPin added = jaw.AllParts.OfType<AnchorPin>().Single();
+            Assert.Equal("2", added.PinIndex);
+            Assert.Same(tooth, added.ArtificialTooth);
+            Assert.False(added.SafetyDistanceObject.Visible);
+        }
+
+        [Fact]
+        public void J59_RecalledLibrarySignatureIsInvalid()
+        {
+            var pinState = new ImportedAnchorPinLibraryState(null, new Scene()) { PlannedAnchorPinLibrarySignature = "SIG-7", PlannedAnchorPinLibrarySignatureWasCorrect = true };
+            Assert.Equal(ImportedLibraryStateBase.SignatureStates.ValidSignature, pinState.SignatureStateOfLoadedAnchorPin);
+
+            RecalledLibrarySignatureManager.RecalledSignatures.Add("SIG-7");
+            try
+            {
+                Assert.Equal(ImportedLibraryStateBase.SignatureStates.Invalid, pinState.SignatureStateOfLoadedAnchorPin);
+            }
+            finally
+            {
+                RecalledLibrarySignatureManager.RecalledSignatures.Remove("SIG-7");
+            }
+        }
+
+        [Fact]
+        public void J60_LibraryOfConfigWithoutTeethIsNotChecked()
+        {
+            var config = new ImplantConfig { SelectedLibraryEntry = new ImplantLibraryEntry { LibraryType = ImplantLibraryType.Manufactured } };
+
+            bool ok = ImplantLibraryManager.Instance.IsLibraryAvailableAndOfIntegrity(config, new List<Tooth>(), false,
+                out bool? notAvailable, out bool? signatureChanged, out List<ToothPart> partsChanged, out List<ToothPart> partInfosChanged);
+
+            Assert.False(ok);
+            Assert.Null(notAvailable);
+            Assert.Null(signatureChanged);
+            Assert.Empty(partsChanged);
+        }
+
+        [Fact]
+        public void J60_LibraryNotInstalledIsReportedAsNotAvailable()
+        {
+            var config = new ImplantConfig { SelectedLibraryEntry = new ImplantLibraryEntry { LibraryType = ImplantLibraryType.Manufactured } };
+
+            bool ok = ImplantLibraryManager.Instance.IsLibraryAvailableAndOfIntegrity(config, new List<Tooth> { new Tooth(36) }, true,
+                out bool? notAvailable, out bool? signatureChanged, out _, out _);
+
+            Assert.False(ok);
+            Assert.True(notAvailable);
+            Assert.Null(signatureChanged);
+        }
+
+        [Fact]
+        public void J60_ConfigWhosePartCannotBeLoadedLeavesToothUntouched()
+        {
+            var tooth = new Tooth(36);
+            var config = new ImplantConfig { CAMDescriptorForSelected = "Implant 4.1 : 10" };
+
+            ToothPart part = ImplantLibraryManager.Instance.AddImplantConfigToToothAndSceneAndCheckSetup(config, ToothPartType.Implant, tooth, new Scene());
+
+            Assert.Null(part);
+            Assert.Empty(tooth.Parts);
+            Assert.Empty(tooth.ImplantConfigSetup.CurrentImplantConfigSetup);
+        }
+    }
+}
