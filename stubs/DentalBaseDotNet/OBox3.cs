@@ -9,5 +9,6 @@ namespace DentalBaseDotNet
         public Vec3 AxisY { get; set; }
         public Vec3 AxisZ { get; set; }
         public OBox3 GetTransformed(Matrix4 m) => new OBox3 { Center = m * Center, AxisX = m.MultDirMatrix(AxisX), AxisY = m.MultDirMatrix(AxisY), AxisZ = m.MultDirMatrix(AxisZ) };
+        public bool IntersectRay(Ray ray, ref double tNear, ref double tFar) { return false; }
     }
 }

@@ -26,5 +26,10 @@ namespace DentalBaseDotNet
         protected virtual void Dispose(bool disposing)
         {
         }
+        public bool IsDisposedViewerObject { get; protected set; }
+        public void SetRenderEffectAndRenderMaterialAndAllVisualPropertiesFrom(ViewerObject other) { }
+        public bool Visible { get; set; }
+        public string VisibilityGroupName { get; set; }
+        public MouseColliderState IsMouseCollider { get; set; }
     }
 }

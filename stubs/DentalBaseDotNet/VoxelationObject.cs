@@ -26,6 +26,8 @@ namespace DentalBaseDotNet
             constabc,
             curved,
             fbdtde,
+            IsNull,
+            IsThreadedEntireVolume,
         }
     }
 }

@@ -5,6 +5,6 @@ namespace DentalConfig.Utils
     {
         public static string GetSHA256Hash(string fileName) { using (var sha = System.Security.Cryptography.SHA256.Create()) using (var s = System.IO.File.OpenRead(fileName)) return System.BitConverter.ToString(sha.ComputeHash(s)).Replace("-", ""); }
         public static bool FileExists(string fileName) => System.IO.File.Exists(fileName);
-        public static class FileIOLongPath { public static string MakeUNC(string path) => path; }
+        public static class FileIOLongPath { public static string MakeUNC(string path) => path; public static string RemoveUNCMarker(string path) => path != null && path.StartsWith(@"\\?\") ? path.Substring(4) : path; }
     }
 }

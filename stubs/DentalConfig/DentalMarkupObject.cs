@@ -3,5 +3,6 @@ namespace DentalConfig
 {
     public class DentalMarkupObject
     {
+        public bool Visible { get; set; }
     }
 }

@@ -28,5 +28,12 @@ namespace DentalConfig
         public bool UserAcceptedUsageOfProtocolsWithAllowedOverdrillingAboveSafetyDistance { get; set; }
         public bool UserAcceptedUsageOfProtocolsWithAllowedUnderdrilling { get; set; }
         public bool? UserDecidedToPlanOnUpperJaw { get; set; }
+        public Dictionary<DentalData.ImplantPlanning.PlanningImplant, DentalBaseDotNet.CanvasObject> ImplantDirectionObjects { get; set; }
+        public DentalBaseDotNet.InspectionModeState CurrentInspectionModeState { get; set; }
+        public bool JawRidgeSplineCurveWasDeletedAndMustBeGeneratedInJawRidgeDefinitionProcessorAgain { get; set; }
+        public bool PlanningIsApproved { get; set; }
+        public DentalData.ImplantPlanning.DicomRegistrationInformation RegistrationInformation { get; set; }
+        public DentalData.ImplantPlanning.DicomRegistrationInformation RegistrationInformationForMovingJaw { get; set; }
+        public DentalData.JawType SelectedJawForSurgicalGuideWorkflow { get; set; }
     }
 }

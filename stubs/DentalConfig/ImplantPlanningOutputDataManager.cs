@@ -3,5 +3,10 @@ namespace DentalConfig
 {
     public class ImplantPlanningOutputDataManager
     {
+        public static ImplantPlanningOutputDataManager Instance(DentalData.Jaw jaw) { return new ImplantPlanningOutputDataManager { ProjectDirUNC = jaw?.ProjectDir }; }
+        public string ProjectDirUNC { get; set; }
+        public bool ProjectDirectoryContainsPlanningFiles { get; set; }
+        public bool? AskToDeletePlanningRelatedOutputFilesFromProjectDir(bool userMayKeepFiles) { return false; }
+        public void DeletePlanningRelatedOutputFilesFromProjectDir() { }
     }
 }

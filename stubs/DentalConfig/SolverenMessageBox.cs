@@ -3,5 +3,6 @@ namespace DentalConfig
 {
     public class SolverenMessageBox
     {
+        public static System.Windows.MessageBoxResult Show(string message, string caption, System.Windows.MessageBoxButton button = System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage image = System.Windows.MessageBoxImage.None) { return System.Windows.MessageBoxResult.Cancel; }
     }
 }

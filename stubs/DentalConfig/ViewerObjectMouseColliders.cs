@@ -3,5 +3,7 @@ namespace DentalConfig
 {
     public class ViewerObjectMouseColliders
     {
+        public DentalBaseDotNet.MouseColliderState? DicomObjectMouseCollider { get; set; }
+        public DentalBaseDotNet.MouseColliderState? DicomRegistrationMeshMouseCollider { get; set; }
     }
 }

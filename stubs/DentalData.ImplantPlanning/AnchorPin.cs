@@ -1,13 +1,14 @@
 // Stand-in for the host program's DentalData.ImplantPlanning.AnchorPin; it declares what DentalHelperLib uses of it.
 namespace DentalData.ImplantPlanning
 {
-    public class AnchorPin : ToothPart
+    public class AnchorPin : ImplantPlanningToothPart
     {
         public string PinIndex { get; set; }
         public Tooth ArtificialTooth { get; set; }
         public ImplantConfig FixationConfig { get; set; }
         public ImplantConfigSet ImplantConfigSetForThisPart { get; set; }
         public DentalData.ImplantPlanning.AnchorPinSafetyDistanceObject SafetyDistanceObject { get; set; }
-        public void ApplyTransformationToMesh() { }
+        public void UpdateVisualization() { }
+        public bool IsCurrentlySelected { get; set; }
     }
 }

@@ -7,5 +7,8 @@ namespace DentalData.ImplantPlanning
         public double ToothPartRenderDepthOffsetProsthesisBottom { get; set; }
         public double ImplantPlanningInitialSafetyDistanceAnchorPins { get; set; }
         public bool StartImplantPlanningInInspectionMode { get; set; }
+        public bool ShowImplantInImplantCrossViewsAs3DSurface { get; set; }
+        public string ImplantPlanningViewUserArrangementFileName { get; set; }
+        public bool SaveImplantPlanningViewUserArrangement { get; set; }
     }
 }

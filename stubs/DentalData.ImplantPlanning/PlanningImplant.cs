@@ -1,9 +1,22 @@
 // Stand-in for the host program's DentalData.ImplantPlanning.PlanningImplant; it declares what DentalHelperLib uses of it.
+using System.Collections.Generic;
+
 namespace DentalData.ImplantPlanning
 {
-    public class PlanningImplant : ToothPart
+    public class PlanningImplant : ImplantPlanningToothPart
     {
         public void UpdateCollisionHullAndSafetyDistanceObject() { }
         public void DeattachViewerObjectFromPlanningImplant(DentalBaseDotNet.ViewerObject viewerObject) { }
+        public DentalBaseDotNet.Vec3 ApicalCenterPoint { get; set; }
+        public DentalBaseDotNet.Vec3 AxisUp { get; set; }
+        public ToothPart SafetyDistanceObject { get; set; }
+        public ToothPart CollisionHullObject_InternalForCollisionDetection { get; set; }
+        public void AdoptDeprecatedAttachedPartsAndClearOldList() { }
+        public List<DentalBaseDotNet.ViewerObject> AttachedViewerObjects { get; } = new List<DentalBaseDotNet.ViewerObject>();
+        public bool IsAttachedViewerObject(DentalBaseDotNet.ViewerObject viewerObject) => AttachedViewerObjects.Contains(viewerObject);
+        public void DeattachViewerObject(DentalBaseDotNet.ViewerObject viewerObject) { AttachedViewerObjects.Remove(viewerObject); }
+        public void AttachViewerObjectToPlanningImplant(DentalBaseDotNet.ViewerObject viewerObject) { AttachedViewerObjects.Add(viewerObject); }
+        public void UpdateVisualization() { }
+        public bool IsSelected { get; set; }
     }
 }

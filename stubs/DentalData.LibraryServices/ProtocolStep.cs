@@ -3,5 +3,6 @@ namespace DentalData.LibraryServices
 {
     public class ProtocolStep
     {
+        public bool DrillIdentifierSpecified { get; set; }
     }
 }

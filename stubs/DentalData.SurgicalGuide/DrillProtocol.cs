@@ -1,4 +1,6 @@
 // Stand-in for the host program's DentalData.SurgicalGuide.DrillProtocol; it declares what DentalHelperLib uses of it.
+using System.Collections.Generic;
+
 namespace DentalData.SurgicalGuide
 {
     public class DrillProtocol
@@ -6,5 +8,8 @@ namespace DentalData.SurgicalGuide
         public bool IsSigned { get; set; }
         public void LoadToTooth(DentalData.Tooth tooth) { }
         public void RemoveFromTooth() { }
+        public object CloneDeep() => MemberwiseClone();
+        public DentalData.LibraryServices.ProtocolStep CurrentProtocolStep { get; set; }
+        public List<DentalData.LibraryServices.ProtocolStep> ProtocolSteps { get; set; } = new List<DentalData.LibraryServices.ProtocolStep>();
     }
 }

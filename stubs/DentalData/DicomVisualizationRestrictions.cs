@@ -1,8 +1,10 @@
 // Stand-in for the host program's DentalData.DicomVisualizationRestrictions; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public enum DicomVisualizationRestrictions
+    /// <summary>Flags of DICOM visualization types that a step disables (used as int).</summary>
+    public static class DicomVisualizationRestrictions
     {
-        NoRestrictions
+        public const int NoRestrictions = 0;
+        public const int RestrictToSurfaceOnly = 1;
     }
 }

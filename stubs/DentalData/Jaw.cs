@@ -39,5 +39,7 @@ namespace DentalData
         public Jaw(Scene scene) { }
         public Jaw() { }
         public void SetJawAsAntagonist(JawType jawType) { }
+        public Tooth GetOrCreateByNumber(int toothNumber) { var tooth = Teeth.Find(t => t.ToothNumber == toothNumber); if (tooth == null) AddTooth(tooth = new Tooth(toothNumber)); return tooth; }
+        public bool IsProjectFileLoaded { get; set; }
     }
 }

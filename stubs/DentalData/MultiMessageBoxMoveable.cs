@@ -6,5 +6,6 @@ namespace DentalData
     public class MultiMessageBoxMoveable
     {
         public static int Show(string caption, string message, List<MultiMessageBoxItemData> items, System.Windows.MessageBoxImage image) { return -1; }
+        public static int Show(string caption, string message, System.Windows.Window owner, List<MultiMessageBoxItemData> items, System.Windows.MessageBoxImage image) { return -1; }
     }
 }

@@ -5,7 +5,7 @@ using DentalBaseDotNet;
 
 namespace DentalData
 {
-    public class Scene
+    public class Scene : System.IDisposable
     {
         public class TemporaryHideChildWindows : System.IDisposable
         {
@@ -14,6 +14,7 @@ namespace DentalData
         }
         public void Initialize() { }
         public bool IsDisposed { get; set; }
+        public void Dispose() { IsDisposed = true; }
         public ToothPart LoadToothPartByDialogOrFileName(string fileName, ToothPartType type, string alternativeFileName) { return null; }
         public List<ViewerObject> ViewerObjects { get; set; } = new List<ViewerObject>();
         public void RemoveObject(ViewerObject viewerObject, bool dispose = true) { ViewerObjects.Remove(viewerObject); }

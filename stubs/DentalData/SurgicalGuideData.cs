@@ -11,7 +11,7 @@ namespace DentalData
         public Dictionary<Tooth, SurgicalGuideConfigurationAfterImplantPlanningInformationImport> OriginalPlannedAndImportedSurgicalGuideConfigurations { get; } = new Dictionary<Tooth, SurgicalGuideConfigurationAfterImplantPlanningInformationImport>();
         public List<Tooth> TeethWithInconsistentImportedImplants { get; } = new List<Tooth>();
         public SurgicalGuideDesignInformationPerJaw SurgicalGuideDesignInformation { get; set; } = new SurgicalGuideDesignInformationPerJaw();
-        public class SurgicalGuideDesignInformationPerJaw { public Dictionary<JawType, SurgicalGuideDesignInformationOfJaw> Entries { get; } = new Dictionary<JawType, SurgicalGuideDesignInformationOfJaw>(); public SurgicalGuideDesignInformationOfJaw GetForJaw(JawType jawType) => Entries.TryGetValue(jawType, out var info) ? info : null; }
+        public class SurgicalGuideDesignInformationPerJaw { public Dictionary<JawType, SurgicalGuideDesignInformationOfJaw> Entries { get; } = new Dictionary<JawType, SurgicalGuideDesignInformationOfJaw>(); public SurgicalGuideDesignInformationOfJaw GetForJaw(JawType jawType) => Entries.TryGetValue(jawType, out var info) ? info : null; public void RemoveForJaw(JawType jawType) { Entries.Remove(jawType); } }
         public class SurgicalGuideDesignInformationOfJaw { public ToothPart PartUsedForGuideDesign { get; set; } }
     }
 }

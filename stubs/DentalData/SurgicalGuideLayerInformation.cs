@@ -3,5 +3,8 @@ namespace DentalData
 {
     public class SurgicalGuideLayerInformation
     {
+        public bool? IsBaseLayer { get; set; }
+        public JawType JawType { get; set; }
+        public ToothPart MergedSurgicalGuide { get; set; }
     }
 }

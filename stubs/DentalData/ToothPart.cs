@@ -15,7 +15,6 @@ namespace DentalData
         public object ChildObjectParent { get; set; }
         public System.Drawing.Color ColorDiffuse { get; set; }
         public void CopyMeshFrom(ToothPart other) { }
-        public bool IsDisposedViewerObject { get; private set; }
         protected override void Dispose(bool disposing) { IsDisposedViewerObject = true; }
         public double EstimateHeight(DentalBaseDotNet.Vec3 axis) { return 0; }
         public string FileName { get; set; }
@@ -70,5 +69,9 @@ namespace DentalData
         public bool GetProcessorsUsed(string processorTypeName) => ProcessorsUsed.Contains(processorTypeName);
         public HashSet<string> ProcessorsUsed { get; } = new HashSet<string>();
         public bool IsVirtuallyExtracted { get; set; }
+        public string NameOverrideForDisplay { get; set; }
+        public string NameOverrideForDisplayOrName => NameOverrideForDisplay ?? Name;
+        public bool? IsInBothJaws { get; set; }
+        public DentalBaseDotNet.OBox3 BoundingBoxO { get; set; }
     }
 }

@@ -5,5 +5,6 @@ namespace DentalData
     {
         public string this[string key] => key;
         public string StringFormat(string key, object[] args) => string.Format(this[key], args);
+        public string StringFormat(string key, params string[] args) => string.Format(this[key], args);
     }
 }
