@@ -18,6 +18,7 @@ namespace DentalHelperLib.Tests
     public class Part7_ImplantPlanningTests : IDisposable
     {
         private readonly string _dir;
+        private readonly bool _implantPlanningMode = DentalData.Config.ApplicationSettings.ImplantPlanningMode;
 
         public Part7_ImplantPlanningTests()
         {
@@ -28,6 +29,7 @@ namespace DentalHelperLib.Tests
 
         public void Dispose()
         {
+            DentalData.Config.ApplicationSettings.ImplantPlanningMode = _implantPlanningMode;
             Directory.Delete(_dir, true);
         }
 
@@ -189,6 +191,32 @@ namespace DentalHelperLib.Tests
             Assert.Null(part);
             Assert.Empty(tooth.Parts);
             Assert.Empty(tooth.ImplantConfigSetup.CurrentImplantConfigSetup);
+        }
+
+        [Fact]
+        public void J58_SceneLoadReportsImplantWithoutSafetyObjectsAndReattachesItsDirection()
+        {
+            DentalData.Config.ApplicationSettings.ImplantPlanningMode = true;
+            var jaw = new Jaw { ImplantPlanningData = new DentalConfig.ImplantPlanningData() };
+            var tooth = new Tooth(36);
+            jaw.AddTooth(tooth);
+            var implant = new PlanningImplant { PartType = ToothPartType.PlanningImplant };
+            tooth.AddPart(implant);
+            var direction = new CanvasObject();
+            jaw.ImplantPlanningData.ImplantDirectionObjects = new Dictionary<PlanningImplant, CanvasObject> { { implant, direction } };
+
+            string problems = ImplantPlanningSceneLoadHelper.AdjustImplantPlanningConsistency(jaw, new Scene());
+
+            Assert.Contains("tooth 36", problems);
+            Assert.True(implant.IsAttachedViewerObject(direction));
+        }
+
+        [Fact]
+        public void J58_SceneLoadChecksNothingOutsideImplantPlanningMode()
+        {
+            DentalData.Config.ApplicationSettings.ImplantPlanningMode = false;
+
+            Assert.Equal(string.Empty, ImplantPlanningSceneLoadHelper.AdjustImplantPlanningConsistency(null, null));
         }
     }
 }
