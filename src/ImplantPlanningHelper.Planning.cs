@@ -207,5 +207,76 @@ namespace DentalHelperLib
         {
             return toothPart != null && toothPart.IsVirtuallyExtracted;
         }
+
+        /// <summary>
+        /// The value limited to [min, max].
+        /// </summary>
+        public static double ClampValue(double value, double min, double max)
+        {
+            return Math.Max(min, Math.Min(max, value));
+        }
+
+        /// <summary>
+        /// The left and right mandibular nerves of the planning, if segmented.
+        /// </summary>
+        public static ImplantPlanningNerveObject LeftNerve { get; set; }
+
+        public static ImplantPlanningNerveObject RightNerve { get; set; }
+
+        /// <summary>
+        /// When set, only these teeth may get the focus of the views.
+        /// </summary>
+        public static List<Tooth> TeethThatMayBeFocused { get; set; }
+
+        /// <summary>
+        /// True while a step shows the planning in inspection mode.
+        /// </summary>
+        public static bool IsInspectionModeRunning { get; set; }
+
+        public static bool IsSettingFocusInSecondaryViewsAllowed { get; set; } = true;
+
+        /// <summary>
+        /// Slice thickness of the secondary views.
+        /// </summary>
+        public static double CurrentSliceThickness { get; set; }
+
+        /// <summary>
+        /// A DICOM scan the views show even if it is not the primary one; null for none.
+        /// </summary>
+        public static DicomScan ForceThisDicomScanToShowInImplantPlanningViews { get; set; }
+
+        /// <summary>
+        /// Checksum of the registration object the imported planning of the static jaw used.
+        /// </summary>
+        public static string GetChecksumOfRegistrationObjectForStaticJaw()
+        {
+            return Jaw?.SurgicalGuideData?.LoadedToothPartsAfterImportInformation?.RegistrationObjectChecksum;
+        }
+
+        /// <summary>
+        /// Checksum of the registration object the imported planning of the moving jaw used.
+        /// </summary>
+        public static string GetChecksumOfRegistrationObjectForMovingJaw()
+        {
+            return Jaw?.SurgicalGuideData?.LoadedToothPartsAfterImportInformation?.RegistrationObjectChecksumMovingJaw;
+        }
+
+        /// <summary>
+        /// True when the part's mesh is the registration object of the static jaw.
+        /// </summary>
+        public static bool IsToothPartRegistrationObjectForStaticJaw(ToothPart toothPart)
+        {
+            string checksum = GetChecksumOfRegistrationObjectForStaticJaw();
+            return toothPart != null && !string.IsNullOrEmpty(checksum) && checksum == GetChecksumOfMesh(toothPart);
+        }
+
+        /// <summary>
+        /// True when the part's mesh is the registration object of the moving jaw.
+        /// </summary>
+        public static bool IsToothPartRegistrationObjectForMovingJaw(ToothPart toothPart)
+        {
+            string checksum = GetChecksumOfRegistrationObjectForMovingJaw();
+            return toothPart != null && !string.IsNullOrEmpty(checksum) && checksum == GetChecksumOfMesh(toothPart);
+        }
     }
 }

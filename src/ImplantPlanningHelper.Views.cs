@@ -187,6 +187,18 @@ namespace DentalHelperLib
         public static ImplantPlanningViewUserArrangementCollection ImplantPlanningViewUserArrangements { get; } = new ImplantPlanningViewUserArrangementCollection();
 
         /// <summary>
+        /// The preset the user stored for the step, or null.
+        /// </summary>
+        public static ImplantPlanningVisualizationPreset GetUserDefinedVisualizationPresetForInspectionMode(string processorName)
+        {
+            ImplantPlanningViewUserArrangements.ReadFromFile();
+            ImplantPlanningViewUserArrangement arrangement = ImplantPlanningViewUserArrangements.Entries.FirstOrDefault(e => e.DentalProcessorUsed == processorName);
+            if (arrangement == null)
+                return null;
+            return new ImplantPlanningVisualizationPreset(arrangement.openedViews, arrangement.usedArrangement, arrangement.viewToFocus, null, arrangement.isMainViewerOpened ?? true);
+        }
+
+        /// <summary>
         /// The stored view arrangement of one planning step.
         /// </summary>
         [Serializable]
