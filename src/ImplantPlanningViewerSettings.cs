@@ -125,7 +125,7 @@ namespace DentalHelperLib
 		public bool? PanoramicCurveVisible = null;
 		public bool? ImplantTextObjectsVisible = null;
 		public bool? AnchorPinTextObjectsVisible = null;
-		public float? ShowDicomInStippleAlpha = null;
+		public bool? ShowDicomInStippleAlpha = null;
 		public bool? ImplantDirectionObjectsVisible = null;
 		public bool? DentalMarkupObjectsVisible = null;
 	}

@@ -28,6 +28,11 @@ namespace DentalBaseDotNet
             fbdtde,
             IsNull,
             IsThreadedEntireVolume,
+            ShadedX,
+        }
+
+        public VoxelationObject(DentalData.Scene scene, DentalData.DicomObject dicomObject)
+        {
         }
     }
 }

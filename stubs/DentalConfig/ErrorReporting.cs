@@ -3,7 +3,22 @@ namespace DentalConfig
 {
     public class ErrorReporting
     {
-        public static void AddSessionEvent(string message) { }
-        public static void HandleException(System.Exception exception, bool showDialog = false, string additionalInformation = null) { }
+        public static void HandleException(System.Exception exception, bool showDialog, string additionalInformation = null) { }
+        public static void HandleException(System.Exception exception, bool writeToLogOnly = false) { }
+        public static void AddMetaData(string key, string value) { MetaData[key] = value; }
+        public static string SessionEventLogString { get; set; } = "";
+        public static System.Collections.Generic.List<string> SessionEventLog { get; } = new System.Collections.Generic.List<string>();
+
+        public static System.Collections.Generic.Dictionary<string, string> MetaData { get; } = new System.Collections.Generic.Dictionary<string, string>();
+
+        public static void AddSessionEvent(string sessionEvent)
+        {
+            SessionEventLog.Add(sessionEvent);
+        }
+
+        public static string GetMetaData(string key)
+        {
+            return MetaData.TryGetValue(key, out string value) ? value : null;
+        }
     }
 }

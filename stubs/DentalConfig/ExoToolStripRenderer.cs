@@ -3,5 +3,12 @@ namespace DentalConfig
 {
     public class ExoToolStripRenderer
     {
+        public static System.Drawing.Font DefaultMenuItemFontHeadline { get; set; } = System.Drawing.SystemFonts.MenuFont;
+        public static System.Drawing.Font DefaultMenuItemFontHeadlineBold { get; set; } = System.Drawing.SystemFonts.MenuFont;
+        public class MenuItemHeadlineTag
+        {
+            public MenuItemHeadlineTag(bool isHeadline) { IsHeadline = isHeadline; }
+            public bool IsHeadline { get; }
+        }
     }
 }

@@ -7,5 +7,6 @@ namespace DentalConfig
     {
         public class AdditionalOptions { }
         public static int Show(string caption, string message, System.Windows.Window owner, List<DentalData.MultiMessageBoxItemData> items, System.Windows.MessageBoxImage image) { return -1; }
+        public static int Show(string messageKey, string[] optionKeys) { return -1; }
     }
 }

@@ -7,7 +7,7 @@ namespace DentalData
         public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; }
         public DentalBaseDotNet.Vec3 AxisImplantOrientation { get; set; }
         public DentalBaseDotNet.Vec3 ReferencePoint { get; set; }
-        public DentalBaseDotNet.Matrix4 ToMatrix() { DentalBaseDotNet.Vec3 z = AxisOcclusal.GetNormalized(); DentalBaseDotNet.Vec3 x = AxisImplantOrientation.GetNormalized(); DentalBaseDotNet.Vec3 y = z.Cross(x); return new DentalBaseDotNet.Matrix4(new double[] { x.x, y.x, z.x, ReferencePoint.x, x.y, y.y, z.y, ReferencePoint.y, x.z, y.z, z.z, ReferencePoint.z, 0, 0, 0, 1 }); }
+        public DentalBaseDotNet.Matrix4 ToMatrix() { DentalBaseDotNet.Vec3 z = AxisOcclusal.GetNormalized(); DentalBaseDotNet.Vec3 x = AxisImplantOrientation.GetNormalized(); DentalBaseDotNet.Vec3 y = z.Cross(x); return new DentalBaseDotNet.Matrix4(x.x, y.x, z.x, ReferencePoint.x, x.y, y.y, z.y, ReferencePoint.y, x.z, y.z, z.z, ReferencePoint.z, 0, 0, 0, 1); }
         public DentalBaseDotNet.Matrix4 GetTransformationTo(ImplantLibraryReferenceCoordinateSystem other) => other.ToMatrix() * ToMatrix().Inverse();
         public ImplantLibraryReferenceCoordinateSystem GetTransformed(DentalBaseDotNet.Matrix4 m) => new ImplantLibraryReferenceCoordinateSystem(m.MultDirMatrix(AxisOcclusal), m.MultDirMatrix(AxisImplantOrientation), m * ReferencePoint);
         public static void AlignAlreadyLoadedImplantLibraryPartToSpecificReferenceCoordinateSystem(ToothPart part, ImplantConfig config, ImplantLibraryReferenceCoordinateSystem referenceSystem) { }

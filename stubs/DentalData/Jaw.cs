@@ -3,27 +3,17 @@ using System.Collections.Generic;
 
 namespace DentalData
 {
-    public class Jaw
+    public class Jaw : IJaw
     {
         public class SmileDesignSettings
         {
             public class MouthShadingSettings { }
         }
-        public List<Tooth> Teeth { get; set; } = new List<Tooth>();
-        public List<Tooth> UpperTeeth => Teeth.FindAll(t => t.IsUpper == true);
-        public List<Tooth> LowerTeeth => Teeth.FindAll(t => t.IsLower == true);
-        public List<ToothPart> AllParts { get { var parts = new List<ToothPart>(); foreach (var t in Teeth) parts.AddRange(t.Parts); return parts; } }
-        public List<ToothPart> AllPartsOfType(ToothPartType type) => AllParts.FindAll(p => p.PartType == type);
-        public List<ToothPart> AllPartsOfType(ToothPartTypeCollection types) => AllParts.FindAll(p => types.Contains(p.PartType));
-        public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types) => AllPartsOfType(types);
-        public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types, bool upperJaw) => AllPartsOfType(types).FindAll(p => upperJaw ? p.IsUpper == true : p.IsLower == true);
-        public List<ToothPart> AllPartsOfType(ToothPartType type, bool upperJaw) => AllPartsOfType(type).FindAll(p => upperJaw ? p.IsUpper == true : p.IsLower == true);
         public void AddTooth(Tooth tooth) { Teeth.Add(tooth); tooth.Jaw = this; }
         public void RemoveTooth(Tooth tooth) { Teeth.Remove(tooth); }
         public List<Tooth> RemovedToothStorage { get; } = new List<Tooth>();
         public void RemovedToothStorageAdd(Tooth tooth, bool keepParts) { RemovedToothStorage.Add(tooth); }
-        public List<DicomScan> DicomHeadScans { get; set; } = new List<DicomScan>();
-        public bool HasImportedImplantPlanningInformationWithPreciseRegistration { get; set; }
+        public bool? HasImportedImplantPlanningInformationWithPreciseRegistration { get; set; }
         public bool? HasImportedImplantPlanningInformationWithPreciseRegistrationInScanCoordinates { get; set; }
         public DentalConfig.ImplantPlanningData ImplantPlanningData { get; set; }
         public object ImportedImplantPlanningInformationObject { get; set; }
@@ -40,6 +30,57 @@ namespace DentalData
         public Jaw() { }
         public void SetJawAsAntagonist(JawType jawType) { }
         public Tooth GetOrCreateByNumber(int toothNumber) { var tooth = Teeth.Find(t => t.ToothNumber == toothNumber); if (tooth == null) AddTooth(tooth = new Tooth(toothNumber)); return tooth; }
-        public bool IsProjectFileLoaded { get; set; }
+        public bool? IsProjectFileLoaded { get; set; }
+        public System.Collections.Generic.List<Tooth> Teeth { get; set; } = new System.Collections.Generic.List<Tooth>();
+        public System.Collections.Generic.List<Tooth> SelectedTeeth { get { return Teeth.FindAll(t => t.Selected); } }
+        public System.Collections.Generic.List<Tooth> UpperTeeth { get { return Teeth.FindAll(t => t.IsUpper == true); } }
+        public System.Collections.Generic.List<Tooth> LowerTeeth { get { return Teeth.FindAll(t => t.IsLower == true); } }
+        public System.Collections.Generic.List<Tooth> TeethOfSameJaw(bool upper) { return upper ? UpperTeeth : LowerTeeth; }
+        public void SelectAllTeeth() { Teeth.ForEach(t => t.Selected = true); }
+        public void UnselectAllTeeth() { Teeth.ForEach(t => t.Selected = false); }
+        public DentalBaseDotNet.ObjectPartInfo SelectedTeethPartInfoLast { get; set; }
+        public bool ToothSelectionDisabled { get; set; }
+        public event System.EventHandler OnDisableToothSelectionChanged;
+        public Scene SceneOfFirstPart { get; set; }
+        public bool NeedSaveScene { get; set; }
+        public string LastSceneOpenedWizardProcessorTypeWhenSceneFileWasSaved { get; set; }
+        public System.Collections.Generic.List<DicomScan> DicomScansNotPopulatedYet { get; set; } = new System.Collections.Generic.List<DicomScan>();
+        public bool ThreadLockJawEnable() { return true; }
+        public void ThreadLockJawDisable() { }
+        public System.Windows.Threading.Dispatcher Dispatcher { get; set; }
+        public System.IDisposable ToothSelectionDisabledLock() { return new DentalConfig.DisposableAction(() => { }, "ToothSelectionDisabledLock"); }
+        public event OnCheckSaveScenePossibilityEventHandler OnCheckSaveScenePossibility;
+
+        public string DesignGUID { get; set; }
+
+        public DentalConfig.ScreenshotsSettings ScreenshotsData { get; set; }
+
+        public System.Collections.Generic.List<DicomScan> DicomHeadScans { get; set; } = new System.Collections.Generic.List<DicomScan>();
+
+        /// <summary>The jaw's tooth parts; a caller puts them here.</summary>
+        public System.Collections.Generic.List<ToothPart> AllParts { get; set; } = new System.Collections.Generic.List<ToothPart>();
+
+        public System.Collections.Generic.List<ToothPart> AllPartsOfType(ToothPartType type)
+        {
+            return AllParts.FindAll(p => p.PartType == type);
+        }
+
+        public event System.EventHandler OnSaveSceneStart;
+
+        public event System.EventHandler OnSaveSceneEnd;
+
+        public void OnSaveSceneStartInvokeEventHandler(object sender, System.EventArgs e)
+        {
+            OnSaveSceneStart?.Invoke(sender, e);
+        }
+
+        public void OnSaveSceneEndInvokeEventHandler(object sender, System.EventArgs e)
+        {
+            OnSaveSceneEnd?.Invoke(sender, e);
+        }
+        public List<ToothPart> AllPartsOfType(ToothPartTypeCollection types) => AllParts.FindAll(p => types.Contains(p.PartType));
+        public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types) => AllPartsOfType(types);
+        public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types, bool upperJaw) => AllPartsOfType(types).FindAll(p => upperJaw ? p.IsUpper == true : p.IsLower == true);
+        public List<ToothPart> AllPartsOfType(ToothPartType type, bool upperJaw) => AllPartsOfType(type).FindAll(p => upperJaw ? p.IsUpper == true : p.IsLower == true);
     }
 }

@@ -5,16 +5,14 @@ using DentalBaseDotNet;
 
 namespace DentalData
 {
-    public class Scene : System.IDisposable
+    public class Scene : DentalBaseDotNet.Viewer, System.IDisposable
     {
         public class TemporaryHideChildWindows : System.IDisposable
         {
             public TemporaryHideChildWindows(Scene scene) { }
             public void Dispose() { }
         }
-        public void Initialize() { }
         public bool IsDisposed { get; set; }
-        public void Dispose() { IsDisposed = true; }
         public ToothPart LoadToothPartByDialogOrFileName(string fileName, ToothPartType type, string alternativeFileName) { return null; }
         public List<ViewerObject> ViewerObjects { get; set; } = new List<ViewerObject>();
         public void RemoveObject(ViewerObject viewerObject, bool dispose = true) { ViewerObjects.Remove(viewerObject); }
@@ -22,5 +20,75 @@ namespace DentalData
         public DentalBaseDotNet.Vec3 ViewDirection { get; set; }
         public DentalBaseDotNet.Vec3 ViewPosition { get; set; }
         public void ZoomToBox(DentalBaseDotNet.OBox3 box) { }
+        public event DentalBaseDotNet.GetContextMenuStripContentEvent GetContextMenuStripContent;
+        public event OnContextMenuImmediatlyBeforeShowEvent OnContextMenuImmediatlyBeforeShow;
+        public event OnContextMenuBeforePerformLayoutEvent OnContextMenuBeforePerformLayout;
+        public event OnMouseUpObjectEvent OnMouseUpObject;
+        public bool VisualizeSelectedDisabled { get; set; }
+        public ViewMoveType KeyboardViewMove { get; set; }
+        public bool IsUsingD3DInterop { get; set; }
+        public bool? IsFreeformingDisallowedGrayOutEnabled { get; set; }
+
+        public int TouchScreenButtonVisibilityByDefault { get; set; }
+
+        public DentalConfig.ViewerCamera Camera { get; set; } = new DentalConfig.ViewerCamera();
+
+        public ViewDefinition ViewDefinition { get; set; }
+
+        public System.Collections.Generic.List<ViewDefinition> CustomViews { get; set; } = new System.Collections.Generic.List<ViewDefinition>();
+
+        public DentalBaseDotNet.OBox3 SceneBox { get; set; }
+
+        public DentalBaseDotNet.Vec3 ViewAxisRight { get; set; }
+
+        public DentalBaseDotNet.Vec3 ViewAxisUp { get; set; }
+
+        public DentalBaseDotNet.Vec3 ViewAxisZ { get; set; }
+
+
+        public Scene ViewerSharingParent { get; set; }
+
+        /// <summary>Engine: the host computes the view axes for a default view angle; the stand-in knows none.</summary>
+        public bool GetDefaultViewByAngleValue(double angle, bool zoomToFullScene, bool animate, bool keepCenter, double margin, out DentalBaseDotNet.Vec3 axisRight, out DentalBaseDotNet.Vec3 axisUp, out DentalBaseDotNet.Vec3 axisLook)
+        {
+            axisRight = ViewAxisRight;
+            axisUp = ViewAxisUp;
+            axisLook = ViewAxisZ;
+            return false;
+        }
+
+        public void SetViewAxes(DentalBaseDotNet.Vec3 axisRight, DentalBaseDotNet.Vec3 axisUp, DentalBaseDotNet.Vec3 axisLook)
+        {
+            ViewAxisRight = axisRight;
+            ViewAxisUp = axisUp;
+            ViewAxisZ = axisLook;
+        }
+
+        public void ZoomToFullScene(bool immediately)
+        {
+        }
+
+        public DentalBaseDotNet.ViewerObject AddBoxMarker(DentalBaseDotNet.OBox3 box, System.Drawing.Color color)
+        {
+            return new DentalBaseDotNet.ViewerObject();
+        }
+
+        public void Initialize()
+        {
+        }
+
+        /// <summary>Engine: renders a region of the scene; the stand-in renders nothing.</summary>
+        public System.Drawing.Bitmap DrawToImage(DentalBaseDotNet.Vec3 origin, DentalBaseDotNet.Vec3 axisX, DentalBaseDotNet.Vec3 axisY, int resolution)
+        {
+            return null;
+        }
+
+        public System.Drawing.Size Size { get; set; }
+
+        public System.Drawing.Color BackColor { get; set; }
+
+        public void Dispose()
+        {
+        }
     }
 }

@@ -11,7 +11,6 @@ namespace DentalData
             public void Dispose() { }
         }
         public struct ToothAxisBackupToken { }
-        public List<ToothPart> Parts { get; set; } = new List<ToothPart>();
         public void AddPart(ToothPart part) { if (!Parts.Contains(part)) Parts.Add(part); part.Tooth = this; }
         public void RemovePart(ToothPart part) { Parts.Remove(part); }
         public bool IsPart(ToothPart part) => Parts.Contains(part);
@@ -23,18 +22,23 @@ namespace DentalData
         public ImplantConfigSetup ImplantConfigSetup { get; set; } = new ImplantConfigSetup();
         public ToothImplantConfigs ImplantConfigs { get; set; } = new ToothImplantConfigs();
         public ImplantType ImplantType { get; set; }
-        public bool? IsLower { get; set; }
-        public bool? IsUpper { get; set; }
         public Jaw Jaw { get; set; }
         public ReconstructionType ReconstructionType { get; set; }
         public ReconstructionType? RemovedReconstructionType { get; set; }
         public DentalData.SurgicalGuide.SurgicalGuideConfiguration SurgicalGuideConfiguration { get; set; }
         public int ToothNumber { get; set; }
         public string ToothNumberForDisplay => ToothNumber.ToString();
-        public Tooth(int toothNumber) { ToothNumber = toothNumber; }
         public Tooth() { }
         public ToothPart this[ToothPartType type] => GetPartByType(type);
         public ToothPart CreateAxisMarker(DentalBaseDotNet.Vec3 axis, ToothPartType type, ref DentalBaseDotNet.Vec3 startPoint, double length, double radius) { return null; }
         public ToothPart GetPartByType(ToothPartTypeCollection types) => Parts.Find(p => types.Contains(p.PartType));
+        public bool? IsUpper { get; set; }
+        public bool? IsLower { get; set; }
+        public bool IsMultidie { get; set; }
+        public bool Selected { get; set; }
+        public System.Collections.Generic.List<ToothPart> Parts { get; set; } = new System.Collections.Generic.List<ToothPart>();
+        public System.Collections.Generic.List<ToothPart> GetAllPartsByType(ToothPartTypeCollection types) { return Parts.FindAll(p => types.Contains(p.PartType)); }
+
+        public Tooth(int toothNumber) { ToothNumber = toothNumber; }
     }
 }

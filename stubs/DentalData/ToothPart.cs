@@ -37,8 +37,6 @@ namespace DentalData
         public void InitMeshAccelerators() { }
         public void InvertMeshOrientation() { }
         public bool IsAddedToViewer { get; set; }
-        public bool? IsLower { get; set; }
-        public bool? IsUpper { get; set; }
         public bool IsMeshObject { get; set; }
         public DentalBaseDotNet.MouseColliderState IsMouseCollider { get; set; }
         public Jaw Jaw { get; set; }
@@ -53,13 +51,10 @@ namespace DentalData
         public bool SerializationDisabled { get; set; }
         public void SetColorAndOpacityByType() { }
         public void SetObject3D(object object3D) { }
-        public List<Tooth> Teeth { get; set; } = new List<Tooth>();
         public Tooth Tooth { get; set; }
         public void UpdateShortName() { }
         public int VertexCount { get; set; }
         public bool Visible { get; set; }
-        public ToothPart(ToothPartType partType, Scene scene) { PartType = partType; Scene = scene; }
-        public ToothPart(ToothPartType partType, Scene scene, string fileName) { PartType = partType; Scene = scene; FileName = fileName; }
         public ToothPart() { }
         public string GetMeshChecksum() { return null; }
         public void SaveToFile(DentalBaseDotNet.MeshFileFormat format, string fileName) { }
@@ -73,5 +68,25 @@ namespace DentalData
         public string NameOverrideForDisplayOrName => NameOverrideForDisplay ?? Name;
         public bool? IsInBothJaws { get; set; }
         public DentalBaseDotNet.OBox3 BoundingBoxO { get; set; }
+        public System.Collections.Generic.List<Tooth> Teeth { get; set; } = new System.Collections.Generic.List<Tooth>();
+        public bool? IsUnregistered { get; set; }
+        public bool? IsUpper { get; set; }
+        public bool? IsLower { get; set; }
+        public bool UseVertexColoring { get; set; }
+        private readonly System.Collections.Generic.Dictionary<string, object> _meshData = new System.Collections.Generic.Dictionary<string, object>();
+        public int? GetMeshData_Int(string key) { object value; return _meshData.TryGetValue(key, out value) ? (int?)value : null; }
+        public void SetMeshData_Int(string key, int value) { _meshData[key] = value; }
+        public System.Collections.Generic.List<int> GetMeshData_IntArray(string key) { object value; return _meshData.TryGetValue(key, out value) ? new System.Collections.Generic.List<int>((System.Collections.Generic.List<int>)value) : null; }
+        public void SetMeshData_IntArray(string key, System.Collections.Generic.IEnumerable<int> value) { _meshData[key] = new System.Collections.Generic.List<int>(value); }
+        public string SaveFileName { get; set; }
+
+
+        public DentalBaseDotNet.Vec3 Location { get; set; }
+
+
+
+
+        public ToothPart(ToothPartType partType, Scene scene) { PartType = partType; Scene = scene; }
+        public ToothPart(ToothPartType partType, Scene scene, string fileName) { PartType = partType; Scene = scene; FileName = fileName; }
     }
 }

@@ -130,7 +130,7 @@ namespace DentalHelperLib.Tests
             ImplantPlanningInformationImportManager.Instance.AddAnchorPinPartsFromImportedImplantPlanningInformationToScene(jaw, scene, planning,
                 new List<ImportedAnchorPinLibraryState> { pinState }, createPin);
 
-            AnchorPin added = jaw.AllParts.OfType<AnchorPin>().Single();
+            AnchorPin added = tooth.Parts.OfType<AnchorPin>().Single();
             Assert.Equal("2", added.PinIndex);
             Assert.Same(tooth, added.ArtificialTooth);
             Assert.False(added.SafetyDistanceObject.Visible);
