@@ -227,5 +227,7 @@ namespace DentalBaseDotNet
         }
         public static bool operator ==(Matrix4 a, Matrix4 b) => a.Equals(b);
         public static bool operator !=(Matrix4 a, Matrix4 b) => !a.Equals(b);
+        /// <summary>The 16 values row by row, as XML files store them.</summary>
+        public double[] Values { get { return (double[])M.Clone(); } set { m = value == null ? null : (double[])value.Clone(); } }
     }
 }

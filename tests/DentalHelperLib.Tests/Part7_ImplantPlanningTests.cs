@@ -60,7 +60,9 @@ namespace DentalHelperLib.Tests
         [Fact]
         public void J59_PlanningFileOfTheProjectIsFoundAndLoaded()
         {
-            string file = Write(MakePlanning("guid-1", 1), "case-lowerjaw");
+            ImplantPlanningInfo planning = MakePlanning("guid-1", 1);
+            planning.TiltProjectMatrix = Matrix4.Translation(new Vec3(1, 2, 3));
+            string file = Write(planning, "case-lowerjaw");
             Write(MakePlanning("guid-2", 1), "other-lowerjaw");
             var manager = ImplantPlanningInformationImportManager.Instance;
 
@@ -73,6 +75,7 @@ namespace DentalHelperLib.Tests
             Assert.Equal(36, loaded.ImplantInfos.Single().ToothNumberFDI);
             Assert.Equal(2, loaded.AnchorPinInfos.Single().ID);
             Assert.Equal(36, loaded.GeneralToothInformation.Single().ToothNumberFDI);
+            Assert.Equal(new Vec3(1, 2, 3), loaded.TiltProjectMatrix.Value * Vec3.Zero);
         }
 
         [Fact]
