@@ -79,6 +79,26 @@ namespace DentalHelperLib.Tests
         }
 
         [Fact]
+        public void J59_FileNamedOnTheCommandLineIsImportedForASingleJaw()
+        {
+            string file = Write(MakePlanning("guid-1", 1), "case-lowerjaw");
+            ImplantPlanningHelper.ImplantPlanningInfoFilePassedAsCommandLineFile = file;
+            try
+            {
+                string selected = ImplantPlanningInformationImportManager.Instance.GetImplantPlanningInfoFileNameToLoad(_dir, "guid-1",
+                    out string oppositeJaw, out _, out var state);
+
+                Assert.Equal(file, selected);
+                Assert.Equal(string.Empty, oppositeJaw);
+                Assert.Equal(ImplantPlanningInformationImportManager.ImportStates.ProceedWithImport, state);
+            }
+            finally
+            {
+                ImplantPlanningHelper.ImplantPlanningInfoFilePassedAsCommandLineFile = null;
+            }
+        }
+
+        [Fact]
         public void J59_MissingOrBrokenFileLoadsAsNull()
         {
             string broken = Path.Combine(_dir, "broken.implantPlanningInfo");
