@@ -10,5 +10,8 @@ namespace DentalBaseDotNet
         public Vec3 Axis2;
         public OBox3CenterAndAxisRepresentation(OBox3 box) { Center = box.Center; Axis0 = box.GetAxis(0); Axis1 = box.GetAxis(1); Axis2 = box.GetAxis(2); }
         public OBox3 GetOBox3() => new OBox3(Center, Axis0, Axis1, Axis2);
+        public Vec3 AxisX { get; set; }
+        public Vec3 AxisY { get; set; }
+        public Vec3 AxisZ { get; set; }
     }
 }

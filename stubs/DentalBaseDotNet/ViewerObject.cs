@@ -61,5 +61,6 @@ namespace DentalBaseDotNet
         public bool SaveToFile(MeshFileFormat format, string fileName) { return false; }
         // Engine work (bounding box of the mesh): no mesh here, so the box stays empty.
         public OBox3 GetBoundingBoxO_XY(Vec3 axisZ, Vec3 axisX) { return new OBox3(); }
+        public void SetRenderEffectAndRenderMaterialAndAllVisualPropertiesFrom(ViewerObject other) { }
     }
 }

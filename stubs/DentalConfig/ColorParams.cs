@@ -17,9 +17,9 @@ namespace DentalConfig
         }
 
         /// <summary>The host's named colours; a caller puts them here.</summary>
-        public System.Collections.Generic.Dictionary<string, System.Drawing.Color> Colors { get; } = new System.Collections.Generic.Dictionary<string, System.Drawing.Color>();
+        public static System.Collections.Generic.Dictionary<string, System.Drawing.Color> Colors { get; } = new System.Collections.Generic.Dictionary<string, System.Drawing.Color>();
 
-        public System.Drawing.Color GetColor(string name)
+        public static System.Drawing.Color GetColor(string name)
         {
             return Colors.TryGetValue(name, out System.Drawing.Color color) ? color : System.Drawing.Color.Empty;
         }

@@ -3,15 +3,15 @@ namespace DentalData.LibraryServices
 {
     public class DrillLibrary
     {
-        public DrillLibrary(string kitLibraryPath)
+        public DrillLibrary(DentalData.SurgicalGuide.SurgicalGuideLibrary kitLibrary)
         {
-            KitLibraryPath = kitLibraryPath;
+            KitLibrary = kitLibrary;
         }
 
         /// <summary>The kit components of the library by identifier; a caller puts them here.</summary>
         public System.Collections.Generic.Dictionary<string, DentalData.SurgicalGuide.ISurgicalKitComponent> Items { get; } = new System.Collections.Generic.Dictionary<string, DentalData.SurgicalGuide.ISurgicalKitComponent>();
 
-        public string KitLibraryPath { get; }
+        public DentalData.SurgicalGuide.SurgicalGuideLibrary KitLibrary { get; }
 
         public DentalData.SurgicalGuide.ISurgicalKitComponent GetLibraryItemFromIdentifier(string identifier)
         {

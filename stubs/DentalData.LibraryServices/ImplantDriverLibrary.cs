@@ -3,15 +3,15 @@ namespace DentalData.LibraryServices
 {
     public class ImplantDriverLibrary
     {
-        public ImplantDriverLibrary(string kitLibraryPath)
+        public ImplantDriverLibrary(DentalData.SurgicalGuide.SurgicalGuideLibrary kitLibrary)
         {
-            KitLibraryPath = kitLibraryPath;
+            KitLibrary = kitLibrary;
         }
 
         /// <summary>The kit components of the library by identifier; a caller puts them here.</summary>
         public System.Collections.Generic.Dictionary<string, DentalData.SurgicalGuide.ISurgicalKitComponent> Items { get; } = new System.Collections.Generic.Dictionary<string, DentalData.SurgicalGuide.ISurgicalKitComponent>();
 
-        public string KitLibraryPath { get; }
+        public DentalData.SurgicalGuide.SurgicalGuideLibrary KitLibrary { get; }
 
         public DentalData.SurgicalGuide.ISurgicalKitComponent GetLibraryItemFromIdentifier(string identifier)
         {

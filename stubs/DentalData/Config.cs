@@ -6,6 +6,8 @@ namespace DentalData
         public static ApplicationSettingsProviderCAD ApplicationSettings { get; set; } = new ApplicationSettingsProviderCAD();
         public static void DoHandleNewDentalBaseErrorsThatHappenedMeanwhile() { }
 
-        public static string KitLibrary { get; set; }
+        public static DentalData.SurgicalGuide.SurgicalGuideLibrary KitLibrary { get; set; } = new DentalData.SurgicalGuide.SurgicalGuideLibrary();
+        public static DentalData.SurgicalGuide.SurgicalGuideLibrary ProtocolLibrary { get; set; } = new DentalData.SurgicalGuide.SurgicalGuideLibrary();
+        public static DentalData.SurgicalGuide.SurgicalGuideLibrary SleeveLibrary { get; set; } = new DentalData.SurgicalGuide.SurgicalGuideLibrary();
     }
 }

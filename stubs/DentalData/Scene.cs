@@ -1,4 +1,6 @@
 // Stand-in for the host program's DentalData.Scene; it declares what DentalHelperLib uses of it.
+using System.Collections.Generic;
+using DentalBaseDotNet;
 namespace DentalData
 {
     public class Scene : DentalBaseDotNet.Viewer, System.IDisposable
@@ -34,8 +36,8 @@ namespace DentalData
         public DentalBaseDotNet.Vec3 ViewAxisUp { get; set; }
 
         public DentalBaseDotNet.Vec3 ViewAxisZ { get; set; }
-
         public DentalBaseDotNet.Vec3 ViewPosition { get; set; }
+
 
         public Scene ViewerSharingParent { get; set; }
 
@@ -105,5 +107,12 @@ namespace DentalData
         public void ClearScene()
         {
         }
+        public bool IsDisposed { get; set; }
+        public ToothPart LoadToothPartByDialogOrFileName(string fileName, ToothPartType type, string alternativeFileName) { return null; }
+        public List<ViewerObject> ViewerObjects { get; set; } = new List<ViewerObject>();
+        public void RemoveObject(ViewerObject viewerObject, bool dispose = true) { ViewerObjects.Remove(viewerObject); }
+        public void SetRotationCenter(DentalBaseDotNet.Vec3 center) { }
+        public DentalBaseDotNet.Vec3 ViewDirection { get; set; }
+        public void ZoomToBox(DentalBaseDotNet.OBox3 box) { }
     }
 }
