@@ -26,6 +26,26 @@ namespace DentalBaseDotNet
         protected virtual void Dispose(bool disposing)
         {
         }
+        public string FileName { get; set; }
+        public bool IsConfidential { get; set; }
+        public Viewer Viewer { get; set; }
+        public bool Visible { get; set; } = true;
+        public double Opacity { get; set; } = 1.0;
+        public bool IsDisposedViewerObject { get; set; }
+        public MouseColliderState IsMouseCollider { get; set; }
+        public DentalData.MouseColliderVisibilityHotkeyBehavior IsMouseColliderVisibilityHotkeyBehavior { get; set; }
+        public int TriangleCount { get; set; }
+        public int VertexCount { get; set; }
+        public string VisibilityGroupName { get; set; }
+        public bool Visible_Consider_AutoHide_And_DrawStyle { get { return Visible; } }
+        public string Name { get; set; }
+        public string NameShort { get; set; }
+        public bool FreeformingAllowed { get; set; }
+        public virtual void Refresh(bool vertices, bool normals, bool colors, bool textures) { }
+        public virtual RetVal Backup_StoreData(bool synchronize) { return RetVal.ERROR_NO_CHANGES_SINCE_LAST_BACKUP; }
+        public bool? IsFreeformingDisallowedGrayOutEnabled { get; set; }
+        public virtual void updateIlluminationColorToObject3d() { }
+        public Matrix4 MatrixToWorld { get; set; }
 
         public bool Wireframe { get; set; }
     }

@@ -52,9 +52,6 @@ namespace DentalConfig.Utils
             };
         }
 
-        public static System.Windows.Media.Color ToWPFColor(System.Drawing.Color color)
-        {
-            return System.Windows.Media.Color.FromArgb(color.A, color.R, color.G, color.B);
-        }
+        public static System.Windows.Media.Color ToWPFColor(System.Drawing.Color color) { return System.Windows.Media.Color.FromArgb(color.A, color.R, color.G, color.B); }
     }
 }

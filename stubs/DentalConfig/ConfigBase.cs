@@ -3,10 +3,12 @@ namespace DentalConfig
 {
     public class ConfigBase
     {
+        public static TranslationProvider Translation { get; set; } = new TranslationProvider();
         public static IconProvider Icon { get; set; } = new IconProvider();
+        public class ColorParams : DentalConfig.ColorParams
+        {
+        }
+        public static bool HasHardShutdownStarted { get; set; }
 
-        public static ColorParams ColorParams { get; set; } = new ColorParams();
-
-        public static DentalData.Translation Translation { get; set; } = new DentalData.Translation();
     }
 }

@@ -3,10 +3,6 @@ namespace DentalConfig
 {
     public class ProcessFactory
     {
-        /// <summary>Host: opens a file with its program; the stand-in opens nothing.</summary>
-        public static System.Diagnostics.Process Start(string fileName)
-        {
-            return null;
-        }
+        public static void Start(string fileName) { }
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the host program's DentalData.CameraUtils; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class CameraUtils
+    public static class CameraUtils
     {
         public class ViewModeChangeByUserLock : System.IDisposable
         {
@@ -13,5 +13,6 @@ namespace DentalData
         {
             public TemporaryViewSetupGuard(DentalConfig.ViewerCamera camera) : base(camera) { }
         }
+        public static ViewModeChangeByUserLock GetViewModeChangeByUserLock(this DentalConfig.ViewerCamera camera) { return new ViewModeChangeByUserLock(); }
     }
 }

@@ -3,6 +3,7 @@ namespace DentalData
 {
     public class DicomScan : DicomObject
     {
+        public void RaiseOnVisibilityChanged() { }
         public DicomScan(Scene scene)
         {
         }

@@ -1,7 +1,7 @@
 // Stand-in for the host program's DentalData.Scene; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class Scene : System.IDisposable
+    public class Scene : DentalBaseDotNet.Viewer, System.IDisposable
     {
         public class TemporaryHideChildWindows : System.IDisposable
         {
@@ -10,6 +10,14 @@ namespace DentalData
             public void DisposeTopmostProperty() { }
             public void Dispose() { }
         }
+        public event DentalBaseDotNet.GetContextMenuStripContentEvent GetContextMenuStripContent;
+        public event OnContextMenuImmediatlyBeforeShowEvent OnContextMenuImmediatlyBeforeShow;
+        public event OnContextMenuBeforePerformLayoutEvent OnContextMenuBeforePerformLayout;
+        public event OnMouseUpObjectEvent OnMouseUpObject;
+        public bool VisualizeSelectedDisabled { get; set; }
+        public ViewMoveType KeyboardViewMove { get; set; }
+        public bool IsUsingD3DInterop { get; set; }
+        public bool? IsFreeformingDisallowedGrayOutEnabled { get; set; }
 
         public int TouchScreenButtonVisibilityByDefault { get; set; }
 

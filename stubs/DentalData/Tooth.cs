@@ -9,6 +9,13 @@ namespace DentalData
             public void Dispose() { }
         }
         public struct ToothAxisBackupToken { }
+        public bool IsUpper { get; set; }
+        public bool IsLower { get; set; }
+        public bool IsMultidie { get; set; }
+        public bool Selected { get; set; }
+        public Jaw Jaw { get; set; }
+        public System.Collections.Generic.List<ToothPart> Parts { get; set; } = new System.Collections.Generic.List<ToothPart>();
+        public System.Collections.Generic.List<ToothPart> GetAllPartsByType(ToothPartTypeCollection types) { return Parts.FindAll(p => types.Contains(p.PartType)); }
 
         public int ToothNumber { get; set; }
 
@@ -24,8 +31,6 @@ namespace DentalData
 
         public ImplantConfigSetup ImplantConfigSetup { get; set; }
 
-        /// <summary>The parts of this tooth; a caller puts them here.</summary>
-        public System.Collections.Generic.List<ToothPart> Parts { get; set; } = new System.Collections.Generic.List<ToothPart>();
 
         public ToothPart this[ToothPartType type]
         {

@@ -3,6 +3,14 @@ namespace DentalData
 {
     public enum ToothPartType
     {
+        BaseGingiva,
+        BaseLowerJaw,
+        BaseUpperJaw,
+        Gingiva,
+        GingivaDividerLeft,
+        GingivaDividerRight,
+        MarkerToothSelectedOverlay,
+        NailOrCoating,
         Implant,
 
         Abutment,
