@@ -10,5 +10,6 @@ namespace DentalBaseDotNet
         public System.DateTime? BirthDate { get; set; }
 
         public string Sex { get; set; }
+        public System.Collections.Generic.List<DicomStudy> Studies { get; set; } = new System.Collections.Generic.List<DicomStudy>();
     }
 }

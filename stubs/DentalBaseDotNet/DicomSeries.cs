@@ -18,5 +18,6 @@ namespace DentalBaseDotNet
         public int ImageCount { get; set; }
 
         public System.DateTime? DateTime { get; set; }
+        public DentalConfig.MathUtils.DicomWindow FullRangeWindow { get; set; }
     }
 }

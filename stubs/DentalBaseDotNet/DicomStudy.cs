@@ -10,5 +10,6 @@ namespace DentalBaseDotNet
         public string AccessionNumber { get; set; }
 
         public System.DateTime? DateTime { get; set; }
+        public System.Collections.Generic.List<DicomSeries> Series { get; set; } = new System.Collections.Generic.List<DicomSeries>();
     }
 }

@@ -229,5 +229,6 @@ namespace DentalBaseDotNet
 
         public static bool operator ==(Matrix4 a, Matrix4 b) => a.Equals(b);
         public static bool operator !=(Matrix4 a, Matrix4 b) => !a.Equals(b);
+        public void TransformPoints(System.Collections.Generic.IList<Vec3> points) { if (points == null) return; for (int i = 0; i < points.Count; i++) points[i] = Mult(points[i]); }
     }
 }

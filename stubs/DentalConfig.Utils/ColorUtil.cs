@@ -1,7 +1,7 @@
 // Stand-in for the host program's DentalConfig.Utils.ColorUtil; it declares what DentalHelperLib uses of it.
 namespace DentalConfig.Utils
 {
-    public class ColorUtil
+    public static class ColorUtil
     {
         public static string ColorToHexCode(System.Windows.Media.Color color)
         {
@@ -51,7 +51,12 @@ namespace DentalConfig.Utils
                 new System.Windows.Media.GradientStop(ColorFromHSL(hue, saturation, 1), 1)
             };
         }
+        public static System.Windows.Media.Color ToWPFColor(this System.Drawing.Color color) { return System.Windows.Media.Color.FromArgb(color.A, color.R, color.G, color.B); }
 
-        public static System.Windows.Media.Color ToWPFColor(System.Drawing.Color color) { return System.Windows.Media.Color.FromArgb(color.A, color.R, color.G, color.B); }
+        // The host adjusts the luminance for contrast against the background: plain stand-in, the colour is kept.
+        public static System.Drawing.Color GetLuminanceAdjustedColorForBackground(System.Drawing.Color background, System.Drawing.Color color, double minimumContrast)
+        {
+            return color;
+        }
     }
 }

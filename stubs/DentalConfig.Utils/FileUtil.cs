@@ -3,19 +3,12 @@ namespace DentalConfig.Utils
 {
     public class FileUtil
     {
-        /// <summary>Long-path (\\?\) forms of paths.</summary>
+        // Long-path helper: paths on this machine need no UNC prefix.
         public static class FileIOLongPath
         {
-            public const string UNCMarker = @"\\?\";
+            public static string MakeUNC(string path) { return path; }
 
-            public static string MakeUNC(string path)
-            {
-                if (path == null || path.StartsWith(UNCMarker))
-                    return path;
-                if (path.StartsWith(@"\\"))
-                    return UNCMarker + @"UNC\" + path.Substring(2);
-                return UNCMarker + path;
-            }
+            public const string UNCMarker = @"\\?\";
 
             public static string RemoveUNCMarker(string path)
             {

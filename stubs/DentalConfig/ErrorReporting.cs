@@ -19,5 +19,7 @@ namespace DentalConfig
         {
             return MetaData.TryGetValue(key, out string value) ? value : null;
         }
+
+        public static void HandleException(System.Exception exception, bool writeToLogOnly, string details) { AddSessionEvent("Exception: " + exception?.Message + " (" + details + ")"); }
     }
 }

@@ -8,6 +8,7 @@ namespace DentalConfig
         public System.Drawing.Bitmap ColorizeIcon(System.Drawing.Bitmap icon, System.Drawing.Color color) { return icon; }
         public System.Drawing.Bitmap AddFrameToIcon(System.Drawing.Bitmap icon, int width, System.Drawing.Color color, bool invert) { return icon; }
         public System.Drawing.Bitmap RecolorIcon(System.Drawing.Bitmap icon, System.Drawing.Color color) { return icon; }
+        public System.Windows.Media.Imaging.BitmapSource this[string name] { get { return null; } }
         /// <summary>The icons the host has loaded, by index; a caller puts them here.</summary>
         public System.Collections.Generic.Dictionary<string, System.Drawing.Bitmap> Bitmaps { get; } = new System.Collections.Generic.Dictionary<string, System.Drawing.Bitmap>();
 
@@ -15,13 +16,6 @@ namespace DentalConfig
         {
             return Bitmaps.TryGetValue(index, out System.Drawing.Bitmap bitmap) ? bitmap : null;
         }
-
-        /// <summary>The WPF icons the host has loaded, by index; a caller puts them here.</summary>
-        public System.Collections.Generic.Dictionary<string, System.Windows.Media.Imaging.BitmapSource> Images { get; } = new System.Collections.Generic.Dictionary<string, System.Windows.Media.Imaging.BitmapSource>();
-
-        public System.Windows.Media.Imaging.BitmapSource this[string index]
-        {
-            get { return Images.TryGetValue(index, out System.Windows.Media.Imaging.BitmapSource image) ? image : null; }
-        }
+        // No icon files here: every icon is missing.
     }
 }

@@ -3,14 +3,7 @@ namespace DentalConfig
 {
     public class SolverenMessageBox
     {
-        public static System.Windows.MessageBoxResult Show(string messageBoxText, string caption, System.Windows.MessageBoxButton button, System.Windows.MessageBoxImage icon)
-        {
-            return System.Windows.MessageBoxResult.None;
-        }
-
-        public static System.Windows.MessageBoxResult Show(string messageBoxText, string caption)
-        {
-            return System.Windows.MessageBoxResult.None;
-        }
+        // No message box here: plain stand-in, nothing is shown and nothing is chosen.
+        public static System.Windows.MessageBoxResult Show(string text, string title, System.Windows.MessageBoxButton buttons, System.Windows.MessageBoxImage image) { return System.Windows.MessageBoxResult.None; }
     }
 }

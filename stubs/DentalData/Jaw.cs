@@ -1,4 +1,7 @@
 // Stand-in for the host program's DentalData.Jaw; it declares what DentalHelperLib uses of it.
+using System.Collections.Generic;
+using System.Linq;
+using DentalBaseDotNet;
 namespace DentalData
 {
     public class Jaw : IJaw
@@ -6,11 +9,12 @@ namespace DentalData
         public class SmileDesignSettings
         {
             public class MouthShadingSettings { }
+            public Dictionary<string, System.Drawing.Color> colors;
         }
         public System.Collections.Generic.List<Tooth> Teeth { get; set; } = new System.Collections.Generic.List<Tooth>();
         public System.Collections.Generic.List<Tooth> SelectedTeeth { get { return Teeth.FindAll(t => t.Selected); } }
-        public System.Collections.Generic.List<Tooth> UpperTeeth { get { return Teeth.FindAll(t => t.IsUpper); } }
-        public System.Collections.Generic.List<Tooth> LowerTeeth { get { return Teeth.FindAll(t => t.IsLower); } }
+        public System.Collections.Generic.List<Tooth> UpperTeeth { get { return Teeth.FindAll(t => t.IsUpper == true); } }
+        public System.Collections.Generic.List<Tooth> LowerTeeth { get { return Teeth.FindAll(t => t.IsLower == true); } }
         public System.Collections.Generic.List<Tooth> TeethOfSameJaw(bool upper) { return upper ? UpperTeeth : LowerTeeth; }
         public void SelectAllTeeth() { Teeth.ForEach(t => t.Selected = true); }
         public void UnselectAllTeeth() { Teeth.ForEach(t => t.Selected = false); }
@@ -71,5 +75,26 @@ namespace DentalData
         public string Notes { get; set; }
 
         public DentalConfig.ImplantPlanningData ImplantPlanningData { get; set; }
+
+        // Text files that are stored with the scene for debugging.
+        public class SceneFileDebugInformationStore
+        {
+            public List<string> TextFiles { get; } = new List<string>();
+            public void AddTextFile(string fileName) { TextFiles.Add(fileName); }
+        }
+        public List<ToothPart> AllPartsOfTypes(IEnumerable<ToothPartType> types) => AllParts.Where(p => types.Contains(p.PartType)).ToList();
+        public List<ToothPart> GetAllPartsByTypeOrderedByTypeList(params ToothPartType[] types) => types.SelectMany(t => AllPartsOfType(t)).ToList();
+        public string ConstructionInfoFile { get; set; }
+        public string ModelInfoFile { get; set; }
+        public string ScanInfoFile { get; set; }
+        public Vec3? AxisNasal { get; set; }
+        public bool AxisNasalIsDefinedExplictely { get; set; }
+        public bool HasArticulatorDataAlignmentAssumed { get; set; }
+        public bool? SmileDesignWasStartedOnce { get; set; }
+        public SmileDesignSettings smileDesignSettings { get; set; }
+        public SceneFileDebugInformationStore SceneFileDebugInformation { get; } = new SceneFileDebugInformationStore();
+        public DicomInfo DicomInfo { get; set; }
+        public bool? OverdentureWorkflowTriggeredByUser { get; set; }
+        public List<ToothPart> AllPartsOfType(IEnumerable<ToothPartType> types) => AllPartsOfTypes(types);
     }
 }
