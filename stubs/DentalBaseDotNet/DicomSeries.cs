@@ -4,10 +4,9 @@ namespace DentalBaseDotNet
     public class DicomSeries
     {
         public System.Collections.Generic.List<DentalData.DicomImage> Images { get; set; } = new System.Collections.Generic.List<DentalData.DicomImage>();
-
-        public DicomStudy Study { get; set; }
-
         public string UID { get; set; }
+        public DicomStudy Study { get; set; }
+        public DentalConfig.MathUtils.DicomWindow FullRangeWindow { get; set; }
 
         public string Modality { get; set; }
 
@@ -18,6 +17,5 @@ namespace DentalBaseDotNet
         public int ImageCount { get; set; }
 
         public System.DateTime? DateTime { get; set; }
-        public DentalConfig.MathUtils.DicomWindow FullRangeWindow { get; set; }
     }
 }

@@ -90,14 +90,6 @@ namespace DentalData
         public double WebViewDicomImageExportSpaceAroundImplant { get; set; }
 
         public double WebViewDicomImageExportImageResolutionFactor { get; set; }
-
-        public bool PDFSaveKeepWindowTopMost { get; set; }
-
-        public string VendorProductName { get; set; }
-
-        public string VendorProductVersion { get; set; }
-
-        public bool UseLetterFormatInsteadOfA4 { get; set; }
         public bool AutoImporterTimerEnabled { get; set; }
         public int AutoImporterTimerMilliseconds { get; set; }
         public bool AutoImporterUseFileSystemWatcher { get; set; }
@@ -191,5 +183,13 @@ namespace DentalData
         public bool VirtualGingivaForbiddenForInlaysOnlaysVeneersByDefault { get; set; }
         public bool VirtualWaxupBottomAllowOnlyForMockupToothInChairsideMode { get; set; }
         public bool VirtualWaxupVirtualWaxupBottomAfterWaxupPreparation { get; set; }
+
+        public bool PDFSaveKeepWindowTopMost { get; set; }
+
+        public string VendorProductName { get; set; }
+
+        public string VendorProductVersion { get; set; }
+
+        public bool UseLetterFormatInsteadOfA4 { get; set; }
     }
 }

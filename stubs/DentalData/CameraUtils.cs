@@ -8,11 +8,11 @@ namespace DentalData
             public ViewModeChangeByUserLock() { }
             public void Dispose() { }
         }
+        public static ViewModeChangeByUserLock GetViewModeChangeByUserLock(this DentalConfig.ViewerCamera camera) { return new ViewModeChangeByUserLock(); }
 
         public class TemporaryViewSetupGuard : DentalData.TemporaryViewSetupGuard
         {
             public TemporaryViewSetupGuard(DentalConfig.ViewerCamera camera) : base(camera) { }
         }
-        public static ViewModeChangeByUserLock GetViewModeChangeByUserLock(this DentalConfig.ViewerCamera camera) { return new ViewModeChangeByUserLock(); }
     }
 }

@@ -4,8 +4,8 @@ namespace DentalData
     public partial class Config : DentalConfig.ConfigBase
     {
         public static ApplicationSettingsProviderCAD ApplicationSettings { get; set; } = new ApplicationSettingsProviderCAD();
+        public static void DoHandleNewDentalBaseErrorsThatHappenedMeanwhile() { }
 
         public static string KitLibrary { get; set; }
-        public static void DoHandleNewDentalBaseErrorsThatHappenedMeanwhile() { }
     }
 }

@@ -60,22 +60,6 @@ namespace DentalData
             OnSaveSceneEnd?.Invoke(sender, e);
         }
 
-        public string PatientName { get; set; }
-
-        public string PatientNameForDisplay { get; set; }
-
-        public string PracticeName { get; set; }
-
-        public string ProjectDir { get; set; }
-
-        public string ProjectFile { get; set; }
-
-        public System.DateTime? LastModificationTimeProject { get; set; }
-
-        public string Notes { get; set; }
-
-        public DentalConfig.ImplantPlanningData ImplantPlanningData { get; set; }
-
         // Text files that are stored with the scene for debugging.
         public class SceneFileDebugInformationStore
         {
@@ -84,6 +68,7 @@ namespace DentalData
         }
         public List<ToothPart> AllPartsOfTypes(IEnumerable<ToothPartType> types) => AllParts.Where(p => types.Contains(p.PartType)).ToList();
         public List<ToothPart> GetAllPartsByTypeOrderedByTypeList(params ToothPartType[] types) => types.SelectMany(t => AllPartsOfType(t)).ToList();
+        public string ProjectDir { get; set; }
         public string ConstructionInfoFile { get; set; }
         public string ModelInfoFile { get; set; }
         public string ScanInfoFile { get; set; }
@@ -94,7 +79,20 @@ namespace DentalData
         public SmileDesignSettings smileDesignSettings { get; set; }
         public SceneFileDebugInformationStore SceneFileDebugInformation { get; } = new SceneFileDebugInformationStore();
         public DicomInfo DicomInfo { get; set; }
+        public DentalConfig.ImplantPlanningData ImplantPlanningData { get; set; }
         public bool? OverdentureWorkflowTriggeredByUser { get; set; }
         public List<ToothPart> AllPartsOfType(IEnumerable<ToothPartType> types) => AllPartsOfTypes(types);
+
+        public string PatientName { get; set; }
+
+        public string PatientNameForDisplay { get; set; }
+
+        public string PracticeName { get; set; }
+
+        public string ProjectFile { get; set; }
+
+        public System.DateTime? LastModificationTimeProject { get; set; }
+
+        public string Notes { get; set; }
     }
 }
