@@ -225,10 +225,9 @@ namespace DentalBaseDotNet
         {
             m = new[] { m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33 };
         }
-
-
         public static bool operator ==(Matrix4 a, Matrix4 b) => a.Equals(b);
         public static bool operator !=(Matrix4 a, Matrix4 b) => !a.Equals(b);
         public void TransformPoints(System.Collections.Generic.IList<Vec3> points) { if (points == null) return; for (int i = 0; i < points.Count; i++) points[i] = Mult(points[i]); }
+
     }
 }

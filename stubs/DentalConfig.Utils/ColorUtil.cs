@@ -58,5 +58,6 @@ namespace DentalConfig.Utils
         {
             return color;
         }
+
     }
 }

@@ -7,7 +7,6 @@ namespace DentalConfig.Utils
         public static class FileIOLongPath
         {
             public static string MakeUNC(string path) { return path; }
-
             public const string UNCMarker = @"\\?\";
 
             public static string RemoveUNCMarker(string path)

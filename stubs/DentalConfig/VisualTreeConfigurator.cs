@@ -5,5 +5,6 @@ namespace DentalConfig
     {
         public static void Walk(System.Windows.DependencyObject root) { }
         public static void DoWPFRedrawEvents(System.Windows.Threading.DispatcherPriority priority, bool force) { }
+
     }
 }
