@@ -57,7 +57,7 @@ namespace DentalData
             ViewAxisZ = axisLook;
         }
 
-        public void ZoomToFullScene(bool immediately)
+        public void ZoomToFullScene(bool immediately = false)
         {
         }
 
@@ -114,5 +114,6 @@ namespace DentalData
         public void SetRotationCenter(DentalBaseDotNet.Vec3 center) { }
         public DentalBaseDotNet.Vec3 ViewDirection { get; set; }
         public void ZoomToBox(DentalBaseDotNet.OBox3 box) { }
+
     }
 }
