@@ -10,6 +10,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using LineSegment = System.Windows.Media.LineSegment;
 using System.Windows.Media.Imaging;
 using static DentalData.Config;
 

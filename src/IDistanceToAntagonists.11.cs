@@ -564,6 +564,18 @@ namespace DentalHelperLib
         }
 
         #endregion ActiveDistanceToAntagonists
+
+        DentalData.ToothPartTypeCollection _BarDistanceToAnatomicVisualizeFrom = new ToothPartTypeCollection()
+        {
+            ToothPartType.TPT_SCAN_DirectBuccalMeasureAligned, //exists always, is a result of BarDistanceVisualization
+            ToothPartType.TPT_PARTIAL_InlayCapReconstruction,
+            ToothPartType.TPT_MOTION_ProcessedUpper,
+            ToothPartType.TPT_MOTION_ProcessedLower,
+            ToothPartType.TPT_MOTION_EndArticulationMaxFixedClosing,
+            ToothPartType.TPT_EXPORT_OpposingModelDuplicated,
+            ToothPartType.TPT_PREP_OppositeTeethScanned, //This part is a result of similarity checks. Hence such an entry is backuped on te remaining parts of the scanner
+            ToothPartType.TPT_PREP_ExportMinimalPreparationTooth_MedRes,
+        };
     }
 
 }

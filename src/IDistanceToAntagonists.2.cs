@@ -502,7 +502,7 @@ namespace DentalHelperLib
                     {
                         // The jaw is marked changed only after the static-image lock is released.
                         if (needTriggerUpdateInOppositeJaw)
-                            this.MarkAsChangedJaw(jawIsUpper, forceTrigger: true);
+                            this.MarkAsChangedJaw(jawIsUpper, true);
                     }
                     return result;
                 }
@@ -617,7 +617,7 @@ namespace DentalHelperLib
                     }
                     // Marked after the static-image lock is released, as in the lookup path.
                     if (jawGenerationRequired)
-                        this.MarkAsChangedJaw(jawIsUpper, forceTrigger: true);
+                        this.MarkAsChangedJaw(jawIsUpper, true);
 
                     if (createIfItDoesNotExist == false)
                     {
@@ -656,7 +656,7 @@ namespace DentalHelperLib
 
                             if ((bool)deformableAntagonistImageRebuilt == true)
                             {
-                                this.MarkAsChanged(forTheseTeeth, forceTrigger: true);
+                                this.MarkAsChanged(forTheseTeeth, true);
                             }
                         }
 

@@ -13,6 +13,7 @@ using DentalData;
 using DentalBaseDotNet;
 using DentalConfig;
 using System.Runtime.CompilerServices;
+using static DentalData.IDistanceToAntagonistVisualizationMode;
 
 
 
@@ -495,7 +496,7 @@ namespace DentalHelperLib
                     ToothPart part = viewerObject as ToothPart;
                     if (part != null)
                     {
-                        MarkAsChanged(part);
+                        MarkAsChanged(part, false);
 
                         if (part.IsLower == true)
                         {
@@ -582,7 +583,7 @@ namespace DentalHelperLib
             {
                 if (m_ToothPartsToDo.Keys.Contains(part))
                 {
-                    MarkAsChanged(part);
+                    MarkAsChanged(part, false);
                 }
             }
 
@@ -594,7 +595,7 @@ namespace DentalHelperLib
                 {
                     if (_additionalPartsToRespectOnMeshChanging[key].Contains(part))
                     {
-                        MarkAsChanged(key);
+                        MarkAsChanged(key, false);
                     }
                 }
             }
@@ -622,14 +623,14 @@ namespace DentalHelperLib
             {
                 if (_additionalPartsToRespectOnMeshChanging.ContainsKey(part))
                 {
-                    MarkAsChanged(part);
+                    MarkAsChanged(part, false);
                 }
 
                 foreach (ToothPart key in _additionalPartsToRespectOnMeshChanging.Keys)
                 {
                     if (_additionalPartsToRespectOnMeshChanging[key].Contains(part))
                     {
-                        MarkAsChanged(key);
+                        MarkAsChanged(key, false);
                     }
                 }
             }
@@ -671,6 +672,15 @@ namespace DentalHelperLib
 
         private void IJawMovementControl_JawMovementControlLaunchedOrFinishedEvent(IJawMovementControl ctrl, bool isLaunchedOrFinished)
         {
+        }
+
+        /// <summary>
+        /// Whether an update is to wait because the viewer's frame rate is too low. The frame rate
+        /// is measured by the viewer, which reports none here, so no update is postponed.
+        /// </summary>
+        private bool? CheckIfUpdateShouldBePostponedDueToFPSSituation(bool isCalledFromGpuAccelerationTimer)
+        {
+            return false;
         }
 
         private void AttachOrDetachVisibilityChangedEventForAllPartsInJaw(bool attachElesDetach)
@@ -716,6 +726,283 @@ namespace DentalHelperLib
 
         #endregion
         #endregion
+
+        private void m_Jaw_OnToothChanged(object sender, ChangedEventArgs e)
+        {
+            if (e == null)
+            {
+                return;
+            }
+            if (e.Reasons == ToothChangedReason.NotSet)
+            {
+                return;
+            }
+            // Changes to the parts shown in the viewer trigger a debounced full rebuild.
+            // Visibility and not-in-viewer changes mark only the affected teeth.
+            if ((e.Reasons & ToothChangedReason.PartsInViewer) == ToothChangedReason.PartsInViewer) // part changed!
+            {
+                OnJawPartsChanged();
+            }
+            else if ((e.Reasons & (ToothChangedReason.PartsNotInViewer | ToothChangedReason.PartVisible | ToothChangedReason.PartNotVisible)) != ToothChangedReason.NotSet)
+            {
+                // tooth changed! 
+                m_DeformableAntagonistImageToothListInformationDirty = true;
+                ToothPart part = e.Part;
+                if (part == null)
+                {
+                    // Without a part, only the listed teeth are marked. The subscriptions stay as
+                    // they are.
+                    if (e.EventRaisedForTheseTeeth != null && e.EventRaisedForTheseTeeth.Count > 0)
+                    {
+                        MarkAsChanged(e.EventRaisedForTheseTeeth, false);
+                    }
+                    return;
+                }
+
+                if (AlwaysIgnoreParts.Contains(part.PartType))
+                {
+                    return;
+                }
+                var leTeeth = part.Teeth;
+
+                var leTeethAlsoInvolved = leTeeth;
+                if (e.EventRaisedForTheseTeeth != null && e.EventRaisedForTheseTeeth.Count > 0)
+                {
+                    var ate = e.EventRaisedForTheseTeeth.Where(t => !leTeeth.Contains(t)).ToList();
+                    if (ate.Count > 0)
+                    {
+                        leTeethAlsoInvolved.AddRange(ate);
+                        MarkAsChanged(ate, false);
+                    }
+                }
+
+                if ((e.Reasons & ToothChangedReason.PartNotVisible) != ToothChangedReason.NotSet)
+                {
+                    MarkAsChanged(part, false);
+                }
+                // A hidden part stops listening for visibility changes.
+                if ((e.Reasons & ToothChangedReason.PartNotVisible) == ToothChangedReason.PartNotVisible)
+                {
+                    part.OnVisibilityChanged -= part_OnVisibilityChanged;
+                }
+                // A part that becomes visible listens again only if listening was switched on for
+                // the whole jaw. The detach before it prevents a double subscription.
+                if ((e.Reasons & ToothChangedReason.PartVisible) == ToothChangedReason.PartVisible &&
+                    !AlwaysIgnoreParts.Contains(part.PartType))
+                {
+                    part.OnVisibilityChanged -= part_OnVisibilityChanged;
+                    if (m_AttachOrDetachVisibilityChangedEventForAllPartsInJawDone == true)
+                    {
+                        part.OnVisibilityChanged += part_OnVisibilityChanged;
+                    }
+                }
+
+                // Teeth are collected and handled together by the 250 ms visibility timer tick.
+                if (_updateTimerOnVisibilityChanged != null && IsVisualizationUpdateNecessaryOnVisibilityChanged(part))
+                {
+                    if (leTeethAlsoInvolved.Count > 0)
+                    {
+                        lock (_part_OnVisibilityChangedPendingTeeth)
+                        {
+                            foreach (var tooth in leTeethAlsoInvolved)
+                            {
+                                _part_OnVisibilityChangedPendingTeeth.Add(tooth);
+                            }
+                        }
+                    }
+                    _updateTimerOnVisibilityChanged.Start();
+                }
+
+            }
+
+        }
+
+
+        private void InitTimerOnVisibilityChanged()
+        {
+            _updateTimerOnVisibilityChanged = new DispatcherTimer();
+            _updateTimerOnVisibilityChanged.Interval = new TimeSpan(0, 0, 0, 0, 250);
+            _updateTimerOnVisibilityChanged.Tick += _updateTimerOnVisibilityChanged_Tick;
+        }
+
+        /// <summary>
+        /// Checks Part visibilities immediatly and updates Visualizations, if required. 
+        /// </summary>
+        public void ForceImmediatelyUpdateOnVisibilityChanged()
+        {
+            _updateTimerOnVisibilityChanged_Tick(null, null);
+        }
+
+        private void _updateTimerOnVisibilityChanged_Tick(object sender, EventArgs e)
+        {
+            if (IgnoreEvents == true)
+            {
+                return;
+            }
+            if (m_ToothPartsToDo == null)
+            {
+                return;
+            }
+
+            if (_updateTimerOnVisibilityChanged != null)
+            {
+                // The timer is used one-shot. Each tick handles everything collected so far.
+                _updateTimerOnVisibilityChanged.Stop();
+            }
+
+            HashSet<Tooth> part_OnVisibilityChangedPendingTeeth = null;
+
+            lock (_part_OnVisibilityChangedPendingTeeth)
+            {
+                if (_part_OnVisibilityChangedPendingTeeth == null || _part_OnVisibilityChangedPendingTeeth.Count == 0)
+                {
+                    return;
+                }
+
+                // Snapshot and clear under the lock. Teeth reported during the update below are
+                // kept for the next tick.
+                part_OnVisibilityChangedPendingTeeth = new HashSet<Tooth>(_part_OnVisibilityChangedPendingTeeth);
+                _part_OnVisibilityChangedPendingTeeth.Clear();
+            }
+
+            // The timer passes a non-null sender and so forces a false-color update.
+            // ForceImmediatelyUpdateOnVisibilityChanged passes null and only refreshes textures.
+            CheckFindPartsToColorsAndRemoveLostObjectsAndAddNewObjects(sender != null, part_OnVisibilityChangedPendingTeeth);
+        }
+
+
+        public bool CheckFindPartsToColorsAndRemoveLostObjectsAndAddNewObjects(bool forceUpdateFalseColors, HashSet<Tooth> restrictUpdateTextureCallsToTheseTeeth = null)
+        {
+            // Returns false and changes nothing when FindPartsToColor yields null.
+            var partsToColor = FindPartsToColor();
+            if (partsToColor == null)
+            {
+                return false;
+            }
+
+            List<ToothPart> oldParts;
+            // The keys are copied under the lock because removeObject changes m_ToothPartsToDo.
+            lock (m_ToothPartsToDo)
+            {
+                oldParts = new List<ToothPart>(m_ToothPartsToDo.Keys);
+            }
+            foreach (var oldP in oldParts)
+            {
+                if (partsToColor != null && !partsToColor.Contains(oldP))
+                {
+                    removeObject(oldP);
+                }
+            }
+
+            var mode = Mode;
+
+            foreach (var newP in partsToColor)
+            {
+
+                if (
+                        PartsForVisualizationOfVisibleReconstructionsWithTheirOrder.ContainsKey(newP.PartType) ||
+
+                        _additionalParts.Contains(newP.PartType)
+                        ||
+                        (IsSpecialMode && !IsInDistanceToScanDataModeAndUsingRangeImage) ||
+                        mode == DistanceToAntagonistVisualizationMode_TeethMesh_DistanceToScanData_ColoredByRMSE &&
+                        DistanceToScanDataVisualizeTo.Contains(newP.PartType)
+                    )
+                {
+                    // The teeth restriction applies only to texture updates. Removals and the
+                    // destroy branch below always run.
+                    if (restrictUpdateTextureCallsToTheseTeeth != null)
+                    {
+                        if (!newP.Teeth.Any(t => restrictUpdateTextureCallsToTheseTeeth.Contains(t)))
+                        {
+                            continue;
+                        }
+                    }
+                    updateTexture(newP);
+                }
+                else
+                {
+                    // Parts whose type is not visualized in the current mode lose their
+                    // false-color display and are marked for the next update.
+                    DestroyFalseColorDisplayForPart(newP, false);
+                    MarkAsChanged(newP, false);
+                }
+
+            }
+            // The pending flag is cleared even when the texture updates were restricted to some
+            // teeth.
+            _updateTextureOfCurrentPartsPending = false;
+            if (forceUpdateFalseColors)
+            {
+                updateFalseColors(true, true, false);
+            }
+            return true;
+        }
+
+        private void OnJawPartsChanged()
+        {
+            if (m_Jaw == null)
+            {
+                return;
+            }
+            if (_jawUpdateTimer == null)
+            {
+                _jawUpdateTimer = new DispatcherTimer(DispatcherPriority.Render);
+                _jawUpdateTimer.Interval = new TimeSpan(0, 0, 0, 0, 500);
+                _jawUpdateTimer.Tick += _jawUpdateTimer_Tick;
+            }
+            // Stop and Start restart the 500 ms interval, so a burst of part changes leads to one
+            // rebuild after the last one.
+            _jawUpdateToDo++;
+            _jawUpdateTimer.Stop();
+            _jawUpdateTimer.Start();
+        }
+
+        private void _jawUpdateTimer_Tick(object sender, EventArgs e)
+        {
+            if (m_Jaw == null)
+            {
+                return;
+            }
+            // The counter is read before the work. Changes that arrive while rebuilding raise
+            // _jawUpdateToDo above check, so the still-running timer rebuilds again on its next
+            // tick. Once done equals to-do, the tick stops the timer.
+            int check = _jawUpdateToDo;
+            if (check == _jawUpdateDone)
+            {
+                _jawUpdateTimer.Stop();
+                return;
+            }
+            m_DeformableAntagonistImageToothListInformationDirty = true;
+
+            // Reset to null together with the dirty mapping before the rebuild.
+            m_ColorHealthyTeethWasAutomaticallyDone = null;
+
+            try
+            {
+                DestroyAllAntagonistImages();
+                // Pending visibility teeth are discarded because the full rebuild below covers
+                // every part.
+                if (_updateTimerOnVisibilityChanged != null)
+                {
+                    _updateTimerOnVisibilityChanged.Stop();
+                    if (_part_OnVisibilityChangedPendingTeeth != null)
+                    {
+                        lock (_part_OnVisibilityChangedPendingTeeth)
+                        {
+                            _part_OnVisibilityChangedPendingTeeth.Clear();
+                        }
+                    }
+                }
+
+                CheckFindPartsToColorsAndRemoveLostObjectsAndAddNewObjects(false);
+            }
+            finally
+            {
+                _jawUpdateDone = check;
+                UpdateEverythingSoon(false);
+            }
+        }
     }
 
 

@@ -938,5 +938,385 @@ namespace DentalHelperLib
             }
         }
 		
+
+        /// <summary>
+        /// Calculates which parts should be colored to visualize the distance to its anatomic parts.
+        /// </summary>
+        /// <returns>A list with parts.</returns>
+        private List<ToothPart> FindPartsToColor()
+        {
+            if (m_Jaw == null)
+            {
+                return null;
+            }
+
+            // With visibility ignored during an update, hidden parts are also candidates for
+            // colouring.
+            bool requiresVisibleParts = !m_ignorePartVisibilityDuringUpdate;
+
+            m_ColorHealthyTeethWasAutomaticallyDone = null;
+
+            foreach (ToothPart tp in GetAllPossibleAntagonistScanDataParts(m_Jaw))
+            {
+                // Every antagonist scan-data part gets the mesh-changed handler once, and the
+                // scene is taken from these parts, the last one winning.
+                tp.OnMeshChangedAddEventHandlerIfNotExists(antagonist_OnMeshChanged);
+                Scene = tp.Scene;
+            }
+
+            TreatmentPlanOptions tpo = m_Jaw.TreatmentPlanOptions;
+            bool isSpecialMode = IsSpecialMode;
+
+            List<ToothPart> tpl = new List<ToothPart>();
+
+            foreach (Tooth t in m_Jaw.Teeth)
+            {
+                bool visualizeAnatomicPartsAsWellIfReconstructionExists = DentalData.Config.ApplicationSettings.DistanceToAntagonistShouldAlwaysAlsoShowAnatomicParts || DentalData.Config.ApplicationSettings.DistanceToAntagonistShouldAlwaysAlsoShowAnatomicPartsIfFalseThenStillVisualizeOnAnatomicSurface;
+
+                ToothPart tpBestHeight = null;
+                ToothPart tpBestHeightAnatomic = null;
+                int tpBestHeightPriority = int.MaxValue;
+                int tpBestHeightAnatomicPriority = int.MaxValue;
+                // This list is created anew for each tooth, so within one tooth the priority
+                // search of the alternate modes runs only once, however many parts the tooth has.
+                List<Tooth> hasTriedCalculationOnTooth = new List<Tooth>();
+                int tbhVirtualPrepPriority = int.MaxValue;
+                ToothPart tpBestHeightVirtualPrep = null;
+                
+                foreach (ToothPart tp in t.Parts)
+                {
+                    if (!AlwaysIgnoreParts.Contains(tp.PartType) && tp != null && (tp.Visible || !requiresVisibleParts) && !tp.IsDisposedViewerObject)
+                    {
+                        if (tpl.Contains(tp))
+                        {
+                            // already checked
+                            continue;
+                        }
+
+                        bool? treatmentPlanOptionExclude = IsPartExcludeDueToTreatmentPlanOptions(tpo, tp, isSpecialMode);
+                        if (treatmentPlanOptionExclude == true)
+                        {
+                            continue;
+                        }
+
+                        List<ViewerObject> objectsToVisualize = null;
+                        List<ViewerObject> objectsToVisualize_changing = null;
+
+
+                        if (isSpecialMode)
+                        {
+                            ToothPart choosenPart = tp;
+                            bool alternateSession = Mode == IDistanceToAntagonistVisualizationMode.AngleToOcclusalSurface || Mode == IDistanceToAntagonistVisualizationMode.DistanceToAdjacentTeeth || Mode == IDistanceToAntagonistVisualizationMode.OrthoPlanDistanceToAntagonist || Mode == IDistanceToAntagonistVisualizationMode.OrthoPlanDistanceToAdjacentTeeth;
+                            if (alternateSession)
+                            {
+                                // Get priority part
+                                ToothPart pref = null;
+                                // The highest-priority part is chosen for the whole tooth on the
+                                // first qualifying part, so later parts of the same tooth are
+                                // skipped.
+                                if (hasTriedCalculationOnTooth.Contains(t))
+                                {
+                                    continue;
+                                }
+                                hasTriedCalculationOnTooth.Add(t);
+
+                                HashSet<ToothPart> properParts = new HashSet<ToothPart>();
+                                ToothPartTypeCollection pl = Mode == IDistanceToAntagonistVisualizationMode.AngleToOcclusalSurface ? AnglesToAxisVisualizeFrom : PartsForVisualizationOfVisibleReconstructionsInThatOrder;
+                                
+                                if (Mode == IDistanceToAntagonistVisualizationMode.OrthoPlanDistanceToAntagonist || Mode == IDistanceToAntagonistVisualizationMode.OrthoPlanDistanceToAdjacentTeeth)
+                                {
+                                    bool isDistanceToAntagonist = Mode == IDistanceToAntagonistVisualizationMode.OrthoPlanDistanceToAntagonist;
+
+                                    if (isDistanceToAntagonist)
+                                    {
+                                        // The stump type is taken out of the reduced-part set and
+                                        // added again at the end, which moves it to the lowest
+                                        // position in the list.
+                                        pl = new ToothPartTypeCollection(new ToothPartType[]{ ToothPartType.OrthoTreatmentBracket, ToothPartType.InitialContactPoints })
+                                            // block ToothPartType.VitiEGingivaStumpf2
+                                            .Join(ToothPartTypeCollection.OrthoReducedParts.Minus(ToothPartType.VitiEGingivaStumpf2))
+                                            .Join(ToothPartType.VitiEGingivaStumpf2);
+                                    }
+                                    else
+                                    {
+                                        pl = new ToothPartTypeCollection(new ToothPartType[] { ToothPartType.VirtualPreparationEmax, ToothPartType.InitialContactPoints })
+                                            .Join(ToothPartTypeCollection.VirtualPreparations.Minus(ToothPartTypeCollection.OrthoPartsForAnOrthoRestorativePlan));
+                                    }
+
+                                    // Add condradict type/status parts
+
+                                    if(tpo != null)
+                                    {
+                                        if (isDistanceToAntagonist)
+                                        {
+                                            if (tpo.InteractiveSessionIncludeToothMassLossRelated == true)
+                                            {
+                                                ToothPartTypeCollection conflictTypes = new ToothPartTypeCollection(ToothPartTypeCollection.MapVirtualPreparationToCutAwayPart.Values);
+
+                                                if (tpo.InteractiveSessionIncludeVeneer != true)
+                                                {
+                                                    conflictTypes.RemoveCollection(ToothPartTypeCollection.AnyPartTypesThatContain_Veneer);
+                                                }
+
+                                                if (tpo.InteractiveSessionIncludeCrown != true)
+                                                {
+                                                    conflictTypes.RemoveCollection(ToothPartTypeCollection.AnyPartTypesThatContain_Crown);
+                                                }
+
+                                                // The conflicting cut-away types are inserted at
+                                                // index 2, directly after the bracket and
+                                                // initial-contact types, so they rank above the
+                                                // reduced parts.
+                                                pl.InsertRange(2, conflictTypes);
+                                            }
+
+                                            if (tpo.InteractiveSessionIncludeOrthoPlans == false)
+                                            {
+                                                pl.Remove(ToothPartType.OrthoTreatmentBracket);
+                                                pl.RemoveAll(tpt => tpt == ToothPartType.OrthoTreatmentBracket_LeftWing || tpt == ToothPartType.OrthoTreatmentBracket_RightWing || tpt == ToothPartType.VitiEGingiva_LeftBracketPosition || tpt == ToothPartType.VitiEGingiva_RightBracketPosition);
+                                            }
+                                        }
+
+                                        if (tpo.InteractiveSessionIncludeInitialSituation == false)
+                                        {
+                                            pl.Remove(ToothPartType.InitialContactPoints);
+                                            pl.RemoveAll(tpt => tpt == ToothPartType.InitialFit_LeftBorder || tpt == ToothPartType.InitialFit_RightBorder || tpt == ToothPartType.Preparation_LeftMargin || tpt == ToothPartType.Preparation_RightMargin);
+
+                                            if (tpo.InteractiveSessionIncludeOrthoPlans == false)
+                                            {
+                                                pl.RemoveAll(tpt => ToothPartTypeCollection.OrthoReducedParts.Contains(tpt));
+                                            }
+                                        }
+
+                                        if (tpo.InteractiveSessionIncludeVeneer != true || tpo.InteractiveSessionIncludeRestorations != true)
+                                        {
+                                            pl.RemoveAll(tpt => tpt == ToothPartType.Preparation_LeftMargin || tpt == ToothPartType.Preparation_RightMargin);
+                                        }
+
+                                        if (tpo.InteractiveSessionIncludeCrown != true || tpo.InteractiveSessionIncludeRestorations != true)
+                                        {
+                                            pl.RemoveAll(tpt => tpt == ToothPartType.InitialFit_LeftBorder || tpt == ToothPartType.InitialFit_RightBorder);
+                                        }
+                                    }
+                                }
+
+                                foreach (ToothPart pl_part in t.Parts)
+                                {
+                                    if (!requiresVisibleParts || pl_part.Visible)
+                                    {
+                                        if (pl.Contains(pl_part.PartType))
+                                        {
+                                            properParts.Add(pl_part);
+                                        }
+                                    }
+                                }
+
+                                // The tooth's own part priorities decide between the candidates
+                                // that are allowed for this mode and are visible where visibility
+                                // is required.
+                                pref = t.PartPrioritiesGetHighestPart(properParts);
+
+                                if (pref == null || (!pref.Visible && requiresVisibleParts) || pref.IsDisposedViewerObject || tpl.Contains(pref))
+                                {
+                                    continue;
+                                }
+
+                                choosenPart = pref;
+
+                                GetObjectsForVisualization(choosenPart, out objectsToVisualize_changing, out objectsToVisualize);
+                            }
+                            else
+                            {
+                                GetObjectsForVisualization(tp, out objectsToVisualize_changing, out objectsToVisualize);
+                            }
+
+                            // A part is selected only when both lists are filled and the changing
+                            // list contains the chosen part itself.
+                            if (objectsToVisualize != null && objectsToVisualize_changing != null && (objectsToVisualize.Count > 0 && objectsToVisualize_changing.Count > 0 && objectsToVisualize_changing.Contains(choosenPart)))
+                            {
+                                if (objectsToVisualize != null && objectsToVisualize.Count > 0)
+                                {
+                                    List<ViewerObject> currentVisCopy = new List<ViewerObject>(objectsToVisualize);
+                                    lock (_additionalPartsToRespectOnMeshChanging)
+                                    {
+                                        // The set of objects watched for mesh changes of the
+                                        // chosen part is updated to match the current list: new
+                                        // objects are added, objects no longer needed are removed,
+                                        // and their handler is released where it is no longer
+                                        // needed.
+                                        if (!_additionalPartsToRespectOnMeshChanging.TryGetValue(choosenPart, out List<ViewerObject> oldList))
+                                        {
+                                            _additionalPartsToRespectOnMeshChanging[choosenPart] = currentVisCopy;
+                                            oldList = currentVisCopy;
+                                        }
+                                        else if (oldList != null && oldList.Count > 0)
+                                        {
+                                            foreach (ViewerObject vo in currentVisCopy)
+                                            {
+                                                if (!oldList.Contains(vo))
+                                                {
+                                                    oldList.Add(vo);
+                                                }
+                                            }
+                                            foreach (ViewerObject vo in oldList.ToList())
+                                            {
+                                                if (!currentVisCopy.Contains(vo))
+                                                {
+                                                    oldList.Remove(vo);
+                                                    RemoveAdditionalPartsToRespectOnMeshChangingEventHandlerIfNotNeccesaryAnyMore(vo);
+                                                }
+                                            }
+                                        }
+                                        else
+                                        {
+                                            _additionalPartsToRespectOnMeshChanging[choosenPart] = currentVisCopy;
+                                        }
+
+                                        foreach (ViewerObject vo in currentVisCopy)
+                                        {
+                                            // The handler is removed before it is added so that
+                                            // rebuilding the list never subscribes the same object
+                                            // twice.
+                                            vo.OnMeshChanged -= _additionalPartsToRespectOnMeshChanging_part_OnMeshChanged;
+                                            vo.OnMeshChanged += _additionalPartsToRespectOnMeshChanging_part_OnMeshChanged;
+                                        }
+                                    }
+                                }
+
+                                if (!tpl.Contains(choosenPart))
+                                {
+                                    tpl.Add(choosenPart);
+                                }
+                            }
+                        }
+                        else
+                        {
+                            // In normal mode the lowest priority number wins. Example: priorities
+                            // 3 and 1 on one tooth select the part with 1.
+                            int priority = -1;
+                            if (PartsForVisualizationOfVisibleReconstructionsWithTheirOrder.TryGetValue(tp.PartType, out priority))
+                            {
+                                if (tpBestHeightPriority > priority)
+                                {
+                                    tpBestHeight = tp;
+                                    tpBestHeightPriority = priority;
+                                }
+
+                                // The anatomic candidate follows the same rule but never takes a
+                                // reduced part, so it can differ from the overall best part.
+                                if (visualizeAnatomicPartsAsWellIfReconstructionExists && tpBestHeightAnatomicPriority > priority)
+                                {
+                                    if (!ToothPartTypeCollection.ReducedParts.Contains(tp.PartType))
+                                    {
+                                        tpBestHeightAnatomicPriority = priority;
+                                        tpBestHeightAnatomic = tp;
+                                    }
+                                }
+
+                                if (tp.PartType == ToothPartType.InitialContactPoints || tp.PartType == ToothPartType.VirtualPreparationEmax)
+                                {
+                                    if (tbhVirtualPrepPriority > priority)
+                                    {
+                                        tbhVirtualPrepPriority = priority;
+                                        tpBestHeightVirtualPrep = tp;
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+                    
+                if (isSpecialMode == false)
+                {
+                    // An initial-contact or virtual-preparation part is added alongside the best
+                    // part when the two are different parts.
+                    if (tpBestHeight != null && tpBestHeightVirtualPrep != null && tpBestHeight != tpBestHeightVirtualPrep && !tpl.Contains(tpBestHeightVirtualPrep))
+                    {
+                        tpl.Add(tpBestHeightVirtualPrep);
+                    }
+
+                    if (tpBestHeight != null && !tpl.Contains(tpBestHeight))
+                    {
+                        // The anatomic part is added before the best part, which keeps this order
+                        // in the list.
+                        if (visualizeAnatomicPartsAsWellIfReconstructionExists && tpBestHeightAnatomic != null && tpBestHeightAnatomic != tpBestHeight && !tpl.Contains(tpBestHeightAnatomic))
+                        {
+                            tpl.Add(tpBestHeightAnatomic);
+                        }
+
+                        if (!tpl.Contains(tpBestHeight))
+                        {
+                            tpl.Add(tpBestHeight);
+                        }
+                        // Extra scan data part
+                        if (tpBestHeight != null && tpBestHeight.PartType == ToothPartType.Bottom)
+                        {
+                            foreach (ToothPart tp in t.GetAllPartsByType(ToothPartType.InitialGingivaShell))
+                            {
+                                if (!tpl.Contains(tp) && tp.Visible)
+                                {
+                                    tpl.Add(tp);
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+
+            if (ModeIsDistanceToAntagonistOrDistanceToAdjacent)
+            {
+                bool? lastDecision = ColorHealthyTeethWasAutomaticallyDone;
+                // Without an explicit setting, the healthy-teeth fallback is used only when
+                // nothing else was selected.
+                if (ColorHealthyTeeth ?? tpl.Count == 0)
+                {
+                    bool previous = m_VisualizeDistanceToAntagonists;
+                    m_ColorHealthyTeethWasAutomaticallyDone = false;
+
+                    // Always include Bottom
+                    foreach (ToothPart tp in m_Jaw.AllPartsOfTypes(_additionalParts))
+                    {
+                        if ((tp.Visible || !requiresVisibleParts) && !tp.IsDisposedViewerObject)
+                        {
+                            if (!previous && ModeIsDistanceToAntagonistOrDistanceToAdjacent && ToothPartTypeCollection.ScanDataOfJaw.Contains(tp.PartType) || tp.PartType == ToothPartType.InitialContactPoints || tp.PartType == ToothPartType.VirtualPreparationEmax)
+                            {
+                                // Scan data visualization is turned off and this is scan data
+                                continue;
+                            }
+                            // The flag records that the fallback was applied automatically, which
+                            // is true only when no other part had been selected by then.
+                            if (tpl.Count == 0)
+                            {
+                                m_ColorHealthyTeethWasAutomaticallyDone = true;
+                            }
+                            if (tp != null && !tpl.Contains(tp))
+                            {
+                                tpl.Add(tp);
+                            }
+                        }
+                    }
+                }
+                else
+                {
+                    m_ColorHealthyTeethWasAutomaticallyDone = false;
+                }
+
+                // When the automatic decision changes and parts remain to colour, the old range
+                // images cannot be reused and are cleared on the next render.
+                if (lastDecision != m_ColorHealthyTeethWasAutomaticallyDone && tpl.Count > 0)
+                {
+                    // clear false color data next time something renders, since we can reuse old data currently
+                    clearRangeImagesOnNextUpdate = true;
+                }
+            }
+
+            if (Mode == IDistanceToAntagonistVisualizationMode.BarDistanceToAnatomicShapes)
+            {
+                // The bar mode against anatomic shapes never colours bottom parts.
+                tpl.RemoveAll(v => v.PartType == ToothPartType.Bottom);
+            }
+
+            return tpl;
+        }
 	}
 }

@@ -15,6 +15,28 @@ namespace DentalHelperLib
     public partial class IDistanceToAntagonists : IDisposable
     {
         /// <summary>
+        /// Recolours one part of the to-do list: a disposed part, or a hidden one when only
+        /// visible parts are asked for, is left as it is (false). Otherwise the part's pending flag
+        /// is cleared, its change numbers are recorded, and the colouring runs now or, when a list
+        /// of pending actions is given, is added to it.
+        /// </summary>
+        private bool updateFalseColorsForPart(ToothPart part, ToothPartToDoInfo toDoInfo, bool onlyVisible, bool forceRedraw, List<Action> pendingActions)
+        {
+            if (part == null || toDoInfo == null || part.IsDisposedViewerObject)
+                return false;
+            if (onlyVisible && !part.Visible)
+                return false;
+            toDoInfo.UpdateColorsPendingFlag = false;
+            toDoInfo.ViewerObjectChangeNumbers = part.ViewerObjectChangeNumbers;
+            if (pendingActions != null)
+            {
+                pendingActions.Add(() => updateFalseColorsOfDesignedLayers(part, onlyVisible, forceRedraw, false));
+                return true;
+            }
+            return updateFalseColorsOfDesignedLayers(part, onlyVisible, forceRedraw, false);
+        }
+
+        /// <summary>
         /// generic function that handles all visualizations
         /// </summary>
         private bool updateFalseColorsOfDesignedLayers(ToothPart part, bool onlyVisible, bool forceRedraw, bool promiseThat1DTextureWasAlreadyCreated)
@@ -256,7 +278,7 @@ namespace DentalHelperLib
                 // are not left on screen.
                 foreach (var viewerObject in toObjs)
                 {
-                    DestroyFalseColorDisplayForPart(viewerObject);
+                    DestroyFalseColorDisplayForPart(viewerObject, false);
                 }
             }
 

@@ -666,5 +666,23 @@ namespace DentalHelperLib
 
             }
         }
+
+        /// <summary>
+        /// The update timer's tick: when more steps are requested (m_ToDo) than done (m_ToDoDone),
+        /// the pending parts are recoloured; updateFalseColors then stores the requested count as
+        /// done. Nothing happens while events are ignored.
+        /// </summary>
+        private void _Timer_Tick(object sender, EventArgs e)
+        {
+            if (IgnoreEvents)
+            {
+                return;
+            }
+            if (m_ToDo == m_ToDoDone)
+            {
+                return;
+            }
+            updateFalseColors(true, true, false);
+        }
     }
 }

@@ -190,7 +190,7 @@ namespace DentalHelperLib
                         // Keys are copied so MarkAsChanged gets a snapshot that later changes to
                         // the dictionary do not affect.
                         var tmp_ChangedParts = new List<ToothPart>(m_ToothPartsToDo.Keys);
-                        MarkAsChanged(tmp_ChangedParts, force: false);
+                        MarkAsChanged(tmp_ChangedParts, false);
                     }
                     clearRangeImagesOnNextUpdate = true;
                     m_ToDo = m_ToDoDone + 1;
@@ -304,7 +304,7 @@ namespace DentalHelperLib
                 }
                 if (Teeth != null && m_IDistanceToAntagonists != null && Teeth.Count > 0)
                 {
-                    m_IDistanceToAntagonists.MarkAsChanged(Teeth, force: true);
+                    m_IDistanceToAntagonists.MarkAsChanged(Teeth, true);
                 }
             }
 

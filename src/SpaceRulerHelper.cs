@@ -119,6 +119,18 @@ namespace DentalHelperLib
         }
 
         /// <summary>
+        /// The target part types a measurement that starts on tp is taken to: the bottoms
+        /// (ToothPartTypeCollection.Bottoms); a null part gives an empty collection.
+        /// </summary>
+        private static ToothPartTypeCollection GetAccordingTestPartTypeCollection(ToothPart tp)
+        {
+            if (tp == null)
+                return new ToothPartTypeCollection();
+
+            return ToothPartTypeCollection.Bottoms;
+        }
+
+        /// <summary>
         /// Fallback target types for root parts only; returns null for every other type, which
         /// FindNearestPointOnToothParts treats as nothing to search.
         /// </summary>

@@ -3,5 +3,10 @@ namespace DentalBaseDotNet
 {
     public class AsyncOperationWatchDog
     {
+        public bool CancellationPending { get; private set; }
+        public void CancelAsync()
+        {
+            CancellationPending = true;
+        }
     }
 }

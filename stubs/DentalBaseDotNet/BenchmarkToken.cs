@@ -1,7 +1,13 @@
 // Stand-in for the host program's DentalBaseDotNet.BenchmarkToken; it declares what DentalHelperLib uses of it.
 namespace DentalBaseDotNet
 {
-    public class BenchmarkToken
+    public class BenchmarkToken : System.IDisposable
     {
+        public void Dispose()
+        {
+        }
+        public BenchmarkToken(string name)
+        {
+        }
     }
 }

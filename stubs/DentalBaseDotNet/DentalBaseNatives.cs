@@ -3,5 +3,17 @@ namespace DentalBaseDotNet
 {
     public class DentalBaseNatives
     {
+        // False colours are engine work: no colour (Color.Empty).
+        public static System.Drawing.Color FalseColor(double value, double min, double max) => System.Drawing.Color.Empty;
+        public static System.Drawing.Color FalseColorInv(double value, double min, double max) => System.Drawing.Color.Empty;
+        public static System.Drawing.Color FalseColorWithoutGreen(double value, double min, double max) => System.Drawing.Color.Empty;
+        public static System.Drawing.Color FalseColorWithoutGreenInv(double value, double min, double max) => System.Drawing.Color.Empty;
+        public static System.Drawing.Color FalseColorCyanMappedToZero(double value, double min, double max) => System.Drawing.Color.Empty;
+        public static System.Drawing.Color FalseColorCyanMappedToZeroInv(double value, double min, double max) => System.Drawing.Color.Empty;
+        public static System.Drawing.Color FalseColorHSL(double value, int saturation, int lightness) => System.Drawing.Color.Empty;
+        public static ulong GetCurrentTimeValue()
+        {
+            return (ulong)System.Diagnostics.Stopwatch.GetTimestamp();
+        }
     }
 }

@@ -3,5 +3,9 @@ namespace DentalBaseDotNet
 {
     public class FeatureLabelMeshCollection
     {
+        public enum FeatureLabelSegmentationTypes : ulong
+        {
+            HiResAlphaWrap = 1UL << 40
+        }
     }
 }

@@ -3,5 +3,9 @@ namespace DentalBaseDotNet
 {
     public class FreeformSettings
     {
+        public DentalData.FreeformType type { get; set; }
+        public bool IsMovementType { get; set; }
+        public bool MoveRotateScaleAll { get; set; }
+        public bool UseFreeformMovementGroupIds { get; set; }
     }
 }

@@ -3,5 +3,27 @@ namespace DentalBaseDotNet
 {
     public struct LineSegment
     {
+        public Vec3 Start;
+        public Vec3 End;
+        public LineSegment(Vec3 start, Vec3 end)
+        {
+            Start = start;
+            End = end;
+        }
+        public bool isValid()
+        {
+            return !Start.isNaN_Or_Infinity && !End.isNaN_Or_Infinity && Start != End;
+        }
+        public Vec3 nearestPoint(Vec3 p)
+        {
+            Vec3 d = End - Start;
+            double l = d.Dot(d);
+            if (l == 0)
+            {
+                return Start;
+            }
+            double t = System.Math.Max(0, System.Math.Min(1, (p - Start).Dot(d) / l));
+            return Start + d * t;
+        }
     }
 }

@@ -3,5 +3,10 @@ namespace DentalBaseDotNet
 {
     public class MeshFactoryDotNet
     {
+        // Mesh algorithms are engine work: no sub-mesh.
+        public static ViewerObject CreateSubMesh(DentalData.ToothPart source, FeatureLabel include, FeatureLabel exclude, int mode, bool keepLabels)
+        {
+            return null;
+        }
     }
 }

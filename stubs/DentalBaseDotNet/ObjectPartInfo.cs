@@ -3,5 +3,44 @@ namespace DentalBaseDotNet
 {
     public class ObjectPartInfo
     {
+        public ObjectPartInfo(ViewerObject obj)
+        {
+            ViewerObject = obj;
+        }
+        public ObjectPartInfo(ViewerObject obj, DentalData.Vertex vertex)
+        {
+            ViewerObject = obj;
+            Vertex = vertex;
+        }
+        public ObjectPartInfo(ViewerObject obj, bool global, Vec3 location, Vec3 normal, int vertexID, int triangleID)
+        {
+            ViewerObject = obj;
+            if (global)
+            {
+                LocationGlobal = location;
+                NormalGlobal = normal;
+            }
+            else
+            {
+                LocationLocal = location;
+                NormalLocal = normal;
+                LocationGlobal = obj != null ? obj.MatrixToWorld * location : location;
+                NormalGlobal = obj != null ? obj.MatrixToWorld.MultDirMatrix(normal) : normal;
+            }
+            VertexID = vertexID;
+            TriangleID = triangleID;
+        }
+        public ViewerObject ViewerObject { get; set; }
+        public ViewerObject obj => ViewerObject;
+        public Viewer Viewer => ViewerObject?.Viewer;
+        public Vec3 LocationGlobal { get; set; }
+        public Vec3 LocationLocal { get; set; }
+        public Vec3 NormalGlobal { get; set; }
+        public Vec3 NormalLocal { get; set; }
+        public Ray RayGlobal { get; set; }
+        public int TriangleID { get; set; } = -1;
+        public int VertexID { get; set; } = -1;
+        public DentalData.Vertex Vertex { get; set; }
+        public double DistanceToRayOriginIfApplicable { get; set; } = double.NaN;
     }
 }

@@ -3,5 +3,18 @@ namespace DentalBaseDotNet
 {
     public struct Ray
     {
+        public Vec3 Origin;
+        public Vec3 Direction;
+        public Ray(Vec3 origin, Vec3 direction)
+        {
+            Origin = origin;
+            Direction = direction;
+        }
+        /// <summary>The ray parameter of the point's projection onto the ray (in lengths of Direction, or in world units when normalized).</summary>
+        public double GetParameter(Vec3 p, bool normalized)
+        {
+            double d = (p - Origin).Dot(Direction);
+            return normalized ? d / Direction.GetLength() : d / Direction.Dot(Direction);
+        }
     }
 }

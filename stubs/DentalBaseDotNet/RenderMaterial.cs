@@ -3,5 +3,7 @@ namespace DentalBaseDotNet
 {
     public class RenderMaterial
     {
+        public System.Drawing.Color ColorDiffuse { get; set; }
+        public double BackSideColorScaling { get; set; }
     }
 }

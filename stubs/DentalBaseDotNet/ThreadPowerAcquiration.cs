@@ -3,5 +3,9 @@ namespace DentalBaseDotNet
 {
     public class ThreadPowerAcquiration
     {
+        public static void RunThisFunctionAvoidWindowsHangDetection(System.Action action, object arg1, object arg2)
+        {
+            action();
+        }
     }
 }

@@ -3,5 +3,11 @@ namespace DentalBaseDotNet
 {
     public class TreatmentPlanOptions
     {
+        public bool? InteractiveSessionIncludeCrown { get; set; }
+        public bool? InteractiveSessionIncludeInitialSituation { get; set; }
+        public bool? InteractiveSessionIncludeOrthoPlans { get; set; }
+        public bool? InteractiveSessionIncludeRestorations { get; set; }
+        public bool? InteractiveSessionIncludeToothMassLossRelated { get; set; }
+        public bool? InteractiveSessionIncludeVeneer { get; set; }
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the host program's DentalBaseDotNet.Viewer; it declares what DentalHelperLib uses of it.
 namespace DentalBaseDotNet
 {
-    public class Viewer
+    public class Viewer : System.Windows.Forms.UserControl
     {
         public class ContextMenusDisabledLock : System.IDisposable
         {
@@ -12,6 +12,14 @@ namespace DentalBaseDotNet
         {
             public SuppressDrawLock(Viewer viewer) { }
             public void Dispose() { }
+            public enum OnDisposeBehaviour
+            {
+                DontInvokeDrawNow,
+                InvokeDrawNowIfNotOuterSuppressDrawIsPresent,
+                DoNotDraw,
+                DrawAlways
+            }
+            public OnDisposeBehaviour DisposeBehaviour { get; set; }
         }
         public class SuppressUserInputLock : System.IDisposable
         {
@@ -21,5 +29,46 @@ namespace DentalBaseDotNet
         public enum ButtonBorderStyle { None }
         public enum ButtonTags { None }
         public class ButtonTextStorage { }
+        public static int CustomerID { get; set; }
+        public static bool RangeImageGPURendererSupportedGlobally { get; set; }
+        public DentalConfig.ViewerCamera Camera { get; set; } = new DentalConfig.ViewerCamera();
+        public FreeformSettings FreeformSettings { get; set; } = new FreeformSettings();
+        public DentalData.ViewerMouseButtons FreeformButtons { get; set; }
+        public System.Collections.Generic.List<ViewerObject> FreeformObjectsCurrentlyActive { get; set; }
+        public System.Collections.Generic.List<ViewerObject> ViewerObjects { get; } = new System.Collections.Generic.List<ViewerObject>();
+        public System.Collections.Generic.List<ObjectPartInfo> ObjectsUnderCursor { get; } = new System.Collections.Generic.List<ObjectPartInfo>();
+        public int ObjectsUnderCursorCount => ObjectsUnderCursor.Count;
+        public Matrix4 ViewMatrix { get; set; } = Matrix4.Identity;
+        public Vec3 ViewDirection { get; set; }
+        public Ray MouseRay { get; set; }
+        public double ZoomFactor { get; set; } = 1.0;
+        public bool IsMouseViewIsActivated { get; set; }
+        public event DentalConfig.OnFinishedFrameEvent OnFinishedFrame;
+        public event DentalData.OnMouseDownObjectEvent OnMouseDownObject;
+        public event DentalData.OnMouseMoveOverObjectEvent OnMouseMoveOverObject;
+        public event DentalData.OnMouseUpObjectEvent OnMouseUpObject;
+        public ViewerObject GetViewerObject(int id)
+        {
+            return ViewerObjects.Find(v => v.ViewerObjectID == id);
+        }
+        public SuppressDrawLock GetSuppressDrawLock(SuppressDrawLock.OnDisposeBehaviour behaviour = SuppressDrawLock.OnDisposeBehaviour.InvokeDrawNowIfNotOuterSuppressDrawIsPresent)
+        {
+            return new SuppressDrawLock(this) { DisposeBehaviour = behaviour };
+        }
+        // Rendering and the view are engine work: nothing happens, neutral answers.
+        public double GetZoomFactor(Vec3 at)
+        {
+            return ZoomFactor;
+        }
+        public bool IsFreeformingGoingOnRightNow()
+        {
+            return false;
+        }
+        public void EnforceDrawNow()
+        {
+        }
+        public void EnforceDrawSoon()
+        {
+        }
     }
 }

@@ -3,5 +3,14 @@ namespace DentalBaseDotNet
 {
     public class ViewerMouseEventArgs
     {
+        public ViewerMouseEventArgs(ObjectPartInfo info)
+        {
+            ObjectPartInfo = info;
+            ViewerObject = info?.ViewerObject;
+        }
+        public System.Windows.Forms.MouseButtons Button { get; set; }
+        public bool IgnoreFurtherEvents { get; set; }
+        public ObjectPartInfo ObjectPartInfo { get; set; }
+        public ViewerObject ViewerObject { get; set; }
     }
 }

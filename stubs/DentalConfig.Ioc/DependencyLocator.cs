@@ -3,5 +3,12 @@ namespace DentalConfig.Ioc
 {
     public class DependencyLocator
     {
+        /// <summary>Services a caller registers by type; an unregistered one is null.</summary>
+        public static System.Collections.Generic.Dictionary<System.Type, object> Dependencies { get; } = new System.Collections.Generic.Dictionary<System.Type, object>();
+        public static T GetDependency<T>()
+        {
+            object o;
+            return Dependencies.TryGetValue(typeof(T), out o) ? (T)o : default(T);
+        }
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the host program's DentalConfig.ArticulatorEventArgs; it declares what DentalHelperLib uses of it.
 namespace DentalConfig
 {
-    public class ArticulatorEventArgs
+    public class ArticulatorEventArgs : System.EventArgs
     {
     }
 }

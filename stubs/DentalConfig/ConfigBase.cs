@@ -3,5 +3,8 @@ namespace DentalConfig
 {
     public class ConfigBase
     {
+        public static DentalData.Translation Translation { get; set; } = new DentalData.Translation();
+        public static IconProvider Icon { get; set; } = new IconProvider();
+        public static bool HasHardShutdownStarted { get; set; }
     }
 }

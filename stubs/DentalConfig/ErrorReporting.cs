@@ -3,5 +3,12 @@ namespace DentalConfig
 {
     public class ErrorReporting
     {
+        public static void AddSessionEvent(string text)
+        {
+        }
+        public static DentalData.ExceptionObject HandleException(System.Exception exception, bool alertUser = true, bool for_statistics_only = false)
+        {
+            return new DentalData.ExceptionObject();
+        }
     }
 }

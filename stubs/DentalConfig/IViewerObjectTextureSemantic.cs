@@ -1,7 +1,8 @@
 // Stand-in for the host program's DentalConfig.IViewerObjectTextureSemantic; it declares what DentalHelperLib uses of it.
 namespace DentalConfig
 {
-    public interface IViewerObjectTextureSemantic
+    public enum IViewerObjectTextureSemantic
     {
+        DISTANCESHADER,
     }
 }

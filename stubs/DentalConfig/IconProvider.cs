@@ -3,5 +3,10 @@ namespace DentalConfig
 {
     public class IconProvider
     {
+        // Icons are the host's resources: none here.
+        public System.Drawing.Bitmap GetBitmap(string name)
+        {
+            return null;
+        }
     }
 }

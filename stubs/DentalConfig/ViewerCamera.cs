@@ -3,5 +3,15 @@ namespace DentalConfig
 {
     public class ViewerCamera
     {
+        public enum ViewMode
+        {
+            Perspective,
+            Orthographic
+        }
+        public ViewMode Mode { get; set; }
+        public ViewMode GetViewMode()
+        {
+            return Mode;
+        }
     }
 }

@@ -3,5 +3,98 @@ namespace DentalData
 {
     public class ApplicationSettingsProviderCAD
     {
+        public bool DistanceToAntagonistDebugMode { get; set; }
+        public bool DistanceToAntagonistFastUpdateOnAntagonistMovement { get; set; }
+        public bool DistanceToAntagonistFastUpdateOnAntagonistMovementPreserveInitialImages { get; set; }
+        public bool DistanceToAntagonistFastUpdateOnAntagonistMovementPreserveInitialImagesAlsoForToothParts { get; set; }
+        public double DistanceToAntagonistFastUpdateOnAntagonistMovementPreserveInitialImagesMaxZAngle { get; set; }
+        public SliderState DistanceToAntagonistFreeLowerInitialSliderState { get; set; } = new SliderState();
+        public SliderState DistanceToAntagonistFreeUpperInitialSliderState { get; set; } = new SliderState();
+        public int DistanceToAntagonistMaxThreadsForRenderModel { get; set; }
+        public int DistanceToAntagonistMaxThreadsForRenderModelPerDeformable { get; set; }
+        public bool DistanceToAntagonistMoveRotateAllHandling { get; set; }
+        public bool DistanceToAntagonistMoveRotateAllHandlingAlsoForCorrectScanData { get; set; }
+        public bool DistanceToAntagonistMoveRotateAllHandlingAlwaysOnInAnyFreeformMovement { get; set; }
+        public bool DistanceToAntagonistMultithreadedUpdate { get; set; }
+        public bool DistanceToAntagonistProstheticToothIgnoreProstheticBaseInDeformableAntagonistImage { get; set; }
+        public bool DistanceToAntagonistShouldAlwaysAlsoShowAnatomicParts { get; set; }
+        public bool DistanceToAntagonistShouldAlwaysAlsoShowAnatomicPartsIfFalseThenStillVisualizeOnAnatomicSurface { get; set; }
+        public bool DistanceToAntagonistShouldHideToothModelsWhenWaxupsExistInSameReconstruction { get; set; }
+        public bool DistanceToAntagonistShowDistanceUnderMouse { get; set; }
+        public bool DistanceToAntagonistUpdateEnforceDrawNow { get; set; }
+        public int DistanceToAntagonistUpdateOnAntagonistDelay { get; set; }
+        public int DistanceToAntagonistUpdateTimer { get; set; }
+        public bool DistanceToAntagonistUseFalseColorWithoutGreen { get; set; }
+        public bool DistanceToAntagonistVisualizationModeFreeFalseColorCyanMappedToZero { get; set; }
+        public bool DistanceToAntagonistVisualizeBarToAnatomicMergedPonticsInBarUseOriginalBarInstead { get; set; }
+        public bool? DistanceToAntagonistVisualizeReductionAllowedAlsoVisualizeOnReducedParts { get; set; }
+        public int DistanceToAntagonistVisualizeReductionNonReducedPartsColorMode { get; set; }
+        public bool DistanceToAntagonistVisualizeThicknessAllowReverseColors { get; set; }
+        public bool DistanceToAntagonist_DebugShowDeformableAntagonistCache { get; set; }
+        public int? DistanceToAntagonist_DeformableAntagonistRenderModelAlgorithmType { get; set; }
+        public bool DistanceToAntagonist_GPURenderingAllowed { get; set; }
+        public bool DistanceToAntagonist_GPURenderingAllowedEnforceDuringFreeform { get; set; }
+        public bool DistanceToAntagonist_GPURenderingAllowedEnforceDuringJawMovementInstantAlways { get; set; }
+        public bool? DistanceToAntagonist_GPURenderingWithShaderVisualizationAllowed { get; set; }
+        public int? DistanceToAntagonist_GPURendering_DistanceToAntagonistUpdateTimer { get; set; }
+        public bool DistanceToAntagonist_InlayNeighborAlsoUseSegmentedScandata { get; set; }
+        public bool DistanceToAntagonist_InlayNeighborAlsoUseSegmentedScandataUseCache { get; set; }
+        public bool DistanceToAntagonist_InlayNeighborAlsoUseSegmentedScandataUseCacheAsSubMesh { get; set; }
+        public bool DistanceToAntagonist_InlayNeighborAlsoUseSegmentedScandataUseCacheDebugShowSegmentation { get; set; }
+        public bool DistanceToAntagonist_InlayNeighborAlsoUseSegmentedScandataUseCachePrefetchToIgnoreScanData { get; set; }
+        public bool DistanceToAntagonist_InlayUseSegmentationToIgnoreScandata { get; set; }
+        public bool DistanceToAntagonist_InlayUseSegmentationToIgnoreScandataUseCacheAsSubMesh { get; set; }
+        public bool DistanceToAntagonistsUseTextures { get; set; }
+        public double ExtraBiteRegistrationRestrictToDistanceNearClickpointRadius { get; set; }
+        public double ExtraBiteRegistrationRestrictToDistanceNearClickpointRadiusDigitialImpression { get; set; }
+        public bool FalseColorBarCrispRenderingMode { get; set; }
+        public bool FalseColorBarShowCurrentValueMarker { get; set; }
+        public bool FalseColorBarShowHalfHeight { get; set; }
+        public bool FalseColorBarShowLabelsForIntersectionsOnlyAndProximity { get; set; }
+        public bool FalseColorBarShowSeperateNumbers { get; set; }
+        public bool FalseColorBarShowXNullPosition { get; set; }
+        public int FalseColorBarTextOutlineFontWeight { get; set; }
+        public double FalseColorBarTextOutlineThickness { get; set; }
+        public bool? GroupSelectorSupportTreatmentOptionFocusMode { get; set; }
+        public bool InputMouse3D { get; set; }
+        public double JawRegistrationSurfaceNormalsMayBeInvertedBacksideColorScaling { get; set; }
+        public int? MultiThreadingLimitCPUCount { get; set; }
+        public bool NoMultiThreading { get; set; }
+        public bool OrthoMode { get; set; }
+        public bool OrthoModeAllowForRestorative { get; set; }
+        public bool OutlineMeasurementLabels { get; set; }
+        public double PointCloudRendererRadius { get; set; }
+        public bool PreoperativeRestorativeTreatmentPlanningMode { get; set; }
+        public bool RangeImageGPU { get; set; }
+        public bool RangeImageGPUViewerSupport { get; set; }
+        public double RegistrationDieMatching_MaxDistanceDefault { get; set; }
+        public double RegistrationDieMatching_OverlapFactorDefault { get; set; }
+        public double RegistrationDieMatching_PointRegistrationRadiusDefault { get; set; }
+        public double RegistrationScanMergeMatching_MaxDistanceDefault { get; set; }
+        public double RegistrationScanMergeMatching_OverlapFactorDefault { get; set; }
+        public double RegistrationScanMergeMatching_PointRegistrationRadiusDefault { get; set; }
+        public double RegistrationScanMergeMatching_PreCollapseEdgeLength { get; set; }
+        public double RegistrationScanMergeMatching_PreCollapseQuality { get; set; }
+        public double RegistrationScanMergeMatching_SurfaceNormalUseForPrealignRadius { get; set; }
+        public bool RegistrationToolControlKeyAddsPoints { get; set; }
+        public int RegistrationToolShowGhostObject { get; set; }
+        public int RegistrationToolSingleClickDisplayAnimation { get; set; }
+        public double ScanRegistrationTextureDistanceVisualizationMax { get; set; }
+        public double ScanRegistrationTextureDistanceVisualizationMaxForMerging { get; set; }
+        public double ScanRegistrationTextureDistanceVisualizationMin { get; set; }
+        public double ScanRegistrationTextureDistanceVisualizationMinForMerging { get; set; }
+        public bool SingleClickRegistrationInitAvoidWindowsHangDetection { get; set; }
+        public bool SolverenOrthoMode { get; set; }
+        public bool SpaceRulerAllowThicknessForAdaptedProstheticBase { get; set; }
+        public bool SpaceRulerShowThicknessForBiteSplintTop { get; set; }
+        public int SpaceRulerSurfaceAngleMaxEdges { get; set; }
+        public double SpaceRulerSurfaceAngleNormalRadius { get; set; }
+        public static int CustomerID { get; set; }
+        public class SliderState
+        {
+            public double MinSlider { get; set; }
+            public double MaxSlider { get; set; }
+        }
+        public bool DebugUndoRedoControl { get; set; }
     }
 }

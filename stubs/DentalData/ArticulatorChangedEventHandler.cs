@@ -1,5 +1,5 @@
 // Stand-in for the host program's DentalData.ArticulatorChangedEventHandler; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public delegate void ArticulatorChangedEventHandler(object sender, System.EventArgs e);
+    public delegate void ArticulatorChangedEventHandler(object sender, DentalConfig.ArticulatorEventArgs e);
 }

@@ -3,5 +3,16 @@ namespace DentalData
 {
     public class BaseMeasurementInformation
     {
+        public DentalBaseDotNet.Vec3 Start { get; }
+        public BaseMeasurementInformation Inner { get; }
+        public BaseMeasurementInformation(DentalBaseDotNet.Vec3 start)
+        {
+            Start = start;
+        }
+        protected BaseMeasurementInformation(BaseMeasurementInformation inner)
+        {
+            Inner = inner;
+            Start = inner.Start;
+        }
     }
 }

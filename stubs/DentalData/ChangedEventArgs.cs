@@ -1,7 +1,10 @@
 // Stand-in for the host program's DentalData.ChangedEventArgs; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class ChangedEventArgs
+    public class ChangedEventArgs : System.EventArgs
     {
+        public ToothChangedReason Reasons { get; set; }
+        public ToothPart Part { get; set; }
+        public System.Collections.Generic.List<Tooth> EventRaisedForTheseTeeth { get; set; }
     }
 }

@@ -61,6 +61,7 @@ namespace DentalData
         ToothReductionJointFlipped,
         Undefined,
         VisualizeAllepositionAndVictim,
-        VisualizeAxisAndAngle
+        VisualizeAxisAndAngle,
+        DistanceToAntagonistVisualizationMode_TeethMesh_DistanceToScanData_ColoredByRMSE,
     }
 }

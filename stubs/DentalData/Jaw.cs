@@ -7,5 +7,49 @@ namespace DentalData
         {
             public class MouthShadingSettings { }
         }
+        public ToothList Teeth { get; } = new ToothList();
+        public ToothList UpperTeeth => new ToothList(Teeth.FindAll(t => t.IsUpper == true));
+        public ToothList LowerTeeth => new ToothList(Teeth.FindAll(t => t.IsUpper == false));
+        /// <summary>All parts of all teeth, each once.</summary>
+        public System.Collections.Generic.List<ToothPart> AllParts
+        {
+            get
+            {
+                var r = new System.Collections.Generic.List<ToothPart>();
+                foreach (var t in Teeth)
+                    foreach (var p in t.Parts)
+                        if (!r.Contains(p))
+                            r.Add(p);
+                return r;
+            }
+        }
+        public System.Collections.Generic.List<ToothPart> AllPartsOfTypes(System.Collections.Generic.IEnumerable<ToothPartType> types)
+        {
+            return AllParts.FindAll(p => System.Linq.Enumerable.Contains(types, p.PartType));
+        }
+        public System.Collections.Generic.List<ToothPart> AllPartsOfType(ToothPartType type, bool upper)
+        {
+            return AllParts.FindAll(p => p.PartType == type && p.IsUpper == upper);
+        }
+        public ToothList TeethOfSameJaw(bool? lower)
+        {
+            return lower == null ? new ToothList(Teeth) : (lower == true ? LowerTeeth : UpperTeeth);
+        }
+        public DentalBaseDotNet.TreatmentPlanOptions TreatmentPlanOptions { get; set; }
+        public System.Windows.Threading.Dispatcher Dispatcher { get; set; } = System.Windows.Threading.Dispatcher.CurrentDispatcher;
+        public DentalBaseDotNet.Matrix4 CurrentJawTransformationUpperJaw { get; set; } = DentalBaseDotNet.Matrix4.Identity;
+        public DentalBaseDotNet.Matrix4 CurrentJawTransformationLowerJaw { get; set; } = DentalBaseDotNet.Matrix4.Identity;
+        public bool CurrentJawTransformationUpperJawActive { get; set; }
+        public bool CurrentJawTransformationLowerJawActive { get; set; }
+        public event ToothChangedEventHandler OnToothChanged;
+        public event ToothPartChangedEventHandler OnToothPartChanged;
+        public event ArticulatorChangedEventHandler OnArticulatorResultChanged;
+        public event TreatmentPlanOptionsChangedEventHandler OnTreatmentPlanOptionsChanged;
+        // Engine value: neutral.
+        public DentalBaseDotNet.Vec3 GetDefaultScanDataOrientationAxisForLowerJaw()
+        {
+            return DentalBaseDotNet.Vec3.Zero;
+        }
+        public Config.AntagonistType AntagonistType { get; set; }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the host program's DentalData.OnMouseUpObjectEvent; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public delegate void OnMouseUpObjectEvent(object sender, System.EventArgs e);
+    public delegate void OnMouseUpObjectEvent(DentalBaseDotNet.ViewerMouseEventArgs argsMayBeNull);
 }

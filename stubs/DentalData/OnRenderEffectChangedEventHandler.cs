@@ -1,5 +1,5 @@
 // Stand-in for the host program's DentalData.OnRenderEffectChangedEventHandler; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public delegate void OnRenderEffectChangedEventHandler(object sender, System.EventArgs e);
+    public delegate void OnRenderEffectChangedEventHandler(DentalBaseDotNet.ViewerObject vo);
 }

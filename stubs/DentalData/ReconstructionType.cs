@@ -1,7 +1,9 @@
 // Stand-in for the host program's DentalData.ReconstructionType; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class ReconstructionType
+    public enum ReconstructionType
     {
+        ADJUSTABLE_VENEER,
+        MissingTooth,
     }
 }

@@ -1,7 +1,35 @@
 // Stand-in for the host program's DentalData.ToothList; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class ToothList
+    public class ToothList : System.Collections.Generic.List<Tooth>
     {
+        public ToothList()
+        {
+        }
+        public ToothList(System.Collections.Generic.IEnumerable<Tooth> teeth) : base(teeth)
+        {
+        }
+        public bool AreEqual(ToothList other)
+        {
+            return other != null && Count == other.Count && TrueForAll(other.Contains);
+        }
+        public ToothList TeethSharedWith(ToothList other)
+        {
+            return new ToothList(FindAll(other.Contains));
+        }
+        /// <summary>Sorts by position along the arch (FDI: quadrants 1 and 4 from the back to the midline, then 2 and 3 outwards).</summary>
+        public void SortTeethAlongJaw()
+        {
+            Sort((a, b) => AlongJaw(a.ToothNumber).CompareTo(AlongJaw(b.ToothNumber)));
+        }
+        private static int AlongJaw(int toothNumber)
+        {
+            int q = toothNumber / 10, p = toothNumber % 10;
+            return q == 1 || q == 4 || q == 5 || q == 8 ? -p : p;
+        }
+        public string ToothNumbersForFileNames(bool withPrefix)
+        {
+            return (withPrefix ? "t" : "") + string.Join("_", ConvertAll(t => t.ToothNumber.ToString()));
+        }
     }
 }

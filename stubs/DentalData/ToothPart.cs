@@ -1,7 +1,76 @@
 // Stand-in for the host program's DentalData.ToothPart; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class ToothPart
+    public class ToothPart : DentalBaseDotNet.ViewerObject
     {
+        public ToothPartType PartType { get; set; }
+        public Jaw Jaw { get; set; }
+        public ToothList Teeth { get; set; } = new ToothList();
+        private Tooth _tooth;
+        /// <summary>The tooth set, else the first of Teeth.</summary>
+        public Tooth Tooth
+        {
+            get { return _tooth ?? (Teeth.Count > 0 ? Teeth[0] : null); }
+            set { _tooth = value; }
+        }
+        public bool? IsUpper { get; set; }
+        public bool? IsLower { get; set; }
+        public DentalData.Scene Scene { get; set; }
+        public DentalBaseDotNet.Matrix4 CurrentJawTransformation { get; set; } = DentalBaseDotNet.Matrix4.Identity;
+        public bool DeformableModeActive { get; set; }
+        public bool FreeformingAllowed { get; set; }
+        public bool TeethExistUnsynchronizedCheck => Teeth.Count > 0;
+        public ViewerObjectChangeNumbers ViewerObjectChangeNumbers { get; set; } = new ViewerObjectChangeNumbers();
+        public static System.Collections.Generic.List<ToothPartType> SelfIntersectingToothParts { get; set; } = new System.Collections.Generic.List<ToothPartType>();
+        public static System.Collections.Generic.List<ToothPartType> FullJawCapPartTypes { get; set; } = new System.Collections.Generic.List<ToothPartType>();
+        public ToothPart ToothSharedWith(ToothPart other)
+        {
+            return other != null && System.Linq.Enumerable.Any(Teeth, other.Teeth.Contains) ? other : null;
+        }
+        private readonly System.Collections.Generic.List<DentalConfig.OnMeshChangedEvent> _meshChangedHandlers = new System.Collections.Generic.List<DentalConfig.OnMeshChangedEvent>();
+        public void OnMeshChangedAddEventHandlerIfNotExists(DentalConfig.OnMeshChangedEvent handler)
+        {
+            if (_meshChangedHandlers.Contains(handler))
+            {
+                return;
+            }
+            _meshChangedHandlers.Add(handler);
+            OnMeshChanged += handler;
+        }
+        // Engine work (mesh data, bounding box): neutral results.
+        public DentalBaseDotNet.ABox3 BoundingBox => DentalBaseDotNet.ABox3.EmptyBox;
+        public DentalBaseDotNet.Vec3 GetCenter()
+        {
+            return Location;
+        }
+        public System.Collections.Generic.Dictionary<ToothPartType, System.WeakReference> MergedPartSourceToothPartsGetByType(System.Collections.Generic.IEnumerable<ToothPartType> types, bool recursive = false)
+        {
+            return new System.Collections.Generic.Dictionary<ToothPartType, System.WeakReference>();
+        }
+        public bool GetProcessorsUsed(string processorName)
+        {
+            return false;
+        }
+        public DentalBaseDotNet.ViewerObject ExtractMeshPart(DentalBaseDotNet.FeatureLabel include, DentalBaseDotNet.FeatureLabel exclude)
+        {
+            return null;
+        }
+        public void SetMeshFrom(ToothPart other, bool copyMatrix, bool raiseEvents)
+        {
+        }
+        public void InitMeshAcceleratorsIfNotPerformanceCritical(bool forRays = false, bool forPointSearch = false)
+        {
+        }
+        public void InitMeshAcceleratorsForPointSearch()
+        {
+        }
+        public ToothPart()
+        {
+        }
+        public ToothPart(ToothPartType partType, Scene scene) : base(scene)
+        {
+            PartType = partType;
+            Scene = scene;
+        }
     }
 }

@@ -3,5 +3,19 @@ namespace DentalData
 {
     public class Translation
     {
+        /// <summary>Translations a caller sets; an unknown key is handed back as it is.</summary>
+        public System.Collections.Generic.Dictionary<string, string> Texts { get; } = new System.Collections.Generic.Dictionary<string, string>();
+        public string this[string key]
+        {
+            get
+            {
+                string s;
+                return key != null && Texts.TryGetValue(key, out s) ? s : key;
+            }
+        }
+        public string StringFormat(string key, params object[] args)
+        {
+            return string.Format(this[key], args);
+        }
     }
 }

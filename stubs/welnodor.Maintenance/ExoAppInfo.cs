@@ -3,5 +3,8 @@ namespace welnodor.Maintenance
 {
     public class ExoAppInfo
     {
+        public static void StatisticsLogUsage(string feature)
+        {
+        }
     }
 }
