@@ -3,10 +3,14 @@ namespace DentalBaseDotNet
 {
     public class AsyncOperationWatchDog
     {
-        public bool CancellationPending { get; private set; }
+        private volatile bool cancellationPending;
+
+        /// <summary>True once CancelAsync was called: long operations poll it and stop.</summary>
+        public bool CancellationPending => cancellationPending;
+
         public void CancelAsync()
         {
-            CancellationPending = true;
+            cancellationPending = true;
         }
     }
 }

@@ -3,11 +3,7 @@ namespace DentalBaseDotNet
 {
     public class BenchmarkToken : System.IDisposable
     {
-        public void Dispose()
-        {
-        }
-        public BenchmarkToken(string name)
-        {
-        }
+        public BenchmarkToken(string name) { }
+        public void Dispose() { }
     }
 }

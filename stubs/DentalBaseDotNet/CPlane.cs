@@ -4,30 +4,34 @@ namespace DentalBaseDotNet
     public struct CPlane
     {
         public Vec3 Normal;
-        public Vec3 Position;
+
+        public Vec3 Point;
+
+        public CPlane(Vec3 normal, Vec3 point)
+        {
+            Normal = normal;
+            Point = point;
+        }
         public CPlane(Vec3 normal) : this(normal, Vec3.Zero)
         {
         }
-        public CPlane(Vec3 normal, Vec3 position)
-        {
-            Normal = normal.GetNormalized();
-            Position = position;
-        }
         public bool isValid()
         {
-            return !Normal.isZeroVector && !Normal.isNaN_Or_Infinity && !Position.isNaN_Or_Infinity;
+            return !Normal.isZeroVector && !Normal.isNaN_Or_Infinity && !Point.isNaN_Or_Infinity;
         }
         public Vec3 projectVector(Vec3 v)
         {
-            return v - Normal * v.Dot(Normal);
+            Vec3 n = Normal.GetNormalized();
+            return v - n * v.Dot(n);
         }
         public Vec3 projectPoint(Vec3 p)
         {
-            return p - Normal * (p - Position).Dot(Normal);
+            Vec3 n = Normal.GetNormalized();
+            return p - n * (p - Point).Dot(n);
         }
         /// <summary>A unit vector in the plane.</summary>
-        public Vec3 BasisVector0 => projectVector(System.Math.Abs(Normal.x) < 0.9 ? Vec3.AxisX : Vec3.AxisY).GetNormalized();
+        public Vec3 BasisVector0 => projectVector(System.Math.Abs(Normal.GetNormalized().x) < 0.9 ? Vec3.AxisX : Vec3.AxisY).GetNormalized();
         /// <summary>The unit vector in the plane perpendicular to BasisVector0.</summary>
-        public Vec3 BasisVector1 => Normal.Cross(BasisVector0);
+        public Vec3 BasisVector1 => Normal.GetNormalized().Cross(BasisVector0);
     }
 }

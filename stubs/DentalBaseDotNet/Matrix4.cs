@@ -1,163 +1,261 @@
-// Stand-in for the host program's DentalBaseDotNet.Matrix4; it declares what DentalHelperLib uses of it.
+// Stand-in for the host program's DentalBaseDotNet.Matrix4: a 4x4 affine transform, points as columns (p' = M * p).
+using System;
+
 namespace DentalBaseDotNet
 {
+    [Serializable]
     public struct Matrix4
     {
-        // Row-vector convention: a point p is transformed as p * M, so A * B applies A first. The translation is in the last row.
-        public double m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
-        public Matrix4(double m00, double m01, double m02, double m03, double m10, double m11, double m12, double m13, double m20, double m21, double m22, double m23, double m30, double m31, double m32, double m33)
+        private double[] m;
+
+        private double[] M => m ?? (m = new double[16]);
+
+        public double this[int row, int column]
         {
-            this.m00 = m00; this.m01 = m01; this.m02 = m02; this.m03 = m03;
-            this.m10 = m10; this.m11 = m11; this.m12 = m12; this.m13 = m13;
-            this.m20 = m20; this.m21 = m21; this.m22 = m22; this.m23 = m23;
-            this.m30 = m30; this.m31 = m31; this.m32 = m32; this.m33 = m33;
+            get { return M[row * 4 + column]; }
+            set { M[row * 4 + column] = value; }
         }
-        public double this[int row, int col]
+
+        public static Matrix4 Zero => new Matrix4 { m = new double[16] };
+
+        public static Matrix4 Identity
         {
-            get { return ToArray()[row * 4 + col]; }
+            get
+            {
+                var r = Zero;
+                r[0, 0] = r[1, 1] = r[2, 2] = r[3, 3] = 1;
+                return r;
+            }
         }
-        private double[] ToArray()
-        {
-            return new[] { m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33 };
-        }
-        private static Matrix4 FromArray(double[] a)
-        {
-            return new Matrix4(a[0], a[1], a[2], a[3], a[4], a[5], a[6], a[7], a[8], a[9], a[10], a[11], a[12], a[13], a[14], a[15]);
-        }
-        public static Matrix4 Identity => new Matrix4(1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1);
-        public static Matrix4 Zero => new Matrix4();
+
         public static Matrix4 Translation(Vec3 t)
         {
-            return new Matrix4(1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, t.x, t.y, t.z, 1);
+            var r = Identity;
+            r[0, 3] = t.x;
+            r[1, 3] = t.y;
+            r[2, 3] = t.z;
+            return r;
         }
-        /// <summary>The rotation that turns direction from into direction to.</summary>
+
+        public static Matrix4 Scaling(Vec3 s)
+        {
+            var r = Identity;
+            r[0, 0] = s.x;
+            r[1, 1] = s.y;
+            r[2, 2] = s.z;
+            return r;
+        }
+
+        public static Matrix4 Scaling(double s) => Scaling(new Vec3(s, s, s));
+
+        public static Matrix4 Scaling(double s, Vec3 center) => Translation(center) * Scaling(s) * Translation(-center);
+
+        /// <summary>Rotation by angle (radians) about axis through center.</summary>
+        public static Matrix4 Rotation(Vec3 axis, double angle, Vec3 center) => Translation(center) * Rotation(axis, angle) * Translation(-center);
+
+        public static Matrix4 Rotation(Vec3 axis, double angle)
+        {
+            Vec3 a = axis.GetNormalized();
+            double c = Math.Cos(angle), s = Math.Sin(angle), t = 1 - c;
+            var r = Identity;
+            r[0, 0] = t * a.x * a.x + c; r[0, 1] = t * a.x * a.y - s * a.z; r[0, 2] = t * a.x * a.z + s * a.y;
+            r[1, 0] = t * a.x * a.y + s * a.z; r[1, 1] = t * a.y * a.y + c; r[1, 2] = t * a.y * a.z - s * a.x;
+            r[2, 0] = t * a.x * a.z - s * a.y; r[2, 1] = t * a.y * a.z + s * a.x; r[2, 2] = t * a.z * a.z + c;
+            return r;
+        }
+
+        /// <summary>The rotation that turns direction from onto direction to.</summary>
         public static Matrix4 Rotation(Vec3 from, Vec3 to)
         {
-            Vec3 a = from.GetNormalized();
-            Vec3 b = to.GetNormalized();
-            Vec3 axis = a.Cross(b);
-            double c = a.Dot(b);
-            if (axis.GetLength() < 1e-12)
+            Vec3 axis = from.Cross(to);
+            double angle = from.CalculateInnerAngle(to);
+            if (axis.isZeroVector)
             {
-                if (c > 0)
+                if (angle < Math.PI / 2)
                 {
                     return Identity;
                 }
-                // Opposite directions: half turn around any axis perpendicular to from.
-                axis = a.Cross(System.Math.Abs(a.x) < 0.9 ? Vec3.AxisX : Vec3.AxisY);
+                axis = Math.Abs(from.x) < 0.9 ? from.Cross(Vec3.AxisX) : from.Cross(Vec3.AxisY);
             }
-            return Rotation(axis, System.Math.Atan2(a.Cross(b).GetLength(), c));
+            return Rotation(axis, angle);
         }
-        /// <summary>Rotation by angle (radians) around axis.</summary>
-        public static Matrix4 Rotation(Vec3 axis, double angle)
+
+        /// <summary>Maps the unit axes onto xAxis, yAxis, zAxis (and the origin onto origin).</summary>
+        public static Matrix4 TransformationFromCoordinateSystem(Vec3 xAxis, Vec3 yAxis, Vec3 zAxis, Vec3 origin)
         {
-            Vec3 u = axis.GetNormalized();
-            double c = System.Math.Cos(angle), s = System.Math.Sin(angle), t = 1 - c;
-            // column-vector rotation transposed into the row-vector convention
-            return new Matrix4(
-                t * u.x * u.x + c, t * u.x * u.y + s * u.z, t * u.x * u.z - s * u.y, 0,
-                t * u.x * u.y - s * u.z, t * u.y * u.y + c, t * u.y * u.z + s * u.x, 0,
-                t * u.x * u.z + s * u.y, t * u.y * u.z - s * u.x, t * u.z * u.z + c, 0,
-                0, 0, 0, 1);
+            var r = Identity;
+            r.SetColumn(0, xAxis);
+            r.SetColumn(1, yAxis);
+            r.SetColumn(2, zAxis);
+            r.SetColumn(3, origin);
+            return r;
         }
-        /// <summary>Maps the local frame (x axis basisX, z axis normal, origin) to world coordinates.</summary>
-        public static Matrix4 TransformationToCoordinateSystem(Vec3 basisX, Vec3 origin, Vec3 normal)
+
+        public static Matrix4 TransformationFromCoordinateSystem(Vec3 xAxis, Vec3 yAxis, Vec3 zAxis) => TransformationFromCoordinateSystem(xAxis, yAxis, zAxis, Vec3.Zero);
+
+        /// <summary>Maps points given in world coordinates into the coordinate system xAxis, yAxis, zAxis at origin.</summary>
+        public static Matrix4 TransformationToCoordinateSystem(Vec3 xAxis, Vec3 yAxis, Vec3 zAxis, Vec3 origin) => TransformationFromCoordinateSystem(xAxis, yAxis, zAxis, origin).Inverse();
+
+        public static Matrix4 TransformationToCoordinateSystem(Vec3 xAxis, Vec3 yAxis, Vec3 zAxis) => TransformationToCoordinateSystem(xAxis, yAxis, zAxis, Vec3.Zero);
+
+        public void SetColumn(int column, Vec3 v)
         {
-            Vec3 z = normal.GetNormalized();
-            Vec3 x = basisX.GetNormalized();
-            Vec3 y = z.Cross(x);
-            return new Matrix4(x.x, x.y, x.z, 0, y.x, y.y, y.z, 0, z.x, z.y, z.z, 0, origin.x, origin.y, origin.z, 1);
+            this[0, column] = v.x;
+            this[1, column] = v.y;
+            this[2, column] = v.z;
         }
-        /// <summary>Maps world coordinates into the local frame (x axis basisX, z axis normal, origin).</summary>
-        public static Matrix4 TransformationFromCoordinateSystem(Vec3 basisX, Vec3 origin, Vec3 normal)
+
+        public double Det3 => this[0, 0] * (this[1, 1] * this[2, 2] - this[1, 2] * this[2, 1])
+                            - this[0, 1] * (this[1, 0] * this[2, 2] - this[1, 2] * this[2, 0])
+                            + this[0, 2] * (this[1, 0] * this[2, 1] - this[1, 1] * this[2, 0]);
+
+        public bool isZero => Array.TrueForAll(M, v => v == 0);
+        public bool isIdentity => isEqual(Identity);
+        public bool isInfinity => Array.Exists(M, double.IsInfinity);
+        public bool isNaN_Or_Infinity => Array.Exists(M, v => double.IsNaN(v) || double.IsInfinity(v));
+
+        public bool isEqual(Matrix4 o) => isAlmostEqual(o, 0);
+
+        public bool isAlmostEqual(Matrix4 o) => isAlmostEqual(o, 1e-9);
+
+        public bool isAlmostEqual_SinglePrecision(Matrix4 o) => isAlmostEqual(o, 1e-5);
+
+        public bool isAlmostEqual(Matrix4 o, double epsilon)
         {
-            return TransformationToCoordinateSystem(basisX, origin, normal).Inverse();
+            for (int i = 0; i < 16; i++)
+            {
+                if (Math.Abs(M[i] - o.M[i]) > epsilon)
+                {
+                    return false;
+                }
+            }
+            return true;
         }
+
+        /// <summary>The rotation and scale part, without translation.</summary>
+        public Matrix4 GetDirMatrix()
+        {
+            var r = this * Identity;
+            r[0, 3] = r[1, 3] = r[2, 3] = 0;
+            return r;
+        }
+
+        public Vec3 Mult(Vec3 p) => new Vec3(
+            this[0, 0] * p.x + this[0, 1] * p.y + this[0, 2] * p.z + this[0, 3],
+            this[1, 0] * p.x + this[1, 1] * p.y + this[1, 2] * p.z + this[1, 3],
+            this[2, 0] * p.x + this[2, 1] * p.y + this[2, 2] * p.z + this[2, 3]);
+
+        public Vec3 MultDirMatrix(Vec3 d) => new Vec3(
+            this[0, 0] * d.x + this[0, 1] * d.y + this[0, 2] * d.z,
+            this[1, 0] * d.x + this[1, 1] * d.y + this[1, 2] * d.z,
+            this[2, 0] * d.x + this[2, 1] * d.y + this[2, 2] * d.z);
+
+        public Matrix4 Inverse()
+        {
+            // Gauss-Jordan elimination with partial pivoting.
+            var a = new double[4, 8];
+            for (int r = 0; r < 4; r++)
+            {
+                for (int c = 0; c < 4; c++)
+                {
+                    a[r, c] = this[r, c];
+                }
+                a[r, 4 + r] = 1;
+            }
+            for (int c = 0; c < 4; c++)
+            {
+                int p = c;
+                for (int r = c + 1; r < 4; r++)
+                {
+                    if (Math.Abs(a[r, c]) > Math.Abs(a[p, c])) p = r;
+                }
+                if (a[p, c] == 0)
+                {
+                    var nan = Zero;
+                    for (int i = 0; i < 16; i++) nan.M[i] = double.NaN;
+                    return nan;
+                }
+                for (int k = 0; k < 8; k++)
+                {
+                    double t = a[c, k]; a[c, k] = a[p, k]; a[p, k] = t;
+                }
+                double d = a[c, c];
+                for (int k = 0; k < 8; k++) a[c, k] /= d;
+                for (int r = 0; r < 4; r++)
+                {
+                    if (r == c) continue;
+                    double f = a[r, c];
+                    for (int k = 0; k < 8; k++) a[r, k] -= f * a[c, k];
+                }
+            }
+            var inv = Zero;
+            for (int r = 0; r < 4; r++)
+            {
+                for (int c = 0; c < 4; c++)
+                {
+                    inv[r, c] = a[r, 4 + c];
+                }
+            }
+            return inv;
+        }
+
         public static Matrix4 operator *(Matrix4 a, Matrix4 b)
         {
-            double[] x = a.ToArray(), y = b.ToArray(), r = new double[16];
+            var r = Zero;
             for (int i = 0; i < 4; i++)
+            {
                 for (int j = 0; j < 4; j++)
                 {
                     double s = 0;
-                    for (int k = 0; k < 4; k++)
-                        s += x[i * 4 + k] * y[k * 4 + j];
-                    r[i * 4 + j] = s;
+                    for (int k = 0; k < 4; k++) s += a[i, k] * b[k, j];
+                    r[i, j] = s;
                 }
-            return FromArray(r);
+            }
+            return r;
         }
-        /// <summary>Transforms a point.</summary>
-        public static Vec3 operator *(Matrix4 m, Vec3 p)
+
+        public static Vec3 operator *(Matrix4 a, Vec3 p) => a.Mult(p);
+
+        public override bool Equals(object obj) => obj is Matrix4 o && isEqual(o);
+
+        public override int GetHashCode() => M[0].GetHashCode() ^ M[5].GetHashCode() ^ M[10].GetHashCode();
+
+        /// <summary>The 16 values row by row.</summary>
+        public Matrix4(double m00, double m01, double m02, double m03, double m10, double m11, double m12, double m13, double m20, double m21, double m22, double m23, double m30, double m31, double m32, double m33)
         {
-            double w = p.x * m.m03 + p.y * m.m13 + p.z * m.m23 + m.m33;
-            var r = new Vec3(p.x * m.m00 + p.y * m.m10 + p.z * m.m20 + m.m30, p.x * m.m01 + p.y * m.m11 + p.z * m.m21 + m.m31, p.x * m.m02 + p.y * m.m12 + p.z * m.m22 + m.m32);
-            return w != 0 && w != 1 ? r / w : r;
+            m = new[] { m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33 };
         }
-        /// <summary>Transforms a direction (no translation).</summary>
-        public Vec3 MultDirMatrix(Vec3 d)
-        {
-            return new Vec3(d.x * m00 + d.y * m10 + d.z * m20, d.x * m01 + d.y * m11 + d.z * m21, d.x * m02 + d.y * m12 + d.z * m22);
-        }
+        /// <summary>The rotation (3x3) part, without translation.</summary>
         public Matrix4 GetRotationMatrix3()
         {
-            return new Matrix4(m00, m01, m02, 0, m10, m11, m12, 0, m20, m21, m22, 0, 0, 0, 0, 1);
+            return GetDirMatrix();
         }
-        public double Det3 => m00 * (m11 * m22 - m12 * m21) - m01 * (m10 * m22 - m12 * m20) + m02 * (m10 * m21 - m11 * m20);
-        public Matrix4 Inverse()
-        {
-            double[] a = ToArray(), inv = new double[16];
-            inv[0] = a[5] * a[10] * a[15] - a[5] * a[11] * a[14] - a[9] * a[6] * a[15] + a[9] * a[7] * a[14] + a[13] * a[6] * a[11] - a[13] * a[7] * a[10];
-            inv[4] = -a[4] * a[10] * a[15] + a[4] * a[11] * a[14] + a[8] * a[6] * a[15] - a[8] * a[7] * a[14] - a[12] * a[6] * a[11] + a[12] * a[7] * a[10];
-            inv[8] = a[4] * a[9] * a[15] - a[4] * a[11] * a[13] - a[8] * a[5] * a[15] + a[8] * a[7] * a[13] + a[12] * a[5] * a[11] - a[12] * a[7] * a[9];
-            inv[12] = -a[4] * a[9] * a[14] + a[4] * a[10] * a[13] + a[8] * a[5] * a[14] - a[8] * a[6] * a[13] - a[12] * a[5] * a[10] + a[12] * a[6] * a[9];
-            inv[1] = -a[1] * a[10] * a[15] + a[1] * a[11] * a[14] + a[9] * a[2] * a[15] - a[9] * a[3] * a[14] - a[13] * a[2] * a[11] + a[13] * a[3] * a[10];
-            inv[5] = a[0] * a[10] * a[15] - a[0] * a[11] * a[14] - a[8] * a[2] * a[15] + a[8] * a[3] * a[14] + a[12] * a[2] * a[11] - a[12] * a[3] * a[10];
-            inv[9] = -a[0] * a[9] * a[15] + a[0] * a[11] * a[13] + a[8] * a[1] * a[15] - a[8] * a[3] * a[13] - a[12] * a[1] * a[11] + a[12] * a[3] * a[9];
-            inv[13] = a[0] * a[9] * a[14] - a[0] * a[10] * a[13] - a[8] * a[1] * a[14] + a[8] * a[2] * a[13] + a[12] * a[1] * a[10] - a[12] * a[2] * a[9];
-            inv[2] = a[1] * a[6] * a[15] - a[1] * a[7] * a[14] - a[5] * a[2] * a[15] + a[5] * a[3] * a[14] + a[13] * a[2] * a[7] - a[13] * a[3] * a[6];
-            inv[6] = -a[0] * a[6] * a[15] + a[0] * a[7] * a[14] + a[4] * a[2] * a[15] - a[4] * a[3] * a[14] - a[12] * a[2] * a[7] + a[12] * a[3] * a[6];
-            inv[10] = a[0] * a[5] * a[15] - a[0] * a[7] * a[13] - a[4] * a[1] * a[15] + a[4] * a[3] * a[13] + a[12] * a[1] * a[7] - a[12] * a[3] * a[5];
-            inv[14] = -a[0] * a[5] * a[14] + a[0] * a[6] * a[13] + a[4] * a[1] * a[14] - a[4] * a[2] * a[13] - a[12] * a[1] * a[6] + a[12] * a[2] * a[5];
-            inv[3] = -a[1] * a[6] * a[11] + a[1] * a[7] * a[10] + a[5] * a[2] * a[11] - a[5] * a[3] * a[10] - a[9] * a[2] * a[7] + a[9] * a[3] * a[6];
-            inv[7] = a[0] * a[6] * a[11] - a[0] * a[7] * a[10] - a[4] * a[2] * a[11] + a[4] * a[3] * a[10] + a[8] * a[2] * a[7] - a[8] * a[3] * a[6];
-            inv[11] = -a[0] * a[5] * a[11] + a[0] * a[7] * a[9] + a[4] * a[1] * a[11] - a[4] * a[3] * a[9] - a[8] * a[1] * a[7] + a[8] * a[3] * a[5];
-            inv[15] = a[0] * a[5] * a[10] - a[0] * a[6] * a[9] - a[4] * a[1] * a[10] + a[4] * a[2] * a[9] + a[8] * a[1] * a[6] - a[8] * a[2] * a[5];
-            double det = a[0] * inv[0] + a[1] * inv[4] + a[2] * inv[8] + a[3] * inv[12];
-            for (int i = 0; i < 16; i++)
-                inv[i] = det == 0 ? double.NaN : inv[i] / det;
-            return FromArray(inv);
-        }
-        public bool isZero => System.Array.TrueForAll(ToArray(), v => v == 0);
-        public bool isIdentity => Equals(Identity, 0);
-        public bool isNaN_Or_Infinity => System.Array.Exists(ToArray(), v => double.IsNaN(v) || double.IsInfinity(v));
-        public bool Equals(Matrix4 o, double epsilon)
-        {
-            double[] a = ToArray(), b = o.ToArray();
-            for (int i = 0; i < 16; i++)
-                if (System.Math.Abs(a[i] - b[i]) > epsilon)
-                    return false;
-            return true;
-        }
-        public bool isAlmostEqual_SinglePrecision(Matrix4 o)
-        {
-            return Equals(o, 1e-6);
-        }
-        public static bool operator ==(Matrix4 a, Matrix4 b) => a.Equals(b, 0);
-        public static bool operator !=(Matrix4 a, Matrix4 b) => !a.Equals(b, 0);
-        public override bool Equals(object obj) => obj is Matrix4 m && Equals(m, 0);
-        public override int GetHashCode() => m30.GetHashCode() ^ m31.GetHashCode() ^ m32.GetHashCode() ^ m00.GetHashCode();
-        /// <summary>The 3x3 part made orthonormal (Gram-Schmidt on the rows); the translation row is kept when asked.</summary>
+        /// <summary>The 3x3 part made orthonormal (Gram-Schmidt on the columns); the translation is kept when asked.</summary>
         public Matrix4 GetOrthonormalized3(bool keepTranslation)
         {
-            Vec3 x = new Vec3(m00, m01, m02).GetNormalized();
-            Vec3 y = new Vec3(m10, m11, m12);
+            Vec3 x = new Vec3(this[0, 0], this[1, 0], this[2, 0]).GetNormalized();
+            Vec3 y = new Vec3(this[0, 1], this[1, 1], this[2, 1]);
             y = (y - x * y.Dot(x)).GetNormalized();
             Vec3 z = x.Cross(y);
-            if (z.Dot(new Vec3(m20, m21, m22)) < 0)
+            if (z.Dot(new Vec3(this[0, 2], this[1, 2], this[2, 2])) < 0)
             {
                 z = -z;
             }
-            return new Matrix4(x.x, x.y, x.z, 0, y.x, y.y, y.z, 0, z.x, z.y, z.z, 0, keepTranslation ? m30 : 0, keepTranslation ? m31 : 0, keepTranslation ? m32 : 0, 1);
+            var r = Identity;
+            r.SetColumn(0, x);
+            r.SetColumn(1, y);
+            r.SetColumn(2, z);
+            if (keepTranslation)
+            {
+                r.SetColumn(3, new Vec3(this[0, 3], this[1, 3], this[2, 3]));
+            }
+            return r;
         }
+        public bool Equals(Matrix4 o, double epsilon)
+        {
+            return isAlmostEqual(o, epsilon);
+        }
+        public static bool operator ==(Matrix4 a, Matrix4 b) => a.isEqual(b);
+        public static bool operator !=(Matrix4 a, Matrix4 b) => !a.isEqual(b);
     }
 }

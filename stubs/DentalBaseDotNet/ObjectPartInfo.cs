@@ -3,18 +3,23 @@ namespace DentalBaseDotNet
 {
     public class ObjectPartInfo
     {
-        public ObjectPartInfo(ViewerObject obj)
-        {
-            ViewerObject = obj;
-        }
+        public ObjectPartInfo() { }
+        public ObjectPartInfo(ViewerObject obj) { this.obj = obj; }
+        public ViewerObject obj { get; set; }
+        public ViewerObject ViewerObject { get { return obj; } }
+        public Viewer Viewer { get; set; }
+        public Ray RayGlobal { get; set; }
+        public object Tag { get; set; }
         public ObjectPartInfo(ViewerObject obj, DentalData.Vertex vertex)
         {
-            ViewerObject = obj;
+            this.obj = obj;
+            Viewer = obj?.Viewer;
             Vertex = vertex;
         }
         public ObjectPartInfo(ViewerObject obj, bool global, Vec3 location, Vec3 normal, int vertexID, int triangleID)
         {
-            ViewerObject = obj;
+            this.obj = obj;
+            Viewer = obj?.Viewer;
             if (global)
             {
                 LocationGlobal = location;
@@ -30,14 +35,10 @@ namespace DentalBaseDotNet
             VertexID = vertexID;
             TriangleID = triangleID;
         }
-        public ViewerObject ViewerObject { get; set; }
-        public ViewerObject obj => ViewerObject;
-        public Viewer Viewer => ViewerObject?.Viewer;
         public Vec3 LocationGlobal { get; set; }
         public Vec3 LocationLocal { get; set; }
         public Vec3 NormalGlobal { get; set; }
         public Vec3 NormalLocal { get; set; }
-        public Ray RayGlobal { get; set; }
         public int TriangleID { get; set; } = -1;
         public int VertexID { get; set; } = -1;
         public DentalData.Vertex Vertex { get; set; }

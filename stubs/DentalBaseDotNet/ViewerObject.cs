@@ -68,10 +68,8 @@ namespace DentalBaseDotNet
             get { return MatrixToWorld * Vec3.Zero; }
             set
             {
-                var m = MatrixToWorld;
-                m.m30 = value.x;
-                m.m31 = value.y;
-                m.m32 = value.z;
+                var m = MatrixToWorld * Matrix4.Identity;
+                m.SetColumn(3, value);
                 MatrixToWorld = m;
             }
         }
@@ -254,5 +252,9 @@ namespace DentalBaseDotNet
         public void Backup_RestoreData(int id)
         {
         }
+        public string FileName { get; set; }
+        public bool IsConfidential { get; set; }
+
+        public bool Wireframe { get; set; }
     }
 }

@@ -3,15 +3,17 @@ namespace DentalConfig
 {
     public class ViewerCamera
     {
-        public enum ViewMode
+        public enum ViewMode { perspective, orthographic, Perspective = perspective }
+
+        public ViewMode CurrentViewMode { get; set; }
+
+        public void SetViewMode(ViewMode viewMode)
         {
-            Perspective,
-            Orthographic
+            CurrentViewMode = viewMode;
         }
-        public ViewMode Mode { get; set; }
         public ViewMode GetViewMode()
         {
-            return Mode;
+            return CurrentViewMode;
         }
     }
 }

@@ -10,19 +10,6 @@ namespace DentalData
         public ToothList Teeth { get; } = new ToothList();
         public ToothList UpperTeeth => new ToothList(Teeth.FindAll(t => t.IsUpper == true));
         public ToothList LowerTeeth => new ToothList(Teeth.FindAll(t => t.IsUpper == false));
-        /// <summary>All parts of all teeth, each once.</summary>
-        public System.Collections.Generic.List<ToothPart> AllParts
-        {
-            get
-            {
-                var r = new System.Collections.Generic.List<ToothPart>();
-                foreach (var t in Teeth)
-                    foreach (var p in t.Parts)
-                        if (!r.Contains(p))
-                            r.Add(p);
-                return r;
-            }
-        }
         public System.Collections.Generic.List<ToothPart> AllPartsOfTypes(System.Collections.Generic.IEnumerable<ToothPartType> types)
         {
             return AllParts.FindAll(p => System.Linq.Enumerable.Contains(types, p.PartType));
@@ -51,5 +38,33 @@ namespace DentalData
             return DentalBaseDotNet.Vec3.Zero;
         }
         public Config.AntagonistType AntagonistType { get; set; }
+
+        public string DesignGUID { get; set; }
+
+        public DentalConfig.ScreenshotsSettings ScreenshotsData { get; set; }
+
+        public System.Collections.Generic.List<DicomObject> DicomHeadScans { get; set; } = new System.Collections.Generic.List<DicomObject>();
+
+        /// <summary>The jaw's tooth parts; a caller puts them here.</summary>
+        public System.Collections.Generic.List<ToothPart> AllParts { get; set; } = new System.Collections.Generic.List<ToothPart>();
+
+        public System.Collections.Generic.List<ToothPart> AllPartsOfType(ToothPartType type)
+        {
+            return AllParts.FindAll(p => p.PartType == type);
+        }
+
+        public event System.EventHandler OnSaveSceneStart;
+
+        public event System.EventHandler OnSaveSceneEnd;
+
+        public void OnSaveSceneStartInvokeEventHandler(object sender, System.EventArgs e)
+        {
+            OnSaveSceneStart?.Invoke(sender, e);
+        }
+
+        public void OnSaveSceneEndInvokeEventHandler(object sender, System.EventArgs e)
+        {
+            OnSaveSceneEnd?.Invoke(sender, e);
+        }
     }
 }

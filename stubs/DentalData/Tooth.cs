@@ -95,5 +95,6 @@ namespace DentalData
             return Parts.Contains(part);
         }
         public ToothPart this[ToothPartType type] => GetPartByType(type);
+
     }
 }

@@ -3,16 +3,7 @@ namespace DentalData
 {
     public class ToothPart : DentalBaseDotNet.ViewerObject
     {
-        public ToothPartType PartType { get; set; }
         public Jaw Jaw { get; set; }
-        public ToothList Teeth { get; set; } = new ToothList();
-        private Tooth _tooth;
-        /// <summary>The tooth set, else the first of Teeth.</summary>
-        public Tooth Tooth
-        {
-            get { return _tooth ?? (Teeth.Count > 0 ? Teeth[0] : null); }
-            set { _tooth = value; }
-        }
         public bool? IsUpper { get; set; }
         public bool? IsLower { get; set; }
         public DentalData.Scene Scene { get; set; }
@@ -72,5 +63,15 @@ namespace DentalData
             PartType = partType;
             Scene = scene;
         }
+        public System.Collections.Generic.List<Tooth> Teeth { get; set; } = new System.Collections.Generic.List<Tooth>();
+        public ToothPartType PartType { get; set; }
+
+        public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; }
+
+        public DentalBaseDotNet.Vec3 AxisMesial { get; set; }
+
+        public DentalBaseDotNet.OBox3 BoundingBoxO { get; set; }
+
+        public Tooth Tooth { get; set; }
     }
 }
