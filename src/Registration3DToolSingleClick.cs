@@ -16,7 +16,7 @@ using System.Diagnostics;
 
 namespace DentalHelperLib
 {
-    public class Registration3DToolSingleClick : IDisposable
+    public class Registration3DToolSingleClick : IDisposable, IRegistration3DTool
     {
         public OnMouseDownObjectEvent OnMouseDownObjectInSecondaryScene;
         public System.Drawing.Color TextureColorsForWaxupOverlapModeInsideColorFrom = System.Drawing.Color.Transparent;
