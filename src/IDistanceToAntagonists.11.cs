@@ -6,6 +6,7 @@ using GalaSoft.MvvmLight.Messaging;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Windows.Threading;
 
@@ -19,15 +20,43 @@ namespace DentalHelperLib
 
 
         internal static readonly HashSet<ToothPartType> DeformableToothParts = new HashSet<ToothPartType>(ToothPart.SelfIntersectingToothParts);
-        internal static readonly ToothPartTypeCollection DeformableToothPartsReducedFirst;
-        public static readonly ToothPartTypeCollection MarkerPartsThatArePossiblyRelevant;
+        internal static readonly ToothPartTypeCollection DeformableToothPartsReducedFirst = new ToothPartTypeCollection();
+        public static readonly ToothPartTypeCollection MarkerPartsThatArePossiblyRelevant = new ToothPartTypeCollection {
+                ToothPartType.TPT_MOTION_ProcessedLower,
+                ToothPartType.TPT_MOTION_ProcessedUpper,
+                ToothPartType.TPT_PARTIAL_Marker,
+                ToothPartType.TPT_PARTIAL_Marker_PickupLength,
+                ToothPartType.TPT_PARTIAL_Marker_Stump,
+                ToothPartType.TPT_PARTIAL_Marker_StumpZero,
+                ToothPartType.TPT_PARTIAL_MarkerBottomEndNominal,
+                ToothPartType.TPT_PARTIAL_MarkerBottomEndError,
+            };
         internal static readonly HashSet<ToothPartType> AlwaysIgnoreParts = new HashSet<ToothPartType>(ToothPart.FullJawCapPartTypes);
         public static readonly HashSet<ToothPartType> AlwayIgnorePartsEvenForUIEventHandlers = new HashSet<ToothPartType>(new ToothPartType[] { ToothPartType.UpperMarker, ToothPartType.UpperMarkerVisual, ToothPartType.UpperMarkerVisualText, ToothPartType.LowerMarker, ToothPartType.LowerMarkerVisual, ToothPartType.LowerMarkerVisualText });
-        internal static readonly ToothPartTypeCollection PartsForVisualizationOfVisibleReconstructionsInThatOrder;
-        internal static readonly ToothPartTypeCollection _additionalParts;
+        internal static readonly ToothPartTypeCollection PartsForVisualizationOfVisibleReconstructionsInThatOrder = new ToothPartTypeCollection
+        {
+            ToothPartType.TPT_PARTIAL_Preparation,
+            ToothPartType.TPT_PARTIAL_AlignedInlayCapReconstruction,
+            ToothPartType.TPT_PARTIAL_DefaultInlayCapReconstruction,
+            ToothPartType.TPT_PARTIAL_DefaultInlayCapReconstruction_NTH,
+            ToothPartType.TPT_PARTIAL_InlayZeroCapReconstruction,
+            ToothPartType.TPT_PARTIAL_PrepScan,
+            ToothPartType.TPT_SCAN_ORIGINAL_Prep,
+            ToothPartType.TPT_PARTIAL_Original_NotPreparedYet,
+            ToothPartType.TPT_SCAN_DirectBuccalMeasure,
+            ToothPartType.TPT_SCAN_ORIGINAL_Full,
+
+            ToothPartType.TPT_PARTIAL_GapImprintDown, //gap from prep to antagornist is positive: lines
+            ToothPartType.TPT_PARTIAL_GapImprintUp_Inverted, //gap from prep to antagornist is negative: colored parts in gap
+
+        };
+        // FindPartsToColor adds these for the healthy teeth ("Always include Bottom").
+        internal static readonly ToothPartTypeCollection _additionalParts = new ToothPartTypeCollection { ToothPartType.Bottom };
 
 
-        private static Lazy<Dictionary<ToothPartType, int>> _PartsForVisualizationOfVisibleReconstructionsWithTheirOrder;
+        // A part type's priority is its position in PartsForVisualizationOfVisibleReconstructionsInThatOrder.
+        private static Lazy<Dictionary<ToothPartType, int>> _PartsForVisualizationOfVisibleReconstructionsWithTheirOrder = new Lazy<Dictionary<ToothPartType, int>>(
+            () => PartsForVisualizationOfVisibleReconstructionsInThatOrder.Select((type, position) => new { type, position }).GroupBy(x => x.type).ToDictionary(g => g.Key, g => g.First().position));
 
         private RangeImageObject m_NonDeformableAntagonistImageUpper;
         private RangeImageObject m_NonDeformableAntagonistImageLower;
@@ -155,8 +184,29 @@ namespace DentalHelperLib
 
         #region ActiveDistanceToAntagonists
 
-        public readonly static ToothPartTypeCollection _NonDeformableToothPartTypesInStaticImages_For_IntersectionsOnlyAndProximity;
-        public readonly static ToothPartTypeCollection _NonDeformableToothPartTypesInStaticImages_For_DistanceToScanData;
+        public static readonly ToothPartTypeCollection _NonDeformableToothPartTypesInStaticImages_For_IntersectionsOnlyAndProximity = new ToothPartTypeCollection {
+            ToothPartType.TPT_PREP_PreparationWithMargin,
+            ToothPartType.TPT_CONST_OppositeTeethClosing_ForFullArchInOcclusion,
+            ToothPartType.TPT_PREP_OppositeTeethScanned,
+            ToothPartType.TPT_PREP_OppositeToothAttached_Aligned,
+            ToothPartType.TPT_MOTION_ProcessedUpper,
+            ToothPartType.TPT_MOTION_ProcessedLower,
+            ToothPartType.TPT_MOTION_EndArticulationMaxFixedClosing,
+        };
+        public static readonly ToothPartTypeCollection _NonDeformableToothPartTypesInStaticImages_For_DistanceToScanData = new ToothPartTypeCollection {
+                ToothPartType.TPT_SCAN_ORIGINAL_Full,
+                ToothPartType.TPT_SCAN_DirectBuccalMeasure,
+
+                ToothPartType.TPT_SCAN_ORIGINAL_Prep,
+                ToothPartType.TPT_SCAN_ORIGINAL_PrepBuccal,
+                ToothPartType.TPT_SCAN_ORIGINAL_PrepLingual,
+                ToothPartType.TPT_SCAN_ORIGINAL_PrepOther,
+
+                ToothPartType.TPT_SCAN_TissueChanges_Prep,
+                ToothPartType.TPT_SCAN_TissueChanges_PrepBuccal,
+                ToothPartType.TPT_SCAN_TissueChanges_PrepLingual,
+                ToothPartType.TPT_SCAN_TissueChanges_PrepOther,
+            };
         #endregion ActiveDistanceToAntagonists
 
         #region ActiveDistanceToAntagonists
