@@ -16,5 +16,6 @@ namespace DentalBaseDotNet
             double d = (p - Origin).Dot(Direction);
             return normalized ? d / Direction.GetLength() : d / Direction.Dot(Direction);
         }
+        public bool isValid { get; set; }
     }
 }

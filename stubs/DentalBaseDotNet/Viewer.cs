@@ -70,5 +70,20 @@ namespace DentalBaseDotNet
         public void EnforceDrawSoon()
         {
         }
+        public virtual void EnforceDrawNow() { }
+        public System.Collections.Generic.List<ObjectPartInfo> castRay(Ray ray, bool sortByDistance, bool onlyMouseColliders, bool onlyVisible, double minDistance, double maxDistance, bool considerRenderDepthOffsets) { return new System.Collections.Generic.List<ObjectPartInfo>(); }
+        public int FreeformButtons { get; set; }
+        public ulong GetLastMouseDownMilliseconds(bool left, bool right, bool middle) { return 0; }
+        public ulong GetLastMouseViewModeTimeInMs() { return 0; }
+        public void SetTouchScreenButtonStateAllOff() { }
+        public ContextMenusDisabledLock GetContextMenusDisabledLock() { return new ContextMenusDisabledLock(this); }
+        public SuppressUserInputLock GetSuppressUserInputLock() { return new SuppressUserInputLock(this); }
+        public static System.Collections.Generic.List<Viewer> Viewers { get; set; }
+        public bool TouchScreenAutoResetToggleButtonsOnLostFocus { get; set; }
+        public bool SetTouchScreenButtonDescriptionFromFreeformSettingsAutomatically { get; set; }
+        public void SetTouchScreenButtonDescription(string shiftDescription, string ctrlDescription) { }
+        public void TouchScreenResetTouchDownFingerDataNow() { }
+        public void SetTouchScreenButtonActivationStates(DentalData.TouchScreenButtonActivationStates shiftButton, DentalData.TouchScreenButtonActivationStates ctrlButton) { }
+        public static bool CustomerDisableOutputWriting { get; set; }
     }
 }

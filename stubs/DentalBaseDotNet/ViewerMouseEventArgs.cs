@@ -12,5 +12,9 @@ namespace DentalBaseDotNet
         public bool IgnoreFurtherEvents { get; set; }
         public ObjectPartInfo ObjectPartInfo { get; set; }
         public ViewerObject ViewerObject { get; set; }
+        public ViewerMouseEventArgs(ObjectPartInfo objectPartInfo) { ObjectPartInfo = objectPartInfo; }
+        public ViewerMouseEventArgs(ObjectPartInfo objectPartInfo, System.Windows.Forms.MouseEventArgs mouseEventArgs) { ObjectPartInfo = objectPartInfo; MouseEventArgs = mouseEventArgs; }
+        public System.Windows.Forms.MouseEventArgs MouseEventArgs { get; set; }
+        public System.Windows.Forms.Keys ModifierKeys { get; set; }
     }
 }

@@ -256,5 +256,12 @@ namespace DentalBaseDotNet
         public bool IsConfidential { get; set; }
 
         public bool Wireframe { get; set; }
+        public DentalData.MouseColliderVisibilityHotkeyBehavior IsMouseColliderVisibilityHotkeyBehavior { get; set; }
+        public bool Visible_Consider_AutoHide_And_DrawStyle { get { return Visible; } }
+        public bool FreeformingAllowed { get; set; }
+        public virtual void Refresh(bool vertices, bool normals, bool colors, bool textures) { }
+        public virtual RetVal Backup_StoreData(bool synchronize) { return RetVal.ERROR_NO_CHANGES_SINCE_LAST_BACKUP; }
+        public bool? IsFreeformingDisallowedGrayOutEnabled { get; set; }
+        public virtual void updateIlluminationColorToObject3d() { }
     }
 }

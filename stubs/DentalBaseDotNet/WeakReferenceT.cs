@@ -9,5 +9,6 @@ namespace DentalBaseDotNet
             _ref = new System.WeakReference(target);
         }
         public T Target => (T)_ref.Target;
+        private readonly System.WeakReference _reference;
     }
 }

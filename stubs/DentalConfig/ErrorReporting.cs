@@ -24,5 +24,8 @@ namespace DentalConfig
         {
             return new DentalData.ExceptionObject();
         }
+        public static void HandleException(System.Exception exception, bool writeToLogOnly = false) { }
+        public static void AddMetaData(string key, string value) { MetaData[key] = value; }
+        public static string SessionEventLogString { get; set; } = "";
     }
 }

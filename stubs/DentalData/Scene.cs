@@ -101,5 +101,13 @@ namespace DentalData
         {
             return new System.Collections.Generic.List<DentalBaseDotNet.ObjectPartInfo>();
         }
+        public event DentalBaseDotNet.GetContextMenuStripContentEvent GetContextMenuStripContent;
+        public event OnContextMenuImmediatlyBeforeShowEvent OnContextMenuImmediatlyBeforeShow;
+        public event OnContextMenuBeforePerformLayoutEvent OnContextMenuBeforePerformLayout;
+        public event OnMouseUpObjectEvent OnMouseUpObject;
+        public bool VisualizeSelectedDisabled { get; set; }
+        public ViewMoveType KeyboardViewMove { get; set; }
+        public bool IsUsingD3DInterop { get; set; }
+        public bool? IsFreeformingDisallowedGrayOutEnabled { get; set; }
     }
 }

@@ -31,5 +31,6 @@ namespace DentalData
         {
             return (withPrefix ? "t" : "") + string.Join("_", ConvertAll(t => t.ToothNumber.ToString()));
         }
+        public static string ToothNumbersForDisplay(System.Collections.Generic.List<Tooth> teeth, bool shortForm) { return string.Join(", ", teeth.ConvertAll(t => t.ToothNumber.ToString())); }
     }
 }

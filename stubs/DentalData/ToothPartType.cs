@@ -136,5 +136,13 @@ namespace DentalData
         TPT_SCAN_TissueChanges_PrepBuccal,
         TPT_SCAN_TissueChanges_PrepLingual,
         TPT_SCAN_TissueChanges_PrepOther,
+        BaseGingiva,
+        BaseLowerJaw,
+        BaseUpperJaw,
+        Gingiva,
+        GingivaDividerLeft,
+        GingivaDividerRight,
+        MarkerToothSelectedOverlay,
+        NailOrCoating
     }
 }

@@ -81,5 +81,9 @@ namespace DentalData
         {
             return new ToothPartTypeCollection(type);
         }
+        public static ToothPartTypeCollection Marker { get; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ConnectingParts { get; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ToothPartsToHideOnMouseClickEvenWithMouseColliderNeverAndZeroTriangles { get; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ModelBuilderResults { get; } = new ToothPartTypeCollection();
     }
 }

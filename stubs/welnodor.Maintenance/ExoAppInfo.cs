@@ -6,5 +6,6 @@ namespace welnodor.Maintenance
         public static void StatisticsLogUsage(string feature)
         {
         }
+        public static void StatisticsLogUsage(string keyword) { }
     }
 }
