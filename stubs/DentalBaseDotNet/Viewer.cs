@@ -64,15 +64,11 @@ namespace DentalBaseDotNet
         {
             return false;
         }
-        public void EnforceDrawNow()
-        {
-        }
         public void EnforceDrawSoon()
         {
         }
         public virtual void EnforceDrawNow() { }
         public System.Collections.Generic.List<ObjectPartInfo> castRay(Ray ray, bool sortByDistance, bool onlyMouseColliders, bool onlyVisible, double minDistance, double maxDistance, bool considerRenderDepthOffsets) { return new System.Collections.Generic.List<ObjectPartInfo>(); }
-        public int FreeformButtons { get; set; }
         public ulong GetLastMouseDownMilliseconds(bool left, bool right, bool middle) { return 0; }
         public ulong GetLastMouseViewModeTimeInMs() { return 0; }
         public void SetTouchScreenButtonStateAllOff() { }

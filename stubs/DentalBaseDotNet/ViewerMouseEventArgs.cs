@@ -3,18 +3,13 @@ namespace DentalBaseDotNet
 {
     public class ViewerMouseEventArgs
     {
-        public ViewerMouseEventArgs(ObjectPartInfo info)
-        {
-            ObjectPartInfo = info;
-            ViewerObject = info?.ViewerObject;
-        }
-        public System.Windows.Forms.MouseButtons Button { get; set; }
-        public bool IgnoreFurtherEvents { get; set; }
-        public ObjectPartInfo ObjectPartInfo { get; set; }
-        public ViewerObject ViewerObject { get; set; }
         public ViewerMouseEventArgs(ObjectPartInfo objectPartInfo) { ObjectPartInfo = objectPartInfo; }
         public ViewerMouseEventArgs(ObjectPartInfo objectPartInfo, System.Windows.Forms.MouseEventArgs mouseEventArgs) { ObjectPartInfo = objectPartInfo; MouseEventArgs = mouseEventArgs; }
+        public ObjectPartInfo ObjectPartInfo { get; set; }
         public System.Windows.Forms.MouseEventArgs MouseEventArgs { get; set; }
         public System.Windows.Forms.Keys ModifierKeys { get; set; }
+        public bool IgnoreFurtherEvents { get; set; }
+        public ViewerObject ViewerObject { get { return ObjectPartInfo?.ViewerObject; } }
+        public System.Windows.Forms.MouseButtons Button { get; set; }
     }
 }

@@ -146,10 +146,6 @@ namespace DentalBaseDotNet
         public void ApplyTransformationToMesh()
         {
         }
-        public RetVal Backup_StoreData(bool overwrite)
-        {
-            return RetVal.ERROR_NO_CHANGES_SINCE_LAST_BACKUP;
-        }
         public void CopyIntoMesh(System.Collections.Generic.List<ViewerObject> objects)
         {
         }

@@ -3,6 +3,9 @@ namespace DentalConfig
 {
     public class ErrorReporting
     {
+        public static void HandleException(System.Exception exception, bool writeToLogOnly = false) { }
+        public static void AddMetaData(string key, string value) { MetaData[key] = value; }
+        public static string SessionEventLogString { get; set; } = "";
         public static System.Collections.Generic.List<string> SessionEventLog { get; } = new System.Collections.Generic.List<string>();
 
         public static System.Collections.Generic.Dictionary<string, string> MetaData { get; } = new System.Collections.Generic.Dictionary<string, string>();
@@ -10,10 +13,6 @@ namespace DentalConfig
         public static void AddSessionEvent(string sessionEvent)
         {
             SessionEventLog.Add(sessionEvent);
-        }
-
-        public static void HandleException(System.Exception exception, bool showToUser)
-        {
         }
 
         public static string GetMetaData(string key)
@@ -24,8 +23,5 @@ namespace DentalConfig
         {
             return new DentalData.ExceptionObject();
         }
-        public static void HandleException(System.Exception exception, bool writeToLogOnly = false) { }
-        public static void AddMetaData(string key, string value) { MetaData[key] = value; }
-        public static string SessionEventLogString { get; set; } = "";
     }
 }

@@ -7,7 +7,7 @@ namespace DentalData
         {
             public class MouthShadingSettings { }
         }
-        public ToothList Teeth { get; } = new ToothList();
+        public ToothList Teeth { get; set; } = new ToothList();
         public ToothList UpperTeeth => new ToothList(Teeth.FindAll(t => t.IsUpper == true));
         public ToothList LowerTeeth => new ToothList(Teeth.FindAll(t => t.IsUpper == false));
         public System.Collections.Generic.List<ToothPart> AllPartsOfTypes(System.Collections.Generic.IEnumerable<ToothPartType> types)
@@ -66,10 +66,7 @@ namespace DentalData
         {
             OnSaveSceneEnd?.Invoke(sender, e);
         }
-        public System.Collections.Generic.List<Tooth> Teeth { get; set; } = new System.Collections.Generic.List<Tooth>();
         public System.Collections.Generic.List<Tooth> SelectedTeeth { get { return Teeth.FindAll(t => t.Selected); } }
-        public System.Collections.Generic.List<Tooth> UpperTeeth { get { return Teeth.FindAll(t => t.IsUpper); } }
-        public System.Collections.Generic.List<Tooth> LowerTeeth { get { return Teeth.FindAll(t => t.IsLower); } }
         public System.Collections.Generic.List<Tooth> TeethOfSameJaw(bool upper) { return upper ? UpperTeeth : LowerTeeth; }
         public void SelectAllTeeth() { Teeth.ForEach(t => t.Selected = true); }
         public void UnselectAllTeeth() { Teeth.ForEach(t => t.Selected = false); }

@@ -95,8 +95,6 @@ namespace DentalData
             return Parts.Contains(part);
         }
         public ToothPart this[ToothPartType type] => GetPartByType(type);
-        public bool IsUpper { get; set; }
-        public bool IsLower { get; set; }
         public bool Selected { get; set; }
         public System.Collections.Generic.List<ToothPart> GetAllPartsByType(ToothPartTypeCollection types) { return Parts.FindAll(p => types.Contains(p.PartType)); }
     }

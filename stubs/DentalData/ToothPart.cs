@@ -74,8 +74,6 @@ namespace DentalData
 
         public Tooth Tooth { get; set; }
         public bool? IsUnregistered { get; set; }
-        public bool IsUpper { get; set; }
-        public bool IsLower { get; set; }
         public bool UseVertexColoring { get; set; }
         private readonly System.Collections.Generic.Dictionary<string, object> _meshData = new System.Collections.Generic.Dictionary<string, object>();
         public int? GetMeshData_Int(string key) { object value; return _meshData.TryGetValue(key, out value) ? (int?)value : null; }
