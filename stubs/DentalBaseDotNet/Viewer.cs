@@ -35,7 +35,7 @@ namespace DentalBaseDotNet
         public FreeformSettings FreeformSettings { get; set; } = new FreeformSettings();
         public DentalData.ViewerMouseButtons FreeformButtons { get; set; }
         public System.Collections.Generic.List<ViewerObject> FreeformObjectsCurrentlyActive { get; set; }
-        public System.Collections.Generic.List<ViewerObject> ViewerObjects { get; } = new System.Collections.Generic.List<ViewerObject>();
+        public System.Collections.Generic.List<ViewerObject> ViewerObjects { get; set; } = new System.Collections.Generic.List<ViewerObject>();
         public System.Collections.Generic.List<ObjectPartInfo> ObjectsUnderCursor { get; } = new System.Collections.Generic.List<ObjectPartInfo>();
         public int ObjectsUnderCursorCount => ObjectsUnderCursor.Count;
         public Matrix4 ViewMatrix { get; set; } = Matrix4.Identity;

@@ -33,7 +33,7 @@ namespace DentalBaseDotNet
         public string Name { get; set; }
         public string NameShort { get; set; }
         public object Tag { get; set; }
-        public bool Visible { get; set; }
+        public bool Visible { get; set; } = true;
         public double Opacity { get; set; } = 1.0;
         /// <summary>The opacity, negative when hidden.</summary>
         public double OpacitySignedWithVisibility
@@ -50,7 +50,7 @@ namespace DentalBaseDotNet
         public int ViewerObjectID { get; set; }
         public Viewer Viewer { get; set; }
         public bool IsAddedToViewer { get; set; }
-        public bool IsDisposedViewerObject { get; private set; }
+        public bool IsDisposedViewerObject { get; set; }
         public MouseColliderState IsMouseCollider { get; set; }
         public RenderMaterial RenderMaterial { get; set; } = new RenderMaterial();
         public System.Drawing.Color ColorAmbient { get; set; }
@@ -73,9 +73,9 @@ namespace DentalBaseDotNet
                 MatrixToWorld = m;
             }
         }
-        // The mesh is engine data; the stand-in holds none.
-        public int TriangleCount => 0;
-        public int VertexCount => 0;
+        // The mesh is engine data; the stand-in holds only the counts a caller sets.
+        public int TriangleCount { get; set; }
+        public int VertexCount { get; set; }
         public event DentalConfig.OnMeshChangedEvent OnMeshChanged;
         public event DentalData.OnVisibilityChangedEvent OnVisibilityChanged;
         public event DentalData.OnRenderEffectChangedEventHandler OnRenderEffectChanged;
