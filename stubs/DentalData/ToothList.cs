@@ -27,9 +27,15 @@ namespace DentalData
             int q = toothNumber / 10, p = toothNumber % 10;
             return q == 1 || q == 4 || q == 5 || q == 8 ? -p : p;
         }
-        public string ToothNumbersForFileNames(bool withPrefix)
+        /// <summary>The tooth numbers joined by underscores.</summary>
+        public string ToothNumbersForFileNames(bool sorted)
         {
-            return (withPrefix ? "t" : "") + string.Join("_", ConvertAll(t => t.ToothNumber.ToString()));
+            var numbers = ConvertAll(t => t.ToothNumber);
+            if (sorted)
+            {
+                numbers.Sort();
+            }
+            return string.Join("_", numbers);
         }
         public static string ToothNumbersForDisplay(System.Collections.Generic.List<Tooth> teeth, bool shortForm) { return string.Join(", ", teeth.ConvertAll(t => t.ToothNumber.ToString())); }
     }
