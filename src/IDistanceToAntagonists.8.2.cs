@@ -670,11 +670,12 @@ namespace DentalHelperLib
         /// <summary>
         /// The update timer's tick: when more steps are requested (m_ToDo) than done (m_ToDoDone),
         /// the pending parts are recoloured; updateFalseColors then stores the requested count as
-        /// done. Nothing happens while events are ignored.
+        /// done. Nothing happens while events are ignored or before a scene is known (the timer
+        /// starts in the constructor, the scene comes with the first parts to colour).
         /// </summary>
         private void _Timer_Tick(object sender, EventArgs e)
         {
-            if (IgnoreEvents)
+            if (IgnoreEvents || Scene == null)
             {
                 return;
             }
