@@ -2,16 +2,16 @@
 namespace DentalBaseDotNet
 {
     [System.Flags]
-    public enum FeatureLabel : ulong
+    public enum FeatureLabel : long
     {
         None = 0,
-        AuxiliaryOutlineXMinAndXMax = 1UL << 0,
-        CutAwayComplete = 1UL << 1,
-        CutAwayOppositeComplete = 1UL << 2,
-        FrameworkCutAwayComplete = 1UL << 3,
-        LABEL_DIRTY = 1UL << 4,
-        Label25 = 1UL << 5,
-        MergedCutAwayComplete = 1UL << 6,
-        NOSEGMENT = 1UL << 7,
+        AuxiliaryOutlineXMinAndXMax = 1L << 0,
+        CutAwayComplete = 1L << 1,
+        CutAwayOppositeComplete = 1L << 2,
+        FrameworkCutAwayComplete = 1L << 3,
+        LABEL_DIRTY = 1L << 4,
+        Label25 = 1L << 5,
+        MergedCutAwayComplete = 1L << 6,
+        NOSEGMENT = 1L << 7,
     }
 }

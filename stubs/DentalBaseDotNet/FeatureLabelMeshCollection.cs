@@ -3,9 +3,9 @@ namespace DentalBaseDotNet
 {
     public class FeatureLabelMeshCollection
     {
-        public enum FeatureLabelSegmentationTypes : ulong
+        public enum FeatureLabelSegmentationTypes : long
         {
-            HiResAlphaWrap = 1UL << 40
+            HiResAlphaWrap = 1L << 40
         }
     }
 }
