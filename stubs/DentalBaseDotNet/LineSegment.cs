@@ -25,5 +25,16 @@ namespace DentalBaseDotNet
             double t = System.Math.Max(0, System.Math.Min(1, (p - Start).Dot(d) / l));
             return Start + d * t;
         }
+        // Intersection with a plane; outside the segment it counts only when infinite is set.
+        public bool Intersect(CPlane plane, ref Vec3 result, bool infinite)
+        {
+            Vec3 d = End - Start;
+            double den = d.Dot(plane.Normal);
+            if (den == 0) return false;
+            double t = (plane.Point - Start).Dot(plane.Normal) / den;
+            if (!infinite && (t < 0 || t > 1)) return false;
+            result = Start + d * t;
+            return true;
+        }
     }
 }

@@ -126,5 +126,41 @@ namespace DentalBaseDotNet
                 end = System.Math.Max(end, d);
             }
         }
+        // Axis-parallel box around the points.
+        public OBox3(IEnumerable<Vec3> points) : this(points, Vec3.AxisZ) { }
+        // Box around the points with its third axis along the given direction.
+        public OBox3(IEnumerable<Vec3> points, Vec3 axis)
+        {
+            center = Vec3.NaN;
+            axes = null;
+            var pts = System.Linq.Enumerable.ToList(points ?? new List<Vec3>());
+            if (pts.Count == 0) return;
+            Vec3 z = axis.isZeroVector || axis.isNaN_Or_Infinity ? Vec3.AxisZ : axis.GetNormalized();
+            Vec3 x = Math.Abs(z.x) < 0.9 ? Vec3.AxisX : Vec3.AxisY;
+            x = (x - z * x.Dot(z)).GetNormalized();
+            Vec3 y = z.Cross(x);
+            var ax = new[] { x, y, z };
+            var mid = new double[3];
+            var half = new double[3];
+            for (int i = 0; i < 3; i++)
+            {
+                double lo = double.MaxValue, hi = double.MinValue;
+                foreach (Vec3 p in pts) { double d = p.Dot(ax[i]); lo = Math.Min(lo, d); hi = Math.Max(hi, d); }
+                mid[i] = (lo + hi) / 2;
+                half[i] = (hi - lo) / 2;
+            }
+            center = x * mid[0] + y * mid[1] + z * mid[2];
+            axes = new[] { x * half[0], y * half[1], z * half[2] };
+        }
+        public IEnumerable<LineSegment> Edges
+        {
+            get
+            {
+                var c = Corners;
+                if (IsEmpty) yield break;
+                for (int i = 0; i < 8; i++) for (int b = 1; b < 8; b <<= 1) if ((i & b) == 0) yield return new LineSegment(c[i], c[i | b]);
+            }
+        }
+        public void ExtendBy(OBox3 other, bool unused) { ExtendBy(other); }
     }
 }

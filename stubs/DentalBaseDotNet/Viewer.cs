@@ -81,5 +81,7 @@ namespace DentalBaseDotNet
         public void TouchScreenResetTouchDownFingerDataNow() { }
         public void SetTouchScreenButtonActivationStates(DentalData.TouchScreenButtonActivationStates shiftButton, DentalData.TouchScreenButtonActivationStates ctrlButton) { }
         public static bool CustomerDisableOutputWriting { get; set; }
+        public static bool CustomerPPU { get; set; }
+        public static bool CustomerOutputEncrypted { get; set; }
     }
 }

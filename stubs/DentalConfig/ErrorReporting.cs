@@ -23,5 +23,7 @@ namespace DentalConfig
         {
             return new DentalData.ExceptionObject();
         }
+
+        public static void HandleException(System.Exception exception, bool writeToLogOnly, string details) { AddSessionEvent("Exception: " + exception?.Message + " (" + details + ")"); }
     }
 }

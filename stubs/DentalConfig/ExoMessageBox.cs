@@ -8,5 +8,7 @@ namespace DentalConfig
         {
             return System.Windows.MessageBoxResult.None;
         }
+        // No message box here: nothing is shown. The one-text calls never read a result, so none is given
+        // (and no WPF type is on the path of callers that run without WPF).
     }
 }

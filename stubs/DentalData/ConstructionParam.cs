@@ -5,5 +5,15 @@ namespace DentalData
     {
         CrownCliffDistance,
         DIMENSIONOFFSET_WITH_MAX_THICKNESS,
+        None,
+        AdaptedPartMinimumRequiredDistanceOnReductionFace,
+        AdaptedPartMinimumRequiredDistanceOnReductionFaceAtRestorativePlacementInOrtho,
+        BarDesignMode,
+        FiposEngine,
+        OrthoMoveableToothAsInteger,
+        ThimbleGingivaDesignAllowed,
+        VirtualGingivaBottomDesignMode,
+        VirtualGingivaConnectToNextWaxupMode,
+        VirtualGingivaDesignMode
     }
 }

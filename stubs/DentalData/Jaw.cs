@@ -1,4 +1,7 @@
 // Stand-in for the host program's DentalData.Jaw; it declares what DentalHelperLib uses of it.
+using System.Collections.Generic;
+using System.Linq;
+using DentalBaseDotNet;
 namespace DentalData
 {
     public class Jaw : IJaw
@@ -6,6 +9,7 @@ namespace DentalData
         public class SmileDesignSettings
         {
             public class MouthShadingSettings { }
+            public Dictionary<string, System.Drawing.Color> colors;
         }
         public ToothList Teeth { get; set; } = new ToothList();
         public ToothList UpperTeeth => new ToothList(Teeth.FindAll(t => t.IsUpper == true));
@@ -82,5 +86,28 @@ namespace DentalData
         public void ThreadLockJawDisable() { }
         public System.IDisposable ToothSelectionDisabledLock() { return new DentalConfig.DisposableAction(() => { }, "ToothSelectionDisabledLock"); }
         public event OnCheckSaveScenePossibilityEventHandler OnCheckSaveScenePossibility;
+
+        // Text files that are stored with the scene for debugging.
+        public class SceneFileDebugInformationStore
+        {
+            public List<string> TextFiles { get; } = new List<string>();
+            public void AddTextFile(string fileName) { TextFiles.Add(fileName); }
+        }
+        public List<ToothPart> AllPartsOfTypes(IEnumerable<ToothPartType> types) => AllParts.Where(p => types.Contains(p.PartType)).ToList();
+        public List<ToothPart> GetAllPartsByTypeOrderedByTypeList(params ToothPartType[] types) => types.SelectMany(t => AllPartsOfType(t)).ToList();
+        public string ProjectDir { get; set; }
+        public string ConstructionInfoFile { get; set; }
+        public string ModelInfoFile { get; set; }
+        public string ScanInfoFile { get; set; }
+        public Vec3? AxisNasal { get; set; }
+        public bool AxisNasalIsDefinedExplictely { get; set; }
+        public bool HasArticulatorDataAlignmentAssumed { get; set; }
+        public bool? SmileDesignWasStartedOnce { get; set; }
+        public SmileDesignSettings smileDesignSettings { get; set; }
+        public SceneFileDebugInformationStore SceneFileDebugInformation { get; } = new SceneFileDebugInformationStore();
+        public DicomInfo DicomInfo { get; set; }
+        public DentalConfig.ImplantPlanningData ImplantPlanningData { get; set; }
+        public bool? OverdentureWorkflowTriggeredByUser { get; set; }
+        public List<ToothPart> AllPartsOfType(IEnumerable<ToothPartType> types) => AllPartsOfTypes(types);
     }
 }

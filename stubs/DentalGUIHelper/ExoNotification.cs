@@ -4,5 +4,6 @@ namespace DentalGUIHelper
     public class ExoNotification
     {
         public static void Show(string message, string title, System.Windows.MessageBoxImage image, bool autoClose = false) { }
+        // No notification window here: plain stand-in, nothing is shown.
     }
 }
