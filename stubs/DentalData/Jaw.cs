@@ -14,10 +14,6 @@ namespace DentalData
         public ToothList Teeth { get; set; } = new ToothList();
         public ToothList UpperTeeth => new ToothList(Teeth.FindAll(t => t.IsUpper == true));
         public ToothList LowerTeeth => new ToothList(Teeth.FindAll(t => t.IsUpper == false));
-        public System.Collections.Generic.List<ToothPart> AllPartsOfTypes(System.Collections.Generic.IEnumerable<ToothPartType> types)
-        {
-            return AllParts.FindAll(p => System.Linq.Enumerable.Contains(types, p.PartType));
-        }
         public System.Collections.Generic.List<ToothPart> AllPartsOfType(ToothPartType type, bool upper)
         {
             return AllParts.FindAll(p => p.PartType == type && p.IsUpper == upper);

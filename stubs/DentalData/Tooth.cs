@@ -53,10 +53,6 @@ namespace DentalData
         {
             return Parts.FindAll(p => System.Linq.Enumerable.Contains(types, p.PartType));
         }
-        public System.Collections.Generic.List<ToothPart> GetPartsOfTypes(System.Collections.Generic.IEnumerable<ToothPartType> types)
-        {
-            return GetAllPartsByType(types);
-        }
         public System.Collections.Generic.List<ToothPart> GetAllPartsByTypeOrderedByTypeList(System.Collections.Generic.IEnumerable<ToothPartType> types)
         {
             var r = new System.Collections.Generic.List<ToothPart>();
@@ -88,11 +84,9 @@ namespace DentalData
             }
             return best;
         }
-        public System.Collections.Generic.Dictionary<ConstructionParam, double> ConstructionParams { get; } = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
-        public double GetConstructionParam(ConstructionParam param, bool useDefault = true)
+        public double GetConstructionParam(ConstructionParam param)
         {
-            double v;
-            return ConstructionParams.TryGetValue(param, out v) ? v : 0;
+            return GetConstructionParam(param, true);
         }
         public bool IsPart(ToothPart part)
         {

@@ -8,9 +8,6 @@ namespace DentalData
         public ToothList()
         {
         }
-        public ToothList(System.Collections.Generic.IEnumerable<Tooth> teeth) : base(teeth)
-        {
-        }
         public bool AreEqual(ToothList other)
         {
             return other != null && Count == other.Count && TrueForAll(other.Contains);

@@ -9,7 +9,6 @@ namespace DentalData
         public Jaw Jaw { get; set; }
         public bool? IsUpper { get; set; }
         public bool? IsLower { get; set; }
-        public DentalData.Scene Scene { get; set; }
         public DentalBaseDotNet.Matrix4 CurrentJawTransformation { get; set; } = DentalBaseDotNet.Matrix4.Identity;
         public bool DeformableModeActive { get; set; }
         public bool FreeformingAllowed { get; set; }
@@ -41,10 +40,6 @@ namespace DentalData
         {
             return new System.Collections.Generic.Dictionary<ToothPartType, System.WeakReference>();
         }
-        public bool GetProcessorsUsed(string processorName)
-        {
-            return false;
-        }
         public DentalBaseDotNet.ViewerObject ExtractMeshPart(DentalBaseDotNet.FeatureLabel include, DentalBaseDotNet.FeatureLabel exclude)
         {
             return null;
@@ -60,11 +55,6 @@ namespace DentalData
         }
         public ToothPart()
         {
-        }
-        public ToothPart(ToothPartType partType, Scene scene) : base(scene)
-        {
-            PartType = partType;
-            Scene = scene;
         }
         public System.Collections.Generic.List<Tooth> Teeth { get; set; } = new System.Collections.Generic.List<Tooth>();
         public ToothPartType PartType { get; set; }

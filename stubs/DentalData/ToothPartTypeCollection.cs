@@ -18,22 +18,6 @@ namespace DentalData
                     if (!Contains(t))
                         Add(t);
         }
-        /// <summary>A new collection: this one followed by the types of other that it lacks.</summary>
-        public ToothPartTypeCollection Join(System.Collections.Generic.IEnumerable<ToothPartType> other)
-        {
-            return new ToothPartTypeCollection(this, other);
-        }
-        public ToothPartTypeCollection Join(ToothPartType other)
-        {
-            return new ToothPartTypeCollection(this, new[] { other });
-        }
-        /// <summary>A new collection without the given types.</summary>
-        public ToothPartTypeCollection Minus(System.Collections.Generic.IEnumerable<ToothPartType> other)
-        {
-            var r = new ToothPartTypeCollection(this);
-            r.RemoveAll(t => System.Linq.Enumerable.Contains(other, t));
-            return r;
-        }
         public ToothPartTypeCollection Minus(ToothPartType other)
         {
             return Minus(new[] { other });
