@@ -33,7 +33,7 @@ namespace DentalBaseDotNet
         public string Name { get; set; }
         public string NameShort { get; set; }
         public object Tag { get; set; }
-        public bool Visible { get; set; } = true;
+        public bool Visible { get; set; }
         public double Opacity { get; set; } = 1.0;
         /// <summary>The opacity, negative when hidden.</summary>
         public double OpacitySignedWithVisibility

@@ -16,7 +16,7 @@ namespace DentalData
         public int ToothNumber { get; set; }
         public int ToothNumberInAntagonistJaw { get; set; }
         public Jaw Jaw { get; set; }
-        public System.Collections.Generic.List<ToothPart> Parts { get; } = new System.Collections.Generic.List<ToothPart>();
+        public System.Collections.Generic.List<ToothPart> Parts { get; set; } = new System.Collections.Generic.List<ToothPart>();
         public ReconstructionType ReconstructionType { get; set; }
         public bool? IsUpper { get; set; }
         public bool? IsLower { get; set; }

@@ -11,7 +11,6 @@ namespace DentalData
         public bool? IsLower { get; set; }
         public DentalBaseDotNet.Matrix4 CurrentJawTransformation { get; set; } = DentalBaseDotNet.Matrix4.Identity;
         public bool DeformableModeActive { get; set; }
-        public bool FreeformingAllowed { get; set; }
         public bool TeethExistUnsynchronizedCheck => Teeth.Count > 0;
         public ViewerObjectChangeNumbers ViewerObjectChangeNumbers { get; set; } = new ViewerObjectChangeNumbers();
         public static System.Collections.Generic.List<ToothPartType> SelfIntersectingToothParts { get; set; } = new System.Collections.Generic.List<ToothPartType>();
@@ -63,7 +62,7 @@ namespace DentalData
 
         public DentalBaseDotNet.Vec3 AxisMesial { get; set; }
 
-        public DentalBaseDotNet.OBox3 BoundingBoxO { get; set; }
+
 
         public Tooth Tooth { get; set; }
         public bool? IsUnregistered { get; set; }
