@@ -225,10 +225,40 @@ namespace DentalBaseDotNet
         {
             m = new[] { m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33 };
         }
-        public static bool operator ==(Matrix4 a, Matrix4 b) => a.Equals(b);
-        public static bool operator !=(Matrix4 a, Matrix4 b) => !a.Equals(b);
+        public static bool operator ==(Matrix4 a, Matrix4 b) => a.isEqual(b);
+        public static bool operator !=(Matrix4 a, Matrix4 b) => !a.isEqual(b);
         public void TransformPoints(System.Collections.Generic.IList<Vec3> points) { if (points == null) return; for (int i = 0; i < points.Count; i++) points[i] = Mult(points[i]); }
         /// <summary>The 16 values row by row, as XML files store them.</summary>
         public double[] Values { get { return (double[])M.Clone(); } set { m = value == null ? null : (double[])value.Clone(); } }
+        /// <summary>The rotation (3x3) part, without translation.</summary>
+        public Matrix4 GetRotationMatrix3()
+        {
+            return GetDirMatrix();
+        }
+        /// <summary>The 3x3 part made orthonormal (Gram-Schmidt on the columns); the translation is kept when asked.</summary>
+        public Matrix4 GetOrthonormalized3(bool keepTranslation)
+        {
+            Vec3 x = new Vec3(this[0, 0], this[1, 0], this[2, 0]).GetNormalized();
+            Vec3 y = new Vec3(this[0, 1], this[1, 1], this[2, 1]);
+            y = (y - x * y.Dot(x)).GetNormalized();
+            Vec3 z = x.Cross(y);
+            if (z.Dot(new Vec3(this[0, 2], this[1, 2], this[2, 2])) < 0)
+            {
+                z = -z;
+            }
+            var r = Identity;
+            r.SetColumn(0, x);
+            r.SetColumn(1, y);
+            r.SetColumn(2, z);
+            if (keepTranslation)
+            {
+                r.SetColumn(3, new Vec3(this[0, 3], this[1, 3], this[2, 3]));
+            }
+            return r;
+        }
+        public bool Equals(Matrix4 o, double epsilon)
+        {
+            return isAlmostEqual(o, epsilon);
+        }
     }
 }

@@ -5,5 +5,15 @@ namespace DentalBaseDotNet
     {
         public string Text { get; set; }
         public bool Visible { get; set; }
+        public TextObject() { }
+
+        public TextObject(Viewer viewer, string text, double fontSize) : base(viewer)
+        {
+            Text = text;
+            FontSize = fontSize;
+        }
+        public double FontSize { get; set; }
+        public float ColorShininess { get; set; }
+        public bool DrawInOverlay { get; set; }
     }
 }

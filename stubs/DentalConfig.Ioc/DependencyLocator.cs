@@ -3,6 +3,12 @@ namespace DentalConfig.Ioc
 {
     public class DependencyLocator
     {
-        public static T GetDependency<T>() { return default(T); }
+        /// <summary>Services a caller registers by type; an unregistered one is null.</summary>
+        public static System.Collections.Generic.Dictionary<System.Type, object> Dependencies { get; } = new System.Collections.Generic.Dictionary<System.Type, object>();
+        public static T GetDependency<T>()
+        {
+            object o;
+            return Dependencies.TryGetValue(typeof(T), out o) ? (T)o : default(T);
+        }
     }
 }

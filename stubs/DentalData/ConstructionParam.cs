@@ -3,6 +3,8 @@ namespace DentalData
 {
     public enum ConstructionParam
     {
+        CrownCliffDistance,
+        DIMENSIONOFFSET_WITH_MAX_THICKNESS,
         None,
         AdaptedPartMinimumRequiredDistanceOnReductionFace,
         AdaptedPartMinimumRequiredDistanceOnReductionFaceAtRestorativePlacementInOrtho,
@@ -12,6 +14,6 @@ namespace DentalData
         ThimbleGingivaDesignAllowed,
         VirtualGingivaBottomDesignMode,
         VirtualGingivaConnectToNextWaxupMode,
-        VirtualGingivaDesignMode,
+        VirtualGingivaDesignMode
     }
 }

@@ -57,7 +57,6 @@ namespace DentalData
         SPLITCROWN,
         SUPERCROWN,
         SpanRestoration,
-        ToString,
         UniversalAbutment,
         full_model,
         none,

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using DentalBaseDotNet;
 namespace DentalData
 {
-    public class Scene : DentalBaseDotNet.Viewer, System.IDisposable
+    public class Scene : DentalBaseDotNet.Viewer
     {
         public class TemporaryHideChildWindows : System.IDisposable
         {
@@ -114,6 +114,37 @@ namespace DentalData
         public void SetRotationCenter(DentalBaseDotNet.Vec3 center) { }
         public DentalBaseDotNet.Vec3 ViewDirection { get; set; }
         public void ZoomToBox(DentalBaseDotNet.OBox3 box) { }
-
+        public event OnViewerDrawingAfterFreformEvent OnViewerDrawingAfterFreeform;
+        public bool Input3DMouseEnabled { get; set; }
+        public bool RangeImageGPURendererSupported { get; set; }
+        public bool LockMapIDToViewerObjectIsAcquiredByThisThread { get; set; }
+        public int ShowViewAxisRotationArea { get; set; }
+        public double ViewAxisRotationAreaSize { get; set; }
+        public int IsObjectUnderCursor(ToothPart part)
+        {
+            return ObjectsUnderCursor.FindIndex(o => o.ViewerObject == part);
+        }
+        /// <summary>No mouse input here: the last mouse-down lies infinitely far back.</summary>
+        public int GetLastMouseDownOrMouseHoldTimeDistanceInMs(bool down, bool hold, bool anyButton)
+        {
+            return int.MaxValue;
+        }
+        // The view is engine work: nothing happens.
+        public void SetRotationCenter(System.Collections.Generic.List<DentalBaseDotNet.ViewerObject> objects, bool animate, bool redraw)
+        {
+        }
+        public void SetRotationCenterDefault(bool animate, bool redraw)
+        {
+        }
+        public void ZoomToFullScene()
+        {
+        }
+        public void ZoomToObjects(System.Collections.Generic.List<DentalBaseDotNet.ViewerObject> objects)
+        {
+        }
+        public static System.Collections.Generic.List<DentalBaseDotNet.ObjectPartInfo> FindViewerObjectsHitByRay(DentalBaseDotNet.Ray ray, System.Collections.Generic.List<DentalBaseDotNet.ViewerObject> objects, bool onlyFirst)
+        {
+            return new System.Collections.Generic.List<DentalBaseDotNet.ObjectPartInfo>();
+        }
     }
 }

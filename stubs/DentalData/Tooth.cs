@@ -14,7 +14,7 @@ namespace DentalData
         }
         public struct ToothAxisBackupToken { }
         public bool? IsUpper { get; set; }
-        public bool? IsLower => IsUpper.HasValue ? !IsUpper.Value : (bool?)null;
+        public bool? IsLower { get; set; }
         public bool IsMultidie { get; set; }
         public bool Selected { get; set; }
         public Jaw Jaw { get; set; }
@@ -32,7 +32,7 @@ namespace DentalData
         public bool ConnectToMesialNeighbor { get; set; }
         public Vec3 AxisInsertion { get; set; }
         public Vec3 AxisEndoCrownPost { get; set; }
-        public ToothPart this[ToothPartType type] => Parts.FirstOrDefault(p => p.PartType == type);
+        public ToothPart this[ToothPartType type] => GetPartByType(type);
         public void AddPart(ToothPart part) { if (part == null || Parts.Contains(part)) return; Parts.Add(part); part.Tooth = this; }
         public void RemovePart(ToothPart part) { if (Parts.Remove(part) && part.Tooth == this) part.Tooth = null; }
         public ToothPart GetPartByType(IEnumerable<ToothPartType> types) => types.Select(t => this[t]).FirstOrDefault(p => p != null);
@@ -96,5 +96,56 @@ namespace DentalData
         public ToothPart GetPartByType(ToothPartTypeCollection types) => Parts.Find(p => types.Contains(p.PartType));
 
         public Tooth(int toothNumber) { ToothNumber = toothNumber; }
+        public int ToothNumberInAntagonistJaw { get; set; }
+        public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; }
+        public DentalBaseDotNet.Vec3 AxisOcclusalForSegmentation { get; set; }
+        public DentalBaseDotNet.Vec3? Center { get; set; }
+        public DentalBaseDotNet.Matrix4 CurrentJawTransformation { get; set; } = DentalBaseDotNet.Matrix4.Identity;
+        public System.Collections.Generic.List<Tooth> LeftRightNeighbor { get; } = new System.Collections.Generic.List<Tooth>();
+        /// <summary>Part types from highest to lowest priority; PartPrioritiesGetHighestPart ranks by it.</summary>
+        public ToothPartTypeCollection PartPriorities { get; set; } = new ToothPartTypeCollection();
+        public System.Collections.Generic.List<ToothPart> GetAllPartsByType(ToothPartType type)
+        {
+            return Parts.FindAll(p => p.PartType == type);
+        }
+        public System.Collections.Generic.List<ToothPart> GetAllPartsByType(System.Collections.Generic.IEnumerable<ToothPartType> types)
+        {
+            return Parts.FindAll(p => System.Linq.Enumerable.Contains(types, p.PartType));
+        }
+        public System.Collections.Generic.List<ToothPart> GetAllPartsByTypeOrderedByTypeList(System.Collections.Generic.IEnumerable<ToothPartType> types)
+        {
+            var r = new System.Collections.Generic.List<ToothPart>();
+            foreach (var t in types)
+                r.AddRange(GetAllPartsByType(t));
+            return r;
+        }
+        /// <summary>The candidate whose type ranks first in PartPriorities; unlisted types rank last, in the given order.</summary>
+        public ToothPart PartPrioritiesGetHighestPart(System.Collections.Generic.IEnumerable<ToothPart> candidates)
+        {
+            ToothPart best = null;
+            int bestRank = int.MaxValue;
+            foreach (var p in candidates)
+            {
+                if (p == null)
+                {
+                    continue;
+                }
+                int rank = PartPriorities.IndexOf(p.PartType);
+                if (rank < 0)
+                {
+                    rank = int.MaxValue - 1;
+                }
+                if (rank < bestRank)
+                {
+                    best = p;
+                    bestRank = rank;
+                }
+            }
+            return best;
+        }
+        public double GetConstructionParam(ConstructionParam param)
+        {
+            return GetConstructionParam(param, true);
+        }
     }
 }

@@ -10,7 +10,7 @@ namespace DentalData
         public ToothPartType PartType { get; set; }
         public bool? IsUnregistered { get; set; }
         public bool? IsUpper { get; set; }
-        public bool? IsLower => IsUpper.HasValue ? !IsUpper.Value : (bool?)null;
+        public bool? IsLower { get; set; }
         public Jaw Jaw { get; set; }
         public bool UseVertexColoring { get; set; }
         private readonly System.Collections.Generic.Dictionary<string, object> _meshData = new System.Collections.Generic.Dictionary<string, object>();
@@ -26,14 +26,18 @@ namespace DentalData
         public DentalBaseDotNet.Vec3 AxisMesial { get; set; }
 
 
+
         public Tooth Tooth { get; set; }
-        public ToothPart() { }
+        public ToothPart()
+        {
+        }
         public ToothPart(ToothPartType partType, Scene scene) { PartType = partType; }
         public int WasCreatedByEngineBuild { get; set; }
         public string HashFromFileOnLoad { get; set; }
         public Scene Scene { get; set; }
-        // Point search on the mesh is engine work: plain stand-in, nothing is found.
-        public void InitMeshAcceleratorsForPointSearch() { }
+        public void InitMeshAcceleratorsForPointSearch()
+        {
+        }
         public ObjectPartInfo findNearestPoint(Vec3 point, double maxDistance) { return null; }
         // Names of the processors that ran on this part, with their counts.
         public Dictionary<string, int> ProcessorsUsed { get; set; } = new Dictionary<string, int>();
@@ -116,5 +120,43 @@ namespace DentalData
         public string NameOverrideForDisplayOrName => NameOverrideForDisplay ?? Name;
         public bool? IsInBothJaws { get; set; }
         public ToothPart(ToothPartType partType, Scene scene, string fileName) { PartType = partType; Scene = scene; FileName = fileName; }
+        public DentalBaseDotNet.Matrix4 CurrentJawTransformation { get; set; } = DentalBaseDotNet.Matrix4.Identity;
+        public bool DeformableModeActive { get; set; }
+        public bool TeethExistUnsynchronizedCheck => Teeth.Count > 0;
+        public ViewerObjectChangeNumbers ViewerObjectChangeNumbers { get; set; } = new ViewerObjectChangeNumbers();
+        public static System.Collections.Generic.List<ToothPartType> SelfIntersectingToothParts { get; set; } = new System.Collections.Generic.List<ToothPartType>();
+        public static System.Collections.Generic.List<ToothPartType> FullJawCapPartTypes { get; set; } = new System.Collections.Generic.List<ToothPartType>();
+        public ToothPart ToothSharedWith(ToothPart other)
+        {
+            return other != null && System.Linq.Enumerable.Any(Teeth, other.Teeth.Contains) ? other : null;
+        }
+        private readonly System.Collections.Generic.List<DentalConfig.OnMeshChangedEvent> _meshChangedHandlers = new System.Collections.Generic.List<DentalConfig.OnMeshChangedEvent>();
+        public void OnMeshChangedAddEventHandlerIfNotExists(DentalConfig.OnMeshChangedEvent handler)
+        {
+            if (_meshChangedHandlers.Contains(handler))
+            {
+                return;
+            }
+            _meshChangedHandlers.Add(handler);
+            OnMeshChanged += handler;
+        }
+        public DentalBaseDotNet.Vec3 GetCenter()
+        {
+            return Location;
+        }
+        public System.Collections.Generic.Dictionary<ToothPartType, System.WeakReference> MergedPartSourceToothPartsGetByType(System.Collections.Generic.IEnumerable<ToothPartType> types, bool recursive = false)
+        {
+            return new System.Collections.Generic.Dictionary<ToothPartType, System.WeakReference>();
+        }
+        public DentalBaseDotNet.ViewerObject ExtractMeshPart(DentalBaseDotNet.FeatureLabel include, DentalBaseDotNet.FeatureLabel exclude)
+        {
+            return null;
+        }
+        public void SetMeshFrom(ToothPart other, bool copyMatrix, bool raiseEvents)
+        {
+        }
+        public void InitMeshAcceleratorsIfNotPerformanceCritical(bool forRays = false, bool forPointSearch = false)
+        {
+        }
     }
 }

@@ -5,15 +5,19 @@ namespace DentalData
 {
     public class ToothPartTypeCollection : System.Collections.Generic.List<ToothPartType>
     {
-        public static ToothPartTypeCollection MergedParts { get; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection MergedParts { get; set; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection Marker { get; } = new ToothPartTypeCollection();
-        public static ToothPartTypeCollection MergedBridgesOrWaxups { get; } = new ToothPartTypeCollection();
-        public static ToothPartTypeCollection ScanDataOfJaw { get; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection MergedBridgesOrWaxups { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ScanDataOfJaw { get; set; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection ConnectingParts { get; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection ToothPartsToHideOnMouseClickEvenWithMouseColliderNeverAndZeroTriangles { get; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection ModelBuilderResults { get; } = new ToothPartTypeCollection();
-        public ToothPartTypeCollection() { }
-        public ToothPartTypeCollection(params ToothPartType[] types) : base(types) { }
+        public ToothPartTypeCollection()
+        {
+        }
+        public ToothPartTypeCollection(params ToothPartType[] types) : base(types)
+        {
+        }
         public ToothPartTypeCollection(IEnumerable<ToothPartType> types) : base(types) { }
         public ToothPartTypeCollection Join(ToothPartType t) => new ToothPartTypeCollection(this.Concat(new[] { t }).Distinct());
         public ToothPartTypeCollection Join(IEnumerable<ToothPartType> t) => new ToothPartTypeCollection(this.Concat(t).Distinct());
@@ -42,5 +46,46 @@ namespace DentalData
         public static ToothPartTypeCollection SurgicalGuideRelatedLibraryParts { get; set; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection ToothPartsToAssignToNewTeethThatWereAddedInImplantPlanningImport { get; set; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection Unsegmented { get; set; } = new ToothPartTypeCollection();
+        public ToothPartTypeCollection(params System.Collections.Generic.IEnumerable<ToothPartType>[] collections)
+        {
+            foreach (var c in collections)
+                foreach (var t in c)
+                    if (!Contains(t))
+                        Add(t);
+        }
+        /// <summary>A new collection of the types that are in both.</summary>
+        public ToothPartTypeCollection Intersection(System.Collections.Generic.IEnumerable<ToothPartType> other)
+        {
+            var r = new ToothPartTypeCollection(this);
+            r.RemoveAll(t => !System.Linq.Enumerable.Contains(other, t));
+            return r;
+        }
+        public void RemoveCollection(System.Collections.Generic.IEnumerable<ToothPartType> other)
+        {
+            RemoveAll(t => System.Linq.Enumerable.Contains(other, t));
+        }
+        // The host's part-type groups: empty until a caller fills them.
+        public static System.Collections.Generic.Dictionary<ToothPartType, ToothPartType> MapVirtualPreparationToCutAwayPart { get; set; } = new System.Collections.Generic.Dictionary<ToothPartType, ToothPartType>();
+        public static System.Collections.Generic.Dictionary<ToothPartType, ToothPartType> MapVirtualPreparationToReducedToothPart { get; set; } = new System.Collections.Generic.Dictionary<ToothPartType, ToothPartType>();
+        public static ToothPartTypeCollection AdaptedToothOnVirtualPreparations { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection AnyPartTypesThatContain_Crown { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection AnyPartTypesThatContain_Veneer { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection OrthoReducedParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection PartsWithSecondaryInsertionAxis { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection Reconstructions { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ReconstructionsIncludingMergedParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ReducedParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ReducedToothParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection RestorativeToothModelsBeforeAdaptation { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection SpaceRulerThicknessSpecialCalculationParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection VirtualPreparationReducedParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection VirtualPreparations { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection WaxupVirtualToothModelsThatCanBeUsedToCreateWaxupReducedFirst { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection WaxupsAnatomicFirst { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection WaxupsReducedFirst { get; set; } = new ToothPartTypeCollection();
+        public static implicit operator ToothPartTypeCollection(ToothPartType type)
+        {
+            return new ToothPartTypeCollection(type);
+        }
     }
 }
