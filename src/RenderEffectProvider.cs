@@ -2130,5 +2130,52 @@ namespace DentalHelperLib
             }
         }
 
+    
+        /// <summary>
+        /// The part-type lookup that the ToothPart overloads hand on to. Looks for the preset file
+        /// "&lt;part type&gt;[_color&lt;tooth color&gt;][_lite].renderEffect", first in the folders that
+        /// GetPossibleMaterialFolderNames gives for the material, then in RenderEffectsDir itself.
+        /// Null when no such file exists.
+        /// </summary>
+        public static DentalConfig.RenderEffectSettings.RenderEffectSettings GetRenderEffectSettings(ToothPartType tpt,
+            List<int> teeth,
+            bool isSplitBridge,
+            string material,
+            string toothColor,
+            bool? requestMillingMaterialColors,
+            RenderEffectDrawMode? drawMode,
+            SmileDesignDrawMode? smileDesignDrawMode = null)
+        {
+            string dir = Config.ApplicationSettings.RenderEffectsDir;
+            if (string.IsNullOrEmpty(dir))
+                return null;
+
+            var folders = new List<string>();
+            if (!string.IsNullOrEmpty(material))
+                folders.AddRange(GetPossibleMaterialFolderNames(material));
+            folders.Add("");
+
+            var names = new List<string>();
+            if (!string.IsNullOrEmpty(toothColor))
+                names.Add(tpt.ToString() + colorTag + toothColor);
+            names.Add(tpt.ToString());
+
+            foreach (string folder in folders)
+            {
+                foreach (string name in names)
+                {
+                    if (Config.ApplicationSettings.TruSmileLite)
+                    {
+                        string lite = Path.Combine(dir, folder, name + litePostfix + extension);
+                        if (File.Exists(lite))
+                            return DentalConfig.RenderEffectSettings.RenderEffectSettings.Load(lite);
+                    }
+                    string file = Path.Combine(dir, folder, name + extension);
+                    if (File.Exists(file))
+                        return DentalConfig.RenderEffectSettings.RenderEffectSettings.Load(file);
+                }
+            }
+            return null;
+        }
     }
 }

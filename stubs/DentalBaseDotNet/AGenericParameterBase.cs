@@ -3,5 +3,6 @@ namespace DentalBaseDotNet
 {
     public class AGenericParameterBase
     {
+        public string ShortName { get; set; }
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the host program's DentalBaseDotNet.CanvasObject; it declares what DentalHelperLib uses of it.
 namespace DentalBaseDotNet
 {
-    public class CanvasObject
+    public class CanvasObject : ViewerObject
     {
     }
 }

@@ -3,5 +3,6 @@ namespace DentalBaseDotNet
 {
     public interface ITexture
     {
+        int Dimension { get; }
     }
 }

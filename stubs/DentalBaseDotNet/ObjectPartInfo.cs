@@ -3,5 +3,7 @@ namespace DentalBaseDotNet
 {
     public class ObjectPartInfo
     {
+        public DentalBaseDotNet.ViewerObject obj { get; set; }
+        public DentalData.Vertex Vertex { get; set; }
     }
 }

@@ -3,5 +3,10 @@ namespace DentalBaseDotNet
 {
     public class RenderMaterial
     {
+        public double ColorShininess { get; set; }
+        public System.Drawing.Color ColorAmbient { get; set; }
+        public System.Drawing.Color ColorDiffuse { get; set; }
+        public System.Drawing.Color ColorEmissive { get; set; }
+        public System.Drawing.Color ColorSpecular { get; set; }
     }
 }

@@ -4,6 +4,7 @@ namespace DentalBaseDotNet
     public enum RetVal
     {
         ADDITIONAL_INVISIBLE_FREEFORM_POINTS,
+        ERROR,
         ERROR_NO_CHANGES_SINCE_LAST_BACKUP,
         INVALID_ARGUMENTS,
         NO_ERROR,

@@ -1,7 +1,11 @@
 // Stand-in for the host program's DentalBaseDotNet.WeakReferenceT; it declares what DentalHelperLib uses of it.
 namespace DentalBaseDotNet
 {
-    public class WeakReferenceT<T>
+    public class WeakReferenceT<T> where T : class
     {
+        private readonly System.WeakReference _ref;
+        public WeakReferenceT(T target) { _ref = new System.WeakReference(target); }
+        public T Target => (T)_ref.Target;
+        public bool IsAlive => _ref.IsAlive;
     }
 }

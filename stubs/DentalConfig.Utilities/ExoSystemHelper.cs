@@ -3,5 +3,6 @@ namespace DentalConfig.Utilities
 {
     public class ExoSystemHelper
     {
+        public static void GetDPISettingsForWindow(out double dpiX, out double dpiY) { dpiX = 96.0; dpiY = 96.0; }
     }
 }

@@ -3,5 +3,7 @@ namespace DentalConfig
 {
     public class AsyncAwaitHelperBase
     {
+        public static int TotalAsyncTasksRunning { get; set; }
+        public static event System.EventHandler AsyncTasksFinished;
     }
 }

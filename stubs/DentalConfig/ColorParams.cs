@@ -3,5 +3,8 @@ namespace DentalConfig
 {
     public class ColorParams
     {
+        public System.Collections.Generic.Dictionary<string, System.Drawing.Color> Colors { get; } = new System.Collections.Generic.Dictionary<string, System.Drawing.Color>();
+        public System.Drawing.Color? GetColor(string name) { return Colors.TryGetValue(name, out var c) ? c : (System.Drawing.Color?)null; }
+        public System.Drawing.Color GetColor(string name, System.Drawing.Color defaultColor) { return GetColor(name) ?? defaultColor; }
     }
 }

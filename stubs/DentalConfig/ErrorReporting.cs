@@ -3,5 +3,8 @@ namespace DentalConfig
 {
     public class ErrorReporting
     {
+        public static void AddMetaData(string key, string value) { }
+        public static void AddSessionEvent(string text) { }
+        public static void HandleException(System.Exception ex) { }
     }
 }

@@ -3,5 +3,11 @@ namespace DentalConfig
 {
     public class ListUtils
     {
+        public static System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<T, string>> GetEnumValuesWithNames<T>() where T : struct, System.Enum
+        {
+            var l = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<T, string>>();
+            foreach (T v in System.Enum.GetValues(typeof(T))) l.Add(new System.Collections.Generic.KeyValuePair<T, string>(v, v.ToString()));
+            return l;
+        }
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for the host program's DentalConfig.TextParameter; it declares what DentalHelperLib uses of it.
 namespace DentalConfig
 {
-    public class TextParameter
+    public class TextParameter : DentalBaseDotNet.AGenericParameterBase
     {
+        public string TypedValue { get; set; }
     }
 }

@@ -1,7 +1,19 @@
 // Stand-in for the host program's DentalConfig.Vec4Parameter; it declares what DentalHelperLib uses of it.
 namespace DentalConfig
 {
-    public class Vec4Parameter
+    public class Vec4Parameter : DentalBaseDotNet.AGenericParameterBase
     {
+        public double x { get; set; }
+        public double y { get; set; }
+        public double z { get; set; }
+        public double w { get; set; }
+        public double x_min { get; set; }
+        public double y_min { get; set; }
+        public double z_min { get; set; }
+        public double w_min { get; set; }
+        public double x_max { get; set; }
+        public double y_max { get; set; }
+        public double z_max { get; set; }
+        public double w_max { get; set; }
     }
 }

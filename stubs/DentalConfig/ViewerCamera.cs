@@ -3,5 +3,7 @@ namespace DentalConfig
 {
     public class ViewerCamera
     {
+        public enum ViewMode { SingleView }
+        public void SetViewMode(ViewMode mode) { }
     }
 }

@@ -1,7 +1,10 @@
 // Stand-in for the host program's DentalConfig.WPFViewer; it declares what DentalHelperLib uses of it.
 namespace DentalConfig
 {
-    public class WPFViewer
+    public class WPFViewer : System.Windows.Controls.UserControl
     {
+        public void SetCursorToCrosshair() { }
+        public void SetHandle(System.IntPtr windowHandle) { }
+        public void SetScene(DentalData.Scene scene, bool initializeWPFControl) { }
     }
 }

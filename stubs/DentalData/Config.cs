@@ -4,5 +4,6 @@ namespace DentalData
     public static partial class Config
     {
         public static ApplicationSettingsProviderCAD ApplicationSettings { get; set; } = new ApplicationSettingsProviderCAD();
+        public static DentalConfig.ColorParams ColorParams { get; set; } = new DentalConfig.ColorParams();
     }
 }

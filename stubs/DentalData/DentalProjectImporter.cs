@@ -3,5 +3,6 @@ namespace DentalData
 {
     public class DentalProjectImporter
     {
+        public static bool TryParseColorFromMaterialAndStripFromMaterial(ref string material, ref string color) { return false; }
     }
 }

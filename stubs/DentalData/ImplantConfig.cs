@@ -3,5 +3,6 @@ namespace DentalData
 {
     public class ImplantConfig
     {
+        public System.Drawing.Color SelectedReferenceColor { get; set; }
     }
 }

@@ -3,5 +3,6 @@ namespace DentalData
 {
     public class ImplantConfigSet
     {
+        public ImplantConfig ImplantForImplantPlanningConfig { get; set; }
     }
 }

@@ -3,5 +3,6 @@ namespace DentalData
 {
     public class PremanufacturedCronws
     {
+        public static System.IDisposable VisualizeConstraintsForPremanufacturedTooth(ToothPart partToConstrain, DentalBaseDotNet.Vec3 axisOcclusal, ToothPart preManufacturedPart, int textureID, System.IDisposable accel, double minDev, double maxDev) { return accel; }
     }
 }

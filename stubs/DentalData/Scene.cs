@@ -1,12 +1,53 @@
 // Stand-in for the host program's DentalData.Scene; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class Scene
+    public class Scene : DentalBaseDotNet.Viewer
     {
         public class TemporaryHideChildWindows : System.IDisposable
         {
             public TemporaryHideChildWindows(Scene scene) { }
             public void Dispose() { }
         }
+        public DentalBaseDotNet.BackgroundGradient BackgroundGradient { get; set; }
+        public bool BackgroundGradientAllowed { get; set; }
+        public float BrushClipValue { get; set; }
+        public DentalConfig.ViewerCamera Camera { get; } = new DentalConfig.ViewerCamera();
+        public void ClearScene() { }
+        public void ClearTouchScreenButtonDescription(bool all) { }
+        public void ConfigureScene() { }
+        public System.Windows.Forms.ToolStripRenderer ContextMenuToolStripRenderer { get; set; }
+        public string DebugInformationDeveloperTag { get; set; }
+        public string DebugName { get; set; }
+        public void DestroyOverlayImage() { }
+        public void DestroyUnderlayImage() { }
+        public System.Drawing.Bitmap GetOverlayImage(bool create) { return null; }
+        public void SetOverlayOrUnderlayImage(bool overlay, System.Drawing.Bitmap image) { }
+        public void SetOverlayOrUnderlayImagePosition(bool overlay, string position, System.Drawing.Bitmap image) { }
+        public DentalData.ScreenshotItemInformation GenerateScreenshotPersistent(Jaw jaw, DentalConfig.ScreenshotsSettings settings, bool addScreenshotInScreenshotsData) { return null; }
+        public DentalBaseDotNet.Viewer.SuppressDrawLock GetSuppressDrawLock() { return new DentalBaseDotNet.Viewer.SuppressDrawLock(this); }
+        public bool? HasShaderSupport { get; set; }
+        public void Initialize() { }
+        public DentalBaseDotNet.Viewer.Touch3DEnabled Input3DMouseEnabled { get; set; }
+        public DentalBaseDotNet.Viewer.TouchScreenButtonVisibility TouchScreenButtonVisibilityByDefault { get; set; }
+        public DentalBaseDotNet.Viewer.TouchScreenEnabled TouchScreenEnabled { get; set; }
+        public System.Drawing.Rectangle TouchScreenButtonAreaScreenRectangle { get; set; }
+        public ToothPart LoadToothPartByDialogOrFileName(string dialogKey, ToothPartType toothPartType) { return null; }
+        public DentalBaseDotNet.Ray MouseRay { get; set; }
+        public System.Collections.Generic.List<DentalBaseDotNet.ObjectPartInfo> castRay(DentalBaseDotNet.Ray ray, bool onlyVisible) { return new System.Collections.Generic.List<DentalBaseDotNet.ObjectPartInfo>(); }
+        public event OnMouseDownObjectEvent OnMouseDownObject;
+        public void SetMainWindowHandle(System.IntPtr handle) { }
+        public bool ShowBrushOnMeshes { get; set; }
+        public bool ShowFreeformBrushOnMesh { get; set; }
+        public System.Collections.Generic.List<DentalBaseDotNet.ViewerObject> ViewerObjects { get; } = new System.Collections.Generic.List<DentalBaseDotNet.ViewerObject>();
+        public double? ViewerEnforceDrawSoonFPS { get; set; }
+        public bool ViewerEnforceDrawSoonFPSAllowBeginInvokeIfRequired { get; set; }
+        public bool ViewerHibernation { get; set; }
+        public bool ViewerInputFocus { get; set; }
+        public Scene ViewerSharingParent { get; set; }
+        public bool VisualizeSelectedDisabled { get; set; }
+        public System.IntPtr WndProc_OfContainingWindowProcessMouseWheelOfSceneIfRequired(System.Windows.Window w, System.IntPtr hwnd, int msg, System.IntPtr wParam, System.IntPtr lParam, ref bool handled) { return System.IntPtr.Zero; }
+        public void AddArrowMarker(DentalBaseDotNet.Vec3 from, DentalBaseDotNet.Vec3 to, System.Drawing.Color color) { }
+        public void AddSphereMarker(DentalBaseDotNet.Vec3 center, double radius, System.Drawing.Color color, bool b) { }
+        public void AddTextMarker(DentalBaseDotNet.Vec3 position, string text, double size, System.Drawing.Color color) { }
     }
 }
