@@ -666,7 +666,8 @@ namespace DentalHelperLib
 
         private void GenerateAndSaveOPG_Clicked(object sender, RoutedEventArgs e)
         {
-            ImplantPlanningReportImageCreator _imageCreator = new ImplantPlanningReportImageCreator(_jaw,_scene);
+            using var offscreenScenesManager = new OffscreenScenesManager(DentalData.ImplantPlanning.ApplicationSettingsProviderImplantPlanning.Instance.OffscreenScenesPoolSize, _scene, Dispatcher);
+            ImplantPlanningReportImageCreator _imageCreator = new ImplantPlanningReportImageCreator(_jaw,_scene, offscreenScenesManager);
 
             int imageWidth = 0;
             int.TryParse(imageWidthOfOPG.Text, out imageWidth);

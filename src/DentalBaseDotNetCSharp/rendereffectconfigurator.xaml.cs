@@ -11,6 +11,7 @@ using System.Windows.Media;
 using DentalConfig;
 using System.Windows.Controls.Primitives;
 using Microsoft.Win32;
+using RenderEffectSettingsChangedHandler = DentalHelperLib.RenderEffectSettingsChangedHandler;
 
 namespace DentalBaseDotNetCSharp
 {

@@ -3,5 +3,14 @@ namespace DentalBaseDotNet
 {
     public class FreeformSettings
     {
+        public static FreeformSettings GetDefaultSettings() { return new FreeformSettings(); }
+        public DentalData.FreeformType type { get; set; }
+        public bool MoveRotateScaleAll { get; set; }
+        public DentalConfig.FreeformDirectionType DirectionType { get; set; }
+        public Vec3 Direction { get; set; }
+        public Vec3 CenterPoint { get; set; }
+        public DentalConfig.FreeformCenterPointType CenterPointType { get; set; }
+        public bool UseFreeformMovementGroupIds { get; set; }
+        public DentalData.WeightFunction wfnc { get; set; }
     }
 }

@@ -3,5 +3,8 @@ namespace DentalBaseDotNet
 {
     public class MeshFactoryDotNet
     {
+        public static void morphological_feature_label_dilation(ViewerObject obj, FeatureLabel label, int amount) { }
+        public static void morphological_feature_label_erosion(ViewerObject obj, FeatureLabel label, int amount) { }
+        public static ViewerObject CreateSharedMesh(ViewerObject source) { return new ViewerObject(); }
     }
 }

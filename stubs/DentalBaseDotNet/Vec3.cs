@@ -25,5 +25,10 @@ namespace DentalBaseDotNet
         public static Vec3 operator *(double s, Vec3 a) => new Vec3(a.x * s, a.y * s, a.z * s);
         public static Vec3 operator /(Vec3 a, double s) => new Vec3(a.x / s, a.y / s, a.z / s);
         public static Vec3 NaN => new Vec3(double.NaN, double.NaN, double.NaN);
+        public double this[int i]
+        {
+            get { return i == 0 ? x : i == 1 ? y : z; }
+            set { if (i == 0) x = value; else if (i == 1) y = value; else z = value; }
+        }
     }
 }

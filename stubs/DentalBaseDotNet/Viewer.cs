@@ -50,5 +50,8 @@ namespace DentalBaseDotNet
         public event DentalData.OnViewerFreeformMovementEventHandler OnViewerFreeformMovement;
         public event System.Windows.Forms.KeyEventHandler OnViewerKeyDown;
         public event System.Windows.Forms.KeyEventHandler OnViewerKeyUp;
+        public float BrushClipValue { get; set; }
+        public bool ShowBrushOnMeshes { get; set; }
+        public bool ShowFreeformBrushOnMesh { get; set; }
     }
 }

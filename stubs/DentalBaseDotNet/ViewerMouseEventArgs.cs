@@ -3,5 +3,11 @@ namespace DentalBaseDotNet
 {
     public class ViewerMouseEventArgs
     {
+        public ViewerObject ViewerObject { get; set; }
+        public bool IgnoreFurtherEvents { get; set; }
+        public System.Windows.Forms.MouseButtons Button { get; set; }
+        public System.Windows.Forms.Keys ModifierKeys { get; set; }
+        public System.Windows.Forms.MouseEventArgs MouseEventArgs { get; set; }
+        public ObjectPartInfo ObjectPartInfo { get; set; }
     }
 }

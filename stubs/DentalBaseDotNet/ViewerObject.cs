@@ -105,5 +105,9 @@ namespace DentalBaseDotNet
         public System.IDisposable GetRenderLock(int timeoutMs, bool b) { return new RenderEffectDisabledLock(this); }
         public void updateIlluminationColorToObject3d() { }
         public RenderEffectDisabledLock GetRenderEffectDisabledLock(bool clearEffectOnAcquire) { return new RenderEffectDisabledLock(this); }
+        public bool GetRenderEffectParameterRange(string name, ref int min, ref int max) { if (RenderEffectParameterRanges.TryGetValue(name, out var r) && r.Item1 is int a && r.Item2 is int b) { min = a; max = b; return true; } return false; }
+        public bool GetRenderEffectParameterRange(string name, ref double min, ref double max) { if (RenderEffectParameterRanges.TryGetValue(name, out var r) && r.Item1 is double a && r.Item2 is double b) { min = a; max = b; return true; } return false; }
+        public void ReapplyRenderEffect() { }
+        public bool IsMeshObject { get; set; } = true;
     }
 }

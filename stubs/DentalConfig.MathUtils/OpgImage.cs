@@ -3,5 +3,6 @@ namespace DentalConfig.MathUtils
 {
     public class OpgImage
     {
+        public System.Drawing.Image Image { get; set; }
     }
 }

@@ -3,5 +3,8 @@ namespace DentalConfig
 {
     public class ExoMessageBox
     {
+        // A message box: nothing is shown here and no answer is given (None).
+        public static System.Windows.MessageBoxResult Show(string text) { return System.Windows.MessageBoxResult.None; }
+        public static System.Windows.MessageBoxResult Show(string text, string caption, System.Windows.MessageBoxButton buttons) { return System.Windows.MessageBoxResult.None; }
     }
 }

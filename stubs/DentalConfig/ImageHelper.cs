@@ -3,5 +3,6 @@ namespace DentalConfig
 {
     public class ImageHelper
     {
+        public static void SaveAsPNG(System.Drawing.Image image, string fileName) { image.Save(fileName, System.Drawing.Imaging.ImageFormat.Png); }
     }
 }

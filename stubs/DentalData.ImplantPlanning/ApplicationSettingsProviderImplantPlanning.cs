@@ -3,5 +3,7 @@ namespace DentalData.ImplantPlanning
 {
     public class ApplicationSettingsProviderImplantPlanning
     {
+        public static ApplicationSettingsProviderImplantPlanning Instance { get; set; } = new ApplicationSettingsProviderImplantPlanning();
+        public int OffscreenScenesPoolSize { get; set; }
     }
 }

@@ -10,7 +10,6 @@ namespace DentalData
         }
         public DentalBaseDotNet.BackgroundGradient BackgroundGradient { get; set; }
         public bool BackgroundGradientAllowed { get; set; }
-        public float BrushClipValue { get; set; }
         public DentalConfig.ViewerCamera Camera { get; } = new DentalConfig.ViewerCamera();
         public void ClearScene() { }
         public void ClearTouchScreenButtonDescription(bool all) { }
@@ -36,8 +35,6 @@ namespace DentalData
         public System.Collections.Generic.List<DentalBaseDotNet.ObjectPartInfo> castRay(DentalBaseDotNet.Ray ray, bool onlyVisible) { return new System.Collections.Generic.List<DentalBaseDotNet.ObjectPartInfo>(); }
         public event OnMouseDownObjectEvent OnMouseDownObject;
         public void SetMainWindowHandle(System.IntPtr handle) { }
-        public bool ShowBrushOnMeshes { get; set; }
-        public bool ShowFreeformBrushOnMesh { get; set; }
         public System.Collections.Generic.List<DentalBaseDotNet.ViewerObject> ViewerObjects { get; } = new System.Collections.Generic.List<DentalBaseDotNet.ViewerObject>();
         public double? ViewerEnforceDrawSoonFPS { get; set; }
         public bool ViewerEnforceDrawSoonFPSAllowBeginInvokeIfRequired { get; set; }

@@ -15,7 +15,6 @@ namespace DentalData
         public string GetToothColorSelectionOrPredefinition(bool usePredefinition, bool ignoreMaterials = false) { return ToothColor; }
         public string ToothColor { get; set; }
         public bool HasVertexColoringLike2DTexture { get; set; }
-        public bool IsMeshObject { get; set; } = true;
         public bool IsRenderEffectDisabledLockAcquired { get; set; }
         public bool IsScrewRetainedOrHasSuperStructureScrewHoleCutByMergeParts { get; set; }
         public bool IsSplitBridge { get; set; }

@@ -3,5 +3,6 @@ namespace DentalData
 {
     public class WeightFunction
     {
+        public static WeightFunction equalDistribution(double radius, double weight) { return new WeightFunction(); }
     }
 }

@@ -3,5 +3,6 @@ namespace DentalGUIHelper
 {
     public class ExoNotification
     {
+        public static void Show(string titleKey, string textKey, System.Windows.MessageBoxImage image) { }
     }
 }

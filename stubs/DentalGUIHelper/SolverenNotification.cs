@@ -3,5 +3,6 @@ namespace DentalGUIHelper
 {
     public class SolverenNotification
     {
+        public static void Show(string text) { }
     }
 }

@@ -1,7 +1,0 @@
-// Stand-in for the host program's DentalBaseDotNet.VectorPicker; it declares what DentalHelperLib uses of it.
-namespace DentalBaseDotNet
-{
-    public class VectorPicker
-    {
-    }
-}
