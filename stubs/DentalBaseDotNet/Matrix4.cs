@@ -143,5 +143,9 @@ namespace DentalBaseDotNet
                 if (System.Math.Abs(this[i / 4, i % 4] - other[i / 4, i % 4]) > tolerance) return false;
             return true;
         }
+        public static bool operator ==(Matrix4 a, Matrix4 b) { return a.Equals(b, 0.0); }
+        public static bool operator !=(Matrix4 a, Matrix4 b) { return !a.Equals(b, 0.0); }
+        public override bool Equals(object obj) { return obj is Matrix4 m && Equals(m, 0.0); }
+        public override int GetHashCode() { return Det3.GetHashCode(); }
     }
 }

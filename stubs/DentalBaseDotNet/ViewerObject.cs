@@ -109,5 +109,6 @@ namespace DentalBaseDotNet
         public bool GetRenderEffectParameterRange(string name, ref double min, ref double max) { if (RenderEffectParameterRanges.TryGetValue(name, out var r) && r.Item1 is double a && r.Item2 is double b) { min = a; max = b; return true; } return false; }
         public void ReapplyRenderEffect() { }
         public bool IsMeshObject { get; set; } = true;
+        public ViewerObject(Viewer viewer, string meshFileName) { Viewer = viewer; }
     }
 }

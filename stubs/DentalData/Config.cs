@@ -5,5 +5,6 @@ namespace DentalData
     {
         public static ApplicationSettingsProviderCAD ApplicationSettings { get; set; } = new ApplicationSettingsProviderCAD();
         public static DentalConfig.ColorParams ColorParams { get; set; } = new DentalConfig.ColorParams();
+        public static System.Collections.Generic.Dictionary<ConstructionParam, double> DefaultParameters { get; set; } = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
     }
 }

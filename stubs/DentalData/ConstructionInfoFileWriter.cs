@@ -3,5 +3,13 @@ namespace DentalData
 {
     public class ConstructionInfoFileWriter
     {
+        public enum InfoType
+        {
+            ModelInfo,
+        }
+        // The host builds and writes the XML from the jaw: plain stand-in, nothing is written.
+        public static bool ExportConstructionInfo(Jaw jaw, InfoType type, string fileName, DentalBaseDotNet.AsyncOperationWatchDog watchDog) { return false; }
+        // The host reads the file into the tree's own ConstructionInfoFileXML.ConstuctionInfo, which this assembly cannot name: nothing is read.
+        public static dynamic ImportConstructionInfo(Jaw jaw, string fileName, bool silent) { return null; }
     }
 }

@@ -3,5 +3,6 @@ namespace DentalData
 {
     public class ImageSequence
     {
+        public static void SetName(System.Windows.DependencyObject element, string name) { }
     }
 }

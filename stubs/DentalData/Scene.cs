@@ -43,7 +43,7 @@ namespace DentalData
         public Scene ViewerSharingParent { get; set; }
         public bool VisualizeSelectedDisabled { get; set; }
         public System.IntPtr WndProc_OfContainingWindowProcessMouseWheelOfSceneIfRequired(System.Windows.Window w, System.IntPtr hwnd, int msg, System.IntPtr wParam, System.IntPtr lParam, ref bool handled) { return System.IntPtr.Zero; }
-        public void AddArrowMarker(DentalBaseDotNet.Vec3 from, DentalBaseDotNet.Vec3 to, System.Drawing.Color color) { }
+        public DentalBaseDotNet.ViewerObject AddArrowMarker(DentalBaseDotNet.Vec3 from, DentalBaseDotNet.Vec3 to, System.Drawing.Color color) { return new DentalBaseDotNet.ViewerObject(); }
         public void AddSphereMarker(DentalBaseDotNet.Vec3 center, double radius, System.Drawing.Color color, bool b) { }
         public void AddTextMarker(DentalBaseDotNet.Vec3 position, string text, double size, System.Drawing.Color color) { }
     }

@@ -34,11 +34,13 @@ namespace DentalData
         public string RenderEffect_ExternalDescription { get; set; }
         public bool SaveFileForProductionDisabledForThisPart { get; set; }
         public string SaveFileName { get; set; }
-        public DentalBaseDotNet.RetVal SaveToFileForProduction(string fileName, System.Threading.CancellationToken cancellationToken) { return DentalBaseDotNet.RetVal.ERROR; }
+        public DentalBaseDotNet.RetVal SaveToFileForProduction(string fileName, DentalBaseDotNet.AsyncOperationWatchDog watchDog) { return DentalBaseDotNet.RetVal.ERROR; }
         public Scene Scene { get; set; }
         public void SetColorAndOpacityByType() { }
         public System.Collections.Generic.List<Tooth> Teeth { get; } = new System.Collections.Generic.List<Tooth>();
         public Tooth Tooth { get; set; }
         public string ToothColorRenderEffectName { get; set; }
+        public ToothPart() { }
+        public ToothPart(ToothPartType partType, Scene scene, string fileName) { PartType = partType; Scene = scene; }
     }
 }

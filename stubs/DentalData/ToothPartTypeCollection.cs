@@ -18,5 +18,6 @@ namespace DentalData
         public static ToothPartTypeCollection TruSmileSmileDesignParts => new ToothPartTypeCollection();
         public static ToothPartTypeCollection TruSmileSmileDesignPartsWithMouthShading => new ToothPartTypeCollection();
         public static ToothPartTypeCollection WaxupsAnatomicFirstIncludingMerged => new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ModelBuilderInputParts => new ToothPartTypeCollection();
     }
 }
