@@ -3,6 +3,8 @@ namespace DentalBaseDotNet
 {
     public class HourGlassHolder : System.IDisposable
     {
-        public void Dispose() { }
+        public void Dispose()
+        {
+        }
     }
 }

@@ -1,38 +1,169 @@
-// Stand-in for the host program's DentalBaseDotNet.OBox3; it declares what DentalHelperLib uses of it.
+// Stand-in for the host program's DentalBaseDotNet.OBox3: an oriented box, a center and three half-axis vectors.
+using System;
+using System.Collections.Generic;
+
 namespace DentalBaseDotNet
 {
+    [Serializable]
     public struct OBox3
     {
-        // Box given by its centre and three half-axis vectors.
-        public Vec3 Center;
-        public Vec3 HalfAxis0;
-        public Vec3 HalfAxis1;
-        public Vec3 HalfAxis2;
-        public OBox3(System.Collections.Generic.IEnumerable<Vec3> points)
+        private Vec3 center;
+        private Vec3[] axes;
+
+        public OBox3(Vec3 center, Vec3 halfAxis0, Vec3 halfAxis1, Vec3 halfAxis2)
         {
-            // The box of the points along the world axes.
-            double minX = double.MaxValue, minY = double.MaxValue, minZ = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue, maxZ = double.MinValue;
-            foreach (var p in points)
-            {
-                minX = System.Math.Min(minX, p.x); minY = System.Math.Min(minY, p.y); minZ = System.Math.Min(minZ, p.z);
-                maxX = System.Math.Max(maxX, p.x); maxY = System.Math.Max(maxY, p.y); maxZ = System.Math.Max(maxZ, p.z);
-            }
-            Center = new Vec3((minX + maxX) / 2, (minY + maxY) / 2, (minZ + maxZ) / 2);
-            HalfAxis0 = new Vec3((maxX - minX) / 2, 0, 0);
-            HalfAxis1 = new Vec3(0, (maxY - minY) / 2, 0);
-            HalfAxis2 = new Vec3(0, 0, (maxZ - minZ) / 2);
+            this.center = center;
+            axes = new[] { halfAxis0, halfAxis1, halfAxis2 };
         }
-        public Vec3 GetAxis(int i) { return i == 0 ? HalfAxis0 : i == 1 ? HalfAxis1 : HalfAxis2; }
-        public double DiagonalLength => 2.0 * (HalfAxis0 + HalfAxis1 + HalfAxis2).Length;
-        public Vec3[] Corners
+
+        public static OBox3 EmptyBox => new OBox3(Vec3.NaN, Vec3.NaN, Vec3.NaN, Vec3.NaN);
+
+        public bool IsEmpty => axes == null || center.isNaN;
+
+        public Vec3 Center => center;
+
+        /// <summary>The half-axis vector i (0, 1 or 2); its length is half the box's extent along it.</summary>
+        public Vec3 GetAxis(int i) => axes == null ? Vec3.NaN : axes[i];
+
+        /// <summary>The full extents along the three axes.</summary>
+        public double[] AxisLengths => new[] { GetAxis(0).Length * 2, GetAxis(1).Length * 2, GetAxis(2).Length * 2 };
+
+        /// <summary>From the corner (-,-,-) to the corner (+,+,+).</summary>
+        public Vec3 Diagonal => (GetAxis(0) + GetAxis(1) + GetAxis(2)) * 2;
+
+        public double DiagonalLength => Diagonal.Length;
+
+        public List<Vec3> Corners
         {
             get
             {
-                var c = new Vec3[8];
+                var list = new List<Vec3>();
                 for (int i = 0; i < 8; i++)
-                    c[i] = Center + HalfAxis0 * ((i & 1) == 0 ? -1 : 1) + HalfAxis1 * ((i & 2) == 0 ? -1 : 1) + HalfAxis2 * ((i & 4) == 0 ? -1 : 1);
-                return c;
+                {
+                    list.Add(center + GetAxis(0) * ((i & 1) == 0 ? -1 : 1) + GetAxis(1) * ((i & 2) == 0 ? -1 : 1) + GetAxis(2) * ((i & 4) == 0 ? -1 : 1));
+                }
+                return list;
             }
         }
+
+        public OBox3 GetTransformed(Matrix4 m)
+        {
+            if (IsEmpty)
+            {
+                return this;
+            }
+            return new OBox3(m.Mult(center), m.MultDirMatrix(GetAxis(0)), m.MultDirMatrix(GetAxis(1)), m.MultDirMatrix(GetAxis(2)));
+        }
+
+        public bool Contains(Vec3 p)
+        {
+            if (IsEmpty)
+            {
+                return false;
+            }
+            Vec3 d = p - center;
+            for (int i = 0; i < 3; i++)
+            {
+                Vec3 a = GetAxis(i);
+                double l = a.SquareLength;
+                if (l > 0 && Math.Abs(d.Dot(a)) > l * (1 + 1e-12))
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        public Vec3[] GetCorners() => Corners.ToArray();
+
+        /// <summary>Grows the box along its own axes until it holds every corner of the other box.</summary>
+        public void ExtendBy(OBox3 other)
+        {
+            if (other.IsEmpty)
+            {
+                return;
+            }
+            if (IsEmpty)
+            {
+                this = other;
+                return;
+            }
+            var unit = new Vec3[3];
+            double[] min = new double[3], max = new double[3];
+            for (int a = 0; a < 3; a++)
+            {
+                unit[a] = GetAxis(a).GetNormalized();
+                max[a] = GetAxis(a).Length;
+                min[a] = -max[a];
+            }
+            foreach (Vec3 corner in other.Corners)
+            {
+                for (int a = 0; a < 3; a++)
+                {
+                    double d = (corner - center).Dot(unit[a]);
+                    min[a] = System.Math.Min(min[a], d);
+                    max[a] = System.Math.Max(max[a], d);
+                }
+            }
+            Vec3 c = center;
+            for (int a = 0; a < 3; a++)
+            {
+                c = c + unit[a] * ((min[a] + max[a]) * 0.5);
+                axes[a] = unit[a] * ((max[a] - min[a]) * 0.5);
+            }
+            center = c;
+        }
+
+        /// <summary>Extent of the box along a direction, measured from origin.</summary>
+        public void GetSpan(Vec3 direction, out double start, out double end, Vec3 origin)
+        {
+            start = double.MaxValue;
+            end = double.MinValue;
+            foreach (Vec3 corner in GetCorners())
+            {
+                double d = (corner - origin).Dot(direction);
+                start = System.Math.Min(start, d);
+                end = System.Math.Max(end, d);
+            }
+        }
+        // Axis-parallel box around the points.
+        public OBox3(IEnumerable<Vec3> points) : this(points, Vec3.AxisZ) { }
+        // Box around the points with its third axis along the given direction.
+        public OBox3(IEnumerable<Vec3> points, Vec3 axis)
+        {
+            center = Vec3.NaN;
+            axes = null;
+            var pts = System.Linq.Enumerable.ToList(points ?? new List<Vec3>());
+            if (pts.Count == 0) return;
+            Vec3 z = axis.isZeroVector || axis.isNaN_Or_Infinity ? Vec3.AxisZ : axis.GetNormalized();
+            Vec3 x = Math.Abs(z.x) < 0.9 ? Vec3.AxisX : Vec3.AxisY;
+            x = (x - z * x.Dot(z)).GetNormalized();
+            Vec3 y = z.Cross(x);
+            var ax = new[] { x, y, z };
+            var mid = new double[3];
+            var half = new double[3];
+            for (int i = 0; i < 3; i++)
+            {
+                double lo = double.MaxValue, hi = double.MinValue;
+                foreach (Vec3 p in pts) { double d = p.Dot(ax[i]); lo = Math.Min(lo, d); hi = Math.Max(hi, d); }
+                mid[i] = (lo + hi) / 2;
+                half[i] = (hi - lo) / 2;
+            }
+            center = x * mid[0] + y * mid[1] + z * mid[2];
+            axes = new[] { x * half[0], y * half[1], z * half[2] };
+        }
+        public IEnumerable<LineSegment> Edges
+        {
+            get
+            {
+                var c = Corners;
+                if (IsEmpty) yield break;
+                for (int i = 0; i < 8; i++) for (int b = 1; b < 8; b <<= 1) if ((i & b) == 0) yield return new LineSegment(c[i], c[i | b]);
+            }
+        }
+        public void ExtendBy(OBox3 other, bool unused) { ExtendBy(other); }
+        public Vec3 HalfAxis0;
+        public Vec3 HalfAxis1;
+        public Vec3 HalfAxis2;
     }
 }

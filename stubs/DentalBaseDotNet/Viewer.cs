@@ -21,26 +21,42 @@ namespace DentalBaseDotNet
         public enum ButtonBorderStyle { None }
         public enum ButtonTags { None }
         public class ButtonTextStorage { }
-        public enum Touch3DEnabled { Disabled, Enabled }
-        public enum TouchScreenButtonVisibility { Never, Always }
-        public enum TouchScreenEnabled { Disabled, Enabled }
-        public static bool CustomerDisableOutputWriting { get; set; }
+        public virtual void EnforceDrawNow() { }
+        public System.Collections.Generic.List<ObjectPartInfo> castRay(Ray ray, bool sortByDistance, bool onlyMouseColliders, bool onlyVisible, double minDistance, double maxDistance, bool considerRenderDepthOffsets) { return new System.Collections.Generic.List<ObjectPartInfo>(); }
+        public bool IsMouseViewIsActivated { get; set; }
+        public int ObjectsUnderCursorCount { get; set; }
+        public Ray MouseRay { get; set; }
+        public DentalData.ViewerMouseButtons FreeformButtons { get; set; }
+        public ulong GetLastMouseDownMilliseconds(bool left, bool right, bool middle) { return 0; }
+        public ulong GetLastMouseViewModeTimeInMs() { return 0; }
+        public void SetTouchScreenButtonStateAllOff() { }
         public static int CustomerID { get; set; }
+        public ContextMenusDisabledLock GetContextMenusDisabledLock() { return new ContextMenusDisabledLock(this); }
+        public SuppressUserInputLock GetSuppressUserInputLock() { return new SuppressUserInputLock(this); }
+        public System.Collections.Generic.List<ViewerObject> ViewerObjects { get; set; } = new System.Collections.Generic.List<ViewerObject>();
+        public static System.Collections.Generic.List<Viewer> Viewers { get; set; }
+        public bool TouchScreenAutoResetToggleButtonsOnLostFocus { get; set; }
+        public bool SetTouchScreenButtonDescriptionFromFreeformSettingsAutomatically { get; set; }
+        public void SetTouchScreenButtonDescription(string shiftDescription, string ctrlDescription) { }
+        public void TouchScreenResetTouchDownFingerDataNow() { }
+        public void SetTouchScreenButtonActivationStates(DentalData.TouchScreenButtonActivationStates shiftButton, DentalData.TouchScreenButtonActivationStates ctrlButton) { }
+        public static bool CustomerDisableOutputWriting { get; set; }
+        public static bool CustomerPPU { get; set; }
+        public static bool CustomerOutputEncrypted { get; set; }
+        public enum Touch3DEnabled { Disabled, Enabled }
+        public static class TouchScreenButtonVisibility { public const int Never = 0; }
+        public enum TouchScreenEnabled { Disabled, Enabled }
         public static bool IsInternalOrPrototypeVersion { get; set; }
         public bool IsInitialized { get; set; }
         public bool AnimationOfViewIsGoingOn { get; set; }
         public void AnimateFinishNow() { AnimationOfViewIsGoingOn = false; }
         public void EnforceDrawLater() { }
         public void EnforceDrawSoon() { }
-        public void EnforceDrawNow() { }
         public Matrix4 ViewMatrix { get; set; } = Matrix4.Identity;
         public Vec3 ViewPosition { get; set; }
         public double ZoomFactor { get; set; } = 1.0;
         public DentalBaseDotNet.FreeformSettings FreeformSettings { get; set; }
-        public DentalData.ViewerMouseButtons FreeformButtons { get; set; }
         public int TouchScreenButtonVisibilityByDefault { get; set; }
-        public void SetTouchScreenButtonActivationStates(DentalData.TouchScreenButtonActivationStates on, DentalData.TouchScreenButtonActivationStates visible) { }
-        public void SetTouchScreenButtonStateAllOff() { }
         public void AddObject(ViewerObject obj) { }
         public void RemoveObject(ViewerObject obj) { }
         public event System.Action<Viewer> OnFinishedFrame;

@@ -26,9 +26,43 @@ namespace DentalBaseDotNet
         protected virtual void Dispose(bool disposing)
         {
         }
+        public string FileName { get; set; }
+        public bool IsConfidential { get; set; }
+        public Viewer Viewer { get; set; }
+        public bool Visible { get; set; } = true;
+        public double Opacity { get; set; } = 1.0;
+        public bool IsDisposedViewerObject { get; set; }
+        public MouseColliderState IsMouseCollider { get; set; }
+        public DentalData.MouseColliderVisibilityHotkeyBehavior IsMouseColliderVisibilityHotkeyBehavior { get; set; }
+        public int TriangleCount { get; set; }
+        public int VertexCount { get; set; }
+        public string VisibilityGroupName { get; set; }
+        public bool Visible_Consider_AutoHide_And_DrawStyle { get { return Visible; } }
+        public string Name { get; set; }
+        public string NameShort { get; set; }
+        public bool FreeformingAllowed { get; set; }
+        public virtual void Refresh(bool vertices, bool normals, bool colors, bool textures) { }
+        public virtual RetVal Backup_StoreData(bool synchronize) { return RetVal.ERROR_NO_CHANGES_SINCE_LAST_BACKUP; }
+        public bool? IsFreeformingDisallowedGrayOutEnabled { get; set; }
+        public virtual void updateIlluminationColorToObject3d() { }
+        public Matrix4 MatrixToWorld { get; set; }
+
+        public bool Wireframe { get; set; }
+        public Matrix4 MatrixFromWorld => MatrixToWorld.Inverse();
+        public bool IsAddedToViewer { get; set; }
+        public OBox3 BoundingBoxO { get; set; }
+        public ViewerObject ChildObjectParent { get; set; }
+        public void ChildObjectRemove(ViewerObject child) { if (child != null && child.ChildObjectParent == this) child.ChildObjectParent = null; }
+        // Moves the mesh: a data holder keeps the new placement in MatrixToWorld.
+        public void ApplyTransformationToMeshRelative(Matrix4 m) { MatrixToWorld = m * MatrixToWorld; }
+        // Engine work (the mesh itself): plain stand-in.
+        public void SetMeshToPointCloud(System.Collections.Generic.IEnumerable<Vec3> points) { }
+        // Engine work (writing the mesh): plain stand-in that writes nothing and reports failure.
+        public bool SaveToFile(MeshFileFormat format, string fileName) { return false; }
+        // Engine work (bounding box of the mesh): no mesh here, so the box stays empty.
+        public OBox3 GetBoundingBoxO_XY(Vec3 axisZ, Vec3 axisX) { return new OBox3(); }
         public ViewerObject() { }
         public ABox3 BoundingBoxABox { get; set; }
-        public OBox3 BoundingBoxO { get; set; }
         public System.Collections.Generic.List<ViewerObject> ChildObjectsRecursiveInAnyViewer { get; } = new System.Collections.Generic.List<ViewerObject>();
         public ViewerObject CloneForSecondaryView(DentalConfig.ISecondarySceneViewControl view) { return null; }
         public void UpdateSecondaryViewClone(ViewerObject clone, DentalConfig.ISecondarySceneViewControl view, bool updateRenderMaterial, bool refreshVisualProperties) { }
@@ -45,17 +79,9 @@ namespace DentalBaseDotNet
         public bool FreeformDisableFreeformAutoBackup { get; set; }
         public int FreeformMovementGroupId { get; set; }
         public FeatureLabel FreeformStaticFeatureLabels { get; set; }
-        public bool FreeformingAllowed { get; set; }
-        public bool IsAddedToViewer { get; set; }
-        public bool IsDisposedViewerObject { get; set; }
-        public MouseColliderState IsMouseCollider { get; set; }
         public Vec3 Location => MatrixToWorld * Vec3.Zero;
-        public Matrix4 MatrixToWorld { get; set; } = Matrix4.Identity;
-        public string Name { get; set; }
-        public string NameShort { get; set; }
         public event DentalData.OnMouseDownObjectEvent OnMouseDownObject;
         public event DentalData.OnMouseMoveOverObjectEvent OnMouseMoveOverObject;
-        public double Opacity { get; set; } = 1.0;
         public string RenderEffectName { get; set; }
         public System.Collections.Generic.List<string> RenderEffectPossibleNames { get; } = new System.Collections.Generic.List<string>();
         public RetVal SetRenderEffect(string name) { RenderEffectName = name; return RetVal.OK; }
@@ -63,12 +89,8 @@ namespace DentalBaseDotNet
         public bool SerializationDisabled { get; set; }
         public ITexture SetCubeMapTexture(int textureID, bool enable, string[] fileNames) { return null; }
         public WeakReferenceT<ViewerObject> SharedPropertyReferenceObject { get; set; }
-        public int TriangleCount { get; set; }
-        public int VertexCount { get; set; }
         public bool UseVertexColoring { get; set; }
-        public Viewer Viewer { get; set; }
         public int ViewerObjectID { get; set; }
-        public bool Visible { get; set; } = true;
         public System.Collections.Generic.Dictionary<string, object> RenderEffectParameters { get; } = new System.Collections.Generic.Dictionary<string, object>();
         public System.Collections.Generic.Dictionary<string, System.Tuple<object, object>> RenderEffectParameterRanges { get; } = new System.Collections.Generic.Dictionary<string, System.Tuple<object, object>>();
         private System.Collections.Generic.List<string> RenderEffectPropertyNamesOf<T>() { var l = new System.Collections.Generic.List<string>(); foreach (var kv in RenderEffectParameters) if (kv.Value is T) l.Add(kv.Key); return l; }
@@ -103,7 +125,6 @@ namespace DentalBaseDotNet
         public void SetRenderEffectParameterRange(string name, Vec3 min, Vec3 max) { RenderEffectParameterRanges[name] = System.Tuple.Create<object, object>(min, max); }
         public void SetRenderEffectParameterRange(string name, Vec4 min, Vec4 max) { RenderEffectParameterRanges[name] = System.Tuple.Create<object, object>(min, max); }
         public System.IDisposable GetRenderLock(int timeoutMs, bool b) { return new RenderEffectDisabledLock(this); }
-        public void updateIlluminationColorToObject3d() { }
         public RenderEffectDisabledLock GetRenderEffectDisabledLock(bool clearEffectOnAcquire) { return new RenderEffectDisabledLock(this); }
         public bool GetRenderEffectParameterRange(string name, ref int min, ref int max) { if (RenderEffectParameterRanges.TryGetValue(name, out var r) && r.Item1 is int a && r.Item2 is int b) { min = a; max = b; return true; } return false; }
         public bool GetRenderEffectParameterRange(string name, ref double min, ref double max) { if (RenderEffectParameterRanges.TryGetValue(name, out var r) && r.Item1 is double a && r.Item2 is double b) { min = a; max = b; return true; } return false; }

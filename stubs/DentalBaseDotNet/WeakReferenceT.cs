@@ -1,11 +1,12 @@
 // Stand-in for the host program's DentalBaseDotNet.WeakReferenceT; it declares what DentalHelperLib uses of it.
 namespace DentalBaseDotNet
 {
-    public class WeakReferenceT<T> where T : class
+    public class WeakReferenceT<T>
     {
+        private readonly System.WeakReference _reference;
+        public WeakReferenceT(T target) { _reference = new System.WeakReference(target); }
+        public T Target { get { return (T)_reference.Target; } }
         private readonly System.WeakReference _ref;
-        public WeakReferenceT(T target) { _ref = new System.WeakReference(target); }
-        public T Target => (T)_ref.Target;
         public bool IsAlive => _ref.IsAlive;
     }
 }

@@ -3,6 +3,13 @@ namespace DentalConfig
 {
     public class ExoToolStripRenderer : System.Windows.Forms.ToolStripProfessionalRenderer
     {
+        public static System.Drawing.Font DefaultMenuItemFontHeadline { get; set; } = System.Drawing.SystemFonts.MenuFont;
+        public static System.Drawing.Font DefaultMenuItemFontHeadlineBold { get; set; } = System.Drawing.SystemFonts.MenuFont;
+        public class MenuItemHeadlineTag
+        {
+            public MenuItemHeadlineTag(bool isHeadline) { IsHeadline = isHeadline; }
+            public bool IsHeadline { get; }
+        }
         public static ExoToolStripRenderer Instance { get; } = new ExoToolStripRenderer();
     }
 }

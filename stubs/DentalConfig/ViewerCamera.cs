@@ -3,7 +3,13 @@ namespace DentalConfig
 {
     public class ViewerCamera
     {
-        public enum ViewMode { SingleView }
-        public void SetViewMode(ViewMode mode) { }
+        public enum ViewMode { perspective, orthographic, SingleView }
+
+        public ViewMode CurrentViewMode { get; set; }
+
+        public void SetViewMode(ViewMode viewMode)
+        {
+            CurrentViewMode = viewMode;
+        }
     }
 }

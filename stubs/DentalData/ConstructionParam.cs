@@ -4,5 +4,14 @@ namespace DentalData
     public enum ConstructionParam
     {
         None,
+        AdaptedPartMinimumRequiredDistanceOnReductionFace,
+        AdaptedPartMinimumRequiredDistanceOnReductionFaceAtRestorativePlacementInOrtho,
+        BarDesignMode,
+        FiposEngine,
+        OrthoMoveableToothAsInteger,
+        ThimbleGingivaDesignAllowed,
+        VirtualGingivaBottomDesignMode,
+        VirtualGingivaConnectToNextWaxupMode,
+        VirtualGingivaDesignMode,
     }
 }

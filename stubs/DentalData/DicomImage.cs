@@ -3,5 +3,8 @@ namespace DentalData
 {
     public class DicomImage
     {
+        public double[] Spacing { get; set; }
+        public string UID { get; set; }
+        public string ImageFileName { get; set; }
     }
 }

@@ -1,7 +1,10 @@
 // Stand-in for the host program's DentalData.Jaw; it declares what DentalHelperLib uses of it.
+using System.Collections.Generic;
+using System.Linq;
+using DentalBaseDotNet;
 namespace DentalData
 {
-    public class Jaw
+    public class Jaw : IJaw
     {
         public class SmileDesignSettings
         {
@@ -15,7 +18,7 @@ namespace DentalData
                 public double? GingivaSpecular { get; set; }
                 public MouthShadingSettings Clone() { return (MouthShadingSettings)MemberwiseClone(); }
             }
-            public System.Collections.Generic.Dictionary<string, System.Drawing.Color> colors { get; set; }
+            public Dictionary<string, System.Drawing.Color> colors;
             public DentalBaseDotNet.Matrix4? Calibration { get; set; }
             public double? Shininess { get; set; }
             public bool? IsMouthShadingEnabled { get; set; }
@@ -24,37 +27,97 @@ namespace DentalData
             public SmileDesignSettings CloneDeep()
             {
                 var c = (SmileDesignSettings)MemberwiseClone();
-                if (colors != null) c.colors = new System.Collections.Generic.Dictionary<string, System.Drawing.Color>(colors);
+                if (colors != null) c.colors = new Dictionary<string, System.Drawing.Color>(colors);
                 if (mouthShadingSettings != null) c.mouthShadingSettings = mouthShadingSettings.Clone();
                 return c;
             }
         }
+        public System.Collections.Generic.List<Tooth> Teeth { get; set; } = new System.Collections.Generic.List<Tooth>();
+        public System.Collections.Generic.List<Tooth> SelectedTeeth { get { return Teeth.FindAll(t => t.Selected); } }
+        public System.Collections.Generic.List<Tooth> UpperTeeth { get { return Teeth.FindAll(t => t.IsUpper == true); } }
+        public System.Collections.Generic.List<Tooth> LowerTeeth { get { return Teeth.FindAll(t => t.IsLower == true); } }
+        public System.Collections.Generic.List<Tooth> TeethOfSameJaw(bool upper) { return upper ? UpperTeeth : LowerTeeth; }
+        public void SelectAllTeeth() { Teeth.ForEach(t => t.Selected = true); }
+        public void UnselectAllTeeth() { Teeth.ForEach(t => t.Selected = false); }
+        public DentalBaseDotNet.ObjectPartInfo SelectedTeethPartInfoLast { get; set; }
+        public bool ToothSelectionDisabled { get; set; }
+        public event System.EventHandler OnDisableToothSelectionChanged;
+        public string ProjectName { get; set; }
+        public Scene SceneOfFirstPart { get; set; }
+        public bool NeedSaveScene { get; set; }
+        public string LastSceneOpenedWizardProcessorTypeWhenSceneFileWasSaved { get; set; }
+        public System.Collections.Generic.List<DicomScan> DicomScansNotPopulatedYet { get; set; } = new System.Collections.Generic.List<DicomScan>();
+        public bool ThreadLockJawEnable() { return true; }
+        public void ThreadLockJawDisable() { }
+        public System.Windows.Threading.Dispatcher Dispatcher { get; set; }
+        public System.IDisposable ToothSelectionDisabledLock() { return new DentalConfig.DisposableAction(() => { }, "ToothSelectionDisabledLock"); }
+        public event OnCheckSaveScenePossibilityEventHandler OnCheckSaveScenePossibility;
+
+        public string DesignGUID { get; set; }
+
+        public DentalConfig.ScreenshotsSettings ScreenshotsData { get; set; }
+
+        public System.Collections.Generic.List<DicomObject> DicomHeadScans { get; set; } = new System.Collections.Generic.List<DicomObject>();
+
+        /// <summary>The jaw's tooth parts; a caller puts them here.</summary>
+        public System.Collections.Generic.List<ToothPart> AllParts { get; set; } = new System.Collections.Generic.List<ToothPart>();
+
+        public System.Collections.Generic.List<ToothPart> AllPartsOfType(ToothPartType type)
+        {
+            return AllParts.FindAll(p => p.PartType == type);
+        }
+
+        public event System.EventHandler OnSaveSceneStart;
+
+        public event System.EventHandler OnSaveSceneEnd;
+
+        public void OnSaveSceneStartInvokeEventHandler(object sender, System.EventArgs e)
+        {
+            OnSaveSceneStart?.Invoke(sender, e);
+        }
+
+        public void OnSaveSceneEndInvokeEventHandler(object sender, System.EventArgs e)
+        {
+            OnSaveSceneEnd?.Invoke(sender, e);
+        }
+
+        // Text files that are stored with the scene for debugging.
+        public class SceneFileDebugInformationStore
+        {
+            public List<string> TextFiles { get; } = new List<string>();
+            public void AddTextFile(string fileName) { TextFiles.Add(fileName); }
+        }
+        public List<ToothPart> AllPartsOfTypes(IEnumerable<ToothPartType> types) => AllParts.Where(p => types.Contains(p.PartType)).ToList();
+        public List<ToothPart> GetAllPartsByTypeOrderedByTypeList(params ToothPartType[] types) => types.SelectMany(t => AllPartsOfType(t)).ToList();
+        public string ProjectDir { get; set; }
+        public string ConstructionInfoFile { get; set; }
+        public string ModelInfoFile { get; set; }
+        public string ScanInfoFile { get; set; }
+        public Vec3? AxisNasal { get; set; }
+        public bool AxisNasalIsDefinedExplictely { get; set; }
+        public bool HasArticulatorDataAlignmentAssumed { get; set; }
+        public bool? SmileDesignWasStartedOnce { get; set; }
+        public SmileDesignSettings smileDesignSettings { get; set; }
+        public SceneFileDebugInformationStore SceneFileDebugInformation { get; } = new SceneFileDebugInformationStore();
+        public DicomInfo DicomInfo { get; set; }
+        public DentalConfig.ImplantPlanningData ImplantPlanningData { get; set; }
+        public bool? OverdentureWorkflowTriggeredByUser { get; set; }
+        public List<ToothPart> AllPartsOfType(IEnumerable<ToothPartType> types) => AllPartsOfTypes(types);
         public Jaw() { }
         public Jaw(System.Windows.Threading.Dispatcher dispatcher) { Dispatcher = dispatcher; }
-        public System.Windows.Threading.Dispatcher Dispatcher { get; } = System.Windows.Threading.Dispatcher.CurrentDispatcher;
-        public System.Collections.Generic.List<Tooth> Teeth { get; } = new System.Collections.Generic.List<Tooth>();
         public void AddTooth(Tooth tooth) { Teeth.Add(tooth); tooth.Jaw = this; }
         public Tooth GetOrCreateByNumber(int toothNumber) { var t = Teeth.Find(x => x.ToothNumber == toothNumber); if (t == null) { t = new Tooth(toothNumber); AddTooth(t); } return t; }
-        public System.Collections.Generic.List<ToothPart> AllParts { get { var l = new System.Collections.Generic.List<ToothPart>(); foreach (var t in Teeth) foreach (var p in t.Parts) if (!l.Contains(p)) l.Add(p); return l; } }
         public System.Collections.Generic.List<ToothPartType> AllPartTypes { get { var l = new System.Collections.Generic.List<ToothPartType>(); foreach (var p in AllParts) if (!l.Contains(p.PartType)) l.Add(p.PartType); return l; } }
-        public System.Collections.Generic.List<ToothPart> AllPartsOfType(ToothPartType type) { return AllParts.FindAll(p => p.PartType == type); }
-        public System.Collections.Generic.List<ToothPart> AllPartsOfType(System.Collections.Generic.IEnumerable<ToothPartType> types) { var s = new System.Collections.Generic.List<ToothPartType>(types); return AllParts.FindAll(p => s.Contains(p.PartType)); }
-        public System.Collections.Generic.List<ToothPart> AllPartsOfTypes(params ToothPartType[] types) { return AllPartsOfType(types); }
-        public System.Collections.Generic.List<ToothPart> AllPartsOfTypes(System.Collections.Generic.IEnumerable<ToothPartType> types) { return AllPartsOfType(types); }
         public System.Collections.Generic.List<Tooth> AllTeethOfTypes(System.Collections.Generic.IEnumerable<ReconstructionType> types) { var s = new System.Collections.Generic.List<ReconstructionType>(types); return Teeth.FindAll(t => s.Contains(t.ReconstructionType)); }
         public string DebugInformationDeveloperTag { get; set; }
         public ModelBuilderSettings ModelBuilderSettings { get; set; }
         public bool ModelBuildingRequired { get; set; }
         public event ToothPartChangedEventHandler OnToothPartChanged;
         public event ToothPartChangedEventHandler OnToothPartChangedInAnyThread;
-        public string ProjectDir { get; set; }
         public string ProjectFile { get; set; }
-        public string ProjectName { get; set; }
-        public bool SmileDesignWasStartedOnce { get; set; }
-        public SmileDesignSettings smileDesignSettings { get; set; }
-        public System.IDisposable ToothSelectionDisabledLock() { return new ToothSelectionDisabledLockToken(); }
         public class ToothSelectionDisabledLockToken : System.IDisposable { public void Dispose() { } }
         public DentalBaseDotNet.TreatmentPlanOptions TreatmentPlanOptions { get; set; }
         public Tooth this[int toothNumber] => Teeth.Find(t => t.ToothNumber == toothNumber);
+        public List<ToothPart> AllPartsOfTypes(params ToothPartType[] types) => AllPartsOfTypes((IEnumerable<ToothPartType>)types);
     }
 }

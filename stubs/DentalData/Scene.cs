@@ -1,16 +1,86 @@
 // Stand-in for the host program's DentalData.Scene; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class Scene : DentalBaseDotNet.Viewer
+    public class Scene : DentalBaseDotNet.Viewer, System.IDisposable
     {
         public class TemporaryHideChildWindows : System.IDisposable
         {
             public TemporaryHideChildWindows(Scene scene) { }
             public void Dispose() { }
         }
+        public event DentalBaseDotNet.GetContextMenuStripContentEvent GetContextMenuStripContent;
+        public event OnContextMenuImmediatlyBeforeShowEvent OnContextMenuImmediatlyBeforeShow;
+        public event OnContextMenuBeforePerformLayoutEvent OnContextMenuBeforePerformLayout;
+        public event OnMouseUpObjectEvent OnMouseUpObject;
+        public bool VisualizeSelectedDisabled { get; set; }
+        public ViewMoveType KeyboardViewMove { get; set; }
+        public bool IsUsingD3DInterop { get; set; }
+        public bool? IsFreeformingDisallowedGrayOutEnabled { get; set; }
+
+        public int TouchScreenButtonVisibilityByDefault { get; set; }
+
+        public DentalConfig.ViewerCamera Camera { get; set; } = new DentalConfig.ViewerCamera();
+
+        public ViewDefinition ViewDefinition { get; set; }
+
+        public System.Collections.Generic.List<ViewDefinition> CustomViews { get; set; } = new System.Collections.Generic.List<ViewDefinition>();
+
+        public DentalBaseDotNet.OBox3 SceneBox { get; set; }
+
+        public DentalBaseDotNet.Vec3 ViewAxisRight { get; set; }
+
+        public DentalBaseDotNet.Vec3 ViewAxisUp { get; set; }
+
+        public DentalBaseDotNet.Vec3 ViewAxisZ { get; set; }
+
+        public DentalBaseDotNet.Vec3 ViewPosition { get; set; }
+
+        public Scene ViewerSharingParent { get; set; }
+
+        /// <summary>Engine: the host computes the view axes for a default view angle; the stand-in knows none.</summary>
+        public bool GetDefaultViewByAngleValue(double angle, bool zoomToFullScene, bool animate, bool keepCenter, double margin, out DentalBaseDotNet.Vec3 axisRight, out DentalBaseDotNet.Vec3 axisUp, out DentalBaseDotNet.Vec3 axisLook)
+        {
+            axisRight = ViewAxisRight;
+            axisUp = ViewAxisUp;
+            axisLook = ViewAxisZ;
+            return false;
+        }
+
+        public void SetViewAxes(DentalBaseDotNet.Vec3 axisRight, DentalBaseDotNet.Vec3 axisUp, DentalBaseDotNet.Vec3 axisLook)
+        {
+            ViewAxisRight = axisRight;
+            ViewAxisUp = axisUp;
+            ViewAxisZ = axisLook;
+        }
+
+        public void ZoomToFullScene(bool immediately)
+        {
+        }
+
+        public DentalBaseDotNet.ViewerObject AddBoxMarker(DentalBaseDotNet.OBox3 box, System.Drawing.Color color)
+        {
+            return new DentalBaseDotNet.ViewerObject();
+        }
+
+        public void Initialize()
+        {
+        }
+
+        /// <summary>Engine: renders a region of the scene; the stand-in renders nothing.</summary>
+        public System.Drawing.Bitmap DrawToImage(DentalBaseDotNet.Vec3 origin, DentalBaseDotNet.Vec3 axisX, DentalBaseDotNet.Vec3 axisY, int resolution)
+        {
+            return null;
+        }
+
+        public System.Drawing.Size Size { get; set; }
+
+        public System.Drawing.Color BackColor { get; set; }
+
+        public void Dispose()
+        {
+        }
         public DentalBaseDotNet.BackgroundGradient BackgroundGradient { get; set; }
         public bool BackgroundGradientAllowed { get; set; }
-        public DentalConfig.ViewerCamera Camera { get; } = new DentalConfig.ViewerCamera();
         public void ClearScene() { }
         public void ClearTouchScreenButtonDescription(bool all) { }
         public void ConfigureScene() { }
@@ -25,9 +95,7 @@ namespace DentalData
         public DentalData.ScreenshotItemInformation GenerateScreenshotPersistent(Jaw jaw, DentalConfig.ScreenshotsSettings settings, bool addScreenshotInScreenshotsData) { return null; }
         public DentalBaseDotNet.Viewer.SuppressDrawLock GetSuppressDrawLock() { return new DentalBaseDotNet.Viewer.SuppressDrawLock(this); }
         public bool? HasShaderSupport { get; set; }
-        public void Initialize() { }
         public DentalBaseDotNet.Viewer.Touch3DEnabled Input3DMouseEnabled { get; set; }
-        public DentalBaseDotNet.Viewer.TouchScreenButtonVisibility TouchScreenButtonVisibilityByDefault { get; set; }
         public DentalBaseDotNet.Viewer.TouchScreenEnabled TouchScreenEnabled { get; set; }
         public System.Drawing.Rectangle TouchScreenButtonAreaScreenRectangle { get; set; }
         public ToothPart LoadToothPartByDialogOrFileName(string dialogKey, ToothPartType toothPartType) { return null; }
@@ -40,8 +108,6 @@ namespace DentalData
         public bool ViewerEnforceDrawSoonFPSAllowBeginInvokeIfRequired { get; set; }
         public bool ViewerHibernation { get; set; }
         public bool ViewerInputFocus { get; set; }
-        public Scene ViewerSharingParent { get; set; }
-        public bool VisualizeSelectedDisabled { get; set; }
         public System.IntPtr WndProc_OfContainingWindowProcessMouseWheelOfSceneIfRequired(System.Windows.Window w, System.IntPtr hwnd, int msg, System.IntPtr wParam, System.IntPtr lParam, ref bool handled) { return System.IntPtr.Zero; }
         public DentalBaseDotNet.ViewerObject AddArrowMarker(DentalBaseDotNet.Vec3 from, DentalBaseDotNet.Vec3 to, System.Drawing.Color color) { return new DentalBaseDotNet.ViewerObject(); }
         public void AddSphereMarker(DentalBaseDotNet.Vec3 center, double radius, System.Drawing.Color color, bool b) { }

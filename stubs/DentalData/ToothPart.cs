@@ -1,14 +1,81 @@
 // Stand-in for the host program's DentalData.ToothPart; it declares what DentalHelperLib uses of it.
+using System.Collections.Generic;
+using System.Linq;
+using DentalBaseDotNet;
 namespace DentalData
 {
     public class ToothPart : DentalBaseDotNet.ViewerObject
     {
-        public void ApplyTransformationToMesh() { }
-        public DentalBaseDotNet.Vec3 AxisMesial { get; set; }
+        public System.Collections.Generic.List<Tooth> Teeth { get; set; } = new System.Collections.Generic.List<Tooth>();
+        public ToothPartType PartType { get; set; }
+        public bool? IsUnregistered { get; set; }
+        public bool? IsUpper { get; set; }
+        public bool? IsLower => IsUpper.HasValue ? !IsUpper.Value : (bool?)null;
+        public Jaw Jaw { get; set; }
+        public bool UseVertexColoring { get; set; }
+        private readonly System.Collections.Generic.Dictionary<string, object> _meshData = new System.Collections.Generic.Dictionary<string, object>();
+        public int? GetMeshData_Int(string key) { object value; return _meshData.TryGetValue(key, out value) ? (int?)value : null; }
+        public void SetMeshData_Int(string key, int value) { _meshData[key] = value; }
+        public System.Collections.Generic.List<int> GetMeshData_IntArray(string key) { object value; return _meshData.TryGetValue(key, out value) ? new System.Collections.Generic.List<int>((System.Collections.Generic.List<int>)value) : null; }
+        public void SetMeshData_IntArray(string key, System.Collections.Generic.IEnumerable<int> value) { _meshData[key] = new System.Collections.Generic.List<int>(value); }
+        public string SaveFileName { get; set; }
+
+        public bool Visible { get; set; }
+
+        public DentalBaseDotNet.Vec3 Location { get; set; }
+
         public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; }
+
+        public DentalBaseDotNet.Vec3 AxisMesial { get; set; }
+
+        public DentalBaseDotNet.OBox3 BoundingBoxO { get; set; }
+
+        public Tooth Tooth { get; set; }
+        public ToothPart() { }
+        public ToothPart(ToothPartType partType, Scene scene) { PartType = partType; }
+        public int WasCreatedByEngineBuild { get; set; }
+        public string HashFromFileOnLoad { get; set; }
+        public Scene Scene { get; set; }
+        // Point search on the mesh is engine work: plain stand-in, nothing is found.
+        public void InitMeshAcceleratorsForPointSearch() { }
+        public ObjectPartInfo findNearestPoint(Vec3 point, double maxDistance) { return null; }
+        // Names of the processors that ran on this part, with their counts.
+        public Dictionary<string, int> ProcessorsUsed { get; set; } = new Dictionary<string, int>();
+        public bool GetProcessorsUsed(string processorTypeName) => GetProcessorsUsedCount(processorTypeName) > 0;
+        public int GetProcessorsUsedCount(string processorTypeName) => ProcessorsUsed.TryGetValue(processorTypeName, out int n) ? n : 0;
+        // Engine work (writing the mesh): plain stand-in that writes nothing and reports failure.
+        public DentalBaseDotNet.RetVal SaveToFileForProduction(string fileName, DentalBaseDotNet.AsyncOperationWatchDog watchDog) { return DentalBaseDotNet.RetVal.ERROR; }
+        // Engine work (colouring): plain stand-in.
+        public void SetColorAndOpacityByType() { }
+        // Engine work (axes from the mesh): plain stand-in.
+        public void UpdateMesialAndOcclusalAxisFromMetaData(Tooth tooth) { }
+        public static string GenerateUserConsolidatedReadableStringForListOfToothParts(IEnumerable<ToothPart> parts, string separator) => string.Join(separator, parts.Select(p => p.Name));
+
+        // The mesh meta-data: named values kept with the mesh; setting null removes the entry.
+        private void SetMeshData(string key, object value) { lock (_meshData) { if (value == null) _meshData.Remove(key); else _meshData[key] = value; } }
+        private T GetMeshData<T>(string key) where T : class { lock (_meshData) { return _meshData.TryGetValue(key, out object v) ? v as T : null; } }
+        private T? GetMeshDataValue<T>(string key) where T : struct { lock (_meshData) { return _meshData.TryGetValue(key, out object v) && v is T t ? t : (T?)null; } }
+        public IEnumerable<string> GetMeshDataKeys() { lock (_meshData) { return _meshData.Keys.ToList(); } }
+        public void SetMeshData_String(string key, string value) => SetMeshData(key, value);
+        public string GetMeshData_String(string key) => GetMeshData<string>(key);
+        public void SetMeshData_Int(string key, int? value) => SetMeshData(key, value);
+        public void SetMeshData_Double(string key, double? value) => SetMeshData(key, value);
+        public double? GetMeshData_Double(string key) => GetMeshDataValue<double>(key);
+        public void SetMeshData_Matrix4(string key, Matrix4? value) => SetMeshData(key, value);
+        public Matrix4? GetMeshData_Matrix4(string key) => GetMeshDataValue<Matrix4>(key);
+        public void SetMeshData_Point(string key, Vec3? value, bool inLocalCoordinates = false) => SetMeshData(key, value);
+        public Vec3? GetMeshData_Point(string key, bool inLocalCoordinates = false) => GetMeshDataValue<Vec3>(key);
+        public void SetMeshData_Direction(string key, Vec3? value, bool inLocalCoordinates = false, bool normalize = false) => SetMeshData(key, value);
+        public Vec3? GetMeshData_Direction(string key, bool inLocalCoordinates = false) => GetMeshDataValue<Vec3>(key);
+        public int? GetMeshData_IntArraySize(string key) => GetMeshData<List<int>>(key)?.Count;
+        public void SetMeshData_PointArray(string key, IEnumerable<Vec3> value, bool inLocalCoordinates = false) => SetMeshData(key, value?.ToList());
+        public List<Vec3> GetMeshData_PointArray(string key, bool inLocalCoordinates = false) => GetMeshData<List<Vec3>>(key)?.ToList();
+        public void SetMeshData_DirectionArray(string key, IEnumerable<Vec3> value, bool inLocalCoordinates = false, bool normalize = false) => SetMeshData(key, value?.ToList());
+        public List<Vec3> GetMeshData_DirectionArray(string key, bool inLocalCoordinates = false) => GetMeshData<List<Vec3>>(key)?.ToList();
+        // The SHA hash of the file the mesh was loaded from, as stored under the key.
+        public bool GetMeshData_HashSHAFromFile(string key, out string hash) { hash = GetMeshData_String(key); return hash != null; }
+        public void ApplyTransformationToMesh() { }
         public System.Collections.Generic.Dictionary<string, DentalBaseDotNet.Matrix4> MeshDataMatrices { get; } = new System.Collections.Generic.Dictionary<string, DentalBaseDotNet.Matrix4>();
-        public DentalBaseDotNet.Matrix4? GetMeshData_Matrix4(string key) { return MeshDataMatrices.TryGetValue(key, out var m) ? m : (DentalBaseDotNet.Matrix4?)null; }
-        public void SetMeshData_Matrix4(string key, DentalBaseDotNet.Matrix4 matrix) { MeshDataMatrices[key] = matrix; }
         public DentalBaseDotNet.ITexture GetTexture(int channel) { return null; }
         public bool IsTextureEnabled(int channel) { return false; }
         public void SetTexture(int channel, bool enable, DentalBaseDotNet.ITexture texture) { }
@@ -18,29 +85,18 @@ namespace DentalData
         public bool IsRenderEffectDisabledLockAcquired { get; set; }
         public bool IsScrewRetainedOrHasSuperStructureScrewHoleCutByMergeParts { get; set; }
         public bool IsSplitBridge { get; set; }
-        public bool? IsUpper { get; set; }
-        public Jaw Jaw { get; set; }
         public string Material { get; set; }
         public System.Collections.Generic.List<ToothPart> MergedPartSourceToothParts { get; } = new System.Collections.Generic.List<ToothPart>();
         public event DentalConfig.OnMeshChangedEvent OnMeshChanged;
         public event System.Action<DentalBaseDotNet.ViewerObject, int, int, bool, bool> OnTextureChannelConfigurationChanged;
         public event System.Action<DentalBaseDotNet.ViewerObject> OnTruSmileUpdateNeeded;
         public bool Outline { get; set; }
-        public ToothPartType PartType { get; set; }
-        public System.Collections.Generic.Dictionary<string, int> ProcessorsUsed { get; } = new System.Collections.Generic.Dictionary<string, int>();
         public void SetProcessorsUsed(string processor) { ProcessorsUsed[processor] = ProcessorsUsed.TryGetValue(processor, out var n) ? n + 1 : 1; }
         public bool RenderEffectEnabled { get; set; }
         public string RenderEffectMaterial { get; set; }
         public string RenderEffect_ExternalDescription { get; set; }
         public bool SaveFileForProductionDisabledForThisPart { get; set; }
-        public string SaveFileName { get; set; }
-        public DentalBaseDotNet.RetVal SaveToFileForProduction(string fileName, DentalBaseDotNet.AsyncOperationWatchDog watchDog) { return DentalBaseDotNet.RetVal.ERROR; }
-        public Scene Scene { get; set; }
-        public void SetColorAndOpacityByType() { }
-        public System.Collections.Generic.List<Tooth> Teeth { get; } = new System.Collections.Generic.List<Tooth>();
-        public Tooth Tooth { get; set; }
         public string ToothColorRenderEffectName { get; set; }
-        public ToothPart() { }
         public ToothPart(ToothPartType partType, Scene scene, string fileName) { PartType = partType; Scene = scene; }
     }
 }

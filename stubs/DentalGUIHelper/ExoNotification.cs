@@ -3,6 +3,8 @@ namespace DentalGUIHelper
 {
     public class ExoNotification
     {
+        public static void Show(string message, string title, System.Windows.MessageBoxImage image, bool autoClose = false) { }
+        // No notification window here: plain stand-in, nothing is shown.
         public static void Show(string titleKey, string textKey, System.Windows.MessageBoxImage image) { }
     }
 }

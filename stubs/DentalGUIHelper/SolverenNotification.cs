@@ -3,6 +3,9 @@ namespace DentalGUIHelper
 {
     public class SolverenNotification
     {
+        public static void Show(string message, string title, System.Windows.MessageBoxImage image)
+        {
+        }
         public static void Show(string text) { }
     }
 }
