@@ -62,7 +62,6 @@ namespace DentalBaseDotNet
         // Engine work (bounding box of the mesh): no mesh here, so the box stays empty.
         public OBox3 GetBoundingBoxO_XY(Vec3 axisZ, Vec3 axisX) { return new OBox3(); }
         public ViewerObject() { }
-        public ABox3 BoundingBoxABox { get; set; }
         public System.Collections.Generic.List<ViewerObject> ChildObjectsRecursiveInAnyViewer { get; } = new System.Collections.Generic.List<ViewerObject>();
         public ViewerObject CloneForSecondaryView(DentalConfig.ISecondarySceneViewControl view) { return null; }
         public void UpdateSecondaryViewClone(ViewerObject clone, DentalConfig.ISecondarySceneViewControl view, bool updateRenderMaterial, bool refreshVisualProperties) { }
