@@ -69,5 +69,11 @@ namespace DentalConfig.Utils
             if (hue < 60) { r = c; g = x; } else if (hue < 120) { r = x; g = c; } else if (hue < 180) { g = c; b = x; } else if (hue < 240) { g = x; b = c; } else if (hue < 300) { r = x; b = c; } else { r = c; b = x; }
             return System.Windows.Media.Color.FromRgb((byte)System.Math.Round((r + m) * 255), (byte)System.Math.Round((g + m) * 255), (byte)System.Math.Round((b + m) * 255));
         }
+
+        // The host adjusts the luminance for contrast against the background: plain stand-in, the colour is kept.
+        public static System.Drawing.Color GetLuminanceAdjustedColorForBackground(System.Drawing.Color background, System.Drawing.Color color, double minimumContrast)
+        {
+            return color;
+        }
     }
 }

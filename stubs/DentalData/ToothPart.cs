@@ -22,6 +22,7 @@ namespace DentalData
 
         public bool Visible { get; set; }
 
+
         public DentalBaseDotNet.Vec3 Location { get; set; }
 
         public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; }
@@ -29,6 +30,7 @@ namespace DentalData
         public DentalBaseDotNet.Vec3 AxisMesial { get; set; }
 
         public DentalBaseDotNet.OBox3 BoundingBoxO { get; set; }
+
 
         public Tooth Tooth { get; set; }
         public ToothPart() { }
