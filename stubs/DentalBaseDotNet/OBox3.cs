@@ -162,8 +162,5 @@ namespace DentalBaseDotNet
             }
         }
         public void ExtendBy(OBox3 other, bool unused) { ExtendBy(other); }
-        public Vec3 HalfAxis0;
-        public Vec3 HalfAxis1;
-        public Vec3 HalfAxis2;
     }
 }

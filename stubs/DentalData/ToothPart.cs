@@ -20,7 +20,6 @@ namespace DentalData
         public void SetMeshData_IntArray(string key, System.Collections.Generic.IEnumerable<int> value) { _meshData[key] = new System.Collections.Generic.List<int>(value); }
         public string SaveFileName { get; set; }
 
-        public bool Visible { get; set; }
 
 
         public DentalBaseDotNet.Vec3 Location { get; set; }
@@ -29,7 +28,6 @@ namespace DentalData
 
         public DentalBaseDotNet.Vec3 AxisMesial { get; set; }
 
-        public DentalBaseDotNet.OBox3 BoundingBoxO { get; set; }
 
 
         public Tooth Tooth { get; set; }
@@ -77,7 +75,6 @@ namespace DentalData
         // The SHA hash of the file the mesh was loaded from, as stored under the key.
         public bool GetMeshData_HashSHAFromFile(string key, out string hash) { hash = GetMeshData_String(key); return hash != null; }
         public void ApplyTransformationToMesh() { }
-        public System.Collections.Generic.Dictionary<string, DentalBaseDotNet.Matrix4> MeshDataMatrices { get; } = new System.Collections.Generic.Dictionary<string, DentalBaseDotNet.Matrix4>();
         public DentalBaseDotNet.ITexture GetTexture(int channel) { return null; }
         public bool IsTextureEnabled(int channel) { return false; }
         public void SetTexture(int channel, bool enable, DentalBaseDotNet.ITexture texture) { }
