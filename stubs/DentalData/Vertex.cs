@@ -3,7 +3,7 @@ namespace DentalData
 {
     public class Vertex
     {
-        public System.Collections.Generic.List<Vertex> GetNeighborhood(int maxSteps, double radius) { return new System.Collections.Generic.List<Vertex> { this }; }
+        public System.Collections.Generic.List<Vertex> GetNeighborhood(int maxSteps, double radius) { return new System.Collections.Generic.List<Vertex>(); }
         public DentalBaseDotNet.FeatureLabel FeatureLabels { get; set; }
         public void ActivateFeatureLabel(DentalBaseDotNet.FeatureLabel label) { FeatureLabels |= label; }
         public void DeactivateFeatureLabel(DentalBaseDotNet.FeatureLabel label) { FeatureLabels &= ~label; }
