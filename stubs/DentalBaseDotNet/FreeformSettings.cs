@@ -7,5 +7,11 @@ namespace DentalBaseDotNet
         public bool IsMovementType { get; set; }
         public bool MoveRotateScaleAll { get; set; }
         public bool UseFreeformMovementGroupIds { get; set; }
+        public static FreeformSettings GetDefaultSettings() { return new FreeformSettings(); }
+        public DentalConfig.FreeformDirectionType DirectionType { get; set; }
+        public Vec3 Direction { get; set; }
+        public Vec3 CenterPoint { get; set; }
+        public DentalConfig.FreeformCenterPointType CenterPointType { get; set; }
+        public DentalData.WeightFunction wfnc { get; set; }
     }
 }

@@ -10,5 +10,6 @@ namespace DentalBaseDotNet
         }
         public T Target => (T)_ref.Target;
         private readonly System.WeakReference _reference;
+        public bool IsAlive => _ref.IsAlive;
     }
 }

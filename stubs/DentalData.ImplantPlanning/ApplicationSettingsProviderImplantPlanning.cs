@@ -12,5 +12,6 @@ namespace DentalData.ImplantPlanning
         public bool ShowImplantInImplantCrossViewsAs3DSurface { get; set; }
         public string ImplantPlanningViewUserArrangementFileName { get; set; }
         public bool SaveImplantPlanningViewUserArrangement { get; set; }
+        public int OffscreenScenesPoolSize { get; set; }
     }
 }

@@ -9,5 +9,6 @@ namespace DentalData
         public static DentalData.SurgicalGuide.SurgicalGuideLibrary KitLibrary { get; set; } = new DentalData.SurgicalGuide.SurgicalGuideLibrary();
         public static DentalData.SurgicalGuide.SurgicalGuideLibrary ProtocolLibrary { get; set; } = new DentalData.SurgicalGuide.SurgicalGuideLibrary();
         public static DentalData.SurgicalGuide.SurgicalGuideLibrary SleeveLibrary { get; set; } = new DentalData.SurgicalGuide.SurgicalGuideLibrary();
+        public static System.Collections.Generic.Dictionary<ConstructionParam, double> DefaultParameters { get; set; } = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
     }
 }

@@ -6,5 +6,6 @@ namespace DentalData
         public ImplantConfig ImplantConfig { get; set; }
         public ImplantConfigSet(ImplantConfig implantConfig, ToothPart toothPartLoadedFromThisConfig) { ImplantConfig = implantConfig; ToothPartLoadedFromThisConfig = toothPartLoadedFromThisConfig; }
         public ToothPart ToothPartLoadedFromThisConfig { get; set; }
+        public ImplantConfig ImplantForImplantPlanningConfig { get; set; }
     }
 }

@@ -86,8 +86,8 @@ namespace DentalData
         public bool IsPart(ToothPart part) => Parts.Contains(part);
         public ToothPart GetPartByType(ToothPartType type) => Parts.Find(p => p.PartType == type);
         public List<ToothPart> GetPartsOfTypes(ToothPartTypeCollection types) => Parts.FindAll(p => types.Contains(p.PartType));
-        public ConstructionParamCollection ConstructionParameters { get; set; }
-        public void CopyConstructionInformationFromTooth(Tooth tooth) { ConstructionParameters = tooth.ConstructionParameters; }
+        public System.Collections.Generic.Dictionary<ConstructionParam, double> ConstructionParameters { get; } = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
+        public void CopyConstructionInformationFromTooth(Tooth tooth) { foreach (var kv in tooth.ConstructionParameters) ConstructionParameters[kv.Key] = kv.Value; }
         public ToothImplantConfigs ImplantConfigs { get; set; } = new ToothImplantConfigs();
         public ReconstructionType? RemovedReconstructionType { get; set; }
         public DentalData.SurgicalGuide.SurgicalGuideConfiguration SurgicalGuideConfiguration { get; set; }
@@ -147,5 +147,18 @@ namespace DentalData
         {
             return GetConstructionParam(param, true);
         }
+        public bool HasValidToothNumber => ToothNumber > 0;
+        public string DebugInformationDeveloperTag { get; set; }
+        public string Material { get; set; }
+        public string MaterialName { get; set; }
+        public string RenderEffectMaterialName { get; set; }
+        public string RenderEffectMaterialNameAbutment { get; set; }
+        public Tooth MesialNeighbor { get; set; }
+        public Tooth DistalNeighbor { get; set; }
+        public System.Collections.Generic.Dictionary<ConstructionParam, double> ConstructionParamMinimums { get; } = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
+        public System.Collections.Generic.Dictionary<ConstructionParam, double> ConstructionParamMaximums { get; } = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
+        public double? GetConstructionParamIfSet(ConstructionParam param) { return ConstructionParameters.TryGetValue(param, out var v) ? v : (double?)null; }
+        public void SetConstructionParamMinimum(ConstructionParam param, double value) { ConstructionParamMinimums[param] = value; }
+        public void SetConstructionParamMaximum(ConstructionParam param, double value) { ConstructionParamMaximums[param] = value; }
     }
 }

@@ -87,5 +87,16 @@ namespace DentalData
         {
             return new ToothPartTypeCollection(type);
         }
+        public static ToothPartTypeCollection ConstructedParts => new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ImplantplanningPartsToIgnoreInTruSmileRenderEffectUpdate => new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ImportedMarginsOfAllTypes => new ToothPartTypeCollection();
+        public static ToothPartTypeCollection PartsPossiblyWithTogglableScanTextures => new ToothPartTypeCollection();
+        public static ToothPartTypeCollection PartsThatAreUsedForColorSelectionTool => new ToothPartTypeCollection();
+        public static ToothPartTypeCollection SegmentedToothPartTypesIncludingOrthoPlannedTooth => new ToothPartTypeCollection();
+        public static ToothPartTypeCollection TruSmileAllPlasterModeParts => new ToothPartTypeCollection();
+        public static ToothPartTypeCollection TruSmileSmileDesignParts => new ToothPartTypeCollection();
+        public static ToothPartTypeCollection TruSmileSmileDesignPartsWithMouthShading => new ToothPartTypeCollection();
+        public static ToothPartTypeCollection WaxupsAnatomicFirstIncludingMerged => new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ModelBuilderInputParts => new ToothPartTypeCollection();
     }
 }
