@@ -5,5 +5,11 @@ namespace DentalBaseDotNet
     {
         public string PatientName { get; set; }
         public System.Collections.Generic.List<DicomStudy> Studies { get; set; } = new System.Collections.Generic.List<DicomStudy>();
+
+        public string ID { get; set; }
+
+        public System.DateTime? BirthDate { get; set; }
+
+        public string Sex { get; set; }
     }
 }

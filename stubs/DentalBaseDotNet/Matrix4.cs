@@ -234,5 +234,7 @@ namespace DentalBaseDotNet
                 if (System.Math.Abs(this[i / 4, i % 4] - other[i / 4, i % 4]) > tolerance) return false;
             return true;
         }
+        /// <summary>The 16 values row by row, as XML files store them.</summary>
+        public double[] Values { get { return (double[])M.Clone(); } set { m = value == null ? null : (double[])value.Clone(); } }
     }
 }

@@ -6,5 +6,8 @@ namespace DentalBaseDotNet
         public static void morphological_feature_label_dilation(ViewerObject obj, FeatureLabel label, int amount) { }
         public static void morphological_feature_label_erosion(ViewerObject obj, FeatureLabel label, int amount) { }
         public static ViewerObject CreateSharedMesh(ViewerObject source) { return new ViewerObject(); }
+        public static DentalData.ToothPart CreateCylinder(DentalData.Scene scene, Vec3 start, Vec3 direction, double radius, double length, int segments, int capSegments) { return null; }
+        public static DentalData.ToothPart CreateSphere(DentalData.Scene scene, Vec3 center, float radius) { return null; }
+        public static void BooleanOperationOnMesh(DentalData.BooleanOperationType type, DentalData.ToothPart a, DentalData.ToothPart b) { }
     }
 }

@@ -130,5 +130,6 @@ namespace DentalBaseDotNet
         public void ReapplyRenderEffect() { }
         public bool IsMeshObject { get; set; } = true;
         public ViewerObject(Viewer viewer, string meshFileName) { Viewer = viewer; }
+        public void SetRenderEffectAndRenderMaterialAndAllVisualPropertiesFrom(ViewerObject other) { }
     }
 }

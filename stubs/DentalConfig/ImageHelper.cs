@@ -4,5 +4,27 @@ namespace DentalConfig
     public class ImageHelper
     {
         public static void SaveAsPNG(System.Drawing.Image image, string fileName) { image.Save(fileName, System.Drawing.Imaging.ImageFormat.Png); }
+        public static System.Windows.Media.Imaging.BitmapImage ConvertToWpfImage(byte[] imageData)
+        {
+            if (imageData == null)
+                return null;
+            var image = new System.Windows.Media.Imaging.BitmapImage();
+            image.BeginInit();
+            image.StreamSource = new System.IO.MemoryStream(imageData);
+            image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+            image.EndInit();
+            return image;
+        }
+
+        public static System.Windows.Media.Imaging.BitmapImage ConvertToWpfImage(System.Drawing.Image image)
+        {
+            if (image == null)
+                return null;
+            using (var stream = new System.IO.MemoryStream())
+            {
+                image.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                return (System.Windows.Media.Imaging.BitmapImage)ConvertToWpfImage(stream.ToArray());
+            }
+        }
     }
 }

@@ -9,5 +9,9 @@ namespace DentalConfig
             foreach (T v in System.Enum.GetValues(typeof(T))) l.Add(new System.Collections.Generic.KeyValuePair<T, string>(v, v.ToString()));
             return l;
         }
+        public static string ListAsString<T>(System.Collections.Generic.IEnumerable<T> list, string separator)
+        {
+            return string.Join(separator, list);
+        }
     }
 }

@@ -3,7 +3,7 @@ namespace DentalConfig
 {
     public class ViewerCamera
     {
-        public enum ViewMode { perspective, orthographic, SingleView }
+        public enum ViewMode { perspective, orthographic, Binocular, SingleView }
 
         public ViewMode CurrentViewMode { get; set; }
 

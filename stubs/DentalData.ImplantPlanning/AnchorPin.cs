@@ -1,7 +1,16 @@
 // Stand-in for the host program's DentalData.ImplantPlanning.AnchorPin; it declares what DentalHelperLib uses of it.
 namespace DentalData.ImplantPlanning
 {
-    public class AnchorPin
+    public class AnchorPin : ImplantPlanningToothPart
     {
+        public string PinIndexWithArrow { get; set; }
+
+        public Tooth ArtificialTooth { get; set; }
+        public string PinIndex { get; set; }
+        public ImplantConfig FixationConfig { get; set; }
+        public ImplantConfigSet ImplantConfigSetForThisPart { get; set; }
+        public DentalData.ImplantPlanning.AnchorPinSafetyDistanceObject SafetyDistanceObject { get; set; }
+        public void UpdateVisualization() { }
+        public bool IsCurrentlySelected { get; set; }
     }
 }

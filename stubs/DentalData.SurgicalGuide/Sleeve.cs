@@ -3,5 +3,48 @@ namespace DentalData.SurgicalGuide
 {
     public class Sleeve
     {
+        public string DisplayInformationDescriptorForSelectedWithoutKeywords { get; set; }
+
+        public string LegalInformation { get; set; }
+
+        public bool LegalInformationSpecified { get; set; }
+
+        public double? OfficialHeight { get; set; }
+
+        public double? OfficialInnerDiameter { get; set; }
+
+        public double? OfficialDiameterBody { get; set; }
+
+        public bool OfficialDiameterBodySpecified { get; set; }
+
+        public bool? CanBePositionedFreely { get; set; }
+
+        public bool IsSigned { get; set; }
+
+        public double? TotalDrillHeightCalculated { get; set; }
+
+        public System.Drawing.Color? SleeveReferenceColor { get; set; }
+
+        public bool SleeveReferenceColorSpecified { get; set; }
+
+        public DentalBaseDotNet.Vec3? ReferencePointInCurrentScene { get; set; }
+
+        public System.Windows.Media.Imaging.BitmapSource SupplierIconSource { get; set; }
+        public bool AllFileSignaturesMatch(object partInfos = null) { return false; }
+        public bool AllPartInfosAreSigned() { return false; }
+        public DentalBaseDotNet.Vec3? AxisAsymmetricInCurrentScene { get; set; }
+        public DentalBaseDotNet.Vec3? AxisOcclusalInCurrentScene { get; set; }
+        public DentalBaseDotNet.Vec3? AxisRotationMarkerInCurrentScene { get; set; }
+        public bool? HasDrillProtocol { get; set; }
+        public float? ManualRotationAngle { get; set; }
+        public float? PositionOffset { get; set; }
+        public string SleeveKeyword { get; set; }
+        public string SleeveHeightKeyword { get; set; }
+        public string SleeveInnerRadiusKeyword { get; set; }
+        public void LoadSleeveToTooth(DentalData.Tooth tooth, PositionProperty position, float? offset, float? rotation, object sleeveHeight, DentalBaseDotNet.Vec3 rotationVector) { }
+        public void LoadSleeveFullDrillProtocolToTooth(DentalData.Tooth tooth, string kitKeyword, DentalData.ImplantConfig implantConfig, DrillProtocol drillProtocol, float? rotation, object sleeveHeight, DentalBaseDotNet.Vec3 rotationVector) { }
+        public void RemoveFromTooth() { }
+        public bool SleeveInnerRadiusKeywordSpecified => SleeveInnerRadiusKeyword != null;
+        public bool SleeveHeightKeywordSpecified => SleeveHeightKeyword != null;
     }
 }

@@ -20,7 +20,6 @@ namespace DentalData
         public Jaw Jaw { get; set; }
         public System.Collections.Generic.List<ToothPart> Parts { get; set; } = new System.Collections.Generic.List<ToothPart>();
         public System.Collections.Generic.List<ToothPart> GetAllPartsByType(ToothPartTypeCollection types) { return Parts.FindAll(p => types.Contains(p.PartType)); }
-
         public int ToothNumber { get; set; }
         public int ToothNumberOrMultidieID => ToothNumber;
         // Position in the quadrant: 1 (central incisor) .. 8.
@@ -89,13 +88,25 @@ namespace DentalData
         public Tooth MesialNeighbor { get; set; }
         public Tooth DistalNeighbor { get; set; }
         public bool IsPart(ToothPart part) { return Parts.Contains(part); }
-        public void CopyConstructionInformationFromTooth(Tooth other) { foreach (var kv in other.ConstructionParameters) ConstructionParameters[kv.Key] = kv.Value; }
-        public System.Collections.Generic.Dictionary<ConstructionParam, double> ConstructionParameters { get; } = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
         public System.Collections.Generic.Dictionary<ConstructionParam, double> ConstructionParamMinimums { get; } = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
         public System.Collections.Generic.Dictionary<ConstructionParam, double> ConstructionParamMaximums { get; } = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
         public double? GetConstructionParamIfSet(ConstructionParam param) { return ConstructionParameters.TryGetValue(param, out var v) ? v : (double?)null; }
         public void SetConstructionParamMinimum(ConstructionParam param, double value) { ConstructionParamMinimums[param] = value; }
         public void SetConstructionParamMaximum(ConstructionParam param, double value) { ConstructionParamMaximums[param] = value; }
-        public ImplantConfigSet ImplantConfigs { get; set; }
+
+        public ImplantConfig ImplantConfig { get; set; }
+
+        public string ToothNumberForDisplay { get; set; }
+
+        public ImplantConfigSetup ImplantConfigSetup { get; set; }
+        public ToothPart GetPartByType(ToothPartType type) => Parts.Find(p => p.PartType == type);
+        public List<ToothPart> GetPartsOfTypes(ToothPartTypeCollection types) => Parts.FindAll(p => types.Contains(p.PartType));
+        public ConstructionParamCollection ConstructionParameters { get; set; } = new ConstructionParamCollection();
+        public void CopyConstructionInformationFromTooth(Tooth tooth) { ConstructionParameters = tooth.ConstructionParameters; }
+        public ToothImplantConfigs ImplantConfigs { get; set; } = new ToothImplantConfigs();
+        public ReconstructionType? RemovedReconstructionType { get; set; }
+        public DentalData.SurgicalGuide.SurgicalGuideConfiguration SurgicalGuideConfiguration { get; set; }
+        public ToothPart CreateAxisMarker(DentalBaseDotNet.Vec3 axis, ToothPartType type, ref DentalBaseDotNet.Vec3 startPoint, double length, double radius) { return null; }
+        public ToothPart GetPartByType(ToothPartTypeCollection types) => Parts.Find(p => types.Contains(p.PartType));
     }
 }

@@ -10,5 +10,6 @@ namespace DentalData
         public ToothList(IEnumerable<Tooth> teeth) : base(teeth) { }
         public static string ToothNumbersForDisplay(IEnumerable<Tooth> teeth) => string.Join(", ", teeth.Select(t => t.ToothNumber));
         public static string ToothNumbersForFileNames(IEnumerable<Tooth> teeth) => string.Join("_", teeth.Select(t => t.ToothNumber));
+        public string ToothNumbersForDisplay(bool sorted) { var numbers = ConvertAll(t => t.ToothNumberForDisplay); if (sorted) numbers.Sort(); return string.Join(", ", numbers); }
     }
 }

@@ -23,9 +23,7 @@ namespace DentalData
 
 
         public DentalBaseDotNet.Vec3 Location { get; set; }
-
         public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; }
-
         public DentalBaseDotNet.Vec3 AxisMesial { get; set; }
 
 
@@ -97,5 +95,49 @@ namespace DentalData
         public bool SaveFileForProductionDisabledForThisPart { get; set; }
         public string ToothColorRenderEffectName { get; set; }
         public ToothPart(ToothPartType partType, Scene scene, string fileName) { PartType = partType; Scene = scene; }
+        public void ApplyTransformationToMeshAndToothPartAxes() { }
+        public DentalBaseDotNet.ABox3 BoundingBox { get; set; }
+        public DentalBaseDotNet.OBox3 BoundingBoxO_XY { get; set; }
+        public DentalBaseDotNet.OBox3 GetBoundingBoxO_XY(DentalBaseDotNet.Vec3 axisOcclusal, DentalBaseDotNet.Vec3 axisMesial) => BoundingBoxO_XY;
+        public object ChildObjectParent { get; set; }
+        public System.Drawing.Color ColorDiffuse { get; set; }
+        public void CopyMeshFrom(ToothPart other) { }
+        protected override void Dispose(bool disposing) { IsDisposedViewerObject = true; }
+        public double EstimateHeight(DentalBaseDotNet.Vec3 axis) { return 0; }
+        public string FileName { get; set; }
+        public Dictionary<string, object> MeshData => _meshData;
+        public void SetMeshData_Matrix4(string key, DentalBaseDotNet.Matrix4 value) { MeshData[key] = value; }
+        public void SetMeshData_Double(string key, double value) { MeshData[key] = value; }
+        public void SetMeshData_IntArray(string key, int[] value) { SetMeshData(key, value?.ToList()); }
+        public void SetMeshData_Direction(string key, DentalBaseDotNet.Vec3 value) { MeshData[key] = value; }
+        public void SetMeshData_OBox3(string key, DentalBaseDotNet.OBox3 value) { MeshData[key] = value; }
+        public void SetMeshData_PointArray(string key, List<DentalBaseDotNet.Vec3> value, bool closed) { MeshData[key] = value; }
+        public void SetMeshData_DirectionArray(string key, List<DentalBaseDotNet.Vec3> value, bool normalize, bool closed = false) { MeshData[key] = value; }
+        public static string HashFromFileOnLoad_ComputeNow(string fileName) { using (var sha = System.Security.Cryptography.SHA256.Create()) using (var s = System.IO.File.OpenRead(fileName)) return System.BitConverter.ToString(sha.ComputeHash(s)).Replace("-", ""); }
+        public void SetMeshData_HashSHAFromFile(string fileName, string key, bool computeNow = false) { MeshData[key] = HashFromFileOnLoad_ComputeNow(fileName); }
+        public void SetMeshData_HashSHAFromFile_LoadToothPartFileHash(string fileName, bool computeNow, bool storeFileName) { SetMeshData_HashSHAFromFile(fileName, "LoadToothPartFileHash", computeNow); }
+        public bool HashFromFileOnLoad_IsStillEqualTo(string fileName) { return false; }
+        public void InitMeshAccelerators() { }
+        public void InvertMeshOrientation() { }
+        public bool IsAddedToViewer { get; set; }
+        public bool IsMeshObject { get; set; }
+        public DentalBaseDotNet.MouseColliderState IsMouseCollider { get; set; }
+        public JawType JawType { get; set; }
+        public DentalData.LibraryPartInfoNS.LibraryPartInfo LibraryPartInfo { get; set; }
+        public DentalBaseDotNet.Matrix4 MatrixToWorld { get; set; } = DentalBaseDotNet.Matrix4.Identity;
+        public string Name { get; set; }
+        public void RemovePart() { Tooth?.RemovePart(this); }
+        public double RenderDepthOffsetInWorldUnits { get; set; }
+        public bool SerializationDisabled { get; set; }
+        public void SetObject3D(object object3D) { }
+        public void UpdateShortName() { }
+        public int VertexCount { get; set; }
+        public string GetMeshChecksum() { return null; }
+        public void SaveToFile(DentalBaseDotNet.MeshFileFormat format, string fileName) { }
+        public void SetMeshData_HashSHAFromFile(string fileName, string key, bool computeNow, bool storeFileName) { MeshData[key] = HashFromFileOnLoad_ComputeNow(fileName); }
+        public bool IsVirtuallyExtracted { get; set; }
+        public string NameOverrideForDisplay { get; set; }
+        public string NameOverrideForDisplayOrName => NameOverrideForDisplay ?? Name;
+        public bool? IsInBothJaws { get; set; }
     }
 }

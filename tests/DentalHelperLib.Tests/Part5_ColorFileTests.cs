@@ -5,8 +5,8 @@ namespace DentalHelperLib.Tests
 {
     public class Part5_ColorFileTests
     {
-        // The colour file manager writes an entry back whenever the entry reports a change; an edit of
-        // a child property must reach the entry, and the backup taken at selection must not follow it.
+        // The manager writes an entry back whenever the entry reports a change; an edit of a child
+        // property must reach the entry, and the backup taken at selection must not follow it.
         [Fact]
         public void ChildEditsNotifyTheEntryAndTheBackupCloneStaysApart()
         {
