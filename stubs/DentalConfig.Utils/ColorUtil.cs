@@ -52,12 +52,6 @@ namespace DentalConfig.Utils
             };
         }
         public static System.Windows.Media.Color ToWPFColor(this System.Drawing.Color color) { return System.Windows.Media.Color.FromArgb(color.A, color.R, color.G, color.B); }
-
-        // The host adjusts the luminance for contrast against the background: plain stand-in, the colour is kept.
-        public static System.Drawing.Color GetLuminanceAdjustedColorForBackground(System.Drawing.Color background, System.Drawing.Color color, double minimumContrast)
-        {
-            return color;
-        }
         public static System.Drawing.Color ToWinformsColor(System.Windows.Media.Color c) { return System.Drawing.Color.FromArgb(c.A, c.R, c.G, c.B); }
         public static void ColorToHSV(System.Windows.Media.Color c, out double hue, out double saturation, out double value)
         {
@@ -74,6 +68,12 @@ namespace DentalConfig.Utils
             double r = 0, g = 0, b = 0;
             if (hue < 60) { r = c; g = x; } else if (hue < 120) { r = x; g = c; } else if (hue < 180) { g = c; b = x; } else if (hue < 240) { g = x; b = c; } else if (hue < 300) { r = x; b = c; } else { r = c; b = x; }
             return System.Windows.Media.Color.FromRgb((byte)System.Math.Round((r + m) * 255), (byte)System.Math.Round((g + m) * 255), (byte)System.Math.Round((b + m) * 255));
+        }
+
+        // The host adjusts the luminance for contrast against the background: plain stand-in, the colour is kept.
+        public static System.Drawing.Color GetLuminanceAdjustedColorForBackground(System.Drawing.Color background, System.Drawing.Color color, double minimumContrast)
+        {
+            return color;
         }
     }
 }

@@ -17,8 +17,6 @@ namespace DentalConfig
             return Bitmaps.TryGetValue(index, out System.Drawing.Bitmap bitmap) ? bitmap : null;
         }
         // No icon files here: every icon is missing.
-
-        // No icon files here: every icon is missing.
         public System.Collections.Generic.List<System.Windows.Media.ImageSource> GetIconsStartingWith(string name, int width, int height) { return new System.Collections.Generic.List<System.Windows.Media.ImageSource>(); }
     }
 }

@@ -4,6 +4,7 @@ namespace DentalData.ImplantPlanning
     public class ApplicationSettingsProviderImplantPlanning
     {
         public static ApplicationSettingsProviderImplantPlanning Instance { get; set; } = new ApplicationSettingsProviderImplantPlanning();
+        public int OffscreenScenesPoolSize { get; set; }
 
         public bool HideSignatureFieldOnCoverPageOfSurgicalGuideReport { get; set; }
         public double ToothPartRenderDepthOffsetProsthesisBottom { get; set; }
@@ -12,6 +13,5 @@ namespace DentalData.ImplantPlanning
         public bool ShowImplantInImplantCrossViewsAs3DSurface { get; set; }
         public string ImplantPlanningViewUserArrangementFileName { get; set; }
         public bool SaveImplantPlanningViewUserArrangement { get; set; }
-        public int OffscreenScenesPoolSize { get; set; }
     }
 }

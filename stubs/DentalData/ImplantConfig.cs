@@ -4,6 +4,7 @@ namespace DentalData
 {
     public class ImplantConfig
     {
+        public System.Drawing.Color SelectedReferenceColor { get; set; }
         public string DisplayInformationDescriptorForSelected { get; set; }
 
         public DentalData.ImplantPlanning.ImplantLibraryEntry SelectedLibraryEntry { get; set; }
@@ -11,8 +12,6 @@ namespace DentalData
         public DentalData.ImplantPlanning.ImplantTypeConfig SelectedType { get; set; }
 
         public DentalData.ImplantPlanning.ImplantSubtypeConfig SelectedSubtype { get; set; }
-
-        public System.Drawing.Color SelectedReferenceColor { get; set; }
         public string CAMDescriptorForSelected { get; set; }
         public bool ConfigurationEquals(ImplantConfig other, bool compareSelection = false) { return ReferenceEquals(this, other); }
         public string GetFilenameOfTheMeshUsedFor(ToothPartType type) { return null; }

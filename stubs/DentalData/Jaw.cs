@@ -106,7 +106,6 @@ namespace DentalData
         public string PatientNameForDisplay { get; set; }
 
         public string PracticeName { get; set; }
-
         public string ProjectFile { get; set; }
 
         public System.DateTime? LastModificationTimeProject { get; set; }
@@ -129,7 +128,7 @@ namespace DentalData
         public Jaw(Scene scene) { }
         public Jaw() { }
         public void SetJawAsAntagonist(JawType jawType) { }
-        public Tooth GetOrCreateByNumber(int toothNumber) { var tooth = Teeth.Find(t => t.ToothNumber == toothNumber); if (tooth == null) AddTooth(tooth = new Tooth(toothNumber)); return tooth; }
+        public Tooth GetOrCreateByNumber(int toothNumber) { var t = Teeth.Find(x => x.ToothNumber == toothNumber); if (t == null) { t = new Tooth(toothNumber); AddTooth(t); } return t; }
         public bool? IsProjectFileLoaded { get; set; }
 
         public List<ToothPart> AllPartsOfType(ToothPartTypeCollection types) => AllParts.FindAll(p => types.Contains(p.PartType));

@@ -61,6 +61,7 @@ namespace DentalData
         {
         }
 
+
         public DentalBaseDotNet.ViewerObject AddBoxMarker(DentalBaseDotNet.OBox3 box, System.Drawing.Color color)
         {
             return new DentalBaseDotNet.ViewerObject();
@@ -103,10 +104,7 @@ namespace DentalData
         {
             return null;
         }
-
-        public void ClearScene()
-        {
-        }
+        public void ClearScene() { }
         public bool IsDisposed { get; set; }
         public ToothPart LoadToothPartByDialogOrFileName(string fileName, ToothPartType type, string alternativeFileName) { return null; }
         public List<ViewerObject> ViewerObjects { get; set; } = new List<ViewerObject>();

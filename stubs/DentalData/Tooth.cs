@@ -83,7 +83,7 @@ namespace DentalData
         public string ToothNumberForDisplay { get; set; }
 
         public ImplantConfigSetup ImplantConfigSetup { get; set; }
-        public bool IsPart(ToothPart part) => Parts.Contains(part);
+        public bool IsPart(ToothPart part) { return Parts.Contains(part); }
         public ToothPart GetPartByType(ToothPartType type) => Parts.Find(p => p.PartType == type);
         public List<ToothPart> GetPartsOfTypes(ToothPartTypeCollection types) => Parts.FindAll(p => types.Contains(p.PartType));
         public System.Collections.Generic.Dictionary<ConstructionParam, double> ConstructionParameters { get; } = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
@@ -94,7 +94,6 @@ namespace DentalData
         public Tooth() { }
         public ToothPart CreateAxisMarker(DentalBaseDotNet.Vec3 axis, ToothPartType type, ref DentalBaseDotNet.Vec3 startPoint, double length, double radius) { return null; }
         public ToothPart GetPartByType(ToothPartTypeCollection types) => Parts.Find(p => types.Contains(p.PartType));
-
         public Tooth(int toothNumber) { ToothNumber = toothNumber; }
         public int ToothNumberInAntagonistJaw { get; set; }
         public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; }
