@@ -1,0 +1,85 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace DentalHelperLib.Tests
+{
+    /// <summary>
+    /// Part 2: dropping files onto a WinForms control of the main window (J50).
+    /// </summary>
+    public class Part2_FileDropTests
+    {
+        private class DropTarget : Control
+        {
+            public void Over(DragEventArgs e) => OnDragOver(e);
+
+            public void Drop(DragEventArgs e) => OnDragDrop(e);
+        }
+
+        private class MainWindow : ICanDropFilesToMainWindow
+        {
+            public List<string> Dropped = new List<string>();
+
+            public bool CanDropFiles<T>(ref IList<T> loadableFiles)
+            {
+                loadableFiles = loadableFiles.Where(f => (f as FileInfo).Extension == ".stl").ToList();
+                return true;
+            }
+
+            public void DropFiles<T>(IList<T> loadableFiles)
+            {
+                Dropped.AddRange(loadableFiles.Select(f => (f as FileInfo).Name));
+            }
+
+            public bool CanDropFiles(ref IList<FileInfo> loadableFiles, out IList<DragDropInfo> dragDropInfos, out bool allowMultipleSelection)
+            {
+                dragDropInfos = null;
+                allowMultipleSelection = false;
+                return false;
+            }
+
+            public void DropFilesAs(IList<DragDropInfo> dragDropInfos)
+            {
+            }
+        }
+
+        private static DragEventArgs Drag(params string[] files)
+        {
+            var data = new DataObject(DataFormats.FileDrop, files);
+            return new DragEventArgs(data, 0, 0, 0, DragDropEffects.All, DragDropEffects.None);
+        }
+
+        [Fact]
+        public void DroppedFilesReachTheMainWindowAfterItsFilter()
+        {
+            var window = new MainWindow();
+            var control = new DropTarget();
+            CanDropFilesHelper.ICanDropFilesToMainWindow_AllowDropOnControl(window, control);
+
+            var over = Drag("/cases/upper.stl", "/cases/notes.txt");
+            control.Over(over);
+            control.Drop(Drag("/cases/upper.stl", "/cases/notes.txt"));
+
+            Assert.True(control.AllowDrop);
+            Assert.Equal(DragDropEffects.Copy, over.Effect);
+            Assert.Equal(new[] { "upper.stl" }, window.Dropped);
+        }
+
+        [Fact]
+        public void FilesTheMainWindowRefusesLeaveNoEffectAndAreNotDropped()
+        {
+            var window = new MainWindow();
+            var control = new DropTarget();
+            CanDropFilesHelper.ICanDropFilesToMainWindow_AllowDropOnControl(window, control);
+
+            var over = Drag("/cases/notes.txt");
+            control.Over(over);
+            control.Drop(Drag("/cases/notes.txt"));
+
+            Assert.Equal(DragDropEffects.None, over.Effect);
+            Assert.Empty(window.Dropped);
+        }
+    }
+}
