@@ -79,5 +79,7 @@ namespace DentalData
         public void Dispose()
         {
         }
+        public bool IsInitialized { get; set; }
+        public System.IntPtr WndProc_OfContainingWindowProcessMouseWheelOfSceneIfRequired(System.Windows.Window window, System.IntPtr hwnd, int msg, System.IntPtr wParam, System.IntPtr lParam, ref bool handled) { return System.IntPtr.Zero; }
     }
 }
