@@ -7,7 +7,8 @@ using Xunit;
 namespace DentalHelperLib.Tests
 {
     /// <summary>
-    /// Part 2: dropping files onto a WinForms control of the main window (J50).
+    /// Part 2: dropping files onto a WinForms control of the main window, and the entries of the
+    /// output file list (J50).
     /// </summary>
     public class Part2_FileDropTests
     {
@@ -80,6 +81,28 @@ namespace DentalHelperLib.Tests
 
             Assert.Equal(DragDropEffects.None, over.Effect);
             Assert.Empty(window.Dropped);
+        }
+        [Fact]
+        public void FileListEntryNamesWhyItsFileIsMissing()
+        {
+            DentalData.Config.ApplicationSettings.OutputDisabledFileExtensionMarker = ".disabled";
+            DentalConfig.ConfigBase.Translation["DragableFileListMissing"] = "(missing) ";
+            DentalConfig.ConfigBase.Translation["DragableFileListOutputDisabled"] = "(off) ";
+            DentalConfig.ConfigBase.Translation["DragableFileListOutputConfidential"] = "(confidential) ";
+            string existing = Path.GetTempFileName();
+            try
+            {
+                Assert.Equal("Crown\n" + Path.GetFileName(existing), new FilenameWithDescription(existing, "Crown").ToString());
+                Assert.Equal("(missing) Crown\ncrown.stl", new FilenameWithDescription("/nowhere/crown.stl", "Crown").ToString());
+                Assert.Equal("(off) Crown\ncrown.DISABLED", new FilenameWithDescription("/nowhere/crown.DISABLED", "Crown").ToString());
+                Assert.Equal("(confidential) Crown\ncrown.sdfa", new FilenameWithDescription("/nowhere/crown.sdfa", "Crown").ToString());
+                Assert.True(new FilenameWithDescription("ErrorSavingFile: disk full", "Crown").ErrorSavingFileOrNoFileNameDetected);
+                Assert.False(new FilenameWithDescription(null, "Crown").FileExists);
+            }
+            finally
+            {
+                File.Delete(existing);
+            }
         }
     }
 }
