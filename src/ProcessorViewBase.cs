@@ -100,7 +100,7 @@ public class ProcessorViewBase : UserControlWithChangeableOnlineHelp,
 
         ErrorReporting.AddMetaData("LastProcessorControl", GetType().ToString());
 
-        var processorTypeName = ProcessorViewStatistics.ProcessorTypeStatisticsStringGenerateFromTypeName(GetType().ToString());
+        var processorTypeName = IProcessor.ProcessorTypeStatisticsStringGenerateFromTypeName(GetType().ToString());
         ExoAppInfo.StatisticsLogUsage("DPCClass." + processorTypeName);
         Loaded += DentalProcessorViewBase_Loaded;
         Unloaded += DentalProcessorViewBase_Unloaded;
