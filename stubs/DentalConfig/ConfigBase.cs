@@ -10,5 +10,6 @@ namespace DentalConfig
         }
         public static bool HasHardShutdownStarted { get; set; }
 
+        public static System.Xml.Serialization.XmlSerializer GetXmlSerializer(System.Type type) { return new System.Xml.Serialization.XmlSerializer(type); }
     }
 }

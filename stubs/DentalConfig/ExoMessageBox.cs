@@ -1,12 +1,12 @@
 // Stand-in for the host program's DentalConfig.ExoMessageBox; it declares what DentalHelperLib uses of it.
 namespace DentalConfig
 {
-    public class ExoMessageBox
+    public class ExoMessageBox : ExoMessageBoxWithButtons
     {
-        public static System.Windows.MessageBoxResult Show(string message, string title = null, System.Windows.MessageBoxButton button = System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage image = System.Windows.MessageBoxImage.None) { return System.Windows.MessageBoxResult.None; }
-        public static System.Windows.MessageBoxResult Show(string messageBoxText)
+        public static void Show(string messageBoxText)
         {
-            return System.Windows.MessageBoxResult.None;
         }
+        // No message box here: nothing is shown. The one-text calls never read a result, so none is given
+        // (and no WPF type is on the path of callers that run without WPF).
     }
 }

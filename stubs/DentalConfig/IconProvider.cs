@@ -16,5 +16,6 @@ namespace DentalConfig
         {
             return Bitmaps.TryGetValue(index, out System.Drawing.Bitmap bitmap) ? bitmap : null;
         }
+        // No icon files here: every icon is missing.
     }
 }

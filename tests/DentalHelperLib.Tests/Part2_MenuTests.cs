@@ -9,6 +9,7 @@ namespace DentalHelperLib.Tests
     /// translation and styling paths name WPF types (DpiScale, MenuItem), so only the paths below run
     /// under Mono.
     /// </summary>
+    [Collection("WinForms")]
     public class Part2_MenuTests
     {
         [Fact]
