@@ -20,7 +20,6 @@ namespace DentalData
         public void SetMeshData_IntArray(string key, System.Collections.Generic.IEnumerable<int> value) { _meshData[key] = new System.Collections.Generic.List<int>(value); }
         public string SaveFileName { get; set; }
 
-        public bool Visible { get; set; }
 
         public DentalBaseDotNet.Vec3 Location { get; set; }
 
@@ -28,7 +27,6 @@ namespace DentalData
 
         public DentalBaseDotNet.Vec3 AxisMesial { get; set; }
 
-        public DentalBaseDotNet.OBox3 BoundingBoxO { get; set; }
 
         public Tooth Tooth { get; set; }
         public ToothPart() { }
@@ -74,5 +72,6 @@ namespace DentalData
         public List<Vec3> GetMeshData_DirectionArray(string key, bool inLocalCoordinates = false) => GetMeshData<List<Vec3>>(key)?.ToList();
         // The SHA hash of the file the mesh was loaded from, as stored under the key.
         public bool GetMeshData_HashSHAFromFile(string key, out string hash) { hash = GetMeshData_String(key); return hash != null; }
+
     }
 }

@@ -2,6 +2,10 @@ using System.Windows.Forms;
 using DentalData;
 using Xunit;
 
+// Mono's type loader now and then crashes the test host when test classes that start WinForms or
+// probe for WPF load types on parallel threads; the tests are short, so they run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DentalHelperLib.Tests
 {
     /// <summary>
@@ -9,7 +13,6 @@ namespace DentalHelperLib.Tests
     /// translation and styling paths name WPF types (DpiScale, MenuItem), so only the paths below run
     /// under Mono.
     /// </summary>
-    [Collection("WinForms")]
     public class Part2_MenuTests
     {
         [Fact]
