@@ -1,12 +1,15 @@
 // Stand-in for the host program's DentalConfig.ExoMessageBox; it declares what DentalHelperLib uses of it.
 namespace DentalConfig
 {
-    public class ExoMessageBox : ExoMessageBoxWithButtons
+    public class ExoMessageBox
     {
+        // No message box here: nothing is shown. The one-text calls never read a result, so none is given
+        // (and no WPF type is on the path of callers that run without WPF: Mono finds this overload
+        // first, before it would read the signature below).
         public static void Show(string messageBoxText)
         {
         }
-        // No message box here: nothing is shown. The one-text calls never read a result, so none is given
-        // (and no WPF type is on the path of callers that run without WPF).
+
+        public static System.Windows.MessageBoxResult Show(string message, string title = null, System.Windows.MessageBoxButton button = System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage image = System.Windows.MessageBoxImage.None) { return System.Windows.MessageBoxResult.None; }
     }
 }
