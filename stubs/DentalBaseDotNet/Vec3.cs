@@ -114,5 +114,7 @@ namespace DentalBaseDotNet
 
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", x, y, z);
 
+        public double GetX() => x;
+        public double GetY() => y;
     }
 }

@@ -5,5 +5,9 @@ namespace DentalData
     {
         public static ApplicationSettingsProviderCAD ApplicationSettings { get; set; } = new ApplicationSettingsProviderCAD();
         public static void DoHandleNewDentalBaseErrorsThatHappenedMeanwhile() { }
+
+        public static DentalData.SurgicalGuide.SurgicalGuideLibrary KitLibrary { get; set; } = new DentalData.SurgicalGuide.SurgicalGuideLibrary();
+        public static DentalData.SurgicalGuide.SurgicalGuideLibrary ProtocolLibrary { get; set; } = new DentalData.SurgicalGuide.SurgicalGuideLibrary();
+        public static DentalData.SurgicalGuide.SurgicalGuideLibrary SleeveLibrary { get; set; } = new DentalData.SurgicalGuide.SurgicalGuideLibrary();
     }
 }

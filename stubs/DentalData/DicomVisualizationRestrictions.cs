@@ -5,5 +5,6 @@ namespace DentalData
     public static class DicomVisualizationRestrictions
     {
         public const int NoRestrictions = 0;
+        public const int RestrictToSurfaceOnly = 1;
     }
 }

@@ -1,4 +1,6 @@
 // Stand-in for the host program's DentalData.Scene; it declares what DentalHelperLib uses of it.
+using System.Collections.Generic;
+using DentalBaseDotNet;
 namespace DentalData
 {
     public class Scene : DentalBaseDotNet.Viewer, System.IDisposable
@@ -6,6 +8,8 @@ namespace DentalData
         public class TemporaryHideChildWindows : System.IDisposable
         {
             public TemporaryHideChildWindows(Scene scene) { }
+            public TemporaryHideChildWindows(System.Windows.Window window, bool keepTopMost) { }
+            public void DisposeTopmostProperty() { }
             public void Dispose() { }
         }
         public event DentalBaseDotNet.GetContextMenuStripContentEvent GetContextMenuStripContent;
@@ -32,8 +36,8 @@ namespace DentalData
         public DentalBaseDotNet.Vec3 ViewAxisUp { get; set; }
 
         public DentalBaseDotNet.Vec3 ViewAxisZ { get; set; }
-
         public DentalBaseDotNet.Vec3 ViewPosition { get; set; }
+
 
         public Scene ViewerSharingParent { get; set; }
 
@@ -53,7 +57,7 @@ namespace DentalData
             ViewAxisZ = axisLook;
         }
 
-        public void ZoomToFullScene(bool immediately)
+        public void ZoomToFullScene(bool immediately = false)
         {
         }
 
@@ -81,5 +85,36 @@ namespace DentalData
         }
         public bool IsInitialized { get; set; }
         public System.IntPtr WndProc_OfContainingWindowProcessMouseWheelOfSceneIfRequired(System.Windows.Window window, System.IntPtr hwnd, int msg, System.IntPtr wParam, System.IntPtr lParam, ref bool handled) { return System.IntPtr.Zero; }
+
+        public int ViewWidth { get; set; }
+
+        public int ViewHeight { get; set; }
+
+        public void EnforceDrawNow()
+        {
+        }
+
+        /// <summary>Engine: exports the scene as U3D; the stand-in has no meshes to export.</summary>
+        public byte[] CreateU3D(System.Collections.Generic.Dictionary<DentalBaseDotNet.ViewerObject, System.Collections.Generic.List<string>> treePathes)
+        {
+            return null;
+        }
+
+        /// <summary>Engine: renders a tiled screenshot; the stand-in renders nothing.</summary>
+        public System.Drawing.Bitmap ScreenshotHuge(int tilesX, int tilesY, System.Drawing.Color backgroundColor)
+        {
+            return null;
+        }
+
+        public void ClearScene()
+        {
+        }
+        public bool IsDisposed { get; set; }
+        public ToothPart LoadToothPartByDialogOrFileName(string fileName, ToothPartType type, string alternativeFileName) { return null; }
+        public List<ViewerObject> ViewerObjects { get; set; } = new List<ViewerObject>();
+        public void RemoveObject(ViewerObject viewerObject, bool dispose = true) { ViewerObjects.Remove(viewerObject); }
+        public void SetRotationCenter(DentalBaseDotNet.Vec3 center) { }
+        public DentalBaseDotNet.Vec3 ViewDirection { get; set; }
+        public void ZoomToBox(DentalBaseDotNet.OBox3 box) { }
     }
 }

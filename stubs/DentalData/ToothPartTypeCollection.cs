@@ -31,5 +31,16 @@ namespace DentalData
         public static ToothPartTypeCollection SplitDentureInputPartsForCurve { get; set; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection ToothModelToothPartTypes { get; set; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection VirtualPreparationBaseSegmentationParts { get; set; } = new ToothPartTypeCollection();
+        public ToothPartTypeCollection Minus(ToothPartTypeCollection other) { var r = new ToothPartTypeCollection(); r.AddRange(this); r.RemoveAll(other.Contains); return r; }
+        public ToothPartTypeCollection Minus(ToothPartType type) { var r = new ToothPartTypeCollection(); r.AddRange(this); r.RemoveAll(t => t == type); return r; }
+        public static ToothPartTypeCollection AllowedInImplantPlanningsSecondaryViews { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection CriticalPartsInSurgicalGuideSelectBaseMeshProcessor { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ImplantPartsToLoadFromLibrary { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection InvasiveImplantPlanningParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection LoadAbutmentSupportForPlannedImplantsModifiedPartsBeforeAccept { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection SurgicalGuideDesignDeleteableByDeleteConstructedPartsProcessor { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection SurgicalGuideRelatedLibraryParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ToothPartsToAssignToNewTeethThatWereAddedInImplantPlanningImport { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection Unsegmented { get; set; } = new ToothPartTypeCollection();
     }
 }

@@ -2,10 +2,6 @@ using System.Windows.Forms;
 using DentalData;
 using Xunit;
 
-// Mono's type loader now and then crashes the test host when test classes that start WinForms or
-// probe for WPF load types on parallel threads; the tests are short, so they run one after another.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace DentalHelperLib.Tests
 {
     /// <summary>
