@@ -15,7 +15,6 @@ namespace DentalBaseDotNet
         {
             return System.Threading.Volatile.Read(ref _value);
         }
-        public static explicit operator int(InterlockedInteger v) => v.get();
         public static bool operator >(InterlockedInteger a, int b) => a.get() > b;
         public static bool operator <(InterlockedInteger a, int b) => a.get() < b;
         public static bool operator >=(InterlockedInteger a, int b) => a.get() >= b;
@@ -40,5 +39,6 @@ namespace DentalBaseDotNet
         }
         public int Value => System.Threading.Volatile.Read(ref _value);
         public static implicit operator InterlockedInteger(int value) => new InterlockedInteger(value);
+        public static implicit operator int(InterlockedInteger value) { return value._value; }
     }
 }

@@ -174,5 +174,6 @@ namespace DentalData
         public DentalBaseDotNet.ViewerObject AddArrowMarker(DentalBaseDotNet.Vec3 from, DentalBaseDotNet.Vec3 to, System.Drawing.Color color) { return new DentalBaseDotNet.ViewerObject(); }
         public void AddSphereMarker(DentalBaseDotNet.Vec3 center, double radius, System.Drawing.Color color, bool b) { }
         public void AddTextMarker(DentalBaseDotNet.Vec3 position, string text, double size, System.Drawing.Color color) { }
+        public bool IsInitialized { get; set; }
     }
 }
