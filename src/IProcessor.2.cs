@@ -546,7 +546,7 @@ namespace DentalHelperLib
                 LogPrepareActionCall();
                 ProcessorExceptionReset();
 
-                UndoActionStoreBackup();
+                UndoActionStoreBackup(false);
 
                 MarkProcessorUsed();
 

@@ -360,7 +360,7 @@ namespace DentalHelperLib
 
       // A thread limit of 0 is passed when multithreading is off, which runs the teeth one after
       // another.
-      RunOnTeeth(ApplicableTeeth, LaunchFinalizeActionForTooth, MultithreadAction ? NumberOfMaximumThreadsIgnoringCPUCount : 0);
+      RunOnTeeth(ApplicableTeeth, (ParameterizedThreadStart)LaunchFinalizeActionForTooth, MultithreadAction ? NumberOfMaximumThreadsIgnoringCPUCount : 0);
 
       if (sc != null)
         sc.EnforceDrawNow();
@@ -383,7 +383,7 @@ namespace DentalHelperLib
 
       Scene sc = GetScene();
 
-      RunOnTeeth(teeth, LaunchFinalizeActionForTooth, MultithreadAction ? NumberOfMaximumThreadsIgnoringCPUCount : 0);
+      RunOnTeeth(teeth, (ParameterizedThreadStart)LaunchFinalizeActionForTooth, MultithreadAction ? NumberOfMaximumThreadsIgnoringCPUCount : 0);
 
       if (sc != null)
         sc.EnforceDrawNow();
@@ -399,7 +399,7 @@ namespace DentalHelperLib
       // The return value is discarded. The call is made only for what GetScene does as it runs.
       GetScene();
 
-      RunOnTeeth(ApplicableTeeth, LaunchPrepareActionForTooth, MultithreadAction ? NumberOfMaximumThreadsIgnoringCPUCount : 0);
+      RunOnTeeth(ApplicableTeeth, (ParameterizedThreadStart)LaunchPrepareActionForTooth, MultithreadAction ? NumberOfMaximumThreadsIgnoringCPUCount : 0);
 
       if (ProcessorException.Error && ThrowProcessorExceptionAutomatically)
         throw ProcessorException;
@@ -411,7 +411,7 @@ namespace DentalHelperLib
     {
       GetScene();
 
-      RunOnTeeth(ApplicableTeeth, LaunchUpdateActionForTooth, MultithreadAction ? NumberOfMaximumThreadsIgnoringCPUCount : 0);
+      RunOnTeeth(ApplicableTeeth, (ParameterizedThreadStart)LaunchUpdateActionForTooth, MultithreadAction ? NumberOfMaximumThreadsIgnoringCPUCount : 0);
 
       if (ProcessorException.Error && ThrowProcessorExceptionAutomatically)
         throw ProcessorException;
@@ -423,7 +423,7 @@ namespace DentalHelperLib
     {
       GetScene();
 
-      RunOnTeeth(teeth, LaunchUpdateActionForTooth, MultithreadAction ? NumberOfMaximumThreadsIgnoringCPUCount : 0);
+      RunOnTeeth(teeth, (ParameterizedThreadStart)LaunchUpdateActionForTooth, MultithreadAction ? NumberOfMaximumThreadsIgnoringCPUCount : 0);
 
       if (ProcessorException.Error && ThrowProcessorExceptionAutomatically)
         throw ProcessorException;

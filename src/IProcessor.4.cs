@@ -274,7 +274,7 @@ namespace DentalHelperLib
                 // IsToothInApplicableToothCache reflects the last read.
                 if (this.DisableApplicableTeethCaching) // trigger a fresh calculation of ApplicableTeeth
                 {
-                    m_ApplicableTeeth = this.GetApplicableTeeth(m_teeth, out count);
+                    m_ApplicableTeeth = this.GetApplicableTeeth(m_teeth, ref count);
                     if (m_ApplicableTeeth != null)
                     {
                         m_ApplicableTeeth = new List<Tooth>(m_ApplicableTeeth);
@@ -286,7 +286,7 @@ namespace DentalHelperLib
                 {
 
                     if (m_teeth == null) { return new List<Tooth>(); } // (needed, since m_teeth got deleted in the mean time
-                    m_ApplicableTeeth = this.GetApplicableTeeth(m_teeth, out count);
+                    m_ApplicableTeeth = this.GetApplicableTeeth(m_teeth, ref count);
                     if (m_ApplicableTeeth != null)
                     {
                         m_ApplicableTeeth = new List<Tooth>(m_ApplicableTeeth);
@@ -352,7 +352,7 @@ namespace DentalHelperLib
                         {
                             // A null filter result counts as keep. Only an explicit false skips
                             // the part.
-                            if ((this.TreatmentPlanOptionInteractiveSessionShallFilterOnToothPartPossiblyWithReadingCacheIfExists(t, tp, filterAsInnerPart: false) ?? true) == false)
+                            if ((this.TreatmentPlanOptionInteractiveSessionShallFilterOnToothPartPossiblyWithReadingCacheIfExists(t, tp, isInputPart: false) ?? true) == false)
                             {
                                 continue;
                             }
@@ -408,7 +408,7 @@ namespace DentalHelperLib
                     {
                         if (this.TreatmentPlanOptionInteractiveSessionShallFilterModifiedAndInputParts) // this is important, since some InputParts are modified in one or other way, but the InputParts are actually not modified in the TreatmentPlan
                         {
-                            if ((this.TreatmentPlanOptionInteractiveSessionShallFilterOnToothPartPossiblyWithReadingCacheIfExists(t, tp, filterAsInnerPart: true) ?? true) == false)
+                            if ((this.TreatmentPlanOptionInteractiveSessionShallFilterOnToothPartPossiblyWithReadingCacheIfExists(t, tp, isInputPart: true) ?? true) == false)
                             {
                                 continue;
                             }

@@ -41,7 +41,7 @@ namespace DentalHelperLib
         protected internal bool _IsLastSceneOpenedWizardProcessor = false;
         protected           bool ProcessorBackupIgnoreTiltProjectMatrixChangesForToothPartTransformation = false;
         public              bool? ProcessorBackupDisposeShallDisposeAllLingeringToothParts = null;
-        private Tuple<string, string, PrinterPresetXML.MaterialPreset> _printerPresetBackup;
+        private Tuple<string, string, DentalData.PrinterPresetXML.MaterialPreset> _printerPresetBackup;
         public bool? ForceContinueWithOtherJawInWizardIfNotDoneYetAndApplicable = null;
         private bool m_WasActiveProcessorOnce;
 

@@ -63,7 +63,7 @@ namespace DentalHelperLib {
 
             // Only a plain Ok clears the jaw flag. Other results that still allow continuing keep
             // it set, but the processor flag below is cleared anyway.
-            if (saveSceneResult == SaveSceneResult.Ok) {
+            if (saveSceneResult == SaveSceneResult.SceneWasSaved) {
                 saveSceneParams.Jaw.NeedSaveScene = false;
             }
 

@@ -33,7 +33,7 @@ namespace DentalHelperLib
         {
             // Locks on the parts holder when there is one, so all backups sharing that holder are
             // serialized against each other. Without a holder, the backup locks on itself.
-            lock (partsHolder == null ? this : partsHolder)
+            lock (partsHolder == null ? this : (object)partsHolder)
             {
                 m_partsHolder = partsHolder;
                 m_Tooth = tooth;
@@ -67,7 +67,7 @@ namespace DentalHelperLib
 
         public void Dispose()
         {
-            lock (m_partsHolder == null ? this : m_partsHolder)
+            lock (m_partsHolder == null ? this : (object)m_partsHolder)
             {
                 Destroy();
             }
@@ -75,7 +75,7 @@ namespace DentalHelperLib
 
         public void Overwrite()
         {
-            lock (m_partsHolder == null ? this : m_partsHolder)
+            lock (m_partsHolder == null ? this : (object)m_partsHolder)
             {
                 // Old part backups are released before recapturing, so a repeated Overwrite
                 // replaces the snapshot instead of stacking on it.
@@ -150,7 +150,7 @@ namespace DentalHelperLib
         {
             if (part == null) return false;
 
-            lock (m_partsHolder == null ? this : m_partsHolder)
+            lock (m_partsHolder == null ? this : (object)m_partsHolder)
             {
                 if (part == null || part.IsDisposedViewerObject) return false;
                 if (m_ModifyingToothPartTypes != null && !m_ModifyingToothPartTypes.Contains(part.PartType))
@@ -224,7 +224,7 @@ namespace DentalHelperLib
         /// </summary>
         public void Undo(bool forceDisposeOfUnusedPartsInsteadOfRegistering, bool undoReconstructionTypeChanges)
         {
-            lock (m_partsHolder == null ? this : m_partsHolder)
+            lock (m_partsHolder == null ? this : (object)m_partsHolder)
             {
                 if (m_Tooth == null) return;
 
@@ -306,7 +306,7 @@ namespace DentalHelperLib
         }
         public void UndoProcessorAppliedFlags()
         {
-            lock (m_partsHolder == null ? this : m_partsHolder)
+            lock (m_partsHolder == null ? this : (object)m_partsHolder)
             {
                 if (m_Tooth == null) return;
 
@@ -341,7 +341,7 @@ namespace DentalHelperLib
         /// </summary>
         public void Destroy()
         {
-            lock (m_partsHolder == null ? this : m_partsHolder)
+            lock (m_partsHolder == null ? this : (object)m_partsHolder)
             {
                 foreach (var pb in m_PartBackups.Values)
                 {
@@ -371,6 +371,8 @@ namespace DentalHelperLib
 
 
         public Tooth Tooth => m_Tooth;
+
+        internal IReadOnlyDictionary<ToothPart, ToothPartBackup> PartBackups => m_PartBackups;
 
         /// <summary>
         /// Returns a new list, so callers cannot change the backup's keys through it.

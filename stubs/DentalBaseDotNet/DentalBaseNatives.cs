@@ -3,5 +3,10 @@ namespace DentalBaseDotNet
 {
     public class DentalBaseNatives
     {
+        public static void RunWithNativeExceptionHandling(System.Threading.ParameterizedThreadStart run, object argument)
+        {
+            run(argument);
+        }
+        public static ulong GetCurrentTimeValue() => (ulong)System.Diagnostics.Stopwatch.GetTimestamp();
     }
 }

@@ -3,5 +3,41 @@ namespace DentalBaseDotNet
 {
     public class InterlockedInteger
     {
+        private int _value;
+        public InterlockedInteger()
+        {
+        }
+        public InterlockedInteger(int value)
+        {
+            _value = value;
+        }
+        public int get()
+        {
+            return System.Threading.Volatile.Read(ref _value);
+        }
+        public static explicit operator int(InterlockedInteger v) => v.get();
+        public static implicit operator InterlockedInteger(int v) => new InterlockedInteger(v);
+        public static bool operator >(InterlockedInteger a, int b) => a.get() > b;
+        public static bool operator <(InterlockedInteger a, int b) => a.get() < b;
+        public static bool operator >=(InterlockedInteger a, int b) => a.get() >= b;
+        public static bool operator <=(InterlockedInteger a, int b) => a.get() <= b;
+        public static InterlockedInteger operator +(InterlockedInteger a, int b) => new InterlockedInteger(a.get() + b);
+        public static InterlockedInteger operator -(InterlockedInteger a, int b) => new InterlockedInteger(a.get() - b);
+        public static bool operator ==(InterlockedInteger a, int b) => !ReferenceEquals(a, null) && a.get() == b;
+        public static bool operator !=(InterlockedInteger a, int b) => !(a == b);
+        public override bool Equals(object obj) => ReferenceEquals(this, obj);
+        public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
+        /// <summary>Atomically adds one to this counter (the same instance is returned).</summary>
+        public static InterlockedInteger operator ++(InterlockedInteger a)
+        {
+            System.Threading.Interlocked.Increment(ref a._value);
+            return a;
+        }
+        /// <summary>Atomically subtracts one from this counter (the same instance is returned).</summary>
+        public static InterlockedInteger operator --(InterlockedInteger a)
+        {
+            System.Threading.Interlocked.Decrement(ref a._value);
+            return a;
+        }
     }
 }

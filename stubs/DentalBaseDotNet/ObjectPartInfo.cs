@@ -3,5 +3,6 @@ namespace DentalBaseDotNet
 {
     public class ObjectPartInfo
     {
+        public ViewerObject ViewerObject { get; set; }
     }
 }

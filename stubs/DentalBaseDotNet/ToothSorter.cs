@@ -3,5 +3,9 @@ namespace DentalBaseDotNet
 {
     public class ToothSorter
     {
+        public static void SortTeethAlongJaw(System.Collections.Generic.List<DentalData.Tooth> teeth)
+        {
+            teeth.Sort((a, b) => a.ToothNumber.CompareTo(b.ToothNumber));
+        }
     }
 }

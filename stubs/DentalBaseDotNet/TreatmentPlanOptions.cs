@@ -3,5 +3,11 @@ namespace DentalBaseDotNet
 {
     public class TreatmentPlanOptions
     {
+        public System.Collections.Generic.ICollection<int> ToothNumbersExcluded { get; set; }
+        public bool? InteractiveSessionIncludeOrthoPlans { get; set; }
+        public bool? InteractiveSessionIncludeInitialSituation { get; set; }
+        public bool? InteractiveSessionIncludeRestorations { get; set; }
+        public bool? InteractiveSessionIncludeVeneer { get; set; }
+        public bool? InteractiveSessionIncludeCrown { get; set; }
     }
 }

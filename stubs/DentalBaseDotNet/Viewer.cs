@@ -21,5 +21,16 @@ namespace DentalBaseDotNet
         public enum ButtonBorderStyle { None }
         public enum ButtonTags { None }
         public class ButtonTextStorage { }
+        public static int CustomerID { get; set; }
+        public static void GarbageCollector() { }
+        public System.Collections.Generic.List<ViewerObject> ViewerObjects { get; } = new System.Collections.Generic.List<ViewerObject>();
+        public void RemoveObject(ViewerObject viewerObject) { ViewerObjects.Remove(viewerObject); }
+        public void EnforceDrawNow() { }
+        public class LockMapIDToViewerObject : System.IDisposable
+        {
+            public LockMapIDToViewerObject(Viewer viewer) { }
+            public void Dispose() { }
+        }
+        public SuppressDrawLock GetSuppressDrawLock() => new SuppressDrawLock(this);
     }
 }

@@ -21,10 +21,115 @@ namespace DentalBaseDotNet
         public void Dispose()
         {
             Dispose(true);
+            IsDisposedViewerObject = true;
         }
 
         protected virtual void Dispose(bool disposing)
         {
         }
+        public bool Visible { get; set; } = true;
+        public double Opacity { get; set; } = 1.0;
+        public string VisibilityGroupName { get; set; }
+        public bool IsDisposedViewerObject { get; private set; }
+        // Mesh backup steps of the engine: only the step count, the current step and the step times are kept here.
+        private readonly System.Collections.Generic.List<ulong> _backupStepTimes = new System.Collections.Generic.List<ulong>();
+        private int _backupCurrentStep = -1;
+        private static ulong _backupClock;
+        public bool Backup_TemporarilyDisabled { get; set; }
+        public int BackupCount => _backupStepTimes.Count;
+        public int Backup_GetCount() => _backupStepTimes.Count;
+        public int Backup_FindBackupID() => _backupCurrentStep;
+        public RetVal Backup_StoreData(bool force)
+        {
+            if (Backup_TemporarilyDisabled)
+                return RetVal.ERROR_NO_CHANGES_SINCE_LAST_BACKUP;
+            Backup_RemoveAllAfterID(_backupCurrentStep);
+            _backupStepTimes.Add(++_backupClock);
+            _backupCurrentStep = _backupStepTimes.Count - 1;
+            return RetVal.NO_ERROR;
+        }
+        public static void Backup_StoreData_And_Synchronize(System.Collections.Generic.IEnumerable<ViewerObject> objects)
+        {
+            foreach (var o in objects)
+                o.Backup_StoreData(true);
+        }
+        public RetVal Backup_RestoreData(int id)
+        {
+            if (id < 0 || id >= _backupStepTimes.Count)
+                return RetVal.INVALID_ARGUMENTS;
+            _backupCurrentStep = id;
+            return RetVal.NO_ERROR;
+        }
+        public void Backup_RemoveAllAfterID(int id)
+        {
+            if (id + 1 < _backupStepTimes.Count)
+                _backupStepTimes.RemoveRange(System.Math.Max(0, id + 1), _backupStepTimes.Count - System.Math.Max(0, id + 1));
+            if (_backupCurrentStep >= _backupStepTimes.Count)
+                _backupCurrentStep = _backupStepTimes.Count - 1;
+        }
+        public void Backup_RemoveByID(int id)
+        {
+            if (id < 0 || id >= _backupStepTimes.Count)
+                return;
+            _backupStepTimes.RemoveAt(id);
+            if (_backupCurrentStep >= id)
+                _backupCurrentStep--;
+        }
+        public void Backup_RemoveAll()
+        {
+            _backupStepTimes.Clear();
+            _backupCurrentStep = -1;
+        }
+        public ulong Backup_GetTimeOfStep(int id) => id >= 0 && id < _backupStepTimes.Count ? _backupStepTimes[id] : 0ul;
+        public void Backup_SetTimeOfStep(int id, ulong time)
+        {
+            if (id >= 0 && id < _backupStepTimes.Count)
+                _backupStepTimes[id] = time;
+        }
+        public ulong Backup_GetTimeOfCurrentStep() => Backup_GetTimeOfStep(_backupCurrentStep);
+        public void Backup_SetTimeOfCurrentStep(ulong time) => Backup_SetTimeOfStep(_backupCurrentStep, time);
+        public ulong Backup_GetTimeOfNextUndoStep() => Backup_GetTimeOfStep(_backupCurrentStep);
+        public ulong Backup_GetTimeOfNextRedoStep() => Backup_GetTimeOfStep(_backupCurrentStep + 1);
+        public RetVal Backup_Undo(out bool successfulBackupStep)
+        {
+            successfulBackupStep = _backupCurrentStep > 0;
+            if (successfulBackupStep)
+                _backupCurrentStep--;
+            return successfulBackupStep ? RetVal.NO_ERROR : RetVal.ERROR_NO_CHANGES_SINCE_LAST_BACKUP;
+        }
+        public RetVal Backup_Redo(out bool successfulBackupStep)
+        {
+            successfulBackupStep = _backupCurrentStep + 1 < _backupStepTimes.Count;
+            if (successfulBackupStep)
+                _backupCurrentStep++;
+            return successfulBackupStep ? RetVal.NO_ERROR : RetVal.ERROR_NO_CHANGES_SINCE_LAST_BACKUP;
+        }
+        public void Backup_MeshOverwriteCurrentAdditionalVertexDataForMeshEditing(DentalData.Config.AdditionalVertexDataFlags flags) { }
+        public string Name { get; set; }
+        public ulong LastChangedTimeInMs { get; set; }
+        public Matrix4 MatrixToWorld { get; set; } = Matrix4.Identity;
+        public bool IsMeshObject { get; set; }
+        public int TriangleCount { get; set; }
+        public int VertexCount { get; set; }
+        public Viewer Viewer { get; set; }
+        public virtual void Refresh(bool vertices, bool normals, bool colors, bool textures) { }
+        public DentalData.ViewerObjectChangeNumbers ViewerObjectChangeNumbers { get; set; }
+        // Meta data of the object: what a caller stores is handed back.
+        private System.Collections.Generic.Dictionary<string, object> _metaData = new System.Collections.Generic.Dictionary<string, object>();
+        public System.Collections.Generic.Dictionary<string, object> GetMetaDataBackup() => new System.Collections.Generic.Dictionary<string, object>(_metaData);
+        public void SetMetaDataFromBackup(System.Collections.Generic.Dictionary<string, object> metaData) { _metaData = new System.Collections.Generic.Dictionary<string, object>(metaData ?? new System.Collections.Generic.Dictionary<string, object>()); }
+        public ViewerObject() { }
+        public ViewerObject(Viewer viewer) { Viewer = viewer; }
+        public bool IsAddedToViewer { get; set; }
+        public bool IsFreeformingDisallowedGrayOutEnabled { get; set; }
+        public bool UseVertexColoring { get; set; }
+        public bool FlatShadingOnly { get; set; }
+        public double FlatShadingOnlyParameter { get; set; }
+        public object RenderMaterial { get; set; }
+        public double RenderDepthOffset { get; set; }
+        /// <summary>Mesh copy of the engine: nothing to copy in the stand-in.</summary>
+        public void CopyMeshFrom(ViewerObject other) { }
+        public void SetTextureConfigurationFrom(ViewerObject other) { }
+        public void SetRenderEffectFrom(ViewerObject other, bool alsoChildren) { }
     }
 }

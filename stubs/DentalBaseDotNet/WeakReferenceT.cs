@@ -3,5 +3,12 @@ namespace DentalBaseDotNet
 {
     public class WeakReferenceT<T>
     {
+        private readonly System.WeakReference _ref;
+        public WeakReferenceT(T target)
+        {
+            _ref = new System.WeakReference(target);
+        }
+        public T Target => (T)_ref.Target;
+        private readonly System.WeakReference _reference;
     }
 }

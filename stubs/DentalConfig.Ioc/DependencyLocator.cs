@@ -3,5 +3,13 @@ namespace DentalConfig.Ioc
 {
     public class DependencyLocator
     {
+        // Services the host registers; an unregistered service reads as null.
+        private static readonly System.Collections.Generic.Dictionary<System.Type, object> _dependencies = new System.Collections.Generic.Dictionary<System.Type, object>();
+        public static void Register<T>(T instance) { _dependencies[typeof(T)] = instance; }
+        public static T GetDependency<T>()
+        {
+            object d;
+            return _dependencies.TryGetValue(typeof(T), out d) ? (T)d : default(T);
+        }
     }
 }

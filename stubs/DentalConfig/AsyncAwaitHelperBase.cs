@@ -3,5 +3,6 @@ namespace DentalConfig
 {
     public class AsyncAwaitHelperBase
     {
+        public static int TotalAsyncTasksRunning { get; set; }
     }
 }

@@ -3,5 +3,9 @@ namespace DentalConfig
 {
     public class ConfigBase
     {
+        public static DentalData.Translation Translation { get; set; } = new DentalData.Translation();
+        public static bool HasHardShutdownStarted { get; set; }
+        public static System.Xml.Serialization.XmlSerializer GetXmlSerializer(System.Type type) { return new System.Xml.Serialization.XmlSerializer(type); }
+        public static IconProvider Icon { get; set; } = new IconProvider();
     }
 }

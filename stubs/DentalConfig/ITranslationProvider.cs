@@ -3,5 +3,7 @@ namespace DentalConfig
 {
     public interface ITranslationProvider
     {
+        string this[string key] { get; }
+        bool TryTranslate(string key, ref string translation);
     }
 }

@@ -3,5 +3,7 @@ namespace DentalConfig
 {
     public class IconProvider
     {
+        /// <summary>The host's icons by key; none are loaded here.</summary>
+        public System.Windows.Media.Imaging.BitmapSource this[string key] => null;
     }
 }

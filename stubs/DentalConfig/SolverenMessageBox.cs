@@ -3,5 +3,9 @@ namespace DentalConfig
 {
     public class SolverenMessageBox
     {
+        public static void Show(string message)
+        {
+            System.Diagnostics.Trace.WriteLine(message);
+        }
     }
 }

@@ -3,5 +3,6 @@ namespace DentalConfig
 {
     public class VisualTreeConfigurator
     {
+        public static void DoWPFRedrawEvents(System.Windows.Threading.DispatcherPriority priority, bool force) { }
     }
 }

@@ -3,5 +3,8 @@ namespace DentalData.LibraryPartInfoNS
 {
     public class LibraryPartInfo
     {
+        public LibraryPartInfo() { }
+        /// <summary>A copy of the given info.</summary>
+        public LibraryPartInfo(LibraryPartInfo other) { }
     }
 }

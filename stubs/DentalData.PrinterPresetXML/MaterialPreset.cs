@@ -3,5 +3,7 @@ namespace DentalData.PrinterPresetXML
 {
     public class MaterialPreset
     {
+        public string Name { get; set; }
+        public object Clone() { return MemberwiseClone(); }
     }
 }

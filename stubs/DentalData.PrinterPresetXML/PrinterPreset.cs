@@ -3,5 +3,7 @@ namespace DentalData.PrinterPresetXML
 {
     public class PrinterPreset
     {
+        public string Name { get; set; }
+        public System.Collections.Generic.List<MaterialPreset> MaterialParameterPresets { get; set; } = new System.Collections.Generic.List<MaterialPreset>();
     }
 }

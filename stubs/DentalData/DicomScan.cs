@@ -3,5 +3,6 @@ namespace DentalData
 {
     public class DicomScan
     {
+        public bool IsPopulated { get; set; }
     }
 }

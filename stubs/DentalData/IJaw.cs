@@ -3,5 +3,6 @@ namespace DentalData
 {
     public interface IJaw
     {
+        bool NeedSaveScene { get; set; }
     }
 }

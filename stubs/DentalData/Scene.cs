@@ -1,7 +1,7 @@
 // Stand-in for the host program's DentalData.Scene; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class Scene
+    public class Scene : DentalBaseDotNet.Viewer
     {
         public class TemporaryHideChildWindows : System.IDisposable
         {

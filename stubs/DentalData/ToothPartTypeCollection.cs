@@ -1,7 +1,92 @@
 // Stand-in for the host program's DentalData.ToothPartTypeCollection; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class ToothPartTypeCollection
+    public class ToothPartTypeCollection : System.Collections.Generic.List<ToothPartType>
     {
+        public ToothPartTypeCollection()
+        {
+        }
+        public ToothPartTypeCollection(params ToothPartType[] types) : base(types)
+        {
+        }
+        public ToothPartTypeCollection(params System.Collections.Generic.IEnumerable<ToothPartType>[] collections)
+        {
+            foreach (var c in collections)
+                foreach (var t in c)
+                    if (!Contains(t))
+                        Add(t);
+        }
+        /// <summary>A new collection: this one followed by the types of other that it lacks.</summary>
+        public ToothPartTypeCollection Join(System.Collections.Generic.IEnumerable<ToothPartType> other)
+        {
+            return new ToothPartTypeCollection(this, other);
+        }
+        public ToothPartTypeCollection Join(ToothPartType other)
+        {
+            return new ToothPartTypeCollection(this, new[] { other });
+        }
+        /// <summary>A new collection without the given types.</summary>
+        public ToothPartTypeCollection Minus(System.Collections.Generic.IEnumerable<ToothPartType> other)
+        {
+            var r = new ToothPartTypeCollection(this);
+            r.RemoveAll(t => System.Linq.Enumerable.Contains(other, t));
+            return r;
+        }
+        public ToothPartTypeCollection Minus(ToothPartType other)
+        {
+            return Minus(new[] { other });
+        }
+        /// <summary>A new collection of the types that are in both.</summary>
+        public ToothPartTypeCollection Intersection(System.Collections.Generic.IEnumerable<ToothPartType> other)
+        {
+            var r = new ToothPartTypeCollection(this);
+            r.RemoveAll(t => !System.Linq.Enumerable.Contains(other, t));
+            return r;
+        }
+        public void RemoveCollection(System.Collections.Generic.IEnumerable<ToothPartType> other)
+        {
+            RemoveAll(t => System.Linq.Enumerable.Contains(other, t));
+        }
+        // The host's part-type groups: empty until a caller fills them.
+        public static System.Collections.Generic.Dictionary<ToothPartType, ToothPartType> MapVirtualPreparationToCutAwayPart { get; set; } = new System.Collections.Generic.Dictionary<ToothPartType, ToothPartType>();
+        public static System.Collections.Generic.Dictionary<ToothPartType, ToothPartType> MapVirtualPreparationToReducedToothPart { get; set; } = new System.Collections.Generic.Dictionary<ToothPartType, ToothPartType>();
+        public static ToothPartTypeCollection AdaptedToothOnVirtualPreparations { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection AnatomicParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection AnyPartTypesThatContain_Crown { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection AnyPartTypesThatContain_Veneer { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection BarPartsWithMerged { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection Bottoms { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection MergedBridgesOrWaxups { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection MergedParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection OrthoPartsForAnOrthoRestorativePlan { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection OrthoPlanRestorativeToothModels { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection OrthoReducedParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection PartsWithSecondaryInsertionAxis { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection Preparations { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection Reconstructions { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ReconstructionsIncludingMergedParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ReducedParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ReducedToothParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection RestorativeToothModelsBeforeAdaptation { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ScanDataOfJaw { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection SpaceRulerThicknessSpecialCalculationParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection Unsegmented { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection VirtualPreparationBaseSegmentationParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection VirtualPreparationReducedParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection VirtualPreparations { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection WaxupVirtualToothModelsThatCanBeUsedToCreateWaxupReducedFirst { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection WaxupsAnatomicFirst { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection WaxupsReducedFirst { get; set; } = new ToothPartTypeCollection();
+        public static implicit operator ToothPartTypeCollection(ToothPartType type)
+        {
+            return new ToothPartTypeCollection(type);
+        }
+        // The host's part-type groups: empty until a caller fills them.
+        public static ToothPartTypeCollection None { get; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection OrthoParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ReconstructionPartsToIgnoreWhenFullyFocussingOnOrthoPlan { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection VirtualPreparationOrBasePartsForVeneers { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection VirtualPreparationOrBasePartsForCrowns { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection IgnoreInProcessorBackupPartTypes { get; set; } = new ToothPartTypeCollection();
     }
 }

@@ -3,5 +3,7 @@ namespace DentalProcessors.Models.Interface.Services
 {
     public interface ISetProcessorInfoService
     {
+        void ApplyProcessorInfo(DentalProcessors.Models.Interface.IIProcessor processor, string configFileName, int? overrideHighPriorityWithThis = null);
+        void ApplyProcessorInfo(DentalProcessors.Models.Interface.IIProcessor processor, object info, int? overrideHighPriorityWithThis = null);
     }
 }

@@ -3,5 +3,6 @@ namespace DentalProcessors.Models.Interface.Services
 {
     public interface IUndoRedoFilterService
     {
+        bool ShouldBeExcludedInUndoRedo(DentalBaseDotNet.ViewerObject viewerObject);
     }
 }

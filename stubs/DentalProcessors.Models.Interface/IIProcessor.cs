@@ -3,5 +3,7 @@ namespace DentalProcessors.Models.Interface
 {
     public interface IIProcessor
     {
+        bool SetJawNeedSaveSceneFlagAfterAccept { get; set; }
+        string ToNormalizedProcessorTypeString();
     }
 }

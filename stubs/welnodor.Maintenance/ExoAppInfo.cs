@@ -3,5 +3,6 @@ namespace welnodor.Maintenance
 {
     public class ExoAppInfo
     {
+        public static void StatisticsLogUsage(string usage) { }
     }
 }
