@@ -20,8 +20,8 @@ internal class ConstructionParamService : IConstructionParamService
 
     public DentalHelperLib.ConstructionParamBackupModel CreateConstructionParamBackup(IEnumerable<Tooth> teeth, IEnumerable<ConstructionParam> paramsToBackup)
     {
-        ArgumentNullException.ThrowIfNull(teeth, nameof(teeth));
-        ArgumentNullException.ThrowIfNull(paramsToBackup, nameof(paramsToBackup));
+        if (teeth is null) throw new ArgumentNullException(nameof(teeth));
+        if (paramsToBackup is null) throw new ArgumentNullException(nameof(paramsToBackup));
 
         // The params sequence is enumerated once per tooth.
         return new ConstructionParamBackupModel(
@@ -34,8 +34,8 @@ internal class ConstructionParamService : IConstructionParamService
 
     public DentalHelperLib.ConstructionParamSingleToothBackupModel CreateConstructionParamBackupForTooth(Tooth tooth, IEnumerable<ConstructionParam> paramsToBackup)
     {
-        ArgumentNullException.ThrowIfNull(tooth, nameof(tooth));
-        ArgumentNullException.ThrowIfNull(paramsToBackup, nameof(paramsToBackup));
+        if (tooth is null) throw new ArgumentNullException(nameof(tooth));
+        if (paramsToBackup is null) throw new ArgumentNullException(nameof(paramsToBackup));
 
         // Null marks a param that was not set on the tooth. The compare method uses this to tell
         // "unset" apart from any value.
@@ -51,7 +51,7 @@ internal class ConstructionParamService : IConstructionParamService
 
     public DentalHelperLib.ConstructionParamBackupModel CreateConstructionParamBackup(IIProcessor processor)
     {
-        ArgumentNullException.ThrowIfNull(processor, nameof(processor));
+        if (processor is null) throw new ArgumentNullException(nameof(processor));
 
         return CreateConstructionParamBackup(processor.ApplicableTeeth, processor.GetModifiedConstructionParameters());
     }
@@ -73,7 +73,7 @@ internal class ConstructionParamService : IConstructionParamService
 
     public void RestoreConstructionParamBackupForTooth(Tooth tooth, DentalHelperLib.ConstructionParamSingleToothBackupModel backup)
     {
-        ArgumentNullException.ThrowIfNull(tooth, nameof(tooth));
+        if (tooth is null) throw new ArgumentNullException(nameof(tooth));
 
         if (backup == null)
         {
@@ -105,7 +105,7 @@ internal class ConstructionParamService : IConstructionParamService
 
     public bool AreParametersChangedSinceBackup(Tooth tooth, DentalHelperLib.ConstructionParamSingleToothBackupModel backup)
     {
-        ArgumentNullException.ThrowIfNull(tooth, nameof(tooth));
+        if (tooth is null) throw new ArgumentNullException(nameof(tooth));
 
         if (backup == null)
         {

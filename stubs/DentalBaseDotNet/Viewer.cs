@@ -32,5 +32,7 @@ namespace DentalBaseDotNet
             public void Dispose() { }
         }
         public SuppressDrawLock GetSuppressDrawLock() => new SuppressDrawLock(this);
+        public FreeformSettings FreeformSettings { get; set; } = new FreeformSettings();
+        public DentalData.ViewerMouseButtons FreeformButtons { get; set; }
     }
 }

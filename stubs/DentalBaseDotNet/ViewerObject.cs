@@ -131,5 +131,7 @@ namespace DentalBaseDotNet
         public void CopyMeshFrom(ViewerObject other) { }
         public void SetTextureConfigurationFrom(ViewerObject other) { }
         public void SetRenderEffectFrom(ViewerObject other, bool alsoChildren) { }
+        public bool FreeformingAllowed { get; set; }
+        public MouseColliderState IsMouseCollider { get; set; }
     }
 }

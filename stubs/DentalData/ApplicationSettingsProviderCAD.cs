@@ -24,5 +24,6 @@ namespace DentalData
         public string ConfigDir { get; set; }
         public bool Registration3DToolForbidOtherProcessorsInParallel { get; set; }
         public bool AsyncAwaitHelperDisableTracing { get; set; }
+        public bool ProcessorControlSliderInitializeAlsoTheDefaultValuePropertyFromOriginallyLoadedParameters { get; set; }
     }
 }

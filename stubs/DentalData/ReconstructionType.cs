@@ -6,5 +6,10 @@ namespace DentalData
         ADJUSTABLE_VENEER,
         MissingTooth,
         AntagonistBiteSplint,
+        CROWN,
+        INLAY,
+        ONLAY,
+        SPLITCROWN,
+        SUPERCROWN,
     }
 }

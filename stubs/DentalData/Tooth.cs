@@ -38,7 +38,7 @@ namespace DentalData
             return d.TryGetValue(param, out v) ? v : (double?)null;
         }
         public double? GetConstructionParamIfSet(ConstructionParam param, bool useOldStoredConstructionParam = false) => Lookup(useOldStoredConstructionParam ? _oldParams : _params, param);
-        public double GetConstructionParam(ConstructionParam param, bool useOldStoredConstructionParam)
+        public double GetConstructionParam(ConstructionParam param, bool useOldStoredConstructionParam = false)
         {
             double d;
             return GetConstructionParamIfSet(param, useOldStoredConstructionParam) ?? (Config.DefaultParameters.TryGetValue(param, out d) ? d : double.NaN);
@@ -89,5 +89,8 @@ namespace DentalData
             if (part.Tooth == this)
                 part.Tooth = null;
         }
+        public string MaterialName { get; set; }
+        public string MaterialNameOverpress { get; set; }
+        public string MaterialAbutment { get; set; }
     }
 }

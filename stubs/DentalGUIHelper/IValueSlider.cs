@@ -3,5 +3,10 @@ namespace DentalGUIHelper
 {
     public interface IValueSlider
     {
+        double? DefaultValue { get; set; }
+        bool IsEnabled { get; set; }
+        string AutoCompleteContext { get; set; }
+        bool AutoCompleteContextIsMaterialDependent { get; }
+        void ConfigureSlider(double minValue, double maxValue, double? value, bool raiseEventChanged = true, double? stepLimit = null);
     }
 }

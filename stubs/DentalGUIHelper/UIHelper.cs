@@ -3,5 +3,9 @@ namespace DentalGUIHelper
 {
     public class UIHelper
     {
+        public static bool HasDependencyPropertyBinding(System.Windows.DependencyObject target, System.Windows.DependencyProperty property)
+        {
+            return target != null && System.Windows.Data.BindingOperations.IsDataBound(target, property);
+        }
     }
 }

@@ -5,5 +5,8 @@ namespace DentalProcessors.Models.Interface
     {
         bool SetJawNeedSaveSceneFlagAfterAccept { get; set; }
         string ToNormalizedProcessorTypeString();
+        System.Collections.Generic.List<DentalData.Tooth> ApplicableTeeth { get; }
+        DentalData.ConstructionParam DerivedProcessorConstructionParamName(DentalData.ConstructionParam param);
+        DentalData.ConstructionParamCollection GetModifiedConstructionParameters();
     }
 }

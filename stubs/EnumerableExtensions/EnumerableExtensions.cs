@@ -16,5 +16,10 @@ namespace EnumerableExtensions
         {
             return System.Linq.Enumerable.Where(items, i => i != null);
         }
+        public static void ForEach<T>(this System.Collections.Generic.IEnumerable<T> items, System.Action<T> action)
+        {
+            foreach (var item in items)
+                action(item);
+        }
     }
 }
