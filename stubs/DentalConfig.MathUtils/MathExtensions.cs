@@ -1,7 +1,8 @@
 // Stand-in for the host program's DentalConfig.MathUtils.MathExtensions; it declares what DentalHelperLib uses of it.
 namespace DentalConfig.MathUtils
 {
-    public class MathExtensions
+    public static class MathExtensions
     {
+        public static bool IsAlmostEqual(this double a, double b, double epsilon = 1e-9) { return System.Math.Abs(a - b) <= epsilon; }
     }
 }

@@ -19,5 +19,6 @@ namespace DentalData
         public DentalBaseDotNet.Matrix4 TiltProjectMatrix { get; set; } = DentalBaseDotNet.Matrix4.Identity;
         public Scene SceneOfFirstPart { get; set; }
         public event System.EventHandler<ChangedEventArgs> OnToothPartChangedInAnyThread;
+        public System.Collections.Generic.List<DicomScan> DicomScansNotPopulatedYet { get; set; } = new System.Collections.Generic.List<DicomScan>();
     }
 }

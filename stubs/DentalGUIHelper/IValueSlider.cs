@@ -6,7 +6,7 @@ namespace DentalGUIHelper
         double? DefaultValue { get; set; }
         bool IsEnabled { get; set; }
         string AutoCompleteContext { get; set; }
-        bool AutoCompleteContextIsMaterialDependent { get; }
-        void ConfigureSlider(double minValue, double maxValue, double? value, bool raiseEventChanged = true, double? stepLimit = null);
+        bool AutoCompleteContextIsMaterialDependent { get; set; }
+        void ConfigureSlider(double minValue, double maxValue, double? currentValue, bool raiseEventChanged, double? stepLimit = null, int? CustomDecimals = null);
     }
 }
