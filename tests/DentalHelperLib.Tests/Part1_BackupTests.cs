@@ -1,0 +1,82 @@
+using System.Collections.Generic;
+using DentalData;
+using Xunit;
+
+namespace DentalHelperLib.Tests
+{
+    /// <summary>
+    /// Part 1: the processor's undo backup of teeth, parts and construction parameters (J35).
+    /// </summary>
+    public class Part1_BackupTests
+    {
+        private static Tooth ToothWithCrown(out ToothPart crown, out ToothPart preparation)
+        {
+            var tooth = new Tooth { ToothNumber = 16, ReconstructionType = ReconstructionType.CROWN };
+            crown = new ToothPart { PartType = ToothPartType.CROWN };
+            preparation = new ToothPart { PartType = ToothPartType.Preparation };
+            tooth.AddPart(crown);
+            tooth.AddPart(preparation);
+            tooth.SetConstructionParam(ConstructionParam.CrownCliffDistance, 0.2);
+            return tooth;
+        }
+
+        [Fact]
+        public void AddedBackupHoldsTheModifiedPartsAndUndoRestoresTheTooth()
+        {
+            var tooth = ToothWithCrown(out var crown, out var preparation);
+            var backup = new IProcessorBackup();
+
+            backup.AddBackup(tooth, new ToothPartTypeCollection(ToothPartType.CROWN), new ConstructionParamCollection { ConstructionParam.CrownCliffDistance }, false, "CrownProcessor", false);
+            tooth.ReconstructionType = ReconstructionType.INLAY;
+            tooth.SetConstructionParam(ConstructionParam.CrownCliffDistance, 0.5);
+            backup.Undo();
+
+            Assert.Equal(new List<ToothPart> { crown }, backup.GetBackup(tooth).PartsInThisBackup);
+            Assert.Equal(new List<ToothPart> { crown }, backup.GetPartsInThisBackupByTypeForTooth(tooth, new ToothPartTypeCollection(ToothPartType.CROWN)));
+            Assert.Empty(backup.GetPartsInThisBackupByType(new ToothPartTypeCollection(ToothPartType.Preparation)));
+            Assert.Equal(ReconstructionType.CROWN, tooth.ReconstructionType);
+            Assert.Equal(0.2, tooth.GetConstructionParam(ConstructionParam.CrownCliffDistance, false));
+        }
+
+        [Fact]
+        public void TrimAfterUndoDropsTheMeshStepsStoredAfterTheBackup()
+        {
+            var tooth = ToothWithCrown(out var crown, out _);
+            var backup = new IProcessorBackup();
+            backup.AddBackup(tooth, new ToothPartTypeCollection(ToothPartType.CROWN), new ConstructionParamCollection(), false, "CrownProcessor", false);
+            crown.Backup_StoreData(true);
+            crown.Backup_StoreData(true);
+
+            backup.Backup_TrimAllAfterUndoAction(crown);
+
+            Assert.Equal(1, crown.Backup_GetCount());
+        }
+
+        [Fact]
+        public void NewPartsAndPartsOutsideTheBackupCountAsChanged()
+        {
+            var tooth = ToothWithCrown(out var crown, out var preparation);
+            var backup = new IProcessorBackup();
+            backup.AddBackup(tooth, new ToothPartTypeCollection(ToothPartType.CROWN), new ConstructionParamCollection(), false, "CrownProcessor", false);
+            var added = new ToothPart { PartType = ToothPartType.CROWN };
+
+            var changed = backup.FindNewOrChangedPartsSinceProcessorUndoBackup(new List<ToothPart> { crown, preparation, added });
+
+            Assert.Equal(new List<ToothPart> { preparation, added }, changed);
+        }
+
+        [Fact]
+        public void ASecondBackupOfAToothReplacesTheFirstAndRemoveForgetsIt()
+        {
+            var tooth = ToothWithCrown(out _, out var preparation);
+            var backup = new IProcessorBackup();
+            backup.AddBackup(tooth, new ToothPartTypeCollection(ToothPartType.CROWN), new ConstructionParamCollection(), false, "CrownProcessor", false);
+
+            backup.AddBackup(tooth, new ToothPartTypeCollection(ToothPartType.Preparation), new ConstructionParamCollection(), false, "MarginProcessor", false);
+            Assert.Equal(new List<ToothPart> { preparation }, backup.PartsInThisBackup);
+
+            backup.RemoveBackup(tooth, true);
+            Assert.Null(backup.GetBackup(tooth));
+        }
+    }
+}
