@@ -118,6 +118,9 @@ namespace DentalHelperLib
             }
         }
 
+        // Read-only, so never written to the list file; ignored by name so that reading a list
+        // does not need the WPF imaging types (they are absent under Mono).
+        [XmlIgnore]
         public BitmapSource Icon
         {
             get
