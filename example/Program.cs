@@ -23,7 +23,7 @@ namespace DentalHelperLib.Example
 
             // The host's settings point at the folder of the list; its texts are handed in.
             DentalData.Config.ApplicationSettings.ConfigDir = Path.GetDirectoryName(listFile);
-            ConfigBase.Translation.Texts["DentalProcessors.LoadDicomDataProcessor.MenuEntry"] = "Load DICOM data";
+            ConfigBase.Translation["DentalProcessors.LoadDicomDataProcessor.MenuEntry"] = "Load DICOM data";
             // The host's service container holds the library's processor-info service.
             var service = (ISetProcessorInfoService)Activator.CreateInstance(typeof(DentalProcessorInfo).Assembly.GetType("DentalHelperLib.SetProcessorInfoService"), true);
 

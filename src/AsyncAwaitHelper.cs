@@ -52,8 +52,15 @@ namespace DentalHelperLib
         private readonly Dispatcher _dispatcher;
         private readonly List<Task> _runningTasks = new List<Task>();
         private int _runningCount;
-        private Window _hourGlassWindow;
-        private TextBlock _hourGlassText;
+        // Typed object so that the class loads where WPF is absent (Mono); only the hourglass
+        // methods touch WPF.
+        private object _hourGlassWindow;
+        private object _hourGlassText;
+
+        public AsyncAwaitHelper()
+        {
+            WatchDog = new AsyncOperationWatchDog();
+        }
 
         public AsyncAwaitHelper(Dispatcher dispatcher)
         {
@@ -68,8 +75,6 @@ namespace DentalHelperLib
         /// </summary>
         public bool AsyncEnabled { get; set; } = true;
 
-        public IProcessor.ProcessorAsyncSettings AsyncSettings { get; set; }
-
         /// <summary>
         /// Controls disabled by ToggleAllOtherControls while a run replaces the processor's control.
         /// </summary>
@@ -78,8 +83,6 @@ namespace DentalHelperLib
         public IAsyncAwaitHelperControl HelperControl { get; set; }
 
         public IBusyControl BusyControl { get; set; }
-
-        public TemporaryRenderCopies renderCopies;
 
         public bool IsRunning => Volatile.Read(ref _runningCount) > 0;
 
@@ -238,32 +241,17 @@ namespace DentalHelperLib
             }
         }
 
-        public void UpdateExistingRenderCopies()
-        {
-            renderCopies?.UpdateExistingRenderCopies(IsRunningGUIState);
-        }
-
-        public void UpdateExistingRenderCopy(ToothPart part)
-        {
-            renderCopies?.UpdateExistingRenderCopy(part, IsRunningGUIState);
-        }
-
-        public void DestroyRenderCopyAndDisappearLockForPart(ToothPart part)
-        {
-            renderCopies?.DestroyRenderCopyAndDisappearLockForPart(part);
-        }
-
         /// <summary>
         /// Shows a small window with the text over the owner until HideHourGlass.
         /// </summary>
         public void ShowHourGlass(Window owner, bool topmost, string text, bool disableOwner)
         {
             HideHourGlass();
-            _hourGlassText = new TextBlock { Text = text, Margin = new Thickness(20) };
-            _hourGlassWindow = new Window
+            var textBlock = new TextBlock { Text = text, Margin = new Thickness(20) };
+            var window = new Window
             {
                 Owner = owner,
-                Content = _hourGlassText,
+                Content = textBlock,
                 SizeToContent = SizeToContent.WidthAndHeight,
                 WindowStyle = WindowStyle.ToolWindow,
                 WindowStartupLocation = owner != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
@@ -272,7 +260,9 @@ namespace DentalHelperLib
             };
             if (disableOwner && owner != null)
                 owner.IsEnabled = false;
-            _hourGlassWindow.Show();
+            _hourGlassText = textBlock;
+            _hourGlassWindow = window;
+            window.Show();
         }
 
         /// <summary>
@@ -280,15 +270,15 @@ namespace DentalHelperLib
         /// </summary>
         public bool ChangeHourGlassText(string text)
         {
-            if (_hourGlassText == null)
+            if (!(_hourGlassText is TextBlock textBlock))
                 return false;
-            _hourGlassText.Text = text;
+            textBlock.Text = text;
             return true;
         }
 
         public void HideHourGlass()
         {
-            var window = _hourGlassWindow;
+            var window = _hourGlassWindow as Window;
             _hourGlassWindow = null;
             _hourGlassText = null;
             if (window == null)
@@ -298,11 +288,16 @@ namespace DentalHelperLib
             window.Close();
         }
 
+        /// <summary>
+        /// Releases the render copies of the processor run (AsyncAwaitHelper+ProcessorScreens.cs).
+        /// </summary>
+        partial void DisposeRenderCopies();
+
         public void Dispose()
         {
-            HideHourGlass();
-            renderCopies?.Dispose();
-            renderCopies = null;
+            if (_hourGlassWindow != null)
+                HideHourGlass();
+            DisposeRenderCopies();
         }
     }
 }

@@ -768,11 +768,11 @@ namespace DentalHelperLib
                 // IProcessor, then the generic key. Null means no text.
                 do
                 {
-                    if (ConfigBase.Translation.TryTranslate(t.ToString() + ".FinalizingText", out result)) { return result; }
+                    if (ConfigBase.Translation.TryTranslate(t.ToString() + ".FinalizingText", ref result)) { return result; }
                     if (t == typeof(IProcessor)) { break; }
                     t = t.BaseType;
                 } while (t != null);
-                if (ConfigBase.Translation.TryTranslate("DentalProcessors.IProcessor.FinalizingText", out result)) { return result; }
+                if (ConfigBase.Translation.TryTranslate("DentalProcessors.IProcessor.FinalizingText", ref result)) { return result; }
                 return null;
             }
         }

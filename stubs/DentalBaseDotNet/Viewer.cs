@@ -1,7 +1,7 @@
 // Stand-in for the host program's DentalBaseDotNet.Viewer; it declares what DentalHelperLib uses of it.
 namespace DentalBaseDotNet
 {
-    public class Viewer
+    public class Viewer : System.Windows.Forms.UserControl
     {
         public class ContextMenusDisabledLock : System.IDisposable
         {
@@ -21,11 +21,30 @@ namespace DentalBaseDotNet
         public enum ButtonBorderStyle { None }
         public enum ButtonTags { None }
         public class ButtonTextStorage { }
+        public virtual void EnforceDrawNow() { }
+        public System.Collections.Generic.List<ObjectPartInfo> castRay(Ray ray, bool sortByDistance, bool onlyMouseColliders, bool onlyVisible, double minDistance, double maxDistance, bool considerRenderDepthOffsets) { return new System.Collections.Generic.List<ObjectPartInfo>(); }
+        public bool IsMouseViewIsActivated { get; set; }
+        public int ObjectsUnderCursorCount { get; set; }
+        public Ray MouseRay { get; set; }
+        public DentalData.ViewerMouseButtons FreeformButtons { get; set; }
+        public ulong GetLastMouseDownMilliseconds(bool left, bool right, bool middle) { return 0; }
+        public ulong GetLastMouseViewModeTimeInMs() { return 0; }
+        public void SetTouchScreenButtonStateAllOff() { }
         public static int CustomerID { get; set; }
+        public ContextMenusDisabledLock GetContextMenusDisabledLock() { return new ContextMenusDisabledLock(this); }
+        public SuppressUserInputLock GetSuppressUserInputLock() { return new SuppressUserInputLock(this); }
+        public System.Collections.Generic.List<ViewerObject> ViewerObjects { get; set; } = new System.Collections.Generic.List<ViewerObject>();
+        public static System.Collections.Generic.List<Viewer> Viewers { get; set; }
+        public bool TouchScreenAutoResetToggleButtonsOnLostFocus { get; set; }
+        public bool SetTouchScreenButtonDescriptionFromFreeformSettingsAutomatically { get; set; }
+        public void SetTouchScreenButtonDescription(string shiftDescription, string ctrlDescription) { }
+        public void TouchScreenResetTouchDownFingerDataNow() { }
+        public void SetTouchScreenButtonActivationStates(DentalData.TouchScreenButtonActivationStates shiftButton, DentalData.TouchScreenButtonActivationStates ctrlButton) { }
+        public static bool CustomerDisableOutputWriting { get; set; }
+        public static bool CustomerPPU { get; set; }
+        public static bool CustomerOutputEncrypted { get; set; }
         public static void GarbageCollector() { }
-        public System.Collections.Generic.List<ViewerObject> ViewerObjects { get; } = new System.Collections.Generic.List<ViewerObject>();
         public void RemoveObject(ViewerObject viewerObject) { ViewerObjects.Remove(viewerObject); }
-        public void EnforceDrawNow() { }
         public class LockMapIDToViewerObject : System.IDisposable
         {
             public LockMapIDToViewerObject(Viewer viewer) { }
@@ -33,6 +52,5 @@ namespace DentalBaseDotNet
         }
         public SuppressDrawLock GetSuppressDrawLock() => new SuppressDrawLock(this);
         public FreeformSettings FreeformSettings { get; set; } = new FreeformSettings();
-        public DentalData.ViewerMouseButtons FreeformButtons { get; set; }
     }
 }

@@ -21,25 +21,29 @@ namespace DentalBaseDotNet
         public void Dispose()
         {
             Dispose(true);
-            IsDisposedViewerObject = true;
         }
 
         protected virtual void Dispose(bool disposing)
         {
         }
-        public bool Visible { get; set; } = true;
+        public string FileName { get; set; }
+        public bool IsConfidential { get; set; }
+        public Viewer Viewer { get; set; }
+        public bool Visible { get; set; }
         public double Opacity { get; set; } = 1.0;
+        public bool IsDisposedViewerObject { get; set; }
+        public MouseColliderState IsMouseCollider { get; set; }
+        public DentalData.MouseColliderVisibilityHotkeyBehavior IsMouseColliderVisibilityHotkeyBehavior { get; set; }
+        public int TriangleCount { get; set; }
+        public int VertexCount { get; set; }
         public string VisibilityGroupName { get; set; }
-        public bool IsDisposedViewerObject { get; private set; }
-        // Mesh backup steps of the engine: only the step count, the current step and the step times are kept here.
-        private readonly System.Collections.Generic.List<ulong> _backupStepTimes = new System.Collections.Generic.List<ulong>();
-        private int _backupCurrentStep = -1;
-        private static ulong _backupClock;
-        public bool Backup_TemporarilyDisabled { get; set; }
-        public int BackupCount => _backupStepTimes.Count;
-        public int Backup_GetCount() => _backupStepTimes.Count;
-        public int Backup_FindBackupID() => _backupCurrentStep;
-        public RetVal Backup_StoreData(bool force)
+        public bool Visible_Consider_AutoHide_And_DrawStyle { get { return Visible; } }
+        public string Name { get; set; }
+        public string NameShort { get; set; }
+        public bool FreeformingAllowed { get; set; }
+        public virtual void Refresh(bool vertices, bool normals, bool colors, bool textures) { }
+        /// <summary>Stores a new mesh step after the current one (later steps are dropped); refused while backups are disabled.</summary>
+        public virtual RetVal Backup_StoreData(bool synchronize)
         {
             if (Backup_TemporarilyDisabled)
                 return RetVal.ERROR_NO_CHANGES_SINCE_LAST_BACKUP;
@@ -48,6 +52,32 @@ namespace DentalBaseDotNet
             _backupCurrentStep = _backupStepTimes.Count - 1;
             return RetVal.NO_ERROR;
         }
+        public bool? IsFreeformingDisallowedGrayOutEnabled { get; set; }
+        public virtual void updateIlluminationColorToObject3d() { }
+        public Matrix4 MatrixToWorld { get; set; }
+
+        public bool Wireframe { get; set; }
+        public Matrix4 MatrixFromWorld => MatrixToWorld.Inverse();
+        public bool IsAddedToViewer { get; set; }
+        public OBox3 BoundingBoxO { get; set; }
+        public ViewerObject ChildObjectParent { get; set; }
+        public void ChildObjectRemove(ViewerObject child) { if (child != null && child.ChildObjectParent == this) child.ChildObjectParent = null; }
+        // Moves the mesh: a data holder keeps the new placement in MatrixToWorld.
+        public void ApplyTransformationToMeshRelative(Matrix4 m) { MatrixToWorld = m * MatrixToWorld; }
+        // Engine work (the mesh itself): plain stand-in.
+        public void SetMeshToPointCloud(System.Collections.Generic.IEnumerable<Vec3> points) { }
+        // Engine work (writing the mesh): plain stand-in that writes nothing and reports failure.
+        public bool SaveToFile(MeshFileFormat format, string fileName) { return false; }
+        // Engine work (bounding box of the mesh): no mesh here, so the box stays empty.
+        public OBox3 GetBoundingBoxO_XY(Vec3 axisZ, Vec3 axisX) { return new OBox3(); }
+        // Mesh backup steps of the engine: only the step count, the current step and the step times are kept here.
+        private readonly System.Collections.Generic.List<ulong> _backupStepTimes = new System.Collections.Generic.List<ulong>();
+        private int _backupCurrentStep = -1;
+        private static ulong _backupClock;
+        public bool Backup_TemporarilyDisabled { get; set; }
+        public int BackupCount => _backupStepTimes.Count;
+        public int Backup_GetCount() => _backupStepTimes.Count;
+        public int Backup_FindBackupID() => _backupCurrentStep;
         public static void Backup_StoreData_And_Synchronize(System.Collections.Generic.IEnumerable<ViewerObject> objects)
         {
             foreach (var o in objects)
@@ -105,23 +135,14 @@ namespace DentalBaseDotNet
             return successfulBackupStep ? RetVal.NO_ERROR : RetVal.ERROR_NO_CHANGES_SINCE_LAST_BACKUP;
         }
         public void Backup_MeshOverwriteCurrentAdditionalVertexDataForMeshEditing(DentalData.Config.AdditionalVertexDataFlags flags) { }
-        public string Name { get; set; }
         public ulong LastChangedTimeInMs { get; set; }
-        public Matrix4 MatrixToWorld { get; set; } = Matrix4.Identity;
         public bool IsMeshObject { get; set; }
-        public int TriangleCount { get; set; }
-        public int VertexCount { get; set; }
-        public Viewer Viewer { get; set; }
-        public virtual void Refresh(bool vertices, bool normals, bool colors, bool textures) { }
         public DentalData.ViewerObjectChangeNumbers ViewerObjectChangeNumbers { get; set; }
         // Meta data of the object: what a caller stores is handed back.
         private System.Collections.Generic.Dictionary<string, object> _metaData = new System.Collections.Generic.Dictionary<string, object>();
         public System.Collections.Generic.Dictionary<string, object> GetMetaDataBackup() => new System.Collections.Generic.Dictionary<string, object>(_metaData);
         public void SetMetaDataFromBackup(System.Collections.Generic.Dictionary<string, object> metaData) { _metaData = new System.Collections.Generic.Dictionary<string, object>(metaData ?? new System.Collections.Generic.Dictionary<string, object>()); }
         public ViewerObject() { }
-        public ViewerObject(Viewer viewer) { Viewer = viewer; }
-        public bool IsAddedToViewer { get; set; }
-        public bool IsFreeformingDisallowedGrayOutEnabled { get; set; }
         public bool UseVertexColoring { get; set; }
         public bool FlatShadingOnly { get; set; }
         public double FlatShadingOnlyParameter { get; set; }
@@ -131,7 +152,6 @@ namespace DentalBaseDotNet
         public void CopyMeshFrom(ViewerObject other) { }
         public void SetTextureConfigurationFrom(ViewerObject other) { }
         public void SetRenderEffectFrom(ViewerObject other, bool alsoChildren) { }
-        public bool FreeformingAllowed { get; set; }
-        public MouseColliderState IsMouseCollider { get; set; }
+        public ViewerObject(Viewer viewer) { Viewer = viewer; }
     }
 }

@@ -3,16 +3,24 @@ namespace DentalConfig
 {
     public class ErrorReporting
     {
-        // Error reports of the host: written to the trace here.
-        public static void HandleException(System.Exception e, bool showToUser = true, string message = null)
-        {
-            System.Diagnostics.Trace.WriteLine((message ?? "") + " " + e);
-        }
+        public static void HandleException(System.Exception exception, bool writeToLogOnly = false) { }
+        public static void AddMetaData(string key, string value) { MetaData[key] = value; }
+        public static string SessionEventLogString { get; set; } = "";
+        public static System.Collections.Generic.List<string> SessionEventLog { get; } = new System.Collections.Generic.List<string>();
+
+        public static System.Collections.Generic.Dictionary<string, string> MetaData { get; } = new System.Collections.Generic.Dictionary<string, string>();
+
         public static void AddSessionEvent(string sessionEvent)
         {
-            System.Diagnostics.Trace.WriteLine(sessionEvent);
+            SessionEventLog.Add(sessionEvent);
         }
-        public static System.Collections.Generic.Dictionary<string, string> MetaData { get; } = new System.Collections.Generic.Dictionary<string, string>();
+
+        public static string GetMetaData(string key)
+        {
+            return MetaData.TryGetValue(key, out string value) ? value : null;
+        }
+
+        public static void HandleException(System.Exception exception, bool writeToLogOnly, string details) { AddSessionEvent("Exception: " + exception?.Message + " (" + details + ")"); }
         public static void AddMetaData(string key, string value, bool overwrite)
         {
             if (overwrite || !MetaData.ContainsKey(key))

@@ -3,12 +3,13 @@ namespace DentalConfig
 {
     public class ExoMessageBox
     {
-        // Message boxes of the host: written to the trace and kept for whoever asks.
-        public static System.Collections.Generic.List<string> ShownMessages { get; } = new System.Collections.Generic.List<string>();
-        public static void Show(string message)
+        // No message box here: nothing is shown. The one-text calls never read a result, so none is given
+        // (and no WPF type is on the path of callers that run without WPF: Mono finds this overload
+        // first, before it would read the signature below).
+        public static void Show(string messageBoxText)
         {
-            ShownMessages.Add(message);
-            System.Diagnostics.Trace.WriteLine(message);
         }
+
+        public static System.Windows.MessageBoxResult Show(string message, string title = null, System.Windows.MessageBoxButton button = System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage image = System.Windows.MessageBoxImage.None) { return System.Windows.MessageBoxResult.None; }
     }
 }

@@ -5,5 +5,6 @@ namespace DentalConfig
     {
         string this[string key] { get; }
         bool TryTranslate(string key, ref string translation);
+        string StringFormat(string key, params object[] args);
     }
 }

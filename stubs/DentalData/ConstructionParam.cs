@@ -3,8 +3,17 @@ namespace DentalData
 {
     public enum ConstructionParam
     {
-        CrownCliffDistance,
-        DIMENSIONOFFSET_WITH_MAX_THICKNESS,
+        None,
+        AdaptedPartMinimumRequiredDistanceOnReductionFace,
+        AdaptedPartMinimumRequiredDistanceOnReductionFaceAtRestorativePlacementInOrtho,
+        BarDesignMode,
+        FiposEngine,
+        OrthoMoveableToothAsInteger,
+        ThimbleGingivaDesignAllowed,
+        VirtualGingivaBottomDesignMode,
+        VirtualGingivaConnectToNextWaxupMode,
+        VirtualGingivaDesignMode,
         NonTerminalCrownMargin,
+        CrownCliffDistance,
     }
 }

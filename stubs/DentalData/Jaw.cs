@@ -1,4 +1,7 @@
 // Stand-in for the host program's DentalData.Jaw; it declares what DentalHelperLib uses of it.
+using System.Collections.Generic;
+using System.Linq;
+using DentalBaseDotNet;
 namespace DentalData
 {
     public class Jaw : IJaw
@@ -6,19 +9,84 @@ namespace DentalData
         public class SmileDesignSettings
         {
             public class MouthShadingSettings { }
+            public Dictionary<string, System.Drawing.Color> colors;
         }
-        public System.Collections.Generic.List<ToothPart> AllParts { get; set; } = new System.Collections.Generic.List<ToothPart>();
         public System.Collections.Generic.List<Tooth> Teeth { get; set; } = new System.Collections.Generic.List<Tooth>();
+        public System.Collections.Generic.List<Tooth> SelectedTeeth { get { return Teeth.FindAll(t => t.Selected); } }
+        public System.Collections.Generic.List<Tooth> UpperTeeth { get { return Teeth.FindAll(t => t.IsUpper == true); } }
+        public System.Collections.Generic.List<Tooth> LowerTeeth { get { return Teeth.FindAll(t => t.IsLower == true); } }
+        public System.Collections.Generic.List<Tooth> TeethOfSameJaw(bool upper) { return upper ? UpperTeeth : LowerTeeth; }
+        public void SelectAllTeeth() { Teeth.ForEach(t => t.Selected = true); }
+        public void UnselectAllTeeth() { Teeth.ForEach(t => t.Selected = false); }
+        public DentalBaseDotNet.ObjectPartInfo SelectedTeethPartInfoLast { get; set; }
+        public bool ToothSelectionDisabled { get; set; }
+        public event System.EventHandler OnDisableToothSelectionChanged;
+        public string ProjectName { get; set; }
+        public Scene SceneOfFirstPart { get; set; }
+        public bool NeedSaveScene { get; set; }
+        public string LastSceneOpenedWizardProcessorTypeWhenSceneFileWasSaved { get; set; }
+        public System.Collections.Generic.List<DicomScan> DicomScansNotPopulatedYet { get; set; } = new System.Collections.Generic.List<DicomScan>();
+        public bool ThreadLockJawEnable() { return true; }
+        public void ThreadLockJawDisable() { }
+        public System.Windows.Threading.Dispatcher Dispatcher { get; set; }
+        public System.IDisposable ToothSelectionDisabledLock() { return new DentalConfig.DisposableAction(() => { }, "ToothSelectionDisabledLock"); }
+        public event OnCheckSaveScenePossibilityEventHandler OnCheckSaveScenePossibility;
+
+        public string DesignGUID { get; set; }
+
+        public DentalConfig.ScreenshotsSettings ScreenshotsData { get; set; }
+
+        public System.Collections.Generic.List<DicomObject> DicomHeadScans { get; set; } = new System.Collections.Generic.List<DicomObject>();
+
+        /// <summary>The jaw's tooth parts; a caller puts them here.</summary>
+        public System.Collections.Generic.List<ToothPart> AllParts { get; set; } = new System.Collections.Generic.List<ToothPart>();
+
+        public System.Collections.Generic.List<ToothPart> AllPartsOfType(ToothPartType type)
+        {
+            return AllParts.FindAll(p => p.PartType == type);
+        }
+
+        public event System.EventHandler OnSaveSceneStart;
+
+        public event System.EventHandler OnSaveSceneEnd;
+
+        public void OnSaveSceneStartInvokeEventHandler(object sender, System.EventArgs e)
+        {
+            OnSaveSceneStart?.Invoke(sender, e);
+        }
+
+        public void OnSaveSceneEndInvokeEventHandler(object sender, System.EventArgs e)
+        {
+            OnSaveSceneEnd?.Invoke(sender, e);
+        }
+
+        // Text files that are stored with the scene for debugging.
+        public class SceneFileDebugInformationStore
+        {
+            public List<string> TextFiles { get; } = new List<string>();
+            public void AddTextFile(string fileName) { TextFiles.Add(fileName); }
+        }
+        public List<ToothPart> AllPartsOfTypes(IEnumerable<ToothPartType> types) => AllParts.Where(p => types.Contains(p.PartType)).ToList();
+        public List<ToothPart> GetAllPartsByTypeOrderedByTypeList(params ToothPartType[] types) => types.SelectMany(t => AllPartsOfType(t)).ToList();
+        public string ProjectDir { get; set; }
+        public string ConstructionInfoFile { get; set; }
+        public string ModelInfoFile { get; set; }
+        public string ScanInfoFile { get; set; }
+        public Vec3? AxisNasal { get; set; }
+        public bool AxisNasalIsDefinedExplictely { get; set; }
+        public bool HasArticulatorDataAlignmentAssumed { get; set; }
+        public bool? SmileDesignWasStartedOnce { get; set; }
+        public SmileDesignSettings smileDesignSettings { get; set; }
+        public SceneFileDebugInformationStore SceneFileDebugInformation { get; } = new SceneFileDebugInformationStore();
+        public DicomInfo DicomInfo { get; set; }
+        public DentalConfig.ImplantPlanningData ImplantPlanningData { get; set; }
+        public bool? OverdentureWorkflowTriggeredByUser { get; set; }
+        public List<ToothPart> AllPartsOfType(IEnumerable<ToothPartType> types) => AllPartsOfTypes(types);
         public DentalBaseDotNet.TreatmentPlanOptions TreatmentPlanOptions { get; set; }
         public bool DistanceToAntagonistOpenedAutomatically { get; set; }
         public bool DistanceToAntagonistOpenedInCurrentSoftwareExecution { get; set; }
         public bool? HasImportedImplantPlanningInformationWithPreciseRegistration { get; set; }
-        public System.Windows.Threading.Dispatcher Dispatcher { get; set; }
-        public System.Collections.Generic.List<DicomScan> DicomHeadScans { get; set; } = new System.Collections.Generic.List<DicomScan>();
-        public bool NeedSaveScene { get; set; }
         public DentalBaseDotNet.Matrix4 TiltProjectMatrix { get; set; } = DentalBaseDotNet.Matrix4.Identity;
-        public Scene SceneOfFirstPart { get; set; }
         public event System.EventHandler<ChangedEventArgs> OnToothPartChangedInAnyThread;
-        public System.Collections.Generic.List<DicomScan> DicomScansNotPopulatedYet { get; set; } = new System.Collections.Generic.List<DicomScan>();
     }
 }

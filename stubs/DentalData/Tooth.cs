@@ -1,4 +1,8 @@
 // Stand-in for the host program's DentalData.Tooth; it declares what DentalHelperLib uses of it.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DentalBaseDotNet;
 namespace DentalData
 {
     public class Tooth
@@ -9,25 +13,74 @@ namespace DentalData
             public void Dispose() { }
         }
         public struct ToothAxisBackupToken { }
-        public Jaw Jaw { get; set; }
-        public int ToothNumber { get; set; }
         public bool? IsUpper { get; set; }
-        public bool? IsLower { get; set; }
+        public bool? IsLower => IsUpper.HasValue ? !IsUpper.Value : (bool?)null;
         public bool IsMultidie { get; set; }
-        public bool HasValidToothNumber => ToothNumber > 0;
-        public System.Collections.Generic.List<ToothPart> Parts { get; } = new System.Collections.Generic.List<ToothPart>();
+        public bool Selected { get; set; }
+        public Jaw Jaw { get; set; }
+        public System.Collections.Generic.List<ToothPart> Parts { get; set; } = new System.Collections.Generic.List<ToothPart>();
+        public System.Collections.Generic.List<ToothPart> GetAllPartsByType(ToothPartTypeCollection types) { return Parts.FindAll(p => types.Contains(p.PartType)); }
+
+        public int ToothNumber { get; set; }
+        public int ToothNumberOrMultidieID => ToothNumber;
+        // Position in the quadrant: 1 (central incisor) .. 8.
+        public int PositionInQuadrant => ToothNumber % 10;
         public ReconstructionType ReconstructionType { get; set; }
         public ImplantType ImplantType { get; set; }
-        public ToothPart this[ToothPartType type] => Parts.Find(p => p.PartType == type);
-        public System.Collections.Generic.List<ToothPart> GetAllPartsByType(System.Collections.Generic.IEnumerable<ToothPartType> types)
+        public bool ImplantTypeHasAbutment { get; set; }
+        public bool ImplantTypeIsScrewRetained { get; set; }
+        public bool ConnectToDistalNeighbor { get; set; }
+        public bool ConnectToMesialNeighbor { get; set; }
+        public Vec3 AxisInsertion { get; set; }
+        public Vec3 AxisEndoCrownPost { get; set; }
+        public ToothPart this[ToothPartType type] => Parts.FirstOrDefault(p => p.PartType == type);
+        public void AddPart(ToothPart part) { if (part == null || Parts.Contains(part)) return; Parts.Add(part); part.Tooth = this; }
+        public void RemovePart(ToothPart part) { if (Parts.Remove(part) && part.Tooth == this) part.Tooth = null; }
+        public ToothPart GetPartByType(IEnumerable<ToothPartType> types) => types.Select(t => this[t]).FirstOrDefault(p => p != null);
+        public List<ToothPart> GetPartsOfTypes(IEnumerable<ToothPartType> types) => Parts.Where(p => types.Contains(p.PartType)).ToList();
+        // Construction parameters: values set on the tooth; an unset one reads as NaN.
+        public Dictionary<ConstructionParam, double> ConstructionParams { get; } = new Dictionary<ConstructionParam, double>();
+        public void SetConstructionParam(ConstructionParam p, double value) => ConstructionParams[p] = value;
+        public double? GetConstructionParamIfSet(ConstructionParam p, bool useDefault = false) => ConstructionParams.TryGetValue(p, out double v) ? v : (double?)null;
+        public double GetConstructionParam(ConstructionParam p, bool useDefault = false) => GetConstructionParamIfSet(p, useDefault) ?? double.NaN;
+        public int GetConstructionParamAsInteger(ConstructionParam p, int defaultValue) => ConstructionParams.TryGetValue(p, out double v) && !double.IsNaN(v) ? (int)Math.Round(v) : defaultValue;
+        public T GetConstructionParamAsEnum<T>(ConstructionParam p, T defaultValue) where T : struct, Enum => ConstructionParams.TryGetValue(p, out double v) && !double.IsNaN(v) ? (T)Enum.ToObject(typeof(T), (int)Math.Round(v)) : defaultValue;
+        public void SetConstructionParamAsEnum<T>(ConstructionParam p, T value) where T : struct, Enum => ConstructionParams[p] = Convert.ToInt32(value);
+        // FDI neighbours: same quadrant one position apart, or the two central incisors of a jaw.
+        public bool IsNeighbor(Tooth other, bool unused)
         {
-            return Parts.FindAll(p => System.Linq.Enumerable.Contains(types, p.PartType));
+            if (other == null) return false;
+            int q1 = ToothNumber / 10, q2 = other.ToothNumber / 10;
+            if (q1 == q2) return Math.Abs(PositionInQuadrant - other.PositionInQuadrant) == 1;
+            return PositionInQuadrant == 1 && other.PositionInQuadrant == 1 && (q1 + q2 == 3 || q1 + q2 == 7);
         }
-        /// <summary>Maps a tooth number to a sortable number; here the number itself.</summary>
-        public static int TOOTH_NUMBER_TO_EXTENDED(int toothNumber) => toothNumber;
+        // Jaw navigation of the engine: plain stand-in (no neighbour found).
+        public Tooth GetNextInDistalDir(ReconstructionTypeCollection skip) { return null; }
+        public Tooth GetNextInMesialDir(ReconstructionTypeCollection skip) { return null; }
+        // Part choice of the engine: plain stand-in, no part is chosen.
+        public ToothPart PartOfHighestLevelSingleTooth(bool unused) { return null; }
+        public Vec3 AxisMesial { get; set; }
+        public Vec3? EstimatedAxisMesialFromScanData { get; set; }
+        public Vec3? AxisOcclusalForSegmentationFromScanDataOnly { get; set; }
+        // Axis estimation of the engine: plain stand-in, no axis (NaN).
+        public Vec3 CalculateAxisBuccal(Vec3 axisMesial, Vec3 axisOcclusal) { return Vec3.NaN; }
+        // Next FDI number along the arch: 18..11, 21..28 (upper), 38..31, 41..48 (lower); 0 after the last.
+        public static int TOOTH_NUMBER_NEXT(int n)
+        {
+            int q = n / 10, p = n % 10;
+            if (q == 1 || q == 3) return p > 1 ? n - 1 : (q + 1) * 10 + 1;
+            return p < 8 ? n + 1 : 0;
+        }
+        // Extended numbering: a position 1..16 along the arch (from 18 or 38), plus 100 for the lower jaw.
+        public static int TOOTH_NUMBER_TO_EXTENDED(int n)
+        {
+            int q = n / 10, p = n % 10;
+            int pos = (q == 1 || q == 3) ? 9 - p : 8 + p;
+            return (q >= 3 ? 100 : 0) + pos;
+        }
+        public bool HasValidToothNumber => ToothNumber > 0;
         public void UpdateAxisVisualizationDeferredForceNow() { }
         // Construction parameters of the tooth: what a caller sets is handed back; unset reads as the default or NaN.
-        private readonly System.Collections.Generic.Dictionary<ConstructionParam, double> _params = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
         private readonly System.Collections.Generic.Dictionary<ConstructionParam, double> _oldParams = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
         private readonly System.Collections.Generic.Dictionary<ConstructionParam, double> _paramMinimum = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
         private readonly System.Collections.Generic.Dictionary<ConstructionParam, double> _paramMaximum = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
@@ -36,19 +89,6 @@ namespace DentalData
         {
             double v;
             return d.TryGetValue(param, out v) ? v : (double?)null;
-        }
-        public double? GetConstructionParamIfSet(ConstructionParam param, bool useOldStoredConstructionParam = false) => Lookup(useOldStoredConstructionParam ? _oldParams : _params, param);
-        public double GetConstructionParam(ConstructionParam param, bool useOldStoredConstructionParam = false)
-        {
-            double d;
-            return GetConstructionParamIfSet(param, useOldStoredConstructionParam) ?? (Config.DefaultParameters.TryGetValue(param, out d) ? d : double.NaN);
-        }
-        public void SetConstructionParam(ConstructionParam param, double? value)
-        {
-            if (value.HasValue)
-                _params[param] = value.Value;
-            else
-                _params.Remove(param);
         }
         public double? LoadOldStoredConstructionParamFromHiddenStorage(ConstructionParam param) => Lookup(_oldParams, param);
         public void StoreOldConstructionParamInHiddenStorage(ConstructionParam param, double value) { _oldParams[param] = value; }
@@ -60,7 +100,7 @@ namespace DentalData
         public void SetConstructionParamMinimum(ConstructionParam param, double value) { _paramMinimum[param] = value; }
         public void SetConstructionParamMaximum(ConstructionParam param, double value) { _paramMaximum[param] = value; }
         public void SetConstructionParamStepSize(ConstructionParam param, double value) { _paramStepSize[param] = value; }
-        public System.Collections.Generic.Dictionary<ConstructionParam, double> ConstructionParameters => _params;
+        public System.Collections.Generic.Dictionary<ConstructionParam, double> ConstructionParameters => ConstructionParams;
         private readonly System.Collections.Generic.Dictionary<ConstructionParam, int> _paramBackupCount = new System.Collections.Generic.Dictionary<ConstructionParam, int>();
         public void Debug_UpdateConstructionParamBackupCount(ConstructionParam param, bool added)
         {
@@ -70,27 +110,22 @@ namespace DentalData
         }
         public bool PreconditionedGingiva { get; set; }
         public ReconstructionType? RemovedReconstructionType { get; set; }
-        public DentalBaseDotNet.Vec3 AxisMesial { get; set; }
         public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; }
         public ToothPart PartOfHighestLevel { get; set; }
         public ToothPartType ToothPartTypeOfHighestLevel => PartOfHighestLevel != null ? PartOfHighestLevel.PartType : default(ToothPartType);
         public ToothAxisBackupToken ToothAxisBackupGenerateToken() => new ToothAxisBackupToken();
         public void ToothAxisBackupRevertToOldToken(ToothAxisBackupToken token) { }
         public bool IsPart(ToothPart part) => Parts.Contains(part);
-        public void AddPart(ToothPart part)
-        {
-            if (!Parts.Contains(part))
-                Parts.Add(part);
-            part.Tooth = this;
-        }
-        public void RemovePart(ToothPart part)
-        {
-            Parts.Remove(part);
-            if (part.Tooth == this)
-                part.Tooth = null;
-        }
         public string MaterialName { get; set; }
         public string MaterialNameOverpress { get; set; }
         public string MaterialAbutment { get; set; }
+        /// <summary>A null value removes the parameter from the tooth.</summary>
+        public void SetConstructionParam(ConstructionParam p, double? value)
+        {
+            if (value.HasValue)
+                ConstructionParams[p] = value.Value;
+            else
+                ConstructionParams.Remove(p);
+        }
     }
 }

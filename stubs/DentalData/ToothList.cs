@@ -1,14 +1,15 @@
 // Stand-in for the host program's DentalData.ToothList; it declares what DentalHelperLib uses of it.
+using System.Collections.Generic;
+using System.Linq;
 namespace DentalData
 {
-    public class ToothList : System.Collections.Generic.List<Tooth>
+    public class ToothList : List<Tooth>
     {
-        public ToothList()
-        {
-        }
-        public ToothList(System.Collections.Generic.IEnumerable<Tooth> teeth) : base(teeth)
-        {
-        }
+        public static string ToothNumbersForDisplay(System.Collections.Generic.List<Tooth> teeth, bool shortForm) { return string.Join(", ", teeth.ConvertAll(t => t.ToothNumber.ToString())); }
+        public ToothList() { }
+        public ToothList(IEnumerable<Tooth> teeth) : base(teeth) { }
+        public static string ToothNumbersForDisplay(IEnumerable<Tooth> teeth) => string.Join(", ", teeth.Select(t => t.ToothNumber));
+        public static string ToothNumbersForFileNames(IEnumerable<Tooth> teeth) => string.Join("_", teeth.Select(t => t.ToothNumber));
         public bool AreEqual(ToothList other)
         {
             return other != null && Count == other.Count && TrueForAll(other.Contains);
@@ -27,15 +28,6 @@ namespace DentalData
             int q = toothNumber / 10, p = toothNumber % 10;
             return q == 1 || q == 4 || q == 5 || q == 8 ? -p : p;
         }
-        public string ToothNumbersForFileNames(bool withPrefix)
-        {
-            return (withPrefix ? "t" : "") + string.Join("_", ConvertAll(t => t.ToothNumber.ToString()));
-        }
-        public static string ToothNumbersForFileNames(System.Collections.Generic.List<Tooth> teeth, bool withPrefix = false)
-        {
-            return new ToothList(teeth).ToothNumbersForFileNames(withPrefix);
-        }
-        /// <summary>The teeth of the parts, each once.</summary>
         public static ToothList FromToothParts(System.Collections.Generic.List<ToothPart> parts)
         {
             var teeth = new ToothList();
@@ -53,6 +45,10 @@ namespace DentalData
         public static ToothList FromToothPartsAndNeighbors(System.Collections.Generic.List<ToothPart> parts)
         {
             return FromTeethAndNeighbors(FromToothParts(parts), false);
+        }
+        public static string ToothNumbersForFileNames(System.Collections.Generic.IEnumerable<Tooth> teeth, bool withPrefix)
+        {
+            return (withPrefix ? "t" : "") + ToothNumbersForFileNames(teeth);
         }
         public static bool AreEqual(System.Collections.Generic.List<Tooth> a, System.Collections.Generic.List<Tooth> b)
         {

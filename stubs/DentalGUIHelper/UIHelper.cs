@@ -3,6 +3,7 @@ namespace DentalGUIHelper
 {
     public class UIHelper
     {
+        public static System.Collections.Generic.List<T> FindElementsOfClassTypeInVisualTreeAsT<T>(System.Windows.DependencyObject root) where T : System.Windows.DependencyObject { return new System.Collections.Generic.List<T>(); }
         public static bool HasDependencyPropertyBinding(System.Windows.DependencyObject target, System.Windows.DependencyProperty property)
         {
             return target != null && System.Windows.Data.BindingOperations.IsDataBound(target, property);
