@@ -253,5 +253,7 @@ namespace DentalBaseDotNet
             }
             return r;
         }
+        /// <summary>The 16 values row by row, as XML files store them.</summary>
+        public double[] Values { get { return (double[])M.Clone(); } set { m = value == null ? null : (double[])value.Clone(); } }
     }
 }

@@ -162,5 +162,6 @@ namespace DentalBaseDotNet
             }
         }
         public void ExtendBy(OBox3 other, bool unused) { ExtendBy(other); }
+        public bool IntersectRay(Ray ray, ref double tNear, ref double tFar) { return false; }
     }
 }

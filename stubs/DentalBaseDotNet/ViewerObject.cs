@@ -153,5 +153,6 @@ namespace DentalBaseDotNet
         public void SetTextureConfigurationFrom(ViewerObject other) { }
         public void SetRenderEffectFrom(ViewerObject other, bool alsoChildren) { }
         public ViewerObject(Viewer viewer) { Viewer = viewer; }
+        public void SetRenderEffectAndRenderMaterialAndAllVisualPropertiesFrom(ViewerObject other) { }
     }
 }

@@ -3,7 +3,7 @@ namespace DentalConfig
 {
     public class ErrorReporting
     {
-        public static void HandleException(System.Exception exception, bool writeToLogOnly = false) { }
+        public static void HandleException(System.Exception exception, bool writeToLogOnly = false, bool showDialog = true) { }
         public static void AddMetaData(string key, string value) { MetaData[key] = value; }
         public static string SessionEventLogString { get; set; } = "";
         public static System.Collections.Generic.List<string> SessionEventLog { get; } = new System.Collections.Generic.List<string>();

@@ -7,5 +7,10 @@ namespace DentalConfig
         // overload comes first, so callers that run without WPF never read the signature below.
         public static void Show(string text) { }
         public static System.Windows.MessageBoxResult Show(string text, string title, System.Windows.MessageBoxButton buttons, System.Windows.MessageBoxImage image) { return System.Windows.MessageBoxResult.None; }
+
+        public static System.Windows.MessageBoxResult Show(string messageBoxText, string caption)
+        {
+            return System.Windows.MessageBoxResult.None;
+        }
     }
 }

@@ -6,5 +6,8 @@ namespace DentalData.LibraryPartInfoNS
         public LibraryPartInfo() { }
         /// <summary>A copy of the given info.</summary>
         public LibraryPartInfo(LibraryPartInfo other) { }
+        public object Clone() => MemberwiseClone();
+        public static string FileExtension { get; set; } = ".partInfo";
+        public bool HashOnLoadMatchesFileOnDisk(string fileName) { return false; }
     }
 }

@@ -9,5 +9,10 @@ namespace DentalData
             public void Dispose() { }
         }
         public static ViewModeChangeByUserLock GetViewModeChangeByUserLock(this DentalConfig.ViewerCamera camera) { return new ViewModeChangeByUserLock(); }
+
+        public class TemporaryViewSetupGuard : DentalData.TemporaryViewSetupGuard
+        {
+            public TemporaryViewSetupGuard(DentalConfig.ViewerCamera camera) : base(camera) { }
+        }
     }
 }

@@ -7,5 +7,9 @@ namespace DentalData
         public static void DoHandleNewDentalBaseErrorsThatHappenedMeanwhile() { }
         /// <summary>Default values of the construction parameters; empty until a caller sets them.</summary>
         public static System.Collections.Generic.Dictionary<ConstructionParam, double> DefaultParameters { get; } = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
+
+        public static DentalData.SurgicalGuide.SurgicalGuideLibrary KitLibrary { get; set; } = new DentalData.SurgicalGuide.SurgicalGuideLibrary();
+        public static DentalData.SurgicalGuide.SurgicalGuideLibrary ProtocolLibrary { get; set; } = new DentalData.SurgicalGuide.SurgicalGuideLibrary();
+        public static DentalData.SurgicalGuide.SurgicalGuideLibrary SleeveLibrary { get; set; } = new DentalData.SurgicalGuide.SurgicalGuideLibrary();
     }
 }

@@ -11,5 +11,7 @@ namespace DentalData
         {
         }
         public bool IsPopulated { get; set; }
+
+        public bool HasAnyDetectedDicomDataIssues { get; set; }
     }
 }

@@ -3,5 +3,8 @@ namespace DentalData
 {
     public class ImplantConfigSet
     {
+        public ImplantConfig ImplantConfig { get; set; }
+        public ImplantConfigSet(ImplantConfig implantConfig, ToothPart toothPartLoadedFromThisConfig) { ImplantConfig = implantConfig; ToothPartLoadedFromThisConfig = toothPartLoadedFromThisConfig; }
+        public ToothPart ToothPartLoadedFromThisConfig { get; set; }
     }
 }

@@ -22,5 +22,7 @@ namespace DentalData
         public static ReconstructionTypeCollection Waxups { get; set; } = new ReconstructionTypeCollection();
         public static ReconstructionTypeCollection All { get; set; } = new ReconstructionTypeCollection();
         public static ReconstructionTypeCollection BiteSplints { get; set; } = new ReconstructionTypeCollection();
+        public static ReconstructionTypeCollection PreparationMarginReconstructionTypesWhenImplantTypeIsNone { get; set; } = new ReconstructionTypeCollection();
+        public static ReconstructionTypeCollection TeethMissingOrWithoutReconstruction { get; set; } = new ReconstructionTypeCollection();
     }
 }

@@ -20,7 +20,6 @@ namespace DentalData
         public Jaw Jaw { get; set; }
         public System.Collections.Generic.List<ToothPart> Parts { get; set; } = new System.Collections.Generic.List<ToothPart>();
         public System.Collections.Generic.List<ToothPart> GetAllPartsByType(ToothPartTypeCollection types) { return Parts.FindAll(p => types.Contains(p.PartType)); }
-
         public int ToothNumber { get; set; }
         public int ToothNumberOrMultidieID => ToothNumber;
         // Position in the quadrant: 1 (central incisor) .. 8.
@@ -127,5 +126,26 @@ namespace DentalData
             else
                 ConstructionParams.Remove(p);
         }
+
+        public ImplantConfig ImplantConfig { get; set; }
+
+        public string ToothNumberForDisplay { get; set; }
+
+        public ImplantConfigSetup ImplantConfigSetup { get; set; }
+        public ToothPart GetPartByType(ToothPartType type) => Parts.Find(p => p.PartType == type);
+        public List<ToothPart> GetPartsOfTypes(ToothPartTypeCollection types) => Parts.FindAll(p => types.Contains(p.PartType));
+        public void CopyConstructionInformationFromTooth(Tooth tooth)
+        {
+            ConstructionParams.Clear();
+            foreach (var p in tooth.ConstructionParams)
+                ConstructionParams[p.Key] = p.Value;
+        }
+        public ToothImplantConfigs ImplantConfigs { get; set; } = new ToothImplantConfigs();
+        public DentalData.SurgicalGuide.SurgicalGuideConfiguration SurgicalGuideConfiguration { get; set; }
+        public Tooth() { }
+        public ToothPart CreateAxisMarker(DentalBaseDotNet.Vec3 axis, ToothPartType type, ref DentalBaseDotNet.Vec3 startPoint, double length, double radius) { return null; }
+        public ToothPart GetPartByType(ToothPartTypeCollection types) => Parts.Find(p => types.Contains(p.PartType));
+
+        public Tooth(int toothNumber) { ToothNumber = toothNumber; }
     }
 }

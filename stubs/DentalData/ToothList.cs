@@ -60,5 +60,6 @@ namespace DentalData
         {
             return a.FindAll(b.Contains);
         }
+        public string ToothNumbersForDisplay(bool sorted) { var numbers = ConvertAll(t => t.ToothNumberForDisplay); if (sorted) numbers.Sort(); return string.Join(", ", numbers); }
     }
 }

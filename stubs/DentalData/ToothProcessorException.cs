@@ -10,5 +10,6 @@ namespace DentalData
         public string WhatWentWrong { get; set; }
         public System.Collections.Generic.List<Tooth> Teeth { get; } = new System.Collections.Generic.List<Tooth>();
         public System.Collections.Generic.List<string> Reasons { get; } = new System.Collections.Generic.List<string>();
+        public ToothProcessorException() { }
     }
 }
