@@ -3,5 +3,9 @@ namespace DentalBaseDotNet
 {
     public class FeatureLabelMeshCollection
     {
+        public enum FeatureLabelSegmentationTypes : long
+        {
+            HiResAlphaWrap = 1L << 40
+        }
     }
 }

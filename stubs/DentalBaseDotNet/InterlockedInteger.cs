@@ -16,7 +16,6 @@ namespace DentalBaseDotNet
             return System.Threading.Volatile.Read(ref _value);
         }
         public static explicit operator int(InterlockedInteger v) => v.get();
-        public static implicit operator InterlockedInteger(int v) => new InterlockedInteger(v);
         public static bool operator >(InterlockedInteger a, int b) => a.get() > b;
         public static bool operator <(InterlockedInteger a, int b) => a.get() < b;
         public static bool operator >=(InterlockedInteger a, int b) => a.get() >= b;
@@ -39,5 +38,6 @@ namespace DentalBaseDotNet
             System.Threading.Interlocked.Decrement(ref a._value);
             return a;
         }
+        public static implicit operator InterlockedInteger(int v) => new InterlockedInteger(v);
     }
 }

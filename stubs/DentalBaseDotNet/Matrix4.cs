@@ -225,8 +225,8 @@ namespace DentalBaseDotNet
         {
             m = new[] { m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33 };
         }
-        public static bool operator ==(Matrix4 a, Matrix4 b) => a.Equals(b);
-        public static bool operator !=(Matrix4 a, Matrix4 b) => !a.Equals(b);
+        public static bool operator ==(Matrix4 a, Matrix4 b) => a.isEqual(b);
+        public static bool operator !=(Matrix4 a, Matrix4 b) => !a.isEqual(b);
         public void TransformPoints(System.Collections.Generic.IList<Vec3> points) { if (points == null) return; for (int i = 0; i < points.Count; i++) points[i] = Mult(points[i]); }
         public Matrix4 GetRotationMatrix3()
         {
@@ -255,5 +255,9 @@ namespace DentalBaseDotNet
         }
         /// <summary>The 16 values row by row, as XML files store them.</summary>
         public double[] Values { get { return (double[])M.Clone(); } set { m = value == null ? null : (double[])value.Clone(); } }
+        public bool Equals(Matrix4 o, double epsilon)
+        {
+            return isAlmostEqual(o, epsilon);
+        }
     }
 }

@@ -9,5 +9,6 @@ namespace DentalBaseDotNet
         public bool? InteractiveSessionIncludeRestorations { get; set; }
         public bool? InteractiveSessionIncludeVeneer { get; set; }
         public bool? InteractiveSessionIncludeCrown { get; set; }
+        public bool? InteractiveSessionIncludeToothMassLossRelated { get; set; }
     }
 }

@@ -12,6 +12,14 @@ namespace DentalBaseDotNet
         {
             public SuppressDrawLock(Viewer viewer) { }
             public void Dispose() { }
+            public enum OnDisposeBehaviour
+            {
+                DontInvokeDrawNow,
+                InvokeDrawNowIfNotOuterSuppressDrawIsPresent,
+                DoNotDraw,
+                DrawAlways
+            }
+            public OnDisposeBehaviour DisposeBehaviour { get; set; }
         }
         public class SuppressUserInputLock : System.IDisposable
         {
@@ -24,7 +32,7 @@ namespace DentalBaseDotNet
         public virtual void EnforceDrawNow() { }
         public System.Collections.Generic.List<ObjectPartInfo> castRay(Ray ray, bool sortByDistance, bool onlyMouseColliders, bool onlyVisible, double minDistance, double maxDistance, bool considerRenderDepthOffsets) { return new System.Collections.Generic.List<ObjectPartInfo>(); }
         public bool IsMouseViewIsActivated { get; set; }
-        public int ObjectsUnderCursorCount { get; set; }
+        public int ObjectsUnderCursorCount => ObjectsUnderCursor.Count;
         public Ray MouseRay { get; set; }
         public DentalData.ViewerMouseButtons FreeformButtons { get; set; }
         public ulong GetLastMouseDownMilliseconds(bool left, bool right, bool middle) { return 0; }
@@ -52,5 +60,36 @@ namespace DentalBaseDotNet
         }
         public SuppressDrawLock GetSuppressDrawLock() => new SuppressDrawLock(this);
         public FreeformSettings FreeformSettings { get; set; } = new FreeformSettings();
+        public static bool RangeImageGPURendererSupportedGlobally { get; set; }
+        public DentalConfig.ViewerCamera Camera { get; set; } = new DentalConfig.ViewerCamera();
+        public System.Collections.Generic.List<ViewerObject> FreeformObjectsCurrentlyActive { get; set; }
+        public System.Collections.Generic.List<ObjectPartInfo> ObjectsUnderCursor { get; } = new System.Collections.Generic.List<ObjectPartInfo>();
+        public Matrix4 ViewMatrix { get; set; } = Matrix4.Identity;
+        public Vec3 ViewDirection { get; set; }
+        public double ZoomFactor { get; set; } = 1.0;
+        public event DentalConfig.OnFinishedFrameEvent OnFinishedFrame;
+        public event DentalData.OnMouseDownObjectEvent OnMouseDownObject;
+        public event DentalData.OnMouseMoveOverObjectEvent OnMouseMoveOverObject;
+        public event DentalData.OnMouseUpObjectEvent OnMouseUpObject;
+        public ViewerObject GetViewerObject(int id)
+        {
+            return ViewerObjects.Find(v => v.ViewerObjectID == id);
+        }
+        public SuppressDrawLock GetSuppressDrawLock(SuppressDrawLock.OnDisposeBehaviour behaviour = SuppressDrawLock.OnDisposeBehaviour.InvokeDrawNowIfNotOuterSuppressDrawIsPresent)
+        {
+            return new SuppressDrawLock(this) { DisposeBehaviour = behaviour };
+        }
+        // Rendering and the view are engine work: nothing happens, neutral answers.
+        public double GetZoomFactor(Vec3 at)
+        {
+            return ZoomFactor;
+        }
+        public bool IsFreeformingGoingOnRightNow()
+        {
+            return false;
+        }
+        public void EnforceDrawSoon()
+        {
+        }
     }
 }

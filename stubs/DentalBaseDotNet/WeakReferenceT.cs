@@ -4,8 +4,11 @@ namespace DentalBaseDotNet
     public class WeakReferenceT<T>
     {
         private readonly System.WeakReference _reference;
-        public WeakReferenceT(T target) { _reference = new System.WeakReference(target); }
-        public T Target { get { return (T)_reference.Target; } }
+        public WeakReferenceT(T target)
+        {
+            _ref = new System.WeakReference(target);
+        }
+        public T Target => (T)_ref.Target;
         private readonly System.WeakReference _ref;
     }
 }

@@ -3,13 +3,17 @@ namespace DentalConfig
 {
     public class ViewerCamera
     {
-        public enum ViewMode { perspective, orthographic, Binocular }
+        public enum ViewMode { perspective, orthographic, Binocular, Perspective = perspective }
 
         public ViewMode CurrentViewMode { get; set; }
 
         public void SetViewMode(ViewMode viewMode)
         {
             CurrentViewMode = viewMode;
+        }
+        public ViewMode GetViewMode()
+        {
+            return CurrentViewMode;
         }
     }
 }

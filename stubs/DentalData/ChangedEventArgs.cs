@@ -5,5 +5,7 @@ namespace DentalData
     {
         public ToothPart Part { get; set; }
         public bool? WasAdded { get; set; }
+        public ToothChangedReason Reasons { get; set; }
+        public System.Collections.Generic.List<Tooth> EventRaisedForTheseTeeth { get; set; }
     }
 }

@@ -3,6 +3,8 @@ namespace DentalData
 {
     public enum ConstructionParam
     {
+        CrownCliffDistance,
+        DIMENSIONOFFSET_WITH_MAX_THICKNESS,
         None,
         AdaptedPartMinimumRequiredDistanceOnReductionFace,
         AdaptedPartMinimumRequiredDistanceOnReductionFaceAtRestorativePlacementInOrtho,
@@ -14,6 +16,5 @@ namespace DentalData
         VirtualGingivaConnectToNextWaxupMode,
         VirtualGingivaDesignMode,
         NonTerminalCrownMargin,
-        CrownCliffDistance,
     }
 }

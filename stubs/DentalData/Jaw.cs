@@ -11,10 +11,7 @@ namespace DentalData
             public class MouthShadingSettings { }
             public Dictionary<string, System.Drawing.Color> colors;
         }
-        public System.Collections.Generic.List<Tooth> Teeth { get; set; } = new System.Collections.Generic.List<Tooth>();
         public System.Collections.Generic.List<Tooth> SelectedTeeth { get { return Teeth.FindAll(t => t.Selected); } }
-        public System.Collections.Generic.List<Tooth> UpperTeeth { get { return Teeth.FindAll(t => t.IsUpper == true); } }
-        public System.Collections.Generic.List<Tooth> LowerTeeth { get { return Teeth.FindAll(t => t.IsLower == true); } }
         public System.Collections.Generic.List<Tooth> TeethOfSameJaw(bool upper) { return upper ? UpperTeeth : LowerTeeth; }
         public void SelectAllTeeth() { Teeth.ForEach(t => t.Selected = true); }
         public void UnselectAllTeeth() { Teeth.ForEach(t => t.Selected = false); }
@@ -28,7 +25,7 @@ namespace DentalData
         public System.Collections.Generic.List<DicomScan> DicomScansNotPopulatedYet { get; set; } = new System.Collections.Generic.List<DicomScan>();
         public bool ThreadLockJawEnable() { return true; }
         public void ThreadLockJawDisable() { }
-        public System.Windows.Threading.Dispatcher Dispatcher { get; set; }
+        public System.Windows.Threading.Dispatcher Dispatcher { get; set; } = System.Windows.Threading.Dispatcher.CurrentDispatcher;
         public System.IDisposable ToothSelectionDisabledLock() { return new DentalConfig.DisposableAction(() => { }, "ToothSelectionDisabledLock"); }
         public event OnCheckSaveScenePossibilityEventHandler OnCheckSaveScenePossibility;
 
@@ -82,12 +79,6 @@ namespace DentalData
         public DentalConfig.ImplantPlanningData ImplantPlanningData { get; set; }
         public bool? OverdentureWorkflowTriggeredByUser { get; set; }
         public List<ToothPart> AllPartsOfType(IEnumerable<ToothPartType> types) => AllPartsOfTypes(types);
-        public DentalBaseDotNet.TreatmentPlanOptions TreatmentPlanOptions { get; set; }
-        public bool DistanceToAntagonistOpenedAutomatically { get; set; }
-        public bool DistanceToAntagonistOpenedInCurrentSoftwareExecution { get; set; }
-        public bool? HasImportedImplantPlanningInformationWithPreciseRegistration { get; set; }
-        public DentalBaseDotNet.Matrix4 TiltProjectMatrix { get; set; } = DentalBaseDotNet.Matrix4.Identity;
-        public event System.EventHandler<ChangedEventArgs> OnToothPartChangedInAnyThread;
 
         public string PatientName { get; set; }
 
@@ -104,6 +95,7 @@ namespace DentalData
         public void RemoveTooth(Tooth tooth) { Teeth.Remove(tooth); }
         public List<Tooth> RemovedToothStorage { get; } = new List<Tooth>();
         public void RemovedToothStorageAdd(Tooth tooth, bool keepParts) { RemovedToothStorage.Add(tooth); }
+        public bool? HasImportedImplantPlanningInformationWithPreciseRegistration { get; set; }
         public bool? HasImportedImplantPlanningInformationWithPreciseRegistrationInScanCoordinates { get; set; }
         public object ImportedImplantPlanningInformationObject { get; set; }
         public List<DentalConfig.DentalMarkupObject> MarkupObjects { get; set; } = new List<DentalConfig.DentalMarkupObject>();
@@ -112,6 +104,7 @@ namespace DentalData
         public void RemoveMissingMesh(ToothPart part) { foreach (var tooth in part.Teeth) RemoveMissingMesh(part.PartType, tooth); }
         public void RemoveMissingMesh(ToothPartType type, Tooth tooth) { if (MissingMeshsUpperjaw.TryGetValue(type, out var upper)) upper.Remove(tooth); if (MissingMeshsLowerjaw.TryGetValue(type, out var lower)) lower.Remove(tooth); }
         public SurgicalGuideData SurgicalGuideData { get; set; }
+        public DentalBaseDotNet.Matrix4 TiltProjectMatrix { get; set; } = DentalBaseDotNet.Matrix4.Identity;
         public Jaw(Scene scene) { }
         public Jaw() { }
         public void SetJawAsAntagonist(JawType jawType) { }
@@ -122,5 +115,30 @@ namespace DentalData
         public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types) => AllPartsOfType(types);
         public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types, bool upperJaw) => AllPartsOfType(types).FindAll(p => upperJaw ? p.IsUpper == true : p.IsLower == true);
         public List<ToothPart> AllPartsOfType(ToothPartType type, bool upperJaw) => AllPartsOfType(type).FindAll(p => upperJaw ? p.IsUpper == true : p.IsLower == true);
+        public ToothList Teeth { get; set; } = new ToothList();
+        public ToothList UpperTeeth => new ToothList(Teeth.FindAll(t => t.IsUpper == true));
+        public ToothList LowerTeeth => new ToothList(Teeth.FindAll(t => t.IsUpper == false));
+        public ToothList TeethOfSameJaw(bool? lower)
+        {
+            return lower == null ? new ToothList(Teeth) : (lower == true ? LowerTeeth : UpperTeeth);
+        }
+        public DentalBaseDotNet.TreatmentPlanOptions TreatmentPlanOptions { get; set; }
+        public DentalBaseDotNet.Matrix4 CurrentJawTransformationUpperJaw { get; set; } = DentalBaseDotNet.Matrix4.Identity;
+        public DentalBaseDotNet.Matrix4 CurrentJawTransformationLowerJaw { get; set; } = DentalBaseDotNet.Matrix4.Identity;
+        public bool CurrentJawTransformationUpperJawActive { get; set; }
+        public bool CurrentJawTransformationLowerJawActive { get; set; }
+        public event ToothChangedEventHandler OnToothChanged;
+        public event ToothPartChangedEventHandler OnToothPartChanged;
+        public event ArticulatorChangedEventHandler OnArticulatorResultChanged;
+        public event TreatmentPlanOptionsChangedEventHandler OnTreatmentPlanOptionsChanged;
+        // Engine value: neutral.
+        public DentalBaseDotNet.Vec3 GetDefaultScanDataOrientationAxisForLowerJaw()
+        {
+            return DentalBaseDotNet.Vec3.Zero;
+        }
+        public Config.AntagonistType AntagonistType { get; set; }
+        public bool DistanceToAntagonistOpenedAutomatically { get; set; }
+        public bool DistanceToAntagonistOpenedInCurrentSoftwareExecution { get; set; }
+        public event System.EventHandler<ChangedEventArgs> OnToothPartChangedInAnyThread;
     }
 }

@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 namespace DentalData
 {
-    public class ToothList : List<Tooth>
+    public class ToothList : System.Collections.Generic.List<Tooth>
     {
         public static string ToothNumbersForDisplay(System.Collections.Generic.List<Tooth> teeth, bool shortForm) { return string.Join(", ", teeth.ConvertAll(t => t.ToothNumber.ToString())); }
-        public ToothList() { }
+        public ToothList()
+        {
+        }
         public ToothList(IEnumerable<Tooth> teeth) : base(teeth) { }
         public static string ToothNumbersForDisplay(IEnumerable<Tooth> teeth) => string.Join(", ", teeth.Select(t => t.ToothNumber));
         public static string ToothNumbersForFileNames(IEnumerable<Tooth> teeth) => string.Join("_", teeth.Select(t => t.ToothNumber));
@@ -61,5 +63,15 @@ namespace DentalData
             return a.FindAll(b.Contains);
         }
         public string ToothNumbersForDisplay(bool sorted) { var numbers = ConvertAll(t => t.ToothNumberForDisplay); if (sorted) numbers.Sort(); return string.Join(", ", numbers); }
+        /// <summary>The tooth numbers joined by underscores.</summary>
+        public string ToothNumbersForFileNames(bool sorted)
+        {
+            var numbers = ConvertAll(t => t.ToothNumber);
+            if (sorted)
+            {
+                numbers.Sort();
+            }
+            return string.Join("_", numbers);
+        }
     }
 }

@@ -5,15 +5,19 @@ namespace DentalData
 {
     public class ToothPartTypeCollection : System.Collections.Generic.List<ToothPartType>
     {
-        public static ToothPartTypeCollection MergedParts { get; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection MergedParts { get; set; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection Marker { get; } = new ToothPartTypeCollection();
-        public static ToothPartTypeCollection MergedBridgesOrWaxups { get; } = new ToothPartTypeCollection();
-        public static ToothPartTypeCollection ScanDataOfJaw { get; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection MergedBridgesOrWaxups { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ScanDataOfJaw { get; set; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection ConnectingParts { get; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection ToothPartsToHideOnMouseClickEvenWithMouseColliderNeverAndZeroTriangles { get; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection ModelBuilderResults { get; } = new ToothPartTypeCollection();
-        public ToothPartTypeCollection() { }
-        public ToothPartTypeCollection(params ToothPartType[] types) : base(types) { }
+        public ToothPartTypeCollection()
+        {
+        }
+        public ToothPartTypeCollection(params ToothPartType[] types) : base(types)
+        {
+        }
         public ToothPartTypeCollection(IEnumerable<ToothPartType> types) : base(types) { }
         public ToothPartTypeCollection Join(ToothPartType t) => new ToothPartTypeCollection(this.Concat(new[] { t }).Distinct());
         public ToothPartTypeCollection Join(IEnumerable<ToothPartType> t) => new ToothPartTypeCollection(this.Concat(t).Distinct());
@@ -81,5 +85,12 @@ namespace DentalData
         public static ToothPartTypeCollection SurgicalGuideDesignDeleteableByDeleteConstructedPartsProcessor { get; set; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection SurgicalGuideRelatedLibraryParts { get; set; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection ToothPartsToAssignToNewTeethThatWereAddedInImplantPlanningImport { get; set; } = new ToothPartTypeCollection();
+        public ToothPartTypeCollection(params System.Collections.Generic.IEnumerable<ToothPartType>[] collections)
+        {
+            foreach (var c in collections)
+                foreach (var t in c)
+                    if (!Contains(t))
+                        Add(t);
+        }
     }
 }

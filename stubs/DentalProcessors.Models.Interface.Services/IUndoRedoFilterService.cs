@@ -3,6 +3,6 @@ namespace DentalProcessors.Models.Interface.Services
 {
     public interface IUndoRedoFilterService
     {
-        bool ShouldBeExcludedInUndoRedo(DentalBaseDotNet.ViewerObject viewerObject);
+        bool ShouldBeExcludedInUndoRedo(DentalBaseDotNet.ViewerObject part);
     }
 }
