@@ -1,3 +1,5 @@
+using DentalData;
+
 namespace DentalHelperLib
 {
     /// <summary>
@@ -10,5 +12,26 @@ namespace DentalHelperLib
         public IProcessor.ProcessorAsyncSettings AsyncSettings { get; set; }
 
         public TemporaryRenderCopies renderCopies { get; set; }
+
+        public void UpdateExistingRenderCopies()
+        {
+            renderCopies?.UpdateExistingRenderCopies(IsRunningGUIState);
+        }
+
+        public void UpdateExistingRenderCopy(ToothPart part)
+        {
+            renderCopies?.UpdateExistingRenderCopy(part, IsRunningGUIState);
+        }
+
+        public void DestroyRenderCopyAndDisappearLockForPart(ToothPart part)
+        {
+            renderCopies?.DestroyRenderCopyAndDisappearLockForPart(part);
+        }
+
+        partial void DisposeRenderCopies()
+        {
+            renderCopies?.Dispose();
+            renderCopies = null;
+        }
     }
 }

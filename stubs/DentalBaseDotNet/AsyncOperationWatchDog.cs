@@ -20,5 +20,11 @@ namespace DentalBaseDotNet
         {
             cancellationPending = true;
         }
+        /// <summary>Shows a label on the watchdog while alive.</summary>
+        public class TemporarySetLabel : System.IDisposable
+        {
+            public TemporarySetLabel(AsyncOperationWatchDog watchDog, string label) { }
+            public void Dispose() { }
+        }
     }
 }

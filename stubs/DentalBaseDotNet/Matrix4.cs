@@ -228,9 +228,6 @@ namespace DentalBaseDotNet
         public static bool operator ==(Matrix4 a, Matrix4 b) => a.isEqual(b);
         public static bool operator !=(Matrix4 a, Matrix4 b) => !a.isEqual(b);
         public void TransformPoints(System.Collections.Generic.IList<Vec3> points) { if (points == null) return; for (int i = 0; i < points.Count; i++) points[i] = Mult(points[i]); }
-        /// <summary>The 16 values row by row, as XML files store them.</summary>
-        public double[] Values { get { return (double[])M.Clone(); } set { m = value == null ? null : (double[])value.Clone(); } }
-        /// <summary>The rotation (3x3) part, without translation.</summary>
         public Matrix4 GetRotationMatrix3()
         {
             return GetDirMatrix();
@@ -256,6 +253,8 @@ namespace DentalBaseDotNet
             }
             return r;
         }
+        /// <summary>The 16 values row by row, as XML files store them.</summary>
+        public double[] Values { get { return (double[])M.Clone(); } set { m = value == null ? null : (double[])value.Clone(); } }
         public bool Equals(Matrix4 o, double epsilon)
         {
             return isAlmostEqual(o, epsilon);

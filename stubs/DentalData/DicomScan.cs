@@ -29,6 +29,7 @@ namespace DentalData
         // Change notifications of the engine: plain stand-in.
         public void NotifyParametersChanged() { }
         public void InvokeVisualizationParameterChangedEvent() { }
+        public bool IsPopulated { get; set; }
         public bool DisableUnloadingThisObject { get; set; }
         public DentalBaseDotNet.MouseColliderState IsMouseCollider { get; set; }
         public string LoadedSeriesUID { get; set; }

@@ -167,5 +167,7 @@ namespace DentalData
         public class ToothSelectionDisabledLockToken : System.IDisposable { public void Dispose() { } }
         public Tooth this[int toothNumber] => Teeth.Find(t => t.ToothNumber == toothNumber);
         public List<ToothPart> AllPartsOfTypes(params ToothPartType[] types) => AllPartsOfTypes((IEnumerable<ToothPartType>)types);
+        public bool DistanceToAntagonistOpenedAutomatically { get; set; }
+        public bool DistanceToAntagonistOpenedInCurrentSoftwareExecution { get; set; }
     }
 }

@@ -171,7 +171,7 @@ namespace DentalData
         public bool IsScrewRetainedOrHasSuperStructureScrewHoleCutByMergeParts { get; set; }
         public bool IsSplitBridge { get; set; }
         public string Material { get; set; }
-        public System.Collections.Generic.List<ToothPart> MergedPartSourceToothParts { get; } = new System.Collections.Generic.List<ToothPart>();
+        public System.Collections.Generic.List<ToothPart> MergedPartSourceToothParts { get; private set; } = new System.Collections.Generic.List<ToothPart>();
         public event DentalConfig.OnMeshChangedEvent OnMeshChanged;
         public event System.Action<DentalBaseDotNet.ViewerObject, int, int, bool, bool> OnTextureChannelConfigurationChanged;
         public event System.Action<DentalBaseDotNet.ViewerObject> OnTruSmileUpdateNeeded;
@@ -182,5 +182,24 @@ namespace DentalData
         public string RenderEffect_ExternalDescription { get; set; }
         public bool SaveFileForProductionDisabledForThisPart { get; set; }
         public string ToothColorRenderEffectName { get; set; }
+
+        public bool IsMeshObjectShared { get; set; }
+        public int GetProcessorsUsedCount(System.Type processorType) => GetProcessorsUsedCount(processorType.ToString());
+        public void SetProcessorsUsed(System.Type processorType) { ProcessorsUsed[processorType.ToString()] = GetProcessorsUsedCount(processorType) + 1; }
+        public event System.EventHandler<EnumerableExtensions.OnToothPartChangedEventArgs> OnToothPartMeshModified;
+        public void RaiseOnToothPartMeshModified(EnumerableExtensions.OnToothPartChangedEventArgs e) { OnToothPartMeshModified?.Invoke(this, e); }
+        public void DiscardInvalidTrianglesAndVerticesFromMeshStructureAndAddErrorLog() { }
+        public void InitMeshAcceleratorsForRays() { }
+        public JawSceneHistoryToken WasCreatedByEngineInformation { get; set; }
+        public void MergedPartSourceToothPartAdd(ToothPart part)
+        {
+            (MergedPartSourceToothParts ??= new System.Collections.Generic.List<ToothPart>()).Add(part);
+        }
+        public void MergedPartSourceToothPartClear() { MergedPartSourceToothParts = null; }
+        public void OverwriteProcessorUsed(System.Collections.Generic.Dictionary<string, int> processorsUsed)
+        {
+            ProcessorsUsed = new System.Collections.Generic.Dictionary<string, int>(processorsUsed);
+        }
+        public ToothPart(Scene scene) { Scene = scene; }
     }
 }
