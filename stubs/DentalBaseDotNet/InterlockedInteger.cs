@@ -39,5 +39,6 @@ namespace DentalBaseDotNet
             return a;
         }
         public static implicit operator InterlockedInteger(int v) => new InterlockedInteger(v);
+        public int Value => System.Threading.Volatile.Read(ref _value);
     }
 }

@@ -91,5 +91,25 @@ namespace DentalBaseDotNet
         public void EnforceDrawSoon()
         {
         }
+        public enum Touch3DEnabled { Disabled, Enabled }
+        public static class TouchScreenButtonVisibility { public const int Never = 0; }
+        public enum TouchScreenEnabled { Disabled, Enabled }
+        public static bool IsInternalOrPrototypeVersion { get; set; }
+        public bool IsInitialized { get; set; }
+        public bool AnimationOfViewIsGoingOn { get; set; }
+        public void AnimateFinishNow() { AnimationOfViewIsGoingOn = false; }
+        public void EnforceDrawLater() { }
+        public Vec3 ViewPosition { get; set; }
+        public int TouchScreenButtonVisibilityByDefault { get; set; }
+        public void AddObject(ViewerObject obj) { }
+        public event System.Action<Viewer> OnBeginFrame;
+        public event System.Action<Viewer> OnViewerCameraChangedByUserInput;
+        public event System.Action<Viewer, DentalConfig.OnViewerInitializationState> OnViewerInitializationStateChanged;
+        public event DentalData.OnViewerFreeformMovementEventHandler OnViewerFreeformMovement;
+        public event System.Windows.Forms.KeyEventHandler OnViewerKeyDown;
+        public event System.Windows.Forms.KeyEventHandler OnViewerKeyUp;
+        public float BrushClipValue { get; set; }
+        public bool ShowBrushOnMeshes { get; set; }
+        public bool ShowFreeformBrushOnMesh { get; set; }
     }
 }

@@ -26,5 +26,6 @@ namespace DentalConfig
             if (overwrite || !MetaData.ContainsKey(key))
                 MetaData[key] = value;
         }
+        public static void HandleException(System.Exception ex) { }
     }
 }

@@ -18,5 +18,7 @@ namespace DentalConfig
         }
         // No icon files here: every icon is missing.
 
+        // No icon files here: every icon is missing.
+        public System.Collections.Generic.List<System.Windows.Media.ImageSource> GetIconsStartingWith(string name, int width, int height) { return new System.Collections.Generic.List<System.Windows.Media.ImageSource>(); }
     }
 }

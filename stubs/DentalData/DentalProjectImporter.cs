@@ -17,5 +17,6 @@ namespace DentalData
         // The host's decryption: plain stand-in that decrypts nothing.
         public static object DoLoadEncryptedXml(string fileName, System.Type type) { return null; }
         public static ToothPart GetToothModelOrPonticModelThatWasLoadedAutomaticallyByDentalProjectFileReader(Tooth tooth) { return null; }
+        public static bool TryParseColorFromMaterialAndStripFromMaterial(ref string material, ref string color) { return false; }
     }
 }

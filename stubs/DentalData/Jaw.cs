@@ -8,8 +8,29 @@ namespace DentalData
     {
         public class SmileDesignSettings
         {
-            public class MouthShadingSettings { }
+            public class MouthShadingSettings
+            {
+                public DentalBaseDotNet.Matrix4 FromWorldToMouthSpace { get; set; } = DentalBaseDotNet.Matrix4.Identity;
+                public double StartOffset { get; set; }
+                public double FalloffDistance { get; set; }
+                public double MaxDarkening { get; set; }
+                public System.Drawing.Color AmbientColor { get; set; }
+                public double? GingivaSpecular { get; set; }
+                public MouthShadingSettings Clone() { return (MouthShadingSettings)MemberwiseClone(); }
+            }
             public Dictionary<string, System.Drawing.Color> colors;
+            public DentalBaseDotNet.Matrix4? Calibration { get; set; }
+            public double? Shininess { get; set; }
+            public bool? IsMouthShadingEnabled { get; set; }
+            public bool? UseRenderEffectGingivaBackwardsCompatibleColors { get; set; }
+            public MouthShadingSettings mouthShadingSettings { get; set; }
+            public SmileDesignSettings CloneDeep()
+            {
+                var c = (SmileDesignSettings)MemberwiseClone();
+                if (colors != null) c.colors = new Dictionary<string, System.Drawing.Color>(colors);
+                if (mouthShadingSettings != null) c.mouthShadingSettings = mouthShadingSettings.Clone();
+                return c;
+            }
         }
         public System.Collections.Generic.List<Tooth> SelectedTeeth { get { return Teeth.FindAll(t => t.Selected); } }
         public System.Collections.Generic.List<Tooth> TeethOfSameJaw(bool upper) { return upper ? UpperTeeth : LowerTeeth; }
@@ -139,6 +160,15 @@ namespace DentalData
         public Config.AntagonistType AntagonistType { get; set; }
         public bool DistanceToAntagonistOpenedAutomatically { get; set; }
         public bool DistanceToAntagonistOpenedInCurrentSoftwareExecution { get; set; }
-        public event System.EventHandler<ChangedEventArgs> OnToothPartChangedInAnyThread;
+        public Jaw(System.Windows.Threading.Dispatcher dispatcher) { Dispatcher = dispatcher; }
+        public System.Collections.Generic.List<ToothPartType> AllPartTypes { get { var l = new System.Collections.Generic.List<ToothPartType>(); foreach (var p in AllParts) if (!l.Contains(p.PartType)) l.Add(p.PartType); return l; } }
+        public System.Collections.Generic.List<Tooth> AllTeethOfTypes(System.Collections.Generic.IEnumerable<ReconstructionType> types) { var s = new System.Collections.Generic.List<ReconstructionType>(types); return Teeth.FindAll(t => s.Contains(t.ReconstructionType)); }
+        public string DebugInformationDeveloperTag { get; set; }
+        public ModelBuilderSettings ModelBuilderSettings { get; set; }
+        public bool ModelBuildingRequired { get; set; }
+        public event ToothPartChangedEventHandler OnToothPartChangedInAnyThread;
+        public class ToothSelectionDisabledLockToken : System.IDisposable { public void Dispose() { } }
+        public Tooth this[int toothNumber] => Teeth.Find(t => t.ToothNumber == toothNumber);
+        public List<ToothPart> AllPartsOfTypes(params ToothPartType[] types) => AllPartsOfTypes((IEnumerable<ToothPartType>)types);
     }
 }

@@ -197,5 +197,14 @@ namespace DentalData
         {
             return GetConstructionParam(param, true);
         }
+        public string DebugInformationDeveloperTag { get; set; }
+        public string Material { get; set; }
+        public string RenderEffectMaterialName { get; set; }
+        public string RenderEffectMaterialNameAbutment { get; set; }
+        public Tooth MesialNeighbor { get; set; }
+        public Tooth DistalNeighbor { get; set; }
+        public System.Collections.Generic.Dictionary<ConstructionParam, double> ConstructionParamMinimums { get; } = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
+        public System.Collections.Generic.Dictionary<ConstructionParam, double> ConstructionParamMaximums { get; } = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
+        public double? GetConstructionParamIfSet(ConstructionParam param) { return ConstructionParameters.TryGetValue(param, out var v) ? v : (double?)null; }
     }
 }

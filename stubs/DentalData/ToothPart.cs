@@ -21,6 +21,7 @@ namespace DentalData
         public string SaveFileName { get; set; }
 
 
+
         public DentalBaseDotNet.Vec3 Location { get; set; }
         public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; }
         public DentalBaseDotNet.Vec3 AxisMesial { get; set; }
@@ -178,5 +179,27 @@ namespace DentalData
         public void InitMeshAcceleratorsIfNotPerformanceCritical(bool forRays = false, bool forPointSearch = false)
         {
         }
+        // Engine work (writing the mesh): plain stand-in that writes nothing and reports failure.
+        public DentalBaseDotNet.RetVal SaveToFileForProduction(string fileName, DentalBaseDotNet.AsyncOperationWatchDog watchDog) { return DentalBaseDotNet.RetVal.ERROR; }
+        public DentalBaseDotNet.ITexture GetTexture(int channel) { return null; }
+        public bool IsTextureEnabled(int channel) { return false; }
+        public void SetTexture(int channel, bool enable, DentalBaseDotNet.ITexture texture) { }
+        public string GetToothColorSelectionOrPredefinition(bool usePredefinition, bool ignoreMaterials = false) { return ToothColor; }
+        public string ToothColor { get; set; }
+        public bool HasVertexColoringLike2DTexture { get; set; }
+        public bool IsRenderEffectDisabledLockAcquired { get; set; }
+        public bool IsScrewRetainedOrHasSuperStructureScrewHoleCutByMergeParts { get; set; }
+        public bool IsSplitBridge { get; set; }
+        public string Material { get; set; }
+        public event DentalConfig.OnMeshChangedEvent OnMeshChanged;
+        public event System.Action<DentalBaseDotNet.ViewerObject, int, int, bool, bool> OnTextureChannelConfigurationChanged;
+        public event System.Action<DentalBaseDotNet.ViewerObject> OnTruSmileUpdateNeeded;
+        public bool Outline { get; set; }
+        public void SetProcessorsUsed(string processor) { ProcessorsUsed[processor] = ProcessorsUsed.TryGetValue(processor, out var n) ? n + 1 : 1; }
+        public bool RenderEffectEnabled { get; set; }
+        public string RenderEffectMaterial { get; set; }
+        public string RenderEffect_ExternalDescription { get; set; }
+        public bool SaveFileForProductionDisabledForThisPart { get; set; }
+        public string ToothColorRenderEffectName { get; set; }
     }
 }

@@ -20,5 +20,8 @@ namespace DentalData
         {
             return Normal;
         }
+        public System.Collections.Generic.List<Vertex> GetNeighborhood(int maxSteps, double radius) { return new System.Collections.Generic.List<Vertex>(); }
+        public DentalBaseDotNet.FeatureLabel FeatureLabels { get; set; }
+        public void DeactivateFeatureLabel(DentalBaseDotNet.FeatureLabel label) { FeatureLabels &= ~label; }
     }
 }
