@@ -14,9 +14,5 @@ namespace DentalBaseDotNet
         {
             return args == null ? func.DynamicInvoke() : func.DynamicInvoke(args);
         }
-        public static void RunThisFunctionAvoidWindowsHangDetection(System.Action action, object arg1, object arg2)
-        {
-            action();
-        }
     }
 }
