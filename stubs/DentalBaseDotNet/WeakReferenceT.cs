@@ -3,13 +3,13 @@ namespace DentalBaseDotNet
 {
     public class WeakReferenceT<T>
     {
-        private readonly System.WeakReference _ref;
+        private readonly System.WeakReference _reference;
         public WeakReferenceT(T target)
         {
             _ref = new System.WeakReference(target);
         }
         public T Target => (T)_ref.Target;
-        private readonly System.WeakReference _reference;
+        private readonly System.WeakReference _ref;
         public bool IsAlive => _ref.IsAlive;
     }
 }

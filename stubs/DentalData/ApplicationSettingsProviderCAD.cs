@@ -183,6 +183,27 @@ namespace DentalData
         public bool VirtualGingivaForbiddenForInlaysOnlaysVeneersByDefault { get; set; }
         public bool VirtualWaxupBottomAllowOnlyForMockupToothInChairsideMode { get; set; }
         public bool VirtualWaxupVirtualWaxupBottomAfterWaxupPreparation { get; set; }
+        public int? RunOnObjectsMaxThreadCount { get; set; }
+        public bool ProcessorAvoidWindowsHangDetection { get; set; }
+        public bool ProcessorAvoidWindowsHangDetectionDoWPFRedraw { get; set; }
+        public bool ImplantPlanningMode { get; set; }
+        public bool? GroupSelectorSupportTreatmentOptionFocusMode { get; set; }
+        public bool UnitTestMode { get; set; }
+        public bool ProcessorControlsAsyncUseRenderCopiesForModifiedPartsByDefault { get; set; }
+        public bool NoMultiThreading { get; set; }
+        public bool DiscardInvalidTrianglesAndVerticesFromMeshStructureAndAddErrorLogInIProcessorInitMeshAcceleratorsForModifiedParts { get; set; }
+        public bool DiscardInvalidTrianglesAndVerticesFromMeshStructureAndAddErrorLogInIProcessorDispose { get; set; }
+        public bool AutoShowDistanceToAntagonistsWithToothModels { get; set; }
+        public bool AutoShowDistanceToAntagonistsWithToothModels_DisableForBiteSplints { get; set; }
+        public bool AutoShowDistanceToAntagonistsWithToothModels_DisableForBiteSplints_UnlessRaisedBiteIsAppliedOrRealToothModelsAreModified { get; set; }
+        public bool AutoSaveSceneUseStepSpecificNames { get; set; }
+        public bool AutoSaveSceneDiscardTemporaryBackup { get; set; }
+        public bool DebugUndoRedoControl { get; set; }
+        public bool ProcessorBackupIgnoreTiltProjectMatrixChangesEnabled { get; set; }
+        public string ConfigDir { get; set; }
+        public bool Registration3DToolForbidOtherProcessorsInParallel { get; set; }
+        public bool AsyncAwaitHelperDisableTracing { get; set; }
+        public bool ProcessorControlSliderInitializeAlsoTheDefaultValuePropertyFromOriginallyLoadedParameters { get; set; }
 
         public bool PDFSaveKeepWindowTopMost { get; set; }
 
@@ -197,13 +218,11 @@ namespace DentalData
         public bool ImmediateLoadPreserveAdvancedReconstructionTypesFromDentalProject { get; set; }
         public int ImmediateLoadReducedJawboneMeshFromBoneReductionPlanningDefaultImportOption { get; set; }
         public bool ImplantPlanningDebugMode { get; set; }
-        public bool ImplantPlanningMode { get; set; }
         public int ImportImplantPlanningInformationLoadModifiedJawScanFromGuideDesignDefaultOption { get; set; }
         public int ImportImplantPlanningInformationLoadVirtualToothExtractionMeshInformationDefaultOption { get; set; }
         public bool LibDir_MakePathRelativeTo(ref string path) { if (string.IsNullOrEmpty(LibDir) || path == null || !path.StartsWith(LibDir, System.StringComparison.OrdinalIgnoreCase)) return false; path = path.Substring(LibDir.Length).TrimStart('\\', '/'); return true; }
         public bool LibDir_TryToTranslatePathInLibDirOfOldSceneToCurrentInstallation(ref string path, Jaw jaw = null, bool signalizeFileNotFounds = false) { return System.IO.File.Exists(path); }
         public bool LoadToothPartSaveHash { get; set; }
-        public bool UnitTestMode { get; set; }
         public bool DistanceToAntagonistDebugMode { get; set; }
         public bool DistanceToAntagonistFastUpdateOnAntagonistMovement { get; set; }
         public bool DistanceToAntagonistFastUpdateOnAntagonistMovementPreserveInitialImages { get; set; }
@@ -256,11 +275,9 @@ namespace DentalData
         public bool FalseColorBarShowXNullPosition { get; set; }
         public int FalseColorBarTextOutlineFontWeight { get; set; }
         public double FalseColorBarTextOutlineThickness { get; set; }
-        public bool? GroupSelectorSupportTreatmentOptionFocusMode { get; set; }
         public bool InputMouse3D { get; set; }
         public double JawRegistrationSurfaceNormalsMayBeInvertedBacksideColorScaling { get; set; }
         public int? MultiThreadingLimitCPUCount { get; set; }
-        public bool NoMultiThreading { get; set; }
         public bool OrthoModeAllowForRestorative { get; set; }
         public bool OutlineMeasurementLabels { get; set; }
         public double PointCloudRendererRadius { get; set; }
@@ -294,7 +311,6 @@ namespace DentalData
             public double MinSlider { get; set; }
             public double MaxSlider { get; set; }
         }
-        public bool DebugUndoRedoControl { get; set; }
         public bool BridgeSplitVisualizeAsMetalWithoutTruSmile { get; set; }
         public bool CubeMapSupport { get; set; }
         public bool DebugShowVisualizeToothModelFeatureLabelAllowEditing { get; set; }
@@ -336,21 +352,5 @@ namespace DentalData
         public bool ViewerEnforceDrawSoonAllowBeginInvokeIfRequired { get; set; }
         public bool WaxupBottomAllowOnBarDesign { get; set; }
         public bool WaxupBottomAllowOnBarDesignRenderEffectForceAnatomicIfSameAsBar { get; set; }
-        public int? RunOnObjectsMaxThreadCount { get; set; }
-        public bool ProcessorAvoidWindowsHangDetection { get; set; }
-        public bool ProcessorAvoidWindowsHangDetectionDoWPFRedraw { get; set; }
-        public bool ProcessorControlsAsyncUseRenderCopiesForModifiedPartsByDefault { get; set; }
-        public bool DiscardInvalidTrianglesAndVerticesFromMeshStructureAndAddErrorLogInIProcessorInitMeshAcceleratorsForModifiedParts { get; set; }
-        public bool DiscardInvalidTrianglesAndVerticesFromMeshStructureAndAddErrorLogInIProcessorDispose { get; set; }
-        public bool AutoShowDistanceToAntagonistsWithToothModels { get; set; }
-        public bool AutoShowDistanceToAntagonistsWithToothModels_DisableForBiteSplints { get; set; }
-        public bool AutoShowDistanceToAntagonistsWithToothModels_DisableForBiteSplints_UnlessRaisedBiteIsAppliedOrRealToothModelsAreModified { get; set; }
-        public bool AutoSaveSceneUseStepSpecificNames { get; set; }
-        public bool AutoSaveSceneDiscardTemporaryBackup { get; set; }
-        public bool ProcessorBackupIgnoreTiltProjectMatrixChangesEnabled { get; set; }
-        public string ConfigDir { get; set; }
-        public bool Registration3DToolForbidOtherProcessorsInParallel { get; set; }
-        public bool AsyncAwaitHelperDisableTracing { get; set; }
-        public bool ProcessorControlSliderInitializeAlsoTheDefaultValuePropertyFromOriginallyLoadedParameters { get; set; }
     }
 }

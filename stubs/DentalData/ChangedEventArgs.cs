@@ -3,9 +3,9 @@ namespace DentalData
 {
     public class ChangedEventArgs : System.EventArgs
     {
-        public ToothChangedReason Reasons { get; set; }
         public ToothPart Part { get; set; }
-        public System.Collections.Generic.List<Tooth> EventRaisedForTheseTeeth { get; set; }
         public bool? WasAdded { get; set; }
+        public ToothChangedReason Reasons { get; set; }
+        public System.Collections.Generic.List<Tooth> EventRaisedForTheseTeeth { get; set; }
     }
 }

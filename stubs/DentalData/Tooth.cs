@@ -86,8 +86,13 @@ namespace DentalData
         public bool IsPart(ToothPart part) { return Parts.Contains(part); }
         public ToothPart GetPartByType(ToothPartType type) => Parts.Find(p => p.PartType == type);
         public List<ToothPart> GetPartsOfTypes(ToothPartTypeCollection types) => Parts.FindAll(p => types.Contains(p.PartType));
-        public System.Collections.Generic.Dictionary<ConstructionParam, double> ConstructionParameters { get; } = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
-        public void CopyConstructionInformationFromTooth(Tooth tooth) { foreach (var kv in tooth.ConstructionParameters) ConstructionParameters[kv.Key] = kv.Value; }
+        public System.Collections.Generic.Dictionary<ConstructionParam, double> ConstructionParameters => ConstructionParams;
+        public void CopyConstructionInformationFromTooth(Tooth tooth)
+        {
+            ConstructionParams.Clear();
+            foreach (var p in tooth.ConstructionParams)
+                ConstructionParams[p.Key] = p.Value;
+        }
         public ToothImplantConfigs ImplantConfigs { get; set; } = new ToothImplantConfigs();
         public ReconstructionType? RemovedReconstructionType { get; set; }
         public DentalData.SurgicalGuide.SurgicalGuideConfiguration SurgicalGuideConfiguration { get; set; }
@@ -157,8 +162,8 @@ namespace DentalData
         public System.Collections.Generic.Dictionary<ConstructionParam, double> ConstructionParamMinimums { get; } = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
         public System.Collections.Generic.Dictionary<ConstructionParam, double> ConstructionParamMaximums { get; } = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
         public double? GetConstructionParamIfSet(ConstructionParam param) { return ConstructionParameters.TryGetValue(param, out var v) ? v : (double?)null; }
-        public void SetConstructionParamMinimum(ConstructionParam param, double value) { ConstructionParamMinimums[param] = value; }
-        public void SetConstructionParamMaximum(ConstructionParam param, double value) { ConstructionParamMaximums[param] = value; }
+        public void SetConstructionParamMinimum(ConstructionParam param, double value) { _paramMinimum[param] = value; }
+        public void SetConstructionParamMaximum(ConstructionParam param, double value) { _paramMaximum[param] = value; }
         public void UpdateAxisVisualizationDeferredForceNow() { }
         // Construction parameters of the tooth: what a caller sets is handed back; unset reads as the default or NaN.
         private readonly System.Collections.Generic.Dictionary<ConstructionParam, double> _oldParams = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
