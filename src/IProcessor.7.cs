@@ -38,6 +38,21 @@ namespace DentalHelperLib
                 get { return _EnableCancel || EnableCancelIncludingOnPrepareOrAccept; }
                 set { _EnableCancel = value; }
             }
+            private bool _EnableCancelOnAccept;
+
+            public bool EnableCancelOnAccept
+            {
+                get { return _EnableCancelOnAccept || EnableCancelIncludingOnPrepareOrAccept; }
+                set { _EnableCancelOnAccept = value; }
+            }
+
+            private bool _EnableCancelOnPrepare;
+
+            public bool EnableCancelOnPrepare
+            {
+                get { return _EnableCancelOnPrepare || EnableCancelIncludingOnPrepareOrAccept; }
+                set { _EnableCancelOnPrepare = value; }
+            }
             public bool CancelButtonUsesAsyncAwait { get; set; }
             public bool EnableAccept { get; set; }
             public bool EnableCancelIncludingOnPrepareOrAccept { get; set; }

@@ -511,7 +511,7 @@ namespace DentalHelperLib
             // DICOM scans that are not populated yet always come before any normal step, and
             // before any repeat or restart rule.
             if (m_jaw != null && m_jaw.DicomScansNotPopulatedYet.Count > 0)
-                return typeof(LoadDicomDataProcessor);
+                return Type.GetType("DentalProcessors.LoadDicomDataProcessor, DentalProcessors"); // the processor lives in the DentalProcessors assembly, which builds on this one
 
             // The repeat rule only applies when there is a history. First it checks the newest
             // history entry: it must auto-accept on close, have the repeat type and still have

@@ -8,7 +8,7 @@ namespace DentalData
         {
         }
 
-        public object CurrentWindow { get; set; }
+        public DentalConfig.MathUtils.DicomWindow CurrentWindow { get; set; }
 
         public bool IsAddedToViewer { get; set; }
         public DentalBaseDotNet.VoxelationObject.VisualizationMode VisualizationType { get; set; }

@@ -54,7 +54,7 @@ namespace DentalData
 
         public DentalConfig.ScreenshotsSettings ScreenshotsData { get; set; }
 
-        public System.Collections.Generic.List<DicomObject> DicomHeadScans { get; set; } = new System.Collections.Generic.List<DicomObject>();
+        public System.Collections.Generic.List<DicomScan> DicomHeadScans { get; set; } = new System.Collections.Generic.List<DicomScan>();
 
         /// <summary>The jaw's tooth parts; a caller puts them here.</summary>
         public System.Collections.Generic.List<ToothPart> AllParts { get; set; } = new System.Collections.Generic.List<ToothPart>();
