@@ -163,7 +163,7 @@ namespace DentalHelperLib
                         if (modelPartLoadedAutomaticallyByDentalProjectFileReader != null)
                         {
                             ErrorReporting.AddSessionEvent($"ImportToothPartsFromDentalCADScene.ImportToothModelPrefersLoadedToothModelFromDentalScene(ToothNumber={modelPartLoadedAutomaticallyByDentalProjectFileReader.Tooth.ToothNumber},Type=\"{modelPartLoadedAutomaticallyByDentalProjectFileReader.PartType}\", FileName=\"{modelPartLoadedAutomaticallyByDentalProjectFileReader.FileName}\")");
-                            ExoNotification.ShowOrConsolidate(Config.ConfigBase.Translation.StringFormat("ImportToothPartsFromDentalCADScene.ReplaceExistingModelsWithModelsFromSceneFile.Text", modelPartLoadedAutomaticallyByDentalProjectFileReader.ToothNumberStringForDisplay), Config.ConfigBase.Translation["ImportToothPartsFromDentalCADScene.ReplaceExistingModelsWithModelsFromSceneFile.Title"], System.Windows.MessageBoxImage.Information, "ImportToothPartsFromDentalCADScene.ReplaceExistingModelsWithModelsFromSceneFile");
+                            ExoNotification.ShowOrConsolidate(ConfigBase.Translation.StringFormat("ImportToothPartsFromDentalCADScene.ReplaceExistingModelsWithModelsFromSceneFile.Text", modelPartLoadedAutomaticallyByDentalProjectFileReader.ToothNumberStringForDisplay), ConfigBase.Translation["ImportToothPartsFromDentalCADScene.ReplaceExistingModelsWithModelsFromSceneFile.Title"], System.Windows.MessageBoxImage.Information, "ImportToothPartsFromDentalCADScene.ReplaceExistingModelsWithModelsFromSceneFile");
                             modelPartLoadedAutomaticallyByDentalProjectFileReader.RemovePart();
                         }
                     }
@@ -245,7 +245,7 @@ namespace DentalHelperLib
             {
                 if (jaw_.ErrorReportingExceptionOccured.Value)
                 {
-                    ExoNotification.Show(Config.ConfigBase.Translation["ImportToothPartsFromDentalCADScene.ImportOfDentalCADSceneWithError"], Config.ConfigBase.Translation["ImportToothPartsFromDentalCADScene.ImportOfDentalCADSceneWithError.Title"], System.Windows.MessageBoxImage.Information, true);
+                    ExoNotification.Show(ConfigBase.Translation["ImportToothPartsFromDentalCADScene.ImportOfDentalCADSceneWithError"], ConfigBase.Translation["ImportToothPartsFromDentalCADScene.ImportOfDentalCADSceneWithError.Title"], System.Windows.MessageBoxImage.Information, true);
                     ErrorReporting.AddSessionEvent("ImportPartsWarning(SceneWasSavedWithError violated)");
                 }
             }

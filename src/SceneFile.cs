@@ -1028,6 +1028,23 @@ namespace DentalHelperLib
             }
         }
 
+        public static SceneFile Deserialize(string fileName)
+        {
+            using (FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                SceneFile sf = Deserialize(fs);
+                if (sf != null)
+                {
+                    sf._FileNameOnLoad = fileName;
+                    if (sf._jaw != null)
+                    {
+                        CheckOrRecoverProjectFileOriginallyLoaded(sf);
+                    }
+                }
+                return sf;
+            }
+        }
+
         public static SceneFile Deserialize()
         {
             OpenFileDialog ofd = new OpenFileDialog();

@@ -70,7 +70,7 @@ namespace DentalHelperLib.Service
 
             // The error text lists one failing part per line. OK continues with null and Cancel
             // returns false.
-            if (!errorResultToothParts.IsNullOrEmpty())
+            if (!string.IsNullOrEmpty(errorResultToothParts))
             {
                 return (UI.ShowMessageBox(ConfigBase.Translation["ErrorWritingFile"] + errorResultToothParts, Title, PromptOption.OkCancel, PromptImage.Error) == PromptResult.Cancel) ? false : (bool?)null;
             }

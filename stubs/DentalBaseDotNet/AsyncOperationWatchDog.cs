@@ -3,5 +3,8 @@ namespace DentalBaseDotNet
 {
     public class AsyncOperationWatchDog
     {
+        public int MainStepCount { get; set; }
+        public int ProgressMainStep { get; set; }
+        public bool CancellationPending { get; set; }
     }
 }

@@ -1,7 +1,12 @@
 // Stand-in for the host program's DentalBaseDotNet.BenchmarkToken; it declares what DentalHelperLib uses of it.
 namespace DentalBaseDotNet
 {
-    public class BenchmarkToken
+    public class BenchmarkToken : System.IDisposable
     {
+        public string Name { get; }
+        public BenchmarkToken(string name) { Name = name; }
+        // Timing messages of the host are not written here.
+        public void ShowTimeMessage(bool show, string message) { }
+        public void Dispose() { }
     }
 }

@@ -1,7 +1,10 @@
 // Stand-in for the host program's DentalBaseDotNet.HourGlassHolder; it declares what DentalHelperLib uses of it.
 namespace DentalBaseDotNet
 {
-    public class HourGlassHolder
+    public class HourGlassHolder : System.IDisposable
     {
+        // The host's wait cursor: nothing is shown here.
+        public HourGlassHolder() { }
+        public void Dispose() { }
     }
 }

@@ -3,5 +3,11 @@ namespace DentalBaseDotNet
 {
     public interface ITexture
     {
+        int Dimension { get; }
+        int Width { get; }
+        int Height { get; }
+        System.Drawing.Bitmap SaveToBitmap();
+        string OriginalFileExtension { get; }
+        System.ReadOnlyMemory<byte> OriginalDataBlob { get; }
     }
 }

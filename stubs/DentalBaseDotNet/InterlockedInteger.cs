@@ -3,5 +3,9 @@ namespace DentalBaseDotNet
 {
     public class InterlockedInteger
     {
+        private int _value;
+        public int Value => System.Threading.Volatile.Read(ref _value);
+        public static explicit operator int(InterlockedInteger i) { return i == null ? 0 : i.Value; }
+        public static explicit operator InterlockedInteger(int value) { return new InterlockedInteger { _value = value }; }
     }
 }

@@ -3,5 +3,7 @@ namespace DentalBaseDotNet
 {
     public class ObjectPartInfo
     {
+        public ViewerObject obj { get; set; }
+        public object Tag { get; set; }
     }
 }

@@ -3,5 +3,18 @@ namespace DentalConfig.Utils
 {
     public class ExceptionHelper
     {
+        public static string GetExceptionMessageIncludingInnerExceptions(System.Exception exception)
+        {
+            var sb = new System.Text.StringBuilder();
+            for (var e = exception; e != null; e = e.InnerException)
+            {
+                if (sb.Length > 0)
+                {
+                    sb.Append(" -> ");
+                }
+                sb.Append(e.Message);
+            }
+            return sb.ToString();
+        }
     }
 }

@@ -3,5 +3,33 @@ namespace DentalConfig.Utils
 {
     public class FileUtil
     {
+        // Moves source onto target (replacing it), retrying while the file is in use.
+        public static void ReplaceOrMoveAFileWithRetriesForFileSharingViolations(string source, string target, bool useNativeReplaceMethod, int retryCount, int retryDelayMs, bool throwOnFailure)
+        {
+            for (int attempt = 0; ; attempt++)
+            {
+                try
+                {
+                    if (System.IO.File.Exists(target))
+                    {
+                        System.IO.File.Delete(target);
+                    }
+                    System.IO.File.Move(source, target);
+                    return;
+                }
+                catch (System.IO.IOException)
+                {
+                    if (attempt >= retryCount)
+                    {
+                        if (throwOnFailure)
+                        {
+                            throw;
+                        }
+                        return;
+                    }
+                    System.Threading.Thread.Sleep(System.Math.Max(0, retryDelayMs));
+                }
+            }
+        }
     }
 }

@@ -3,5 +3,8 @@ namespace DentalConfig
 {
     public class ApplicationSettingsProviderBase
     {
+        public bool UnitTestMode { get; set; }
+        public bool ErrorReportingOnlyHandleExceptionsButDontShowWindow { get; set; }
+        public string ErrorReportingWriteToFileAndExitForUnitTests { get; set; }
     }
 }

@@ -1,7 +1,20 @@
 // Stand-in for the host program's DentalConfig.DisposableAction; it declares what DentalHelperLib uses of it.
 namespace DentalConfig
 {
-    public class DisposableAction
+    public class DisposableAction : System.IDisposable
     {
+        private System.Action _action;
+        public string Name { get; }
+        public DisposableAction(System.Action action, string name)
+        {
+            _action = action;
+            Name = name;
+        }
+        public void Dispose()
+        {
+            var action = _action;
+            _action = null;
+            action?.Invoke();
+        }
     }
 }

@@ -3,5 +3,7 @@ namespace DentalConfig
 {
     public class ExoMessageBox
     {
+        // Handler that answers the message box instead of showing it.
+        public static System.Func<object, string, string, System.Windows.MessageBoxButton, System.Windows.MessageBoxImage, System.Windows.MessageBoxResult, System.Windows.MessageBoxOptions, System.Windows.MessageBoxResult> CustomShowHandlerForUnitTests { get; set; }
     }
 }

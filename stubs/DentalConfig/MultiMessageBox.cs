@@ -4,5 +4,8 @@ namespace DentalConfig
     public class MultiMessageBox
     {
         public class AdditionalOptions { }
+        // Handlers that answer the dialogs instead of showing them (title, description, owner, selection) -> chosen index.
+        public static System.Func<string, string, object, object, int> CustomShowHandlerForUnitTests { get; set; }
+        public static System.Func<string, string, object, object, object, int> CustomShowHandlerWithItemDataForUnitTests { get; set; }
     }
 }

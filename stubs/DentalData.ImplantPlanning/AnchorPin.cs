@@ -1,7 +1,9 @@
 // Stand-in for the host program's DentalData.ImplantPlanning.AnchorPin; it declares what DentalHelperLib uses of it.
 namespace DentalData.ImplantPlanning
 {
-    public class AnchorPin
+    [System.Serializable]
+    public class AnchorPin : DentalData.ToothPart
     {
+        public DentalData.Tooth ArtificialTooth { get; set; }
     }
 }

@@ -8,5 +8,17 @@ namespace DentalData
             public ViewModeChangeByUserLock() { }
             public void Dispose() { }
         }
+        // Restores the camera's view mode on dispose.
+        public class TemporaryViewSetupGuard : System.IDisposable
+        {
+            private readonly DentalConfig.ViewerCamera _camera;
+            private readonly DentalConfig.ViewerCamera.ViewMode _viewMode;
+            public TemporaryViewSetupGuard(DentalConfig.ViewerCamera camera)
+            {
+                _camera = camera;
+                _viewMode = camera.GetViewMode();
+            }
+            public void Dispose() { _camera.SetViewMode(_viewMode); }
+        }
     }
 }

@@ -1,7 +1,10 @@
 // Stand-in for the host program's DentalData.ConstructionParam; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class ConstructionParam
+    public enum ConstructionParam
     {
+        VirtualExtractionOrCopyInWizardMode,
+        VirtualExtractionOrCopyInWizardModeMolarAbutment,
+        VirtualExtractionOrCopyInWizardModeMolarBodySource
     }
 }

@@ -3,5 +3,7 @@ namespace DentalData
 {
     public class DentalProjectImporter
     {
+        // The stand-in project reader loads no models, so there is none to hand back.
+        public static ToothPart GetToothModelOrPonticModelThatWasLoadedAutomaticallyByDentalProjectFileReader(Tooth tooth) { return null; }
     }
 }

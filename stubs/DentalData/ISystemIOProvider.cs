@@ -3,5 +3,7 @@ namespace DentalData
 {
     public interface ISystemIOProvider
     {
+        bool Exists(string fileName);
+        void Delete(string fileName);
     }
 }

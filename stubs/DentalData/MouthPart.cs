@@ -1,7 +1,9 @@
 // Stand-in for the host program's DentalData.MouthPart; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class MouthPart
+    [System.Serializable]
+    public class MouthPart : ToothPart
     {
+
     }
 }

@@ -3,5 +3,7 @@ namespace DentalData
 {
     public class MultiMessageBoxWithOptionsMoveable
     {
+        // Handler that answers the dialog instead of showing it (description, owner, options, selections, start location) -> chosen index.
+        public static System.Func<string, object, object, object, object, int> CustomShowHandlerForUnitTests { get; set; }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the host program's DentalData.OnVisibilityChangedEvent; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public delegate void OnVisibilityChangedEvent(object sender, System.EventArgs e);
+    public delegate void OnVisibilityChangedEvent(DentalBaseDotNet.ViewerObject obj);
 }

@@ -1,7 +1,10 @@
 // Stand-in for the host program's DentalData.ReconstructionType; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class ReconstructionType
+    public enum ReconstructionType
     {
+        invalid,
+        FrameworkWithFacing,
+        None
     }
 }

@@ -3,6 +3,12 @@ namespace DentalData
 {
     public class SmileDesign
     {
-        public static class Helpers { }
+        public static class Helpers
+        {
+            [System.Serializable]
+            public class Helper : ToothPart { }
+            [System.Serializable]
+            public class HelperNew : ToothPart { }
+        }
     }
 }

@@ -11,5 +11,12 @@ namespace DentalGUIHelper
         protected virtual void Dispose(bool disposing)
         {
         }
+        public DentalToolWindowBase() { }
+        public DentalToolWindowBase(System.Windows.Window owner, object content, string title)
+        {
+            Owner = owner;
+            Content = content;
+            Title = title;
+        }
     }
 }

@@ -3,5 +3,8 @@ namespace DentalGUIHelper
 {
     public class ExoNotification
     {
+        // The host's notification pop-up (UI): nothing is shown here.
+        public static void Show(string text, string title, System.Windows.MessageBoxImage image, bool consolidate) { }
+        public static void ShowOrConsolidate(string text, string title, System.Windows.MessageBoxImage image, string consolidationKey) { }
     }
 }

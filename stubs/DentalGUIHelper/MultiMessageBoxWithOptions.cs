@@ -3,5 +3,7 @@ namespace DentalGUIHelper
 {
     public class MultiMessageBoxWithOptions
     {
+        // Handler that answers the dialog instead of showing it (description, owner, options, selections, boolean selection) -> chosen index.
+        public static System.Func<string, object, object, object, object, int> CustomShowHandlerForUnitTests { get; set; }
     }
 }

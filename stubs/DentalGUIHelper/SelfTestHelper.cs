@@ -3,5 +3,12 @@ namespace DentalGUIHelper
 {
     public class SelfTestHelper
     {
+        public static long GetPhysicalMemoryInMBUsedByCurrentProcess()
+        {
+            using (var process = System.Diagnostics.Process.GetCurrentProcess())
+            {
+                return process.WorkingSet64 / (1024 * 1024);
+            }
+        }
     }
 }

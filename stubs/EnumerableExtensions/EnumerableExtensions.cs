@@ -1,7 +1,11 @@
 // Stand-in for the host program's EnumerableExtensions.EnumerableExtensions; it declares what DentalHelperLib uses of it.
 namespace EnumerableExtensions
 {
-    public class EnumerableExtensions
+    public static class EnumerableExtensions
     {
+        public static bool IsNullOrEmpty<T>(this System.Collections.Generic.IEnumerable<T> source)
+        {
+            return source == null || !System.Linq.Enumerable.Any(source);
+        }
     }
 }

@@ -3,5 +3,7 @@ namespace EnumerableExtensions
 {
     public class LongTextDialog
     {
+        public string Text { get; }
+        public LongTextDialog(string text) { Text = text; }
     }
 }
