@@ -9,6 +9,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("DentalHelperLib.Tests")]
+
 namespace DentalHelperLib.Service
 {
     /// <summary>
