@@ -202,6 +202,32 @@ namespace DentalHelperLib.Tests
             Assert.True(overlay.IsDisposedViewerObject);
         }
 
+        [Fact]
+        public void ScanTexturesStayDisabledUntilTheLastLockIsReleased()
+        {
+            var jaw = new Jaw();
+            var scene = new Scene();
+            var changes = new List<bool>();
+            ScanTexturesDisabledLock.ScanTexturesDisabledChangedEventHandler handler = (j, s, disabled) => changes.Add(disabled);
+            ScanTexturesDisabledLock.OnScanTexturesDisabledChanged += handler;
+            try
+            {
+                var first = new ScanTexturesDisabledLock(jaw, scene);
+                var second = new ScanTexturesDisabledLock(jaw, scene);
+                new ScanTexturesDisabledLock(null, scene).Dispose();
+                first.Dispose();
+                first.Dispose();
+                Assert.True(ScanTexturesDisabledLock.ScanTexturesDisabled);
+                second.Dispose();
+                Assert.False(ScanTexturesDisabledLock.ScanTexturesDisabled);
+                Assert.Equal(new[] { true, false }, changes);
+            }
+            finally
+            {
+                ScanTexturesDisabledLock.OnScanTexturesDisabledChanged -= handler;
+            }
+        }
+
 #if PART3_SCENEFILE_BUILDS
         // Saving and loading a scene file go through System.Windows.Application and importing parts
         // through MessageBoxImage (PresentationFramework), which Mono lacks; these tests cover what runs
