@@ -25,11 +25,8 @@ namespace DentalHelperLib
 
         public AsyncAwaitHelper(System.Windows.Threading.Dispatcher dispatcher)
         {
-            Dispatcher = dispatcher;
             WatchDog = new AsyncOperationWatchDog();
         }
-
-        public System.Windows.Threading.Dispatcher Dispatcher { get; private set; }
 
         public System.Collections.Generic.List<System.Windows.FrameworkElement> DisableTheseControlsWhileRunning { get; set; }
 
@@ -41,22 +38,17 @@ namespace DentalHelperLib
             return new DentalConfig.DisposableAction(() => { IsRunning = false; }, "AsyncAwaitHelper.CreateTemporarySetRunning");
         }
 
-        public string HourGlassText { get; private set; }
-
         public bool ChangeHourGlassText(string text)
         {
-            HourGlassText = text;
             return true;
         }
 
         public void ShowHourGlass(System.Windows.Window owner, bool showCancelButton, string text, bool modal)
         {
-            HourGlassText = text;
         }
 
         public void HideHourGlass()
         {
-            HourGlassText = null;
         }
 
         public Task<T> callFuncAsync<T>(Func<T> value)

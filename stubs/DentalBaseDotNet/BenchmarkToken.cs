@@ -3,8 +3,7 @@ namespace DentalBaseDotNet
 {
     public class BenchmarkToken : System.IDisposable
     {
-        public string Name { get; }
-        public BenchmarkToken(string name) { Name = name; }
+        public BenchmarkToken(string name) { }
         // Timing messages of the host are not written here.
         public void ShowTimeMessage(bool show, string message) { }
         public void Dispose() { }

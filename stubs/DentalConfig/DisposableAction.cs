@@ -4,11 +4,9 @@ namespace DentalConfig
     public class DisposableAction : System.IDisposable
     {
         private System.Action _action;
-        public string Name { get; }
         public DisposableAction(System.Action action, string name)
         {
             _action = action;
-            Name = name;
         }
         public void Dispose()
         {

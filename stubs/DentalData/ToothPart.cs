@@ -47,10 +47,8 @@ namespace DentalData
         private System.Collections.Generic.List<string> _processorsUsed = new System.Collections.Generic.List<string>();
         public System.Collections.Generic.List<string> ProcessorsUsed => _processorsUsed;
         public bool GetProcessorsUsed(string processorTypeName) { return _processorsUsed.Contains(processorTypeName); }
-        public delegate void OnSaveToFileForProductionEventHandler(ToothPart sender, ToothPart part, string fileName, int result);
-        [field: System.NonSerialized]
-        public event OnSaveToFileForProductionEventHandler OnSaveToFileForProduction;
-        public void RaiseOnSaveToFileForProductionEvent(ToothPart sender, ToothPart part, string fileName, int result) { OnSaveToFileForProduction?.Invoke(sender, part, fileName, result); }
+        // The host's production-output listeners are not here: nothing is raised.
+        public void RaiseOnSaveToFileForProductionEvent(ToothPart sender, ToothPart part, string fileName, int result) { }
         // Mesh transformations are engine work: the mesh is not changed here.
         public void ApplyTransformationToMeshRelative(DentalBaseDotNet.Matrix4 matrix) { }
         public void ApplyTransformationToToothPartAxes(DentalBaseDotNet.Matrix4 matrix) { }

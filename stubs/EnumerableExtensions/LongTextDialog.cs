@@ -3,7 +3,7 @@ namespace EnumerableExtensions
 {
     public class LongTextDialog
     {
-        public string Text { get; }
-        public LongTextDialog(string text) { Text = text; }
+        // The host's text dialog (UI): the text is not shown here.
+        public LongTextDialog(string text) { }
     }
 }
