@@ -8,7 +8,7 @@ namespace DentalConfig
         public enum ViewMode
         {
             Perspective,
-            Parallel
+            Parallel,
         }
         private ViewMode _viewMode;
         public ViewMode GetViewMode() { return _viewMode; }

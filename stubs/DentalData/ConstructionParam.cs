@@ -5,6 +5,6 @@ namespace DentalData
     {
         VirtualExtractionOrCopyInWizardMode,
         VirtualExtractionOrCopyInWizardModeMolarAbutment,
-        VirtualExtractionOrCopyInWizardModeMolarBodySource
+        VirtualExtractionOrCopyInWizardModeMolarBodySource,
     }
 }

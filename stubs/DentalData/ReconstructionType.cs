@@ -5,6 +5,6 @@ namespace DentalData
     {
         invalid,
         FrameworkWithFacing,
-        None
+        None,
     }
 }

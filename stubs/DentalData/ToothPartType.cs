@@ -21,6 +21,6 @@ namespace DentalData
         ScanPrepPreciseFirst,
         ScanPrepPreciseSecond,
         ThimbleCrown,
-        ThimbleGingiva
+        ThimbleGingiva,
     }
 }
