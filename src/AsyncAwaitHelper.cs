@@ -21,16 +21,20 @@ namespace DentalHelperLib
             public AsyncOperationWatchDog NewWatchDog { get; set; }
         }
 
-        public AsyncOperationWatchDog WatchDog { get; private set; }
+        private readonly System.Windows.Threading.Dispatcher _dispatcher;
+
+        public AsyncAwaitHelper()
+        {
+        }
 
         public AsyncAwaitHelper(System.Windows.Threading.Dispatcher dispatcher)
         {
-            WatchDog = new AsyncOperationWatchDog();
+            _dispatcher = dispatcher;
         }
 
-        public System.Collections.Generic.List<System.Windows.FrameworkElement> DisableTheseControlsWhileRunning { get; set; }
+        public AsyncOperationWatchDog WatchDog { get; private set; }
 
-        public bool IsRunning { get; private set; }
+        public System.Collections.Generic.List<System.Windows.FrameworkElement> DisableTheseControlsWhileRunning { get; set; }
 
         public IDisposable CreateTemporarySetRunning()
         {
@@ -50,6 +54,44 @@ namespace DentalHelperLib
         public void HideHourGlass()
         {
         }
+
+        public bool AsyncEnabled { get; set; } = true;
+
+        public IBusyControl BusyControl { get; set; }
+
+        public IAsyncAwaitHelperControl HelperControl { get; set; }
+
+        public bool IsRunning { get; private set; }
+
+        public bool IsRunningGUIState { get; private set; }
+
+        public bool Rejected { get; private set; }
+
+        public event EventHandler<AsyncToggledEventArgs> OnIsRunningChanged;
+
+        public event EventHandler<WatchDogResetEventArgs> OnWatchDogReset;
+
+        public void ToggleAllOtherControls(System.Windows.Controls.UserControl control, System.Windows.Controls.UserControl exceptThisControl, bool enable = false)
+        {
+        }
+
+        public void cancelWait(bool reject, bool setPrinter_DoNotUse = false, bool logAsyncWarnings = true)
+        {
+            Rejected = reject;
+        }
+
+        public Task cancelWaitAsync(bool reject, bool setPrinter_DoNotUse = false, bool logAsyncWarnings = true)
+        {
+            cancelWait(reject, setPrinter_DoNotUse, logAsyncWarnings);
+            return Task.CompletedTask;
+        }
+
+        public Task DelayUntilCompletion(int pollIntervalMilliseconds)
+        {
+            return Task.CompletedTask;
+        }
+
+        public bool CancellationPending => WatchDog != null && WatchDog.CancellationPending;
 
         public Task<T> callFuncAsync<T>(Func<T> value)
         {

@@ -3,8 +3,8 @@ namespace DentalBaseDotNet
 {
     public class HourGlassHolder : System.IDisposable
     {
-        // The host's wait cursor: nothing is shown here.
-        public HourGlassHolder() { }
-        public void Dispose() { }
+        public void Dispose()
+        {
+        }
     }
 }

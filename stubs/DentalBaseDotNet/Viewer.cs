@@ -1,10 +1,7 @@
 // Stand-in for the host program's DentalBaseDotNet.Viewer; it declares what DentalHelperLib uses of it.
 namespace DentalBaseDotNet
 {
-    // The engine's 3D viewer: here it keeps its objects; settings of the customer and build are plain
-    // properties a caller sets; drawing does nothing.
-    [System.Serializable]
-    public class Viewer
+    public class Viewer : System.Windows.Forms.UserControl
     {
         public class ContextMenusDisabledLock : System.IDisposable
         {
@@ -24,23 +21,39 @@ namespace DentalBaseDotNet
         public enum ButtonBorderStyle { None }
         public enum ButtonTags { None }
         public class ButtonTextStorage { }
+        public virtual void EnforceDrawNow() { }
+        public System.Collections.Generic.List<ObjectPartInfo> castRay(Ray ray, bool sortByDistance, bool onlyMouseColliders, bool onlyVisible, double minDistance, double maxDistance, bool considerRenderDepthOffsets) { return new System.Collections.Generic.List<ObjectPartInfo>(); }
+        public bool IsMouseViewIsActivated { get; set; }
+        public int ObjectsUnderCursorCount { get; set; }
+        public Ray MouseRay { get; set; }
+        public int FreeformButtons { get; set; }
+        public ulong GetLastMouseDownMilliseconds(bool left, bool right, bool middle) { return 0; }
+        public ulong GetLastMouseViewModeTimeInMs() { return 0; }
+        public void SetTouchScreenButtonStateAllOff() { }
+        public static int CustomerID { get; set; }
+        public ContextMenusDisabledLock GetContextMenusDisabledLock() { return new ContextMenusDisabledLock(this); }
+        public SuppressUserInputLock GetSuppressUserInputLock() { return new SuppressUserInputLock(this); }
+        public System.Collections.Generic.List<ViewerObject> ViewerObjects { get; set; } = new System.Collections.Generic.List<ViewerObject>();
+        public static System.Collections.Generic.List<Viewer> Viewers { get; set; }
+        public bool TouchScreenAutoResetToggleButtonsOnLostFocus { get; set; }
+        public bool SetTouchScreenButtonDescriptionFromFreeformSettingsAutomatically { get; set; }
+        public void SetTouchScreenButtonDescription(string shiftDescription, string ctrlDescription) { }
+        public void TouchScreenResetTouchDownFingerDataNow() { }
+        public void SetTouchScreenButtonActivationStates(DentalData.TouchScreenButtonActivationStates shiftButton, DentalData.TouchScreenButtonActivationStates ctrlButton) { }
+        public static bool CustomerDisableOutputWriting { get; set; }
+        public static bool CustomerPPU { get; set; }
+        public static bool CustomerOutputEncrypted { get; set; }
         public class LockMapIDToViewerObject : System.IDisposable
         {
             public LockMapIDToViewerObject(Viewer viewer) { }
             public void Dispose() { }
         }
-        private System.Collections.Generic.List<ViewerObject> _viewerObjects = new System.Collections.Generic.List<ViewerObject>();
-        public System.Collections.Generic.List<ViewerObject> ViewerObjects => _viewerObjects;
         public void EnforceDrawLater() { }
         public static bool OutlineSupported { get; set; }
         public static string Customer { get; set; } = "";
         public static string BuildInfo { get; set; } = "";
         public static ulong DiD { get; set; }
-        public static int CustomerID { get; set; }
         public static int? CustomerIDForBrandingPurposes { get; set; }
-        public static bool CustomerPPU { get; set; }
-        public static bool CustomerDisableOutputWriting { get; set; }
-        public static bool CustomerOutputEncrypted { get; set; }
         public static float SerializationFileFormatVersionMaxSupported { get; set; } = 1f;
         public static int SerializationMaxWriteChunkSizeMB { get; set; }
         public static bool SerializationUseTemporaryFile { get; set; }

@@ -30,6 +30,41 @@ namespace DentalBaseDotNet
         {
             IsDisposedViewerObject = true;
         }
+        public string FileName { get; set; }
+        public bool IsConfidential { get; set; }
+        public Viewer Viewer { get; set; }
+        public bool Visible { get; set; } = true;
+        public double Opacity { get; set; } = 1.0;
+        public bool IsDisposedViewerObject { get; set; }
+        public MouseColliderState IsMouseCollider { get; set; }
+        public DentalData.MouseColliderVisibilityHotkeyBehavior IsMouseColliderVisibilityHotkeyBehavior { get; set; }
+        public int TriangleCount { get; set; }
+        public int VertexCount { get; set; }
+        public string VisibilityGroupName { get; set; }
+        public bool Visible_Consider_AutoHide_And_DrawStyle { get { return Visible; } }
+        public string Name { get; set; }
+        public string NameShort { get; set; }
+        public bool FreeformingAllowed { get; set; }
+        public virtual void Refresh(bool vertices, bool normals, bool colors, bool textures) { }
+        public virtual RetVal Backup_StoreData(bool synchronize) { return RetVal.ERROR_NO_CHANGES_SINCE_LAST_BACKUP; }
+        public bool? IsFreeformingDisallowedGrayOutEnabled { get; set; }
+        public virtual void updateIlluminationColorToObject3d() { }
+        public Matrix4 MatrixToWorld { get; set; }
+
+        public bool Wireframe { get; set; }
+        public Matrix4 MatrixFromWorld => MatrixToWorld.Inverse();
+        public bool IsAddedToViewer { get; set; }
+        public OBox3 BoundingBoxO { get; set; }
+        public ViewerObject ChildObjectParent { get; set; }
+        public void ChildObjectRemove(ViewerObject child) { if (child != null && child.ChildObjectParent == this) child.ChildObjectParent = null; _childObjects.Remove(child); }
+        // Moves the mesh: a data holder keeps the new placement in MatrixToWorld.
+        public void ApplyTransformationToMeshRelative(Matrix4 m) { MatrixToWorld = m * MatrixToWorld; }
+        // Engine work (the mesh itself): plain stand-in.
+        public void SetMeshToPointCloud(System.Collections.Generic.IEnumerable<Vec3> points) { }
+        // Engine work (writing the mesh): plain stand-in that writes nothing and reports failure.
+        public bool SaveToFile(MeshFileFormat format, string fileName) { return false; }
+        // Engine work (bounding box of the mesh): no mesh here, so the box stays empty.
+        public OBox3 GetBoundingBoxO_XY(Vec3 axisZ, Vec3 axisX) { return new OBox3(); }
         private static int _nextViewerObjectID;
         public ViewerObject()
         {
@@ -43,13 +78,7 @@ namespace DentalBaseDotNet
                 viewer.ViewerObjects.Add(this);
             }
         }
-        private Viewer _viewer;
-        public Viewer Viewer { get { return _viewer; } set { _viewer = value; } }
         public int ViewerObjectID { get; set; }
-        public string Name { get; set; }
-        public string NameShort { get; set; }
-        public bool Visible { get; set; } = true;
-        public double Opacity { get; set; } = 1.0;
         public System.Drawing.Color ColorDiffuse { get; set; }
         public double LineThickness { get; set; }
         public double RenderDepthOffset { get; set; }
@@ -59,14 +88,7 @@ namespace DentalBaseDotNet
         public double FlatShadingOnlyParameter { get; set; }
         public RenderMaterial RenderMaterial { get; set; }
         public bool SerializationDisabled { get; set; }
-        public MouseColliderState IsMouseCollider { get; set; }
-        public DentalData.MouseColliderVisibilityHotkeyBehavior IsMouseColliderVisibilityHotkeyBehavior { get; set; }
-        public bool IsFreeformingDisallowedGrayOutEnabled { get; set; }
-        public bool IsAddedToViewer { get; set; }
-        public bool IsDisposedViewerObject { get; private set; }
         public bool IsDisposedViewerObjectOrIsDisposalInProgress => IsDisposedViewerObject;
-        public Matrix4 MatrixToWorld { get; set; } = Matrix4.Identity;
-        public Matrix4 MatrixFromWorld => MatrixToWorld.Inverse();
         public string RenderEffectName { get; set; }
         public void SetRenderEffect(string renderEffectName) { RenderEffectName = renderEffectName; }
         public void SetRenderEffectFrom(ViewerObject other, bool includeParameters) { RenderEffectName = other.RenderEffectName; }
@@ -75,11 +97,10 @@ namespace DentalBaseDotNet
         public ITexture GetTexture(int index) { return null; }
         public void SetTextureConfigurationFrom(ViewerObject other) { }
         public Vec3 GetTextureCoord(int vertexIndex, int textureIndex) { return default(Vec3); }
-        public bool HasVertexColoringLike2DTexture => _vertexColors != null;
-        public System.Drawing.Color GetVertexColor(int index) { return _vertexColors == null ? default(System.Drawing.Color) : _vertexColors[index]; }
-        private System.Drawing.Color[] _vertexColors;
+        public bool HasVertexColoringLike2DTexture => false;
+        public System.Drawing.Color GetVertexColor(int index) { return default(System.Drawing.Color); }
 
-        // The mesh: vertex positions and triangle indices (three per triangle).
+        // The mesh: vertex positions and triangle indices (three per triangle), with their counts.
         private Vec3[] _vertexPositions = new Vec3[0];
         private int[] _triangleIndices = new int[0];
         public bool IsMeshObject { get; set; } = true;
@@ -92,22 +113,25 @@ namespace DentalBaseDotNet
             _sharedMeshOf = parent;
             _vertexPositions = parent._vertexPositions;
             _triangleIndices = parent._triangleIndices;
+            VertexCount = parent.VertexCount;
+            TriangleCount = parent.TriangleCount;
         }
-        public int VertexCount => _vertexPositions.Length;
-        public int TriangleCount => _triangleIndices.Length / 3;
         public Vec3[] GetVertexPositions() { return (Vec3[])_vertexPositions.Clone(); }
         public void SetMeshToEmptyNewMesh()
         {
             _sharedMeshOf = null;
             _vertexPositions = new Vec3[0];
             _triangleIndices = new int[0];
+            VertexCount = 0;
+            TriangleCount = 0;
         }
         public void CopyMeshFrom(ViewerObject other)
         {
             _sharedMeshOf = null;
             _vertexPositions = (Vec3[])other._vertexPositions.Clone();
             _triangleIndices = (int[])other._triangleIndices.Clone();
-            _vertexColors = (System.Drawing.Color[])other._vertexColors?.Clone();
+            VertexCount = other.VertexCount;
+            TriangleCount = other.TriangleCount;
         }
         // Mean of the vertex positions.
         public Vec3 GetCenter()
@@ -131,10 +155,7 @@ namespace DentalBaseDotNet
             {
                 Vec3 a = _vertexPositions[_triangleIndices[i + 1]] - _vertexPositions[_triangleIndices[i]];
                 Vec3 b = _vertexPositions[_triangleIndices[i + 2]] - _vertexPositions[_triangleIndices[i]];
-                double cx = a.y * b.z - a.z * b.y;
-                double cy = a.z * b.x - a.x * b.z;
-                double cz = a.x * b.y - a.y * b.x;
-                area += 0.5 * System.Math.Sqrt(cx * cx + cy * cy + cz * cz);
+                area += 0.5 * a.Cross(b).Length;
             }
             return area;
         }
@@ -146,10 +167,15 @@ namespace DentalBaseDotNet
         public RetVal SaveToFile(MeshFileFormat fmt, string fileName, Matrix4 transformationMatrix) { return RetVal.utilization_failed; }
 
         // Metadata stored with the mesh, keyed by name.
-        private System.Collections.Generic.Dictionary<string, object> _meshData = new System.Collections.Generic.Dictionary<string, object>();
-        protected object GetMeshDataValue(string key) { object v; return _meshData.TryGetValue(key, out v) ? v : null; }
-        protected void SetMeshDataValue(string key, object value) { _meshData[key] = value; }
-        protected void CopyMeshDataFrom(ViewerObject other) { _meshData = new System.Collections.Generic.Dictionary<string, object>(other._meshData); }
+        protected readonly System.Collections.Generic.Dictionary<string, object> _meshData = new System.Collections.Generic.Dictionary<string, object>();
+        protected void CopyMeshDataFrom(ViewerObject other)
+        {
+            _meshData.Clear();
+            foreach (var kv in other._meshData)
+            {
+                _meshData[kv.Key] = kv.Value;
+            }
+        }
         public System.Collections.Generic.Dictionary<string, string> GetMeshDataAsStrings()
         {
             var d = new System.Collections.Generic.Dictionary<string, string>();
@@ -160,33 +186,36 @@ namespace DentalBaseDotNet
             return d;
         }
 
-        // Parent and child objects.
-        private ViewerObject _childObjectParent;
-        public ViewerObject ChildObjectParent { get { return _childObjectParent; } }
+        // Child objects.
         private System.Collections.Generic.List<ViewerObject> _childObjects = new System.Collections.Generic.List<ViewerObject>();
         public System.Collections.Generic.List<ViewerObject> ChildObjects => _childObjects;
         public void ChildObjectAdd(ViewerObject child, bool keepWorldPosition)
         {
-            child._childObjectParent = this;
+            child.ChildObjectParent = this;
             if (!_childObjects.Contains(child))
             {
                 _childObjects.Add(child);
             }
         }
-        public void ChildObjectRemove(ViewerObject child)
-        {
-            if (_childObjects.Remove(child))
-            {
-                child._childObjectParent = null;
-            }
-        }
         public void ChildObjectRemoveFromParent()
         {
-            _childObjectParent?.ChildObjectRemove(this);
+            ChildObjectParent?.ChildObjectRemove(this);
         }
         public void AttachViewerObject(ViewerObject child)
         {
             ChildObjectAdd(child, true);
+        }
+        public System.Collections.Generic.List<ViewerObject> ChildObjectParentsRecursive
+        {
+            get
+            {
+                var parents = new System.Collections.Generic.List<ViewerObject>();
+                for (var p = ChildObjectParent; p != null; p = p.ChildObjectParent)
+                {
+                    parents.Add(p);
+                }
+                return parents;
+            }
         }
 
         [field: System.NonSerialized]
@@ -199,17 +228,5 @@ namespace DentalBaseDotNet
         public event DentalData.OnVisibilityChangedEvent OnVisibilityChanged;
         [field: System.NonSerialized]
         public event System.Action<ViewerObject> OnOpacityChanged;
-        public System.Collections.Generic.List<ViewerObject> ChildObjectParentsRecursive
-        {
-            get
-            {
-                var parents = new System.Collections.Generic.List<ViewerObject>();
-                for (var p = _childObjectParent; p != null; p = p._childObjectParent)
-                {
-                    parents.Add(p);
-                }
-                return parents;
-            }
-        }
     }
 }

@@ -31,5 +31,10 @@ namespace DentalConfig.Utils
                 }
             }
         }
+        // Long-path helper: paths on this machine need no UNC prefix.
+        public static class FileIOLongPath
+        {
+            public static string MakeUNC(string path) { return path; }
+        }
     }
 }

@@ -6,5 +6,6 @@ namespace DentalConfig
         public bool UnitTestMode { get; set; }
         public bool ErrorReportingOnlyHandleExceptionsButDontShowWindow { get; set; }
         public string ErrorReportingWriteToFileAndExitForUnitTests { get; set; }
+        public bool? IsDPIAwarePerMonitor { get; set; }
     }
 }

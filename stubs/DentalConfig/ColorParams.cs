@@ -3,12 +3,17 @@ namespace DentalConfig
 {
     public class ColorParams
     {
-        // The colours of the host's colour definitions, by key; a caller sets them.
-        public System.Collections.Generic.Dictionary<string, System.Drawing.Color> Colors { get; set; } = new System.Collections.Generic.Dictionary<string, System.Drawing.Color>();
-        public System.Drawing.Color GetColor(string key, System.Drawing.Color defaultColor)
+        public static System.Drawing.Color GetColorFromXamlOrConfig(string name) { return System.Drawing.Color.Empty; }
+        public static System.Drawing.Color? GetIconColor(string iconType, int colorCount, double targetContrast, System.Drawing.Color background) { return null; }
+        public static System.Drawing.Color GetColor(string name, System.Drawing.Color defaultColor) { return defaultColor; }
+        public static System.Windows.Media.Color GetColorWPFFromXamlOrConfig(string xamlName, string configName) { return default(System.Windows.Media.Color); }
+        public static System.Windows.Media.Color GetColorWPFFreeformFromXamlOrConfig(string xamlName, string configName) { return default(System.Windows.Media.Color); }
+        /// <summary>The colour definitions the host has loaded; a caller puts them here.</summary>
+        public static System.Collections.Generic.List<DentalData.ColorDefinition> ColorDefinitions { get; } = new System.Collections.Generic.List<DentalData.ColorDefinition>();
+
+        public static System.Collections.Generic.List<DentalData.ColorDefinition> GetAllColorDefinitionsWithPrefix(string prefix)
         {
-            System.Drawing.Color color;
-            return Colors.TryGetValue(key, out color) ? color : defaultColor;
+            return ColorDefinitions.FindAll(d => d.Type != null && d.Type.StartsWith(prefix));
         }
     }
 }

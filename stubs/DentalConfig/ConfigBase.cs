@@ -3,7 +3,6 @@ namespace DentalConfig
 {
     public class ConfigBase
     {
-        public static DentalData.Translation Translation { get; set; } = new DentalData.Translation();
         // Makes path relative to basePath when it lies inside it; returns whether it did.
         public static bool MakePathRelativeTo(ref string path, string basePath)
         {
@@ -26,5 +25,13 @@ namespace DentalConfig
             get { return DentalData.Config.ApplicationSettings; }
             set { DentalData.Config.ApplicationSettings = (DentalData.ApplicationSettingsProviderCAD)value; }
         }
+        public static TranslationProvider Translation { get; set; } = new TranslationProvider();
+        public static IconProvider Icon { get; set; } = new IconProvider();
+        public class ColorParams : DentalConfig.ColorParams
+        {
+        }
+        public static bool HasHardShutdownStarted { get; set; }
+
+        public static System.Xml.Serialization.XmlSerializer GetXmlSerializer(System.Type type) { return new System.Xml.Serialization.XmlSerializer(type); }
     }
 }

@@ -4,15 +4,7 @@ namespace DentalConfig
     public class DisposableAction : System.IDisposable
     {
         private System.Action _action;
-        public DisposableAction(System.Action action, string name)
-        {
-            _action = action;
-        }
-        public void Dispose()
-        {
-            var action = _action;
-            _action = null;
-            action?.Invoke();
-        }
+        public DisposableAction(System.Action action, string name) { _action = action; }
+        public void Dispose() { var action = _action; _action = null; action?.Invoke(); }
     }
 }

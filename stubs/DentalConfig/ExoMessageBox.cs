@@ -3,7 +3,16 @@ namespace DentalConfig
 {
     public class ExoMessageBox
     {
-        // Handler that answers the message box instead of showing it.
-        public static System.Func<object, string, string, System.Windows.MessageBoxButton, System.Windows.MessageBoxImage, System.Windows.MessageBoxResult, System.Windows.MessageBoxOptions, System.Windows.MessageBoxResult> CustomShowHandlerForUnitTests { get; set; }
+        // No message box here: nothing is shown. The one-text calls never read a result, so none is given
+        // (and no WPF type is on the path of callers that run without WPF: Mono finds this overload
+        // first, before it would read the signature below).
+        public static void Show(string messageBoxText)
+        {
+        }
+
+        public static System.Windows.MessageBoxResult Show(string message, string title = null, System.Windows.MessageBoxButton button = System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage image = System.Windows.MessageBoxImage.None) { return System.Windows.MessageBoxResult.None; }
+        // Handler that answers the message box instead of showing it (owner, text, caption, button, icon, default, options) -> result;
+        // typed without WPF types so that the class loads without WPF.
+        public static System.Func<object, string, string, object, object, object, object, object> CustomShowHandlerForUnitTests { get; set; }
     }
 }

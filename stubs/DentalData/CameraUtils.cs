@@ -1,7 +1,7 @@
 // Stand-in for the host program's DentalData.CameraUtils; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class CameraUtils
+    public static class CameraUtils
     {
         public class ViewModeChangeByUserLock : System.IDisposable
         {
@@ -20,5 +20,6 @@ namespace DentalData
             }
             public void Dispose() { _camera.SetViewMode(_viewMode); }
         }
+        public static ViewModeChangeByUserLock GetViewModeChangeByUserLock(this DentalConfig.ViewerCamera camera) { return new ViewModeChangeByUserLock(); }
     }
 }

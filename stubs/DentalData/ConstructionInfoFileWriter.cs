@@ -3,5 +3,16 @@ namespace DentalData
 {
     public class ConstructionInfoFileWriter
     {
+        public enum InfoType
+        {
+            BillOfMaterial,
+            TripodBuilderInfo,
+            ConstructionInfo,
+            ModelInfo,
+            ScanInfo
+        }
+        public static System.Collections.Generic.List<ToothPart> FindPartsThatNeedToBeResavedBeforeConstructionInfoExportIsPossible(Jaw jaw, InfoType infoType, System.Collections.Generic.List<ToothPart> partsToBeSaved, bool includeAlreadySaved) { return new System.Collections.Generic.List<ToothPart>(); }
+        // The host builds and writes the XML from the jaw: plain stand-in, nothing is written.
+        public static bool ExportConstructionInfo(Jaw jaw, InfoType type, string fileName) { return false; }
     }
 }

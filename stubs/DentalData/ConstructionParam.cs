@@ -6,5 +6,15 @@ namespace DentalData
         VirtualExtractionOrCopyInWizardMode,
         VirtualExtractionOrCopyInWizardModeMolarAbutment,
         VirtualExtractionOrCopyInWizardModeMolarBodySource,
+        None,
+        AdaptedPartMinimumRequiredDistanceOnReductionFace,
+        AdaptedPartMinimumRequiredDistanceOnReductionFaceAtRestorativePlacementInOrtho,
+        BarDesignMode,
+        FiposEngine,
+        OrthoMoveableToothAsInteger,
+        ThimbleGingivaDesignAllowed,
+        VirtualGingivaBottomDesignMode,
+        VirtualGingivaConnectToNextWaxupMode,
+        VirtualGingivaDesignMode,
     }
 }

@@ -1,7 +1,33 @@
 // Stand-in for the host program's DentalData.DicomScan; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class DicomScan
+    public class DicomScan : DicomObject
     {
+        public void RaiseOnVisibilityChanged() { }
+        public DicomScan(Scene scene)
+        {
+        }
+
+        public object CurrentWindow { get; set; }
+
+        public bool IsAddedToViewer { get; set; }
+
+        public DentalBaseDotNet.VoxelationObject.VisualizationMode VisualizationType { get; set; }
+
+        public bool StippleAlpha { get; set; }
+
+        public DentalBaseDotNet.VoxelationObject Object3D { get; private set; }
+
+        public void SetObject3D(DentalBaseDotNet.VoxelationObject voxelationObject)
+        {
+            Object3D = voxelationObject;
+        }
+
+        public DicomDataIssuesInformation DicomDataIssues { get; set; }
+        public bool HasAnyDetectedDicomDataIssues => DicomDataIssues != null;
+        public int DisabledVisualizationTypes { get; set; }
+        // Change notifications of the engine: plain stand-in.
+        public void NotifyParametersChanged() { }
+        public void InvokeVisualizationParameterChangedEvent() { }
     }
 }

@@ -3,7 +3,8 @@ namespace DentalData
 {
     public interface IUIMessagingService
     {
-        PromptResult ShowMessageBox(string text, string title = "", PromptOption option = PromptOption.Ok, DentalConfig.Services.UI.PromptImage image = DentalConfig.Services.UI.PromptImage.Error);
+        PromptResult ShowMessageBox(string message, string title = null, PromptOption option = PromptOption.Ok, DentalConfig.Services.UI.PromptImage image = DentalConfig.Services.UI.PromptImage.Question);
+        void ExoNotificationShow(string title, string description, DentalConfig.Services.UI.PromptImage image, bool autoClose);
         void TraceAssert(string message);
     }
 }

@@ -15,5 +15,17 @@ namespace DentalData
         public System.Collections.Generic.List<Image2DPart> ClippedParts { get; set; }
         public bool ResetViewDirectionOnDoubleclick { get; private set; }
         public void EnableResetViewDirectionOnDoubleclick() { ResetViewDirectionOnDoubleclick = true; }
+        public Image2DPart(Scene scene, System.Drawing.Bitmap image, bool ownsImage, string name)
+        {
+            Image = image;
+        }
+
+        public System.Drawing.Bitmap Image { get; }
+
+        public DentalBaseDotNet.OBox3 BoundingBox { get; set; }
+
+        public DentalBaseDotNet.Matrix4 MatrixToWorld { get; set; }
+
+        public string NameShort { get; set; }
     }
 }

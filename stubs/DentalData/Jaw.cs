@@ -1,70 +1,113 @@
 // Stand-in for the host program's DentalData.Jaw; it declares what DentalHelperLib uses of it.
+using System.Collections.Generic;
+using System.Linq;
+using DentalBaseDotNet;
 namespace DentalData
 {
-    // A data holder: the teeth of a jaw (with their parts) and what is set on it.
+    // A data holder: the teeth and parts of a jaw and what is set on it.
     [System.Serializable]
-    public class Jaw
+    public class Jaw : IJaw
     {
         public class SmileDesignSettings
         {
             public class MouthShadingSettings { }
+            public Dictionary<string, System.Drawing.Color> colors;
         }
+        public System.Collections.Generic.List<Tooth> Teeth { get; set; } = new System.Collections.Generic.List<Tooth>();
+        public System.Collections.Generic.List<Tooth> SelectedTeeth { get { return Teeth.FindAll(t => t.Selected); } }
+        public System.Collections.Generic.List<Tooth> UpperTeeth { get { return Teeth.FindAll(t => t.IsUpper == true); } }
+        public System.Collections.Generic.List<Tooth> LowerTeeth { get { return Teeth.FindAll(t => t.IsLower == true); } }
+        public System.Collections.Generic.List<Tooth> TeethOfSameJaw(bool upper) { return upper ? UpperTeeth : LowerTeeth; }
+        public void SelectAllTeeth() { Teeth.ForEach(t => t.Selected = true); }
+        public void UnselectAllTeeth() { Teeth.ForEach(t => t.Selected = false); }
+        public DentalBaseDotNet.ObjectPartInfo SelectedTeethPartInfoLast { get; set; }
+        public bool ToothSelectionDisabled { get; set; }
+        public event System.EventHandler OnDisableToothSelectionChanged;
+        public string ProjectName { get; set; }
+        public Scene SceneOfFirstPart { get; set; }
+        public bool NeedSaveScene { get; set; }
+        public string LastSceneOpenedWizardProcessorTypeWhenSceneFileWasSaved { get; set; }
+        public System.Collections.Generic.List<DicomScan> DicomScansNotPopulatedYet { get; set; } = new System.Collections.Generic.List<DicomScan>();
+        public bool ThreadLockJawEnable() { return true; }
+        public void ThreadLockJawDisable() { }
+        public System.Windows.Threading.Dispatcher Dispatcher { get; set; }
+        public System.IDisposable ToothSelectionDisabledLock() { return new DentalConfig.DisposableAction(() => { }, "ToothSelectionDisabledLock"); }
+        public event OnCheckSaveScenePossibilityEventHandler OnCheckSaveScenePossibility;
+
+        public string DesignGUID { get; set; }
+
+        public DentalConfig.ScreenshotsSettings ScreenshotsData { get; set; }
+
+        public System.Collections.Generic.List<DicomObject> DicomHeadScans { get; set; } = new System.Collections.Generic.List<DicomObject>();
+
+        /// <summary>The jaw's tooth parts; a caller puts them here.</summary>
+        public System.Collections.Generic.List<ToothPart> AllParts { get; set; } = new System.Collections.Generic.List<ToothPart>();
+
+        public System.Collections.Generic.List<ToothPart> AllPartsOfType(ToothPartType type)
+        {
+            return AllParts.FindAll(p => p.PartType == type);
+        }
+
+        public event System.EventHandler OnSaveSceneStart;
+
+        public event System.EventHandler OnSaveSceneEnd;
+
+        public void OnSaveSceneStartInvokeEventHandler(object sender, System.EventArgs e)
+        {
+            OnSaveSceneStart?.Invoke(sender, e);
+        }
+
+        public void OnSaveSceneEndInvokeEventHandler(object sender, System.EventArgs e)
+        {
+            OnSaveSceneEnd?.Invoke(sender, e);
+        }
+
+        // Text files that are stored with the scene for debugging.
+        [System.Serializable]
+        public class SceneFileDebugInformationStore
+        {
+            public List<string> TextFiles { get; } = new List<string>();
+            public void AddTextFile(string fileName) { TextFiles.Add(fileName); }
+        }
+        public List<ToothPart> AllPartsOfTypes(IEnumerable<ToothPartType> types) => AllParts.Where(p => types.Contains(p.PartType)).ToList();
+        public List<ToothPart> GetAllPartsByTypeOrderedByTypeList(params ToothPartType[] types) => types.SelectMany(t => AllPartsOfType(t)).ToList();
+        public string ProjectDir { get; set; }
+        public string ConstructionInfoFile { get; set; }
+        public string ModelInfoFile { get; set; }
+        public string ScanInfoFile { get; set; }
+        public Vec3? AxisNasal { get; set; }
+        public bool AxisNasalIsDefinedExplictely { get; set; }
+        public bool HasArticulatorDataAlignmentAssumed { get; set; }
+        public bool? SmileDesignWasStartedOnce { get; set; }
+        public SmileDesignSettings smileDesignSettings { get; set; }
+        public SceneFileDebugInformationStore SceneFileDebugInformation { get; } = new SceneFileDebugInformationStore();
+        public DicomInfo DicomInfo { get; set; }
+        public DentalConfig.ImplantPlanningData ImplantPlanningData { get; set; }
+        public bool? OverdentureWorkflowTriggeredByUser { get; set; }
+        public List<ToothPart> AllPartsOfType(IEnumerable<ToothPartType> types) => AllPartsOfTypes(types);
         public Jaw() { }
-        private System.Collections.Generic.List<Tooth> _teeth = new System.Collections.Generic.List<Tooth>();
-        public System.Collections.Generic.List<Tooth> Teeth => _teeth;
-        // Every part of every tooth, each once, in the order of the teeth.
-        public System.Collections.Generic.List<ToothPart> AllParts
-        {
-            get
-            {
-                var parts = new System.Collections.Generic.List<ToothPart>();
-                foreach (var tooth in _teeth)
-                {
-                    foreach (var part in tooth.Parts)
-                    {
-                        if (!parts.Contains(part))
-                        {
-                            parts.Add(part);
-                        }
-                    }
-                }
-                return parts;
-            }
-        }
-        public System.Collections.Generic.List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types)
-        {
-            return AllParts.FindAll(p => types.Contains(p.PartType));
-        }
         public Tooth GetOrCreateByNumber(int toothNumber)
         {
-            var tooth = _teeth.Find(t => t.ToothNumber == toothNumber);
+            var tooth = Teeth.Find(t => t.ToothNumber == toothNumber);
             if (tooth == null)
             {
                 tooth = new Tooth(toothNumber);
                 tooth.Jaw = this;
-                _teeth.Add(tooth);
+                Teeth.Add(tooth);
             }
             return tooth;
         }
+        public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types) => AllPartsOfTypes((IEnumerable<ToothPartType>)types);
         public DentalBaseDotNet.Matrix4 TiltProjectMatrix { get; set; } = DentalBaseDotNet.Matrix4.Identity;
+        public bool? TiltProjectRequired { get; set; }
         public bool? ErrorReportingExceptionOccured { get; set; }
-        public System.Collections.Generic.List<JawSceneHistoryToken> JawSceneHistoryTokens { get; set; } = new System.Collections.Generic.List<JawSceneHistoryToken>();
+        public List<JawSceneHistoryToken> JawSceneHistoryTokens { get; set; } = new List<JawSceneHistoryToken>();
         public string LastSceneFileName { get; set; }
         public string LastSceneSavedFileName { get; set; }
         public System.DateTime LastSceneSaveDateTime { get; set; }
         public string ProjectFileOriginallyLoaded { get; set; }
-        [System.NonSerialized]
-        private System.Windows.Threading.Dispatcher _dispatcher;
-        public System.Windows.Threading.Dispatcher Dispatcher { get { return _dispatcher; } set { _dispatcher = value; } }
         public void OnDeserializedSceneFile() { }
         [field: System.NonSerialized]
-        public event System.EventHandler OnSaveSceneStart;
-        [field: System.NonSerialized]
-        public event System.EventHandler OnSaveSceneEnd;
-        public void OnSaveSceneStartInvokeEventHandler(object sender, System.EventArgs e) { OnSaveSceneStart?.Invoke(sender, e); }
-        public void OnSaveSceneEndInvokeEventHandler(object sender, System.EventArgs e) { OnSaveSceneEnd?.Invoke(sender, e); }
-        [field: System.NonSerialized]
         public event ToothPartChangedEventHandler OnToothPartChangedInAnyThread;
-        public bool? TiltProjectRequired { get; set; }
     }
 }

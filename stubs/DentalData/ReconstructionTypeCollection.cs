@@ -1,22 +1,24 @@
 // Stand-in for the host program's DentalData.ReconstructionTypeCollection; it declares what DentalHelperLib uses of it.
+using System.Collections.Generic;
+using System.Linq;
+
 namespace DentalData
 {
-    [System.Serializable]
-    public class ReconstructionTypeCollection : System.Collections.Generic.IEnumerable<ReconstructionType>
+    // A set of reconstruction types; the host's named sets are settable, empty until a caller fills them.
+    public class ReconstructionTypeCollection : List<ReconstructionType>
     {
-        private readonly System.Collections.Generic.List<ReconstructionType> _types = new System.Collections.Generic.List<ReconstructionType>();
         public ReconstructionTypeCollection() { }
-        public ReconstructionTypeCollection(params ReconstructionType[] types) { _types.AddRange(types); }
-        public bool Contains(ReconstructionType type) { return _types.Contains(type); }
-        public ReconstructionTypeCollection Join(ReconstructionTypeCollection other)
-        {
-            var joined = new ReconstructionTypeCollection(_types.ToArray());
-            joined._types.AddRange(other._types);
-            return joined;
-        }
-        public System.Collections.Generic.IEnumerator<ReconstructionType> GetEnumerator() { return _types.GetEnumerator(); }
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }
-        // The host's named group; here a setting a caller sets (empty by default).
+        public ReconstructionTypeCollection(params ReconstructionType[] types) : base(types) { }
+        public ReconstructionTypeCollection(IEnumerable<ReconstructionType> types) : base(types) { }
+        public ReconstructionTypeCollection Join(ReconstructionType t) => new ReconstructionTypeCollection(this.Concat(new[] { t }).Distinct());
+        public ReconstructionTypeCollection Join(IEnumerable<ReconstructionType> t) => new ReconstructionTypeCollection(this.Concat(t).Distinct());
+        public static ReconstructionTypeCollection Bars { get; set; } = new ReconstructionTypeCollection();
+        public static ReconstructionTypeCollection HealthyToothOrPreviouslyReconstructedTooth { get; set; } = new ReconstructionTypeCollection();
+        public static ReconstructionTypeCollection Inlays { get; set; } = new ReconstructionTypeCollection();
+        public static ReconstructionTypeCollection None { get; set; } = new ReconstructionTypeCollection();
+        public static ReconstructionTypeCollection Pontics { get; set; } = new ReconstructionTypeCollection();
+        public static ReconstructionTypeCollection TeethWithReconstructions { get; set; } = new ReconstructionTypeCollection();
         public static ReconstructionTypeCollection TeethWithoutReconstruction { get; set; } = new ReconstructionTypeCollection();
+        public static ReconstructionTypeCollection Waxups { get; set; } = new ReconstructionTypeCollection();
     }
 }

@@ -1,98 +1,130 @@
 // Stand-in for the host program's DentalData.Scene; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    // The scene (a viewer): a data holder for its objects, view settings and the file format version of
-    // the last save/load. Drawing is engine work: DrawToImage draws no objects, the image only has the
-    // background colour.
+    // The scene (a viewer control). Its saved data (ISerializable) are its viewer objects, product info and
+    // the file format version; the version of the last save is handed back after loading.
     [System.Serializable]
-    public class Scene : DentalBaseDotNet.Viewer
+    public class Scene : DentalBaseDotNet.Viewer, System.IDisposable, System.Runtime.Serialization.ISerializable
     {
         public class TemporaryHideChildWindows : System.IDisposable
         {
             public TemporaryHideChildWindows(Scene scene) { }
             public void Dispose() { }
         }
-        public Scene() { }
-        // Fills a scene from the data written by the field-wise serialisation of a scene.
-        public Scene(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
-            : this(info, context, false)
-        {
-        }
-        public Scene(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context, bool delayViewerData)
-        {
-            // Fields of a base class are written with the name of their class in front.
-            foreach (var type in new[] { typeof(Scene), typeof(DentalBaseDotNet.Viewer) })
-            {
-                foreach (var field in type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.DeclaredOnly))
-                {
-                    if (!field.IsNotSerialized)
-                    {
-                        string name = type == typeof(Scene) ? field.Name : type.Name + "+" + field.Name;
-                        field.SetValue(this, info.GetValue(name, field.FieldType));
-                    }
-                }
-            }
-            OnDeserializedScene(context);
-        }
-        public void ViewerDeserializeCreateAndSetDataNow(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) { }
-        public void SceneDeserializeCreateAndSetDataNow(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) { }
-        public void OnDeserialization(object sender) { }
+        public event DentalBaseDotNet.GetContextMenuStripContentEvent GetContextMenuStripContent;
+        public event OnContextMenuImmediatlyBeforeShowEvent OnContextMenuImmediatlyBeforeShow;
+        public event OnContextMenuBeforePerformLayoutEvent OnContextMenuBeforePerformLayout;
+        public event OnMouseUpObjectEvent OnMouseUpObject;
+        public bool VisualizeSelectedDisabled { get; set; }
+        public ViewMoveType KeyboardViewMove { get; set; }
+        public bool IsUsingD3DInterop { get; set; }
+        public bool? IsFreeformingDisallowedGrayOutEnabled { get; set; }
+
+        public int TouchScreenButtonVisibilityByDefault { get; set; }
+
         public DentalConfig.ViewerCamera Camera { get; set; } = new DentalConfig.ViewerCamera();
-        public int Width { get; set; }
-        public int Height { get; set; }
-        public double ViewWidth { get; set; }
-        public double ViewHeight { get; set; }
-        public DentalBaseDotNet.Vec3 ViewCenter { get; set; }
+
+        public ViewDefinition ViewDefinition { get; set; }
+
+        public System.Collections.Generic.List<ViewDefinition> CustomViews { get; set; } = new System.Collections.Generic.List<ViewDefinition>();
+
+        public DentalBaseDotNet.OBox3 SceneBox { get; set; }
+
         public DentalBaseDotNet.Vec3 ViewAxisRight { get; set; }
+
         public DentalBaseDotNet.Vec3 ViewAxisUp { get; set; }
-        public bool DrawScale { get; set; }
-        public System.Drawing.Color BackColor { get; set; } = System.Drawing.Color.White;
-        public System.Drawing.Image DrawToImage(DentalBaseDotNet.Vec3 origin, DentalBaseDotNet.Vec3 right, DentalBaseDotNet.Vec3 up, int width)
+
+        public DentalBaseDotNet.Vec3 ViewAxisZ { get; set; }
+
+        public DentalBaseDotNet.Vec3 ViewPosition { get; set; }
+
+        public Scene ViewerSharingParent { get; set; }
+
+        /// <summary>Engine: the host computes the view axes for a default view angle; the stand-in knows none.</summary>
+        public bool GetDefaultViewByAngleValue(double angle, bool zoomToFullScene, bool animate, bool keepCenter, double margin, out DentalBaseDotNet.Vec3 axisRight, out DentalBaseDotNet.Vec3 axisUp, out DentalBaseDotNet.Vec3 axisLook)
         {
-            double rightLength = System.Math.Sqrt(right.x * right.x + right.y * right.y + right.z * right.z);
-            double upLength = System.Math.Sqrt(up.x * up.x + up.y * up.y + up.z * up.z);
-            if (width <= 0 || rightLength <= 0.0 || upLength <= 0.0)
+            axisRight = ViewAxisRight;
+            axisUp = ViewAxisUp;
+            axisLook = ViewAxisZ;
+            return false;
+        }
+
+        public void SetViewAxes(DentalBaseDotNet.Vec3 axisRight, DentalBaseDotNet.Vec3 axisUp, DentalBaseDotNet.Vec3 axisLook)
+        {
+            ViewAxisRight = axisRight;
+            ViewAxisUp = axisUp;
+            ViewAxisZ = axisLook;
+        }
+
+        public void ZoomToFullScene(bool immediately)
+        {
+        }
+
+        public DentalBaseDotNet.ViewerObject AddBoxMarker(DentalBaseDotNet.OBox3 box, System.Drawing.Color color)
+        {
+            return new DentalBaseDotNet.ViewerObject();
+        }
+
+        public void Initialize()
+        {
+        }
+
+        /// <summary>Engine: renders a region of the scene; the stand-in draws no objects, the image (resolution
+        /// pixels wide, axisY/axisX in proportion) holds only the background colour.</summary>
+        public System.Drawing.Bitmap DrawToImage(DentalBaseDotNet.Vec3 origin, DentalBaseDotNet.Vec3 axisX, DentalBaseDotNet.Vec3 axisY, int resolution)
+        {
+            if (resolution <= 0 || axisX.Length <= 0.0 || axisY.Length <= 0.0)
             {
                 return null;
             }
-            int height = System.Math.Max(1, (int)System.Math.Round(width * upLength / rightLength));
-            var image = new System.Drawing.Bitmap(width, height);
+            var image = new System.Drawing.Bitmap(resolution, System.Math.Max(1, (int)System.Math.Round(resolution * axisY.Length / axisX.Length)));
             using (var g = System.Drawing.Graphics.FromImage(image))
             {
                 g.Clear(BackColor);
             }
             return image;
         }
+
+        public System.Drawing.Size Size { get; set; }
+
+        public System.Drawing.Color BackColor { get; set; }
+
+        public void Dispose()
+        {
+        }
+        public Scene() { }
+        public Scene(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+            : this(info, context, false)
+        {
+        }
+        public Scene(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context, bool delayViewerData)
+        {
+            ViewerObjects = (System.Collections.Generic.List<DentalBaseDotNet.ViewerObject>)info.GetValue("ViewerObjects", typeof(System.Collections.Generic.List<DentalBaseDotNet.ViewerObject>));
+            SerializationProductInfo = info.GetString("SerializationProductInfo");
+            SerializationLastLoadFileFormatVersion = info.GetSingle("SerializationFileFormatVersion");
+            SerializationLastLoadConstructorFinished = true;
+        }
+        public void GetObjectData(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+        {
+            info.AddValue("ViewerObjects", ViewerObjects);
+            info.AddValue("SerializationProductInfo", SerializationProductInfo);
+            info.AddValue("SerializationFileFormatVersion", SerializationNextFileFormatMinVersion ?? 1f);
+        }
+        public void ViewerDeserializeCreateAndSetDataNow(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) { }
+        public void SceneDeserializeCreateAndSetDataNow(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) { }
+        public void OnDeserialization(object sender) { }
+        public double ViewWidth { get; set; }
+        public double ViewHeight { get; set; }
+        public DentalBaseDotNet.Vec3 ViewCenter { get; set; }
+        public bool DrawScale { get; set; }
         public static string LastSaveMeshSceneDir { get; set; }
         public string SerializationProductInfo { get; set; }
-        [System.NonSerialized]
-        private float? _serializationNextFileFormatMinVersion;
-        public float? SerializationNextFileFormatMinVersion { get { return _serializationNextFileFormatMinVersion; } set { _serializationNextFileFormatMinVersion = value; } }
-        private float? _serializationFileFormatVersionWritten;
-        [System.NonSerialized]
-        private float? _serializationLastLoadFileFormatVersion;
-        public float? SerializationLastLoadFileFormatVersion => _serializationLastLoadFileFormatVersion;
-        [System.NonSerialized]
-        private System.Exception _serializationLastLoadException;
-        public System.Exception SerializationLastLoadException => _serializationLastLoadException;
-        [System.NonSerialized]
-        private bool? _serializationLastLoadConstructorFinished;
-        public bool? SerializationLastLoadConstructorFinished { get { return _serializationLastLoadConstructorFinished; } private set { _serializationLastLoadConstructorFinished = value; } }
-        [System.Runtime.Serialization.OnSerializing]
-        private void OnSerializingScene(System.Runtime.Serialization.StreamingContext context)
-        {
-            _serializationFileFormatVersionWritten = _serializationNextFileFormatMinVersion ?? 1f;
-        }
-        [System.Runtime.Serialization.OnDeserialized]
-        private void OnDeserializedScene(System.Runtime.Serialization.StreamingContext context)
-        {
-            _serializationLastLoadFileFormatVersion = _serializationFileFormatVersionWritten;
-            _serializationLastLoadConstructorFinished = true;
-        }
+        public float? SerializationNextFileFormatMinVersion { get; set; }
+        public float? SerializationLastLoadFileFormatVersion { get; private set; }
+        public System.Exception SerializationLastLoadException { get; private set; }
+        public bool? SerializationLastLoadConstructorFinished { get; private set; }
         public System.Collections.Generic.List<DentalBaseDotNet.ViewerObject> ViewerObjectsKnown => ViewerObjects;
         public void ClearScene() { ViewerObjects.Clear(); }
-        public bool IsDisposed { get; private set; }
-        public void Dispose() { IsDisposed = true; }
         public DentalBaseDotNet.Viewer.SuppressDrawLock GetSuppressDrawLock() { return new DentalBaseDotNet.Viewer.SuppressDrawLock(this); }
     }
 }

@@ -1,56 +1,102 @@
 // Stand-in for the host program's DentalData.ToothPart; it declares what DentalHelperLib uses of it.
+using System.Collections.Generic;
+using System.Linq;
+using DentalBaseDotNet;
 namespace DentalData
 {
-    // A data holder: a viewer object that belongs to teeth, with its part type, file name and metadata.
+    // A data holder: a viewer object that belongs to teeth, with its part type and metadata.
     [System.Serializable]
     public class ToothPart : DentalBaseDotNet.ViewerObject
     {
-        public ToothPart() { }
-        public ToothPart(Scene scene) : base(scene) { }
-        public ToothPart(ToothPartType partType, Scene scene) : base(scene) { PartType = partType; }
-        // Loading the mesh file is engine work: the part keeps the file name, its mesh stays empty.
-        public ToothPart(ToothPartType partType, Scene scene, string fileName) : base(scene) { PartType = partType; FileName = fileName; }
+        public System.Collections.Generic.List<Tooth> Teeth { get; set; } = new System.Collections.Generic.List<Tooth>();
         public ToothPartType PartType { get; set; }
-        public string FileName { get; set; }
-        private System.Collections.Generic.List<Tooth> _teeth = new System.Collections.Generic.List<Tooth>();
-        public System.Collections.Generic.List<Tooth> Teeth => _teeth;
-        public Tooth Tooth => _teeth.Count > 0 ? _teeth[0] : null;
-        public Jaw Jaw => Tooth?.Jaw;
-        public Scene Scene => Viewer as Scene;
-        public string ToothNumberStringForDisplay => string.Join(", ", _teeth.ConvertAll(t => t.ToothNumber.ToString(System.Globalization.CultureInfo.InvariantCulture)));
         public bool? IsUnregistered { get; set; }
+        public bool? IsUpper { get; set; }
+        public bool? IsLower => IsUpper.HasValue ? !IsUpper.Value : (bool?)null;
+        public Jaw Jaw { get; set; }
+        public int? GetMeshData_Int(string key) { object value; return _meshData.TryGetValue(key, out value) ? (int?)value : null; }
+        public void SetMeshData_Int(string key, int value) { _meshData[key] = value; }
+        public System.Collections.Generic.List<int> GetMeshData_IntArray(string key) { object value; return _meshData.TryGetValue(key, out value) ? new System.Collections.Generic.List<int>((System.Collections.Generic.List<int>)value) : null; }
+        public void SetMeshData_IntArray(string key, System.Collections.Generic.IEnumerable<int> value) { _meshData[key] = new System.Collections.Generic.List<int>(value); }
+        public string SaveFileName { get; set; }
+
+        public DentalBaseDotNet.Vec3 Location { get; set; }
+
+        public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; }
+
+        public DentalBaseDotNet.Vec3 AxisMesial { get; set; }
+
+        public DentalBaseDotNet.OBox3 BoundingBoxO { get; set; }
+
+        public Tooth Tooth { get; set; }
+        public ToothPart() { }
+        public ToothPart(ToothPartType partType, Scene scene) : base(scene) { PartType = partType; Scene = scene; }
+        public int WasCreatedByEngineBuild { get; set; }
+        public string HashFromFileOnLoad { get; set; }
+        public Scene Scene { get; set; }
+        // Point search on the mesh is engine work: plain stand-in, nothing is found.
+        public void InitMeshAcceleratorsForPointSearch() { }
+        public ObjectPartInfo findNearestPoint(Vec3 point, double maxDistance) { return null; }
+        // Names of the processors that ran on this part, with their counts.
+        public Dictionary<string, int> ProcessorsUsed { get; set; } = new Dictionary<string, int>();
+        public bool GetProcessorsUsed(string processorTypeName) => GetProcessorsUsedCount(processorTypeName) > 0;
+        public int GetProcessorsUsedCount(string processorTypeName) => ProcessorsUsed.TryGetValue(processorTypeName, out int n) ? n : 0;
+        // Engine work (writing the mesh): plain stand-in that writes nothing and reports failure.
+        public bool SaveToFileForProduction(string fileName, System.Threading.CancellationToken cancellationToken) { return false; }
+        // Engine work (colouring): plain stand-in.
+        public void SetColorAndOpacityByType() { }
+        // Engine work (axes from the mesh): plain stand-in.
+        public void UpdateMesialAndOcclusalAxisFromMetaData(Tooth tooth) { }
+        public static string GenerateUserConsolidatedReadableStringForListOfToothParts(IEnumerable<ToothPart> parts, string separator) => string.Join(separator, parts.Select(p => p.Name));
+
+        // The mesh meta-data: named values kept with the mesh; setting null removes the entry.
+        private void SetMeshData(string key, object value) { lock (_meshData) { if (value == null) _meshData.Remove(key); else _meshData[key] = value; } }
+        private T GetMeshData<T>(string key) where T : class { lock (_meshData) { return _meshData.TryGetValue(key, out object v) ? v as T : null; } }
+        private T? GetMeshDataValue<T>(string key) where T : struct { lock (_meshData) { return _meshData.TryGetValue(key, out object v) && v is T t ? t : (T?)null; } }
+        public IEnumerable<string> GetMeshDataKeys() { lock (_meshData) { return _meshData.Keys.ToList(); } }
+        public void SetMeshData_String(string key, string value) => SetMeshData(key, value);
+        public string GetMeshData_String(string key) => GetMeshData<string>(key);
+        public void SetMeshData_Int(string key, int? value) => SetMeshData(key, value);
+        public void SetMeshData_Double(string key, double? value) => SetMeshData(key, value);
+        public double? GetMeshData_Double(string key) => GetMeshDataValue<double>(key);
+        public void SetMeshData_Matrix4(string key, Matrix4? value) => SetMeshData(key, value);
+        public Matrix4? GetMeshData_Matrix4(string key) => GetMeshDataValue<Matrix4>(key);
+        public void SetMeshData_Point(string key, Vec3? value, bool inLocalCoordinates = false) => SetMeshData(key, value);
+        public Vec3? GetMeshData_Point(string key, bool inLocalCoordinates = false) => GetMeshDataValue<Vec3>(key);
+        public void SetMeshData_Direction(string key, Vec3? value, bool inLocalCoordinates = false, bool normalize = false) => SetMeshData(key, value);
+        public Vec3? GetMeshData_Direction(string key, bool inLocalCoordinates = false) => GetMeshDataValue<Vec3>(key);
+        public int? GetMeshData_IntArraySize(string key) => GetMeshData<List<int>>(key)?.Count;
+        public void SetMeshData_PointArray(string key, IEnumerable<Vec3> value, bool inLocalCoordinates = false) => SetMeshData(key, value?.ToList());
+        public List<Vec3> GetMeshData_PointArray(string key, bool inLocalCoordinates = false) => GetMeshData<List<Vec3>>(key)?.ToList();
+        public void SetMeshData_DirectionArray(string key, IEnumerable<Vec3> value, bool inLocalCoordinates = false, bool normalize = false) => SetMeshData(key, value?.ToList());
+        public List<Vec3> GetMeshData_DirectionArray(string key, bool inLocalCoordinates = false) => GetMeshData<List<Vec3>>(key)?.ToList();
+        // The SHA hash of the file the mesh was loaded from, as stored under the key.
+        public bool GetMeshData_HashSHAFromFile(string key, out string hash) { hash = GetMeshData_String(key); return hash != null; }
+        public ToothPart(Scene scene) : base(scene) { Scene = scene; }
+        // Loading the mesh file is engine work: the part keeps the file name, its mesh stays empty.
+        public ToothPart(ToothPartType partType, Scene scene, string fileName) : this(partType, scene) { FileName = fileName; }
+        public string ToothNumberStringForDisplay => string.Join(", ", Teeth.ConvertAll(t => t.ToothNumber.ToString(System.Globalization.CultureInfo.InvariantCulture)));
         public bool? IsUnregisteredReSaveFileDoneOnce { get; set; }
-        public bool IsConfidential { get; set; }
         public ulong LastChangedTimeInMs { get; set; }
         public void RemovePart()
         {
-            foreach (var tooth in _teeth.ToArray())
+            foreach (var tooth in Teeth.ToArray())
             {
                 tooth.RemovePart(this);
             }
         }
-        public DentalBaseDotNet.Matrix4? GetMeshData_Matrix4(string key) { return GetMeshDataValue(key) as DentalBaseDotNet.Matrix4?; }
-        public void SetMeshData_Matrix4(string key, DentalBaseDotNet.Matrix4 value) { SetMeshDataValue(key, value); }
-        public int? GetMeshData_Int(string key) { return GetMeshDataValue(key) as int?; }
-        public void SetMeshData_Int(string key, int value) { SetMeshDataValue(key, value); }
-        public string GetMeshData_String(string key) { return GetMeshDataValue(key) as string; }
-        public void SetMeshData_String(string key, string value) { SetMeshDataValue(key, value); }
         // Stores the SHA-256 of the file (hex) under "LoadToothPartFileHash".
         public void SetMeshData_HashSHAFromFile_LoadToothPartFileHash(string fileName, object hashAlgorithm, object fileContent)
         {
             using (var sha = System.Security.Cryptography.SHA256.Create())
             using (var fs = System.IO.File.OpenRead(fileName))
             {
-                SetMeshDataValue("LoadToothPartFileHash", System.BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", ""));
+                SetMeshData("LoadToothPartFileHash", System.BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", ""));
             }
         }
-        private System.Collections.Generic.List<string> _processorsUsed = new System.Collections.Generic.List<string>();
-        public System.Collections.Generic.List<string> ProcessorsUsed => _processorsUsed;
-        public bool GetProcessorsUsed(string processorTypeName) { return _processorsUsed.Contains(processorTypeName); }
         // The host's production-output listeners are not here: nothing is raised.
         public void RaiseOnSaveToFileForProductionEvent(ToothPart sender, ToothPart part, string fileName, int result) { }
-        // Mesh transformations are engine work: the mesh is not changed here.
-        public void ApplyTransformationToMeshRelative(DentalBaseDotNet.Matrix4 matrix) { }
+        // Mesh transformations are engine work: the axes are not changed here.
         public void ApplyTransformationToToothPartAxes(DentalBaseDotNet.Matrix4 matrix) { }
         public void CopyMeshAndAllDataAndAllMetaDataAndRenderPropertiesFrom(ToothPart other)
         {
@@ -67,9 +113,7 @@ namespace DentalData
             RenderEffectName = other.RenderEffectName;
             IsUnregistered = other.IsUnregistered;
             IsConfidential = other.IsConfidential;
-            _processorsUsed = new System.Collections.Generic.List<string>(other._processorsUsed);
+            ProcessorsUsed = new Dictionary<string, int>(other.ProcessorsUsed);
         }
-        public bool? IsLower { get; set; }
-        public bool? IsUpper { get; set; }
     }
 }

@@ -1,20 +1,38 @@
 // Stand-in for the host program's DentalData.ToothPartTypeCollection; it declares what DentalHelperLib uses of it.
+using System.Collections.Generic;
+using System.Linq;
 namespace DentalData
 {
-    [System.Serializable]
-    public class ToothPartTypeCollection : System.Collections.Generic.IEnumerable<ToothPartType>
+    public class ToothPartTypeCollection : System.Collections.Generic.List<ToothPartType>
     {
-        private readonly System.Collections.Generic.List<ToothPartType> _types = new System.Collections.Generic.List<ToothPartType>();
+        public static ToothPartTypeCollection MergedParts { get; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection Marker { get; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection MergedBridgesOrWaxups { get; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ScanDataOfJaw { get; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ConnectingParts { get; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ToothPartsToHideOnMouseClickEvenWithMouseColliderNeverAndZeroTriangles { get; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ModelBuilderResults { get; } = new ToothPartTypeCollection();
         public ToothPartTypeCollection() { }
-        public ToothPartTypeCollection(params ToothPartType[] types) { _types.AddRange(types); }
-        public ToothPartTypeCollection(System.Collections.Generic.IEnumerable<ToothPartType> types) { _types.AddRange(types); }
-        public bool Contains(ToothPartType type) { return _types.Contains(type); }
-        public System.Collections.Generic.IEnumerator<ToothPartType> GetEnumerator() { return _types.GetEnumerator(); }
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }
-        // The host's named groups of part types; here they are settings a caller sets (empty by default).
+        public ToothPartTypeCollection(params ToothPartType[] types) : base(types) { }
+        public ToothPartTypeCollection(IEnumerable<ToothPartType> types) : base(types) { }
+        public ToothPartTypeCollection Join(ToothPartType t) => new ToothPartTypeCollection(this.Concat(new[] { t }).Distinct());
+        public ToothPartTypeCollection Join(IEnumerable<ToothPartType> t) => new ToothPartTypeCollection(this.Concat(t).Distinct());
+        public ToothPartTypeCollection Minus(IEnumerable<ToothPartType> t) => new ToothPartTypeCollection(this.Except(t));
+        public static ToothPartTypeCollection Adapted { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection AnatomicParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection BarPartsWithMerged { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection Bottoms { get; set; } = new ToothPartTypeCollection();
+        public static Dictionary<ToothPartType, ToothPartType> MapVirtualPreparationBaseSegmentationPartsToPreparation { get; set; } = new Dictionary<ToothPartType, ToothPartType>();
+        public static ToothPartTypeCollection OrthoParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection OrthoPartsForAnOrthoRestorativePlan { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection OrthoPlanRestorativeToothModels { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection Preparations { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection PreparationsOrAbutmentSupports { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection SplitDentureInputPartsForCurve { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ToothModelToothPartTypes { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection VirtualPreparationBaseSegmentationParts { get; set; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection ImplantDecorators { get; set; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection PartsCreatedFromLibraryModelWithoutReducedLibraryModelFirst { get; set; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection ScanData { get; set; } = new ToothPartTypeCollection();
-        public static ToothPartTypeCollection ScanDataOfJaw { get; set; } = new ToothPartTypeCollection();
     }
 }

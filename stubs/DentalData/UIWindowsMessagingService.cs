@@ -3,8 +3,8 @@ namespace DentalData
 {
     public class UIWindowsMessagingService : IUIMessagingService
     {
-        // The host's message boxes (UI): nothing is shown here, so nobody confirms and Cancel is returned.
-        public PromptResult ShowMessageBox(string text, string title = "", PromptOption option = PromptOption.Ok, DentalConfig.Services.UI.PromptImage image = DentalConfig.Services.UI.PromptImage.Error) { return PromptResult.Cancel; }
+        public PromptResult ShowMessageBox(string message, string title = null, PromptOption option = PromptOption.Ok, DentalConfig.Services.UI.PromptImage image = DentalConfig.Services.UI.PromptImage.Question) { return PromptResult.Cancel; }
+        public void ExoNotificationShow(string title, string description, DentalConfig.Services.UI.PromptImage image, bool autoClose) { }
         public void TraceAssert(string message) { System.Diagnostics.Trace.WriteLine("TraceAssert: " + message); }
     }
 }

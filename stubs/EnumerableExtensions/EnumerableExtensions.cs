@@ -3,9 +3,7 @@ namespace EnumerableExtensions
 {
     public static class EnumerableExtensions
     {
-        public static bool IsNullOrEmpty<T>(this System.Collections.Generic.IEnumerable<T> source)
-        {
-            return source == null || !System.Linq.Enumerable.Any(source);
-        }
+        public static bool IsNullOrEmpty<T>(this System.Collections.Generic.IEnumerable<T> items) { return items == null || !System.Linq.Enumerable.Any(items); }
+        public static void ForEach<T>(this System.Collections.Generic.IEnumerable<T> items, System.Action<T> action) { foreach (var item in items) action(item); }
     }
 }

@@ -3,5 +3,7 @@ namespace welnodor.Maintenance
 {
     public class ExoAppInfo
     {
+        public static void StatisticsLogUsage(string keyword) { }
+        // Usage statistics: plain stand-in, nothing is logged.
     }
 }

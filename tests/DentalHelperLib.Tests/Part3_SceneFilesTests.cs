@@ -31,10 +31,14 @@ namespace DentalHelperLib.Tests
             public Queue<PromptResult> Answers = new Queue<PromptResult>();
             public List<string> Messages = new List<string>();
 
-            public PromptResult ShowMessageBox(string text, string title = "", PromptOption option = PromptOption.Ok, DentalConfig.Services.UI.PromptImage image = DentalConfig.Services.UI.PromptImage.Error)
+            public PromptResult ShowMessageBox(string text, string title = null, PromptOption option = PromptOption.Ok, DentalConfig.Services.UI.PromptImage image = DentalConfig.Services.UI.PromptImage.Question)
             {
                 Messages.Add(text);
                 return Answers.Dequeue();
+            }
+
+            public void ExoNotificationShow(string title, string description, DentalConfig.Services.UI.PromptImage image, bool autoClose)
+            {
             }
 
             public void TraceAssert(string message)
@@ -131,7 +135,7 @@ namespace DentalHelperLib.Tests
             var jaw = new Jaw();
             var part = ScanPart("lower-unregistered.stl");
             part.IsUnregistered = false;
-            part.ProcessorsUsed.Add("DentalProcessors.JawRegistrationProcessor");
+            part.ProcessorsUsed["DentalProcessors.JawRegistrationProcessor"] = 1;
             jaw.GetOrCreateByNumber(36).AddPart(part);
             string oldFile = part.FileName;
             var files = new FakeFiles();
@@ -146,7 +150,7 @@ namespace DentalHelperLib.Tests
             Assert.Equal(new[] { oldFile }, files.Deleted);
             Assert.True(part.IsUnregisteredReSaveFileDoneOnce);
 
-            part.ProcessorsUsed.Add("DentalProcessors.AddRemoveMeshProcessor");
+            part.ProcessorsUsed["DentalProcessors.AddRemoveMeshProcessor"] = 1;
             Assert.False(service.ReSaveFileIfUnregisteredToRegistered(part, false, false, false, false, false));
         }
 
