@@ -33,7 +33,7 @@ namespace DentalBaseDotNet
         public string FileName { get; set; }
         public bool IsConfidential { get; set; }
         public Viewer Viewer { get; set; }
-        public bool Visible { get; set; } = true;
+        public bool Visible { get; set; }
         public double Opacity { get; set; } = 1.0;
         public bool IsDisposedViewerObject { get; set; }
         public MouseColliderState IsMouseCollider { get; set; }

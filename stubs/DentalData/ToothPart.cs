@@ -20,13 +20,14 @@ namespace DentalData
         public void SetMeshData_IntArray(string key, System.Collections.Generic.IEnumerable<int> value) { _meshData[key] = new System.Collections.Generic.List<int>(value); }
         public string SaveFileName { get; set; }
 
+
         public DentalBaseDotNet.Vec3 Location { get; set; }
 
         public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; }
 
         public DentalBaseDotNet.Vec3 AxisMesial { get; set; }
 
-        public DentalBaseDotNet.OBox3 BoundingBoxO { get; set; }
+
 
         public Tooth Tooth { get; set; }
         public ToothPart() { }

@@ -158,7 +158,7 @@ namespace DentalHelperLib.Tests
         {
             var scene = new Scene();
             var jaw = new Jaw();
-            var part = new ToothPart(type, scene) { IsAddedToViewer = true, Opacity = 0.5, LastChangedTimeInMs = 100 };
+            var part = new ToothPart(type, scene) { IsAddedToViewer = true, Visible = true, Opacity = 0.5, LastChangedTimeInMs = 100 };
             jaw.GetOrCreateByNumber(11).AddPart(part);
             return (jaw, scene, part);
         }
