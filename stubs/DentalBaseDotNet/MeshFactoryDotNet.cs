@@ -5,5 +5,8 @@ namespace DentalBaseDotNet
     {
         // The child shows the parent's mesh: both hold the same mesh data.
         public static void CreateSharedMesh(ViewerObject parent, ViewerObject child) { child.ShareMeshOf(parent); }
+        public static DentalData.ToothPart CreateCylinder(DentalData.Scene scene, Vec3 start, Vec3 direction, double radius, double length, int segments, int capSegments) { return null; }
+        public static DentalData.ToothPart CreateSphere(DentalData.Scene scene, Vec3 center, float radius) { return null; }
+        public static void BooleanOperationOnMesh(DentalData.BooleanOperationType type, DentalData.ToothPart a, DentalData.ToothPart b) { }
     }
 }

@@ -228,5 +228,6 @@ namespace DentalBaseDotNet
         public event DentalData.OnVisibilityChangedEvent OnVisibilityChanged;
         [field: System.NonSerialized]
         public event System.Action<ViewerObject> OnOpacityChanged;
+        public void SetRenderEffectAndRenderMaterialAndAllVisualPropertiesFrom(ViewerObject other) { }
     }
 }

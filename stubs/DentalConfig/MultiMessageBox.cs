@@ -1,4 +1,5 @@
 // Stand-in for the host program's DentalConfig.MultiMessageBox; it declares what DentalHelperLib uses of it.
+using System.Collections.Generic;
 namespace DentalConfig
 {
     public class MultiMessageBox
@@ -18,5 +19,6 @@ namespace DentalConfig
         // Handlers that answer the dialogs instead of showing them (title, description, owner, selection) -> chosen index.
         public static System.Func<string, string, object, object, int> CustomShowHandlerForUnitTests { get; set; }
         public static System.Func<string, string, object, object, object, int> CustomShowHandlerWithItemDataForUnitTests { get; set; }
+        public static int Show(string caption, string message, System.Windows.Window owner, List<DentalData.MultiMessageBoxItemData> items, System.Windows.MessageBoxImage image) { return -1; }
     }
 }

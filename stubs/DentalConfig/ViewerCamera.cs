@@ -3,7 +3,7 @@ namespace DentalConfig
 {
     public class ViewerCamera
     {
-        public enum ViewMode { perspective, orthographic, Parallel }
+        public enum ViewMode { perspective, orthographic, Binocular, Perspective = perspective, Parallel }
 
         public ViewMode CurrentViewMode { get; set; }
 
@@ -11,6 +11,9 @@ namespace DentalConfig
         {
             CurrentViewMode = viewMode;
         }
-        public ViewMode GetViewMode() { return CurrentViewMode; }
+        public ViewMode GetViewMode()
+        {
+            return CurrentViewMode;
+        }
     }
 }

@@ -8,18 +8,11 @@ namespace DentalData
             public ViewModeChangeByUserLock() { }
             public void Dispose() { }
         }
-        // Restores the camera's view mode on dispose.
-        public class TemporaryViewSetupGuard : System.IDisposable
-        {
-            private readonly DentalConfig.ViewerCamera _camera;
-            private readonly DentalConfig.ViewerCamera.ViewMode _viewMode;
-            public TemporaryViewSetupGuard(DentalConfig.ViewerCamera camera)
-            {
-                _camera = camera;
-                _viewMode = camera.GetViewMode();
-            }
-            public void Dispose() { _camera.SetViewMode(_viewMode); }
-        }
         public static ViewModeChangeByUserLock GetViewModeChangeByUserLock(this DentalConfig.ViewerCamera camera) { return new ViewModeChangeByUserLock(); }
+
+        public class TemporaryViewSetupGuard : DentalData.TemporaryViewSetupGuard
+        {
+            public TemporaryViewSetupGuard(DentalConfig.ViewerCamera camera) : base(camera) { }
+        }
     }
 }

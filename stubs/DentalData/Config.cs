@@ -7,5 +7,9 @@ namespace DentalData
         public static string CommandLine { get; set; } = "";
         // Errors of the engine that happened meanwhile: the stand-in engine reports none.
         public static string DoHandleNewDentalBaseErrorsThatHappenedMeanwhile() { return null; }
+
+        public static DentalData.SurgicalGuide.SurgicalGuideLibrary KitLibrary { get; set; } = new DentalData.SurgicalGuide.SurgicalGuideLibrary();
+        public static DentalData.SurgicalGuide.SurgicalGuideLibrary ProtocolLibrary { get; set; } = new DentalData.SurgicalGuide.SurgicalGuideLibrary();
+        public static DentalData.SurgicalGuide.SurgicalGuideLibrary SleeveLibrary { get; set; } = new DentalData.SurgicalGuide.SurgicalGuideLibrary();
     }
 }

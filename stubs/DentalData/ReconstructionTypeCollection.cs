@@ -20,5 +20,7 @@ namespace DentalData
         public static ReconstructionTypeCollection TeethWithReconstructions { get; set; } = new ReconstructionTypeCollection();
         public static ReconstructionTypeCollection TeethWithoutReconstruction { get; set; } = new ReconstructionTypeCollection();
         public static ReconstructionTypeCollection Waxups { get; set; } = new ReconstructionTypeCollection();
+        public static ReconstructionTypeCollection PreparationMarginReconstructionTypesWhenImplantTypeIsNone { get; set; } = new ReconstructionTypeCollection();
+        public static ReconstructionTypeCollection TeethMissingOrWithoutReconstruction { get; set; } = new ReconstructionTypeCollection();
     }
 }

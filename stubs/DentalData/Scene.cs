@@ -1,4 +1,6 @@
 // Stand-in for the host program's DentalData.Scene; it declares what DentalHelperLib uses of it.
+using System.Collections.Generic;
+using DentalBaseDotNet;
 namespace DentalData
 {
     // The scene (a viewer control). Its saved data (ISerializable) are its viewer objects, product info and
@@ -9,6 +11,8 @@ namespace DentalData
         public class TemporaryHideChildWindows : System.IDisposable
         {
             public TemporaryHideChildWindows(Scene scene) { }
+            public TemporaryHideChildWindows(System.Windows.Window window, bool keepTopMost) { }
+            public void DisposeTopmostProperty() { }
             public void Dispose() { }
         }
         public event DentalBaseDotNet.GetContextMenuStripContentEvent GetContextMenuStripContent;
@@ -35,8 +39,8 @@ namespace DentalData
         public DentalBaseDotNet.Vec3 ViewAxisUp { get; set; }
 
         public DentalBaseDotNet.Vec3 ViewAxisZ { get; set; }
-
         public DentalBaseDotNet.Vec3 ViewPosition { get; set; }
+
 
         public Scene ViewerSharingParent { get; set; }
 
@@ -54,10 +58,6 @@ namespace DentalData
             ViewAxisRight = axisRight;
             ViewAxisUp = axisUp;
             ViewAxisZ = axisLook;
-        }
-
-        public void ZoomToFullScene(bool immediately)
-        {
         }
 
         public DentalBaseDotNet.ViewerObject AddBoxMarker(DentalBaseDotNet.OBox3 box, System.Drawing.Color color)
@@ -113,8 +113,6 @@ namespace DentalData
         public void ViewerDeserializeCreateAndSetDataNow(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) { }
         public void SceneDeserializeCreateAndSetDataNow(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) { }
         public void OnDeserialization(object sender) { }
-        public double ViewWidth { get; set; }
-        public double ViewHeight { get; set; }
         public DentalBaseDotNet.Vec3 ViewCenter { get; set; }
         public bool DrawScale { get; set; }
         public static string LastSaveMeshSceneDir { get; set; }
@@ -126,5 +124,35 @@ namespace DentalData
         public System.Collections.Generic.List<DentalBaseDotNet.ViewerObject> ViewerObjectsKnown => ViewerObjects;
         public void ClearScene() { ViewerObjects.Clear(); }
         public DentalBaseDotNet.Viewer.SuppressDrawLock GetSuppressDrawLock() { return new DentalBaseDotNet.Viewer.SuppressDrawLock(this); }
+
+        public void ZoomToFullScene(bool immediately = false)
+        {
+        }
+
+        public int ViewWidth { get; set; }
+
+        public int ViewHeight { get; set; }
+
+        public void EnforceDrawNow()
+        {
+        }
+
+        /// <summary>Engine: exports the scene as U3D; the stand-in has no meshes to export.</summary>
+        public byte[] CreateU3D(System.Collections.Generic.Dictionary<DentalBaseDotNet.ViewerObject, System.Collections.Generic.List<string>> treePathes)
+        {
+            return null;
+        }
+
+        /// <summary>Engine: renders a tiled screenshot; the stand-in renders nothing.</summary>
+        public System.Drawing.Bitmap ScreenshotHuge(int tilesX, int tilesY, System.Drawing.Color backgroundColor)
+        {
+            return null;
+        }
+        public bool IsDisposed { get; set; }
+        public ToothPart LoadToothPartByDialogOrFileName(string fileName, ToothPartType type, string alternativeFileName) { return null; }
+        public void RemoveObject(ViewerObject viewerObject, bool dispose = true) { ViewerObjects.Remove(viewerObject); }
+        public void SetRotationCenter(DentalBaseDotNet.Vec3 center) { }
+        public DentalBaseDotNet.Vec3 ViewDirection { get; set; }
+        public void ZoomToBox(DentalBaseDotNet.OBox3 box) { }
     }
 }

@@ -22,7 +22,6 @@ namespace DentalData
         public Jaw Jaw { get; set; }
         public System.Collections.Generic.List<ToothPart> Parts { get; set; } = new System.Collections.Generic.List<ToothPart>();
         public System.Collections.Generic.List<ToothPart> GetAllPartsByType(ToothPartTypeCollection types) { return Parts.FindAll(p => types.Contains(p.PartType)); }
-
         public int ToothNumber { get; set; }
         public int ToothNumberOrMultidieID => ToothNumber;
         // Position in the quadrant: 1 (central incisor) .. 8.
@@ -85,11 +84,9 @@ namespace DentalData
         public List<ToothPart> GetPartsOfTypes(params ToothPartType[] types) => GetPartsOfTypes((IEnumerable<ToothPartType>)types);
         public ImplantConfigSetup ImplantConfigSetup { get; set; }
         public ImplantConfig ImplantConfig { get; set; }
-        public ImplantConfigSet ImplantConfigs { get; set; }
         public KeyValuePair<string, string>? DentalProjectMarginFile { get; set; }
         public KeyValuePair<string, string>? DentalProjectImplantReferenceFile { get; set; }
         public KeyValuePair<string, string>? DentalProjectImplantPositionFile { get; set; }
-        public Dictionary<ConstructionParam, double> ConstructionParameters => ConstructionParams;
         public HashSet<ConstructionParam> UsedConstructionParams { get; } = new HashSet<ConstructionParam>();
         public void SetConstructionParamAsInteger(ConstructionParam param, int value)
         {
@@ -114,5 +111,17 @@ namespace DentalData
                 }
             }
         }
+
+        public string ToothNumberForDisplay { get; set; }
+        public bool IsPart(ToothPart part) => Parts.Contains(part);
+        public ToothPart GetPartByType(ToothPartType type) => Parts.Find(p => p.PartType == type);
+        public List<ToothPart> GetPartsOfTypes(ToothPartTypeCollection types) => Parts.FindAll(p => types.Contains(p.PartType));
+        public Dictionary<ConstructionParam, double> ConstructionParameters { get; set; } = new Dictionary<ConstructionParam, double>();
+        public void CopyConstructionInformationFromTooth(Tooth tooth) { ConstructionParameters = tooth.ConstructionParameters; }
+        public ToothImplantConfigs ImplantConfigs { get; set; } = new ToothImplantConfigs();
+        public ReconstructionType? RemovedReconstructionType { get; set; }
+        public DentalData.SurgicalGuide.SurgicalGuideConfiguration SurgicalGuideConfiguration { get; set; }
+        public ToothPart CreateAxisMarker(DentalBaseDotNet.Vec3 axis, ToothPartType type, ref DentalBaseDotNet.Vec3 startPoint, double length, double radius) { return null; }
+        public ToothPart GetPartByType(ToothPartTypeCollection types) => Parts.Find(p => types.Contains(p.PartType));
     }
 }
