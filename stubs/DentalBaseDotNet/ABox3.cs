@@ -1,6 +1,7 @@
 // Stand-in for the host program's DentalBaseDotNet.ABox3; it declares what DentalHelperLib uses of it.
 namespace DentalBaseDotNet
 {
+    [System.Serializable]
     public struct ABox3
     {
         public Vec3 Min { get; set; }

@@ -1,6 +1,7 @@
 // Stand-in for the host program's DentalBaseDotNet.DicomInfo; it declares what DentalHelperLib uses of it.
 namespace DentalBaseDotNet
 {
+    [System.Serializable]
     public class DicomInfo : System.IDisposable
     {
         public DicomInfo() { }

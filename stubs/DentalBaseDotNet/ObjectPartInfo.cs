@@ -1,6 +1,7 @@
 // Stand-in for the host program's DentalBaseDotNet.ObjectPartInfo; it declares what DentalHelperLib uses of it.
 namespace DentalBaseDotNet
 {
+    [System.Serializable]
     public class ObjectPartInfo
     {
         public ObjectPartInfo() { }

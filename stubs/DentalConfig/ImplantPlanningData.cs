@@ -2,6 +2,7 @@
 using System.Collections.Generic;
 namespace DentalConfig
 {
+    [System.Serializable]
     public class ImplantPlanningData
     {
         /// <summary>A DICOM dataset of the prosthesis of one jaw (dual-scan planning): its scan and the series chosen from it.</summary>

@@ -1,6 +1,7 @@
 // Stand-in for the host program's DentalData.LibraryPartInfoNS.LibraryPartInfo; it declares what DentalHelperLib uses of it.
 namespace DentalData.LibraryPartInfoNS
 {
+    [System.Serializable]
     public class LibraryPartInfo
     {
         public object Clone() => MemberwiseClone();

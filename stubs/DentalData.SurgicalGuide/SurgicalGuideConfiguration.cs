@@ -1,6 +1,7 @@
 // Stand-in for the host program's DentalData.SurgicalGuide.SurgicalGuideConfiguration; it declares what DentalHelperLib uses of it.
 namespace DentalData.SurgicalGuide
 {
+    [System.Serializable]
     public class SurgicalGuideConfiguration
     {
         public Sleeve Sleeve { get; set; }

@@ -1,6 +1,7 @@
 // Stand-in for the host program's DentalData.DicomObject; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
+    [System.Serializable]
     public class DicomObject : DentalBaseDotNet.ViewerObject
     {
         public DentalBaseDotNet.DicomSeries LoadedSeries { get; set; }

@@ -1,6 +1,7 @@
 // Stand-in for the host program's DentalData.DicomScan; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
+    [System.Serializable]
     public class DicomScan : DicomObject
     {
         public void RaiseOnVisibilityChanged() { }

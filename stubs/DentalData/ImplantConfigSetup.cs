@@ -2,6 +2,7 @@
 using System.Collections.Generic;
 namespace DentalData
 {
+    [System.Serializable]
     public class ImplantConfigSetup
     {
         public ImplantConfigSet ImplantSet { get; set; }

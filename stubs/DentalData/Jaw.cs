@@ -8,6 +8,7 @@ namespace DentalData
     [System.Serializable]
     public class Jaw : IJaw
     {
+        [System.Serializable]
         public class SmileDesignSettings
         {
             public class MouthShadingSettings { }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 
 namespace DentalData
 {
+    [System.Serializable]
     public class SurgicalGuideData
     {
         public DentalData.SurgicalGuide.LoadedToothPartsAfterImplantPlanningInformationImport LoadedToothPartsAfterImportInformation { get; set; } = new DentalData.SurgicalGuide.LoadedToothPartsAfterImplantPlanningInformationImport();

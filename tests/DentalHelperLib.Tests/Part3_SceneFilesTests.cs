@@ -238,7 +238,7 @@ namespace DentalHelperLib.Tests
         // without it.
         private static SceneFile NewSceneFile(string productName, int toothNumber, params ToothPartType[] partTypes)
         {
-            var scene = new Scene { Width = 40, Height = 30, ViewWidth = 4.0, ViewHeight = 3.0, ViewAxisRight = new Vec3(1, 0, 0), ViewAxisUp = new Vec3(0, 1, 0) };
+            var scene = new Scene { Width = 40, Height = 30, ViewWidth = 4, ViewHeight = 3, ViewAxisRight = new Vec3(1, 0, 0), ViewAxisUp = new Vec3(0, 1, 0) };
             var jaw = new Jaw();
             var tooth = jaw.GetOrCreateByNumber(toothNumber);
             tooth.ReconstructionType = ReconstructionType.FrameworkWithFacing;
