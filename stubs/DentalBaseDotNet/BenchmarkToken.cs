@@ -4,6 +4,8 @@ namespace DentalBaseDotNet
     public class BenchmarkToken : System.IDisposable
     {
         public BenchmarkToken(string name) { }
+        // Timing messages of the host are not written here.
+        public void ShowTimeMessage(bool show, string message) { }
         public void Dispose() { }
     }
 }

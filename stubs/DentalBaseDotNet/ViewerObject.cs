@@ -25,6 +25,7 @@ namespace DentalBaseDotNet
 
         protected virtual void Dispose(bool disposing)
         {
+            IsDisposedViewerObject = true;
         }
         public string FileName { get; set; }
         public bool IsConfidential { get; set; }
@@ -66,7 +67,7 @@ namespace DentalBaseDotNet
         public bool IsAddedToViewer { get; set; }
         public OBox3 BoundingBoxO { get; set; }
         public ViewerObject ChildObjectParent { get; set; }
-        public void ChildObjectRemove(ViewerObject child) { if (child != null && child.ChildObjectParent == this) child.ChildObjectParent = null; }
+        public void ChildObjectRemove(ViewerObject child) { if (child != null && child.ChildObjectParent == this) child.ChildObjectParent = null; _childObjects.Remove(child); }
         // Moves the mesh: a data holder keeps the new placement in MatrixToWorld.
         public void ApplyTransformationToMeshRelative(Matrix4 m) { MatrixToWorld = m * MatrixToWorld; }
         // Engine work (the mesh itself): plain stand-in.
@@ -203,9 +204,13 @@ namespace DentalBaseDotNet
         public ViewerObject()
         {
         }
-        public ViewerObject(Viewer viewer)
+        public ViewerObject(Viewer viewer) : this()
         {
             Viewer = viewer;
+            if (viewer != null)
+            {
+                viewer.ViewerObjects.Add(this);
+            }
         }
         // False-colour textures are engine work: nothing is coloured.
         public static void VisualizeDistancesWithFalseColorsInTexture(System.Collections.Generic.List<ViewerObject> from, System.Collections.Generic.List<ViewerObject> to, int textureRegion, double min, double max, double maxDistance, bool signed, int maxThreads, double p8, double p9, double p10, bool p11, bool p12 = false)
@@ -230,7 +235,7 @@ namespace DentalBaseDotNet
         {
         }
         // The undo backups of a mesh are engine data: the stand-in holds none.
-        public bool IsMeshObject => false;
+        public bool IsMeshObject { get; set; } = true;
         // Mesh backup steps of the engine: only the step count, the current step and the step times are kept here.
         public bool Backup_TemporarilyDisabled { get; set; }
         public ulong LastChangedTimeInMs { get; set; }
@@ -368,5 +373,129 @@ namespace DentalBaseDotNet
         public double RenderDepthOffset { get; set; }
         public void SetTextureConfigurationFrom(ViewerObject other) { }
         public void SetRenderEffectFrom(ViewerObject other, bool alsoChildren) { }
+        private static int _nextViewerObjectID;
+        public double RenderDepthOffsetInWorldUnits { get; set; }
+        public bool IsDisposedViewerObjectOrIsDisposalInProgress => IsDisposedViewerObject;
+        // Textures are engine objects; this stand-in holds none.
+        public int MaxTextures => 0;
+        public Vec3 GetTextureCoord(int vertexIndex, int textureIndex) { return default(Vec3); }
+        public bool HasVertexColoringLike2DTexture => false;
+        public System.Drawing.Color GetVertexColor(int index) { return default(System.Drawing.Color); }
+
+        // The mesh: vertex positions and triangle indices (three per triangle), with their counts.
+        private Vec3[] _vertexPositions = new Vec3[0];
+        private int[] _triangleIndices = new int[0];
+        public bool IsMeshObjectShared => _sharedMeshOf != null;
+        [System.NonSerialized]
+        private ViewerObject _sharedMeshOf;
+        public bool IsSharedMeshOf(ViewerObject other) { return other != null && ReferenceEquals(_sharedMeshOf, other) && ReferenceEquals(_vertexPositions, other._vertexPositions); }
+        internal void ShareMeshOf(ViewerObject parent)
+        {
+            _sharedMeshOf = parent;
+            _vertexPositions = parent._vertexPositions;
+            _triangleIndices = parent._triangleIndices;
+            VertexCount = parent.VertexCount;
+            TriangleCount = parent.TriangleCount;
+        }
+        public Vec3[] GetVertexPositions() { return (Vec3[])_vertexPositions.Clone(); }
+        public void SetMeshToEmptyNewMesh()
+        {
+            _sharedMeshOf = null;
+            _vertexPositions = new Vec3[0];
+            _triangleIndices = new int[0];
+            VertexCount = 0;
+            TriangleCount = 0;
+        }
+        // Mean of the vertex positions.
+        public Vec3 GetCenter()
+        {
+            var sum = new Vec3(0, 0, 0);
+            if (_vertexPositions.Length == 0)
+            {
+                return sum;
+            }
+            foreach (var v in _vertexPositions)
+            {
+                sum = sum + v;
+            }
+            return sum * (1.0 / _vertexPositions.Length);
+        }
+        // Sum of the triangle areas.
+        public double CalculateTriangleArea()
+        {
+            double area = 0.0;
+            for (int i = 0; i + 2 < _triangleIndices.Length; i += 3)
+            {
+                Vec3 a = _vertexPositions[_triangleIndices[i + 1]] - _vertexPositions[_triangleIndices[i]];
+                Vec3 b = _vertexPositions[_triangleIndices[i + 2]] - _vertexPositions[_triangleIndices[i]];
+                area += 0.5 * a.Cross(b).Length;
+            }
+            return area;
+        }
+        // Mesh algorithms of the engine: nothing is done and nothing is reported as freed.
+        public void DiscardInvalidTrianglesAndVerticesFromMeshStructureAndAddErrorLog() { }
+        public bool FreeformDestroyPassiveDeformationInformation(bool b) { return false; }
+        public bool DestroyMeshAccelerators() { return false; }
+        // Writing mesh files is engine work: the stand-in writes nothing and so reports no success.
+        public RetVal SaveToFile(MeshFileFormat fmt, string fileName, Matrix4 transformationMatrix) { return RetVal.utilization_failed; }
+
+        // Metadata stored with the mesh, keyed by name.
+        protected readonly System.Collections.Generic.Dictionary<string, object> _meshData = new System.Collections.Generic.Dictionary<string, object>();
+        protected void CopyMeshDataFrom(ViewerObject other)
+        {
+            _meshData.Clear();
+            foreach (var kv in other._meshData)
+            {
+                _meshData[kv.Key] = kv.Value;
+            }
+        }
+        public System.Collections.Generic.Dictionary<string, string> GetMeshDataAsStrings()
+        {
+            var d = new System.Collections.Generic.Dictionary<string, string>();
+            foreach (var kv in _meshData)
+            {
+                d[kv.Key] = System.Convert.ToString(kv.Value, System.Globalization.CultureInfo.InvariantCulture);
+            }
+            return d;
+        }
+
+        // Child objects.
+        private System.Collections.Generic.List<ViewerObject> _childObjects = new System.Collections.Generic.List<ViewerObject>();
+        public System.Collections.Generic.List<ViewerObject> ChildObjects => _childObjects;
+        public void ChildObjectAdd(ViewerObject child, bool keepWorldPosition)
+        {
+            child.ChildObjectParent = this;
+            if (!_childObjects.Contains(child))
+            {
+                _childObjects.Add(child);
+            }
+        }
+        public void ChildObjectRemoveFromParent()
+        {
+            ChildObjectParent?.ChildObjectRemove(this);
+        }
+        public void AttachViewerObject(ViewerObject child)
+        {
+            ChildObjectAdd(child, true);
+        }
+        public System.Collections.Generic.List<ViewerObject> ChildObjectParentsRecursive
+        {
+            get
+            {
+                var parents = new System.Collections.Generic.List<ViewerObject>();
+                for (var p = ChildObjectParent; p != null; p = p.ChildObjectParent)
+                {
+                    parents.Add(p);
+                }
+                return parents;
+            }
+        }
+
+        [field: System.NonSerialized]
+        public event System.Action<ViewerObject> OnRemoveObjectFromViewer;
+        [field: System.NonSerialized]
+        public event System.Action<ViewerObject> OnObject3DReferenceChanged;
+        [field: System.NonSerialized]
+        public event System.Action<ViewerObject> OnOpacityChanged;
     }
 }

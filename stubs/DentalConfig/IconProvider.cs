@@ -18,5 +18,18 @@ namespace DentalConfig
         }
         // No icon files here: every icon is missing.
         public System.Collections.Generic.List<System.Windows.Media.ImageSource> GetIconsStartingWith(string name, int width, int height) { return new System.Collections.Generic.List<System.Windows.Media.ImageSource>(); }
+        public static System.Windows.Media.Imaging.BitmapSource LoadIconByFileName(string fileName, bool freeze)
+        {
+            var image = new System.Windows.Media.Imaging.BitmapImage();
+            image.BeginInit();
+            image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+            image.UriSource = new System.Uri(System.IO.Path.GetFullPath(fileName));
+            image.EndInit();
+            if (freeze)
+            {
+                image.Freeze();
+            }
+            return image;
+        }
     }
 }

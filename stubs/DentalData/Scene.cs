@@ -71,10 +71,20 @@ namespace DentalData
         {
         }
 
-        /// <summary>Engine: renders a region of the scene; the stand-in renders nothing.</summary>
+        /// <summary>Engine: renders a region of the scene; the stand-in draws no objects, the image (resolution
+        /// pixels wide, axisY/axisX in proportion) holds only the background colour.</summary>
         public System.Drawing.Bitmap DrawToImage(DentalBaseDotNet.Vec3 origin, DentalBaseDotNet.Vec3 axisX, DentalBaseDotNet.Vec3 axisY, int resolution)
         {
-            return null;
+            if (resolution <= 0 || axisX.Length <= 0.0 || axisY.Length <= 0.0)
+            {
+                return null;
+            }
+            var image = new System.Drawing.Bitmap(resolution, System.Math.Max(1, (int)System.Math.Round(resolution * axisY.Length / axisX.Length)));
+            using (var g = System.Drawing.Graphics.FromImage(image))
+            {
+                g.Clear(BackColor);
+            }
+            return image;
         }
 
         public System.Drawing.Size Size { get; set; }
@@ -107,7 +117,6 @@ namespace DentalData
         public void ClearScene() { }
         public bool IsDisposed { get; set; }
         public ToothPart LoadToothPartByDialogOrFileName(string fileName, ToothPartType type, string alternativeFileName) { return null; }
-        public List<ViewerObject> ViewerObjects { get; set; } = new List<ViewerObject>();
         public void RemoveObject(ViewerObject viewerObject, bool dispose = true) { ViewerObjects.Remove(viewerObject); }
         public void SetRotationCenter(DentalBaseDotNet.Vec3 center) { }
         public DentalBaseDotNet.Vec3 ViewDirection { get; set; }
@@ -175,5 +184,35 @@ namespace DentalData
         public void AddSphereMarker(DentalBaseDotNet.Vec3 center, double radius, System.Drawing.Color color, bool b) { }
         public void AddTextMarker(DentalBaseDotNet.Vec3 position, string text, double size, System.Drawing.Color color) { }
         public bool IsInitialized { get; set; }
+        public Scene() { }
+        public Scene(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+            : this(info, context, false)
+        {
+        }
+        public Scene(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context, bool delayViewerData)
+        {
+            ViewerObjects = (System.Collections.Generic.List<DentalBaseDotNet.ViewerObject>)info.GetValue("ViewerObjects", typeof(System.Collections.Generic.List<DentalBaseDotNet.ViewerObject>));
+            SerializationProductInfo = info.GetString("SerializationProductInfo");
+            SerializationLastLoadFileFormatVersion = info.GetSingle("SerializationFileFormatVersion");
+            SerializationLastLoadConstructorFinished = true;
+        }
+        public void GetObjectData(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+        {
+            info.AddValue("ViewerObjects", ViewerObjects);
+            info.AddValue("SerializationProductInfo", SerializationProductInfo);
+            info.AddValue("SerializationFileFormatVersion", SerializationNextFileFormatMinVersion ?? 1f);
+        }
+        public void ViewerDeserializeCreateAndSetDataNow(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) { }
+        public void SceneDeserializeCreateAndSetDataNow(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) { }
+        public void OnDeserialization(object sender) { }
+        public DentalBaseDotNet.Vec3 ViewCenter { get; set; }
+        public bool DrawScale { get; set; }
+        public static string LastSaveMeshSceneDir { get; set; }
+        public string SerializationProductInfo { get; set; }
+        public float? SerializationNextFileFormatMinVersion { get; set; }
+        public float? SerializationLastLoadFileFormatVersion { get; private set; }
+        public System.Exception SerializationLastLoadException { get; private set; }
+        public bool? SerializationLastLoadConstructorFinished { get; private set; }
+        public System.Collections.Generic.List<DentalBaseDotNet.ViewerObject> ViewerObjectsKnown => ViewerObjects;
     }
 }

@@ -103,5 +103,8 @@ namespace DentalData
         public static ToothPartTypeCollection TruSmileSmileDesignPartsWithMouthShading => new ToothPartTypeCollection();
         public static ToothPartTypeCollection WaxupsAnatomicFirstIncludingMerged => new ToothPartTypeCollection();
         public static ToothPartTypeCollection ModelBuilderInputParts => new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ImplantDecorators { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection PartsCreatedFromLibraryModelWithoutReducedLibraryModelFirst { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ScanData { get; set; } = new ToothPartTypeCollection();
     }
 }

@@ -3,5 +3,7 @@ namespace EnumerableExtensions
 {
     public class LongTextDialog
     {
+        // The host's text dialog (UI): the text is not shown here.
+        public LongTextDialog(string text) { }
     }
 }
