@@ -3,13 +3,6 @@ namespace DentalConfig
 {
     public class ColorParams
     {
-        /// <summary>Colours a caller sets by name; an unknown name gives Color.Empty.</summary>
-        public static System.Collections.Generic.Dictionary<string, System.Drawing.Color> Colors { get; } = new System.Collections.Generic.Dictionary<string, System.Drawing.Color>();
-        public static System.Drawing.Color GetColor(string name)
-        {
-            System.Drawing.Color c;
-            return Colors.TryGetValue(name, out c) ? c : System.Drawing.Color.Empty;
-        }
         public static System.Drawing.Color GetColorFromXamlOrConfig(string name) { return System.Drawing.Color.Empty; }
         public static System.Drawing.Color? GetIconColor(string iconType, int colorCount, double targetContrast, System.Drawing.Color background) { return null; }
         public static System.Drawing.Color GetColor(string name, System.Drawing.Color defaultColor) { return defaultColor; }
@@ -21,6 +14,14 @@ namespace DentalConfig
         public static System.Collections.Generic.List<DentalData.ColorDefinition> GetAllColorDefinitionsWithPrefix(string prefix)
         {
             return ColorDefinitions.FindAll(d => d.Type != null && d.Type.StartsWith(prefix));
+        }
+
+        /// <summary>The host's named colours; a caller puts them here.</summary>
+        public static System.Collections.Generic.Dictionary<string, System.Drawing.Color> Colors { get; } = new System.Collections.Generic.Dictionary<string, System.Drawing.Color>();
+
+        public static System.Drawing.Color GetColor(string name)
+        {
+            return Colors.TryGetValue(name, out System.Drawing.Color color) ? color : System.Drawing.Color.Empty;
         }
     }
 }

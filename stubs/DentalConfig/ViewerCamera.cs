@@ -3,7 +3,7 @@ namespace DentalConfig
 {
     public class ViewerCamera
     {
-        public enum ViewMode { perspective, orthographic, Perspective = perspective }
+        public enum ViewMode { perspective, orthographic, Binocular, Perspective = perspective }
 
         public ViewMode CurrentViewMode { get; set; }
 

@@ -5,5 +5,7 @@ namespace DentalData
     {
         public static ApplicationSettingsProviderCAD ApplicationSettings { get; set; } = new ApplicationSettingsProviderCAD();
         public static void DoHandleNewDentalBaseErrorsThatHappenedMeanwhile() { }
+
+        public static string KitLibrary { get; set; }
     }
 }

@@ -105,5 +105,17 @@ namespace DentalData
         public DentalConfig.ImplantPlanningData ImplantPlanningData { get; set; }
         public bool? OverdentureWorkflowTriggeredByUser { get; set; }
         public List<ToothPart> AllPartsOfType(IEnumerable<ToothPartType> types) => AllPartsOfTypes(types);
+
+        public string PatientName { get; set; }
+
+        public string PatientNameForDisplay { get; set; }
+
+        public string PracticeName { get; set; }
+
+        public string ProjectFile { get; set; }
+
+        public System.DateTime? LastModificationTimeProject { get; set; }
+
+        public string Notes { get; set; }
     }
 }

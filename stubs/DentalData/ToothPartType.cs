@@ -193,6 +193,16 @@ namespace DentalData
         VirtualPreparationMargin_Crown_OrthoPlanExport,
         VirtualPreparationMargin_Veneer,
         VirtualPreparationMargin_Veneer_OrthoPlanExport,
-        invalid
+        invalid,
+
+        Interface,
+
+        Drill,
+
+        DrillHandle,
+
+        TissuePunch,
+
+        ImplantDriver
     }
 }
