@@ -258,5 +258,7 @@ namespace DentalBaseDotNet
         public static bool operator ==(Matrix4 a, Matrix4 b) => a.isEqual(b);
         public static bool operator !=(Matrix4 a, Matrix4 b) => !a.isEqual(b);
         public void TransformPoints(System.Collections.Generic.IList<Vec3> points) { if (points == null) return; for (int i = 0; i < points.Count; i++) points[i] = Mult(points[i]); }
+        /// <summary>The 16 values row by row, as XML files store them.</summary>
+        public double[] Values { get { return (double[])M.Clone(); } set { m = value == null ? null : (double[])value.Clone(); } }
     }
 }

@@ -12,5 +12,8 @@ namespace DentalBaseDotNet
         public double Radius { get; set; }
         public string Text { get; set; }
         public double FontSize { get; set; }
+        public SphereObject(DentalData.Scene scene, Vec3 center, double radius) { }
+        public double RadiusRelativeToViewMaximum { get; set; }
+        public void Dispose() { }
     }
 }

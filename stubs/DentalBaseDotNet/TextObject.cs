@@ -12,5 +12,9 @@ namespace DentalBaseDotNet
         public double FontSize { get; set; }
         public float ColorShininess { get; set; }
         public bool DrawInOverlay { get; set; }
+        public bool Visible { get; set; }
+        public TextObject()
+        {
+        }
     }
 }

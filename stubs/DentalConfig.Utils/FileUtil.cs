@@ -46,5 +46,7 @@ namespace DentalConfig.Utils
                 }
             }
         }
+        public static string GetSHA256Hash(string fileName) { using (var sha = System.Security.Cryptography.SHA256.Create()) using (var s = System.IO.File.OpenRead(fileName)) return System.BitConverter.ToString(sha.ComputeHash(s)).Replace("-", ""); }
+        public static bool FileExists(string fileName) => System.IO.File.Exists(fileName);
     }
 }

@@ -3,7 +3,7 @@ namespace DentalConfig
 {
     public class ErrorReporting
     {
-        public static void HandleException(System.Exception exception, bool writeToLogOnly = false) { }
+        public static DentalData.ExceptionObject HandleException(System.Exception exception, bool writeToLogOnly = false, bool showDialog = true, bool alertUser = true, bool for_statistics_only = false) { return new DentalData.ExceptionObject(); }
         public static void AddMetaData(string key, string value) { MetaData[key] = value; }
         public static string SessionEventLogString { get; set; } = "";
         public static System.Collections.Generic.List<string> SessionEventLog { get; } = new System.Collections.Generic.List<string>();
@@ -18,10 +18,6 @@ namespace DentalConfig
         public static string GetMetaData(string key)
         {
             return MetaData.TryGetValue(key, out string value) ? value : null;
-        }
-        public static DentalData.ExceptionObject HandleException(System.Exception exception, bool alertUser = true, bool for_statistics_only = false)
-        {
-            return new DentalData.ExceptionObject();
         }
 
         public static void HandleException(System.Exception exception, bool writeToLogOnly, string details) { AddSessionEvent("Exception: " + exception?.Message + " (" + details + ")"); }

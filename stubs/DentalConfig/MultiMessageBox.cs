@@ -1,4 +1,5 @@
 // Stand-in for the host program's DentalConfig.MultiMessageBox; it declares what DentalHelperLib uses of it.
+using System.Collections.Generic;
 namespace DentalConfig
 {
     public class MultiMessageBox
@@ -15,5 +16,6 @@ namespace DentalConfig
         public static int Show(string messageKey, string[] optionKeys) { return -1; }
         // No message box here: plain stand-in, nothing is shown and no option is chosen (-1).
         public static int Show(string title, string text, System.Windows.Window owner, System.Collections.Generic.List<DentalData.MultiMessageBoxItemData> items, object unused, System.Windows.MessageBoxImage image, AdditionalOptions options) { return -1; }
+        public static int Show(string caption, string message, System.Windows.Window owner, List<DentalData.MultiMessageBoxItemData> items, System.Windows.MessageBoxImage image) { return -1; }
     }
 }

@@ -6,5 +6,11 @@ namespace DentalData.ImplantPlanning
         public string PinIndexWithArrow { get; set; }
 
         public Tooth ArtificialTooth { get; set; }
+        public string PinIndex { get; set; }
+        public ImplantConfig FixationConfig { get; set; }
+        public ImplantConfigSet ImplantConfigSetForThisPart { get; set; }
+        public DentalData.ImplantPlanning.AnchorPinSafetyDistanceObject SafetyDistanceObject { get; set; }
+        public void UpdateVisualization() { }
+        public bool IsCurrentlySelected { get; set; }
     }
 }

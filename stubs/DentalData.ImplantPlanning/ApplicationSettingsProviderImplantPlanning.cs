@@ -6,5 +6,11 @@ namespace DentalData.ImplantPlanning
         public static ApplicationSettingsProviderImplantPlanning Instance { get; set; } = new ApplicationSettingsProviderImplantPlanning();
 
         public bool HideSignatureFieldOnCoverPageOfSurgicalGuideReport { get; set; }
+        public double ToothPartRenderDepthOffsetProsthesisBottom { get; set; }
+        public double ImplantPlanningInitialSafetyDistanceAnchorPins { get; set; }
+        public bool StartImplantPlanningInInspectionMode { get; set; }
+        public bool ShowImplantInImplantCrossViewsAs3DSurface { get; set; }
+        public string ImplantPlanningViewUserArrangementFileName { get; set; }
+        public bool SaveImplantPlanningViewUserArrangement { get; set; }
     }
 }

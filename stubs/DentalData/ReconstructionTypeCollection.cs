@@ -19,5 +19,7 @@ namespace DentalData
         public static ReconstructionTypeCollection None { get; set; } = new ReconstructionTypeCollection();
         public static ReconstructionTypeCollection TeethWithoutReconstruction { get; set; } = new ReconstructionTypeCollection();
         public static ReconstructionTypeCollection Waxups { get; set; } = new ReconstructionTypeCollection();
+        public static ReconstructionTypeCollection PreparationMarginReconstructionTypesWhenImplantTypeIsNone { get; set; } = new ReconstructionTypeCollection();
+        public static ReconstructionTypeCollection TeethMissingOrWithoutReconstruction { get; set; } = new ReconstructionTypeCollection();
     }
 }

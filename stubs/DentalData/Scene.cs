@@ -1,4 +1,6 @@
 // Stand-in for the host program's DentalData.Scene; it declares what DentalHelperLib uses of it.
+using System.Collections.Generic;
+using DentalBaseDotNet;
 namespace DentalData
 {
     public class Scene : DentalBaseDotNet.Viewer
@@ -24,8 +26,8 @@ namespace DentalData
         public DentalBaseDotNet.Vec3 ViewAxisUp { get; set; }
 
         public DentalBaseDotNet.Vec3 ViewAxisZ { get; set; }
-
         public DentalBaseDotNet.Vec3 ViewPosition { get; set; }
+
 
         public Scene ViewerSharingParent { get; set; }
 
@@ -43,10 +45,6 @@ namespace DentalData
             ViewAxisRight = axisRight;
             ViewAxisUp = axisUp;
             ViewAxisZ = axisLook;
-        }
-
-        public void ZoomToFullScene(bool immediately)
-        {
         }
 
         public DentalBaseDotNet.ViewerObject AddBoxMarker(DentalBaseDotNet.OBox3 box, System.Drawing.Color color)
@@ -93,9 +91,6 @@ namespace DentalData
         public void SetRotationCenterDefault(bool animate, bool redraw)
         {
         }
-        public void ZoomToFullScene()
-        {
-        }
         public void ZoomToObjects(System.Collections.Generic.List<DentalBaseDotNet.ViewerObject> objects)
         {
         }
@@ -135,5 +130,16 @@ namespace DentalData
         public void ClearScene()
         {
         }
+
+        public void ZoomToFullScene(bool immediately = false)
+        {
+        }
+        public bool IsDisposed { get; set; }
+        public ToothPart LoadToothPartByDialogOrFileName(string fileName, ToothPartType type, string alternativeFileName) { return null; }
+        public List<ViewerObject> ViewerObjects { get; set; } = new List<ViewerObject>();
+        public void RemoveObject(ViewerObject viewerObject, bool dispose = true) { ViewerObjects.Remove(viewerObject); }
+        public void SetRotationCenter(DentalBaseDotNet.Vec3 center) { }
+        public DentalBaseDotNet.Vec3 ViewDirection { get; set; }
+        public void ZoomToBox(DentalBaseDotNet.OBox3 box) { }
     }
 }

@@ -155,5 +155,15 @@ namespace DentalData
         public string ToothNumberForDisplay { get; set; }
 
         public ImplantConfigSetup ImplantConfigSetup { get; set; }
+        public List<ToothPart> GetPartsOfTypes(ToothPartTypeCollection types) => Parts.FindAll(p => types.Contains(p.PartType));
+        public ConstructionParamCollection ConstructionParameters { get; set; }
+        public void CopyConstructionInformationFromTooth(Tooth tooth) { ConstructionParameters = tooth.ConstructionParameters; }
+        public ToothImplantConfigs ImplantConfigs { get; set; } = new ToothImplantConfigs();
+        public ReconstructionType? RemovedReconstructionType { get; set; }
+        public DentalData.SurgicalGuide.SurgicalGuideConfiguration SurgicalGuideConfiguration { get; set; }
+        public Tooth() { }
+        public ToothPart CreateAxisMarker(DentalBaseDotNet.Vec3 axis, ToothPartType type, ref DentalBaseDotNet.Vec3 startPoint, double length, double radius) { return null; }
+
+        public Tooth(int toothNumber) { ToothNumber = toothNumber; }
     }
 }
