@@ -3,8 +3,9 @@ namespace DentalBaseDotNet
 {
     public struct ABox3
     {
-        public Vec3 Min;
-        public Vec3 Max;
+        public Vec3 Min { get; set; }
+        public Vec3 Max { get; set; }
+        public Vec3 Extends => Max - Min;
         public ABox3(Vec3 min, Vec3 max)
         {
             Min = min;
@@ -13,7 +14,6 @@ namespace DentalBaseDotNet
         public static ABox3 EmptyBox => new ABox3(new Vec3(double.MaxValue, double.MaxValue, double.MaxValue), new Vec3(double.MinValue, double.MinValue, double.MinValue));
         public bool IsEmpty => Min.x > Max.x || Min.y > Max.y || Min.z > Max.z;
         public Vec3 Center => (Min + Max) * 0.5;
-        public Vec3 Extends => Max - Min;
         public void MakeEmpty()
         {
             this = EmptyBox;

@@ -225,6 +225,11 @@ namespace DentalBaseDotNet
         {
             m = new[] { m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33 };
         }
+        public static bool operator ==(Matrix4 a, Matrix4 b) => a.isEqual(b);
+        public static bool operator !=(Matrix4 a, Matrix4 b) => !a.isEqual(b);
+        public void TransformPoints(System.Collections.Generic.IList<Vec3> points) { if (points == null) return; for (int i = 0; i < points.Count; i++) points[i] = Mult(points[i]); }
+        /// <summary>The 16 values row by row, as XML files store them.</summary>
+        public double[] Values { get { return (double[])M.Clone(); } set { m = value == null ? null : (double[])value.Clone(); } }
         /// <summary>The rotation (3x3) part, without translation.</summary>
         public Matrix4 GetRotationMatrix3()
         {
@@ -255,10 +260,5 @@ namespace DentalBaseDotNet
         {
             return isAlmostEqual(o, epsilon);
         }
-        public static bool operator ==(Matrix4 a, Matrix4 b) => a.isEqual(b);
-        public static bool operator !=(Matrix4 a, Matrix4 b) => !a.isEqual(b);
-        public void TransformPoints(System.Collections.Generic.IList<Vec3> points) { if (points == null) return; for (int i = 0; i < points.Count; i++) points[i] = Mult(points[i]); }
-        /// <summary>The 16 values row by row, as XML files store them.</summary>
-        public double[] Values { get { return (double[])M.Clone(); } set { m = value == null ? null : (double[])value.Clone(); } }
     }
 }

@@ -3,13 +3,13 @@ namespace DentalBaseDotNet
 {
     public class MeshFactoryDotNet
     {
+        public static DentalData.ToothPart CreateCylinder(DentalData.Scene scene, Vec3 start, Vec3 direction, double radius, double length, int segments, int capSegments) { return null; }
+        public static DentalData.ToothPart CreateSphere(DentalData.Scene scene, Vec3 center, float radius) { return null; }
+        public static void BooleanOperationOnMesh(DentalData.BooleanOperationType type, DentalData.ToothPart a, DentalData.ToothPart b) { }
         // Mesh algorithms are engine work: no sub-mesh.
         public static ViewerObject CreateSubMesh(DentalData.ToothPart source, FeatureLabel include, FeatureLabel exclude, int mode, bool keepLabels)
         {
             return null;
         }
-        public static DentalData.ToothPart CreateCylinder(DentalData.Scene scene, Vec3 start, Vec3 direction, double radius, double length, int segments, int capSegments) { return null; }
-        public static DentalData.ToothPart CreateSphere(DentalData.Scene scene, Vec3 center, float radius) { return null; }
-        public static void BooleanOperationOnMesh(DentalData.BooleanOperationType type, DentalData.ToothPart a, DentalData.ToothPart b) { }
     }
 }

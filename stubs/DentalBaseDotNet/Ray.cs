@@ -3,15 +3,15 @@ namespace DentalBaseDotNet
 {
     public struct Ray
     {
+        public bool isValid { get; set; }
         public Vec3 Origin;
         public Vec3 Direction;
+        public Ray(Vec3 origin, Vec3 direction) : this() { Origin = origin; Direction = direction; }
         /// <summary>The ray parameter of the point's projection onto the ray (in lengths of Direction, or in world units when normalized).</summary>
         public double GetParameter(Vec3 p, bool normalized)
         {
             double d = (p - Origin).Dot(Direction);
             return normalized ? d / Direction.GetLength() : d / Direction.Dot(Direction);
         }
-        public bool isValid { get; set; }
-        public Ray(Vec3 origin, Vec3 direction) : this() { Origin = origin; Direction = direction; }
     }
 }

@@ -3,6 +3,9 @@ namespace DentalBaseDotNet
 {
     public class SphereObject : DentalBaseDotNet.ViewerObject
     {
+        public SphereObject(DentalData.Scene scene, Vec3 center, double radius) { }
+        public double RadiusRelativeToViewMaximum { get; set; }
+        public void Dispose() { }
         public SphereObject(Viewer viewer, Vec3 location, double radius, bool isMouseCollider) : base(viewer)
         {
             Location = location;
@@ -12,8 +15,5 @@ namespace DentalBaseDotNet
         public double Radius { get; set; }
         public string Text { get; set; }
         public double FontSize { get; set; }
-        public SphereObject(DentalData.Scene scene, Vec3 center, double radius) { }
-        public double RadiusRelativeToViewMaximum { get; set; }
-        public void Dispose() { }
     }
 }

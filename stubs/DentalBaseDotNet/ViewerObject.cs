@@ -26,15 +26,52 @@ namespace DentalBaseDotNet
         protected virtual void Dispose(bool disposing)
         {
         }
+        public string FileName { get; set; }
+        public bool IsConfidential { get; set; }
+        public Viewer Viewer { get; set; }
+        public bool Visible { get; set; }
+        public double Opacity { get; set; } = 1.0;
+        public bool IsDisposedViewerObject { get; set; }
+        public MouseColliderState IsMouseCollider { get; set; }
+        public DentalData.MouseColliderVisibilityHotkeyBehavior IsMouseColliderVisibilityHotkeyBehavior { get; set; }
+        // The mesh is engine data; the stand-in holds only the counts a caller sets.
+        public int TriangleCount { get; set; }
+        public int VertexCount { get; set; }
+        public string VisibilityGroupName { get; set; }
+        public bool Visible_Consider_AutoHide_And_DrawStyle { get { return Visible; } }
+        public string Name { get; set; }
+        public string NameShort { get; set; }
+        public bool FreeformingAllowed { get; set; }
+        public virtual void Refresh(bool vertices, bool normals, bool colors, bool textures) { }
+        public virtual RetVal Backup_StoreData(bool synchronize) { return RetVal.ERROR_NO_CHANGES_SINCE_LAST_BACKUP; }
+        public bool? IsFreeformingDisallowedGrayOutEnabled { get; set; }
+        public virtual void updateIlluminationColorToObject3d() { }
+        public Matrix4 MatrixToWorld { get; set; } = Matrix4.Identity;
+
+        public bool Wireframe { get; set; }
+        public Matrix4 MatrixFromWorld
+        {
+            get { return MatrixToWorld.Inverse(); }
+            set { MatrixToWorld = value.Inverse(); }
+        }
+        public bool IsAddedToViewer { get; set; }
+        public OBox3 BoundingBoxO { get; set; }
+        public ViewerObject ChildObjectParent { get; set; }
+        public void ChildObjectRemove(ViewerObject child) { if (child != null && child.ChildObjectParent == this) child.ChildObjectParent = null; }
+        // Moves the mesh: a data holder keeps the new placement in MatrixToWorld.
+        public void ApplyTransformationToMeshRelative(Matrix4 m) { MatrixToWorld = m * MatrixToWorld; }
+        // Engine work (the mesh itself): plain stand-in.
+        public void SetMeshToPointCloud(System.Collections.Generic.IEnumerable<Vec3> points) { }
+        // Engine work (writing the mesh): plain stand-in that writes nothing and reports failure.
+        public bool SaveToFile(MeshFileFormat format, string fileName) { return false; }
+        // Engine work (bounding box of the mesh): no mesh here, so the box stays empty.
+        public OBox3 GetBoundingBoxO_XY(Vec3 axisZ, Vec3 axisX) { return new OBox3(); }
+        public void SetRenderEffectAndRenderMaterialAndAllVisualPropertiesFrom(ViewerObject other) { }
         public static class TextureRegion
         {
             public const int FIRST_USER = 16;
         }
-        public string Name { get; set; }
-        public string NameShort { get; set; }
         public object Tag { get; set; }
-        public bool Visible { get; set; }
-        public double Opacity { get; set; } = 1.0;
         /// <summary>The opacity, negative when hidden.</summary>
         public double OpacitySignedWithVisibility
         {
@@ -45,23 +82,12 @@ namespace DentalBaseDotNet
                 Opacity = System.Math.Abs(value);
             }
         }
-        public string VisibilityGroupName { get; set; }
         public bool SerializationDisabled { get; set; }
         public int ViewerObjectID { get; set; }
-        public Viewer Viewer { get; set; }
-        public bool IsAddedToViewer { get; set; }
-        public bool IsDisposedViewerObject { get; set; }
-        public MouseColliderState IsMouseCollider { get; set; }
         public RenderMaterial RenderMaterial { get; set; } = new RenderMaterial();
         public System.Drawing.Color ColorAmbient { get; set; }
         public System.Drawing.Color ColorDiffuse { get; set; }
         public double LineThickness { get; set; }
-        public Matrix4 MatrixToWorld { get; set; } = Matrix4.Identity;
-        public Matrix4 MatrixFromWorld
-        {
-            get { return MatrixToWorld.Inverse(); }
-            set { MatrixToWorld = value.Inverse(); }
-        }
         /// <summary>The translation part of MatrixToWorld.</summary>
         public Vec3 Location
         {
@@ -73,9 +99,6 @@ namespace DentalBaseDotNet
                 MatrixToWorld = m;
             }
         }
-        // The mesh is engine data; the stand-in holds only the counts a caller sets.
-        public int TriangleCount { get; set; }
-        public int VertexCount { get; set; }
         public event DentalConfig.OnMeshChangedEvent OnMeshChanged;
         public event DentalData.OnVisibilityChangedEvent OnVisibilityChanged;
         public event DentalData.OnRenderEffectChangedEventHandler OnRenderEffectChanged;
@@ -248,28 +271,5 @@ namespace DentalBaseDotNet
         public void Backup_RestoreData(int id)
         {
         }
-        public string FileName { get; set; }
-        public bool IsConfidential { get; set; }
-
-        public bool Wireframe { get; set; }
-        public DentalData.MouseColliderVisibilityHotkeyBehavior IsMouseColliderVisibilityHotkeyBehavior { get; set; }
-        public bool Visible_Consider_AutoHide_And_DrawStyle { get { return Visible; } }
-        public bool FreeformingAllowed { get; set; }
-        public virtual void Refresh(bool vertices, bool normals, bool colors, bool textures) { }
-        public virtual RetVal Backup_StoreData(bool synchronize) { return RetVal.ERROR_NO_CHANGES_SINCE_LAST_BACKUP; }
-        public bool? IsFreeformingDisallowedGrayOutEnabled { get; set; }
-        public virtual void updateIlluminationColorToObject3d() { }
-        public OBox3 BoundingBoxO { get; set; }
-        public ViewerObject ChildObjectParent { get; set; }
-        public void ChildObjectRemove(ViewerObject child) { if (child != null && child.ChildObjectParent == this) child.ChildObjectParent = null; }
-        // Moves the mesh: a data holder keeps the new placement in MatrixToWorld.
-        public void ApplyTransformationToMeshRelative(Matrix4 m) { MatrixToWorld = m * MatrixToWorld; }
-        // Engine work (the mesh itself): plain stand-in.
-        public void SetMeshToPointCloud(System.Collections.Generic.IEnumerable<Vec3> points) { }
-        // Engine work (writing the mesh): plain stand-in that writes nothing and reports failure.
-        public bool SaveToFile(MeshFileFormat format, string fileName) { return false; }
-        // Engine work (bounding box of the mesh): no mesh here, so the box stays empty.
-        public OBox3 GetBoundingBoxO_XY(Vec3 axisZ, Vec3 axisX) { return new OBox3(); }
-        public void SetRenderEffectAndRenderMaterialAndAllVisualPropertiesFrom(ViewerObject other) { }
     }
 }

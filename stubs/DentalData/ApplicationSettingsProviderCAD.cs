@@ -3,99 +3,7 @@ namespace DentalData
 {
     public class ApplicationSettingsProviderCAD : DentalConfig.ApplicationSettingsProviderBase
     {
-        public bool DistanceToAntagonistDebugMode { get; set; }
-        public bool DistanceToAntagonistFastUpdateOnAntagonistMovement { get; set; }
-        public bool DistanceToAntagonistFastUpdateOnAntagonistMovementPreserveInitialImages { get; set; }
-        public bool DistanceToAntagonistFastUpdateOnAntagonistMovementPreserveInitialImagesAlsoForToothParts { get; set; }
-        public double DistanceToAntagonistFastUpdateOnAntagonistMovementPreserveInitialImagesMaxZAngle { get; set; }
-        public SliderState DistanceToAntagonistFreeLowerInitialSliderState { get; set; } = new SliderState();
-        public SliderState DistanceToAntagonistFreeUpperInitialSliderState { get; set; } = new SliderState();
-        public int DistanceToAntagonistMaxThreadsForRenderModel { get; set; }
-        public int DistanceToAntagonistMaxThreadsForRenderModelPerDeformable { get; set; }
-        public bool DistanceToAntagonistMoveRotateAllHandling { get; set; }
-        public bool DistanceToAntagonistMoveRotateAllHandlingAlsoForCorrectScanData { get; set; }
-        public bool DistanceToAntagonistMoveRotateAllHandlingAlwaysOnInAnyFreeformMovement { get; set; }
-        public bool DistanceToAntagonistMultithreadedUpdate { get; set; }
-        public bool DistanceToAntagonistProstheticToothIgnoreProstheticBaseInDeformableAntagonistImage { get; set; }
-        public bool DistanceToAntagonistShouldAlwaysAlsoShowAnatomicParts { get; set; }
-        public bool DistanceToAntagonistShouldAlwaysAlsoShowAnatomicPartsIfFalseThenStillVisualizeOnAnatomicSurface { get; set; }
-        public bool DistanceToAntagonistShouldHideToothModelsWhenWaxupsExistInSameReconstruction { get; set; }
-        public bool DistanceToAntagonistShowDistanceUnderMouse { get; set; }
-        public bool DistanceToAntagonistUpdateEnforceDrawNow { get; set; }
-        public int DistanceToAntagonistUpdateOnAntagonistDelay { get; set; }
-        public int DistanceToAntagonistUpdateTimer { get; set; }
-        public bool DistanceToAntagonistUseFalseColorWithoutGreen { get; set; }
-        public bool DistanceToAntagonistVisualizationModeFreeFalseColorCyanMappedToZero { get; set; }
-        public bool DistanceToAntagonistVisualizeBarToAnatomicMergedPonticsInBarUseOriginalBarInstead { get; set; }
-        public bool? DistanceToAntagonistVisualizeReductionAllowedAlsoVisualizeOnReducedParts { get; set; }
-        public int DistanceToAntagonistVisualizeReductionNonReducedPartsColorMode { get; set; }
-        public bool DistanceToAntagonistVisualizeThicknessAllowReverseColors { get; set; }
-        public bool DistanceToAntagonist_DebugShowDeformableAntagonistCache { get; set; }
-        public int? DistanceToAntagonist_DeformableAntagonistRenderModelAlgorithmType { get; set; }
-        public bool DistanceToAntagonist_GPURenderingAllowed { get; set; }
-        public bool DistanceToAntagonist_GPURenderingAllowedEnforceDuringFreeform { get; set; }
-        public bool DistanceToAntagonist_GPURenderingAllowedEnforceDuringJawMovementInstantAlways { get; set; }
-        public bool? DistanceToAntagonist_GPURenderingWithShaderVisualizationAllowed { get; set; }
-        public int? DistanceToAntagonist_GPURendering_DistanceToAntagonistUpdateTimer { get; set; }
-        public bool DistanceToAntagonist_InlayNeighborAlsoUseSegmentedScandata { get; set; }
-        public bool DistanceToAntagonist_InlayNeighborAlsoUseSegmentedScandataUseCache { get; set; }
-        public bool DistanceToAntagonist_InlayNeighborAlsoUseSegmentedScandataUseCacheAsSubMesh { get; set; }
-        public bool DistanceToAntagonist_InlayNeighborAlsoUseSegmentedScandataUseCacheDebugShowSegmentation { get; set; }
-        public bool DistanceToAntagonist_InlayNeighborAlsoUseSegmentedScandataUseCachePrefetchToIgnoreScanData { get; set; }
-        public bool DistanceToAntagonist_InlayUseSegmentationToIgnoreScandata { get; set; }
-        public bool DistanceToAntagonist_InlayUseSegmentationToIgnoreScandataUseCacheAsSubMesh { get; set; }
-        public bool DistanceToAntagonistsUseTextures { get; set; }
-        public double ExtraBiteRegistrationRestrictToDistanceNearClickpointRadius { get; set; }
-        public double ExtraBiteRegistrationRestrictToDistanceNearClickpointRadiusDigitialImpression { get; set; }
-        public bool FalseColorBarCrispRenderingMode { get; set; }
-        public bool FalseColorBarShowCurrentValueMarker { get; set; }
-        public bool FalseColorBarShowHalfHeight { get; set; }
-        public bool FalseColorBarShowLabelsForIntersectionsOnlyAndProximity { get; set; }
-        public bool FalseColorBarShowSeperateNumbers { get; set; }
-        public bool FalseColorBarShowXNullPosition { get; set; }
-        public int FalseColorBarTextOutlineFontWeight { get; set; }
-        public double FalseColorBarTextOutlineThickness { get; set; }
-        public bool? GroupSelectorSupportTreatmentOptionFocusMode { get; set; }
-        public bool InputMouse3D { get; set; }
-        public double JawRegistrationSurfaceNormalsMayBeInvertedBacksideColorScaling { get; set; }
-        public int? MultiThreadingLimitCPUCount { get; set; }
-        public bool NoMultiThreading { get; set; }
-        public bool OrthoMode { get; set; }
-        public bool OrthoModeAllowForRestorative { get; set; }
-        public bool OutlineMeasurementLabels { get; set; }
-        public double PointCloudRendererRadius { get; set; }
-        public bool PreoperativeRestorativeTreatmentPlanningMode { get; set; }
-        public bool RangeImageGPU { get; set; }
-        public bool RangeImageGPUViewerSupport { get; set; }
-        public double RegistrationDieMatching_MaxDistanceDefault { get; set; }
-        public double RegistrationDieMatching_OverlapFactorDefault { get; set; }
-        public double RegistrationDieMatching_PointRegistrationRadiusDefault { get; set; }
-        public double RegistrationScanMergeMatching_MaxDistanceDefault { get; set; }
-        public double RegistrationScanMergeMatching_OverlapFactorDefault { get; set; }
-        public double RegistrationScanMergeMatching_PointRegistrationRadiusDefault { get; set; }
-        public double RegistrationScanMergeMatching_PreCollapseEdgeLength { get; set; }
-        public double RegistrationScanMergeMatching_PreCollapseQuality { get; set; }
-        public double RegistrationScanMergeMatching_SurfaceNormalUseForPrealignRadius { get; set; }
-        public bool RegistrationToolControlKeyAddsPoints { get; set; }
-        public int RegistrationToolShowGhostObject { get; set; }
-        public int RegistrationToolSingleClickDisplayAnimation { get; set; }
-        public double ScanRegistrationTextureDistanceVisualizationMax { get; set; }
-        public double ScanRegistrationTextureDistanceVisualizationMaxForMerging { get; set; }
-        public double ScanRegistrationTextureDistanceVisualizationMin { get; set; }
-        public double ScanRegistrationTextureDistanceVisualizationMinForMerging { get; set; }
-        public bool SingleClickRegistrationInitAvoidWindowsHangDetection { get; set; }
-        public bool SolverenOrthoMode { get; set; }
-        public bool SpaceRulerAllowThicknessForAdaptedProstheticBase { get; set; }
-        public bool SpaceRulerShowThicknessForBiteSplintTop { get; set; }
-        public int SpaceRulerSurfaceAngleMaxEdges { get; set; }
-        public double SpaceRulerSurfaceAngleNormalRadius { get; set; }
         public static int CustomerID { get; set; }
-        public class SliderState
-        {
-            public double MinSlider { get; set; }
-            public double MaxSlider { get; set; }
-        }
-        public bool DebugUndoRedoControl { get; set; }
         public int MenuItemHeight { get; set; }
         public bool MenuItemDropdownPostponeTranslationAndStyle { get; set; }
         public bool MenuItemImageUseCache { get; set; }
@@ -110,6 +18,39 @@ namespace DentalData
         public bool MenuScaleByDpi { get; set; }
         public bool ShowMenuItemFilter { get; set; }
         public string OutputDisabledFileExtensionMarker { get; set; }
+        public bool ActivateInternalUnsupportedCommands { get; set; }
+        public bool HideProcessorsInContextMenuThatWouldBeForbiddenToLaunch { get; set; }
+        public int? MenuItemHeightToolStripHeaderTopBottomPadding { get; set; }
+        public bool PrefetchProcessorPrioritiesAllowMultiThreaded { get; set; }
+        public bool ProcessorContextMenuMultiThreading { get; set; }
+        public double ShortcutToggleOpacity { get; set; }
+        public bool ShowExpertMenu { get; set; }
+        public bool ShowHideObjectsWithMouseButtonClicks { get; set; }
+        public bool ShowHideObjectsWithMouseButtonClicksConsiderDisabledMouseColliderParts { get; set; }
+        public bool ShowHideObjectsWithMouseButtonClicksConsiderDisabledMouseColliderPartsConsiderRenderDepthOffsets { get; set; }
+        public bool ShowHideObjectsWithMouseButtonClicksConsiderDisabledMouseColliderPartsRequireTriangles { get; set; }
+        public int ShowHideObjectsWithMouseButtonClicksShowNotificationCount { get; set; }
+        public int ShowHideObjectsWithMouseButtonClicksShowOpaqueNotificationCount { get; set; }
+        public int ShowHideObjectsWithMouseButtonClicksShowTransparentNotificationCount { get; set; }
+        public bool ShowHideObjectsWithMouseButtonClicksUseMiddle { get; set; }
+        public string ShowHideObjectsWithMouseButtonDisplayString { get; set; }
+        public bool ShowViewerInternalObjectsForDebugging { get; set; }
+        public bool SmileDesignDisableAllContextMenuProcessors { get; set; }
+        public bool AutoExit { get; set; }
+        public bool AutoRun { get; set; }
+        public bool AutoRunBenchmark { get; set; }
+        public int AutoRunRepeatCount { get; set; }
+        public bool AutoRunRespectAutoExitWhenWizardIsDone { get; set; }
+        public int? AutoRunWizardSteps { get; set; }
+        public bool DontAskUserOnCloseAndSaveSceneAutomatically { get; set; }
+        public string ErrorReportingWriteToFileAndExitForUnitTests { get; set; }
+        public bool UseNonInteractiveControlIfNoInteractivityRequired { get; set; }
+        public bool WizardManagerDebugAsyncTasksRunning { get; set; }
+        public int WizardManagerDebugAsyncTasksRunning_NumberOfAsyncTasksToWarn { get; set; }
+        public bool WizardManagerSecretlyAddedProcessorsRepeatLastOpenedWizardStep { get; set; }
+        public bool WizardManagerSecretlyAddedProcessorsShowControlOnWizardBack { get; set; }
+        public string AppDir { get; set; }
+        public int SoftwareInteractionStatisticsInMeshMetaDataAllowed { get; set; }
         public string WebViewExportDir { get; set; }
 
         public bool ToolbarShowDefaultViewsZoomsToFullScene { get; set; }
@@ -149,39 +90,6 @@ namespace DentalData
         public double WebViewDicomImageExportSpaceAroundImplant { get; set; }
 
         public double WebViewDicomImageExportImageResolutionFactor { get; set; }
-        public bool ActivateInternalUnsupportedCommands { get; set; }
-        public bool HideProcessorsInContextMenuThatWouldBeForbiddenToLaunch { get; set; }
-        public int? MenuItemHeightToolStripHeaderTopBottomPadding { get; set; }
-        public bool PrefetchProcessorPrioritiesAllowMultiThreaded { get; set; }
-        public bool ProcessorContextMenuMultiThreading { get; set; }
-        public double ShortcutToggleOpacity { get; set; }
-        public bool ShowExpertMenu { get; set; }
-        public bool ShowHideObjectsWithMouseButtonClicks { get; set; }
-        public bool ShowHideObjectsWithMouseButtonClicksConsiderDisabledMouseColliderParts { get; set; }
-        public bool ShowHideObjectsWithMouseButtonClicksConsiderDisabledMouseColliderPartsConsiderRenderDepthOffsets { get; set; }
-        public bool ShowHideObjectsWithMouseButtonClicksConsiderDisabledMouseColliderPartsRequireTriangles { get; set; }
-        public int ShowHideObjectsWithMouseButtonClicksShowNotificationCount { get; set; }
-        public int ShowHideObjectsWithMouseButtonClicksShowOpaqueNotificationCount { get; set; }
-        public int ShowHideObjectsWithMouseButtonClicksShowTransparentNotificationCount { get; set; }
-        public bool ShowHideObjectsWithMouseButtonClicksUseMiddle { get; set; }
-        public string ShowHideObjectsWithMouseButtonDisplayString { get; set; }
-        public bool ShowViewerInternalObjectsForDebugging { get; set; }
-        public bool SmileDesignDisableAllContextMenuProcessors { get; set; }
-        public bool AutoExit { get; set; }
-        public bool AutoRun { get; set; }
-        public bool AutoRunBenchmark { get; set; }
-        public int AutoRunRepeatCount { get; set; }
-        public bool AutoRunRespectAutoExitWhenWizardIsDone { get; set; }
-        public int? AutoRunWizardSteps { get; set; }
-        public bool DontAskUserOnCloseAndSaveSceneAutomatically { get; set; }
-        public string ErrorReportingWriteToFileAndExitForUnitTests { get; set; }
-        public bool UseNonInteractiveControlIfNoInteractivityRequired { get; set; }
-        public bool WizardManagerDebugAsyncTasksRunning { get; set; }
-        public int WizardManagerDebugAsyncTasksRunning_NumberOfAsyncTasksToWarn { get; set; }
-        public bool WizardManagerSecretlyAddedProcessorsRepeatLastOpenedWizardStep { get; set; }
-        public bool WizardManagerSecretlyAddedProcessorsShowControlOnWizardBack { get; set; }
-        public string AppDir { get; set; }
-        public int SoftwareInteractionStatisticsInMeshMetaDataAllowed { get; set; }
         public bool AutoImporterTimerEnabled { get; set; }
         public int AutoImporterTimerMilliseconds { get; set; }
         public bool AutoImporterUseFileSystemWatcher { get; set; }
@@ -240,6 +148,7 @@ namespace DentalData
         public bool ModelCreatorMode { get; set; }
         public bool OffsetSubstructureVirtualWaxupBottomAfterWaxupPreparation { get; set; }
         public bool OffsetSubstructureVirtualWaxupBottomAfterWaxupPreparationAlsoForOffsetCoping { get; set; }
+        public bool OrthoMode { get; set; }
         public bool OrthoMoveableToothModeConsiderToothAlignmentEngineProductType { get; set; }
         public int OrthoMoveableToothModeDefault { get; set; }
         public bool OrthoSaveToothModels { get; set; }
@@ -295,5 +204,96 @@ namespace DentalData
         public bool LibDir_TryToTranslatePathInLibDirOfOldSceneToCurrentInstallation(ref string path, Jaw jaw = null, bool signalizeFileNotFounds = false) { return System.IO.File.Exists(path); }
         public bool LoadToothPartSaveHash { get; set; }
         public bool UnitTestMode { get; set; }
+        public bool DistanceToAntagonistDebugMode { get; set; }
+        public bool DistanceToAntagonistFastUpdateOnAntagonistMovement { get; set; }
+        public bool DistanceToAntagonistFastUpdateOnAntagonistMovementPreserveInitialImages { get; set; }
+        public bool DistanceToAntagonistFastUpdateOnAntagonistMovementPreserveInitialImagesAlsoForToothParts { get; set; }
+        public double DistanceToAntagonistFastUpdateOnAntagonistMovementPreserveInitialImagesMaxZAngle { get; set; }
+        public SliderState DistanceToAntagonistFreeLowerInitialSliderState { get; set; } = new SliderState();
+        public SliderState DistanceToAntagonistFreeUpperInitialSliderState { get; set; } = new SliderState();
+        public int DistanceToAntagonistMaxThreadsForRenderModel { get; set; }
+        public int DistanceToAntagonistMaxThreadsForRenderModelPerDeformable { get; set; }
+        public bool DistanceToAntagonistMoveRotateAllHandling { get; set; }
+        public bool DistanceToAntagonistMoveRotateAllHandlingAlsoForCorrectScanData { get; set; }
+        public bool DistanceToAntagonistMoveRotateAllHandlingAlwaysOnInAnyFreeformMovement { get; set; }
+        public bool DistanceToAntagonistMultithreadedUpdate { get; set; }
+        public bool DistanceToAntagonistProstheticToothIgnoreProstheticBaseInDeformableAntagonistImage { get; set; }
+        public bool DistanceToAntagonistShouldAlwaysAlsoShowAnatomicParts { get; set; }
+        public bool DistanceToAntagonistShouldAlwaysAlsoShowAnatomicPartsIfFalseThenStillVisualizeOnAnatomicSurface { get; set; }
+        public bool DistanceToAntagonistShouldHideToothModelsWhenWaxupsExistInSameReconstruction { get; set; }
+        public bool DistanceToAntagonistShowDistanceUnderMouse { get; set; }
+        public bool DistanceToAntagonistUpdateEnforceDrawNow { get; set; }
+        public int DistanceToAntagonistUpdateOnAntagonistDelay { get; set; }
+        public int DistanceToAntagonistUpdateTimer { get; set; }
+        public bool DistanceToAntagonistUseFalseColorWithoutGreen { get; set; }
+        public bool DistanceToAntagonistVisualizationModeFreeFalseColorCyanMappedToZero { get; set; }
+        public bool DistanceToAntagonistVisualizeBarToAnatomicMergedPonticsInBarUseOriginalBarInstead { get; set; }
+        public bool? DistanceToAntagonistVisualizeReductionAllowedAlsoVisualizeOnReducedParts { get; set; }
+        public int DistanceToAntagonistVisualizeReductionNonReducedPartsColorMode { get; set; }
+        public bool DistanceToAntagonistVisualizeThicknessAllowReverseColors { get; set; }
+        public bool DistanceToAntagonist_DebugShowDeformableAntagonistCache { get; set; }
+        public int? DistanceToAntagonist_DeformableAntagonistRenderModelAlgorithmType { get; set; }
+        public bool DistanceToAntagonist_GPURenderingAllowed { get; set; }
+        public bool DistanceToAntagonist_GPURenderingAllowedEnforceDuringFreeform { get; set; }
+        public bool DistanceToAntagonist_GPURenderingAllowedEnforceDuringJawMovementInstantAlways { get; set; }
+        public bool? DistanceToAntagonist_GPURenderingWithShaderVisualizationAllowed { get; set; }
+        public int? DistanceToAntagonist_GPURendering_DistanceToAntagonistUpdateTimer { get; set; }
+        public bool DistanceToAntagonist_InlayNeighborAlsoUseSegmentedScandata { get; set; }
+        public bool DistanceToAntagonist_InlayNeighborAlsoUseSegmentedScandataUseCache { get; set; }
+        public bool DistanceToAntagonist_InlayNeighborAlsoUseSegmentedScandataUseCacheAsSubMesh { get; set; }
+        public bool DistanceToAntagonist_InlayNeighborAlsoUseSegmentedScandataUseCacheDebugShowSegmentation { get; set; }
+        public bool DistanceToAntagonist_InlayNeighborAlsoUseSegmentedScandataUseCachePrefetchToIgnoreScanData { get; set; }
+        public bool DistanceToAntagonist_InlayUseSegmentationToIgnoreScandata { get; set; }
+        public bool DistanceToAntagonist_InlayUseSegmentationToIgnoreScandataUseCacheAsSubMesh { get; set; }
+        public bool DistanceToAntagonistsUseTextures { get; set; }
+        public double ExtraBiteRegistrationRestrictToDistanceNearClickpointRadius { get; set; }
+        public double ExtraBiteRegistrationRestrictToDistanceNearClickpointRadiusDigitialImpression { get; set; }
+        public bool FalseColorBarCrispRenderingMode { get; set; }
+        public bool FalseColorBarShowCurrentValueMarker { get; set; }
+        public bool FalseColorBarShowHalfHeight { get; set; }
+        public bool FalseColorBarShowLabelsForIntersectionsOnlyAndProximity { get; set; }
+        public bool FalseColorBarShowSeperateNumbers { get; set; }
+        public bool FalseColorBarShowXNullPosition { get; set; }
+        public int FalseColorBarTextOutlineFontWeight { get; set; }
+        public double FalseColorBarTextOutlineThickness { get; set; }
+        public bool? GroupSelectorSupportTreatmentOptionFocusMode { get; set; }
+        public bool InputMouse3D { get; set; }
+        public double JawRegistrationSurfaceNormalsMayBeInvertedBacksideColorScaling { get; set; }
+        public int? MultiThreadingLimitCPUCount { get; set; }
+        public bool NoMultiThreading { get; set; }
+        public bool OrthoModeAllowForRestorative { get; set; }
+        public bool OutlineMeasurementLabels { get; set; }
+        public double PointCloudRendererRadius { get; set; }
+        public bool PreoperativeRestorativeTreatmentPlanningMode { get; set; }
+        public bool RangeImageGPU { get; set; }
+        public bool RangeImageGPUViewerSupport { get; set; }
+        public double RegistrationDieMatching_MaxDistanceDefault { get; set; }
+        public double RegistrationDieMatching_OverlapFactorDefault { get; set; }
+        public double RegistrationDieMatching_PointRegistrationRadiusDefault { get; set; }
+        public double RegistrationScanMergeMatching_MaxDistanceDefault { get; set; }
+        public double RegistrationScanMergeMatching_OverlapFactorDefault { get; set; }
+        public double RegistrationScanMergeMatching_PointRegistrationRadiusDefault { get; set; }
+        public double RegistrationScanMergeMatching_PreCollapseEdgeLength { get; set; }
+        public double RegistrationScanMergeMatching_PreCollapseQuality { get; set; }
+        public double RegistrationScanMergeMatching_SurfaceNormalUseForPrealignRadius { get; set; }
+        public bool RegistrationToolControlKeyAddsPoints { get; set; }
+        public int RegistrationToolShowGhostObject { get; set; }
+        public int RegistrationToolSingleClickDisplayAnimation { get; set; }
+        public double ScanRegistrationTextureDistanceVisualizationMax { get; set; }
+        public double ScanRegistrationTextureDistanceVisualizationMaxForMerging { get; set; }
+        public double ScanRegistrationTextureDistanceVisualizationMin { get; set; }
+        public double ScanRegistrationTextureDistanceVisualizationMinForMerging { get; set; }
+        public bool SingleClickRegistrationInitAvoidWindowsHangDetection { get; set; }
+        public bool SolverenOrthoMode { get; set; }
+        public bool SpaceRulerAllowThicknessForAdaptedProstheticBase { get; set; }
+        public bool SpaceRulerShowThicknessForBiteSplintTop { get; set; }
+        public int SpaceRulerSurfaceAngleMaxEdges { get; set; }
+        public double SpaceRulerSurfaceAngleNormalRadius { get; set; }
+        public class SliderState
+        {
+            public double MinSlider { get; set; }
+            public double MaxSlider { get; set; }
+        }
+        public bool DebugUndoRedoControl { get; set; }
     }
 }

@@ -11,29 +11,23 @@ namespace DentalData
             public class MouthShadingSettings { }
             public Dictionary<string, System.Drawing.Color> colors;
         }
-        public ToothList Teeth { get; set; } = new ToothList();
-        public ToothList UpperTeeth => new ToothList(Teeth.FindAll(t => t.IsUpper == true));
-        public ToothList LowerTeeth => new ToothList(Teeth.FindAll(t => t.IsUpper == false));
-        public ToothList TeethOfSameJaw(bool? lower)
-        {
-            return lower == null ? new ToothList(Teeth) : (lower == true ? LowerTeeth : UpperTeeth);
-        }
-        public DentalBaseDotNet.TreatmentPlanOptions TreatmentPlanOptions { get; set; }
+        public System.Collections.Generic.List<Tooth> SelectedTeeth { get { return Teeth.FindAll(t => t.Selected); } }
+        public System.Collections.Generic.List<Tooth> TeethOfSameJaw(bool upper) { return upper ? UpperTeeth : LowerTeeth; }
+        public void SelectAllTeeth() { Teeth.ForEach(t => t.Selected = true); }
+        public void UnselectAllTeeth() { Teeth.ForEach(t => t.Selected = false); }
+        public DentalBaseDotNet.ObjectPartInfo SelectedTeethPartInfoLast { get; set; }
+        public bool ToothSelectionDisabled { get; set; }
+        public event System.EventHandler OnDisableToothSelectionChanged;
+        public string ProjectName { get; set; }
+        public Scene SceneOfFirstPart { get; set; }
+        public bool NeedSaveScene { get; set; }
+        public string LastSceneOpenedWizardProcessorTypeWhenSceneFileWasSaved { get; set; }
+        public System.Collections.Generic.List<DicomScan> DicomScansNotPopulatedYet { get; set; } = new System.Collections.Generic.List<DicomScan>();
+        public bool ThreadLockJawEnable() { return true; }
+        public void ThreadLockJawDisable() { }
         public System.Windows.Threading.Dispatcher Dispatcher { get; set; } = System.Windows.Threading.Dispatcher.CurrentDispatcher;
-        public DentalBaseDotNet.Matrix4 CurrentJawTransformationUpperJaw { get; set; } = DentalBaseDotNet.Matrix4.Identity;
-        public DentalBaseDotNet.Matrix4 CurrentJawTransformationLowerJaw { get; set; } = DentalBaseDotNet.Matrix4.Identity;
-        public bool CurrentJawTransformationUpperJawActive { get; set; }
-        public bool CurrentJawTransformationLowerJawActive { get; set; }
-        public event ToothChangedEventHandler OnToothChanged;
-        public event ToothPartChangedEventHandler OnToothPartChanged;
-        public event ArticulatorChangedEventHandler OnArticulatorResultChanged;
-        public event TreatmentPlanOptionsChangedEventHandler OnTreatmentPlanOptionsChanged;
-        // Engine value: neutral.
-        public DentalBaseDotNet.Vec3 GetDefaultScanDataOrientationAxisForLowerJaw()
-        {
-            return DentalBaseDotNet.Vec3.Zero;
-        }
-        public Config.AntagonistType AntagonistType { get; set; }
+        public System.IDisposable ToothSelectionDisabledLock() { return new DentalConfig.DisposableAction(() => { }, "ToothSelectionDisabledLock"); }
+        public event OnCheckSaveScenePossibilityEventHandler OnCheckSaveScenePossibility;
 
         public string DesignGUID { get; set; }
 
@@ -62,22 +56,6 @@ namespace DentalData
         {
             OnSaveSceneEnd?.Invoke(sender, e);
         }
-        public System.Collections.Generic.List<Tooth> SelectedTeeth { get { return Teeth.FindAll(t => t.Selected); } }
-        public System.Collections.Generic.List<Tooth> TeethOfSameJaw(bool upper) { return upper ? UpperTeeth : LowerTeeth; }
-        public void SelectAllTeeth() { Teeth.ForEach(t => t.Selected = true); }
-        public void UnselectAllTeeth() { Teeth.ForEach(t => t.Selected = false); }
-        public DentalBaseDotNet.ObjectPartInfo SelectedTeethPartInfoLast { get; set; }
-        public bool ToothSelectionDisabled { get; set; }
-        public event System.EventHandler OnDisableToothSelectionChanged;
-        public string ProjectName { get; set; }
-        public Scene SceneOfFirstPart { get; set; }
-        public bool NeedSaveScene { get; set; }
-        public string LastSceneOpenedWizardProcessorTypeWhenSceneFileWasSaved { get; set; }
-        public System.Collections.Generic.List<DicomScan> DicomScansNotPopulatedYet { get; set; } = new System.Collections.Generic.List<DicomScan>();
-        public bool ThreadLockJawEnable() { return true; }
-        public void ThreadLockJawDisable() { }
-        public System.IDisposable ToothSelectionDisabledLock() { return new DentalConfig.DisposableAction(() => { }, "ToothSelectionDisabledLock"); }
-        public event OnCheckSaveScenePossibilityEventHandler OnCheckSaveScenePossibility;
 
         // Text files that are stored with the scene for debugging.
         public class SceneFileDebugInformationStore
@@ -137,5 +115,27 @@ namespace DentalData
         public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types) => AllPartsOfType(types);
         public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types, bool upperJaw) => AllPartsOfType(types).FindAll(p => upperJaw ? p.IsUpper == true : p.IsLower == true);
         public List<ToothPart> AllPartsOfType(ToothPartType type, bool upperJaw) => AllPartsOfType(type).FindAll(p => upperJaw ? p.IsUpper == true : p.IsLower == true);
+        public ToothList Teeth { get; set; } = new ToothList();
+        public ToothList UpperTeeth => new ToothList(Teeth.FindAll(t => t.IsUpper == true));
+        public ToothList LowerTeeth => new ToothList(Teeth.FindAll(t => t.IsUpper == false));
+        public ToothList TeethOfSameJaw(bool? lower)
+        {
+            return lower == null ? new ToothList(Teeth) : (lower == true ? LowerTeeth : UpperTeeth);
+        }
+        public DentalBaseDotNet.TreatmentPlanOptions TreatmentPlanOptions { get; set; }
+        public DentalBaseDotNet.Matrix4 CurrentJawTransformationUpperJaw { get; set; } = DentalBaseDotNet.Matrix4.Identity;
+        public DentalBaseDotNet.Matrix4 CurrentJawTransformationLowerJaw { get; set; } = DentalBaseDotNet.Matrix4.Identity;
+        public bool CurrentJawTransformationUpperJawActive { get; set; }
+        public bool CurrentJawTransformationLowerJawActive { get; set; }
+        public event ToothChangedEventHandler OnToothChanged;
+        public event ToothPartChangedEventHandler OnToothPartChanged;
+        public event ArticulatorChangedEventHandler OnArticulatorResultChanged;
+        public event TreatmentPlanOptionsChangedEventHandler OnTreatmentPlanOptionsChanged;
+        // Engine value: neutral.
+        public DentalBaseDotNet.Vec3 GetDefaultScanDataOrientationAxisForLowerJaw()
+        {
+            return DentalBaseDotNet.Vec3.Zero;
+        }
+        public Config.AntagonistType AntagonistType { get; set; }
     }
 }

@@ -3,8 +3,6 @@ namespace DentalData
 {
     public enum ReconstructionType
     {
-        ADJUSTABLE_VENEER,
-        MissingTooth,
         AbutmentTelescopeCrown,
         Bar,
         BarInConstruction,
@@ -34,6 +32,7 @@ namespace DentalData
         UNASSIGNED,
         WaxupTemporaryCrown,
         invalid,
+        ADJUSTABLE_VENEER,
         AbutmentMasterImmediateLoad,
         AnatomicWaxup,
         AntagonistBiteSplint,
@@ -46,6 +45,7 @@ namespace DentalData
         DeletedAfterRestorativePlanningWithImplantPlanning,
         FrameworkWithFacing,
         INLAY,
+        MissingTooth,
         Mockup,
         None,
         ONLAY,
@@ -57,7 +57,6 @@ namespace DentalData
         SPLITCROWN,
         SUPERCROWN,
         SpanRestoration,
-        ToString,
         UniversalAbutment,
         full_model,
         none,

@@ -12,8 +12,18 @@ namespace DentalData
             public void DisposeTopmostProperty() { }
             public void Dispose() { }
         }
+        public event DentalBaseDotNet.GetContextMenuStripContentEvent GetContextMenuStripContent;
+        public event OnContextMenuImmediatlyBeforeShowEvent OnContextMenuImmediatlyBeforeShow;
+        public event OnContextMenuBeforePerformLayoutEvent OnContextMenuBeforePerformLayout;
+        public event OnMouseUpObjectEvent OnMouseUpObject;
+        public bool VisualizeSelectedDisabled { get; set; }
+        public ViewMoveType KeyboardViewMove { get; set; }
+        public bool IsUsingD3DInterop { get; set; }
+        public bool? IsFreeformingDisallowedGrayOutEnabled { get; set; }
 
         public int TouchScreenButtonVisibilityByDefault { get; set; }
+
+        public DentalConfig.ViewerCamera Camera { get; set; } = new DentalConfig.ViewerCamera();
 
         public ViewDefinition ViewDefinition { get; set; }
 
@@ -47,6 +57,10 @@ namespace DentalData
             ViewAxisZ = axisLook;
         }
 
+        public void ZoomToFullScene(bool immediately = false)
+        {
+        }
+
         public DentalBaseDotNet.ViewerObject AddBoxMarker(DentalBaseDotNet.OBox3 box, System.Drawing.Color color)
         {
             return new DentalBaseDotNet.ViewerObject();
@@ -69,43 +83,6 @@ namespace DentalData
         public void Dispose()
         {
         }
-        public event OnViewerDrawingAfterFreformEvent OnViewerDrawingAfterFreeform;
-        public bool Input3DMouseEnabled { get; set; }
-        public bool RangeImageGPURendererSupported { get; set; }
-        public bool LockMapIDToViewerObjectIsAcquiredByThisThread { get; set; }
-        public int ShowViewAxisRotationArea { get; set; }
-        public double ViewAxisRotationAreaSize { get; set; }
-        public int IsObjectUnderCursor(ToothPart part)
-        {
-            return ObjectsUnderCursor.FindIndex(o => o.ViewerObject == part);
-        }
-        /// <summary>No mouse input here: the last mouse-down lies infinitely far back.</summary>
-        public int GetLastMouseDownOrMouseHoldTimeDistanceInMs(bool down, bool hold, bool anyButton)
-        {
-            return int.MaxValue;
-        }
-        // The view is engine work: nothing happens.
-        public void SetRotationCenter(System.Collections.Generic.List<DentalBaseDotNet.ViewerObject> objects, bool animate, bool redraw)
-        {
-        }
-        public void SetRotationCenterDefault(bool animate, bool redraw)
-        {
-        }
-        public void ZoomToObjects(System.Collections.Generic.List<DentalBaseDotNet.ViewerObject> objects)
-        {
-        }
-        public static System.Collections.Generic.List<DentalBaseDotNet.ObjectPartInfo> FindViewerObjectsHitByRay(DentalBaseDotNet.Ray ray, System.Collections.Generic.List<DentalBaseDotNet.ViewerObject> objects, bool onlyFirst)
-        {
-            return new System.Collections.Generic.List<DentalBaseDotNet.ObjectPartInfo>();
-        }
-        public event DentalBaseDotNet.GetContextMenuStripContentEvent GetContextMenuStripContent;
-        public event OnContextMenuImmediatlyBeforeShowEvent OnContextMenuImmediatlyBeforeShow;
-        public event OnContextMenuBeforePerformLayoutEvent OnContextMenuBeforePerformLayout;
-        public event OnMouseUpObjectEvent OnMouseUpObject;
-        public bool VisualizeSelectedDisabled { get; set; }
-        public ViewMoveType KeyboardViewMove { get; set; }
-        public bool IsUsingD3DInterop { get; set; }
-        public bool? IsFreeformingDisallowedGrayOutEnabled { get; set; }
 
         public int ViewWidth { get; set; }
 
@@ -130,10 +107,6 @@ namespace DentalData
         public void ClearScene()
         {
         }
-
-        public void ZoomToFullScene(bool immediately = false)
-        {
-        }
         public bool IsDisposed { get; set; }
         public ToothPart LoadToothPartByDialogOrFileName(string fileName, ToothPartType type, string alternativeFileName) { return null; }
         public List<ViewerObject> ViewerObjects { get; set; } = new List<ViewerObject>();
@@ -141,5 +114,37 @@ namespace DentalData
         public void SetRotationCenter(DentalBaseDotNet.Vec3 center) { }
         public DentalBaseDotNet.Vec3 ViewDirection { get; set; }
         public void ZoomToBox(DentalBaseDotNet.OBox3 box) { }
+        public event OnViewerDrawingAfterFreformEvent OnViewerDrawingAfterFreeform;
+        public bool Input3DMouseEnabled { get; set; }
+        public bool RangeImageGPURendererSupported { get; set; }
+        public bool LockMapIDToViewerObjectIsAcquiredByThisThread { get; set; }
+        public int ShowViewAxisRotationArea { get; set; }
+        public double ViewAxisRotationAreaSize { get; set; }
+        public int IsObjectUnderCursor(ToothPart part)
+        {
+            return ObjectsUnderCursor.FindIndex(o => o.ViewerObject == part);
+        }
+        /// <summary>No mouse input here: the last mouse-down lies infinitely far back.</summary>
+        public int GetLastMouseDownOrMouseHoldTimeDistanceInMs(bool down, bool hold, bool anyButton)
+        {
+            return int.MaxValue;
+        }
+        // The view is engine work: nothing happens.
+        public void SetRotationCenter(System.Collections.Generic.List<DentalBaseDotNet.ViewerObject> objects, bool animate, bool redraw)
+        {
+        }
+        public void SetRotationCenterDefault(bool animate, bool redraw)
+        {
+        }
+        public void ZoomToFullScene()
+        {
+        }
+        public void ZoomToObjects(System.Collections.Generic.List<DentalBaseDotNet.ViewerObject> objects)
+        {
+        }
+        public static System.Collections.Generic.List<DentalBaseDotNet.ObjectPartInfo> FindViewerObjectsHitByRay(DentalBaseDotNet.Ray ray, System.Collections.Generic.List<DentalBaseDotNet.ViewerObject> objects, bool onlyFirst)
+        {
+            return new System.Collections.Generic.List<DentalBaseDotNet.ObjectPartInfo>();
+        }
     }
 }

@@ -13,91 +13,18 @@ namespace DentalData
             public void Dispose() { }
         }
         public struct ToothAxisBackupToken { }
-        public int ToothNumber { get; set; }
-        public int ToothNumberInAntagonistJaw { get; set; }
-        public Jaw Jaw { get; set; }
-        public System.Collections.Generic.List<ToothPart> Parts { get; set; } = new System.Collections.Generic.List<ToothPart>();
-        public ReconstructionType ReconstructionType { get; set; }
         public bool? IsUpper { get; set; }
         public bool? IsLower { get; set; }
         public bool IsMultidie { get; set; }
-        public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; }
-        public DentalBaseDotNet.Vec3 AxisOcclusalForSegmentation { get; set; }
-        public DentalBaseDotNet.Vec3? Center { get; set; }
-        public DentalBaseDotNet.Matrix4 CurrentJawTransformation { get; set; } = DentalBaseDotNet.Matrix4.Identity;
-        public System.Collections.Generic.List<Tooth> LeftRightNeighbor { get; } = new System.Collections.Generic.List<Tooth>();
-        /// <summary>Part types from highest to lowest priority; PartPrioritiesGetHighestPart ranks by it.</summary>
-        public ToothPartTypeCollection PartPriorities { get; set; } = new ToothPartTypeCollection();
-        public ToothPart GetPartByType(ToothPartType type)
-        {
-            return Parts.Find(p => p.PartType == type);
-        }
-        /// <summary>The first part found for the types in the order of the collection.</summary>
-        public ToothPart GetPartByType(ToothPartTypeCollection types)
-        {
-            foreach (var t in types)
-            {
-                var p = GetPartByType(t);
-                if (p != null)
-                {
-                    return p;
-                }
-            }
-            return null;
-        }
-        public System.Collections.Generic.List<ToothPart> GetAllPartsByType(ToothPartType type)
-        {
-            return Parts.FindAll(p => p.PartType == type);
-        }
-        public System.Collections.Generic.List<ToothPart> GetAllPartsByType(System.Collections.Generic.IEnumerable<ToothPartType> types)
-        {
-            return Parts.FindAll(p => System.Linq.Enumerable.Contains(types, p.PartType));
-        }
-        public System.Collections.Generic.List<ToothPart> GetAllPartsByTypeOrderedByTypeList(System.Collections.Generic.IEnumerable<ToothPartType> types)
-        {
-            var r = new System.Collections.Generic.List<ToothPart>();
-            foreach (var t in types)
-                r.AddRange(GetAllPartsByType(t));
-            return r;
-        }
-        /// <summary>The candidate whose type ranks first in PartPriorities; unlisted types rank last, in the given order.</summary>
-        public ToothPart PartPrioritiesGetHighestPart(System.Collections.Generic.IEnumerable<ToothPart> candidates)
-        {
-            ToothPart best = null;
-            int bestRank = int.MaxValue;
-            foreach (var p in candidates)
-            {
-                if (p == null)
-                {
-                    continue;
-                }
-                int rank = PartPriorities.IndexOf(p.PartType);
-                if (rank < 0)
-                {
-                    rank = int.MaxValue - 1;
-                }
-                if (rank < bestRank)
-                {
-                    best = p;
-                    bestRank = rank;
-                }
-            }
-            return best;
-        }
-        public double GetConstructionParam(ConstructionParam param)
-        {
-            return GetConstructionParam(param, true);
-        }
-        public bool IsPart(ToothPart part)
-        {
-            return Parts.Contains(part);
-        }
-        public ToothPart this[ToothPartType type] => GetPartByType(type);
         public bool Selected { get; set; }
+        public Jaw Jaw { get; set; }
+        public System.Collections.Generic.List<ToothPart> Parts { get; set; } = new System.Collections.Generic.List<ToothPart>();
         public System.Collections.Generic.List<ToothPart> GetAllPartsByType(ToothPartTypeCollection types) { return Parts.FindAll(p => types.Contains(p.PartType)); }
+        public int ToothNumber { get; set; }
         public int ToothNumberOrMultidieID => ToothNumber;
         // Position in the quadrant: 1 (central incisor) .. 8.
         public int PositionInQuadrant => ToothNumber % 10;
+        public ReconstructionType ReconstructionType { get; set; }
         public ImplantType ImplantType { get; set; }
         public bool ImplantTypeHasAbutment { get; set; }
         public bool ImplantTypeIsScrewRetained { get; set; }
@@ -105,6 +32,7 @@ namespace DentalData
         public bool ConnectToMesialNeighbor { get; set; }
         public Vec3 AxisInsertion { get; set; }
         public Vec3 AxisEndoCrownPost { get; set; }
+        public ToothPart this[ToothPartType type] => GetPartByType(type);
         public void AddPart(ToothPart part) { if (part == null || Parts.Contains(part)) return; Parts.Add(part); part.Tooth = this; }
         public void RemovePart(ToothPart part) { if (Parts.Remove(part) && part.Tooth == this) part.Tooth = null; }
         public ToothPart GetPartByType(IEnumerable<ToothPartType> types) => types.Select(t => this[t]).FirstOrDefault(p => p != null);
@@ -155,6 +83,8 @@ namespace DentalData
         public string ToothNumberForDisplay { get; set; }
 
         public ImplantConfigSetup ImplantConfigSetup { get; set; }
+        public bool IsPart(ToothPart part) => Parts.Contains(part);
+        public ToothPart GetPartByType(ToothPartType type) => Parts.Find(p => p.PartType == type);
         public List<ToothPart> GetPartsOfTypes(ToothPartTypeCollection types) => Parts.FindAll(p => types.Contains(p.PartType));
         public ConstructionParamCollection ConstructionParameters { get; set; }
         public void CopyConstructionInformationFromTooth(Tooth tooth) { ConstructionParameters = tooth.ConstructionParameters; }
@@ -163,7 +93,59 @@ namespace DentalData
         public DentalData.SurgicalGuide.SurgicalGuideConfiguration SurgicalGuideConfiguration { get; set; }
         public Tooth() { }
         public ToothPart CreateAxisMarker(DentalBaseDotNet.Vec3 axis, ToothPartType type, ref DentalBaseDotNet.Vec3 startPoint, double length, double radius) { return null; }
+        public ToothPart GetPartByType(ToothPartTypeCollection types) => Parts.Find(p => types.Contains(p.PartType));
 
         public Tooth(int toothNumber) { ToothNumber = toothNumber; }
+        public int ToothNumberInAntagonistJaw { get; set; }
+        public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; }
+        public DentalBaseDotNet.Vec3 AxisOcclusalForSegmentation { get; set; }
+        public DentalBaseDotNet.Vec3? Center { get; set; }
+        public DentalBaseDotNet.Matrix4 CurrentJawTransformation { get; set; } = DentalBaseDotNet.Matrix4.Identity;
+        public System.Collections.Generic.List<Tooth> LeftRightNeighbor { get; } = new System.Collections.Generic.List<Tooth>();
+        /// <summary>Part types from highest to lowest priority; PartPrioritiesGetHighestPart ranks by it.</summary>
+        public ToothPartTypeCollection PartPriorities { get; set; } = new ToothPartTypeCollection();
+        public System.Collections.Generic.List<ToothPart> GetAllPartsByType(ToothPartType type)
+        {
+            return Parts.FindAll(p => p.PartType == type);
+        }
+        public System.Collections.Generic.List<ToothPart> GetAllPartsByType(System.Collections.Generic.IEnumerable<ToothPartType> types)
+        {
+            return Parts.FindAll(p => System.Linq.Enumerable.Contains(types, p.PartType));
+        }
+        public System.Collections.Generic.List<ToothPart> GetAllPartsByTypeOrderedByTypeList(System.Collections.Generic.IEnumerable<ToothPartType> types)
+        {
+            var r = new System.Collections.Generic.List<ToothPart>();
+            foreach (var t in types)
+                r.AddRange(GetAllPartsByType(t));
+            return r;
+        }
+        /// <summary>The candidate whose type ranks first in PartPriorities; unlisted types rank last, in the given order.</summary>
+        public ToothPart PartPrioritiesGetHighestPart(System.Collections.Generic.IEnumerable<ToothPart> candidates)
+        {
+            ToothPart best = null;
+            int bestRank = int.MaxValue;
+            foreach (var p in candidates)
+            {
+                if (p == null)
+                {
+                    continue;
+                }
+                int rank = PartPriorities.IndexOf(p.PartType);
+                if (rank < 0)
+                {
+                    rank = int.MaxValue - 1;
+                }
+                if (rank < bestRank)
+                {
+                    best = p;
+                    bestRank = rank;
+                }
+            }
+            return best;
+        }
+        public double GetConstructionParam(ConstructionParam param)
+        {
+            return GetConstructionParam(param, true);
+        }
     }
 }

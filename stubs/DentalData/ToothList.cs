@@ -5,9 +5,14 @@ namespace DentalData
 {
     public class ToothList : System.Collections.Generic.List<Tooth>
     {
+        public static string ToothNumbersForDisplay(System.Collections.Generic.List<Tooth> teeth, bool shortForm) { return string.Join(", ", teeth.ConvertAll(t => t.ToothNumber.ToString())); }
         public ToothList()
         {
         }
+        public ToothList(IEnumerable<Tooth> teeth) : base(teeth) { }
+        public static string ToothNumbersForDisplay(IEnumerable<Tooth> teeth) => string.Join(", ", teeth.Select(t => t.ToothNumber));
+        public static string ToothNumbersForFileNames(IEnumerable<Tooth> teeth) => string.Join("_", teeth.Select(t => t.ToothNumber));
+        public string ToothNumbersForDisplay(bool sorted) { var numbers = ConvertAll(t => t.ToothNumberForDisplay); if (sorted) numbers.Sort(); return string.Join(", ", numbers); }
         public bool AreEqual(ToothList other)
         {
             return other != null && Count == other.Count && TrueForAll(other.Contains);
@@ -36,10 +41,5 @@ namespace DentalData
             }
             return string.Join("_", numbers);
         }
-        public static string ToothNumbersForDisplay(System.Collections.Generic.List<Tooth> teeth, bool shortForm) { return string.Join(", ", teeth.ConvertAll(t => t.ToothNumber.ToString())); }
-        public ToothList(IEnumerable<Tooth> teeth) : base(teeth) { }
-        public static string ToothNumbersForDisplay(IEnumerable<Tooth> teeth) => string.Join(", ", teeth.Select(t => t.ToothNumber));
-        public static string ToothNumbersForFileNames(IEnumerable<Tooth> teeth) => string.Join("_", teeth.Select(t => t.ToothNumber));
-        public string ToothNumbersForDisplay(bool sorted) { var numbers = ConvertAll(t => t.ToothNumberForDisplay); if (sorted) numbers.Sort(); return string.Join(", ", numbers); }
     }
 }
