@@ -43,5 +43,6 @@ namespace DentalBaseDotNet
             Vec3 n = new Vec3(inv[0, 0] * Normal.x + inv[1, 0] * Normal.y + inv[2, 0] * Normal.z, inv[0, 1] * Normal.x + inv[1, 1] * Normal.y + inv[2, 1] * Normal.z, inv[0, 2] * Normal.x + inv[1, 2] * Normal.y + inv[2, 2] * Normal.z);
             return new CPlane(n.GetNormalized(), m.Mult(Point));
         }
+        public double D;
     }
 }

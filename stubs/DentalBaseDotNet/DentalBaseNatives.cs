@@ -3,6 +3,11 @@ namespace DentalBaseDotNet
 {
     public class DentalBaseNatives
     {
+        public static void RunWithNativeExceptionHandling(System.Threading.ParameterizedThreadStart run, object argument)
+        {
+            run(argument);
+        }
+        public static ulong GetCurrentTimeValue() => (ulong)System.Diagnostics.Stopwatch.GetTimestamp();
         // False colours are engine work: no colour (Color.Empty).
         public static System.Drawing.Color FalseColor(double value, double min, double max) => System.Drawing.Color.Empty;
         public static System.Drawing.Color FalseColorInv(double value, double min, double max) => System.Drawing.Color.Empty;
@@ -11,9 +16,5 @@ namespace DentalBaseDotNet
         public static System.Drawing.Color FalseColorCyanMappedToZero(double value, double min, double max) => System.Drawing.Color.Empty;
         public static System.Drawing.Color FalseColorCyanMappedToZeroInv(double value, double min, double max) => System.Drawing.Color.Empty;
         public static System.Drawing.Color FalseColorHSL(double value, int saturation, int lightness) => System.Drawing.Color.Empty;
-        public static ulong GetCurrentTimeValue()
-        {
-            return (ulong)System.Diagnostics.Stopwatch.GetTimestamp();
-        }
     }
 }

@@ -15,8 +15,6 @@ namespace DentalBaseDotNet
         {
             return System.Threading.Volatile.Read(ref _value);
         }
-        public static explicit operator int(InterlockedInteger v) => v.get();
-        public static explicit operator InterlockedInteger(int v) => new InterlockedInteger(v);
         public static bool operator >(InterlockedInteger a, int b) => a.get() > b;
         public static bool operator <(InterlockedInteger a, int b) => a.get() < b;
         public static bool operator >=(InterlockedInteger a, int b) => a.get() >= b;
@@ -39,5 +37,8 @@ namespace DentalBaseDotNet
             System.Threading.Interlocked.Decrement(ref a._value);
             return a;
         }
+        public int Value => System.Threading.Volatile.Read(ref _value);
+        public static implicit operator InterlockedInteger(int value) => new InterlockedInteger(value);
+        public static implicit operator int(InterlockedInteger value) { return value._value; }
     }
 }

@@ -5,5 +5,9 @@ namespace DentalBaseDotNet
     {
         public System.Drawing.Color ColorDiffuse { get; set; }
         public double BackSideColorScaling { get; set; }
+        public double ColorShininess { get; set; }
+        public System.Drawing.Color ColorAmbient { get; set; }
+        public System.Drawing.Color ColorEmissive { get; set; }
+        public System.Drawing.Color ColorSpecular { get; set; }
     }
 }

@@ -3,6 +3,7 @@ namespace DentalConfig
 {
     public class ImageHelper
     {
+        public static void SaveAsPNG(System.Drawing.Image image, string fileName) { image.Save(fileName, System.Drawing.Imaging.ImageFormat.Png); }
         public static System.Windows.Media.Imaging.BitmapImage ConvertToWpfImage(byte[] imageData)
         {
             if (imageData == null)

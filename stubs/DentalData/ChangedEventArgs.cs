@@ -6,5 +6,6 @@ namespace DentalData
         public ToothChangedReason Reasons { get; set; }
         public ToothPart Part { get; set; }
         public System.Collections.Generic.List<Tooth> EventRaisedForTheseTeeth { get; set; }
+        public bool? WasAdded { get; set; }
     }
 }

@@ -10,6 +10,7 @@ namespace DentalData
         public void SetClipPlane(int index, DentalBaseDotNet.CPlane plane)
         {
         }
+        public bool IsPopulated { get; set; }
 
         public bool HasAnyDetectedDicomDataIssues { get; set; }
     }

@@ -8,8 +8,29 @@ namespace DentalData
     {
         public class SmileDesignSettings
         {
-            public class MouthShadingSettings { }
+            public class MouthShadingSettings
+            {
+                public DentalBaseDotNet.Matrix4 FromWorldToMouthSpace { get; set; } = DentalBaseDotNet.Matrix4.Identity;
+                public double StartOffset { get; set; }
+                public double FalloffDistance { get; set; }
+                public double MaxDarkening { get; set; }
+                public System.Drawing.Color AmbientColor { get; set; }
+                public double? GingivaSpecular { get; set; }
+                public MouthShadingSettings Clone() { return (MouthShadingSettings)MemberwiseClone(); }
+            }
             public Dictionary<string, System.Drawing.Color> colors;
+            public DentalBaseDotNet.Matrix4? Calibration { get; set; }
+            public double? Shininess { get; set; }
+            public bool? IsMouthShadingEnabled { get; set; }
+            public bool? UseRenderEffectGingivaBackwardsCompatibleColors { get; set; }
+            public MouthShadingSettings mouthShadingSettings { get; set; }
+            public SmileDesignSettings CloneDeep()
+            {
+                var c = (SmileDesignSettings)MemberwiseClone();
+                if (colors != null) c.colors = new Dictionary<string, System.Drawing.Color>(colors);
+                if (mouthShadingSettings != null) c.mouthShadingSettings = mouthShadingSettings.Clone();
+                return c;
+            }
         }
         public System.Collections.Generic.List<Tooth> SelectedTeeth { get { return Teeth.FindAll(t => t.Selected); } }
         public System.Collections.Generic.List<Tooth> TeethOfSameJaw(bool upper) { return upper ? UpperTeeth : LowerTeeth; }
@@ -85,7 +106,6 @@ namespace DentalData
         public string PatientNameForDisplay { get; set; }
 
         public string PracticeName { get; set; }
-
         public string ProjectFile { get; set; }
 
         public System.DateTime? LastModificationTimeProject { get; set; }
@@ -108,7 +128,7 @@ namespace DentalData
         public Jaw(Scene scene) { }
         public Jaw() { }
         public void SetJawAsAntagonist(JawType jawType) { }
-        public Tooth GetOrCreateByNumber(int toothNumber) { var tooth = Teeth.Find(t => t.ToothNumber == toothNumber); if (tooth == null) AddTooth(tooth = new Tooth(toothNumber)); return tooth; }
+        public Tooth GetOrCreateByNumber(int toothNumber) { var t = Teeth.Find(x => x.ToothNumber == toothNumber); if (t == null) { t = new Tooth(toothNumber); AddTooth(t); } return t; }
         public bool? IsProjectFileLoaded { get; set; }
 
         public List<ToothPart> AllPartsOfType(ToothPartTypeCollection types) => AllParts.FindAll(p => types.Contains(p.PartType));
@@ -137,5 +157,17 @@ namespace DentalData
             return DentalBaseDotNet.Vec3.Zero;
         }
         public Config.AntagonistType AntagonistType { get; set; }
+        public Jaw(System.Windows.Threading.Dispatcher dispatcher) { Dispatcher = dispatcher; }
+        public System.Collections.Generic.List<ToothPartType> AllPartTypes { get { var l = new System.Collections.Generic.List<ToothPartType>(); foreach (var p in AllParts) if (!l.Contains(p.PartType)) l.Add(p.PartType); return l; } }
+        public System.Collections.Generic.List<Tooth> AllTeethOfTypes(System.Collections.Generic.IEnumerable<ReconstructionType> types) { var s = new System.Collections.Generic.List<ReconstructionType>(types); return Teeth.FindAll(t => s.Contains(t.ReconstructionType)); }
+        public string DebugInformationDeveloperTag { get; set; }
+        public ModelBuilderSettings ModelBuilderSettings { get; set; }
+        public bool ModelBuildingRequired { get; set; }
+        public event ToothPartChangedEventHandler OnToothPartChangedInAnyThread;
+        public class ToothSelectionDisabledLockToken : System.IDisposable { public void Dispose() { } }
+        public Tooth this[int toothNumber] => Teeth.Find(t => t.ToothNumber == toothNumber);
+        public List<ToothPart> AllPartsOfTypes(params ToothPartType[] types) => AllPartsOfTypes((IEnumerable<ToothPartType>)types);
+        public bool DistanceToAntagonistOpenedAutomatically { get; set; }
+        public bool DistanceToAntagonistOpenedInCurrentSoftwareExecution { get; set; }
     }
 }

@@ -21,6 +21,7 @@ namespace DentalData
         public string SaveFileName { get; set; }
 
 
+
         public DentalBaseDotNet.Vec3 Location { get; set; }
         public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; }
         public DentalBaseDotNet.Vec3 AxisMesial { get; set; }
@@ -119,7 +120,7 @@ namespace DentalData
         public string NameOverrideForDisplay { get; set; }
         public string NameOverrideForDisplayOrName => NameOverrideForDisplay ?? Name;
         public bool? IsInBothJaws { get; set; }
-        public ToothPart(ToothPartType partType, Scene scene, string fileName) { PartType = partType; Scene = scene; FileName = fileName; }
+        public ToothPart(ToothPartType partType, Scene scene, string fileName) { PartType = partType; Scene = scene; }
         public DentalBaseDotNet.Matrix4 CurrentJawTransformation { get; set; } = DentalBaseDotNet.Matrix4.Identity;
         public bool DeformableModeActive { get; set; }
         public bool TeethExistUnsynchronizedCheck => Teeth.Count > 0;
@@ -158,5 +159,47 @@ namespace DentalData
         public void InitMeshAcceleratorsIfNotPerformanceCritical(bool forRays = false, bool forPointSearch = false)
         {
         }
+        // Engine work (writing the mesh): plain stand-in that writes nothing and reports failure.
+        public DentalBaseDotNet.RetVal SaveToFileForProduction(string fileName, DentalBaseDotNet.AsyncOperationWatchDog watchDog) { return DentalBaseDotNet.RetVal.ERROR; }
+        public DentalBaseDotNet.ITexture GetTexture(int channel) { return null; }
+        public bool IsTextureEnabled(int channel) { return false; }
+        public void SetTexture(int channel, bool enable, DentalBaseDotNet.ITexture texture) { }
+        public string GetToothColorSelectionOrPredefinition(bool usePredefinition, bool ignoreMaterials = false) { return ToothColor; }
+        public string ToothColor { get; set; }
+        public bool HasVertexColoringLike2DTexture { get; set; }
+        public bool IsRenderEffectDisabledLockAcquired { get; set; }
+        public bool IsScrewRetainedOrHasSuperStructureScrewHoleCutByMergeParts { get; set; }
+        public bool IsSplitBridge { get; set; }
+        public string Material { get; set; }
+        public System.Collections.Generic.List<ToothPart> MergedPartSourceToothParts { get; private set; } = new System.Collections.Generic.List<ToothPart>();
+        public event DentalConfig.OnMeshChangedEvent OnMeshChanged;
+        public event System.Action<DentalBaseDotNet.ViewerObject, int, int, bool, bool> OnTextureChannelConfigurationChanged;
+        public event System.Action<DentalBaseDotNet.ViewerObject> OnTruSmileUpdateNeeded;
+        public bool Outline { get; set; }
+        public void SetProcessorsUsed(string processor) { ProcessorsUsed[processor] = ProcessorsUsed.TryGetValue(processor, out var n) ? n + 1 : 1; }
+        public bool RenderEffectEnabled { get; set; }
+        public string RenderEffectMaterial { get; set; }
+        public string RenderEffect_ExternalDescription { get; set; }
+        public bool SaveFileForProductionDisabledForThisPart { get; set; }
+        public string ToothColorRenderEffectName { get; set; }
+
+        public bool IsMeshObjectShared { get; set; }
+        public int GetProcessorsUsedCount(System.Type processorType) => GetProcessorsUsedCount(processorType.ToString());
+        public void SetProcessorsUsed(System.Type processorType) { ProcessorsUsed[processorType.ToString()] = GetProcessorsUsedCount(processorType) + 1; }
+        public event System.EventHandler<EnumerableExtensions.OnToothPartChangedEventArgs> OnToothPartMeshModified;
+        public void RaiseOnToothPartMeshModified(EnumerableExtensions.OnToothPartChangedEventArgs e) { OnToothPartMeshModified?.Invoke(this, e); }
+        public void DiscardInvalidTrianglesAndVerticesFromMeshStructureAndAddErrorLog() { }
+        public void InitMeshAcceleratorsForRays() { }
+        public JawSceneHistoryToken WasCreatedByEngineInformation { get; set; }
+        public void MergedPartSourceToothPartAdd(ToothPart part)
+        {
+            (MergedPartSourceToothParts ??= new System.Collections.Generic.List<ToothPart>()).Add(part);
+        }
+        public void MergedPartSourceToothPartClear() { MergedPartSourceToothParts = null; }
+        public void OverwriteProcessorUsed(System.Collections.Generic.Dictionary<string, int> processorsUsed)
+        {
+            ProcessorsUsed = new System.Collections.Generic.Dictionary<string, int>(processorsUsed);
+        }
+        public ToothPart(Scene scene) { Scene = scene; }
     }
 }

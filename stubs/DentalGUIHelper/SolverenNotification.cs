@@ -6,5 +6,6 @@ namespace DentalGUIHelper
         public static void Show(string message, string title, System.Windows.MessageBoxImage image)
         {
         }
+        public static void Show(string text) { }
     }
 }
