@@ -35,24 +35,6 @@ namespace DentalData
         public static ToothPartTypeCollection SplitDentureInputPartsForCurve { get; set; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection ToothModelToothPartTypes { get; set; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection VirtualPreparationBaseSegmentationParts { get; set; } = new ToothPartTypeCollection();
-        public ToothPartTypeCollection Minus(ToothPartTypeCollection other) { var r = new ToothPartTypeCollection(); r.AddRange(this); r.RemoveAll(other.Contains); return r; }
-        public ToothPartTypeCollection Minus(ToothPartType type) { var r = new ToothPartTypeCollection(); r.AddRange(this); r.RemoveAll(t => t == type); return r; }
-        public static ToothPartTypeCollection AllowedInImplantPlanningsSecondaryViews { get; set; } = new ToothPartTypeCollection();
-        public static ToothPartTypeCollection CriticalPartsInSurgicalGuideSelectBaseMeshProcessor { get; set; } = new ToothPartTypeCollection();
-        public static ToothPartTypeCollection ImplantPartsToLoadFromLibrary { get; set; } = new ToothPartTypeCollection();
-        public static ToothPartTypeCollection InvasiveImplantPlanningParts { get; set; } = new ToothPartTypeCollection();
-        public static ToothPartTypeCollection LoadAbutmentSupportForPlannedImplantsModifiedPartsBeforeAccept { get; set; } = new ToothPartTypeCollection();
-        public static ToothPartTypeCollection SurgicalGuideDesignDeleteableByDeleteConstructedPartsProcessor { get; set; } = new ToothPartTypeCollection();
-        public static ToothPartTypeCollection SurgicalGuideRelatedLibraryParts { get; set; } = new ToothPartTypeCollection();
-        public static ToothPartTypeCollection ToothPartsToAssignToNewTeethThatWereAddedInImplantPlanningImport { get; set; } = new ToothPartTypeCollection();
-        public static ToothPartTypeCollection Unsegmented { get; set; } = new ToothPartTypeCollection();
-        public ToothPartTypeCollection(params System.Collections.Generic.IEnumerable<ToothPartType>[] collections)
-        {
-            foreach (var c in collections)
-                foreach (var t in c)
-                    if (!Contains(t))
-                        Add(t);
-        }
         public ToothPartTypeCollection Intersection(System.Collections.Generic.IEnumerable<ToothPartType> other)
         {
             var r = new ToothPartTypeCollection(this);
@@ -77,6 +59,7 @@ namespace DentalData
         public static ToothPartTypeCollection ReducedToothParts { get; set; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection RestorativeToothModelsBeforeAdaptation { get; set; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection SpaceRulerThicknessSpecialCalculationParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection Unsegmented { get; set; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection VirtualPreparationReducedParts { get; set; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection VirtualPreparations { get; set; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection WaxupVirtualToothModelsThatCanBeUsedToCreateWaxupReducedFirst { get; set; } = new ToothPartTypeCollection();
@@ -85,6 +68,29 @@ namespace DentalData
         public static implicit operator ToothPartTypeCollection(ToothPartType type)
         {
             return new ToothPartTypeCollection(type);
+        }
+        // The host's part-type groups: empty until a caller fills them.
+        public static ToothPartTypeCollection None { get; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ReconstructionPartsToIgnoreWhenFullyFocussingOnOrthoPlan { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection VirtualPreparationOrBasePartsForVeneers { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection VirtualPreparationOrBasePartsForCrowns { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection IgnoreInProcessorBackupPartTypes { get; set; } = new ToothPartTypeCollection();
+        public ToothPartTypeCollection Minus(ToothPartTypeCollection other) { var r = new ToothPartTypeCollection(); r.AddRange(this); r.RemoveAll(other.Contains); return r; }
+        public ToothPartTypeCollection Minus(ToothPartType type) { var r = new ToothPartTypeCollection(); r.AddRange(this); r.RemoveAll(t => t == type); return r; }
+        public static ToothPartTypeCollection AllowedInImplantPlanningsSecondaryViews { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection CriticalPartsInSurgicalGuideSelectBaseMeshProcessor { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ImplantPartsToLoadFromLibrary { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection InvasiveImplantPlanningParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection LoadAbutmentSupportForPlannedImplantsModifiedPartsBeforeAccept { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection SurgicalGuideDesignDeleteableByDeleteConstructedPartsProcessor { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection SurgicalGuideRelatedLibraryParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ToothPartsToAssignToNewTeethThatWereAddedInImplantPlanningImport { get; set; } = new ToothPartTypeCollection();
+        public ToothPartTypeCollection(params System.Collections.Generic.IEnumerable<ToothPartType>[] collections)
+        {
+            foreach (var c in collections)
+                foreach (var t in c)
+                    if (!Contains(t))
+                        Add(t);
         }
         public static ToothPartTypeCollection ConstructedParts => new ToothPartTypeCollection();
         public static ToothPartTypeCollection ImplantplanningPartsToIgnoreInTruSmileRenderEffectUpdate => new ToothPartTypeCollection();
@@ -97,11 +103,5 @@ namespace DentalData
         public static ToothPartTypeCollection TruSmileSmileDesignPartsWithMouthShading => new ToothPartTypeCollection();
         public static ToothPartTypeCollection WaxupsAnatomicFirstIncludingMerged => new ToothPartTypeCollection();
         public static ToothPartTypeCollection ModelBuilderInputParts => new ToothPartTypeCollection();
-        // The host's part-type groups: empty until a caller fills them.
-        public static ToothPartTypeCollection None { get; } = new ToothPartTypeCollection();
-        public static ToothPartTypeCollection ReconstructionPartsToIgnoreWhenFullyFocussingOnOrthoPlan { get; set; } = new ToothPartTypeCollection();
-        public static ToothPartTypeCollection VirtualPreparationOrBasePartsForVeneers { get; set; } = new ToothPartTypeCollection();
-        public static ToothPartTypeCollection VirtualPreparationOrBasePartsForCrowns { get; set; } = new ToothPartTypeCollection();
-        public static ToothPartTypeCollection IgnoreInProcessorBackupPartTypes { get; set; } = new ToothPartTypeCollection();
     }
 }
