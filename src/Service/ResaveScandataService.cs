@@ -9,6 +9,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("DentalHelperLib.Tests")]
+
 namespace DentalHelperLib.Service
 {
     /// <summary>
@@ -70,7 +72,7 @@ namespace DentalHelperLib.Service
 
             // The error text lists one failing part per line. OK continues with null and Cancel
             // returns false.
-            if (!errorResultToothParts.IsNullOrEmpty())
+            if (!string.IsNullOrEmpty(errorResultToothParts))
             {
                 return (UI.ShowMessageBox(ConfigBase.Translation["ErrorWritingFile"] + errorResultToothParts, Title, PromptOption.OkCancel, PromptImage.Error) == PromptResult.Cancel) ? false : (bool?)null;
             }

@@ -39,6 +39,6 @@ namespace DentalBaseDotNet
         }
         public int Value => System.Threading.Volatile.Read(ref _value);
         public static implicit operator InterlockedInteger(int value) => new InterlockedInteger(value);
-        public static implicit operator int(InterlockedInteger value) { return value._value; }
+        public static implicit operator int(InterlockedInteger value) { return value == null ? 0 : value.Value; }
     }
 }

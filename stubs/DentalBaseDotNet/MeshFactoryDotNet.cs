@@ -14,5 +14,7 @@ namespace DentalBaseDotNet
         public static void morphological_feature_label_dilation(ViewerObject obj, FeatureLabel label, int amount) { }
         public static void morphological_feature_label_erosion(ViewerObject obj, FeatureLabel label, int amount) { }
         public static ViewerObject CreateSharedMesh(ViewerObject source) { return new ViewerObject(); }
+        // The child shows the parent's mesh: both hold the same mesh data.
+        public static void CreateSharedMesh(ViewerObject parent, ViewerObject child) { child.ShareMeshOf(parent); }
     }
 }

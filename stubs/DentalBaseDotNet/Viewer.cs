@@ -111,5 +111,19 @@ namespace DentalBaseDotNet
             public void Dispose() { }
         }
         public SuppressDrawLock GetSuppressDrawLock() => new SuppressDrawLock(this);
+        public static bool OutlineSupported { get; set; }
+        public static string Customer { get; set; } = "";
+        public static string BuildInfo { get; set; } = "";
+        public static ulong DiD { get; set; }
+        public static int? CustomerIDForBrandingPurposes { get; set; }
+        public static float SerializationFileFormatVersionMaxSupported { get; set; } = 1f;
+        public static int SerializationMaxWriteChunkSizeMB { get; set; }
+        public static bool SerializationUseTemporaryFile { get; set; }
+        // The binder of the engine's own types: it leaves every type to the default binding.
+        public static System.Runtime.Serialization.SerializationBinder GetSerializationBinder() { return new DefaultBinder(); }
+        private class DefaultBinder : System.Runtime.Serialization.SerializationBinder
+        {
+            public override System.Type BindToType(string assemblyName, string typeName) { return null; }
+        }
     }
 }

@@ -27,5 +27,8 @@ namespace DentalConfig
             if (overwrite || !MetaData.ContainsKey(key))
                 MetaData[key] = value;
         }
+        // Statistics are not collected here.
+        public static System.Collections.Generic.Dictionary<string, uint> GetStatisticEvents(bool reset) { return new System.Collections.Generic.Dictionary<string, uint>(); }
+        public static System.Windows.Input.ICommand OnErrorReportingHardExitForUnitTestsCommand { get; set; }
     }
 }

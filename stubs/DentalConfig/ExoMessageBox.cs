@@ -16,6 +16,9 @@ namespace DentalConfig
         public static void Show(string messageBoxText)
         {
         }
+        // Handler that answers the message box instead of showing it (owner, text, caption, button, icon, default, options) -> result;
+        // typed without WPF types so that the class loads without WPF.
+        public static System.Func<object, string, string, object, object, object, object, object> CustomShowHandlerForUnitTests { get; set; }
     }
 
     public class ExoMessageBox : ExoMessageBoxWithResult

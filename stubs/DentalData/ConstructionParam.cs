@@ -16,5 +16,8 @@ namespace DentalData
         VirtualGingivaConnectToNextWaxupMode,
         VirtualGingivaDesignMode,
         NonTerminalCrownMargin,
+        VirtualExtractionOrCopyInWizardMode,
+        VirtualExtractionOrCopyInWizardModeMolarAbutment,
+        VirtualExtractionOrCopyInWizardModeMolarBodySource
     }
 }

@@ -17,6 +17,7 @@ namespace DentalData
         // The host's decryption: plain stand-in that decrypts nothing.
         public static object DoLoadEncryptedXml(string fileName, System.Type type) { return null; }
         public static bool TryParseColorFromMaterialAndStripFromMaterial(ref string material, ref string color) { return false; }
+        // The stand-in project reader loads no models, so there is none to hand back.
         public static ToothPart GetToothModelOrPonticModelThatWasLoadedAutomaticallyByDentalProjectFileReader(Tooth tooth) { return null; }
     }
 }

@@ -29,5 +29,9 @@ namespace DentalData
         public void SetSelectedRecursive(IImplantLibraryEntry entry) { }
         public string SelectedStockAbutmentSupportFileName { get; set; }
         public string SelectedFixationSupportFilename { get; set; }
+        public object SelectedSubTypeOrTypeOrLibraryEntry { get; set; }
+        public void UpdateImplantPerFileProperties(ToothPart part, ToothPartType partType) { }
+        public bool IsSelectionValid() { return SelectedSubTypeOrTypeOrLibraryEntry != null; }
+        public void SetSelectedRecursive(object selection) { SelectedSubTypeOrTypeOrLibraryEntry = selection; }
     }
 }

@@ -79,6 +79,7 @@ namespace DentalData
         }
 
         // Text files that are stored with the scene for debugging.
+        [System.Serializable]
         public class SceneFileDebugInformationStore
         {
             public List<string> TextFiles { get; } = new List<string>();
@@ -132,7 +133,7 @@ namespace DentalData
         public bool? IsProjectFileLoaded { get; set; }
 
         public List<ToothPart> AllPartsOfType(ToothPartTypeCollection types) => AllParts.FindAll(p => types.Contains(p.PartType));
-        public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types) => AllPartsOfType(types);
+        public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types) => AllPartsOfTypes((IEnumerable<ToothPartType>)types);
         public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types, bool upperJaw) => AllPartsOfType(types).FindAll(p => upperJaw ? p.IsUpper == true : p.IsLower == true);
         public List<ToothPart> AllPartsOfType(ToothPartType type, bool upperJaw) => AllPartsOfType(type).FindAll(p => upperJaw ? p.IsUpper == true : p.IsLower == true);
         public ToothList Teeth { get; set; } = new ToothList();
@@ -169,5 +170,13 @@ namespace DentalData
         public List<ToothPart> AllPartsOfTypes(params ToothPartType[] types) => AllPartsOfTypes((IEnumerable<ToothPartType>)types);
         public bool DistanceToAntagonistOpenedAutomatically { get; set; }
         public bool DistanceToAntagonistOpenedInCurrentSoftwareExecution { get; set; }
+        public bool? TiltProjectRequired { get; set; }
+        public bool? ErrorReportingExceptionOccured { get; set; }
+        public List<JawSceneHistoryToken> JawSceneHistoryTokens { get; set; } = new List<JawSceneHistoryToken>();
+        public string LastSceneFileName { get; set; }
+        public string LastSceneSavedFileName { get; set; }
+        public System.DateTime LastSceneSaveDateTime { get; set; }
+        public string ProjectFileOriginallyLoaded { get; set; }
+        public void OnDeserializedSceneFile() { }
     }
 }

@@ -24,7 +24,7 @@ namespace DentalData
         public int ToothNumberOrMultidieID => ToothNumber;
         // Position in the quadrant: 1 (central incisor) .. 8.
         public int PositionInQuadrant => ToothNumber % 10;
-        public ReconstructionType ReconstructionType { get; set; }
+        public ReconstructionType ReconstructionType { get; set; } = ReconstructionType.invalid;
         public ImplantType ImplantType { get; set; }
         public bool ImplantTypeHasAbutment { get; set; }
         public bool ImplantTypeIsScrewRetained { get; set; }
@@ -33,8 +33,8 @@ namespace DentalData
         public Vec3 AxisInsertion { get; set; }
         public Vec3 AxisEndoCrownPost { get; set; }
         public ToothPart this[ToothPartType type] => GetPartByType(type);
-        public void AddPart(ToothPart part) { if (part == null || Parts.Contains(part)) return; Parts.Add(part); part.Tooth = this; }
-        public void RemovePart(ToothPart part) { if (Parts.Remove(part) && part.Tooth == this) part.Tooth = null; }
+        public void AddPart(ToothPart part) { if (part == null || Parts.Contains(part)) return; Parts.Add(part); part.Tooth = this; if (!part.Teeth.Contains(this)) part.Teeth.Add(this); if (Jaw != null) { part.Jaw = Jaw; if (!Jaw.AllParts.Contains(part)) Jaw.AllParts.Add(part); } }
+        public void RemovePart(ToothPart part) { if (Parts.Remove(part) && part.Tooth == this) part.Tooth = null; part.Teeth.Remove(this); if (Jaw != null && !part.Teeth.Exists(t => t.Jaw == Jaw)) Jaw.AllParts.Remove(part); }
         public ToothPart GetPartByType(IEnumerable<ToothPartType> types) => types.Select(t => this[t]).FirstOrDefault(p => p != null);
         public List<ToothPart> GetPartsOfTypes(IEnumerable<ToothPartType> types) => Parts.Where(p => types.Contains(p.PartType)).ToList();
         // Construction parameters: values set on the tooth; an unset one reads as NaN.
@@ -77,11 +77,9 @@ namespace DentalData
             int pos = (q == 1 || q == 3) ? 9 - p : 8 + p;
             return (q >= 3 ? 100 : 0) + pos;
         }
-
         public ImplantConfig ImplantConfig { get; set; }
 
         public string ToothNumberForDisplay { get; set; }
-
         public ImplantConfigSetup ImplantConfigSetup { get; set; }
         public bool IsPart(ToothPart part) { return Parts.Contains(part); }
         public ToothPart GetPartByType(ToothPartType type) => Parts.Find(p => p.PartType == type);
@@ -204,6 +202,34 @@ namespace DentalData
                 ConstructionParams[p] = value.Value;
             else
                 ConstructionParams.Remove(p);
+        }
+        public List<ToothPart> GetPartsOfTypes(params ToothPartType[] types) => GetPartsOfTypes((IEnumerable<ToothPartType>)types);
+        public KeyValuePair<string, string>? DentalProjectMarginFile { get; set; }
+        public KeyValuePair<string, string>? DentalProjectImplantReferenceFile { get; set; }
+        public KeyValuePair<string, string>? DentalProjectImplantPositionFile { get; set; }
+        public HashSet<ConstructionParam> UsedConstructionParams { get; } = new HashSet<ConstructionParam>();
+        public void SetConstructionParamAsInteger(ConstructionParam param, int value)
+        {
+            ConstructionParams[param] = value;
+            UsedConstructionParams.Add(param);
+        }
+        // Moves the values of parameters saved under a number that now names another parameter.
+        public void OnDeserializeApplyUnknownConstructionParamTypeToNameMap(Dictionary<int, ConstructionParam> replacementRule)
+        {
+            foreach (var rule in replacementRule)
+            {
+                var oldKey = (ConstructionParam)rule.Key;
+                double value;
+                if (ConstructionParams.TryGetValue(oldKey, out value))
+                {
+                    ConstructionParams.Remove(oldKey);
+                    ConstructionParams[rule.Value] = value;
+                }
+                if (UsedConstructionParams.Remove(oldKey))
+                {
+                    UsedConstructionParams.Add(rule.Value);
+                }
+            }
         }
     }
 }

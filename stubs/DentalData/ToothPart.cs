@@ -32,7 +32,7 @@ namespace DentalData
         public ToothPart()
         {
         }
-        public ToothPart(ToothPartType partType, Scene scene) { PartType = partType; }
+        public ToothPart(ToothPartType partType, Scene scene) : base(scene) { PartType = partType; Scene = scene; }
         public int WasCreatedByEngineBuild { get; set; }
         public string HashFromFileOnLoad { get; set; }
         public Scene Scene { get; set; }
@@ -107,7 +107,13 @@ namespace DentalData
         public DentalData.LibraryPartInfoNS.LibraryPartInfo LibraryPartInfo { get; set; }
         public DentalBaseDotNet.Matrix4 MatrixToWorld { get; set; } = DentalBaseDotNet.Matrix4.Identity;
         public string Name { get; set; }
-        public void RemovePart() { Tooth?.RemovePart(this); }
+        public void RemovePart()
+        {
+            foreach (var tooth in Teeth.ToArray())
+            {
+                tooth.RemovePart(this);
+            }
+        }
         public double RenderDepthOffsetInWorldUnits { get; set; }
         public bool SerializationDisabled { get; set; }
         public void SetObject3D(object object3D) { }
@@ -120,7 +126,7 @@ namespace DentalData
         public string NameOverrideForDisplay { get; set; }
         public string NameOverrideForDisplayOrName => NameOverrideForDisplay ?? Name;
         public bool? IsInBothJaws { get; set; }
-        public ToothPart(ToothPartType partType, Scene scene, string fileName) { PartType = partType; Scene = scene; }
+        public ToothPart(ToothPartType partType, Scene scene, string fileName) : base(scene) { PartType = partType; Scene = scene; FileName = fileName; }
         public DentalBaseDotNet.Matrix4 CurrentJawTransformation { get; set; } = DentalBaseDotNet.Matrix4.Identity;
         public bool DeformableModeActive { get; set; }
         public bool TeethExistUnsynchronizedCheck => Teeth.Count > 0;
@@ -200,6 +206,39 @@ namespace DentalData
         {
             ProcessorsUsed = new System.Collections.Generic.Dictionary<string, int>(processorsUsed);
         }
-        public ToothPart(Scene scene) { Scene = scene; }
+        public ToothPart(Scene scene) : base(scene) { Scene = scene; }
+        public string ToothNumberStringForDisplay => string.Join(", ", Teeth.ConvertAll(t => t.ToothNumber.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+        public bool? IsUnregisteredReSaveFileDoneOnce { get; set; }
+        public ulong LastChangedTimeInMs { get; set; }
+        // Stores the SHA-256 of the file (hex) under "LoadToothPartFileHash".
+        public void SetMeshData_HashSHAFromFile_LoadToothPartFileHash(string fileName, object hashAlgorithm, object fileContent)
+        {
+            using (var sha = System.Security.Cryptography.SHA256.Create())
+            using (var fs = System.IO.File.OpenRead(fileName))
+            {
+                SetMeshData("LoadToothPartFileHash", System.BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", ""));
+            }
+        }
+        // The host's production-output listeners are not here: nothing is raised.
+        public void RaiseOnSaveToFileForProductionEvent(ToothPart sender, ToothPart part, string fileName, int result) { }
+        // Mesh transformations are engine work: the axes are not changed here.
+        public void ApplyTransformationToToothPartAxes(DentalBaseDotNet.Matrix4 matrix) { }
+        public void CopyMeshAndAllDataAndAllMetaDataAndRenderPropertiesFrom(ToothPart other)
+        {
+            CopyMeshFrom(other);
+            CopyMeshDataFrom(other);
+            PartType = other.PartType;
+            FileName = other.FileName;
+            Name = other.Name;
+            NameShort = other.NameShort;
+            ColorDiffuse = other.ColorDiffuse;
+            Opacity = other.Opacity;
+            UseVertexColoring = other.UseVertexColoring;
+            RenderMaterial = other.RenderMaterial;
+            RenderEffectName = other.RenderEffectName;
+            IsUnregistered = other.IsUnregistered;
+            IsConfidential = other.IsConfidential;
+            ProcessorsUsed = new Dictionary<string, int>(other.ProcessorsUsed);
+        }
     }
 }
