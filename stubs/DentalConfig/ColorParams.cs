@@ -3,6 +3,7 @@ namespace DentalConfig
 {
     public class ColorParams
     {
+        public static System.Drawing.Color GetColor(string name) { return System.Drawing.Color.Empty; }
         public static System.Drawing.Color GetColorFromXamlOrConfig(string name) { return System.Drawing.Color.Empty; }
         public static System.Drawing.Color? GetIconColor(string iconType, int colorCount, double targetContrast, System.Drawing.Color background) { return null; }
         public static System.Drawing.Color GetColor(string name, System.Drawing.Color defaultColor) { return defaultColor; }

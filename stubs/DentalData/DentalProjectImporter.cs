@@ -16,5 +16,6 @@ namespace DentalData
         }
         // The host's decryption: plain stand-in that decrypts nothing.
         public static object DoLoadEncryptedXml(string fileName, System.Type type) { return null; }
+        public static ToothPart GetToothModelOrPonticModelThatWasLoadedAutomaticallyByDentalProjectFileReader(Tooth tooth) { return null; }
     }
 }

@@ -11,8 +11,8 @@ namespace DentalData
         public object CurrentWindow { get; set; }
 
         public bool IsAddedToViewer { get; set; }
-
         public DentalBaseDotNet.VoxelationObject.VisualizationMode VisualizationType { get; set; }
+
 
         public bool StippleAlpha { get; set; }
 
@@ -29,5 +29,10 @@ namespace DentalData
         // Change notifications of the engine: plain stand-in.
         public void NotifyParametersChanged() { }
         public void InvokeVisualizationParameterChangedEvent() { }
+        public bool DisableUnloadingThisObject { get; set; }
+        public DentalBaseDotNet.MouseColliderState IsMouseCollider { get; set; }
+        public string LoadedSeriesUID { get; set; }
+        public bool Visible { get; set; }
+        public DentalBaseDotNet.OBox3 BoundingBoxO { get; set; }
     }
 }

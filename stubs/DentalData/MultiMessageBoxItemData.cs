@@ -7,5 +7,10 @@ namespace DentalData
         public string HelpText { get; set; }
         public System.Windows.Media.ImageSource Icon { get; set; }
         public MultiMessageBoxItemData(string text, string helpText, System.Windows.Media.ImageSource icon) { Text = text; HelpText = helpText; Icon = icon; }
+        public MultiMessageBoxItemData(string caption, string description, object icon) { Caption = caption; Description = description; Icon = icon; }
+        public string Caption { get; set; }
+        public string Description { get; set; }
+        public object Icon { get; set; }
+        public bool IsCancel { get; set; }
     }
 }

@@ -20,7 +20,6 @@ namespace DentalData
         public Jaw Jaw { get; set; }
         public System.Collections.Generic.List<ToothPart> Parts { get; set; } = new System.Collections.Generic.List<ToothPart>();
         public System.Collections.Generic.List<ToothPart> GetAllPartsByType(ToothPartTypeCollection types) { return Parts.FindAll(p => types.Contains(p.PartType)); }
-
         public int ToothNumber { get; set; }
         public int ToothNumberOrMultidieID => ToothNumber;
         // Position in the quadrant: 1 (central incisor) .. 8.
@@ -78,5 +77,21 @@ namespace DentalData
             int pos = (q == 1 || q == 3) ? 9 - p : 8 + p;
             return (q >= 3 ? 100 : 0) + pos;
         }
+        public bool IsPart(ToothPart part) => Parts.Contains(part);
+        public ToothPart GetPartByType(ToothPartType type) => Parts.Find(p => p.PartType == type);
+        public List<ToothPart> GetPartsOfTypes(ToothPartTypeCollection types) => Parts.FindAll(p => types.Contains(p.PartType));
+        public ConstructionParamCollection ConstructionParameters { get; set; }
+        public void CopyConstructionInformationFromTooth(Tooth tooth) { ConstructionParameters = tooth.ConstructionParameters; }
+        public ImplantConfig ImplantConfig { get; set; }
+        public ImplantConfigSetup ImplantConfigSetup { get; set; } = new ImplantConfigSetup();
+        public ToothImplantConfigs ImplantConfigs { get; set; } = new ToothImplantConfigs();
+        public ReconstructionType? RemovedReconstructionType { get; set; }
+        public DentalData.SurgicalGuide.SurgicalGuideConfiguration SurgicalGuideConfiguration { get; set; }
+        public string ToothNumberForDisplay => ToothNumber.ToString();
+        public Tooth() { }
+        public ToothPart CreateAxisMarker(DentalBaseDotNet.Vec3 axis, ToothPartType type, ref DentalBaseDotNet.Vec3 startPoint, double length, double radius) { return null; }
+        public ToothPart GetPartByType(ToothPartTypeCollection types) => Parts.Find(p => types.Contains(p.PartType));
+
+        public Tooth(int toothNumber) { ToothNumber = toothNumber; }
     }
 }
