@@ -177,12 +177,6 @@ namespace DentalHelperLib
 
 		private double _customCutTextureWidthToHeightRatio;
 
-		internal Border SecondaryViewerBorder;
-
-		internal Grid wpfGrid;
-
-		private bool _contentLoaded;
-
 		public SolidCriticalMode CurrentSolidCriticalMode => _currentSolidCriticalMode;
 
 		[field: NonSerialized]
@@ -588,8 +582,7 @@ namespace DentalHelperLib
 		{
 			get
 			{
-				ColorProvider colorProvider = (ColorProvider)DentalData.Config.ColorParams;
-				return colorProvider.GetColor("ManipulationScrollingArrowStopSignColor");
+				return DentalData.Config.ColorParams.GetColor("ManipulationScrollingArrowStopSignColor");
 			}
 		}
 

@@ -406,7 +406,7 @@ public partial class ImplantPlanningView :
                 {
                     // When the panorama view opens, the existing controller adds its panorama
                     // settings.
-                    if (args.ipv.ImplantPlanningViewType == ImplantPlanningViewType.Panoramic)
+                    if (args.ipv.ImplantPlanningViewType == ImplantPlanningViewType.Panorama)
                         ImplantPlanningHelper.ImplantJawRidgeSplineCurveController.InitSettingsForPanoramaView();
                 }
             }
@@ -502,7 +502,7 @@ public partial class ImplantPlanningView :
                     ImplantPlanningHelper.ImplantJawRidgeSplineCurveController.Dispose();
                     ImplantPlanningHelper.ImplantJawRidgeSplineCurveController = null;
                 }
-                if (args.ipv.ImplantPlanningViewType == ImplantPlanningViewType.Panoramic)
+                if (args.ipv.ImplantPlanningViewType == ImplantPlanningViewType.Panorama)
                 {
                     ImplantPlanningHelper.ImplantJawRidgeSplineCurveController.RemovePanoramicViewDepthIndicators();
                 }
@@ -562,13 +562,13 @@ public partial class ImplantPlanningView :
 
         // The arrangement this click switches to: focused on the second DICOM view, or back to the
         // double view if already focused.
-        ImplantPlanningViewArrangement prefomattedArrangement = ImplantPlanningHelper.CurrentImplantPlanningVisualizationPreset.Arrangement != ImplantPlanningViewArrangement.SecondDICOMViewFocused ? ImplantPlanningViewArrangement.SecondDICOMViewFocused : ImplantPlanningViewArrangement.DoubleDICOMView;
+        ImplantPlanningViewArrangement prefomattedArrangement = ImplantPlanningHelper.CurrentImplantPlanningVisualizationPreset.Arrangement != ImplantPlanningViewArrangement.SecondDICOMViewFocused ? ImplantPlanningViewArrangement.SecondDICOMViewFocused : ImplantPlanningViewArrangement.SecondDICOMView;
         if (ImplantPlanningHelper.CurrentImplantPlanningVisualizationPreset.Arrangement != ImplantPlanningViewArrangement.Focused && ImplantPlanningHelper.CurrentImplantPlanningVisualizationPreset.Arrangement != ImplantPlanningViewArrangement.Undefined)
         {
             _previousarrangement = ImplantPlanningHelper.CurrentImplantPlanningVisualizationPreset.Arrangement;
             // With the panorama-below arrangement, only the panorama view changes the arrangement;
             // the previous one is still remembered.
-            if (!(ImplantPlanningHelper.CurrentImplantPlanningVisualizationPreset.Arrangement == ImplantPlanningViewArrangement.PanoramaBelow && this.ImplantPlanningViewType != ImplantPlanningViewType.Panoramic))
+            if (!(ImplantPlanningHelper.CurrentImplantPlanningVisualizationPreset.Arrangement == ImplantPlanningViewArrangement.PanoramaBelow && this.ImplantPlanningViewType != ImplantPlanningViewType.Panorama))
             {
                 ImplantPlanningHelper.CurrentImplantPlanningVisualizationPreset.Arrangement = prefomattedArrangement;
             }
@@ -878,16 +878,6 @@ public partial class ImplantPlanningView :
     }
 
     #endregion
-
-    public void InitializeComponent()
-    {
-        wpfGrid = new Grid();
-        SecondaryViewerBorder = new Border
-        {
-            Child = wpfGrid,
-        };
-        Content = SecondaryViewerBorder;
-    }
 
     private void ToggleAutomaticPanoramicCurveDetection_Click(object sender, EventArgs e)
     {

@@ -135,7 +135,7 @@ namespace DentalHelperLib
                 this.ShowCutTexture ? toggleDisabledKey : toggleEnabledKey,
                 this.ShowCutTexture ? toggleEnabledKey : toggleDisabledKey,
                 Translation["SecViewClickIconToggleTextureToolTip"],
-                ((ColorProvider)Config.ColorParams).GetColor("ImplantPlanningViewToggleCutTexturePrimaryIconBorderColor"),
+                Config.ColorParams.GetColor("ImplantPlanningViewToggleCutTexturePrimaryIconBorderColor"),
                 Forms.MouseButtons.Left,
                 ImplantPlanningViewSettingType.ShowCutTexture
             );

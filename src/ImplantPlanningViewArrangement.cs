@@ -16,4 +16,8 @@ public enum ImplantPlanningViewArrangement
     SecondDICOMView = 5,
     SplitBetweenMainViewerAndSecondDICOM = 6,
     SecondDICOMViewFocused = 7,
+    /// <summary>
+    /// No arrangement chosen yet.
+    /// </summary>
+    Undefined = -1,
 }

@@ -80,6 +80,11 @@ namespace DentalHelperLib
         public static ImplantPlanningViewTypeCollection ChangeImplantTypeProcessorControlWithJawRidgeDefined { get { return SplineDependent; } }
         public static ImplantPlanningViewTypeCollection ChangeImplantTypeProcessorControlWithJawPlaneDefined { get { return new ImplantPlanningViewTypeCollection(ImplantPlanningViewType.Front, ImplantPlanningViewType.Top, ImplantPlanningViewType.Side); } }
 
+        /// <summary>
+        /// The views of the template placement preset: those of the adding preset, which it
+        /// shares arrangement, focus and settings with.
+        /// </summary>
+        public static ImplantPlanningViewTypeCollection ImplantPositioningProcessoTemplatePlacement { get { return ImplantPositioningProcessorDefaultAdding; } }
         public static ImplantPlanningViewTypeCollection ImplantPositioningProcessorDefaultPositioning { get { return new ImplantPlanningViewTypeCollection(ImplantPlanningViewType.Panorama, ImplantPlanningViewType.ImplantCrossSection, ImplantPlanningViewType.ImplantAxial); } }
         public static ImplantPlanningViewTypeCollection DefaultDirectionalViewTypes { get { return new ImplantPlanningViewTypeCollection(ImplantPlanningViewType.Top, ImplantPlanningViewType.Side, ImplantPlanningViewType.Front); } }
         public static ImplantPlanningViewTypeCollection AllExceptPanoramics { get { return new ImplantPlanningViewTypeCollection(ImplantPlanningViewType.Front, ImplantPlanningViewType.Side, ImplantPlanningViewType.Top, ImplantPlanningViewType.SplineTangent, ImplantPlanningViewType.SplineCut, ImplantPlanningViewType.ImplantCrossSection, ImplantPlanningViewType.ImplantAxial); } }

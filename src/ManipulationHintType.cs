@@ -8,5 +8,7 @@ public enum ManipulationHintType
     None,
     ManipulationArrows,
     SideScrollingArrows,
-    StopSign
+    StopSign,
+    ManipulatingRectangle,
+    ManipulatingDougty
 }

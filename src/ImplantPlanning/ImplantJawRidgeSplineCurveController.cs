@@ -522,7 +522,7 @@ namespace DentalHelperLib.ImplantPlanning
 
             if (_vestibularTextObject == null)
             {
-                _vestibularTextObject = new TextObject(SecondaryViewer, Config.ConfigBase.Translation["JawRidgeDefinitionProcessorTextObjectVestibular"], SplineCurve.ControlPointRadius * 4);
+                _vestibularTextObject = new TextObject(SecondaryViewer, ConfigBase.Translation["JawRidgeDefinitionProcessorTextObjectVestibular"], SplineCurve.ControlPointRadius * 4);
                 _vestibularTextObject.SetColorDiffuseAndSpecular(Config.ColorParams.GetColor("JawRidgeSideTextObjectVestibular"));
                 _vestibularTextObject.SerializationDisabled = true;
                 _vestibularTextObject.VisibilityGroupName = HelpingElementsVisbilityGroupName;
@@ -540,7 +540,7 @@ namespace DentalHelperLib.ImplantPlanning
 
             if (_oralTextObject == null)
             {
-                _oralTextObject = new TextObject(SecondaryViewer, Config.ConfigBase.Translation["JawRidgeDefinitionProcessorTextObjectOral"], SplineCurve.ControlPointRadius * 4);
+                _oralTextObject = new TextObject(SecondaryViewer, ConfigBase.Translation["JawRidgeDefinitionProcessorTextObjectOral"], SplineCurve.ControlPointRadius * 4);
                 _oralTextObject.SetColorDiffuseAndSpecular(Config.ColorParams.GetColor("JawRidgeSideTextObjectOral"));
                 _oralTextObject.SerializationDisabled = true;
                 _oralTextObject.VisibilityGroupName = HelpingElementsVisbilityGroupName;
@@ -833,7 +833,7 @@ namespace DentalHelperLib.ImplantPlanning
                 var rightOffset = Jaw.ImplantPlanningData.JawAxisLeft * siderightdistance * 1.1;
                 if (_patientLeftTextObject == null)
                 {
-                    _patientLeftTextObject = new TextObject(SecondaryViewer, Config.ConfigBase.Translation["DentalProcessorControls.JawPalneProcessorControl.PatientLeft"], SplineCurve.ControlPointRadius * 14);
+                    _patientLeftTextObject = new TextObject(SecondaryViewer, ConfigBase.Translation["DentalProcessorControls.JawPalneProcessorControl.PatientLeft"], SplineCurve.ControlPointRadius * 14);
                     _patientLeftTextObject.SetColorDiffuseAndSpecular(Config.ColorParams.GetColor("JawRidgeSideTextObjectLeft"));
                     _patientLeftTextObject.SerializationDisabled = true;
                     _patientLeftTextObject.IsMouseCollider = MouseColliderState.Off;
@@ -845,7 +845,7 @@ namespace DentalHelperLib.ImplantPlanning
 
                 if (_patientRightTextObject == null)
                 {
-                    _patientRightTextObject = new TextObject(SecondaryViewer, Config.ConfigBase.Translation["DentalProcessorControls.JawPalneProcessorControl.PatientRight"], SplineCurve.ControlPointRadius * 14);
+                    _patientRightTextObject = new TextObject(SecondaryViewer, ConfigBase.Translation["DentalProcessorControls.JawPalneProcessorControl.PatientRight"], SplineCurve.ControlPointRadius * 14);
                     _patientRightTextObject.SetColorDiffuseAndSpecular(Config.ColorParams.GetColor("JawRidgeSideTextObjectRight"));
                     _patientRightTextObject.SerializationDisabled = true;
                     _patientRightTextObject.IsMouseCollider = MouseColliderState.Off;

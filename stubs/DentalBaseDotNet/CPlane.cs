@@ -23,5 +23,19 @@ namespace DentalBaseDotNet
             Vec3 n = new Vec3(inv[0, 0] * Normal.x + inv[1, 0] * Normal.y + inv[2, 0] * Normal.z, inv[0, 1] * Normal.x + inv[1, 1] * Normal.y + inv[2, 1] * Normal.z, inv[0, 2] * Normal.x + inv[1, 2] * Normal.y + inv[2, 2] * Normal.z);
             return new CPlane(n.GetNormalized(), m.Mult(Point));
         }
+        public bool isValid()
+        {
+            return !Normal.isZeroVector && !Normal.isNaN_Or_Infinity && !Point.isNaN_Or_Infinity;
+        }
+        public Vec3 projectPoint(Vec3 p)
+        {
+            Vec3 n = Normal.GetNormalized();
+            return p - n * (p - Point).Dot(n);
+        }
+        public static CPlane NaN => new CPlane { Normal = Vec3.NaN, Point = Vec3.NaN };
+        public static CPlane Zero => new CPlane { Normal = Vec3.Zero, Point = Vec3.Zero };
+        public CPlane GetTranslated(Vec3 t) { return new CPlane { Normal = Normal, Point = Point + t }; }
+        /// <summary>Signed distance of the point from the plane (positive on the normal's side).</summary>
+        public double distanceTo(Vec3 p) { return (p - Point).Dot(Normal.GetNormalized()); }
     }
 }

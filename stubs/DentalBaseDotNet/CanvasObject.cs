@@ -4,5 +4,18 @@ namespace DentalBaseDotNet
     public class CanvasObject : ViewerObject
     {
         public bool Visible { get; set; }
+        public System.Collections.Generic.List<System.Tuple<Vec3, Vec3, System.Drawing.Color>> Lines { get; } = new System.Collections.Generic.List<System.Tuple<Vec3, Vec3, System.Drawing.Color>>();
+        public void AddLine(Vec3 from, Vec3 to, System.Drawing.Color color) { Lines.Add(System.Tuple.Create(from, to, color)); }
+        public void AddLine(Vec3 from, Vec3 to, System.Drawing.Color color, float thickness) { AddLine(from, to, color); }
+        public void Clear() { Lines.Clear(); }
+        public int Tag { get; set; }
+        public void SetTag(int tag) { Tag = tag; }
+        public void SetTag(DentalConfig.ImplantPlanningLayers tag) { Tag = (int)tag; }
+        // Drawn elements carry no tag here, so clearing by tag clears all lines.
+        public void ClearAllWithTag(int tag) { Lines.Clear(); }
+        public void ClearAllWithTag(DentalConfig.ImplantPlanningLayers tag) { Lines.Clear(); }
+        public bool OpacityIsFixedForUsers { get; set; }
+        public bool DrawZTop { get; set; }
+        public void SetDrawZTop(bool drawZTop) { DrawZTop = drawZTop; }
     }
 }

@@ -17,5 +17,6 @@ namespace DentalBaseDotNet
             result = Start + d * t;
             return true;
         }
+        public Vec3 Direction => End - Start;
     }
 }

@@ -163,5 +163,42 @@ namespace DentalBaseDotNet
         }
         public void ExtendBy(OBox3 other, bool unused) { ExtendBy(other); }
         public bool IntersectRay(Ray ray, ref double tNear, ref double tFar) { return false; }
+        /// <summary>The same box with every half-axis multiplied by the factor (centre kept).</summary>
+        public OBox3 GetScaled(double factor) { return IsEmpty ? this : new OBox3(center, GetAxis(0) * factor, GetAxis(1) * factor, GetAxis(2) * factor); }
+        /// <summary>Distance of the point from the box (0 inside); the flag is not evaluated here.</summary>
+        public double DistanceTo(Vec3 p, bool flag)
+        {
+        if (IsEmpty) return double.NaN;
+        Vec3 d = p - center;
+        double sum = 0;
+        for (int i = 0; i < 3; i++)
+        {
+        Vec3 a = GetAxis(i);
+        double l = a.Length;
+        if (l <= 0) continue;
+        double excess = Math.Abs(d.Dot(a) / l) - l;
+        if (excess > 0) sum += excess * excess;
+        }
+        return Math.Sqrt(sum);
+        }
+        /// <summary>True when the two boxes overlap (separating-axis test).</summary>
+        public bool Intersect(OBox3 other)
+        {
+        if (IsEmpty || other.IsEmpty) return false;
+        var testAxes = new List<Vec3>();
+        for (int i = 0; i < 3; i++) { testAxes.Add(GetAxis(i)); testAxes.Add(other.GetAxis(i)); }
+        for (int i = 0; i < 3; i++) for (int j = 0; j < 3; j++) testAxes.Add(GetAxis(i).Cross(other.GetAxis(j)));
+        Vec3 t = other.center - center;
+        foreach (Vec3 axis in testAxes)
+        {
+        if (axis.SquareLength < 1e-24) continue;
+        double ra = 0, rb = 0;
+        for (int i = 0; i < 3; i++) { ra += Math.Abs(GetAxis(i).Dot(axis)); rb += Math.Abs(other.GetAxis(i).Dot(axis)); }
+        if (Math.Abs(t.Dot(axis)) > ra + rb) return false;
+        }
+        return true;
+        }
+        /// <summary>Maps the box onto the unit cube [0,1]^3: the corner (-,-,-) goes to the origin, each full axis to a unit axis.</summary>
+        public Matrix4 MatrixToStandardBox => Matrix4.TransformationFromCoordinateSystem(GetAxis(0) * 2, GetAxis(1) * 2, GetAxis(2) * 2, center - GetAxis(0) - GetAxis(1) - GetAxis(2)).Inverse();
     }
 }

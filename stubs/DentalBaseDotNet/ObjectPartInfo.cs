@@ -13,5 +13,6 @@ namespace DentalBaseDotNet
         public double DistanceToRayOriginIfApplicable { get; set; } = double.NaN;
         public Vec3 LocationLocal { get; set; }
         public Vec3 LocationGlobal { get; set; }
+        public Vec3 NormalGlobal { get; set; }
     }
 }

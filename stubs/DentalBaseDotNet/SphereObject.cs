@@ -1,10 +1,10 @@
 // Stand-in for the host program's DentalBaseDotNet.SphereObject; it declares what DentalHelperLib uses of it.
 namespace DentalBaseDotNet
 {
-    public class SphereObject
+    public class SphereObject : ViewerObject
     {
-        public SphereObject(DentalData.Scene scene, Vec3 center, double radius) { }
+        public SphereObject(Viewer viewer, Vec3 center, double radius) { Location = center; }
         public double RadiusRelativeToViewMaximum { get; set; }
-        public void Dispose() { }
+        public SphereObject(Viewer viewer, Vec3 center, double radius, bool addToViewer) { Location = center; }
     }
 }

@@ -5,5 +5,9 @@ namespace DentalBaseDotNet
     {
         public string Text { get; set; }
         public bool Visible { get; set; }
+        public bool DrawInOverlay { get; set; }
+        public bool CastShadow { get; set; }
+        public double HorizontalAlignment { get; set; }
+        public double VerticalAlignment { get; set; }
     }
 }

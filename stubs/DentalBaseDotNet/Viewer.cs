@@ -43,5 +43,14 @@ namespace DentalBaseDotNet
         public static bool CustomerDisableOutputWriting { get; set; }
         public static bool CustomerPPU { get; set; }
         public static bool CustomerOutputEncrypted { get; set; }
+        public void AddObject(ViewerObject obj) { }
+        public bool IsFreeformingGoingOnRightNow()
+        {
+            return false;
+        }
+        public event System.Action<Viewer> OnBeginFrame;
+        public event DentalData.OnMouseDownObjectEvent OnMouseDownObject;
+        public void RemoveObject(ViewerObject obj) { }
+        public Vec3 ViewDirection { get; set; }
     }
 }

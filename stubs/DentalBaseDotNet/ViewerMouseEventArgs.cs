@@ -10,5 +10,6 @@ namespace DentalBaseDotNet
         public System.Windows.Forms.Keys ModifierKeys { get; set; }
         public bool IgnoreFurtherEvents { get; set; }
         public ViewerObject ViewerObject { get { return ObjectPartInfo?.ViewerObject; } }
+        public System.Windows.Forms.MouseButtons Button { get; set; }
     }
 }

@@ -62,5 +62,52 @@ namespace DentalBaseDotNet
         // Engine work (bounding box of the mesh): no mesh here, so the box stays empty.
         public OBox3 GetBoundingBoxO_XY(Vec3 axisZ, Vec3 axisX) { return new OBox3(); }
         public void SetRenderEffectAndRenderMaterialAndAllVisualPropertiesFrom(ViewerObject other) { }
+        public System.Collections.Generic.List<ViewerObject> AttachedViewerObjects { get; } = new System.Collections.Generic.List<ViewerObject>();
+        public void AttachViewerObject(ViewerObject child) { if (!AttachedViewerObjects.Contains(child)) AttachedViewerObjects.Add(child); }
+        public void DeattachViewerObject(ViewerObject child) { AttachedViewerObjects.Remove(child); }
+        public void ChildObjectAdd(ViewerObject child, bool keepWorldPosition) { AttachViewerObject(child); }
+        public System.Drawing.Color ColorAmbient { get; set; }
+        public System.Drawing.Color ColorDiffuse { get; set; }
+        public System.Drawing.Color ColorSpecular { get; set; }
+        // Engine work (mesh copy): no mesh here.
+        public void CopyMeshFrom(ViewerObject other) { }
+        public void SetMeshFrom(ViewerObject other) { }
+        public int FreeformMovementGroupId { get; set; }
+        // Engine work (mesh centre): no mesh here, so the centre is the object's location.
+        public Vec3 GetCenter() { return Location; }
+        public double LineThickness { get; set; }
+        public Vec3 Location { get; set; }
+        public event DentalData.OnMouseDownObjectEvent OnMouseDownObject;
+        public event DentalData.OnMouseMoveOverObjectEvent OnMouseMoveOverObject;
+        public double RenderDepthOffset { get; set; }
+        public double RenderDepthOffsetInWorldUnits { get; set; }
+        public bool SerializationDisabled { get; set; }
+        public void SetColorDiffuseAndSpecular(System.Drawing.Color color)
+        {
+            ColorDiffuse = color;
+        }
+        public string RenderEffectName { get; set; }
+        public void SetRenderEffect(string renderEffectName) { RenderEffectName = renderEffectName; }
+        public System.Collections.Generic.Dictionary<string, object> RenderEffectParameters { get; } = new System.Collections.Generic.Dictionary<string, object>();
+        public void SetRenderEffectParameter(string name, object value) { RenderEffectParameters[name] = value; }
+        // Engine work (nearest mesh point): no mesh here, so no point is found.
+        public ObjectPartInfo findNearestPoint(Vec3 point)
+        {
+            return null;
+        }
+        public bool AlwaysDrawUnclipped { get; set; }
+        public bool DontCreateContextMenuEntry { get; set; }
+        public bool IgnoreOcclusionTransparencyDuringMouseCollision { get; set; }
+        public bool IlluminationEnabled { get; set; }
+        public bool Lighting { get; set; }
+        public double MouseColliderDepthOffset { get; set; }
+        public bool FlatShadingOnly { get; set; }
+        public ViewerObjectType Type { get; set; }
+        public event DentalData.OnMouseDownObjectEvent OnMouseEnterObject;
+        public event DentalData.OnMouseDownObjectEvent OnMouseLeaveObject;
+        // Engine work (volume meshes, distances to the mesh): no mesh here.
+        public bool HasVolumeMeshAsObject3D() { return false; }
+        public void UpdateIntersectionRectangleOfVolumeMeshObject(Matrix4 matrix) { }
+        public double distanceTo(Vec3 point) { return double.NaN; }
     }
 }

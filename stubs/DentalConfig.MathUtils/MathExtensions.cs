@@ -4,5 +4,7 @@ namespace DentalConfig.MathUtils
     public static class MathExtensions
     {
         public static double Clamp(this double value, double min, double max) { return value < min ? min : value > max ? max : value; }
+        public const double DEpsilon = 1E-10;
+        public static float Clamp(this float value, float min, float max) { return value < min ? min : value > max ? max : value; }
     }
 }

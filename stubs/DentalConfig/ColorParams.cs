@@ -16,5 +16,6 @@ namespace DentalConfig
         {
             return ColorDefinitions.FindAll(d => d.Type != null && d.Type.StartsWith(prefix));
         }
+        public static System.Windows.Media.Color GetColorWPF(string name) { return default(System.Windows.Media.Color); }
     }
 }

@@ -20,7 +20,6 @@ namespace DentalConfig
             return MetaData.TryGetValue(key, out string value) ? value : null;
         }
 
-        public static void HandleException(System.Exception exception, bool writeToLogOnly, string details) { AddSessionEvent("Exception: " + exception?.Message + " (" + details + ")"); }
-        public static void HandleException(System.Exception exception, bool showDialog, string additionalInformation = null) { }
+        public static void HandleException(System.Exception exception, bool showDialog, string additionalInformation = null) { AddSessionEvent("Exception: " + exception?.Message + " (" + additionalInformation + ")"); }
     }
 }

@@ -3,5 +3,8 @@ namespace DentalConfig
 {
     public class ImageHelper
     {
+        public static byte[] ImageToByteArray(System.Drawing.Image image) { if (image == null) return null; using (var ms = new System.IO.MemoryStream()) { image.Save(ms, System.Drawing.Imaging.ImageFormat.Png); return ms.ToArray(); } }
+        // Engine work (finding the coloured frame): the image is handed back uncropped.
+        public static System.Drawing.Image CropColorBorderInImage(System.Drawing.Image image, int borderWidth) { return image; }
     }
 }

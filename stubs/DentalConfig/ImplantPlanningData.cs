@@ -35,5 +35,13 @@ namespace DentalConfig
         public DentalData.ImplantPlanning.DicomRegistrationInformation RegistrationInformation { get; set; }
         public DentalData.ImplantPlanning.DicomRegistrationInformation RegistrationInformationForMovingJaw { get; set; }
         public DentalData.JawType SelectedJawForSurgicalGuideWorkflow { get; set; }
+        public bool AutomaticPanoramicCurveDetection { get; set; }
+        public event System.Action OnAutomaticPanoramicCurveDetectionChangedEvent;
+        public event System.Action<object> OnSplineCurveStateChangedEvent;
+        public DentalBaseDotNet.Vec3 DicomCenter { get; set; }
+        public DentalBaseDotNet.Vec3 JawAxisLeft { get; set; }
+        public float PanoramaThickness { get; set; }
+        // Derives JawRidgeSplineCurveAvailable from the spline and tells the listeners.
+        public void UpdateJawRidgeSplineCurveState() { JawRidgeSplineCurveAvailable = ImplantJawRidgeSplineCurve != null && ImplantJawRidgeSplineCurve.ControlPointCount > 1; OnSplineCurveStateChangedEvent?.Invoke(this); }
     }
 }

@@ -3,5 +3,6 @@ namespace DentalConfig
 {
     public class ListUtils
     {
+        public static System.Collections.Generic.List<T> GetEnumValues<T>() { return new System.Collections.Generic.List<T>((T[])System.Enum.GetValues(typeof(T))); }
     }
 }

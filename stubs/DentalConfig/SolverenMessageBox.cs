@@ -4,7 +4,6 @@ namespace DentalConfig
     public class SolverenMessageBox
     {
         // No message box here: plain stand-in, nothing is shown and nothing is chosen.
-        public static System.Windows.MessageBoxResult Show(string text, string title, System.Windows.MessageBoxButton buttons, System.Windows.MessageBoxImage image) { return System.Windows.MessageBoxResult.None; }
         public static System.Windows.MessageBoxResult Show(string message, string caption, System.Windows.MessageBoxButton button = System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage image = System.Windows.MessageBoxImage.None) { return System.Windows.MessageBoxResult.Cancel; }
     }
 }

@@ -3,7 +3,6 @@ namespace DentalConfig
 {
     public static class StringAndNumberExtensions
     {
-        public static bool IsNullOrEmpty(this string value) => string.IsNullOrEmpty(value);
         public static double Clamp(this double value, double min, double max) => value < min ? min : value > max ? max : value;
         public static string[] Split(this string value, string separator, int count, System.StringSplitOptions options) => value.Split(new[] { separator }, count, options);
     }

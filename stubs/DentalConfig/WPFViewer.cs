@@ -3,5 +3,8 @@ namespace DentalConfig
 {
     public class WPFViewer : System.Windows.Controls.UserControl
     {
+        public void SetHandle(System.IntPtr windowHandle) { }
+        public void SetScene(DentalData.Scene scene, bool initializeWPFControl) { }
+        public void Initialize() { }
     }
 }

@@ -10,5 +10,6 @@ namespace DentalData.ImplantPlanning
         public DentalData.ImplantPlanning.AnchorPinSafetyDistanceObject SafetyDistanceObject { get; set; }
         public void UpdateVisualization() { }
         public bool IsCurrentlySelected { get; set; }
+        public DentalBaseDotNet.Vec3 AxisUp { get; set; }
     }
 }

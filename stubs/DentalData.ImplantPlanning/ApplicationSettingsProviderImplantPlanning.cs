@@ -10,5 +10,15 @@ namespace DentalData.ImplantPlanning
         public bool ShowImplantInImplantCrossViewsAs3DSurface { get; set; }
         public string ImplantPlanningViewUserArrangementFileName { get; set; }
         public bool SaveImplantPlanningViewUserArrangement { get; set; }
+        public bool AlsoDrawImplantMarkerDirections { get; set; }
+        public bool AlsoDrawImplantProstheticConnectionDirectionsInSecondaryViews { get; set; }
+        public double CurveCutViewDefaultStepSize { get; set; }
+        public double CurveCutViewMaxStepSize { get; set; }
+        public double DefaultSuggestionDensityBone { get; set; }
+        public bool FlipPanoramicCurveDefinitionPerspective { get; set; }
+        public double ImplantPlanningViewOutlineThickness { get; set; }
+        public int PanoramaCurveThicknessSliderMaxValue { get; set; }
+        public bool SecondaryViewShowGridDefault { get; set; }
+        public bool SynchronizeImplantCrossViewsDefault { get; set; }
     }
 }

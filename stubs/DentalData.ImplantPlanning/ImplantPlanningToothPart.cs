@@ -15,5 +15,11 @@ namespace DentalData.ImplantPlanning
         public string RenderEffect { get; private set; }
         public void SetRenderEffect(string renderEffect) { RenderEffect = renderEffect; }
         public void SetRenderEffectColor(System.Drawing.Color color) { }
+        public bool IsColliding { get; set; }
+        public string ToothNumberStringForDisplay => Tooth?.ToothNumber.ToString();
+        // Engine work (volume meshes): nothing here.
+        public void SetVolumeMesh(DentalData.ToothPart source, bool share) { }
+        public void SetVolumeMeshIsoLevel(float isoLevel) { }
+        public void SetVolumeMeshVisualizationMode(DentalBaseDotNet.VoxelationObject.VisualizationMode mode) { }
     }
 }

@@ -21,5 +21,6 @@ namespace DentalData.SurgicalGuide
         public void RemoveFromTooth() { }
         public bool SleeveInnerRadiusKeywordSpecified => SleeveInnerRadiusKeyword != null;
         public bool SleeveHeightKeywordSpecified => SleeveHeightKeyword != null;
+        public System.Drawing.Color? SleeveReferenceColor { get; set; }
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for the host program's DentalData.AnchorPinDependentMeasurementViewInformation; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class AnchorPinDependentMeasurementViewInformation
+    public class AnchorPinDependentMeasurementViewInformation : MeasurementViewInformation
     {
+        public int PinIndex { get; set; }
     }
 }

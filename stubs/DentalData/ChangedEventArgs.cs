@@ -3,5 +3,7 @@ namespace DentalData
 {
     public class ChangedEventArgs
     {
+        public ToothPart Part { get; set; }
+        public bool? WasAdded { get; set; }
     }
 }

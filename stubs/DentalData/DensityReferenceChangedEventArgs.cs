@@ -3,5 +3,7 @@ namespace DentalData
 {
     public class DensityReferenceChangedEventArgs
     {
+        public DensityReferenceType ChangedReference { get; set; }
+        public float newValue { get; set; }
     }
 }

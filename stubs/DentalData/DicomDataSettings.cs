@@ -3,5 +3,10 @@ namespace DentalData
 {
     public class DicomDataSettings
     {
+        public delegate void ReferenceChangedEventHandler(object sender, DensityReferenceChangedEventArgs args);
+        public event ReferenceChangedEventHandler DensityReferenceChanged;
+        public double CurrentXRayThreshold { get; set; }
+        public double? ReferenceForBone { get; set; }
+        public double? ReferenceForThreshold { get; set; }
     }
 }

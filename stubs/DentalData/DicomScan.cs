@@ -8,7 +8,7 @@ namespace DentalData
         {
         }
 
-        public object CurrentWindow { get; set; }
+        public DentalConfig.MathUtils.DicomWindow CurrentWindow { get; set; }
 
         public bool IsAddedToViewer { get; set; }
         public DentalBaseDotNet.VoxelationObject.VisualizationMode VisualizationType { get; set; }
@@ -34,5 +34,31 @@ namespace DentalData
         public string LoadedSeriesUID { get; set; }
         public bool Visible { get; set; }
         public DentalBaseDotNet.OBox3 BoundingBoxO { get; set; }
+        // Engine work (panorama mapping, render effects, meshes of the volume): plain stand-ins.
+        public DentalBaseDotNet.Vec3 ApplyInversePanoramaMap(DentalBaseDotNet.Vec3 point) { return point; }
+        public DentalBaseDotNet.Vec3 ApplyPanoramaMap(DentalBaseDotNet.Vec3 point) { return point; }
+        public void AssignPanoramaIntersectionLineRenderEffectToMesh(DentalBaseDotNet.ViewerObject viewerObject) { }
+        public void AssignRenderEffectToMesh(DentalBaseDotNet.ViewerObject viewerObject) { }
+        public void AssociateSplineCurveWithPanorama(DentalBaseDotNet.SplineCurveDrawingInterface splineCurve) { }
+        public DentalBaseDotNet.ABox3 Bounds { get; set; }
+        public DentalBaseDotNet.ViewerObject CreateRectangleMeshWithRenderEffect(float width, float height) { return new DentalBaseDotNet.ViewerObject(); }
+        public bool DrawZTop { get; set; }
+        public float FalseColorGradientContrast { get; set; }
+        public bool FastPreview { get; set; }
+        public DentalBaseDotNet.Vec3 GetCenter() { return Location; }
+        public System.Collections.Generic.Dictionary<DentalBaseDotNet.VoxelationObject.density_t, float> DensityReferenceValues { get; } = new System.Collections.Generic.Dictionary<DentalBaseDotNet.VoxelationObject.density_t, float>();
+        public float GetDensityReferenceValue(DentalBaseDotNet.VoxelationObject.density_t densityType) { return DensityReferenceValues.TryGetValue(densityType, out float v) ? v : 0f; }
+        public void SetDensityReferenceValue(DentalBaseDotNet.VoxelationObject.density_t densityType, float value) { DensityReferenceValues[densityType] = value; }
+        public void InitPanoramicView(DentalBaseDotNet.SplineCurveDrawingInterface splineCurve, DentalBaseDotNet.Vec3 axisTop, float thickness) { }
+        public float IsoInnerThreshold { get; set; }
+        public float IsoOuterOpacity { get; set; }
+        public float IsoOuterThreshold { get; set; }
+        public object RenderMaterial { get; set; }
+        public void ResetClipPlane(int index) { }
+        public float SolidHighlightValue { get; set; }
+        public float SolidHighlightWidth { get; set; }
+        public event System.Action VisualizationParameterChangedEvent;
+        public float XRayBlacklevel { get; set; }
+        public DentalBaseDotNet.Range XRayRange { get; set; }
     }
 }

@@ -3,5 +3,7 @@ namespace DentalData
 {
     public class ExoceptionHandler
     {
+        // No dialog here: plain stand-in, nothing is shown.
+        public static void ShowErrorMessage(System.Exception exception, object owner) { }
     }
 }

@@ -36,7 +36,6 @@ namespace DentalData
 
         public DentalConfig.ScreenshotsSettings ScreenshotsData { get; set; }
 
-        public System.Collections.Generic.List<DicomObject> DicomHeadScans { get; set; } = new System.Collections.Generic.List<DicomObject>();
 
         /// <summary>The jaw's tooth parts; a caller puts them here.</summary>
         public System.Collections.Generic.List<ToothPart> AllParts { get; set; } = new System.Collections.Generic.List<ToothPart>();
@@ -107,5 +106,7 @@ namespace DentalData
         public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types) => AllPartsOfType(types);
         public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types, bool upperJaw) => AllPartsOfType(types).FindAll(p => upperJaw ? p.IsUpper == true : p.IsLower == true);
         public List<ToothPart> AllPartsOfType(ToothPartType type, bool upperJaw) => AllPartsOfType(type).FindAll(p => upperJaw ? p.IsUpper == true : p.IsLower == true);
+        public event ToothPartChangedEventHandler OnToothPartChanged;
+        public DicomDataSettings DicomDataSettings { get; set; } = new DicomDataSettings();
     }
 }

@@ -3,5 +3,7 @@ namespace DentalData
 {
     public class Measurement
     {
+        public bool IsValid { get; set; }
+        public MeasurementViewInformation MeasurementViewInformation { get; set; }
     }
 }

@@ -5,7 +5,6 @@ namespace DentalData
     {
         public string Text { get; set; }
         public string HelpText { get; set; }
-        public System.Windows.Media.ImageSource Icon { get; set; }
         public MultiMessageBoxItemData(string text, string helpText, System.Windows.Media.ImageSource icon) { Text = text; HelpText = helpText; Icon = icon; }
         public MultiMessageBoxItemData(string caption, string description, object icon) { Caption = caption; Description = description; Icon = icon; }
         public string Caption { get; set; }

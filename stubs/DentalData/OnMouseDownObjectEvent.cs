@@ -1,5 +1,5 @@
 // Stand-in for the host program's DentalData.OnMouseDownObjectEvent; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public delegate void OnMouseDownObjectEvent(object sender, System.EventArgs e);
+    public delegate void OnMouseDownObjectEvent(DentalBaseDotNet.ViewerMouseEventArgs argsMayBeNull);
 }

@@ -1,5 +1,5 @@
 // Stand-in for the host program's DentalData.OnMouseMoveOverObjectEvent; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public delegate void OnMouseMoveOverObjectEvent(object sender, System.EventArgs e);
+    public delegate void OnMouseMoveOverObjectEvent(DentalBaseDotNet.ViewerMouseEventArgs argsMayBeNull);
 }

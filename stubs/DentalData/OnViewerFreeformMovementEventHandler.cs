@@ -1,5 +1,5 @@
 // Stand-in for the host program's DentalData.OnViewerFreeformMovementEventHandler; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public delegate void OnViewerFreeformMovementEventHandler(object sender, System.EventArgs e);
+    public delegate void OnViewerFreeformMovementEventHandler(DentalBaseDotNet.ViewerObject vobj, DentalBaseDotNet.Matrix4 relativeMatrix, DentalBaseDotNet.ViewerObject vobjThatWasOriginallyMovedByMouseIfDifferent);
 }

@@ -90,5 +90,39 @@ namespace DentalData
         public void Dispose()
         {
         }
+        public void DestroyOverlayImage() { }
+        public System.Drawing.Bitmap GetOverlayImage(bool create) { return null; }
+        public DentalBaseDotNet.Viewer.SuppressDrawLock GetSuppressDrawLock() { return new DentalBaseDotNet.Viewer.SuppressDrawLock(this); }
+        public bool Input3DMouseEnabled { get; set; }
+        public bool IsInitialized { get; set; }
+        public event OnMouseDownObjectEvent OnMouseDownObject;
+        public void SetOverlayOrUnderlayImage(bool overlay, System.Drawing.Bitmap image) { }
+        public void SetOverlayOrUnderlayImagePosition(bool overlay, string position, System.Drawing.Bitmap image) { }
+        public bool TouchScreenEnabled { get; set; }
+        // Engine work (drawing, mouse handling, clip planes): plain stand-ins; settings are kept.
+        public void EnforceDrawSoon() { }
+        public void ClearViewClipPlanes() { }
+        public System.Windows.Forms.Cursor CursorOnFocus { get; set; }
+        public DentalBaseDotNet.FreeformSettings FreeformSettings { get; set; }
+        public bool InputDeviceHotKeysEnabled { get; set; }
+        public void MouseMoveHandlingDoNotForceObjectsUnderMouseUpdateUntilNextMouseUp() { }
+        public ViewerMouseButtons MouseViewMove { get; set; }
+        public ViewerMouseButtons MouseViewRotate { get; set; }
+        public ViewerMouseButtons MouseWheelZoom { get; set; }
+        public event OnMouseDownObjectEvent OnMouseLeaveObject;
+        public event OnMouseMoveOverObjectEvent OnMouseMoveOverObject;
+        public event OnViewerFreeformMovementEventHandler OnViewerFreeformMovement;
+        public event System.Windows.Forms.KeyEventHandler OnViewerKeyDown;
+        public event System.Windows.Forms.KeyEventHandler OnViewerKeyUp;
+        public bool PolygonSelectionMode { get; set; }
+        public DentalBaseDotNet.Matrix4 RenderMatrix { get; set; }
+        public DentalBaseDotNet.Matrix4 ScreenMatrix { get; set; }
+        public ScaleSettings ScaleSettings { get; set; }
+        public void SetContextMenuDisabledForNextMouseUpEvent() { }
+        public bool SetRotationCenterByMouseWheelClickDisabled { get; set; }
+        public System.Collections.Generic.Dictionary<int, DentalBaseDotNet.CPlane> ViewClipPlanes { get; } = new System.Collections.Generic.Dictionary<int, DentalBaseDotNet.CPlane>();
+        public System.Collections.Generic.Dictionary<int, bool> ViewClipPlanesEnabled { get; } = new System.Collections.Generic.Dictionary<int, bool>();
+        public void set_ViewClipPlanes(int index, DentalBaseDotNet.CPlane plane) { ViewClipPlanes[index] = plane; }
+        public void set_ViewClipPlanesEnabled(int index, bool enabled) { ViewClipPlanesEnabled[index] = enabled; }
     }
 }

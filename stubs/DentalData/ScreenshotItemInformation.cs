@@ -17,5 +17,7 @@ namespace DentalData
         public byte[] ScreenshotData { get; set; }
 
         public ScreenshotExportTargets ExportTargets { get; set; }
+        public string UserDefinedCommentForCaption { get; set; }
+        public System.Drawing.Image GetScreenshotAsImage() { if (ScreenshotData == null) return null; return System.Drawing.Image.FromStream(new System.IO.MemoryStream(ScreenshotData)); }
     }
 }

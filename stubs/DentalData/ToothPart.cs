@@ -81,11 +81,9 @@ namespace DentalData
         protected override void Dispose(bool disposing) { IsDisposedViewerObject = true; }
         public double EstimateHeight(DentalBaseDotNet.Vec3 axis) { return 0; }
         public string FileName { get; set; }
-        public Dictionary<string, object> MeshData { get; } = new Dictionary<string, object>();
-        public DentalBaseDotNet.Matrix4? GetMeshData_Matrix4(string key) => MeshData.TryGetValue(key, out object v) ? (DentalBaseDotNet.Matrix4?)v : null;
+        public Dictionary<string, object> MeshData => _meshData;
         public void SetMeshData_Matrix4(string key, DentalBaseDotNet.Matrix4 value) { MeshData[key] = value; }
         public void SetMeshData_Double(string key, double value) { MeshData[key] = value; }
-        public void SetMeshData_IntArray(string key, int[] value) { MeshData[key] = value; }
         public void SetMeshData_Direction(string key, DentalBaseDotNet.Vec3 value) { MeshData[key] = value; }
         public void SetMeshData_OBox3(string key, DentalBaseDotNet.OBox3 value) { MeshData[key] = value; }
         public void SetMeshData_PointArray(string key, List<DentalBaseDotNet.Vec3> value, bool closed) { MeshData[key] = value; }
@@ -93,7 +91,6 @@ namespace DentalData
         public static string HashFromFileOnLoad_ComputeNow(string fileName) { using (var sha = System.Security.Cryptography.SHA256.Create()) using (var s = System.IO.File.OpenRead(fileName)) return System.BitConverter.ToString(sha.ComputeHash(s)).Replace("-", ""); }
         public void SetMeshData_HashSHAFromFile(string fileName, string key, bool computeNow = false) { MeshData[key] = HashFromFileOnLoad_ComputeNow(fileName); }
         public void SetMeshData_HashSHAFromFile_LoadToothPartFileHash(string fileName, bool computeNow, bool storeFileName) { SetMeshData_HashSHAFromFile(fileName, "LoadToothPartFileHash", computeNow); }
-        public void GetMeshData_HashSHAFromFile(string key, out string hash) { hash = MeshData.TryGetValue(key, out object v) ? v as string : null; }
         public bool HashFromFileOnLoad_IsStillEqualTo(string fileName) { return false; }
         public void InitMeshAccelerators() { }
         public void InvertMeshOrientation() { }
@@ -113,11 +110,15 @@ namespace DentalData
         public string GetMeshChecksum() { return null; }
         public void SaveToFile(DentalBaseDotNet.MeshFileFormat format, string fileName) { }
         public void SetMeshData_HashSHAFromFile(string fileName, string key, bool computeNow, bool storeFileName) { MeshData[key] = HashFromFileOnLoad_ComputeNow(fileName); }
-        public HashSet<string> ProcessorsUsed { get; } = new HashSet<string>();
         public bool IsVirtuallyExtracted { get; set; }
         public string NameOverrideForDisplay { get; set; }
         public string NameOverrideForDisplayOrName => NameOverrideForDisplay ?? Name;
         public bool? IsInBothJaws { get; set; }
         public ToothPart(ToothPartType partType, Scene scene, string fileName) { PartType = partType; Scene = scene; FileName = fileName; }
+        public bool KeepsOriginalColorEvenOnCollision { get; set; }
+        public object RenderMaterial { get; set; }
+        // Engine work (volume meshes, shared meshes): nothing here.
+        public float GetVolumeMeshIsoLevel() { return 0f; }
+        public void SetSharedMesh(DentalBaseDotNet.ViewerObject other, bool share) { }
     }
 }

@@ -487,7 +487,6 @@ namespace DentalData
         WireGraft,
         WireUpperJaw,
         dentalSplint,
-        invalid,
         mesh_clLowerJaw,
         mesh_clUpperJaw,
         missing,

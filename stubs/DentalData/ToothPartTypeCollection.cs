@@ -42,5 +42,13 @@ namespace DentalData
         public static ToothPartTypeCollection SurgicalGuideRelatedLibraryParts { get; set; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection ToothPartsToAssignToNewTeethThatWereAddedInImplantPlanningImport { get; set; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection Unsegmented { get; set; } = new ToothPartTypeCollection();
+        // Type lists of the host's configuration: a caller fills them; empty by default.
+        public static ToothPartTypeCollection AddRemoveToothPartTypesInOpenImplanPlanningViewsForImplantPlanning { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection AllowedInPanoramics { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection DrawWithOutliningOnlyInSecondaryViews { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection DrawableAs3dOrOutliningInSecondaryViews { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ImplantPlanningAttachToPrimaryObjectsAndShareMeshInSecondaryViews { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection RegisterOntoTheseInRegisterDicomProcessor { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ToothPartTypesToCloneInSecondaryViews { get; set; } = new ToothPartTypeCollection();
     }
 }

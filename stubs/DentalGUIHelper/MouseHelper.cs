@@ -3,5 +3,7 @@ namespace DentalGUIHelper
 {
     public class MouseHelper
     {
+        // Reads the current mouse buttons of the system.
+        public static bool AnyOtherMouseButtonPressed() { return System.Windows.Forms.Control.MouseButtons != System.Windows.Forms.MouseButtons.None; }
     }
 }
