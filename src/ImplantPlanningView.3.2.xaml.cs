@@ -237,7 +237,7 @@ namespace DentalHelperLib
             _currentSolidCriticalMode = SolidCriticalMode.RedBlue;
             _implantPlanningViewType = type;
             this.secondaryView.ImplantPlanningView = this;
-            this.secondaryView.InitializeSceneViewControl(primaryScene, jaw, true, false, 0, true);
+            this.secondaryView.InitializeSceneViewControl(primaryScene, jaw, true, false, IntPtr.Zero, true);
             // The draw lock is kept for the duration of initialisation so that the secondary scene
             // does not redraw for each object added below.
             m_SuppressDrawLockDuringInitialization = this.secondaryView.SceneSecondary.GetSuppressDrawLock();
@@ -546,7 +546,7 @@ namespace DentalHelperLib
             Ray mouseRay = this.ScenePrimary.MouseRay;
             // The mouse ray is intersected with a plane through the secondary centre, facing the
             // camera. This gives a point to measure against the cut rectangle.
-            mouseRay.Intersect(new CPlane(this.ScenePrimary.MouseRay.Direction, this.SecondaryCenter), out pointOnPlaneTemp8);
+            mouseRay.Intersect(new CPlane(this.ScenePrimary.MouseRay.Direction, this.SecondaryCenter), ref pointOnPlaneTemp8);
 
             double lambdaIn3 = 0;
             double lambdaOut3 = 0;
@@ -554,7 +554,7 @@ namespace DentalHelperLib
             // We don't want to show corners of rectangle if too far away.
 
             bool nearbyBox = this.CutTextureObjectPrimary.BoundingBoxO.DistanceTo(pointOnPlaneTemp8, false) < _rectangleSteps;
-            bool intersectscaledBox = this.CutTextureObjectPrimary.BoundingBoxO.GetScaled(_limitingFactorSecondaryCenterHeightDistance).IntersectRay(this.ScenePrimary.MouseRay, out lambdaIn3, out lambdaOut3);
+            bool intersectscaledBox = this.CutTextureObjectPrimary.BoundingBoxO.GetScaled(_limitingFactorSecondaryCenterHeightDistance).IntersectRay(this.ScenePrimary.MouseRay, ref lambdaIn3, ref lambdaOut3);
             // The handles are shown while a freeform drag is in progress, or when the plane or
             // frame is visible, no other drag is running, and the mouse is near or over the
             // enlarged rectangle box. Because && binds tighter than ||, FreeformingOngoing alone

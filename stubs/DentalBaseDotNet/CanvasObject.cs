@@ -17,5 +17,9 @@ namespace DentalBaseDotNet
         public bool OpacityIsFixedForUsers { get; set; }
         public bool DrawZTop { get; set; }
         public void SetDrawZTop(bool drawZTop) { DrawZTop = drawZTop; }
+        public CanvasObject() { }
+        public CanvasObject(Viewer viewer) { Viewer = viewer; }
+        public System.Collections.Generic.List<System.Tuple<Vec3, float, System.Drawing.Color>> Balls { get; } = new System.Collections.Generic.List<System.Tuple<Vec3, float, System.Drawing.Color>>();
+        public void AddBall(Vec3 center, float radius, System.Drawing.Color color) { Balls.Add(System.Tuple.Create(center, radius, color)); }
     }
 }

@@ -230,5 +230,7 @@ namespace DentalBaseDotNet
         public void TransformPoints(System.Collections.Generic.IList<Vec3> points) { if (points == null) return; for (int i = 0; i < points.Count; i++) points[i] = Mult(points[i]); }
         /// <summary>The 16 values row by row, as XML files store them.</summary>
         public double[] Values { get { return (double[])M.Clone(); } set { m = value == null ? null : (double[])value.Clone(); } }
+        /// <summary>The rotation that turns from onto to, about the point center.</summary>
+        public static Matrix4 Rotation(Vec3 from, Vec3 to, Vec3 center) => Translation(center) * Rotation(from, to) * Translation(-center);
     }
 }

@@ -6,7 +6,8 @@ namespace DentalBaseDotNet
         public static DentalData.ToothPart CreateCylinder(DentalData.Scene scene, Vec3 start, Vec3 direction, double radius, double length, int segments, int capSegments) { return null; }
         public static DentalData.ToothPart CreateSphere(DentalData.Scene scene, Vec3 center, float radius) { return null; }
         public static void BooleanOperationOnMesh(DentalData.BooleanOperationType type, DentalData.ToothPart a, DentalData.ToothPart b) { }
-        public static void CreateSharedMesh(ViewerObject parent, ViewerObject child) { }
+        public static ViewerObject CreateSharedMesh(ViewerObject parent, ViewerObject child) { return child ?? new ViewerObject(parent?.Viewer); }
+        public static ViewerObject CreateSharedMesh(ViewerObject parent, ViewerObject child, bool flag) { return CreateSharedMesh(parent, child); }
         // Engine work (building the patch mesh): an empty object stands for the patch.
         public static ViewerObject CreateParametricPatch(DentalData.Scene scene, int uSteps, int vSteps, System.Func<int, int, Vec3> pointFunction, ViewerObject reuse) { return reuse ?? new ViewerObject(); }
     }

@@ -200,5 +200,26 @@ namespace DentalBaseDotNet
         }
         /// <summary>Maps the box onto the unit cube [0,1]^3: the corner (-,-,-) goes to the origin, each full axis to a unit axis.</summary>
         public Matrix4 MatrixToStandardBox => Matrix4.TransformationFromCoordinateSystem(GetAxis(0) * 2, GetAxis(1) * 2, GetAxis(2) * 2, center - GetAxis(0) - GetAxis(1) - GetAxis(2)).Inverse();
+        /// <summary>True when the plane passes through the box (corners on both sides or on it).</summary>
+        public bool Intersect(CPlane plane)
+        {
+        if (IsEmpty) return false;
+        bool below = false, above = false;
+        foreach (Vec3 c in Corners) { double d = (c - plane.Point).Dot(plane.Normal); if (d <= 0) below = true; if (d >= 0) above = true; }
+        return below && above;
+        }
+        /// <summary>The smallest box with the axes axisX, axisY and their cross product that holds the points.</summary>
+        public OBox3(IEnumerable<Vec3> points, Vec3 axisX, Vec3 axisY)
+        {
+        Vec3 ax = axisX.GetNormalized(), ay = axisY.GetNormalized(), az = ax.Cross(ay).GetNormalized();
+        var dirs = new[] { ax, ay, az };
+        var min = new[] { double.MaxValue, double.MaxValue, double.MaxValue };
+        var max = new[] { double.MinValue, double.MinValue, double.MinValue };
+        bool any = false;
+        foreach (Vec3 p in points) { any = true; for (int i = 0; i < 3; i++) { double v = p.Dot(dirs[i]); min[i] = Math.Min(min[i], v); max[i] = Math.Max(max[i], v); } }
+        if (!any) { center = Vec3.NaN; axes = null; return; }
+        center = dirs[0] * ((min[0] + max[0]) / 2) + dirs[1] * ((min[1] + max[1]) / 2) + dirs[2] * ((min[2] + max[2]) / 2);
+        axes = new[] { dirs[0] * ((max[0] - min[0]) / 2), dirs[1] * ((max[1] - min[1]) / 2), dirs[2] * ((max[2] - min[2]) / 2) };
+        }
     }
 }

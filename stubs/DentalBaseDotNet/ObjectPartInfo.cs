@@ -14,5 +14,6 @@ namespace DentalBaseDotNet
         public Vec3 LocationLocal { get; set; }
         public Vec3 LocationGlobal { get; set; }
         public Vec3 NormalGlobal { get; set; }
+        public ObjectPartInfo(ViewerObject obj, bool ispartOfScene, Vec3 locationGlobal) { this.obj = obj; LocationGlobal = locationGlobal; }
     }
 }

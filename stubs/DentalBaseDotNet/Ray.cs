@@ -7,5 +7,13 @@ namespace DentalBaseDotNet
         public Vec3 Origin;
         public Vec3 Direction;
         public Ray(Vec3 origin, Vec3 direction) : this() { Origin = origin; Direction = direction; }
+        /// <summary>Where the ray's line meets the plane; false when it runs parallel to it.</summary>
+        public bool Intersect(CPlane plane, ref Vec3 result)
+        {
+        double den = Direction.Dot(plane.Normal);
+        if (System.Math.Abs(den) < 1e-12) return false;
+        result = Origin + Direction * ((plane.Point - Origin).Dot(plane.Normal) / den);
+        return true;
+        }
     }
 }

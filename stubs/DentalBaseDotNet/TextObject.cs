@@ -9,5 +9,7 @@ namespace DentalBaseDotNet
         public bool CastShadow { get; set; }
         public double HorizontalAlignment { get; set; }
         public double VerticalAlignment { get; set; }
+        public TextObject() { }
+        public TextObject(Viewer viewer, string text, double size) { Viewer = viewer; Text = text; }
     }
 }

@@ -51,8 +51,8 @@ namespace DentalBaseDotNet
             return l == 0 ? this : this / l;
         }
 
-        /// <summary>Normalises in place and returns the length it had.</summary>
-        public double Normalize()
+        /// <summary>Normalises in place; false when the vector has no length (it is then left unchanged).</summary>
+        public bool Normalize()
         {
             double l = Length;
             if (l != 0)
@@ -61,7 +61,7 @@ namespace DentalBaseDotNet
                 y /= l;
                 z /= l;
             }
-            return l;
+            return l != 0;
         }
 
         public double Dot(Vec3 o) => x * o.x + y * o.y + z * o.z;

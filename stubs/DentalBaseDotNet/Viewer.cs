@@ -26,7 +26,7 @@ namespace DentalBaseDotNet
         public bool IsMouseViewIsActivated { get; set; }
         public int ObjectsUnderCursorCount { get; set; }
         public Ray MouseRay { get; set; }
-        public int FreeformButtons { get; set; }
+        public DentalData.ViewerMouseButtons FreeformButtons { get; set; }
         public ulong GetLastMouseDownMilliseconds(bool left, bool right, bool middle) { return 0; }
         public ulong GetLastMouseViewModeTimeInMs() { return 0; }
         public void SetTouchScreenButtonStateAllOff() { }
@@ -52,5 +52,7 @@ namespace DentalBaseDotNet
         public event DentalData.OnMouseDownObjectEvent OnMouseDownObject;
         public void RemoveObject(ViewerObject obj) { }
         public Vec3 ViewDirection { get; set; }
+        public bool IsFreeformingGoingOnRightNow(bool includeOtherViewers) { return false; }
+        public System.Collections.Generic.List<ObjectPartInfo> castRay(Ray ray, bool flag1, bool flag2, bool flag3, double zNear, double zFar) { return castRay(ray, flag1, flag2, flag3, zNear, zFar, false); }
     }
 }

@@ -109,5 +109,11 @@ namespace DentalBaseDotNet
         public bool HasVolumeMeshAsObject3D() { return false; }
         public void UpdateIntersectionRectangleOfVolumeMeshObject(Matrix4 matrix) { }
         public double distanceTo(Vec3 point) { return double.NaN; }
+        public ViewerObject() { }
+        public ViewerObject(Viewer viewer) { Viewer = viewer; }
+        // Engine work (loading the mesh file): the file name is kept, no mesh is read.
+        public ViewerObject(Viewer viewer, string fileName, bool flag1, bool flag2) { Viewer = viewer; FileName = fileName; }
+        public void SetMeshFrom(ViewerObject other, bool flag1, bool flag2) { }
+        public OBox3 GetBoundingBoxO_XY(Vec3 axisZ) { return new OBox3(); }
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the host program's DentalBaseDotNet.VoxelationObject; it declares what DentalHelperLib uses of it.
 namespace DentalBaseDotNet
 {
-    public class VoxelationObject
+    public class VoxelationObject : ViewerObject
     {
         public enum VisualizationMode
         {
@@ -69,5 +69,6 @@ namespace DentalBaseDotNet
         public VoxelationObject(DentalData.Scene scene, DentalData.DicomObject dicomObject)
         {
         }
+        public VoxelationObject() { }
     }
 }

@@ -11,5 +11,8 @@ namespace DentalData.ImplantPlanning
         public void UpdateVisualization() { }
         public bool IsCurrentlySelected { get; set; }
         public DentalBaseDotNet.Vec3 AxisUp { get; set; }
+        public AnchorPin() { }
+        // A copy of the part for another scene: the part type is taken over.
+        public AnchorPin(DentalData.ToothPart source, DentalData.Scene scene) { PartType = source.PartType; Scene = scene; }
     }
 }

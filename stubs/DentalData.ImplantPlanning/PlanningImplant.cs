@@ -18,5 +18,8 @@ namespace DentalData.ImplantPlanning
         public void AttachViewerObjectToPlanningImplant(DentalBaseDotNet.ViewerObject viewerObject) { AttachedViewerObjects.Add(viewerObject); }
         public void UpdateVisualization() { }
         public bool IsSelected { get; set; }
+        public PlanningImplant() { }
+        // A copy of the part for another scene: the part type is taken over.
+        public PlanningImplant(DentalData.ToothPart source, DentalData.Scene scene) { PartType = source.PartType; Scene = scene; }
     }
 }

@@ -3,6 +3,6 @@ namespace DentalData
 {
     public class AnchorPinDependentMeasurementViewInformation : MeasurementViewInformation
     {
-        public int PinIndex { get; set; }
+        public string PinIndex { get; set; }
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the host program's DentalData.DicomObject; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class DicomObject : DentalBaseDotNet.ViewerObject
+    public class DicomObject : DentalBaseDotNet.VoxelationObject
     {
         public DentalBaseDotNet.DicomSeries LoadedSeries { get; set; }
 

@@ -114,7 +114,7 @@ namespace DentalData
         public event OnViewerFreeformMovementEventHandler OnViewerFreeformMovement;
         public event System.Windows.Forms.KeyEventHandler OnViewerKeyDown;
         public event System.Windows.Forms.KeyEventHandler OnViewerKeyUp;
-        public bool PolygonSelectionMode { get; set; }
+        public DentalConfig.PolygonSelectionMode PolygonSelectionMode { get; set; }
         public DentalBaseDotNet.Matrix4 RenderMatrix { get; set; }
         public DentalBaseDotNet.Matrix4 ScreenMatrix { get; set; }
         public ScaleSettings ScaleSettings { get; set; }
@@ -124,5 +124,6 @@ namespace DentalData
         public System.Collections.Generic.Dictionary<int, bool> ViewClipPlanesEnabled { get; } = new System.Collections.Generic.Dictionary<int, bool>();
         public void set_ViewClipPlanes(int index, DentalBaseDotNet.CPlane plane) { ViewClipPlanes[index] = plane; }
         public void set_ViewClipPlanesEnabled(int index, bool enabled) { ViewClipPlanesEnabled[index] = enabled; }
+        public void ZoomToBox(DentalBaseDotNet.OBox3 box, DentalBaseDotNet.Vec3 viewDirection, DentalBaseDotNet.Vec3 viewAxisUp, System.Windows.Forms.Padding zoomSpacing) { }
     }
 }

@@ -1,0 +1,246 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DentalBaseDotNet;
+using DentalData;
+using DentalData.ImplantPlanning;
+
+namespace DentalHelperLib
+{
+    /// <summary>
+    /// Members of the planning views that ImplantPlanningView, its view control, the intersection
+    /// markers and the jaw ridge controller call on ImplantPlanningHelper.
+    /// </summary>
+    public static partial class ImplantPlanningHelper
+    {
+        private static class PlanningViewsState
+        {
+            internal static CanvasObject ScenePrimaryCanvas;
+            internal static readonly Dictionary<ImplantPlanningView, ViewerObject> PanoramaIntersectionMappedRectangles = new Dictionary<ImplantPlanningView, ViewerObject>();
+            internal static readonly HashSet<ViewerObject> ObjectsFollowedByTheViews = new HashSet<ViewerObject>();
+        }
+
+        /// <summary>
+        /// The canvas of the main viewer that the views draw their frames and markers on; set by
+        /// whoever creates it.
+        /// </summary>
+        public static CanvasObject ScenePrimaryCanvas
+        {
+            get { return PlanningViewsState.ScenePrimaryCanvas; }
+            set { PlanningViewsState.ScenePrimaryCanvas = value; }
+        }
+
+        /// <summary>
+        /// Per view, the rectangle that marks its cut in the panorama.
+        /// </summary>
+        public static Dictionary<ImplantPlanningView, ViewerObject> PanoramaIntersectionMappedRectangles
+        {
+            get { return PlanningViewsState.PanoramaIntersectionMappedRectangles; }
+        }
+
+        /// <summary>
+        /// The primary objects whose visibility and opacity the secondary views follow.
+        /// </summary>
+        public static IEnumerable<ViewerObject> ObjectsFollowedByTheViews
+        {
+            get { return PlanningViewsState.ObjectsFollowedByTheViews; }
+        }
+
+        public static void AddOrRemoveVisibilityOrOpacityChangedEventToViewerObject(ViewerObject viewerObject, bool add)
+        {
+            if (viewerObject == null)
+                return;
+            if (add)
+                PlanningViewsState.ObjectsFollowedByTheViews.Add(viewerObject);
+            else
+                PlanningViewsState.ObjectsFollowedByTheViews.Remove(viewerObject);
+        }
+
+        /// <summary>
+        /// Shows the object in the metal material, tinted with the colour when one is given.
+        /// </summary>
+        public static void ApplyMetalMaterialColorRenderEffect(ViewerObject viewerObject, System.Drawing.Color? color)
+        {
+            if (viewerObject == null)
+                return;
+            viewerObject.SetRenderEffect("MetalMaterialColor");
+            if (color.HasValue)
+                viewerObject.SetRenderEffectParameter("Color", color.Value);
+        }
+
+        /// <summary>
+        /// The canvas tag of the marker that the base view draws for its intersection with the
+        /// other view: one tag per ordered pair of view types.
+        /// </summary>
+        public static int ViewIntersectionTag(ImplantPlanningViewType baseType, ImplantPlanningViewType intersectedType)
+        {
+            return 1000 + ((int)baseType + 1) * 16 + ((int)intersectedType + 1);
+        }
+
+        /// <summary>
+        /// The view's title in the user's language (translation key "ImplantPlanningViewType." and
+        /// the type's name).
+        /// </summary>
+        public static string GetImplantPlanningViewDefaultDescriptionString(ImplantPlanningViewType type)
+        {
+            return DentalConfig.ConfigBase.Translation["ImplantPlanningViewType." + type];
+        }
+
+        /// <summary>
+        /// The colour that marks a view type (frame, markers): the colour setting
+        /// "ImplantPlanningView" + type name + "BackGroundColor".
+        /// </summary>
+        public static System.Drawing.Color GetImplantPlanningViewDefaultBackGroundColor(ImplantPlanningViewType type)
+        {
+            return DentalData.Config.ColorParams.GetColor("ImplantPlanningView" + type + "BackGroundColor");
+        }
+
+        public static void ClearViewIntersectionMarkerInCanvas(CanvasObject canvas, ImplantPlanningViewType baseType, ImplantPlanningViewType intersectedType)
+        {
+            canvas?.ClearAllWithTag(ViewIntersectionTag(baseType, intersectedType));
+        }
+
+        /// <summary>
+        /// The clip plane slot of the DICOM object in the main viewer that a view type cuts with
+        /// (the main viewer itself has slot 0).
+        /// </summary>
+        public static int CutPlaneMappingToScenePrimary(ImplantPlanningViewType type)
+        {
+            return (int)type + 1;
+        }
+
+        /// <summary>
+        /// Full extent of the box measured along the direction.
+        /// </summary>
+        public static double GetExtentOfBoxAlongDirection(OBox3 box, Vec3 direction)
+        {
+            Vec3 d = direction.GetNormalized();
+            double extent = 0;
+            for (int i = 0; i < 3; i++)
+                extent += Math.Abs(box.GetAxis(i).Dot(d));
+            return extent * 2;
+        }
+
+        /// <summary>
+        /// Default axes of a view from the jaw axes: index 2 is the view normal, 1 the up
+        /// direction and 0 the right direction (up x normal). Top looks along the jaw's top axis
+        /// with the front axis up, Side along the left axis and every other view along the front
+        /// axis, both with the top axis up.
+        /// </summary>
+        public static Vec3 GetDefaultAxisOfImplantPlanningViewType(ImplantPlanningView ipv, int axisIndex)
+        {
+            DentalConfig.ImplantPlanningData data = ipv?.Jaw?.ImplantPlanningData ?? Jaw?.ImplantPlanningData;
+            if (data == null)
+                return Vec3.NaN;
+            Vec3 normal, up;
+            switch (ipv.ImplantPlanningViewType)
+            {
+                case ImplantPlanningViewType.Top:
+                    normal = data.JawAxisTop;
+                    up = data.JawAxisFront;
+                    break;
+                case ImplantPlanningViewType.Side:
+                    normal = data.JawAxisLeft;
+                    up = data.JawAxisTop;
+                    break;
+                default:
+                    normal = data.JawAxisFront;
+                    up = data.JawAxisTop;
+                    break;
+            }
+            return axisIndex == 2 ? normal : axisIndex == 1 ? up : up.Cross(normal);
+        }
+
+        /// <summary>
+        /// The first visualization mode the view offers: Implant for panoramic views, Mesh for
+        /// the others.
+        /// </summary>
+        public static VoxelationObject.VisualizationMode GetDefaultVisualizationModeOfImplantPlanningViewType(ImplantPlanningView ipv)
+        {
+            return ipv.IsPanoramic ? VoxelationObject.VisualizationMode.Implant : VoxelationObject.VisualizationMode.Mesh;
+        }
+
+        /// <summary>
+        /// The focused implant, else the first planned implant, else the first anchor pin.
+        /// </summary>
+        public static ImplantPlanningToothPart GetArbitraryImplantPlanningPartToFocus()
+        {
+            return (ImplantPlanningToothPart)FocusedImplant
+                ?? (ImplantPlanningToothPart)PlanningImplants?.FirstOrDefault()
+                ?? AnchorPins?.FirstOrDefault();
+        }
+
+        /// <summary>
+        /// The direction lines drawn for an implant. The implant data here carries no prosthetic
+        /// connection or marker directions, so the list is empty.
+        /// </summary>
+        public static List<ImplantDirection> GetImplantDirectionsForImplant(PlanningImplant implant, bool prostheticConnectionDirections, bool markerDirections)
+        {
+            return new List<ImplantDirection>();
+        }
+
+        /// <summary>
+        /// Redraws the views that hang on the jaw ridge spline.
+        /// </summary>
+        public static void UpdateSplineDependentViews()
+        {
+            OpenedImplantPlanningViews.Where(ipv => ipv.IsSplineDependent).ToList().ForEach(ipv => ipv.UpdateView());
+        }
+
+        /// <summary>
+        /// Places the markers of the view where its cut plane crosses the cut rectangles of the
+        /// other open views; a rectangle the plane does not cross hides its marker.
+        /// </summary>
+        public static void UpdateViewIntersectionMarkers(ImplantPlanningView ipv)
+        {
+            if (ipv?.ViewIntersectionMarkers == null)
+                return;
+            var plane = new CPlane(ipv.SecondaryNormal, ipv.SecondaryCenter);
+            foreach (ImplantPlanningView other in OpenedImplantPlanningViews)
+            {
+                int index = (int)other.ImplantPlanningViewType;
+                if (ReferenceEquals(other, ipv) || index < 0 || index >= ipv.ViewIntersectionMarkers.Length || ipv.ViewIntersectionMarkers[index] == null)
+                    continue;
+                Vec3 right = other.SecondaryDirectionRight * (other.CutTextureWidth * 0.5);
+                Vec3 up = other.SecondaryDirectionUp * (other.CutTextureHeight * 0.5);
+                Vec3 c = other.SecondaryCenter;
+                var corners = new[] { c - right - up, c + right - up, c + right + up, c - right + up };
+                var hits = new List<Vec3>();
+                for (int i = 0; i < 4; i++)
+                {
+                    Vec3 hit = Vec3.NaN;
+                    if (new LineSegment(corners[i], corners[(i + 1) % 4]).Intersect(plane, ref hit, false))
+                        hits.Add(hit);
+                }
+                if (hits.Count >= 2)
+                    ipv.ViewIntersectionMarkers[index].Update(other, hits[0], hits[1]);
+                else
+                    ipv.ViewIntersectionMarkers[index].Invalidate();
+            }
+        }
+
+        private static System.Drawing.Point _focusInactiveImplantMouseDownLocation;
+
+        /// <summary>
+        /// Mouse handlers of a view's scene: a double click at the place of the last press focuses
+        /// the implant of the view it happened in.
+        /// </summary>
+        public static void FocusInactiveImplant_Viewer_MouseDown(object sender, System.Windows.Forms.MouseEventArgs e)
+        {
+            _focusInactiveImplantMouseDownLocation = e.Location;
+        }
+
+        public static void FocusInactiveImplant_Viewer_MouseUp(object sender, System.Windows.Forms.MouseEventArgs e)
+        {
+        }
+
+        public static void FocusInactiveImplant_Viewer_MouseDoubleClick(object sender, System.Windows.Forms.MouseEventArgs e)
+        {
+            if (e.Location != _focusInactiveImplantMouseDownLocation)
+                return;
+            ImplantPlanningView ipv = OpenedImplantPlanningViews.FirstOrDefault(v => ReferenceEquals(v.SceneSecondary, sender));
+            if (ipv?.ImplantToothPart is PlanningImplant implant)
+                FocusedImplant = implant;
+        }
+    }
+}
