@@ -7,5 +7,15 @@ namespace DentalBaseDotNet
         public string UID { get; set; }
         public DicomStudy Study { get; set; }
         public DentalConfig.MathUtils.DicomWindow FullRangeWindow { get; set; }
+
+        public string Modality { get; set; }
+
+        public string Description { get; set; }
+
+        public string ImageType { get; set; }
+
+        public int ImageCount { get; set; }
+
+        public System.DateTime? DateTime { get; set; }
     }
 }

@@ -6,5 +6,27 @@ namespace DentalConfig
         public static byte[] ImageToByteArray(System.Drawing.Image image) { if (image == null) return null; using (var ms = new System.IO.MemoryStream()) { image.Save(ms, System.Drawing.Imaging.ImageFormat.Png); return ms.ToArray(); } }
         // Engine work (finding the coloured frame): the image is handed back uncropped.
         public static System.Drawing.Image CropColorBorderInImage(System.Drawing.Image image, int borderWidth) { return image; }
+        public static System.Windows.Media.Imaging.BitmapImage ConvertToWpfImage(byte[] imageData)
+        {
+            if (imageData == null)
+                return null;
+            var image = new System.Windows.Media.Imaging.BitmapImage();
+            image.BeginInit();
+            image.StreamSource = new System.IO.MemoryStream(imageData);
+            image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+            image.EndInit();
+            return image;
+        }
+
+        public static System.Windows.Media.Imaging.BitmapImage ConvertToWpfImage(System.Drawing.Image image)
+        {
+            if (image == null)
+                return null;
+            using (var stream = new System.IO.MemoryStream())
+            {
+                image.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                return (System.Windows.Media.Imaging.BitmapImage)ConvertToWpfImage(stream.ToArray());
+            }
+        }
     }
 }

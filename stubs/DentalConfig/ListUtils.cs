@@ -4,5 +4,9 @@ namespace DentalConfig
     public class ListUtils
     {
         public static System.Collections.Generic.List<T> GetEnumValues<T>() { return new System.Collections.Generic.List<T>((T[])System.Enum.GetValues(typeof(T))); }
+        public static string ListAsString<T>(System.Collections.Generic.IEnumerable<T> list, string separator)
+        {
+            return string.Join(separator, list);
+        }
     }
 }

@@ -5,5 +5,10 @@ namespace DentalConfig
     {
         // No message box here: plain stand-in, nothing is shown and nothing is chosen.
         public static System.Windows.MessageBoxResult Show(string message, string caption, System.Windows.MessageBoxButton button = System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage image = System.Windows.MessageBoxImage.None) { return System.Windows.MessageBoxResult.Cancel; }
+
+        public static System.Windows.MessageBoxResult Show(string messageBoxText, string caption)
+        {
+            return System.Windows.MessageBoxResult.None;
+        }
     }
 }

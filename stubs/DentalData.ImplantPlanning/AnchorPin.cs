@@ -4,6 +4,7 @@ namespace DentalData.ImplantPlanning
     public class AnchorPin : ImplantPlanningToothPart
     {
         public string PinIndex { get; set; }
+
         public Tooth ArtificialTooth { get; set; }
         public ImplantConfig FixationConfig { get; set; }
         public ImplantConfigSet ImplantConfigSetForThisPart { get; set; }
@@ -14,5 +15,6 @@ namespace DentalData.ImplantPlanning
         public AnchorPin() { }
         // A copy of the part for another scene: the part type is taken over.
         public AnchorPin(DentalData.ToothPart source, DentalData.Scene scene) { PartType = source.PartType; Scene = scene; }
+        public string PinIndexWithArrow { get; set; }
     }
 }

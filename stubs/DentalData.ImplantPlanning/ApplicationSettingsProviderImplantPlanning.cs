@@ -20,5 +20,7 @@ namespace DentalData.ImplantPlanning
         public int PanoramaCurveThicknessSliderMaxValue { get; set; }
         public bool SecondaryViewShowGridDefault { get; set; }
         public bool SynchronizeImplantCrossViewsDefault { get; set; }
+
+        public bool HideSignatureFieldOnCoverPageOfSurgicalGuideReport { get; set; }
     }
 }

@@ -1,14 +1,13 @@
 // Stand-in for the host program's DentalData.ImplantPlanning.ImplantLibraryEntry; it declares what DentalHelperLib uses of it.
 using System.Collections.Generic;
-
 namespace DentalData.ImplantPlanning
 {
     public class ImplantLibraryEntry : IImplantLibraryEntry
     {
+        public string DisplayInformation { get; set; }
         public DentalBaseDotNet.Vec3 AxisAsymmetric { get; set; }
         public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; }
         public bool CacheVerified { get; set; }
-        public string DisplayInformation { get; set; }
         public string FullDirectoryName { get; set; }
         public List<string> ImplantConnectionIDs { get; set; }
         public string ImplantForImplantPlanningFilename { get; set; }

@@ -3,12 +3,14 @@ namespace DentalData.SurgicalGuide
 {
     public class Sleeve
     {
+
         public bool IsSigned { get; set; }
         public bool AllFileSignaturesMatch(object partInfos = null) { return false; }
         public bool AllPartInfosAreSigned() { return false; }
         public DentalBaseDotNet.Vec3? AxisAsymmetricInCurrentScene { get; set; }
         public DentalBaseDotNet.Vec3? AxisOcclusalInCurrentScene { get; set; }
         public DentalBaseDotNet.Vec3? AxisRotationMarkerInCurrentScene { get; set; }
+
         public DentalBaseDotNet.Vec3? ReferencePointInCurrentScene { get; set; }
         public bool? HasDrillProtocol { get; set; }
         public float? ManualRotationAngle { get; set; }
@@ -22,5 +24,26 @@ namespace DentalData.SurgicalGuide
         public bool SleeveInnerRadiusKeywordSpecified => SleeveInnerRadiusKeyword != null;
         public bool SleeveHeightKeywordSpecified => SleeveHeightKeyword != null;
         public System.Drawing.Color? SleeveReferenceColor { get; set; }
+        public string DisplayInformationDescriptorForSelectedWithoutKeywords { get; set; }
+
+        public string LegalInformation { get; set; }
+
+        public bool LegalInformationSpecified { get; set; }
+
+        public double? OfficialHeight { get; set; }
+
+        public double? OfficialInnerDiameter { get; set; }
+
+        public double? OfficialDiameterBody { get; set; }
+
+        public bool OfficialDiameterBodySpecified { get; set; }
+
+        public bool? CanBePositionedFreely { get; set; }
+
+        public double? TotalDrillHeightCalculated { get; set; }
+
+        public bool SleeveReferenceColorSpecified { get; set; }
+
+        public System.Windows.Media.Imaging.BitmapSource SupplierIconSource { get; set; }
     }
 }

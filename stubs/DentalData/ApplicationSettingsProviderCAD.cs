@@ -196,5 +196,13 @@ namespace DentalData
         public bool LoadToothPartSaveHash { get; set; }
         public bool UnitTestMode { get; set; }
         public bool LibDir_MakePathRelativeTo(ref string path, Jaw jaw) => LibDir_MakePathRelativeTo(ref path);
+
+        public bool PDFSaveKeepWindowTopMost { get; set; }
+
+        public string VendorProductName { get; set; }
+
+        public string VendorProductVersion { get; set; }
+
+        public bool UseLetterFormatInsteadOfA4 { get; set; }
     }
 }

@@ -4,9 +4,10 @@ namespace DentalData
     public partial class Config : DentalConfig.ConfigBase
     {
         public static ApplicationSettingsProviderCAD ApplicationSettings { get; set; } = new ApplicationSettingsProviderCAD();
+        public static void DoHandleNewDentalBaseErrorsThatHappenedMeanwhile() { }
+
         public static DentalData.SurgicalGuide.SurgicalGuideLibrary KitLibrary { get; set; } = new DentalData.SurgicalGuide.SurgicalGuideLibrary();
         public static DentalData.SurgicalGuide.SurgicalGuideLibrary ProtocolLibrary { get; set; } = new DentalData.SurgicalGuide.SurgicalGuideLibrary();
         public static DentalData.SurgicalGuide.SurgicalGuideLibrary SleeveLibrary { get; set; } = new DentalData.SurgicalGuide.SurgicalGuideLibrary();
-        public static void DoHandleNewDentalBaseErrorsThatHappenedMeanwhile() { }
     }
 }

@@ -1,10 +1,18 @@
 // Stand-in for the host program's DentalData.ImplantConfig; it declares what DentalHelperLib uses of it.
 using System.Collections.Generic;
-
 namespace DentalData
 {
     public class ImplantConfig
     {
+        public string DisplayInformationDescriptorForSelected { get; set; }
+
+        public DentalData.ImplantPlanning.ImplantLibraryEntry SelectedLibraryEntry { get; set; }
+
+        public DentalData.ImplantPlanning.ImplantTypeConfig SelectedType { get; set; }
+
+        public DentalData.ImplantPlanning.ImplantSubtypeConfig SelectedSubtype { get; set; }
+
+        public System.Drawing.Color SelectedReferenceColor { get; set; }
         public string CAMDescriptorForSelected { get; set; }
         public bool ConfigurationEquals(ImplantConfig other, bool compareSelection = false) { return ReferenceEquals(this, other); }
         public string GetFilenameOfTheMeshUsedFor(ToothPartType type) { return null; }
@@ -15,7 +23,6 @@ namespace DentalData
         public double SelectedBoneLevelToCatalogOffset { get; set; }
         public List<string> SelectedImplantConnectionIDs { get; set; } = new List<string>();
         public string SelectedImplantID { get; set; }
-        public DentalData.ImplantPlanning.ImplantLibraryEntry SelectedLibraryEntry { get; set; }
         public DentalBaseDotNet.Matrix4? SelectedMatrixToSecondaryConnection { get; set; }
         public DentalBaseDotNet.Vec3 SelectedSecondaryConnectionAxisImplantOrientation { get; set; }
         public DentalBaseDotNet.Vec3 SelectedSecondaryConnectionAxisOcclusal { get; set; }

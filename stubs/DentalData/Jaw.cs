@@ -102,11 +102,25 @@ namespace DentalData
         public bool? IsProjectFileLoaded { get; set; }
 
         public System.Collections.Generic.List<DicomScan> DicomHeadScans { get; set; } = new System.Collections.Generic.List<DicomScan>();
+
         public List<ToothPart> AllPartsOfType(ToothPartTypeCollection types) => AllParts.FindAll(p => types.Contains(p.PartType));
         public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types) => AllPartsOfType(types);
         public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types, bool upperJaw) => AllPartsOfType(types).FindAll(p => upperJaw ? p.IsUpper == true : p.IsLower == true);
         public List<ToothPart> AllPartsOfType(ToothPartType type, bool upperJaw) => AllPartsOfType(type).FindAll(p => upperJaw ? p.IsUpper == true : p.IsLower == true);
         public event ToothPartChangedEventHandler OnToothPartChanged;
         public DicomDataSettings DicomDataSettings { get; set; } = new DicomDataSettings();
+
+
+        public string PatientName { get; set; }
+
+        public string PatientNameForDisplay { get; set; }
+
+        public string PracticeName { get; set; }
+
+        public string ProjectFile { get; set; }
+
+        public System.DateTime? LastModificationTimeProject { get; set; }
+
+        public string Notes { get; set; }
     }
 }

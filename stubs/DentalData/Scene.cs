@@ -10,6 +10,8 @@ namespace DentalData
         public class TemporaryHideChildWindows : System.IDisposable
         {
             public TemporaryHideChildWindows(Scene scene) { }
+            public TemporaryHideChildWindows(System.Windows.Window window, bool keepTopMost) { }
+            public void DisposeTopmostProperty() { }
             public void Dispose() { }
         }
         public bool IsDisposed { get; set; }
@@ -125,5 +127,29 @@ namespace DentalData
         public void set_ViewClipPlanes(int index, DentalBaseDotNet.CPlane plane) { ViewClipPlanes[index] = plane; }
         public void set_ViewClipPlanesEnabled(int index, bool enabled) { ViewClipPlanesEnabled[index] = enabled; }
         public void ZoomToBox(DentalBaseDotNet.OBox3 box, DentalBaseDotNet.Vec3 viewDirection, DentalBaseDotNet.Vec3 viewAxisUp, System.Windows.Forms.Padding zoomSpacing) { }
+
+        public int ViewWidth { get; set; }
+
+        public int ViewHeight { get; set; }
+
+        public void EnforceDrawNow()
+        {
+        }
+
+        /// <summary>Engine: exports the scene as U3D; the stand-in has no meshes to export.</summary>
+        public byte[] CreateU3D(System.Collections.Generic.Dictionary<DentalBaseDotNet.ViewerObject, System.Collections.Generic.List<string>> treePathes)
+        {
+            return null;
+        }
+
+        /// <summary>Engine: renders a tiled screenshot; the stand-in renders nothing.</summary>
+        public System.Drawing.Bitmap ScreenshotHuge(int tilesX, int tilesY, System.Drawing.Color backgroundColor)
+        {
+            return null;
+        }
+
+        public void ClearScene()
+        {
+        }
     }
 }

@@ -82,12 +82,15 @@ namespace DentalData
         public List<ToothPart> GetPartsOfTypes(ToothPartTypeCollection types) => Parts.FindAll(p => types.Contains(p.PartType));
         public ConstructionParamCollection ConstructionParameters { get; set; }
         public void CopyConstructionInformationFromTooth(Tooth tooth) { ConstructionParameters = tooth.ConstructionParameters; }
+
         public ImplantConfig ImplantConfig { get; set; }
-        public ImplantConfigSetup ImplantConfigSetup { get; set; } = new ImplantConfigSetup();
+
+        public ImplantConfigSetup ImplantConfigSetup { get; set; }
         public ToothImplantConfigs ImplantConfigs { get; set; } = new ToothImplantConfigs();
         public ReconstructionType? RemovedReconstructionType { get; set; }
         public DentalData.SurgicalGuide.SurgicalGuideConfiguration SurgicalGuideConfiguration { get; set; }
-        public string ToothNumberForDisplay => ToothNumber.ToString();
+
+        public string ToothNumberForDisplay { get; set; }
         public Tooth() { }
         public ToothPart CreateAxisMarker(DentalBaseDotNet.Vec3 axis, ToothPartType type, ref DentalBaseDotNet.Vec3 startPoint, double length, double radius) { return null; }
         public ToothPart GetPartByType(ToothPartTypeCollection types) => Parts.Find(p => types.Contains(p.PartType));
