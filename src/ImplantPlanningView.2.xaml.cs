@@ -208,7 +208,7 @@ namespace DentalHelperLib
 			SceneSecondary.Cursor = new Cursor(this.GetType(), "Crosshair5.cur");
 			SceneSecondary.CursorOnFocus = new Cursor(this.GetType(), "Crosshair5.cur");
 			SceneSecondary.InputDeviceHotKeysEnabled = false;
-			SceneSecondary.TouchScreenEnabled = ApplicationSettings.ImplantPlanningDebugMode ? true : false;
+			SceneSecondary.TouchScreenEnabled = ApplicationSettings.ImplantPlanningDebugMode ? Viewer.TouchScreenEnabled.Enabled : Viewer.TouchScreenEnabled.Disabled;
 
 			ImplantPlanningViewBorder.BorderBrush = new System.Windows.Media.SolidColorBrush(ColorParams.GetColorWPF("ImplantPlanningVisualizationGridColor"));
 

@@ -15,7 +15,11 @@ namespace DentalBaseDotNet
         public CPlane(Vec3 normal, double distanceFromOrigin) { Normal = normal.GetNormalized(); Point = Normal * distanceFromOrigin; }
         public bool IsValid => !Normal.isNaN_Or_Infinity && !Point.isNaN_Or_Infinity && !Normal.isZeroVector;
         public double DistanceToOrigin => Point.Dot(Normal.GetNormalized());
-        public Vec3 projectVector(Vec3 v) { Vec3 n = Normal.GetNormalized(); return v - n * v.Dot(n); }
+        public Vec3 projectVector(Vec3 v)
+        {
+            Vec3 n = Normal.GetNormalized();
+            return v - n * v.Dot(n);
+        }
         // A plane moves with its point; its normal with the inverse transposed linear part.
         public CPlane GetTransformed(Matrix4 m)
         {
@@ -37,5 +41,13 @@ namespace DentalBaseDotNet
         public CPlane GetTranslated(Vec3 t) { return new CPlane { Normal = Normal, Point = Point + t }; }
         /// <summary>Signed distance of the point from the plane (positive on the normal's side).</summary>
         public double distanceTo(Vec3 p) { return (p - Point).Dot(Normal.GetNormalized()); }
+        public CPlane(Vec3 normal) : this(normal, Vec3.Zero)
+        {
+        }
+        /// <summary>A unit vector in the plane.</summary>
+        public Vec3 BasisVector0 => projectVector(System.Math.Abs(Normal.GetNormalized().x) < 0.9 ? Vec3.AxisX : Vec3.AxisY).GetNormalized();
+        /// <summary>The unit vector in the plane perpendicular to BasisVector0.</summary>
+        public Vec3 BasisVector1 => Normal.GetNormalized().Cross(BasisVector0);
+        public double D;
     }
 }

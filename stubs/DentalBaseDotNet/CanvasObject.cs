@@ -21,5 +21,6 @@ namespace DentalBaseDotNet
         public CanvasObject(Viewer viewer) { Viewer = viewer; }
         public System.Collections.Generic.List<System.Tuple<Vec3, float, System.Drawing.Color>> Balls { get; } = new System.Collections.Generic.List<System.Tuple<Vec3, float, System.Drawing.Color>>();
         public void AddBall(Vec3 center, float radius, System.Drawing.Color color) { Balls.Add(System.Tuple.Create(center, radius, color)); }
+        public CanvasObject(DentalData.Scene scene) { Viewer = scene; }
     }
 }

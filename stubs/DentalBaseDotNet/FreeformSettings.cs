@@ -11,5 +11,8 @@ namespace DentalBaseDotNet
         public bool UseFreeformMovementGroupIds { get; set; }
         public DentalData.FreeformType type { get; set; }
         public bool DisableFreeformAutoBackup { get; set; }
+        public bool IsMovementType { get; set; }
+        public static FreeformSettings GetDefaultSettings() { return new FreeformSettings(); }
+        public DentalData.WeightFunction wfnc { get; set; }
     }
 }

@@ -10,5 +10,13 @@ namespace DentalBaseDotNet
         public static ViewerObject CreateSharedMesh(ViewerObject parent, ViewerObject child, bool flag) { return CreateSharedMesh(parent, child); }
         // Engine work (building the patch mesh): an empty object stands for the patch.
         public static ViewerObject CreateParametricPatch(DentalData.Scene scene, int uSteps, int vSteps, System.Func<int, int, Vec3> pointFunction, ViewerObject reuse) { return reuse ?? new ViewerObject(); }
+        // Mesh algorithms are engine work: no sub-mesh.
+        public static ViewerObject CreateSubMesh(DentalData.ToothPart source, FeatureLabel include, FeatureLabel exclude, int mode, bool keepLabels)
+        {
+            return null;
+        }
+        public static void morphological_feature_label_dilation(ViewerObject obj, FeatureLabel label, int amount) { }
+        public static void morphological_feature_label_erosion(ViewerObject obj, FeatureLabel label, int amount) { }
+        public static ViewerObject CreateSharedMesh(ViewerObject source) { return new ViewerObject(); }
     }
 }

@@ -15,5 +15,34 @@ namespace DentalBaseDotNet
         public Vec3 LocationGlobal { get; set; }
         public Vec3 NormalGlobal { get; set; }
         public ObjectPartInfo(ViewerObject obj, bool ispartOfScene, Vec3 locationGlobal) { this.obj = obj; LocationGlobal = locationGlobal; }
+        public ObjectPartInfo(ViewerObject obj, DentalData.Vertex vertex)
+        {
+            this.obj = obj;
+            Viewer = obj?.Viewer;
+            Vertex = vertex;
+        }
+        public ObjectPartInfo(ViewerObject obj, bool global, Vec3 location, Vec3 normal, int vertexID, int triangleID)
+        {
+            this.obj = obj;
+            Viewer = obj?.Viewer;
+            if (global)
+            {
+                LocationGlobal = location;
+                NormalGlobal = normal;
+            }
+            else
+            {
+                LocationLocal = location;
+                NormalLocal = normal;
+                LocationGlobal = obj != null ? obj.MatrixToWorld * location : location;
+                NormalGlobal = obj != null ? obj.MatrixToWorld.MultDirMatrix(normal) : normal;
+            }
+            VertexID = vertexID;
+            TriangleID = triangleID;
+        }
+        public Vec3 NormalLocal { get; set; }
+        public int TriangleID { get; set; } = -1;
+        public int VertexID { get; set; } = -1;
+        public DentalData.Vertex Vertex { get; set; }
     }
 }

@@ -15,5 +15,11 @@ namespace DentalBaseDotNet
         result = Origin + Direction * ((plane.Point - Origin).Dot(plane.Normal) / den);
         return true;
         }
+        /// <summary>The ray parameter of the point's projection onto the ray (in lengths of Direction, or in world units when normalized).</summary>
+        public double GetParameter(Vec3 p, bool normalized)
+        {
+            double d = (p - Origin).Dot(Direction);
+            return normalized ? d / Direction.GetLength() : d / Direction.Dot(Direction);
+        }
     }
 }

@@ -10,6 +10,13 @@ namespace DentalBaseDotNet
         public double HorizontalAlignment { get; set; }
         public double VerticalAlignment { get; set; }
         public TextObject() { }
-        public TextObject(Viewer viewer, string text, double size) { Viewer = viewer; Text = text; }
+
+        public TextObject(Viewer viewer, string text, double fontSize) : base(viewer)
+        {
+            Text = text;
+            FontSize = fontSize;
+        }
+        public double FontSize { get; set; }
+        public float ColorShininess { get; set; }
     }
 }

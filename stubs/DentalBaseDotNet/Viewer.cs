@@ -12,6 +12,14 @@ namespace DentalBaseDotNet
         {
             public SuppressDrawLock(Viewer viewer) { }
             public void Dispose() { }
+            public enum OnDisposeBehaviour
+            {
+                DontInvokeDrawNow,
+                InvokeDrawNowIfNotOuterSuppressDrawIsPresent,
+                DoNotDraw,
+                DrawAlways
+            }
+            public OnDisposeBehaviour DisposeBehaviour { get; set; }
         }
         public class SuppressUserInputLock : System.IDisposable
         {
@@ -24,7 +32,7 @@ namespace DentalBaseDotNet
         public virtual void EnforceDrawNow() { }
         public System.Collections.Generic.List<ObjectPartInfo> castRay(Ray ray, bool sortByDistance, bool onlyMouseColliders, bool onlyVisible, double minDistance, double maxDistance, bool considerRenderDepthOffsets) { return new System.Collections.Generic.List<ObjectPartInfo>(); }
         public bool IsMouseViewIsActivated { get; set; }
-        public int ObjectsUnderCursorCount { get; set; }
+        public int ObjectsUnderCursorCount => ObjectsUnderCursor.Count;
         public Ray MouseRay { get; set; }
         public DentalData.ViewerMouseButtons FreeformButtons { get; set; }
         public ulong GetLastMouseDownMilliseconds(bool left, bool right, bool middle) { return 0; }
@@ -54,5 +62,49 @@ namespace DentalBaseDotNet
         public Vec3 ViewDirection { get; set; }
         public bool IsFreeformingGoingOnRightNow(bool includeOtherViewers) { return false; }
         public System.Collections.Generic.List<ObjectPartInfo> castRay(Ray ray, bool flag1, bool flag2, bool flag3, double zNear, double zFar) { return castRay(ray, flag1, flag2, flag3, zNear, zFar, false); }
+        public static bool RangeImageGPURendererSupportedGlobally { get; set; }
+        public DentalConfig.ViewerCamera Camera { get; set; } = new DentalConfig.ViewerCamera();
+        public FreeformSettings FreeformSettings { get; set; } = new FreeformSettings();
+        public System.Collections.Generic.List<ViewerObject> FreeformObjectsCurrentlyActive { get; set; }
+        public System.Collections.Generic.List<ObjectPartInfo> ObjectsUnderCursor { get; } = new System.Collections.Generic.List<ObjectPartInfo>();
+        public Matrix4 ViewMatrix { get; set; } = Matrix4.Identity;
+        public double ZoomFactor { get; set; } = 1.0;
+        public event DentalConfig.OnFinishedFrameEvent OnFinishedFrame;
+        public event DentalData.OnMouseMoveOverObjectEvent OnMouseMoveOverObject;
+        public event DentalData.OnMouseUpObjectEvent OnMouseUpObject;
+        public ViewerObject GetViewerObject(int id)
+        {
+            return ViewerObjects.Find(v => v.ViewerObjectID == id);
+        }
+        public SuppressDrawLock GetSuppressDrawLock(SuppressDrawLock.OnDisposeBehaviour behaviour = SuppressDrawLock.OnDisposeBehaviour.InvokeDrawNowIfNotOuterSuppressDrawIsPresent)
+        {
+            return new SuppressDrawLock(this) { DisposeBehaviour = behaviour };
+        }
+        // Rendering and the view are engine work: nothing happens, neutral answers.
+        public double GetZoomFactor(Vec3 at)
+        {
+            return ZoomFactor;
+        }
+        public void EnforceDrawSoon()
+        {
+        }
+        public enum Touch3DEnabled { Disabled, Enabled }
+        public static class TouchScreenButtonVisibility { public const int Never = 0; }
+        public enum TouchScreenEnabled { Disabled, Enabled }
+        public static bool IsInternalOrPrototypeVersion { get; set; }
+        public bool IsInitialized { get; set; }
+        public bool AnimationOfViewIsGoingOn { get; set; }
+        public void AnimateFinishNow() { AnimationOfViewIsGoingOn = false; }
+        public void EnforceDrawLater() { }
+        public Vec3 ViewPosition { get; set; }
+        public int TouchScreenButtonVisibilityByDefault { get; set; }
+        public event System.Action<Viewer> OnViewerCameraChangedByUserInput;
+        public event System.Action<Viewer, DentalConfig.OnViewerInitializationState> OnViewerInitializationStateChanged;
+        public event DentalData.OnViewerFreeformMovementEventHandler OnViewerFreeformMovement;
+        public event System.Windows.Forms.KeyEventHandler OnViewerKeyDown;
+        public event System.Windows.Forms.KeyEventHandler OnViewerKeyUp;
+        public float BrushClipValue { get; set; }
+        public bool ShowBrushOnMeshes { get; set; }
+        public bool ShowFreeformBrushOnMesh { get; set; }
     }
 }

@@ -34,6 +34,7 @@ namespace DentalBaseDotNet
         public bool IsDisposedViewerObject { get; set; }
         public MouseColliderState IsMouseCollider { get; set; }
         public DentalData.MouseColliderVisibilityHotkeyBehavior IsMouseColliderVisibilityHotkeyBehavior { get; set; }
+        // The mesh is engine data; the stand-in holds only the counts a caller sets.
         public int TriangleCount { get; set; }
         public int VertexCount { get; set; }
         public string VisibilityGroupName { get; set; }
@@ -45,10 +46,14 @@ namespace DentalBaseDotNet
         public virtual RetVal Backup_StoreData(bool synchronize) { return RetVal.ERROR_NO_CHANGES_SINCE_LAST_BACKUP; }
         public bool? IsFreeformingDisallowedGrayOutEnabled { get; set; }
         public virtual void updateIlluminationColorToObject3d() { }
-        public Matrix4 MatrixToWorld { get; set; }
+        public Matrix4 MatrixToWorld { get; set; } = Matrix4.Identity;
 
         public bool Wireframe { get; set; }
-        public Matrix4 MatrixFromWorld => MatrixToWorld.Inverse();
+        public Matrix4 MatrixFromWorld
+        {
+            get { return MatrixToWorld.Inverse(); }
+            set { MatrixToWorld = value.Inverse(); }
+        }
         public bool IsAddedToViewer { get; set; }
         public OBox3 BoundingBoxO { get; set; }
         public ViewerObject ChildObjectParent { get; set; }
@@ -70,7 +75,6 @@ namespace DentalBaseDotNet
         public System.Drawing.Color ColorDiffuse { get; set; }
         public System.Drawing.Color ColorSpecular { get; set; }
         // Engine work (mesh copy): no mesh here.
-        public void CopyMeshFrom(ViewerObject other) { }
         public void SetMeshFrom(ViewerObject other) { }
         public int FreeformMovementGroupId { get; set; }
         // Engine work (mesh centre): no mesh here, so the centre is the object's location.
@@ -87,7 +91,6 @@ namespace DentalBaseDotNet
             ColorDiffuse = color;
         }
         public string RenderEffectName { get; set; }
-        public void SetRenderEffect(string renderEffectName) { RenderEffectName = renderEffectName; }
         public System.Collections.Generic.Dictionary<string, object> RenderEffectParameters { get; } = new System.Collections.Generic.Dictionary<string, object>();
         public void SetRenderEffectParameter(string name, object value) { RenderEffectParameters[name] = value; }
         // Engine work (nearest mesh point): no mesh here, so no point is found.
@@ -115,5 +118,238 @@ namespace DentalBaseDotNet
         public ViewerObject(Viewer viewer, string fileName, bool flag1, bool flag2) { Viewer = viewer; FileName = fileName; }
         public void SetMeshFrom(ViewerObject other, bool flag1, bool flag2) { }
         public OBox3 GetBoundingBoxO_XY(Vec3 axisZ) { return new OBox3(); }
+        public static class TextureRegion
+        {
+            public const int FIRST_USER = 16;
+        }
+        public object Tag { get; set; }
+        /// <summary>The opacity, negative when hidden.</summary>
+        public double OpacitySignedWithVisibility
+        {
+            get { return Visible ? Opacity : -Opacity; }
+            set
+            {
+                Visible = value >= 0;
+                Opacity = System.Math.Abs(value);
+            }
+        }
+        public int ViewerObjectID { get; set; }
+        public RenderMaterial RenderMaterial { get; set; } = new RenderMaterial();
+        public event DentalConfig.OnMeshChangedEvent OnMeshChanged;
+        public event DentalData.OnVisibilityChangedEvent OnVisibilityChanged;
+        public event DentalData.OnRenderEffectChangedEventHandler OnRenderEffectChanged;
+        private readonly System.Collections.Generic.Dictionary<int, ITexture> _textures = new System.Collections.Generic.Dictionary<int, ITexture>();
+        private readonly System.Collections.Generic.Dictionary<int, bool> _texturesEnabled = new System.Collections.Generic.Dictionary<int, bool>();
+        private readonly System.Collections.Generic.Dictionary<int, DentalData.TextureMaterialMode> _textureModes = new System.Collections.Generic.Dictionary<int, DentalData.TextureMaterialMode>();
+        private readonly System.Collections.Generic.Dictionary<int, bool> _materialOverrides = new System.Collections.Generic.Dictionary<int, bool>();
+        public void SetTexture(int region, bool enabled, ITexture texture)
+        {
+            _textures[region] = texture;
+            _texturesEnabled[region] = enabled;
+        }
+        public ITexture GetTexture(int region)
+        {
+            ITexture t;
+            return _textures.TryGetValue(region, out t) ? t : null;
+        }
+        public void RemoveTexture(int region)
+        {
+            _textures.Remove(region);
+            _texturesEnabled.Remove(region);
+        }
+        public bool IsTextureEnabled(int region)
+        {
+            bool e;
+            return _texturesEnabled.TryGetValue(region, out e) && e;
+        }
+        public void SetTextureMaterialMode(int region, DentalData.TextureMaterialMode mode)
+        {
+            _textureModes[region] = mode;
+        }
+        public DentalData.TextureMaterialMode GetTextureMaterialMode(int region)
+        {
+            DentalData.TextureMaterialMode m;
+            return _textureModes.TryGetValue(region, out m) ? m : default(DentalData.TextureMaterialMode);
+        }
+        public void SetMaterialOverrideForTextures(int region, bool value)
+        {
+            _materialOverrides[region] = value;
+        }
+        public bool GetMaterialOverrideForTextures(int region)
+        {
+            bool v;
+            return _materialOverrides.TryGetValue(region, out v) && v;
+        }
+        // Engine work (rendering, mesh algorithms): the stand-ins do nothing or return a neutral result.
+        public void SetTextureClamping(int region, int mode, bool value)
+        {
+        }
+        public void SetDistanceShaderVisualizationEnabledFlag(int region, bool enabled, bool invalidateGPUData)
+        {
+        }
+        public ObjectPartInfo findNearestPoint(Vec3 point, double maxDistance = double.MaxValue, FeatureLabel includeLabels = FeatureLabel.None, FeatureLabel excludeLabels = FeatureLabel.None)
+        {
+            return null;
+        }
+        public ObjectPartInfo findRayIntersection(Ray ray, double minDistance = 0, double maxDistance = double.MaxValue, FeatureLabel includeLabels = FeatureLabel.None, FeatureLabel excludeLabels = FeatureLabel.None)
+        {
+            return null;
+        }
+        public void InitMeshAcceleratorsForRays()
+        {
+        }
+        public void ApplyTransformationToMesh()
+        {
+        }
+        public void CopyIntoMesh(System.Collections.Generic.List<ViewerObject> objects)
+        {
+        }
+        public void SetFeatureLabels(FeatureLabel clear, FeatureLabel set)
+        {
+        }
+        public void RegionGrowingOfFeatureLabels(FeatureLabel label, int maxSteps, FeatureLabel stopAt, FeatureLabel ignore, double radius = double.MaxValue)
+        {
+        }
+        public void ReducePointCloud(double distance)
+        {
+        }
+        public void MeshSimplificationQuadricEdgeCollapse(double edgeLength, double quality, int maxIterations, bool preserveBorders)
+        {
+        }
+        public Matrix4? GetMeshData_Matrix4(string key)
+        {
+            return null;
+        }
+        public void SetMeshData_Matrix4(string key, Matrix4? value)
+        {
+        }
+        // False-colour textures are engine work: nothing is coloured.
+        public static void VisualizeDistancesWithFalseColorsInTexture(System.Collections.Generic.List<ViewerObject> from, System.Collections.Generic.List<ViewerObject> to, int textureRegion, double min, double max, double maxDistance, bool signed, int maxThreads, double p8, double p9, double p10, bool p11, bool p12 = false)
+        {
+        }
+        public static void VisualizeAnglesToAxisWithFalseColorsInTexture(System.Collections.Generic.List<ViewerObject> objects, Vec3 axis, int textureRegion, double min, double max, int maxEdges, double normalRadius, bool p7, bool p8, bool p9)
+        {
+        }
+        public Vec3 CalculateSmoothedNormal(DentalData.Vertex vertex, int maxEdges, double radius)
+        {
+            return Vec3.Zero;
+        }
+        public DentalData.Vertex GetVertexAt(int index)
+        {
+            return null;
+        }
+        public Vec3 GetVertexNormal(int index)
+        {
+            return Vec3.Zero;
+        }
+        public void SetMeshData_FromMesh(DentalData.ToothPart source, bool copyMatrix)
+        {
+        }
+        // The undo backups of a mesh are engine data: the stand-in holds none.
+        public bool IsMeshObject => false;
+        public bool Backup_TemporarilyDisabled { get; set; }
+        public ulong LastChangedTimeInMs { get; set; }
+        public int BackupCount => 0;
+        public int Backup_FindBackupID()
+        {
+            return -1;
+        }
+        public int Backup_GetCount()
+        {
+            return 0;
+        }
+        public ulong Backup_GetTimeOfCurrentStep()
+        {
+            return 0;
+        }
+        public ulong Backup_GetTimeOfNextUndoStep()
+        {
+            return 0;
+        }
+        public ulong Backup_GetTimeOfNextRedoStep()
+        {
+            return 0;
+        }
+        public ulong Backup_GetTimeOfStep(int step)
+        {
+            return 0;
+        }
+        public void Backup_MeshOverwriteCurrentAdditionalVertexDataForMeshEditing(DentalData.Config.AdditionalVertexDataFlags flags)
+        {
+        }
+        public RetVal Backup_Undo(out bool changed)
+        {
+            changed = false;
+            return RetVal.ERROR_NO_CHANGES_SINCE_LAST_BACKUP;
+        }
+        public RetVal Backup_Redo(out bool changed)
+        {
+            changed = false;
+            return RetVal.ERROR_NO_CHANGES_SINCE_LAST_BACKUP;
+        }
+        public void Backup_RemoveAll()
+        {
+        }
+        public void Backup_RemoveAllAfterID(int id)
+        {
+        }
+        public void Backup_RestoreData(int id)
+        {
+        }
+        public System.Collections.Generic.List<ViewerObject> ChildObjectsRecursiveInAnyViewer { get; } = new System.Collections.Generic.List<ViewerObject>();
+        public ViewerObject CloneForSecondaryView(DentalConfig.ISecondarySceneViewControl view) { return null; }
+        public void UpdateSecondaryViewClone(ViewerObject clone, DentalConfig.ISecondarySceneViewControl view, bool updateRenderMaterial, bool refreshVisualProperties) { }
+        public System.Drawing.Color ColorEmissive { get; set; }
+        public double ColorShininess { get; set; }
+        public void CopyMeshFrom(ViewerObject source) { }
+        public void InitMeshAcceleratorsOfSameTypes(ViewerObject source) { }
+        public void DebugVisualizeFeatureLabels(FeatureLabel red, FeatureLabel green, FeatureLabel blue) { }
+        public void VisualizeFeatureLabels(FeatureLabel label) { }
+        public DentalData.DrawStyle3D DrawStyle3D { get; set; }
+        public bool FreeformDisableFreeformAutoBackup { get; set; }
+        public FeatureLabel FreeformStaticFeatureLabels { get; set; }
+        public System.Collections.Generic.List<string> RenderEffectPossibleNames { get; } = new System.Collections.Generic.List<string>();
+        public RetVal SetRenderEffect(string name) { RenderEffectName = name; return RetVal.OK; }
+        public ITexture SetCubeMapTexture(int textureID, bool enable, string[] fileNames) { return null; }
+        public WeakReferenceT<ViewerObject> SharedPropertyReferenceObject { get; set; }
+        public bool UseVertexColoring { get; set; }
+        public System.Collections.Generic.Dictionary<string, System.Tuple<object, object>> RenderEffectParameterRanges { get; } = new System.Collections.Generic.Dictionary<string, System.Tuple<object, object>>();
+        private System.Collections.Generic.List<string> RenderEffectPropertyNamesOf<T>() { var l = new System.Collections.Generic.List<string>(); foreach (var kv in RenderEffectParameters) if (kv.Value is T) l.Add(kv.Key); return l; }
+        public System.Collections.Generic.List<string> RenderEffectPropertyNames_Color => RenderEffectPropertyNamesOf<System.Drawing.Color>();
+        public System.Collections.Generic.List<string> RenderEffectPropertyNames_Vec3 => RenderEffectPropertyNamesOf<Vec3>();
+        public System.Collections.Generic.List<string> RenderEffectPropertyNames_Vec4 => RenderEffectPropertyNamesOf<Vec4>();
+        public System.Collections.Generic.List<string> RenderEffectPropertyNames_Double => RenderEffectPropertyNamesOf<double>();
+        public System.Collections.Generic.List<string> RenderEffectPropertyNames_Int => RenderEffectPropertyNamesOf<int>();
+        public System.Collections.Generic.List<string> RenderEffectPropertyNames_String => RenderEffectPropertyNamesOf<string>();
+        public System.Collections.Generic.List<string> RenderEffectPropertyNames_ColorList => RenderEffectPropertyNamesOf<System.Collections.Generic.List<System.Drawing.Color>>();
+        public System.Collections.Generic.List<string> RenderEffectPropertyNames_DoubleList => RenderEffectPropertyNamesOf<System.Collections.Generic.List<double>>();
+        private bool GetRenderEffectParameterOf<T>(string name, ref T value) { if (RenderEffectParameters.TryGetValue(name, out var v) && v is T t) { value = t; return true; } return false; }
+        public bool GetRenderEffectParameter(string name, ref double value) { return GetRenderEffectParameterOf(name, ref value); }
+        public bool GetRenderEffectParameter(string name, ref int value) { return GetRenderEffectParameterOf(name, ref value); }
+        public bool GetRenderEffectParameter(string name, ref System.Drawing.Color value) { return GetRenderEffectParameterOf(name, ref value); }
+        public bool GetRenderEffectParameter(string name, ref Vec3 value) { return GetRenderEffectParameterOf(name, ref value); }
+        public bool GetRenderEffectParameter(string name, ref Vec4 value) { return GetRenderEffectParameterOf(name, ref value); }
+        public bool GetRenderEffectParameter(string name, ref System.Collections.Generic.List<System.Drawing.Color> value) { return GetRenderEffectParameterOf(name, ref value); }
+        public bool GetRenderEffectParameter(string name, ref System.Collections.Generic.List<double> value) { return GetRenderEffectParameterOf(name, ref value); }
+        public string GetRenderEffectParameter(string name) { string s = null; GetRenderEffectParameterOf(name, ref s); return s; }
+        public void GetRenderEffectParameterRange(string name, ref Vec3 min, ref Vec3 max) { if (RenderEffectParameterRanges.TryGetValue(name, out var r) && r.Item1 is Vec3 a && r.Item2 is Vec3 b) { min = a; max = b; } }
+        public void GetRenderEffectParameterRange(string name, ref Vec4 min, ref Vec4 max) { if (RenderEffectParameterRanges.TryGetValue(name, out var r) && r.Item1 is Vec4 a && r.Item2 is Vec4 b) { min = a; max = b; } }
+        public void SetRenderEffectParameter(string name, double value) { RenderEffectParameters[name] = value; }
+        public void SetRenderEffectParameter(string name, int value) { RenderEffectParameters[name] = value; }
+        public void SetRenderEffectParameter(string name, string value) { RenderEffectParameters[name] = value; }
+        public void SetRenderEffectParameter(string name, System.Drawing.Color value) { RenderEffectParameters[name] = value; }
+        public void SetRenderEffectParameter(string name, Vec3 value) { RenderEffectParameters[name] = value; }
+        public void SetRenderEffectParameter(string name, Vec4 value) { RenderEffectParameters[name] = value; }
+        public void SetRenderEffectParameter(string name, Matrix4 value) { RenderEffectParameters[name] = value; }
+        public void SetRenderEffectParameter(string name, System.Collections.Generic.List<System.Drawing.Color> value) { RenderEffectParameters[name] = value; }
+        public void SetRenderEffectParameter(string name, System.Collections.Generic.List<double> value) { RenderEffectParameters[name] = value; }
+        public void SetRenderEffectParameterRange(string name, Vec3 min, Vec3 max) { RenderEffectParameterRanges[name] = System.Tuple.Create<object, object>(min, max); }
+        public void SetRenderEffectParameterRange(string name, Vec4 min, Vec4 max) { RenderEffectParameterRanges[name] = System.Tuple.Create<object, object>(min, max); }
+        public System.IDisposable GetRenderLock(int timeoutMs, bool b) { return new RenderEffectDisabledLock(this); }
+        public RenderEffectDisabledLock GetRenderEffectDisabledLock(bool clearEffectOnAcquire) { return new RenderEffectDisabledLock(this); }
+        public bool GetRenderEffectParameterRange(string name, ref int min, ref int max) { if (RenderEffectParameterRanges.TryGetValue(name, out var r) && r.Item1 is int a && r.Item2 is int b) { min = a; max = b; return true; } return false; }
+        public bool GetRenderEffectParameterRange(string name, ref double min, ref double max) { if (RenderEffectParameterRanges.TryGetValue(name, out var r) && r.Item1 is double a && r.Item2 is double b) { min = a; max = b; return true; } return false; }
+        public void ReapplyRenderEffect() { }
+        public ViewerObject(Viewer viewer, string meshFileName) { Viewer = viewer; }
     }
 }

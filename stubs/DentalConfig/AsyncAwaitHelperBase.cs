@@ -4,5 +4,6 @@ namespace DentalConfig
     public class AsyncAwaitHelperBase
     {
         public static int TotalAsyncTasksRunning { get; set; }
+        public static event System.EventHandler AsyncTasksFinished;
     }
 }

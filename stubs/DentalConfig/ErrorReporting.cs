@@ -21,5 +21,6 @@ namespace DentalConfig
         }
 
         public static void HandleException(System.Exception exception, bool writeToLogOnly, string details) { AddSessionEvent("Exception: " + exception?.Message + " (" + details + ")"); }
+        public static void HandleException(System.Exception ex) { }
     }
 }

@@ -28,5 +28,6 @@ namespace DentalConfig
                 return (System.Windows.Media.Imaging.BitmapImage)ConvertToWpfImage(stream.ToArray());
             }
         }
+        public static void SaveAsPNG(System.Drawing.Image image, string fileName) { image.Save(fileName, System.Drawing.Imaging.ImageFormat.Png); }
     }
 }

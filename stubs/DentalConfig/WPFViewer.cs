@@ -6,5 +6,6 @@ namespace DentalConfig
         public void SetHandle(System.IntPtr windowHandle) { }
         public void SetScene(DentalData.Scene scene, bool initializeWPFControl) { }
         public void Initialize() { }
+        public void SetCursorToCrosshair() { }
     }
 }

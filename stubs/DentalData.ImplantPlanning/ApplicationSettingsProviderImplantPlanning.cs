@@ -22,5 +22,6 @@ namespace DentalData.ImplantPlanning
         public bool SynchronizeImplantCrossViewsDefault { get; set; }
 
         public bool HideSignatureFieldOnCoverPageOfSurgicalGuideReport { get; set; }
+        public int OffscreenScenesPoolSize { get; set; }
     }
 }

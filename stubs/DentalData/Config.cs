@@ -5,6 +5,7 @@ namespace DentalData
     {
         public static ApplicationSettingsProviderCAD ApplicationSettings { get; set; } = new ApplicationSettingsProviderCAD();
         public static void DoHandleNewDentalBaseErrorsThatHappenedMeanwhile() { }
+        public static System.Collections.Generic.Dictionary<ConstructionParam, double> DefaultParameters { get; set; } = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
 
         public static DentalData.SurgicalGuide.SurgicalGuideLibrary KitLibrary { get; set; } = new DentalData.SurgicalGuide.SurgicalGuideLibrary();
         public static DentalData.SurgicalGuide.SurgicalGuideLibrary ProtocolLibrary { get; set; } = new DentalData.SurgicalGuide.SurgicalGuideLibrary();

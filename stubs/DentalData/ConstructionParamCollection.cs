@@ -1,7 +1,7 @@
 // Stand-in for the host program's DentalData.ConstructionParamCollection; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public class ConstructionParamCollection
+    public class ConstructionParamCollection : System.Collections.Generic.Dictionary<ConstructionParam, double>
     {
     }
 }

@@ -8,13 +8,31 @@ namespace DentalData
     {
         public class SmileDesignSettings
         {
-            public class MouthShadingSettings { }
+            public class MouthShadingSettings
+            {
+                public DentalBaseDotNet.Matrix4 FromWorldToMouthSpace { get; set; } = DentalBaseDotNet.Matrix4.Identity;
+                public double StartOffset { get; set; }
+                public double FalloffDistance { get; set; }
+                public double MaxDarkening { get; set; }
+                public System.Drawing.Color AmbientColor { get; set; }
+                public double? GingivaSpecular { get; set; }
+                public MouthShadingSettings Clone() { return (MouthShadingSettings)MemberwiseClone(); }
+            }
             public Dictionary<string, System.Drawing.Color> colors;
+            public DentalBaseDotNet.Matrix4? Calibration { get; set; }
+            public double? Shininess { get; set; }
+            public bool? IsMouthShadingEnabled { get; set; }
+            public bool? UseRenderEffectGingivaBackwardsCompatibleColors { get; set; }
+            public MouthShadingSettings mouthShadingSettings { get; set; }
+            public SmileDesignSettings CloneDeep()
+            {
+                var c = (SmileDesignSettings)MemberwiseClone();
+                if (colors != null) c.colors = new Dictionary<string, System.Drawing.Color>(colors);
+                if (mouthShadingSettings != null) c.mouthShadingSettings = mouthShadingSettings.Clone();
+                return c;
+            }
         }
-        public System.Collections.Generic.List<Tooth> Teeth { get; set; } = new System.Collections.Generic.List<Tooth>();
         public System.Collections.Generic.List<Tooth> SelectedTeeth { get { return Teeth.FindAll(t => t.Selected); } }
-        public System.Collections.Generic.List<Tooth> UpperTeeth { get { return Teeth.FindAll(t => t.IsUpper == true); } }
-        public System.Collections.Generic.List<Tooth> LowerTeeth { get { return Teeth.FindAll(t => t.IsLower == true); } }
         public System.Collections.Generic.List<Tooth> TeethOfSameJaw(bool upper) { return upper ? UpperTeeth : LowerTeeth; }
         public void SelectAllTeeth() { Teeth.ForEach(t => t.Selected = true); }
         public void UnselectAllTeeth() { Teeth.ForEach(t => t.Selected = false); }
@@ -28,7 +46,7 @@ namespace DentalData
         public System.Collections.Generic.List<DicomScan> DicomScansNotPopulatedYet { get; set; } = new System.Collections.Generic.List<DicomScan>();
         public bool ThreadLockJawEnable() { return true; }
         public void ThreadLockJawDisable() { }
-        public System.Windows.Threading.Dispatcher Dispatcher { get; set; }
+        public System.Windows.Threading.Dispatcher Dispatcher { get; set; } = System.Windows.Threading.Dispatcher.CurrentDispatcher;
         public System.IDisposable ToothSelectionDisabledLock() { return new DentalConfig.DisposableAction(() => { }, "ToothSelectionDisabledLock"); }
         public event OnCheckSaveScenePossibilityEventHandler OnCheckSaveScenePossibility;
 
@@ -98,7 +116,7 @@ namespace DentalData
         public Jaw(Scene scene) { }
         public Jaw() { }
         public void SetJawAsAntagonist(JawType jawType) { }
-        public Tooth GetOrCreateByNumber(int toothNumber) { var tooth = Teeth.Find(t => t.ToothNumber == toothNumber); if (tooth == null) AddTooth(tooth = new Tooth(toothNumber)); return tooth; }
+        public Tooth GetOrCreateByNumber(int toothNumber) { var t = Teeth.Find(x => x.ToothNumber == toothNumber); if (t == null) { t = new Tooth(toothNumber); AddTooth(t); } return t; }
         public bool? IsProjectFileLoaded { get; set; }
 
         public System.Collections.Generic.List<DicomScan> DicomHeadScans { get; set; } = new System.Collections.Generic.List<DicomScan>();
@@ -116,11 +134,41 @@ namespace DentalData
         public string PatientNameForDisplay { get; set; }
 
         public string PracticeName { get; set; }
-
         public string ProjectFile { get; set; }
 
         public System.DateTime? LastModificationTimeProject { get; set; }
 
         public string Notes { get; set; }
+        public ToothList Teeth { get; set; } = new ToothList();
+        public ToothList UpperTeeth => new ToothList(Teeth.FindAll(t => t.IsUpper == true));
+        public ToothList LowerTeeth => new ToothList(Teeth.FindAll(t => t.IsUpper == false));
+        public ToothList TeethOfSameJaw(bool? lower)
+        {
+            return lower == null ? new ToothList(Teeth) : (lower == true ? LowerTeeth : UpperTeeth);
+        }
+        public DentalBaseDotNet.TreatmentPlanOptions TreatmentPlanOptions { get; set; }
+        public DentalBaseDotNet.Matrix4 CurrentJawTransformationUpperJaw { get; set; } = DentalBaseDotNet.Matrix4.Identity;
+        public DentalBaseDotNet.Matrix4 CurrentJawTransformationLowerJaw { get; set; } = DentalBaseDotNet.Matrix4.Identity;
+        public bool CurrentJawTransformationUpperJawActive { get; set; }
+        public bool CurrentJawTransformationLowerJawActive { get; set; }
+        public event ToothChangedEventHandler OnToothChanged;
+        public event ArticulatorChangedEventHandler OnArticulatorResultChanged;
+        public event TreatmentPlanOptionsChangedEventHandler OnTreatmentPlanOptionsChanged;
+        // Engine value: neutral.
+        public DentalBaseDotNet.Vec3 GetDefaultScanDataOrientationAxisForLowerJaw()
+        {
+            return DentalBaseDotNet.Vec3.Zero;
+        }
+        public Config.AntagonistType AntagonistType { get; set; }
+        public Jaw(System.Windows.Threading.Dispatcher dispatcher) { Dispatcher = dispatcher; }
+        public System.Collections.Generic.List<ToothPartType> AllPartTypes { get { var l = new System.Collections.Generic.List<ToothPartType>(); foreach (var p in AllParts) if (!l.Contains(p.PartType)) l.Add(p.PartType); return l; } }
+        public System.Collections.Generic.List<Tooth> AllTeethOfTypes(System.Collections.Generic.IEnumerable<ReconstructionType> types) { var s = new System.Collections.Generic.List<ReconstructionType>(types); return Teeth.FindAll(t => s.Contains(t.ReconstructionType)); }
+        public string DebugInformationDeveloperTag { get; set; }
+        public ModelBuilderSettings ModelBuilderSettings { get; set; }
+        public bool ModelBuildingRequired { get; set; }
+        public event ToothPartChangedEventHandler OnToothPartChangedInAnyThread;
+        public class ToothSelectionDisabledLockToken : System.IDisposable { public void Dispose() { } }
+        public Tooth this[int toothNumber] => Teeth.Find(t => t.ToothNumber == toothNumber);
+        public List<ToothPart> AllPartsOfTypes(params ToothPartType[] types) => AllPartsOfTypes((IEnumerable<ToothPartType>)types);
     }
 }

@@ -3,6 +3,8 @@ namespace DentalData
 {
     public class JawMovementLock : System.IDisposable
     {
-        public void Dispose() { }
+        public void Dispose()
+        {
+        }
     }
 }

@@ -5,7 +5,7 @@ using System.Linq;
 namespace DentalData
 {
     // A set of reconstruction types; the host's named sets are settable, empty until a caller fills them.
-    public class ReconstructionTypeCollection : List<ReconstructionType>
+    public class ReconstructionTypeCollection : System.Collections.Generic.List<ReconstructionType>
     {
         public ReconstructionTypeCollection() { }
         public ReconstructionTypeCollection(params ReconstructionType[] types) : base(types) { }
@@ -14,6 +14,7 @@ namespace DentalData
         public ReconstructionTypeCollection Join(IEnumerable<ReconstructionType> t) => new ReconstructionTypeCollection(this.Concat(t).Distinct());
         public static ReconstructionTypeCollection Bars { get; set; } = new ReconstructionTypeCollection();
         public static ReconstructionTypeCollection HealthyToothOrPreviouslyReconstructedTooth { get; set; } = new ReconstructionTypeCollection();
+        // The host's reconstruction-type groups: empty until a caller fills them.
         public static ReconstructionTypeCollection Inlays { get; set; } = new ReconstructionTypeCollection();
         public static ReconstructionTypeCollection None { get; set; } = new ReconstructionTypeCollection();
         public static ReconstructionTypeCollection Pontics { get; set; } = new ReconstructionTypeCollection();
@@ -22,5 +23,7 @@ namespace DentalData
         public static ReconstructionTypeCollection Waxups { get; set; } = new ReconstructionTypeCollection();
         public static ReconstructionTypeCollection PreparationMarginReconstructionTypesWhenImplantTypeIsNone { get; set; } = new ReconstructionTypeCollection();
         public static ReconstructionTypeCollection TeethMissingOrWithoutReconstruction { get; set; } = new ReconstructionTypeCollection();
+        public static ReconstructionTypeCollection PreManufactured => new ReconstructionTypeCollection();
+        public static ReconstructionTypeCollection WillNotStayAnatomic => new ReconstructionTypeCollection();
     }
 }

@@ -5,7 +5,7 @@ using DentalBaseDotNet;
 
 namespace DentalData
 {
-    public class Scene : DentalBaseDotNet.Viewer, System.IDisposable
+    public class Scene : DentalBaseDotNet.Viewer
     {
         public class TemporaryHideChildWindows : System.IDisposable
         {
@@ -66,9 +66,7 @@ namespace DentalData
             ViewAxisZ = axisLook;
         }
 
-        public void ZoomToFullScene(bool immediately)
-        {
-        }
+
 
         public DentalBaseDotNet.ViewerObject AddBoxMarker(DentalBaseDotNet.OBox3 box, System.Drawing.Color color)
         {
@@ -100,7 +98,6 @@ namespace DentalData
         public event OnMouseDownObjectEvent OnMouseDownObject;
         public void SetOverlayOrUnderlayImage(bool overlay, System.Drawing.Bitmap image) { }
         public void SetOverlayOrUnderlayImagePosition(bool overlay, string position, System.Drawing.Bitmap image) { }
-        public bool TouchScreenEnabled { get; set; }
         // Engine work (drawing, mouse handling, clip planes): plain stand-ins; settings are kept.
         public void EnforceDrawSoon() { }
         public void ClearViewClipPlanes() { }
@@ -147,9 +144,65 @@ namespace DentalData
         {
             return null;
         }
+        public void ClearScene() { }
 
-        public void ClearScene()
+        public void ZoomToFullScene(bool immediately = false)
         {
         }
+        public event OnViewerDrawingAfterFreformEvent OnViewerDrawingAfterFreeform;
+        public bool RangeImageGPURendererSupported { get; set; }
+        public bool LockMapIDToViewerObjectIsAcquiredByThisThread { get; set; }
+        public int ShowViewAxisRotationArea { get; set; }
+        public double ViewAxisRotationAreaSize { get; set; }
+        public int IsObjectUnderCursor(ToothPart part)
+        {
+            return ObjectsUnderCursor.FindIndex(o => o.ViewerObject == part);
+        }
+        /// <summary>No mouse input here: the last mouse-down lies infinitely far back.</summary>
+        public int GetLastMouseDownOrMouseHoldTimeDistanceInMs(bool down, bool hold, bool anyButton)
+        {
+            return int.MaxValue;
+        }
+        // The view is engine work: nothing happens.
+        public void SetRotationCenter(System.Collections.Generic.List<DentalBaseDotNet.ViewerObject> objects, bool animate, bool redraw)
+        {
+        }
+        public void SetRotationCenterDefault(bool animate, bool redraw)
+        {
+        }
+        public void ZoomToFullScene()
+        {
+        }
+        public void ZoomToObjects(System.Collections.Generic.List<DentalBaseDotNet.ViewerObject> objects)
+        {
+        }
+        public static System.Collections.Generic.List<DentalBaseDotNet.ObjectPartInfo> FindViewerObjectsHitByRay(DentalBaseDotNet.Ray ray, System.Collections.Generic.List<DentalBaseDotNet.ViewerObject> objects, bool onlyFirst)
+        {
+            return new System.Collections.Generic.List<DentalBaseDotNet.ObjectPartInfo>();
+        }
+        public DentalBaseDotNet.BackgroundGradient BackgroundGradient { get; set; }
+        public bool BackgroundGradientAllowed { get; set; }
+        public void ClearTouchScreenButtonDescription(bool all) { }
+        public void ConfigureScene() { }
+        public System.Windows.Forms.ToolStripRenderer ContextMenuToolStripRenderer { get; set; }
+        public string DebugInformationDeveloperTag { get; set; }
+        public string DebugName { get; set; }
+        public void DestroyUnderlayImage() { }
+        public DentalData.ScreenshotItemInformation GenerateScreenshotPersistent(Jaw jaw, DentalConfig.ScreenshotsSettings settings, bool addScreenshotInScreenshotsData) { return null; }
+        public bool? HasShaderSupport { get; set; }
+        public DentalBaseDotNet.Viewer.TouchScreenEnabled TouchScreenEnabled { get; set; }
+        public System.Drawing.Rectangle TouchScreenButtonAreaScreenRectangle { get; set; }
+        public ToothPart LoadToothPartByDialogOrFileName(string dialogKey, ToothPartType toothPartType) { return null; }
+        public DentalBaseDotNet.Ray MouseRay { get; set; }
+        public System.Collections.Generic.List<DentalBaseDotNet.ObjectPartInfo> castRay(DentalBaseDotNet.Ray ray, bool onlyVisible) { return new System.Collections.Generic.List<DentalBaseDotNet.ObjectPartInfo>(); }
+        public void SetMainWindowHandle(System.IntPtr handle) { }
+        public double? ViewerEnforceDrawSoonFPS { get; set; }
+        public bool ViewerEnforceDrawSoonFPSAllowBeginInvokeIfRequired { get; set; }
+        public bool ViewerHibernation { get; set; }
+        public bool ViewerInputFocus { get; set; }
+        public System.IntPtr WndProc_OfContainingWindowProcessMouseWheelOfSceneIfRequired(System.Windows.Window w, System.IntPtr hwnd, int msg, System.IntPtr wParam, System.IntPtr lParam, ref bool handled) { return System.IntPtr.Zero; }
+        public DentalBaseDotNet.ViewerObject AddArrowMarker(DentalBaseDotNet.Vec3 from, DentalBaseDotNet.Vec3 to, System.Drawing.Color color) { return new DentalBaseDotNet.ViewerObject(); }
+        public void AddSphereMarker(DentalBaseDotNet.Vec3 center, double radius, System.Drawing.Color color, bool b) { }
+        public void AddTextMarker(DentalBaseDotNet.Vec3 position, string text, double size, System.Drawing.Color color) { }
     }
 }

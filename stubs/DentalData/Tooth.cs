@@ -14,7 +14,7 @@ namespace DentalData
         }
         public struct ToothAxisBackupToken { }
         public bool? IsUpper { get; set; }
-        public bool? IsLower => IsUpper.HasValue ? !IsUpper.Value : (bool?)null;
+        public bool? IsLower { get; set; }
         public bool IsMultidie { get; set; }
         public bool Selected { get; set; }
         public Jaw Jaw { get; set; }
@@ -32,7 +32,7 @@ namespace DentalData
         public bool ConnectToMesialNeighbor { get; set; }
         public Vec3 AxisInsertion { get; set; }
         public Vec3 AxisEndoCrownPost { get; set; }
-        public ToothPart this[ToothPartType type] => Parts.FirstOrDefault(p => p.PartType == type);
+        public ToothPart this[ToothPartType type] => GetPartByType(type);
         public void AddPart(ToothPart part) { if (part == null || Parts.Contains(part)) return; Parts.Add(part); part.Tooth = this; }
         public void RemovePart(ToothPart part) { if (Parts.Remove(part) && part.Tooth == this) part.Tooth = null; }
         public ToothPart GetPartByType(IEnumerable<ToothPartType> types) => types.Select(t => this[t]).FirstOrDefault(p => p != null);
@@ -77,11 +77,10 @@ namespace DentalData
             int pos = (q == 1 || q == 3) ? 9 - p : 8 + p;
             return (q >= 3 ? 100 : 0) + pos;
         }
-        public bool IsPart(ToothPart part) => Parts.Contains(part);
+        public bool IsPart(ToothPart part) { return Parts.Contains(part); }
         public ToothPart GetPartByType(ToothPartType type) => Parts.Find(p => p.PartType == type);
         public List<ToothPart> GetPartsOfTypes(ToothPartTypeCollection types) => Parts.FindAll(p => types.Contains(p.PartType));
-        public ConstructionParamCollection ConstructionParameters { get; set; }
-        public void CopyConstructionInformationFromTooth(Tooth tooth) { ConstructionParameters = tooth.ConstructionParameters; }
+        public void CopyConstructionInformationFromTooth(Tooth tooth) { foreach (var kv in tooth.ConstructionParameters) ConstructionParameters[kv.Key] = kv.Value; }
 
         public ImplantConfig ImplantConfig { get; set; }
 
@@ -94,7 +93,71 @@ namespace DentalData
         public Tooth() { }
         public ToothPart CreateAxisMarker(DentalBaseDotNet.Vec3 axis, ToothPartType type, ref DentalBaseDotNet.Vec3 startPoint, double length, double radius) { return null; }
         public ToothPart GetPartByType(ToothPartTypeCollection types) => Parts.Find(p => types.Contains(p.PartType));
-
         public Tooth(int toothNumber) { ToothNumber = toothNumber; }
+        public System.Collections.Generic.Dictionary<ConstructionParam, double> ConstructionParameters { get; } = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
+        public int ToothNumberInAntagonistJaw { get; set; }
+        public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; }
+        public DentalBaseDotNet.Vec3 AxisOcclusalForSegmentation { get; set; }
+        public DentalBaseDotNet.Vec3? Center { get; set; }
+        public DentalBaseDotNet.Matrix4 CurrentJawTransformation { get; set; } = DentalBaseDotNet.Matrix4.Identity;
+        public System.Collections.Generic.List<Tooth> LeftRightNeighbor { get; } = new System.Collections.Generic.List<Tooth>();
+        /// <summary>Part types from highest to lowest priority; PartPrioritiesGetHighestPart ranks by it.</summary>
+        public ToothPartTypeCollection PartPriorities { get; set; } = new ToothPartTypeCollection();
+        public System.Collections.Generic.List<ToothPart> GetAllPartsByType(ToothPartType type)
+        {
+            return Parts.FindAll(p => p.PartType == type);
+        }
+        public System.Collections.Generic.List<ToothPart> GetAllPartsByType(System.Collections.Generic.IEnumerable<ToothPartType> types)
+        {
+            return Parts.FindAll(p => System.Linq.Enumerable.Contains(types, p.PartType));
+        }
+        public System.Collections.Generic.List<ToothPart> GetAllPartsByTypeOrderedByTypeList(System.Collections.Generic.IEnumerable<ToothPartType> types)
+        {
+            var r = new System.Collections.Generic.List<ToothPart>();
+            foreach (var t in types)
+                r.AddRange(GetAllPartsByType(t));
+            return r;
+        }
+        /// <summary>The candidate whose type ranks first in PartPriorities; unlisted types rank last, in the given order.</summary>
+        public ToothPart PartPrioritiesGetHighestPart(System.Collections.Generic.IEnumerable<ToothPart> candidates)
+        {
+            ToothPart best = null;
+            int bestRank = int.MaxValue;
+            foreach (var p in candidates)
+            {
+                if (p == null)
+                {
+                    continue;
+                }
+                int rank = PartPriorities.IndexOf(p.PartType);
+                if (rank < 0)
+                {
+                    rank = int.MaxValue - 1;
+                }
+                if (rank < bestRank)
+                {
+                    best = p;
+                    bestRank = rank;
+                }
+            }
+            return best;
+        }
+        public double GetConstructionParam(ConstructionParam param)
+        {
+            return GetConstructionParam(param, true);
+        }
+        public bool HasValidToothNumber => ToothNumber > 0;
+        public string DebugInformationDeveloperTag { get; set; }
+        public string Material { get; set; }
+        public string MaterialName { get; set; }
+        public string RenderEffectMaterialName { get; set; }
+        public string RenderEffectMaterialNameAbutment { get; set; }
+        public Tooth MesialNeighbor { get; set; }
+        public Tooth DistalNeighbor { get; set; }
+        public System.Collections.Generic.Dictionary<ConstructionParam, double> ConstructionParamMinimums { get; } = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
+        public System.Collections.Generic.Dictionary<ConstructionParam, double> ConstructionParamMaximums { get; } = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
+        public double? GetConstructionParamIfSet(ConstructionParam param) { return ConstructionParameters.TryGetValue(param, out var v) ? v : (double?)null; }
+        public void SetConstructionParamMinimum(ConstructionParam param, double value) { ConstructionParamMinimums[param] = value; }
+        public void SetConstructionParamMaximum(ConstructionParam param, double value) { ConstructionParamMaximums[param] = value; }
     }
 }

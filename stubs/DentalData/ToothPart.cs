@@ -10,7 +10,7 @@ namespace DentalData
         public ToothPartType PartType { get; set; }
         public bool? IsUnregistered { get; set; }
         public bool? IsUpper { get; set; }
-        public bool? IsLower => IsUpper.HasValue ? !IsUpper.Value : (bool?)null;
+        public bool? IsLower { get; set; }
         public Jaw Jaw { get; set; }
         public bool UseVertexColoring { get; set; }
         private readonly System.Collections.Generic.Dictionary<string, object> _meshData = new System.Collections.Generic.Dictionary<string, object>();
@@ -21,19 +21,24 @@ namespace DentalData
         public string SaveFileName { get; set; }
 
 
+
         public DentalBaseDotNet.Vec3 Location { get; set; }
         public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; }
         public DentalBaseDotNet.Vec3 AxisMesial { get; set; }
 
 
+
         public Tooth Tooth { get; set; }
-        public ToothPart() { }
+        public ToothPart()
+        {
+        }
         public ToothPart(ToothPartType partType, Scene scene) { PartType = partType; }
         public int WasCreatedByEngineBuild { get; set; }
         public string HashFromFileOnLoad { get; set; }
         public Scene Scene { get; set; }
-        // Point search on the mesh is engine work: plain stand-in, nothing is found.
-        public void InitMeshAcceleratorsForPointSearch() { }
+        public void InitMeshAcceleratorsForPointSearch()
+        {
+        }
         public ObjectPartInfo findNearestPoint(Vec3 point, double maxDistance) { return null; }
         // Names of the processors that ran on this part, with their counts.
         public Dictionary<string, int> ProcessorsUsed { get; set; } = new Dictionary<string, int>();
@@ -114,11 +119,72 @@ namespace DentalData
         public string NameOverrideForDisplay { get; set; }
         public string NameOverrideForDisplayOrName => NameOverrideForDisplay ?? Name;
         public bool? IsInBothJaws { get; set; }
-        public ToothPart(ToothPartType partType, Scene scene, string fileName) { PartType = partType; Scene = scene; FileName = fileName; }
+        public ToothPart(ToothPartType partType, Scene scene, string fileName) { PartType = partType; Scene = scene; }
         public bool KeepsOriginalColorEvenOnCollision { get; set; }
         public object RenderMaterial { get; set; }
         // Engine work (volume meshes, shared meshes): nothing here.
         public float GetVolumeMeshIsoLevel() { return 0f; }
         public void SetSharedMesh(DentalBaseDotNet.ViewerObject other, bool share) { }
+        public DentalBaseDotNet.Matrix4 CurrentJawTransformation { get; set; } = DentalBaseDotNet.Matrix4.Identity;
+        public bool DeformableModeActive { get; set; }
+        public bool TeethExistUnsynchronizedCheck => Teeth.Count > 0;
+        public ViewerObjectChangeNumbers ViewerObjectChangeNumbers { get; set; } = new ViewerObjectChangeNumbers();
+        public static System.Collections.Generic.List<ToothPartType> SelfIntersectingToothParts { get; set; } = new System.Collections.Generic.List<ToothPartType>();
+        public static System.Collections.Generic.List<ToothPartType> FullJawCapPartTypes { get; set; } = new System.Collections.Generic.List<ToothPartType>();
+        public ToothPart ToothSharedWith(ToothPart other)
+        {
+            return other != null && System.Linq.Enumerable.Any(Teeth, other.Teeth.Contains) ? other : null;
+        }
+        private readonly System.Collections.Generic.List<DentalConfig.OnMeshChangedEvent> _meshChangedHandlers = new System.Collections.Generic.List<DentalConfig.OnMeshChangedEvent>();
+        public void OnMeshChangedAddEventHandlerIfNotExists(DentalConfig.OnMeshChangedEvent handler)
+        {
+            if (_meshChangedHandlers.Contains(handler))
+            {
+                return;
+            }
+            _meshChangedHandlers.Add(handler);
+            OnMeshChanged += handler;
+        }
+        public DentalBaseDotNet.Vec3 GetCenter()
+        {
+            return Location;
+        }
+        public System.Collections.Generic.Dictionary<ToothPartType, System.WeakReference> MergedPartSourceToothPartsGetByType(System.Collections.Generic.IEnumerable<ToothPartType> types, bool recursive = false)
+        {
+            return new System.Collections.Generic.Dictionary<ToothPartType, System.WeakReference>();
+        }
+        public DentalBaseDotNet.ViewerObject ExtractMeshPart(DentalBaseDotNet.FeatureLabel include, DentalBaseDotNet.FeatureLabel exclude)
+        {
+            return null;
+        }
+        public void SetMeshFrom(ToothPart other, bool copyMatrix, bool raiseEvents)
+        {
+        }
+        public void InitMeshAcceleratorsIfNotPerformanceCritical(bool forRays = false, bool forPointSearch = false)
+        {
+        }
+        // Engine work (writing the mesh): plain stand-in that writes nothing and reports failure.
+        public DentalBaseDotNet.RetVal SaveToFileForProduction(string fileName, DentalBaseDotNet.AsyncOperationWatchDog watchDog) { return DentalBaseDotNet.RetVal.ERROR; }
+        public DentalBaseDotNet.ITexture GetTexture(int channel) { return null; }
+        public bool IsTextureEnabled(int channel) { return false; }
+        public void SetTexture(int channel, bool enable, DentalBaseDotNet.ITexture texture) { }
+        public string GetToothColorSelectionOrPredefinition(bool usePredefinition, bool ignoreMaterials = false) { return ToothColor; }
+        public string ToothColor { get; set; }
+        public bool HasVertexColoringLike2DTexture { get; set; }
+        public bool IsRenderEffectDisabledLockAcquired { get; set; }
+        public bool IsScrewRetainedOrHasSuperStructureScrewHoleCutByMergeParts { get; set; }
+        public bool IsSplitBridge { get; set; }
+        public string Material { get; set; }
+        public System.Collections.Generic.List<ToothPart> MergedPartSourceToothParts { get; } = new System.Collections.Generic.List<ToothPart>();
+        public event DentalConfig.OnMeshChangedEvent OnMeshChanged;
+        public event System.Action<DentalBaseDotNet.ViewerObject, int, int, bool, bool> OnTextureChannelConfigurationChanged;
+        public event System.Action<DentalBaseDotNet.ViewerObject> OnTruSmileUpdateNeeded;
+        public bool Outline { get; set; }
+        public void SetProcessorsUsed(string processor) { ProcessorsUsed[processor] = ProcessorsUsed.TryGetValue(processor, out var n) ? n + 1 : 1; }
+        public bool RenderEffectEnabled { get; set; }
+        public string RenderEffectMaterial { get; set; }
+        public string RenderEffect_ExternalDescription { get; set; }
+        public bool SaveFileForProductionDisabledForThisPart { get; set; }
+        public string ToothColorRenderEffectName { get; set; }
     }
 }

@@ -3,7 +3,7 @@ namespace DentalGUIHelper
 {
     public class ValueSlider : System.Windows.Controls.UserControl, IValueSlider
     {
-        public event System.Windows.RoutedPropertyChangedEventHandler<double?> ValueChanged;
+        public event ValueSliderChangedEventHandler ValueChanged;
         public double? Value { get; set; }
         public double MinSlider { get; set; }
         public double MaxSlider { get; set; }
@@ -34,6 +34,13 @@ namespace DentalGUIHelper
             if (CustomStepSize.HasValue) SmallChange = CustomStepSize.Value;
             if (CustomDecimals.HasValue) Decimals = CustomDecimals.Value;
             if (raiseEventChanged) ValueChanged?.Invoke(this, new System.Windows.RoutedPropertyChangedEventArgs<double?>(oldValue, currentValue));
+        }
+        public System.Windows.TextWrapping DescriptionTextWrapping { get; set; }
+        public void ConfigureSlider(double minValue, double maxValue, double? currentValue)
+        {
+            MinSlider = minValue;
+            MaxSlider = maxValue;
+            Value = currentValue;
         }
     }
 }
