@@ -232,7 +232,6 @@ namespace DentalBaseDotNet
         public double[] Values { get { return (double[])M.Clone(); } set { m = value == null ? null : (double[])value.Clone(); } }
         /// <summary>The rotation that turns from onto to, about the point center.</summary>
         public static Matrix4 Rotation(Vec3 from, Vec3 to, Vec3 center) => Translation(center) * Rotation(from, to) * Translation(-center);
-        /// <summary>The rotation (3x3) part, without translation.</summary>
         public Matrix4 GetRotationMatrix3()
         {
             return GetDirMatrix();

@@ -106,5 +106,12 @@ namespace DentalBaseDotNet
         public float BrushClipValue { get; set; }
         public bool ShowBrushOnMeshes { get; set; }
         public bool ShowFreeformBrushOnMesh { get; set; }
+        public static void GarbageCollector() { }
+        public class LockMapIDToViewerObject : System.IDisposable
+        {
+            public LockMapIDToViewerObject(Viewer viewer) { }
+            public void Dispose() { }
+        }
+        public SuppressDrawLock GetSuppressDrawLock() => new SuppressDrawLock(this);
     }
 }

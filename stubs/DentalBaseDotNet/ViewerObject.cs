@@ -43,7 +43,16 @@ namespace DentalBaseDotNet
         public string NameShort { get; set; }
         public bool FreeformingAllowed { get; set; }
         public virtual void Refresh(bool vertices, bool normals, bool colors, bool textures) { }
-        public virtual RetVal Backup_StoreData(bool synchronize) { return RetVal.ERROR_NO_CHANGES_SINCE_LAST_BACKUP; }
+        /// <summary>Stores a new mesh step after the current one (later steps are dropped); refused while backups are disabled.</summary>
+        public virtual RetVal Backup_StoreData(bool synchronize)
+        {
+            if (Backup_TemporarilyDisabled)
+                return RetVal.ERROR_NO_CHANGES_SINCE_LAST_BACKUP;
+            Backup_RemoveAllAfterID(_backupCurrentStep);
+            _backupStepTimes.Add(++_backupClock);
+            _backupCurrentStep = _backupStepTimes.Count - 1;
+            return RetVal.NO_ERROR;
+        }
         public bool? IsFreeformingDisallowedGrayOutEnabled { get; set; }
         public virtual void updateIlluminationColorToObject3d() { }
         public Matrix4 MatrixToWorld { get; set; } = Matrix4.Identity;
@@ -247,36 +256,20 @@ namespace DentalBaseDotNet
         }
         // The undo backups of a mesh are engine data: the stand-in holds none.
         public bool IsMeshObject => false;
+        // Mesh backup steps of the engine: only the step count, the current step and the step times are kept here.
         public bool Backup_TemporarilyDisabled { get; set; }
         public ulong LastChangedTimeInMs { get; set; }
-        public int BackupCount => 0;
-        public int Backup_FindBackupID()
-        {
-            return -1;
-        }
-        public int Backup_GetCount()
-        {
-            return 0;
-        }
-        public ulong Backup_GetTimeOfCurrentStep()
-        {
-            return 0;
-        }
-        public ulong Backup_GetTimeOfNextUndoStep()
-        {
-            return 0;
-        }
-        public ulong Backup_GetTimeOfNextRedoStep()
-        {
-            return 0;
-        }
+        public int BackupCount => _backupStepTimes.Count;
+        public int Backup_FindBackupID() => _backupCurrentStep;
+        public int Backup_GetCount() => _backupStepTimes.Count;
+        public ulong Backup_GetTimeOfCurrentStep() => Backup_GetTimeOfStep(_backupCurrentStep);
+        public ulong Backup_GetTimeOfNextUndoStep() => Backup_GetTimeOfStep(_backupCurrentStep);
+        public ulong Backup_GetTimeOfNextRedoStep() => Backup_GetTimeOfStep(_backupCurrentStep + 1);
         public ulong Backup_GetTimeOfStep(int step)
         {
             return 0;
         }
-        public void Backup_MeshOverwriteCurrentAdditionalVertexDataForMeshEditing(DentalData.Config.AdditionalVertexDataFlags flags)
-        {
-        }
+        public void Backup_MeshOverwriteCurrentAdditionalVertexDataForMeshEditing(DentalData.Config.AdditionalVertexDataFlags flags) { }
         public RetVal Backup_Undo(out bool changed)
         {
             changed = false;
@@ -289,9 +282,15 @@ namespace DentalBaseDotNet
         }
         public void Backup_RemoveAll()
         {
+            _backupStepTimes.Clear();
+            _backupCurrentStep = -1;
         }
         public void Backup_RemoveAllAfterID(int id)
         {
+            if (id + 1 < _backupStepTimes.Count)
+                _backupStepTimes.RemoveRange(System.Math.Max(0, id + 1), _backupStepTimes.Count - System.Math.Max(0, id + 1));
+            if (_backupCurrentStep >= _backupStepTimes.Count)
+                _backupCurrentStep = _backupStepTimes.Count - 1;
         }
         public void Backup_RestoreData(int id)
         {
@@ -351,5 +350,57 @@ namespace DentalBaseDotNet
         public bool GetRenderEffectParameterRange(string name, ref double min, ref double max) { if (RenderEffectParameterRanges.TryGetValue(name, out var r) && r.Item1 is double a && r.Item2 is double b) { min = a; max = b; return true; } return false; }
         public void ReapplyRenderEffect() { }
         public ViewerObject(Viewer viewer, string meshFileName) { Viewer = viewer; }
+        public RetVal Backup_RestoreData(int id)
+        {
+            if (id < 0 || id >= _backupStepTimes.Count)
+                return RetVal.INVALID_ARGUMENTS;
+            _backupCurrentStep = id;
+            return RetVal.NO_ERROR;
+        }
+        public ulong Backup_GetTimeOfStep(int id) => id >= 0 && id < _backupStepTimes.Count ? _backupStepTimes[id] : 0ul;
+        public RetVal Backup_Undo(out bool successfulBackupStep)
+        {
+            successfulBackupStep = _backupCurrentStep > 0;
+            if (successfulBackupStep)
+                _backupCurrentStep--;
+            return successfulBackupStep ? RetVal.NO_ERROR : RetVal.ERROR_NO_CHANGES_SINCE_LAST_BACKUP;
+        }
+        public RetVal Backup_Redo(out bool successfulBackupStep)
+        {
+            successfulBackupStep = _backupCurrentStep + 1 < _backupStepTimes.Count;
+            if (successfulBackupStep)
+                _backupCurrentStep++;
+            return successfulBackupStep ? RetVal.NO_ERROR : RetVal.ERROR_NO_CHANGES_SINCE_LAST_BACKUP;
+        }
+        private readonly System.Collections.Generic.List<ulong> _backupStepTimes = new System.Collections.Generic.List<ulong>();
+        private int _backupCurrentStep = -1;
+        private static ulong _backupClock;
+        public static void Backup_StoreData_And_Synchronize(System.Collections.Generic.IEnumerable<ViewerObject> objects)
+        {
+            foreach (var o in objects)
+                o.Backup_StoreData(true);
+        }
+        public void Backup_RemoveByID(int id)
+        {
+            if (id < 0 || id >= _backupStepTimes.Count)
+                return;
+            _backupStepTimes.RemoveAt(id);
+            if (_backupCurrentStep >= id)
+                _backupCurrentStep--;
+        }
+        public void Backup_SetTimeOfStep(int id, ulong time)
+        {
+            if (id >= 0 && id < _backupStepTimes.Count)
+                _backupStepTimes[id] = time;
+        }
+        public void Backup_SetTimeOfCurrentStep(ulong time) => Backup_SetTimeOfStep(_backupCurrentStep, time);
+        public DentalData.ViewerObjectChangeNumbers ViewerObjectChangeNumbers { get; set; }
+        // Meta data of the object: what a caller stores is handed back.
+        private System.Collections.Generic.Dictionary<string, object> _metaData = new System.Collections.Generic.Dictionary<string, object>();
+        public System.Collections.Generic.Dictionary<string, object> GetMetaDataBackup() => new System.Collections.Generic.Dictionary<string, object>(_metaData);
+        public void SetMetaDataFromBackup(System.Collections.Generic.Dictionary<string, object> metaData) { _metaData = new System.Collections.Generic.Dictionary<string, object>(metaData ?? new System.Collections.Generic.Dictionary<string, object>()); }
+        public double FlatShadingOnlyParameter { get; set; }
+        public void SetTextureConfigurationFrom(ViewerObject other) { }
+        public void SetRenderEffectFrom(ViewerObject other, bool alsoChildren) { }
     }
 }

@@ -22,5 +22,10 @@ namespace DentalConfig
 
         public static void HandleException(System.Exception exception, bool writeToLogOnly, string details) { AddSessionEvent("Exception: " + exception?.Message + " (" + details + ")"); }
         public static void HandleException(System.Exception ex) { }
+        public static void AddMetaData(string key, string value, bool overwrite)
+        {
+            if (overwrite || !MetaData.ContainsKey(key))
+                MetaData[key] = value;
+        }
     }
 }

@@ -10,5 +10,8 @@ namespace DentalConfig
         {
             return System.Windows.MessageBoxResult.None;
         }
+        // No message box here: plain stand-in, nothing is shown and nothing is chosen. The one-text
+        // overload comes first, so callers that run without WPF never read the signature below.
+        public static void Show(string text) { }
     }
 }

@@ -14,6 +14,7 @@ namespace DentalData
         ThimbleGingivaDesignAllowed,
         VirtualGingivaBottomDesignMode,
         VirtualGingivaConnectToNextWaxupMode,
-        VirtualGingivaDesignMode
+        VirtualGingivaDesignMode,
+        NonTerminalCrownMargin,
     }
 }

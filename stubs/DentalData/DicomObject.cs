@@ -12,5 +12,6 @@ namespace DentalData
         }
 
         public bool HasAnyDetectedDicomDataIssues { get; set; }
+        public bool IsPopulated { get; set; }
     }
 }

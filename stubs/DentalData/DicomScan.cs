@@ -60,5 +60,6 @@ namespace DentalData
         public event System.Action VisualizationParameterChangedEvent;
         public float XRayBlacklevel { get; set; }
         public DentalBaseDotNet.Range XRayRange { get; set; }
+        public bool IsPopulated { get; set; }
     }
 }

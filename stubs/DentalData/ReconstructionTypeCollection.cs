@@ -25,5 +25,7 @@ namespace DentalData
         public static ReconstructionTypeCollection TeethMissingOrWithoutReconstruction { get; set; } = new ReconstructionTypeCollection();
         public static ReconstructionTypeCollection PreManufactured => new ReconstructionTypeCollection();
         public static ReconstructionTypeCollection WillNotStayAnatomic => new ReconstructionTypeCollection();
+        public static ReconstructionTypeCollection All { get; set; } = new ReconstructionTypeCollection();
+        public static ReconstructionTypeCollection BiteSplints { get; set; } = new ReconstructionTypeCollection();
     }
 }

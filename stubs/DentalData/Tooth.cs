@@ -159,5 +159,46 @@ namespace DentalData
         public double? GetConstructionParamIfSet(ConstructionParam param) { return ConstructionParameters.TryGetValue(param, out var v) ? v : (double?)null; }
         public void SetConstructionParamMinimum(ConstructionParam param, double value) { ConstructionParamMinimums[param] = value; }
         public void SetConstructionParamMaximum(ConstructionParam param, double value) { ConstructionParamMaximums[param] = value; }
+        public void UpdateAxisVisualizationDeferredForceNow() { }
+        // Construction parameters of the tooth: what a caller sets is handed back; unset reads as the default or NaN.
+        private readonly System.Collections.Generic.Dictionary<ConstructionParam, double> _oldParams = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
+        private readonly System.Collections.Generic.Dictionary<ConstructionParam, double> _paramMinimum = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
+        private readonly System.Collections.Generic.Dictionary<ConstructionParam, double> _paramMaximum = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
+        private readonly System.Collections.Generic.Dictionary<ConstructionParam, double> _paramStepSize = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
+        private static double? Lookup(System.Collections.Generic.Dictionary<ConstructionParam, double> d, ConstructionParam param)
+        {
+            double v;
+            return d.TryGetValue(param, out v) ? v : (double?)null;
+        }
+        public double? LoadOldStoredConstructionParamFromHiddenStorage(ConstructionParam param) => Lookup(_oldParams, param);
+        public void StoreOldConstructionParamInHiddenStorage(ConstructionParam param, double value) { _oldParams[param] = value; }
+        public double GetConstructionParamMinimum(ConstructionParam param) => GetConstructionParamMinimumOrNaN(param);
+        public double GetConstructionParamMaximum(ConstructionParam param) => GetConstructionParamMaximumOrNaN(param);
+        public double GetConstructionParamMinimumOrNaN(ConstructionParam param) => Lookup(_paramMinimum, param) ?? double.NaN;
+        public double GetConstructionParamMaximumOrNaN(ConstructionParam param) => Lookup(_paramMaximum, param) ?? double.NaN;
+        public double GetConstructionParamStepSizeOrNaN(ConstructionParam param) => Lookup(_paramStepSize, param) ?? double.NaN;
+        public void SetConstructionParamStepSize(ConstructionParam param, double value) { _paramStepSize[param] = value; }
+        private readonly System.Collections.Generic.Dictionary<ConstructionParam, int> _paramBackupCount = new System.Collections.Generic.Dictionary<ConstructionParam, int>();
+        public void Debug_UpdateConstructionParamBackupCount(ConstructionParam param, bool added)
+        {
+            int n;
+            _paramBackupCount.TryGetValue(param, out n);
+            _paramBackupCount[param] = n + (added ? 1 : -1);
+        }
+        public bool PreconditionedGingiva { get; set; }
+        public ToothPart PartOfHighestLevel { get; set; }
+        public ToothPartType ToothPartTypeOfHighestLevel => PartOfHighestLevel != null ? PartOfHighestLevel.PartType : default(ToothPartType);
+        public ToothAxisBackupToken ToothAxisBackupGenerateToken() => new ToothAxisBackupToken();
+        public void ToothAxisBackupRevertToOldToken(ToothAxisBackupToken token) { }
+        public string MaterialNameOverpress { get; set; }
+        public string MaterialAbutment { get; set; }
+        /// <summary>A null value removes the parameter from the tooth.</summary>
+        public void SetConstructionParam(ConstructionParam p, double? value)
+        {
+            if (value.HasValue)
+                ConstructionParams[p] = value.Value;
+            else
+                ConstructionParams.Remove(p);
+        }
     }
 }

@@ -12,7 +12,6 @@ namespace DentalData
         public ToothList(IEnumerable<Tooth> teeth) : base(teeth) { }
         public static string ToothNumbersForDisplay(IEnumerable<Tooth> teeth) => string.Join(", ", teeth.Select(t => t.ToothNumber));
         public static string ToothNumbersForFileNames(IEnumerable<Tooth> teeth) => string.Join("_", teeth.Select(t => t.ToothNumber));
-        public string ToothNumbersForDisplay(bool sorted) { var numbers = ConvertAll(t => t.ToothNumberForDisplay); if (sorted) numbers.Sort(); return string.Join(", ", numbers); }
         public bool AreEqual(ToothList other)
         {
             return other != null && Count == other.Count && TrueForAll(other.Contains);
@@ -31,6 +30,39 @@ namespace DentalData
             int q = toothNumber / 10, p = toothNumber % 10;
             return q == 1 || q == 4 || q == 5 || q == 8 ? -p : p;
         }
+        public static ToothList FromToothParts(System.Collections.Generic.List<ToothPart> parts)
+        {
+            var teeth = new ToothList();
+            foreach (var p in parts)
+                foreach (var t in p.Teeth)
+                    if (!teeth.Contains(t))
+                        teeth.Add(t);
+            return teeth;
+        }
+        /// <summary>The stand-in knows no neighbour relation: the teeth themselves.</summary>
+        public static ToothList FromTeethAndNeighbors(System.Collections.Generic.List<Tooth> teeth, bool onlySameJaw)
+        {
+            return new ToothList(teeth);
+        }
+        public static ToothList FromToothPartsAndNeighbors(System.Collections.Generic.List<ToothPart> parts)
+        {
+            return FromTeethAndNeighbors(FromToothParts(parts), false);
+        }
+        public static string ToothNumbersForFileNames(System.Collections.Generic.IEnumerable<Tooth> teeth, bool withPrefix)
+        {
+            return (withPrefix ? "t" : "") + ToothNumbersForFileNames(teeth);
+        }
+        public static bool AreEqual(System.Collections.Generic.List<Tooth> a, System.Collections.Generic.List<Tooth> b)
+        {
+            if (a == null || b == null)
+                return a == b;
+            return a.Count == b.Count && a.TrueForAll(b.Contains);
+        }
+        public static System.Collections.Generic.List<Tooth> TeethSharedWith(System.Collections.Generic.List<Tooth> a, System.Collections.Generic.List<Tooth> b)
+        {
+            return a.FindAll(b.Contains);
+        }
+        public string ToothNumbersForDisplay(bool sorted) { var numbers = ConvertAll(t => t.ToothNumberForDisplay); if (sorted) numbers.Sort(); return string.Join(", ", numbers); }
         /// <summary>The tooth numbers joined by underscores.</summary>
         public string ToothNumbersForFileNames(bool sorted)
         {

@@ -61,7 +61,6 @@ namespace DentalData
                     if (!Contains(t))
                         Add(t);
         }
-        /// <summary>A new collection of the types that are in both.</summary>
         public ToothPartTypeCollection Intersection(System.Collections.Generic.IEnumerable<ToothPartType> other)
         {
             var r = new ToothPartTypeCollection(this);
@@ -106,5 +105,11 @@ namespace DentalData
         public static ToothPartTypeCollection TruSmileSmileDesignPartsWithMouthShading => new ToothPartTypeCollection();
         public static ToothPartTypeCollection WaxupsAnatomicFirstIncludingMerged => new ToothPartTypeCollection();
         public static ToothPartTypeCollection ModelBuilderInputParts => new ToothPartTypeCollection();
+        // The host's part-type groups: empty until a caller fills them.
+        public static ToothPartTypeCollection None { get; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ReconstructionPartsToIgnoreWhenFullyFocussingOnOrthoPlan { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection VirtualPreparationOrBasePartsForVeneers { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection VirtualPreparationOrBasePartsForCrowns { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection IgnoreInProcessorBackupPartTypes { get; set; } = new ToothPartTypeCollection();
     }
 }

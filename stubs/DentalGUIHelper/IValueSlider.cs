@@ -3,5 +3,10 @@ namespace DentalGUIHelper
 {
     public interface IValueSlider
     {
+        double? DefaultValue { get; set; }
+        bool IsEnabled { get; set; }
+        string AutoCompleteContext { get; set; }
+        bool AutoCompleteContextIsMaterialDependent { get; set; }
+        void ConfigureSlider(double minValue, double maxValue, double? currentValue, bool raiseEventChanged, double? stepLimit = null, int? CustomDecimals = null);
     }
 }

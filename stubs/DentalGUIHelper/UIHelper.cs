@@ -14,5 +14,9 @@ namespace DentalGUIHelper
         for (int i = 0; i < n && result.Count < maxCount; i++) result.AddRange(VisualTreeFindDependencyObjectsOfSameType(System.Windows.Media.VisualTreeHelper.GetChild(root, i), type, true, maxDepth, maxCount - result.Count, typeIsNotExactMatch, itemTypeIsParent, depth + 1));
         return result;
         }
+        public static bool HasDependencyPropertyBinding(System.Windows.DependencyObject target, System.Windows.DependencyProperty property)
+        {
+            return target != null && System.Windows.Data.BindingOperations.IsDataBound(target, property);
+        }
     }
 }

@@ -3,5 +3,10 @@ namespace DentalProcessors.Models.Interface
 {
     public interface IIProcessor
     {
+        bool SetJawNeedSaveSceneFlagAfterAccept { get; set; }
+        string ToNormalizedProcessorTypeString();
+        System.Collections.Generic.List<DentalData.Tooth> ApplicableTeeth { get; }
+        DentalData.ConstructionParam DerivedProcessorConstructionParamName(DentalData.ConstructionParam param);
+        DentalData.ConstructionParamCollection GetModifiedConstructionParameters();
     }
 }
