@@ -80,28 +80,11 @@ namespace DentalBaseDotNet
         public void AttachViewerObject(ViewerObject child) { if (!AttachedViewerObjects.Contains(child)) AttachedViewerObjects.Add(child); }
         public void DeattachViewerObject(ViewerObject child) { AttachedViewerObjects.Remove(child); }
         public void ChildObjectAdd(ViewerObject child, bool keepWorldPosition) { AttachViewerObject(child); }
-        public System.Drawing.Color ColorAmbient { get; set; }
-        public System.Drawing.Color ColorDiffuse { get; set; }
-        public System.Drawing.Color ColorSpecular { get; set; }
         // Engine work (mesh copy): no mesh here.
         public void SetMeshFrom(ViewerObject other) { }
-        public int FreeformMovementGroupId { get; set; }
         // Engine work (mesh centre): no mesh here, so the centre is the object's location.
         public Vec3 GetCenter() { return Location; }
-        public double LineThickness { get; set; }
-        public Vec3 Location { get; set; }
-        public event DentalData.OnMouseDownObjectEvent OnMouseDownObject;
-        public event DentalData.OnMouseMoveOverObjectEvent OnMouseMoveOverObject;
-        public double RenderDepthOffset { get; set; }
         public double RenderDepthOffsetInWorldUnits { get; set; }
-        public bool SerializationDisabled { get; set; }
-        public void SetColorDiffuseAndSpecular(System.Drawing.Color color)
-        {
-            ColorDiffuse = color;
-        }
-        public string RenderEffectName { get; set; }
-        public System.Collections.Generic.Dictionary<string, object> RenderEffectParameters { get; } = new System.Collections.Generic.Dictionary<string, object>();
-        public void SetRenderEffectParameter(string name, object value) { RenderEffectParameters[name] = value; }
         // Engine work (nearest mesh point): no mesh here, so no point is found.
         public ObjectPartInfo findNearestPoint(Vec3 point)
         {
@@ -113,7 +96,6 @@ namespace DentalBaseDotNet
         public bool IlluminationEnabled { get; set; }
         public bool Lighting { get; set; }
         public double MouseColliderDepthOffset { get; set; }
-        public bool FlatShadingOnly { get; set; }
         public ViewerObjectType Type { get; set; }
         public event DentalData.OnMouseDownObjectEvent OnMouseEnterObject;
         public event DentalData.OnMouseDownObjectEvent OnMouseLeaveObject;
@@ -121,8 +103,6 @@ namespace DentalBaseDotNet
         public bool HasVolumeMeshAsObject3D() { return false; }
         public void UpdateIntersectionRectangleOfVolumeMeshObject(Matrix4 matrix) { }
         public double distanceTo(Vec3 point) { return double.NaN; }
-        public ViewerObject() { }
-        public ViewerObject(Viewer viewer) { Viewer = viewer; }
         // Engine work (loading the mesh file): the file name is kept, no mesh is read.
         public ViewerObject(Viewer viewer, string fileName, bool flag1, bool flag2) { Viewer = viewer; FileName = fileName; }
         public void SetMeshFrom(ViewerObject other, bool flag1, bool flag2) { }
@@ -142,8 +122,23 @@ namespace DentalBaseDotNet
                 Opacity = System.Math.Abs(value);
             }
         }
+        public bool SerializationDisabled { get; set; }
         public int ViewerObjectID { get; set; }
         public RenderMaterial RenderMaterial { get; set; } = new RenderMaterial();
+        public System.Drawing.Color ColorAmbient { get; set; }
+        public System.Drawing.Color ColorDiffuse { get; set; }
+        public double LineThickness { get; set; }
+        /// <summary>The translation part of MatrixToWorld.</summary>
+        public Vec3 Location
+        {
+            get { return MatrixToWorld * Vec3.Zero; }
+            set
+            {
+                var m = MatrixToWorld * Matrix4.Identity;
+                m.SetColumn(3, value);
+                MatrixToWorld = m;
+            }
+        }
         public event DentalConfig.OnMeshChangedEvent OnMeshChanged;
         public event DentalData.OnVisibilityChangedEvent OnVisibilityChanged;
         public event DentalData.OnRenderEffectChangedEventHandler OnRenderEffectChanged;
@@ -196,6 +191,10 @@ namespace DentalBaseDotNet
         public void SetDistanceShaderVisualizationEnabledFlag(int region, bool enabled, bool invalidateGPUData)
         {
         }
+        public void SetColorDiffuseAndSpecular(System.Drawing.Color color)
+        {
+            ColorDiffuse = color;
+        }
         public ObjectPartInfo findNearestPoint(Vec3 point, double maxDistance = double.MaxValue, FeatureLabel includeLabels = FeatureLabel.None, FeatureLabel excludeLabels = FeatureLabel.None)
         {
             return null;
@@ -232,6 +231,13 @@ namespace DentalBaseDotNet
         public void SetMeshData_Matrix4(string key, Matrix4? value)
         {
         }
+        public ViewerObject()
+        {
+        }
+        public ViewerObject(Viewer viewer)
+        {
+            Viewer = viewer;
+        }
         // False-colour textures are engine work: nothing is coloured.
         public static void VisualizeDistancesWithFalseColorsInTexture(System.Collections.Generic.List<ViewerObject> from, System.Collections.Generic.List<ViewerObject> to, int textureRegion, double min, double max, double maxDistance, bool signed, int maxThreads, double p8, double p9, double p10, bool p11, bool p12 = false)
         {
@@ -265,20 +271,28 @@ namespace DentalBaseDotNet
         public ulong Backup_GetTimeOfCurrentStep() => Backup_GetTimeOfStep(_backupCurrentStep);
         public ulong Backup_GetTimeOfNextUndoStep() => Backup_GetTimeOfStep(_backupCurrentStep);
         public ulong Backup_GetTimeOfNextRedoStep() => Backup_GetTimeOfStep(_backupCurrentStep + 1);
-        public ulong Backup_GetTimeOfStep(int step)
-        {
-            return 0;
-        }
         public void Backup_MeshOverwriteCurrentAdditionalVertexDataForMeshEditing(DentalData.Config.AdditionalVertexDataFlags flags) { }
-        public RetVal Backup_Undo(out bool changed)
+        public RetVal Backup_RestoreData(int id)
         {
-            changed = false;
-            return RetVal.ERROR_NO_CHANGES_SINCE_LAST_BACKUP;
+            if (id < 0 || id >= _backupStepTimes.Count)
+                return RetVal.INVALID_ARGUMENTS;
+            _backupCurrentStep = id;
+            return RetVal.NO_ERROR;
         }
-        public RetVal Backup_Redo(out bool changed)
+        public ulong Backup_GetTimeOfStep(int id) => id >= 0 && id < _backupStepTimes.Count ? _backupStepTimes[id] : 0ul;
+        public RetVal Backup_Undo(out bool successfulBackupStep)
         {
-            changed = false;
-            return RetVal.ERROR_NO_CHANGES_SINCE_LAST_BACKUP;
+            successfulBackupStep = _backupCurrentStep > 0;
+            if (successfulBackupStep)
+                _backupCurrentStep--;
+            return successfulBackupStep ? RetVal.NO_ERROR : RetVal.ERROR_NO_CHANGES_SINCE_LAST_BACKUP;
+        }
+        public RetVal Backup_Redo(out bool successfulBackupStep)
+        {
+            successfulBackupStep = _backupCurrentStep + 1 < _backupStepTimes.Count;
+            if (successfulBackupStep)
+                _backupCurrentStep++;
+            return successfulBackupStep ? RetVal.NO_ERROR : RetVal.ERROR_NO_CHANGES_SINCE_LAST_BACKUP;
         }
         public void Backup_RemoveAll()
         {
@@ -292,13 +306,11 @@ namespace DentalBaseDotNet
             if (_backupCurrentStep >= _backupStepTimes.Count)
                 _backupCurrentStep = _backupStepTimes.Count - 1;
         }
-        public void Backup_RestoreData(int id)
-        {
-        }
         public System.Collections.Generic.List<ViewerObject> ChildObjectsRecursiveInAnyViewer { get; } = new System.Collections.Generic.List<ViewerObject>();
         public ViewerObject CloneForSecondaryView(DentalConfig.ISecondarySceneViewControl view) { return null; }
         public void UpdateSecondaryViewClone(ViewerObject clone, DentalConfig.ISecondarySceneViewControl view, bool updateRenderMaterial, bool refreshVisualProperties) { }
         public System.Drawing.Color ColorEmissive { get; set; }
+        public System.Drawing.Color ColorSpecular { get; set; }
         public double ColorShininess { get; set; }
         public void CopyMeshFrom(ViewerObject source) { }
         public void InitMeshAcceleratorsOfSameTypes(ViewerObject source) { }
@@ -306,12 +318,17 @@ namespace DentalBaseDotNet
         public void VisualizeFeatureLabels(FeatureLabel label) { }
         public DentalData.DrawStyle3D DrawStyle3D { get; set; }
         public bool FreeformDisableFreeformAutoBackup { get; set; }
+        public int FreeformMovementGroupId { get; set; }
         public FeatureLabel FreeformStaticFeatureLabels { get; set; }
+        public event DentalData.OnMouseDownObjectEvent OnMouseDownObject;
+        public event DentalData.OnMouseMoveOverObjectEvent OnMouseMoveOverObject;
+        public string RenderEffectName { get; set; }
         public System.Collections.Generic.List<string> RenderEffectPossibleNames { get; } = new System.Collections.Generic.List<string>();
         public RetVal SetRenderEffect(string name) { RenderEffectName = name; return RetVal.OK; }
         public ITexture SetCubeMapTexture(int textureID, bool enable, string[] fileNames) { return null; }
         public WeakReferenceT<ViewerObject> SharedPropertyReferenceObject { get; set; }
         public bool UseVertexColoring { get; set; }
+        public System.Collections.Generic.Dictionary<string, object> RenderEffectParameters { get; } = new System.Collections.Generic.Dictionary<string, object>();
         public System.Collections.Generic.Dictionary<string, System.Tuple<object, object>> RenderEffectParameterRanges { get; } = new System.Collections.Generic.Dictionary<string, System.Tuple<object, object>>();
         private System.Collections.Generic.List<string> RenderEffectPropertyNamesOf<T>() { var l = new System.Collections.Generic.List<string>(); foreach (var kv in RenderEffectParameters) if (kv.Value is T) l.Add(kv.Key); return l; }
         public System.Collections.Generic.List<string> RenderEffectPropertyNames_Color => RenderEffectPropertyNamesOf<System.Drawing.Color>();
@@ -350,28 +367,6 @@ namespace DentalBaseDotNet
         public bool GetRenderEffectParameterRange(string name, ref double min, ref double max) { if (RenderEffectParameterRanges.TryGetValue(name, out var r) && r.Item1 is double a && r.Item2 is double b) { min = a; max = b; return true; } return false; }
         public void ReapplyRenderEffect() { }
         public ViewerObject(Viewer viewer, string meshFileName) { Viewer = viewer; }
-        public RetVal Backup_RestoreData(int id)
-        {
-            if (id < 0 || id >= _backupStepTimes.Count)
-                return RetVal.INVALID_ARGUMENTS;
-            _backupCurrentStep = id;
-            return RetVal.NO_ERROR;
-        }
-        public ulong Backup_GetTimeOfStep(int id) => id >= 0 && id < _backupStepTimes.Count ? _backupStepTimes[id] : 0ul;
-        public RetVal Backup_Undo(out bool successfulBackupStep)
-        {
-            successfulBackupStep = _backupCurrentStep > 0;
-            if (successfulBackupStep)
-                _backupCurrentStep--;
-            return successfulBackupStep ? RetVal.NO_ERROR : RetVal.ERROR_NO_CHANGES_SINCE_LAST_BACKUP;
-        }
-        public RetVal Backup_Redo(out bool successfulBackupStep)
-        {
-            successfulBackupStep = _backupCurrentStep + 1 < _backupStepTimes.Count;
-            if (successfulBackupStep)
-                _backupCurrentStep++;
-            return successfulBackupStep ? RetVal.NO_ERROR : RetVal.ERROR_NO_CHANGES_SINCE_LAST_BACKUP;
-        }
         private readonly System.Collections.Generic.List<ulong> _backupStepTimes = new System.Collections.Generic.List<ulong>();
         private int _backupCurrentStep = -1;
         private static ulong _backupClock;
@@ -399,7 +394,9 @@ namespace DentalBaseDotNet
         private System.Collections.Generic.Dictionary<string, object> _metaData = new System.Collections.Generic.Dictionary<string, object>();
         public System.Collections.Generic.Dictionary<string, object> GetMetaDataBackup() => new System.Collections.Generic.Dictionary<string, object>(_metaData);
         public void SetMetaDataFromBackup(System.Collections.Generic.Dictionary<string, object> metaData) { _metaData = new System.Collections.Generic.Dictionary<string, object>(metaData ?? new System.Collections.Generic.Dictionary<string, object>()); }
+        public bool FlatShadingOnly { get; set; }
         public double FlatShadingOnlyParameter { get; set; }
+        public double RenderDepthOffset { get; set; }
         public void SetTextureConfigurationFrom(ViewerObject other) { }
         public void SetRenderEffectFrom(ViewerObject other, bool alsoChildren) { }
     }
