@@ -10,6 +10,18 @@ namespace DentalBaseDotNet
             Start = start;
             End = end;
         }
+        // Intersection with a plane; outside the segment it counts only when infinite is set.
+        public bool Intersect(CPlane plane, ref Vec3 result, bool infinite)
+        {
+            Vec3 d = End - Start;
+            double den = d.Dot(plane.Normal);
+            if (den == 0) return false;
+            double t = (plane.Point - Start).Dot(plane.Normal) / den;
+            if (!infinite && (t < 0 || t > 1)) return false;
+            result = Start + d * t;
+            return true;
+        }
+        public Vec3 Direction => End - Start;
         public bool isValid()
         {
             return !Start.isNaN_Or_Infinity && !End.isNaN_Or_Infinity && Start != End;
@@ -24,17 +36,6 @@ namespace DentalBaseDotNet
             }
             double t = System.Math.Max(0, System.Math.Min(1, (p - Start).Dot(d) / l));
             return Start + d * t;
-        }
-        // Intersection with a plane; outside the segment it counts only when infinite is set.
-        public bool Intersect(CPlane plane, ref Vec3 result, bool infinite)
-        {
-            Vec3 d = End - Start;
-            double den = d.Dot(plane.Normal);
-            if (den == 0) return false;
-            double t = (plane.Point - Start).Dot(plane.Normal) / den;
-            if (!infinite && (t < 0 || t > 1)) return false;
-            result = Start + d * t;
-            return true;
         }
     }
 }

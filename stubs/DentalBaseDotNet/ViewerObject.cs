@@ -497,5 +497,31 @@ namespace DentalBaseDotNet
         public event System.Action<ViewerObject> OnObject3DReferenceChanged;
         [field: System.NonSerialized]
         public event System.Action<ViewerObject> OnOpacityChanged;
+        public System.Collections.Generic.List<ViewerObject> AttachedViewerObjects { get; } = new System.Collections.Generic.List<ViewerObject>();
+        public void DeattachViewerObject(ViewerObject child) { AttachedViewerObjects.Remove(child); }
+        // Engine work (mesh copy): no mesh here.
+        public void SetMeshFrom(ViewerObject other) { }
+        // Engine work (nearest mesh point): no mesh here, so no point is found.
+        public ObjectPartInfo findNearestPoint(Vec3 point)
+        {
+            return null;
+        }
+        public bool AlwaysDrawUnclipped { get; set; }
+        public bool DontCreateContextMenuEntry { get; set; }
+        public bool IgnoreOcclusionTransparencyDuringMouseCollision { get; set; }
+        public bool IlluminationEnabled { get; set; }
+        public bool Lighting { get; set; }
+        public double MouseColliderDepthOffset { get; set; }
+        public ViewerObjectType Type { get; set; }
+        public event DentalData.OnMouseDownObjectEvent OnMouseEnterObject;
+        public event DentalData.OnMouseDownObjectEvent OnMouseLeaveObject;
+        // Engine work (volume meshes, distances to the mesh): no mesh here.
+        public bool HasVolumeMeshAsObject3D() { return false; }
+        public void UpdateIntersectionRectangleOfVolumeMeshObject(Matrix4 matrix) { }
+        public double distanceTo(Vec3 point) { return double.NaN; }
+        // Engine work (loading the mesh file): the file name is kept, no mesh is read.
+        public ViewerObject(Viewer viewer, string fileName, bool flag1, bool flag2) { Viewer = viewer; FileName = fileName; }
+        public void SetMeshFrom(ViewerObject other, bool flag1, bool flag2) { }
+        public OBox3 GetBoundingBoxO_XY(Vec3 axisZ) { return new OBox3(); }
     }
 }

@@ -3,7 +3,9 @@ namespace DentalConfig
 {
     public class ImageHelper
     {
-        public static void SaveAsPNG(System.Drawing.Image image, string fileName) { image.Save(fileName, System.Drawing.Imaging.ImageFormat.Png); }
+        public static byte[] ImageToByteArray(System.Drawing.Image image) { if (image == null) return null; using (var ms = new System.IO.MemoryStream()) { image.Save(ms, System.Drawing.Imaging.ImageFormat.Png); return ms.ToArray(); } }
+        // Engine work (finding the coloured frame): the image is handed back uncropped.
+        public static System.Drawing.Image CropColorBorderInImage(System.Drawing.Image image, int borderWidth) { return image; }
         public static System.Windows.Media.Imaging.BitmapImage ConvertToWpfImage(byte[] imageData)
         {
             if (imageData == null)
@@ -26,5 +28,6 @@ namespace DentalConfig
                 return (System.Windows.Media.Imaging.BitmapImage)ConvertToWpfImage(stream.ToArray());
             }
         }
+        public static void SaveAsPNG(System.Drawing.Image image, string fileName) { image.Save(fileName, System.Drawing.Imaging.ImageFormat.Png); }
     }
 }

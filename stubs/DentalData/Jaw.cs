@@ -56,6 +56,7 @@ namespace DentalData
 
         public System.Collections.Generic.List<DicomScan> DicomHeadScans { get; set; } = new System.Collections.Generic.List<DicomScan>();
 
+
         /// <summary>The jaw's tooth parts; a caller puts them here.</summary>
         public System.Collections.Generic.List<ToothPart> AllParts { get; set; } = new System.Collections.Generic.List<ToothPart>();
 
@@ -101,6 +102,7 @@ namespace DentalData
         public DentalConfig.ImplantPlanningData ImplantPlanningData { get; set; }
         public bool? OverdentureWorkflowTriggeredByUser { get; set; }
         public List<ToothPart> AllPartsOfType(IEnumerable<ToothPartType> types) => AllPartsOfTypes(types);
+
 
         public string PatientName { get; set; }
 
@@ -178,5 +180,6 @@ namespace DentalData
         public System.DateTime LastSceneSaveDateTime { get; set; }
         public string ProjectFileOriginallyLoaded { get; set; }
         public void OnDeserializedSceneFile() { }
+        public DicomDataSettings DicomDataSettings { get; set; } = new DicomDataSettings();
     }
 }

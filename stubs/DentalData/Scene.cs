@@ -62,6 +62,7 @@ namespace DentalData
         }
 
 
+
         public DentalBaseDotNet.ViewerObject AddBoxMarker(DentalBaseDotNet.OBox3 box, System.Drawing.Color color)
         {
             return new DentalBaseDotNet.ViewerObject();
@@ -214,5 +215,31 @@ namespace DentalData
         public System.Exception SerializationLastLoadException { get; private set; }
         public bool? SerializationLastLoadConstructorFinished { get; private set; }
         public System.Collections.Generic.List<DentalBaseDotNet.ViewerObject> ViewerObjectsKnown => ViewerObjects;
+        // Engine work (drawing, mouse handling, clip planes): plain stand-ins; settings are kept.
+        public void EnforceDrawSoon() { }
+        public void ClearViewClipPlanes() { }
+        public System.Windows.Forms.Cursor CursorOnFocus { get; set; }
+        public DentalBaseDotNet.FreeformSettings FreeformSettings { get; set; }
+        public bool InputDeviceHotKeysEnabled { get; set; }
+        public void MouseMoveHandlingDoNotForceObjectsUnderMouseUpdateUntilNextMouseUp() { }
+        public ViewerMouseButtons MouseViewMove { get; set; }
+        public ViewerMouseButtons MouseViewRotate { get; set; }
+        public ViewerMouseButtons MouseWheelZoom { get; set; }
+        public event OnMouseDownObjectEvent OnMouseLeaveObject;
+        public event OnMouseMoveOverObjectEvent OnMouseMoveOverObject;
+        public event OnViewerFreeformMovementEventHandler OnViewerFreeformMovement;
+        public event System.Windows.Forms.KeyEventHandler OnViewerKeyDown;
+        public event System.Windows.Forms.KeyEventHandler OnViewerKeyUp;
+        public DentalConfig.PolygonSelectionMode PolygonSelectionMode { get; set; }
+        public DentalBaseDotNet.Matrix4 RenderMatrix { get; set; }
+        public DentalBaseDotNet.Matrix4 ScreenMatrix { get; set; }
+        public ScaleSettings ScaleSettings { get; set; }
+        public void SetContextMenuDisabledForNextMouseUpEvent() { }
+        public bool SetRotationCenterByMouseWheelClickDisabled { get; set; }
+        public System.Collections.Generic.Dictionary<int, DentalBaseDotNet.CPlane> ViewClipPlanes { get; } = new System.Collections.Generic.Dictionary<int, DentalBaseDotNet.CPlane>();
+        public System.Collections.Generic.Dictionary<int, bool> ViewClipPlanesEnabled { get; } = new System.Collections.Generic.Dictionary<int, bool>();
+        public void set_ViewClipPlanes(int index, DentalBaseDotNet.CPlane plane) { ViewClipPlanes[index] = plane; }
+        public void set_ViewClipPlanesEnabled(int index, bool enabled) { ViewClipPlanesEnabled[index] = enabled; }
+        public void ZoomToBox(DentalBaseDotNet.OBox3 box, DentalBaseDotNet.Vec3 viewDirection, DentalBaseDotNet.Vec3 viewAxisUp, System.Windows.Forms.Padding zoomSpacing) { }
     }
 }
