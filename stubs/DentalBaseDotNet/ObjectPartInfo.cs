@@ -10,6 +10,11 @@ namespace DentalBaseDotNet
         public Viewer Viewer { get; set; }
         public Ray RayGlobal { get; set; }
         public object Tag { get; set; }
+        public double DistanceToRayOriginIfApplicable { get; set; } = double.NaN;
+        public Vec3 LocationLocal { get; set; }
+        public Vec3 LocationGlobal { get; set; }
+        public Vec3 NormalGlobal { get; set; }
+        public ObjectPartInfo(ViewerObject obj, bool ispartOfScene, Vec3 locationGlobal) { this.obj = obj; LocationGlobal = locationGlobal; }
         public ObjectPartInfo(ViewerObject obj, DentalData.Vertex vertex)
         {
             this.obj = obj;
@@ -35,13 +40,9 @@ namespace DentalBaseDotNet
             VertexID = vertexID;
             TriangleID = triangleID;
         }
-        public Vec3 LocationGlobal { get; set; }
-        public Vec3 LocationLocal { get; set; }
-        public Vec3 NormalGlobal { get; set; }
         public Vec3 NormalLocal { get; set; }
         public int TriangleID { get; set; } = -1;
         public int VertexID { get; set; } = -1;
         public DentalData.Vertex Vertex { get; set; }
-        public double DistanceToRayOriginIfApplicable { get; set; } = double.NaN;
     }
 }

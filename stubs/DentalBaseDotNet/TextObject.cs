@@ -5,6 +5,10 @@ namespace DentalBaseDotNet
     {
         public string Text { get; set; }
         public bool Visible { get; set; }
+        public bool DrawInOverlay { get; set; }
+        public bool CastShadow { get; set; }
+        public double HorizontalAlignment { get; set; }
+        public double VerticalAlignment { get; set; }
         public TextObject() { }
 
         public TextObject(Viewer viewer, string text, double fontSize) : base(viewer)
@@ -14,6 +18,5 @@ namespace DentalBaseDotNet
         }
         public double FontSize { get; set; }
         public float ColorShininess { get; set; }
-        public bool DrawInOverlay { get; set; }
     }
 }

@@ -125,5 +125,7 @@ namespace DentalBaseDotNet
         {
             public override System.Type BindToType(string assemblyName, string typeName) { return null; }
         }
+        public bool IsFreeformingGoingOnRightNow(bool includeOtherViewers) { return false; }
+        public System.Collections.Generic.List<ObjectPartInfo> castRay(Ray ray, bool flag1, bool flag2, bool flag3, double zNear, double zFar) { return castRay(ray, flag1, flag2, flag3, zNear, zFar, false); }
     }
 }

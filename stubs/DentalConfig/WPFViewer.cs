@@ -3,8 +3,9 @@ namespace DentalConfig
 {
     public class WPFViewer : System.Windows.Controls.UserControl
     {
-        public void SetCursorToCrosshair() { }
         public void SetHandle(System.IntPtr windowHandle) { }
         public void SetScene(DentalData.Scene scene, bool initializeWPFControl) { }
+        public void Initialize() { }
+        public void SetCursorToCrosshair() { }
     }
 }

@@ -3,14 +3,18 @@ namespace DentalData.ImplantPlanning
 {
     public class AnchorPin : ImplantPlanningToothPart
     {
-        public string PinIndexWithArrow { get; set; }
+        public string PinIndex { get; set; }
 
         public Tooth ArtificialTooth { get; set; }
-        public string PinIndex { get; set; }
         public ImplantConfig FixationConfig { get; set; }
         public ImplantConfigSet ImplantConfigSetForThisPart { get; set; }
         public DentalData.ImplantPlanning.AnchorPinSafetyDistanceObject SafetyDistanceObject { get; set; }
         public void UpdateVisualization() { }
         public bool IsCurrentlySelected { get; set; }
+        public DentalBaseDotNet.Vec3 AxisUp { get; set; }
+        public AnchorPin() { }
+        // A copy of the part for another scene: the part type is taken over.
+        public AnchorPin(DentalData.ToothPart source, DentalData.Scene scene) { PartType = source.PartType; Scene = scene; }
+        public string PinIndexWithArrow { get; set; }
     }
 }
