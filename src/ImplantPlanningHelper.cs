@@ -355,7 +355,7 @@ using static DentalData.SurgicalGuideData;
             }
 
             // The preview tooth lives on a throwaway jaw, so it never joins the tooth's real jaw.
-            var tempTooth = new Jaw(null).GetOrCreateByNumber(tooth.ToothNumber);
+            var tempTooth = new Jaw((DentalData.Scene)null).GetOrCreateByNumber(tooth.ToothNumber);
 
             var surgicalGuideConfigurationForPreview                = tooth.SurgicalGuideConfiguration.CloneShallow(); // Configure SGC in a temporary object, don't mess with the existing one
             // Until this line replaces it, the shallow clone still shares DrillProtocol with the

@@ -655,7 +655,7 @@ namespace DentalHelperLib
 
             if (!isModalOrFullView)
             {
-                _myScene.Input3DMouseEnabled = Viewer.Touch3DEnabled.Disabled;
+                _myScene.Input3DMouseEnabled = false;
                 _myScene.TouchScreenButtonVisibilityByDefault = Viewer.TouchScreenButtonVisibility.Never;
             }
             else if (_myScene.TouchScreenEnabled > Viewer.TouchScreenEnabled.Disabled)

@@ -15,8 +15,7 @@ namespace DentalBaseDotNet
         public static void morphological_feature_label_erosion(ViewerObject obj, FeatureLabel label, int amount) { }
         public static ViewerObject CreateSharedMesh(ViewerObject source) { return new ViewerObject(); }
         // The child shows the parent's mesh: both hold the same mesh data.
-        public static void CreateSharedMesh(ViewerObject parent, ViewerObject child) { child.ShareMeshOf(parent); }
-        public static ViewerObject CreateSharedMesh(ViewerObject parent, ViewerObject child) { return child ?? new ViewerObject(parent?.Viewer); }
+        public static ViewerObject CreateSharedMesh(ViewerObject parent, ViewerObject child) { if (child == null) return new ViewerObject(parent?.Viewer); child.ShareMeshOf(parent); return child; }
         public static ViewerObject CreateSharedMesh(ViewerObject parent, ViewerObject child, bool flag) { return CreateSharedMesh(parent, child); }
         // Engine work (building the patch mesh): an empty object stands for the patch.
         public static ViewerObject CreateParametricPatch(DentalData.Scene scene, int uSteps, int vSteps, System.Func<int, int, Vec3> pointFunction, ViewerObject reuse) { return reuse ?? new ViewerObject(); }

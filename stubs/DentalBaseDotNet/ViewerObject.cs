@@ -203,6 +203,7 @@ namespace DentalBaseDotNet
         }
         public ViewerObject()
         {
+            ViewerObjectID = System.Threading.Interlocked.Increment(ref _nextViewerObjectID);
         }
         public ViewerObject(Viewer viewer) : this()
         {

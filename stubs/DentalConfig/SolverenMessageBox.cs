@@ -12,5 +12,6 @@ namespace DentalConfig
         {
             return System.Windows.MessageBoxResult.None;
         }
+        public static System.Windows.MessageBoxResult Show(string text, string title, System.Windows.MessageBoxButton buttons) { return System.Windows.MessageBoxResult.None; }
     }
 }

@@ -3,7 +3,7 @@ namespace DentalConfig
 {
     public class ViewerCamera
     {
-        public enum ViewMode { perspective, orthographic, Binocular, SingleView, Perspective = perspective }
+        public enum ViewMode { perspective, orthographic, Binocular, SingleView, Perspective = perspective, Parallel = orthographic }
 
         public ViewMode CurrentViewMode { get; set; }
 

@@ -144,8 +144,6 @@ namespace DentalData
         public bool JawMovementPathUseViewerForegroundColor { get; set; }
         public string LibDir { get; set; }
         // Makes a path inside LibDir relative to it (the host's jaw-specific rules are not modelled).
-        public void LibDir_MakePathRelativeTo(ref string path, Jaw jaw) { if (path != null && !string.IsNullOrEmpty(LibDir) && path.StartsWith(LibDir, System.StringComparison.OrdinalIgnoreCase)) path = path.Substring(LibDir.Length).TrimStart('\\', '/'); }
-        // Makes a path inside LibDir relative to it (the host's jaw-specific rules are not modelled).
         public bool MockupToothModuleDeactivated { get; set; }
         public bool ModelCreatorMode { get; set; }
         public bool OffsetSubstructureVirtualWaxupBottomAfterWaxupPreparation { get; set; }

@@ -4,7 +4,7 @@ namespace DentalData
     public partial class Config : DentalConfig.ConfigBase
     {
         public static ApplicationSettingsProviderCAD ApplicationSettings { get; set; } = new ApplicationSettingsProviderCAD();
-        public static void DoHandleNewDentalBaseErrorsThatHappenedMeanwhile() { }
+        public static string DoHandleNewDentalBaseErrorsThatHappenedMeanwhile() { return null; }
         /// <summary>Default values of the construction parameters; empty until a caller sets them.</summary>
         public static System.Collections.Generic.Dictionary<ConstructionParam, double> DefaultParameters { get; } = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
 

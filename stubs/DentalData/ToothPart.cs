@@ -241,7 +241,6 @@ namespace DentalData
             ProcessorsUsed = new Dictionary<string, int>(other.ProcessorsUsed);
         }
         public bool KeepsOriginalColorEvenOnCollision { get; set; }
-        public object RenderMaterial { get; set; }
         // Engine work (volume meshes, shared meshes): nothing here.
         public float GetVolumeMeshIsoLevel() { return 0f; }
         public void SetSharedMesh(DentalBaseDotNet.ViewerObject other, bool share) { }

@@ -72,13 +72,14 @@ namespace DentalHelperLib.Tests
         }
 
         [Fact]
-        public void SmileDesignColoursComeFromHtmlCodesOrTheJaw()
+        public void SmileDesignColoursComeFromHtmlCodesTheJawOrTheHostColours()
         {
             var jaw = new Jaw { smileDesignSettings = new Jaw.SmileDesignSettings { colors = new Dictionary<string, Color> { ["Lip"] = Color.Red } } };
 
             Assert.Equal(Color.FromArgb(0x12, 0x34, 0x56).ToArgb(), RenderEffectProvider.GetSmileDesignColor("#123456", jaw).Value.ToArgb());
             Assert.Equal(Color.Red, RenderEffectProvider.GetSmileDesignColor("Lip", jaw));
-            Assert.Null(RenderEffectProvider.GetSmileDesignColor("Teeth", jaw));
+            DentalConfig.ColorParams.Colors["Part9SmileDesignTeeth"] = Color.Blue;
+            Assert.Equal(Color.Blue, RenderEffectProvider.GetSmileDesignColor("Part9SmileDesignTeeth", jaw));
             Assert.Null(RenderEffectProvider.GetSmileDesignColor("", jaw));
         }
     }
