@@ -278,5 +278,39 @@ namespace DentalHelperLib
             string checksum = GetChecksumOfRegistrationObjectForMovingJaw();
             return toothPart != null && !string.IsNullOrEmpty(checksum) && checksum == GetChecksumOfMesh(toothPart);
         }
+
+        /// <summary>
+        /// The .dicomInfo file in the project folder of the planned jaw that records the given
+        /// DICOM series; empty when there is none.
+        /// </summary>
+        public static string GetDicomInfoFilePathAssociatedToCurrentPatientDicomDataInProjectFolder(string lookForThisPatientDicomSeriesUID)
+        {
+            string projectDir = Jaw?.ProjectDir;
+            if (string.IsNullOrEmpty(lookForThisPatientDicomSeriesUID) || string.IsNullOrEmpty(projectDir) || !System.IO.Directory.Exists(projectDir))
+            {
+                return string.Empty;
+            }
+
+            foreach (string file in System.IO.Directory.GetFiles(projectDir, "*.dicomInfo"))
+            {
+                try
+                {
+                    using (var stream = System.IO.File.OpenRead(file))
+                    {
+                        if (DentalConfig.ConfigBase.GetXmlSerializer(typeof(DicomInfoFileXML.DicomInfo)).Deserialize(stream) is DicomInfoFileXML.DicomInfo info
+                            && (info.DicomSelectedSeriesUID == lookForThisPatientDicomSeriesUID
+                                || info.DicomDatasets.Any(d => d.DicomSelectedSeriesUID == lookForThisPatientDicomSeriesUID)))
+                        {
+                            return file;
+                        }
+                    }
+                }
+                catch (InvalidOperationException)
+                {
+                    // Not a DICOM info file: it records no series.
+                }
+            }
+            return string.Empty;
+        }
     }
 }

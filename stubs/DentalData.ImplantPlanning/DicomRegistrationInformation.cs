@@ -6,5 +6,6 @@ namespace DentalData.ImplantPlanning
         public bool? AllowBoneSupportedGuideWithoutPerformedAndPreciseRegistration { get; set; }
         public DentalData.ToothPart DicomRegistrationMesh { get; set; }
         public DicomRegistrationObject SelectedRegistrationObject { get; set; }
+        public DentalData.DicomScan DicomScan { get; set; }
     }
 }

@@ -425,5 +425,32 @@ namespace DentalHelperLib.Tests
             Assert.Equal("case" + sep + "step1.stl", shortStep.FileOriginForDisplay);
             Assert.Equal("", new IntermediateStep().FileOriginForDisplay);
         }
+
+        // J17 rule: the DICOM info file that records the series wins; otherwise the project-named file, shared by both jaws.
+        [Fact]
+        public void DicomInfoFileOfTheSeriesWinsOverTheProjectNamedFile()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "dicominfo-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var jaw = new Jaw { ProjectDir = dir, ProjectName = "Case1-lowerjaw" };
+            DentalHelperLib.ImplantPlanningHelper.Jaw = jaw;
+            try
+            {
+                string recorded = Path.Combine(dir, "older.dicomInfo");
+                using (var w = File.Create(recorded))
+                {
+                    new XmlSerializer(typeof(DicomInfoFileXML.DicomInfo)).Serialize(w, new DicomInfoFileXML.DicomInfo { DicomSelectedSeriesUID = "1.2.3" });
+                }
+                File.WriteAllText(Path.Combine(dir, "broken.dicomInfo"), "not xml");
+
+                Assert.Equal(recorded, DicomInfoFileXMLWriter.GetFullPathOfDicomInfoFile(jaw, "1.2.3"));
+                Assert.EndsWith("Case1.dicomInfo", DicomInfoFileXMLWriter.GetFullPathOfDicomInfoFile(jaw, "9.9"));
+            }
+            finally
+            {
+                DentalHelperLib.ImplantPlanningHelper.Jaw = null;
+                Directory.Delete(dir, true);
+            }
+        }
     }
 }
