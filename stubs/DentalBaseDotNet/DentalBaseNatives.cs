@@ -16,5 +16,9 @@ namespace DentalBaseDotNet
         public static System.Drawing.Color FalseColorCyanMappedToZero(double value, double min, double max) => System.Drawing.Color.Empty;
         public static System.Drawing.Color FalseColorCyanMappedToZeroInv(double value, double min, double max) => System.Drawing.Color.Empty;
         public static System.Drawing.Color FalseColorHSL(double value, int saturation, int lightness) => System.Drawing.Color.Empty;
+        // File extensions of the host's encrypted mesh formats: settings a caller sets (none by default).
+        public static string CryptoMeshLoadExtension { get; set; }
+        public static string CryptoMeshSaveExtension { get; set; }
+        public static string CryptoPointCloudWithNormalsExtension { get; set; }
     }
 }

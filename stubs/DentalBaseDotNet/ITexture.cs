@@ -25,5 +25,10 @@ namespace DentalBaseDotNet
         public void Dispose()
         {
         }
+        public int Height { get; set; }
+        // No texture data here: nothing to save.
+        public System.Drawing.Bitmap SaveToBitmap() { return null; }
+        public string OriginalFileExtension { get; set; }
+        public System.ReadOnlyMemory<byte> OriginalDataBlob { get; set; }
     }
 }

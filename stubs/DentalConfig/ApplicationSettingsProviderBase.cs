@@ -3,6 +3,9 @@ namespace DentalConfig
 {
     public class ApplicationSettingsProviderBase
     {
+        public bool UnitTestMode { get; set; }
+        public bool ErrorReportingOnlyHandleExceptionsButDontShowWindow { get; set; }
+        public string ErrorReportingWriteToFileAndExitForUnitTests { get; set; }
         public bool? IsDPIAwarePerMonitor { get; set; }
     }
 }

@@ -21,11 +21,14 @@ namespace DentalConfig
         }
 
         public static void HandleException(System.Exception exception, bool writeToLogOnly, string details) { AddSessionEvent("Exception: " + exception?.Message + " (" + details + ")"); }
-        public static void HandleException(System.Exception ex) { }
         public static void AddMetaData(string key, string value, bool overwrite)
         {
             if (overwrite || !MetaData.ContainsKey(key))
                 MetaData[key] = value;
         }
+        public static void HandleException(System.Exception ex) { }
+        // Statistics are not collected here.
+        public static System.Collections.Generic.Dictionary<string, uint> GetStatisticEvents(bool reset) { return new System.Collections.Generic.Dictionary<string, uint>(); }
+        public static System.Windows.Input.ICommand OnErrorReportingHardExitForUnitTestsCommand { get; set; }
     }
 }

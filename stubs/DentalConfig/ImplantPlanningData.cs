@@ -1,10 +1,25 @@
 // Stand-in for the host program's DentalConfig.ImplantPlanningData; it declares what DentalHelperLib uses of it.
 using System.Collections.Generic;
-
 namespace DentalConfig
 {
+    [System.Serializable]
     public class ImplantPlanningData
     {
+        /// <summary>A DICOM dataset of the prosthesis of one jaw (dual-scan planning): its scan and the series chosen from it.</summary>
+        public class ProsthesisDICOMInfo
+        {
+            public DentalData.DicomScan DicomScan { get; set; }
+
+            public DentalBaseDotNet.DicomSeries SelectedDicomSeries { get; set; }
+        }
+
+        public bool HasProsthesisDICOMInfoForStaticJaw => ProsthesisDICOMInfoForStaticJaw != null;
+
+        public bool HasProsthesisDICOMInfoForMovingJaw => ProsthesisDICOMInfoForMovingJaw != null;
+
+        public ProsthesisDICOMInfo ProsthesisDICOMInfoForStaticJaw { get; set; }
+
+        public ProsthesisDICOMInfo ProsthesisDICOMInfoForMovingJaw { get; set; }
         public static bool AreTwoMatricesEqual(DentalBaseDotNet.Matrix4 a, DentalBaseDotNet.Matrix4 b) { return a == b; }
         public IReadOnlyList<DentalData.ImplantPlanning.BoneReductionMaskInformation> LowerJawBoneReductionMasks { get; set; }
         public IReadOnlyList<DentalData.ImplantPlanning.BoneReductionMaskInformation> UpperJawBoneReductionMasks { get; set; }
@@ -43,20 +58,5 @@ namespace DentalConfig
         public float PanoramaThickness { get; set; }
         // Derives JawRidgeSplineCurveAvailable from the spline and tells the listeners.
         public void UpdateJawRidgeSplineCurveState() { JawRidgeSplineCurveAvailable = ImplantJawRidgeSplineCurve != null && ImplantJawRidgeSplineCurve.ControlPointCount > 1; OnSplineCurveStateChangedEvent?.Invoke(this); }
-        /// <summary>A DICOM dataset of the prosthesis of one jaw (dual-scan planning): its scan and the series chosen from it.</summary>
-        public class ProsthesisDICOMInfo
-        {
-            public DentalData.DicomScan DicomScan { get; set; }
-
-            public DentalBaseDotNet.DicomSeries SelectedDicomSeries { get; set; }
-        }
-
-        public bool HasProsthesisDICOMInfoForStaticJaw => ProsthesisDICOMInfoForStaticJaw != null;
-
-        public bool HasProsthesisDICOMInfoForMovingJaw => ProsthesisDICOMInfoForMovingJaw != null;
-
-        public ProsthesisDICOMInfo ProsthesisDICOMInfoForStaticJaw { get; set; }
-
-        public ProsthesisDICOMInfo ProsthesisDICOMInfoForMovingJaw { get; set; }
     }
 }

@@ -3,6 +3,7 @@ namespace DentalData
 {
     public class ApplicationSettingsProviderCAD : DentalConfig.ApplicationSettingsProviderBase
     {
+
         public static int CustomerID { get; set; }
         public int MenuItemHeight { get; set; }
         public bool MenuItemDropdownPostponeTranslationAndStyle { get; set; }
@@ -143,6 +144,8 @@ namespace DentalData
         public bool JawMovementPathUseViewerForegroundColor { get; set; }
         public string LibDir { get; set; }
         // Makes a path inside LibDir relative to it (the host's jaw-specific rules are not modelled).
+        public void LibDir_MakePathRelativeTo(ref string path, Jaw jaw) { if (path != null && !string.IsNullOrEmpty(LibDir) && path.StartsWith(LibDir, System.StringComparison.OrdinalIgnoreCase)) path = path.Substring(LibDir.Length).TrimStart('\\', '/'); }
+        // Makes a path inside LibDir relative to it (the host's jaw-specific rules are not modelled).
         public bool MockupToothModuleDeactivated { get; set; }
         public bool ModelCreatorMode { get; set; }
         public bool OffsetSubstructureVirtualWaxupBottomAfterWaxupPreparation { get; set; }
@@ -182,20 +185,27 @@ namespace DentalData
         public bool VirtualGingivaForbiddenForInlaysOnlaysVeneersByDefault { get; set; }
         public bool VirtualWaxupBottomAllowOnlyForMockupToothInChairsideMode { get; set; }
         public bool VirtualWaxupVirtualWaxupBottomAfterWaxupPreparation { get; set; }
-        public bool DentalProjectLoadMissingMeshesWillApplyTiltProjectMatrix { get; set; }
-        public bool? DentalProjectLoadToothModelsPreferForImmediateLoad { get; set; }
-        public int ImmediateLoadForEdentulousCaseProsthesisMeshImportOption { get; set; }
-        public bool ImmediateLoadPreserveAdvancedReconstructionTypesFromDentalProject { get; set; }
-        public int ImmediateLoadReducedJawboneMeshFromBoneReductionPlanningDefaultImportOption { get; set; }
-        public bool ImplantPlanningDebugMode { get; set; }
+        public int? RunOnObjectsMaxThreadCount { get; set; }
+        public bool ProcessorAvoidWindowsHangDetection { get; set; }
+        public bool ProcessorAvoidWindowsHangDetectionDoWPFRedraw { get; set; }
         public bool ImplantPlanningMode { get; set; }
-        public int ImportImplantPlanningInformationLoadModifiedJawScanFromGuideDesignDefaultOption { get; set; }
-        public int ImportImplantPlanningInformationLoadVirtualToothExtractionMeshInformationDefaultOption { get; set; }
-        public bool LibDir_MakePathRelativeTo(ref string path) { if (string.IsNullOrEmpty(LibDir) || path == null || !path.StartsWith(LibDir, System.StringComparison.OrdinalIgnoreCase)) return false; path = path.Substring(LibDir.Length).TrimStart('\\', '/'); return true; }
-        public bool LibDir_TryToTranslatePathInLibDirOfOldSceneToCurrentInstallation(ref string path, Jaw jaw = null, bool signalizeFileNotFounds = false) { return System.IO.File.Exists(path); }
-        public bool LoadToothPartSaveHash { get; set; }
+        public bool? GroupSelectorSupportTreatmentOptionFocusMode { get; set; }
         public bool UnitTestMode { get; set; }
-        public bool LibDir_MakePathRelativeTo(ref string path, Jaw jaw) => LibDir_MakePathRelativeTo(ref path);
+        public bool ProcessorControlsAsyncUseRenderCopiesForModifiedPartsByDefault { get; set; }
+        public bool NoMultiThreading { get; set; }
+        public bool DiscardInvalidTrianglesAndVerticesFromMeshStructureAndAddErrorLogInIProcessorInitMeshAcceleratorsForModifiedParts { get; set; }
+        public bool DiscardInvalidTrianglesAndVerticesFromMeshStructureAndAddErrorLogInIProcessorDispose { get; set; }
+        public bool AutoShowDistanceToAntagonistsWithToothModels { get; set; }
+        public bool AutoShowDistanceToAntagonistsWithToothModels_DisableForBiteSplints { get; set; }
+        public bool AutoShowDistanceToAntagonistsWithToothModels_DisableForBiteSplints_UnlessRaisedBiteIsAppliedOrRealToothModelsAreModified { get; set; }
+        public bool AutoSaveSceneUseStepSpecificNames { get; set; }
+        public bool AutoSaveSceneDiscardTemporaryBackup { get; set; }
+        public bool DebugUndoRedoControl { get; set; }
+        public bool ProcessorBackupIgnoreTiltProjectMatrixChangesEnabled { get; set; }
+        public string ConfigDir { get; set; }
+        public bool Registration3DToolForbidOtherProcessorsInParallel { get; set; }
+        public bool AsyncAwaitHelperDisableTracing { get; set; }
+        public bool ProcessorControlSliderInitializeAlsoTheDefaultValuePropertyFromOriginallyLoadedParameters { get; set; }
 
         public bool PDFSaveKeepWindowTopMost { get; set; }
 
@@ -204,6 +214,17 @@ namespace DentalData
         public string VendorProductVersion { get; set; }
 
         public bool UseLetterFormatInsteadOfA4 { get; set; }
+        public bool DentalProjectLoadMissingMeshesWillApplyTiltProjectMatrix { get; set; }
+        public bool? DentalProjectLoadToothModelsPreferForImmediateLoad { get; set; }
+        public int ImmediateLoadForEdentulousCaseProsthesisMeshImportOption { get; set; }
+        public bool ImmediateLoadPreserveAdvancedReconstructionTypesFromDentalProject { get; set; }
+        public int ImmediateLoadReducedJawboneMeshFromBoneReductionPlanningDefaultImportOption { get; set; }
+        public bool ImplantPlanningDebugMode { get; set; }
+        public int ImportImplantPlanningInformationLoadModifiedJawScanFromGuideDesignDefaultOption { get; set; }
+        public int ImportImplantPlanningInformationLoadVirtualToothExtractionMeshInformationDefaultOption { get; set; }
+        public bool LibDir_MakePathRelativeTo(ref string path) { if (string.IsNullOrEmpty(LibDir) || path == null || !path.StartsWith(LibDir, System.StringComparison.OrdinalIgnoreCase)) return false; path = path.Substring(LibDir.Length).TrimStart('\\', '/'); return true; }
+        public bool LibDir_TryToTranslatePathInLibDirOfOldSceneToCurrentInstallation(ref string path, Jaw jaw = null, bool signalizeFileNotFounds = false) { return System.IO.File.Exists(path); }
+        public bool LoadToothPartSaveHash { get; set; }
         public bool DistanceToAntagonistDebugMode { get; set; }
         public bool DistanceToAntagonistFastUpdateOnAntagonistMovement { get; set; }
         public bool DistanceToAntagonistFastUpdateOnAntagonistMovementPreserveInitialImages { get; set; }
@@ -256,11 +277,9 @@ namespace DentalData
         public bool FalseColorBarShowXNullPosition { get; set; }
         public int FalseColorBarTextOutlineFontWeight { get; set; }
         public double FalseColorBarTextOutlineThickness { get; set; }
-        public bool? GroupSelectorSupportTreatmentOptionFocusMode { get; set; }
         public bool InputMouse3D { get; set; }
         public double JawRegistrationSurfaceNormalsMayBeInvertedBacksideColorScaling { get; set; }
         public int? MultiThreadingLimitCPUCount { get; set; }
-        public bool NoMultiThreading { get; set; }
         public bool OrthoModeAllowForRestorative { get; set; }
         public bool OutlineMeasurementLabels { get; set; }
         public double PointCloudRendererRadius { get; set; }
@@ -294,7 +313,6 @@ namespace DentalData
             public double MinSlider { get; set; }
             public double MaxSlider { get; set; }
         }
-        public bool DebugUndoRedoControl { get; set; }
         public bool BridgeSplitVisualizeAsMetalWithoutTruSmile { get; set; }
         public bool CubeMapSupport { get; set; }
         public bool DebugShowVisualizeToothModelFeatureLabelAllowEditing { get; set; }
@@ -336,21 +354,51 @@ namespace DentalData
         public bool ViewerEnforceDrawSoonAllowBeginInvokeIfRequired { get; set; }
         public bool WaxupBottomAllowOnBarDesign { get; set; }
         public bool WaxupBottomAllowOnBarDesignRenderEffectForceAnatomicIfSameAsBar { get; set; }
-        public int? RunOnObjectsMaxThreadCount { get; set; }
-        public bool ProcessorAvoidWindowsHangDetection { get; set; }
-        public bool ProcessorAvoidWindowsHangDetectionDoWPFRedraw { get; set; }
-        public bool ProcessorControlsAsyncUseRenderCopiesForModifiedPartsByDefault { get; set; }
-        public bool DiscardInvalidTrianglesAndVerticesFromMeshStructureAndAddErrorLogInIProcessorInitMeshAcceleratorsForModifiedParts { get; set; }
-        public bool DiscardInvalidTrianglesAndVerticesFromMeshStructureAndAddErrorLogInIProcessorDispose { get; set; }
-        public bool AutoShowDistanceToAntagonistsWithToothModels { get; set; }
-        public bool AutoShowDistanceToAntagonistsWithToothModels_DisableForBiteSplints { get; set; }
-        public bool AutoShowDistanceToAntagonistsWithToothModels_DisableForBiteSplints_UnlessRaisedBiteIsAppliedOrRealToothModelsAreModified { get; set; }
-        public bool AutoSaveSceneUseStepSpecificNames { get; set; }
-        public bool AutoSaveSceneDiscardTemporaryBackup { get; set; }
-        public bool ProcessorBackupIgnoreTiltProjectMatrixChangesEnabled { get; set; }
-        public string ConfigDir { get; set; }
-        public bool Registration3DToolForbidOtherProcessorsInParallel { get; set; }
-        public bool AsyncAwaitHelperDisableTracing { get; set; }
-        public bool ProcessorControlSliderInitializeAlsoTheDefaultValuePropertyFromOriginallyLoadedParameters { get; set; }
+        public bool CervicalBorderVisualizationAllowed { get; set; }
+        public double CervicalBorderVisualizationLineWidth { get; set; }
+        public string CryptoMeshSaveExtension { get; set; }
+        public bool DiscardInvalidTrianglesAndVerticesFromMeshStructureAndAddErrorLogBeforeSaveScene { get; set; }
+        public bool ExtraOutlineVisualizationAllowed { get; set; }
+        public double ExtraOutlineVisualizationLineWidth { get; set; }
+        public string FreeformAndEditScandataResaveToFileAddFileNameTag { get; set; }
+        public bool FreeformAndEditScandataResaveToFileForceEncryptedOutput { get; set; }
+        public bool FreeformAndEditScandataResaveToFilePrefereOriginalTransformation { get; set; }
+        public bool FreeformAndEditScandataResaveToFileRaiseForProductionEvent { get; set; }
+        public string ImplantLibDir { get; set; }
+        public bool ImplantLibDirIsStandardFolder { get; set; }
+        public bool ImplantPlanningImportFromSceneTypesIncludeImage2DPart { get; set; }
+        public bool ImplantPlanningImportFromSceneTypesIncludeSmileDesignParts { get; set; }
+        public bool JawRegistrationProcessorDeleteUnregisteredFiles { get; set; }
+        public bool JawRegistrationProcessorResaveUnregisteredFiles { get; set; }
+        public bool JawRegistrationProcessorResaveUnregisteredFiles_ForceAll { get; set; }
+        public bool JawRegistrationProcessorResaveUnregisteredFiles_InAllHealthyCase { get; set; }
+        public bool JawRegistrationProcessorResaveUnregisteredFiles_InPartialFrameworkCase { get; set; }
+        public bool JawRegistrationProcessorResaveUnregisteredFiles_NeverWithImplantPositionOrImplantReference { get; set; }
+        public bool JawRegistrationProcessorResaveUnregisteredFiles_NeverWithMarginFiles { get; set; }
+        public bool LibDirIsStandardFolder { get; set; }
+        public string LoadSaveSceneCompatibilityTestingInputFolder { get; set; }
+        public string LoadSaveSceneCompatibilityTestingOutputFolder { get; set; }
+        public float LoadSaveSceneCompatibilityTestingSaveVersion { get; set; }
+        public bool LoadSceneShortenFileNames { get; set; }
+        public int SaveSceneMaxChunkSizeMB { get; set; }
+        public int SaveSceneRetryCountOnShareViolations { get; set; }
+        public int SaveSceneRetryCountOnShareViolationsDelay { get; set; }
+        public int SaveSceneScreenshotHeight { get; set; }
+        public string SaveSceneScreenshotPostfix { get; set; }
+        public bool SaveSceneScreenshotToImageFile { get; set; }
+        public bool SaveSceneScreenshotToImageFileUseAsPreviewOnLoad { get; set; }
+        public int SaveSceneScreenshotWidth { get; set; }
+        public bool SaveSceneUseNativeReplaceMethod { get; set; }
+        public bool? SaveSceneUseTemporaryFile { get; set; }
+        public float SaveSceneVersion { get; set; }
+        public float SaveSceneVersionMaxAllowed { get; set; }
+        public float SaveSceneVersionMinAllowed { get; set; }
+        public string SceneInformationProviderLogFileName { get; set; }
+        public long SceneInformationProviderMemoryLimitInMB { get; set; }
+        public string SceneInformationProviderOutputPath { get; set; }
+        public string SceneInformationProviderPathToTest { get; set; }
+        public bool SceneInformationProviderRestartAfterMemoryLimitAchieved { get; set; }
+        public string SceneInformationProviderSeekAfterThisScene { get; set; }
+        public string TEMP { get; set; }
     }
 }

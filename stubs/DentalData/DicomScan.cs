@@ -29,6 +29,7 @@ namespace DentalData
         // Change notifications of the engine: plain stand-in.
         public void NotifyParametersChanged() { }
         public void InvokeVisualizationParameterChangedEvent() { }
+        public bool IsPopulated { get; set; }
         public bool DisableUnloadingThisObject { get; set; }
         public DentalBaseDotNet.MouseColliderState IsMouseCollider { get; set; }
         public string LoadedSeriesUID { get; set; }
@@ -53,13 +54,11 @@ namespace DentalData
         public float IsoInnerThreshold { get; set; }
         public float IsoOuterOpacity { get; set; }
         public float IsoOuterThreshold { get; set; }
-        public object RenderMaterial { get; set; }
         public void ResetClipPlane(int index) { }
         public float SolidHighlightValue { get; set; }
         public float SolidHighlightWidth { get; set; }
         public event System.Action VisualizationParameterChangedEvent;
         public float XRayBlacklevel { get; set; }
         public DentalBaseDotNet.Range XRayRange { get; set; }
-        public bool IsPopulated { get; set; }
     }
 }

@@ -54,6 +54,8 @@ namespace DentalData
 
         public DentalConfig.ScreenshotsSettings ScreenshotsData { get; set; }
 
+        public System.Collections.Generic.List<DicomScan> DicomHeadScans { get; set; } = new System.Collections.Generic.List<DicomScan>();
+
 
         /// <summary>The jaw's tooth parts; a caller puts them here.</summary>
         public System.Collections.Generic.List<ToothPart> AllParts { get; set; } = new System.Collections.Generic.List<ToothPart>();
@@ -78,6 +80,7 @@ namespace DentalData
         }
 
         // Text files that are stored with the scene for debugging.
+        [System.Serializable]
         public class SceneFileDebugInformationStore
         {
             public List<string> TextFiles { get; } = new List<string>();
@@ -99,6 +102,18 @@ namespace DentalData
         public DentalConfig.ImplantPlanningData ImplantPlanningData { get; set; }
         public bool? OverdentureWorkflowTriggeredByUser { get; set; }
         public List<ToothPart> AllPartsOfType(IEnumerable<ToothPartType> types) => AllPartsOfTypes(types);
+
+
+        public string PatientName { get; set; }
+
+        public string PatientNameForDisplay { get; set; }
+
+        public string PracticeName { get; set; }
+        public string ProjectFile { get; set; }
+
+        public System.DateTime? LastModificationTimeProject { get; set; }
+
+        public string Notes { get; set; }
         public void AddTooth(Tooth tooth) { Teeth.Add(tooth); tooth.Jaw = this; }
         public void RemoveTooth(Tooth tooth) { Teeth.Remove(tooth); }
         public List<Tooth> RemovedToothStorage { get; } = new List<Tooth>();
@@ -119,26 +134,10 @@ namespace DentalData
         public Tooth GetOrCreateByNumber(int toothNumber) { var t = Teeth.Find(x => x.ToothNumber == toothNumber); if (t == null) { t = new Tooth(toothNumber); AddTooth(t); } return t; }
         public bool? IsProjectFileLoaded { get; set; }
 
-        public System.Collections.Generic.List<DicomScan> DicomHeadScans { get; set; } = new System.Collections.Generic.List<DicomScan>();
-
         public List<ToothPart> AllPartsOfType(ToothPartTypeCollection types) => AllParts.FindAll(p => types.Contains(p.PartType));
-        public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types) => AllPartsOfType(types);
+        public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types) => AllPartsOfTypes((IEnumerable<ToothPartType>)types);
         public List<ToothPart> AllPartsOfTypes(ToothPartTypeCollection types, bool upperJaw) => AllPartsOfType(types).FindAll(p => upperJaw ? p.IsUpper == true : p.IsLower == true);
         public List<ToothPart> AllPartsOfType(ToothPartType type, bool upperJaw) => AllPartsOfType(type).FindAll(p => upperJaw ? p.IsUpper == true : p.IsLower == true);
-        public event ToothPartChangedEventHandler OnToothPartChanged;
-        public DicomDataSettings DicomDataSettings { get; set; } = new DicomDataSettings();
-
-
-        public string PatientName { get; set; }
-
-        public string PatientNameForDisplay { get; set; }
-
-        public string PracticeName { get; set; }
-        public string ProjectFile { get; set; }
-
-        public System.DateTime? LastModificationTimeProject { get; set; }
-
-        public string Notes { get; set; }
         public ToothList Teeth { get; set; } = new ToothList();
         public ToothList UpperTeeth => new ToothList(Teeth.FindAll(t => t.IsUpper == true));
         public ToothList LowerTeeth => new ToothList(Teeth.FindAll(t => t.IsUpper == false));
@@ -152,6 +151,7 @@ namespace DentalData
         public bool CurrentJawTransformationUpperJawActive { get; set; }
         public bool CurrentJawTransformationLowerJawActive { get; set; }
         public event ToothChangedEventHandler OnToothChanged;
+        public event ToothPartChangedEventHandler OnToothPartChanged;
         public event ArticulatorChangedEventHandler OnArticulatorResultChanged;
         public event TreatmentPlanOptionsChangedEventHandler OnTreatmentPlanOptionsChanged;
         // Engine value: neutral.
@@ -172,5 +172,14 @@ namespace DentalData
         public List<ToothPart> AllPartsOfTypes(params ToothPartType[] types) => AllPartsOfTypes((IEnumerable<ToothPartType>)types);
         public bool DistanceToAntagonistOpenedAutomatically { get; set; }
         public bool DistanceToAntagonistOpenedInCurrentSoftwareExecution { get; set; }
+        public bool? TiltProjectRequired { get; set; }
+        public bool? ErrorReportingExceptionOccured { get; set; }
+        public List<JawSceneHistoryToken> JawSceneHistoryTokens { get; set; } = new List<JawSceneHistoryToken>();
+        public string LastSceneFileName { get; set; }
+        public string LastSceneSavedFileName { get; set; }
+        public System.DateTime LastSceneSaveDateTime { get; set; }
+        public string ProjectFileOriginallyLoaded { get; set; }
+        public void OnDeserializedSceneFile() { }
+        public DicomDataSettings DicomDataSettings { get; set; } = new DicomDataSettings();
     }
 }

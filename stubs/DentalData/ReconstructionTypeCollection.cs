@@ -21,11 +21,11 @@ namespace DentalData
         public static ReconstructionTypeCollection TeethWithReconstructions { get; set; } = new ReconstructionTypeCollection();
         public static ReconstructionTypeCollection TeethWithoutReconstruction { get; set; } = new ReconstructionTypeCollection();
         public static ReconstructionTypeCollection Waxups { get; set; } = new ReconstructionTypeCollection();
+        public static ReconstructionTypeCollection All { get; set; } = new ReconstructionTypeCollection();
+        public static ReconstructionTypeCollection BiteSplints { get; set; } = new ReconstructionTypeCollection();
         public static ReconstructionTypeCollection PreparationMarginReconstructionTypesWhenImplantTypeIsNone { get; set; } = new ReconstructionTypeCollection();
         public static ReconstructionTypeCollection TeethMissingOrWithoutReconstruction { get; set; } = new ReconstructionTypeCollection();
         public static ReconstructionTypeCollection PreManufactured => new ReconstructionTypeCollection();
         public static ReconstructionTypeCollection WillNotStayAnatomic => new ReconstructionTypeCollection();
-        public static ReconstructionTypeCollection All { get; set; } = new ReconstructionTypeCollection();
-        public static ReconstructionTypeCollection BiteSplints { get; set; } = new ReconstructionTypeCollection();
     }
 }

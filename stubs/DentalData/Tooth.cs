@@ -24,7 +24,7 @@ namespace DentalData
         public int ToothNumberOrMultidieID => ToothNumber;
         // Position in the quadrant: 1 (central incisor) .. 8.
         public int PositionInQuadrant => ToothNumber % 10;
-        public ReconstructionType ReconstructionType { get; set; }
+        public ReconstructionType ReconstructionType { get; set; } = ReconstructionType.invalid;
         public ImplantType ImplantType { get; set; }
         public bool ImplantTypeHasAbutment { get; set; }
         public bool ImplantTypeIsScrewRetained { get; set; }
@@ -33,8 +33,8 @@ namespace DentalData
         public Vec3 AxisInsertion { get; set; }
         public Vec3 AxisEndoCrownPost { get; set; }
         public ToothPart this[ToothPartType type] => GetPartByType(type);
-        public void AddPart(ToothPart part) { if (part == null || Parts.Contains(part)) return; Parts.Add(part); part.Tooth = this; }
-        public void RemovePart(ToothPart part) { if (Parts.Remove(part) && part.Tooth == this) part.Tooth = null; }
+        public void AddPart(ToothPart part) { if (part == null || Parts.Contains(part)) return; Parts.Add(part); part.Tooth = this; if (!part.Teeth.Contains(this)) part.Teeth.Add(this); if (Jaw != null) { part.Jaw = Jaw; if (!Jaw.AllParts.Contains(part)) Jaw.AllParts.Add(part); } }
+        public void RemovePart(ToothPart part) { if (Parts.Remove(part) && part.Tooth == this) part.Tooth = null; part.Teeth.Remove(this); if (Jaw != null && !part.Teeth.Exists(t => t.Jaw == Jaw)) Jaw.AllParts.Remove(part); }
         public ToothPart GetPartByType(IEnumerable<ToothPartType> types) => types.Select(t => this[t]).FirstOrDefault(p => p != null);
         public List<ToothPart> GetPartsOfTypes(IEnumerable<ToothPartType> types) => Parts.Where(p => types.Contains(p.PartType)).ToList();
         // Construction parameters: values set on the tooth; an unset one reads as NaN.
@@ -77,24 +77,27 @@ namespace DentalData
             int pos = (q == 1 || q == 3) ? 9 - p : 8 + p;
             return (q >= 3 ? 100 : 0) + pos;
         }
+        public ImplantConfig ImplantConfig { get; set; }
+
+        public string ToothNumberForDisplay { get; set; }
+        public ImplantConfigSetup ImplantConfigSetup { get; set; }
         public bool IsPart(ToothPart part) { return Parts.Contains(part); }
         public ToothPart GetPartByType(ToothPartType type) => Parts.Find(p => p.PartType == type);
         public List<ToothPart> GetPartsOfTypes(ToothPartTypeCollection types) => Parts.FindAll(p => types.Contains(p.PartType));
-        public void CopyConstructionInformationFromTooth(Tooth tooth) { foreach (var kv in tooth.ConstructionParameters) ConstructionParameters[kv.Key] = kv.Value; }
-
-        public ImplantConfig ImplantConfig { get; set; }
-
-        public ImplantConfigSetup ImplantConfigSetup { get; set; }
+        public System.Collections.Generic.Dictionary<ConstructionParam, double> ConstructionParameters => ConstructionParams;
+        public void CopyConstructionInformationFromTooth(Tooth tooth)
+        {
+            ConstructionParams.Clear();
+            foreach (var p in tooth.ConstructionParams)
+                ConstructionParams[p.Key] = p.Value;
+        }
         public ToothImplantConfigs ImplantConfigs { get; set; } = new ToothImplantConfigs();
         public ReconstructionType? RemovedReconstructionType { get; set; }
         public DentalData.SurgicalGuide.SurgicalGuideConfiguration SurgicalGuideConfiguration { get; set; }
-
-        public string ToothNumberForDisplay { get; set; }
         public Tooth() { }
         public ToothPart CreateAxisMarker(DentalBaseDotNet.Vec3 axis, ToothPartType type, ref DentalBaseDotNet.Vec3 startPoint, double length, double radius) { return null; }
         public ToothPart GetPartByType(ToothPartTypeCollection types) => Parts.Find(p => types.Contains(p.PartType));
         public Tooth(int toothNumber) { ToothNumber = toothNumber; }
-        public System.Collections.Generic.Dictionary<ConstructionParam, double> ConstructionParameters { get; } = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
         public int ToothNumberInAntagonistJaw { get; set; }
         public DentalBaseDotNet.Vec3 AxisOcclusal { get; set; }
         public DentalBaseDotNet.Vec3 AxisOcclusalForSegmentation { get; set; }
@@ -157,8 +160,8 @@ namespace DentalData
         public System.Collections.Generic.Dictionary<ConstructionParam, double> ConstructionParamMinimums { get; } = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
         public System.Collections.Generic.Dictionary<ConstructionParam, double> ConstructionParamMaximums { get; } = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
         public double? GetConstructionParamIfSet(ConstructionParam param) { return ConstructionParameters.TryGetValue(param, out var v) ? v : (double?)null; }
-        public void SetConstructionParamMinimum(ConstructionParam param, double value) { ConstructionParamMinimums[param] = value; }
-        public void SetConstructionParamMaximum(ConstructionParam param, double value) { ConstructionParamMaximums[param] = value; }
+        public void SetConstructionParamMinimum(ConstructionParam param, double value) { _paramMinimum[param] = value; }
+        public void SetConstructionParamMaximum(ConstructionParam param, double value) { _paramMaximum[param] = value; }
         public void UpdateAxisVisualizationDeferredForceNow() { }
         // Construction parameters of the tooth: what a caller sets is handed back; unset reads as the default or NaN.
         private readonly System.Collections.Generic.Dictionary<ConstructionParam, double> _oldParams = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
@@ -199,6 +202,34 @@ namespace DentalData
                 ConstructionParams[p] = value.Value;
             else
                 ConstructionParams.Remove(p);
+        }
+        public List<ToothPart> GetPartsOfTypes(params ToothPartType[] types) => GetPartsOfTypes((IEnumerable<ToothPartType>)types);
+        public KeyValuePair<string, string>? DentalProjectMarginFile { get; set; }
+        public KeyValuePair<string, string>? DentalProjectImplantReferenceFile { get; set; }
+        public KeyValuePair<string, string>? DentalProjectImplantPositionFile { get; set; }
+        public HashSet<ConstructionParam> UsedConstructionParams { get; } = new HashSet<ConstructionParam>();
+        public void SetConstructionParamAsInteger(ConstructionParam param, int value)
+        {
+            ConstructionParams[param] = value;
+            UsedConstructionParams.Add(param);
+        }
+        // Moves the values of parameters saved under a number that now names another parameter.
+        public void OnDeserializeApplyUnknownConstructionParamTypeToNameMap(Dictionary<int, ConstructionParam> replacementRule)
+        {
+            foreach (var rule in replacementRule)
+            {
+                var oldKey = (ConstructionParam)rule.Key;
+                double value;
+                if (ConstructionParams.TryGetValue(oldKey, out value))
+                {
+                    ConstructionParams.Remove(oldKey);
+                    ConstructionParams[rule.Value] = value;
+                }
+                if (UsedConstructionParams.Remove(oldKey))
+                {
+                    UsedConstructionParams.Add(rule.Value);
+                }
+            }
         }
     }
 }

@@ -5,5 +5,6 @@ namespace DentalData
     {
         public PromptResult ShowMessageBox(string message, string title = null, PromptOption option = PromptOption.Ok, DentalConfig.Services.UI.PromptImage image = DentalConfig.Services.UI.PromptImage.Question) { return PromptResult.Cancel; }
         public void ExoNotificationShow(string title, string description, DentalConfig.Services.UI.PromptImage image, bool autoClose) { }
+        public void TraceAssert(string message) { System.Diagnostics.Trace.WriteLine("TraceAssert: " + message); }
     }
 }

@@ -12,6 +12,12 @@ namespace DentalGUIHelper
         {
         }
         public DentalToolWindowBase() { }
+        public DentalToolWindowBase(System.Windows.Window owner, object content, string title)
+        {
+            Owner = owner;
+            Content = content;
+            Title = title;
+        }
         public DentalToolWindowBase(System.Windows.Window owner, System.Windows.FrameworkElement controlToHold, string title, string keywordWindowPosition)
         {
             Owner = owner;
