@@ -54,7 +54,6 @@ namespace DentalData
         public float IsoInnerThreshold { get; set; }
         public float IsoOuterOpacity { get; set; }
         public float IsoOuterThreshold { get; set; }
-        public object RenderMaterial { get; set; }
         public void ResetClipPlane(int index) { }
         public float SolidHighlightValue { get; set; }
         public float SolidHighlightWidth { get; set; }
