@@ -232,7 +232,6 @@ namespace DentalHelperLib.Tests
             }
         }
 
-#if PART3_SCENEFILE_BUILDS
         // Saving and loading a scene file go through System.Windows.Application and importing parts
         // through MessageBoxImage (PresentationFramework), which Mono lacks; these tests cover what runs
         // without it.
@@ -297,6 +296,5 @@ namespace DentalHelperLib.Tests
             }
             Assert.False(Directory.Exists(inputFolder + "-out"));
         }
-#endif
     }
 }
