@@ -1,0 +1,64 @@
+using System;
+using DentalData.ImplantPlanning;
+using DentalHelperLib;
+using Xunit;
+
+namespace DentalHelperLib.Tests
+{
+    /// <summary>
+    /// Part 6: the view-layout presets (J56). The paths that read
+    /// ImplantPlanningHelper.CurrentImplantPlanningVisualizationPreset (every arrangement change, an
+    /// accepted focus change) and the jaw-ridge spline controller (J57, which holds an
+    /// ImplantPlanningView) need WPF and are not run here.
+    /// </summary>
+    public class Part6_ImplantPlanningViewTests : IDisposable
+    {
+        private readonly bool _inspection = ApplicationSettingsProviderImplantPlanning.Instance.StartImplantPlanningInInspectionMode;
+
+        public void Dispose()
+        {
+            ApplicationSettingsProviderImplantPlanning.Instance.StartImplantPlanningInInspectionMode = _inspection;
+        }
+
+        [Fact]
+        public void J56_MainWindowButtons_OfferFourPresets_StandardCADSecond()
+        {
+            ApplicationSettingsProviderImplantPlanning.Instance.StartImplantPlanningInInspectionMode = false;
+
+            var buttons = ImplantPlanningVisualizationPresetSet.DefaultMainWindowPresetButtonsSet4;
+
+            Assert.Equal(4, buttons.Count);
+            Assert.True(buttons[1] == ImplantPlanningVisualizationPreset.StandardCAD);
+            Assert.Equal(ImplantPlanningViewArrangement.Singular, buttons[1].Arrangement);
+            Assert.True(buttons[1].IsMainViewerOpened);
+        }
+
+        [Fact]
+        public void Constructor_SingularWithOneView_ClosesMainViewer_FocusNotOpenedFallsBack()
+        {
+            var preset = new ImplantPlanningVisualizationPreset(
+                new ImplantPlanningViewTypeCollection(new[] { ImplantPlanningViewType.Top }),
+                ImplantPlanningViewArrangement.Singular, ImplantPlanningViewType.Top, null, true);
+
+            Assert.False(preset.IsMainViewerOpened);
+            Assert.Equal(ImplantPlanningViewType.Top, preset.ViewToSetFocusOn);
+
+            var focused = new ImplantPlanningVisualizationPreset(
+                new ImplantPlanningViewTypeCollection(new[] { ImplantPlanningViewType.Front }),
+                ImplantPlanningViewArrangement.Focused, ImplantPlanningViewType.Top, null, true);
+            Assert.Equal(ImplantPlanningViewType.MainViewer, focused.ViewToSetFocusOn);
+        }
+
+        [Fact]
+        public void FocusChange_IsRefusedInPartitioned_AndPanoramaRefusedInPanoramaBelow()
+        {
+            var partitioned = ImplantPlanningVisualizationPreset.JawBoneSegmentationPreset;
+            partitioned.ViewToSetFocusOn = ImplantPlanningViewType.Top;
+            Assert.Equal(ImplantPlanningViewType.MainViewer, partitioned.ViewToSetFocusOn);
+
+            var below = ImplantPlanningVisualizationPreset.JawRidgeDefinitionProcessorPanoramaBelowWithCurveCutAndTangent;
+            below.ViewToSetFocusOn = ImplantPlanningViewType.Panorama;
+            Assert.Equal(ImplantPlanningViewType.Top, below.ViewToSetFocusOn);
+        }
+    }
+}
