@@ -9,5 +9,16 @@ namespace DentalData.LibraryPartInfoNS
         public object Clone() => MemberwiseClone();
         public static string FileExtension { get; set; } = ".partInfo";
         public bool HashOnLoadMatchesFileOnDisk(string fileName) { return false; }
+        /// <summary>Part texts per language, as loaded from the part info file.</summary>
+        public System.Collections.Generic.List<PartInfoPerLanguage> Parts { get; set; }
+        /// <summary>Part texts keyed by language id; an unknown language gives null.</summary>
+        public class PartInfoPerLanguage : System.Collections.Generic.Dictionary<string, PartInfo>
+        {
+            public new PartInfo this[string languageId]
+            {
+                get { return TryGetValue(languageId, out var partInfo) ? partInfo : null; }
+                set { base[languageId] = value; }
+            }
+        }
     }
 }

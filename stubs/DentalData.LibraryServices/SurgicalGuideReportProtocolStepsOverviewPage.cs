@@ -1,7 +1,0 @@
-// Stand-in for the host program's DentalData.LibraryServices.SurgicalGuideReportProtocolStepsOverviewPage; it declares what DentalHelperLib uses of it.
-namespace DentalData.LibraryServices
-{
-    public class SurgicalGuideReportProtocolStepsOverviewPage
-    {
-    }
-}
