@@ -15,5 +15,6 @@ namespace DentalBaseDotNet
         public double HeadRadiusToBodyRadiusRatio { get; set; }
         public DentalData.DrawStyle3D DrawStyle3D { get; set; }
         public bool HideDistantObjects_NeverHideThis { get; set; }
+        public bool Bidirectional { get; set; }
     }
 }

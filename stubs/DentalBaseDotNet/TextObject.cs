@@ -15,5 +15,7 @@ namespace DentalBaseDotNet
         public double FontSize { get; set; }
         public float ColorShininess { get; set; }
         public bool DrawInOverlay { get; set; }
+        public double VerticalAlignment { get; set; }
+        public double HorizontalAlignment { get; set; }
     }
 }

@@ -497,5 +497,7 @@ namespace DentalBaseDotNet
         public event System.Action<ViewerObject> OnObject3DReferenceChanged;
         [field: System.NonSerialized]
         public event System.Action<ViewerObject> OnOpacityChanged;
+        public bool Lighting { get; set; } = true;
+        public void UpdateIntersectionRectangleOfVolumeMeshObject(Matrix4 intersectionTransform) { }
     }
 }

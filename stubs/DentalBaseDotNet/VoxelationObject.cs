@@ -29,6 +29,9 @@ namespace DentalBaseDotNet
             IsNull,
             IsThreadedEntireVolume,
             ShadedX,
+            HeadScan,
+            TBS_XRAY,
+            XRay,
         }
 
         public VoxelationObject(DentalData.Scene scene, DentalData.DicomObject dicomObject)

@@ -18,5 +18,8 @@ namespace DentalConfig.Utils
         public double DrillLength { get; set; }
 
         public bool DrillLengthSpecified { get; set; }
+        public string DisplayInformationDescriptorForSelectedWithoutKeywords { get; set; }
+        public string LegalInformation { get; set; }
+        public bool LegalInformationSpecified { get; set; }
     }
 }

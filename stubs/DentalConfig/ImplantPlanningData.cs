@@ -50,5 +50,7 @@ namespace DentalConfig
         public DentalData.ImplantPlanning.DicomRegistrationInformation RegistrationInformation { get; set; }
         public DentalData.ImplantPlanning.DicomRegistrationInformation RegistrationInformationForMovingJaw { get; set; }
         public DentalData.JawType SelectedJawForSurgicalGuideWorkflow { get; set; }
+        public DentalBaseDotNet.Vec3 JawAxisLeft { get; set; }
+        public float PanoramaThickness { get; set; }
     }
 }

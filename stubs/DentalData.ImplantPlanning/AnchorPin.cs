@@ -12,5 +12,10 @@ namespace DentalData.ImplantPlanning
         public DentalData.ImplantPlanning.AnchorPinSafetyDistanceObject SafetyDistanceObject { get; set; }
         public void UpdateVisualization() { }
         public bool IsCurrentlySelected { get; set; }
+        // Parts linked to the pin are kept by the host; the stand-in has none.
+        public DentalData.ToothPart GetAssociatedPartOfType(DentalData.ToothPartType type) { return null; }
+        public double LengthCalculated { get; set; }
+        public DentalBaseDotNet.Vec3 AxisUp { get; set; }
+        public System.Drawing.Color ManufacturerColor { get; set; }
     }
 }

@@ -13,5 +13,12 @@ namespace DentalData.ImplantPlanning
         public bool ShowImplantInImplantCrossViewsAs3DSurface { get; set; }
         public string ImplantPlanningViewUserArrangementFileName { get; set; }
         public bool SaveImplantPlanningViewUserArrangement { get; set; }
+        public bool SurgicalProtocolGenerateFullDrillSequencePagesIfPossible { get; set; }
+        public double StepSizeInReportCrosssectionalImages { get; set; }
+        public bool DisplayBoneLevelInReportCrosssectionalImages { get; set; }
+        public bool DisplayImplantAxesInReportCrosssectionalImages { get; set; }
+        public bool DisplaySafetyDistanceInReportCrosssectionalImages { get; set; }
+        public double DefaultSuggestionDensityBone { get; set; }
+        public bool SurgicalGuideOutputManagerSaveModifiedBaseMeshIfNoProsthesis { get; set; }
     }
 }

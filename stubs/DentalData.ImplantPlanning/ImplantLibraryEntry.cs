@@ -20,5 +20,9 @@ namespace DentalData.ImplantPlanning
         public List<IImplantLibraryEntry> TypeEntries => TypeConfig.ConvertAll(t => (IImplantLibraryEntry)t);
         public bool IsOrContainsEntryWithRequiredParts(ToothPartType type) { return false; }
         public LibraryInfoSignature RequiredInfoSignature { get; set; }
+        public string LegalInformation { get; set; }
+        // Kept in an object field so that loading this type needs no WPF assembly (tests run under Mono).
+        private object _supplierIconSource;
+        public System.Windows.Media.Imaging.BitmapSource SupplierIconSource { get { return (System.Windows.Media.Imaging.BitmapSource)_supplierIconSource; } set { _supplierIconSource = value; } }
     }
 }

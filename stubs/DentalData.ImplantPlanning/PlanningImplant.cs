@@ -17,5 +17,14 @@ namespace DentalData.ImplantPlanning
         public void AttachViewerObjectToPlanningImplant(DentalBaseDotNet.ViewerObject viewerObject) { AttachedViewerObjects.Add(viewerObject); }
         public void UpdateVisualization() { }
         public bool IsSelected { get; set; }
+        public string Model { get; set; }
+        public double LengthOfficial { get; set; }
+        public double DiameterBodyOfficial { get; set; }
+        public double DiameterPlatformOfficial { get; set; }
+        public bool IsPlaceholderImplant { get; set; }
+        public int ToothNumber { get; set; }
+        public string ToothNumberForDisplay { get; set; }
+        public double LengthCalculated { get; set; }
+        public double DiameterCalculated { get; set; }
     }
 }

@@ -10,5 +10,7 @@ namespace DentalData.LibraryServices
         public DentalBaseDotNet.Vec3 TargetAxisForHandle { get; set; }
         public class PreviewResult { public bool Success { get; set; } public string ErrorMessage { get; set; } public string GetErrorMessage() => ErrorMessage; }
         public PreviewResult GeneratePreview(Scene scene, Tooth tooth) { return new PreviewResult { Success = false, ErrorMessage = "No preview generation in this build." }; }
+        public bool ShowImplant { get; set; }
+        public DentalConfig.Utils.OpResult GeneratePreview(Scene scene, Tooth tooth, bool option) { var result = new DentalConfig.Utils.OpResult(); result.Errors.Add(new System.Exception("No preview generation in this build.")); return result; }
     }
 }

@@ -18,5 +18,8 @@ namespace DentalData.LibraryServices
         public string ImplantDriverIdentifier { get; set; }
 
         public bool ImplantDriverIdentifierSpecified { get; set; }
+        public uint StepPlaceInChronology { get; set; }
+        public string Comment { get; set; }
+        public System.Collections.Generic.List<DentalData.SurgicalGuide.ISurgicalKitComponent> Parts { get; set; } = new System.Collections.Generic.List<DentalData.SurgicalGuide.ISurgicalKitComponent>();
     }
 }

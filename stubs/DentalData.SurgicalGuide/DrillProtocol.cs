@@ -11,5 +11,11 @@ namespace DentalData.SurgicalGuide
         public object CloneDeep() => MemberwiseClone();
         public DentalData.LibraryServices.ProtocolStep CurrentProtocolStep { get; set; }
         public List<DentalData.LibraryServices.ProtocolStep> ProtocolSteps { get; set; } = new List<DentalData.LibraryServices.ProtocolStep>();
+        public string DisplayInformationDescriptorForSelected { get; set; }
+        public string DisplayInformationDescriptorForSelectedWithoutKeywords { get; set; }
+        public Kit Kit { get; set; }
+        public string Supplier { get; set; }
+        public DentalData.LibraryServices.ProtocolStep LastDrillingStep { get; set; }
+        public IEnumerable<string> TagList { get; set; }
     }
 }

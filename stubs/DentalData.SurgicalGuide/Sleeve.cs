@@ -46,5 +46,9 @@ namespace DentalData.SurgicalGuide
         public void RemoveFromTooth() { }
         public bool SleeveInnerRadiusKeywordSpecified => SleeveInnerRadiusKeyword != null;
         public bool SleeveHeightKeywordSpecified => SleeveHeightKeyword != null;
+        public DentalBaseDotNet.Vec3? AxisOcclusal { get; set; }
+        public bool AxisOcclusalSpecified { get; set; }
+        public DentalBaseDotNet.Vec3? AxisAsymmetric { get; set; }
+        public bool AxisAsymmetricSpecified { get; set; }
     }
 }

@@ -8,5 +8,7 @@ namespace DentalData.SurgicalGuide
         public Kit SurgicalKitData { get; set; }
         public DrillProtocol DrillProtocol { get; set; }
         public SurgicalGuideConfiguration CloneShallow() => (SurgicalGuideConfiguration)MemberwiseClone();
+        public DentalConfig.Utils.Drill Drill { get; set; }
+        public DentalData.DrillHandle DrillHandle { get; set; }
     }
 }

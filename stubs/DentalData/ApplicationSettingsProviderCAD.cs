@@ -399,5 +399,6 @@ namespace DentalData
         public bool SceneInformationProviderRestartAfterMemoryLimitAchieved { get; set; }
         public string SceneInformationProviderSeekAfterThisScene { get; set; }
         public string TEMP { get; set; }
+        public int ImplantPlanningLibraryLengthDecimalPrecision { get; set; }
     }
 }

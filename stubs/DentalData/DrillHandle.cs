@@ -14,5 +14,16 @@ namespace DentalData
         public double? DepthOffset { get; set; }
 
         public bool DepthOffsetSpecified { get; set; }
+        public string HandleName { get; set; }
+        public bool HandleNameSpecified { get; set; }
+        public double OfficialOuterDiameter { get; set; }
+        public double OfficialInnerDiameter { get; set; }
+        public double OfficialDepthOffset { get; set; }
+        public string LegalInformation { get; set; }
+        public bool LegalInformationSpecified { get; set; }
+        public bool ReferenceIconFilenameSpecified { get; set; }
+        // Kept in an object field so that loading this type needs no WPF assembly (tests run under Mono).
+        private object _referenceIcon;
+        public System.Windows.Controls.Image ReferenceIcon { get { return (System.Windows.Controls.Image)_referenceIcon; } set { _referenceIcon = value; } }
     }
 }

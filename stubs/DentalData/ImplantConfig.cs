@@ -33,5 +33,12 @@ namespace DentalData
         public void UpdateImplantPerFileProperties(ToothPart part, ToothPartType partType) { }
         public bool IsSelectionValid() { return SelectedSubTypeOrTypeOrLibraryEntry != null; }
         public void SetSelectedRecursive(object selection) { SelectedSubTypeOrTypeOrLibraryEntry = selection; }
+        public double SelectedReferenceHeightOffset { get; set; }
+        public double? SelectedImplantLengthOfficialForDisplay { get; set; }
+        public double? SelectedImplantBodyDiameterOfficialForDisplay { get; set; }
+        public double? SelectedImplantPlatformDiameterOfficialForDisplay { get; set; }
+        public DentalBaseDotNet.Vec3 SelectedAxisOcclusal { get; set; }
+        public double SelectedReferenceRotationOffset { get; set; }
+        public DentalBaseDotNet.Vec3 SelectedAxisAsymmetric { get; set; }
     }
 }

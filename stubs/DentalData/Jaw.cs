@@ -178,5 +178,6 @@ namespace DentalData
         public System.DateTime LastSceneSaveDateTime { get; set; }
         public string ProjectFileOriginallyLoaded { get; set; }
         public void OnDeserializedSceneFile() { }
+        public System.DateTime? PatientDateOfBirth { get; set; }
     }
 }

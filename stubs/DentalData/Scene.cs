@@ -214,5 +214,14 @@ namespace DentalData
         public System.Exception SerializationLastLoadException { get; private set; }
         public bool? SerializationLastLoadConstructorFinished { get; private set; }
         public System.Collections.Generic.List<DentalBaseDotNet.ViewerObject> ViewerObjectsKnown => ViewerObjects;
+        // Projection of the last drawn view (engine state); identity until the viewer sets it.
+        public DentalBaseDotNet.Matrix4 ScreenMatrix { get; set; } = DentalBaseDotNet.Matrix4.Identity;
+        public ScaleSettings ScaleSettings { get; set; }
+        /// <summary>Engine: as the four-argument DrawToImage; the stand-in keeps no projection state to restore.</summary>
+        public System.Drawing.Image DrawToImage(DentalBaseDotNet.Vec3 origin, DentalBaseDotNet.Vec3 axisX, DentalBaseDotNet.Vec3 axisY, int resolution, bool restoreProjectionSettingsAndMatrices, int maximumVerticalResolution = int.MaxValue)
+        {
+            return DrawToImage(origin, axisX, axisY, resolution);
+        }
+        public void EnforceDrawNow(bool updateProjectionPlanes, bool recalcBoundingBox, bool forceUpdate) { }
     }
 }

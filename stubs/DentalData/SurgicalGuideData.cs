@@ -14,5 +14,18 @@ namespace DentalData
         public SurgicalGuideDesignInformationPerJaw SurgicalGuideDesignInformation { get; set; } = new SurgicalGuideDesignInformationPerJaw();
         public class SurgicalGuideDesignInformationPerJaw { public Dictionary<JawType, SurgicalGuideDesignInformationOfJaw> Entries { get; } = new Dictionary<JawType, SurgicalGuideDesignInformationOfJaw>(); public SurgicalGuideDesignInformationOfJaw GetForJaw(JawType jawType) => Entries.TryGetValue(jawType, out var info) ? info : null; public void RemoveForJaw(JawType jawType) { Entries.Remove(jawType); } }
         public class SurgicalGuideDesignInformationOfJaw { public ToothPart PartUsedForGuideDesign { get; set; } }
+        public bool IsEdentulousCaseWithoutAnchorPinsButUserProceeds { get; set; }
+        public bool HasIntersectionsWithBottomAfterFreeformingButUserProceeds { get; set; }
+        public bool HasCollissionWithInvasivPartsButUserProceeds { get; set; }
+        public bool HasIntersectionsWithClearanceObjectsButUserProceeds { get; set; }
+        public bool BaseMeshesForGuideDesignWereModifiedByUser { get; set; }
+        public bool HasIntersectionsBetweenStackguideAndMasterGuide { get; set; }
+        public List<SurgicalGuideLayerInformation> AllSurgicalGuideLayers { get; set; } = new List<SurgicalGuideLayerInformation>();
+        public Dictionary<ToothPart, string> ChecksumsOfMergedParts { get; set; }
+        public enum GuideTypes { BoneSupportedJawWalker }
+        // Comparison with the configuration recorded at import (host data logic); the stand-in reports no change.
+        public bool HasImportedSleeveConfigurationChanged(DentalData.SurgicalGuide.Sleeve sleeve, Tooth tooth) { return false; }
+        public bool HasImportedKitConfigurationChanged(DentalData.SurgicalGuide.Kit kit, Tooth tooth) { return false; }
+        public bool HasImportedDrillProtocolConfigurationChanged(DentalData.SurgicalGuide.DrillProtocol drillProtocol, Tooth tooth) { return false; }
     }
 }

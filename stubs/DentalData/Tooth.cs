@@ -231,5 +231,6 @@ namespace DentalData
                 }
             }
         }
+        public bool ContainsPartType(ToothPartType type) => GetPartByType(type) != null;
     }
 }

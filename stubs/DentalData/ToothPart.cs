@@ -240,5 +240,8 @@ namespace DentalData
             IsConfidential = other.IsConfidential;
             ProcessorsUsed = new Dictionary<string, int>(other.ProcessorsUsed);
         }
+        // Shares the mesh of another part (engine work); the stand-in does nothing.
+        public void SetSharedMesh(DentalBaseDotNet.ViewerObject source, bool option = false) { }
+        public DentalBaseDotNet.OBox3 GetBoundingBoxO_XY(DentalBaseDotNet.Vec3 axisOcclusal) => BoundingBoxO_XY;
     }
 }

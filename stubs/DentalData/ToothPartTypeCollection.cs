@@ -106,5 +106,14 @@ namespace DentalData
         public static ToothPartTypeCollection ImplantDecorators { get; set; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection PartsCreatedFromLibraryModelWithoutReducedLibraryModelFirst { get; set; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection ScanData { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection SurgicalGuideMergedParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection SurgicalGuideOverviewImageAdditionalToothParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection FixationGuideOverviewImageAdditionalToothParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection SurgicalGuideReportOverviewTransparentImageParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection DrawnOnCrossSectionScreenshotInReport { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection DrawnOnXRayPanoramaScreenshotInReport { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection DrawnOnOverviewImageInReport { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ImplantPlanningAbutments { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection UseSpecialOutliningColorInSecondaryViews { get; set; } = new ToothPartTypeCollection();
     }
 }
