@@ -163,5 +163,14 @@ namespace DentalBaseDotNet
         }
         public void ExtendBy(OBox3 other, bool unused) { ExtendBy(other); }
         public bool IntersectRay(Ray ray, ref double tNear, ref double tFar) { return false; }
+        /// <summary>The box with the same center and every half-axis multiplied by factor.</summary>
+        public OBox3 GetScaled(double factor)
+        {
+            if (axes == null)
+            {
+                return this;
+            }
+            return new OBox3(center, axes[0] * factor, axes[1] * factor, axes[2] * factor);
+        }
     }
 }

@@ -9,5 +9,6 @@ namespace DentalBaseDotNet
         public System.Drawing.Color ColorAmbient { get; set; }
         public System.Drawing.Color ColorEmissive { get; set; }
         public System.Drawing.Color ColorSpecular { get; set; }
+        public static RenderMaterial GetDefaultRenderMaterial(System.Drawing.Color colorDiffuse) { return new RenderMaterial { ColorDiffuse = colorDiffuse }; }
     }
 }

@@ -5,5 +5,6 @@ namespace DentalConfig.MathUtils
     {
         public static double Clamp(this double value, double min, double max) { return value < min ? min : value > max ? max : value; }
         public static bool IsAlmostEqual(this double a, double b, double epsilon = 1e-9) { return System.Math.Abs(a - b) <= epsilon; }
+        public static bool IsAlmostZero(this double value, double epsilon = 1e-9) { return System.Math.Abs(value) <= epsilon; }
     }
 }

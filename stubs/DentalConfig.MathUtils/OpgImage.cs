@@ -4,5 +4,8 @@ namespace DentalConfig.MathUtils
     public class OpgImage
     {
         public System.Drawing.Image Image { get; set; }
+        public OpgImage() { }
+        public OpgImage(System.Drawing.Image image, string caption) { Image = image; Caption = caption; }
+        public string Caption { get; set; }
     }
 }

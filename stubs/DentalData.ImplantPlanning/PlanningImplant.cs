@@ -26,5 +26,6 @@ namespace DentalData.ImplantPlanning
         public string ToothNumberForDisplay { get; set; }
         public double LengthCalculated { get; set; }
         public double DiameterCalculated { get; set; }
+        public bool IsSurgicalGuideOutputDataGeneratedForMe { get; set; }
     }
 }

@@ -35,5 +35,11 @@ namespace DentalData
         public string LoadedSeriesUID { get; set; }
         public bool Visible { get; set; }
         public DentalBaseDotNet.OBox3 BoundingBoxO { get; set; }
+        public float XRayBlacklevel { get; set; }
+        public float IsoInnerThreshold { get; set; }
+        // Engine: which visualisation modes the volume renderer offers; the stand-in disables none.
+        public bool IsModeDisabled(DentalBaseDotNet.VoxelationObject.VisualizationMode mode) { return false; }
+        // Engine: sets up the panoramic volume view; the stand-in does nothing.
+        public void InitPanoramicView(DentalBaseDotNet.ViewerObject spline, DentalBaseDotNet.Vec3 verticalAxis, float panoramaObjectWidth) { }
     }
 }

@@ -243,5 +243,6 @@ namespace DentalData
         // Shares the mesh of another part (engine work); the stand-in does nothing.
         public void SetSharedMesh(DentalBaseDotNet.ViewerObject source, bool option = false) { }
         public DentalBaseDotNet.OBox3 GetBoundingBoxO_XY(DentalBaseDotNet.Vec3 axisOcclusal) => BoundingBoxO_XY;
+        public DentalBaseDotNet.RenderMaterial RenderMaterial_FreeformingAllowed { get; set; }
     }
 }

@@ -3,5 +3,7 @@ namespace DentalData
 {
     public class ViewerObjectDescriptionObject : DentalBaseDotNet.TextObject
     {
+        public ViewerObjectDescriptionObject() { }
+        public ViewerObjectDescriptionObject(Scene scene, DentalBaseDotNet.ViewerObject describedObject, string text, string textForDisplay, DentalBaseDotNet.Vec3 position) { Text = text; }
     }
 }
