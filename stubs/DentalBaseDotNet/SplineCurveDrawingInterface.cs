@@ -102,5 +102,8 @@ namespace DentalBaseDotNet
         return ControlPoints[ControlPoints.Count - 1];
         }
         public Vec3 RenderPointByParameterBetween0And1(double t, bool clamp) { return RenderPointByParameterBetween0And1(t, clamp, out _); }
+        // Render points: the stand-in draws the curve as the polyline through its control points, in one
+        // segment (segment 0, render point i = control point i).
+        public Vec3 GetControlPointPosition(int index) { return ControlPoints[index]; }
     }
 }

@@ -46,6 +46,8 @@ namespace DentalBaseDotNet
             VOLUME_RAYCAST_OUTLINED,
             XRAY_PANORAMIC,
             XRay,
+            HeadScan,
+            TBS_XRAY
         }
 
         public enum density_t

@@ -7,5 +7,6 @@ namespace DentalConfig.MathUtils
         public const double DEpsilon = 1E-10;
         public static float Clamp(this float value, float min, float max) { return value < min ? min : value > max ? max : value; }
         public static bool IsAlmostEqual(this double a, double b, double epsilon = 1e-9) { return System.Math.Abs(a - b) <= epsilon; }
+        public static bool IsAlmostZero(this double value, double epsilon = 1e-9) { return System.Math.Abs(value) <= epsilon; }
     }
 }

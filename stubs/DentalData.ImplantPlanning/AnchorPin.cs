@@ -16,5 +16,9 @@ namespace DentalData.ImplantPlanning
         // A copy of the part for another scene: the part type is taken over.
         public AnchorPin(DentalData.ToothPart source, DentalData.Scene scene) { PartType = source.PartType; Scene = scene; }
         public string PinIndexWithArrow { get; set; }
+        // Parts linked to the pin are kept by the host; the stand-in has none.
+        public DentalData.ToothPart GetAssociatedPartOfType(DentalData.ToothPartType type) { return null; }
+        public double LengthCalculated { get; set; }
+        public System.Drawing.Color ManufacturerColor { get; set; }
     }
 }

@@ -23,5 +23,11 @@ namespace DentalData.ImplantPlanning
 
         public bool HideSignatureFieldOnCoverPageOfSurgicalGuideReport { get; set; }
         public int OffscreenScenesPoolSize { get; set; }
+        public bool SurgicalProtocolGenerateFullDrillSequencePagesIfPossible { get; set; }
+        public double StepSizeInReportCrosssectionalImages { get; set; }
+        public bool DisplayBoneLevelInReportCrosssectionalImages { get; set; }
+        public bool DisplayImplantAxesInReportCrosssectionalImages { get; set; }
+        public bool DisplaySafetyDistanceInReportCrosssectionalImages { get; set; }
+        public bool SurgicalGuideOutputManagerSaveModifiedBaseMeshIfNoProsthesis { get; set; }
     }
 }

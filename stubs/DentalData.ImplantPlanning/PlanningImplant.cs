@@ -21,5 +21,15 @@ namespace DentalData.ImplantPlanning
         public PlanningImplant() { }
         // A copy of the part for another scene: the part type is taken over.
         public PlanningImplant(DentalData.ToothPart source, DentalData.Scene scene) { PartType = source.PartType; Scene = scene; }
+        public string Model { get; set; }
+        public double LengthOfficial { get; set; }
+        public double DiameterBodyOfficial { get; set; }
+        public double DiameterPlatformOfficial { get; set; }
+        public bool IsPlaceholderImplant { get; set; }
+        public int ToothNumber { get; set; }
+        public string ToothNumberForDisplay { get; set; }
+        public double LengthCalculated { get; set; }
+        public double DiameterCalculated { get; set; }
+        public bool IsSurgicalGuideOutputDataGeneratedForMe { get; set; }
     }
 }

@@ -45,5 +45,9 @@ namespace DentalData.SurgicalGuide
         public bool SleeveReferenceColorSpecified { get; set; }
 
         public System.Windows.Media.Imaging.BitmapSource SupplierIconSource { get; set; }
+        public DentalBaseDotNet.Vec3? AxisOcclusal { get; set; }
+        public bool AxisOcclusalSpecified { get; set; }
+        public DentalBaseDotNet.Vec3? AxisAsymmetric { get; set; }
+        public bool AxisAsymmetricSpecified { get; set; }
     }
 }

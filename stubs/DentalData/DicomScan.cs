@@ -60,5 +60,9 @@ namespace DentalData
         public event System.Action VisualizationParameterChangedEvent;
         public float XRayBlacklevel { get; set; }
         public DentalBaseDotNet.Range XRayRange { get; set; }
+        // Engine: which visualisation modes the volume renderer offers; the stand-in disables none.
+        public bool IsModeDisabled(DentalBaseDotNet.VoxelationObject.VisualizationMode mode) { return false; }
+        // Engine: sets up the panoramic volume view; the stand-in does nothing.
+        public void InitPanoramicView(DentalBaseDotNet.ViewerObject spline, DentalBaseDotNet.Vec3 verticalAxis, float panoramaObjectWidth) { }
     }
 }

@@ -181,5 +181,6 @@ namespace DentalData
         public string ProjectFileOriginallyLoaded { get; set; }
         public void OnDeserializedSceneFile() { }
         public DicomDataSettings DicomDataSettings { get; set; } = new DicomDataSettings();
+        public System.DateTime? PatientDateOfBirth { get; set; }
     }
 }

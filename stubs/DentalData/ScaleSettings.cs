@@ -15,5 +15,11 @@ namespace DentalData
         public double MaxScaleHeight { get; set; }
         public double MaxScaleWidth { get; set; }
         public DentalBaseDotNet.Vec3 ScalePosition { get; set; }
+        public bool UseDPIScalingAwareFontSize { get; set; }
+        public int CmTickHeightInPixel { get; set; }
+        public int HalfCmTickHeightInPixel { get; set; }
+        public int MmTickHeightInPixel { get; set; }
+        public int ScaleLineThickness { get; set; }
+        public int ScaleLineBorderWidth { get; set; }
     }
 }

@@ -241,5 +241,11 @@ namespace DentalData
         public void set_ViewClipPlanes(int index, DentalBaseDotNet.CPlane plane) { ViewClipPlanes[index] = plane; }
         public void set_ViewClipPlanesEnabled(int index, bool enabled) { ViewClipPlanesEnabled[index] = enabled; }
         public void ZoomToBox(DentalBaseDotNet.OBox3 box, DentalBaseDotNet.Vec3 viewDirection, DentalBaseDotNet.Vec3 viewAxisUp, System.Windows.Forms.Padding zoomSpacing) { }
+        /// <summary>Engine: as the four-argument DrawToImage; the stand-in keeps no projection state to restore.</summary>
+        public System.Drawing.Image DrawToImage(DentalBaseDotNet.Vec3 origin, DentalBaseDotNet.Vec3 axisX, DentalBaseDotNet.Vec3 axisY, int resolution, bool restoreProjectionSettingsAndMatrices, int maximumVerticalResolution = int.MaxValue)
+        {
+            return DrawToImage(origin, axisX, axisY, resolution);
+        }
+        public void EnforceDrawNow(bool updateProjectionPlanes, bool recalcBoundingBox, bool forceUpdate) { }
     }
 }

@@ -244,5 +244,8 @@ namespace DentalData
         // Engine work (volume meshes, shared meshes): nothing here.
         public float GetVolumeMeshIsoLevel() { return 0f; }
         public void SetSharedMesh(DentalBaseDotNet.ViewerObject other, bool share) { }
+        // Shares the mesh of another part (engine work); the stand-in does nothing.
+        public DentalBaseDotNet.OBox3 GetBoundingBoxO_XY(DentalBaseDotNet.Vec3 axisOcclusal) => BoundingBoxO_XY;
+        public DentalBaseDotNet.RenderMaterial RenderMaterial_FreeformingAllowed { get; set; }
     }
 }

@@ -114,5 +114,14 @@ namespace DentalData
         public static ToothPartTypeCollection ImplantPlanningAttachToPrimaryObjectsAndShareMeshInSecondaryViews { get; set; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection RegisterOntoTheseInRegisterDicomProcessor { get; set; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection ToothPartTypesToCloneInSecondaryViews { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection SurgicalGuideMergedParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection SurgicalGuideOverviewImageAdditionalToothParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection FixationGuideOverviewImageAdditionalToothParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection SurgicalGuideReportOverviewTransparentImageParts { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection DrawnOnCrossSectionScreenshotInReport { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection DrawnOnXRayPanoramaScreenshotInReport { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection DrawnOnOverviewImageInReport { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection ImplantPlanningAbutments { get; set; } = new ToothPartTypeCollection();
+        public static ToothPartTypeCollection UseSpecialOutliningColorInSecondaryViews { get; set; } = new ToothPartTypeCollection();
     }
 }
