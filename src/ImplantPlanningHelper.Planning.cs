@@ -280,6 +280,89 @@ namespace DentalHelperLib
         }
 
         /// <summary>
+        /// As IsToothPartRegistrationObjectForStaticJaw(toothPart); when no registration object
+        /// was recorded for the static jaw, the answer is whenNoneRecorded.
+        /// </summary>
+        public static bool IsToothPartRegistrationObjectForStaticJaw(ToothPart toothPart, bool whenNoneRecorded)
+        {
+            if (string.IsNullOrEmpty(GetChecksumOfRegistrationObjectForStaticJaw()))
+                return whenNoneRecorded;
+            return IsToothPartRegistrationObjectForStaticJaw(toothPart);
+        }
+
+        /// <summary>
+        /// As IsToothPartRegistrationObjectForMovingJaw(toothPart); when no registration object
+        /// was recorded for the moving jaw, the answer is whenNoneRecorded.
+        /// </summary>
+        public static bool IsToothPartRegistrationObjectForMovingJaw(ToothPart toothPart, bool whenNoneRecorded)
+        {
+            if (string.IsNullOrEmpty(GetChecksumOfRegistrationObjectForMovingJaw()))
+                return whenNoneRecorded;
+            return IsToothPartRegistrationObjectForMovingJaw(toothPart);
+        }
+
+        /// <summary>
+        /// True when the CT alignment (registration) mesh of the static jaw no longer has the
+        /// checksum recorded for it.
+        /// </summary>
+        public static bool CTAlignmentObjectWasModifiedManuallyForStaticJaw()
+        {
+            ToothPart mesh = Jaw?.ImplantPlanningData?.RegistrationInformation?.DicomRegistrationMesh;
+            string checksum = GetChecksumOfRegistrationObjectForStaticJaw();
+            return mesh != null && !string.IsNullOrEmpty(checksum) && checksum != GetChecksumOfMesh(mesh);
+        }
+
+        /// <summary>
+        /// True when the CT alignment (registration) mesh of the moving jaw no longer has the
+        /// checksum recorded for it.
+        /// </summary>
+        public static bool CTAlignmentObjectWasModifiedManuallyForMovingJaw()
+        {
+            ToothPart mesh = Jaw?.ImplantPlanningData?.RegistrationInformationForMovingJaw?.DicomRegistrationMesh;
+            string checksum = GetChecksumOfRegistrationObjectForMovingJaw();
+            return mesh != null && !string.IsNullOrEmpty(checksum) && checksum != GetChecksumOfMesh(mesh);
+        }
+
+        /// <summary>
+        /// The placement of the static jaw's registration mesh; identity when there is none.
+        /// </summary>
+        public static Matrix4 GetTransformationOfRegistrationObjectForStaticJaw()
+        {
+            ToothPart mesh = Jaw?.ImplantPlanningData?.RegistrationInformation?.DicomRegistrationMesh;
+            return mesh != null ? mesh.MatrixToWorld : Matrix4.Identity;
+        }
+
+        /// <summary>
+        /// The path of the file the part was loaded from, with that file's extension.
+        /// </summary>
+        public static string GetFilePathWithOriginalExtension(ToothPart toothPart)
+        {
+            return toothPart?.FileName;
+        }
+
+        /// <summary>
+        /// The path in the project folder for a prosthesis mesh: its save file name there.
+        /// </summary>
+        public static string GetFilePathOfProsthesisMesh(ToothPart toothPart, string projectDir)
+        {
+            if (toothPart == null || string.IsNullOrEmpty(projectDir) || string.IsNullOrEmpty(toothPart.SaveFileName))
+                return string.Empty;
+            return System.IO.Path.Combine(projectDir, System.IO.Path.GetFileName(toothPart.SaveFileName));
+        }
+
+        /// <summary>
+        /// The library signature check for the implant config of the tooth with the given number
+        /// and its loaded part of the given type.
+        /// </summary>
+        public static bool CheckImplantPartLibrarySignatureNowAndOnLoad(int toothNumber, ToothPartType partType)
+        {
+            Tooth tooth = Jaw?.Teeth.Find(t => t.ToothNumber == toothNumber);
+            if (tooth == null)
+                return false;
+            return CheckImplantPartLibrarySignatureNowAndOnLoad(tooth.ImplantConfigs?.ImplantForImplantPlanningConfig, tooth.GetPartByType(partType));
+        }
+
+        /// <summary>
         /// The .dicomInfo file in the project folder of the planned jaw that records the given
         /// DICOM series; empty when there is none.
         /// </summary>

@@ -69,6 +69,58 @@ namespace DentalHelperLib
         }
 
         /// <summary>
+        /// A copy of the planning implant in the scene, on a dummy tooth of the given number that
+        /// refers to the implant's jaw.
+        /// </summary>
+        public static PlanningImplant CreateSecondaryPlanningImplantWithDummyTooth(PlanningImplant source, Scene scene, int toothNumber)
+        {
+            var copy = new PlanningImplant(source, scene);
+            copy.Tooth = new Tooth(toothNumber) { Jaw = source.Tooth?.Jaw };
+            copy.ToothNumber = toothNumber;
+            return copy;
+        }
+
+        /// <summary>
+        /// A copy of the anchor pin in the scene, on a dummy tooth of the given number that refers
+        /// to the pin's jaw; it keeps the pin's artificial tooth.
+        /// </summary>
+        public static AnchorPin CreateSecondaryAnchorPinWithDummyTooth(AnchorPin source, Scene scene, int toothNumber)
+        {
+            var copy = new AnchorPin(source, scene);
+            copy.Tooth = new Tooth(toothNumber) { Jaw = source.Tooth?.Jaw };
+            copy.ArtificialTooth = source.ArtificialTooth;
+            return copy;
+        }
+
+        /// <summary>
+        /// The bone level of the implant drawn in the scene; drawing is the engine's work, so
+        /// nothing is added here.
+        /// </summary>
+        public static void AddBoneLevelVisualisation(Scene scene, PlanningImplant implant, bool inFront)
+        {
+        }
+
+        /// <summary>
+        /// A new canvas in the scene for the direction lines of the implant.
+        /// </summary>
+        public static CanvasObject CreateImplantDirection(Scene scene, Jaw jaw, PlanningImplant implant)
+        {
+            return new CanvasObject(scene);
+        }
+
+        /// <summary>
+        /// Draws the implant's directions into the canvas, replacing what it held.
+        /// </summary>
+        public static void UpdateImplantDirectionInPrimaryCanvasObject(PlanningImplant implant, CanvasObject canvas)
+        {
+            if (implant == null || canvas == null)
+                return;
+            canvas.ClearAllWithTag(1);
+            canvas.SetTag(1);
+            GetImplantDirectionsForImplant(implant, false, false).ForEach(id => canvas.AddLine(id.Start, id.End, id.DirectionColor));
+        }
+
+        /// <summary>
         /// The canvas tag of the marker that the base view draws for its intersection with the
         /// other view: one tag per ordered pair of view types.
         /// </summary>

@@ -2,6 +2,7 @@ using DentalBaseDotNet;
 using DentalConfig;
 using DentalConfig.Utils;
 using static DentalConfig.Utils.FileUtil;
+using static DentalData.Config;
 using DentalData;
 using DentalData.ImplantPlanning;
 using DentalHelperLib.ImplantPlanning;
@@ -153,7 +154,7 @@ namespace DentalHelperLib.SurgicalGuide
 
             if (watchDog == null) watchDog = new AsyncAwaitHelper(jaw.Dispatcher).WatchDog;
 
-            using (new DentalGUIHelper.HourGlassHolder())
+            using (new DentalBaseDotNet.HourGlassHolder())
             {
                 List<ToothPart> mergedSurgicalGuidesStaticJaw = null;
                 List<ToothPart> mergedSurgicalGuidesMovingJaw = null;

@@ -261,5 +261,7 @@ namespace DentalBaseDotNet
         {
             return isAlmostEqual(o, epsilon);
         }
+        // The sixteen values row by row with round-trip precision, space separated.
+        public string ToStringHighestPrecision(bool invariantCulture) { var v = M; var s = new string[16]; for (int i = 0; i < 16; i++) s[i] = v[i].ToString("R", invariantCulture ? System.Globalization.CultureInfo.InvariantCulture : System.Globalization.CultureInfo.CurrentCulture); return string.Join(" ", s); }
     }
 }

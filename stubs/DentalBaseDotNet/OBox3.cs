@@ -221,5 +221,6 @@ namespace DentalBaseDotNet
         center = dirs[0] * ((min[0] + max[0]) / 2) + dirs[1] * ((min[1] + max[1]) / 2) + dirs[2] * ((min[2] + max[2]) / 2);
         axes = new[] { dirs[0] * ((max[0] - min[0]) / 2), dirs[1] * ((max[1] - min[1]) / 2), dirs[2] * ((max[2] - min[2]) / 2) };
         }
+        public OBox3 GetScaled(Vec3 factors) { return IsEmpty ? this : new OBox3(center, GetAxis(0) * factors.x, GetAxis(1) * factors.y, GetAxis(2) * factors.z); }
     }
 }

@@ -524,5 +524,6 @@ namespace DentalBaseDotNet
         public ViewerObject(Viewer viewer, string fileName, bool flag1, bool flag2) { Viewer = viewer; FileName = fileName; }
         public void SetMeshFrom(ViewerObject other, bool flag1, bool flag2) { }
         public OBox3 GetBoundingBoxO_XY(Vec3 axisZ) { return new OBox3(); }
+        public string GetMeshData_String(string key) { return null; }
     }
 }

@@ -72,5 +72,6 @@ namespace DentalBaseDotNet
         {
         }
         public VoxelationObject() { }
+        public VoxelationObject(DentalData.Scene scene, ViewerObject source) { }
     }
 }

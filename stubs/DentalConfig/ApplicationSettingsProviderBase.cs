@@ -3,6 +3,7 @@ namespace DentalConfig
 {
     public class ApplicationSettingsProviderBase
     {
+        public virtual string VendorProductName { get; set; }
         public bool UnitTestMode { get; set; }
         public bool ErrorReportingOnlyHandleExceptionsButDontShowWindow { get; set; }
         public string ErrorReportingWriteToFileAndExitForUnitTests { get; set; }

@@ -30,5 +30,6 @@ namespace DentalConfig
         // Statistics are not collected here.
         public static System.Collections.Generic.Dictionary<string, uint> GetStatisticEvents(bool reset) { return new System.Collections.Generic.Dictionary<string, uint>(); }
         public static System.Windows.Input.ICommand OnErrorReportingHardExitForUnitTestsCommand { get; set; }
+        public static bool IsExceptionHandlingRunningNow { get; set; }
     }
 }

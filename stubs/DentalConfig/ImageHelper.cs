@@ -29,5 +29,6 @@ namespace DentalConfig
             }
         }
         public static void SaveAsPNG(System.Drawing.Image image, string fileName) { image.Save(fileName, System.Drawing.Imaging.ImageFormat.Png); }
+        public static System.Drawing.Image CropColorBorderInImage(System.Drawing.Image image, int startX, int startY) { return image; }
     }
 }

@@ -58,5 +58,6 @@ namespace DentalConfig
         public float PanoramaThickness { get; set; }
         // Derives JawRidgeSplineCurveAvailable from the spline and tells the listeners.
         public void UpdateJawRidgeSplineCurveState() { JawRidgeSplineCurveAvailable = ImplantJawRidgeSplineCurve != null && ImplantJawRidgeSplineCurve.ControlPointCount > 1; OnSplineCurveStateChangedEvent?.Invoke(this); }
+        public System.Collections.Generic.List<DentalData.Tooth> SleeveHasCollisionWithPossibleBaseMeshButUserProceeds { get; set; }
     }
 }

@@ -20,5 +20,6 @@ namespace DentalConfig
         public static System.Func<string, string, object, object, int> CustomShowHandlerForUnitTests { get; set; }
         public static System.Func<string, string, object, object, object, int> CustomShowHandlerWithItemDataForUnitTests { get; set; }
         public static int Show(string caption, string message, System.Windows.Window owner, List<DentalData.MultiMessageBoxItemData> items, System.Windows.MessageBoxImage image) { return -1; }
+        public static int Show(string caption, string message, System.Collections.Generic.List<DentalData.MultiMessageBoxItemData> items, System.Windows.MessageBoxImage image) { return -1; }
     }
 }

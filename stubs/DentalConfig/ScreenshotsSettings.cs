@@ -5,5 +5,6 @@ namespace DentalConfig
     public class ScreenshotsSettings
     {
         public System.Collections.Generic.List<DentalData.ScreenshotItemInformation> Screenshots { get; set; } = new System.Collections.Generic.List<DentalData.ScreenshotItemInformation>();
+        public bool HasScreenshotsForGivenExportTarget(DentalData.ScreenshotItemInformation.ScreenshotExportTargets target) { return Screenshots.Exists(x => (x.ExportTargets & target) == target); }
     }
 }

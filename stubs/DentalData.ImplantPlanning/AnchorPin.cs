@@ -20,5 +20,6 @@ namespace DentalData.ImplantPlanning
         public DentalData.ToothPart GetAssociatedPartOfType(DentalData.ToothPartType type) { return null; }
         public double LengthCalculated { get; set; }
         public System.Drawing.Color ManufacturerColor { get; set; }
+        public DentalData.ToothPart CollisionHullObject_InternalForCollisionDetection { get; set; }
     }
 }

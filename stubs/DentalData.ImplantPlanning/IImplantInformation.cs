@@ -4,5 +4,7 @@ namespace DentalData.ImplantPlanning
     public interface IImplantInformation
     {
         int ToothNumber { get; }
+        DentalBaseDotNet.Vec3 ImplantCenter { get; }
+        int QuadrantCoefficient { get; }
     }
 }

@@ -21,5 +21,8 @@ namespace DentalData.ImplantPlanning
         public void SetVolumeMesh(DentalData.ToothPart source, bool share) { }
         public void SetVolumeMeshIsoLevel(float isoLevel) { }
         public void SetVolumeMeshVisualizationMode(DentalBaseDotNet.VoxelationObject.VisualizationMode mode) { }
+        public void UpdateVisualization() { }
+        public void SetObject3DByCreatingNewVolumeMeshObjectBasedOnMesh(DentalData.ToothPart mesh, float isoLevel, int resolution, double extension) { }
+        public void SetVolumeMeshVisualizationMode(int mode) { }
     }
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace DentalData.ImplantPlanning
 {
-    public class PlanningImplant : ImplantPlanningToothPart
+    public class PlanningImplant : ImplantPlanningToothPart, IImplantInformation
     {
         public void UpdateCollisionHullAndSafetyDistanceObject() { }
         public void DeattachViewerObjectFromPlanningImplant(DentalBaseDotNet.ViewerObject viewerObject) { }
@@ -31,5 +31,7 @@ namespace DentalData.ImplantPlanning
         public double LengthCalculated { get; set; }
         public double DiameterCalculated { get; set; }
         public bool IsSurgicalGuideOutputDataGeneratedForMe { get; set; }
+        public DentalBaseDotNet.Vec3 ImplantCenter { get; set; }
+        public int QuadrantCoefficient { get; set; }
     }
 }

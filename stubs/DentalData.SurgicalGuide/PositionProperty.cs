@@ -3,5 +3,6 @@ namespace DentalData.SurgicalGuide
 {
     public class PositionProperty
     {
+        public double? OffsetSleeveReferenceToImplantBoneLevel { get; set; }
     }
 }

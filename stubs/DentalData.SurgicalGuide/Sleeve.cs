@@ -49,5 +49,6 @@ namespace DentalData.SurgicalGuide
         public bool AxisOcclusalSpecified { get; set; }
         public DentalBaseDotNet.Vec3? AxisAsymmetric { get; set; }
         public bool AxisAsymmetricSpecified { get; set; }
+        public PositionProperty SleevePosition { get; set; }
     }
 }

@@ -209,7 +209,7 @@ namespace DentalData
 
         public bool PDFSaveKeepWindowTopMost { get; set; }
 
-        public string VendorProductName { get; set; }
+        public override string VendorProductName { get; set; }
 
         public string VendorProductVersion { get; set; }
 
@@ -401,5 +401,7 @@ namespace DentalData
         public string SceneInformationProviderSeekAfterThisScene { get; set; }
         public string TEMP { get; set; }
         public int ImplantPlanningLibraryLengthDecimalPrecision { get; set; }
+        public bool SaveSceneScreenshotInSceneFile { get; set; }
+        public string SaveSceneScreenshotFormat { get; set; }
     }
 }

@@ -9,7 +9,8 @@ namespace DentalData
             TripodBuilderInfo,
             ConstructionInfo,
             ModelInfo,
-            ScanInfo
+            ScanInfo,
+            SurgicalGuideInfo
         }
         public static System.Collections.Generic.List<ToothPart> FindPartsThatNeedToBeResavedBeforeConstructionInfoExportIsPossible(Jaw jaw, InfoType infoType, System.Collections.Generic.List<ToothPart> partsToBeSaved, bool includeAlreadySaved) { return new System.Collections.Generic.List<ToothPart>(); }
         // The host builds and writes the XML from the jaw: plain stand-in, nothing is written.
@@ -18,5 +19,7 @@ namespace DentalData
         public static bool ExportConstructionInfo(Jaw jaw, InfoType type, string fileName, DentalBaseDotNet.AsyncOperationWatchDog watchDog) { return false; }
         // The host reads the file into the tree's own ConstructionInfoFileXML.ConstuctionInfo, which this assembly cannot name: nothing is read.
         public static dynamic ImportConstructionInfo(Jaw jaw, string fileName, bool silent) { return null; }
+        // The file extension is the host's; the stand-in has none.
+        public static string GetFileExtensionByInfoType(InfoType infoType) { return string.Empty; }
     }
 }

@@ -6,7 +6,7 @@ namespace DentalData
         public delegate void ReferenceChangedEventHandler(object sender, DensityReferenceChangedEventArgs args);
         public event ReferenceChangedEventHandler DensityReferenceChanged;
         public double CurrentXRayThreshold { get; set; }
-        public double? ReferenceForBone { get; set; }
+        public float? ReferenceForBone { get; set; }
         public double? ReferenceForThreshold { get; set; }
     }
 }

@@ -18,7 +18,7 @@ namespace DentalData
         public bool IsSigned { get; set; }
         public ToothPart LoadImplantPart(Scene scene, ToothPartType type) { return null; }
         public ToothPart LoadImplantPartFromCompatibleImplantConfig(Scene scene, ToothPartType type, ImplantConfig newConfig, ToothPart loadedPart) { return null; }
-        public double SelectedBoneHeightOffset { get; set; }
+        public double? SelectedBoneHeightOffset { get; set; }
         public double SelectedBoneLevelToCatalogOffset { get; set; }
         public List<string> SelectedImplantConnectionIDs { get; set; } = new List<string>();
         public string SelectedImplantID { get; set; }
@@ -40,5 +40,7 @@ namespace DentalData
         public DentalBaseDotNet.Vec3 SelectedAxisOcclusal { get; set; }
         public double SelectedReferenceRotationOffset { get; set; }
         public DentalBaseDotNet.Vec3 SelectedAxisAsymmetric { get; set; }
+        // Engine geometry; the stand-in returns the zero vector.
+        public DentalBaseDotNet.Vec3 CalculateReferencePointForImplant(DentalData.ImplantPlanning.PlanningImplant implant) { return default(DentalBaseDotNet.Vec3); }
     }
 }

@@ -182,5 +182,8 @@ namespace DentalData
         public void OnDeserializedSceneFile() { }
         public DicomDataSettings DicomDataSettings { get; set; } = new DicomDataSettings();
         public System.DateTime? PatientDateOfBirth { get; set; }
+        public List<ToothPart> AllPartsOfType(ToothPartTypeCollection types, bool upperJaw) => AllPartsOfTypes(types, upperJaw);
+        // Asks every handler of OnCheckSaveScenePossibility; a handler that sets a reason forbids saving.
+        public bool CheckSaveScenePossibility(out string reason, bool preliminaryCheckWithoutRealAction) { string r = null; if (OnCheckSaveScenePossibility != null) foreach (OnCheckSaveScenePossibilityEventHandler h in OnCheckSaveScenePossibility.GetInvocationList()) { h(this, ref r, preliminaryCheckWithoutRealAction); if (!string.IsNullOrEmpty(r)) break; } reason = r; return string.IsNullOrEmpty(r); }
     }
 }

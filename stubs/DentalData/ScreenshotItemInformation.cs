@@ -9,7 +9,8 @@ namespace DentalData
             PDFUserScreenshotTab,
             Scene,
             SurgicalGuide,
-            Undefined
+            Undefined,
+            Report
         }
 
         public string Caption { get; set; }

@@ -1,8 +1,8 @@
 // Stand-in for the host program's DentalData.ScreenshotUsageOptions; it declares what DentalHelperLib uses of it.
 namespace DentalData
 {
-    public enum ScreenshotUsageOptions
+    public static class ScreenshotUsageOptions
     {
-        Report
+        public const ScreenshotItemInformation.ScreenshotExportTargets Report = ScreenshotItemInformation.ScreenshotExportTargets.Report;
     }
 }

@@ -12,8 +12,18 @@ namespace DentalData
         public Dictionary<Tooth, SurgicalGuideConfigurationAfterImplantPlanningInformationImport> OriginalPlannedAndImportedSurgicalGuideConfigurations { get; } = new Dictionary<Tooth, SurgicalGuideConfigurationAfterImplantPlanningInformationImport>();
         public List<Tooth> TeethWithInconsistentImportedImplants { get; } = new List<Tooth>();
         public SurgicalGuideDesignInformationPerJaw SurgicalGuideDesignInformation { get; set; } = new SurgicalGuideDesignInformationPerJaw();
-        public class SurgicalGuideDesignInformationPerJaw { public Dictionary<JawType, SurgicalGuideDesignInformationOfJaw> Entries { get; } = new Dictionary<JawType, SurgicalGuideDesignInformationOfJaw>(); public SurgicalGuideDesignInformationOfJaw GetForJaw(JawType jawType) => Entries.TryGetValue(jawType, out var info) ? info : null; public void RemoveForJaw(JawType jawType) { Entries.Remove(jawType); } }
-        public class SurgicalGuideDesignInformationOfJaw { public ToothPart PartUsedForGuideDesign { get; set; } }
+        public class SurgicalGuideDesignInformationPerJaw { public Dictionary<JawType, SurgicalGuideDesignInformationOfJaw> Entries { get; } = new Dictionary<JawType, SurgicalGuideDesignInformationOfJaw>(); public SurgicalGuideDesignInformationOfJaw GetForJaw(JawType jawType) => Entries.TryGetValue(jawType, out var info) ? info : null; public void RemoveForJaw(JawType jawType) { Entries.Remove(jawType); }
+            public JawType AvailableJaw { get; set; }
+            // The static jaw is the lower jaw, the moving jaw the upper one.
+            public SurgicalGuideDesignInformationOfJaw GetForStaticJaw() => GetForJaw(JawType.LowerJaw);
+            public SurgicalGuideDesignInformationOfJaw GetForMovingJaw() => GetForJaw(JawType.UpperJaw);
+            public ToothPart GetBaseMeshForStaticJaw() => GetForStaticJaw()?.PartUsedForGuideDesign;
+            public ToothPart GetBaseMeshForMovingJaw() => GetForMovingJaw()?.PartUsedForGuideDesign;
+        }
+        public class SurgicalGuideDesignInformationOfJaw : SurgicalGuideDesignInformation
+        {
+            public GuideTypes SelectedGuideType { get; set; }
+        }
         public bool IsEdentulousCaseWithoutAnchorPinsButUserProceeds { get; set; }
         public bool HasIntersectionsWithBottomAfterFreeformingButUserProceeds { get; set; }
         public bool HasCollissionWithInvasivPartsButUserProceeds { get; set; }

@@ -3,7 +3,7 @@ namespace DentalData
 {
     public class SurgicalGuideLayerInformation
     {
-        public bool? IsBaseLayer { get; set; }
+        public bool IsBaseLayer { get; set; }
         public JawType JawType { get; set; }
         public ToothPart MergedSurgicalGuide { get; set; }
         public bool IsStandaloneGuide { get; set; }
@@ -13,5 +13,6 @@ namespace DentalData
         public System.Collections.Generic.List<ToothPart> GetContainedParts() { return new System.Collections.Generic.List<ToothPart>(); }
         public bool HasAnyFixationGuideDesignedPart() { return false; }
         public bool HasAnyProstheticDesignedPart() { return false; }
+        public const string MeshMetaData_SurgicalGuideLayerName = "SurgicalGuideLayerName";
     }
 }

@@ -120,7 +120,7 @@ namespace DentalData
         public void UpdateShortName() { }
         public int VertexCount { get; set; }
         public string GetMeshChecksum() { return null; }
-        public void SaveToFile(DentalBaseDotNet.MeshFileFormat format, string fileName) { }
+        public DentalBaseDotNet.RetVal SaveToFile(DentalBaseDotNet.MeshFileFormat format, string fileName) { return DentalBaseDotNet.RetVal.utilization_failed; }
         public void SetMeshData_HashSHAFromFile(string fileName, string key, bool computeNow, bool storeFileName) { MeshData[key] = HashFromFileOnLoad_ComputeNow(fileName); }
         public bool IsVirtuallyExtracted { get; set; }
         public string NameOverrideForDisplay { get; set; }
@@ -247,5 +247,6 @@ namespace DentalData
         // Shares the mesh of another part (engine work); the stand-in does nothing.
         public DentalBaseDotNet.OBox3 GetBoundingBoxO_XY(DentalBaseDotNet.Vec3 axisOcclusal) => BoundingBoxO_XY;
         public DentalBaseDotNet.RenderMaterial RenderMaterial_FreeformingAllowed { get; set; }
+        public void SetSharedMesh(DentalBaseDotNet.ViewerObject other) { }
     }
 }

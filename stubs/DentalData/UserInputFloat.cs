@@ -3,5 +3,7 @@ namespace DentalData
 {
     public class UserInputFloat
     {
+        // The value with the given number of decimals in the current culture.
+        public static string ToString(double value, int decimals, bool invariantCulture) { return value.ToString("F" + decimals, invariantCulture ? System.Globalization.CultureInfo.InvariantCulture : System.Globalization.CultureInfo.CurrentCulture); }
     }
 }
