@@ -3,14 +3,16 @@ namespace DentalData
 {
     public class ScreenshotItemInformation
     {
+        // The tree combines these with & and HasFlag: a set of flags.
+        [System.Flags]
         public enum ScreenshotExportTargets
         {
-            None,
-            PDFUserScreenshotTab,
-            Scene,
-            SurgicalGuide,
-            Undefined,
-            Report
+            None = 0,
+            PDFUserScreenshotTab = 1,
+            Scene = 2,
+            SurgicalGuide = 4,
+            Undefined = 8,
+            Report = 16
         }
 
         public string Caption { get; set; }
