@@ -14,7 +14,7 @@ namespace DentalData
         }
         public struct ToothAxisBackupToken { }
         public bool? IsUpper { get; set; }
-        public bool? IsLower { get; set; }
+        public bool? IsLower => IsUpper.HasValue ? !IsUpper.Value : (bool?)null;
         public bool IsMultidie { get; set; }
         public bool Selected { get; set; }
         public Jaw Jaw { get; set; }
