@@ -23,9 +23,14 @@ namespace DentalHelperLib
         private static class ViewState
         {
             internal static readonly List<ImplantPlanningView> OpenedViews = new List<ImplantPlanningView>();
+            internal static System.Windows.Window DentalCADWindow;
+        }
+
+        // The presets sit apart from the views and the window, so that reading them needs no WPF.
+        private static class PresetState
+        {
             internal static ImplantPlanningVisualizationPreset CurrentPreset;
             internal static ImplantPlanningVisualizationPreset RecoveryPreset;
-            internal static System.Windows.Window DentalCADWindow;
         }
 
         /// <summary>
@@ -50,8 +55,8 @@ namespace DentalHelperLib
         /// </summary>
         public static ImplantPlanningVisualizationPreset CurrentImplantPlanningVisualizationPreset
         {
-            get { return ViewState.CurrentPreset; }
-            set { ViewState.CurrentPreset = value; }
+            get { return PresetState.CurrentPreset; }
+            set { PresetState.CurrentPreset = value; }
         }
 
         /// <summary>
@@ -59,8 +64,8 @@ namespace DentalHelperLib
         /// </summary>
         public static ImplantPlanningVisualizationPreset RecoveryPreset
         {
-            get { return ViewState.RecoveryPreset; }
-            set { ViewState.RecoveryPreset = value; }
+            get { return PresetState.RecoveryPreset; }
+            set { PresetState.RecoveryPreset = value; }
         }
 
         /// <summary>

@@ -60,5 +60,39 @@ namespace DentalHelperLib.Tests
             below.ViewToSetFocusOn = ImplantPlanningViewType.Panorama;
             Assert.Equal(ImplantPlanningViewType.Top, below.ViewToSetFocusOn);
         }
+
+        // J56: an arrangement change keeps the layout consistent: PanoramaBelow moves the focus off the panorama
+        // and adds it when a jaw-ridge spline exists; Singular keeps only the focused view.
+        [Fact]
+        public void ArrangementChangeKeepsTheLayoutConsistent()
+        {
+            var savedJaw = ImplantPlanningHelper.Jaw;
+            ImplantPlanningHelper.Jaw = new DentalData.Jaw { ImplantPlanningData = new DentalConfig.ImplantPlanningData { JawRidgeSplineCurveAvailable = true } };
+            try
+            {
+                var below = new ImplantPlanningVisualizationPreset(
+                    new ImplantPlanningViewTypeCollection(new[] { ImplantPlanningViewType.Top, ImplantPlanningViewType.Panorama }),
+                    ImplantPlanningViewArrangement.Focused, ImplantPlanningViewType.Panorama, null, true);
+                below.Arrangement = ImplantPlanningViewArrangement.PanoramaBelow;
+                Assert.Equal(ImplantPlanningViewType.Top, below.ViewToSetFocusOn);
+
+                var added = new ImplantPlanningVisualizationPreset(
+                    new ImplantPlanningViewTypeCollection(new[] { ImplantPlanningViewType.Top }),
+                    ImplantPlanningViewArrangement.Focused, ImplantPlanningViewType.Top, null, true);
+                added.Arrangement = ImplantPlanningViewArrangement.PanoramaBelow;
+                Assert.Contains(ImplantPlanningViewType.Panorama, added.OpenedViews);
+
+                var singular = new ImplantPlanningVisualizationPreset(
+                    new ImplantPlanningViewTypeCollection(new[] { ImplantPlanningViewType.Top, ImplantPlanningViewType.Front }),
+                    ImplantPlanningViewArrangement.Focused, ImplantPlanningViewType.Front, null, true);
+                singular.Arrangement = ImplantPlanningViewArrangement.Singular;
+                Assert.False(singular.IsMainViewerOpened);
+                Assert.Equal(ImplantPlanningViewType.Front, Assert.Single(singular.OpenedViews));
+            }
+            finally
+            {
+                ImplantPlanningHelper.Jaw = savedJaw;
+            }
+        }
     }
 }
