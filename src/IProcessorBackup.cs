@@ -7,11 +7,32 @@ namespace DentalHelperLib
 {
     /// <summary>
     /// The undo/redo backup that a processor keeps of the parts and teeth it changes: one ToothBackup
-    /// per tooth.
+    /// per tooth. A part on several teeth gets one shared, reference-counted part backup.
     /// </summary>
-    public partial class IProcessorBackup : IDisposable
+    public partial class IProcessorBackup : IDisposable, IToothPartBackupHolder
     {
         private readonly Dictionary<Tooth, ToothBackup> m_Backups = new Dictionary<Tooth, ToothBackup>();
+        private readonly Dictionary<ToothPart, ToothPartBackup> m_PartBackups = new Dictionary<ToothPart, ToothPartBackup>();
+
+        /// <summary>
+        /// Undo disposes the parts it removes at once instead of registering them for disposal.
+        /// </summary>
+        public bool ForceDisposeOfUnusedPartsInsteadOfRegistering { get; set; }
+
+        /// <summary>
+        /// The part's backup that another tooth still holds (counted once more), else a new one.
+        /// </summary>
+        public ToothPartBackup Acquire(ToothPart original)
+        {
+            lock (m_PartBackups)
+            {
+                if (m_PartBackups.TryGetValue(original, out var partBackup) && partBackup.m_Part != null)
+                    partBackup.m_ReferenceCount++;
+                else
+                    m_PartBackups[original] = partBackup = new ToothPartBackup(original);
+                return partBackup;
+            }
+        }
 
         /// <summary>
         /// Backups of the processor-applied flags of parts outside the backed-up part types.
@@ -34,7 +55,7 @@ namespace DentalHelperLib
         public ToothBackup AddBackup(Tooth tooth, ToothPartTypeCollection modifyingToothPartTypes, ConstructionParamCollection constructionParametersToBackup, bool restrictedToPartsOfHighestLevel, string processorName, bool ignoreTiltProjectMatrixChanges)
         {
             RemoveBackup(tooth, true);
-            var backup = new ToothBackup(null, tooth, modifyingToothPartTypes, constructionParametersToBackup, restrictedToPartsOfHighestLevel, processorName, ignoreTiltProjectMatrixChanges);
+            var backup = new ToothBackup(this, tooth, modifyingToothPartTypes, constructionParametersToBackup, restrictedToPartsOfHighestLevel, processorName, ignoreTiltProjectMatrixChanges);
             lock (m_Backups)
                 m_Backups[tooth] = backup;
             return backup;
@@ -121,7 +142,7 @@ namespace DentalHelperLib
         public void Undo()
         {
             foreach (var backup in Backups)
-                backup.Undo(false, true);
+                backup.Undo(ForceDisposeOfUnusedPartsInsteadOfRegistering, true);
             lock (m_ExtraProcessorsAppliedBackups)
                 foreach (var partBackup in m_ExtraProcessorsAppliedBackups)
                     partBackup.UndoProcessorAppliedFlags();
@@ -129,7 +150,7 @@ namespace DentalHelperLib
 
         public void Undo(Tooth tooth)
         {
-            GetBackup(tooth)?.Undo(false, true);
+            GetBackup(tooth)?.Undo(ForceDisposeOfUnusedPartsInsteadOfRegistering, true);
         }
 
         public void Undo(Tooth tooth, ToothPartTypeCollection partTypes)

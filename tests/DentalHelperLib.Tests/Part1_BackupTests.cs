@@ -78,5 +78,30 @@ namespace DentalHelperLib.Tests
             backup.RemoveBackup(tooth, true);
             Assert.Null(backup.GetBackup(tooth));
         }
+
+        [Fact]
+        public void APartOnTwoTeethIsBackedUpOnceAndRestoredOnce()
+        {
+            var bridge = new ToothPart { PartType = ToothPartType.CROWN };
+            var tooth21 = new Tooth { ToothNumber = 21 };
+            var tooth22 = new Tooth { ToothNumber = 22 };
+            tooth21.AddPart(bridge);
+            tooth22.AddPart(bridge);
+            var backup = new IProcessorBackup();
+            var types = new ToothPartTypeCollection(ToothPartType.CROWN);
+            backup.AddBackup(tooth21, types, new ConstructionParamCollection(), false, "BridgeProcessor", false);
+            backup.AddBackup(tooth22, types, new ConstructionParamCollection(), false, "BridgeProcessor", false);
+            Assert.Equal(1, bridge.Backup_GetCount());
+            Assert.Same(backup.GetBackup(tooth21).PartBackups[bridge], backup.GetBackup(tooth22).PartBackups[bridge]);
+
+            bridge.Backup_StoreData(true);
+            backup.Undo();
+            Assert.Equal(0, bridge.Backup_FindBackupID());
+
+            backup.RemoveBackup(tooth21, true);
+            Assert.Equal(2, bridge.Backup_GetCount());
+            backup.RemoveBackup(tooth22, true);
+            Assert.Equal(0, bridge.Backup_GetCount());
+        }
     }
 }
