@@ -62,7 +62,7 @@ namespace DentalHelperLib
         /// </summary>
         public static SmileDesignInterface CurrentSmileDesignInterface { get; set; }
 
-        public static bool IsSmileDesignOpen => CurrentSmileDesignInterface != null;
+        public static bool IsSmileDesignOpen => CurrentSmileDesignInterface?.IsSmileDesignOpen == true;
 
         public ProcessorFactory _ProcessorFactory;
 
