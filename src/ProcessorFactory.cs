@@ -354,11 +354,11 @@ namespace DentalHelperLib
                 // constructor.
                 if (type.AssemblyQualifiedName.Contains("ViewModel"))
                 {
-                    control = (IProcessorViewModelInternal)Activator.CreateInstance(type, existingProcessor);
+                    control = AsViewModel(Activator.CreateInstance(type, existingProcessor));
                 }
                 else
                 {
-                    control = (IProcessorViewModelInternal)Activator.CreateInstance(type);
+                    control = AsViewModel(Activator.CreateInstance(type));
                 }
                 control.ProcessorFactory = this;
 
@@ -384,6 +384,11 @@ namespace DentalHelperLib
 
             return control;
         }
+
+        /// <summary>
+        /// A created IProcessorControl is wrapped as a view model; anything else is one already.
+        /// </summary>
+        private static IProcessorViewModelInternal AsViewModel(object created) => created is IProcessorControl legacy ? new ProcessorLegacyViewModel(legacy) : (IProcessorViewModelInternal)created;
 
         public IProcessorViewModel CreateControlAndProcessor(out IProcessor createdProcessor, Type type, List<Tooth> teeth)
         {
@@ -434,11 +439,11 @@ namespace DentalHelperLib
 
                 if (type2.AssemblyQualifiedName.Contains("ViewModel"))
                 {
-                    control = (IProcessorViewModelInternal)Activator.CreateInstance(type2, createdProcessor);
+                    control = AsViewModel(Activator.CreateInstance(type2, createdProcessor));
                 }
                 else
                 {
-                    control = (IProcessorViewModelInternal)Activator.CreateInstance(type2);
+                    control = AsViewModel(Activator.CreateInstance(type2));
                 }
                 control.ProcessorFactory = this;
                 control.DentalCADWindowObject = this.MainWindow;
