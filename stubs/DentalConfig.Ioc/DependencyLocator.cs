@@ -8,9 +8,7 @@ namespace DentalConfig.Ioc
             object o;
             return Dependencies.TryGetValue(typeof(T), out o) ? (T)o : default(T);
         }
-        // Services the host registers; an unregistered service reads as null.
-        private static readonly System.Collections.Generic.Dictionary<System.Type, object> _dependencies = new System.Collections.Generic.Dictionary<System.Type, object>();
-        public static void Register<T>(T instance) { _dependencies[typeof(T)] = instance; }
+        public static void Register<T>(T instance) { Dependencies[typeof(T)] = instance; }
         /// <summary>Services a caller registers by type; an unregistered one is null.</summary>
         public static System.Collections.Generic.Dictionary<System.Type, object> Dependencies { get; } = new System.Collections.Generic.Dictionary<System.Type, object>();
     }

@@ -130,7 +130,9 @@ namespace DentalData
         public DentalBaseDotNet.Matrix4 TiltProjectMatrix { get; set; } = DentalBaseDotNet.Matrix4.Identity;
         public Jaw(Scene scene) { }
         public Jaw() { }
-        public void SetJawAsAntagonist(JawType jawType) { }
+        // The jaw half last set as antagonist; null until set.
+        public JawType? AntagonistJawType { get; private set; }
+        public void SetJawAsAntagonist(JawType jawType) { AntagonistJawType = jawType; }
         public Tooth GetOrCreateByNumber(int toothNumber) { var t = Teeth.Find(x => x.ToothNumber == toothNumber); if (t == null) { t = new Tooth(toothNumber); AddTooth(t); } return t; }
         public bool? IsProjectFileLoaded { get; set; }
 

@@ -21,7 +21,7 @@ namespace DentalData
         public static ReconstructionTypeCollection TeethWithReconstructions { get; set; } = new ReconstructionTypeCollection();
         public static ReconstructionTypeCollection TeethWithoutReconstruction { get; set; } = new ReconstructionTypeCollection();
         public static ReconstructionTypeCollection Waxups { get; set; } = new ReconstructionTypeCollection();
-        public static ReconstructionTypeCollection All { get; set; } = new ReconstructionTypeCollection();
+        public static ReconstructionTypeCollection All { get; set; } = new ReconstructionTypeCollection((ReconstructionType[])System.Enum.GetValues(typeof(ReconstructionType)));
         public static ReconstructionTypeCollection BiteSplints { get; set; } = new ReconstructionTypeCollection();
         public static ReconstructionTypeCollection PreparationMarginReconstructionTypesWhenImplantTypeIsNone { get; set; } = new ReconstructionTypeCollection();
         public static ReconstructionTypeCollection TeethMissingOrWithoutReconstruction { get; set; } = new ReconstructionTypeCollection();

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using DentalConfig;
+using DentalData;
 using DentalProcessors.Models.Interface;
 using DentalProcessors.Models.Interface.Services;
 using Xunit;
@@ -73,6 +75,17 @@ namespace DentalHelperLib.Tests
 
             Assert.Throws<ArgumentException>(() => HostService().ApplyProcessorInfo(processor, (object)"DentalProcessors.LoadDicomDataProcessor"));
             ((IDisposable)processor).Dispose();
+        }
+
+        [Fact]
+        public void ProcessorKeepsItsTeethAlongTheArch()
+        {
+            var processor = (IProcessor)Activator.CreateInstance(Type.GetType("DentalProcessors.LoadDicomDataProcessor, DentalProcessors"));
+
+            processor.Teeth = new List<Tooth> { new Tooth { ToothNumber = 21 }, new Tooth { ToothNumber = 11 }, new Tooth { ToothNumber = 12 } };
+
+            Assert.Equal(new[] { 12, 11, 21 }, processor.Teeth.ConvertAll(t => t.ToothNumber));
+            processor.Dispose();
         }
     }
 }

@@ -53,5 +53,22 @@ namespace DentalHelperLib.Tests
             Assert.Empty(statistics.Logged);
             Assert.Throws<System.ArgumentException>(() => new ProcessorViewStatistics("", "CrownProcessor", null, null, statistics));
         }
+
+        [Fact]
+        public void ScreenWithoutHandedInServicesLogsToTheServiceTheHostRegistered()
+        {
+            var statistics = new RecordingStatistics();
+            DentalConfig.Ioc.DependencyLocator.Register<IApplicationStatisticsService>(statistics);
+            try
+            {
+                new ProcessorViewStatistics("DentalProcessors.Views.MarginProcessorView", "DentalProcessors.MarginEditProcessor", null).Dispose();
+            }
+            finally
+            {
+                DentalConfig.Ioc.DependencyLocator.Dependencies.Remove(typeof(IApplicationStatisticsService));
+            }
+
+            Assert.Equal(new[] { "DPCClassLoaded.MarginEdit", "DPCClassEnded.MarginEdit" }, statistics.Logged);
+        }
     }
 }
