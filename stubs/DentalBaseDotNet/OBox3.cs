@@ -162,7 +162,33 @@ namespace DentalBaseDotNet
             }
         }
         public void ExtendBy(OBox3 other, bool unused) { ExtendBy(other); }
-        public bool IntersectRay(Ray ray, ref double tNear, ref double tFar) { return false; }
+        /// <summary>
+        /// Slab test of the ray against the box: tNear and tFar are where the ray's line enters and
+        /// leaves it, in lengths of Direction (tNear is negative when the origin is inside). False
+        /// when the line misses the box or the box lies behind the origin.
+        /// </summary>
+        public bool IntersectRay(Ray ray, ref double tNear, ref double tFar)
+        {
+            if (IsEmpty) return false;
+            double near = double.NegativeInfinity, far = double.PositiveInfinity;
+            for (int i = 0; i < 3; i++)
+            {
+                Vec3 a = GetAxis(i);
+                double half = a.SquareLength, e = (center - ray.Origin).Dot(a), f = ray.Direction.Dot(a);
+                if (f == 0)
+                {
+                    if (Math.Abs(e) > half) return false;
+                    continue;
+                }
+                double t1 = (e - half) / f, t2 = (e + half) / f;
+                near = Math.Max(near, Math.Min(t1, t2));
+                far = Math.Min(far, Math.Max(t1, t2));
+            }
+            if (near > far || far < 0) return false;
+            tNear = near;
+            tFar = far;
+            return true;
+        }
         /// <summary>The same box with every half-axis multiplied by the factor (centre kept).</summary>
         public OBox3 GetScaled(double factor) { return IsEmpty ? this : new OBox3(center, GetAxis(0) * factor, GetAxis(1) * factor, GetAxis(2) * factor); }
         /// <summary>Distance of the point from the box (0 inside); the flag is not evaluated here.</summary>

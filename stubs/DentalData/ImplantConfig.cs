@@ -14,10 +14,21 @@ namespace DentalData
         public DentalData.ImplantPlanning.ImplantSubtypeConfig SelectedSubtype { get; set; }
         public string CAMDescriptorForSelected { get; set; }
         public bool ConfigurationEquals(ImplantConfig other, bool compareSelection = false) { return ReferenceEquals(this, other); }
-        public string GetFilenameOfTheMeshUsedFor(ToothPartType type) { return null; }
+        /// <summary>The mesh file of each part type that the selection provides; a caller puts them here.</summary>
+        public Dictionary<ToothPartType, string> MeshFileNames { get; } = new Dictionary<ToothPartType, string>();
+        /// <summary>The configs whose selection fits onto this one's (see ImplantLibraryFilter.SelectedIsCompatible); a caller puts them here.</summary>
+        public List<ImplantConfig> CompatibleImplantConfigs { get; } = new List<ImplantConfig>();
+        public string GetFilenameOfTheMeshUsedFor(ToothPartType type) { return MeshFileNames.TryGetValue(type, out string fileName) ? fileName : null; }
         public bool IsSigned { get; set; }
-        public ToothPart LoadImplantPart(Scene scene, ToothPartType type) { return null; }
-        public ToothPart LoadImplantPartFromCompatibleImplantConfig(Scene scene, ToothPartType type, ImplantConfig newConfig, ToothPart loadedPart) { return null; }
+        // The part of the requested type from the config's mesh file, null where it has none; reading
+        // the mesh is engine work and not done here.
+        public ToothPart LoadImplantPart(Scene scene, ToothPartType type)
+        {
+            string fileName = GetFilenameOfTheMeshUsedFor(type);
+            return fileName == null ? null : new ToothPart(type, scene, fileName);
+        }
+        // The new config's part of the requested type; placing it on the loaded part is engine work.
+        public ToothPart LoadImplantPartFromCompatibleImplantConfig(Scene scene, ToothPartType type, ImplantConfig newConfig, ToothPart loadedPart) { return newConfig?.LoadImplantPart(scene, type); }
         public double? SelectedBoneHeightOffset { get; set; }
         public double SelectedBoneLevelToCatalogOffset { get; set; }
         public List<string> SelectedImplantConnectionIDs { get; set; } = new List<string>();

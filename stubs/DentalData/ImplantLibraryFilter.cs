@@ -6,6 +6,7 @@ namespace DentalData
     public class ImplantLibraryFilter
     {
         public static IEnumerable<IImplantLibraryEntry> CompatibleFilter(ImplantConfig config, IEnumerable<IImplantLibraryEntry> entries) { return new List<IImplantLibraryEntry>(); }
-        public static bool SelectedIsCompatible(ImplantConfig config, ImplantConfig other, bool isAbutment = false) { return false; }
+        /// <summary>True when the other config is among those the config was given as compatible; the abutment flag is not evaluated here.</summary>
+        public static bool SelectedIsCompatible(ImplantConfig config, ImplantConfig other, bool isAbutment = false) { return config != null && other != null && config.CompatibleImplantConfigs.Contains(other); }
     }
 }

@@ -4,5 +4,6 @@ namespace DentalData
     public class MultiMessageBoxWithOptionsResult<T>
     {
         public int Result { get; set; } = -1;
+        public System.Collections.Generic.List<bool> SelectedBooleans { get; set; } = new System.Collections.Generic.List<bool>();
     }
 }
