@@ -30,6 +30,7 @@ namespace DentalHelperLib.Tests
         public void Dispose()
         {
             DentalData.Config.ApplicationSettings.ImplantPlanningMode = _implantPlanningMode;
+            MultiMessageBoxWithOptionsMoveable.CustomShowHandlerForUnitTests = null;
             Directory.Delete(_dir, true);
         }
 
@@ -96,6 +97,36 @@ namespace DentalHelperLib.Tests
             {
                 ImplantPlanningHelper.ImplantPlanningInfoFilePassedAsCommandLineFile = null;
             }
+        }
+
+        [Fact]
+        public void J59_ImportChosenInTheFileDialogTakesThePlanningsOfBothJaws()
+        {
+            string lower = Write(MakePlanning("guid-1", 1), "case-lowerjaw");
+            string upper = Write(MakePlanning("guid-1", 1), "case-upperjaw");
+            object listed = null;
+            MultiMessageBoxWithOptionsMoveable.CustomShowHandlerForUnitTests = (description, owner, settings, options, location) => { listed = settings; return 0; };
+
+            string selected = ImplantPlanningInformationImportManager.Instance.GetImplantPlanningInfoFileNameToLoad(_dir, "guid-1",
+                out string oppositeJaw, out _, out var state);
+
+            Assert.Equal(lower, selected);
+            Assert.Equal(upper, oppositeJaw);
+            Assert.Equal(ImplantPlanningInformationImportManager.ImportStates.ProceedWithImport, state);
+            Assert.Equal(2, ((MultiMessageBoxOptionsSettings<FileInfo>)listed).Items.Count());
+        }
+
+        [Fact]
+        public void J59_ClosedFileDialogSelectsNoFileAndCancels()
+        {
+            Write(MakePlanning("guid-1", 1), "case-lowerjaw");
+            MultiMessageBoxWithOptionsMoveable.CustomShowHandlerForUnitTests = (description, owner, settings, options, location) => -1;
+
+            string selected = ImplantPlanningInformationImportManager.Instance.GetImplantPlanningInfoFileNameToLoad(_dir, "guid-1",
+                out string oppositeJaw, out _, out var state);
+
+            Assert.Equal(string.Empty, selected);
+            Assert.Equal(ImplantPlanningInformationImportManager.ImportStates.CancelImportAndCloseProject, state);
         }
 
         [Fact]
@@ -214,6 +245,27 @@ namespace DentalHelperLib.Tests
             Assert.Null(part);
             Assert.Empty(tooth.Parts);
             Assert.Empty(tooth.ImplantConfigSetup.CurrentImplantConfigSetup);
+        }
+
+        [Fact]
+        public void J60_ImplantAndCompatibleAbutmentAreAddedToToothAndSetup()
+        {
+            var tooth = new Tooth(36);
+            var scene = new Scene();
+            var implant = new ImplantConfig { CAMDescriptorForSelected = "Implant 4.1 : 10" };
+            implant.MeshFileNames[ToothPartType.Implant] = "implant.stl";
+            var abutment = new ImplantConfig { CAMDescriptorForSelected = "Abutment 4.1" };
+            abutment.MeshFileNames[ToothPartType.CustomAbutment] = "abutment.stl";
+            implant.CompatibleImplantConfigs.Add(abutment);
+
+            ToothPart implantPart = ImplantLibraryManager.Instance.AddImplantConfigToToothAndSceneAndCheckSetup(implant, ToothPartType.Implant, tooth, scene);
+            ToothPart abutmentPart = ImplantLibraryManager.Instance.AddImplantConfigToToothAndSceneAndCheckSetup(abutment, ToothPartType.CustomAbutment, tooth, scene);
+
+            Assert.Equal(new[] { implantPart, abutmentPart }, tooth.Parts);
+            Assert.Equal(ToothPartType.CustomAbutment, abutmentPart.PartType);
+            Assert.Equal(new[] { implant, abutment }, tooth.ImplantConfigSetup.CurrentImplantConfigSetup.Select(set => set.ImplantConfig));
+            Assert.Equal("Abutment 4.1", abutmentPart.GetMeshData_String("ImplantConfigLoadedFrom"));
+            Assert.Same(abutment, tooth.ImplantConfig);
         }
 
         [Fact]
