@@ -20,7 +20,8 @@ namespace DentalHelperLib
 
 
         internal static readonly HashSet<ToothPartType> DeformableToothParts = new HashSet<ToothPartType>(ToothPart.SelfIntersectingToothParts);
-        internal static readonly ToothPartTypeCollection DeformableToothPartsReducedFirst = new ToothPartTypeCollection();
+        // The deformable part types, the reduced ones first (the order GetAllPartsByTypeOrderedByTypeList keeps).
+        internal static readonly ToothPartTypeCollection DeformableToothPartsReducedFirst = new ToothPartTypeCollection(ToothPartTypeCollection.ReducedParts.Where(DeformableToothParts.Contains), DeformableToothParts);
         public static readonly ToothPartTypeCollection MarkerPartsThatArePossiblyRelevant = new ToothPartTypeCollection {
                 ToothPartType.TPT_MOTION_ProcessedLower,
                 ToothPartType.TPT_MOTION_ProcessedUpper,

@@ -675,11 +675,18 @@ namespace DentalHelperLib
         }
 
         /// <summary>
-        /// Whether an update is to wait because the viewer's frame rate is too low. The frame rate
-        /// is measured by the viewer, which reports none here, so no update is postponed.
+        /// Whether an update is to wait so that colouring does not eat the frame rate: true while
+        /// the last update took longer than the time since the last update this check let through.
+        /// Before any update has been timed nothing is postponed.
         /// </summary>
         private bool? CheckIfUpdateShouldBePostponedDueToFPSSituation(bool isCalledFromGpuAccelerationTimer)
         {
+            DateTime now = DateTime.Now;
+            if (!double.IsNaN(lastUpdateFalseColorMilliSeconds) && (now - _CheckIfUpdateShouldBePostponedDueToFPSSituation_LastCalledDuringSceneDrawAfterFreeformEvent).TotalMilliseconds < lastUpdateFalseColorMilliSeconds)
+            {
+                return true;
+            }
+            _CheckIfUpdateShouldBePostponedDueToFPSSituation_LastCalledDuringSceneDrawAfterFreeformEvent = now;
             return false;
         }
 

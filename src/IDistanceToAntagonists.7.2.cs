@@ -18,7 +18,10 @@ namespace DentalHelperLib
         /// Recolours one part of the to-do list: a disposed part, or a hidden one when only
         /// visible parts are asked for, is left as it is (false). Otherwise the part's pending flag
         /// is cleared, its change numbers are recorded, and the colouring runs now or, when a list
-        /// of pending actions is given, is added to it.
+        /// of pending actions is given, is added to it. The modes that use range images (antagonist,
+        /// adjacent, scan data by range image) colour the part by its distances to the antagonist
+        /// images and, when neighbours are shown, to its neighbours' images; the special modes
+        /// colour the part against the objects GetObjectsForVisualization gives.
         /// </summary>
         private bool updateFalseColorsForPart(ToothPart part, ToothPartToDoInfo toDoInfo, bool onlyVisible, bool forceRedraw, List<Action> pendingActions)
         {
@@ -28,12 +31,143 @@ namespace DentalHelperLib
                 return false;
             toDoInfo.UpdateColorsPendingFlag = false;
             toDoInfo.ViewerObjectChangeNumbers = part.ViewerObjectChangeNumbers;
+            if (ModeUsesRangeImages)
+            {
+                // The same images as the distance under the mouse reads (the direct query).
+                List<RangeImageObject> antagonistImages = null;
+                if ((VisualizeDistanceToAntagonists || IsInDistanceToScanDataModeAndUsingRangeImage) && part.Teeth.Count > 0)
+                    antagonistImages = GetAntagonistImagesForToothNumber(new ToothList(part.Teeth), true, true, false, false);
+                UpdateNeighborInfos(part, toDoInfo, VisualizeDistanceToNeighbors && !IsSpecialMode);
+                return ColorPartByDistancesToRangeImages(part, toDoInfo, antagonistImages, MinValue, MaxValue, GPUAccelerationEnabledAndUsedInCurrentMode, pendingActions);
+            }
             if (pendingActions != null)
             {
                 pendingActions.Add(() => updateFalseColorsOfDesignedLayers(part, onlyVisible, forceRedraw, false));
                 return true;
             }
             return updateFalseColorsOfDesignedLayers(part, onlyVisible, forceRedraw, false);
+        }
+
+        /// <summary>
+        /// Colours a part through the engine by its distances to range images: the antagonist
+        /// images first, then the images of its neighbours (NeighborInfos). The images used are
+        /// recorded with their change numbers, so a later change of one of them makes the part
+        /// pending again. The per-collider results are collected into the to-do info right after
+        /// the colouring or, with GPU rendering (collectCollisionInfoLater), kept as its pending
+        /// action for the distance under the mouse. With a list of pending actions the colouring
+        /// is added to it instead of run now. False when there is no image to measure against.
+        /// </summary>
+        internal static bool ColorPartByDistancesToRangeImages(ToothPart part, ToothPartToDoInfo toDoInfo, List<RangeImageObject> antagonistImages, double minValue, double maxValue, bool collectCollisionInfoLater, List<Action> pendingActions)
+        {
+            var ris = new List<RangeImageObject>();
+            if (antagonistImages != null)
+                ris.AddRange(antagonistImages.Where(ri => ri != null && !ri.IsDisposedViewerObject).Distinct());
+            int nAddedAntagonistImages = ris.Count;
+            foreach (var neighborInfo in toDoInfo.NeighborInfos)
+            {
+                if (neighborInfo != null && neighborInfo.Image != null && !neighborInfo.Image.IsDisposedViewerObject && !ris.Contains(neighborInfo.Image))
+                    ris.Add(neighborInfo.Image);
+            }
+            if (ris.Count == 0)
+                return false;
+
+            Action colorPart = () =>
+            {
+                var usedImages = ris.Select(ri => new KeyValuePair<RangeImageObject, int>(ri, ri.LastTransformationChangedNumber)).ToList();
+                var cparams = new RangeImageObject.ColorModelByDistancesParams();
+                RangeImageObject.ColorModelByDistances(part, ViewerObject.TextureRegion.FIRST_USER, minValue, maxValue, ris, cparams);
+                toDoInfo.LastUsedRangeImagesWithChangeNumber = usedImages;
+                Action collect = () =>
+                {
+                    // Fresh values per colouring: CollectCParamCollisonInfo starts from NaN.
+                    toDoInfo.MinIntrusion = toDoInfo.MaxIntrusion = double.NaN;
+                    toDoInfo.MinIntrusionVertex = toDoInfo.MaxIntrusionVertex = Vertex.NullPtr;
+                    CollectCParamCollisonInfo(toDoInfo, cparams, nAddedAntagonistImages, ris);
+                };
+                if (collectCollisionInfoLater)
+                    toDoInfo.DoCollectCParamCollisonInfoPendingAction = collect;
+                else
+                    collect();
+            };
+            if (pendingActions != null)
+                pendingActions.Add(colorPart);
+            else
+                colorPart();
+            return true;
+        }
+
+        /// <summary>
+        /// Keeps NeighborInfos[0] on the mesial and [1] on the distal neighbour of the part: the
+        /// coloured part of the tooth next to the part's teeth, with a range image of it. The image
+        /// is rendered again only when the neighbour changed or moved since; without a neighbour
+        /// (or when neighbours are not shown) the entry lets go of its part and images.
+        /// </summary>
+        private void UpdateNeighborInfos(ToothPart part, ToothPartToDoInfo toDoInfo, bool showNeighbors)
+        {
+            for (int i = 0; i < toDoInfo.NeighborInfos.Length; i++)
+            {
+                ToothPart neighborPart = showNeighbors ? FindNeighborPartToColor(part, i == 0) : null;
+                var neighborInfo = toDoInfo.NeighborInfos[i];
+                if (neighborPart == null)
+                {
+                    if (neighborInfo != null)
+                        neighborInfo.ToothPart = null;
+                    continue;
+                }
+                if (neighborInfo == null)
+                    toDoInfo.NeighborInfos[i] = neighborInfo = new ToothPartToDoInfo.NeighborInfo();
+                neighborInfo.ToothPart = neighborPart;
+                if (neighborInfo.Image != null && !neighborInfo.Image.IsDisposedViewerObject && neighborInfo.ViewerObjectChangeNumbers.NoChangeDetected(neighborPart.ViewerObjectChangeNumbers))
+                    continue;
+
+                ABox3 box = neighborPart.BoundingBox;
+                if (box.IsEmpty || neighborPart.TriangleCount == 0)
+                    continue;
+                // The image looks along the line from the neighbour to the part, with the margin
+                // and resolution of the static antagonist images.
+                Vec3 direction = part.BoundingBox.IsEmpty ? Vec3.Zero : part.BoundingBox.Center - box.Center;
+                direction.Normalize();
+                if (direction.isNaN_Or_Infinity || direction.isZeroVector)
+                    direction = Vec3.AxisZ;
+                double size = Math.Max(box.Extends.x, Math.Max(box.Extends.y, box.Extends.z)) + NonDeformableRangeImageForceRecreateSize;
+                int pixels = (int)(size / NonDeformableRangeImageResolution + 1);
+                if (neighborInfo.Image != null)
+                    neighborInfo.Image.Dispose();
+                var image = new RangeImageObject(neighborPart.Scene, size, size, pixels, pixels);
+                image.SerializationDisabled = true;
+                ConfigureRangeImageGPUMode(image, GPUAccelerationEnabled);
+                image.MatrixToWorld = Matrix4.Rotation(Vec3.AxisZ, direction);
+                image.Location = box.Center;
+                ViewerObjectChangeNumbers renderedChangeNumbers = neighborPart.ViewerObjectChangeNumbers;
+                image.RenderModel(neighborPart);
+                image.UpdateLastTransformationChangedTimeAndNumber();
+                neighborInfo.Image = image;
+                neighborInfo.ViewerObjectChangeNumbers = renderedChangeNumbers;
+                neighborInfo.ImagePartMatrixDuringGeneration = neighborPart.MatrixToWorld;
+                neighborInfo.ImageMatrixDuringGeneration = image.MatrixToWorld;
+                neighborInfo.MyLastToothLocationDuringRangeImage = part.Location;
+            }
+        }
+
+        /// <summary>
+        /// The part of the to-do list on the tooth next to the part's teeth (mesial or distal,
+        /// outside the part's own teeth), a visible one first; null when there is none.
+        /// </summary>
+        private ToothPart FindNeighborPartToColor(ToothPart part, bool mesial)
+        {
+            lock (m_ToothPartsToDo)
+            {
+                foreach (Tooth tooth in part.Teeth)
+                {
+                    Tooth neighbor = mesial ? tooth.MesialNeighbor : tooth.DistalNeighbor;
+                    if (neighbor == null || part.Teeth.Contains(neighbor))
+                        continue;
+                    ToothPart neighborPart = m_ToothPartsToDo.Keys.Where(p => p != part && !p.IsDisposedViewerObject && p.Teeth.Contains(neighbor)).OrderByDescending(p => p.Visible).FirstOrDefault();
+                    if (neighborPart != null)
+                        return neighborPart;
+                }
+            }
+            return null;
         }
 
         /// <summary>

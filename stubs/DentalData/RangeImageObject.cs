@@ -37,6 +37,11 @@ namespace DentalData
         public void RenderModels(System.Collections.Generic.List<DentalBaseDotNet.ViewerObject> models, System.Collections.Generic.List<DentalBaseDotNet.CPlane> planes = null, int from = 0, int to = 0, int maxThreads = 1)
         {
         }
+        // Colouring a model by its distances to range images is engine work: nothing is coloured and
+        // the per-collider results stay empty.
+        public static void ColorModelByDistances(DentalBaseDotNet.ViewerObject model, int textureRegion, double minDistance, double maxDistance, System.Collections.Generic.List<RangeImageObject> colliders, ColorModelByDistancesParams cparams)
+        {
+        }
         public void SaveToDebugFilePGM(string fileName, bool normalize)
         {
         }

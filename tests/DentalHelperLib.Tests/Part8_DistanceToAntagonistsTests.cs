@@ -95,6 +95,33 @@ namespace DentalHelperLib.Tests
             Assert.False(priority.ContainsKey(ToothPartType.Bottom));
         }
 
+        // The antagonist and adjacent modes colour a part by range images (J36): the antagonist
+        // images first, then the neighbours'. The colouring is queued when a list of pending
+        // actions is given; when it runs, the images are recorded with their change numbers.
+        // With GPU rendering the collision info waits for the mouse-over; no image, no colouring.
+        [Fact]
+        public void PartIsColouredByItsAntagonistAndNeighbourImages()
+        {
+            var part = Part(AddTooth(new Jaw(), 36, false), ToothPartType.CROWN);
+            var antagonist = new RangeImageObject(null, 10, 10, 10, 10);
+            antagonist.UpdateLastTransformationChangedTimeAndNumber();
+            var neighbour = new RangeImageObject(null, 10, 10, 10, 10);
+            var info = new IDistanceToAntagonists.ToothPartToDoInfo();
+            info.NeighborInfos[1] = new IDistanceToAntagonists.ToothPartToDoInfo.NeighborInfo { Image = neighbour };
+            var antagonists = new List<RangeImageObject> { antagonist };
+
+            var pending = new List<System.Action>();
+            Assert.True(IDistanceToAntagonists.ColorPartByDistancesToRangeImages(part, info, antagonists, 0, 1, false, pending));
+            Assert.Null(info.LastUsedRangeImagesWithChangeNumber);
+            Assert.Single(pending).Invoke();
+            Assert.Equal(new[] { new KeyValuePair<RangeImageObject, int>(antagonist, 1), new KeyValuePair<RangeImageObject, int>(neighbour, 0) }, info.LastUsedRangeImagesWithChangeNumber);
+            Assert.Null(info.DoCollectCParamCollisonInfoPendingAction);
+
+            Assert.True(IDistanceToAntagonists.ColorPartByDistancesToRangeImages(part, info, antagonists, 0, 1, true, null));
+            Assert.NotNull(info.DoCollectCParamCollisonInfoPendingAction);
+            Assert.False(IDistanceToAntagonists.ColorPartByDistancesToRangeImages(part, new IDistanceToAntagonists.ToothPartToDoInfo(), null, 0, 1, false, null));
+        }
+
         // A visualisation lock switches every map off until the last nested lock is released; a
         // second Dispose of one lock releases nothing more.
         [Fact]
