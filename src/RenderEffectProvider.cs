@@ -2132,10 +2132,16 @@ namespace DentalHelperLib
 
     
         /// <summary>
-        /// The part-type lookup that the ToothPart overloads hand on to. Looks for the preset file
-        /// "&lt;part type&gt;[_color&lt;tooth color&gt;][_lite].renderEffect", first in the folders that
-        /// GetPossibleMaterialFolderNames gives for the material, then in RenderEffectsDir itself.
-        /// Null when no such file exists.
+        /// The part-type lookup that the ToothPart overloads hand on to. Unset draw modes are the
+        /// current ones. The part type is first adjusted to the draw mode (under AllPlaster the
+        /// plaster-mode parts take the Fullanatomy preset); AllPlaster and IgnoreMaterials use no
+        /// material, and AllPlaster no tooth colour either. A split bridge that is shown as metal
+        /// without TruSmile gets no preset, and smile-design parts drawn as whole or clipped teeth
+        /// get the SmileDesign preset (as ApplySmileDesignDrawMode). Otherwise looks for the preset
+        /// file "&lt;part type&gt;[_color&lt;tooth color&gt;][_lite].renderEffect", first in the folders
+        /// that GetPossibleMaterialFolderNames gives for the material, then in RenderEffectsDir
+        /// itself, unless milling material colours are requested for a material (then only its
+        /// folders). Null when no such file exists.
         /// </summary>
         public static DentalConfig.RenderEffectSettings.RenderEffectSettings GetRenderEffectSettings(ToothPartType tpt,
             List<int> teeth,
@@ -2146,14 +2152,37 @@ namespace DentalHelperLib
             RenderEffectDrawMode? drawMode,
             SmileDesignDrawMode? smileDesignDrawMode = null)
         {
+            if (!drawMode.HasValue)
+                drawMode = DrawMode;
+            if (!smileDesignDrawMode.HasValue)
+                smileDesignDrawMode = SmileDesignDrawMode;
+            tpt = GetAjustedToothPartTypeDependingOnDrawMode(tpt, drawMode);
+            if (drawMode == RenderEffectDrawMode.AllPlaster || drawMode == RenderEffectDrawMode.IgnoreMaterials)
+            {
+                material = null;
+                requestMillingMaterialColors = null;
+            }
+            if (drawMode == RenderEffectDrawMode.AllPlaster)
+                toothColor = null;
+            if (isSplitBridge && Config.ApplicationSettings.BridgeSplitVisualizeAsMetalWithoutTruSmile)
+                return null;
+
             string dir = Config.ApplicationSettings.RenderEffectsDir;
             if (string.IsNullOrEmpty(dir))
                 return null;
 
+            if ((smileDesignDrawMode == SmileDesignDrawMode.WholeTheeth || smileDesignDrawMode == SmileDesignDrawMode.ClippedTeeth)
+                && Config.ApplicationSettings.SmileDesignSupportSmileDesignToothEffect && ToothPartTypeCollection.TruSmileSmileDesignParts.Contains(tpt))
+            {
+                string smileDesign = Path.Combine(dir, "SmileDesign" + extension);
+                return File.Exists(smileDesign) ? DentalConfig.RenderEffectSettings.RenderEffectSettings.Load(smileDesign) : null;
+            }
+
             var folders = new List<string>();
             if (!string.IsNullOrEmpty(material))
                 folders.AddRange(GetPossibleMaterialFolderNames(material));
-            folders.Add("");
+            if (requestMillingMaterialColors != true || folders.Count == 0)
+                folders.Add("");
 
             var names = new List<string>();
             if (!string.IsNullOrEmpty(toothColor))

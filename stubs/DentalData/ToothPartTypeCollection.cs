@@ -98,7 +98,7 @@ namespace DentalData
         public static ToothPartTypeCollection PartsPossiblyWithTogglableScanTextures => new ToothPartTypeCollection();
         public static ToothPartTypeCollection PartsThatAreUsedForColorSelectionTool => new ToothPartTypeCollection();
         public static ToothPartTypeCollection SegmentedToothPartTypesIncludingOrthoPlannedTooth => new ToothPartTypeCollection();
-        public static ToothPartTypeCollection TruSmileAllPlasterModeParts => new ToothPartTypeCollection();
+        public static ToothPartTypeCollection TruSmileAllPlasterModeParts { get; set; } = new ToothPartTypeCollection();
         public static ToothPartTypeCollection TruSmileSmileDesignParts => new ToothPartTypeCollection();
         public static ToothPartTypeCollection TruSmileSmileDesignPartsWithMouthShading => new ToothPartTypeCollection();
         public static ToothPartTypeCollection WaxupsAnatomicFirstIncludingMerged => new ToothPartTypeCollection();

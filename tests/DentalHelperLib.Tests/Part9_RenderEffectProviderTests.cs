@@ -40,6 +40,30 @@ namespace DentalHelperLib.Tests
             Assert.Null(RenderEffectProvider.GetRenderEffectSettings(new ToothPart { PartType = ToothPartType.Gingiva }, new List<int>()));
         }
 
+        // The draw mode chooses the preset: AllPlaster switches a plaster-mode part to the plaster
+        // preset, IgnoreMaterials leaves the material folder out; milling material colours take
+        // the material's folder only.
+        [Fact]
+        public void DrawModeAndMillingColoursChooseThePreset()
+        {
+            var plasterParts = ToothPartTypeCollection.TruSmileAllPlasterModeParts;
+            try
+            {
+                ToothPartTypeCollection.TruSmileAllPlasterModeParts = new ToothPartTypeCollection(ToothPartType.CrownAnatomic);
+                var crown = new ToothPart { PartType = ToothPartType.CrownAnatomic };
+                var teeth = new List<int> { 11 };
+
+                Assert.Equal("Plaster", RenderEffectProvider.GetRenderEffectSettings(crown, teeth, "ZirconiaHT", "A2", null, RenderEffectDrawMode.AllPlaster).RenderEffectName);
+                Assert.Equal("TSD", RenderEffectProvider.GetRenderEffectSettings(crown, teeth, "ZirconiaHT", null, null, RenderEffectDrawMode.IgnoreMaterials).RenderEffectName);
+                Assert.Equal("Zirconia", RenderEffectProvider.GetRenderEffectSettings(crown, teeth, "ZirconiaHT", null, true, RenderEffectDrawMode.Default).RenderEffectName);
+                Assert.Null(RenderEffectProvider.GetRenderEffectSettings(crown, teeth, "Gold", null, true, RenderEffectDrawMode.Default));
+            }
+            finally
+            {
+                ToothPartTypeCollection.TruSmileAllPlasterModeParts = plasterParts;
+            }
+        }
+
         [Fact]
         public void AllowedDrawModesFollowTheSettingsAndPutIgnoreMaterialsAfterDefault()
         {

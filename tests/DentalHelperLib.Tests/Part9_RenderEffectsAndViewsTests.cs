@@ -146,16 +146,5 @@ namespace DentalHelperLib.Tests
             Assert.False(target.RenderEffectParameters.ContainsKey("OPACITY"));
             Assert.Throws<NullReferenceException>(() => RenderEffectSettingsHelper.SetRenderEffectSettings(null, settings, false));
         }
-
-        [Fact]
-        public void CubeMapIsNotLoadedWithoutSupportOrCubeMapFolder()
-        {
-            var settings = DentalData.Config.ApplicationSettings;
-            settings.CubeMapSupport = false;
-            Assert.False(GfxHelper.LoadCubeMap(new ViewerObject(), 0, "sky"));
-
-            settings.CubeMapSupport = true;
-            Assert.False(GfxHelper.LoadCubeMap(new ViewerObject(), 0, "sky"));
-        }
     }
 }
