@@ -119,14 +119,30 @@ namespace DentalHelperLib
         }
 
         /// <summary>
-        /// The target part types a measurement that starts on tp is taken to: the bottoms
-        /// (ToothPartTypeCollection.Bottoms); a null part gives an empty collection.
+        /// The target part types a measurement that starts on tp is taken to: merged parts map to
+        /// their own targets as for distance to antagonist (the opposing pontic crown to the
+        /// opposing merged full anatomy, the attachment holdings to the complete tooth, the
+        /// registered opposing cut-away to the registered cut-away); every other part to the
+        /// bottoms (ToothPartTypeCollection.Bottoms). A null part gives an empty collection.
         /// </summary>
         private static ToothPartTypeCollection GetAccordingTestPartTypeCollection(ToothPart tp)
         {
             if (tp == null)
                 return new ToothPartTypeCollection();
 
+            if (ToothPartTypeCollection.MergedParts.Contains(tp.PartType))
+            {
+                switch (tp.PartType)
+                {
+                    case ToothPartType.SolidPonticOpposingCrownModel:
+                        return ToothPartType.OpposingToothFullAnatomyModelMergedWithCutAway;
+                    case ToothPartType.CutAwayAttachmentHolding:
+                    case ToothPartType.CutAwayMasterAttachmentHolding:
+                        return ToothPartType.ToothCompleteModel;
+                    case ToothPartType.OpposingCutAwayAntagonistRegistered:
+                        return ToothPartType.CutAwayAntagonistRegistered;
+                }
+            }
             return ToothPartTypeCollection.Bottoms;
         }
 

@@ -81,6 +81,25 @@ namespace DentalHelperLib.Tests
             });
         }
 
+        // The space ruler's thickness also maps merged parts: an attachment holding measures to
+        // the complete tooth model, not to the bottoms.
+        [Fact]
+        public void MergedPartThicknessGoesToItsMappedTarget()
+        {
+            WithGroups(() =>
+            {
+                ToothPartTypeCollection.MergedParts.Add(ToothPartType.CutAwayAttachmentHolding);
+                var tooth = new Tooth { ToothNumber = 36 };
+                var holding = Part(tooth, ToothPartType.CutAwayAttachmentHolding);
+                Part(tooth, ToothPartType.Preparation);
+                var complete = Part(tooth, ToothPartType.ToothCompleteModel);
+                ToothPart proxy = null;
+
+                var target = Assert.Single(SpaceRulerHelper.DetermineThicknessInput(new ObjectPartInfo(holding), ref proxy));
+                Assert.Same(complete, target.ViewerObject);
+            });
+        }
+
         // Distance to antagonist: merged parts map to their own targets (an unlisted merged type
         // to the bottoms); other parts use the bottoms without the brim models; no part, none.
         [Fact]
