@@ -1,4 +1,3 @@
-using System.Linq;
 using DentalHelperLib.ImplantPlanning;
 
 namespace DentalHelperLib
@@ -23,16 +22,27 @@ namespace DentalHelperLib
         }
 
         /// <summary>
-        /// Creates the controller on the opened Top view when there is none yet.
+        /// Creates and initializes the controller on the opened Top view when there is none yet and
+        /// the jaw ridge may be modified. While AllowJawRidgeModification is null, it is decided
+        /// here: the ridge may be modified when the jaw has planning data whose ridge curve is not
+        /// marked to be generated again in the jaw ridge definition step.
+        /// The views are walked without lambdas: a lambda of the WPF view type would put a field
+        /// of that type into the class's shared lambda cache, which Mono cannot load.
         /// </summary>
         public static void InitImplantJawRidgeSplineCurveControllerIfRequired()
         {
-            if (ImplantJawRidgeSplineCurveController != null || Jaw == null)
+            if (AllowJawRidgeModification == null)
+                AllowJawRidgeModification = Jaw?.ImplantPlanningData != null && !Jaw.ImplantPlanningData.JawRidgeSplineCurveWasDeletedAndMustBeGeneratedInJawRidgeDefinitionProcessorAgain;
+            if (AllowJawRidgeModification != true || ImplantJawRidgeSplineCurveController != null || Jaw == null)
                 return;
-            ImplantPlanningView top = OpenedImplantPlanningViews.FirstOrDefault(ipv => ipv.ImplantPlanningViewType == ImplantPlanningViewType.Top);
-            if (top == null)
+            foreach (ImplantPlanningView top in OpenedImplantPlanningViews)
+            {
+                if (top.ImplantPlanningViewType != ImplantPlanningViewType.Top)
+                    continue;
+                ImplantJawRidgeSplineCurveController = new ImplantJawRidgeSplineCurveController(top.ScenePrimary, Jaw, top);
+                ImplantJawRidgeSplineCurveController.InitializeSplineCurve();
                 return;
-            ImplantJawRidgeSplineCurveController = new ImplantJawRidgeSplineCurveController(top.ScenePrimary, Jaw, top);
+            }
         }
 
         /// <summary>
@@ -40,7 +50,8 @@ namespace DentalHelperLib
         /// </summary>
         public static void UpdateImplantDirectionObjectsInAllSecondaryViews()
         {
-            OpenedImplantPlanningViews.ForEach(ipv => ipv.UpdateImplantDirections());
+            foreach (ImplantPlanningView ipv in OpenedImplantPlanningViews)
+                ipv.UpdateImplantDirections();
         }
     }
 }

@@ -171,13 +171,24 @@ namespace DentalHelperLib
         }
 
         /// <summary>
-        /// Angle in degrees between the occlusal axes of two parts.
+        /// Angle in degrees between the occlusal axes of two parts. With useSecondaryConnection, a
+        /// part whose config (the tooth's config for its part type) has a secondary connection
+        /// counts with the occlusal axis of that connection instead.
         /// </summary>
         public static double CalculateAngleBetweenToothParts(ToothPart tp1, ToothPart tp2, bool useSecondaryConnection)
         {
-            Vec3 a = tp1.AxisOcclusal.GetNormalized();
-            Vec3 b = tp2.AxisOcclusal.GetNormalized();
+            Vec3 a = GetAxisOcclusalForAngle(tp1, useSecondaryConnection);
+            Vec3 b = GetAxisOcclusalForAngle(tp2, useSecondaryConnection);
             return Math.Acos(Math.Max(-1, Math.Min(1, a.Dot(b)))) * 180.0 / Math.PI;
+        }
+
+        private static Vec3 GetAxisOcclusalForAngle(ToothPart tp, bool useSecondaryConnection)
+        {
+            ImplantConfig config = useSecondaryConnection ? tp.Tooth?.ImplantConfigSetup?.GetConfig(tp.PartType) : null;
+            if (config?.SelectedMatrixToSecondaryConnection == null)
+                return tp.AxisOcclusal.GetNormalized();
+            Matrix4 toWorld = tp.GetMeshData_Matrix4("ImplantMatrixOnFileLoad").GetValueOrDefault(Matrix4.Identity) * tp.MatrixToWorld;
+            return toWorld.MultDirMatrix(config.SelectedSecondaryConnectionAxisOcclusal).GetNormalized();
         }
 
         /// <summary>

@@ -17,7 +17,6 @@ namespace DentalHelperLib
         {
             internal static CanvasObject ScenePrimaryCanvas;
             internal static readonly Dictionary<ImplantPlanningView, ViewerObject> PanoramaIntersectionMappedRectangles = new Dictionary<ImplantPlanningView, ViewerObject>();
-            internal static readonly HashSet<ViewerObject> ObjectsFollowedByTheViews = new HashSet<ViewerObject>();
         }
 
         /// <summary>
@@ -39,21 +38,31 @@ namespace DentalHelperLib
         }
 
         /// <summary>
-        /// The primary objects whose visibility and opacity the secondary views follow.
+        /// Links (add) or unlinks the secondary copies of the primary object to its visibility and
+        /// opacity; an object is linked at most once.
         /// </summary>
-        public static IEnumerable<ViewerObject> ObjectsFollowedByTheViews
-        {
-            get { return PlanningViewsState.ObjectsFollowedByTheViews; }
-        }
-
         public static void AddOrRemoveVisibilityOrOpacityChangedEventToViewerObject(ViewerObject viewerObject, bool add)
         {
             if (viewerObject == null)
                 return;
-            if (add)
-                PlanningViewsState.ObjectsFollowedByTheViews.Add(viewerObject);
-            else
-                PlanningViewsState.ObjectsFollowedByTheViews.Remove(viewerObject);
+            viewerObject.OnVisibilityChanged -= CopyVisibilityAndOpacityToSecondaries;
+            viewerObject.OnOpacityChanged -= CopyVisibilityAndOpacityToSecondaries;
+            if (!add)
+                return;
+            viewerObject.OnVisibilityChanged += CopyVisibilityAndOpacityToSecondaries;
+            viewerObject.OnOpacityChanged += CopyVisibilityAndOpacityToSecondaries;
+        }
+
+        private static void CopyVisibilityAndOpacityToSecondaries(ViewerObject primary)
+        {
+            foreach (ImplantPlanningView ipv in OpenedImplantPlanningViews)
+            {
+                ViewerObject secondary = ipv.GetSecondary(primary);
+                if (secondary == null)
+                    continue;
+                secondary.Visible = primary.Visible;
+                secondary.Opacity = primary.Opacity;
+            }
         }
 
         /// <summary>
@@ -223,12 +232,36 @@ namespace DentalHelperLib
         }
 
         /// <summary>
-        /// The direction lines drawn for an implant. The implant data here carries no prosthetic
-        /// connection or marker directions, so the list is empty.
+        /// The direction lines drawn for an implant: its axis from the apical centre along the up
+        /// axis over its length; on request the secondary (prosthetic) connection's occlusal axis
+        /// from its reference point over the same length, and the rotation marker's direction
+        /// (the asymmetric axis turned by the reference rotation offset) from the implant's top
+        /// over its diameter. The connection and marker come from the implant's planning config
+        /// (in the part's file coordinates); without a config only the axis is given.
         /// </summary>
         public static List<ImplantDirection> GetImplantDirectionsForImplant(PlanningImplant implant, bool prostheticConnectionDirections, bool markerDirections)
         {
-            return new List<ImplantDirection>();
+            var directions = new List<ImplantDirection>();
+            if (implant == null)
+                return directions;
+            Vec3 top = implant.ApicalCenterPoint + implant.AxisUp.GetNormalized() * implant.LengthCalculated;
+            directions.Add(new ImplantDirection(implant.ApicalCenterPoint, top, Config.ColorParams.GetColor("ImplantPlanningImplantDirectionColor")));
+            ImplantConfig config = implant.Tooth?.ImplantConfigs?.ImplantForImplantPlanningConfig;
+            if (config == null)
+                return directions;
+            Matrix4 toWorld = implant.GetMeshData_Matrix4("ImplantMatrixOnFileLoad").GetValueOrDefault(Matrix4.Identity) * implant.MatrixToWorld;
+            if (prostheticConnectionDirections && config.SelectedMatrixToSecondaryConnection.HasValue)
+            {
+                Vec3 start = toWorld * config.SelectedSecondaryConnectionReferencePoint;
+                Vec3 axis = toWorld.MultDirMatrix(config.SelectedSecondaryConnectionAxisOcclusal).GetNormalized();
+                directions.Add(new ImplantDirection(start, start + axis * implant.LengthCalculated, Config.ColorParams.GetColor("ImplantPlanningProstheticConnectionDirectionColor")));
+            }
+            if (markerDirections)
+            {
+                Vec3 marker = (toWorld * Matrix4.Rotation(implant.AxisUp, config.SelectedReferenceRotationOffset)).MultDirMatrix(config.SelectedAxisAsymmetric).GetNormalized();
+                directions.Add(new ImplantDirection(top, top + marker * implant.DiameterCalculated, Config.ColorParams.GetColor("ImplantPlanningImplantMarkerDirectionColor")));
+            }
+            return directions;
         }
 
         /// <summary>
@@ -236,7 +269,11 @@ namespace DentalHelperLib
         /// </summary>
         public static void UpdateSplineDependentViews()
         {
-            OpenedImplantPlanningViews.Where(ipv => ipv.IsSplineDependent).ToList().ForEach(ipv => ipv.UpdateView());
+            foreach (ImplantPlanningView ipv in OpenedImplantPlanningViews.ToList())
+            {
+                if (ipv.IsSplineDependent)
+                    ipv.UpdateView();
+            }
         }
 
         /// <summary>
@@ -275,7 +312,7 @@ namespace DentalHelperLib
 
         /// <summary>
         /// Mouse handlers of a view's scene: a double click at the place of the last press focuses
-        /// the implant of the view it happened in.
+        /// the implant under the cursor (the picked object's implant) in the view it happened in.
         /// </summary>
         public static void FocusInactiveImplant_Viewer_MouseDown(object sender, System.Windows.Forms.MouseEventArgs e)
         {
@@ -290,9 +327,22 @@ namespace DentalHelperLib
         {
             if (e.Location != _focusInactiveImplantMouseDownLocation)
                 return;
-            ImplantPlanningView ipv = OpenedImplantPlanningViews.FirstOrDefault(v => ReferenceEquals(v.SceneSecondary, sender));
-            if (ipv?.ImplantToothPart is PlanningImplant implant)
-                FocusedImplant = implant;
+            foreach (ImplantPlanningView ipv in OpenedImplantPlanningViews)
+            {
+                if (!ReferenceEquals(ipv.SceneSecondary, sender))
+                    continue;
+                foreach (ObjectPartInfo picked in ipv.SceneSecondary.ObjectsUnderCursor)
+                {
+                    var part = ipv.GetPrimary(picked.ViewerObject) as ToothPart;
+                    PlanningImplant implant = part as PlanningImplant ?? part?.Tooth?.Parts.OfType<PlanningImplant>().FirstOrDefault();
+                    if (implant != null)
+                    {
+                        FocusedImplant = implant;
+                        return;
+                    }
+                }
+                return;
+            }
         }
     }
 }

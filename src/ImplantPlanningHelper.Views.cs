@@ -51,12 +51,22 @@ namespace DentalHelperLib
         }
 
         /// <summary>
-        /// The preset the views are arranged by.
+        /// The preset the views are arranged by. Another preset made current is applied to the
+        /// opened views and the arrangement change is raised once.
         /// </summary>
         public static ImplantPlanningVisualizationPreset CurrentImplantPlanningVisualizationPreset
         {
             get { return PresetState.CurrentPreset; }
-            set { PresetState.CurrentPreset = value; }
+            set
+            {
+                if (ReferenceEquals(PresetState.CurrentPreset, value))
+                    return;
+                PresetState.CurrentPreset = value;
+                if (value == null)
+                    return;
+                ApplyCurrentImplantPlanningVisualizationPreset();
+                OnArrangementOrFocusChanged(null, value.Arrangement, value.ViewToSetFocusOn);
+            }
         }
 
         /// <summary>
@@ -106,13 +116,20 @@ namespace DentalHelperLib
         }
 
         /// <summary>
-        /// Lets the views arrange themselves by the current preset.
+        /// Hands each opened view the current preset's settings for its type. The arrangement
+        /// change is raised by the callers (the preset's setters and the setter above), once per
+        /// change.
         /// </summary>
         public static void ApplyCurrentImplantPlanningVisualizationPreset()
         {
-            ImplantPlanningVisualizationPreset preset = CurrentImplantPlanningVisualizationPreset;
-            if (preset != null)
-                OnArrangementOrFocusChanged(null, preset.Arrangement, preset.ViewToSetFocusOn);
+            Dictionary<ImplantPlanningViewType, ImplantPlanningViewSettingsCollection> settings = CurrentImplantPlanningVisualizationPreset?.ImplantPlanningViewSettings;
+            if (settings == null)
+                return;
+            foreach (ImplantPlanningView ipv in OpenedImplantPlanningViews)
+            {
+                if (settings.TryGetValue(ipv.ImplantPlanningViewType, out ImplantPlanningViewSettingsCollection viewSettings))
+                    ipv.ApplySettings(viewSettings);
+            }
         }
 
         public static void OnArrangementOrFocusChanged(object sender, ImplantPlanningViewArrangement arrangement, ImplantPlanningViewType viewToFocus)

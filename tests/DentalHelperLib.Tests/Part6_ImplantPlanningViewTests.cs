@@ -1,4 +1,5 @@
 using System;
+using DentalBaseDotNet;
 using DentalData.ImplantPlanning;
 using DentalHelperLib;
 using Xunit;
@@ -93,6 +94,33 @@ namespace DentalHelperLib.Tests
             {
                 ImplantPlanningHelper.Jaw = savedJaw;
             }
+        }
+
+        // J55: the views draw the implant's axis from its apical centre over its length; on request also the
+        // secondary connection's occlusal axis and the rotation marker from the implant's planning config.
+        [Fact]
+        public void ImplantDirections_AxisAndOnRequestConnectionAndMarker()
+        {
+            var tooth = new DentalData.Tooth(36);
+            var implant = new PlanningImplant { ApicalCenterPoint = new Vec3(1, 0, 0), AxisUp = new Vec3(0, 0, 2), LengthCalculated = 10, DiameterCalculated = 4, MatrixToWorld = Matrix4.Translation(new Vec3(1, 0, 0)) };
+            tooth.AddPart(implant);
+            tooth.ImplantConfigs.ImplantForImplantPlanningConfig = new DentalData.ImplantConfig
+            {
+                SelectedMatrixToSecondaryConnection = Matrix4.Identity,
+                SelectedSecondaryConnectionReferencePoint = new Vec3(0, 0, 10),
+                SelectedSecondaryConnectionAxisOcclusal = new Vec3(0, 3, 0),
+                SelectedAxisAsymmetric = new Vec3(2, 0, 0)
+            };
+
+            ImplantDirection axis = Assert.Single(ImplantPlanningHelper.GetImplantDirectionsForImplant(implant, false, false));
+            var all = ImplantPlanningHelper.GetImplantDirectionsForImplant(implant, true, true);
+
+            Assert.Equal(new Vec3(1, 0, 0), axis.Start);
+            Assert.Equal(new Vec3(1, 0, 10), axis.End);
+            Assert.Equal(3, all.Count);
+            Assert.Equal(new Vec3(1, 0, 10), all[1].Start);
+            Assert.Equal(new Vec3(1, 10, 10), all[1].End);
+            Assert.Equal(new Vec3(5, 0, 10), all[2].End);
         }
     }
 }

@@ -241,5 +241,36 @@ namespace DentalHelperLib.Tests
 
             Assert.Equal(string.Empty, ImplantPlanningSceneLoadHelper.AdjustImplantPlanningConsistency(null, null));
         }
+
+        // J58: only the protocol's drill steps are checked; a step whose preview the engine does not build is
+        // reported as missing parts.
+        [Fact]
+        public void J58_DrillProtocolCheckReportsDrillStepWithoutPreviewAsMissingParts()
+        {
+            var protocol = new DentalData.SurgicalGuide.DrillProtocol();
+            protocol.ProtocolSteps.Add(new DentalData.LibraryServices.ProtocolStep());
+            protocol.ProtocolSteps.Add(new DentalData.LibraryServices.ProtocolStep { DrillIdentifier = "D1", DrillIdentifierSpecified = true });
+            var tooth = new Tooth(36) { ImplantConfig = new ImplantConfig(), SurgicalGuideConfiguration = new DentalData.SurgicalGuide.SurgicalGuideConfiguration { DrillProtocol = protocol } };
+
+            var result = Assert.Single(ImplantPlanningHelper.CheckImplantAndDrillProtocolDrillIssues(tooth));
+
+            Assert.Equal(ImplantPlanningHelper.ImplantAndDrillProtocolDrillCheckResult.ImplantAndDrillProtocolDrillCheckResultType.MissingParts, result.Type);
+        }
+
+        // J58 (angle analysis): with the secondary connection, a part's angled connection axis counts.
+        [Fact]
+        public void J58_AngleBetweenPartsTakesSecondaryConnectionWhenAsked()
+        {
+            var tooth = new Tooth(36);
+            var implant = new ToothPart { PartType = ToothPartType.Implant, AxisOcclusal = new Vec3(0, 0, 1) };
+            var abutment = new ToothPart { PartType = ToothPartType.ImplantPartAbutment, AxisOcclusal = new Vec3(0, 0, 2) };
+            tooth.AddPart(implant);
+            tooth.AddPart(abutment);
+            tooth.ImplantConfigSetup = new ImplantConfigSetup();
+            tooth.ImplantConfigSetup.Configs[ToothPartType.ImplantPartAbutment] = new ImplantConfig { SelectedMatrixToSecondaryConnection = Matrix4.Identity, SelectedSecondaryConnectionAxisOcclusal = new Vec3(0, 1, 1) };
+
+            Assert.Equal(0, ImplantPlanningHelper.CalculateAngleBetweenToothParts(implant, abutment, false), 6);
+            Assert.Equal(45, ImplantPlanningHelper.CalculateAngleBetweenToothParts(implant, abutment, true), 6);
+        }
     }
 }
