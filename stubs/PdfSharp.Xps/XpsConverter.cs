@@ -2,7 +2,8 @@
 // It reads the fixed pages of an XPS package (System.IO.Packaging) and draws them with PDFsharp 6.2.4: page size,
 // canvases with their transforms, paths (abbreviated geometry syntax, solid fill and stroke), image brushes and
 // glyph runs in the fonts embedded in the package. Gradients are drawn in their first colour; clips, opacity masks
-// and visual brushes are not drawn.
+// and visual brushes are not drawn. Its font resolver is installed when this assembly loads, before PDFsharp uses a
+// font (PDFsharp refuses a new resolver after that); each conversion only adds its embedded fonts to it.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -36,6 +37,12 @@ namespace PdfSharp.Xps
                     converter.AddPage(pdf, pageUri);
                 pdf.Save(pdfFilename);
             }
+        }
+
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void InstallFontResolver()
+        {
+            GlobalFontSettings.FontResolver = EmbeddedFonts.Instance;
         }
 
         private readonly Package _package;
@@ -343,20 +350,14 @@ namespace PdfSharp.Xps
         }
 
         /// <summary>
-        /// Serves the fonts embedded in XPS packages to PDFsharp, each under its own family name.
-        /// Obfuscated fonts (.odttf) are restored as the XPS specification describes: the first 32
-        /// bytes are XORed with the GUID of the part name.
+        /// Serves the fonts embedded in XPS packages to PDFsharp, each under its own family name, and
+        /// hands every other family on to the system fonts. Obfuscated fonts (.odttf) are restored as
+        /// the XPS specification describes: the first 32 bytes are XORed with the GUID of the part name.
         /// </summary>
         private class EmbeddedFonts : IFontResolver
         {
-            private static readonly EmbeddedFonts Instance = new EmbeddedFonts();
+            public static readonly EmbeddedFonts Instance = new EmbeddedFonts();
             private readonly Dictionary<string, byte[]> _fonts = new Dictionary<string, byte[]>();
-            private readonly IFontResolver _next;
-
-            private EmbeddedFonts()
-            {
-                _next = GlobalFontSettings.FontResolver;
-            }
 
             public static string Register(Package package, Uri fontUri)
             {
@@ -378,8 +379,6 @@ namespace PdfSharp.Xps
                         }
                         Instance._fonts[family] = font;
                     }
-                    if (GlobalFontSettings.FontResolver != Instance)
-                        GlobalFontSettings.FontResolver = Instance;
                 }
                 return family;
             }
@@ -391,7 +390,7 @@ namespace PdfSharp.Xps
                     if (_fonts.ContainsKey(familyName))
                         return new FontResolverInfo(familyName);
                 }
-                return _next?.ResolveTypeface(familyName, bold, italic);
+                return PlatformFontResolver.ResolveTypeface(familyName, bold, italic);
             }
 
             public byte[] GetFont(string faceName)
@@ -401,7 +400,8 @@ namespace PdfSharp.Xps
                     if (_fonts.TryGetValue(faceName, out byte[] font))
                         return font;
                 }
-                return _next?.GetFont(faceName);
+                // The system fonts' faces reach PDFsharp without this method.
+                return null;
             }
         }
     }
