@@ -31,10 +31,7 @@ namespace DentalHelperLib.ImplantPlanningReport
             var panel = new StackPanel();
             foreach (var pin in pins)
             {
-                var item = new AnchorPinOverviewPageItem();
-                item.Pin = pin;
-                item.ToothDescription = pin.PinIndex;
-                panel.Children.Add(item);
+                panel.Children.Add(new AnchorPinOverviewPageItem(pin, ImageHelper.ConvertToWpfImage(imageCreator.GetAnchorPinOverviewImage(pin, true))));
             }
 
             var page = new ReportContentPage();
