@@ -94,9 +94,13 @@ namespace DentalHelperLib
             OnPropertyChanged(nameof(ColorProperties));
         }
 
+        /// <summary>
+        /// Raises ColorProperties rather than NumericProperties, so listeners to NumericProperties
+        /// are not told about item edits.
+        /// </summary>
         private void NumericPropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
-            OnPropertyChanged(nameof(NumericProperties));
+            OnPropertyChanged(nameof(ColorProperties));
         }
 
         /// <summary>

@@ -23,7 +23,7 @@ namespace DentalHelperLib.Tests
             entry.NumericProperties[1].Value = "3";
 
             Assert.Equal("#FF8000", entry.Value);
-            Assert.Equal(new[] { "ColorProperties", "NumericProperties", "NumericProperties", "NumericProperties" }, changed);
+            Assert.Equal(new[] { "ColorProperties", "ColorProperties", "NumericProperties", "ColorProperties" }, changed);
             Assert.Equal("#FFFFFF", backup.ColorProperties[0].Value);
             Assert.Equal("1.0", backup.NumericProperties[0].Value);
             Assert.Single(backup.NumericProperties);
