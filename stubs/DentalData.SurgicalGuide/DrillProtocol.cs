@@ -6,8 +6,15 @@ namespace DentalData.SurgicalGuide
     public class DrillProtocol
     {
         public bool IsSigned { get; set; }
-        public void LoadToTooth(DentalData.Tooth tooth) { }
-        public void RemoveFromTooth() { }
+        // Loading the protocol is engine work; the tooth is kept so that RemoveFromTooth finds it.
+        private DentalData.Tooth _tooth;
+        public void LoadToTooth(DentalData.Tooth tooth) { _tooth = tooth; }
+        public void RemoveFromTooth()
+        {
+            if (_tooth?.SurgicalGuideConfiguration?.DrillProtocol == this)
+                _tooth.SurgicalGuideConfiguration.DrillProtocol = null;
+            _tooth = null;
+        }
         public object CloneDeep() => MemberwiseClone();
         public DentalData.LibraryServices.ProtocolStep CurrentProtocolStep { get; set; }
         public List<DentalData.LibraryServices.ProtocolStep> ProtocolSteps { get; set; } = new List<DentalData.LibraryServices.ProtocolStep>();

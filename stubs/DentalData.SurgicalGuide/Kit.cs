@@ -6,7 +6,11 @@ namespace DentalData.SurgicalGuide
         public bool IsSigned { get; set; }
         public string KitKeyword { get; set; }
         public void LoadToTooth(DentalData.Scene scene, DentalData.Tooth tooth) { }
-        public void RemoveFromTooth(DentalData.Tooth tooth) { }
+        public void RemoveFromTooth(DentalData.Tooth tooth)
+        {
+            if (tooth.SurgicalGuideConfiguration?.SurgicalKitData == this)
+                tooth.SurgicalGuideConfiguration.SurgicalKitData = null;
+        }
         public string KitName { get; set; }
         public bool IsGenericKit { get; set; }
         // Kept in an object field so that loading this type needs no WPF assembly (tests run under Mono).

@@ -18,9 +18,16 @@ namespace DentalData.SurgicalGuide
         public string SleeveKeyword { get; set; }
         public string SleeveHeightKeyword { get; set; }
         public string SleeveInnerRadiusKeyword { get; set; }
-        public void LoadSleeveToTooth(DentalData.Tooth tooth, PositionProperty position, float? offset, float? rotation, object sleeveHeight, DentalBaseDotNet.Vec3 rotationVector) { }
-        public void LoadSleeveFullDrillProtocolToTooth(DentalData.Tooth tooth, string kitKeyword, DentalData.ImplantConfig implantConfig, DrillProtocol drillProtocol, float? rotation, object sleeveHeight, DentalBaseDotNet.Vec3 rotationVector) { }
-        public void RemoveFromTooth() { }
+        // Placing the sleeve's mesh is engine work; the tooth is kept so that RemoveFromTooth finds it.
+        private DentalData.Tooth _tooth;
+        public void LoadSleeveToTooth(DentalData.Tooth tooth, PositionProperty position, float? offset, float? rotation, object sleeveHeight, DentalBaseDotNet.Vec3 rotationVector) { _tooth = tooth; }
+        public void LoadSleeveFullDrillProtocolToTooth(DentalData.Tooth tooth, string kitKeyword, DentalData.ImplantConfig implantConfig, DrillProtocol drillProtocol, float? rotation, object sleeveHeight, DentalBaseDotNet.Vec3 rotationVector) { _tooth = tooth; }
+        public void RemoveFromTooth()
+        {
+            if (_tooth?.SurgicalGuideConfiguration?.Sleeve == this)
+                _tooth.SurgicalGuideConfiguration.Sleeve = null;
+            _tooth = null;
+        }
         public bool SleeveInnerRadiusKeywordSpecified => SleeveInnerRadiusKeyword != null;
         public bool SleeveHeightKeywordSpecified => SleeveHeightKeyword != null;
         public System.Drawing.Color? SleeveReferenceColor { get; set; }

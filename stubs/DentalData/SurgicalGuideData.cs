@@ -33,9 +33,25 @@ namespace DentalData
         public List<SurgicalGuideLayerInformation> AllSurgicalGuideLayers { get; set; } = new List<SurgicalGuideLayerInformation>();
         public Dictionary<ToothPart, string> ChecksumsOfMergedParts { get; set; }
         public enum GuideTypes { BoneSupportedJawWalker }
-        // Comparison with the configuration recorded at import (host data logic); the stand-in reports no change.
-        public bool HasImportedSleeveConfigurationChanged(DentalData.SurgicalGuide.Sleeve sleeve, Tooth tooth) { return false; }
-        public bool HasImportedKitConfigurationChanged(DentalData.SurgicalGuide.Kit kit, Tooth tooth) { return false; }
-        public bool HasImportedDrillProtocolConfigurationChanged(DentalData.SurgicalGuide.DrillProtocol drillProtocol, Tooth tooth) { return false; }
+        // The current configuration against the one recorded at import (OriginalPlannedAndImportedSurgicalGuideConfigurations);
+        // a tooth without a record has no change. A drill protocol was recorded by its library identifier.
+        public bool HasImportedSleeveConfigurationChanged(DentalData.SurgicalGuide.Sleeve sleeve, Tooth tooth)
+        {
+            if (!OriginalPlannedAndImportedSurgicalGuideConfigurations.TryGetValue(tooth, out var original))
+                return false;
+            return sleeve?.SleeveKeyword != original.SleeveKeyword || sleeve?.SleeveInnerRadiusKeyword != original.SleeveTypeKeyword || sleeve?.SleeveHeightKeyword != original.SleeveSubTypeKeyword
+                || (sleeve?.ManualRotationAngle ?? 0) != original.SleeveManualRotationAngle || (sleeve?.PositionOffset ?? 0) != original.SleevePositionOffset;
+        }
+        public bool HasImportedKitConfigurationChanged(DentalData.SurgicalGuide.Kit kit, Tooth tooth)
+        {
+            return OriginalPlannedAndImportedSurgicalGuideConfigurations.TryGetValue(tooth, out var original) && kit?.KitKeyword != original.KitKeyword;
+        }
+        public bool HasImportedDrillProtocolConfigurationChanged(DentalData.SurgicalGuide.DrillProtocol drillProtocol, Tooth tooth)
+        {
+            if (!OriginalPlannedAndImportedSurgicalGuideConfigurations.TryGetValue(tooth, out var original))
+                return false;
+            object imported = original.DrillProtocolCAMDescriptor == null ? null : Config.ProtocolLibrary.GetLibraryItemFromIdentifier(original.DrillProtocolCAMDescriptor);
+            return imported != (object)drillProtocol;
+        }
     }
 }
