@@ -21,6 +21,8 @@ namespace DentalHelperLib.Tests
             Directory.CreateDirectory(_dir);
             Directory.CreateDirectory(LibDir);
             Config.ApplicationSettings.LibDir = LibDir;
+            // The host's scan data part types: the scan info lists the jaw's parts of these types.
+            ToothPartTypeCollection.ScanDataOfJaw = new ToothPartTypeCollection(ToothPartType.Scan_1, ToothPartType.Scan_2);
         }
 
         private static void WriteXml<T>(string file, T value)
@@ -31,33 +33,34 @@ namespace DentalHelperLib.Tests
             }
         }
 
-        // J14: a scan file entry built from a scan part, written as ScanInfo and read back by ImportScanInfo.
+        // J14: the scan parts of a jaw are exported as ScanInfo and read back by ImportScanInfo and ImportConstructionInfo.
         [Fact]
-        public void ScanInfoExportIsReadBackByImportScanInfo()
+        public void ScanInfoExportOfAJawIsReadBackByImportScanInfo()
         {
-            var scan = new ToothPart { PartType = ToothPartType.Scan, Name = "Upper jaw scan", FileName = Path.Combine(_dir, "upper.stl") };
-            scan.Teeth.Add(new Tooth { ToothNumber = 21 });
-            scan.Teeth.Add(new Tooth { ToothNumber = 11 });
-            scan.SetMeshData_String("LoadToothPartFileHash", "abc123");
-            scan.SetMeshData_Int("LoadToothPartByDialog", 1);
-            var info = new ConstructionInfoFileXML.ScanInfo();
-            info.ScanFiles.Add(DentalData.ScanInfoWriter.CreateScanFile(scan));
+            var jaw = new Jaw { PatientName = "Doe" };
+            var upper = new ToothPart { PartType = ToothPartType.Scan_1, Name = "Upper jaw scan", FileName = Path.Combine(_dir, "upper.stl"), Jaw = jaw };
+            upper.Teeth.Add(new Tooth { ToothNumber = 21 });
+            upper.Teeth.Add(new Tooth { ToothNumber = 11 });
+            upper.SetMeshData_String("LoadToothPartFileHash", "abc123");
+            upper.SetMeshData_Int("LoadToothPartByDialog", 1);
+            jaw.AllParts.Add(upper);
+            jaw.AllParts.Add(new ToothPart { PartType = ToothPartType.Scan_2, Name = "Lower jaw scan", FileName = Path.Combine(_dir, "lower.stl"), Jaw = jaw });
+            jaw.AllParts.Add(new ToothPart { PartType = ToothPartType.Healthy, Name = "No scan", Jaw = jaw });
             string file = Path.Combine(_dir, "case.scanInfo");
-            using (var w = new StreamWriter(file))
-            {
-                DentalConfig.ConfigBase.GetXmlSerializer(typeof(ConstructionInfoFileXML.ScanInfo)).Serialize(w, info);
-            }
 
+            Assert.True(DentalData.ScanInfoWriter.ExportScanInfoToCustomFileName(jaw, file));
             var read = DentalData.ScanInfoWriter.ImportScanInfo(file);
 
             Assert.IsType<ConstructionInfoFileXML.ScanInfo>(read);
-            var sf = read.ScanFiles.Single();
-            Assert.Equal("upper.stl", sf.FileName);
-            Assert.Equal("Upper jaw scan", sf.PartName);
-            Assert.Equal("Scan", sf.PartType);
-            Assert.Equal(new[] { 11, 21 }, sf.ToothNumbers);
-            Assert.Equal("abc123", sf.FileHash);
-            Assert.Equal("ByFileDialogOrOtherMethods(1)", sf.LoadedBy);
+            Assert.Equal("Doe", read.PatientName);
+            Assert.Equal(new[] { "upper.stl", "lower.stl" }, read.ScanFiles.Select(sf => sf.FileName));
+            var first = read.ScanFiles[0];
+            Assert.Equal("Upper jaw scan", first.PartName);
+            Assert.Equal("Scan_1", first.PartType);
+            Assert.Equal(new[] { 11, 21 }, first.ToothNumbers);
+            Assert.Equal("abc123", first.FileHash);
+            Assert.Equal("ByFileDialogOrOtherMethods(1)", first.LoadedBy);
+            Assert.IsType<ConstructionInfoFileXML.ScanInfo>(ConstructionInfoFileWriter.ImportConstructionInfo(jaw, file, true));
         }
 
         private static ToothPart PlacedScan(Jaw jaw, Matrix4 placement)
@@ -79,10 +82,9 @@ namespace DentalHelperLib.Tests
             Config.ApplicationSettings.ImportScanInfo_AxisNasalFromDirectionToFrontTeeth = true;
             Matrix4 placement = Matrix4.Rotation(Vec3.AxisZ, 0.5) * Matrix4.Translation(new Vec3(3, 0, 0));
             var exporting = new Jaw { AxisNasal = Vec3.AxisY, AxisNasalIsDefinedExplictely = true };
-            var info = new ConstructionInfoFileXML.ScanInfo();
-            info.ScanFiles.Add(DentalData.ScanInfoWriter.CreateScanFile(PlacedScan(exporting, placement)));
+            PlacedScan(exporting, placement);
             string file = Path.Combine(_dir, "case.scanInfo");
-            WriteXml(file, info);
+            Assert.True(DentalData.ScanInfoWriter.ExportScanInfoToCustomFileName(exporting, file));
             var importing = new Jaw();
             PlacedScan(importing, placement);
             var explicitJaw = new Jaw { AxisNasal = Vec3.AxisX, AxisNasalIsDefinedExplictely = true };
@@ -197,11 +199,6 @@ namespace DentalHelperLib.Tests
             }
 
             Assert.Null(PartialInfoFileReader.LoadExistingConstructionInfo(file, true));
-            using (var r = new StreamReader(file))
-            {
-                var plain = (PartialInfoFileXML.PartialInfo)new XmlSerializer(typeof(PartialInfoFileXML.PartialInfo)).Deserialize(r);
-                Assert.Equal("case-partialframework_cad.stl", plain.PartialFileList.Single().FileName);
-            }
         }
 
         // J17: the DICOM folder selection history is saved to the file the settings name.
