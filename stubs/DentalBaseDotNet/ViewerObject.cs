@@ -1,6 +1,7 @@
 // Stand-in for the host program's DentalBaseDotNet.ViewerObject; it declares what DentalHelperLib uses of it.
 namespace DentalBaseDotNet
 {
+    [System.Serializable]
     public class ViewerObject : System.IDisposable
     {
         public class Backup_TemporarilyDisabledLock : System.IDisposable
@@ -109,9 +110,9 @@ namespace DentalBaseDotNet
                 MatrixToWorld = m;
             }
         }
-        public event DentalConfig.OnMeshChangedEvent OnMeshChanged;
-        public event DentalData.OnVisibilityChangedEvent OnVisibilityChanged;
-        public event DentalData.OnRenderEffectChangedEventHandler OnRenderEffectChanged;
+        [field: System.NonSerialized] public event DentalConfig.OnMeshChangedEvent OnMeshChanged;
+        [field: System.NonSerialized] public event DentalData.OnVisibilityChangedEvent OnVisibilityChanged;
+        [field: System.NonSerialized] public event DentalData.OnRenderEffectChangedEventHandler OnRenderEffectChanged;
         private readonly System.Collections.Generic.Dictionary<int, ITexture> _textures = new System.Collections.Generic.Dictionary<int, ITexture>();
         private readonly System.Collections.Generic.Dictionary<int, bool> _texturesEnabled = new System.Collections.Generic.Dictionary<int, bool>();
         private readonly System.Collections.Generic.Dictionary<int, DentalData.TextureMaterialMode> _textureModes = new System.Collections.Generic.Dictionary<int, DentalData.TextureMaterialMode>();
@@ -295,8 +296,8 @@ namespace DentalBaseDotNet
         public bool FreeformDisableFreeformAutoBackup { get; set; }
         public int FreeformMovementGroupId { get; set; }
         public FeatureLabel FreeformStaticFeatureLabels { get; set; }
-        public event DentalData.OnMouseDownObjectEvent OnMouseDownObject;
-        public event DentalData.OnMouseMoveOverObjectEvent OnMouseMoveOverObject;
+        [field: System.NonSerialized] public event DentalData.OnMouseDownObjectEvent OnMouseDownObject;
+        [field: System.NonSerialized] public event DentalData.OnMouseMoveOverObjectEvent OnMouseMoveOverObject;
         public string RenderEffectName { get; set; }
         public System.Collections.Generic.List<string> RenderEffectPossibleNames { get; } = new System.Collections.Generic.List<string>();
         public RetVal SetRenderEffect(string name) { RenderEffectName = name; return RetVal.OK; }
@@ -514,8 +515,8 @@ namespace DentalBaseDotNet
         public bool Lighting { get; set; }
         public double MouseColliderDepthOffset { get; set; }
         public ViewerObjectType Type { get; set; }
-        public event DentalData.OnMouseDownObjectEvent OnMouseEnterObject;
-        public event DentalData.OnMouseDownObjectEvent OnMouseLeaveObject;
+        [field: System.NonSerialized] public event DentalData.OnMouseDownObjectEvent OnMouseEnterObject;
+        [field: System.NonSerialized] public event DentalData.OnMouseDownObjectEvent OnMouseLeaveObject;
         // Engine work (volume meshes, distances to the mesh): no mesh here.
         public bool HasVolumeMeshAsObject3D() { return false; }
         public void UpdateIntersectionRectangleOfVolumeMeshObject(Matrix4 matrix) { }

@@ -4,6 +4,7 @@ using System.Linq;
 using DentalBaseDotNet;
 namespace DentalData
 {
+    [System.Serializable]
     public class Jaw : IJaw
     {
         public class SmileDesignSettings
@@ -38,7 +39,7 @@ namespace DentalData
         public void UnselectAllTeeth() { Teeth.ForEach(t => t.Selected = false); }
         public DentalBaseDotNet.ObjectPartInfo SelectedTeethPartInfoLast { get; set; }
         public bool ToothSelectionDisabled { get; set; }
-        public event System.EventHandler OnDisableToothSelectionChanged;
+        [field: System.NonSerialized] public event System.EventHandler OnDisableToothSelectionChanged;
         public string ProjectName { get; set; }
         public Scene SceneOfFirstPart { get; set; }
         public bool NeedSaveScene { get; set; }
@@ -46,9 +47,11 @@ namespace DentalData
         public System.Collections.Generic.List<DicomScan> DicomScansNotPopulatedYet { get; set; } = new System.Collections.Generic.List<DicomScan>();
         public bool ThreadLockJawEnable() { return true; }
         public void ThreadLockJawDisable() { }
+        // Not saved with the scene: the scene file sets it again after loading.
+        [field: System.NonSerialized]
         public System.Windows.Threading.Dispatcher Dispatcher { get; set; } = System.Windows.Threading.Dispatcher.CurrentDispatcher;
         public System.IDisposable ToothSelectionDisabledLock() { return new DentalConfig.DisposableAction(() => { }, "ToothSelectionDisabledLock"); }
-        public event OnCheckSaveScenePossibilityEventHandler OnCheckSaveScenePossibility;
+        [field: System.NonSerialized] public event OnCheckSaveScenePossibilityEventHandler OnCheckSaveScenePossibility;
 
         public string DesignGUID { get; set; }
 
@@ -65,9 +68,9 @@ namespace DentalData
             return AllParts.FindAll(p => p.PartType == type);
         }
 
-        public event System.EventHandler OnSaveSceneStart;
+        [field: System.NonSerialized] public event System.EventHandler OnSaveSceneStart;
 
-        public event System.EventHandler OnSaveSceneEnd;
+        [field: System.NonSerialized] public event System.EventHandler OnSaveSceneEnd;
 
         public void OnSaveSceneStartInvokeEventHandler(object sender, System.EventArgs e)
         {
@@ -150,10 +153,10 @@ namespace DentalData
         public DentalBaseDotNet.Matrix4 CurrentJawTransformationLowerJaw { get; set; } = DentalBaseDotNet.Matrix4.Identity;
         public bool CurrentJawTransformationUpperJawActive { get; set; }
         public bool CurrentJawTransformationLowerJawActive { get; set; }
-        public event ToothChangedEventHandler OnToothChanged;
-        public event ToothPartChangedEventHandler OnToothPartChanged;
-        public event ArticulatorChangedEventHandler OnArticulatorResultChanged;
-        public event TreatmentPlanOptionsChangedEventHandler OnTreatmentPlanOptionsChanged;
+        [field: System.NonSerialized] public event ToothChangedEventHandler OnToothChanged;
+        [field: System.NonSerialized] public event ToothPartChangedEventHandler OnToothPartChanged;
+        [field: System.NonSerialized] public event ArticulatorChangedEventHandler OnArticulatorResultChanged;
+        [field: System.NonSerialized] public event TreatmentPlanOptionsChangedEventHandler OnTreatmentPlanOptionsChanged;
         // Engine value: neutral.
         public DentalBaseDotNet.Vec3 GetDefaultScanDataOrientationAxisForLowerJaw()
         {
@@ -166,7 +169,7 @@ namespace DentalData
         public string DebugInformationDeveloperTag { get; set; }
         public ModelBuilderSettings ModelBuilderSettings { get; set; }
         public bool ModelBuildingRequired { get; set; }
-        public event ToothPartChangedEventHandler OnToothPartChangedInAnyThread;
+        [field: System.NonSerialized] public event ToothPartChangedEventHandler OnToothPartChangedInAnyThread;
         public class ToothSelectionDisabledLockToken : System.IDisposable { public void Dispose() { } }
         public Tooth this[int toothNumber] => Teeth.Find(t => t.ToothNumber == toothNumber);
         public List<ToothPart> AllPartsOfTypes(params ToothPartType[] types) => AllPartsOfTypes((IEnumerable<ToothPartType>)types);

@@ -3,7 +3,8 @@ using System.Collections.Generic;
 using DentalBaseDotNet;
 namespace DentalData
 {
-    public class Scene : DentalBaseDotNet.Viewer
+    [System.Serializable]
+    public class Scene : DentalBaseDotNet.Viewer, System.Runtime.Serialization.ISerializable
     {
         public class TemporaryHideChildWindows : System.IDisposable
         {

@@ -5,6 +5,7 @@ using System.Linq;
 using DentalBaseDotNet;
 namespace DentalData
 {
+    [System.Serializable]
     public class Tooth
     {
         public class SecureMultithreadedNeighborToothAccessLock : System.IDisposable

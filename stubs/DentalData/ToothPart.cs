@@ -4,6 +4,7 @@ using System.Linq;
 using DentalBaseDotNet;
 namespace DentalData
 {
+    [System.Serializable]
     public class ToothPart : DentalBaseDotNet.ViewerObject
     {
         public System.Collections.Generic.List<Tooth> Teeth { get; set; } = new System.Collections.Generic.List<Tooth>();
@@ -178,9 +179,9 @@ namespace DentalData
         public bool IsSplitBridge { get; set; }
         public string Material { get; set; }
         public System.Collections.Generic.List<ToothPart> MergedPartSourceToothParts { get; private set; } = new System.Collections.Generic.List<ToothPart>();
-        public event DentalConfig.OnMeshChangedEvent OnMeshChanged;
-        public event System.Action<DentalBaseDotNet.ViewerObject, int, int, bool, bool> OnTextureChannelConfigurationChanged;
-        public event System.Action<DentalBaseDotNet.ViewerObject> OnTruSmileUpdateNeeded;
+        [field: System.NonSerialized] public event DentalConfig.OnMeshChangedEvent OnMeshChanged;
+        [field: System.NonSerialized] public event System.Action<DentalBaseDotNet.ViewerObject, int, int, bool, bool> OnTextureChannelConfigurationChanged;
+        [field: System.NonSerialized] public event System.Action<DentalBaseDotNet.ViewerObject> OnTruSmileUpdateNeeded;
         public bool Outline { get; set; }
         public void SetProcessorsUsed(string processor) { ProcessorsUsed[processor] = ProcessorsUsed.TryGetValue(processor, out var n) ? n + 1 : 1; }
         public bool RenderEffectEnabled { get; set; }
@@ -192,7 +193,7 @@ namespace DentalData
         public bool IsMeshObjectShared { get; set; }
         public int GetProcessorsUsedCount(System.Type processorType) => GetProcessorsUsedCount(processorType.ToString());
         public void SetProcessorsUsed(System.Type processorType) { ProcessorsUsed[processorType.ToString()] = GetProcessorsUsedCount(processorType) + 1; }
-        public event System.EventHandler<EnumerableExtensions.OnToothPartChangedEventArgs> OnToothPartMeshModified;
+        [field: System.NonSerialized] public event System.EventHandler<EnumerableExtensions.OnToothPartChangedEventArgs> OnToothPartMeshModified;
         public void RaiseOnToothPartMeshModified(EnumerableExtensions.OnToothPartChangedEventArgs e) { OnToothPartMeshModified?.Invoke(this, e); }
         public void DiscardInvalidTrianglesAndVerticesFromMeshStructureAndAddErrorLog() { }
         public void InitMeshAcceleratorsForRays() { }
