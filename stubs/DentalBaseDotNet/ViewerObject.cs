@@ -69,8 +69,8 @@ namespace DentalBaseDotNet
         public OBox3 BoundingBoxO { get; set; }
         public ViewerObject ChildObjectParent { get; set; }
         public void ChildObjectRemove(ViewerObject child) { if (child != null && child.ChildObjectParent == this) child.ChildObjectParent = null; _childObjects.Remove(child); }
-        // Moves the mesh: a data holder keeps the new placement in MatrixToWorld.
-        public void ApplyTransformationToMeshRelative(Matrix4 m) { MatrixToWorld = m * MatrixToWorld; }
+        // Engine work (moves the mesh's vertices; MatrixToWorld stays as it is): plain stand-in.
+        public void ApplyTransformationToMeshRelative(Matrix4 m) { }
         // Engine work (the mesh itself): plain stand-in.
         public void SetMeshToPointCloud(System.Collections.Generic.IEnumerable<Vec3> points) { }
         // Engine work (writing the mesh): plain stand-in that writes nothing and reports failure.
