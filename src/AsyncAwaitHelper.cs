@@ -52,8 +52,8 @@ namespace DentalHelperLib
         private readonly Dispatcher _dispatcher;
         private readonly List<Task> _runningTasks = new List<Task>();
         private int _runningCount;
-        // Typed object so that the class loads where WPF is absent (Mono); only the hourglass
-        // methods touch WPF.
+        // The hourglass window and its text, created by the hourglass methods; typed object so
+        // that only those methods name WPF types.
         private object _hourGlassWindow;
         private object _hourGlassText;
 

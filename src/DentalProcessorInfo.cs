@@ -118,8 +118,7 @@ namespace DentalHelperLib
             }
         }
 
-        // Read-only, so never written to the list file; ignored by name so that reading a list
-        // does not need the WPF imaging types (they are absent under Mono).
+        // The menu icon under TranslationTag; read-only and not part of the list file.
         [XmlIgnore]
         public BitmapSource Icon
         {

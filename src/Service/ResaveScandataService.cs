@@ -9,8 +9,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("DentalHelperLib.Tests")]
-
 namespace DentalHelperLib.Service
 {
     /// <summary>

@@ -22,7 +22,5 @@ namespace DentalConfig
             foreach (var key in keys) { string value; if (key != null && _entries.TryGetValue(key, out value)) return value; }
             return keys.Length > 0 ? keys[keys.Length - 1] : null;
         }
-        /// <summary>The host's translated texts by key; a caller puts them here.</summary>
-        public System.Collections.Generic.Dictionary<string, string> Texts { get; } = new System.Collections.Generic.Dictionary<string, string>();
     }
 }

@@ -158,8 +158,6 @@ namespace DentalData
         public string RenderEffectMaterialNameAbutment { get; set; }
         public Tooth MesialNeighbor { get; set; }
         public Tooth DistalNeighbor { get; set; }
-        public System.Collections.Generic.Dictionary<ConstructionParam, double> ConstructionParamMinimums { get; } = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
-        public System.Collections.Generic.Dictionary<ConstructionParam, double> ConstructionParamMaximums { get; } = new System.Collections.Generic.Dictionary<ConstructionParam, double>();
         public double? GetConstructionParamIfSet(ConstructionParam param) { return ConstructionParameters.TryGetValue(param, out var v) ? v : (double?)null; }
         public void SetConstructionParamMinimum(ConstructionParam param, double value) { _paramMinimum[param] = value; }
         public void SetConstructionParamMaximum(ConstructionParam param, double value) { _paramMaximum[param] = value; }
