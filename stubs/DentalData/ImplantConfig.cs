@@ -20,12 +20,12 @@ namespace DentalData
         public List<ImplantConfig> CompatibleImplantConfigs { get; } = new List<ImplantConfig>();
         public string GetFilenameOfTheMeshUsedFor(ToothPartType type) { return MeshFileNames.TryGetValue(type, out string fileName) ? fileName : null; }
         public bool IsSigned { get; set; }
-        // The part of the requested type from the config's mesh file, null where it has none; reading
-        // the mesh is engine work and not done here.
+        // The part of the requested type from the config's mesh file in its library's directory, null
+        // where it has none; reading the mesh is engine work and not done here.
         public ToothPart LoadImplantPart(Scene scene, ToothPartType type)
         {
             string fileName = GetFilenameOfTheMeshUsedFor(type);
-            return fileName == null ? null : new ToothPart(type, scene, fileName);
+            return fileName == null ? null : new ToothPart(type, scene, System.IO.Path.Combine(SelectedLibraryEntry?.FullDirectoryName ?? "", fileName));
         }
         // The new config's part of the requested type; placing it on the loaded part is engine work.
         public ToothPart LoadImplantPartFromCompatibleImplantConfig(Scene scene, ToothPartType type, ImplantConfig newConfig, ToothPart loadedPart) { return newConfig?.LoadImplantPart(scene, type); }

@@ -98,7 +98,7 @@ namespace DentalData
         public static string HashFromFileOnLoad_ComputeNow(string fileName) { using (var sha = System.Security.Cryptography.SHA256.Create()) using (var s = System.IO.File.OpenRead(fileName)) return System.BitConverter.ToString(sha.ComputeHash(s)).Replace("-", ""); }
         public void SetMeshData_HashSHAFromFile(string fileName, string key, bool computeNow = false) { MeshData[key] = HashFromFileOnLoad_ComputeNow(fileName); }
         public void SetMeshData_HashSHAFromFile_LoadToothPartFileHash(string fileName, bool computeNow, bool storeFileName) { SetMeshData_HashSHAFromFile(fileName, "LoadToothPartFileHash", computeNow); }
-        public bool HashFromFileOnLoad_IsStillEqualTo(string fileName) { return false; }
+        public bool HashFromFileOnLoad_IsStillEqualTo(string fileName) { return HashFromFileOnLoad != null && System.IO.File.Exists(fileName) && HashFromFileOnLoad == HashFromFileOnLoad_ComputeNow(fileName); }
         public void InitMeshAccelerators() { }
         public void InvertMeshOrientation() { }
         public bool IsAddedToViewer { get; set; }
@@ -127,7 +127,11 @@ namespace DentalData
         public string NameOverrideForDisplay { get; set; }
         public string NameOverrideForDisplayOrName => NameOverrideForDisplay ?? Name;
         public bool? IsInBothJaws { get; set; }
-        public ToothPart(ToothPartType partType, Scene scene, string fileName) : base(scene) { PartType = partType; Scene = scene; FileName = fileName; }
+        public ToothPart(ToothPartType partType, Scene scene, string fileName) : base(scene)
+        {
+            PartType = partType; Scene = scene; FileName = fileName;
+            if (System.IO.File.Exists(fileName)) HashFromFileOnLoad = HashFromFileOnLoad_ComputeNow(fileName);
+        }
         public DentalBaseDotNet.Matrix4 CurrentJawTransformation { get; set; } = DentalBaseDotNet.Matrix4.Identity;
         public bool DeformableModeActive { get; set; }
         public bool TeethExistUnsynchronizedCheck => Teeth.Count > 0;

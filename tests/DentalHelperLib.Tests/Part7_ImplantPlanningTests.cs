@@ -268,6 +268,33 @@ namespace DentalHelperLib.Tests
             Assert.Same(abutment, tooth.ImplantConfig);
         }
 
+        // J60: a part loaded from an installed library's mesh file keeps its integrity until the file changes.
+        [Fact]
+        public void J60_PartLoadedFromInstalledLibraryFailsIntegrityOnceItsFileChanges()
+        {
+            string mesh = Path.Combine(_dir, "implant.stl");
+            File.WriteAllText(mesh, "solid implant");
+            var tooth = new Tooth(36);
+            var implant = new ImplantConfig { CAMDescriptorForSelected = "Implant 4.1 : 10", SelectedLibraryEntry = new ImplantLibraryEntry { LibraryType = ImplantLibraryType.Manufactured, FullDirectoryName = _dir } };
+            implant.MeshFileNames[ToothPartType.Implant] = "implant.stl";
+            ImplantLibrary.AvailableImplantConfigs.Add(implant);
+            try
+            {
+                ToothPart part = ImplantLibraryManager.Instance.AddImplantConfigToToothAndSceneAndCheckSetup(implant, ToothPartType.Implant, tooth, new Scene());
+                Assert.True(ImplantLibraryManager.Instance.IsLibraryAvailableAndOfIntegrity(implant, new[] { tooth }, false, out _, out _, out List<ToothPart> unchanged, out _));
+                Assert.Empty(unchanged);
+
+                File.WriteAllText(mesh, "solid changed");
+
+                Assert.False(ImplantLibraryManager.Instance.IsLibraryAvailableAndOfIntegrity(implant, new[] { tooth }, false, out _, out _, out List<ToothPart> changed, out _));
+                Assert.Equal(new[] { part }, changed);
+            }
+            finally
+            {
+                ImplantLibrary.AvailableImplantConfigs.Remove(implant);
+            }
+        }
+
         [Fact]
         public void J58_SceneLoadReportsImplantWithoutSafetyObjectsAndReattachesItsDirection()
         {
