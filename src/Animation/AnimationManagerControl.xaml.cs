@@ -174,13 +174,13 @@ namespace DentalHelperLib.Animation
                     {
                     Track track = _animation.Get( viewerObject, DentalBaseDotNet.Animation.ValueType.Matrix );
                     MenuItem treeItem = _tree.Get( viewerObject.Name );
-                    // A new track starts with the recorded pose at time 0, so playback begins from
-                    // where the object stood when recording began.
+                    // A new track starts with the recorded pose at time 0, or the current pose if
+                    // none was recorded, so playback begins from where the object stood.
                     if(track == null)
                         {
                         track = new ViewerObjectMatrixTrack( viewerObject );
                         _animation.Append( new TrackIdentifier( viewerObject, DentalBaseDotNet.Animation.ValueType.Matrix ), track );
-                        track.Insert( 0, new MatrixFrame( _snapShot[viewerObject] ) );
+                        track.Insert( 0, new MatrixFrame( _snapShot.TryGetValue( viewerObject, out Matrix4 startMatrix ) ? startMatrix : viewerObject.MatrixToWorld ) );
 
                         treeItem = new MenuItem( viewerObject.Name );
 
