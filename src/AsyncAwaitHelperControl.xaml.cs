@@ -131,8 +131,8 @@ namespace DentalHelperLib
                
             } else
             {
-                // The synchronous path reads asyncHelper without a null check.
-                asyncHelper.cancelWait(true, setPrinter_DoNotUse: false, logAsyncWarnings: false);
+                // The synchronous path skips the helper call when no helper is assigned.
+                asyncHelper?.cancelWait(true, setPrinter_DoNotUse: false, logAsyncWarnings: false);
                 if (Canceled != null) { Canceled(this, e); }
             }
         }
