@@ -836,9 +836,13 @@ namespace DentalHelperLib
                                 d.BeginInvoke(delegate ()
                                 {
                                     // If disposal happens before this runs, the handler is skipped
-                                    // and the busy flags stay set.
+                                    // and the busy flags are cleared.
                                     if ((me.m_Disposed) || (me.m_Disposing.GetValueOrDefault(false)))
                                     {
+                                        foreach (FoundFileInfo f in files)
+                                        {
+                                            f.EventReportingIsRunningRightNow = false;
+                                        }
                                         return;
                                     }
 
