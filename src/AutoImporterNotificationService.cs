@@ -65,7 +65,7 @@ namespace DentalHelperLib
 
         private void AutoImporter_OnAutoImporterFileEvent(List<AutoImporter.FoundFileInfo> foundFiles)
         {
-            foreach (var item in _listeners)
+            foreach (var item in _listeners.ToList())
             {
                 if (item != null && !item.BaseWasDisposed)
                 {
