@@ -48,7 +48,7 @@ namespace DentalHelperLib {
 		}
 
 		public static void ToggleVisualizationEnabled(List<ViewerObject> parents) {
-			ToggleVisualizationEnabled<CervicalBorderVisualizer>(parents);
+			ToggleVisualizationEnabled<CervicalBorderVisualizer>(parents?.FindAll(p => IsVisualizationAllowed(p)));
 		}
 
 		public static void InsertVisualPropertiesMenuEntry(System.Windows.Forms.ToolStripItemCollection objectItem, ObjectPartInfo objPart) {

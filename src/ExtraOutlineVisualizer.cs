@@ -30,7 +30,7 @@ namespace DentalHelperLib {
 		}
 
 		public static void ToggleVisualizationEnabled(List<ViewerObject> parents) {
-			ToggleVisualizationEnabled<ExtraOutlineVisualizer>(parents);
+			ToggleVisualizationEnabled<ExtraOutlineVisualizer>(parents?.FindAll(p => IsVisualizationAllowed(p)));
 		}
 
 		public static (System.Windows.Forms.ToolStripMenuItem visualPropertiesItem, int index)? FindVisualPropertiesMenuEntryInsertionPosition(System.Windows.Forms.ToolStripItemCollection objectItem) {
