@@ -146,7 +146,7 @@ namespace DentalHelperLib
 
                     // The control point is the previous sample, so each segment is effectively a
                     // straight chord between neighbouring samples.
-                    pathSegments.Add(new QuadraticBezierSegment(firstPoint, p1, false));
+                    pathSegments.Add(new QuadraticBezierSegment(firstPoint, p1, true));
 
                     minX = Math.Min(minX, p1.X);
                     maxX = Math.Max(maxX, p1.X);
