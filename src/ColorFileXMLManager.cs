@@ -210,17 +210,24 @@ namespace DentalHelperLib
 
         /// <summary>
         /// Counts definitions whose keyword ends with the given text plus optional digits and
-        /// appends that count; with "A Copy" and "A Copy1" present, "A Copy" becomes "A Copy2".
+        /// appends that count, or the next unused number if that keyword is taken; with "A Copy"
+        /// and "A Copy1" present, "A Copy" becomes "A Copy2".
         /// </summary>
         private string CheckIfKeywordExists(string keyword)
         {
             var elementsWithEqualKeyword = _loadedFile.Descendants(COLORDEFINITION_IDENTIFIER).Where(
-                cd => Regex.Match(cd.Element(KEYWORD_IDENTIFIER)?.Value, (keyword + @"\d*$")).Success
+                cd => Regex.Match(cd.Element(KEYWORD_IDENTIFIER)?.Value ?? string.Empty, (keyword + @"\d*$")).Success
                 );
 
             if (elementsWithEqualKeyword.Count() > 0)
             {
-                keyword += elementsWithEqualKeyword.Count().ToString();
+                int suffix = elementsWithEqualKeyword.Count();
+                while (_loadedFile.Descendants(COLORDEFINITION_IDENTIFIER).Any(
+                    cd => cd.Element(KEYWORD_IDENTIFIER)?.Value == keyword + suffix.ToString()))
+                {
+                    suffix++;
+                }
+                keyword += suffix.ToString();
             }
 
             return keyword;
