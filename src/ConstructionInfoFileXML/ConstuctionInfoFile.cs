@@ -466,10 +466,10 @@ namespace ConstructionInfoFileXML
 			// Construction cannot continue without the storage tooth part, because margin lines
 			// and insertion directions are read from its mesh data.
 			if (toothPart == null) throw new NullReferenceException();
-			// Falls back to the reader identity matrix, then to a zero matrix; inverting gives the
+			// Falls back to the reader identity matrix, then to the identity matrix; inverting gives the
 			// map from stored coordinates back into the tooth part system, and the writer uses the
 			// matrix itself, so reading after writing returns the original directions and points.
-			Matrix4 inverseToothPartTransformation = (toothPart.GetMeshData_Matrix4("LoadToothPartMatrix") ?? toothPart.GetMeshData_Matrix4("DentalProjectFileReaderIdentityMatrix") ?? Matrix4.Zero).Inverse();
+			Matrix4 inverseToothPartTransformation = (toothPart.GetMeshData_Matrix4("LoadToothPartMatrix") ?? toothPart.GetMeshData_Matrix4("DentalProjectFileReaderIdentityMatrix") ?? Matrix4.Identity).Inverse();
 
 			// Load
 			ProstheticModelAnalysis = new ProstheticModelAnalysis(jaw);
@@ -527,7 +527,7 @@ namespace ConstructionInfoFileXML
 			if (toothPart == null) return;
 			// Unlike the constructor, the matrix is not inverted, because writing maps from the
 			// tooth part system into the stored system.
-			Matrix4 toothPartTransformation = toothPart.GetMeshData_Matrix4("LoadToothPartMatrix") ?? toothPart.GetMeshData_Matrix4("DentalProjectFileReaderIdentityMatrix") ?? Matrix4.Zero;
+			Matrix4 toothPartTransformation = toothPart.GetMeshData_Matrix4("LoadToothPartMatrix") ?? toothPart.GetMeshData_Matrix4("DentalProjectFileReaderIdentityMatrix") ?? Matrix4.Identity;
 
 			// Save settings
 			DiscardMetaData(toothPart, jaw);
