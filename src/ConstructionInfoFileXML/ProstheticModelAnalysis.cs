@@ -109,7 +109,7 @@ namespace ConstructionInfoFileXML
             // we need to remove the matrix transformations. They are normally (in GUI code) already applied to the data.
             // the internal implementation does apply the transformations to the values AFTER they are read from the
             // given ToothPart, for inspection. This means that we need to invert them (when reading) here.
-            Matrix4 other = (toothPartForStorage.GetMeshData_Matrix4("LoadToothPartMatrix") ?? toothPartForStorage.GetMeshData_Matrix4("DentalProjectFileReaderIdentityMatrix") ?? Matrix4.Zero).Inverse();
+            Matrix4 other = (toothPartForStorage.GetMeshData_Matrix4("LoadToothPartMatrix") ?? toothPartForStorage.GetMeshData_Matrix4("DentalProjectFileReaderIdentityMatrix") ?? Matrix4.Identity).Inverse();
             // A missing mode reads as 0. Write always stores this value, so reading and then
             // writing a part that had no mode adds a mode of 0 to it.
             ModelAnalyseType = toothPartForStorage.GetMeshData_Int("ModelAnalysis.Mode") ?? 0;
@@ -312,8 +312,8 @@ namespace ConstructionInfoFileXML
 
             // Final setup lines accept two stored forms. If a finite center point exists, the
             // plane comes from normal plus point. Otherwise it comes from normal plus distance to
-            // origin. Write stores only the distance form, so reading back data this class wrote
-            // always takes the second branch.
+            // origin. Write stores the distance form and updates a center point only where one is
+            // already stored, so reading back data this class wrote gives the written plane.
             var n = toothPartForStorage.GetMeshData_Direction("ModelAnalysis.FinalSetupLineLower_Left_Normal");
             var p0 = toothPartForStorage.GetMeshData_Point("ModelAnalysis.FinalSetupLineLower_Left_Center");
             var centerDistance = toothPartForStorage.GetMeshData_Double("ModelAnalysis.FinalSetupLineLower_Left_DistanceToOrigin");
@@ -389,7 +389,7 @@ namespace ConstructionInfoFileXML
             // This uses the forward matrix, not the inverse the constructor uses. This puts the
             // values back into the transformed frame they were read from. The lookup order has to
             // match the constructor, or a write followed by a read would not round-trip.
-            Matrix4 other = toothPartForStorage.GetMeshData_Matrix4("LoadToothPartMatrix") ?? toothPartForStorage.GetMeshData_Matrix4("DentalProjectFileReaderIdentityMatrix") ?? Matrix4.Zero;
+            Matrix4 other = toothPartForStorage.GetMeshData_Matrix4("LoadToothPartMatrix") ?? toothPartForStorage.GetMeshData_Matrix4("DentalProjectFileReaderIdentityMatrix") ?? Matrix4.Identity;
             // The mode is written unconditionally, unlike the other members.
             toothPartForStorage.SetMeshData_Int("ModelAnalysis.Mode", ModelAnalyseType);
 
@@ -580,8 +580,8 @@ namespace ConstructionInfoFileXML
             }
 
             // Final setup lines are stored as distance to origin plus normal, not as a center
-            // point. The constructor reads this through its distance fallback. Any stored center
-            // key for the line is left as it was and takes priority on the next read.
+            // point. The constructor reads this through its distance fallback. A center key already
+            // stored for the line is updated as well, since it takes priority on the next read.
             if (FinalSetupLineLowerLeft != null)
             {
                 var c = Plane.ConvertPlaneToCPlane(FinalSetupLineLowerLeft.Value).GetTransformed(other);
@@ -591,6 +591,8 @@ namespace ConstructionInfoFileXML
                     // belongs to the stored frame, not to the frame used inside this object.
                     toothPartForStorage.SetMeshData_Double("ModelAnalysis.FinalSetupLineLower_Left_DistanceToOrigin", c.DistanceToOrigin);
                     toothPartForStorage.SetMeshData_Direction("ModelAnalysis.FinalSetupLineLower_Left_Normal", c.Normal);
+                    if (toothPartForStorage.GetMeshData_Point("ModelAnalysis.FinalSetupLineLower_Left_Center") != null)
+                        toothPartForStorage.SetMeshData_Point("ModelAnalysis.FinalSetupLineLower_Left_Center", c.Point);
                 }
             }
             // The order in which the four setup lines are written does not matter. Each one uses
@@ -602,6 +604,8 @@ namespace ConstructionInfoFileXML
                 {
                     toothPartForStorage.SetMeshData_Double("ModelAnalysis.FinalSetupLineUpper_Left_DistanceToOrigin", c.DistanceToOrigin);
                     toothPartForStorage.SetMeshData_Direction("ModelAnalysis.FinalSetupLineUpper_Left_Normal", c.Normal);
+                    if (toothPartForStorage.GetMeshData_Point("ModelAnalysis.FinalSetupLineUpper_Left_Center") != null)
+                        toothPartForStorage.SetMeshData_Point("ModelAnalysis.FinalSetupLineUpper_Left_Center", c.Point);
                 }
             }
 
@@ -612,6 +616,8 @@ namespace ConstructionInfoFileXML
                 {
                     toothPartForStorage.SetMeshData_Double("ModelAnalysis.FinalSetupLineLower_Right_DistanceToOrigin", c.DistanceToOrigin);
                     toothPartForStorage.SetMeshData_Direction("ModelAnalysis.FinalSetupLineLower_Right_Normal", c.Normal);
+                    if (toothPartForStorage.GetMeshData_Point("ModelAnalysis.FinalSetupLineLower_Right_Center") != null)
+                        toothPartForStorage.SetMeshData_Point("ModelAnalysis.FinalSetupLineLower_Right_Center", c.Point);
                 }
             }
             if (FinalSetupLineUpperRight != null)
@@ -621,6 +627,8 @@ namespace ConstructionInfoFileXML
                 {
                     toothPartForStorage.SetMeshData_Double("ModelAnalysis.FinalSetupLineUpper_Right_DistanceToOrigin", c.DistanceToOrigin);
                     toothPartForStorage.SetMeshData_Direction("ModelAnalysis.FinalSetupLineUpper_Right_Normal", c.Normal);
+                    if (toothPartForStorage.GetMeshData_Point("ModelAnalysis.FinalSetupLineUpper_Right_Center") != null)
+                        toothPartForStorage.SetMeshData_Point("ModelAnalysis.FinalSetupLineUpper_Right_Center", c.Point);
                 }
             }
 
