@@ -182,7 +182,7 @@ internal class ConstructionParamService : IConstructionParamService
             }
             else
             {
-                vs.IsEnabled = true;
+                vs.IsEnabled = !(commonParam.HasValue && double.IsNaN(commonParam.Value));
             }
         }
 
