@@ -107,9 +107,8 @@ namespace DentalBaseDotNetCSharp
             }
             else
             {
-                // This relies on int sliders being the only ones built with zero decimals. A
-                // double slider whose range gives zero decimals would be read as an int parameter,
-                // the Tag cast would fail and nothing would be sent.
+                // This relies on int sliders being the only ones built with zero decimals; double
+                // sliders always get at least one decimal.
                 if (vs.Decimals == 0)
                 {
                     int _val = (int)vs.Value.Value;
@@ -426,8 +425,9 @@ namespace DentalBaseDotNetCSharp
                         vs.MaxSlider = _max;
                         // Shows about four significant digits across the reported range. For a
                         // range of 0..250, Log10(250)=2.39, which floors to 2 and gives 1 decimal.
-                        // For 0..1 it gives 3 decimals.
-                        vs.Decimals = 3-(int)Math.Floor(Math.Log10(Math.Max(Math.Abs(_min), Math.Abs(_max))));
+                        // For 0..1 it gives 3 decimals. At least 1 decimal is kept, so a large range
+                        // is not taken for an int slider.
+                        vs.Decimals = Math.Max(1, 3-(int)Math.Floor(Math.Log10(Math.Max(Math.Abs(_min), Math.Abs(_max)))));
                         // preset is not in range [0,1], so use other range
                         sbRange.IsChecked = null;
                         sbRange.Visibility = Visibility.Hidden;
