@@ -127,7 +127,7 @@ namespace DentalData
                 }
 
                 // Save converted DicomInfoFileXML.DicomInfo object as XML file.
-                SaveDicomInfoToFile(fullPathOfDicomInfoFile, dicomInfoToSave);
+                WriteDicomInfoToFile(fullPathOfDicomInfoFile, dicomInfoToSave);
             }
             catch (System.IO.IOException fe)
             {
@@ -413,12 +413,7 @@ namespace DentalData
         {
             try
             {
-                System.Xml.Serialization.XmlSerializer xmlSerializer = DentalConfig.ConfigBase.GetXmlSerializer(typeof(DicomInfoFileXML.DicomInfo));
-                // File.Create truncates an existing file, so each save replaces the whole content.
-                using (var fileStream = Alphaleonis.Win32.Filesystem.File.Create(fullPathOfDicomInfoFile))
-                {
-                    xmlSerializer.Serialize(fileStream, dicomInfoToSave);
-                }
+                WriteDicomInfoToFile(fullPathOfDicomInfoFile, dicomInfoToSave);
             }
             catch (Exception e)
             {
@@ -433,6 +428,21 @@ namespace DentalData
                 {
                     Trace.WriteLine(failureMsg);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Writes the DicomInfo object instance as XML file with the specified path. Failures are thrown to the caller.
+        /// </summary>
+        /// <param name="fullPathOfDicomInfoFile"></param>
+        /// <param name="dicomInfoToSave"></param>
+        private static void WriteDicomInfoToFile(string fullPathOfDicomInfoFile, DicomInfoFileXML.DicomInfo dicomInfoToSave)
+        {
+            System.Xml.Serialization.XmlSerializer xmlSerializer = DentalConfig.ConfigBase.GetXmlSerializer(typeof(DicomInfoFileXML.DicomInfo));
+            // File.Create truncates an existing file, so each save replaces the whole content.
+            using (var fileStream = Alphaleonis.Win32.Filesystem.File.Create(fullPathOfDicomInfoFile))
+            {
+                xmlSerializer.Serialize(fileStream, dicomInfoToSave);
             }
         }
 
