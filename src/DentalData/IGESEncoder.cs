@@ -91,22 +91,27 @@ namespace DentalData
             // fits within the 72 data columns.
             if (igesLine.Length > 46)
             {
-                // Data is padded to column 72 so the section letter and sequence number land in
-                // fixed columns.
-                while (igesLine.Length < 71)
-                {
-                    igesLine += " ";
-                }
-                // Sequence numbers are right-aligned in three characters; above 999 they widen and
-                // shift the columns.
-                igesLine = igesLine + "1P    " + string.Format("{0,3}", igesIndex) + "\n";
-                iges += igesLine;
-                igesLine = "";
-                igesIndex++;
+                CloseLine();
             }
             // Invariant culture keeps the decimal point from becoming a comma in other locales,
             // which would corrupt the comma-separated parameters.
             igesLine = igesLine + string.Format(System.Globalization.NumberFormatInfo.InvariantInfo, "{0:0.##########}", val) + ",";
+        }
+
+        private void CloseLine()
+        {
+            // Data is padded to column 72 so the section letter and sequence number land in
+            // fixed columns.
+            while (igesLine.Length < 71)
+            {
+                igesLine += " ";
+            }
+            // Sequence numbers are right-aligned in three characters; above 999 they widen and
+            // shift the columns.
+            igesLine = igesLine + "1P    " + string.Format("{0,3}", igesIndex) + "\n";
+            iges += igesLine;
+            igesLine = "";
+            igesIndex++;
         }
 
         public string Code
@@ -115,17 +120,23 @@ namespace DentalData
             {
                 // Each read appends the closing values and changes the current line, so reading
                 // Code twice gives a broken result.
+                // A line too full for the closing values is closed first.
+                if (igesLine.Length + 15 > 71)
+                {
+                    CloseLine();
+                }
                 igesLine += "0.,1.,0.,0.,0.;";
                 while (igesLine.Length < 71)
                 {
                     igesLine += " ";
                 }
-                // The last parameter line always gets number 105, whatever igesIndex has reached.
-                igesLine = igesLine + "1P    105\n";
+                // The last parameter line takes the next sequence number, and the directory entry's
+                // parameter line count follows it.
+                igesLine = igesLine + "1P    " + string.Format("{0,3}", igesIndex) + "\n";
                 // The terminate line counts per section and must match the sequence numbers
                 // written earlier.
-                string part6 = "S      1G      3D      2P    105                                        T      1\n";
-                return iges + igesLine + part6;
+                string part6 = "S      1G      3D      2P" + string.Format("{0,7}", igesIndex) + "                                        T      1\n";
+                return iges.Replace("     126       0       0     105", "     126       0       0" + string.Format("{0,8}", igesIndex)) + igesLine + part6;
             }
         }
     }
