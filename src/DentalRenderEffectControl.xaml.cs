@@ -364,6 +364,7 @@ namespace DentalHelperLib
         private void comboBoxToothPartTypeSelection_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             this.applyRenderEffectToAll.IsChecked = false;
+            this.ApplyRenderEffectToAllPartsOfSpecifiedPartType = false;
         }
 
         #endregion
