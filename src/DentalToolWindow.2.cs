@@ -102,7 +102,7 @@ namespace DentalHelperLib
 			UserControlWithOnlineHelp c = this.Control as UserControlWithOnlineHelp;
 			if (c != null)
 			{
-				OnlineHelpButton.Keyword = c.OnlineHelpKeyword;
+				if (OnlineHelpButton != null) OnlineHelpButton.Keyword = c.OnlineHelpKeyword;
 				if (c is UserControlWithChangeableOnlineHelp)
 				{
 					(c as UserControlWithChangeableOnlineHelp).OnlineHelpButton = this.OnlineHelpButton;
