@@ -120,7 +120,8 @@ namespace DentalHelperLib
             if (uc != null)
             {
                 // files that represent our user controls that have an own page of documentation in our online wiki
-                OnlineHelpButton.Keyword = uc.OnlineHelpKeyword;
+                if (OnlineHelpButton != null)
+                    OnlineHelpButton.Keyword = uc.OnlineHelpKeyword;
 
                 if (uc is UserControlWithChangeableOnlineHelp)
                 {
@@ -338,6 +339,8 @@ namespace DentalHelperLib
         {
             if (Scene != null && !Scene.IsUsingD3DInterop)
             {
+                if (_SceneWindowMouseWheelForwarder != null)
+                    _SceneWindowMouseWheelForwarder.Dispose();
                 _SceneWindowMouseWheelForwarder = new SceneWindowMouseWheelForwarder(this, Scene);
             }
         }
