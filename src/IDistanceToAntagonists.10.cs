@@ -284,6 +284,16 @@ namespace DentalHelperLib
 
             public void Dispose()
             {
+               if (Image != null)
+               {
+                  Image.Dispose();
+                  Image = null;
+               }
+               if (AdditionalImage != null)
+               {
+                  AdditionalImage.Dispose();
+                  AdditionalImage = null;
+               }
 
             }
          }
