@@ -134,8 +134,8 @@ namespace DentalHelperLib {
 
                         ABox3 boundingBoxOfAntagonist = ABox3.EmptyBox;
                         Scene scene = null;
-                        // The map is rebuilt from scratch and holds the world matrix of every part
-                        // that gets rendered this time.
+                        // The map is rebuilt from scratch and holds the matrix, relative to the
+                        // current antagonist jaw transformation, of every part rendered this time.
                         nAMatricesOldRelToCurrentMatrix.Clear();
                         Matrix4 currentJawTransformationOfAntagonist = isUpper ? jaw.CurrentJawTransformationLowerJaw : jaw.CurrentJawTransformationUpperJaw;
                         Matrix4 inverseCurrentJawTransformationOfAntagonist = currentJawTransformationOfAntagonist.isIdentity ? Matrix4.Identity : currentJawTransformationOfAntagonist.Inverse();
@@ -152,7 +152,7 @@ namespace DentalHelperLib {
                                     tpMatrix = Matrix4.Identity;
                                 else
                                     tpMatrix *= inverseCurrentJawTransformationOfAntagonist;
-                                nAMatricesOldRelToCurrentMatrix[tp.ViewerObjectID] = tp.MatrixToWorld;
+                                nAMatricesOldRelToCurrentMatrix[tp.ViewerObjectID] = tpMatrix;
                             }
 
                         if (!boundingBoxOfAntagonist.IsEmpty && scene != null) {
@@ -404,6 +404,7 @@ namespace DentalHelperLib {
                 return null;
             }
 
+            bool claimedToothNumbers = false;
             try {
 
                 DateTime startWaitingForLock = DateTime.Now;
@@ -427,6 +428,7 @@ namespace DentalHelperLib {
                         }
                         foreach (var t in forTheseTeeth)
                             m_GetAntagonistImagesForToothNumberInProgress.Add(t.ToothNumber);
+                        claimedToothNumbers = true;
                         break;
                     }
                 }
@@ -522,6 +524,7 @@ namespace DentalHelperLib {
             } catch (Exception e) {
                 ErrorReporting.HandleException(new Exception("IDistanceToAntagonists.GetAntagonistImageForToothNumber", e), true);
             } finally {
+                if (claimedToothNumbers)
                 lock (m_GetAntagonistImagesForToothNumberInProgress) {
                     foreach (var t in forTheseTeeth)
                         m_GetAntagonistImagesForToothNumberInProgress.Remove(t.ToothNumber);
