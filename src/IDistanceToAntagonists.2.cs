@@ -229,7 +229,7 @@ namespace DentalHelperLib
                             else
                                 transformation *= antagonistTransformationEffect;       // add what the current jaw transformation currently has to render all ScanData ToothParts translated but did not just jet put back onto the viewer object
 
-                            matrixTransformations[toothPart.ViewerObjectID] = toothPart.MatrixToWorld;
+                            matrixTransformations[toothPart.ViewerObjectID] = transformation;
                         }
                     }
 
@@ -515,6 +515,7 @@ namespace DentalHelperLib
             }
             else
             {
+                bool inProgressClaimed = false;
                 try
                 {
                     DateTime start = DateTime.Now;
@@ -548,6 +549,7 @@ namespace DentalHelperLib
                             {
                                 m_GetAntagonistImagesForToothNumberInProgress.Add(tooth.ToothNumber);
                             }
+                            inProgressClaimed = true;
                             break;
                         }
                     }
@@ -669,8 +671,9 @@ namespace DentalHelperLib
                 }
                 finally
                 {
-                    // Runs on every exit, including the timeout and exception returns, removing
-                    // these tooth numbers from the in-progress set.
+                    // Runs on every exit; once this call has claimed its tooth numbers, it
+                    // removes them from the in-progress set.
+                    if (inProgressClaimed)
                     lock (m_GetAntagonistImagesForToothNumberInProgress)
                     {
                         foreach (var tooth in forTheseTeeth)
