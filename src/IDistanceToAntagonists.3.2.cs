@@ -34,7 +34,7 @@ namespace DentalHelperLib
             // instead. That lock guards nothing, and the rest of the teardown still runs.
             lock (m_ToothPartsToDo != null ? m_ToothPartsToDo : new object())
             {
-                if (GPUAccelerationEnabled)
+                if (GPUAccelerationEnabled && m_ToothPartsToDo != null)
                 {
                     // With GPU acceleration the distances are drawn by a shader on each part. Turn
                     // that shader off before the range images it reads from are disposed below.
