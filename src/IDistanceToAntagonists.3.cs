@@ -54,7 +54,7 @@ namespace DentalHelperLib
                 // visualization switched off before the cached images are disposed. Parts already
                 // disposed as viewer objects are skipped.
                 bool gpuAccelerationEnabled = GPUAccelerationEnabled;
-                if (gpuAccelerationEnabled)
+                if (gpuAccelerationEnabled && m_ToothPartsToDo!=null)
                 {
                     foreach (ToothPart part in m_ToothPartsToDo.Keys)
                     {
