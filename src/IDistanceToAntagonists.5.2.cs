@@ -35,7 +35,7 @@ namespace DentalHelperLib
 				// The checks run in order and the first one that returns ends the decision. A part
 				// matched here is never looked at by the veneer or crown rules further down.
 				if (!includeOrthoPlans && isOrthoTpt) return true;
-				if (!includeRestorations && ToothPartTypeCollection.Reconstructions.Contains(tp.PartType)) return false;
+				if (!includeRestorations && ToothPartTypeCollection.Reconstructions.Contains(tp.PartType)) return true;
 				if (includeOrthoPlans)
 				{
 					// Hiding the initial situation only affects non-ortho parts, and only while
