@@ -179,10 +179,10 @@ namespace DentalHelperLib
                 if ((to.InteractiveSessionIncludeOrthoPlans == true && to.InteractiveSessionIncludeInitialSituation == false && IsOrthoPart == false))
                 {
                     if (ToothPartTypeCollection.AdaptedToothOnVirtualPreparations.Join(ToothPartTypeCollection.RestorativeToothModelsBeforeAdaptation).Contains(tpt)
-                        || (tp.Tooth.GetPartByType(ToothPartTypeCollection.AdaptedToothOnVirtualPreparations.Intersection(ToothPartTypeCollection.OrthoPartsForAnOrthoRestorativePlan).Join(ToothPartTypeCollection.OrthoPlanRestorativeToothModels)) != null))
+                        || (tp.Tooth?.GetPartByType(ToothPartTypeCollection.AdaptedToothOnVirtualPreparations.Intersection(ToothPartTypeCollection.OrthoPartsForAnOrthoRestorativePlan).Join(ToothPartTypeCollection.OrthoPlanRestorativeToothModels)) != null))
                     {
 
-                        if (tp.Tooth.GetPartByType(ToothPartTypeCollection.OrthoPartsForAnOrthoRestorativePlan) != null)
+                        if (tp.Tooth?.GetPartByType(ToothPartTypeCollection.OrthoPartsForAnOrthoRestorativePlan) != null)
                         {
                             return true;
                         }
