@@ -81,7 +81,7 @@ public partial class IDistanceToAntagonists : IDisposable
                 foreach (ToothPart key in _additionalPartsToRespectOnMeshChanging.Keys)
                 {
                     foreach (ViewerObject obj in _additionalPartsToRespectOnMeshChanging[key])
-                        obj.OnMeshChanged -= part_OnMeshChanged;
+                        obj.OnMeshChanged -= _additionalPartsToRespectOnMeshChanging_part_OnMeshChanged;
                     _additionalPartsToRespectOnMeshChanging[key].Clear();
                 }
                 _additionalPartsToRespectOnMeshChanging.Clear();

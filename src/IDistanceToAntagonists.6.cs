@@ -341,7 +341,7 @@ namespace DentalHelperLib
 					{
 						foreach (ViewerObject m in _additionalPartsToRespectOnMeshChanging[k])
 						{
-							m.OnMeshChanged -= new OnMeshChangedEvent(part_OnMeshChanged);
+							m.OnMeshChanged -= new OnMeshChangedEvent(_additionalPartsToRespectOnMeshChanging_part_OnMeshChanged);
 						}
 						_additionalPartsToRespectOnMeshChanging[k].Clear();
 					}
