@@ -175,8 +175,9 @@ namespace DentalHelperLib
         /// </summary>
         private bool updateFalseColorsOfDesignedLayers(ToothPart part, bool onlyVisible, bool forceRedraw, bool promiseThat1DTextureWasAlreadyCreated)
         {
-            // Returns false, with nothing changed, when the part is null or when either object
-            // list is null or empty; true means the pass ran, even if no colours were drawn.
+            // Returns false, with nothing changed, when the part is null, when either object
+            // list is null, or when a needed list is empty (angle-to-axis mode needs no reference
+            // objects); true means the pass ran, even if no colours were drawn.
             if (part == null)
                 return false;
             List<ViewerObject> toObjs = null;
@@ -184,7 +185,7 @@ namespace DentalHelperLib
             GetObjectsForVisualization(part, out toObjs, out vObjs);
             if (toObjs == null || vObjs == null)
                 return false;
-            if (toObjs.Count == 0 || vObjs.Count == 0 )
+            if (toObjs.Count == 0 || (vObjs.Count == 0 && this.Mode != IDistanceToAntagonistVisualizationMode.AngleToAxis))
                 return false;
             // The signed distance mode is worked out once from the mode and the part; most
             // branches below pass it on, while the step, cliff and thickness branches use fixed
