@@ -672,12 +672,17 @@ public void updateFalseColors(bool onlyVisible, bool onlyPending = false, bool c
 					_UpdateLabelsAfterNextTimeUpdate = false;
 				}
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				System.Diagnostics.Trace.WriteLine("IDistanceToAntagonist.UpdateFalseColorsFailed: " + ex);
+				if (suppressDrawLock != null)
+				{
+					suppressDrawLock.DisposeBehaviour = DentalBaseDotNet.Viewer.SuppressDrawLock.OnDisposeBehaviour.DontInvokeDrawNow;
+				}
 			}
 			finally
 			{
-				// Measures the whole call, including early returns and swallowed exceptions.
+				// Measures the whole call, including early returns and exceptions.
 				lastUpdateFalseColorMilliSeconds = (DateTime.Now - timeStampBeginUpdateFalseColors).TotalMilliseconds;
 				InvokeOnEnabledDistabledStatusChangedIfRequired(false);
 				InvokeOnColorHealthyFlagsStatusChangedIfRequired(false);
