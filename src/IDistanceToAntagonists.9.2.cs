@@ -105,7 +105,7 @@ namespace DentalHelperLib
                     return null;
                 }
 
-                ABox3 GetExtendedBiggestMyAxisLengthOffset = EstimateLargestToothBox(this.Teeth).Value;
+                ABox3 GetExtendedBiggestMyAxisLengthOffset = EstimateLargestToothBox(this.Teeth).GetValueOrDefault(ABox3.EmptyBox);
 
                 bool need_update = false;
                 Scene thisscene = null;
