@@ -301,6 +301,16 @@ namespace DentalHelperLib
 				}
 				public void Dispose()
 				{
+					if (this.Image != null)
+					{
+						this.Image.Dispose();
+						this.Image = null;
+					}
+					if (this.AdditionalImage != null)
+					{
+						this.AdditionalImage.Dispose();
+						this.AdditionalImage = null;
+					}
 				}
 				public RangeImageObject Image;
 				public Matrix4? ImageRelativePartMatrixDuringGeneration;
