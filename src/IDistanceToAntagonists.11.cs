@@ -396,6 +396,10 @@ namespace DentalHelperLib
                             else
                             {
                                 entry.SegmentationTriedButFailed = false;
+                                if (entry.ExtractedInlayFromScan != null)
+                                {
+                                    entry.ExtractedInlayFromScan.Dispose();
+                                }
                                 entry.ExtractedInlayFromScan = intersectedScanPart;
                                 intersectedScanPart.NameShort = "DistanceToAntagonistExtractedInlayFromScanForToothNumber_" + t.ToothNumber.ToString();
                                 intersectedScanPart.SetMeshData_FromMesh(scan, true);

@@ -477,6 +477,8 @@ namespace DentalHelperLib
                             entry.SegmentationTriedButFailed = false;
 
 
+                            if (!ReferenceEquals(entry.ExtractedInlayFromScan, XtractedInlayFromScan))
+                                entry.ExtractedInlayFromScan?.Dispose();
                             entry.ExtractedInlayFromScan = XtractedInlayFromScan;
                             XtractedInlayFromScan.NameShort = "DistanceToAntagonistExtractedInlayFromScanForToothNumber_" + t.ToothNumber.ToString();
                             XtractedInlayFromScan.SetMeshData_FromMesh(scan, true);
