@@ -330,6 +330,7 @@ namespace DentalHelperLib
             return teeth
                 .Select(t => t.GetConstructionParam(param, false))
                 .Where(v => !double.IsNaN(v))
+                .DefaultIfEmpty(Double.MaxValue)
                 .Aggregate((v1, v2) => Math.Min(v1, v2));
         }
 
