@@ -198,7 +198,7 @@ namespace DentalHelperLib
             if (tooth.ImplantConfigSetup.CurrentImplantConfigSetup.Any(c => ReferenceEquals(c.ImplantConfig, configToRemove)))
             {
                 //iterate in reverse (to be able to use tooth.ImplantConfigSetup.RemoveConfigAndReturnIncompatibleConfigs() here on a "synced" list)
-                foreach (ImplantConfigSet configSet in tooth.ImplantConfigSetup.CurrentImplantConfigSetup.Reverse())
+                foreach (ImplantConfigSet configSet in Enumerable.Reverse(tooth.ImplantConfigSetup.CurrentImplantConfigSetup.ToList()))
                 {
                     // Each removed part is queued for manual disposal before it leaves the scene,
                     // the same as in the other removal paths.
@@ -530,6 +530,10 @@ namespace DentalHelperLib
                         // setup never points at a part that is no longer on the tooth.
                         tooth.ImplantConfigSetup.CurrentImplantConfigSetup.RemoveAll(c => c.ToothPartLoadedFromThisConfig.PartType == implantTypeFromConfigLoadedFromLibrary);
                         tooth.RemovePart(toothPart);
+                        //dispose manually, since this will not happen in GCViewerObject
+                        _objectsToDisposeManually.Add(toothPart);
+                        //remove toothpart from here
+                        scene.RemoveObject(toothPart, false);
                     }
                 }
             }
