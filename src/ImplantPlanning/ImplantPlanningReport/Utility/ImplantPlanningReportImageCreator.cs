@@ -368,7 +368,7 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
             Image img = null;
             // Without a first head scan the OpgImage still carries its caption, but with a null
             // image.
-            if (Jaw.DicomHeadScans[0] != null)
+            if (Jaw.DicomHeadScans.Any() && Jaw.DicomHeadScans[0] != null)
                 img = GenerateXRayPanoramaReportImage(ParentScene, Jaw.DicomHeadScans[0], null, XRAY_PANORAMA_REPORT_IMAGE_HORIZONTAL_WIDTH, DPI, PANORAMA_IMAGE_THRESHOLD, 1f, Jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve, Jaw.ImplantPlanningData.JawAxisTop, Jaw.ImplantPlanningData.PanoramaThickness);
 
             return new OpgImage(img, Config.Translation["ImplantPlanningReport.OpgImageWithoutImplants"]);
@@ -385,7 +385,7 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
         public OpgImage GetXRayPanoramaImageWithImplants()
         {
             Image img = null;
-            if (Jaw.DicomHeadScans[0]!= null)
+            if (Jaw.DicomHeadScans.Any() && Jaw.DicomHeadScans[0]!= null)
                 img = GenerateXRayPanoramaReportImage(ParentScene, Jaw.DicomHeadScans[0], Jaw.AllPartsOfType(ToothPartTypeCollection.DrawnOnXRayPanoramaScreenshotInReport).OfType<ViewerObject>().ToList(), XRAY_PANORAMA_REPORT_IMAGE_HORIZONTAL_WIDTH, DPI, PANORAMA_IMAGE_THRESHOLD, 1f, Jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve, Jaw.ImplantPlanningData.JawAxisTop, Jaw.ImplantPlanningData.PanoramaThickness);
 
             // Only the version with planned parts adds the panoramic distortion warning to the
