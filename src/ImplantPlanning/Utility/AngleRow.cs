@@ -32,8 +32,8 @@ namespace DentalHelperLib.ImplantPlanning.Utility
             // values only when rebound.
             TP = tp;
             // When a List<AngleItem> is passed, Angles is that same list. Any other IEnumerable
-            // yields null here.
-            Angles = angles as List<AngleItem>;
+            // is copied into a new list.
+            Angles = angles as List<AngleItem> ?? (angles == null ? null : new List<AngleItem>(angles));
         }
 
         /// <summary>
