@@ -319,7 +319,7 @@ using static DentalData.SurgicalGuideData;
             riskStructures.Add(ToothPartType.Vessels);
             var boneReductionPartsOnJaw = jawForFindingRiskStructures.AllPartsOfType(riskStructures);
 
-            var boneReductionLayers = Jaw.AllPartsOfType(ToothPartType.SurgicalGuideFreeformBoneReductionLayer);
+            var boneReductionLayers = jaw.AllPartsOfType(ToothPartType.SurgicalGuideFreeformBoneReductionLayer);
             var boneReductionLayerIsUpper = boneReductionLayers.Any(p => p.IsUpper == true);
             var boneReductionLayerIsLower = boneReductionLayers.Any(p => p.IsLower == true);
 
