@@ -111,9 +111,9 @@ namespace DentalHelperLib
 								oldToothRecType == ReconstructionType.removable_denture_with_milled_bar)			//the reconstruction was a vdl/bar type
 							{
 								//The dentureId types are not supported for tissue level implants
-								if (tooth.ImplantType != ImplantType.tisslevel)
+								if (tooth.ImplantType == ImplantType.tisslevel)
 								{
-									//Not a tissue level implant
+									//A tissue level implant
 									replaceToothRecType = true;
 								}
 							}
