@@ -534,6 +534,11 @@ namespace DentalHelperLib
             catch (Exception ex)
             {
                 ErrorReporting.AddSessionEvent("ToothPart from ImportMeshFromVirtuallyToothExtraction could not be loaded! Reason: " + ex.Message);
+                if (importedTP != null)
+                {
+                    scene.RemoveObject(importedTP);
+                    importedTP = null;
+                }
             }
 
             return importedTP;
