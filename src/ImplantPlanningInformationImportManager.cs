@@ -154,7 +154,7 @@ namespace DentalHelperLib
             // one counting as identity. A mismatch is tolerated only when the planning carries a
             // scene orientation transformation after CT alignment.
             if (!ImplantPlanningData.AreTwoMatricesEqual(jawToUpdate.TiltProjectMatrix.Inverse(), implantPlanningInformation.TiltProjectMatrix.GetValueOrDefault(Matrix4.Identity))
-                && !implantPlanningInformation.DicomRegistrationInformation.SceneOrientationTransformationAfterCTAlignmentSpecified)
+                && (implantPlanningInformation.DicomRegistrationInformation == null || !implantPlanningInformation.DicomRegistrationInformation.SceneOrientationTransformationAfterCTAlignmentSpecified))
                 return ImportStates.SkipImportBecauseOfInconsistency;
 
             //BEGIN Fix #37334 (DentaliMports/#3740, 3738): Does this library The implant planning is based on is also available in our library (otherwise we will not be able to display the implant planning correctly).
