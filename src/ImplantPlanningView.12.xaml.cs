@@ -408,9 +408,11 @@ namespace DentalHelperLib
 					}
 				}
 				UpdateOutliningRenderEffect();
-				// This runs even when _secondaryViewControl is null, because it sits outside the
-				// null check above.
-				_secondaryViewControl.UpdateDisplayTitleWidth();
+				// This runs only when _secondaryViewControl has been assigned.
+				if (_secondaryViewControl != null)
+				{
+					_secondaryViewControl.UpdateDisplayTitleWidth();
+				}
 			}
 		}
 
@@ -717,9 +719,11 @@ namespace DentalHelperLib
 				if (IsPanoramic)
 				{
 					InitializeSecondaryView();
-					// DicomObject is used here before the null check below, so a missing scan
-					// fails at this line.
-					DicomObject.VisualizationType = value;
+					// The visualization type is applied only while a scan is loaded.
+					if (DicomObject != null)
+					{
+						DicomObject.VisualizationType = value;
+					}
 					if (PanoramicCutViewVisualizationModes.Contains(value))
 					{
 						if (DicomObject == null)
