@@ -237,7 +237,7 @@ public partial class ImplantPlanningView :
                     // reacting to that change can tell it comes from wheel zooming.
                     zoomingongoing = true;
                     // Scrolling down enlarges the cut texture height by 25 % per notch.
-                    CutTextureHeight = CutTextureHeight * ((e.Delta < 0) ? 1.25 : _initialCutTextureOpacityPrimary);
+                    CutTextureHeight = CutTextureHeight * ((e.Delta < 0) ? 1.25 : 1 / 1.25);
                     zoomingongoing = false;
                     break;
             }
