@@ -652,6 +652,8 @@ namespace DentalHelperLib
                         {
                             // The marker shares the panorama cut texture mesh, so it follows that
                             // view's cut surface.
+                            if (_viewIntersectionMarkerPanorama_Primary != null)
+                                _viewIntersectionMarkerPanorama_Primary.Dispose();
                             _viewIntersectionMarkerPanorama_Primary = MeshFactoryDotNet.CreateSharedMesh(ipv.CutTextureObjectPrimary, null);
 
                             if (_viewIntersectionMarkerPanorama_Primary != null)
