@@ -283,8 +283,8 @@ namespace DentalHelperLib
                         }
                         else if (iplanview.ImplantPlanningViewType == ImplantPlanningViewType.ImplantCrossSection2)
                         {
-                            // The second cross-section view measures from occlusal × mesial, which
-                            // is opposite in sign to mesial × occlusal used for itself below.
+                            // The second cross-section view measures from occlusal × mesial, the
+                            // same axis as used for itself below.
                             iplanview._cutTextureRotationAngle = (this.ImplantAxisOcclusal.Cross(this.ImplantAxisMesial)).CalculateInnerAngleRightHandedUnsigned(iplanview.SecondaryNormal, iplanview.SecondaryDirectionUp);
                         }
                     }
@@ -300,7 +300,7 @@ namespace DentalHelperLib
                             }
                             else if (this.ImplantPlanningViewType == ImplantPlanningViewType.ImplantCrossSection2)
                             {
-                                this._cutTextureRotationAngle = (this.ImplantAxisMesial.Cross(this.ImplantAxisOcclusal)).GetNormalized().CalculateInnerAngleRightHandedUnsigned(this.SecondaryNormal, this.SecondaryDirectionUp);
+                                this._cutTextureRotationAngle = (this.ImplantAxisOcclusal.Cross(this.ImplantAxisMesial)).GetNormalized().CalculateInnerAngleRightHandedUnsigned(this.SecondaryNormal, this.SecondaryDirectionUp);
                             }
                             break;
                         default:

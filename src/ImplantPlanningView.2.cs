@@ -297,7 +297,7 @@ namespace DentalHelperLib
                     else if (ImplantPlanningViewType == ImplantPlanningViewType.ImplantCrossSection)
                         _cutTextureRotationAngle = ImplantAxisMesial.CalculateInnerAngleRightHandedUnsigned(SecondaryNormal, SecondaryDirectionUp);
                     else if (ImplantPlanningViewType == ImplantPlanningViewType.ImplantCrossSection2)
-                        _cutTextureRotationAngle = (ImplantAxisMesial.Cross(ImplantAxisOcclusal).GetNormalized()).CalculateInnerAngleRightHandedUnsigned(SecondaryNormal, SecondaryDirectionUp);
+                        _cutTextureRotationAngle = (ImplantAxisOcclusal.Cross(ImplantAxisMesial).GetNormalized()).CalculateInnerAngleRightHandedUnsigned(SecondaryNormal, SecondaryDirectionUp);
 
                     ImplantPlanningViewFreeFormType = ImplantPlanningViewFreeFormType.NoFreeforming;
                 }
