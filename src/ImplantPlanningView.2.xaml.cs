@@ -96,7 +96,7 @@ namespace DentalHelperLib
 			// The group id takes effect because UseFreeformMovementGroupIds is set on the
 			// settings.
 			CutTextureObjectPrimary.FreeformMovementGroupId = 801;
-			fs.DirectionType = FreeformDirectionType.Custom;
+			if (fs.type != FreeformType.Move) fs.DirectionType = FreeformDirectionType.Custom;
 			ScenePrimary.FreeformButtons = ViewerMouseButtons.Left;
 			ScenePrimary.FreeformSettings = fs;
 
