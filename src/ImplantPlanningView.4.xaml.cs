@@ -82,13 +82,16 @@ namespace DentalHelperLib
                                     SecondaryCenter += move;
                                     rotAroundCutTex = Matrix4.Rotation(SecondaryDirectionUp, CutTextureRotationAngle, ImplantToothPart.GetCenter());
                                     SecondaryNormal = rotAroundCutTex.MultDirMatrix(ImplantAxisOcclusal.Cross(ImplantToothPart.Jaw.ImplantPlanningData.JawAxisTop));
-                                    rotAroundCutTex = Matrix4.Rotation(prevNormal, SecondaryNormal, ImplantToothPart.GetCenter());
-                                    Vec3 rotedMove = rotAroundCutTex.MultDirMatrix(move);
-                                    // The previous offset from the implant is turned by the
-                                    // rotation that carried the previous normal to the new one.
-                                    // The view keeps its position relative to the implant while
-                                    // the cut plane turns, so an offset of 2 stays 2 long.
-                                    SecondaryCenter -= rotedMove;
+                                    if (!prevNormal.isNaN_Or_Infinity)
+                                    {
+                                        rotAroundCutTex = Matrix4.Rotation(prevNormal, SecondaryNormal, ImplantToothPart.GetCenter());
+                                        Vec3 rotedMove = rotAroundCutTex.MultDirMatrix(move);
+                                        // The previous offset from the implant is turned by the
+                                        // rotation that carried the previous normal to the new one.
+                                        // The view keeps its position relative to the implant while
+                                        // the cut plane turns, so an offset of 2 stays 2 long.
+                                        SecondaryCenter -= rotedMove;
+                                    }
                                 }
 
                                 // This overrides the up direction set above for anchor pins. It is
@@ -165,7 +168,7 @@ namespace DentalHelperLib
                             }
                             else
                             {
-                                _ = newUpDir.GetNormalized();
+                                newUpDir = newUpDir.GetNormalized();
                                 SecondaryDirectionUp = newUpDir;
                             }
 

@@ -81,8 +81,12 @@ namespace DentalHelperLib
                                 // new one keeps the view center at the same place relative to the
                                 // implant as the cut turns about its axis. Subtracting it after
                                 // snapping to the implant center leaves that offset in place.
-                                Vec3 offsetTransformed = Matrix4.Rotation(normalOld, SecondaryNormal, ImplantToothPart.GetCenter()).MultDirMatrix(posOffset);
-                                SecondaryCenter -= offsetTransformed;
+                                // Without a previous normal the center stays on the implant center.
+                                if (!normalOld.isNaN_Or_Infinity)
+                                {
+                                    Vec3 offsetTransformed = Matrix4.Rotation(normalOld, SecondaryNormal, ImplantToothPart.GetCenter()).MultDirMatrix(posOffset);
+                                    SecondaryCenter -= offsetTransformed;
+                                }
                             }
                             break;
                         case ImplantPlanningViewType.ImplantCrossSection2:
@@ -103,8 +107,11 @@ namespace DentalHelperLib
                                 Vec3 normalOld = SecondaryNormal;
                                 SecondaryCenter += posOffset;
                                 SecondaryNormal = Matrix4.Rotation(ImplantAxisOcclusal * flip, CutTextureRotationAngle, ImplantToothPart.GetCenter()).MultDirMatrix(ImplantAxisOcclusal.Cross(ImplantAxisMesial));
-                                Vec3 offsetTransformed = Matrix4.Rotation(normalOld, SecondaryNormal, ImplantToothPart.GetCenter()).MultDirMatrix(posOffset);
-                                SecondaryCenter -= offsetTransformed;
+                                if (!normalOld.isNaN_Or_Infinity)
+                                {
+                                    Vec3 offsetTransformed = Matrix4.Rotation(normalOld, SecondaryNormal, ImplantToothPart.GetCenter()).MultDirMatrix(posOffset);
+                                    SecondaryCenter -= offsetTransformed;
+                                }
                             }
                             break;
                         case ImplantPlanningViewType.ImplantAxial:
