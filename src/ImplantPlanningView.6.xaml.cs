@@ -452,9 +452,9 @@ namespace DentalHelperLib
 					primaryToothPart.DeattachViewerObject(secondaryToothPart);
 				}
 
-				// ImplantToothPart was already cleared above, so the Implant case further down
-				// never matches after this.
-				if (IsImplantDependent && vo == ImplantToothPart && primaryToothPart.PartType == DentalData.ToothPartType.Implant)
+				// ImplantToothPart is cleared here only while no implant is focused; otherwise the
+				// Implant case further down resets the focus.
+				if (IsImplantDependent && vo == ImplantToothPart && primaryToothPart.PartType == DentalData.ToothPartType.Implant && DentalHelperLib.ImplantPlanningHelper.FocusedImplant == null)
 					ImplantToothPart = null;
 			}
 
