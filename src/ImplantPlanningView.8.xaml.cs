@@ -96,7 +96,7 @@ namespace DentalHelperLib
                             {
                                 SecondaryNormal = (ImplantToothPart.FreeformingAllowed || ImplantPlanningHelper.TeethThatMayBeFocused == null) ?
                                     Matrix4.Rotation(SecondaryDirectionUp, CutTextureRotationAngle, ImplantToothPart.GetCenter()).MultDirMatrix(ImplantAxisOcclusal.Cross(ImplantAxisOcclusal.Cross(ImplantToothPart.Jaw.ImplantPlanningData.JawAxisTop)))
-                                    : ImplantAxisOcclusal.Cross(ImplantToothPart.Jaw.ImplantPlanningData.JawAxisTop);
+                                    : ImplantAxisOcclusal.Cross(ImplantAxisOcclusal.Cross(ImplantToothPart.Jaw.ImplantPlanningData.JawAxisTop));
                                 // As in the first cross section, the up direction comes from the
                                 // normal just assigned, so it must follow that assignment.
                                 SecondaryDirectionUp = SecondaryDirectionRight * flip;
