@@ -789,7 +789,7 @@ namespace DentalHelperLib
                                 _viewIntersectionMarkerPanorama_Primary.NameShort = "ViewIntersectionMarkerPanoramaPrimary_ImplantPlanningView_" + ImplantPlanningViewType.ToString();
                                 _viewIntersectionMarkerPanorama_Primary.SerializationDisabled = true;
 
-                                ViewIntersectionMarkerPanorama_Primary.SetRenderEffect("IntersectionLine");
+                                _viewIntersectionMarkerPanorama_Primary.SetRenderEffect("IntersectionLine");
                             }
                         }
                     }
