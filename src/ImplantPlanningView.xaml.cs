@@ -604,7 +604,10 @@ namespace DentalHelperLib
                     // scan and cut texture.
                     this.InitializeSecondaryView();
 
-                    this.DicomObject.VisualizationType = value;
+                    if (this.DicomObject != null)
+                    {
+                        this.DicomObject.VisualizationType = value;
+                    }
 
                     // Cut-view modes hide the volume and show the cut texture, but only when a
                     // ridge spline exists. Panorama mode does the reverse.
