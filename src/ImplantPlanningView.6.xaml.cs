@@ -608,7 +608,7 @@ namespace DentalHelperLib
 
 		public DentalData.ToothPart GetFirstVisibleAndIntersectedToothPartUnderMouseRay(DentalData.ToothPartTypeCollection ignoreTheseToothPartTypes, DentalBaseDotNet.Ray mouseRay)
 		{
-			if (SceneSecondary == null || ignoreTheseToothPartTypes == null || mouseRay.Origin.isNaN_Or_Infinity || mouseRay.Direction.isZeroVector || mouseRay.Direction.isNaN_Or_Infinity) return null;
+			if (SceneSecondary == null || CutTextureObject == null || ignoreTheseToothPartTypes == null || mouseRay.Origin.isNaN_Or_Infinity || mouseRay.Direction.isZeroVector || mouseRay.Direction.isNaN_Or_Infinity) return null;
 
 #pragma warning disable CS0618 // Type or member is obsolete
 			// zP makes the ray start at the cut plane, so geometry in front of the cut cannot be

@@ -71,8 +71,9 @@ namespace DentalHelperLib
                 SecondaryDirectionUp = ImplantPlanningHelper.GetDefaultAxisOfImplantPlanningViewType(this, 1);
             }
 
-            // The cut texture is created only once per view and reused afterwards. DicomObject
-            // must already be set here, because it is dereferenced without a check.
+            // The cut texture is created only once per view and reused afterwards. Without it
+            // and without a DicomObject to create it from, initialization stops here.
+            if (_cutTextureObject == null && DicomObject == null) return;
             if (_cutTextureObject == null)
             {
                 DicomObject.StippleAlpha = false;

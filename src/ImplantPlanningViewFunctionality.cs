@@ -40,7 +40,7 @@ namespace DentalHelperLib
         /// </summary>
         public ToothPart GetFirstVisibleAndIntersectedToothPartUnderMouseRay(ToothPartTypeCollection ignoreTheseToothPartTypes, Ray mouseRay)
         {
-            if (SceneSecondary is null || ignoreTheseToothPartTypes is null || mouseRay.Origin.isNaN_Or_Infinity || mouseRay.Direction.isZeroVector || mouseRay.Direction.isNaN_Or_Infinity)
+            if (SceneSecondary is null || CutTextureObject is null || ignoreTheseToothPartTypes is null || mouseRay.Origin.isNaN_Or_Infinity || mouseRay.Direction.isZeroVector || mouseRay.Direction.isNaN_Or_Infinity)
             {
                 return null;
             }
@@ -167,6 +167,10 @@ namespace DentalHelperLib
             }
 
             // The cut texture is created once and reused for every later initialization.
+            if (_cutTextureObject is null && DicomObject is null)
+            {
+                return;
+            }
             if (_cutTextureObject is null)
             {
                 DicomObject.StippleAlpha = false;
