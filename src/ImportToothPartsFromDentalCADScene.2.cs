@@ -232,13 +232,13 @@ namespace DentalHelperLib
         /// <returns>ContinueImport - continue import, SkipImport - skip (continue on further imports)</returns>
         public static ImportStates ValidateScene(SceneFile sceneFileWithPartsToImport, Jaw jawOfCurrentScene_)
         {
-            if (sceneFileWithPartsToImport == null || jawOfCurrentScene_ == null)
+            if (sceneFileWithPartsToImport == null || sceneFileWithPartsToImport._jaw == null || jawOfCurrentScene_ == null)
             {
                 ErrorReporting.AddSessionEvent("No valid input data");
                 return ImportStates.SkipImport;
             }
 
-            // Null _jaw is not checked here, unlike in ImportParts.
+            // Null _jaw was already checked above, as in ImportParts.
             Jaw improtedJaw = sceneFileWithPartsToImport._jaw;
 
             //peristent log the Sessioninfo
