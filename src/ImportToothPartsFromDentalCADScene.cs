@@ -227,7 +227,7 @@ namespace DentalHelperLib
         {
             ImportStates importState = ImportStates.ContinueImport;
 
-            if (sceneFileWithPartsToImport == null || jawOfCurrentScene_ == null)
+            if (sceneFileWithPartsToImport == null || jawOfCurrentScene_ == null || sceneFileWithPartsToImport._jaw == null)
             {
                 ErrorReporting.AddSessionEvent("No valid input data");
                 return ImportStates.SkipImport;
