@@ -630,7 +630,7 @@ namespace DentalHelperLib
         /// Loaded here means the tooth carries surgical kit data. The kit object itself is not
         /// compared.
         /// </summary>
-        private bool IsPlannedKitLoaded => !string.IsNullOrEmpty(PlannedKitKeyword) && (_plannedTooth != null && _plannedTooth.SurgicalGuideConfiguration.SurgicalKitData != null);
+        private bool IsPlannedKitLoaded => !string.IsNullOrEmpty(PlannedKitKeyword) && (_plannedTooth != null && _plannedTooth.SurgicalGuideConfiguration != null && _plannedTooth.SurgicalGuideConfiguration.SurgicalKitData != null);
 
         public string PlannedKitIsLoadedIndicator
         {
