@@ -306,15 +306,15 @@ namespace DentalHelperLib
             //Paste from clipboard
             if (IsCtrl && e.Key == Key.V)
             {
-                // Each clipboard line is taken as one keyword. Blank lines and keywords that are
-                // already selected are rejected by SelectKeyword.
+                // Each clipboard line, stripped of disallowed characters, is taken as one keyword.
+                // Blank lines and keywords that are already selected are rejected by SelectKeyword.
                 using (StringReader reader = new StringReader(Clipboard.GetText()))
                 {
                     string textToAdd = null;
                     // loop thru each line
                     while ((textToAdd = reader.ReadLine()) != null)
                     {
-                        SelectKeyword(textToAdd);
+                        SelectKeyword(KeywordRestriction.Replace(textToAdd, string.Empty));
                     }
                 }
                 e.Handled = true;
