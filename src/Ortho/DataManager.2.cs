@@ -23,7 +23,7 @@ namespace DentalHelperLib.Ortho
 		{
 			if(t == null)
 				return null;
-			// Both false and null from IsOrthoRestorativeTooth lead to null here.
+			// Only false from IsOrthoRestorativeTooth leads to null here; null goes on as if true.
 			if(IsOrthoRestorativeTooth(t) == false)
 				return null;
 			var toothAnatomyWithoutRelevantMargins = t.GetPartByType(ToothPartTypeCollection.AnatomicParts);
@@ -632,7 +632,7 @@ namespace DentalHelperLib.Ortho
 							neighborAlternative = Neighbor[ToothPartType.A_CorrGingiva];
 						if(neighborAlternative == null)
 							neighborAlternative = Neighbor[ToothPartType.VOCorrGingivaMarginalAdaptationModel];
-						return null;
+						break;
 					case ToothPartType.VORestsMarginalAdaptationExactMargin:
 						if(neighborAlternative == null)
 							neighborAlternative = Neighbor[ToothPartType.VORestsMarginalAdaptationExactMargin];
@@ -640,7 +640,7 @@ namespace DentalHelperLib.Ortho
 							neighborAlternative = Neighbor[ToothPartType.A_CorrGingiva];
 						if(neighborAlternative == null)
 							neighborAlternative = Neighbor[ToothPartType.VOCorrGingivaMarginalAdaptationModel];
-						return null;
+						break;
 					case ToothPartType.A_CorrGingivaMesior:
 					case ToothPartType.A_CorrGingivaDistor: {
 						// For bridge abutments the distal part is tried first. The mesial part is
