@@ -84,7 +84,7 @@ namespace DentalHelperLib.Ortho
             if (!TryReadNextAttributeString(data, attributeKey, nextAttributeKey, startIndex,
                     out nextStartIndex, out string attributeValue) ||
                 !int.TryParse(attributeValue, out int enumIntValue) ||
-                !Enum.IsDefined(typeof(InterdentalDistanceType), enumIntValue))
+                !Enum.IsDefined(typeof(EnumType), enumIntValue))
             {
                 return false;
             }
@@ -110,7 +110,7 @@ namespace DentalHelperLib.Ortho
                 return false;
             int nextDataRowStartIndex = string.IsNullOrEmpty(nextKey)
                 ? data.Length
-                : data.IndexOf(";" + nextKey + "=", StringComparison.Ordinal);
+                : data.IndexOf(";" + nextKey + "=", minimumDataLength, StringComparison.Ordinal);
             // Also rejects a missing next key, since IndexOf returns -1.
             if (nextDataRowStartIndex < minimumDataLength)
                 return false;
