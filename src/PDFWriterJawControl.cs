@@ -55,8 +55,8 @@ namespace DentalHelperLib
         }
 
         /// <summary>
-        /// Resets the text labels and removes the rows listed in dynamicallyAddedRows. Rows added
-        /// in UpdateUI are never put in that list, so they stay on the grid across updates.
+        /// Resets the text labels and removes the rows listed in dynamicallyAddedRows together
+        /// with their children. UpdateUI puts every row it adds in that list.
         /// </summary>
         private void ClearUI()
         {
@@ -65,10 +65,15 @@ namespace DentalHelperLib
             lPatientName.Content = "";
             lSceneDate.Content = "";
 
+            var dynamicRowIndices = new HashSet<int>(dynamicallyAddedRows.Select(r => gProjectDataContainer.RowDefinitions.IndexOf(r)));
+            foreach (UIElement child in gProjectDataContainer.Children.Cast<UIElement>().Where(c => dynamicRowIndices.Contains(Grid.GetRow(c))).ToList())
+                gProjectDataContainer.Children.Remove(child);
+
             foreach (RowDefinition rd in dynamicallyAddedRows)
             {
                 gProjectDataContainer.RowDefinitions.Remove(rd);
             }
+            dynamicallyAddedRows.Clear();
 
             // Re-measures so the cleared content gives the control its size before any rebuild.
             UpdateSize();
@@ -139,6 +144,7 @@ namespace DentalHelperLib
                 RowDefinition rd = new RowDefinition();
                 rd.Height = GridLength.Auto;
                 gProjectDataContainer.RowDefinitions.Add(rd);
+                dynamicallyAddedRows.Add(rd);
 
                 var label = new Label();
                 label.Content = ConfigBase.Translation["PDFPrinter.ImplantTypes.Header"];
@@ -155,6 +161,7 @@ namespace DentalHelperLib
                     rd = new RowDefinition();
                     rd.Height = GridLength.Auto;
                     gProjectDataContainer.RowDefinitions.Add(rd);
+                    dynamicallyAddedRows.Add(rd);
 
                     WrapPanel wp = new WrapPanel();
                     gProjectDataContainer.Children.Add(wp);
