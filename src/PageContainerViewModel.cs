@@ -215,7 +215,7 @@ namespace DentalHelperLib
         /// <returns>Returns <see langword="true"/> if the page was deactivated.</returns>
         private bool DeactivatePage(int pageIndex)
         {
-            if (Pages![pageIndex].Content is PageViewModel pageToBeDeactived)
+            if (pageIndex >= 0 && pageIndex < Pages!.Count && Pages[pageIndex].Content is PageViewModel pageToBeDeactived)
             {
                 return pageToBeDeactived.IsActive ? pageToBeDeactived.Deactivate() : true;
             }
