@@ -30,8 +30,8 @@ namespace DentalHelperLib
         protected ProcessorType? ProcessorAs<ProcessorType>()
             where ProcessorType : IProcessor
         {
-            // A direct cast: a processor of another type throws rather than giving null.
-            return (ProcessorType?) ProcessorControl?.Processor;
+            // A type test: a processor of another type gives null.
+            return ProcessorControl?.Processor is ProcessorType processor ? processor : default;
         }
 
 
