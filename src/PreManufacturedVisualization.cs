@@ -84,10 +84,9 @@ namespace DentalHelperLib
             {
                 ti = m_teeth[t];
             }
-            // When the prefabricated part has been replaced, the old entry is disposed and rebuilt
-            // so listeners move to the new part. A change to only the part being constrained does
-            // not rebuild the entry.
-            if (ti.PreManufacturedPart != partPreManufactured)
+            // When the prefabricated part or the part being constrained has been replaced, the old
+            // entry is disposed and rebuilt so listeners move to the new parts.
+            if (ti.PreManufacturedPart != partPreManufactured || ti.PartToConstrain != partToConstrain)
             {
                 ti.Dispose();
                 m_teeth[t] = ti = new ToothInfo(t, partPreManufactured, partToConstrain);
