@@ -399,7 +399,7 @@ namespace DentalHelperLib
                         applicableTeethForAtLeastOneProcessor.Clear();
                         applicableTeethForAtLeastOneProcessor.Add(tBelongsToThisContextMenu);
 
-                        if (p.Tag == null)
+                        if (p != null && p.Tag == null)
                             p.Tag = tBelongsToThisContextMenu;
                     }
                 }
