@@ -31,7 +31,7 @@ namespace DentalHelperLib
             var att = GetForProcessor(otherProcessorType);
 
             //allow all
-            if (att != null && att._AllowAll == true)
+            if (att != null && (att._AllowAll == true || att.AllowedProcessorTypes == null || att.AllowedProcessorTypes.Length == 0))
             {
                 return false;
             }

@@ -47,15 +47,15 @@ namespace DentalHelperLib
         public static bool? CheckProcessorMustNotRunParallelToThisProcessor(Type myProcessorType, List<Tooth> myTeeth, Type otherProcessorType, List<Tooth> otherTeeth, bool checkBothDirections = true)
         {
             var info = ProcessorIsCompatibleWithTheseOtherProcessors.GetForProcessor(otherProcessorType);
-            if (info != null && info._AllowAll)
+            if (info != null && (info._AllowAll || info.AllowedProcessorTypes == null || info.AllowedProcessorTypes.Length == 0))
             {
                 return false;
             }
             if (info != null && info.AllowedProcessorTypes != null)
             {
-                // Walks myProcessorType and its base classes. Listing a base type therefore allows
-                // all of its subclasses.
-                for (Type myProcessorType__ = myProcessorType; myProcessorType__ != typeof(IProcessor); myProcessorType__ = myProcessorType__.BaseType)
+                // Walks myProcessorType and its base classes below IProcessor, or up to object for
+                // a type outside it. Listing a base type therefore allows all of its subclasses.
+                for (Type myProcessorType__ = myProcessorType; myProcessorType__ != null && myProcessorType__ != typeof(IProcessor); myProcessorType__ = myProcessorType__.BaseType)
                 {
                     if (info.AllowedProcessorTypes.Contains(myProcessorType__))
                     {
