@@ -93,6 +93,10 @@ public class ProcessorViewBase : UserControlWithChangeableOnlineHelp,
         {
             m_OpacitiesViewerObjects = new(m_OpacitiesViewerObjectsPostponed);
         }
+        if (m_UseVertexColorFlagsPostponed is not null)
+        {
+            m_UseVertexColorFlags = new(m_UseVertexColorFlagsPostponed);
+        }
 
         // Must run before Unloaded can fire, because Unloaded asks SessionEventsHelper whether to
         // dispose.
@@ -1043,7 +1047,7 @@ public class ProcessorViewBase : UserControlWithChangeableOnlineHelp,
                         VisualTreeConfigurator.Walk(control);
                         control._NeedVisualTreeWalk = false;
                     }
-                    if (control.ProcessorAsyncSettings.ReplaceThisControlWithHelperControlWhileRunning != null)
+                    if (control.ProcessorAsyncSettings?.ReplaceThisControlWithHelperControlWhileRunning != null)
                     {
                         var frameworkElement = control.ProcessorAsyncSettings.ReplaceThisControlWithHelperControlWhileRunning as FrameworkElement;
                         var helperControl = new AsyncAwaitHelperControl();
@@ -1115,10 +1119,10 @@ public class ProcessorViewBase : UserControlWithChangeableOnlineHelp,
                         // false uses EnableCancelOnPrepare, null uses EnableCancel. For example,
                         // null with only EnableCancelOnAccept set gives a busy control that cannot
                         // be cancelled.
-                        control.BusyControl.Cancelable =
+                        control.BusyControl.Cancelable = control.ProcessorAsyncSettings != null && (
                             isAcceptOrPrepare == true && control.ProcessorAsyncSettings.EnableCancelOnAccept ||
                             false == isAcceptOrPrepare && control.ProcessorAsyncSettings.EnableCancelOnPrepare ||
-                            (null == isAcceptOrPrepare && control.ProcessorAsyncSettings.EnableCancel);
+                            (null == isAcceptOrPrepare && control.ProcessorAsyncSettings.EnableCancel));
 
                         control.BusyControl.ProgressBar.Visibility = Visibility.Visible;
                         // The swap happens only when the busy control is not already the content
@@ -1237,6 +1241,7 @@ public class ProcessorViewBase : UserControlWithChangeableOnlineHelp,
             if (controlReference != null && controlReference.TryGetTarget(out control))
             {
                 control._KeepBusyControlActiveForeever = true;
+                controlReference = null;
                 control.DecrementBusyControlActiveLock();
             }
         }
@@ -1631,12 +1636,14 @@ public class ProcessorViewBase : UserControlWithChangeableOnlineHelp,
             // KeepBusyControlActive asks to keep it.
             if (!toggleOn)
             {
-                BusyControl.ProgressBar.Visibility = Visibility.Visible;
+                if (BusyControl != null)
+                    BusyControl.ProgressBar.Visibility = Visibility.Visible;
                 TemporaryShowBusyControl(!toggleOn);
             }
             else
             {
-                BusyControl.ProgressBar.Visibility = Visibility.Hidden;
+                if (BusyControl != null)
+                    BusyControl.ProgressBar.Visibility = Visibility.Hidden;
 
                 if (!ProcessorAsyncSettings.KeepBusyControlActive)
                     TemporaryShowBusyControl(!toggleOn);
@@ -2075,6 +2082,7 @@ public class ProcessorViewBase : UserControlWithChangeableOnlineHelp,
         m_OpacitiesViewerObjectsPostponed = null;
         m_VisibilitiesPostponed = null;
         m_VisibilitiesViewerObjectsPostponed = null;
+        m_UseVertexColorFlagsPostponed = null;
     }
 
     /// <summary>
