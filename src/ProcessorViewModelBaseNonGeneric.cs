@@ -1029,7 +1029,7 @@ namespace DentalHelperLib
                     return true;
             }
             else
-                return true;
+                return false;
         }
         #region jaw events
 
