@@ -628,6 +628,7 @@ namespace DentalHelperLib
                                 fs.SetLength(0);
                                 IFormatter formatter = CreateAndSetupBinaryFormatter(true, out cleanUp);
                                 formatter.SerializeNoWarn(fs, this);
+                                return;
                             }
                         }
                     }

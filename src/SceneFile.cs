@@ -328,6 +328,7 @@ namespace DentalHelperLib
                                     fs.Seek(0, SeekOrigin.Begin);
                                     fs.SetLength(0);
                                     CreateAndSetupBinaryFormatter(true, out asyncSceneDeserializationWithSurrogateCopy, out surrogate).SerializeNoWarn<SceneFile>(fs, this);
+                                    return;
                                 }
                             }
                         }
