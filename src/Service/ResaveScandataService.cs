@@ -262,7 +262,7 @@ namespace DentalHelperLib.Service
             // least one tooth, and every tooth must have a reconstruction type in the allowed set.
             if (!ApplicationSettings.JawRegistrationProcessorResaveUnregisteredFiles)
             {
-                if (!ApplicationSettings.JawRegistrationProcessorResaveUnregisteredFiles_InAllHealthyCase) return false;
+                if (!ApplicationSettings.JawRegistrationProcessorResaveUnregisteredFiles_InAllHealthyCase || tp.Tooth == null || tp.Tooth.Jaw == null) return false;
                 bool allOkay = tp.Tooth.Jaw.Teeth.Count > 0;
                 var okayReconTypes = ReconstructionTypeCollection.TeethWithoutReconstruction.Join(new ReconstructionTypeCollection(ReconstructionType.None, ReconstructionType.FrameworkWithFacing));
                 foreach (Tooth tth in tp.Tooth.Jaw.Teeth)
