@@ -198,7 +198,8 @@ namespace DentalHelperLib.SurgicalGuide
                 var sgBaseMeshDesignInformationStaticJaw = jaw.SurgicalGuideData.SurgicalGuideDesignInformationForEachJaw[mergedSurgicalGuidePartForStaticJaw.JawType];
                 // Starts as the static jaw's design information on purpose; it is replaced below
                 // only when BOTH mode has a MOVING entry, so the moving-jaw steps further down
-                // always have an object to write to.
+                // always have an object; the modified base mesh step skips it while it is the
+                // static jaw's.
                 var sgBaseMeshDesignInformationMovingJaw = jaw.SurgicalGuideData.SurgicalGuideDesignInformationForEachJaw[mergedSurgicalGuidePartForStaticJaw.JawType];
                 // A base mesh counts as modified only when it is an unsegmented part type and no
                 // gingiva contact surface was defined; otherwise this stays null and no modified
@@ -269,10 +270,13 @@ namespace DentalHelperLib.SurgicalGuide
                         if (sgBaseMeshDesignInformationStaticJaw.SaveModifiedSurgicalGuideBaseMeshDuringOutputGeneration && modifiedSurgicalGuideBaseMeshStaticJaw.SaveToFile(MeshFileFormat.STL_Binary, System.IO.Path.ChangeExtension(modifiedSurgicalGuideBaseMeshStaticJaw.SaveFileName, Path.GetExtension(modifiedSurgicalGuideBaseMeshStaticJaw.FileName)), Matrix4.Identity) != RetVal.OK)
                             throw new WriteSurgicalGuideReportException("Saving of modified base mesh for bottom guide design for static jaw was not successful.");
                         //dental servies might not have a base mesh for SG design for the moving jaw
-                        guideBaseChecksum = sgBaseMeshDesignInformationMovingJaw?.ChecksumAtFirstSelectionAsBaseMesh;
-                        sgBaseMeshDesignInformationMovingJaw.SaveModifiedSurgicalGuideBaseMeshDuringOutputGeneration = modifiedSurgicalGuideBaseMeshMovingJaw != null && !guideBaseChecksum.IsNullOrEmpty() && !guideBaseChecksum.Equals(ImplantPlanningHelper.GetChecksumOfMesh(modifiedSurgicalGuideBaseMeshMovingJaw));
-                        if (sgBaseMeshDesignInformationMovingJaw.SaveModifiedSurgicalGuideBaseMeshDuringOutputGeneration && modifiedSurgicalGuideBaseMeshMovingJaw.SaveToFile(MeshFileFormat.STL_Binary, System.IO.Path.ChangeExtension(modifiedSurgicalGuideBaseMeshMovingJaw.SaveFileName, Path.GetExtension(modifiedSurgicalGuideBaseMeshMovingJaw.FileName)), Matrix4.Identity) != RetVal.OK)
-                            throw new WriteSurgicalGuideReportException("Saving of modified base mesh for bottom guide design for moving jaw was not successful.");
+                        if (!ReferenceEquals(sgBaseMeshDesignInformationMovingJaw, sgBaseMeshDesignInformationStaticJaw))
+                        {
+                            guideBaseChecksum = sgBaseMeshDesignInformationMovingJaw?.ChecksumAtFirstSelectionAsBaseMesh;
+                            sgBaseMeshDesignInformationMovingJaw.SaveModifiedSurgicalGuideBaseMeshDuringOutputGeneration = modifiedSurgicalGuideBaseMeshMovingJaw != null && !guideBaseChecksum.IsNullOrEmpty() && !guideBaseChecksum.Equals(ImplantPlanningHelper.GetChecksumOfMesh(modifiedSurgicalGuideBaseMeshMovingJaw));
+                            if (sgBaseMeshDesignInformationMovingJaw.SaveModifiedSurgicalGuideBaseMeshDuringOutputGeneration && modifiedSurgicalGuideBaseMeshMovingJaw.SaveToFile(MeshFileFormat.STL_Binary, System.IO.Path.ChangeExtension(modifiedSurgicalGuideBaseMeshMovingJaw.SaveFileName, Path.GetExtension(modifiedSurgicalGuideBaseMeshMovingJaw.FileName)), Matrix4.Identity) != RetVal.OK)
+                                throw new WriteSurgicalGuideReportException("Saving of modified base mesh for bottom guide design for moving jaw was not successful.");
+                        }
                     }
                 }
 
@@ -294,9 +298,9 @@ namespace DentalHelperLib.SurgicalGuide
 
                 surgicalGuideReport.FilePathCompleteUNC = filePathComplete;
 
-                // The static-jaw guide's hash is taken from FileName, which is not reassigned from
-                // SaveFileName as it is for the other parts below; the hash therefore reflects
-                // whatever file FileName points to.
+                // FileName is set to the path just saved so the hash and the name in the PDF
+                // refer to the written file.
+                mergedSurgicalGuidePartForStaticJaw.FileName = mergedSurgicalGuidePartForStaticJaw.SaveFileName;
                 var fileName = mergedSurgicalGuidePartForStaticJaw.FileName;
                 var filePath = FileIOLongPath.MakeUNC(fileName);
                 var fileHash = GetSHA256Hash(fileName);
@@ -308,6 +312,7 @@ namespace DentalHelperLib.SurgicalGuide
 
                 if (mergedSurgicalGuidePartForMovingJaw != null)
                 {
+                    mergedSurgicalGuidePartForMovingJaw.FileName = mergedSurgicalGuidePartForMovingJaw.SaveFileName;
                     fileName = mergedSurgicalGuidePartForMovingJaw.FileName;
                     filePath = FileIOLongPath.MakeUNC(fileName);
                     fileHash = GetSHA256Hash(fileName);

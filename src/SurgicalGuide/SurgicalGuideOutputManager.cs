@@ -302,6 +302,9 @@ namespace DentalHelperLib.SurgicalGuide
                 foreach (ToothPart part in mergedSurgicalGuidesStaticJaw)
                 {
                     ViewerObject surgicalGuidePart = part;
+                    // FileName is set to the path just saved, so the hash and name below
+                    // describe the file this method wrote.
+                    part.FileName = part.SaveFileName;
                     string filepath = surgicalGuidePart.FileName;
                     string filepathUNC = FileIOLongPath.MakeUNC(filepath);
                     string hashCode = FileUtil.GetSHA256Hash(filepath);
@@ -325,6 +328,7 @@ namespace DentalHelperLib.SurgicalGuide
                     foreach (ToothPart part in mergedSurgicalGuidesMovingJaw)
                     {
                         ViewerObject surgicalGuidePart = part;
+                        part.FileName = part.SaveFileName;
                         string filepath = surgicalGuidePart.FileName;
                         string filepathUNC = FileIOLongPath.MakeUNC(filepath);
                         string hashCode = FileUtil.GetSHA256Hash(filepath);
