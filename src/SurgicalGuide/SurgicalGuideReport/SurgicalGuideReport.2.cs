@@ -1116,7 +1116,10 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport
 
             // The cross-section scenes are kept so they can be disposed once the report is
             // finished.
-            _drillProtocolScenes.AddRange(implantReportImageCreator.ActiveScenes);
+            lock (_drillProtocolScenes)
+            {
+                _drillProtocolScenes.AddRange(implantReportImageCreator.ActiveScenes);
+            }
 
             //Get Tag list from protocol
             item.DrillProtocolTags = protocol.TagList;
@@ -1154,7 +1157,10 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport
 
                         return o;
                     });
-                    _drillProtocolScenes.Add(scene);
+                    lock (_drillProtocolScenes)
+                    {
+                        _drillProtocolScenes.Add(scene);
+                    }
                     // A new jaw holds the preview tooth, so the preview parts are not placed into
                     // the planned jaw.
                     Tooth activeTooth = new Jaw(Application.Current.Dispatcher).GetOrCreateByNumber(tooth.ToothNumber);
@@ -1234,7 +1240,10 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport
                     step.IsLastDrillStep = protocol.LastDrillingStep == pStep;
                     step.DrawingImage = _imageCreator.GetOverviewImageForProtocolStep(activeTooth, step);
 
-                    item.DrillProtocolStepInformationItems.Add(step);
+                    lock (item.DrillProtocolStepInformationItems)
+                    {
+                        item.DrillProtocolStepInformationItems.Add(step);
+                    }
                 }
 
                 multipleTasks1[taskIndex++] = addStep;
