@@ -147,11 +147,12 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport
                 }
 
                 AddLegalInformationPages();
+                int firstScreenshotPageNumber = pages.Count + 1;
                 AddScreenshotPages();
 
-                // Uses the page count plus one after the screenshot pages have already been added.
+                // Points at the first screenshot page, counted before the screenshot pages were added.
                 if (Screenshots.Count > 0)
-                    _tableOfContents.Add(new IndexPageItem((_tableOfContents.Count + 1).ToString() + ". " + ConfigBase.Translation["ImplantPlanningReport.ScreenshotPageHeader"], pages.Count + 1, new List<IndexPageItem>()));
+                    _tableOfContents.Add(new IndexPageItem((_tableOfContents.Count + 1).ToString() + ". " + ConfigBase.Translation["ImplantPlanningReport.ScreenshotPageHeader"], firstScreenshotPageNumber, new List<IndexPageItem>()));
 
                 AddDisclaimerPage();
 

@@ -125,11 +125,12 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport
             // call.
             AddLegalInformationPages();
 
+            int firstScreenshotPageNumber = pages.Count + 1;
             AddScreenshotPages();
 
             if (Screenshots.Count > 0)
             {
-                _tableOfContents.Add(new IndexPageItem((_tableOfContents.Count + 1) + ". " + ConfigBase.Translation["ImplantPlanningReport.ScreenshotPageHeader"], pages.Count + 1, new List<IndexPageItem>()));
+                _tableOfContents.Add(new IndexPageItem((_tableOfContents.Count + 1) + ". " + ConfigBase.Translation["ImplantPlanningReport.ScreenshotPageHeader"], firstScreenshotPageNumber, new List<IndexPageItem>()));
             }
 
             // at the end the disclaimer page is always added
