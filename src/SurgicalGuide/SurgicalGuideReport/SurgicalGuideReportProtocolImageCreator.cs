@@ -1177,9 +1177,9 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport
             var implantCenterVerticalOffsetCombined = implantMatrixCombined * implantCenterVerticalOffset;
             var implantBottom = implantPart.Location - implantHalfHeight;
 
-            // Both operands are int, so the quotient is a whole number before it is stored as
-            // double. For example, 4724 / 2362 gives 2 and 4724 / 3000 gives 1.
-            double ratioOverhangScreenShotScaling = _offscreenImageWidthInPixel / image.Height;
+            // Both operands are taken as double, so the quotient keeps its fraction. For example,
+            // 4724 / 2362 gives 2 and 4724 / 3000 gives about 1.575.
+            double ratioOverhangScreenShotScaling = (double)_offscreenImageWidthInPixel / (double)image.Height;
             var heightArrowEndscreenPosition = scene.ScreenMatrix * implantCenterVerticalOffsetCombined * ratioOverhangScreenShotScaling;
             var sleeveTopScreenPosition = scene.ScreenMatrix * sleeveTop * ratioOverhangScreenShotScaling;
             var implantBottomScreenPosition = scene.ScreenMatrix * implantBottom * ratioOverhangScreenShotScaling;
