@@ -154,11 +154,10 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport
                 footnoteEntryRun.FontSize = 8;
                 footnoteEntryRun.FontWeight = FontWeights.Bold;
 
+                surgicalGuideConfigurationChangedAfterImportFootnote.Text = "";
                 if (properties.HasSignedLibraries)
                 {
-                    // Text is cleared only in the signed case. Without signed libraries, each call
-                    // adds another copy of the inlines.
-                    surgicalGuideConfigurationChangedAfterImportFootnote.Text = "";
+                    // The margin and the number 2 apply only in the signed case.
                     surgicalGuideConfigurationChangedAfterImportFootnote.Margin = new Thickness(5, 2, 2, 0);
                     footnoteEntryRun.Text = "2";
                 }
@@ -315,11 +314,15 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport
                 AddTextCellEntry(grid, ++rowIndex, column, item.DrillLengthForDisplay, item.HasChangedKitConfigurationAfterImport, footnotePrefix);
                 AddTextCellEntry(grid, ++rowIndex, column, item.DrillDiameterForDisplay, item.HasChangedKitConfigurationAfterImport, footnotePrefix);
 
-                // No not-used filler is added here. This relies on the DrillColor being set
-                // whenever the colour row exists.
+                // No not-used filler is added here. A null colour leaves the cell empty when the
+                // colour row exists.
                 if (item.DrillColor != null)
                 {
                     AddColorCellEntry(grid, ++rowIndex, column, item.DrillColor);
+                }
+                else if (properties.HasDrillColors)
+                {
+                    ++rowIndex;
                 }
 
                 if (properties.HasDrillHandles)
@@ -334,14 +337,22 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport
                         {
                             AddImageCellEntry(grid, ++rowIndex, column, item.DrillHandleIcon, null, true);
                         }
+                        else if (properties.HasDrillHandleIcons)
+                        {
+                            ++rowIndex;
+                        }
                     }
                     else
                     {
-                        // Four fillers match the four handle rows. The icon row is not filled.
+                        // Four fillers match the four handle rows. The icon row, if present, is left empty.
                         AddNotUsedCellEntry(grid, ++rowIndex, column);
                         AddNotUsedCellEntry(grid, ++rowIndex, column);
                         AddNotUsedCellEntry(grid, ++rowIndex, column);
                         AddNotUsedCellEntry(grid, ++rowIndex, column);
+                        if (properties.HasDrillHandleIcons)
+                        {
+                            ++rowIndex;
+                        }
                     }
                 }
 
