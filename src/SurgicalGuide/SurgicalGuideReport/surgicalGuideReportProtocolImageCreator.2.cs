@@ -833,11 +833,10 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport {
       var occulusalImplantPointForProtocolStepImage = implant.Location - (offsetOfImplantForMeasurementLine);
 
 
-      // The ratio uses integer division. A remainder is lost before scaling, and an image taller
-      // than the width gives 0.
-      var implantTopPointForProtocolStepImage = scene.ScreenMatrix * boneReferenceOnImplantCenterLine * (_offscreenImageWidthInPixel / offscreenImage.Height);
-      var sleevePointForProtocolStepImageScreenMatrix = scene.ScreenMatrix * originPointForMeasurementLine * (_offscreenImageWidthInPixel / offscreenImage.Height);
-      var implantPointForProtocolStepImage = scene.ScreenMatrix * occulusalImplantPointForProtocolStepImage * (_offscreenImageWidthInPixel / offscreenImage.Height);
+      // The ratio is computed in floating point, so no remainder is lost before scaling.
+      var implantTopPointForProtocolStepImage = scene.ScreenMatrix * boneReferenceOnImplantCenterLine * (_offscreenImageWidthInPixel / (double)offscreenImage.Height);
+      var sleevePointForProtocolStepImageScreenMatrix = scene.ScreenMatrix * originPointForMeasurementLine * (_offscreenImageWidthInPixel / (double)offscreenImage.Height);
+      var implantPointForProtocolStepImage = scene.ScreenMatrix * occulusalImplantPointForProtocolStepImage * (_offscreenImageWidthInPixel / (double)offscreenImage.Height);
 
       var upLift = 0.5;
 
