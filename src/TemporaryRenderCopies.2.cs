@@ -426,13 +426,16 @@ namespace DentalHelperLib
                 }
                 return;
             }
-            if (!_hiddenPartsWithRenderCopies.ContainsKey(tp))
+            using (new Viewer.LockMapIDToViewerObject(this.Viewer))
             {
-                RenderCopyInfo rci = new RenderCopyInfo();
-                rci.ToothPartDisappearLock = new ViewerObject.DisappearLock(tp);
-                _hiddenPartsWithRenderCopies.Add(tp, rci);
+                if (!_hiddenPartsWithRenderCopies.ContainsKey(tp))
+                {
+                    RenderCopyInfo rci = new RenderCopyInfo();
+                    rci.ToothPartDisappearLock = new ViewerObject.DisappearLock(tp);
+                    _hiddenPartsWithRenderCopies.Add(tp, rci);
+                }
+                _hiddenPartsWithRenderCopies[tp].ForceRenderCopyOnNextToggle = true;   
             }
-            _hiddenPartsWithRenderCopies[tp].ForceRenderCopyOnNextToggle = true;   
         }
         public bool UpdateRenderCopies(bool justStoreLastChangedTime = false)
         {
