@@ -33,13 +33,13 @@ namespace DentalHelperLib
         private bool IsPartConsideredForRenderCopy(ToothPart part)
         {
             // A part qualifies when its type is in the given types and it shares at least one
-            // tooth with the teeth. If a restriction list is set, every tooth of the part must
-            // also be in it. For example, a part spanning teeth 11 and 12 with restriction {11}
-            // has a shared count of 1, not 2, so it is excluded.
+            // tooth with the teeth. If a restriction list is set, the part must also hold every
+            // tooth of it. For example, a part on tooth 11 alone with restriction {11, 12} has a
+            // shared count of 1, not 2, so it is excluded.
             if (_types.Contains(part.PartType) && ToothList.TeethSharedWith(_teeth.ToList(), part.Teeth).Count() > 0)
             {
                 if (_RenderCopiesRestrictToPartsThatContainAllOfTheseTeeth == null ||
-                  ToothList.TeethSharedWith(_RenderCopiesRestrictToPartsThatContainAllOfTheseTeeth, part.Teeth).Count() == part.Teeth.Count)  
+                  ToothList.TeethSharedWith(_RenderCopiesRestrictToPartsThatContainAllOfTheseTeeth, part.Teeth).Count() == _RenderCopiesRestrictToPartsThatContainAllOfTheseTeeth.Count)  
                 {
                     return true;
                 }

@@ -42,11 +42,11 @@ namespace DentalHelperLib
             {
                 if (TeethSharedWith(_teeth.ToList(), part.Teeth).Count() > 0)
                 {
-                    // With a restriction list, the count of shared teeth must equal the part's own
-                    // tooth count. A part shared with only some of the listed teeth is then
+                    // With a restriction list, the count of shared teeth must equal the restriction
+                    // list's tooth count. A part shared with only some of the listed teeth is then
                     // skipped.
                     if (_RenderCopiesRestrictToPartsThatContainAllOfTheseTeeth == null ||
-                        TeethSharedWith(_RenderCopiesRestrictToPartsThatContainAllOfTheseTeeth, part.Teeth).Count() == part.Teeth.Count)
+                        TeethSharedWith(_RenderCopiesRestrictToPartsThatContainAllOfTheseTeeth, part.Teeth).Count() == _RenderCopiesRestrictToPartsThatContainAllOfTheseTeeth.Count)
                     {
                         return true;
                     }
@@ -293,6 +293,8 @@ namespace DentalHelperLib
                 return;
             }
 
+            using (new Viewer.LockMapIDToViewerObject(this.Viewer))
+            {
             if (!_hiddenPartsWithRenderCopies.ContainsKey(tp))
             {
 				var r = new RenderCopyInfo();
@@ -301,6 +303,7 @@ namespace DentalHelperLib
 			}
 			// The flag makes the next UpdateLastChangeTime report a change whatever the timestamp.
 			_hiddenPartsWithRenderCopies[tp].ForceRenderCopyOnNextToggle = true;
+            }
         }
 
 
