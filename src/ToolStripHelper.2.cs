@@ -186,7 +186,7 @@ namespace DentalHelperLib
                                 // do not translate "Features"
                                 // do not translate "IMesh.xxx"
                                 // do not translate "GeometricalProperties" because Translations are done above with custom code to show differnet values as well
-                                return;
+                                continue;
                                 #endregion
                             }
                     }

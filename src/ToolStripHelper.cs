@@ -221,25 +221,24 @@ namespace DentalHelperLib
 
                     if (itemName == "Backup.Backup")
                     {
-                        // This returns rather than continues, so once one of these names is met,
-                        // it and every later item in the collection are left untranslated and
-                        // unstyled.
-                        return;
+                        // Only this item is skipped: it is left untranslated and unstyled, and
+                        // the later items in the collection are still handled.
+                        continue;
                     }
                     else
                     if (itemName == "Features")
                     {
-                        return;
+                        continue;
                     }
                     else
                     if (itemName.StartsWith("IMesh."))
                     {
-                        return;
+                        continue;
                     }
                     else
                     if (itemName == "GeometricalProperties")
                     {
-                        return;
+                        continue;
                     }
 
                 }
