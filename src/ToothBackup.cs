@@ -403,6 +403,8 @@ namespace DentalHelperLib
         /// </summary>
         public void AddConstructionParamToBackup(ConstructionParam param)
         {
+            if (!m_ConstructionParametersToBackup.Contains(param)) m_ConstructionParametersToBackup.Add(param);
+
             if (ApplicationSettings.DebugConstructionParamBackups)
             {
                 m_Tooth.Debug_UpdateConstructionParamBackupCount(param, true);
