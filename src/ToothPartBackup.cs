@@ -505,13 +505,13 @@ namespace DentalHelperLib
             {
                 m_Part.Backup_RemoveByID(i);
             }
-            // Success requires the step count to equal m_MeshBackupID afterwards. Any other count
+            // Success requires the step count to equal m_MeshBackupID + 1 afterwards. Any other count
             // returns -1 even though steps were already removed.
-            if (m_Part.Backup_GetCount() != m_MeshBackupID)
+            if (m_Part.Backup_GetCount() != m_MeshBackupID + 1)
             {
                 if (Debugger.IsAttached)
                 {
-                    Trace.Assert(m_Part.Backup_GetCount() == m_MeshBackupID, "RemoveNewerBackupStepsOfPart failed?");
+                    Trace.Assert(m_Part.Backup_GetCount() == m_MeshBackupID + 1, "RemoveNewerBackupStepsOfPart failed?");
                 }
                 return -1;
             }
