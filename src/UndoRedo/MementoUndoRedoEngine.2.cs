@@ -56,7 +56,8 @@ namespace DentalHelperLib.UndoRedo
 
     public void Add(IUndoRedoStep step)
     {
-      // Adding does not clear the redo list, so old redo steps stay available after a new step.
+      // Adding clears the redo list, so old redo steps from a discarded branch are dropped.
+      redo.Clear();
       undo.Add(step);
       OnChanged();
     }
