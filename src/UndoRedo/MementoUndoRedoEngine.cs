@@ -49,6 +49,7 @@ public class MementoUndoRedoEngine : IUndoRedoEngine
     public void Add(IUndoRedoStep step)
     {
         undo.Add(step);
+        redo.Clear();
         OnChanged();
     }
 
