@@ -144,7 +144,7 @@ namespace DentalHelperLib
         }
         /// <summary>
         /// Entry 0 is the earliest first-step time over all parts, and 0 if any part has no
-        /// backups. Each later entry i is the latest time of step i among parts with at least i
+        /// backups. Each later entry i is the latest time of step i among parts with more than i
         /// backups. The list has as many entries as the longest chain, and at least one.
         /// </summary>
         public List<ulong> BackupTimes()
@@ -164,7 +164,7 @@ namespace DentalHelperLib
             wList.Add(wLastBackupTime);
             for (Int32 i = 1; i < wCount; i++)
             {
-                wLastBackupTime = _BackupObjectsAndTimeValues.Max(kvp => kvp.Key.Backup_GetCount() >= i ? kvp.Key.Backup_GetTimeOfStep(i) : 0);
+                wLastBackupTime = _BackupObjectsAndTimeValues.Max(kvp => kvp.Key.Backup_GetCount() > i ? kvp.Key.Backup_GetTimeOfStep(i) : 0);
                 wList.Add(wLastBackupTime);
             }
             return wList;
@@ -403,23 +403,6 @@ namespace DentalHelperLib
                         if (OnUndoRedoActionStart != null)
                         {
                             OnUndoRedoActionStart(this, true);
-                        }
-                        if (wStoreExistingNoNSavedStatesToAllowRedo)
-                        {
-                            foreach (var v in _BackupObjectsAndTimeValues.Keys)
-                            {
-                                // do the following for each only once, so we have all the datasets available in each TP restored by an update iteration:
-                                if (v.Backup_FindBackupID() < 0
-                                    && mode != UndoActionStoreExistingNonSavedStateMode.IgnoreTheseParts
-                                    && mode != UndoActionStoreExistingNonSavedStateMode.DiscardExistingNoNSavedStatesWhichWillNotAllowRedo
-                                    )
-                                {
-                                    v.Backup_StoreData(true);
-                                    if (AdditionalVertexDataFlagsToStore.HasValue
-                                        && AdditionalVertexDataFlagsToStore.Value != (AdditionalVertexDataFlags)0)
-                                        v.Backup_MeshOverwriteCurrentAdditionalVertexDataForMeshEditing(AdditionalVertexDataFlagsToStore.Value);
-					            }
-                            }
                         }
 
                         if (wStoreExistingNoNSavedStatesToAllowRedo)

@@ -406,24 +406,6 @@ public class UndoRedoControlInformation : IUndoRedoControlInformation, IDisposab
 						OnUndoRedoActionStart(this, true);
 					}
 
-					if (storeExistingNoNSavedStatesToAllowRedo)
-					{
-						foreach (ViewerObject p in _BackupObjectsAndTimeValues.Keys)
-						{
-							if (p.Backup_FindBackupID() < 0 && mode != UndoActionStoreExistingNonSavedStateMode.IgnoreTheseParts
-								&& mode!= UndoActionStoreExistingNonSavedStateMode.DiscardExistingNoNSavedStatesWhichWillNotAllowRedo
-								)
-							{
-								p.Backup_StoreData(true);
-								if(AdditionalVertexDataFlagsToStore.HasValue)
-								{
-									if(AdditionalVertexDataFlagsToStore.Value!= AdditionalVertexDataFlags.NONE)
-										p.Backup_MeshOverwriteCurrentAdditionalVertexDataForMeshEditing(AdditionalVertexDataFlagsToStore.Value);
-								}
-							}
-						}
-					}
-
 					// the act needs a stbale order , whcih is not given by dictionary
 					if (storeExistingNoNSavedStatesToAllowRedo)
 					{
