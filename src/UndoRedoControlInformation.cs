@@ -161,7 +161,7 @@ public class UndoRedoControlInformation : IUndoRedoControlInformation, IDisposab
 
 		for (int i = 1; i < max; i++)
 		{
-			var t = _BackupObjectsAndTimeValues.Max(kvp => kvp.Key.Backup_GetCount() >= i ?
+			var t = _BackupObjectsAndTimeValues.Max(kvp => kvp.Key.Backup_GetCount() > i ?
 													kvp.Key.Backup_GetTimeOfStep(i) : 0ul);
 			ret.Add(t);
 		}
