@@ -21,7 +21,7 @@ namespace DentalHelperLib.Util
             mainCalls.DockingAllowed = true;
             mainCalls.AnchorPositon = anchorPosition;
 
-            if (yPositionRelativeToVisual != null)
+            if (yPositionRelativeToVisual != null && yPositionRelativeToVisual.IsDescendantOf(outerWindow))
             {
                 // The visual's origin is converted to window coordinates so the satellite can be
                 // aligned vertically with it.
