@@ -399,8 +399,8 @@ namespace DentalHelperLib
                     if ((int)mode_end > (int)VirtualGingivaConnectToNextBridgeMode.ConnectToParallelJoin || (int)mode_start > (int)VirtualGingivaConnectToNextBridgeMode.ConnectToParallelJoin)
                     {
                         //dont merge other modes with these modes
-                        if (mode_end != VirtualGingivaConnectToNextBridgeMode.DoNotConnect && mode_end != VirtualGingivaConnectToNextBridgeMode.DoNotConnectToPrevious &&
-                            mode_start != VirtualGingivaConnectToNextBridgeMode.DoNotConnect && mode_start != VirtualGingivaConnectToNextBridgeMode.DoNotConnectToNext)
+                        if (mode_end != VirtualGingivaConnectToNextBridgeMode.DoNotConnect && mode_end != VirtualGingivaConnectToNextBridgeMode.DoNotConnectToNext &&
+                            mode_start != VirtualGingivaConnectToNextBridgeMode.DoNotConnect && mode_start != VirtualGingivaConnectToNextBridgeMode.DoNotConnectToPrevious)
                         {
                             bool shouldJoin = false;
                             if (mode_end == VirtualGingivaConnectToNextBridgeMode.ConnectToPrimaryJoin || mode_start == VirtualGingivaConnectToNextBridgeMode.ConnectToSecondaryJoin ||
