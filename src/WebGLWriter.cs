@@ -596,12 +596,22 @@ namespace DentalHelperLib
           // section.
           var radius = Math.Sqrt(regionBox.AxisLengths[1] * regionBox.AxisLengths[1] + regionBox.AxisLengths[2] * regionBox.AxisLengths[2]) + ApplicationSettings.WebViewDicomImageExportSpaceAroundImplant;
 
-          // The markers are added to the live scene and are not removed here.
-          scene.AddBoxMarker(boundingBoxO, Color.Red).Wireframe = true;
-          scene.AddBoxMarker(regionBox, Color.Green).Wireframe = true;
+          // The markers are added to the live scene and removed again once the slices are generated.
+          var boundingBoxMarker = scene.AddBoxMarker(boundingBoxO, Color.Red);
+          boundingBoxMarker.Wireframe = true;
+          var regionBoxMarker = scene.AddBoxMarker(regionBox, Color.Green);
+          regionBoxMarker.Wireframe = true;
 
-
-          var dicomImageParts = GenerateDicomCrossSectionImages(scene, dicom, axisOcclusal * spaceAroundImplant, axisMesial * radius, location, ApplicationSettings.WebViewDicomImageExportImageCountPerImplant, ApplicationSettings.WebViewDicomImageExportImageResolutionFactor);
+          List<Image2DPart> dicomImageParts;
+          try
+          {
+            dicomImageParts = GenerateDicomCrossSectionImages(scene, dicom, axisOcclusal * spaceAroundImplant, axisMesial * radius, location, ApplicationSettings.WebViewDicomImageExportImageCountPerImplant, ApplicationSettings.WebViewDicomImageExportImageResolutionFactor);
+          }
+          finally
+          {
+            scene.RemoveObject(boundingBoxMarker);
+            scene.RemoveObject(regionBoxMarker);
+          }
 
           // Implants that produce no slices are skipped, so the outer list never holds empty
           // lists.
