@@ -2469,7 +2469,7 @@ namespace DentalHelperLib
             {
                 WizardControls.OnlineHelpButton.Keyword = View.OnlineHelpKeyword;
 
-                var uc = (m_currentcontrol as UserControlWithChangeableOnlineHelp);
+                var uc = (View as UserControlWithChangeableOnlineHelp);
                 if (uc != null)
                 {
                     uc.OnlineHelpButton = WizardControls.OnlineHelpButton;
