@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using Xunit;
 
 namespace DentalHelperLib.Tests
@@ -27,6 +28,33 @@ namespace DentalHelperLib.Tests
             Assert.Equal("#FFFFFF", backup.ColorProperties[0].Value);
             Assert.Equal("1.0", backup.NumericProperties[0].Value);
             Assert.Single(backup.NumericProperties);
+        }
+
+        // A numbered keyword freed by a deletion must not make the next new entry repeat a
+        // keyword that is still in the file.
+        [Fact]
+        public void NewEntryAfterADeletedNumberedEntryGetsAnUnusedKeyword()
+        {
+            string file = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllText(file, "<ColorDefinitions>\n</ColorDefinitions>");
+                var manager = new ColorFileXMLManager();
+                manager.LoadFile(file);
+                manager.AddEntry();
+                var first = manager.AddEntry();
+                var second = manager.AddEntry();
+                manager.RemoveEntry(first);
+
+                var added = manager.AddEntry();
+
+                Assert.Equal("ToothPartType.Undefined2", second.Keyword);
+                Assert.Equal("ToothPartType.Undefined3", added.Keyword);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
     }
 }
