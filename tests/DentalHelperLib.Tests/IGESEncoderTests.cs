@@ -22,5 +22,26 @@ namespace DentalHelperLib.Tests
             Assert.Contains("0.,1.,0.,0.,0.;", code);
             Assert.EndsWith("T      1\n", code);
         }
+
+        [Fact]
+        public void LinesKeepTheirColumnsAndTheParameterCountFollowsTheLastLine()
+        {
+            var encoder = new IGESEncoder("a.igs");
+            foreach (var v in new[] { -12.3456789012, -23.4567890123, -34.5678901234, -45.6789012345, -56.7890123456, -67.8901234567 })
+            {
+                encoder.AddValue(v);
+            }
+
+            string[] lines = encoder.Code.TrimEnd('\n').Split('\n');
+
+            string[] pLines = System.Array.FindAll(lines, l => l.Contains("1P "));
+            for (int i = 0; i < pLines.Length; i++)
+            {
+                Assert.Equal(80, pLines[i].Length);
+                Assert.Equal(i + 1, int.Parse(pLines[i].Substring(73)));
+            }
+            Assert.Equal(pLines.Length, int.Parse(System.Array.Find(lines, l => l.EndsWith("D      2")).Substring(24, 8)));
+            Assert.Contains("P" + string.Format("{0,7}", pLines.Length), lines[lines.Length - 1]);
+        }
     }
 }
