@@ -81,6 +81,16 @@ namespace DentalHelperLib.Tests
             }
         }
 
+        // With ortho plans shown and the initial situation hidden, a part that has no single
+        // tooth (jaw scan data) is checked like any other and kept.
+        [Fact]
+        public void TreatmentPlanKeepsAPartWithoutATooth()
+        {
+            var jawScan = new ToothPart { PartType = ToothPartType.TPT_SCAN_ORIGINAL_Full };
+            var plan = new TreatmentPlanOptions { InteractiveSessionIncludeOrthoPlans = true, InteractiveSessionIncludeInitialSituation = false };
+            Assert.False(IDistanceToAntagonists.IsPartExcludeDueToTreatmentPlanOptions(plan, jawScan, false));
+        }
+
         // None is no mode; the antagonist and adjacent modes are the plain ones; every other mode
         // is special. Colouring priority is the position in the ordered part-type list.
         [Fact]
