@@ -132,6 +132,19 @@ namespace DentalHelperLib.Tests
             Assert.False(IDistanceToAntagonists.ColorPartByDistancesToRangeImages(part, new IDistanceToAntagonists.ToothPartToDoInfo(), null, 0, 1, false, null));
         }
 
+        // Disposing a part's to-do info disposes the range images of its neighbours as well.
+        [Fact]
+        public void ToDoInfoDisposesItsNeighbourImages()
+        {
+            var image = new RangeImageObject(null, 10, 10, 10, 10);
+            var additional = new RangeImageObject(null, 10, 10, 10, 10);
+            var info = new IDistanceToAntagonists.ToothPartToDoInfo();
+            info.NeighborInfos[0] = new IDistanceToAntagonists.ToothPartToDoInfo.NeighborInfo { Image = image, AdditionalImage = additional };
+            info.Dispose();
+            Assert.True(image.IsDisposedViewerObject);
+            Assert.True(additional.IsDisposedViewerObject);
+        }
+
         // A visualisation lock switches every map off until the last nested lock is released; a
         // second Dispose of one lock releases nothing more.
         [Fact]
