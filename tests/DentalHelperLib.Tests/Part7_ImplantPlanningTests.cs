@@ -351,5 +351,24 @@ namespace DentalHelperLib.Tests
             Assert.Equal(0, ImplantPlanningHelper.CalculateAngleBetweenToothParts(implant, abutment, false), 6);
             Assert.Equal(45, ImplantPlanningHelper.CalculateAngleBetweenToothParts(implant, abutment, true), 6);
         }
+
+        // J58 (bone reduction): the layers of the jaw passed in are checked against the planning jaw's risk structures.
+        [Fact]
+        public void J58_BoneReductionLayerOfPassedJawWithoutRiskStructuresIsReported()
+        {
+            Jaw savedJaw = ImplantPlanningHelper.Jaw;
+            ImplantPlanningHelper.Jaw = new Jaw();
+            try
+            {
+                var jaw = new Jaw();
+                jaw.AllParts.Add(new ToothPart { PartType = ToothPartType.SurgicalGuideFreeformBoneReductionLayer, IsLower = true });
+
+                Assert.True(ImplantPlanningHelper.AreRiskStructuresForBoneReductionMissing(jaw));
+            }
+            finally
+            {
+                ImplantPlanningHelper.Jaw = savedJaw;
+            }
+        }
     }
 }
