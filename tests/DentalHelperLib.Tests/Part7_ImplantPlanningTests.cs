@@ -190,6 +190,32 @@ namespace DentalHelperLib.Tests
             Assert.False(added.SafetyDistanceObject.Visible);
         }
 
+        // J59: a denture-id reconstruction is not supported on a tissue-level implant, so the planned type replaces it.
+        [Fact]
+        public void J59_DentureIdReconstructionOfTissueLevelImplantTakesThePlannedType()
+        {
+            DentalData.Config.ApplicationSettings.ImplantPlanningMode = false;
+            bool preserve = DentalData.Config.ApplicationSettings.ImmediateLoadPreserveAdvancedReconstructionTypesFromDentalProject;
+            DentalData.Config.ApplicationSettings.ImmediateLoadPreserveAdvancedReconstructionTypesFromDentalProject = true;
+            try
+            {
+                var jaw = new Jaw();
+                var tooth = new Tooth(36) { ImplantType = ImplantType.tisslevel, ReconstructionType = ReconstructionType.removable_denture_with_id_array };
+                jaw.AddTooth(tooth);
+                ImplantPlanningInfo planning = MakePlanning("guid-1", 1);
+                planning.GeneralToothInformation[0].ImplantType = ImplantType.tisslevel;
+                planning.GeneralToothInformation[0].ReconstructionType = ReconstructionType.CROWN;
+
+                ImplantPlanningInformationImportManager.Instance.UpdateJawWithImportedImplantPlanningInformation(jaw, new Scene(), planning);
+
+                Assert.Equal(ReconstructionType.CROWN, tooth.ReconstructionType);
+            }
+            finally
+            {
+                DentalData.Config.ApplicationSettings.ImmediateLoadPreserveAdvancedReconstructionTypesFromDentalProject = preserve;
+            }
+        }
+
         [Fact]
         public void J59_RecalledLibrarySignatureIsInvalid()
         {
