@@ -27,6 +27,9 @@ namespace DentalHelperLib.Tests
         [Registration3DToolIsCompatibleWithTheseOtherProcessors(typeof(Crown))]
         private class Registration3D : IProcessor { }
 
+        [ProcessorIsCompatibleWithTheseOtherProcessors("DentalProcessors.NoSuchProcessor")]
+        private class Preview : IProcessor { }
+
         private static readonly List<Tooth> Teeth = new List<Tooth>();
 
         [Fact]
@@ -45,6 +48,12 @@ namespace DentalHelperLib.Tests
             Assert.True(ProcessorIsCompatibleWithTheseOtherProcessors.CheckProcessorMustNotRunParallelToThisProcessor(typeof(Ruler), Teeth, typeof(Measure), Teeth));
             Assert.True(ProcessorIsCompatibleWithTheseOtherProcessors.CheckProcessorMustNotRunParallelToThisProcessor(typeof(Measure), Teeth, typeof(Ruler), Teeth));
             Assert.False(ProcessorIsCompatibleWithTheseOtherProcessors.CheckProcessorMustNotRunParallelToThisProcessor(typeof(Ruler), Teeth, typeof(Margin), Teeth));
+        }
+
+        [Fact]
+        public void AllowListWithNoTypeFoundAdmitsEveryProcessor()
+        {
+            Assert.False(ProcessorIsCompatibleWithTheseOtherProcessors.CheckProcessorMustNotRunParallelToThisProcessor(typeof(Ruler), Teeth, typeof(Preview), Teeth));
         }
 
         [Fact]
