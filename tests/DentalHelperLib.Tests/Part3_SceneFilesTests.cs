@@ -184,6 +184,21 @@ namespace DentalHelperLib.Tests
         }
 
         [Fact]
+        public void RestrictionListKeepsOnlyPartsThatHoldAllListedTeeth()
+        {
+            var (jaw, scene, single) = JawWithChangedPart(ToothPartType.Healthy);
+            var bridge = new ToothPart(ToothPartType.Healthy, scene) { IsAddedToViewer = true };
+            jaw.GetOrCreateByNumber(11).AddPart(bridge);
+            jaw.GetOrCreateByNumber(12).AddPart(bridge);
+            var restriction = new List<Tooth> { jaw.GetOrCreateByNumber(11), jaw.GetOrCreateByNumber(12) };
+
+            var copies = new TemporaryRenderCopies(jaw.Teeth, new[] { ToothPartType.Healthy }, false, restriction);
+
+            Assert.Equal(new[] { bridge }, copies.PartsThatMayGetCopied);
+            Assert.DoesNotContain(single, copies.PartsThatMayGetCopied);
+        }
+
+        [Fact]
         public void CervicalBorderOverlaySharesTheParentMeshOnceAndOnlyForAllowedParts()
         {
             Config.ApplicationSettings.CervicalBorderVisualizationAllowed = true;
