@@ -54,6 +54,22 @@ namespace DentalHelperLib.Tests
         }
 
         [Fact]
+        public void AddingAStepAfterUndoDropsTheRedoSteps()
+        {
+            var log = new List<string>();
+            var engine = new MementoUndoRedoEngine();
+            engine.Add(new Snapshot(log, "A"));
+            engine.Add(new Snapshot(log, "B"));
+            engine.Undo();
+
+            engine.Add(new Snapshot(log, "C"));
+            engine.Redo();
+
+            Assert.False(engine.HasRedo);
+            Assert.Equal(new[] { "undo:A" }, log);
+        }
+
+        [Fact]
         public void RunProcessReturnsTrueWhenTheProcessEnds()
         {
             var service = new RunProcessService();
