@@ -39,6 +39,18 @@ namespace DentalHelperLib.Tests
         }
 
         [Fact]
+        public void AConstructionParamAddedToABackupIsInTheBackup()
+        {
+            var tooth = ToothWithCrown(out _, out _);
+            var backup = new IProcessorBackup();
+            backup.AddBackup(tooth, new ToothPartTypeCollection(ToothPartType.CROWN), new ConstructionParamCollection(), false, "CrownProcessor", false);
+
+            backup.GetBackup(tooth).AddConstructionParamToBackup(ConstructionParam.CrownCliffDistance);
+
+            Assert.True(backup.GetBackup(tooth).IsConstructionParamInBackup(ConstructionParam.CrownCliffDistance));
+        }
+
+        [Fact]
         public void TrimAfterUndoDropsTheMeshStepsStoredAfterTheBackup()
         {
             var tooth = ToothWithCrown(out var crown, out _);
