@@ -652,6 +652,8 @@ namespace DentalHelperLib
                         {
                             // The marker shares the panorama cut texture mesh, so it follows that
                             // view's cut surface.
+                            if (_viewIntersectionMarkerPanorama_Primary != null)
+                                _viewIntersectionMarkerPanorama_Primary.Dispose();
                             _viewIntersectionMarkerPanorama_Primary = MeshFactoryDotNet.CreateSharedMesh(ipv.CutTextureObjectPrimary, null);
 
                             if (_viewIntersectionMarkerPanorama_Primary != null)
@@ -667,7 +669,7 @@ namespace DentalHelperLib
                                 _viewIntersectionMarkerPanorama_Primary.NameShort = "ViewIntersectionMarkerPanoramaPrimary_ImplantPlanningView_" + ImplantPlanningViewType;
                                 _viewIntersectionMarkerPanorama_Primary.SerializationDisabled = true;
 
-                                ViewIntersectionMarkerPanorama_Primary.SetRenderEffect("IntersectionLine");
+                                _viewIntersectionMarkerPanorama_Primary.SetRenderEffect("IntersectionLine");
                             }
                         }
                     }

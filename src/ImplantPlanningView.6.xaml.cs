@@ -452,9 +452,9 @@ namespace DentalHelperLib
 					primaryToothPart.DeattachViewerObject(secondaryToothPart);
 				}
 
-				// ImplantToothPart was already cleared above, so the Implant case further down
-				// never matches after this.
-				if (IsImplantDependent && vo == ImplantToothPart && primaryToothPart.PartType == DentalData.ToothPartType.Implant)
+				// ImplantToothPart is cleared here only while no implant is focused; otherwise the
+				// Implant case further down resets the focus.
+				if (IsImplantDependent && vo == ImplantToothPart && primaryToothPart.PartType == DentalData.ToothPartType.Implant && DentalHelperLib.ImplantPlanningHelper.FocusedImplant == null)
 					ImplantToothPart = null;
 			}
 
@@ -608,7 +608,7 @@ namespace DentalHelperLib
 
 		public DentalData.ToothPart GetFirstVisibleAndIntersectedToothPartUnderMouseRay(DentalData.ToothPartTypeCollection ignoreTheseToothPartTypes, DentalBaseDotNet.Ray mouseRay)
 		{
-			if (SceneSecondary == null || ignoreTheseToothPartTypes == null || mouseRay.Origin.isNaN_Or_Infinity || mouseRay.Direction.isZeroVector || mouseRay.Direction.isNaN_Or_Infinity) return null;
+			if (SceneSecondary == null || CutTextureObject == null || ignoreTheseToothPartTypes == null || mouseRay.Origin.isNaN_Or_Infinity || mouseRay.Direction.isZeroVector || mouseRay.Direction.isNaN_Or_Infinity) return null;
 
 #pragma warning disable CS0618 // Type or member is obsolete
 			// zP makes the ray start at the cut plane, so geometry in front of the cut cannot be

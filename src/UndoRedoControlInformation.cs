@@ -161,7 +161,7 @@ public class UndoRedoControlInformation : IUndoRedoControlInformation, IDisposab
 
 		for (int i = 1; i < max; i++)
 		{
-			var t = _BackupObjectsAndTimeValues.Max(kvp => kvp.Key.Backup_GetCount() >= i ?
+			var t = _BackupObjectsAndTimeValues.Max(kvp => kvp.Key.Backup_GetCount() > i ?
 													kvp.Key.Backup_GetTimeOfStep(i) : 0ul);
 			ret.Add(t);
 		}
@@ -404,24 +404,6 @@ public class UndoRedoControlInformation : IUndoRedoControlInformation, IDisposab
 					if (OnUndoRedoActionStart != null)
 					{
 						OnUndoRedoActionStart(this, true);
-					}
-
-					if (storeExistingNoNSavedStatesToAllowRedo)
-					{
-						foreach (ViewerObject p in _BackupObjectsAndTimeValues.Keys)
-						{
-							if (p.Backup_FindBackupID() < 0 && mode != UndoActionStoreExistingNonSavedStateMode.IgnoreTheseParts
-								&& mode!= UndoActionStoreExistingNonSavedStateMode.DiscardExistingNoNSavedStatesWhichWillNotAllowRedo
-								)
-							{
-								p.Backup_StoreData(true);
-								if(AdditionalVertexDataFlagsToStore.HasValue)
-								{
-									if(AdditionalVertexDataFlagsToStore.Value!= AdditionalVertexDataFlags.NONE)
-										p.Backup_MeshOverwriteCurrentAdditionalVertexDataForMeshEditing(AdditionalVertexDataFlagsToStore.Value);
-								}
-							}
-						}
 					}
 
 					// the act needs a stbale order , whcih is not given by dictionary

@@ -190,6 +190,32 @@ namespace DentalHelperLib.Tests
             Assert.False(added.SafetyDistanceObject.Visible);
         }
 
+        // J59: a denture-id reconstruction is not supported on a tissue-level implant, so the planned type replaces it.
+        [Fact]
+        public void J59_DentureIdReconstructionOfTissueLevelImplantTakesThePlannedType()
+        {
+            DentalData.Config.ApplicationSettings.ImplantPlanningMode = false;
+            bool preserve = DentalData.Config.ApplicationSettings.ImmediateLoadPreserveAdvancedReconstructionTypesFromDentalProject;
+            DentalData.Config.ApplicationSettings.ImmediateLoadPreserveAdvancedReconstructionTypesFromDentalProject = true;
+            try
+            {
+                var jaw = new Jaw();
+                var tooth = new Tooth(36) { ImplantType = ImplantType.tisslevel, ReconstructionType = ReconstructionType.removable_denture_with_id_array };
+                jaw.AddTooth(tooth);
+                ImplantPlanningInfo planning = MakePlanning("guid-1", 1);
+                planning.GeneralToothInformation[0].ImplantType = ImplantType.tisslevel;
+                planning.GeneralToothInformation[0].ReconstructionType = ReconstructionType.CROWN;
+
+                ImplantPlanningInformationImportManager.Instance.UpdateJawWithImportedImplantPlanningInformation(jaw, new Scene(), planning);
+
+                Assert.Equal(ReconstructionType.CROWN, tooth.ReconstructionType);
+            }
+            finally
+            {
+                DentalData.Config.ApplicationSettings.ImmediateLoadPreserveAdvancedReconstructionTypesFromDentalProject = preserve;
+            }
+        }
+
         [Fact]
         public void J59_RecalledLibrarySignatureIsInvalid()
         {
@@ -350,6 +376,25 @@ namespace DentalHelperLib.Tests
 
             Assert.Equal(0, ImplantPlanningHelper.CalculateAngleBetweenToothParts(implant, abutment, false), 6);
             Assert.Equal(45, ImplantPlanningHelper.CalculateAngleBetweenToothParts(implant, abutment, true), 6);
+        }
+
+        // J58 (bone reduction): the layers of the jaw passed in are checked against the planning jaw's risk structures.
+        [Fact]
+        public void J58_BoneReductionLayerOfPassedJawWithoutRiskStructuresIsReported()
+        {
+            Jaw savedJaw = ImplantPlanningHelper.Jaw;
+            ImplantPlanningHelper.Jaw = new Jaw();
+            try
+            {
+                var jaw = new Jaw();
+                jaw.AllParts.Add(new ToothPart { PartType = ToothPartType.SurgicalGuideFreeformBoneReductionLayer, IsLower = true });
+
+                Assert.True(ImplantPlanningHelper.AreRiskStructuresForBoneReductionMissing(jaw));
+            }
+            finally
+            {
+                ImplantPlanningHelper.Jaw = savedJaw;
+            }
         }
     }
 }

@@ -81,6 +81,16 @@ namespace DentalHelperLib.Tests
             }
         }
 
+        // With ortho plans shown and the initial situation hidden, a part that has no single
+        // tooth (jaw scan data) is checked like any other and kept.
+        [Fact]
+        public void TreatmentPlanKeepsAPartWithoutATooth()
+        {
+            var jawScan = new ToothPart { PartType = ToothPartType.TPT_SCAN_ORIGINAL_Full };
+            var plan = new TreatmentPlanOptions { InteractiveSessionIncludeOrthoPlans = true, InteractiveSessionIncludeInitialSituation = false };
+            Assert.False(IDistanceToAntagonists.IsPartExcludeDueToTreatmentPlanOptions(plan, jawScan, false));
+        }
+
         // None is no mode; the antagonist and adjacent modes are the plain ones; every other mode
         // is special. Colouring priority is the position in the ordered part-type list.
         [Fact]
@@ -120,6 +130,19 @@ namespace DentalHelperLib.Tests
             Assert.True(IDistanceToAntagonists.ColorPartByDistancesToRangeImages(part, info, antagonists, 0, 1, true, null));
             Assert.NotNull(info.DoCollectCParamCollisonInfoPendingAction);
             Assert.False(IDistanceToAntagonists.ColorPartByDistancesToRangeImages(part, new IDistanceToAntagonists.ToothPartToDoInfo(), null, 0, 1, false, null));
+        }
+
+        // Disposing a part's to-do info disposes the range images of its neighbours as well.
+        [Fact]
+        public void ToDoInfoDisposesItsNeighbourImages()
+        {
+            var image = new RangeImageObject(null, 10, 10, 10, 10);
+            var additional = new RangeImageObject(null, 10, 10, 10, 10);
+            var info = new IDistanceToAntagonists.ToothPartToDoInfo();
+            info.NeighborInfos[0] = new IDistanceToAntagonists.ToothPartToDoInfo.NeighborInfo { Image = image, AdditionalImage = additional };
+            info.Dispose();
+            Assert.True(image.IsDisposedViewerObject);
+            Assert.True(additional.IsDisposedViewerObject);
         }
 
         // A visualisation lock switches every map off until the last nested lock is released; a

@@ -147,11 +147,12 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport
                 }
 
                 AddLegalInformationPages();
+                int firstScreenshotPageNumber = pages.Count + 1;
                 AddScreenshotPages();
 
-                // Uses the page count plus one after the screenshot pages have already been added.
+                // Points at the first screenshot page, counted before the screenshot pages were added.
                 if (Screenshots.Count > 0)
-                    _tableOfContents.Add(new IndexPageItem((_tableOfContents.Count + 1).ToString() + ". " + ConfigBase.Translation["ImplantPlanningReport.ScreenshotPageHeader"], pages.Count + 1, new List<IndexPageItem>()));
+                    _tableOfContents.Add(new IndexPageItem((_tableOfContents.Count + 1).ToString() + ". " + ConfigBase.Translation["ImplantPlanningReport.ScreenshotPageHeader"], firstScreenshotPageNumber, new List<IndexPageItem>()));
 
                 AddDisclaimerPage();
 
@@ -1116,7 +1117,10 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport
 
             // The cross-section scenes are kept so they can be disposed once the report is
             // finished.
-            _drillProtocolScenes.AddRange(implantReportImageCreator.ActiveScenes);
+            lock (_drillProtocolScenes)
+            {
+                _drillProtocolScenes.AddRange(implantReportImageCreator.ActiveScenes);
+            }
 
             //Get Tag list from protocol
             item.DrillProtocolTags = protocol.TagList;
@@ -1154,7 +1158,10 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport
 
                         return o;
                     });
-                    _drillProtocolScenes.Add(scene);
+                    lock (_drillProtocolScenes)
+                    {
+                        _drillProtocolScenes.Add(scene);
+                    }
                     // A new jaw holds the preview tooth, so the preview parts are not placed into
                     // the planned jaw.
                     Tooth activeTooth = new Jaw(Application.Current.Dispatcher).GetOrCreateByNumber(tooth.ToothNumber);
@@ -1234,7 +1241,10 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport
                     step.IsLastDrillStep = protocol.LastDrillingStep == pStep;
                     step.DrawingImage = _imageCreator.GetOverviewImageForProtocolStep(activeTooth, step);
 
-                    item.DrillProtocolStepInformationItems.Add(step);
+                    lock (item.DrillProtocolStepInformationItems)
+                    {
+                        item.DrillProtocolStepInformationItems.Add(step);
+                    }
                 }
 
                 multipleTasks1[taskIndex++] = addStep;
