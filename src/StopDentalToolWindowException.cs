@@ -1,20 +1,21 @@
-namespace DentalHelperLib {
+using System;
+using static DentalData.Config;
+
+namespace DentalHelperLib
+{
     /// <summary>
-    /// A processor-control stop whose reason text is optional.
+    /// use this only to catch cases where something invokes the ToolWindow callback before 
+    /// the host has had the chance to set context fields such as DataContext correctly.
+    /// Don't catch every exception.
     /// </summary>
-    public class StopProcessorControlWithoutErrorException : StopDentalToolWindowException {
-        public StopProcessorControlWithoutErrorException() {
+    public class StopDentalToolWindowException : Exception
+    {
+        public StopDentalToolWindowException()
+            : base()
+        {
         }
-
-        public StopProcessorControlWithoutErrorException(string reason) : base(reason) {
-        }
-    }
-
-    public class StopProcessorControlWithoutErrorExceptionDueToLicenseBlocked : StopProcessorControlWithoutErrorException {
-        /// <summary>
-        /// This always passes the fixed reason "SoftwareLicenseBlocked" to the base.
-        /// </summary>
-        public StopProcessorControlWithoutErrorExceptionDueToLicenseBlocked() : base("SoftwareLicenseBlocked") {
+        public StopDentalToolWindowException(string reason) : base(reason)
+        {
         }
     }
 }
