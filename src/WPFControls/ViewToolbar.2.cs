@@ -1,107 +1,103 @@
-using DentalConfig;
-using DentalData;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Media;
+using DentalConfig;
 
-namespace DentalHelperLib.WPFControls
+namespace DentalHelperLib.WPFControls;
+
+/// <summary>
+/// Adds a horizontal strip of image buttons to a grid. Each Add call appends one button to the
+/// right of the last.
+/// </summary>
+public class ViewToolbar
 {
-    public class ViewToolbar
+    private StackPanel _panel;
+    public virtual int DefaultControlSizeX => 32;
+    public virtual int DefaultControlSizeY => 32;
+    public virtual int DefaultBorderSizeX => 2;
+    public virtual int DefaultBorderSizeY => 2;
+
+    public ViewToolbar(Grid panel)
     {
-        private StackPanel           _panel;
-        public double                ScaleX;
-        public double                ScaleY;
+        // Initialize toolbar panel
+        _panel = new StackPanel();
+        // A transparent brush is still hit-tested, so clicks in gaps between buttons stop at the
+        // strip instead of reaching content beneath.
+        _panel.Background = Brushes.Transparent;
+        // Grid clamps out-of-range indices, so a grid with only one column puts the strip in
+        // column 0.
+        Grid.SetColumn(_panel, 1);
+        Grid.SetRow(_panel, 0);
+        _panel.Orientation = Orientation.Horizontal;
+        // NaN means auto size, so the strip grows with its buttons.
+        _panel.Width = double.NaN;
+        _panel.Height = double.NaN;
+            
+        panel.Children.Add(_panel);
 
-        /// <summary>
-        /// Control size is 32 device-independent units scaled by the DPI factor and truncated, e.g.
-        /// 1.25 × 32 = 40.
-        /// </summary>
-        public virtual int           DefaultControlSizeX => (int)(ScaleX * 32);
-        public virtual int           DefaultControlSizeY => (int)(ScaleY * 32);
-        public virtual int           DefaultBorderSizeX => 2;
-        public virtual int           DefaultBorderSizeY => 2;
+        //Set Z-index so the toolbar is always on top
+        Panel.SetZIndex(_panel, 1000000);
+    }
 
-        public ViewToolbar(WPFViewer parent, Grid panel)
-        {
-            // The DPI is read once here, so the sizes stay fixed if the window later moves to a
-            // screen with a different DPI.
-            var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(parent);
-            var x = dpi.DpiScaleX;
-            var y = dpi.DpiScaleY;
-            ScaleX = x;
-            ScaleY = y;
-            _panel = new StackPanel();
-            _panel.Background = Brushes.Transparent;
-            _panel.SetValue(Grid.ColumnProperty, 1);
-            _panel.SetValue(Grid.RowProperty, 0);
-            _panel.Orientation = System.Windows.Controls.Orientation.Horizontal;
-            _panel.Width = double.NaN;
-            _panel.Height = double.NaN;
-            panel.Children.Add(_panel);
-            // A very high ZIndex keeps the strip drawn above the viewer content that shares the
-            // grid cell.
-            _panel.SetValue(Panel.ZIndexProperty, 1000000);
+    /// <summary>
+    /// Creates a button with an image based on the icon's name
+    /// </summary>
+    /// <param name="iconName">Name of the Icon</param>
+    public Button AddImageButton(string iconName)
+    {
+        //CREATE BUTTON WITH ICON
+        Button _btn = new();
 
-            // Height fits one button plus the border allowance, e.g. at 150% DPI ScaleY is 1.5, so
-            // 48 + 2 = 50. Width starts at just the border, 2, and grows in Add.
-            _panel.Height = DefaultControlSizeY + DefaultBorderSizeY;
-            _panel.Width = DefaultBorderSizeX;
-        }
+        //Icon Content
+        Image img = new();
+        img.Source = ConfigBase.Icon[iconName];
+        _btn.Content = img;
+        _btn.Width = DefaultControlSizeX;
+        _btn.Height = DefaultControlSizeY;
 
-        public void Add(Control control)
-        {
-            double previousWidth = DefaultBorderSizeX;
-            if (_panel.Children.Count > 0)
-            {
-                // The new right edge is the last child's left offset plus its rendered width plus
-                // the border. This relies on UpdateLayout having run after the previous Add,
-                // otherwise RenderSize and the translated offset would still be zero.
-                previousWidth = previousWidth + _panel.Children[_panel.Children.Count - 1].RenderSize.Width +
-                    _panel.Children[_panel.Children.Count - 1].TranslatePoint(new Point(), _panel).X;
-            }
-            _panel.Children.Add(control);
-            // Sets an explicit width rather than auto size, so this must be recomputed on every
-            // Add or later buttons get clipped. It uses control.Width, so a control without an
-            // explicit Width gives NaN.
-            _panel.Width = previousWidth + control.Width;
-            _panel.UpdateLayout();
-        }
+        //Set Style
+        Style? _style = (Style)Application.Current.FindResource("MaterialDesignRaisedButton");
+        _btn.Style = _style;
+        Brush _brush = (Brush)Application.Current.FindResource("PrimaryHueMidLightBrush");
+        // Local values beat style setters, so this colour replaces the style's background.
+        _btn.Background = _brush;
+        _btn.BorderBrush = Brushes.Black;
 
-        public Button AddImageButton(string iconName, object data = null)
-        {
-            var button = new Button();
-            var image = new Image();
-            image.Source = ConfigBase.Icon[iconName];
-            button.Content = image;
-            button.Width = DefaultControlSizeX;
-            button.Height = DefaultControlSizeY;
-            // FindResource throws if the theme resource is not loaded in the application.
-            Style style = (Style)System.Windows.Application.Current.FindResource("MaterialDesignRaisedButton");
-            button.Style = style;
-            Brush buttonBrush = (Brush)System.Windows.Application.Current.FindResource("PrimaryHueMidLightBrush");
-            button.Background = buttonBrush;
-            button.BorderBrush = Brushes.Black;
-            Add(button);
-            return button;
-        }
+        //Add to the Stackpanel
+        _panel.Children.Add(_btn);
 
-        public System.Windows.Controls.Primitives.ToggleButton AddImageToggleButton(string iconName, object data = null)
-        {
-            var button = new System.Windows.Controls.Primitives.ToggleButton();
-            var image = new Image(); 
-            image.Source = ConfigBase.Icon[iconName];
-            button.Content = image;
-            button.Width = DefaultControlSizeX;
-            button.Height = DefaultControlSizeY;
-            Style style = (Style)System.Windows.Application.Current.FindResource("MaterialDesignRaisedButton");
-            button.Style = style;
-            Brush buttonBrush = (Brush)System.Windows.Application.Current.FindResource("PrimaryHueMidLightBrush");
-            button.Background = buttonBrush;
-            button.BorderBrush = Brushes.Black;
-            button.BorderThickness = new Thickness(1);
-            button.UpdateLayout();
-            Add(button);
-            return button;
-        }
+        return _btn;
+    }
+
+    /// <summary>
+    /// Creates a toggle button with an image based on the icon's name
+    /// </summary>
+    /// <param name="iconName">Name of the Icon</param>
+    public ToggleButton AddImageToggleButton(string iconName)
+    {
+        //CREATE BUTTON WITH ICON
+        ToggleButton _btn = new();
+
+        //Icon Content
+        Image img = new();
+        img.Source = ConfigBase.Icon[iconName];
+        _btn.Content = img;
+        _btn.Width = DefaultControlSizeX;
+        _btn.Height = DefaultControlSizeY;
+
+        //Set Style
+        Style? _style = (Style)Application.Current.FindResource("MaterialDesignRaisedButton");
+        _btn.Style = _style;
+        Brush _brush = (Brush)Application.Current.FindResource("PrimaryHueMidLightBrush");
+        _btn.Background = _brush;
+        _btn.BorderBrush = Brushes.Black;
+        _btn.BorderThickness = new Thickness(1);
+        _btn.UpdateLayout();
+
+        //Add to the Stackpanel
+        _panel.Children.Add(_btn);
+
+        return _btn;
     }
 }
