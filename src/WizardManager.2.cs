@@ -1502,10 +1502,10 @@ namespace DentalHelperLib {
             // pending stops it.
             if (m_currentprocessor != null && m_currentprocessor.ForceContinueWithOtherJawInWizardIfNotDoneYetAndApplicable != false && m_EnforceThisAsNewProcessor == null) {
                 int number;
-                bool upper_lower = m_currentprocessor.ApplicableTeethUpper.Count > 0;
+                bool upperApplicable = m_currentprocessor.ApplicableTeethUpper.Count > 0;
                 // This runs only when exactly one jaw had applicable teeth. With both or neither,
                 // nothing is forced.
-                if (((m_currentprocessor.ApplicableTeethLower.Count > 0) != upper_lower)) {
+                if (((m_currentprocessor.ApplicableTeethLower.Count > 0) != upperApplicable)) {
                     // When forcing is set to true, two steps of the same type in a row mean the
                     // other jaw was already done, so the step does not loop back and forth.
                     if (m_currentprocessor.ForceContinueWithOtherJawInWizardIfNotDoneYetAndApplicable == true && m_lastprocessors != null && m_lastprocessors.Count > 1 && m_lastprocessors[m_lastprocessors.Count - 2].GetType() == m_currentprocessor.GetType()) { // prevent dead loop
@@ -1513,23 +1513,23 @@ namespace DentalHelperLib {
                     }
                     var processor_of_type = ProcessorsCandidates?.FirstOrDefault(x => x.GetType() == m_currentprocessor.GetType());
                     if (processor_of_type == null) processor_of_type = m_currentprocessor; // better than nothing ...
-                    var myJaw = upper_lower ? Jaw.LowerTeeth : Jaw.UpperTeeth;
-                    var myOtherJaw = upper_lower ? Jaw.UpperTeeth : Jaw.LowerTeeth;
+                    var otherJawTeeth = upperApplicable ? Jaw.LowerTeeth : Jaw.UpperTeeth;
+                    var currentJawTeeth = upperApplicable ? Jaw.UpperTeeth : Jaw.LowerTeeth;
                     number = 0;
-                    bool ForceUpperLowerJaw = false;
-                    // The other jaw is preferred when it has applicable teeth with a positive
-                    // count. Otherwise the same jaw is tried again. Unless forcing is set to true,
+                    bool useCurrentJaw = false;
+                    // The same jaw is preferred when it has applicable teeth with a positive
+                    // count. Otherwise the other jaw is tried. Unless forcing is set to true,
                     // a zero count ends the attempt.
-                    if (processor_of_type.GetApplicableTeeth(myOtherJaw, ref number)?.Count > 0 && number > 0) {
-                        ForceUpperLowerJaw = true;
+                    if (processor_of_type.GetApplicableTeeth(currentJawTeeth, ref number)?.Count > 0 && number > 0) {
+                        useCurrentJaw = true;
                     } else {
                         number = 0;
-                        if (EnumerableExtensions.EnumerableExtensions.IsNullOrEmpty<Tooth>(processor_of_type.GetApplicableTeeth(myJaw, ref number)) || (m_currentprocessor.ForceContinueWithOtherJawInWizardIfNotDoneYetAndApplicable != true && number == 0)) {
+                        if (EnumerableExtensions.EnumerableExtensions.IsNullOrEmpty<Tooth>(processor_of_type.GetApplicableTeeth(otherJawTeeth, ref number)) || (m_currentprocessor.ForceContinueWithOtherJawInWizardIfNotDoneYetAndApplicable != true && number == 0)) {
                             return false;
                         }
                     }
 
-                    var myEnforce = new ProcessorArgs(m_currentprocessor.GetType(), ForceUpperLowerJaw ? myOtherJaw : myJaw);
+                    var myEnforce = new ProcessorArgs(m_currentprocessor.GetType(), useCurrentJaw ? currentJawTeeth : otherJawTeeth);
                     m_EnforceThisAsNewProcessor = myEnforce;
                     try {
                         await RunWizard(m_currentprocessor.GetType(), false);
