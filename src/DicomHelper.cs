@@ -76,14 +76,14 @@ namespace DentalHelperLib
 			{
 				return true;
 			}
-			bool num = ds_A.UID.Equals(ds_B.UID);
-			if (num && checkImageUIDsIntegrity)
+			bool equal = ds_A.UID.Equals(ds_B.UID);
+			if (equal && checkImageUIDsIntegrity)
 			{
 				List<string> imageUIDs_A = ds_A.Images.Select((DicomImage i) => i.UID).ToList();
 				List<string> imageUIDs_B = ds_B.Images.Select((DicomImage i) => i.UID).ToList();
-				num = CheckFilesetsForImageUIDsIntegrity(imageUIDs_A, imageUIDs_B);
+				equal = CheckFilesetsForImageUIDsIntegrity(imageUIDs_A, imageUIDs_B);
 			}
-			return num;
+			return equal;
 		}
 
 		public static bool AreDicomSeriesEqual(DicomSeries dicomSeries_A, string seriesUID_B, List<string> imageUIDs_B, bool checkImageUIDsIntegrity = false)
@@ -98,13 +98,13 @@ namespace DentalHelperLib
 				return true;
 			}
 			// Image UIDs are compared only when the series UIDs already match.
-			bool num = dicomSeries_A.UID.Equals(seriesUID_B);
-			if (num && checkImageUIDsIntegrity)
+			bool equal = dicomSeries_A.UID.Equals(seriesUID_B);
+			if (equal && checkImageUIDsIntegrity)
 			{
 				List<string> imageUIDs_A = dicomSeries_A.Images.Select((DicomImage i) => i.UID).ToList();
-				num = CheckFilesetsForImageUIDsIntegrity(imageUIDs_A, imageUIDs_B);
+				equal = CheckFilesetsForImageUIDsIntegrity(imageUIDs_A, imageUIDs_B);
 			}
-			return num;
+			return equal;
 		}
 
 		public static bool CheckFilesetsForImageUIDsIntegrity(List<string> imageUIDs_A, List<string> imageUIDs_B)
@@ -355,10 +355,10 @@ namespace DentalHelperLib
 					}
 					return SelectedFolder.CompareTo(dicomDataSelectionHistoryEntry.SelectedFolder);
 				}
-				int num = SelectedFolder.CompareTo(dicomDataSelectionHistoryEntry.SelectedFolder);
-				if (num != 0)
+				int folderOrder = SelectedFolder.CompareTo(dicomDataSelectionHistoryEntry.SelectedFolder);
+				if (folderOrder != 0)
 				{
-					return -num;
+					return -folderOrder;
 				}
 				if (DateOfLastUsage < dicomDataSelectionHistoryEntry.DateOfLastUsage)
 				{
@@ -495,7 +495,7 @@ namespace DentalHelperLib
 										continue;
 									}
 									string selectedFolder = dicomDataSelectionHistoryEntry.SelectedFolder;
-									bool flag = false;
+									bool pathExists = false;
 									if (!string.IsNullOrEmpty(selectedFolder))
 									{
 										try
@@ -504,50 +504,50 @@ namespace DentalHelperLib
 											// path, count as "does not exist".
 											if (Directory.Exists(selectedFolder) || File.Exists(selectedFolder))
 											{
-												flag = true;
+												pathExists = true;
 											}
 										}
 										catch (Exception)
 										{
 										}
 									}
-									DicomDataSelectionHistoryEntry dicomDataSelectionHistoryEntry2 = FindEntryOfPath(selectedFolder);
-									bool flag2 = false;
-									if (dicomDataSelectionHistoryEntry2 != null)
+									DicomDataSelectionHistoryEntry existingEntry = FindEntryOfPath(selectedFolder);
+									bool insertEntry = false;
+									if (existingEntry != null)
 									{
 										// An existing in-memory entry is removed when the saved
 										// entry's path no longer exists on disk.
-										if (!flag)
+										if (!pathExists)
 										{
-											_Entries.Remove(dicomDataSelectionHistoryEntry2);
+											_Entries.Remove(existingEntry);
 										}
-										else if (dicomDataSelectionHistoryEntry2.DateOfLastUsage < dicomDataSelectionHistoryEntry.DateOfLastUsage)
+										else if (existingEntry.DateOfLastUsage < dicomDataSelectionHistoryEntry.DateOfLastUsage)
 										{
-											_Entries.Remove(dicomDataSelectionHistoryEntry2);
-											flag2 = true;
+											_Entries.Remove(existingEntry);
+											insertEntry = true;
 										}
 									}
-									else if (flag)
+									else if (pathExists)
 									{
-										flag2 = true;
+										insertEntry = true;
 									}
-									if (!flag2)
+									if (!insertEntry)
 									{
 										continue;
 									}
 									// Scans from the newest end and inserts after the first entry
 									// that is older, keeping the dates ascending; if none is
 									// older, the entry goes to the front.
-									for (int num = _Entries.Count - 1; num >= 0; num--)
+									for (int index = _Entries.Count - 1; index >= 0; index--)
 									{
-										if (_Entries[num].DateOfLastUsage < dicomDataSelectionHistoryEntry.DateOfLastUsage)
+										if (_Entries[index].DateOfLastUsage < dicomDataSelectionHistoryEntry.DateOfLastUsage)
 										{
-											_Entries.Insert(num + 1, dicomDataSelectionHistoryEntry);
-											flag2 = false;
+											_Entries.Insert(index + 1, dicomDataSelectionHistoryEntry);
+											insertEntry = false;
 											break;
 										}
 									}
-									if (flag2)
+									if (insertEntry)
 									{
 										_Entries.Insert(0, dicomDataSelectionHistoryEntry);
 									}
