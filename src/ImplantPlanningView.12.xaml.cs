@@ -445,13 +445,13 @@ namespace DentalHelperLib
 			{
 				// For panoramic views the upper bound can be NaN when the scan or jaw data are
 				// missing. In that case the clamp result is NaN and the height stays unchanged.
-				double num = ImplantPlanningHelper.ClampValue(value, MinimumCutTextureHeight, MaximumCutTextureHeight);
+				double clampedHeight = ImplantPlanningHelper.ClampValue(value, MinimumCutTextureHeight, MaximumCutTextureHeight);
 				// This compares against the unclamped value. An out-of-range request that clamps
 				// to the current height still clears the corners and reinitialises the view.
-				if (!(double.IsNaN(num) || _cutTextureHeight == value))
+				if (!(double.IsNaN(clampedHeight) || _cutTextureHeight == value))
 				{
 					_primaryFrameCorners.Clear();
-					_cutTextureHeight = num;
+					_cutTextureHeight = clampedHeight;
 					InitializeSecondaryView();
 				}
 			}
@@ -595,16 +595,16 @@ namespace DentalHelperLib
 				// The line thickness is 0.5 % of the scene width for horizontal manipulation, or
 				// of the height otherwise. A 300-pixel scene gives 1.5. The result is capped at 2
 				// and falls back to 1.5 for NaN; there is no lower bound.
-				float num = ((ManipulationDirection == ImplantPlanningViewManipulationDirection.LeftRight || ManipulationDirection == ImplantPlanningViewManipulationDirection.RightLeft) ? secondaryView.SceneSecondary.Width : secondaryView.SceneSecondary.Height) * 0.005f;
-				if (float.IsNaN(num))
+				float thickness = ((ManipulationDirection == ImplantPlanningViewManipulationDirection.LeftRight || ManipulationDirection == ImplantPlanningViewManipulationDirection.RightLeft) ? secondaryView.SceneSecondary.Width : secondaryView.SceneSecondary.Height) * 0.005f;
+				if (float.IsNaN(thickness))
 				{
-					num = 1.5f;
+					thickness = 1.5f;
 				}
-				else if (num > 2f)
+				else if (thickness > 2f)
 				{
-					num = 2f;
+					thickness = 2f;
 				}
-				return num;
+				return thickness;
 			}
 		}
 

@@ -182,15 +182,15 @@ public class ProcessorViewStatistics : IProcessorViewStatistics
                 // Shorter spans are not written into the part data.
                 if (unidleTimeOverall.TotalSeconds >= 0.01)
                 {
-                    string statKeyword2 = _mouseInteractionStatistics.StatisticsKeyword;
-                    var (hadOld2, oldToothPart2) = MouseInteractionStatisticsOldToothPart(_mouseInteractionStatistics);
-                    if (hadOld2 && oldToothPart2 != null && !oldToothPart2.IsDisposedViewerObject && !string.IsNullOrWhiteSpace(statKeyword2) && MouseInteractionStatisticsAllowedForToothPart(oldToothPart2))
+                    string meshDataKey = _mouseInteractionStatistics.StatisticsKeyword;
+                    var (hadOld, oldToothPart) = MouseInteractionStatisticsOldToothPart(_mouseInteractionStatistics);
+                    if (hadOld && oldToothPart != null && !oldToothPart.IsDisposedViewerObject && !string.IsNullOrWhiteSpace(meshDataKey) && MouseInteractionStatisticsAllowedForToothPart(oldToothPart))
                     {
-                        statKeyword2 = "Statistics_" + statKeyword2;
-                        int num = oldToothPart2.GetMeshData_Int(statKeyword2) ?? 0;
+                        meshDataKey = "Statistics_" + meshDataKey;
+                        int storedDeciSeconds = oldToothPart.GetMeshData_Int(meshDataKey) ?? 0;
                         // Stored in tenths of a second, at least 1, added to the existing total.
                         // Example: 2.34 s adds 23, and 0.02 s adds 1 instead of 0.
-                        oldToothPart2.SetMeshData_Int(statKeyword2, num + Math.Max(1, (int)Math.Round(unidleTimeOverall.TotalSeconds * 10.0)));
+                        oldToothPart.SetMeshData_Int(meshDataKey, storedDeciSeconds + Math.Max(1, (int)Math.Round(unidleTimeOverall.TotalSeconds * 10.0)));
                     }
                 }
             };
