@@ -695,40 +695,40 @@ namespace DentalHelperLib
 
             foreach(Tooth t in Teeth)
             {
-                foreach(var xx in dict.Keys)
+                foreach(var baseParam in dict.Keys)
                 {
-                    var yy = dict[xx];
-                    if(xx != yy)
+                    var derivedParam = dict[baseParam];
+                    if(baseParam != derivedParam)
                     {
                         bool hasVal = false;
-                        double val = t.GetConstructionParam(xx, false);
-                        double? val2 = t.GetConstructionParamIfSet(yy, false);
-                        if(val2 == null)
+                        double baseValue = t.GetConstructionParam(baseParam, false);
+                        double? derivedValue = t.GetConstructionParamIfSet(derivedParam, false);
+                        if(derivedValue == null)
                         {
-                            val2 = DefaultParameters.GetIfExists(yy);
+                            derivedValue = DefaultParameters.GetIfExists(derivedParam);
                         }
-                        hasVal = val2 != null;
+                        hasVal = derivedValue != null;
 
-                        if(!double.IsNaN(val))
+                        if(!double.IsNaN(baseValue))
                         {
-                            if(!hasVal || double.IsNaN(val2 ?? double.NaN))
-                                t.SetConstructionParam(yy, val);
+                            if(!hasVal || double.IsNaN(derivedValue ?? double.NaN))
+                                t.SetConstructionParam(derivedParam, baseValue);
                         }
 
-                        double xxMin= t.GetConstructionParamMinimumOrNaN(xx);
-                        double yyMin= t.GetConstructionParamMinimumOrNaN(yy);
-                        if(!double.IsNaN(xxMin) && double.IsNaN(yyMin))
-                            t.SetConstructionParamMinimum(yy, xxMin);
+                        double baseMin= t.GetConstructionParamMinimumOrNaN(baseParam);
+                        double derivedMin= t.GetConstructionParamMinimumOrNaN(derivedParam);
+                        if(!double.IsNaN(baseMin) && double.IsNaN(derivedMin))
+                            t.SetConstructionParamMinimum(derivedParam, baseMin);
 
-                        double xxMax = t.GetConstructionParamMaximumOrNaN(xx);
-                        double yyMax = t.GetConstructionParamMaximumOrNaN(yy);
-                        if(!double.IsNaN(xxMax) && double.IsNaN(yyMax))
-                            t.SetConstructionParamMaximum(yy, xxMax);
+                        double baseMax = t.GetConstructionParamMaximumOrNaN(baseParam);
+                        double derivedMax = t.GetConstructionParamMaximumOrNaN(derivedParam);
+                        if(!double.IsNaN(baseMax) && double.IsNaN(derivedMax))
+                            t.SetConstructionParamMaximum(derivedParam, baseMax);
 
-                        double xxStep = t.GetConstructionParamStepSizeOrNaN(xx);
-                        double yyStep = t.GetConstructionParamStepSizeOrNaN(yy);
-                        if(!double.IsNaN(xxStep) && double.IsNaN(yyStep))
-                            t.SetConstructionParamStepSize(yy, xxStep);
+                        double baseStep = t.GetConstructionParamStepSizeOrNaN(baseParam);
+                        double derivedStep = t.GetConstructionParamStepSizeOrNaN(derivedParam);
+                        if(!double.IsNaN(baseStep) && double.IsNaN(derivedStep))
+                            t.SetConstructionParamStepSize(derivedParam, baseStep);
 
                     }
                 }
