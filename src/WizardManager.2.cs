@@ -67,13 +67,13 @@ namespace DentalHelperLib {
             // The scene-saved step is cleared when no type is given, or when the given type's full
             // name matches the stored string. The stored value is compared as text because it was
             // saved with the scene file.
-            if (((jaw != null ? jaw.LastSceneOpenedWizardProcessorTypeWhenSceneFileWasSaved : (string)null) != null) && ((processorTypeOrNull == (Type)null) || (processorTypeOrNull.ToString() == m_jaw.LastSceneOpenedWizardProcessorTypeWhenSceneFileWasSaved))) {
+            if (((jaw != null ? jaw.LastSceneOpenedWizardProcessorTypeWhenSceneFileWasSaved : null) != null) && ((processorTypeOrNull == null) || (processorTypeOrNull.ToString() == m_jaw.LastSceneOpenedWizardProcessorTypeWhenSceneFileWasSaved))) {
                 m_jaw.LastSceneOpenedWizardProcessorTypeWhenSceneFileWasSaved = null;
             }
-            if (m_RestartWithThisProcessor != (Type)null && ((processorTypeOrNull == (Type)null) || m_RestartWithThisProcessor == processorTypeOrNull)) {
+            if (m_RestartWithThisProcessor != null && ((processorTypeOrNull == null) || m_RestartWithThisProcessor == processorTypeOrNull)) {
                 m_RestartWithThisProcessor = null;
             }
-            if (m_EnforceThisAsNewProcessor != null && ((processorTypeOrNull == (Type)null) || (m_EnforceThisAsNewProcessor.Type == processorTypeOrNull))) {
+            if (m_EnforceThisAsNewProcessor != null && ((processorTypeOrNull == null) || (m_EnforceThisAsNewProcessor.Type == processorTypeOrNull))) {
                 m_EnforceThisAsNewProcessor = null;
             }
             // The repeat request is always dropped, even when a type filter was given.
@@ -352,7 +352,7 @@ namespace DentalHelperLib {
             wfea.Processors = m_lastprocessors;
             wfea.NextProcessorType = next;
 
-            ErrorReporting.AddSessionEvent($"Wizard_Run({(m_currentprocessor != null ? m_currentprocessor.GetType().ToString() : "None")}->{(next != (Type)null ? next.ToString() : "None")})");
+            ErrorReporting.AddSessionEvent($"Wizard_Run({(m_currentprocessor != null ? m_currentprocessor.GetType().ToString() : "None")}->{(next != null ? next.ToString() : "None")})");
             RenderEffectProvider.FinishPendingTruSmileUpdates();
             Config.DoHandleNewDentalBaseErrorsThatHappenedMeanwhile();
 
@@ -1712,7 +1712,7 @@ namespace DentalHelperLib {
                 UpdateProcessorLabels();
                 NextEnabled = true;
 
-                ErrorReporting.AddSessionEvent($"Wizard_Back({(m_currentprocessor != null ? m_currentprocessor.GetType().ToString() : "None")}->{(oldprocType != (Type)null ? oldprocType.ToString() : "None")})");
+                ErrorReporting.AddSessionEvent($"Wizard_Back({(m_currentprocessor != null ? m_currentprocessor.GetType().ToString() : "None")}->{(oldprocType != null ? oldprocType.ToString() : "None")})");
                 return;
             }
 
@@ -1784,7 +1784,7 @@ namespace DentalHelperLib {
             } else {
                 WizardControls.ControlTitle = ConfigBase.Translation[m_currentprocessor.GetType().ToString() + ".Title"];
             }
-            ErrorReporting.AddSessionEvent($"Wizard_Back({(m_currentprocessor != null ? m_currentprocessor.GetType().ToString() : "None")}->{(oldprocType != (Type)null ? oldprocType.ToString() : "None")})");
+            ErrorReporting.AddSessionEvent($"Wizard_Back({(m_currentprocessor != null ? m_currentprocessor.GetType().ToString() : "None")}->{(oldprocType != null ? oldprocType.ToString() : "None")})");
             // With no control the step is undone at once and Back recurses. Several headless steps
             // unwind until an interactive one or the start is reached.
             if (m_currentcontrol == null) {
