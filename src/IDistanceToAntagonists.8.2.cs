@@ -312,7 +312,7 @@ namespace DentalHelperLib
                     if (in_part.PartType == ToothPartType.UPPERJAW)
                     {
                         // make 3D texture if texture is 2d
-                        ITexture t = in_part.GetTexture((int)0);
+                        ITexture t = in_part.GetTexture(0);
                         if (t != null && t.Dimension == 2)
                         {
                             in_part.SetTexture(0, false, t);
@@ -348,7 +348,7 @@ namespace DentalHelperLib
                 if (in_part.PartType == ToothPartType.UPPERJAW)
                 {
                     // make 3D texture if texture is 2d
-                    ITexture t = in_part.GetTexture((int)0);
+                    ITexture t = in_part.GetTexture(0);
                     if (t != null && t.Dimension == 2)
                     {
                         in_part.SetTexture(0, false, t);
