@@ -1375,8 +1375,7 @@ namespace DentalHelperLib
             // bounded by the stack size, and an empty stack returns null.
             WeakReference<ViewerObject> refToLastHidden = lastHiddenStack.Pop();
             ViewerObject tp = null;
-            bool temp = refToLastHidden.TryGetTarget(out tp);
-            if (!temp || tp == null || tp.IsDisposedViewerObject || tp.Visible == true)
+            if (!refToLastHidden.TryGetTarget(out tp) || tp == null || tp.IsDisposedViewerObject || tp.Visible == true)
                 return ShowLastHiddenObject(enforceDrawAfterShow);
 
             try

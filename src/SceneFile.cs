@@ -1228,8 +1228,7 @@ namespace DentalHelperLib
                 info.SetType(typeof(Scene));
                 if (Application.Current == null || Application.Current.Dispatcher == null || Application.Current.Dispatcher.CheckAccess())
                 {
-                    Scene myScene2 = new Scene(info, context);
-                    return myScene2;
+                    return new Scene(info, context);
                 }
                 else
                 {
