@@ -532,7 +532,7 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport
                 g.DrawImage(imageOverview, marginLeft, 0);
                 g.DrawImage(imageOverhang, overhangLeft, (int)overhangOffset.y);
             }
-            ((Bitmap)combinedImageForReport).SetResolution(300, 300);
+            ((Bitmap)combinedImageForReport).SetResolution((float)DPI, (float)DPI);
 
             // Ratio of the canvas height to the report height in pixels. Arrow thickness is
             // multiplied by it so lines keep their printed width once the image is shrunk to
@@ -784,7 +784,7 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport
                 g.DrawImage(imageOverhang, marginLeft, 0);
                 g.DrawImage(imageOverview, marginLeft, marginTop);
             }
-            ((Bitmap)combinedImageForReport).SetResolution(300, 300);
+            ((Bitmap)combinedImageForReport).SetResolution((float)DPI, (float)DPI);
 
             double heightImage = (double)combinedImageForReport.Height / (double)DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility.ReportImageGeneratorHelper.sizeInPixel(_imageHeightForReportInMM, DPI);
 
@@ -1013,7 +1013,7 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport
                 g.DrawImage(imageOverview, marginLeft, marginTop);
                 g.DrawImage(imageOverhang, overhangLeft, marginTop);
             }
-            ((Bitmap)combinedImageForReport).SetResolution(300, 300);
+            ((Bitmap)combinedImageForReport).SetResolution((float)DPI, (float)DPI);
 
             double heightImage = (double)combinedImageForReport.Height / (double)DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility.ReportImageGeneratorHelper.sizeInPixel(_imageHeightForReportInMM, DPI);
 
@@ -1302,7 +1302,7 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport
                 g.DrawImage(imageOverhang, marginLeft, 0);
                 g.DrawImage(imageOverview, marginLeft, marginTop);
             }
-            combinedImageForReport.SetResolution(300, 300);
+            combinedImageForReport.SetResolution((float)DPI, (float)DPI);
 
             return combinedImageForReport;
         }
@@ -1424,7 +1424,7 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport
                 g.DrawImage(imageOverhang, marginLeft, 0);
                 g.DrawImage(imageOverview, marginLeft, marginTop);
             }
-            combinedImageForReport.SetResolution(300, 300);
+            combinedImageForReport.SetResolution((float)DPI, (float)DPI);
 
             return combinedImageForReport;
         }
