@@ -241,7 +241,7 @@ namespace DentalHelperLib
 			}
 		}
 
-		private double MinimumCutTextureHeight => 4.0;
+		private double MinimumCutTextureHeight => _minimumCutTextureHeight;
 
 		private double MaximumCutTextureHeight
 		{
@@ -257,7 +257,7 @@ namespace DentalHelperLib
 					// height needed to show the full panorama length at the current ratio.
 					return 2.0 * Math.Max(PanoramaHeight, PanoramaLength / CutTextureWidthToHeightRatio);
 				}
-				return 200.0;
+				return _maximumCutTextureHeight;
 			}
 		}
 
@@ -299,9 +299,9 @@ namespace DentalHelperLib
 			}
 		}
 
-		public float IntersectionMarkerThickness => 1f;
+		public float IntersectionMarkerThickness => _intersectionMarkerThickness;
 
-		public float IntersectionMarkerThicknessPrimary => 2f;
+		public float IntersectionMarkerThicknessPrimary => _intersectionMarkerThicknessPrimary;
 
 		private bool DrawInnerLinesOnPanoramaIndicator
 		{

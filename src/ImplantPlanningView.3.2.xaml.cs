@@ -115,7 +115,7 @@ namespace DentalHelperLib
         /// <summary>
         /// Stores the height of the cut area.
         /// </summary>
-        double _cutTextureHeight = 50;
+        double _cutTextureHeight = _initialCutTextureHeight;
 
         /// <summary>
         /// Stores the center position of the second view.
