@@ -624,35 +624,35 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
             }
             if (orth)
             {
-                string text = DentalConfig.ConfigBase.Translation["mesial"];
-                string text2 = DentalConfig.ConfigBase.Translation["distal"];
-                List<Tuple<int, int>> list = new List<Tuple<int, int>>
+                string mesial = DentalConfig.ConfigBase.Translation["mesial"];
+                string distal = DentalConfig.ConfigBase.Translation["distal"];
+                List<Tuple<int, int>> boundaries = new List<Tuple<int, int>>
                 {
                     new Tuple<int, int>(11, 18),
                     new Tuple<int, int>(21, 28),
                     new Tuple<int, int>(31, 38),
                     new Tuple<int, int>(41, 48)
                 };
-                string[] array = new string[4] { text2, text, text, text2 };
-                string[] array2 = new string[4] { text, text2, text2, text };
+                string[] labelsLeft = new string[4] { distal, mesial, mesial, distal };
+                string[] labelsRight = new string[4] { mesial, distal, distal, mesial };
                 // Ranges are grouped by tens. The side order flips between the 11–18/41–48 and
                 // 21–28/31–38 groups.
-                int num = list.FindIndex((Tuple<int, int> x) => implantInfo.ToothNumber >= x.Item1 && implantInfo.ToothNumber <= x.Item2);
-                if (num >= 0)
+                int index = boundaries.FindIndex((Tuple<int, int> x) => implantInfo.ToothNumber >= x.Item1 && implantInfo.ToothNumber <= x.Item2);
+                if (index >= 0)
                 {
-                    labelLeft = array[num];
-                    labelRight = array2[num];
+                    labelLeft = labelsLeft[index];
+                    labelRight = labelsRight[index];
                 }
             }
             else
             {
-                string text3 = DentalConfig.ConfigBase.Translation["labial"];
-                string text4 = DentalConfig.ConfigBase.Translation["buccal"];
-                string text5 = DentalConfig.ConfigBase.Translation["lingual"];
-                string text6 = DentalConfig.ConfigBase.Translation["palatal"];
+                string labial = DentalConfig.ConfigBase.Translation["labial"];
+                string buccal = DentalConfig.ConfigBase.Translation["buccal"];
+                string lingual = DentalConfig.ConfigBase.Translation["lingual"];
+                string palatal = DentalConfig.ConfigBase.Translation["palatal"];
                 // FindIndex takes the first match, so 33, which is listed in two ranges, is
                 // labelled with the 31–33 entry.
-                List<Tuple<int, int>> list = new List<Tuple<int, int>>
+                List<Tuple<int, int>> boundaries = new List<Tuple<int, int>>
                 {
                     new Tuple<int, int>(11, 13),
                     new Tuple<int, int>(14, 18),
@@ -663,13 +663,13 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
                     new Tuple<int, int>(41, 43),
                     new Tuple<int, int>(44, 48)
                 };
-                string[] array = new string[8] { text6, text6, text6, text6, text5, text5, text5, text5 };
-                string[] array2 = new string[8] { text3, text4, text3, text4, text3, text4, text3, text4 };
-                int num = list.FindIndex((Tuple<int, int> x) => implantInfo.ToothNumber >= x.Item1 && implantInfo.ToothNumber <= x.Item2);
-                if (num >= 0)
+                string[] labelsLeft = new string[8] { palatal, palatal, palatal, palatal, lingual, lingual, lingual, lingual };
+                string[] labelsRight = new string[8] { labial, buccal, labial, buccal, labial, buccal, labial, buccal };
+                int index = boundaries.FindIndex((Tuple<int, int> x) => implantInfo.ToothNumber >= x.Item1 && implantInfo.ToothNumber <= x.Item2);
+                if (index >= 0)
                 {
-                    labelLeft = array[num];
-                    labelRight = array2[num];
+                    labelLeft = labelsLeft[index];
+                    labelRight = labelsRight[index];
                 }
             }
         }
