@@ -160,7 +160,7 @@ namespace DentalHelperLib
             get
             {
                 if (_jawSecondary == null)
-                    _jawSecondary = CreateJawForSecondaryViewPurpose(bool.Parse("true"), bool.Parse("true"));
+                    _jawSecondary = CreateJawForSecondaryViewPurpose(true, true);
                 return _jawSecondary;
             }
         }
@@ -345,7 +345,7 @@ namespace DentalHelperLib
                 jawSecondary = this.JawSecondary;
             if (jawSecondary == null)
             {
-                jawSecondary = CreateJawForSecondaryViewPurpose(bool.Parse("false"), bool.Parse("false"));
+                jawSecondary = CreateJawForSecondaryViewPurpose(false, false);
                 return;
             }
 
