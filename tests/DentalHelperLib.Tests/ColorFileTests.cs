@@ -4,7 +4,7 @@ using Xunit;
 
 namespace DentalHelperLib.Tests
 {
-    public class Part5_ColorFileTests
+    public class ColorFileTests
     {
         // The manager writes an entry back whenever the entry reports a change; an edit of a child
         // property must reach the entry, and the backup taken at selection must not follow it.

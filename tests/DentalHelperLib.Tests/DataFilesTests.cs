@@ -10,13 +10,13 @@ using Xunit;
 
 namespace DentalHelperLib.Tests
 {
-    public class Part4_DataFilesTests : IDisposable
+    public class DataFilesTests : IDisposable
     {
         // The library folder of the settings; the study-model plate folders are taken from it once per process.
         private static readonly string LibDir = Path.Combine(Path.GetTempPath(), "p4_lib_" + Guid.NewGuid().ToString("N"));
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "p4_" + Guid.NewGuid().ToString("N"));
 
-        public Part4_DataFilesTests()
+        public DataFilesTests()
         {
             Directory.CreateDirectory(_dir);
             Directory.CreateDirectory(LibDir);

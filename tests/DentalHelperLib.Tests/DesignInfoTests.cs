@@ -5,7 +5,7 @@ using Xunit;
 
 namespace DentalHelperLib.Tests
 {
-    public class Part4_DesignInfoTests
+    public class DesignInfoTests
     {
         // J18: the tooth models of the chosen jaw side go into the design info; virtually extracted teeth, the other side and other jaw types do not.
         [Fact]

@@ -11,7 +11,7 @@ namespace DentalHelperLib.Tests
     // tests go through its static rules: which antagonist parts it measures against, which parts
     // the treatment plan keeps from colouring, the mode classes, and the locks that switch it off.
     [Collection("Part 8: host part-type groups")]
-    public class Part8_DistanceToAntagonistsTests
+    public class DistanceToAntagonistsTests
     {
         private static ToothPart Part(Tooth tooth, ToothPartType type)
         {

@@ -10,7 +10,7 @@ namespace DentalHelperLib.Tests
     /// Part 2: dropping files onto a WinForms control of the main window, and the entries of the
     /// output file list (J50).
     /// </summary>
-    public class Part2_FileDropTests
+    public class FileDropTests
     {
         private class DropTarget : Control
         {

@@ -15,12 +15,12 @@ namespace DentalHelperLib.Tests
     /// <summary>
     /// Part 7: the .implantPlanningInfo import (J59) and the implant library manager (J60).
     /// </summary>
-    public class Part7_ImplantPlanningTests : IDisposable
+    public class ImplantPlanningTests : IDisposable
     {
         private readonly string _dir;
         private readonly bool _implantPlanningMode = DentalData.Config.ApplicationSettings.ImplantPlanningMode;
 
-        public Part7_ImplantPlanningTests()
+        public ImplantPlanningTests()
         {
             _dir = Path.Combine(Path.GetTempPath(), "part7-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(_dir);
@@ -59,7 +59,7 @@ namespace DentalHelperLib.Tests
         }
 
         [Fact]
-        public void J59_PlanningFileOfTheProjectIsFoundAndLoaded()
+        public void PlanningFileOfTheProjectIsFoundAndLoaded()
         {
             ImplantPlanningInfo planning = MakePlanning("guid-1", 1);
             planning.TiltProjectMatrix = Matrix4.Translation(new Vec3(1, 2, 3));
@@ -80,7 +80,7 @@ namespace DentalHelperLib.Tests
         }
 
         [Fact]
-        public void J59_FileNamedOnTheCommandLineIsImportedForASingleJaw()
+        public void FileNamedOnTheCommandLineIsImportedForASingleJaw()
         {
             string file = Write(MakePlanning("guid-1", 1), "case-lowerjaw");
             ImplantPlanningHelper.ImplantPlanningInfoFilePassedAsCommandLineFile = file;
@@ -100,7 +100,7 @@ namespace DentalHelperLib.Tests
         }
 
         [Fact]
-        public void J59_ImportChosenInTheFileDialogTakesThePlanningsOfBothJaws()
+        public void ImportChosenInTheFileDialogTakesThePlanningsOfBothJaws()
         {
             string lower = Write(MakePlanning("guid-1", 1), "case-lowerjaw");
             string upper = Write(MakePlanning("guid-1", 1), "case-upperjaw");
@@ -117,7 +117,7 @@ namespace DentalHelperLib.Tests
         }
 
         [Fact]
-        public void J59_ClosedFileDialogSelectsNoFileAndCancels()
+        public void ClosedFileDialogSelectsNoFileAndCancels()
         {
             Write(MakePlanning("guid-1", 1), "case-lowerjaw");
             MultiMessageBoxWithOptionsMoveable.CustomShowHandlerForUnitTests = (description, owner, settings, options, location) => -1;
@@ -130,7 +130,7 @@ namespace DentalHelperLib.Tests
         }
 
         [Fact]
-        public void J59_MissingOrBrokenFileLoadsAsNull()
+        public void MissingOrBrokenFileLoadsAsNull()
         {
             string broken = Path.Combine(_dir, "broken.implantPlanningInfo");
             File.WriteAllText(broken, "<ImplantPlanningInfo><ProjectGUID>");
@@ -141,7 +141,7 @@ namespace DentalHelperLib.Tests
         }
 
         [Fact]
-        public void J59_UnsignedFileIsRefusedBySignatureCheck()
+        public void UnsignedFileIsRefusedBySignatureCheck()
         {
             string file = Write(MakePlanning("guid-1", 1), "case-lowerjaw");
             var manager = ImplantPlanningInformationImportManager.Instance;
@@ -153,7 +153,7 @@ namespace DentalHelperLib.Tests
         }
 
         [Fact]
-        public void J59_FileOfUnknownCompatibilityVersionIsSkipped()
+        public void FileOfUnknownCompatibilityVersionIsSkipped()
         {
             string file = Write(MakePlanning("guid-1", 2), "case-lowerjaw");
             var manager = ImplantPlanningInformationImportManager.Instance;
@@ -164,7 +164,7 @@ namespace DentalHelperLib.Tests
         }
 
         [Fact]
-        public void J59_AnchorPinsOfThePlanningAreAppliedToTheJaw()
+        public void AnchorPinsOfThePlanningAreAppliedToTheJaw()
         {
             DentalData.Config.ApplicationSettings.ImplantPlanningMode = true;
             var scene = new Scene();
@@ -192,7 +192,7 @@ namespace DentalHelperLib.Tests
 
         // J59: a denture-id reconstruction is not supported on a tissue-level implant, so the planned type replaces it.
         [Fact]
-        public void J59_DentureIdReconstructionOfTissueLevelImplantTakesThePlannedType()
+        public void DentureIdReconstructionOfTissueLevelImplantTakesThePlannedType()
         {
             DentalData.Config.ApplicationSettings.ImplantPlanningMode = false;
             bool preserve = DentalData.Config.ApplicationSettings.ImmediateLoadPreserveAdvancedReconstructionTypesFromDentalProject;
@@ -217,7 +217,7 @@ namespace DentalHelperLib.Tests
         }
 
         [Fact]
-        public void J59_RecalledLibrarySignatureIsInvalid()
+        public void RecalledLibrarySignatureIsInvalid()
         {
             var pinState = new ImportedAnchorPinLibraryState(null, new Scene()) { PlannedAnchorPinLibrarySignature = "SIG-7", PlannedAnchorPinLibrarySignatureWasCorrect = true };
             Assert.Equal(ImportedLibraryStateBase.SignatureStates.ValidSignature, pinState.SignatureStateOfLoadedAnchorPin);
@@ -234,7 +234,7 @@ namespace DentalHelperLib.Tests
         }
 
         [Fact]
-        public void J60_LibraryOfConfigWithoutTeethIsNotChecked()
+        public void LibraryOfConfigWithoutTeethIsNotChecked()
         {
             var config = new ImplantConfig { SelectedLibraryEntry = new ImplantLibraryEntry { LibraryType = ImplantLibraryType.Manufactured } };
 
@@ -248,7 +248,7 @@ namespace DentalHelperLib.Tests
         }
 
         [Fact]
-        public void J60_LibraryNotInstalledIsReportedAsNotAvailable()
+        public void LibraryNotInstalledIsReportedAsNotAvailable()
         {
             var config = new ImplantConfig { SelectedLibraryEntry = new ImplantLibraryEntry { LibraryType = ImplantLibraryType.Manufactured } };
 
@@ -261,7 +261,7 @@ namespace DentalHelperLib.Tests
         }
 
         [Fact]
-        public void J60_ConfigWhosePartCannotBeLoadedLeavesToothUntouched()
+        public void ConfigWhosePartCannotBeLoadedLeavesToothUntouched()
         {
             var tooth = new Tooth(36);
             var config = new ImplantConfig { CAMDescriptorForSelected = "Implant 4.1 : 10" };
@@ -274,7 +274,7 @@ namespace DentalHelperLib.Tests
         }
 
         [Fact]
-        public void J60_ImplantAndCompatibleAbutmentAreAddedToToothAndSetup()
+        public void ImplantAndCompatibleAbutmentAreAddedToToothAndSetup()
         {
             var tooth = new Tooth(36);
             var scene = new Scene();
@@ -296,7 +296,7 @@ namespace DentalHelperLib.Tests
 
         // J60: a part loaded from an installed library's mesh file keeps its integrity until the file changes.
         [Fact]
-        public void J60_PartLoadedFromInstalledLibraryFailsIntegrityOnceItsFileChanges()
+        public void PartLoadedFromInstalledLibraryFailsIntegrityOnceItsFileChanges()
         {
             string mesh = Path.Combine(_dir, "implant.stl");
             File.WriteAllText(mesh, "solid implant");
@@ -322,7 +322,7 @@ namespace DentalHelperLib.Tests
         }
 
         [Fact]
-        public void J58_SceneLoadReportsImplantWithoutSafetyObjectsAndReattachesItsDirection()
+        public void SceneLoadReportsImplantWithoutSafetyObjectsAndReattachesItsDirection()
         {
             DentalData.Config.ApplicationSettings.ImplantPlanningMode = true;
             var jaw = new Jaw { ImplantPlanningData = new DentalConfig.ImplantPlanningData() };
@@ -340,7 +340,7 @@ namespace DentalHelperLib.Tests
         }
 
         [Fact]
-        public void J58_SceneLoadChecksNothingOutsideImplantPlanningMode()
+        public void SceneLoadChecksNothingOutsideImplantPlanningMode()
         {
             DentalData.Config.ApplicationSettings.ImplantPlanningMode = false;
 
@@ -350,7 +350,7 @@ namespace DentalHelperLib.Tests
         // J58: only the protocol's drill steps are checked; a step whose preview the engine does not build is
         // reported as missing parts.
         [Fact]
-        public void J58_DrillProtocolCheckReportsDrillStepWithoutPreviewAsMissingParts()
+        public void DrillProtocolCheckReportsDrillStepWithoutPreviewAsMissingParts()
         {
             var protocol = new DentalData.SurgicalGuide.DrillProtocol();
             protocol.ProtocolSteps.Add(new DentalData.LibraryServices.ProtocolStep());
@@ -364,7 +364,7 @@ namespace DentalHelperLib.Tests
 
         // J58 (angle analysis): with the secondary connection, a part's angled connection axis counts.
         [Fact]
-        public void J58_AngleBetweenPartsTakesSecondaryConnectionWhenAsked()
+        public void AngleBetweenPartsTakesSecondaryConnectionWhenAsked()
         {
             var tooth = new Tooth(36);
             var implant = new ToothPart { PartType = ToothPartType.Implant, AxisOcclusal = new Vec3(0, 0, 1) };
@@ -380,7 +380,7 @@ namespace DentalHelperLib.Tests
 
         // J58 (bone reduction): the layers of the jaw passed in are checked against the planning jaw's risk structures.
         [Fact]
-        public void J58_BoneReductionLayerOfPassedJawWithoutRiskStructuresIsReported()
+        public void BoneReductionLayerOfPassedJawWithoutRiskStructuresIsReported()
         {
             Jaw savedJaw = ImplantPlanningHelper.Jaw;
             ImplantPlanningHelper.Jaw = new Jaw();

@@ -12,7 +12,7 @@ namespace DentalHelperLib.Tests
     /// accepted focus change) and the jaw-ridge spline controller (J57, which holds an
     /// ImplantPlanningView) need WPF and are not run here.
     /// </summary>
-    public class Part6_ImplantPlanningViewTests : IDisposable
+    public class ImplantPlanningViewTests : IDisposable
     {
         private readonly bool _inspection = ApplicationSettingsProviderImplantPlanning.Instance.StartImplantPlanningInInspectionMode;
 
@@ -22,7 +22,7 @@ namespace DentalHelperLib.Tests
         }
 
         [Fact]
-        public void J56_MainWindowButtons_OfferFourPresets_StandardCADSecond()
+        public void MainWindowButtons_OfferFourPresets_StandardCADSecond()
         {
             ApplicationSettingsProviderImplantPlanning.Instance.StartImplantPlanningInInspectionMode = false;
 

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace DentalHelperLib.Tests
 {
-    public class Part5_PdfExportTests
+    public class PdfExportTests
     {
         // PDFWriter draws its screenshot page text before AddXamlToPage converts the first XPS page;
         // PDFsharp refuses a new font resolver once a font was used, so the conversion must not set one.

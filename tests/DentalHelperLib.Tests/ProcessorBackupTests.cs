@@ -7,7 +7,7 @@ namespace DentalHelperLib.Tests
     /// <summary>
     /// Part 1: the processor's undo backup of teeth, parts and construction parameters (J35).
     /// </summary>
-    public class Part1_BackupTests
+    public class ProcessorBackupTests
     {
         private static Tooth ToothWithCrown(out ToothPart crown, out ToothPart preparation)
         {

@@ -8,7 +8,7 @@ namespace DentalHelperLib.Tests
     /// <summary>
     /// Part 1: the processor compatibility attributes (J03) as the context menu and wizard ask them.
     /// </summary>
-    public class Part1_CompatibilityTests
+    public class ProcessorCompatibilityTests
     {
         private class Margin : IProcessor { }
 

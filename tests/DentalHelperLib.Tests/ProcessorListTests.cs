@@ -15,7 +15,7 @@ namespace DentalHelperLib.Tests
     /// with the classes the factory uses: the list model, its type resolution and the host's
     /// processor-info service.
     /// </summary>
-    public class Part1_ProcessorListTests
+    public class ProcessorListTests
     {
         private static string ListFileInConfigDir(params string[] processorTypes)
         {

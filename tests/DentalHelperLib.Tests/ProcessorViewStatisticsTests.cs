@@ -7,7 +7,7 @@ namespace DentalHelperLib.Tests
     /// <summary>
     /// Part 2: the usage statistics that every processor screen keeps (J06).
     /// </summary>
-    public class Part2_ProcessorViewStatisticsTests
+    public class ProcessorViewStatisticsTests
     {
         private class RecordingStatistics : IApplicationStatisticsService
         {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace DentalHelperLib.Tests
 {
-    public class Part9_RenderEffectProviderTests
+    public class RenderEffectProviderTests
     {
         // One folder for the whole class: the provider lists the effect files of RenderEffectsDir once.
         private static readonly string Dir = MakeEffectsDir();
@@ -23,7 +23,7 @@ namespace DentalHelperLib.Tests
             return dir + Path.DirectorySeparatorChar;
         }
 
-        public Part9_RenderEffectProviderTests()
+        public RenderEffectProviderTests()
         {
             Config.ApplicationSettings.RenderEffectsDir = Dir;
             Config.ApplicationSettings.RenderEffectMaterialNameFolderIgnoredSuffixes = new List<string> { "HT" };

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace DentalHelperLib.Tests
 {
-    public class Part9_RenderEffectsAndViewsTests
+    public class RenderEffectsAndViewsTests
     {
         private static Viewer NewViewer(Matrix4 view, double zoom)
         {

@@ -8,7 +8,7 @@ namespace DentalHelperLib.Tests
     // The space ruler (J37): which part types a thickness measurement is taken to, and what it
     // returns on the stand-in meshes (which find no nearest point).
     [Collection("Part 8: host part-type groups")]
-    public class Part8_SpaceRulerTests
+    public class SpaceRulerTests
     {
         private static ToothPart Part(Tooth tooth, ToothPartType type)
         {

@@ -9,7 +9,7 @@ namespace DentalHelperLib.Tests
     /// translation and styling paths name WPF types (DpiScale, MenuItem), so only the paths below run
     /// under Mono.
     /// </summary>
-    public class Part2_MenuTests
+    public class ToolStripHelperTests
     {
         [Fact]
         public void SubmenuLeadsBackToTheTeethOfTheRootMenuEntries()

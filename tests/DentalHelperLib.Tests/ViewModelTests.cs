@@ -8,7 +8,7 @@ namespace DentalHelperLib.Tests
     /// <summary>
     /// Part 2: the view-model bases that the processor pages derive from (J07).
     /// </summary>
-    public class Part2_ViewModelTests
+    public class ViewModelTests
     {
         private class Page : ViewModelWithModel<string>
         {

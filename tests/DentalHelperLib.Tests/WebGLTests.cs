@@ -5,7 +5,7 @@ using Xunit;
 
 namespace DentalHelperLib.Tests
 {
-    public class Part5_WebGLTests
+    public class WebGLTests
     {
         // The DICOM part of the WebGL export: one list of slices per head scan and visible implant,
         // each slice named with the implant's tooth number; no export when the image count is 0.

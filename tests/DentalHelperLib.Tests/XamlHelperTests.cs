@@ -8,7 +8,7 @@ namespace DentalHelperLib.Tests
     /// <summary>
     /// Part 2: the XAML markup extension that reads a CAD setting (J54).
     /// </summary>
-    public class Part2_XamlHelperTests
+    public class XamlHelperTests
     {
         private class Target : IServiceProvider, IProvideValueTarget
         {
