@@ -33,7 +33,7 @@ namespace DentalHelperLib.Tests
             }
         }
 
-        // J14: the scan parts of a jaw are exported as ScanInfo and read back by ImportScanInfo and ImportConstructionInfo.
+        // The scan parts of a jaw are exported as ScanInfo and read back by ImportScanInfo and ImportConstructionInfo.
         [Fact]
         public void ScanInfoExportOfAJawIsReadBackByImportScanInfo()
         {
@@ -74,7 +74,7 @@ namespace DentalHelperLib.Tests
             return scan;
         }
 
-        // J14 rule: the jaw's front-teeth direction travels with the scan file in the scan's own coordinates and is taken
+        // The jaw's front-teeth direction travels with the scan file in the scan's own coordinates and is taken
         // over on import by a jaw without an explicit one (matched by tooth number and part type).
         [Fact]
         public void ImportedScanInfoGivesTheFrontTeethDirectionBack()
@@ -98,7 +98,7 @@ namespace DentalHelperLib.Tests
             Assert.Equal(Vec3.AxisX, explicitJaw.AxisNasal);
         }
 
-        // J14 error paths: no file name, a missing file and a file that is no XML all give null.
+        // Scan info import error paths: no file name, a missing file and a file that is no XML all give null.
         [Fact]
         public void ImportScanInfoGivesNullForMissingOrBrokenFiles()
         {
@@ -110,7 +110,7 @@ namespace DentalHelperLib.Tests
             Assert.Null(DentalData.ScanInfoWriter.ImportScanInfo(broken));
         }
 
-        // J29: the auto-test system loads a construction info file.
+        // The auto-test system loads a construction info file.
         [Fact]
         public void AutoTestLoaderReadsConstructionInfo()
         {
@@ -124,7 +124,7 @@ namespace DentalHelperLib.Tests
             Assert.Equal(7, read.PracticeId);
         }
 
-        // J26: the base plates are the XML files of the plates folder; a plate description is read by name.
+        // The base plates are the XML files of the plates folder; a plate description is read by name.
         [Fact]
         public void StudyModelPlatesAreListedAndDescribed()
         {
@@ -153,7 +153,7 @@ namespace DentalHelperLib.Tests
             return w.ToString();
         }
 
-        // J28: the bite-register metadata stored in the mesh data is read back; a plane without three points is invalid.
+        // The bite-register metadata stored in the mesh data is read back; a plane without three points is invalid.
         [Fact]
         public void MovementRegisterInfoIsReadFromMeshData()
         {
@@ -167,7 +167,7 @@ namespace DentalHelperLib.Tests
             Assert.Null(JawMovementHelper.ExtractMovementRegisterInfo(tp));
         }
 
-        // J28 rule: a valid metadata file of the register library wins over the mesh data.
+        // A valid metadata file of the register library wins over the mesh data.
         [Fact]
         public void MovementRegisterLibraryFileWinsOverMeshData()
         {
@@ -186,7 +186,7 @@ namespace DentalHelperLib.Tests
             Directory.Delete(_dir, true);
         }
 
-        // J15: a plain (unencrypted) .partialInfo is refused by the closed system, even though it is valid XML.
+        // A plain (unencrypted) .partialInfo is refused by the closed system, even though it is valid XML.
         [Fact]
         public void PartialInfoReaderRefusesAnUnencryptedFile()
         {
@@ -201,7 +201,7 @@ namespace DentalHelperLib.Tests
             Assert.Null(PartialInfoFileReader.LoadExistingConstructionInfo(file, true));
         }
 
-        // J17: the DICOM folder selection history is saved to the file the settings name.
+        // The DICOM folder selection history is saved to the file the settings name.
         [Fact]
         public void DicomSelectionHistoryIsSavedToTheSettingsFile()
         {
@@ -221,7 +221,7 @@ namespace DentalHelperLib.Tests
             Assert.False(File.Exists(file + ".tmp"));
         }
 
-        // J17 rule: selecting a known folder again (in any letter case) moves its entry to the end instead of adding one.
+        // Selecting a known folder again (in any letter case) moves its entry to the end instead of adding one.
         [Fact]
         public void DicomSelectionHistoryMovesAReusedFolderToTheEnd()
         {
@@ -238,7 +238,7 @@ namespace DentalHelperLib.Tests
             Assert.Null(DicomHelper.DicomDataSelectionHistory.CreateOrUpdateEntry("", false));
         }
 
-        // J61: tooth segmentation click points stored in a part's mesh data and loaded back along the jaw.
+        // Tooth segmentation click points stored in a part's mesh data and loaded back along the jaw.
         [Fact]
         public void ToothSegmentationInformationIsStoredAndLoaded()
         {
@@ -258,7 +258,7 @@ namespace DentalHelperLib.Tests
             Assert.False(ToothSegmentationInformationMeshDataHandler.HasData(ToothSegmentationInformationMeshDataHandler.DuplicateDenture, tp));
         }
 
-        // J61: the nesting decision whether a part was already produced.
+        // The nesting decision whether a part was already produced.
         [Fact]
         public void NestingKnowsWhetherAPartWasAlreadyProduced()
         {
@@ -280,7 +280,7 @@ namespace DentalHelperLib.Tests
             Assert.Null(NestingProductionHelper.WasPartAlreadyProduced(new ToothPart()));
         }
 
-        // J27: intermediate ortho steps stored in the mesh data of the tooth parts and read back.
+        // Intermediate ortho steps stored in the mesh data of the tooth parts and read back.
         [Fact]
         public void OrthoStepsAreStoredInMeshDataAndRestored()
         {
@@ -309,7 +309,7 @@ namespace DentalHelperLib.Tests
             Assert.Equal(1f, c.Bounds.Max);
         }
 
-        // J15 rules: the reader's flag parsing, and the search for the .partialInfo of a saved file finds nothing when every candidate is refused.
+        // The .partialInfo reader's flag parsing, and the search for the .partialInfo of a saved file finds nothing when every candidate is refused.
         [Fact]
         public void PartialInfoFlagsAndSearchForTheInfoFileOfASavedFile()
         {
@@ -328,7 +328,7 @@ namespace DentalHelperLib.Tests
             Assert.Null(PartialInfoFileReader.FindConstructionInfoFileForSavedFile(Path.Combine(_dir, "missing.stl"), ref found));
         }
 
-        // J29 error path: a file that is no construction info fails with the file named.
+        // Auto-test loader error path: a file that is no construction info fails with the file named.
         [Fact]
         public void AutoTestLoaderNamesTheFileThatFailed()
         {
@@ -339,7 +339,7 @@ namespace DentalHelperLib.Tests
             Assert.Contains(file, e.Message);
         }
 
-        // J27 rules: interdental distances travel with their step; the older bare-number form takes its type from the distance.
+        // Interdental distances travel with their step; the older bare-number form takes its type from the distance.
         [Fact]
         public void InterdentalDistancesAreRestoredWithTheirStep()
         {
@@ -359,7 +359,7 @@ namespace DentalHelperLib.Tests
             Assert.Equal(Solveren.Rpc.Exoortho.V1.InterdentalDistanceType.DistanceTooSmall, d[1].DistanceType);
         }
 
-        // J27 rules: no stored count reads as no constraints; an entry that cannot be parsed is skipped.
+        // Ortho constraints: no stored count reads as no constraints; an entry that cannot be parsed is skipped.
         [Fact]
         public void ConstraintsWithoutCountOrUnreadableAreLeftOut()
         {
@@ -377,7 +377,7 @@ namespace DentalHelperLib.Tests
             Assert.Equal("Torque", read.Single().ConstraintName);
         }
 
-        // J27 rules: the key=value reader of the mesh-data strings.
+        // The key=value reader of the mesh-data strings.
         [Fact]
         public void MeshDataAttributeReaderRules()
         {
@@ -393,7 +393,7 @@ namespace DentalHelperLib.Tests
             Assert.False("c=11,x".TryReadLastAttributeToothNumberFdiList("c", 0, out _));
         }
 
-        // J17: the DICOM registration object boxes all its scans together and shows or hides them; without scans the box is empty.
+        // The DICOM registration object boxes all its scans together and shows or hides them; without scans the box is empty.
         [Fact]
         public void DicomRegistrationObjectBoxesItsScans()
         {
@@ -410,7 +410,7 @@ namespace DentalHelperLib.Tests
             Assert.All(reg.Scans, s => Assert.True(s.Visible));
         }
 
-        // J27 rule: a step shows where it came from by the last two elements of its file path.
+        // An ortho step shows where it came from by the last two elements of its file path.
         [Fact]
         public void StepFileOriginShowsTheLastTwoPathElements()
         {
@@ -423,7 +423,7 @@ namespace DentalHelperLib.Tests
             Assert.Equal("", new IntermediateStep().FileOriginForDisplay);
         }
 
-        // J17 rule: the DICOM info file that records the series wins; otherwise the project-named file, shared by both jaws.
+        // The DICOM info file that records the series wins; otherwise the project-named file, shared by both jaws.
         [Fact]
         public void DicomInfoFileOfTheSeriesWinsOverTheProjectNamedFile()
         {

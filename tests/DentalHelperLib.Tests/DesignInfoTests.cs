@@ -7,7 +7,7 @@ namespace DentalHelperLib.Tests
 {
     public class DesignInfoTests
     {
-        // J18: the tooth models of the chosen jaw side go into the design info; virtually extracted teeth, the other side and other jaw types do not.
+        // The tooth models of the chosen jaw side go into the design info; virtually extracted teeth, the other side and other jaw types do not.
         [Fact]
         public void ToothModelsOfTheChosenJawAreExtracted()
         {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace DentalHelperLib.Tests
 {
-    // The distance-to-antagonist map (J36) and the marker drawing (J38). An instance of the map
+    // The distance-to-antagonist map and the marker drawing. An instance of the map
     // cannot be made under Mono (its constructor's path names WPF's RoutedEventArgs), so these
     // tests go through its static rules: which antagonist parts it measures against, which parts
     // the treatment plan keeps from colouring, the mode classes, and the locks that switch it off.
@@ -105,7 +105,7 @@ namespace DentalHelperLib.Tests
             Assert.False(priority.ContainsKey(ToothPartType.Bottom));
         }
 
-        // The antagonist and adjacent modes colour a part by range images (J36): the antagonist
+        // The antagonist and adjacent modes colour a part by range images: the antagonist
         // images first, then the neighbours'. The colouring is queued when a list of pending
         // actions is given; when it runs, the images are recorded with their change numbers.
         // With GPU rendering the collision info waits for the mouse-over; no image, no colouring.
@@ -173,7 +173,7 @@ namespace DentalHelperLib.Tests
             public void FixPoints() { }
         }
 
-        // Marker drawing (J38) as a host joins it: one helper per host, taking the host's part
+        // Marker drawing as a host joins it: one helper per host, taking the host's part
         // types; it has no fixed points before the user marks any; Destroy drops it.
         [Fact]
         public void MarkerDrawingHelperPerHost()

@@ -7,8 +7,8 @@ using Xunit;
 namespace DentalHelperLib.Tests
 {
     /// <summary>
-    /// Part 2: dropping files onto a WinForms control of the main window, and the entries of the
-    /// output file list (J50).
+    /// Dropping files onto a WinForms control of the main window, and the entries of the
+    /// output file list.
     /// </summary>
     public class FileDropTests
     {

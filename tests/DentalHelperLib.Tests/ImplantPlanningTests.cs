@@ -13,7 +13,8 @@ using Xunit;
 namespace DentalHelperLib.Tests
 {
     /// <summary>
-    /// Part 7: the .implantPlanningInfo import (J59) and the implant library manager (J60).
+    /// The .implantPlanningInfo import, the implant library manager and the planning checks (scene
+    /// load, drill protocol, angle analysis, bone reduction).
     /// </summary>
     public class ImplantPlanningTests : IDisposable
     {
@@ -190,7 +191,7 @@ namespace DentalHelperLib.Tests
             Assert.False(added.SafetyDistanceObject.Visible);
         }
 
-        // J59: a denture-id reconstruction is not supported on a tissue-level implant, so the planned type replaces it.
+        // A denture-id reconstruction is not supported on a tissue-level implant, so the planned type replaces it.
         [Fact]
         public void DentureIdReconstructionOfTissueLevelImplantTakesThePlannedType()
         {
@@ -294,7 +295,7 @@ namespace DentalHelperLib.Tests
             Assert.Same(abutment, tooth.ImplantConfig);
         }
 
-        // J60: a part loaded from an installed library's mesh file keeps its integrity until the file changes.
+        // A part loaded from an installed library's mesh file keeps its integrity until the file changes.
         [Fact]
         public void PartLoadedFromInstalledLibraryFailsIntegrityOnceItsFileChanges()
         {
@@ -347,7 +348,7 @@ namespace DentalHelperLib.Tests
             Assert.Equal(string.Empty, ImplantPlanningSceneLoadHelper.AdjustImplantPlanningConsistency(null, null));
         }
 
-        // J58: only the protocol's drill steps are checked; a step whose preview the engine does not build is
+        // Only the protocol's drill steps are checked; a step whose preview the engine does not build is
         // reported as missing parts.
         [Fact]
         public void DrillProtocolCheckReportsDrillStepWithoutPreviewAsMissingParts()
@@ -362,7 +363,7 @@ namespace DentalHelperLib.Tests
             Assert.Equal(ImplantPlanningHelper.ImplantAndDrillProtocolDrillCheckResult.ImplantAndDrillProtocolDrillCheckResultType.MissingParts, result.Type);
         }
 
-        // J58 (angle analysis): with the secondary connection, a part's angled connection axis counts.
+        // Angle analysis: with the secondary connection, a part's angled connection axis counts.
         [Fact]
         public void AngleBetweenPartsTakesSecondaryConnectionWhenAsked()
         {
@@ -378,7 +379,7 @@ namespace DentalHelperLib.Tests
             Assert.Equal(45, ImplantPlanningHelper.CalculateAngleBetweenToothParts(implant, abutment, true), 6);
         }
 
-        // J58 (bone reduction): the layers of the jaw passed in are checked against the planning jaw's risk structures.
+        // Bone reduction: the layers of the jaw passed in are checked against the planning jaw's risk structures.
         [Fact]
         public void BoneReductionLayerOfPassedJawWithoutRiskStructuresIsReported()
         {

@@ -7,9 +7,9 @@ using Xunit;
 namespace DentalHelperLib.Tests
 {
     /// <summary>
-    /// Part 6: the view-layout presets (J56). The paths that read
+    /// The view-layout presets. The paths that read
     /// ImplantPlanningHelper.CurrentImplantPlanningVisualizationPreset (every arrangement change, an
-    /// accepted focus change) and the jaw-ridge spline controller (J57, which holds an
+    /// accepted focus change) and the jaw-ridge spline controller (which holds an
     /// ImplantPlanningView) need WPF and are not run here.
     /// </summary>
     public class ImplantPlanningViewTests : IDisposable
@@ -62,7 +62,7 @@ namespace DentalHelperLib.Tests
             Assert.Equal(ImplantPlanningViewType.Top, below.ViewToSetFocusOn);
         }
 
-        // J56: an arrangement change keeps the layout consistent: PanoramaBelow moves the focus off the panorama
+        // An arrangement change keeps the layout consistent: PanoramaBelow moves the focus off the panorama
         // and adds it when a jaw-ridge spline exists; Singular keeps only the focused view.
         [Fact]
         public void ArrangementChangeKeepsTheLayoutConsistent()
@@ -96,7 +96,7 @@ namespace DentalHelperLib.Tests
             }
         }
 
-        // J55: the views draw the implant's axis from its apical centre over its length; on request also the
+        // The views draw the implant's axis from its apical centre over its length; on request also the
         // secondary connection's occlusal axis and the rotation marker from the implant's planning config.
         [Fact]
         public void ImplantDirections_AxisAndOnRequestConnectionAndMarker()

@@ -5,7 +5,7 @@ using Xunit;
 namespace DentalHelperLib.Tests
 {
     /// <summary>
-    /// Part 1: the processor's undo backup of teeth, parts and construction parameters (J35).
+    /// The processor's undo backup of teeth, parts and construction parameters.
     /// </summary>
     public class ProcessorBackupTests
     {

@@ -6,7 +6,7 @@ using Xunit;
 namespace DentalHelperLib.Tests
 {
     /// <summary>
-    /// Part 1: the processor compatibility attributes (J03) as the context menu and wizard ask them.
+    /// The processor compatibility attributes as the context menu and wizard ask them.
     /// </summary>
     public class ProcessorCompatibilityTests
     {

@@ -10,8 +10,8 @@ using Xunit;
 namespace DentalHelperLib.Tests
 {
     /// <summary>
-    /// Part 1: the processor list (J04) with the tree's processor DentalProcessors.LoadDicomDataProcessor
-    /// (J01). ProcessorFactory itself holds a WPF Window, which Mono cannot load, so the list is read
+    /// The processor list with the tree's processor DentalProcessors.LoadDicomDataProcessor
+    /// ProcessorFactory itself holds a WPF Window, which Mono cannot load, so the list is read
     /// with the classes the factory uses: the list model, its type resolution and the host's
     /// processor-info service.
     /// </summary>

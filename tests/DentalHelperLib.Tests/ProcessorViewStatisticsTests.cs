@@ -5,7 +5,7 @@ using Xunit;
 namespace DentalHelperLib.Tests
 {
     /// <summary>
-    /// Part 2: the usage statistics that every processor screen keeps (J06).
+    /// The usage statistics that every processor screen keeps.
     /// </summary>
     public class ProcessorViewStatisticsTests
     {

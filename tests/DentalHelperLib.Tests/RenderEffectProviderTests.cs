@@ -29,7 +29,7 @@ namespace DentalHelperLib.Tests
             Config.ApplicationSettings.RenderEffectMaterialNameFolderIgnoredSuffixes = new List<string> { "HT" };
         }
 
-        // J39: the host asks for the preset of a part; the material's folder wins over the general one.
+        // The host asks for the preset of a part; the material's folder wins over the general one.
         [Fact]
         public void PartGetsThePresetOfItsMaterialFolderElseTheGeneralOne()
         {

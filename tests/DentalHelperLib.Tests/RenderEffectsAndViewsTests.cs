@@ -16,7 +16,7 @@ namespace DentalHelperLib.Tests
 
         private static readonly Matrix4 Turned = Matrix4.Rotation(new Vec3(0, 0, 1), Math.PI / 2) * Matrix4.Translation(new Vec3(1, 2, 3));
 
-        // J41: a secondary view is synchronised to the primary one as soon as the synchroniser is made.
+        // A secondary view is synchronised to the primary one as soon as the synchroniser is made.
         [Fact]
         public void SynchroniserCopiesCameraAndZoomOfViewer1ToViewer2()
         {
@@ -106,7 +106,7 @@ namespace DentalHelperLib.Tests
             }
         }
 
-        // J39: a viewer object's render-effect parameters are read into settings and written onto another object.
+        // A viewer object's render-effect parameters are read into settings and written onto another object.
         [Fact]
         public void RenderEffectSettingsAreCopiedFromOneObjectToAnother()
         {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace DentalHelperLib.Tests
 {
-    // Part 3: scene files, importing parts, the load/save self-test, save services, overlays and render copies.
+    // Scene files, importing parts, the load/save self-test, save services, overlays and render copies.
     public class SceneFilesTests
     {
         private sealed class RecordingSaver : ISaveViewerObjectService

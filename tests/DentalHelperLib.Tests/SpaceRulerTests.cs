@@ -5,7 +5,7 @@ using Xunit;
 
 namespace DentalHelperLib.Tests
 {
-    // The space ruler (J37): which part types a thickness measurement is taken to, and what it
+    // The space ruler: which part types a thickness measurement is taken to, and what it
     // returns on the stand-in meshes (which find no nearest point).
     [Collection("Part 8: host part-type groups")]
     public class SpaceRulerTests

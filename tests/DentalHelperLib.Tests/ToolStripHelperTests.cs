@@ -5,7 +5,7 @@ using Xunit;
 namespace DentalHelperLib.Tests
 {
     /// <summary>
-    /// Part 2: the ToolStrip helper that the viewer's context menus go through (J08). Its
+    /// The ToolStrip helper that the viewer's context menus go through. Its
     /// translation and styling paths name WPF types (DpiScale, MenuItem), so only the paths below run
     /// under Mono.
     /// </summary>

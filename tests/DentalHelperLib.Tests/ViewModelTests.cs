@@ -6,7 +6,7 @@ using Xunit;
 namespace DentalHelperLib.Tests
 {
     /// <summary>
-    /// Part 2: the view-model bases that the processor pages derive from (J07).
+    /// The view-model bases that the processor pages derive from.
     /// </summary>
     public class ViewModelTests
     {

@@ -6,7 +6,7 @@ using Xunit;
 namespace DentalHelperLib.Tests
 {
     /// <summary>
-    /// Part 2: the XAML markup extension that reads a CAD setting (J54).
+    /// The XAML markup extension that reads a CAD setting.
     /// </summary>
     public class XamlHelperTests
     {
