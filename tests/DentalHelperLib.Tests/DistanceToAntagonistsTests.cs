@@ -10,7 +10,7 @@ namespace DentalHelperLib.Tests
     // cannot be made under Mono (its constructor's path names WPF's RoutedEventArgs), so these
     // tests go through its static rules: which antagonist parts it measures against, which parts
     // the treatment plan keeps from colouring, the mode classes, and the locks that switch it off.
-    [Collection("Part 8: host part-type groups")]
+    [Collection("Host part-type groups")]
     public class DistanceToAntagonistsTests
     {
         private static ToothPart Part(Tooth tooth, ToothPartType type)

@@ -102,8 +102,8 @@ namespace DentalHelperLib.Tests
 
             Assert.Equal(Color.FromArgb(0x12, 0x34, 0x56).ToArgb(), RenderEffectProvider.GetSmileDesignColor("#123456", jaw).Value.ToArgb());
             Assert.Equal(Color.Red, RenderEffectProvider.GetSmileDesignColor("Lip", jaw));
-            DentalConfig.ColorParams.Colors["Part9SmileDesignTeeth"] = Color.Blue;
-            Assert.Equal(Color.Blue, RenderEffectProvider.GetSmileDesignColor("Part9SmileDesignTeeth", jaw));
+            DentalConfig.ColorParams.Colors["TestSmileDesignTeeth"] = Color.Blue;
+            Assert.Equal(Color.Blue, RenderEffectProvider.GetSmileDesignColor("TestSmileDesignTeeth", jaw));
             Assert.Null(RenderEffectProvider.GetSmileDesignColor("", jaw));
         }
     }

@@ -268,13 +268,13 @@ namespace DentalHelperLib.Tests
         [Fact]
         public void ScreenshotStoredInTheSceneFileIsHandedBackAndWrittenAsImage()
         {
-            var sceneFile = NewSceneFile("Part3Test", 21, ToothPartType.Healthy);
+            var sceneFile = NewSceneFile("SceneFileTest", 21, ToothPartType.Healthy);
 
             Tuple<byte[], string> screenshot = sceneFile.UpdateSceneScreenshot("png", true);
 
             Assert.Equal(".png", screenshot.Item2);
             Assert.Equal(screenshot.Item1, sceneFile.GetSceneScreenshotImageData());
-            string baseName = Path.Combine(Path.GetTempPath(), "Part3_" + Guid.NewGuid().ToString("N"));
+            string baseName = Path.Combine(Path.GetTempPath(), "SceneFiles_" + Guid.NewGuid().ToString("N"));
             Assert.Equal(baseName + ".png", sceneFile.SaveSceneScreenshotImageDataToFile(baseName));
             Assert.Equal(screenshot.Item1, File.ReadAllBytes(baseName + ".png"));
             using (var image = System.Drawing.Image.FromFile(baseName + ".png"))
@@ -299,7 +299,7 @@ namespace DentalHelperLib.Tests
             var e = Assert.ThrowsAny<Exception>(() => Testing.LoadSaveSceneCompatibilityTestingOnStart.CompareSceneFile(original, other));
             Assert.Contains("ViewerObjectId mismatch", e.Message);
 
-            var inputFolder = Path.Combine(Path.GetTempPath(), "Part3_in_" + Guid.NewGuid().ToString("N"));
+            var inputFolder = Path.Combine(Path.GetTempPath(), "SceneFiles_in_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(inputFolder);
             Assert.Throws<DirectoryNotFoundException>(() => new Testing.LoadSaveSceneCompatibilityTestingOnStart(inputFolder + "-missing", null, 1f));
             string outputFolder = Path.Combine(inputFolder + "-out", "a", "b");

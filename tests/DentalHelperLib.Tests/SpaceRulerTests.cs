@@ -7,7 +7,7 @@ namespace DentalHelperLib.Tests
 {
     // The space ruler: which part types a thickness measurement is taken to, and what it
     // returns on the stand-in meshes (which find no nearest point).
-    [Collection("Part 8: host part-type groups")]
+    [Collection("Host part-type groups")]
     public class SpaceRulerTests
     {
         private static ToothPart Part(Tooth tooth, ToothPartType type)
