@@ -157,7 +157,7 @@ namespace DentalHelperLib
                 && (implantPlanningInformation.DicomRegistrationInformation == null || !implantPlanningInformation.DicomRegistrationInformation.SceneOrientationTransformationAfterCTAlignmentSpecified))
                 return ImportStates.SkipImportBecauseOfInconsistency;
 
-            //BEGIN Fix #37334 (DentaliMports/#3740, 3738): Does this library The implant planning is based on is also available in our library (otherwise we will not be able to display the implant planning correctly).
+            //BEGIN: Is the library that the implant planning is based on also available in our library (otherwise we will not be able to display the implant planning correctly)?
             foreach (var implant in implantPlanningInformation.ImplantInfos)
             {
                 // A missing library entry is acceptable only if the implant carries its own bone
@@ -173,7 +173,7 @@ namespace DentalHelperLib
                         return ImportStates.CancelImportAndCloseProjectBecauseOfMissingMandatoryLibraryInformation;
                 }
             }
-            //END Fix #37334 (DentaliMports/#3740, 3738)
+            //END: Is the library that the implant planning is based on also available in our library?
 
             //check input files
             if (implantPlanningInformation.DicomRegistrationInformation != null)
@@ -464,7 +464,7 @@ namespace DentalHelperLib
                 // still created and added.
                 ImportedImplantLibraryState plannedImplantConfig = new ImportedImplantLibraryState(
                     jaw.Teeth.Find(t => t.ToothNumber == implantInfo.ToothNumberFDI), scene);
-                //BEGIN 52195: Change display of implant config by using library with most precise match
+                //BEGIN: Change display of implant config by using library with most precise match
                 if (implantInfo.ImplantLibraryEntryDescriptor != null)
                 {
                     // The descriptor is kept even when the library has no matching entry, so the
@@ -492,7 +492,7 @@ namespace DentalHelperLib
                         plannedImplantConfig.PlannedImplantLibrarySignatureWasCorrect = implantInfo.ImplantLibrarySignatureWasCorrect.GetValueOrDefault(false);
                     }
                 }
-                //END 52195 (DentaliMports/#3740, 3738): Change display of implant config by using library with most precise match
+                //END: Change display of implant config by using library with most precise match
                 if (implantInfo.StockAbutmentLibraryEntryDescriptor != null)
                 {
                     plannedImplantConfig.PlannedAbutmentConfigCAMDescriptor = implantInfo.StockAbutmentLibraryEntryDescriptor;
@@ -597,7 +597,7 @@ namespace DentalHelperLib
             int currentAnchorPinNumber = 1; //in implant planning the index begins with 1
             foreach (AnchorPinInfo anchorPinInfo in relevantAnchorPinInfos)
             {
-                //BEGIN Fix #45208 (DentaliMports/#3539): loads the information about which ancor pin config was used in the case
+                //BEGIN: loads the information about which ancor pin config was used in the case
                 if (anchorPinInfo.AnchorPinLibraryEntryDescriptor != null)
                 {
                     // Anchor pins are not bound to a tooth here, so a tooth with number 0 is
@@ -624,7 +624,7 @@ namespace DentalHelperLib
 
                     currentAnchorPinNumber++;
                 }
-                //END Fix #45208 (DentaliMports/#3539): loads the information about which ancor pin config was used in the case
+                //END: loads the information about which ancor pin config was used in the case
             }
         }
         #endregion

@@ -153,7 +153,7 @@ public class ProcessorViewBase : UserControlWithChangeableOnlineHelp,
             ProcessorViewModel.PropertyChanged -= ProcessorViewModel_PropertyChanged;
             ProcessorViewModel.PropertyChanged += ProcessorViewModel_PropertyChanged;
         }
-        // SPEC 70282. This allows to start the processor and a viewer toggle button simultaneously.
+        // This allows to start the processor and a viewer toggle button simultaneously.
         this.IDentalCADWindow?.UpdateButtonStates(true);
 
         // Paired with Unregister at the start of disposal.
@@ -793,7 +793,6 @@ public class ProcessorViewBase : UserControlWithChangeableOnlineHelp,
 
     /// <summary>
     /// This method should be overridden if an processor should not be able to configure.
-    /// Please read BUGTICKETS/Bug78432.odt for more Information
     /// </summary>
     public virtual bool HideControlWindowDuringExecution => false;
 

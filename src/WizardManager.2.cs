@@ -1818,7 +1818,7 @@ namespace DentalHelperLib {
             // do not allow accepting. A keyboard shortcut can fire on a button that looks enabled.
             if (NextEnabled == false || (m_currentcontrol != null && m_currentcontrol.AsyncAwaitHelper != null && m_currentcontrol.AsyncAwaitHelper.IsRunningGUIState && !m_currentcontrol.ProcessorAsyncSettings.EnableAccept)) {
                 Trace.WriteLine("async: ignored nextButton_click because next is not enabled. This can happen with space shortcut. see #8222:132");
-                return; // ignore space trigger on enabled button .. see #8222:132
+                return; // ignore space trigger on enabled button
             }
 
             using (new HourGlassHolder()) {
@@ -1845,7 +1845,7 @@ namespace DentalHelperLib {
             // cannot start twice.
             if (BackEnabled == false || (m_currentcontrol != null && m_currentcontrol.RejectAsyncIsRunning)) {
                 Trace.WriteLine("async: ignored backButton_Click because back is not enabled. This can happen with space shortcut. see #8222:132 ; or with RejectAsync see EXCADGEN-305 and EXDENTURE-145");
-                return; // ignore space trigger on enabled button .. see #8222:132
+                return; // ignore space trigger on enabled button
             }
             using (new HourGlassHolder()) {
                 try {

@@ -1622,7 +1622,8 @@ namespace DentalHelperLib
 
             IProcessor lastprocessorInList = null;
 
-            //Fixes #7928
+            // While going back, the previous processor recomputes its applicable teeth at every
+            // read; its caching is switched on again below.
             if (m_lastprocessors.Count > 0)
             {
                 var candidate = m_lastprocessors.Last();
@@ -1747,7 +1748,6 @@ namespace DentalHelperLib
                         }
                     }
 
-                    //fix #11199
                     m_currentcontrol.PrepareControlActionRanToCompletion = true;
                     RemoveBusyControl(resetNextBackEnabled: true);
                 }
@@ -2084,7 +2084,8 @@ namespace DentalHelperLib
         }
         private async void nextButton_Click(object sender, RoutedEventArgs e)
         {
-            //fix #8222:132
+            // A space shortcut can click Next while it is disabled or while async work runs that
+            // does not allow accepting; such clicks are ignored.
             if (!NextEnabled || (this.m_currentcontrol != null && this.m_currentcontrol.AsyncAwaitHelper != null && this.m_currentcontrol.AsyncAwaitHelper.IsRunningGUIState && m_currentcontrol.Processor != null && m_currentcontrol.Processor.AsyncSettings.EnableAccept == false))
             {
                 System.Diagnostics.Trace.WriteLine("async: ignored nextButton_click because next is not enabled. This can happen with space shortcut. see #8222:132");
@@ -2203,7 +2204,6 @@ namespace DentalHelperLib
                                 {
                                     if (proc.GetAutoAcceptOnWizardClose() == null)
                                     {
-                                        // #11721 #11699 #11683
                                         if (Config.ApplicationSettings.DontAskUserOnCloseAndSaveSceneAutomatically)
                                             accept_current_changes = true;
                                         else
@@ -2223,7 +2223,6 @@ namespace DentalHelperLib
                                 {
                                     if (proc.GetAutoAcceptOnWizardClose() == null)
                                     {
-                                        // #11721 #11699 #11683
                                         if (Config.ApplicationSettings.DontAskUserOnCloseAndSaveSceneAutomatically)
                                             accept_current_changes = false;
                                         else
@@ -2240,7 +2239,6 @@ namespace DentalHelperLib
                                 {
                                     if (proc.GetAutoAcceptOnWizardClose() == null)
                                     {
-                                        // #11721 #11699 #11683
                                         if (Config.ApplicationSettings.DontAskUserOnCloseAndSaveSceneAutomatically)
                                             accept_current_changes = true;
                                         else
