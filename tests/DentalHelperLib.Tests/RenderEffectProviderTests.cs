@@ -7,7 +7,7 @@ using Xunit;
 
 namespace DentalHelperLib.Tests
 {
-    public class Part9_RenderEffectProviderTests
+    public class RenderEffectProviderTests
     {
         // One folder for the whole class: the provider lists the effect files of RenderEffectsDir once.
         private static readonly string Dir = MakeEffectsDir();
@@ -23,13 +23,13 @@ namespace DentalHelperLib.Tests
             return dir + Path.DirectorySeparatorChar;
         }
 
-        public Part9_RenderEffectProviderTests()
+        public RenderEffectProviderTests()
         {
             Config.ApplicationSettings.RenderEffectsDir = Dir;
             Config.ApplicationSettings.RenderEffectMaterialNameFolderIgnoredSuffixes = new List<string> { "HT" };
         }
 
-        // J39: the host asks for the preset of a part; the material's folder wins over the general one.
+        // The host asks for the preset of a part; the material's folder wins over the general one.
         [Fact]
         public void PartGetsThePresetOfItsMaterialFolderElseTheGeneralOne()
         {
@@ -102,8 +102,8 @@ namespace DentalHelperLib.Tests
 
             Assert.Equal(Color.FromArgb(0x12, 0x34, 0x56).ToArgb(), RenderEffectProvider.GetSmileDesignColor("#123456", jaw).Value.ToArgb());
             Assert.Equal(Color.Red, RenderEffectProvider.GetSmileDesignColor("Lip", jaw));
-            DentalConfig.ColorParams.Colors["Part9SmileDesignTeeth"] = Color.Blue;
-            Assert.Equal(Color.Blue, RenderEffectProvider.GetSmileDesignColor("Part9SmileDesignTeeth", jaw));
+            DentalConfig.ColorParams.Colors["TestSmileDesignTeeth"] = Color.Blue;
+            Assert.Equal(Color.Blue, RenderEffectProvider.GetSmileDesignColor("TestSmileDesignTeeth", jaw));
             Assert.Null(RenderEffectProvider.GetSmileDesignColor("", jaw));
         }
     }

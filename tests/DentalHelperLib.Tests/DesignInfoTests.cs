@@ -5,9 +5,9 @@ using Xunit;
 
 namespace DentalHelperLib.Tests
 {
-    public class Part4_DesignInfoTests
+    public class DesignInfoTests
     {
-        // J18: the tooth models of the chosen jaw side go into the design info; virtually extracted teeth, the other side and other jaw types do not.
+        // The tooth models of the chosen jaw side go into the design info; virtually extracted teeth, the other side and other jaw types do not.
         [Fact]
         public void ToothModelsOfTheChosenJawAreExtracted()
         {

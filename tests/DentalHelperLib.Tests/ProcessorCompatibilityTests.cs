@@ -6,9 +6,9 @@ using Xunit;
 namespace DentalHelperLib.Tests
 {
     /// <summary>
-    /// Part 1: the processor compatibility attributes (J03) as the context menu and wizard ask them.
+    /// The processor compatibility attributes as the context menu and wizard ask them.
     /// </summary>
-    public class Part1_CompatibilityTests
+    public class ProcessorCompatibilityTests
     {
         private class Margin : IProcessor { }
 

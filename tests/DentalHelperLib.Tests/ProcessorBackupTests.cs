@@ -5,9 +5,9 @@ using Xunit;
 namespace DentalHelperLib.Tests
 {
     /// <summary>
-    /// Part 1: the processor's undo backup of teeth, parts and construction parameters (J35).
+    /// The processor's undo backup of teeth, parts and construction parameters.
     /// </summary>
-    public class Part1_BackupTests
+    public class ProcessorBackupTests
     {
         private static Tooth ToothWithCrown(out ToothPart crown, out ToothPart preparation)
         {

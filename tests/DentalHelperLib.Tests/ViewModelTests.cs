@@ -6,9 +6,9 @@ using Xunit;
 namespace DentalHelperLib.Tests
 {
     /// <summary>
-    /// Part 2: the view-model bases that the processor pages derive from (J07).
+    /// The view-model bases that the processor pages derive from.
     /// </summary>
-    public class Part2_ViewModelTests
+    public class ViewModelTests
     {
         private class Page : ViewModelWithModel<string>
         {

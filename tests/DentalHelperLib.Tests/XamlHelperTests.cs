@@ -6,9 +6,9 @@ using Xunit;
 namespace DentalHelperLib.Tests
 {
     /// <summary>
-    /// Part 2: the XAML markup extension that reads a CAD setting (J54).
+    /// The XAML markup extension that reads a CAD setting.
     /// </summary>
-    public class Part2_XamlHelperTests
+    public class XamlHelperTests
     {
         private class Target : IServiceProvider, IProvideValueTarget
         {

@@ -5,9 +5,9 @@ using Xunit;
 namespace DentalHelperLib.Tests
 {
     /// <summary>
-    /// Part 2: the usage statistics that every processor screen keeps (J06).
+    /// The usage statistics that every processor screen keeps.
     /// </summary>
-    public class Part2_ProcessorViewStatisticsTests
+    public class ProcessorViewStatisticsTests
     {
         private class RecordingStatistics : IApplicationStatisticsService
         {
