@@ -1607,7 +1607,7 @@ namespace DentalHelperLib
 
             // This is read before the processor below is disposed. It decides which text explains
             // why going back stops.
-            bool recreateProcessorDueToLowLevelTeethCacheAccordingToBIS124 = m_currentprocessor?.MaySkipOnWizardBackDueToSecretlyAddedWizardStep ?? false;
+            bool recreateProcessorDueToLowLevelTeethCache = m_currentprocessor?.MaySkipOnWizardBackDueToSecretlyAddedWizardStep ?? false;
 
             if (m_currentprocessor != null)
             {
@@ -1638,7 +1638,7 @@ namespace DentalHelperLib
             // Only Next is possible.
             if (CantGoBackDueToNoPreviousApplicable)
             {
-                if (m_lastprocessors?.Count == 0 && !recreateProcessorDueToLowLevelTeethCacheAccordingToBIS124)
+                if (m_lastprocessors?.Count == 0 && !recreateProcessorDueToLowLevelTeethCache)
                     WizardControls?.SetDescription("WizardCantGoBackDueToSceneLoaded");
                 else
                     WizardControls?.SetDescription("WizardCantGoBackDueToChangesInExpertMode");
