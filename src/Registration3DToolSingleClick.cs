@@ -579,7 +579,7 @@ namespace DentalHelperLib
             }
             // The ghosts are simplified copies of the scans. Registration moves these copies, not
             // the parts themselves.
-            Action b = delegate
+            Action createGhostObjects = delegate
             {
                 currentMovingGhostObject = new ViewerObject(GetScene());
                 currentMovingGhostObjectInverse = InitSeperateView < 0;
@@ -642,9 +642,9 @@ namespace DentalHelperLib
                 }
             };
             if (InitAvoidWindowsHangDetection)
-                DentalBaseDotNet.ThreadPowerAcquiration.RunThisFunctionAvoidWindowsHangDetection(b, null, null);
+                DentalBaseDotNet.ThreadPowerAcquiration.RunThisFunctionAvoidWindowsHangDetection(createGhostObjects, null, null);
             else
-                b();
+                createGhostObjects();
 
             if (!currentMovingGhostObjectInverse)
             {
