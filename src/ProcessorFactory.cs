@@ -431,19 +431,19 @@ namespace DentalHelperLib
             IProcessorViewModelInternal control;
             try
             {
-                var type2 = GetProcessorControlType(createdProcessor.ControlTypeName);
-                if (type2 == null)
+                var controlType = GetProcessorControlType(createdProcessor.ControlTypeName);
+                if (controlType == null)
                 {
                     ExoMessageBox.Show("DentalProcessorControl-Load-Error: Type '" + createdProcessor.ControlTypeName + "' not found!");//LoggingOnly
                 }
 
-                if (type2.AssemblyQualifiedName.Contains("ViewModel"))
+                if (controlType.AssemblyQualifiedName.Contains("ViewModel"))
                 {
-                    control = AsViewModel(Activator.CreateInstance(type2, createdProcessor));
+                    control = AsViewModel(Activator.CreateInstance(controlType, createdProcessor));
                 }
                 else
                 {
-                    control = AsViewModel(Activator.CreateInstance(type2));
+                    control = AsViewModel(Activator.CreateInstance(controlType));
                 }
                 control.ProcessorFactory = this;
                 control.DentalCADWindowObject = this.MainWindow;
