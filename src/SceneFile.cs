@@ -663,7 +663,7 @@ namespace DentalHelperLib
                     }
 
                     double sceneAspectRatio;
-                    sceneAspectRatio = sceneAspectRatio = (double)screenshotWidth / (double)screenshotHeight; // width/height
+                    sceneAspectRatio = (double)screenshotWidth / (double)screenshotHeight; // width/height
                     // define width, compute height
                     if (saveScreenshotWidth <= 0)
                     {
