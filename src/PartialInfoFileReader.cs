@@ -145,7 +145,7 @@ namespace DentalHelperLib
                                                                                   return pf.PartType.StartsWith("MergedBar") ? 0 : pf.PartType.StartsWith("MergedWaxup") ? 1 : 2;
                                                                                 })) {
               // A filter that matches no entry is null, and then every entry is loaded.
-              if (loadConstructionInfoForThisSavedFileOnly!=null && (object)pf != (object)loadConstructionInfoForThisSavedFileOnly) {
+              if (loadConstructionInfoForThisSavedFileOnly!=null && pf != loadConstructionInfoForThisSavedFileOnly) {
 								continue;
 							}
 							var cFile = new ConstructionFile();
