@@ -38,7 +38,7 @@ namespace DentalHelperLib.Ortho
 
 					// Cancellation is checked only after each part is saved, so the current file
 					// is finished before UserBreakException aborts the rest.
-					if (cancellationToken != null && // wegen VR2013-351, z.B. beim Sichern keine weiteres Update zulassen
+					if (cancellationToken != null && // z.B. beim Sichern keine weiteres Update zulassen
 						cancellationToken.CancellationPending)
 					{
 						throw new UserBreakException();
