@@ -395,54 +395,54 @@ namespace DentalHelperLib.Ortho
             }
             public static void LogGetCurrentOrthoMoveableToothModeFromToothParameters(List<Tooth> teeth, bool showNotification)
             {
-                var l = new List<Tooth>();
-                var r = new List<Tooth>();
-                var rw = new List<Tooth>();
+                var movableTeeth = new List<Tooth>();
+                var unmovableTeeth = new List<Tooth>();
+                var unmovableMovedTeeth = new List<Tooth>();
                 // Null or empty input neither logs nor shows anything.
                 if (teeth == null || teeth.Count == 0) return;
                 foreach (var t in teeth)
                 {
                     // Here 0 counts as movable (>= 0), unlike in HasMovableToothMode.
                     if ((int)GetCurrentOrthoMoveableToothModeFromToothParameters(t) >= 0)
-                        l.Add(t);
+                        movableTeeth.Add(t);
                     else
                     {
-                        r.Add(t);
+                        unmovableTeeth.Add(t);
                         if (HasOrthoToothBeenMoved(t).GetValueOrDefault(false))
-                            rw.Add(t);
+                            unmovableMovedTeeth.Add(t);
                     }
                 }
                 var all = ToothList.ToothNumbersForFileNames(teeth);
-                var m = ToothList.ToothNumbersForFileNames(l);
-                var n = ToothList.ToothNumbersForFileNames(r);
-                var o = ToothList.ToothNumbersForFileNames(rw);
-                ErrorReporting.AddSessionEvent($"OrthoMoveableToothModeFromToothParameters(TeethMovable=\"{m}\", TeethUnmovable=\"{n}\", TeethUnmovableButMoved=\"{o}\", TeethAll=\"{all}\")");
+                var movableNumbers = ToothList.ToothNumbersForFileNames(movableTeeth);
+                var unmovableNumbers = ToothList.ToothNumbersForFileNames(unmovableTeeth);
+                var unmovableMovedNumbers = ToothList.ToothNumbersForFileNames(unmovableMovedTeeth);
+                ErrorReporting.AddSessionEvent($"OrthoMoveableToothModeFromToothParameters(TeethMovable=\"{movableNumbers}\", TeethUnmovable=\"{unmovableNumbers}\", TeethUnmovableButMoved=\"{unmovableMovedNumbers}\", TeethAll=\"{all}\")");
                 if (showNotification)
                 {
-                    var p = ToothList.ToothNumbersForDisplay(l);
-                    var q = ToothList.ToothNumbersForDisplay(r);
-                    var s = ToothList.ToothNumbersForDisplay(rw);
-                    // Each tooth lands in l or r, so at least one message is shown. Warning is
-                    // used when an unmovable tooth has already been moved.
-                    if (l.Count > 0 && r.Count > 0)
+                    var movableDisplay = ToothList.ToothNumbersForDisplay(movableTeeth);
+                    var unmovableDisplay = ToothList.ToothNumbersForDisplay(unmovableTeeth);
+                    var unmovableMovedDisplay = ToothList.ToothNumbersForDisplay(unmovableMovedTeeth);
+                    // Each tooth lands in movableTeeth or unmovableTeeth, so at least one message is shown.
+                    // Warning is used when an unmovable tooth has already been moved.
+                    if (movableTeeth.Count > 0 && unmovableTeeth.Count > 0)
                     {
-                        if (rw.Count == 0)
-                            SolverenNotification.Show(ConfigBase.Translation.StringFormat("OrthoToothMovableAndUnmovableInformation", p, q),
+                        if (unmovableMovedTeeth.Count == 0)
+                            SolverenNotification.Show(ConfigBase.Translation.StringFormat("OrthoToothMovableAndUnmovableInformation", movableDisplay, unmovableDisplay),
                                 "OrthoToothMovableAndUnmovableInformation.Title", MessageBoxImage.Information);
                         else
-                            SolverenNotification.Show(ConfigBase.Translation.StringFormat("OrthoToothMovableAndUnmovableInformationWithMismatch", p, q, s),
+                            SolverenNotification.Show(ConfigBase.Translation.StringFormat("OrthoToothMovableAndUnmovableInformationWithMismatch", movableDisplay, unmovableDisplay, unmovableMovedDisplay),
                                 "OrthoToothMovableAndUnmovableInformation.Title", MessageBoxImage.Warning);
                     }
-                    else if (l.Count > 0)
-                        SolverenNotification.Show(ConfigBase.Translation.StringFormat("OrthoToothMovableAndUnmovableInformationAllMovable", p),
+                    else if (movableTeeth.Count > 0)
+                        SolverenNotification.Show(ConfigBase.Translation.StringFormat("OrthoToothMovableAndUnmovableInformationAllMovable", movableDisplay),
                             "OrthoToothMovableAndUnmovableInformation.Title", MessageBoxImage.Information);
-                    else if (r.Count > 0)
+                    else if (unmovableTeeth.Count > 0)
                     {
-                        if (rw.Count == 0)
-                            SolverenNotification.Show(ConfigBase.Translation.StringFormat("OrthoToothMovableAndUnmovableInformationAllUnmovable", q),
+                        if (unmovableMovedTeeth.Count == 0)
+                            SolverenNotification.Show(ConfigBase.Translation.StringFormat("OrthoToothMovableAndUnmovableInformationAllUnmovable", unmovableDisplay),
                                 "OrthoToothMovableAndUnmovableInformation.Title", MessageBoxImage.Information);
                         else
-                            SolverenNotification.Show(ConfigBase.Translation.StringFormat("OrthoToothMovableAndUnmovableInformationAllUnmovableWithMismatch", q),
+                            SolverenNotification.Show(ConfigBase.Translation.StringFormat("OrthoToothMovableAndUnmovableInformationAllUnmovableWithMismatch", unmovableDisplay),
                                 "OrthoToothMovableAndUnmovableInformation.Title", MessageBoxImage.Warning);
                     }
                 }
