@@ -650,12 +650,11 @@ namespace DentalHelperLib
                 PageBorderSize = XUnit.FromMillimeter(0);
                 PaperSize = PageSize.A4;
                 _views = new List<View>();
-                Settings settings = this;
-                settings.ImageQuality = 100;
+                this.ImageQuality = 100;
                 // A missing translation falls back to an empty string.
-                settings.DocumentTitle = DentalConfig.ConfigBase.Translation["PDFPrinter.DocumentTitle"]??"";
-                settings.HumanReadable3DAnnotationDescription = DentalConfig.ConfigBase.Translation["PDFPrinter.3DContentDescription"] ?? "";
-                settings.AddScreenshotPage = true;
+                this.DocumentTitle = DentalConfig.ConfigBase.Translation["PDFPrinter.DocumentTitle"]??"";
+                this.HumanReadable3DAnnotationDescription = DentalConfig.ConfigBase.Translation["PDFPrinter.3DContentDescription"] ?? "";
+                this.AddScreenshotPage = true;
                 Bitmap iconBitmap = ConfigBase.Icon.GetBitmap("BackgroundImagePDF");
                 if (iconBitmap == null)
                 {
@@ -663,7 +662,7 @@ namespace DentalHelperLib
                 }
                 if (iconBitmap != null)
                 {
-                    settings.OverlayImageBitmap = iconBitmap;
+                    this.OverlayImageBitmap = iconBitmap;
                 }
                 BitmapSource iconImage = DentalConfig.ConfigBase.Icon["BackgroundImagePDF"];
                 if (iconImage == null)
@@ -672,46 +671,45 @@ namespace DentalHelperLib
                 }
                 if (iconImage != null)
                 {
-                    settings.OverlayImage = iconImage;
+                    this.OverlayImage = iconImage;
                 }
 
-                settings.OverlayImageText = ApplicationSettings.VendorProductName + " " + ApplicationSettings.VendorProductVersion;
-                PDFWriter.Settings settings2 = settings;
+                this.OverlayImageText = ApplicationSettings.VendorProductName + " " + ApplicationSettings.VendorProductVersion;
                 // The build part of the entry assembly version is appended, along with a date
                 // derived from it by BuildDate.
-                settings2.OverlayImageText += " - Engine build " + Assembly.GetEntryAssembly().GetName().Version.Build.ToString() + " (" + BuildDate + ")";
+                this.OverlayImageText += " - Engine build " + Assembly.GetEntryAssembly().GetName().Version.Build.ToString() + " (" + BuildDate + ")";
 
                 if (scene.CustomViews != null && scene.CustomViews.Count > 0)
                 {
                     foreach (var customView in scene.CustomViews)
                     {
-                        settings._views.Add(new View(customView));
+                        this._views.Add(new View(customView));
                     }
                 }
                 else
                 {
-                    settings._views.Add(View.Front());
-                    settings._views.Add(View.Left());
-                    settings._views.Add(View.Right());
-                    settings._views.Add(View.Top());
-                    settings._views.Add(View.Bottom());
+                    this._views.Add(View.Front());
+                    this._views.Add(View.Left());
+                    this._views.Add(View.Right());
+                    this._views.Add(View.Top());
+                    this._views.Add(View.Bottom());
                 }
                 // An odd number of views above one gets an extra "User's View" from the scene's
                 // current camera, so the count becomes even. With an even count, or a single view,
                 // the last view becomes the default. For example, the five built-in views become
                 // six.
-                if (settings._views.Count == 1 || settings._views.Count % 2 == 0)
+                if (this._views.Count == 1 || this._views.Count % 2 == 0)
                 {
-                    settings._views[settings._views.Count - 1].IsDefaultView = true;
+                    this._views[this._views.Count - 1].IsDefaultView = true;
                 }
                 else
                 {
                     var userView = new View(scene.ViewDefinition);
                     userView.IsDefaultView = true;
                     userView._name = "User's View";
-                    settings._views.Add(userView);
+                    this._views.Add(userView);
                 }
-                settings.AnnotationScreenshotResolution = new Size(2000, 2000);
+                this.AnnotationScreenshotResolution = new Size(2000, 2000);
             }
 
             private static string BuildDate
