@@ -187,13 +187,13 @@ namespace DentalHelperLib
         public int AdjustHighPriorities([CanBeNull] List<IProcessor> wizardProcessors, List<Type> onlyTheseTypesOrAllIfNull, int AddValue) 
         {
             if (wizardProcessors == null) return 0;
-            int a = 0;
+            int numChanges = 0;
             foreach (var p in wizardProcessors.Where(p => onlyTheseTypesOrAllIfNull == null || onlyTheseTypesOrAllIfNull.Contains(p.GetType())))
             {
                 p._HighPriorityDefault += AddValue;
-                a++;
+                numChanges++;
             }
-            return a;
+            return numChanges;
         }
         /// <summary>
         /// Returns only the count of processors that were above zero; negative priorities stay as
@@ -202,16 +202,16 @@ namespace DentalHelperLib
         public int AdjustHighPrioritiesZeroThem([CanBeNull] List<IProcessor> wizardProcessors, List<Type> onlyTheseTypesOrAllIfNull)
         {
             if (wizardProcessors == null) return 0;
-            int a = 0;
+            int numChanges = 0;
             foreach (var p in wizardProcessors.Where(p => onlyTheseTypesOrAllIfNull == null || onlyTheseTypesOrAllIfNull.Contains(p.GetType())))
             {
                 if (p._HighPriorityDefault > 0)
                 {
                     p._HighPriorityDefault = 0;
-                    a++;
+                    numChanges++;
                 }
             }
-            return a;
+            return numChanges;
         }
 
         /// <summary>
