@@ -142,11 +142,11 @@ namespace DentalHelperLib
         public void OnContextMenuClicked(object sender, EventArgs e)
         {
             // Tag must hold the ProcessorArgs set when the item was created, or the cast throws.
-            ProcessorArgs m = (ProcessorArgs)((ToolStripItem)sender).Tag;
+            ProcessorArgs processorArgs = (ProcessorArgs)((ToolStripItem)sender).Tag;
             // A missing launcher throws here and does not fail silently.
             if (_ProcessorLauncher == null)
                 throw new NullReferenceException("ProcessorLauncher");
-            _ProcessorLauncher.LaunchProcessor(this, m);
+            _ProcessorLauncher.LaunchProcessor(this, processorArgs);
         }
         #region ContextMenu
         // this function has to be used from within the createContextMenu event
