@@ -262,30 +262,30 @@ namespace DentalHelperLib
 
         public static RenderEffectDrawMode GetTruSmileDefaultDrawModeOnStart()
         {
-            RenderEffectDrawMode q;
-            // A failed parse leaves q at the enum's zero value. That value then goes through the
-            // same allowed check, and anything not allowed falls back to Default.
-            Enum.TryParse(Config.ApplicationSettings.TruSmileDefaultDrawModeOnStart, out q);
+            RenderEffectDrawMode drawMode;
+            // A failed parse leaves drawMode at the enum's zero value. That value then goes through
+            // the same allowed check, and anything not allowed falls back to Default.
+            Enum.TryParse(Config.ApplicationSettings.TruSmileDefaultDrawModeOnStart, out drawMode);
 
-            if(!GetAllowedRenderEffectDrawModes(false).Contains(q))
+            if(!GetAllowedRenderEffectDrawModes(false).Contains(drawMode))
             {
                 return RenderEffectDrawMode.Default;
             }
 
-            return q;
+            return drawMode;
         }
 
         public static RenderEffectDrawMode GetTruSmileDefaultDrawModeOnFirstActivate()
         {
-            RenderEffectDrawMode q;
-            Enum.TryParse(Config.ApplicationSettings.TruSmileDefaultDrawModeOnFirstActivate, out q);
+            RenderEffectDrawMode drawMode;
+            Enum.TryParse(Config.ApplicationSettings.TruSmileDefaultDrawModeOnFirstActivate, out drawMode);
 
-            if (!GetAllowedRenderEffectDrawModes(false).Contains(q))
+            if (!GetAllowedRenderEffectDrawModes(false).Contains(drawMode))
             {
                 return RenderEffectDrawMode.Default;
             }
 
-            return q;
+            return drawMode;
         }
 
         /// <summary>
