@@ -898,11 +898,11 @@ namespace DentalHelperLib
                                         string keyName = unknownConstructionParamTypeToNameMap[keyOld];
                                         if (!string.IsNullOrWhiteSpace(keyName))
                                         {
-                                            ConstructionParam th;
-                                            if (Enum.TryParse(keyName, out th))
+                                            ConstructionParam parsedParam;
+                                            if (Enum.TryParse(keyName, out parsedParam))
                                             {
-                                                replacementRule[keyOld] = th;
-                                                ((SceneFile)result).UnknownConstructionParamTypeToNameMapDeserializationInfos.AppendLine("UnknownConstructionParamToKnownRemapping(" + keyName + "->" + th.ToString() + ")");
+                                                replacementRule[keyOld] = parsedParam;
+                                                ((SceneFile)result).UnknownConstructionParamTypeToNameMapDeserializationInfos.AppendLine("UnknownConstructionParamToKnownRemapping(" + keyName + "->" + parsedParam.ToString() + ")");
                                             }
                                             else
                                             {
