@@ -885,11 +885,11 @@ namespace DentalHelperLib
                                 }
                             }
 
-                            var unknownConstructionParamTypeToNameMap = ((SceneFile)result).UnknownConstructionParamTypeToNameMap;
+                            var unknownConstructionParamTypeToNameMap = result.UnknownConstructionParamTypeToNameMap;
                             if (unknownConstructionParamTypeToNameMap != null
                                 && unknownConstructionParamTypeToNameMap.Count > 0)
                             {
-                                ((SceneFile)result).UnknownConstructionParamTypeToNameMapDeserializationInfos = new StringBuilder();
+                                result.UnknownConstructionParamTypeToNameMapDeserializationInfos = new StringBuilder();
                                 try
                                 {
                                     Dictionary<int, ConstructionParam> replacementRule = new Dictionary<int, ConstructionParam>();
@@ -902,19 +902,19 @@ namespace DentalHelperLib
                                             if (Enum.TryParse(keyName, out parsedParam))
                                             {
                                                 replacementRule[keyOld] = parsedParam;
-                                                ((SceneFile)result).UnknownConstructionParamTypeToNameMapDeserializationInfos.AppendLine("UnknownConstructionParamToKnownRemapping(" + keyName + "->" + parsedParam.ToString() + ")");
+                                                result.UnknownConstructionParamTypeToNameMapDeserializationInfos.AppendLine("UnknownConstructionParamToKnownRemapping(" + keyName + "->" + parsedParam.ToString() + ")");
                                             }
                                             else
                                             {
                                                 ConstructionParam convertedKeyName = ProjectFileXML.Parameter.ConvertFromString(keyName);
                                                 if ((int)convertedKeyName != keyOld)
                                                 {
-                                                    ((SceneFile)result).UnknownConstructionParamTypeToNameMapDeserializationInfos.AppendLine("UnknownConstructionParamRemapping(" + keyName + "->" + convertedKeyName.ToString() + ")");
+                                                    result.UnknownConstructionParamTypeToNameMapDeserializationInfos.AppendLine("UnknownConstructionParamRemapping(" + keyName + "->" + convertedKeyName.ToString() + ")");
                                                     replacementRule[keyOld] = convertedKeyName;
                                                 }
                                                 else
                                                 {
-                                                    ((SceneFile)result).UnknownConstructionParamTypeToNameMapDeserializationInfos.AppendLine("UnknownConstructionParamKeeping(" + keyName + "->" + convertedKeyName.ToString() + ")");
+                                                    result.UnknownConstructionParamTypeToNameMapDeserializationInfos.AppendLine("UnknownConstructionParamKeeping(" + keyName + "->" + convertedKeyName.ToString() + ")");
                                                 }
                                             }
                                         }
