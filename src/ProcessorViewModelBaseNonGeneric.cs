@@ -957,10 +957,10 @@ namespace DentalHelperLib
             // display additional parts that need to be resaved before bom is allowed to be
             if (jaw != null)
             {
-                var x = ConstructionInfoFileWriter.FindPartsThatNeedToBeResavedBeforeConstructionInfoExportIsPossible(jaw, includesTeethParts ? ConstructionInfoFileWriter.InfoType.TripodBuilderInfo : ConstructionInfoFileWriter.InfoType.BillOfMaterial, modifiedParts, false);
-                if (x != null && x.Count > 0)
+                var additionalPartsToResave = ConstructionInfoFileWriter.FindPartsThatNeedToBeResavedBeforeConstructionInfoExportIsPossible(jaw, includesTeethParts ? ConstructionInfoFileWriter.InfoType.TripodBuilderInfo : ConstructionInfoFileWriter.InfoType.BillOfMaterial, modifiedParts, false);
+                if (additionalPartsToResave != null && additionalPartsToResave.Count > 0)
                 {
-                    foreach (var p in x)
+                    foreach (var p in additionalPartsToResave)
                     {
                         var str = p.SaveFileName;
                         try
