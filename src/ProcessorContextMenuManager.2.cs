@@ -1374,21 +1374,21 @@ namespace DentalHelperLib
             // already visible are skipped by recursing to the next entry. The recursion depth is
             // bounded by the stack size, and an empty stack returns null.
             WeakReference<ViewerObject> refToLastHidden = lastHiddenStack.Pop();
-            ViewerObject tp = null;
-            if (!refToLastHidden.TryGetTarget(out tp) || tp == null || tp.IsDisposedViewerObject || tp.Visible == true)
+            ViewerObject lastHidden = null;
+            if (!refToLastHidden.TryGetTarget(out lastHidden) || lastHidden == null || lastHidden.IsDisposedViewerObject || lastHidden.Visible == true)
                 return ShowLastHiddenObject(enforceDrawAfterShow);
 
             try
             {
-                tp.Visible = true;
+                lastHidden.Visible = true;
                 // Raises opacity to a floor of 0.01. This keeps an object shown again with
                 // near-zero opacity from staying invisible.
-                if (tp.Opacity < 0.01)
+                if (lastHidden.Opacity < 0.01)
                 {
-                    tp.Opacity = 0.01;
+                    lastHidden.Opacity = 0.01;
                 }
                 if (enforceDrawAfterShow)
-                    tp.Viewer.EnforceDrawNow();
+                    lastHidden.Viewer.EnforceDrawNow();
             }
             catch
             {
