@@ -415,7 +415,7 @@ namespace DentalHelperLib
 
             // Bakes each part's transformation into its mesh after backing up the data, so the
             // ghosts copied later start from world coordinates.
-            Action a = delegate
+            Action bakeTransformationsIntoMeshes = delegate
             {
                 foreach (var vo in CurrentToParts)
                 {
@@ -431,9 +431,9 @@ namespace DentalHelperLib
                     vo.InitMeshAcceleratorsForRays();
             };
             if (InitAvoidWindowsHangDetection)
-                DentalBaseDotNet.ThreadPowerAcquiration.RunThisFunctionAvoidWindowsHangDetection(a, null, null);
+                DentalBaseDotNet.ThreadPowerAcquiration.RunThisFunctionAvoidWindowsHangDetection(bakeTransformationsIntoMeshes, null, null);
             else
-                a();
+                bakeTransformationsIntoMeshes();
 
 
             if (allPartsIncludingNonAffected != null)
