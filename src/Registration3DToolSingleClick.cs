@@ -415,7 +415,7 @@ namespace DentalHelperLib
 
             // Bakes each part's transformation into its mesh after backing up the data, so the
             // ghosts copied later start from world coordinates.
-            Action a = delegate
+            Action bakeTransformationsIntoMeshes = delegate
             {
                 foreach (var vo in CurrentToParts)
                 {
@@ -431,9 +431,9 @@ namespace DentalHelperLib
                     vo.InitMeshAcceleratorsForRays();
             };
             if (InitAvoidWindowsHangDetection)
-                DentalBaseDotNet.ThreadPowerAcquiration.RunThisFunctionAvoidWindowsHangDetection(a, null, null);
+                DentalBaseDotNet.ThreadPowerAcquiration.RunThisFunctionAvoidWindowsHangDetection(bakeTransformationsIntoMeshes, null, null);
             else
-                a();
+                bakeTransformationsIntoMeshes();
 
 
             if (allPartsIncludingNonAffected != null)
@@ -579,7 +579,7 @@ namespace DentalHelperLib
             }
             // The ghosts are simplified copies of the scans. Registration moves these copies, not
             // the parts themselves.
-            Action b = delegate
+            Action createGhostObjects = delegate
             {
                 currentMovingGhostObject = new ViewerObject(GetScene());
                 currentMovingGhostObjectInverse = InitSeperateView < 0;
@@ -642,9 +642,9 @@ namespace DentalHelperLib
                 }
             };
             if (InitAvoidWindowsHangDetection)
-                DentalBaseDotNet.ThreadPowerAcquiration.RunThisFunctionAvoidWindowsHangDetection(b, null, null);
+                DentalBaseDotNet.ThreadPowerAcquiration.RunThisFunctionAvoidWindowsHangDetection(createGhostObjects, null, null);
             else
-                b();
+                createGhostObjects();
 
             if (!currentMovingGhostObjectInverse)
             {

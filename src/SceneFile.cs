@@ -663,7 +663,7 @@ namespace DentalHelperLib
                     }
 
                     double sceneAspectRatio;
-                    sceneAspectRatio = sceneAspectRatio = (double)screenshotWidth / (double)screenshotHeight; // width/height
+                    sceneAspectRatio = (double)screenshotWidth / (double)screenshotHeight; // width/height
                     // define width, compute height
                     if (saveScreenshotWidth <= 0)
                     {
@@ -885,11 +885,11 @@ namespace DentalHelperLib
                                 }
                             }
 
-                            var unknownConstructionParamTypeToNameMap = ((SceneFile)result).UnknownConstructionParamTypeToNameMap;
+                            var unknownConstructionParamTypeToNameMap = result.UnknownConstructionParamTypeToNameMap;
                             if (unknownConstructionParamTypeToNameMap != null
                                 && unknownConstructionParamTypeToNameMap.Count > 0)
                             {
-                                ((SceneFile)result).UnknownConstructionParamTypeToNameMapDeserializationInfos = new StringBuilder();
+                                result.UnknownConstructionParamTypeToNameMapDeserializationInfos = new StringBuilder();
                                 try
                                 {
                                     Dictionary<int, ConstructionParam> replacementRule = new Dictionary<int, ConstructionParam>();
@@ -898,23 +898,23 @@ namespace DentalHelperLib
                                         string keyName = unknownConstructionParamTypeToNameMap[keyOld];
                                         if (!string.IsNullOrWhiteSpace(keyName))
                                         {
-                                            ConstructionParam th;
-                                            if (Enum.TryParse(keyName, out th))
+                                            ConstructionParam parsedParam;
+                                            if (Enum.TryParse(keyName, out parsedParam))
                                             {
-                                                replacementRule[keyOld] = th;
-                                                ((SceneFile)result).UnknownConstructionParamTypeToNameMapDeserializationInfos.AppendLine("UnknownConstructionParamToKnownRemapping(" + keyName + "->" + th.ToString() + ")");
+                                                replacementRule[keyOld] = parsedParam;
+                                                result.UnknownConstructionParamTypeToNameMapDeserializationInfos.AppendLine("UnknownConstructionParamToKnownRemapping(" + keyName + "->" + parsedParam.ToString() + ")");
                                             }
                                             else
                                             {
                                                 ConstructionParam convertedKeyName = ProjectFileXML.Parameter.ConvertFromString(keyName);
                                                 if ((int)convertedKeyName != keyOld)
                                                 {
-                                                    ((SceneFile)result).UnknownConstructionParamTypeToNameMapDeserializationInfos.AppendLine("UnknownConstructionParamRemapping(" + keyName + "->" + convertedKeyName.ToString() + ")");
+                                                    result.UnknownConstructionParamTypeToNameMapDeserializationInfos.AppendLine("UnknownConstructionParamRemapping(" + keyName + "->" + convertedKeyName.ToString() + ")");
                                                     replacementRule[keyOld] = convertedKeyName;
                                                 }
                                                 else
                                                 {
-                                                    ((SceneFile)result).UnknownConstructionParamTypeToNameMapDeserializationInfos.AppendLine("UnknownConstructionParamKeeping(" + keyName + "->" + convertedKeyName.ToString() + ")");
+                                                    result.UnknownConstructionParamTypeToNameMapDeserializationInfos.AppendLine("UnknownConstructionParamKeeping(" + keyName + "->" + convertedKeyName.ToString() + ")");
                                                 }
                                             }
                                         }
