@@ -147,13 +147,13 @@ namespace DentalHelperLib {
                     // implant whose primary owns this volume gets the new volume and takes its
                     // primary's KeepsOriginalColorEvenOnCollision flag.
                     foreach (var planningObject in this.SceneSecondary.ViewerObjects) {
-                        if (planningObject is PlanningImplant planningImplant2) {
-                            if (planningImplant2 != null) {
-                                var primaryImplant = this.GetPrimary(planningImplant2) as PlanningImplant;
+                        if (planningObject is PlanningImplant secondaryImplant) {
+                            if (secondaryImplant != null) {
+                                var primaryImplant = this.GetPrimary(secondaryImplant) as PlanningImplant;
 
                                 if (primaryImplant != null && primaryImplant.SafetyDistanceObject != null && primaryImplant.SafetyDistanceObject == toothPart) {
-                                    planningImplant2.SafetyDistanceObject = volume as ImplantPlanningSafetyDistanceObject;
-                                    planningImplant2.SafetyDistanceObject.KeepsOriginalColorEvenOnCollision = primaryImplant.KeepsOriginalColorEvenOnCollision;
+                                    secondaryImplant.SafetyDistanceObject = volume as ImplantPlanningSafetyDistanceObject;
+                                    secondaryImplant.SafetyDistanceObject.KeepsOriginalColorEvenOnCollision = primaryImplant.KeepsOriginalColorEvenOnCollision;
                                     break;
                                 }
                             }
@@ -174,13 +174,13 @@ namespace DentalHelperLib {
                     // Same linking as for implants: the anchor pin mirror whose primary owns this
                     // volume gets the new volume.
                     foreach (var planningObject in this.SceneSecondary.ViewerObjects) {
-                        if (planningObject is AnchorPin anchorPin2) {
-                            if (anchorPin2 != null) {
-                                var primaryImplant = this.GetPrimary(anchorPin2) as AnchorPin;
+                        if (planningObject is AnchorPin secondaryPin) {
+                            if (secondaryPin != null) {
+                                var primaryPin = this.GetPrimary(secondaryPin) as AnchorPin;
 
-                                if (primaryImplant != null && primaryImplant.SafetyDistanceObject != null && primaryImplant.SafetyDistanceObject == toothPart) {
-                                    anchorPin2.SafetyDistanceObject = volume as AnchorPinSafetyDistanceObject;
-                                    anchorPin2.SafetyDistanceObject.KeepsOriginalColorEvenOnCollision = primaryImplant.KeepsOriginalColorEvenOnCollision;
+                                if (primaryPin != null && primaryPin.SafetyDistanceObject != null && primaryPin.SafetyDistanceObject == toothPart) {
+                                    secondaryPin.SafetyDistanceObject = volume as AnchorPinSafetyDistanceObject;
+                                    secondaryPin.SafetyDistanceObject.KeepsOriginalColorEvenOnCollision = primaryPin.KeepsOriginalColorEvenOnCollision;
                                     break;
                                 }
                             }

@@ -174,14 +174,14 @@ namespace DentalHelperLib
 						// safety zone; the loop stops at the first match.
 						foreach (DentalBaseDotNet.ViewerObject vo in this.SceneSecondary.ViewerObjects)
                         {
-							DentalData.ImplantPlanning.PlanningImplant vo2 = vo as DentalData.ImplantPlanning.PlanningImplant;
-							if (vo2 != null)
+							DentalData.ImplantPlanning.PlanningImplant secondaryImplant = vo as DentalData.ImplantPlanning.PlanningImplant;
+							if (secondaryImplant != null)
                             {
-								DentalData.ImplantPlanning.PlanningImplant vo3 = this.GetPrimary(vo2) as DentalData.ImplantPlanning.PlanningImplant;
-								if (vo3 != null && vo3.SafetyDistanceObject != null && vo3.SafetyDistanceObject == primaryToothPart)
+								DentalData.ImplantPlanning.PlanningImplant primaryImplant = this.GetPrimary(secondaryImplant) as DentalData.ImplantPlanning.PlanningImplant;
+								if (primaryImplant != null && primaryImplant.SafetyDistanceObject != null && primaryImplant.SafetyDistanceObject == primaryToothPart)
                                 {
-									vo2.SafetyDistanceObject = newPart as DentalData.ImplantPlanning.ImplantPlanningSafetyDistanceObject;
-									vo2.SafetyDistanceObject.KeepsOriginalColorEvenOnCollision = vo3.KeepsOriginalColorEvenOnCollision;
+									secondaryImplant.SafetyDistanceObject = newPart as DentalData.ImplantPlanning.ImplantPlanningSafetyDistanceObject;
+									secondaryImplant.SafetyDistanceObject.KeepsOriginalColorEvenOnCollision = primaryImplant.KeepsOriginalColorEvenOnCollision;
 									break;
                                 }
                             }
@@ -202,14 +202,14 @@ namespace DentalHelperLib
 
 						foreach (DentalBaseDotNet.ViewerObject vo in this.SceneSecondary.ViewerObjects)
 						{
-							DentalData.ImplantPlanning.AnchorPin vo2 = vo as DentalData.ImplantPlanning.AnchorPin;
-							if (vo2 != null)
+							DentalData.ImplantPlanning.AnchorPin secondaryPin = vo as DentalData.ImplantPlanning.AnchorPin;
+							if (secondaryPin != null)
 							{
-								DentalData.ImplantPlanning.AnchorPin vo3 = this.GetPrimary(vo2) as DentalData.ImplantPlanning.AnchorPin;
-								if (vo3 != null && vo3.SafetyDistanceObject != null && vo3.SafetyDistanceObject == primaryToothPart)
+								DentalData.ImplantPlanning.AnchorPin primaryPin = this.GetPrimary(secondaryPin) as DentalData.ImplantPlanning.AnchorPin;
+								if (primaryPin != null && primaryPin.SafetyDistanceObject != null && primaryPin.SafetyDistanceObject == primaryToothPart)
 								{
-									vo2.SafetyDistanceObject = newPart as DentalData.ImplantPlanning.AnchorPinSafetyDistanceObject;
-									vo2.SafetyDistanceObject.KeepsOriginalColorEvenOnCollision = vo3.KeepsOriginalColorEvenOnCollision;
+									secondaryPin.SafetyDistanceObject = newPart as DentalData.ImplantPlanning.AnchorPinSafetyDistanceObject;
+									secondaryPin.SafetyDistanceObject.KeepsOriginalColorEvenOnCollision = primaryPin.KeepsOriginalColorEvenOnCollision;
 									break;
 								}
 							}
