@@ -93,9 +93,9 @@ namespace DentalHelperLib
             }
             else
             {
-                foreach (DicomScan obj in jaw.DicomHeadScans)
+                foreach (DicomScan dicom in jaw.DicomHeadScans)
                 {
-                    ViewerObject newObj = AddObject(obj);
+                    ViewerObject newObj = AddObject(dicom);
 
                     if (IsPanoramic)
                     {
@@ -112,14 +112,14 @@ namespace DentalHelperLib
                         // Spheres already in the secondary scene are moved to the mapped position
                         // of their primary counterpart. Spheres without a counterpart keep their
                         // location. This runs once for each added head scan.
-                        foreach (ViewerObject obj3 in SceneSecondary.ViewerObjects)
+                        foreach (ViewerObject allPlanningObjsInSeconday in SceneSecondary.ViewerObjects)
                         {
-                            if (obj3 is SphereObject)
+                            if (allPlanningObjsInSeconday is SphereObject)
                             {
-                                ViewerObject correspondingObject = GetPrimary(obj3);
+                                ViewerObject correspondingObject = GetPrimary(allPlanningObjsInSeconday);
                                 if (correspondingObject != null)
                                 {
-                                    obj3.Location = GetSecondaryCoordinate(correspondingObject.Location);
+                                    allPlanningObjsInSeconday.Location = GetSecondaryCoordinate(correspondingObject.Location);
                                 }
                             }
                         }
