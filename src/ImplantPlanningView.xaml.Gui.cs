@@ -577,8 +577,8 @@ public partial class ImplantPlanningView
         // Packs the two menu flags into 0..3 (top/left = 1, horizontal = 2). Each click moves one
         // step through the cycle 0 → 1 → 2 → 3 → 0, so repeated clicks visit all four menu
         // placements.
-        int val = ((_secondaryViewControl.MenuAtTopOrLeft) ? 1 : 0) + (_secondaryViewControl.HorizontalMenu ? 2 : 0);
-        switch (val)
+        int styleCode = ((_secondaryViewControl.MenuAtTopOrLeft) ? 1 : 0) + (_secondaryViewControl.HorizontalMenu ? 2 : 0);
+        switch (styleCode)
         {
             case 0:
                 _secondaryViewControl.MenuAtTopOrLeft = true;
