@@ -542,19 +542,19 @@ namespace DentalHelperLib
 
         private void ScenePrimary_MouseMove(object sender, System.Windows.Forms.MouseEventArgs e)
         {
-            Vec3 pointOnPlaneTemp8 = Vec3.Zero;
+            Vec3 pointOnPlane = Vec3.Zero;
             Ray mouseRay = this.ScenePrimary.MouseRay;
             // The mouse ray is intersected with a plane through the secondary centre, facing the
             // camera. This gives a point to measure against the cut rectangle.
-            mouseRay.Intersect(new CPlane(this.ScenePrimary.MouseRay.Direction, this.SecondaryCenter), ref pointOnPlaneTemp8);
+            mouseRay.Intersect(new CPlane(this.ScenePrimary.MouseRay.Direction, this.SecondaryCenter), ref pointOnPlane);
 
-            double lambdaIn3 = 0;
-            double lambdaOut3 = 0;
+            double lambdaIn = 0;
+            double lambdaOut = 0;
 
             // We don't want to show corners of rectangle if too far away.
 
-            bool nearbyBox = this.CutTextureObjectPrimary.BoundingBoxO.DistanceTo(pointOnPlaneTemp8, false) < _rectangleSteps;
-            bool intersectscaledBox = this.CutTextureObjectPrimary.BoundingBoxO.GetScaled(_limitingFactorSecondaryCenterHeightDistance).IntersectRay(this.ScenePrimary.MouseRay, ref lambdaIn3, ref lambdaOut3);
+            bool nearbyBox = this.CutTextureObjectPrimary.BoundingBoxO.DistanceTo(pointOnPlane, false) < _rectangleSteps;
+            bool intersectscaledBox = this.CutTextureObjectPrimary.BoundingBoxO.GetScaled(_limitingFactorSecondaryCenterHeightDistance).IntersectRay(this.ScenePrimary.MouseRay, ref lambdaIn, ref lambdaOut);
             // The handles are shown while a freeform drag is in progress, or when the plane or
             // frame is visible, no other drag is running, and the mouse is near or over the
             // enlarged rectangle box. Because && binds tighter than ||, FreeformingOngoing alone
