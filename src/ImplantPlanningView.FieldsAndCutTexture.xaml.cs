@@ -396,12 +396,12 @@ namespace DentalHelperLib
 							{
 								int tangentNode = -1;
 								int interpolationStep = -1;
-								Vec3 value2 = Jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve.GetNearestRenderPoint(_implantToothPart.GetCenter(), ref tangentNode, ref interpolationStep);
+								Vec3 nearestPoint = Jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve.GetNearestRenderPoint(_implantToothPart.GetCenter(), ref tangentNode, ref interpolationStep);
 								// Pins keep their current rotation. For teeth, the cut is turned
 								// to face the nearest ridge spline point.
 								if (!(ImplantToothPart is AnchorPin))
 								{
-									CutTextureRotationAngle = GetCutTextureRotationAngleForImplantCrossSectionViewIntersectingPoint(value2, true);
+									CutTextureRotationAngle = GetCutTextureRotationAngleForImplantCrossSectionViewIntersectingPoint(nearestPoint, true);
 								}
 							}
 						}
