@@ -656,17 +656,17 @@ namespace DentalHelperLib
             Vec3 curPos = Jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve.RenderPointByParameterBetween0And1(CutTexturePosition, true);
             double curDistance = 0.0d;
             // 0.5 only lets the loop start; it is overwritten in the first pass.
-            double factor2 = 0.5d;
+            double tiltContemporaryStudy = 0.5d;
             int count = 1;
 
-            while (Math.Abs(curDistance) < 4.2d && factor2 > 0.0d && factor2 < 1.0d)
+            while (Math.Abs(curDistance) < 4.2d && tiltContemporaryStudy > 0.0d && tiltContemporaryStudy < 1.0d)
             {
                 double curveAttachmentClearance = 0.999d;
                 Vec3 pGradFactor = Vec3.NaN;
                 // count times the move factor is count length units along the curve. With an arc
                 // length of 200 the factor is 0.005, and count 3 moves the parameter by 0.015.
-                factor2 = CutTexturePosition + (stepForward ? 1 : -1) * count * _splineAttachedCutRectangleMoveFactor;
-                Vec3 inputPoint2 = Jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve.RenderPointByParameterBetween0And1(factor2, true, out pGradFactor);
+                tiltContemporaryStudy = CutTexturePosition + (stepForward ? 1 : -1) * count * _splineAttachedCutRectangleMoveFactor;
+                Vec3 contemporaryPoint = Jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve.RenderPointByParameterBetween0And1(tiltContemporaryStudy, true, out pGradFactor);
 
                 Vec3 rotateSecondaryCenterAroundRotAxis = Vec3.NaN;
                 // With the tangent almost parallel to JawAxisTop the cross product would nearly
@@ -680,7 +680,7 @@ namespace DentalHelperLib
                     rotateSecondaryCenterAroundRotAxis = pGradFactor.Cross(Jaw.ImplantPlanningData.JawAxisTop).GetNormalized();
                 }
 
-                Vec3 curSecondaryCenter = inputPoint2 + (GetOutsideDirectionForSplineAttachedView(pGradFactor) * SecondaryCenterDistanceToJawRidge) + (Jaw.ImplantPlanningData.JawAxisTop * SecondaryCenterHeightDistance);
+                Vec3 curSecondaryCenter = contemporaryPoint + (GetOutsideDirectionForSplineAttachedView(pGradFactor) * SecondaryCenterDistanceToJawRidge) + (Jaw.ImplantPlanningData.JawAxisTop * SecondaryCenterHeightDistance);
 
                 // SplineCut measures along JawAxisTop × -axis, SplineTangent along -axis.
                 curDistance = new CPlane(ImplantPlanningViewType == ImplantPlanningViewType.SplineCut ? Jaw.ImplantPlanningData.JawAxisTop.Cross(-rotateSecondaryCenterAroundRotAxis) : -rotateSecondaryCenterAroundRotAxis, curSecondaryCenter).distanceTo(curPos);
