@@ -647,13 +647,13 @@ namespace DentalHelperLib
                             if (this.Jaw.ImplantPlanningData.JawRidgeSplineCurveAvailable == false) { return; }
                             int nearestOuterPointIndex = -1;
                             int nearestInnerPointIndex = -1;
-                            int nearestOuterPointIndex2 = -1;
-                            int nearestInnerPointIndex2 = -1;
+                            int previousOuterPointIndex = -1;
+                            int previousInnerPointIndex = -1;
 
                             var newCurrentpoint = this.Jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve.GetNearestRenderPoint(intersectionPosition, ref nearestOuterPointIndex, ref nearestInnerPointIndex);
                             if (!this.previousclickpoint.isNaN)
                             {
-                                var nearestRenderPoint = this.Jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve.GetNearestRenderPoint(this.previousclickpoint, ref nearestOuterPointIndex2, ref nearestInnerPointIndex2);
+                                var nearestRenderPoint = this.Jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve.GetNearestRenderPoint(this.previousclickpoint, ref previousOuterPointIndex, ref previousInnerPointIndex);
 
                                 ErrorReporting.AddSessionEvent("splinepoint distance : " + newCurrentpoint.distanceTo(nearestRenderPoint));
 
@@ -664,10 +664,10 @@ namespace DentalHelperLib
                                 if (newCurrentpoint.distanceTo(nearestRenderPoint) > 30)
                                 {
                                     // limit the jump to a small step from the previous position towards the new one
-                                    var n1 = intersectionPosition - nearestRenderPoint;
+                                    var offsetFromPreviousPoint = intersectionPosition - nearestRenderPoint;
 
-                                    intersectionPosition -= n1;
-                                    intersectionPosition += n1.GetNormalized() * 5;
+                                    intersectionPosition -= offsetFromPreviousPoint;
+                                    intersectionPosition += offsetFromPreviousPoint.GetNormalized() * 5;
                                 }
                             }
                             // Remembered so the next move is limited relative to this one; it is
