@@ -418,7 +418,7 @@ namespace DentalHelperLib
                     // This converts the planned sleeve axis as a direction, so the translation is
                     // ignored. It runs first, so a failure here stops loading before any part is
                     // placed.
-                    Vec3 sleeveRotationVectorInScanCoordinates = (Vec3)GetTransformationOfRegistrationObjectUsedForPlanning(ipi).MultDirMatrix(implantInfo.SleeveAndKitInformation.SleeveAxisSleeveOrientationInScanCoordinates);
+                    Vec3 sleeveRotationVectorInScanCoordinates = GetTransformationOfRegistrationObjectUsedForPlanning(ipi).MultDirMatrix(implantInfo.SleeveAndKitInformation.SleeveAxisSleeveOrientationInScanCoordinates);
                     configState.PlannedKit.LoadToTooth(scene, toothInJaw);
                     // A sleeve with a drill protocol is placed through the full protocol, which
                     // takes no position or offset.
