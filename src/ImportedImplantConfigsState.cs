@@ -545,8 +545,7 @@ namespace DentalHelperLib
         {
             get
             {
-                string returnString = IsPlannedSleeveLoaded ? ConfigBase.Translation["ImplantPlanningInformationImportManager.InconsistentImplantParts.ImplantPartsLoadedLabel"] : ConfigBase.Translation["ImplantPlanningInformationImportManager.InconsistentImplantParts.NotSetOrLoadedLabel"];
-                return returnString;
+                return IsPlannedSleeveLoaded ? ConfigBase.Translation["ImplantPlanningInformationImportManager.InconsistentImplantParts.ImplantPartsLoadedLabel"] : ConfigBase.Translation["ImplantPlanningInformationImportManager.InconsistentImplantParts.NotSetOrLoadedLabel"];
             }
         }
 
@@ -636,8 +635,7 @@ namespace DentalHelperLib
         {
             get
             {
-                string returnString = IsPlannedKitLoaded ? ConfigBase.Translation["ImplantPlanningInformationImportManager.InconsistentImplantParts.ImplantPartsLoadedLabel"] : ConfigBase.Translation["ImplantPlanningInformationImportManager.InconsistentImplantParts.NotSetOrLoadedLabel"];
-                return returnString;
+                return IsPlannedKitLoaded ? ConfigBase.Translation["ImplantPlanningInformationImportManager.InconsistentImplantParts.ImplantPartsLoadedLabel"] : ConfigBase.Translation["ImplantPlanningInformationImportManager.InconsistentImplantParts.NotSetOrLoadedLabel"];
             }
         }
 
