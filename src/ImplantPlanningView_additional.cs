@@ -86,7 +86,7 @@ namespace DentalHelperLib
             Vec3 jawTop = ManipulationDirection == ImplantPlanningViewManipulationDirection.RightLeft ? SecondaryDirectionUp : SecondaryDirectionRight;
             // For anchor pins the pin's occlusal axis replaces the view direction as the rotation
             // axis.
-            if (ImplantToothPart is DentalData.ImplantPlanning.AnchorPin pin1)
+            if (ImplantToothPart is DentalData.ImplantPlanning.AnchorPin)
                 jawTop = ImplantAxisOcclusal;
             // If the point lies on the line through the part centre along jawTop, this cross
             // product is zero and the angle below has no defined direction.
@@ -96,7 +96,7 @@ namespace DentalHelperLib
             // reference in the else branch.
             if (ImplantPlanningViewType == ImplantPlanningViewType.ImplantCrossSection || initialize)
             { // the beginning cut texture angle must lay in the plane defined by axis of implant and Jaw.ImplantPlanningData.JawAxisFront
-                if (ImplantToothPart is DentalData.ImplantPlanning.AnchorPin pin2)
+                if (ImplantToothPart is DentalData.ImplantPlanning.AnchorPin)
                 {
                     Vec3 zeroAngle1 = ImplantAxisOcclusal;
                     zeroAngle1 = zeroAngle1.Cross(ImplantToothPart.Jaw.ImplantPlanningData.JawAxisTop);
@@ -109,7 +109,7 @@ namespace DentalHelperLib
             }
             else
             { // the beginning cut texture angle must lay in the plane defined by axis of implant and Jaw.ImplantPlanningData.JawAxisLeft
-                if (ImplantToothPart is DentalData.ImplantPlanning.AnchorPin pin3)
+                if (ImplantToothPart is DentalData.ImplantPlanning.AnchorPin)
                 {
                     Vec3 zeroAngle2 = ImplantAxisOcclusal;
                     // occlusal × (occlusal × top) lies in the plane of the occlusal and jaw-top
