@@ -297,15 +297,15 @@ namespace DentalHelperLib {
                 // A null colour selects the type-based default colour.
                 this.ChangeSecondaryToothPartColor(toothPart, null);
 
-                if (toothPart is ImplantPlanningToothPart toothPart1 && viewerObject is ImplantPlanningToothPart toothPart2) {
+                if (toothPart is ImplantPlanningToothPart primaryPlanningPart && viewerObject is ImplantPlanningToothPart secondaryPlanningPart) {
                     // Safety volumes keep the false set at creation; their colour flag came from
                     // the owning implant or pin when they were linked.
-                    if (!(toothPart2 is ImplantPlanningSafetyDistanceObject) && !(toothPart2 is AnchorPinSafetyDistanceObject)) {
-                        toothPart2.KeepsOriginalColorEvenOnCollision = toothPart1.KeepsOriginalColorEvenOnCollision;
+                    if (!(secondaryPlanningPart is ImplantPlanningSafetyDistanceObject) && !(secondaryPlanningPart is AnchorPinSafetyDistanceObject)) {
+                        secondaryPlanningPart.KeepsOriginalColorEvenOnCollision = primaryPlanningPart.KeepsOriginalColorEvenOnCollision;
                     }
 
-                    toothPart2.IsColliding = toothPart1.IsColliding;
-                    toothPart2.IsFocused = toothPart1.IsFocused;
+                    secondaryPlanningPart.IsColliding = primaryPlanningPart.IsColliding;
+                    secondaryPlanningPart.IsFocused = primaryPlanningPart.IsFocused;
                 }
 
                 if (toothPart != null && toothPart is ImplantPlanningReferenceDirectionObject ipro) {
@@ -510,19 +510,19 @@ namespace DentalHelperLib {
         /// </summary>
         public void ChangeSecondaryToothPartColor(ToothPart primaryToothPart, System.Drawing.Color? newColor) {
 
-            var secondaryToothPart = this.GetSecondary(primaryToothPart);
+            var secondary = this.GetSecondary(primaryToothPart);
 
-            var secondaryToothPart2 = secondaryToothPart as ToothPart;
+            var secondaryToothPart = secondary as ToothPart;
 
-            if (primaryToothPart == null || secondaryToothPart == null || secondaryToothPart2 == null)
+            if (primaryToothPart == null || secondary == null || secondaryToothPart == null)
                 return;
 
             if (newColor != null) {
-                secondaryToothPart.SetColorDiffuseAndSpecular(newColor.Value);
+                secondary.SetColorDiffuseAndSpecular(newColor.Value);
                 return;
             }
 
-            switch (secondaryToothPart2.PartType) {
+            switch (secondaryToothPart.PartType) {
                 case ToothPartType.ImplantDrilled:
                 case ToothPartType.AnchorPin:
                     break;
@@ -536,17 +536,17 @@ namespace DentalHelperLib {
                 case ToothPartType.AnchorPinSleeve:
                 case ToothPartType.AnchorPinSleeveBearingMesh:
                 case ToothPartType.SafetyDistanceObject:
-                    secondaryToothPart.SetColorDiffuseAndSpecular(Config.ColorParams.GetColor("ImplantPlanningSpecialOutliningColorSecondaryViews"));
+                    secondary.SetColorDiffuseAndSpecular(Config.ColorParams.GetColor("ImplantPlanningSpecialOutliningColorSecondaryViews"));
                     break;
                 case ToothPartType.DrillKeyBite:
-                    secondaryToothPart.SetColorDiffuseAndSpecular(Config.ColorParams.GetColor("ImplantPlanningAbutmentColorSecondaryViews"));
+                    secondary.SetColorDiffuseAndSpecular(Config.ColorParams.GetColor("ImplantPlanningAbutmentColorSecondaryViews"));
                     break;
                 case ToothPartType.AnchorPinBase:
-                    secondaryToothPart.SetColorDiffuseAndSpecular(Config.ColorParams.GetColor("ImplantPlanningTitanBaseColorSecondaryViews"));
+                    secondary.SetColorDiffuseAndSpecular(Config.ColorParams.GetColor("ImplantPlanningTitanBaseColorSecondaryViews"));
                     break;
                 default:
                     // this also initializes the alpha-values!
-                    secondaryToothPart2.SetColorAndOpacityByType();
+                    secondaryToothPart.SetColorAndOpacityByType();
                     break;
             }
         }
