@@ -382,7 +382,7 @@ namespace DentalHelperLib
             get
             {
                 // Clip thickness to 1.0f - 5.0f
-                return  ((float) DentalData.ImplantPlanning.ApplicationSettingsProviderImplantPlanning.Instance.ImplantPlanningViewOutlineThickness).Clamp(1, 5);
+                return  ((float) DentalData.ImplantPlanning.ApplicationSettingsProviderImplantPlanning.Instance.ImplantPlanningViewOutlineThickness).Clamp(MinOutlineThickness, MaxOutlineThickness);
             }
         }
 

@@ -216,7 +216,7 @@ namespace DentalHelperLib
         private float OutlineThickness
         {
             // The outline setting is clamped to 1..5, so the thicker outline ranges 2..10.
-            get { return MathExtensions.Clamp((float)ApplicationSettingsProviderImplantPlanning.Instance.ImplantPlanningViewOutlineThickness, 1f, 5f); }
+            get { return MathExtensions.Clamp((float)ApplicationSettingsProviderImplantPlanning.Instance.ImplantPlanningViewOutlineThickness, MinOutlineThickness, MaxOutlineThickness); }
         }
 
         private double OutlineThicknessBigger
