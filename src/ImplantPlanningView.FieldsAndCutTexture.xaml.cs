@@ -220,7 +220,7 @@ namespace DentalHelperLib
 					OBox3 xRayExtent = DicomObject.BoundingBoxO;
 					var jawAxisTop = Jaw.ImplantPlanningData.JawAxisTop;
 					double extentOfBoxAlongDirection = ImplantPlanningHelper.GetExtentOfBoxAlongDirection(xRayExtent, jawAxisTop) * 0.5;
-					_secondaryCenterHeightDistance = ImplantPlanningHelper.ClampValue(value, -1.5 * extentOfBoxAlongDirection, _limitingFactorSecondaryCenterHeightDistance * extentOfBoxAlongDirection);
+					_secondaryCenterHeightDistance = ImplantPlanningHelper.ClampValue(value, -_limitingFactorSecondaryCenterHeightDistance * extentOfBoxAlongDirection, _limitingFactorSecondaryCenterHeightDistance * extentOfBoxAlongDirection);
 				}
 			}
 		}
