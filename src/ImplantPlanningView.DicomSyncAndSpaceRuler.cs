@@ -701,10 +701,10 @@ namespace DentalHelperLib
                     _orientationPreviewDicomObject.IsoOuterOpacity = 0;
                     _orientationPreviewDicomObject.StippleAlpha = false;
                     // Without a valid jaw plane the preview size is measured along the world axes.
-                    Vec3 corner = Jaw.ImplantPlanningData.JawPlane.isValid()? Jaw.ImplantPlanningData.JawAxisFront : Vec3.AxisX;
-                    Vec3 corner2 = Jaw.ImplantPlanningData.JawPlane.isValid() ? Jaw.ImplantPlanningData.JawAxisLeft : Vec3.AxisY;
-                    Vec3 corner4 = Jaw.ImplantPlanningData.JawPlane.isValid() ? Jaw.ImplantPlanningData.JawAxisTop : Vec3.AxisZ;
-                    _orientationPreviewDicomObjectSizeUnscaled = new Vec3(ImplantPlanningHelper.GetExtentOfBoxAlongDirection(PrimaryDicomObject.BoundingBoxO, corner), ImplantPlanningHelper.GetExtentOfBoxAlongDirection(PrimaryDicomObject.BoundingBoxO, corner2), ImplantPlanningHelper.GetExtentOfBoxAlongDirection(PrimaryDicomObject.BoundingBoxO, corner4));
+                    Vec3 frontAxis = Jaw.ImplantPlanningData.JawPlane.isValid()? Jaw.ImplantPlanningData.JawAxisFront : Vec3.AxisX;
+                    Vec3 leftAxis = Jaw.ImplantPlanningData.JawPlane.isValid() ? Jaw.ImplantPlanningData.JawAxisLeft : Vec3.AxisY;
+                    Vec3 topAxis = Jaw.ImplantPlanningData.JawPlane.isValid() ? Jaw.ImplantPlanningData.JawAxisTop : Vec3.AxisZ;
+                    _orientationPreviewDicomObjectSizeUnscaled = new Vec3(ImplantPlanningHelper.GetExtentOfBoxAlongDirection(PrimaryDicomObject.BoundingBoxO, frontAxis), ImplantPlanningHelper.GetExtentOfBoxAlongDirection(PrimaryDicomObject.BoundingBoxO, leftAxis), ImplantPlanningHelper.GetExtentOfBoxAlongDirection(PrimaryDicomObject.BoundingBoxO, topAxis));
                     // Created preview subscribes to density reference changes so its bone
                     // threshold can follow later changes.
                     Jaw.DicomDataSettings.DensityReferenceChanged += new DentalData.DicomDataSettings.ReferenceChangedEventHandler(DicomDataSettings_DensityReferenceChanged);
