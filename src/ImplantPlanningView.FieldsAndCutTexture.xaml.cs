@@ -220,7 +220,7 @@ namespace DentalHelperLib
 					OBox3 xRayExtent = DicomObject.BoundingBoxO;
 					var jawAxisTop = Jaw.ImplantPlanningData.JawAxisTop;
 					double extentOfBoxAlongDirection = ImplantPlanningHelper.GetExtentOfBoxAlongDirection(xRayExtent, jawAxisTop) * 0.5;
-					_secondaryCenterHeightDistance = ImplantPlanningHelper.ClampValue(value, -1.5 * extentOfBoxAlongDirection, _limitingFactorSecondaryCenterHeightDistance * extentOfBoxAlongDirection);
+					_secondaryCenterHeightDistance = ImplantPlanningHelper.ClampValue(value, -_limitingFactorSecondaryCenterHeightDistance * extentOfBoxAlongDirection, _limitingFactorSecondaryCenterHeightDistance * extentOfBoxAlongDirection);
 				}
 			}
 		}
@@ -396,12 +396,12 @@ namespace DentalHelperLib
 							{
 								int tangentNode = -1;
 								int interpolationStep = -1;
-								Vec3 value2 = Jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve.GetNearestRenderPoint(_implantToothPart.GetCenter(), ref tangentNode, ref interpolationStep);
+								Vec3 nearestPoint = Jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve.GetNearestRenderPoint(_implantToothPart.GetCenter(), ref tangentNode, ref interpolationStep);
 								// Pins keep their current rotation. For teeth, the cut is turned
 								// to face the nearest ridge spline point.
 								if (!(ImplantToothPart is AnchorPin))
 								{
-									CutTextureRotationAngle = GetCutTextureRotationAngleForImplantCrossSectionViewIntersectingPoint(value2, true);
+									CutTextureRotationAngle = GetCutTextureRotationAngleForImplantCrossSectionViewIntersectingPoint(nearestPoint, true);
 								}
 							}
 						}
