@@ -177,7 +177,7 @@ namespace DentalHelperLib
                     {
                         case "Backup.Backup":
                         case "Features":
-                        case var @case when @case.StartsWith("IMesh."):
+                        case var itemName when itemName.StartsWith("IMesh."):
                         case "GeometricalProperties":
                             {
                                 #region "Do Not Translate"
@@ -280,10 +280,10 @@ namespace DentalHelperLib
                         // Falls back to the part after the first dot; e.g. "LineThickness.3"
                         // yields "3". A non-numeric or non-positive value falls through to normal
                         // translation.
-                        string val = toolStripItem.Name.Substring(toolStripItem.Name.IndexOf(".") + 1);
-                        if (Int32.TryParse(val, out Int32 iVal) && iVal > 0)
+                        string thicknessValue = toolStripItem.Name.Substring(toolStripItem.Name.IndexOf(".") + 1);
+                        if (Int32.TryParse(thicknessValue, out Int32 iVal) && iVal > 0)
                         {
-                            toolStripItem.Text = Translation.StringFormat("LineThicknessSetToValue", val);
+                            toolStripItem.Text = Translation.StringFormat("LineThicknessSetToValue", thicknessValue);
                             continue;
                         }
                     }
@@ -342,15 +342,15 @@ namespace DentalHelperLib
                         // later screen scale and colour setting.
                         if (ApplicationSettings.MenuItemImageUseCache)
                         {
-                            bool lockTaken1 = false;
+                            bool lockTaken = false;
                             try
                             {
-                                System.Threading.Monitor.Enter(_TranslateToolstripBitmapCache, ref lockTaken1);
+                                System.Threading.Monitor.Enter(_TranslateToolstripBitmapCache, ref lockTaken);
                                 _TranslateToolstripBitmapCache.TryGetValue(orgImg, out cachedImage);
                             }
                             finally
                             {
-                                if (lockTaken1)
+                                if (lockTaken)
                                     System.Threading.Monitor.Exit(_TranslateToolstripBitmapCache);
                             }
                         }
@@ -374,7 +374,7 @@ namespace DentalHelperLib
                             if (img != null && ApplicationSettings.MenuIconFrameColorCount > 0)
                             {
                                 // A null colour from GetIconColor becomes the default Color.
-                                var frameColor = GetIconColor(pluralName is not null ? pluralName : toolStripItem.Name) is { } color5 ? color5 : default;
+                                var frameColor = GetIconColor(pluralName is not null ? pluralName : toolStripItem.Name) is { } iconColor ? iconColor : default;
 
                                 // add framing
                                 if (ApplicationSettings.ColorizeMenuIconFrames)
@@ -387,10 +387,10 @@ namespace DentalHelperLib
                             }
                             if (ApplicationSettings.MenuItemImageUseCache && img != null)
                             {
-                                bool lockTaken1 = false;
+                                bool lockTaken = false;
                                 try
                                 {
-                                    System.Threading.Monitor.Enter(_TranslateToolstripBitmapCache, ref lockTaken1);
+                                    System.Threading.Monitor.Enter(_TranslateToolstripBitmapCache, ref lockTaken);
                                     _TranslateToolstripBitmapCache[orgImg] = img;
                                     // The pixel total only grows; replacing an entry for the same
                                     // key adds its size again and nothing is ever removed from the
@@ -400,7 +400,7 @@ namespace DentalHelperLib
                                 }
                                 finally
                                 {
-                                    if (lockTaken1)
+                                    if (lockTaken)
                                         System.Threading.Monitor.Exit(_TranslateToolstripBitmapCache);
                                 }
                             }
