@@ -752,13 +752,10 @@ namespace DentalHelperLib
             ApplyStyleIconsAndTextTranslations(cmStrip, performLayoutAndSizingNowWhichIsOnlyRequiredWhenItIsShownManuallyWithoutViewerShowContextMenu, showPointOnScreen,
                 makeScrollableByMouseWheel);
 
-            // The names are crossed: secondTryWidth holds the new height and secondTryHeight the
-            // new width. Each comparison below therefore pairs width with width and height with
-            // height.
-            int secondTryWidth = cmStrip.Height;
-            int secondTryHeight = cmStrip.Width;
+            int secondTryHeight = cmStrip.Height;
+            int secondTryWidth = cmStrip.Width;
 
-            if (originalWidth != secondTryHeight || originalHeight != secondTryWidth)
+            if (originalWidth != secondTryWidth || originalHeight != secondTryHeight)
             {
                 if (toolStripDropDownDirection == ToolStripDropDownDirection.Default)
                 {
@@ -773,7 +770,7 @@ namespace DentalHelperLib
                 // matters for menus that open to the left, and a change in height only for menus
                 // that open above. Growth toward the right or downward keeps the show point in
                 // place.
-                bool reshow = (originalWidth != secondTryHeight && (
+                bool reshow = (originalWidth != secondTryWidth && (
                         toolStripDropDownDirection == ToolStripDropDownDirection.AboveLeft ||
                         toolStripDropDownDirection == ToolStripDropDownDirection.Left ||
                         toolStripDropDownDirection == ToolStripDropDownDirection.BelowLeft
@@ -781,7 +778,7 @@ namespace DentalHelperLib
 
                     ||
 
-                    (originalHeight != secondTryWidth && (
+                    (originalHeight != secondTryHeight && (
                         toolStripDropDownDirection == ToolStripDropDownDirection.AboveLeft ||
                         toolStripDropDownDirection == ToolStripDropDownDirection.AboveRight
                     ));
