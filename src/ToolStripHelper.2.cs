@@ -520,12 +520,12 @@ namespace DentalHelperLib
             ApplyMinimalStylingBeforeShow(cmStrip);
             // Shown first so the size before styling can be compared with the size after.
             cmStrip.Show(showPointOnScreen, toolStripDropDownDirection);
-            var w1 = cmStrip.Width;
-            var h1 = cmStrip.Height;
+            var originalWidth = cmStrip.Width;
+            var originalHeight = cmStrip.Height;
             ApplyStyleIconsAndTextTranslations(cmStrip, performLayoutAndSizingNowWhichIsOnlyRequiredWhenItIsShownManuallyWithoutViewerShowContextMenu, showPointOnScreen, makeScrollableByMouseWheel);
-            var h2 = cmStrip.Height;
-            var w2 = cmStrip.Width;
-            if (w1 != w2 || h1 != h2)
+            var secondTryHeight = cmStrip.Height;
+            var secondTryWidth = cmStrip.Width;
+            if (originalWidth != secondTryWidth || originalHeight != secondTryHeight)
             {
                 // layout has changed, show again to be visible completetly
                 if (toolStripDropDownDirection == ToolStripDropDownDirection.Default)
@@ -535,8 +535,8 @@ namespace DentalHelperLib
                 // Only left- or above-opening menus are anchored by their right or bottom edge, so
                 // only then does a changed width or height move them off the point and need a
                 // second Show.
-                if ((w1 != w2 && (toolStripDropDownDirection == ToolStripDropDownDirection.AboveLeft || toolStripDropDownDirection == ToolStripDropDownDirection.Left || toolStripDropDownDirection == ToolStripDropDownDirection.BelowLeft))
-                    || (h1 != h2 && (toolStripDropDownDirection == ToolStripDropDownDirection.AboveLeft || toolStripDropDownDirection == ToolStripDropDownDirection.AboveRight)))
+                if ((originalWidth != secondTryWidth && (toolStripDropDownDirection == ToolStripDropDownDirection.AboveLeft || toolStripDropDownDirection == ToolStripDropDownDirection.Left || toolStripDropDownDirection == ToolStripDropDownDirection.BelowLeft))
+                    || (originalHeight != secondTryHeight && (toolStripDropDownDirection == ToolStripDropDownDirection.AboveLeft || toolStripDropDownDirection == ToolStripDropDownDirection.AboveRight)))
                 {
                     cmStrip.Show(showPointOnScreen, toolStripDropDownDirection);
                 }
@@ -620,17 +620,17 @@ namespace DentalHelperLib
             {
                 // Matching is a case-insensitive substring test; an empty filter makes every item
                 // visible.
-                string fstring = filter.Text.ToUpper();
-                foreach (var ite in items)
+                string filterText = filter.Text.ToUpper();
+                foreach (var it in items)
                 {
-                    var mi = ite as ToolStripMenuItem;
-                    if (mi != null)
+                    var item = it as ToolStripMenuItem;
+                    if (item != null)
                     {
-                        bool itemText = (mi.Text.ToUpper().Contains(fstring));
+                        bool valueFoundInItemName = (item.Text.ToUpper().Contains(filterText));
 
                         // recursive check if any item below matches
-                        bool hasChildItemWithName = MenuItemHasChildWithName(mi, itemText, fstring);
-                        mi.Visible = itemText || hasChildItemWithName;
+                        bool valueFoundInAnyChild = MenuItemHasChildWithName(item, valueFoundInItemName, filterText);
+                        item.Visible = valueFoundInItemName || valueFoundInAnyChild;
                     }
                 }
             };
@@ -641,25 +641,25 @@ namespace DentalHelperLib
         {
             if (menuItem == null)
                 return false;
-            bool childrenContainAMatch = false;
-            foreach (var ite in menuItem.DropDownItems)
+            bool valueFoundInAnyChild = false;
+            foreach (var child in menuItem.DropDownItems)
             {
-                var mi = ite as ToolStripMenuItem;
-                if (mi != null)
+                var childItem = child as ToolStripMenuItem;
+                if (childItem != null)
                 {
                     // RECURSION!!! PUAH!
-                    bool itemText = mi.Text.ToUpper().Contains(name);
-                    bool hasChildItemWithName = MenuItemHasChildWithName(mi, itemText || parentIsMatch, name);
+                    bool valueFoundInItemName = childItem.Text.ToUpper().Contains(name);
+                    bool valueFoundInAnyChildChild = MenuItemHasChildWithName(childItem, valueFoundInItemName || parentIsMatch, name);
 
                     // show this matching item only if parent is not already visible
-                    mi.Visible = itemText || hasChildItemWithName || parentIsMatch;
+                    childItem.Visible = valueFoundInItemName || valueFoundInAnyChildChild || parentIsMatch;
 
                     // The OR chain returns true for any match in the subtree or a matching parent,
                     // so ancestors stay visible.
-                    childrenContainAMatch = childrenContainAMatch | itemText || hasChildItemWithName || parentIsMatch;
+                    valueFoundInAnyChild = valueFoundInAnyChild | valueFoundInItemName || valueFoundInAnyChildChild || parentIsMatch;
                 }
             }
-            return childrenContainAMatch;
+            return valueFoundInAnyChild;
         }
     }
 }
