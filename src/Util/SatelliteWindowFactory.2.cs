@@ -16,23 +16,23 @@ namespace DentalHelperLib.Util
             var hasTitle = !String.IsNullOrEmpty(title);
             var param = new DentalToolWindowParameters(satelliteControl, title, false, false, null, hasTitle);
 
-            DentalToolWindow mainCalls = dCAD.OpenToolWindow(param);
-            mainCalls.Owner = outerWindow;
-            mainCalls.DockingAllowed = true;
-            mainCalls.AnchorPositon = anchorPosition;
+            DentalToolWindow toolWindow = dCAD.OpenToolWindow(param);
+            toolWindow.Owner = outerWindow;
+            toolWindow.DockingAllowed = true;
+            toolWindow.AnchorPositon = anchorPosition;
 
             if (yPositionRelativeToVisual != null && yPositionRelativeToVisual.IsDescendantOf(outerWindow))
             {
                 // The visual's origin is converted to window coordinates so the satellite can be
                 // aligned vertically with it.
                 var childPoint = yPositionRelativeToVisual.TransformToAncestor(outerWindow).Transform(new Point(0, 0));
-                mainCalls.YOffset = (int)childPoint.Y;
+                toolWindow.YOffset = (int)childPoint.Y;
                 if (hasTitle)
-                    mainCalls.YOffset -= mainCalls.TitlebarHeight;
+                    toolWindow.YOffset -= toolWindow.TitlebarHeight;
             }
-            mainCalls.UpdateAnchorFromWindowPosition(false);
+            toolWindow.UpdateAnchorFromWindowPosition(false);
 
-            return mainCalls;
+            return toolWindow;
         }
     }
 }
