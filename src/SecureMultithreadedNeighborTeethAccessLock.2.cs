@@ -42,9 +42,9 @@ namespace DentalHelperLib
         public void Dispose()
         {
             // No guard against repeated Dispose calls; each one disposes all tooth locks again.
-            foreach (var l in toothLocks)
+            foreach (var toothLock in toothLocks)
             {
-                l.Dispose();
+                toothLock.Dispose();
             }
         }
     }
