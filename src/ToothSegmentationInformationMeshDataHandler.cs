@@ -53,8 +53,8 @@ namespace DentalHelperLib
       if (toothPart != null
           && toothPart.GetMeshData_IntArraySize(metadataPrefix + "_TOOTH_TO_POINT_MAPPING") != null)
       {
-        List<int> ttp = toothPart.GetMeshData_IntArray(metadataPrefix + "_TOOTH_TO_POINT_MAPPING");
-        List<Vec3> origin = toothPart.GetMeshData_PointArray(metadataPrefix + "_SEG_ORIGIN_LIST", true);
+        List<int> toothToPointMapping = toothPart.GetMeshData_IntArray(metadataPrefix + "_TOOTH_TO_POINT_MAPPING");
+        List<Vec3> segOriginList = toothPart.GetMeshData_PointArray(metadataPrefix + "_SEG_ORIGIN_LIST", true);
         // Walks the jaw starting at 18 or 38 until TOOTH_NUMBER_NEXT returns 0; IsUpper must have
         // a value here.
         for (int toothNumber = toothPart.IsUpper.Value ? 18 : 38; toothNumber != 0; toothNumber = Tooth.TOOTH_NUMBER_NEXT(toothNumber))
@@ -63,13 +63,13 @@ namespace DentalHelperLib
           var toothIndex = ToothNumberToIndex(toothNumber);
           // A shorter stored mapping is tolerated; out-of-range slots and -1 entries mean that
           // tooth has no marker.
-          if (toothIndex >= 0 && toothIndex < ttp.Count)
-            index = ttp[toothIndex];
+          if (toothIndex >= 0 && toothIndex < toothToPointMapping.Count)
+            index = toothToPointMapping[toothIndex];
           if (index >= 0)
           {
             toothMarkerItems.Add(new ToothSegmentationInformation
             {
-              Position = origin[index],
+              Position = segOriginList[index],
               ToothNumber = toothNumber
             });
           }
@@ -88,17 +88,17 @@ namespace DentalHelperLib
       if (toothPart != null)
       {
         // Sixteen slots, one per tooth position, all -1 until a marker claims one.
-        List<int> ttp = Enumerable.Repeat(-1, 16).ToList();
-        List<Vec3> origin = new List<Vec3>();
+        List<int> toothToPointMapping = Enumerable.Repeat(-1, 16).ToList();
+        List<Vec3> segOriginList = new List<Vec3>();
         foreach (ToothSegmentationInformation item in toothMarkerItems)
         {
-          origin.Add(item.Position);
+          segOriginList.Add(item.Position);
           // A repeated tooth number overwrites the slot, leaving the earlier point stored but
           // unreferenced.
-          ttp[ToothNumberToIndex(item.ToothNumber)] = origin.Count - 1;
+          toothToPointMapping[ToothNumberToIndex(item.ToothNumber)] = segOriginList.Count - 1;
         }
-        toothPart.SetMeshData_IntArray(metadataPrefix + "_TOOTH_TO_POINT_MAPPING", ttp);
-        toothPart.SetMeshData_PointArray(metadataPrefix + "_SEG_ORIGIN_LIST", origin, true);
+        toothPart.SetMeshData_IntArray(metadataPrefix + "_TOOTH_TO_POINT_MAPPING", toothToPointMapping);
+        toothPart.SetMeshData_PointArray(metadataPrefix + "_SEG_ORIGIN_LIST", segOriginList, true);
       }
     }
 
