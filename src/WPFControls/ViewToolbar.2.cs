@@ -47,27 +47,27 @@ public class ViewToolbar
     public Button AddImageButton(string iconName)
     {
         //CREATE BUTTON WITH ICON
-        Button _btn = new();
+        Button button = new();
 
         //Icon Content
-        Image img = new();
-        img.Source = ConfigBase.Icon[iconName];
-        _btn.Content = img;
-        _btn.Width = DefaultControlSizeX;
-        _btn.Height = DefaultControlSizeY;
+        Image image = new();
+        image.Source = ConfigBase.Icon[iconName];
+        button.Content = image;
+        button.Width = DefaultControlSizeX;
+        button.Height = DefaultControlSizeY;
 
         //Set Style
-        Style? _style = (Style)Application.Current.FindResource("MaterialDesignRaisedButton");
-        _btn.Style = _style;
-        Brush _brush = (Brush)Application.Current.FindResource("PrimaryHueMidLightBrush");
+        Style? style = (Style)Application.Current.FindResource("MaterialDesignRaisedButton");
+        button.Style = style;
+        Brush buttonBrush = (Brush)Application.Current.FindResource("PrimaryHueMidLightBrush");
         // Local values beat style setters, so this colour replaces the style's background.
-        _btn.Background = _brush;
-        _btn.BorderBrush = Brushes.Black;
+        button.Background = buttonBrush;
+        button.BorderBrush = Brushes.Black;
 
         //Add to the Stackpanel
-        _panel.Children.Add(_btn);
+        _panel.Children.Add(button);
 
-        return _btn;
+        return button;
     }
 
     /// <summary>
@@ -77,27 +77,27 @@ public class ViewToolbar
     public ToggleButton AddImageToggleButton(string iconName)
     {
         //CREATE BUTTON WITH ICON
-        ToggleButton _btn = new();
+        ToggleButton button = new();
 
         //Icon Content
-        Image img = new();
-        img.Source = ConfigBase.Icon[iconName];
-        _btn.Content = img;
-        _btn.Width = DefaultControlSizeX;
-        _btn.Height = DefaultControlSizeY;
+        Image image = new();
+        image.Source = ConfigBase.Icon[iconName];
+        button.Content = image;
+        button.Width = DefaultControlSizeX;
+        button.Height = DefaultControlSizeY;
 
         //Set Style
-        Style? _style = (Style)Application.Current.FindResource("MaterialDesignRaisedButton");
-        _btn.Style = _style;
-        Brush _brush = (Brush)Application.Current.FindResource("PrimaryHueMidLightBrush");
-        _btn.Background = _brush;
-        _btn.BorderBrush = Brushes.Black;
-        _btn.BorderThickness = new Thickness(1);
-        _btn.UpdateLayout();
+        Style? style = (Style)Application.Current.FindResource("MaterialDesignRaisedButton");
+        button.Style = style;
+        Brush buttonBrush = (Brush)Application.Current.FindResource("PrimaryHueMidLightBrush");
+        button.Background = buttonBrush;
+        button.BorderBrush = Brushes.Black;
+        button.BorderThickness = new Thickness(1);
+        button.UpdateLayout();
 
         //Add to the Stackpanel
-        _panel.Children.Add(_btn);
+        _panel.Children.Add(button);
 
-        return _btn;
+        return button;
     }
 }
