@@ -325,10 +325,10 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport
                     throw new Exception("Dear developer: An unexpected tooth part appeared, please check if this has to be handled separately");
                 }
 
-                var right1 = scene.ViewAxisRight;
+                var viewAxisRight = scene.ViewAxisRight;
                 // The label starts one inner radius to the right of the part centre in view space,
                 // so it sits beside the sleeve opening. Parts that are not sleeves use radius 1.
-                var posForMillimetreLabel = tp.GetCenter() + right1 * sleeveInnerRadius;
+                var posForMillimetreLabel = tp.GetCenter() + viewAxisRight * sleeveInnerRadius;
                 // ScreenMatrix is read after DrawToImage, so it maps the label point into this
                 // image's pixels.
                 var pos = scene.ScreenMatrix * posForMillimetreLabel;
