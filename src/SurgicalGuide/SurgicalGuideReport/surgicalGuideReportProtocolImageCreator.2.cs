@@ -818,13 +818,13 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport {
       var widthMesialNormalized = directionSleeveHeight.GetNormalized().Cross(directionSleeveAsymmetric.GetNormalized()) * widthMesial;
 
 
-      var height4 = directionSleeveHeight.GetNormalized() * maxToothpartlength;
+      var endDrillVertical = directionSleeveHeight.GetNormalized() * maxToothpartlength;
 
-      var origin = defaultPointOfSleevePart - (widthMesialNormalized.GetNormalized() * widthMesial * 0.5 + height4.GetNormalized() * maxToothpartlength * 0.5);
+      var origin = defaultPointOfSleevePart - (widthMesialNormalized.GetNormalized() * widthMesial * 0.5 + endDrillVertical.GetNormalized() * maxToothpartlength * 0.5);
 
       var scene = sleeve.Scene;
       scene.BackColor = System.Drawing.Color.White;
-      var offscreenImage = GenerateOffscreenImage(scene, _offscreenImageHeightInMM, DPI, origin, widthMesialNormalized, height4, false);
+      var offscreenImage = GenerateOffscreenImage(scene, _offscreenImageHeightInMM, DPI, origin, widthMesialNormalized, endDrillVertical, false);
 
       var originPointForMeasurementLine = sleeve.Location + directionSleeveHeight * sleeve.EstimateHeight(directionSleeveHeight) * 0.5;
       var offsetOfImplantForMeasurementLine = directionSleeveHeight * implant.EstimateHeight(directionSleeveHeight) * 0.5;
