@@ -49,9 +49,9 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport
         {
             if (value is bool)
             {
-                var value2 = (bool)value;
+                var boolValue = (bool)value;
 
-                if (value2 == false)
+                if (boolValue == false)
                     return FalseValue;
                 else
                     return TrueValue;
