@@ -402,11 +402,11 @@ namespace DentalHelperLib.Service
                 if (!tmOtherTooth.isNaN_Or_Infinity && !tmOtherTooth.isZero && !tmReference.isNaN_Or_Infinity && !tmReference.isZero)
                 {
                     bool otherPartIsRegistered = true;
-                    foreach (ToothPart ttp in jaw.AllPartsOfTypes(ToothPartTypeCollection.ScanDataOfJaw))
+                    foreach (ToothPart otherPart in jaw.AllPartsOfTypes(ToothPartTypeCollection.ScanDataOfJaw))
                     {
-                        if (ttp.PartType == ToothPartType.ScanPrepPreciseFirst || ttp.PartType == ToothPartType.ScanPrepPreciseSecond)
+                        if (otherPart.PartType == ToothPartType.ScanPrepPreciseFirst || otherPart.PartType == ToothPartType.ScanPrepPreciseSecond)
                         {
-                            if (!ReferenceEquals(ttp, tp) && !(ttp.GetMeshData_Matrix4("LoadToothPartMatrix") ?? Matrix4.Zero).isZero && ttp.IsUnregistered.GetValueOrDefault(false))
+                            if (!ReferenceEquals(otherPart, tp) && !(otherPart.GetMeshData_Matrix4("LoadToothPartMatrix") ?? Matrix4.Zero).isZero && otherPart.IsUnregistered.GetValueOrDefault(false))
                             {
                                 otherPartIsRegistered = false;
                                 break;
