@@ -420,7 +420,7 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport {
       // Line thickness is scaled by the ratio of the offscreen height to the final report height.
       // The lines then keep their intended thickness after the image is shrunk into the report.
       var offScreenScaleFactor = (double)overallImageToBeMerged.Height / (double)ReportImageGeneratorHelper.sizeInPixel(_imageHeightForReportInMM, DPI);
-      var arrowColor = System.Drawing.Color.FromArgb((int)_defaultLineColorMedia.A, (int)_defaultLineColorMedia.R, (int)_defaultLineColorMedia.G, (int)_defaultLineColorMedia.B);
+      var arrowColor = System.Drawing.Color.FromArgb(_defaultLineColorMedia.A, _defaultLineColorMedia.R, _defaultLineColorMedia.G, _defaultLineColorMedia.B);
       var startPlatform = screenMatrix * topPointHeightLevel * scaleFactor;
       var endPlatform = screenMatrix * bottomPointHeightLevel * scaleFactor;
       overallImageToBeMerged = ReportImageGeneratorHelper.AddArrowAtImageLocations(overallImageToBeMerged, startPlatform.x + imagePaddingLeft, startPlatform.y, endPlatform.x + imagePaddingLeft, endPlatform.y, arrowColor, _measurementArrowCapSize, offScreenScaleFactor * _measurementArrowLineThickness);
@@ -571,7 +571,7 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport {
       ((Bitmap)overallImage).SetResolution(300.0f, 300.0f);
 
       var offScreenScaleFactor = (double)overallImage.Height / (double)ReportImageGeneratorHelper.sizeInPixel(_imageHeightForReportInMM, DPI);
-      var arrowColor = System.Drawing.Color.FromArgb((int)_defaultLineColorMedia.A, (int)_defaultLineColorMedia.R, (int)_defaultLineColorMedia.G, (int)_defaultLineColorMedia.B);
+      var arrowColor = System.Drawing.Color.FromArgb(_defaultLineColorMedia.A, _defaultLineColorMedia.R, _defaultLineColorMedia.G, _defaultLineColorMedia.B);
 
       Vec3 originStartPlatform;
       Vec3 originEndPlatform;
@@ -747,7 +747,7 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport {
       var offScreenScaleFactor = (double)overallImage.Height / (double)ReportImageGeneratorHelper.sizeInPixel(_imageHeightForReportInMM, DPI);
       var originSleeveMeasurement = screenMatrix * endOfSleeveMeasurementLine * scaleFactor;
       var originImplantMeasurement = screenMatrix * startOfSleeveMeasurementLine * scaleFactor;
-      var arrowColor = System.Drawing.Color.FromArgb((int)_defaultLineColorMedia.A, (int)_defaultLineColorMedia.R, (int)_defaultLineColorMedia.G, (int)_defaultLineColorMedia.B);
+      var arrowColor = System.Drawing.Color.FromArgb(_defaultLineColorMedia.A, _defaultLineColorMedia.R, _defaultLineColorMedia.G, _defaultLineColorMedia.B);
       overallImage = ReportImageGeneratorHelper.AddArrowAtImageLocations(overallImage, originSleeveMeasurement.x + imagePaddingLeft, originSleeveMeasurement.y + heightOffsetBetweenImages, originImplantMeasurement.x + imagePaddingLeft, originImplantMeasurement.y + heightOffsetBetweenImages, arrowColor, _measurementArrowCapSize, offScreenScaleFactor * _measurementArrowLineThickness);
 
       originSleeveMeasurement = screenMatrix * startOfOcclusalMeasurementLineSleevePart * scaleFactor;
