@@ -194,7 +194,7 @@ namespace DentalHelperLib
             // Widening is skipped when the base reports width 0, so an unmeasured item stays at
             // zero. For example, base width 40 with MinWidth 60.7 becomes 60, because the int cast
             // truncates.
-            if (output.Width > 0 && MinWidth > (double)output.Width)
+            if (output.Width > 0 && MinWidth > output.Width)
                 output.Width = (int)MinWidth;
             return output;
         }
