@@ -344,7 +344,7 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport
                 // particular order until they are sorted below.
                 ConcurrentBag<(Tooth, OptionalPropertiesForReport, SurgicalGuideProtocolInformationItem)> itemsBag = new();
 
-                Func<Task>[] multipleTasks1 = new Func<Task>[teeth.Count];
+                Func<Task>[] tasks = new Func<Task>[teeth.Count];
                 int taskIndex = 0;
                 foreach (var tooth in teeth)
                 {
@@ -361,10 +361,10 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport
                         #endregion Collect Protocol Information
                     }
 
-                    multipleTasks1[taskIndex++] = addItem;
+                    tasks[taskIndex++] = addItem;
                 }
 
-                await Task.WhenAll(await _asyncAwaitHelper.callFuncAsyncMultiple(multipleTasks1));
+                await Task.WhenAll(await _asyncAwaitHelper.callFuncAsyncMultiple(tasks));
 
                 // Puts the teeth back in jaw order so that pages, table of contents numbering and
                 // legal entries do not depend on which task finished first.
@@ -1008,14 +1008,14 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport
             ToothPart drillHandleToothPart = tooth[ToothPartType.SurgicalGuideCurrentlyPlanningDrillHandle];
 
             PartInfo partInfo = null;
-            PartInfo partInfo2 = null;
+            PartInfo drillHandlePartInfo = null;
             if (drillToothPart != null && drillToothPart.LibraryPartInfo != null && drillToothPart.LibraryPartInfo.Parts != null && drillToothPart.LibraryPartInfo.Parts.First()[Config.ApplicationSettings.LanguageId] != null)
             {
                 partInfo = drillToothPart.LibraryPartInfo.Parts.First()[Config.ApplicationSettings.LanguageId];
             }
             if (drillHandleToothPart != null && drillHandleToothPart.LibraryPartInfo != null && drillHandleToothPart.LibraryPartInfo.Parts != null && drillHandleToothPart.LibraryPartInfo.Parts.First()[Config.ApplicationSettings.LanguageId] != null)
             {
-                partInfo2 = drillHandleToothPart.LibraryPartInfo.Parts.First()[Config.ApplicationSettings.LanguageId];
+                drillHandlePartInfo = drillHandleToothPart.LibraryPartInfo.Parts.First()[Config.ApplicationSettings.LanguageId];
             }
 
             // A missing drill part gives "not available". A present part with empty fields passes
@@ -1069,7 +1069,7 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport
 
                         item.DrillHandleIcon = drillHandleImg;
                     }
-                    item.DrillHandleComment = partInfo2 != null && partInfo2.PartCommentSpecified == true ? partInfo2.PartComment : null;
+                    item.DrillHandleComment = drillHandlePartInfo != null && drillHandlePartInfo.PartCommentSpecified == true ? drillHandlePartInfo.PartComment : null;
                 }
             }
             else
@@ -1144,7 +1144,7 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport
             Sleeve sleeve = tooth.SurgicalGuideConfiguration.Sleeve;
             ImplantConfig implantConfig = tooth.ImplantConfigs.ImplantForImplantPlanningConfig;
 
-            Action[] multipleTasks1 = new Action[protocol.ProtocolSteps.Count];
+            Action[] tasks = new Action[protocol.ProtocolSteps.Count];
             int taskIndex = 0;
             foreach (ProtocolStep pStep in protocol.ProtocolSteps)
             {
@@ -1153,10 +1153,10 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport
                     //process for every drill protocol step
                     Scene scene = _uIThreadCaller.CallInUIThread<Scene>(() =>
                     {
-                        Scene o = new Scene(); 
-                        o.Initialize();
+                        Scene newScene = new Scene(); 
+                        newScene.Initialize();
 
-                        return o;
+                        return newScene;
                     });
                     lock (_drillProtocolScenes)
                     {
@@ -1247,10 +1247,10 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport
                     }
                 }
 
-                multipleTasks1[taskIndex++] = addStep;
+                tasks[taskIndex++] = addStep;
             }
 
-            await _asyncAwaitHelper.callFuncAsyncMultiple(multipleTasks1);
+            await _asyncAwaitHelper.callFuncAsyncMultiple(tasks);
 
             // Parallel steps finish in any order, so the list is sorted by step number.
             item.DrillProtocolStepInformationItems = item.DrillProtocolStepInformationItems.OrderBy(i => i.Id).ToList();
