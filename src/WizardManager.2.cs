@@ -347,10 +347,10 @@ namespace DentalHelperLib {
                 }
             }
 
-            var wfea = new WizardFinishedEventArgs();
-            wfea.LastProcessor = m_currentprocessor;
-            wfea.Processors = m_lastprocessors;
-            wfea.NextProcessorType = next;
+            var finishedEventArgs = new WizardFinishedEventArgs();
+            finishedEventArgs.LastProcessor = m_currentprocessor;
+            finishedEventArgs.Processors = m_lastprocessors;
+            finishedEventArgs.NextProcessorType = next;
 
             ErrorReporting.AddSessionEvent($"Wizard_Run({(m_currentprocessor != null ? m_currentprocessor.GetType().ToString() : "None")}->{(next != null ? next.ToString() : "None")})");
             RenderEffectProvider.FinishPendingTruSmileUpdates();
@@ -391,8 +391,8 @@ namespace DentalHelperLib {
             if (next == null) {
                 RepeatLastProcessorOfThisTypeOnNext = null;
                 if (OnWizardFinished != null) {
-                    wfea.WizardEndedAutomatically = true;
-                    OnWizardFinished(this, wfea);
+                    finishedEventArgs.WizardEndedAutomatically = true;
+                    OnWizardFinished(this, finishedEventArgs);
                 }
                 AutoRunBenchmarkShowResult();
                 return;
@@ -614,9 +614,9 @@ namespace DentalHelperLib {
                     }
                     ExoMessageBox.Show(ErrorI18n.TranslateError(exc), ConfigBase.Translation["Error"]);
                     if (OnWizardFinished != null) {
-                        wfea.WizardEndedAutomatically = false;
-                        wfea.ErrorException = exc;
-                        OnWizardFinished(this, wfea);
+                        finishedEventArgs.WizardEndedAutomatically = false;
+                        finishedEventArgs.ErrorException = exc;
+                        OnWizardFinished(this, finishedEventArgs);
                     }
                 } finally {
                     // A control disposed during the step, for example by its cancel button, must
@@ -647,8 +647,8 @@ namespace DentalHelperLib {
                     _waitForEvent = true;
                 } else {
                     if (OnWizardFinished != null) {
-                        wfea.WizardEndedAutomatically = true;
-                        OnWizardFinished(this, wfea);
+                        finishedEventArgs.WizardEndedAutomatically = true;
+                        OnWizardFinished(this, finishedEventArgs);
                     }
                     AutoRunBenchmarkShowResult();
                 }
@@ -753,7 +753,7 @@ namespace DentalHelperLib {
             RenderEffectProvider.FinishPendingTruSmileUpdates();
             Config.DoHandleNewDentalBaseErrorsThatHappenedMeanwhile();
             m_wizardCantGoBack = false;
-            WizardFinishedEventArgs wfea = new WizardFinishedEventArgs() { LastProcessor = m_currentprocessor, Processors = m_lastprocessors, NextProcessorType = (m_currentprocessor != null ? m_currentprocessor.GetType() : null) };
+            WizardFinishedEventArgs finishedEventArgs = new WizardFinishedEventArgs() { LastProcessor = m_currentprocessor, Processors = m_lastprocessors, NextProcessorType = (m_currentprocessor != null ? m_currentprocessor.GetType() : null) };
             if (IsAutoRunNext)
                 ErrorReporting.AddSessionEvent("WizardManager.AutoRunNext executed...");
             // Every Next in an unattended run uses up one step of the budget, whether it came from
@@ -847,11 +847,11 @@ namespace DentalHelperLib {
                     return;
                 }
                 ExoMessageBox.Show("Error :" + exc.ToString());
-                wfea.ErrorException = exc;
-                wfea.WizardEndedAutomatically = false;
+                finishedEventArgs.ErrorException = exc;
+                finishedEventArgs.WizardEndedAutomatically = false;
                 // OnWizardFinished is raised here without a null check, so these error paths
                 // expect a subscriber to be attached.
-                OnWizardFinished(this, wfea);
+                OnWizardFinished(this, finishedEventArgs);
             } catch (UserBreakException) {
                 throw;
             } catch (Exception exc) {
@@ -862,9 +862,9 @@ namespace DentalHelperLib {
                 }
 
                 ErrorReporting.HandleException(exc, false);
-                wfea.ErrorException = exc;
-                wfea.WizardEndedAutomatically = false;
-                OnWizardFinished(this, wfea);
+                finishedEventArgs.ErrorException = exc;
+                finishedEventArgs.WizardEndedAutomatically = false;
+                OnWizardFinished(this, finishedEventArgs);
             } finally {
                 if (IsAutoRunNext)
                     if (m_currentcontrol != null && m_currentcontrol.IsAutoRunRunningRightNow == true) m_currentcontrol.IsAutoRunRunningRightNow = false;
