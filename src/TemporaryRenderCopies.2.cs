@@ -451,33 +451,33 @@ namespace DentalHelperLib
                     sw.Start();
 
                     // The entries are copied first because entries are removed inside the loop.
-                    foreach (var x in _hiddenPartsWithRenderCopies.ToList())
+                    foreach (var p in _hiddenPartsWithRenderCopies.ToList())
                     {
-                        if (x.Key != null)
+                        if (p.Key != null)
                         {
-                            if (x.Key.IsDisposedViewerObject || !x.Key.IsAddedToViewer)
+                            if (p.Key.IsDisposedViewerObject || !p.Key.IsAddedToViewer)
                             {
-                                _hiddenPartsWithRenderCopies.Remove(x.Key);
-                                x.Value.Dispose();
+                                _hiddenPartsWithRenderCopies.Remove(p.Key);
+                                p.Value.Dispose();
                             }
                         }
                     }
 
-                    foreach (var o in _jaw.AllParts.Where(tp => tp != null && !tp.IsDisposedViewerObject && IsPartConsideredForRenderCopy(tp)))
+                    foreach (var part in _jaw.AllParts.Where(tp => tp != null && !tp.IsDisposedViewerObject && IsPartConsideredForRenderCopy(tp)))
                     {
                         RenderCopyInfo rci;
-                        if (!_hiddenPartsWithRenderCopies.TryGetValue(o, out rci))
+                        if (!_hiddenPartsWithRenderCopies.TryGetValue(part, out rci))
                         {
                             // A new entry holds no disappear lock; Toggle(true) takes one when the
                             // copy is to be shown.
-                            rci = _hiddenPartsWithRenderCopies[o] = new RenderCopyInfo();
+                            rci = _hiddenPartsWithRenderCopies[part] = new RenderCopyInfo();
                         }
 
                         // With justStoreLastChangedTime only the change times are recorded, so
                         // later updates copy just the parts that changed after construction.
-                        if (rci.UpdateLastChangeTime(o) && !justStoreLastChangedTime)
+                        if (rci.UpdateLastChangeTime(part) && !justStoreLastChangedTime)
                         {
-                            rci.SetRenderCopyAppearenceFrom(o);
+                            rci.SetRenderCopyAppearenceFrom(part);
                         }
                     }
                     return true;
