@@ -227,13 +227,13 @@ public class UndoRedoControlInformation : IUndoRedoControlInformation, IDisposab
 			//basically part is not null!!
 			if (_BackupObjectsAndTimeValues.ContainsKey(part))
 			{
-				RetVal retVall = RetVal.PREVIOUSLY_ADDED_TO_UNDO_REDO_CONTROL_INFO;
+				RetVal retVal = RetVal.PREVIOUSLY_ADDED_TO_UNDO_REDO_CONTROL_INFO;
 				if (overWriteBackup)
 				{
 					// These asserts only fire when Viewer.CustomerID is 0.
 					Trace.Assert(DentalBaseDotNet.Viewer.CustomerID!=0 || !part.Backup_TemporarilyDisabled,
 						"Backup_TemporarilyDisabledLock must not be present when AddPart is called for overwrite (which also happens when a BackupUpcomingChangesSynchronizer is present): "+part.Name);
-					retVall=part.Backup_StoreData(true);
+					retVal=part.Backup_StoreData(true);
 					if(AdditionalVertexDataFlagsToStore.HasValue)
 					{
 						if(AdditionalVertexDataFlagsToStore.Value!= AdditionalVertexDataFlags.NONE)
@@ -243,7 +243,7 @@ public class UndoRedoControlInformation : IUndoRedoControlInformation, IDisposab
 					if(overWriteBackupAlsoOverwritesVeryFirstBackupID)
 						m_IDsBeforeUndoRedoControlInformation[part]= part.Backup_FindBackupID();
 				}
-				return retVall;
+				return retVal;
 			}
 			else
 			{
@@ -253,7 +253,7 @@ public class UndoRedoControlInformation : IUndoRedoControlInformation, IDisposab
 				// RemoveBackupsAfterUndoRedoControlInformationUsage truncates back to the state
 				// before this store.
 				m_IDsBeforeUndoRedoControlInformation[part] = part.Backup_FindBackupID();
-				var retVall=part.Backup_StoreData(true);
+				var retVal=part.Backup_StoreData(true);
 				if(AdditionalVertexDataFlagsToStore.HasValue)
 				{
 					if(AdditionalVertexDataFlagsToStore.Value!= AdditionalVertexDataFlags.NONE)
@@ -263,7 +263,7 @@ public class UndoRedoControlInformation : IUndoRedoControlInformation, IDisposab
 				Trace.Assert(DentalBaseDotNet.Viewer.CustomerID!=0 || part.Backup_GetTimeOfCurrentStep()!=0,
 					"Backup initial storage: "+part.Name);
 				ToothPartBackup.RegisterPartInBackup(part);
-				return retVall;
+				return retVal;
 			}
 		}
 	}
