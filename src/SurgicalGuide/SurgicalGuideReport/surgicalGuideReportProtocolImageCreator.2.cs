@@ -415,7 +415,7 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport {
         offScreenGraphics.DrawImage(secondImageToBeMerged, offset, (int)heightOffsetBetweenImages.y);
 
       }
-      ((Bitmap)overallImageToBeMerged).SetResolution(300.0f, 300.0f);
+      ((Bitmap)overallImageToBeMerged).SetResolution((float)DPI, (float)DPI);
 
       // Line thickness is scaled by the ratio of the offscreen height to the final report height.
       // The lines then keep their intended thickness after the image is shrunk into the report.
@@ -568,7 +568,7 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport {
         offScreenGraphics.DrawImage(secondImageToBeMerged, imagePaddingLeft, 0);
         offScreenGraphics.DrawImage(firstImageToBeMerged, imagePaddingLeft, heightOffsetBetweenImages);
       }
-      ((Bitmap)overallImage).SetResolution(300.0f, 300.0f);
+      ((Bitmap)overallImage).SetResolution((float)DPI, (float)DPI);
 
       var offScreenScaleFactor = (double)overallImage.Height / (double)ReportImageGeneratorHelper.sizeInPixel(_imageHeightForReportInMM, DPI);
       var arrowColor = System.Drawing.Color.FromArgb(_defaultLineColorMedia.A, _defaultLineColorMedia.R, _defaultLineColorMedia.G, _defaultLineColorMedia.B);
@@ -742,7 +742,7 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport {
         offScreenGraphics.DrawImage(firstImageToBeMerged, imagePaddingLeft, heightOffsetBetweenImages);
         offScreenGraphics.DrawImage(thirdImageToBeMerged, offset, heightOffsetBetweenImages);
       }
-      ((Bitmap)overallImage).SetResolution(300.0f, 300.0f);
+      ((Bitmap)overallImage).SetResolution((float)DPI, (float)DPI);
 
       var offScreenScaleFactor = (double)overallImage.Height / (double)ReportImageGeneratorHelper.sizeInPixel(_imageHeightForReportInMM, DPI);
       var originSleeveMeasurement = screenMatrix * endOfSleeveMeasurementLine * scaleFactor;
@@ -921,7 +921,7 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport {
         offScreenGraphics.DrawImage(firstImageToBeMerged, imagePaddingLeft, heightOffsetBetweenImages);
 
       }
-      overallImageToBeMerged.SetResolution(300.0f, 300.0f);
+      overallImageToBeMerged.SetResolution((float)DPI, (float)DPI);
 
       return overallImageToBeMerged;
     }
@@ -1009,7 +1009,7 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport {
         offScreenGraphics.DrawImage(secondImageToBeMerged, imagePaddingLeft, 0);
         offScreenGraphics.DrawImage(firstImageToBeMerged, imagePaddingLeft, heightOffsetBetweenImages);
       }
-      overallImage.SetResolution(300.0f, 300.0f);
+      overallImage.SetResolution((float)DPI, (float)DPI);
       return overallImage;
     }
 
