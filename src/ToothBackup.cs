@@ -281,11 +281,11 @@ namespace DentalHelperLib
 
                 if (m_ConstructionParams != null)
                 {
-                    foreach (var o in m_ConstructionParams.Keys)
+                    foreach (var constructionParam in m_ConstructionParams.Keys)
                     {
                         // Runs after part removal, for every captured parameter, including those
                         // stored as null.
-                        m_Tooth.SetConstructionParam(o, m_ConstructionParams[o]);
+                        m_Tooth.SetConstructionParam(constructionParam, m_ConstructionParams[constructionParam]);
                     }
                 }
 
