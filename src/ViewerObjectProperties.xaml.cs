@@ -278,13 +278,13 @@ namespace DentalHelperLib
             /// </summary>
             public override string ToString()
             {
-                string o = _label.ToString();
-                int indxOfComma = o.IndexOf(',');
+                string text = _label.ToString();
+                int indxOfComma = text.IndexOf(',');
                 if (indxOfComma >= 0)
                 {
-                    o = o.Substring(indxOfComma + 2);
+                    text = text.Substring(indxOfComma + 2);
                 }
-                return o;
+                return text;
             }
         }
 
