@@ -415,12 +415,12 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport {
         offScreenGraphics.DrawImage(secondImageToBeMerged, offset, (int)heightOffsetBetweenImages.y);
 
       }
-      ((Bitmap)overallImageToBeMerged).SetResolution(300.0f, 300.0f);
+      ((Bitmap)overallImageToBeMerged).SetResolution((float)DPI, (float)DPI);
 
       // Line thickness is scaled by the ratio of the offscreen height to the final report height.
       // The lines then keep their intended thickness after the image is shrunk into the report.
       var offScreenScaleFactor = (double)overallImageToBeMerged.Height / (double)ReportImageGeneratorHelper.sizeInPixel(_imageHeightForReportInMM, DPI);
-      var arrowColor = System.Drawing.Color.FromArgb((int)_defaultLineColorMedia.A, (int)_defaultLineColorMedia.R, (int)_defaultLineColorMedia.G, (int)_defaultLineColorMedia.B);
+      var arrowColor = System.Drawing.Color.FromArgb(_defaultLineColorMedia.A, _defaultLineColorMedia.R, _defaultLineColorMedia.G, _defaultLineColorMedia.B);
       var startPlatform = screenMatrix * topPointHeightLevel * scaleFactor;
       var endPlatform = screenMatrix * bottomPointHeightLevel * scaleFactor;
       overallImageToBeMerged = ReportImageGeneratorHelper.AddArrowAtImageLocations(overallImageToBeMerged, startPlatform.x + imagePaddingLeft, startPlatform.y, endPlatform.x + imagePaddingLeft, endPlatform.y, arrowColor, _measurementArrowCapSize, offScreenScaleFactor * _measurementArrowLineThickness);
@@ -568,10 +568,10 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport {
         offScreenGraphics.DrawImage(secondImageToBeMerged, imagePaddingLeft, 0);
         offScreenGraphics.DrawImage(firstImageToBeMerged, imagePaddingLeft, heightOffsetBetweenImages);
       }
-      ((Bitmap)overallImage).SetResolution(300.0f, 300.0f);
+      ((Bitmap)overallImage).SetResolution((float)DPI, (float)DPI);
 
       var offScreenScaleFactor = (double)overallImage.Height / (double)ReportImageGeneratorHelper.sizeInPixel(_imageHeightForReportInMM, DPI);
-      var arrowColor = System.Drawing.Color.FromArgb((int)_defaultLineColorMedia.A, (int)_defaultLineColorMedia.R, (int)_defaultLineColorMedia.G, (int)_defaultLineColorMedia.B);
+      var arrowColor = System.Drawing.Color.FromArgb(_defaultLineColorMedia.A, _defaultLineColorMedia.R, _defaultLineColorMedia.G, _defaultLineColorMedia.B);
 
       Vec3 originStartPlatform;
       Vec3 originEndPlatform;
@@ -742,12 +742,12 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport {
         offScreenGraphics.DrawImage(firstImageToBeMerged, imagePaddingLeft, heightOffsetBetweenImages);
         offScreenGraphics.DrawImage(thirdImageToBeMerged, offset, heightOffsetBetweenImages);
       }
-      ((Bitmap)overallImage).SetResolution(300.0f, 300.0f);
+      ((Bitmap)overallImage).SetResolution((float)DPI, (float)DPI);
 
       var offScreenScaleFactor = (double)overallImage.Height / (double)ReportImageGeneratorHelper.sizeInPixel(_imageHeightForReportInMM, DPI);
       var originSleeveMeasurement = screenMatrix * endOfSleeveMeasurementLine * scaleFactor;
       var originImplantMeasurement = screenMatrix * startOfSleeveMeasurementLine * scaleFactor;
-      var arrowColor = System.Drawing.Color.FromArgb((int)_defaultLineColorMedia.A, (int)_defaultLineColorMedia.R, (int)_defaultLineColorMedia.G, (int)_defaultLineColorMedia.B);
+      var arrowColor = System.Drawing.Color.FromArgb(_defaultLineColorMedia.A, _defaultLineColorMedia.R, _defaultLineColorMedia.G, _defaultLineColorMedia.B);
       overallImage = ReportImageGeneratorHelper.AddArrowAtImageLocations(overallImage, originSleeveMeasurement.x + imagePaddingLeft, originSleeveMeasurement.y + heightOffsetBetweenImages, originImplantMeasurement.x + imagePaddingLeft, originImplantMeasurement.y + heightOffsetBetweenImages, arrowColor, _measurementArrowCapSize, offScreenScaleFactor * _measurementArrowLineThickness);
 
       originSleeveMeasurement = screenMatrix * startOfOcclusalMeasurementLineSleevePart * scaleFactor;
@@ -818,13 +818,13 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport {
       var widthMesialNormalized = directionSleeveHeight.GetNormalized().Cross(directionSleeveAsymmetric.GetNormalized()) * widthMesial;
 
 
-      var height4 = directionSleeveHeight.GetNormalized() * maxToothpartlength;
+      var endDrillVertical = directionSleeveHeight.GetNormalized() * maxToothpartlength;
 
-      var origin = defaultPointOfSleevePart - (widthMesialNormalized.GetNormalized() * widthMesial * 0.5 + height4.GetNormalized() * maxToothpartlength * 0.5);
+      var origin = defaultPointOfSleevePart - (widthMesialNormalized.GetNormalized() * widthMesial * 0.5 + endDrillVertical.GetNormalized() * maxToothpartlength * 0.5);
 
       var scene = sleeve.Scene;
       scene.BackColor = System.Drawing.Color.White;
-      var offscreenImage = GenerateOffscreenImage(scene, _offscreenImageHeightInMM, DPI, origin, widthMesialNormalized, height4, false);
+      var offscreenImage = GenerateOffscreenImage(scene, _offscreenImageHeightInMM, DPI, origin, widthMesialNormalized, endDrillVertical, false);
 
       var originPointForMeasurementLine = sleeve.Location + directionSleeveHeight * sleeve.EstimateHeight(directionSleeveHeight) * 0.5;
       var offsetOfImplantForMeasurementLine = directionSleeveHeight * implant.EstimateHeight(directionSleeveHeight) * 0.5;
@@ -921,7 +921,7 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport {
         offScreenGraphics.DrawImage(firstImageToBeMerged, imagePaddingLeft, heightOffsetBetweenImages);
 
       }
-      overallImageToBeMerged.SetResolution(300.0f, 300.0f);
+      overallImageToBeMerged.SetResolution((float)DPI, (float)DPI);
 
       return overallImageToBeMerged;
     }
@@ -1009,7 +1009,7 @@ namespace DentalHelperLib.SurgicalGuide.SurgicalGuideReport {
         offScreenGraphics.DrawImage(secondImageToBeMerged, imagePaddingLeft, 0);
         offScreenGraphics.DrawImage(firstImageToBeMerged, imagePaddingLeft, heightOffsetBetweenImages);
       }
-      overallImage.SetResolution(300.0f, 300.0f);
+      overallImage.SetResolution((float)DPI, (float)DPI);
       return overallImage;
     }
 
