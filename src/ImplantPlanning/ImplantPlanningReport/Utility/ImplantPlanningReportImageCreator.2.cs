@@ -96,8 +96,8 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
             Vec3 normalized = Jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve.GetRenderPointTangentEstimation(startPointIndex, interpolationIndex).GetNormalized();
             // A null IsUpper counts as lower. For upper teeth the 40-long vertical is reversed
             // against AxisUp.
-            int num = (((ToothPart)(implant as PlanningImplant)).Tooth.IsUpper ?? false) ? (-1) : 1;
-            implantOrientation = implantOrientation * 40.0 * (double)num;
+            int direction = (((ToothPart)(implant as PlanningImplant)).Tooth.IsUpper ?? false) ? (-1) : 1;
+            implantOrientation = implantOrientation * 40.0 * (double)direction;
             CPlane cPlane = new CPlane(implantOrientation, implant.ImplantCenter);
             // The tangent is projected into the plane normal to the implant axis, so the image's
             // horizontal stays perpendicular to the axis even when the implant is tilted.
@@ -127,10 +127,10 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
             }
             first = GetCrossSectionReportImagesOneDirection(implant, helpingScene, 1, center_Straight, right_Straight, implantOrientation, right_Straight.Cross(implantOrientation).GetNormalized(), orth: true, imagesCountInOneDirection);
             second = GetCrossSectionReportImagesOneDirection(implant, helpingScene, -1, center_Against, normalized2, implantOrientation, normalized2.Cross(implantOrientation).GetNormalized(), orth: false, imagesCountInOneDirection);
-            List<CrossSectionImage> list = new List<CrossSectionImage>();
-            list.AddRange(first);
-            list.AddRange(second);
-            return new ObservableCollection<CrossSectionImage>(list);
+            List<CrossSectionImage> imagesToDraw = new List<CrossSectionImage>();
+            imagesToDraw.AddRange(first);
+            imagesToDraw.AddRange(second);
+            return new ObservableCollection<CrossSectionImage>(imagesToDraw);
         }
 
         /// <summary>
@@ -139,23 +139,23 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
         /// </summary>
         public ObservableCollection<CrossSectionImage> GetCrossSectionImagesForAnchorPin(AnchorPin pin)
         {
-            double num = 0.0;
+            double length = 0.0;
             OBox3 oBox = default(OBox3);
             oBox.ExtendBy(pin.BoundingBoxO, false);
-            num = pin.LengthCalculated + 2.0;
-            Vec3 vec = pin.AxisUp * num * 1.2 * -1.0;
-            Vec3 vec2 = Jaw.ImplantPlanningData.JawAxisTop;
-            vec2 = vec2.Cross(vec);
-            Vec3 right_Straight = -vec2.GetNormalized() * 20.0;
-            Vec3 center_Straight = oBox.Center - (right_Straight * 0.5 + vec * 0.5);
+            length = pin.LengthCalculated + 2.0;
+            Vec3 vertical = pin.AxisUp * length * 1.2 * -1.0;
+            Vec3 z = Jaw.ImplantPlanningData.JawAxisTop;
+            z = z.Cross(vertical);
+            Vec3 right_Straight = -z.GetNormalized() * 20.0;
+            Vec3 center_Straight = oBox.Center - (right_Straight * 0.5 + vertical * 0.5);
             int startPointIndex = 0;
             int interpolationIndex = 0;
             Jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve.GetNearestRenderPoint(pin.GetCenter(), ref startPointIndex, ref interpolationIndex);
-            vec2 = Jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve.GetRenderPointTangentEstimation(startPointIndex, interpolationIndex);
-            vec2.GetNormalized();
-            vec2 = vec.Cross(right_Straight);
-            Vec3 normalized = vec2.GetNormalized() * 20.0;
-            Vec3 center_Against = oBox.Center - (vec * 0.5 + normalized * 0.5);
+            z = Jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve.GetRenderPointTangentEstimation(startPointIndex, interpolationIndex);
+            z.GetNormalized();
+            z = vertical.Cross(right_Straight);
+            Vec3 normalized = z.GetNormalized() * 20.0;
+            Vec3 center_Against = oBox.Center - (vertical * 0.5 + normalized * 0.5);
             List<ViewerObject> visibleObjects = (from t in Jaw.AllPartsOfTypes(ToothPartTypeCollection.DrawnOnCrossSectionScreenshotInReport)
                                                  select (ViewerObject)t).ToList();
             if (Jaw.DicomHeadScans.Any())
@@ -170,21 +170,21 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
             int direction = 1;
             Vec3 bottomLeft = center_Straight;
             Vec3 right = right_Straight;
-            Vec3 up = vec;
-            vec2 = right_Straight.Cross(vec);
+            Vec3 up = vertical;
+            z = right_Straight.Cross(vertical);
             // orth has no effect here: with implantInfo null, no side labels are drawn.
-            List<CrossSectionImage> collection = GetCrossSectionReportImagesOneDirection(null, parentScene, direction, bottomLeft, right, up, vec2.GetNormalized());
+            List<CrossSectionImage> imagesDistal = GetCrossSectionReportImagesOneDirection(null, parentScene, direction, bottomLeft, right, up, z.GetNormalized());
             Scene parentScene2 = helpingScene;
             int direction2 = -1;
             Vec3 bottomLeft2 = center_Against;
             Vec3 right2 = normalized;
-            Vec3 up2 = vec;
-            vec2 = normalized.Cross(vec);
-            List<CrossSectionImage> collection2 = GetCrossSectionReportImagesOneDirection(null, parentScene2, direction2, bottomLeft2, right2, up2, vec2.GetNormalized(), orth: true);
-            List<CrossSectionImage> list = new List<CrossSectionImage>();
-            list.AddRange(collection);
-            list.AddRange(collection2);
-            return new ObservableCollection<CrossSectionImage>(list);
+            Vec3 up2 = vertical;
+            z = normalized.Cross(vertical);
+            List<CrossSectionImage> imagesMesial = GetCrossSectionReportImagesOneDirection(null, parentScene2, direction2, bottomLeft2, right2, up2, z.GetNormalized(), orth: true);
+            List<CrossSectionImage> imagesToDraw = new List<CrossSectionImage>();
+            imagesToDraw.AddRange(imagesDistal);
+            imagesToDraw.AddRange(imagesMesial);
+            return new ObservableCollection<CrossSectionImage>(imagesToDraw);
         }
 
         /// <summary>
@@ -221,9 +221,9 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
                 implantLength = pimp.LengthCalculated + 2.0;
             }
             // The vertical is reversed only for an upper tooth when flipIfUpperJaw is set.
-            int num = ((((ToothPart)pimp).Tooth.IsUpper == true && flipIfUpperJaw) ? (-1) : 1);
-            Vec3 a = pimp.AxisUp * implantLength * (double)num;
-            Vec3 vec;
+            int direction = ((((ToothPart)pimp).Tooth.IsUpper == true && flipIfUpperJaw) ? (-1) : 1);
+            Vec3 yup = pimp.AxisUp * implantLength * (double)direction;
+            Vec3 x;
             ImplantConfig config = pimp.Tooth.ImplantConfigSetup.GetConfig(ToothPartType.Abutment);
             // For an angled abutment, the horizontal is the abutment's occlusal axis projected
             // perpendicular to the implant axis, so the angulation lies in the image plane. The
@@ -231,50 +231,50 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
             // identity.
             if (config != null && config.SelectedMatrixToSecondaryConnection.HasValue && !IsStraightAbutment(config))
             {
-                Vec3 vec2 = config.SelectedMatrixToSecondaryConnection.Value.MultDirMatrix(config.SelectedAxisOcclusal);
-                vec2 = ((ViewerObject)pimp).GetMeshData_Matrix4("ImplantMatrixOnFileLoad").Value.MultDirMatrix(vec2);
+                Vec3 axis = config.SelectedMatrixToSecondaryConnection.Value.MultDirMatrix(config.SelectedAxisOcclusal);
+                axis = ((ViewerObject)pimp).GetMeshData_Matrix4("ImplantMatrixOnFileLoad").Value.MultDirMatrix(axis);
                 CPlane cPlane = new CPlane(pimp.AxisUp.GetNormalized(), ((ViewerObject)pimp).GetCenter());
-                Vec3 vec3 = cPlane.projectVector(vec2);
-                vec = vec3.GetNormalized() * (pimp.DiameterCalculated + 6.0);
+                Vec3 pX = cPlane.projectVector(axis);
+                x = pX.GetNormalized() * (pimp.DiameterCalculated + 6.0);
             }
             else
             {
                 // Straight abutment or none: the horizontal is perpendicular to both the implant's
                 // rotated asymmetry axis and the vertical.
                 Matrix4 mRotation = Matrix4.Rotation(pimp.AxisUp, pimp.Tooth.ImplantConfigs.ImplantForImplantPlanningConfig.SelectedReferenceRotationOffset);
-                Vec3 vec3 = ((((ViewerObject)pimp).GetMeshData_Matrix4("ImplantMatrixOnFileLoad") ?? Matrix4.Identity) * ((ViewerObject)pimp).MatrixToWorld * mRotation).MultDirMatrix(pimp.Tooth.ImplantConfigs.ImplantForImplantPlanningConfig.SelectedAxisAsymmetric).GetNormalized();
-                vec = vec3.Cross(a).GetNormalized() * (pimp.DiameterCalculated + 6.0);
+                Vec3 xup = ((((ViewerObject)pimp).GetMeshData_Matrix4("ImplantMatrixOnFileLoad") ?? Matrix4.Identity) * ((ViewerObject)pimp).MatrixToWorld * mRotation).MultDirMatrix(pimp.Tooth.ImplantConfigs.ImplantForImplantPlanningConfig.SelectedAxisAsymmetric).GetNormalized();
+                x = xup.Cross(yup).GetNormalized() * (pimp.DiameterCalculated + 6.0);
             }
-            Vec3 center = oBox.Center - (vec * 0.5 + a * 0.5);
-            List<ViewerObject> list = (from t in Jaw.AllPartsOfTypes(ToothPartTypeCollection.DrawnOnOverviewImageInReport)
+            Vec3 center = oBox.Center - (x * 0.5 + yup * 0.5);
+            List<ViewerObject> visibleObjects = (from t in Jaw.AllPartsOfTypes(ToothPartTypeCollection.DrawnOnOverviewImageInReport)
                                        select (ViewerObject)t).ToList();
             // Tooth parts of other teeth are dropped, while objects that are not ToothParts stay.
             // Except also removes duplicates.
-            IEnumerable<ViewerObject> tmp_IEnumerable = from t in list
+            IEnumerable<ViewerObject> objectsToRemove = from t in visibleObjects
                                                         where t is ToothPart && (t as ToothPart).Tooth.ToothNumber != pimp.ToothNumber
                                                         select t;
-            Scene helpingScene = GetHelpingScene(ParentScene, list.Except(tmp_IEnumerable).ToList(), SetViewerObjectPropertiesForReportImplantOverviewImage, DentalData.Config.ColorParams.GetColor("ImplantPlanningReportImplantOverviewImageBackground", Color.Black), pimp.ToothNumber);
+            Scene helpingScene = GetHelpingScene(ParentScene, visibleObjects.Except(objectsToRemove).ToList(), SetViewerObjectPropertiesForReportImplantOverviewImage, DentalData.Config.ColorParams.GetColor("ImplantPlanningReportImplantOverviewImageBackground", Color.Black), pimp.ToothNumber);
             if (flipIfUpperJaw)
             {
-                // Arrow runs 10 × vec either side of the implant centre, for example ±100 when vec
+                // Arrow runs 10 × x either side of the implant centre, for example ±100 when x
                 // is 10 long.
-                ArrowObject arrowObject = new ArrowObject(helpingScene, new LineSegment(((ViewerObject)pimp).GetCenter() - vec * 10.0, ((ViewerObject)pimp).GetCenter() + vec * 10.0));
+                ArrowObject arrowObject = new ArrowObject(helpingScene, new LineSegment(((ViewerObject)pimp).GetCenter() - x * 10.0, ((ViewerObject)pimp).GetCenter() + x * 10.0));
                 ((ViewerObject)arrowObject).DrawStyle3D = DrawStyle3D.PointsAndLines;
             }
-            return GenerateCrossSectionReportImage(helpingScene, 30.0, 300.0, center, vec, a);
+            return GenerateCrossSectionReportImage(helpingScene, 30.0, 300.0, center, x, yup);
         }
 
         public Image GetAnchorPinJawOverviewImage(AnchorPin pin)
         {
             // Only anchor pins and the first head scan are copied. The head callback switches the
             // scan to Head mode.
-            List<ViewerObject> list = (from t in Jaw.AllPartsOfTypes(ToothPartType.AnchorPin)
+            List<ViewerObject> visibleObjects = (from t in Jaw.AllPartsOfTypes(ToothPartType.AnchorPin)
                                        select (ViewerObject)t).ToList();
             if (Jaw.DicomHeadScans.Any())
             {
-                list.Add(Jaw.DicomHeadScans[0]);
+                visibleObjects.Add(Jaw.DicomHeadScans[0]);
             }
-            Scene helpingScene = GetHelpingScene(ParentScene, list, SetViewerObjectPropertiesForReportAnchorPinJawOverviewImage, DentalData.Config.ColorParams.GetColor("ImplantPlanningReportImplantOverviewImageBackground", Color.Black), 0);
+            Scene helpingScene = GetHelpingScene(ParentScene, visibleObjects, SetViewerObjectPropertiesForReportAnchorPinJawOverviewImage, DentalData.Config.ColorParams.GetColor("ImplantPlanningReportImplantOverviewImageBackground", Color.Black), 0);
             ViewerObjectDescriptionObject viewerObjectDescriptionObject = new ViewerObjectDescriptionObject(helpingScene, pin, pin.PinIndex, pin.PinIndex, ((ViewerObject)pin).GetCenter() + Jaw.ImplantPlanningData.JawAxisLeft * 8.0);
             viewerObjectDescriptionObject.FontSize = 7.0;
             BoxObject boxObject = new BoxObject(helpingScene);
@@ -286,27 +286,27 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
             helpingScene.AddObject(boxObject);
             // Red wireframe box at 1.5 × the pin's box in the jaw's left/top axes.
             boxObject.Box = ((ViewerObject)pin).GetBoundingBoxO_XY(Jaw.ImplantPlanningData.JawAxisTop, Jaw.ImplantPlanningData.JawAxisLeft).GetScaled(1.5);
-            Vec3 vec = ((ViewerObject)pin).GetCenter();
+            Vec3 bottomLeft = ((ViewerObject)pin).GetCenter();
             // A 100 × 100 frame in the left/top plane centred on the pin, moved 100 along
             // JawAxisFront, which also moves the scan's clip plane.
-            vec = vec - Jaw.ImplantPlanningData.JawAxisLeft * 50.0 - Jaw.ImplantPlanningData.JawAxisTop * 50.0;
-            vec += Jaw.ImplantPlanningData.JawAxisFront * 100.0;
-            return GenerateCrossSectionReportImage(helpingScene, 30.0, 300.0, vec, Jaw.ImplantPlanningData.JawAxisLeft * 100.0, Jaw.ImplantPlanningData.JawAxisTop * 100.0);
+            bottomLeft = bottomLeft - Jaw.ImplantPlanningData.JawAxisLeft * 50.0 - Jaw.ImplantPlanningData.JawAxisTop * 50.0;
+            bottomLeft += Jaw.ImplantPlanningData.JawAxisFront * 100.0;
+            return GenerateCrossSectionReportImage(helpingScene, 30.0, 300.0, bottomLeft, Jaw.ImplantPlanningData.JawAxisLeft * 100.0, Jaw.ImplantPlanningData.JawAxisTop * 100.0);
         }
 
         public Image GetAnchorPinOverviewImage(AnchorPin pin, bool flipIfUpperJaw)
         {
-            double num = 0.0;
+            double length = 0.0;
             OBox3 oBox = default(OBox3);
             oBox.ExtendBy(pin.BoundingBoxO, false);
-            num = pin.LengthCalculated + 2.0;
+            length = pin.LengthCalculated + 2.0;
             // Only the pin itself is drawn. Height is length + 2 against AxisUp, width 6.
-            Vec3 right_Straight = -pin.AxisUp * num;
-            Vec3 vector = Matrix4.Rotation(pin.AxisUp, pin.ArtificialTooth.ImplantConfigs.FixationConfig.SelectedReferenceRotationOffset) * pin.ArtificialTooth.ImplantConfigs.FixationConfig.SelectedAxisAsymmetric;
-            Vec3 vec = vector.Cross(right_Straight).GetNormalized() * 6.0;
-            Vec3 center_Straight = oBox.Center - (vec * 0.5 + right_Straight * 0.5);
+            Vec3 direction = -pin.AxisUp * length;
+            Vec3 asymmetricAxis = Matrix4.Rotation(pin.AxisUp, pin.ArtificialTooth.ImplantConfigs.FixationConfig.SelectedReferenceRotationOffset) * pin.ArtificialTooth.ImplantConfigs.FixationConfig.SelectedAxisAsymmetric;
+            Vec3 x = asymmetricAxis.Cross(direction).GetNormalized() * 6.0;
+            Vec3 bottomLeft = oBox.Center - (x * 0.5 + direction * 0.5);
             Scene helpingScene = GetHelpingScene(ParentScene, new List<ViewerObject> { pin }, SetViewerObjectPropertiesForReportImplantOverviewImage, DentalData.Config.ColorParams.GetColor("ImplantPlanningReportImplantOverviewImageBackground", Color.Black), ImplantPlanningHelper.AnchorPins.IndexOf(pin), IsAnchorPin: true);
-            return GenerateCrossSectionReportImage(helpingScene, 30.0, 300.0, center_Straight, vec, right_Straight);
+            return GenerateCrossSectionReportImage(helpingScene, 30.0, 300.0, bottomLeft, x, direction);
         }
 
         /// <summary>
@@ -350,48 +350,49 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
         /// </summary>
         public ObservableCollection<CrossSectionImage> GetCrossSectionReportImages(IImplantInformation implantInfo, int numberOfImages, double stepSize)
         {
-            ObservableCollection<CrossSectionImage> observableCollection = new ObservableCollection<CrossSectionImage>();
+            ObservableCollection<CrossSectionImage> images = new ObservableCollection<CrossSectionImage>();
             int startPointIndex = 0;
             int interpolationIndex = 0;
             Jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve.GetNearestRenderPoint(implantInfo.ImplantCenter, ref startPointIndex, ref interpolationIndex);
-            Vec3 normalized = Jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve.GetRenderPointTangentEstimation(startPointIndex, interpolationIndex).GetNormalized() * (double)implantInfo.QuadrantCoefficient;
-            Vec3 implantOrientation = Jaw.ImplantPlanningData.JawAxisTop * 40.0;
-            Vec3 bottomLeft = normalized.Cross(implantOrientation).GetNormalized() * 30.0;
-            Vec3 center_Straight = implantInfo.ImplantCenter - (implantOrientation + bottomLeft) * 0.5;
+            Vec3 dir = Jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve.GetRenderPointTangentEstimation(startPointIndex, interpolationIndex).GetNormalized() * (double)implantInfo.QuadrantCoefficient;
+            Vec3 up = Jaw.ImplantPlanningData.JawAxisTop * 40.0;
+            Vec3 x = dir.Cross(up).GetNormalized() * 30.0;
+            Vec3 bottomLeft = implantInfo.ImplantCenter - (up + x) * 0.5;
             // The series starts half its total length before the implant. With 5 images and step
-            // 1, num is 2.5 and the recorded offsets are −2.5, −1.5, −0.5, 0.5, 1.5. With 4 images
-            // they are −2, −1, 0, 1.
-            double num = ((double)numberOfImages * stepSize) / 2.0;
-            bottomLeft -= normalized * num;
-            center_Straight -= normalized * num;
-            List<ViewerObject> list = (from t in Jaw.AllPartsOfTypes(ToothPartTypeCollection.DrawnOnCrossSectionScreenshotInReport)
+            // 1, the shift is 2.5 and the recorded offsets are −2.5, −1.5, −0.5, 0.5, 1.5. With 4
+            // images they are −2, −1, 0, 1.
+            double shiftInNumberOfIntervals = ((double)numberOfImages * stepSize) / 2.0;
+            x -= dir * shiftInNumberOfIntervals;
+            bottomLeft -= dir * shiftInNumberOfIntervals;
+            List<ViewerObject> visibleObjects = (from t in Jaw.AllPartsOfTypes(ToothPartTypeCollection.DrawnOnCrossSectionScreenshotInReport)
                                        select (ViewerObject)t).ToList();
             if (Jaw.DicomHeadScans.Any())
             {
-                list.Add(Jaw.DicomHeadScans[0]);
+                visibleObjects.Add(Jaw.DicomHeadScans[0]);
             }
-            Scene helpingScene = GetHelpingScene(ParentScene, list, SetViewerObjectPropertiesForReportCrossSectionImage, DentalData.Config.ColorParams.GetColor("ImplantPlanningReportCrossSectionImageBackground", Color.Black), implantInfo.ToothNumber);
+            Scene helpingScene = GetHelpingScene(ParentScene, visibleObjects, SetViewerObjectPropertiesForReportCrossSectionImage, DentalData.Config.ColorParams.GetColor("ImplantPlanningReportCrossSectionImageBackground", Color.Black), implantInfo.ToothNumber);
             for (int i = 0; i < numberOfImages; i++)
             {
-                Image image = GenerateCrossSectionReportImage(helpingScene, 30.0, 300.0, center_Straight, bottomLeft, implantOrientation);
-                image = ReportImageGeneratorHelper.AddLegend(image, bottomLeft.Length, 300.0, Orientation.Horizontal);
-                image = ReportImageGeneratorHelper.AddLegend(image, implantOrientation.Length, 300.0, Orientation.Vertical);
+                Image image = GenerateCrossSectionReportImage(helpingScene, 30.0, 300.0, bottomLeft, x, up);
+                image = ReportImageGeneratorHelper.AddLegend(image, x.Length, 300.0, Orientation.Horizontal);
+                image = ReportImageGeneratorHelper.AddLegend(image, up.Length, 300.0, Orientation.Vertical);
                 Brush penBrush = Brushes.Blue;
-                // The recorded offset is −num, and num decreases by stepSize after each slice.
-                if (0.0 - num < 0.0)
+                // The recorded offset is the negated shift, and the shift decreases by stepSize
+                // after each slice.
+                if (0.0 - shiftInNumberOfIntervals < 0.0)
                 {
                     penBrush = Brushes.Red;
                 }
-                else if (0.0 - num > 0.0)
+                else if (0.0 - shiftInNumberOfIntervals > 0.0)
                 {
                     penBrush = Brushes.Green;
                 }
-                observableCollection.Add(new CrossSectionImage(image, 0.0 - num, penBrush));
-                bottomLeft += normalized * stepSize;
-                center_Straight += normalized * stepSize;
-                num -= stepSize;
+                images.Add(new CrossSectionImage(image, 0.0 - shiftInNumberOfIntervals, penBrush));
+                x += dir * stepSize;
+                bottomLeft += dir * stepSize;
+                shiftInNumberOfIntervals -= stepSize;
             }
-            return observableCollection;
+            return images;
         }
 
         /// <summary>
@@ -404,20 +405,20 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
             OBox3 oBox = default(OBox3);
             oBox.ExtendBy(pimp.BoundingBoxO, false);
             _ = pimp.LengthCalculated;
-            int num = ((((ToothPart)pimp).Tooth.IsUpper == true) ? 1 : (-1));
+            int direction = ((((ToothPart)pimp).Tooth.IsUpper == true) ? 1 : (-1));
             CPlane cPlane = new CPlane(pimp.AxisUp, ((ViewerObject)pimp).GetCenter());
-            Vec3 vec = cPlane.projectVector(Jaw.ImplantPlanningData.JawAxisFront) * 20.0;
-            Vec3 vec2 = cPlane.projectVector(Jaw.ImplantPlanningData.JawAxisLeft) * 20.0 * (double)num;
-            Vec3 vec3 = oBox.Center - (vec2 * 0.5 + vec * 0.5);
-            List<ViewerObject> list = (from t in Jaw.AllPartsOfTypes(ToothPartTypeCollection.DrawnOnCrossSectionScreenshotInReport)
+            Vec3 z = cPlane.projectVector(Jaw.ImplantPlanningData.JawAxisFront) * 20.0;
+            Vec3 x = cPlane.projectVector(Jaw.ImplantPlanningData.JawAxisLeft) * 20.0 * (double)direction;
+            Vec3 bottomLeft = oBox.Center - (x * 0.5 + z * 0.5);
+            List<ViewerObject> visibleObjects = (from t in Jaw.AllPartsOfTypes(ToothPartTypeCollection.DrawnOnCrossSectionScreenshotInReport)
                                        select (ViewerObject)t).ToList();
             if (Jaw.DicomHeadScans.Any())
             {
-                list.Add(Jaw.DicomHeadScans[0]);
+                visibleObjects.Add(Jaw.DicomHeadScans[0]);
             }
             // The second callback draws the focused implant solid instead of outlined.
-            Scene helpingScene = GetHelpingScene(ParentScene, list, SetViewerObjectPropertiesForReportCrossSectionImage2, DentalData.Config.ColorParams.GetColor("ImplantPlanningReportCrossSectionImageBackground", Color.Black), pimp.ToothNumber);
-            return GenerateCrossSectionReportImageWithScale(helpingScene, 30.0, 300.0, vec3, vec2, vec);
+            Scene helpingScene = GetHelpingScene(ParentScene, visibleObjects, SetViewerObjectPropertiesForReportCrossSectionImage2, DentalData.Config.ColorParams.GetColor("ImplantPlanningReportCrossSectionImageBackground", Color.Black), pimp.ToothNumber);
+            return GenerateCrossSectionReportImageWithScale(helpingScene, 30.0, 300.0, bottomLeft, x, z);
         }
 
         /// <summary>
@@ -430,17 +431,17 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
             oBox.ExtendBy(pimp.BoundingBoxO, false);
             _ = pimp.LengthCalculated;
             CPlane cPlane = new CPlane(pimp.AxisUp, ((ViewerObject)pimp).GetCenter());
-            int num = ((((ToothPart)pimp).Tooth.IsUpper == true) ? 1 : (-1));
-            Vec3 vec = cPlane.projectVector(Jaw.ImplantPlanningData.JawAxisFront) * 60.0;
-            Vec3 vec2 = cPlane.projectVector(Jaw.ImplantPlanningData.JawAxisLeft) * 60.0 * (double)num;
-            Vec3 vec3 = oBox.Center - (vec2 * 0.5 + vec * 0.5);
-            List<ViewerObject> list = (from t in Jaw.AllPartsOfTypes(ToothPartTypeCollection.DrawnOnCrossSectionScreenshotInReport)
+            int direction = ((((ToothPart)pimp).Tooth.IsUpper == true) ? 1 : (-1));
+            Vec3 z = cPlane.projectVector(Jaw.ImplantPlanningData.JawAxisFront) * 60.0;
+            Vec3 x = cPlane.projectVector(Jaw.ImplantPlanningData.JawAxisLeft) * 60.0 * (double)direction;
+            Vec3 bottomLeft = oBox.Center - (x * 0.5 + z * 0.5);
+            List<ViewerObject> visibleObjects = (from t in Jaw.AllPartsOfTypes(ToothPartTypeCollection.DrawnOnCrossSectionScreenshotInReport)
                                        select (ViewerObject)t).ToList();
             if (Jaw.DicomHeadScans.Any())
             {
-                list.Add(Jaw.DicomHeadScans[0]);
+                visibleObjects.Add(Jaw.DicomHeadScans[0]);
             }
-            Scene helpingScene = GetHelpingScene(ParentScene, list, SetViewerObjectPropertiesForReportCrossSectionImage, DentalData.Config.ColorParams.GetColor("ImplantPlanningReportCrossSectionImageBackground", Color.Black), pimp.ToothNumber);
+            Scene helpingScene = GetHelpingScene(ParentScene, visibleObjects, SetViewerObjectPropertiesForReportCrossSectionImage, DentalData.Config.ColorParams.GetColor("ImplantPlanningReportCrossSectionImageBackground", Color.Black), pimp.ToothNumber);
             ViewerObjectDescriptionObject viewerObjectDescriptionObject = new ViewerObjectDescriptionObject(helpingScene, pimp, ((ToothPart)pimp).ToothNumberStringForDisplay, ((ToothPart)pimp).ToothNumberStringForDisplay, ((ViewerObject)pimp).GetCenter() + Jaw.ImplantPlanningData.JawAxisLeft * 8.0);
             viewerObjectDescriptionObject.FontSize = 7.0;
             BoxObject boxObject = new BoxObject(helpingScene);
@@ -450,8 +451,8 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
             ((ViewerObject)boxObject).LineThickness = 2.0;
             ((ViewerObject)boxObject).DrawStyle3D = DrawStyle3D.PointsAndLines;
             helpingScene.AddObject(boxObject);
-            boxObject.Box = ((ViewerObject)pimp).GetBoundingBoxO_XY(pimp.AxisUp, vec2).GetScaled(1.5);
-            return GenerateCrossSectionReportImage(helpingScene, 30.0, 300.0, vec3, vec2, vec);
+            boxObject.Box = ((ViewerObject)pimp).GetBoundingBoxO_XY(pimp.AxisUp, x).GetScaled(1.5);
+            return GenerateCrossSectionReportImage(helpingScene, 30.0, 300.0, bottomLeft, x, z);
         }
 
         /// <summary>
@@ -460,22 +461,22 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
         /// </summary>
         public Image GetCrossSectionImageAlongAnchorPinAxis(AnchorPin pin)
         {
-            double num = 0.0;
+            double length = 0.0;
             OBox3 oBox = default(OBox3);
             oBox.ExtendBy(pin.BoundingBoxO, false);
-            num = pin.LengthCalculated + 2.0;
-            Vec3 vec = pin.AxisUp * num * 1.7 * -1.0;
-            Vec3 vec2 = Jaw.ImplantPlanningData.JawAxisTop;
-            vec2 = vec2.Cross(vec);
-            Vec3 right_Straight = -vec2.GetNormalized() * 20.0;
-            Vec3 center_Straight = oBox.Center - (right_Straight * 0.5 + vec * 0.5);
-            List<ViewerObject> list = (from t in Jaw.AllPartsOfTypes(ToothPartTypeCollection.DrawnOnCrossSectionScreenshotInReport)
+            length = pin.LengthCalculated + 2.0;
+            Vec3 vertical = pin.AxisUp * length * 1.7 * -1.0;
+            Vec3 z = Jaw.ImplantPlanningData.JawAxisTop;
+            z = z.Cross(vertical);
+            Vec3 right_Straight = -z.GetNormalized() * 20.0;
+            Vec3 center_Straight = oBox.Center - (right_Straight * 0.5 + vertical * 0.5);
+            List<ViewerObject> visibleObjects = (from t in Jaw.AllPartsOfTypes(ToothPartTypeCollection.DrawnOnCrossSectionScreenshotInReport)
                                        select (ViewerObject)t).ToList();
             if (Jaw.DicomHeadScans.Any())
             {
-                list.Add(Jaw.DicomHeadScans[0]);
+                visibleObjects.Add(Jaw.DicomHeadScans[0]);
             }
-            Scene helpingScene = GetHelpingScene(ParentScene, list, SetViewerObjectPropertiesForReportCrossSectionImage, DentalData.Config.ColorParams.GetColor("ImplantPlanningReportCrossSectionImageBackground", Color.Black), ImplantPlanningHelper.AnchorPins.IndexOf(pin), IsAnchorPin: true);
+            Scene helpingScene = GetHelpingScene(ParentScene, visibleObjects, SetViewerObjectPropertiesForReportCrossSectionImage, DentalData.Config.ColorParams.GetColor("ImplantPlanningReportCrossSectionImageBackground", Color.Black), ImplantPlanningHelper.AnchorPins.IndexOf(pin), IsAnchorPin: true);
             foreach (ToothPart item in Jaw.AllPartsOfType(ToothPartType.PlanningImplant))
             {
                 // IsUpper and IsLower must be set on the pin and on every implant; implants in the
@@ -500,9 +501,9 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
                 helpingScene.AddObject(boxObject);
                 // The box is stretched tenfold along its third axis and kept as is in the other
                 // two.
-                boxObject.Box = ((ViewerObject)planningImplant).GetBoundingBoxO_XY(vec.Cross(right_Straight), right_Straight).GetScaled(new Vec3(1.0, 1.0, 10.0));
+                boxObject.Box = ((ViewerObject)planningImplant).GetBoundingBoxO_XY(vertical.Cross(right_Straight), right_Straight).GetScaled(new Vec3(1.0, 1.0, 10.0));
             }
-            return GenerateCrossSectionReportImageWithScale(helpingScene, 30.0, 300.0, center_Straight, right_Straight, vec);
+            return GenerateCrossSectionReportImageWithScale(helpingScene, 30.0, 300.0, center_Straight, right_Straight, vertical);
         }
 
         /// <summary>
@@ -682,43 +683,42 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
         /// </summary>
         private List<CrossSectionImage> GetCrossSectionReportImagesOneDirection(IImplantInformation implantInfo, Scene helpingScene, int direction, Vec3 bottomLeft, Vec3 right, Vec3 up, Vec3 tangent, bool orth = false, int count = 5)
         {
-            List<CrossSectionImage> list = new List<CrossSectionImage>();
-            Vec3 pointOnPlane = right;
-            Vec3 pointOnPlane2 = bottomLeft;
-            Vec3 vec = up;
+            List<CrossSectionImage> listOfCrossSectionImages = new List<CrossSectionImage>();
+            Vec3 tmpright = right;
+            Vec3 tmpbottomLeft = bottomLeft;
             string labelLeft = "";
             string labelRight = "";
             if (implantInfo != null)
             {
                 GetReportImageToothSideLabels(implantInfo, out labelLeft, out labelRight, orth);
             }
-            int num = 0;
+            int counter = 0;
             // The exit test comes after the first image, so at least one slice is produced even
             // when count is 0 or negative.
             while (true)
             {
-                double num2 = (double)num * STEP_SIZE;
-                num2 -= (double)(count / 2) * STEP_SIZE;
-                pointOnPlane = right + tangent * num2;
-                pointOnPlane2 = bottomLeft + tangent * num2;
-                num++;
+                double n_distance = (double)counter * STEP_SIZE;
+                n_distance -= (double)(count / 2) * STEP_SIZE;
+                tmpright = right + tangent * n_distance;
+                tmpbottomLeft = bottomLeft + tangent * n_distance;
+                counter++;
                 // Without implant information (anchor pins) the frame vectors of every slice are
                 // written to the session log, and no side labels are added.
                 if (implantInfo == null)
                 {
-                    DentalConfig.ErrorReporting.AddSessionEvent("tmpbottomleft : " + pointOnPlane2.ToString());
-                    DentalConfig.ErrorReporting.AddSessionEvent("tmpRight : " + pointOnPlane.ToString());
-                    DentalConfig.ErrorReporting.AddSessionEvent("tmpUp: " + vec.ToString());
+                    DentalConfig.ErrorReporting.AddSessionEvent("tmpbottomleft : " + tmpbottomLeft.ToString());
+                    DentalConfig.ErrorReporting.AddSessionEvent("tmpRight : " + tmpright.ToString());
+                    DentalConfig.ErrorReporting.AddSessionEvent("tmpUp: " + up.ToString());
                 }
-                Image image = GenerateCrossSectionReportImageWithScale(helpingScene, 30.0, 300.0, pointOnPlane2, pointOnPlane, vec);
+                Image image = GenerateCrossSectionReportImageWithScale(helpingScene, 30.0, 300.0, tmpbottomLeft, tmpright, up);
                 // Pen colour follows the sign of the offset: red for negative, green for positive,
                 // blue for the centre slice.
                 Brush penBrush = Brushes.Blue;
-                if (num2 < 0.0)
+                if (n_distance < 0.0)
                 {
                     penBrush = Brushes.Red;
                 }
-                else if (num2 > 0.0)
+                else if (n_distance > 0.0)
                 {
                     penBrush = Brushes.Green;
                 }
@@ -726,13 +726,13 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
                 {
                     image = ReportImageGeneratorHelper.AddLabels(image, labelLeft, labelRight, 300.0);
                 }
-                list.Add(new CrossSectionImage(image, num2, penBrush));
-                if (num >= count)
+                listOfCrossSectionImages.Add(new CrossSectionImage(image, n_distance, penBrush));
+                if (counter >= count)
                 {
                     break;
                 }
             }
-            return list;
+            return listOfCrossSectionImages;
         }
 
         /// <summary>
@@ -746,13 +746,13 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
         {
             if (parentScene != null)
             {
-                int num = 0;
+                int lineThickness = 0;
                 // Line width is the pixel size of 0.3 (the float INTERSECTION_LINE_WIDTH widened
                 // to double) at 300 dpi, and never less than 1 pixel.
-                num = ReportImageGeneratorHelper.sizeInPixel(0.30000001192092896, 300.0);
-                if (num == 0)
+                lineThickness = ReportImageGeneratorHelper.sizeInPixel(0.30000001192092896, 300.0);
+                if (lineThickness == 0)
                 {
-                    num = 1;
+                    lineThickness = 1;
                 }
                 Scene scene = Application.Current.Dispatcher.Invoke(() =>
                 {
@@ -783,7 +783,7 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
                         visibleImplant.SetSharedMesh(planningImplant, updateMatrix: false);
                         viewerObject = planningImplant;
                         viewerObject.IsAddedToViewer = true;
-                        viewerObject.LineThickness = num;
+                        viewerObject.LineThickness = lineThickness;
                         (viewerObject as PlanningImplant).UpdateVisualization();
                     }
                     else if (visibleObject is AnchorPin)
@@ -794,7 +794,7 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
                         visibleImplant2.SetSharedMesh(anchorPin, updateMatrix: false);
                         viewerObject = anchorPin;
                         viewerObject.IsAddedToViewer = true;
-                        viewerObject.LineThickness = num;
+                        viewerObject.LineThickness = lineThickness;
                         (viewerObject as AnchorPin).UpdateVisualization();
                     }
                     else if (visibleObject is ImplantPlanningSafetyDistanceObject && ApplicationSettingsProviderImplantPlanning.Instance.DisplaySafetyDistanceInReportCrosssectionalImages)
@@ -807,7 +807,7 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
                         }
                         implantPlanningSafetyDistanceObject2.SetVolumeMeshIsoLevel(implantPlanningSafetyDistanceObject.GetVolumeMeshIsoLevel());
                         implantPlanningSafetyDistanceObject2.SetVolumeMeshVisualizationMode(2);
-                        implantPlanningSafetyDistanceObject2.LineThickness = num;
+                        implantPlanningSafetyDistanceObject2.LineThickness = lineThickness;
                         viewerObject = implantPlanningSafetyDistanceObject2;
                     }
                     else if (visibleObject is AnchorPinSafetyDistanceObject && ApplicationSettingsProviderImplantPlanning.Instance.DisplaySafetyDistanceInReportCrosssectionalImages)
@@ -820,7 +820,7 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
                         }
                         anchorPinSafetyDistanceObject2.SetVolumeMeshIsoLevel(anchorPinSafetyDistanceObject.GetVolumeMeshIsoLevel());
                         anchorPinSafetyDistanceObject2.SetVolumeMeshVisualizationMode(2);
-                        anchorPinSafetyDistanceObject2.LineThickness = num;
+                        anchorPinSafetyDistanceObject2.LineThickness = lineThickness;
                         viewerObject = anchorPinSafetyDistanceObject2;
                     }
                     else
@@ -840,7 +840,7 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
                         // Plain mesh parts are drawn as a thick intersection line. The overview
                         // callbacks remove this effect again for abutments and titan bases.
                         toothPart2.SetRenderEffect("ThickIntersectionLine");
-                        viewerObject.LineThickness = num;
+                        viewerObject.LineThickness = lineThickness;
                     }
                     // Matrix, material and opacity are copied only after the type-specific branch,
                     // and the callback runs last. This lets the callback override what was copied,
