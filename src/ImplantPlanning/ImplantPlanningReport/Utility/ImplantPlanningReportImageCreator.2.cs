@@ -96,7 +96,7 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
             Vec3 normalized = Jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve.GetRenderPointTangentEstimation(startPointIndex, interpolationIndex).GetNormalized();
             // A null IsUpper counts as lower. For upper teeth the 40-long vertical is reversed
             // against AxisUp.
-            int direction = (((ToothPart)(implant as PlanningImplant)).Tooth.IsUpper ?? false) ? (-1) : 1;
+            int direction = (((ToothPart)(implant as PlanningImplant)).Tooth.IsUpper ?? false) ? -1 : 1;
             implantOrientation = implantOrientation * 40.0 * (double)direction;
             CPlane cPlane = new CPlane(implantOrientation, implant.ImplantCenter);
             // The tangent is projected into the plane normal to the implant axis, so the image's
@@ -125,8 +125,8 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
             {
                 ImplantPlanningHelper.AddBoneLevelVisualisation(helpingScene, implant as PlanningImplant, true);
             }
-            first = GetCrossSectionReportImagesOneDirection(implant, helpingScene, 1, center_Straight, right_Straight, implantOrientation, right_Straight.Cross(implantOrientation).GetNormalized(), orth: true, imagesCountInOneDirection);
-            second = GetCrossSectionReportImagesOneDirection(implant, helpingScene, -1, center_Against, normalized2, implantOrientation, normalized2.Cross(implantOrientation).GetNormalized(), orth: false, imagesCountInOneDirection);
+            first = GetCrossSectionReportImagesOneDirection(implant, helpingScene, IN_TANGENT_DIRECTION, center_Straight, right_Straight, implantOrientation, right_Straight.Cross(implantOrientation).GetNormalized(), orth: true, imagesCountInOneDirection);
+            second = GetCrossSectionReportImagesOneDirection(implant, helpingScene, AGAINST_TANGENT_DIRECTION, center_Against, normalized2, implantOrientation, normalized2.Cross(implantOrientation).GetNormalized(), orth: false, imagesCountInOneDirection);
             List<CrossSectionImage> imagesToDraw = new List<CrossSectionImage>();
             imagesToDraw.AddRange(first);
             imagesToDraw.AddRange(second);
@@ -167,7 +167,7 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
             // unfocused colour.
             Scene helpingScene = GetHelpingScene(ParentScene, visibleObjects, SetViewerObjectPropertiesForReportCrossSectionImage, DentalData.Config.ColorParams.GetColor("ImplantPlanningReportCrossSectionImageBackground", Color.Black), ImplantPlanningHelper.AnchorPins.IndexOf(pin), IsAnchorPin: true);
             Scene parentScene = helpingScene;
-            int direction = 1;
+            int direction = IN_TANGENT_DIRECTION;
             Vec3 bottomLeft = center_Straight;
             Vec3 right = right_Straight;
             Vec3 up = vertical;
@@ -175,7 +175,7 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
             // orth has no effect here: with implantInfo null, no side labels are drawn.
             List<CrossSectionImage> imagesDistal = GetCrossSectionReportImagesOneDirection(null, parentScene, direction, bottomLeft, right, up, z.GetNormalized());
             Scene parentScene2 = helpingScene;
-            int direction2 = -1;
+            int direction2 = AGAINST_TANGENT_DIRECTION;
             Vec3 bottomLeft2 = center_Against;
             Vec3 right2 = normalized;
             Vec3 up2 = vertical;
@@ -221,7 +221,7 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
                 implantLength = pimp.LengthCalculated + 2.0;
             }
             // The vertical is reversed only for an upper tooth when flipIfUpperJaw is set.
-            int direction = ((((ToothPart)pimp).Tooth.IsUpper == true && flipIfUpperJaw) ? (-1) : 1);
+            int direction = ((((ToothPart)pimp).Tooth.IsUpper == true && flipIfUpperJaw) ? -1 : 1);
             Vec3 yup = pimp.AxisUp * implantLength * (double)direction;
             Vec3 x;
             ImplantConfig config = pimp.Tooth.ImplantConfigSetup.GetConfig(ToothPartType.Abutment);
@@ -261,7 +261,7 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
                 ArrowObject arrowObject = new ArrowObject(helpingScene, new LineSegment(((ViewerObject)pimp).GetCenter() - x * 10.0, ((ViewerObject)pimp).GetCenter() + x * 10.0));
                 ((ViewerObject)arrowObject).DrawStyle3D = DrawStyle3D.PointsAndLines;
             }
-            return GenerateCrossSectionReportImage(helpingScene, 30.0, 300.0, center, x, yup);
+            return GenerateCrossSectionReportImage(helpingScene, 30.0, DPI, center, x, yup);
         }
 
         public Image GetAnchorPinJawOverviewImage(AnchorPin pin)
@@ -291,7 +291,7 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
             // JawAxisFront, which also moves the scan's clip plane.
             bottomLeft = bottomLeft - Jaw.ImplantPlanningData.JawAxisLeft * 50.0 - Jaw.ImplantPlanningData.JawAxisTop * 50.0;
             bottomLeft += Jaw.ImplantPlanningData.JawAxisFront * 100.0;
-            return GenerateCrossSectionReportImage(helpingScene, 30.0, 300.0, bottomLeft, Jaw.ImplantPlanningData.JawAxisLeft * 100.0, Jaw.ImplantPlanningData.JawAxisTop * 100.0);
+            return GenerateCrossSectionReportImage(helpingScene, 30.0, DPI, bottomLeft, Jaw.ImplantPlanningData.JawAxisLeft * 100.0, Jaw.ImplantPlanningData.JawAxisTop * 100.0);
         }
 
         public Image GetAnchorPinOverviewImage(AnchorPin pin, bool flipIfUpperJaw)
@@ -306,7 +306,7 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
             Vec3 x = asymmetricAxis.Cross(direction).GetNormalized() * 6.0;
             Vec3 bottomLeft = oBox.Center - (x * 0.5 + direction * 0.5);
             Scene helpingScene = GetHelpingScene(ParentScene, new List<ViewerObject> { pin }, SetViewerObjectPropertiesForReportImplantOverviewImage, DentalData.Config.ColorParams.GetColor("ImplantPlanningReportImplantOverviewImageBackground", Color.Black), ImplantPlanningHelper.AnchorPins.IndexOf(pin), IsAnchorPin: true);
-            return GenerateCrossSectionReportImage(helpingScene, 30.0, 300.0, bottomLeft, x, direction);
+            return GenerateCrossSectionReportImage(helpingScene, 30.0, DPI, bottomLeft, x, direction);
         }
 
         /// <summary>
@@ -318,7 +318,7 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
             Image image = null;
             if (Jaw.DicomHeadScans[0] != null)
             {
-                image = GenerateXRayPanoramaReportImage(ParentScene, Jaw.DicomHeadScans[0], null, XRAY_PANORAMA_REPORT_IMAGE_HORIZONTAL_WIDTH, 300.0, PANORAMA_IMAGE_THRESHOLD, 1f, Jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve, Jaw.ImplantPlanningData.JawAxisTop, Jaw.ImplantPlanningData.PanoramaThickness);
+                image = GenerateXRayPanoramaReportImage(ParentScene, Jaw.DicomHeadScans[0], null, XRAY_PANORAMA_REPORT_IMAGE_HORIZONTAL_WIDTH, DPI, PANORAMA_IMAGE_THRESHOLD, 1f, Jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve, Jaw.ImplantPlanningData.JawAxisTop, Jaw.ImplantPlanningData.PanoramaThickness);
             }
             return new OpgImage(image, DentalConfig.ConfigBase.Translation["ImplantPlanningReport.OpgImageWithoutImplants"]);
         }
@@ -338,7 +338,7 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
             {
                 // Parts passed on must all be ToothParts, because GeneratePanoramaReportImage
                 // enumerates them as ToothPart.
-                image = GenerateXRayPanoramaReportImage(ParentScene, Jaw.DicomHeadScans[0], Jaw.AllPartsOfType(ToothPartTypeCollection.DrawnOnXRayPanoramaScreenshotInReport).OfType<ViewerObject>().ToList(), XRAY_PANORAMA_REPORT_IMAGE_HORIZONTAL_WIDTH, 300.0, PANORAMA_IMAGE_THRESHOLD, 1f, Jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve, Jaw.ImplantPlanningData.JawAxisTop, Jaw.ImplantPlanningData.PanoramaThickness);
+                image = GenerateXRayPanoramaReportImage(ParentScene, Jaw.DicomHeadScans[0], Jaw.AllPartsOfType(ToothPartTypeCollection.DrawnOnXRayPanoramaScreenshotInReport).OfType<ViewerObject>().ToList(), XRAY_PANORAMA_REPORT_IMAGE_HORIZONTAL_WIDTH, DPI, PANORAMA_IMAGE_THRESHOLD, 1f, Jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve, Jaw.ImplantPlanningData.JawAxisTop, Jaw.ImplantPlanningData.PanoramaThickness);
             }
             return new OpgImage(image, DentalConfig.ConfigBase.Translation["ImplantPlanningReport.OpgImageWithImplants"] + Environment.NewLine + DentalConfig.ConfigBase.Translation["ImplantPlanningReport.PanoramicDistortionWarningText"]);
         }
@@ -373,21 +373,21 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
             Scene helpingScene = GetHelpingScene(ParentScene, visibleObjects, SetViewerObjectPropertiesForReportCrossSectionImage, DentalData.Config.ColorParams.GetColor("ImplantPlanningReportCrossSectionImageBackground", Color.Black), implantInfo.ToothNumber);
             for (int i = 0; i < numberOfImages; i++)
             {
-                Image image = GenerateCrossSectionReportImage(helpingScene, 30.0, 300.0, bottomLeft, x, up);
-                image = ReportImageGeneratorHelper.AddLegend(image, x.Length, 300.0, Orientation.Horizontal);
-                image = ReportImageGeneratorHelper.AddLegend(image, up.Length, 300.0, Orientation.Vertical);
+                Image image = GenerateCrossSectionReportImage(helpingScene, 30.0, DPI, bottomLeft, x, up);
+                image = ReportImageGeneratorHelper.AddLegend(image, x.Length, DPI, Orientation.Horizontal);
+                image = ReportImageGeneratorHelper.AddLegend(image, up.Length, DPI, Orientation.Vertical);
                 Brush penBrush = Brushes.Blue;
                 // The recorded offset is the negated shift, and the shift decreases by stepSize
                 // after each slice.
-                if (0.0 - shiftInNumberOfIntervals < 0.0)
+                if (-shiftInNumberOfIntervals < 0.0)
                 {
                     penBrush = Brushes.Red;
                 }
-                else if (0.0 - shiftInNumberOfIntervals > 0.0)
+                else if (-shiftInNumberOfIntervals > 0.0)
                 {
                     penBrush = Brushes.Green;
                 }
-                images.Add(new CrossSectionImage(image, 0.0 - shiftInNumberOfIntervals, penBrush));
+                images.Add(new CrossSectionImage(image, -shiftInNumberOfIntervals, penBrush));
                 x += dir * stepSize;
                 bottomLeft += dir * stepSize;
                 shiftInNumberOfIntervals -= stepSize;
@@ -405,7 +405,7 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
             OBox3 oBox = default(OBox3);
             oBox.ExtendBy(pimp.BoundingBoxO, false);
             _ = pimp.LengthCalculated;
-            int direction = ((((ToothPart)pimp).Tooth.IsUpper == true) ? 1 : (-1));
+            int direction = ((((ToothPart)pimp).Tooth.IsUpper == true) ? 1 : -1);
             CPlane cPlane = new CPlane(pimp.AxisUp, ((ViewerObject)pimp).GetCenter());
             Vec3 z = cPlane.projectVector(Jaw.ImplantPlanningData.JawAxisFront) * 20.0;
             Vec3 x = cPlane.projectVector(Jaw.ImplantPlanningData.JawAxisLeft) * 20.0 * (double)direction;
@@ -418,7 +418,7 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
             }
             // The second callback draws the focused implant solid instead of outlined.
             Scene helpingScene = GetHelpingScene(ParentScene, visibleObjects, SetViewerObjectPropertiesForReportCrossSectionImage2, DentalData.Config.ColorParams.GetColor("ImplantPlanningReportCrossSectionImageBackground", Color.Black), pimp.ToothNumber);
-            return GenerateCrossSectionReportImageWithScale(helpingScene, 30.0, 300.0, bottomLeft, x, z);
+            return GenerateCrossSectionReportImageWithScale(helpingScene, 30.0, DPI, bottomLeft, x, z);
         }
 
         /// <summary>
@@ -431,7 +431,7 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
             oBox.ExtendBy(pimp.BoundingBoxO, false);
             _ = pimp.LengthCalculated;
             CPlane cPlane = new CPlane(pimp.AxisUp, ((ViewerObject)pimp).GetCenter());
-            int direction = ((((ToothPart)pimp).Tooth.IsUpper == true) ? 1 : (-1));
+            int direction = ((((ToothPart)pimp).Tooth.IsUpper == true) ? 1 : -1);
             Vec3 z = cPlane.projectVector(Jaw.ImplantPlanningData.JawAxisFront) * 60.0;
             Vec3 x = cPlane.projectVector(Jaw.ImplantPlanningData.JawAxisLeft) * 60.0 * (double)direction;
             Vec3 bottomLeft = oBox.Center - (x * 0.5 + z * 0.5);
@@ -452,7 +452,7 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
             ((ViewerObject)boxObject).DrawStyle3D = DrawStyle3D.PointsAndLines;
             helpingScene.AddObject(boxObject);
             boxObject.Box = ((ViewerObject)pimp).GetBoundingBoxO_XY(pimp.AxisUp, x).GetScaled(1.5);
-            return GenerateCrossSectionReportImage(helpingScene, 30.0, 300.0, bottomLeft, x, z);
+            return GenerateCrossSectionReportImage(helpingScene, 30.0, DPI, bottomLeft, x, z);
         }
 
         /// <summary>
@@ -503,7 +503,7 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
                 // two.
                 boxObject.Box = ((ViewerObject)planningImplant).GetBoundingBoxO_XY(vertical.Cross(right_Straight), right_Straight).GetScaled(new Vec3(1.0, 1.0, 10.0));
             }
-            return GenerateCrossSectionReportImageWithScale(helpingScene, 30.0, 300.0, center_Straight, right_Straight, vertical);
+            return GenerateCrossSectionReportImageWithScale(helpingScene, 30.0, DPI, center_Straight, right_Straight, vertical);
         }
 
         /// <summary>
@@ -710,7 +710,7 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
                     DentalConfig.ErrorReporting.AddSessionEvent("tmpRight : " + tmpright.ToString());
                     DentalConfig.ErrorReporting.AddSessionEvent("tmpUp: " + up.ToString());
                 }
-                Image image = GenerateCrossSectionReportImageWithScale(helpingScene, 30.0, 300.0, tmpbottomLeft, tmpright, up);
+                Image image = GenerateCrossSectionReportImageWithScale(helpingScene, 30.0, DPI, tmpbottomLeft, tmpright, up);
                 // Pen colour follows the sign of the offset: red for negative, green for positive,
                 // blue for the centre slice.
                 Brush penBrush = Brushes.Blue;
@@ -724,7 +724,7 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
                 }
                 if (implantInfo != null)
                 {
-                    image = ReportImageGeneratorHelper.AddLabels(image, labelLeft, labelRight, 300.0);
+                    image = ReportImageGeneratorHelper.AddLabels(image, labelLeft, labelRight, DPI);
                 }
                 listOfCrossSectionImages.Add(new CrossSectionImage(image, n_distance, penBrush));
                 if (counter >= count)
@@ -746,10 +746,9 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
         {
             if (parentScene != null)
             {
-                int lineThickness = 0;
                 // Line width is the pixel size of 0.3 (the float INTERSECTION_LINE_WIDTH widened
                 // to double) at 300 dpi, and never less than 1 pixel.
-                lineThickness = ReportImageGeneratorHelper.sizeInPixel(0.30000001192092896, 300.0);
+                int lineThickness = ReportImageGeneratorHelper.sizeInPixel(INTERSECTION_LINE_WIDTH, DPI);
                 if (lineThickness == 0)
                 {
                     lineThickness = 1;
