@@ -300,7 +300,7 @@ namespace DentalHelperLib
 
 					// The timer is stopped and dropped here so that UpdateEverythingSoon and the
 					// call below create a new one for the new GPU or special state.
-					if (gpu_acc_changed_to_true_on_update && (object)_antaTimer != null)
+					if (gpu_acc_changed_to_true_on_update && _antaTimer != null)
 					{
 						// kill! it will restart soon in UpdateEverthing
 						_antaTimer.Stop();
@@ -356,7 +356,7 @@ namespace DentalHelperLib
 		/// </summary>
 		private bool RemoveAdditionalPartsToRespectOnMeshChangingEventHandlerIfNotNeccesaryAnyMore(ViewerObject? obj)
 		{
-			if ((object)obj == null)
+			if (obj == null)
 			{
 				return false;
 			}
@@ -367,7 +367,7 @@ namespace DentalHelperLib
 				{
 					foreach (ToothPart k in _additionalPartsToRespectOnMeshChanging.Keys)
 					{
-						if ((object)k == obj)
+						if (k == obj)
 						{
 							// do nothing
 							return false;
@@ -397,7 +397,7 @@ namespace DentalHelperLib
             try
             {
                 bool active = false;
-                if ((object)_Timer != null)
+                if (_Timer != null)
                 {
                     active = _Timer.IsEnabled;
                     _Timer.Stop();
@@ -440,7 +440,7 @@ namespace DentalHelperLib
                 
                 UpdateDistanceUnderMouse(null);
 
-                if ((object)_Timer != null)
+                if (_Timer != null)
                 {
                     if (active && !for_dispose)
                     {
@@ -452,7 +452,7 @@ namespace DentalHelperLib
             {
                 // Jaw and antagonist subscriptions are removed in finally, so they are detached
                 // even if the cleanup above throws.
-                if ((object)m_Jaw != null)
+                if (m_Jaw != null)
                 {
                     m_Jaw.OnArticulatorResultChanged -= new ArticulatorChangedEventHandler(m_Jaw_OnArticulatorResultChanged);
                     m_Jaw.OnToothChanged -= new ToothChangedEventHandler(m_Jaw_OnToothChanged);
@@ -586,7 +586,7 @@ namespace DentalHelperLib
                 // beforehand.
                 foreach (ToothPart p in t.GetAllPartsByType(NonDeformableToothPartTypesInStaticImages))
                 {
-	                if ((object)p != null)
+	                if (p != null)
 	                {
 		                if (!dependsOn.Contains(p))
 		                {
@@ -742,7 +742,7 @@ namespace DentalHelperLib
 				            {
 					            continue;
 				            }
-				            if ((object)p != null)
+				            if (p != null)
 				            {
 					            if (!checked_parts2.Contains(p))
 					            {
@@ -860,7 +860,7 @@ namespace DentalHelperLib
             {
 	            List<ViewerObject>? vos = null;
 
-	            if ((object)info != null)
+	            if (info != null)
 	            {
 		            ToothPartToDoInfo? mi = null;
 		            ToothPart? tpi = (info == null) ? null : info.ViewerObject as ToothPart;
@@ -1102,13 +1102,13 @@ namespace DentalHelperLib
 	        RenderEffectProvider.OnRenderEffectProviderTemporaryDisabled -=RenderEffectProvider_OnRenderEffectProviderTemporaryDisabled; 
 
 
-            if ((object)m_Jaw == null)
+            if (m_Jaw == null)
             {
 	            return;
             }
 
 	        // The timer is stopped and dropped before Cleanup, so Cleanup cannot restart it.
-	        if ((object)_Timer!= null)
+	        if (_Timer!= null)
 	        {
 		        _Timer.Stop();
 		        _Timer = null;
@@ -1150,7 +1150,7 @@ namespace DentalHelperLib
 				        foreach (ViewerObject v in sender.Parts)
 				        {
 					        ToothPart t = v as ToothPart;
-					        if ((object)t != null)
+					        if (t != null)
 					        {
 						        pp.Add(t);
 					        }
