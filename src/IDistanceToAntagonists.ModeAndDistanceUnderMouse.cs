@@ -912,13 +912,13 @@ namespace DentalHelperLib
 				            {
 					            if (visualization_from_objs != null && visualization_from_objs.Count > 0)
 					            {
-						            ObjectPartInfo point2 = info;
+						            ObjectPartInfo hitInfo = info;
 						            // If the hit object is not one of the source objects, the
 						            // mouse ray is re-cast against the visible source objects and
 						            // the nearest hit is used.
-						            if (visualization_from_objs.Contains(point2.ViewerObject) == false)
+						            if (visualization_from_objs.Contains(hitInfo.ViewerObject) == false)
 						            {
-							            point2 = null;
+							            hitInfo = null;
 							            foreach (ViewerObject t in visualization_from_objs)
 							            {
 								            if (t.Visible)
@@ -926,21 +926,21 @@ namespace DentalHelperLib
 									            ObjectPartInfo point = t.findRayIntersection(info.RayGlobal);
 									            if (point != null)
 									            {
-										            if (point2 == null || (point2.DistanceToRayOriginIfApplicable > point.DistanceToRayOriginIfApplicable))
+										            if (hitInfo == null || (hitInfo.DistanceToRayOriginIfApplicable > point.DistanceToRayOriginIfApplicable))
 										            {
-											            point2 = point;
+											            hitInfo = point;
 										            }
 									            }
 								            }
 							            }
 						            }
 
-						            if (point2 != null)
+						            if (hitInfo != null)
 						            {
 							            double distance;
 							            Vec3 nearestP;
 							            // find mode is important for "abs" problems" 
-							            if (FindNearestPoint(vos, point2.LocationGlobal, this.ModeUsesSignedDistance, out nearestP, out distance, SignedDistanceMode))
+							            if (FindNearestPoint(vos, hitInfo.LocationGlobal, this.ModeUsesSignedDistance, out nearestP, out distance, SignedDistanceMode))
 							            {
 								            result = distance;
 							            }
