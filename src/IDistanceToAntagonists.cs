@@ -220,27 +220,27 @@ namespace DentalHelperLib
         private ViewerObject GetOrCreateSegmentedInlayViewerObjectCache(Tooth t, ToothPart scan, ToothPart inlay)
         {
 
-            var obj = this.GetOrCreateSegmentedInlayCacheObject(t, scan, inlay);
+            var entry = this.GetOrCreateSegmentedInlayCacheObject(t, scan, inlay);
             // A never-tried entry (null) counts as failed here, so callers get null until a
             // segmentation has succeeded.
-            if (obj == null || (obj.SegmentationTriedButFailed ?? true))
+            if (entry == null || (entry.SegmentationTriedButFailed ?? true))
                 return null;
-            return obj.ExtractedInlayFromScan;
+            return entry.ExtractedInlayFromScan;
         }
         private FeatureLabelBackup GetOrCreateSegmentedInlaySegmentationFeatureLabelBackup(Tooth t, ToothPart scan, ToothPart inlay)
         {
-            var obj = this.GetOrCreateSegmentedInlayCacheObject(t, scan, inlay);
-            if (obj == null || (obj.SegmentationTriedButFailed ?? true))
+            var entry = this.GetOrCreateSegmentedInlayCacheObject(t, scan, inlay);
+            if (entry == null || (entry.SegmentationTriedButFailed ?? true))
                 return null;
-            return obj.SegmentationOfJawScan;
+            return entry.SegmentationOfJawScan;
         }
         private ViewerObject GetOrCreateSegmentedInlaySegmentationHealthyNeighborToothSectionAroundLocalInlay(Tooth t, ToothPart scan, ToothPart inlay)
         {
 
-            var obj = this.GetOrCreateSegmentedInlayCacheObject(t, scan, inlay);
-            if (obj == null || (obj.SegmentationTriedButFailed ?? true))
+            var entry = this.GetOrCreateSegmentedInlayCacheObject(t, scan, inlay);
+            if (entry == null || (entry.SegmentationTriedButFailed ?? true))
                 return null;
-            return obj.HealthyNeighborToothSectionAroundLocalInlay;
+            return entry.HealthyNeighborToothSectionAroundLocalInlay;
         }
 
         private class SegmentedInlayCacheEntry : IDisposable
