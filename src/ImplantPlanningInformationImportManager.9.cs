@@ -1917,21 +1917,21 @@ namespace DentalHelperLib
 
             jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve = null;
             jaw.ImplantPlanningData.JawRidgeSplineCurveAvailable = false;
-            var obj = ImplantPlanningHelper.GenerateSplineCurveFromPointList(scene, ipi.PanoramicCurveInfos.CurveControlPointsInScanCoordinates, DentalData.Config.ColorParams.GetColor("JawRidgeDefinitionSplineCurveColor"), ImplantPlanningData.ImplantPlanningSplineType, GetTransformationOfRegistrationObjectUsedForPlanning(ipi));
+            var panoramicCurve = ImplantPlanningHelper.GenerateSplineCurveFromPointList(scene, ipi.PanoramicCurveInfos.CurveControlPointsInScanCoordinates, DentalData.Config.ColorParams.GetColor("JawRidgeDefinitionSplineCurveColor"), ImplantPlanningData.ImplantPlanningSplineType, GetTransformationOfRegistrationObjectUsedForPlanning(ipi));
             // A spline needs at least two control points; a shorter curve is disposed and treated
             // as inconsistent.
-            if (obj == null || obj.ControlPointCount < 2)
+            if (panoramicCurve == null || panoramicCurve.ControlPointCount < 2)
             {
-                obj?.Dispose();
+                panoramicCurve?.Dispose();
                 return ImportStates.SkipImportBecauseOfInconsistency;
             }
             else
             {
-                obj.NameShort = ConfigBase.Translation["ImplantPlanningPanoramaCurve"];
-                obj.VisibilityGroupName = "ImplantPlanningAdditionalItemsVisibilityGroupName";
-                obj.IsActive = false;
+                panoramicCurve.NameShort = ConfigBase.Translation["ImplantPlanningPanoramaCurve"];
+                panoramicCurve.VisibilityGroupName = "ImplantPlanningAdditionalItemsVisibilityGroupName";
+                panoramicCurve.IsActive = false;
 
-                jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve = obj;
+                jaw.ImplantPlanningData.ImplantJawRidgeSplineCurve = panoramicCurve;
 
                 jaw.ImplantPlanningData.JawRidgeSplineCurveAvailable = true;
 
