@@ -787,40 +787,40 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
                     }
                     else if (visibleObject is AnchorPin)
                     {
-                        AnchorPin visibleImplant2 = visibleObject as AnchorPin;
-                        AnchorPin anchorPin = ImplantPlanningHelper.CreateSecondaryAnchorPinWithDummyTooth(visibleImplant2, scene, 31);
-                        anchorPin.ArtificialTooth = visibleImplant2.ArtificialTooth;
-                        visibleImplant2.SetSharedMesh(anchorPin, updateMatrix: false);
-                        viewerObject = anchorPin;
+                        AnchorPin anchorPin = visibleObject as AnchorPin;
+                        AnchorPin newCopy = ImplantPlanningHelper.CreateSecondaryAnchorPinWithDummyTooth(anchorPin, scene, 31);
+                        newCopy.ArtificialTooth = anchorPin.ArtificialTooth;
+                        anchorPin.SetSharedMesh(newCopy, updateMatrix: false);
+                        viewerObject = newCopy;
                         viewerObject.IsAddedToViewer = true;
                         viewerObject.LineThickness = lineThickness;
                         (viewerObject as AnchorPin).UpdateVisualization();
                     }
                     else if (visibleObject is ImplantPlanningSafetyDistanceObject && ApplicationSettingsProviderImplantPlanning.Instance.DisplaySafetyDistanceInReportCrosssectionalImages)
                     {
-                        ImplantPlanningSafetyDistanceObject implantPlanningSafetyDistanceObject = visibleObject as ImplantPlanningSafetyDistanceObject;
-                        ImplantPlanningSafetyDistanceObject implantPlanningSafetyDistanceObject2 = new ImplantPlanningSafetyDistanceObject(scene);
-                        if (implantPlanningSafetyDistanceObject.ChildObjectParent is PlanningImplant planningImplant2)
+                        ImplantPlanningSafetyDistanceObject safetyDist = visibleObject as ImplantPlanningSafetyDistanceObject;
+                        ImplantPlanningSafetyDistanceObject newSafetyDist = new ImplantPlanningSafetyDistanceObject(scene);
+                        if (safetyDist.ChildObjectParent is PlanningImplant parentPlanningImplant)
                         {
-                            implantPlanningSafetyDistanceObject2.SetObject3DByCreatingNewVolumeMeshObjectBasedOnMesh(planningImplant2.CollisionHullObject_InternalForCollisionDetection, 5.5f, 12, 4.0);
+                            newSafetyDist.SetObject3DByCreatingNewVolumeMeshObjectBasedOnMesh(parentPlanningImplant.CollisionHullObject_InternalForCollisionDetection, 5.5f, 12, 4.0);
                         }
-                        implantPlanningSafetyDistanceObject2.SetVolumeMeshIsoLevel(implantPlanningSafetyDistanceObject.GetVolumeMeshIsoLevel());
-                        implantPlanningSafetyDistanceObject2.SetVolumeMeshVisualizationMode(2);
-                        implantPlanningSafetyDistanceObject2.LineThickness = lineThickness;
-                        viewerObject = implantPlanningSafetyDistanceObject2;
+                        newSafetyDist.SetVolumeMeshIsoLevel(safetyDist.GetVolumeMeshIsoLevel());
+                        newSafetyDist.SetVolumeMeshVisualizationMode(2);
+                        newSafetyDist.LineThickness = lineThickness;
+                        viewerObject = newSafetyDist;
                     }
                     else if (visibleObject is AnchorPinSafetyDistanceObject && ApplicationSettingsProviderImplantPlanning.Instance.DisplaySafetyDistanceInReportCrosssectionalImages)
                     {
-                        AnchorPinSafetyDistanceObject anchorPinSafetyDistanceObject = visibleObject as AnchorPinSafetyDistanceObject;
-                        AnchorPinSafetyDistanceObject anchorPinSafetyDistanceObject2 = new AnchorPinSafetyDistanceObject(scene);
-                        if (anchorPinSafetyDistanceObject.ChildObjectParent is AnchorPin anchorPin2)
+                        AnchorPinSafetyDistanceObject safetyDist = visibleObject as AnchorPinSafetyDistanceObject;
+                        AnchorPinSafetyDistanceObject newSafetyDist = new AnchorPinSafetyDistanceObject(scene);
+                        if (safetyDist.ChildObjectParent is AnchorPin parentAnchorPin)
                         {
-                            anchorPinSafetyDistanceObject2.SetObject3DByCreatingNewVolumeMeshObjectBasedOnMesh(anchorPin2.CollisionHullObject_InternalForCollisionDetection, 5.5f, 12, 4.0);
+                            newSafetyDist.SetObject3DByCreatingNewVolumeMeshObjectBasedOnMesh(parentAnchorPin.CollisionHullObject_InternalForCollisionDetection, 5.5f, 12, 4.0);
                         }
-                        anchorPinSafetyDistanceObject2.SetVolumeMeshIsoLevel(anchorPinSafetyDistanceObject.GetVolumeMeshIsoLevel());
-                        anchorPinSafetyDistanceObject2.SetVolumeMeshVisualizationMode(2);
-                        anchorPinSafetyDistanceObject2.LineThickness = lineThickness;
-                        viewerObject = anchorPinSafetyDistanceObject2;
+                        newSafetyDist.SetVolumeMeshIsoLevel(safetyDist.GetVolumeMeshIsoLevel());
+                        newSafetyDist.SetVolumeMeshVisualizationMode(2);
+                        newSafetyDist.LineThickness = lineThickness;
+                        viewerObject = newSafetyDist;
                     }
                     else
                     {
@@ -831,14 +831,14 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
                         {
                             continue;
                         }
-                        ToothPart toothPart = visibleObject as ToothPart;
-                        ToothPart toothPart2 = new ToothPart(toothPart.PartType, scene);
-                        toothPart.SetSharedMesh(toothPart2, updateMatrix: false);
-                        viewerObject = toothPart2;
+                        ToothPart oldTP = visibleObject as ToothPart;
+                        ToothPart newTP = new ToothPart(oldTP.PartType, scene);
+                        oldTP.SetSharedMesh(newTP, updateMatrix: false);
+                        viewerObject = newTP;
                         viewerObject.IsAddedToViewer = true;
                         // Plain mesh parts are drawn as a thick intersection line. The overview
                         // callbacks remove this effect again for abutments and titan bases.
-                        toothPart2.SetRenderEffect("ThickIntersectionLine");
+                        newTP.SetRenderEffect("ThickIntersectionLine");
                         viewerObject.LineThickness = lineThickness;
                     }
                     // Matrix, material and opacity are copied only after the type-specific branch,
