@@ -565,20 +565,20 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
             }
             // The scene's own scale settings are kept so they can be put back once the image has
             // been drawn.
-            ScaleSettings scaleSettings = scene.ScaleSettings;
-            ScaleSettings scaleSettings2 = new ScaleSettings();
-            scaleSettings2.FontSize = 40.0;
+            ScaleSettings prevScaleSetting = scene.ScaleSettings;
+            ScaleSettings settings = new ScaleSettings();
+            settings.FontSize = 40.0;
             // Tick heights and font are fixed pixel sizes and not DPI-aware, so the scale looks
             // the same in every report image.
-            scaleSettings2.UseDPIScalingAwareFontSize = false;
-            scaleSettings2.Enabled = true;
-            scaleSettings2.CmTickHeightInPixel = 16.0;
-            scaleSettings2.HalfCmTickHeightInPixel = 11.0;
-            scaleSettings2.MmTickHeightInPixel = 6.0;
-            scaleSettings2.ScaleLineThickness = 2.0;
-            scaleSettings2.ScaleLineBorderWidth = 2.0;
-            scaleSettings2.AdaptiveGrid = false;
-            scene.ScaleSettings = scaleSettings2;
+            settings.UseDPIScalingAwareFontSize = false;
+            settings.Enabled = true;
+            settings.CmTickHeightInPixel = 16.0;
+            settings.HalfCmTickHeightInPixel = 11.0;
+            settings.MmTickHeightInPixel = 6.0;
+            settings.ScaleLineThickness = 2.0;
+            settings.ScaleLineBorderWidth = 2.0;
+            settings.AdaptiveGrid = false;
+            scene.ScaleSettings = settings;
             int widthInPixel = ReportImageGeneratorHelper.sizeInPixel(imageWidthInMm, dpi);
             if (!scene.IsInitialized)
             {
@@ -607,7 +607,7 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
             {
                 throw new ImplantPlanningHelper.FailedOffscreenRenderedImageException("Offscreen rendered cross-section image with scale is null");
             }
-            scene.ScaleSettings = scaleSettings;
+            scene.ScaleSettings = prevScaleSetting;
             return result;
         }
 
@@ -959,16 +959,16 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
                 visibleMeshParts = new List<ViewerObject>();
             }
             Scene helpingScene = GetHelpingScene(scene, new List<ViewerObject>(), SetViewerObjectPropertiesForReportCrossSectionImage, scene.BackColor, 11);
-            DicomScan dicomScan2 = new DicomScan(helpingScene);
-            dicomScan2.SetObject3D(new VoxelationObject(helpingScene, dicomScan));
-            ((ViewerObject)dicomScan2).IsAddedToViewer = true;
-            ((ViewerObject)dicomScan2).MatrixToWorld = Matrix4.Identity;
-            ((ViewerObject)dicomScan2).Visible = false;
-            dicomScan2.VisualizationType = VoxelationObject.VisualizationMode.Panoramic;
-            ((VoxelationObject)dicomScan2).InitPanoramicView(spline, verticalAxis, panoramaObjectWidth);
-            ((VoxelationObject)dicomScan2).XRayBlacklevel = threshold;
-            ((ViewerObject)dicomScan2).Opacity = opacity;
-            return GeneratePanoramaReportImage(helpingScene, dicomScan2, visibleMeshParts, imageWidthInMm, dpi);
+            DicomScan dcopy = new DicomScan(helpingScene);
+            dcopy.SetObject3D(new VoxelationObject(helpingScene, dicomScan));
+            ((ViewerObject)dcopy).IsAddedToViewer = true;
+            ((ViewerObject)dcopy).MatrixToWorld = Matrix4.Identity;
+            ((ViewerObject)dcopy).Visible = false;
+            dcopy.VisualizationType = VoxelationObject.VisualizationMode.Panoramic;
+            ((VoxelationObject)dcopy).InitPanoramicView(spline, verticalAxis, panoramaObjectWidth);
+            ((VoxelationObject)dcopy).XRayBlacklevel = threshold;
+            ((ViewerObject)dcopy).Opacity = opacity;
+            return GeneratePanoramaReportImage(helpingScene, dcopy, visibleMeshParts, imageWidthInMm, dpi);
         }
 
         /// <summary>
@@ -1046,8 +1046,8 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
                 {
                     if (toothPart.PartType == ToothPartType.Sleeve)
                     {
-                        Color color2 = (toothPart.Tooth.SurgicalGuideConfiguration.Sleeve.SleeveReferenceColorSpecified ? toothPart.Tooth.SurgicalGuideConfiguration.Sleeve.SleeveReferenceColor.Value : DentalData.Config.ColorParams.GetColor("ImplantPlanningSecondaryViewSleeveOutliningColor"));
-                        (vobj as ToothPart).SetColorDiffuseAndSpecular(color2);
+                        Color color = (toothPart.Tooth.SurgicalGuideConfiguration.Sleeve.SleeveReferenceColorSpecified ? toothPart.Tooth.SurgicalGuideConfiguration.Sleeve.SleeveReferenceColor.Value : DentalData.Config.ColorParams.GetColor("ImplantPlanningSecondaryViewSleeveOutliningColor"));
+                        (vobj as ToothPart).SetColorDiffuseAndSpecular(color);
                         return;
                     }
                     if (toothPart.PartType == ToothPartType.AntagonistInSecondaryViews)
@@ -1159,8 +1159,8 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
                 {
                     if (toothPart.PartType == ToothPartType.Sleeve)
                     {
-                        Color color2 = (toothPart.Tooth.SurgicalGuideConfiguration.Sleeve.SleeveReferenceColorSpecified ? toothPart.Tooth.SurgicalGuideConfiguration.Sleeve.SleeveReferenceColor.Value : DentalData.Config.ColorParams.GetColor("ImplantPlanningSecondaryViewSleeveOutliningColor"));
-                        (vobj as ToothPart).SetColorDiffuseAndSpecular(color2);
+                        Color color = (toothPart.Tooth.SurgicalGuideConfiguration.Sleeve.SleeveReferenceColorSpecified ? toothPart.Tooth.SurgicalGuideConfiguration.Sleeve.SleeveReferenceColor.Value : DentalData.Config.ColorParams.GetColor("ImplantPlanningSecondaryViewSleeveOutliningColor"));
+                        (vobj as ToothPart).SetColorDiffuseAndSpecular(color);
                         return;
                     }
                     if (toothPart.PartType == ToothPartType.AntagonistInSecondaryViews)
