@@ -646,19 +646,19 @@ namespace DentalHelperLib
                             // Null entries are skipped only on this inline path.
                             foreach (var o in objects)
                                 if (o != null)
-                                    delegateToRunOnEachObject((object)o);
+                                    delegateToRunOnEachObject(o);
                         }
                         else
                             foreach (object o in objects)
                                 if (o != null)
-                                    DentalBaseNatives.RunWithNativeExceptionHandling(delegateToRunOnEachObject, (object)o);
+                                    DentalBaseNatives.RunWithNativeExceptionHandling(delegateToRunOnEachObject, o);
                         return;
                     }
 
                 List<object> toothList = new List<object>();
                 foreach (T t in objects)
                 {
-                    object t1 = (object)t;
+                    object t1 = t;
                     toothList.Add(t1);
 
                 }
