@@ -413,8 +413,8 @@ namespace DentalHelperLib
 				public BackupTocken(ViewerObject vobj)
 				{
 					this.viewerObject = vobj;
-					this.materialMode = this.viewerObject.GetTextureMaterialMode(2);
-					this.materialOverrride = this.viewerObject.GetMaterialOverrideForTextures(2);
+					this.materialMode = this.viewerObject.GetTextureMaterialMode(DistanceTextureId);
+					this.materialOverrride = this.viewerObject.GetMaterialOverrideForTextures(DistanceTextureId);
 				}
 				/// <summary>
 				/// Disposed objects are left untouched. Otherwise the reference is dropped, so the
@@ -426,8 +426,8 @@ namespace DentalHelperLib
 					{
 						return;
 					}
-					this.viewerObject.SetTextureMaterialMode(2, this.materialMode);
-					this.viewerObject.SetMaterialOverrideForTextures(2, this.materialOverrride);
+					this.viewerObject.SetTextureMaterialMode(DistanceTextureId, this.materialMode);
+					this.viewerObject.SetMaterialOverrideForTextures(DistanceTextureId, this.materialOverrride);
 					this.viewerObject = null;
 				}
 			}
