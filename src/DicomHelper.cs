@@ -166,10 +166,10 @@ namespace DentalHelperLib
 			}
 			try
 			{
-				string lowerInvariant = Path.GetExtension(filename).ToLowerInvariant();
+				string extension = Path.GetExtension(filename).ToLowerInvariant();
 				// Project and info files, mesh files other than .dcm, and names without an
 				// extension are rejected before any attempt to read them as scan data.
-				if (new Regex($"\\.({"dentalproject|constructioninfo|scaninfo|modelinfo"})$").IsMatch(lowerInvariant) || (ToothPartProvider.IsSupportedMeshFileName(filename, true) && lowerInvariant != ".dcm") || string.IsNullOrEmpty(lowerInvariant))
+				if (new Regex($"\\.({"dentalproject|constructioninfo|scaninfo|modelinfo"})$").IsMatch(extension) || (ToothPartProvider.IsSupportedMeshFileName(filename, true) && extension != ".dcm") || string.IsNullOrEmpty(extension))
 				{
 					return false;
 				}
@@ -203,15 +203,15 @@ namespace DentalHelperLib
 			{
 				return DICOMDatasetIssuesProceedingOptions.NoIssues;
 			}
-			List<DicomDataIssuesInformation> list = new List<DicomDataIssuesInformation>();
-			foreach (DicomScan dicomScansWithPossibleIssue in dicomScansWithPossibleIssues)
+			List<DicomDataIssuesInformation> issues = new List<DicomDataIssuesInformation>();
+			foreach (DicomScan dicomScan in dicomScansWithPossibleIssues)
 			{
-				if (dicomScansWithPossibleIssue.HasAnyDetectedDicomDataIssues)
+				if (dicomScan.HasAnyDetectedDicomDataIssues)
 				{
-					list.Add(dicomScansWithPossibleIssue.DicomDataIssues);
+					issues.Add(dicomScan.DicomDataIssues);
 				}
 			}
-			return ShowInformationAboutPossiblyDetectedDicomDataIssuesWithProceedingOptions(list, showOnlyConfirmationOption, showOnlyIPPImportOption);
+			return ShowInformationAboutPossiblyDetectedDicomDataIssuesWithProceedingOptions(issues, showOnlyConfirmationOption, showOnlyIPPImportOption);
 		}
 
 		public static DICOMDatasetIssuesProceedingOptions ShowInformationAboutPossiblyDetectedDicomDataIssuesWithProceedingOptions(List<DicomDataIssuesInformation> dicomDataIssues, bool showOnlyConfirmationOption = false, bool showOnlyIPPImportOption = false)
@@ -443,14 +443,14 @@ namespace DentalHelperLib
 					string dicomDataSelectionHistoryUserSettingsStorageFileName = Config.ApplicationSettings.DicomDataSelectionHistoryUserSettingsStorageFileName;
 					// The history is written to a temporary file first and then moved over the
 					// real file, so a failed write leaves the previous file in place.
-					string text = dicomDataSelectionHistoryUserSettingsStorageFileName + ".tmp";
-					if (File.Exists(text))
+					string tempFileName = dicomDataSelectionHistoryUserSettingsStorageFileName + ".tmp";
+					if (File.Exists(tempFileName))
 					{
-						File.Delete(text);
+						File.Delete(tempFileName);
 					}
 					// The temporary file was deleted just above, so OpenOrCreate always starts an
 					// empty file here and leaves no old bytes behind.
-					using (FileStream stream = new FileStream(text, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite))
+					using (FileStream stream = new FileStream(tempFileName, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite))
 					{
 						XmlSerializer xmlSerializer = ConfigBase.GetXmlSerializer(typeof(DicomDataSelectionHistoryXml));
 						DicomDataSelectionHistoryXml dicomDataSelectionHistoryXml = new DicomDataSelectionHistoryXml();
@@ -461,7 +461,7 @@ namespace DentalHelperLib
 					{
 						File.Delete(dicomDataSelectionHistoryUserSettingsStorageFileName);
 					}
-					File.Move(text, dicomDataSelectionHistoryUserSettingsStorageFileName);
+					File.Move(tempFileName, dicomDataSelectionHistoryUserSettingsStorageFileName);
 				}
 				catch (Exception ex)
 				{
@@ -557,12 +557,12 @@ namespace DentalHelperLib
 								{
 									DateTime now = DateTime.Now;
 									int daysMax = Config.ApplicationSettings.DicomDataSelectionHistoryMaxDays;
-									foreach (DicomDataSelectionHistoryEntry item in from e in _Entries
+									foreach (DicomDataSelectionHistoryEntry expiredEntry in from e in _Entries
 										orderby e.DateOfLastUsage
 										where (now - e.DateOfLastUsage).TotalDays > (double)daysMax
 										select e)
 									{
-										_Entries.Remove(item);
+										_Entries.Remove(expiredEntry);
 									}
 								}
 								int dicomDataSelectionHistoryMaxCount = Config.ApplicationSettings.DicomDataSelectionHistoryMaxCount;
@@ -572,12 +572,12 @@ namespace DentalHelperLib
 								// be changed while looping.
 								if (_Entries.Count > dicomDataSelectionHistoryMaxCount)
 								{
-									DicomDataSelectionHistoryEntry[] array = (from e in _Entries
+									DicomDataSelectionHistoryEntry[] oldestEntries = (from e in _Entries
 										orderby e.DateOfLastUsage
 										select e).Take(_Entries.Count - dicomDataSelectionHistoryMaxCount).ToArray();
-									foreach (DicomDataSelectionHistoryEntry item2 in array)
+									foreach (DicomDataSelectionHistoryEntry oldestEntry in oldestEntries)
 									{
-										_Entries.Remove(item2);
+										_Entries.Remove(oldestEntry);
 									}
 								}
 							}
@@ -588,12 +588,12 @@ namespace DentalHelperLib
 					// and that entry is saved at once.
 					CreateOrUpdateEntry(directoryRoot, makePersistent: true);
 				}
-				catch (Exception e2)
+				catch (Exception ex)
 				{
 					// After a read error, the system drive root is added without saving, so the
 					// unreadable file is not overwritten.
 					CreateOrUpdateEntry(directoryRoot, makePersistent: false);
-					ErrorReporting.HandleException(e2, writeToLogOnly: true);
+					ErrorReporting.HandleException(ex, writeToLogOnly: true);
 				}
 			}
 		}
