@@ -559,7 +559,7 @@ namespace DentalHelperLib
 									int daysMax = Config.ApplicationSettings.DicomDataSelectionHistoryMaxDays;
 									foreach (DicomDataSelectionHistoryEntry expiredEntry in from e in _Entries
 										orderby e.DateOfLastUsage
-										where (now - e.DateOfLastUsage).TotalDays > (double)daysMax
+										where (now - e.DateOfLastUsage).TotalDays > daysMax
 										select e)
 									{
 										_Entries.Remove(expiredEntry);
