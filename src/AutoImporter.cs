@@ -67,9 +67,9 @@ namespace DentalHelperLib
                     Application.Current.Activated -= new EventHandler(this.ApplicationCurrent_Activated);
                 }
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
-                ErrorReporting.HandleException(exception1, true);
+                ErrorReporting.HandleException(ex, true);
             }
             finally
             {
@@ -202,13 +202,13 @@ namespace DentalHelperLib
                         {
                             // Only files already in the shared record are marked; new ones are
                             // added by DoCheck and report because they have never been reported.
-                            if (_FileInfos.TryGetValue(fn, out AutoImporter.FoundFileInfo tmp))
+                            if (_FileInfos.TryGetValue(fn, out AutoImporter.FoundFileInfo fileInfo))
                             {
                                 // A file whose report is still running is not re-marked here, so
                                 // it is not reported twice at once.
-                                if ((tmp != null) && !tmp.EventReportingIsRunningRightNow.GetValueOrDefault(false))
+                                if ((fileInfo != null) && !fileInfo.EventReportingIsRunningRightNow.GetValueOrDefault(false))
                                 {
-                                    tmp.EventRaisePending = true;
+                                    fileInfo.EventRaisePending = true;
                                 }
                             }
                         }
@@ -364,10 +364,10 @@ namespace DentalHelperLib
                         return tpt == ToothPartType.PartialFramework_CAD;
                     }))
                     {
-                        List<FoundFileInfo>? foundFiles2 = FindAllPartialFrameworkCADFilesInFolder(projectDir, filesInProjectDir);
-                        if (foundFiles2 != null)
+                        List<FoundFileInfo>? foundFiles = FindAllPartialFrameworkCADFilesInFolder(projectDir, filesInProjectDir);
+                        if (foundFiles != null)
                         {
-                            RegisterFoundFiles(foundFiles2);
+                            RegisterFoundFiles(foundFiles);
                         }
                     }
                 }
@@ -375,9 +375,9 @@ namespace DentalHelperLib
                 // again without waiting.
                 this.LastCheckTime = DateTime.Now;
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
-                ErrorReporting.HandleException(exception1, true);
+                ErrorReporting.HandleException(ex, true);
             }
             finally
             {
@@ -398,20 +398,20 @@ namespace DentalHelperLib
         /// </summary>
         public static List<FoundFileInfo>? FindAllPartialFrameworkCADFilesInFolder(string projectDir, string[]? knownFilesOrNullForAll = null)
         {
-            var files2 = (knownFilesOrNullForAll != null) ? knownFilesOrNullForAll : Directory.GetFiles(projectDir);
+            var files = (knownFilesOrNullForAll != null) ? knownFilesOrNullForAll : Directory.GetFiles(projectDir);
             List<string> partialInfoFilesList = new List<string>();
             List<string> partialFrameworkFilesList = new List<string>();
 
-            foreach (string fn3 in files2)
+            foreach (string fileName in files)
             {
-                string fn3_lower = fn3.ToLowerInvariant();
-                if (fn3_lower.EndsWith(".partialinfo"))
+                string lowerFileName = fileName.ToLowerInvariant();
+                if (lowerFileName.EndsWith(".partialinfo"))
                 {
-                    partialInfoFilesList.Add(fn3);
+                    partialInfoFilesList.Add(fileName);
                 }
-                else if (Path.GetFileNameWithoutExtension(fn3_lower).EndsWith("-partialframework_cad"))
+                else if (Path.GetFileNameWithoutExtension(lowerFileName).EndsWith("-partialframework_cad"))
                 {
-                    partialFrameworkFilesList.Add(fn3);
+                    partialFrameworkFilesList.Add(fileName);
                 }
             }
             if ((partialInfoFilesList.Count > 0) || (partialFrameworkFilesList.Count > 0))
@@ -430,9 +430,9 @@ namespace DentalHelperLib
                             {
                                 // Groups include group 0, the whole tag text, which begins with
                                 // "<" and is skipped below, leaving only the captured name.
-                                foreach (var xmlTag2 in xmlTag.Groups)
+                                foreach (var tagGroup in xmlTag.Groups)
                                 {
-                                    var frameworkFileName = ((Group)xmlTag2).Value;
+                                    var frameworkFileName = ((Group)tagGroup).Value;
                                     if (!String.IsNullOrWhiteSpace(frameworkFileName))
                                     {
                                         if (!frameworkFileName.StartsWith("<"))
@@ -555,27 +555,27 @@ namespace DentalHelperLib
                 return;
             }
 
-            foreach (FoundFileInfo f2 in filesDetected)
+            foreach (FoundFileInfo foundFile in filesDetected)
             {
-                string fn = f2.FileName;
+                string fn = foundFile.FileName;
                 lock (_FileInfos)
                 {
-                    if (AutoImporter._FileInfos.TryGetValue(fn, out AutoImporter.FoundFileInfo f))
+                    if (AutoImporter._FileInfos.TryGetValue(fn, out AutoImporter.FoundFileInfo knownFile))
                     {
-                        if (f2.SizeAndTimeStampsEqual(f))
+                        if (foundFile.SizeAndTimeStampsEqual(knownFile))
                         {
                             // Unchanged file, already known
                             continue;
                         }
 
-                        f2.FirstVersionSeen = f.FirstVersionSeen;
-                        AutoImporter._FileInfos[fn] = f2;
+                        foundFile.FirstVersionSeen = knownFile.FirstVersionSeen;
+                        AutoImporter._FileInfos[fn] = foundFile;
                         Trace.WriteLine("AutoImporter.RegisterFoundUpdatedFile(" + fn + ")");
                     }
                     else
                     {
                         Trace.WriteLine("AutoImporter.RegisterFoundNewFile(" + fn + ")");
-                        AutoImporter._FileInfos[fn] = f2;
+                        AutoImporter._FileInfos[fn] = foundFile;
                     }
                 }
             }
@@ -781,9 +781,9 @@ namespace DentalHelperLib
                     {
                         RaiseOnAutoImporterFileEvent(filesOrNullForAllPending, raiseImmediatelyOnThisThread);
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
-                        ErrorReporting.HandleException(new Exception("RaiseOnAutoImporterFileEventHandlerErrorReentrantProtection", ex2), true);
+                        ErrorReporting.HandleException(new Exception("RaiseOnAutoImporterFileEventHandlerErrorReentrantProtection", ex), true);
                     }
                 }, DispatcherPriority.ApplicationIdle);
             }
