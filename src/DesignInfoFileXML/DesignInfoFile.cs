@@ -33,9 +33,8 @@ namespace DesignInfoFileXML
                 return false;
 
             IEnumerable<Tooth> teeth = (jawTypeToWorkOn == DentalData.JawType.Lower) ? jaw.LowerTeeth : jaw.UpperTeeth;
-            foreach (Tooth tooth1 in teeth)
+            foreach (Tooth tooth in teeth)
             {
-                Tooth tooth = tooth1;
                 ToothPart toothPart = tooth.GetPartByType(ToothPartTypeCollection.ToothModelToothPartTypes);
                 if (toothPart != null && !ImplantPlanningHelper.IsToothPartVirtuallyExtracted(toothPart))
                 {
