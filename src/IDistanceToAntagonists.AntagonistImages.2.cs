@@ -499,8 +499,8 @@ namespace DentalHelperLib {
                     // A null result from UpdateIfNecessary means failure. The image is then
                     // unregistered and disposed, and only the fixed image is returned.
                     bool? antagonistChanged = q == null ? null : q.UpdateIfNecessary();
-                    RangeImageObject r2 = q;
-                    if (antagonistChanged == null || r2 == null) {
+                    RangeImageObject rangeImage = q;
+                    if (antagonistChanged == null || rangeImage == null) {
                         // failure, should not happen
                         if (q != null) {
                             lock (m_DeformableAntagonistImagesForToothNumbers) {

@@ -637,8 +637,8 @@ namespace DentalHelperLib
                         // then unmapped and disposed, and only the static image is returned. True
                         // means it was rebuilt, so the group is marked changed.
                         bool? deformableAntagonistImageRebuilt = deformableAntagonistImage?.UpdateIfNecessary();
-                        RangeImageObject val = deformableAntagonistImage;
-                        if (deformableAntagonistImageRebuilt == null || val == null) // possible that UpdateIfNecessary could not find a corresponding image
+                        RangeImageObject rangeImage = deformableAntagonistImage;
+                        if (deformableAntagonistImageRebuilt == null || rangeImage == null) // possible that UpdateIfNecessary could not find a corresponding image
                         {
                             if (deformableAntagonistImage != null)
                             {
