@@ -462,7 +462,7 @@ namespace DentalHelperLib
                 Vec3 occlusal = ForThisTooth.AxisOcclusal;
 
                 if (occlusal.isNaN_Or_Infinity || occlusal.isZeroVector) return null;
-                ABox3 ret2 = ABox3.EmptyBox;
+                ABox3 box = ABox3.EmptyBox;
 
                 foreach (ToothPart part in ForThisTooth.Parts)
                 {
@@ -471,48 +471,48 @@ namespace DentalHelperLib
                     if (NonDeformableToothPartTypesInStaticImages.Contains(part.PartType)) continue;
                     if (part.Teeth.Count == 1 || (DeformableToothParts.Contains(part.PartType)) && (part.PartType != ToothPartType.PreparationOpenBottom && part.PartType != ToothPartType.Implant && part.PartType != ToothPartType.Implant_Unused1 && part.PartType != ToothPartType.Root_Unused3)) 
                     {
-                        ret2.ExtendBy(part.BoundingBox);
+                        box.ExtendBy(part.BoundingBox);
                     }
                 }
-                if (ret2.IsEmpty)
+                if (box.IsEmpty)
                 {
                     foreach (ToothPart part in ForThisTooth.Parts)
                     {
                         if (AlwaysIgnoreParts.Contains(part.PartType)) continue;
                         if (NonDeformableToothPartTypesInStaticImages.Contains(part.PartType)) continue;
-                        ret2.ExtendBy(part.BoundingBox);
+                        box.ExtendBy(part.BoundingBox);
                     }
                 }
-                if (ret2.IsEmpty) return null;
-                double toret = 5.0;
-                return ret2.GetExtendedAxisLengthOffset(toret);
+                if (box.IsEmpty) return null;
+                double displayPercentage = 5.0;
+                return box.GetExtendedAxisLengthOffset(displayPercentage);
             }
 
             /// <summary>
             /// Returns the union of the per-tooth boxes, or null when no tooth gives a non-empty
             /// box. Callers taking .Value must handle that null.
             /// </summary>
-            private static System.Nullable<ABox3> EstimateLargestToothBox(List<Tooth> ForTheseTeeth)
+            private static System.Nullable<ABox3> EstimateLargestToothBox(List<Tooth> forTheseTeeth)
             {
-                if (ForTheseTeeth == null || ForTheseTeeth.Count == 0) return null;
-                ABox3 ret2 = ABox3.EmptyBox;
-                foreach (Tooth curtooth in ForTheseTeeth)
+                if (forTheseTeeth == null || forTheseTeeth.Count == 0) return null;
+                ABox3 largestBox = ABox3.EmptyBox;
+                foreach (Tooth tooth in forTheseTeeth)
                 {
-                    ABox3? b = EstimateLargestToothBox(curtooth);
-                    if (b.HasValue)
+                    ABox3? toothBox = EstimateLargestToothBox(tooth);
+                    if (toothBox.HasValue)
                     {
-                        if (!b.Value.IsEmpty)
+                        if (!toothBox.Value.IsEmpty)
                         {
-                            if (ret2.IsEmpty) ret2 = b.Value;
-                            else ret2.ExtendBy(b.Value);
+                            if (largestBox.IsEmpty) largestBox = toothBox.Value;
+                            else largestBox.ExtendBy(toothBox.Value);
                         }
                     }
                 }
-                if (ret2.IsEmpty)
+                if (largestBox.IsEmpty)
                 {
                     return null;
                 }
-                return ret2;
+                return largestBox;
             }
 
 
