@@ -995,21 +995,19 @@ namespace DentalData
             if (askUserToOverwrite == true)
             {
                 {
-                    var test1 = remainingParts;
-
-                    var test2 = new List<ToothPart>();
+                    var partsReallyToBeWritten = new List<ToothPart>();
 
                     string allExisting = "";
 
-                    foreach (var tp in test1)
+                    foreach (var tp in remainingParts)
                     {
-                        var temp = DentalProjectFileWriter.GetPreviouslyExportedExistingToothModelFileNamesInProjectDirForTooth(tp.Tooth, tp.PartType);
-                        if (temp != null && temp.Count > 0)
+                        var fileNamesFound = DentalProjectFileWriter.GetPreviouslyExportedExistingToothModelFileNamesInProjectDirForTooth(tp.Tooth, tp.PartType);
+                        if (fileNamesFound != null && fileNamesFound.Count > 0)
                         {
-                            allExisting += tp.Name + " (" + string.Join(", ", temp.Select(o => Path.GetFileName(o))) + ")";
+                            allExisting += tp.Name + " (" + string.Join(", ", fileNamesFound.Select(o => Path.GetFileName(o))) + ")";
                             if (allExisting.Length > 0)
                                 allExisting += Environment.NewLine;
-                            test2.Add(tp);
+                            partsReallyToBeWritten.Add(tp);
                         }
                     }
 
@@ -1036,7 +1034,7 @@ namespace DentalData
                         }
                         else
                         {
-                            var consolidatedPartList = ToothPart.GenerateUserConsolidatedReadableStringForListOfToothParts(test2, "," + Environment.NewLine);
+                            var consolidatedPartList = ToothPart.GenerateUserConsolidatedReadableStringForListOfToothParts(partsReallyToBeWritten, "," + Environment.NewLine);
 
                             var items = new List<MultiMessageBoxItemData>()
                             {
