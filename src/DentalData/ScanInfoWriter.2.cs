@@ -522,10 +522,10 @@ namespace DentalData
                                     }
                                     else if (Config.ApplicationSettings.ImportScanInfo_AxisInsertionFallBackToAxis)
                                     {
-                                        Vec3 axis2 = mytooth.Axis;
-                                        if (!(axis2.isZeroVector || axis2.isNaN_Or_Infinity))
+                                        Vec3 fallbackAxis = mytooth.Axis;
+                                        if (!(fallbackAxis.isZeroVector || fallbackAxis.isNaN_Or_Infinity))
                                         {
-                                            axisRaw = axis2;
+                                            axisRaw = fallbackAxis;
                                             // The fallback axis is stored relative to
                                             // MatrixToScanDataFiles and optional per-tooth Z
                                             // rotation. Inverting that product and then applying
@@ -541,7 +541,7 @@ namespace DentalData
 
                                             invFile *= marginProjectFileToScene;
 
-                                            axis = invFile.MultDirMatrix(axis2);
+                                            axis = invFile.MultDirMatrix(fallbackAxis);
                                             axisFound = true;
                                         }
                                     }
