@@ -315,8 +315,8 @@ namespace DentalHelperLib
                 // These values are rounded and formatted only to measure width. Shifting them
                 // outward by pi makes the sample text at least as wide as the real outer labels,
                 // so the reserved label slot does not come out too narrow.
-                FormattedText minValueText = new FormattedText(Math.Round(MinValue - (double)Math.PI, _ValueFontDecimals).ToString(formatString), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typefaceOutline, valueTextSize, textBrush, pixelScaling);
-                FormattedText maxValueText = new FormattedText(Math.Round(MaxValue + (double)Math.PI, _ValueFontDecimals).ToString(formatString), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typefaceOutline, valueTextSize, textBrush, pixelScaling);
+                FormattedText minValueText = new FormattedText(Math.Round(MinValue - Math.PI, _ValueFontDecimals).ToString(formatString), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typefaceOutline, valueTextSize, textBrush, pixelScaling);
+                FormattedText maxValueText = new FormattedText(Math.Round(MaxValue + Math.PI, _ValueFontDecimals).ToString(formatString), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typefaceOutline, valueTextSize, textBrush, pixelScaling);
 
                 // One extra pixel on top of the rounded-up width keeps neighbouring labels from
                 // touching.
@@ -415,8 +415,8 @@ namespace DentalHelperLib
                     {
                         Point tickTextOriginSegmentStartPoint = new Point(zeroPosition, totalHeight - valueTextSize - 1);
                         LineSegment[] tickRegionLabelMarker = new LineSegment[] {
-                            new LineSegment(new Point(zeroPosition - (int)(labelOriginRect * 3), isFalseColorBarShowSeperateNumbers ? totalHeight : 0),true),
-                            new LineSegment(new Point(zeroPosition + (int)(labelOriginRect * 3), isFalseColorBarShowSeperateNumbers ? totalHeight : 0),true)
+                            new LineSegment(new Point(zeroPosition - labelOriginRect * 3, isFalseColorBarShowSeperateNumbers ? totalHeight : 0),true),
+                            new LineSegment(new Point(zeroPosition + labelOriginRect * 3, isFalseColorBarShowSeperateNumbers ? totalHeight : 0),true)
                         };
 
                         PathFigure myPathFigure = new PathFigure(
