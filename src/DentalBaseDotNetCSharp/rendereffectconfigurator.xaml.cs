@@ -344,7 +344,7 @@ namespace DentalBaseDotNetCSharp
                             ColorPicker cp = new ColorPicker();
                             // List entries are labelled with a 1-based index, for example "_i=1"
                             // for slot 0. The Tag keeps the 0-based slot.
-                            cp.ColorPickerDescription = p.ShortName + "_i=" + ((int)(i + 1)).ToString();
+                            cp.ColorPickerDescription = p.ShortName + "_i=" + (i + 1).ToString();
                             cp.Value = p.colors[i];
                             controls.Add(cp);
                             cp.Tag = new Tuple<ColorListParameter, int>(p, i);
@@ -485,7 +485,7 @@ namespace DentalBaseDotNetCSharp
                             vs.Decimals = 2;
                             double value = p.values[i];
                             vs.Value = value;
-                            vs.Description = p.ShortName + "_i=" + ((int)(i + 1)).ToString();
+                            vs.Description = p.ShortName + "_i=" + (i + 1).ToString();
                             vs.MinWidth = 400;
                             
                             vs.Tag = new Tuple<DoubleListParameter, int>( p, i);
