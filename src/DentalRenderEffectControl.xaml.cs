@@ -267,9 +267,9 @@ namespace DentalHelperLib
             else if (renderEffect == null)
                 renderEffect = settings.RenderEffectName;
 
-            foreach (ToothPart t1 in tpa)
+            foreach (ToothPart toothPart in tpa)
             {
-                var vo = (ViewerObject)t1;
+                var vo = (ViewerObject)toothPart;
                 vo.SetRenderEffect(renderEffect);
                 RenderEffectSettingsHelper.SetRenderEffectSettings(vo, settings, false);
                 vo.RenderMaterial = rm;
@@ -294,13 +294,13 @@ namespace DentalHelperLib
             else if (renderEffect == null)
                 renderEffect = settings.RenderEffectName;
 
-            foreach (ToothPart t1 in tpa)
+            foreach (ToothPart toothPart in tpa)
             {
-                if ( ((ViewerObject)t1).RenderEffectName ==renderEffect)
+                if ( ((ViewerObject)toothPart).RenderEffectName ==renderEffect)
                 {
                
-                    RenderEffectSettingsHelper.SetRenderEffectSettings(t1, settings, false);
-                    ((ViewerObject)t1).RenderMaterial = rm;
+                    RenderEffectSettingsHelper.SetRenderEffectSettings(toothPart, settings, false);
+                    ((ViewerObject)toothPart).RenderMaterial = rm;
                 }
             }
             this.Scene.EnforceDrawNow();
