@@ -182,7 +182,7 @@ namespace DentalHelperLib
 				colorZero = Color.FromArgb(0, Color.Black);
 			}
 			string name = null;
-			string name2 = null;
+			string oldTextureName = null;
 			ITexture texWithoutGreen = null;
 			var tex = partToColor.GetTexture(2);
 			// Inversion depends only on the mode flags here. The tooth reduction branch may flip
@@ -194,11 +194,11 @@ namespace DentalHelperLib
 			// of ours. Any other texture is dropped and the GPU data is reset.
 			if (tex != null)
 			{
-				name2 = tex.Name;
-				if (string.IsNullOrEmpty(name2) || tex.Dimension == 0 || tex.Width == 0 || !name2.StartsWith("DTA("))
+				oldTextureName = tex.Name;
+				if (string.IsNullOrEmpty(oldTextureName) || tex.Dimension == 0 || tex.Width == 0 || !oldTextureName.StartsWith("DTA("))
 				{
 					tex = null;
-					name2 = null;
+					oldTextureName = null;
 					forceToResetGPUData = true;
 				}
 			}
@@ -209,7 +209,7 @@ namespace DentalHelperLib
 				// the existing texture can be reused as is. The free range is negated and swapped.
 				// For example, a range of (-0.1, 0.3) gives MinX = -0.3 and MaxX = 0.1.
 				name = "DTA(FreeMode, Inv=" + invert + ", Color" + colorZero + ", TooFarAboveColor=" + TooFarAboveColor + ", MinX =" + (-_freeModeRange.Item2) + ",  MaxX=" + (-_freeModeRange.Item1) + ")";
-				if (tex != null && name2==name)
+				if (tex != null && oldTextureName==name)
 				{
 					texWithoutGreen = tex;
 				}
@@ -220,13 +220,13 @@ namespace DentalHelperLib
 					// A new texture from the same family only swaps the colour bar. Switching to
 					// another family, or starting with no texture, also resets the GPU distance
 					// data.
-					if (name2 == null || !name2.StartsWith("DTA(FreeMode")) forceToResetGPUData = true;
+					if (oldTextureName == null || !oldTextureName.StartsWith("DTA(FreeMode")) forceToResetGPUData = true;
 				}
 			}
 			else if (Mode == IDistanceToAntagonistVisualizationMode.IncisalGuidance_Post && guseSignedDistanceInCurrentMode && DentalData.Config.ApplicationSettings.DistanceToAntagonistVisualizationModeFreeFalseColorCyanMappedToZero)
 			{
 				name = "DTA(SituPreOp, Inv=" + invert + ", Color" + colorZero + ", TooFarAboveColor=" + TooFarAboveColor + ", MinX =" + (-MinValue) + ",  MaxX=" + MaxValue + ")";
-				if (tex != null && name2==name)
+				if (tex != null && oldTextureName==name)
 				{
 					texWithoutGreen = tex;
 				}
@@ -234,7 +234,7 @@ namespace DentalHelperLib
 				{
 					texWithoutGreen = ITexture.CreateFalseColorTexture1D(Scene, invert, colorZero, TooFarAboveColor, 0, true, MinValue, MaxValue);
 					if (texWithoutGreen != null) texWithoutGreen.Name=name;
-					if (name2 == null || !name2.StartsWith("DTA(SituPreOp")) forceToResetGPUData = true;
+					if (oldTextureName == null || !oldTextureName.StartsWith("DTA(SituPreOp")) forceToResetGPUData = true;
 				}
 			}
 			else if (Mode == IDistanceToAntagonistVisualizationMode.ToothReductionJoint || Mode== IDistanceToAntagonistVisualizationMode.ToothReductionJointFlipped)
@@ -243,7 +243,7 @@ namespace DentalHelperLib
 				// direction, so their colour bar is flipped.
 				if (ToothPartTypeCollection.OrthoReducedParts.Contains(partToColor.PartType) || ToothPartTypeCollection.VirtualPreparations.Contains(partToColor.PartType) || ToothPartTypeCollection.VirtualPreparationBaseSegmentationParts.Contains(partToColor.PartType)) { invert = !invert; }
 				name = "DTA(ToothReductionWithoutGreen, Inv=" + invert + ", Color" + colorZero + ", TooFarAboveColor=" + TooFarAboveColor + ")";
-				if (tex != null && name2==name)
+				if (tex != null && oldTextureName==name)
 				{
 					texWithoutGreen = tex;
 				}
@@ -251,13 +251,13 @@ namespace DentalHelperLib
 				{
 					texWithoutGreen = ITexture.CreateFalseColorWithoutGreenTexture1D(Scene, invert, colorZero, TooFarAboveColor, 0, true);
 					if (texWithoutGreen != null) texWithoutGreen.Name = name;
-					if (name2 == null || !name2.StartsWith("DTA(ToothReductionWithoutGreen")) forceToResetGPUData = true;
+					if (oldTextureName == null || !oldTextureName.StartsWith("DTA(ToothReductionWithoutGreen")) forceToResetGPUData = true;
 				}
 			}
 			else if (ModeUsesFalseColorBarWithoutGreen)
 			{
 				name = "DTA(WithoutGreen, Inv=" + invert + ", Color" + colorZero + ", TooFarAboveColor=" + TooFarAboveColor + ")";
-				if (tex != null && name2==name)
+				if (tex != null && oldTextureName==name)
 				{
 					texWithoutGreen = tex;
 				}
@@ -265,13 +265,13 @@ namespace DentalHelperLib
 				{
 					texWithoutGreen = ITexture.CreateFalseColorWithoutGreenTexture1D(Scene, invert, colorZero, TooFarAboveColor, 0, true);
 					if (texWithoutGreen != null) texWithoutGreen.Name = name;
-					if (name2 == null || !name2.StartsWith("DTA(WithoutGreen")) forceToResetGPUData = true;
+					if (oldTextureName == null || !oldTextureName.StartsWith("DTA(WithoutGreen")) forceToResetGPUData = true;
 				}
 			}
 			else 
 			{
 				name = "DTA(Standard, Inv=" + invert + ", Color" + colorZero + ", TooFarAboveColor=" + TooFarAboveColor + ")";
-				if (tex != null && name2 == name)
+				if (tex != null && oldTextureName == name)
 				{
 					texWithoutGreen = tex;
 				}
@@ -279,7 +279,7 @@ namespace DentalHelperLib
 				{
 					texWithoutGreen = ITexture.CreateFalseColorTexture1D(Scene, invert, colorZero, TooFarAboveColor, 0, true);
 					if (texWithoutGreen != null) texWithoutGreen.Name = name;
-					if (name2 == null || !name2.StartsWith("DTA(Standard")) forceToResetGPUData = true;
+					if (oldTextureName == null || !oldTextureName.StartsWith("DTA(Standard")) forceToResetGPUData = true;
 				}
 			}
 			// The current texture state is backed up before the texture is replaced, so that
