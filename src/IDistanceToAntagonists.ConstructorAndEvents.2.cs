@@ -476,11 +476,11 @@ namespace DentalHelperLib
             // Parts that list the changed part as an additional dependency are marked as well.
             lock (_additionalPartsToRespectOnMeshChanging)
             {
-                foreach (var part2 in _additionalPartsToRespectOnMeshChanging.Keys)
+                foreach (var key in _additionalPartsToRespectOnMeshChanging.Keys)
                 {
-                    if (_additionalPartsToRespectOnMeshChanging[part2].Contains(part))
+                    if (_additionalPartsToRespectOnMeshChanging[key].Contains(part))
                     {
-                        MarkAsChanged(part2, false);
+                        MarkAsChanged(key, false);
                     }
                 }
             }
@@ -509,11 +509,11 @@ namespace DentalHelperLib
                 {
                     MarkAsChanged(part, false);
                 }
-                foreach (var part2 in _additionalPartsToRespectOnMeshChanging.Keys)
+                foreach (var key in _additionalPartsToRespectOnMeshChanging.Keys)
                 {
-                    if (_additionalPartsToRespectOnMeshChanging[part2].Contains(part))
+                    if (_additionalPartsToRespectOnMeshChanging[key].Contains(part))
                     {
-                        MarkAsChanged(part2, false);
+                        MarkAsChanged(key, false);
                     }
                 }
             }
