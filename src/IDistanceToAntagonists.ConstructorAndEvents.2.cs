@@ -224,14 +224,14 @@ namespace DentalHelperLib
                         // one group.
                         if (Viewer.CustomerID == 0)
                         {
-                            List<ToothList> listsAsCandidatesForUpdate2 = new();
+                            List<ToothList> checkedLists = new();
                             foreach (var t in newDict.Keys)
                             {
                                 var tl = newDict[t];
                                 Trace.Assert(tl.Contains(t), "tl.Contains(t)");
-                                if (!listsAsCandidatesForUpdate2.Contains(tl))
+                                if (!checkedLists.Contains(tl))
                                 {
-                                    listsAsCandidatesForUpdate2.Add(tl);
+                                    checkedLists.Add(tl);
                                 }
                                 foreach (var t2 in tl)
                                 {
@@ -239,9 +239,9 @@ namespace DentalHelperLib
                                 }
                             }
 
-                            foreach (var forTheseTeeth in listsAsCandidatesForUpdate2)
+                            foreach (var forTheseTeeth in checkedLists)
                             {
-                                Trace.Assert(!listsAsCandidatesForUpdate2.Any(lc =>
+                                Trace.Assert(!checkedLists.Any(lc =>
                                     !ReferenceEquals(lc, forTheseTeeth) && lc.TeethSharedWith(forTheseTeeth).Count > 0),
                                     "!listsAsCandidatesForUpdate.Any(lc =>\n" +
                                 "                                !ReferenceEquals(lc, forTheseTeeth) && lc.TeethSharedWith(forTheseTeeth).Count > 0)");
