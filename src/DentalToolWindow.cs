@@ -160,22 +160,22 @@ namespace DentalHelperLib
                     // The help button's tooltip stacks the header tooltip, with a 4px bottom
                     // margin, above the "OnlineHelpDefaultToolTip" template. The header part hides
                     // under the same HeaderToolTipEnabled rule.
-                    ContentControl ctrl = new ContentControl();
-                    ctrl.Margin = new Thickness(0, 0, 0, 4);
-                    ctrl.SetBinding(ContentControl.ContentProperty, bindingHeaderToolTip);
-                    ctrl.SetBinding
+                    ContentControl headerToolTipContent = new ContentControl();
+                    headerToolTipContent.Margin = new Thickness(0, 0, 0, 4);
+                    headerToolTipContent.SetBinding(ContentControl.ContentProperty, bindingHeaderToolTip);
+                    headerToolTipContent.SetBinding
                     (
                         FrameworkElement.VisibilityProperty,
                         bindingHeaderToolTipEnabled
                     );
 
-                    Control ctrl2 = new Control();
-                    ctrl2.Template =
+                    Control defaultToolTip = new Control();
+                    defaultToolTip.Template =
                         Application.Current.TryFindResource("OnlineHelpDefaultToolTip") as ControlTemplate;
 
                     StackPanel sp = new StackPanel();
-                    sp.Children.Add(ctrl);
-                    sp.Children.Add(ctrl2);
+                    sp.Children.Add(headerToolTipContent);
+                    sp.Children.Add(defaultToolTip);
 
                     _onlineHelpButton.ToolTip = sp;
                 }
