@@ -387,10 +387,10 @@ namespace DentalHelperLib {
                     // Monitor locks are re-entrant, so the same lock taken again inside the called
                     // method does not block this thread.
                     lock (forTheseTeethUpper ? _GetStaticAntagonistImagesForJawUpperLock : _GetStaticAntagonistImagesForJawLowerLock) {
-                        var r1 = GetStaticAntagonistImagesForJaw(jaw, forTheseTeethUpper, ref needTriggerUpdateInOppositeJaw, onlyGetCacheContentWithoutAnyUpdate);
-                        if (r1 != null)
-                            if (!returnList.Contains(r1))
-                                returnList.Add(r1);
+                        var staticImage = GetStaticAntagonistImagesForJaw(jaw, forTheseTeethUpper, ref needTriggerUpdateInOppositeJaw, onlyGetCacheContentWithoutAnyUpdate);
+                        if (staticImage != null)
+                            if (!returnList.Contains(staticImage))
+                                returnList.Add(staticImage);
                     }
                     if (!onlyGetCacheContentWithoutAnyUpdate) {
                         if (needTriggerUpdateInOppositeJaw)
