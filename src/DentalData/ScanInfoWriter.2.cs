@@ -331,15 +331,15 @@ namespace DentalData
 
                             if (!ident.isNaN_Or_Infinity && !ident.isZero)
                             {
-                                var list = myScanInfo.ScanFiles.Where(sf => sf.ToothNumbers != null && sf.ToothNumbers.Contains(t.ToothNumber) && sf.PartType == jawPart.PartType.ToString()).ToList();
+                                var matchScanFileList = myScanInfo.ScanFiles.Where(sf => sf.ToothNumbers != null && sf.ToothNumbers.Contains(t.ToothNumber) && sf.PartType == jawPart.PartType.ToString()).ToList();
                                 // A match must be unique. Several scan files covering the same
                                 // tooth and part type are treated as ambiguous and skipped.
-                                if (list.Count == 1)
+                                if (matchScanFileList.Count == 1)
                                 {
-                                    var x = list[0];
-                                    if (x != null && x.DirectionToFrontTeethDefined == true)
+                                    var scanFile = matchScanFileList[0];
+                                    if (scanFile != null && scanFile.DirectionToFrontTeethDefined == true)
                                     {
-                                        Vec3 axisN = x.DirectionToFrontTeeth ?? Vec3.Zero;
+                                        Vec3 axisN = scanFile.DirectionToFrontTeeth ?? Vec3.Zero;
                                         Vec3 axisNInScene = ident.MultDirMatrix(axisN);
 
                                         jawToAddTo.AxisNasal = axisNInScene;
@@ -1112,10 +1112,10 @@ namespace DentalData
                 using (new HourGlassHolder())
                 {
                     string succMessage = null, listAllSaved = null;
-                    var temp = DentalProjectFileWriter.ExportToothModelsToProjectDir(jaw, false, ref succMessage, ref listAllSaved, partTypes: typesToUse, askUserToOverwrite: false, partsToConsider: remainingParts, allowClearCache: null);
+                    var kandidatesWichWereExportedSuccessfully = DentalProjectFileWriter.ExportToothModelsToProjectDir(jaw, false, ref succMessage, ref listAllSaved, partTypes: typesToUse, askUserToOverwrite: false, partsToConsider: remainingParts, allowClearCache: null);
                     // Treated as a failure when nothing was saved, an error message came back, or
                     // the saved list is empty.
-                    if (temp == null || temp.Count == 0 || !string.IsNullOrWhiteSpace(succMessage) || string.IsNullOrWhiteSpace(listAllSaved))
+                    if (kandidatesWichWereExportedSuccessfully == null || kandidatesWichWereExportedSuccessfully.Count == 0 || !string.IsNullOrWhiteSpace(succMessage) || string.IsNullOrWhiteSpace(listAllSaved))
                     {
                         // An error message is shown even when notifications are turned off.
                         if ((showNotificatioOrNull ?? Config.ApplicationSettings.SaveToothModelsAutomaticallyShowNotification) || !string.IsNullOrWhiteSpace(succMessage))
@@ -1129,11 +1129,11 @@ namespace DentalData
                     else
                     {
                         {
-                            var list = temp.Keys.ToList();
-                            ToothSorter.SortTeethAlongJaw(list);
+                            var partsReallyExported = kandidatesWichWereExportedSuccessfully.Keys.ToList();
+                            ToothSorter.SortTeethAlongJaw(partsReallyExported);
                             if (showNotificatioOrNull ?? Config.ApplicationSettings.SaveToothModelsAutomaticallyShowNotification)
                             {
-                                var partsString = ToothPart.GenerateUserConsolidatedReadableStringForListOfToothParts(list, "," + Environment.NewLine);
+                                var partsString = ToothPart.GenerateUserConsolidatedReadableStringForListOfToothParts(partsReallyExported, "," + Environment.NewLine);
 
                                 if (Config.ApplicationSettings.SaveToothModelsAutomaticallyShowNotificationAdvanced)
                                 {
@@ -1148,7 +1148,7 @@ namespace DentalData
                             {
                                 ExportScanInfoIfDesired(jaw, true);
                             }
-                            return list;
+                            return partsReallyExported;
                         }
                     }
                 }
