@@ -270,14 +270,14 @@ internal class ConstructionParamService : IConstructionParamService
     {
         foreach (var tooth in teeth)
         {
-            var val = tooth.GetConstructionParamIfSet(param);
-            if (val != null)
+            var paramVal = tooth.GetConstructionParamIfSet(param);
+            if (paramVal != null)
             {
-                if (val.Value > 0)
+                if (paramVal.Value > 0)
                 {
                     return true;
                 }
-                else if (val.Value == 0 && defaultValueFromSetting)
+                else if (paramVal.Value == 0 && defaultValueFromSetting)
                 {
                     return true;
                 }
@@ -298,14 +298,14 @@ internal class ConstructionParamService : IConstructionParamService
     {
         foreach (var tooth in teeth)
         {
-            var val = tooth.GetConstructionParamIfSet(param);
-            if (val != null)
+            var paramVal = tooth.GetConstructionParamIfSet(param);
+            if (paramVal != null)
             {
-                if (val.Value < 0)
+                if (paramVal.Value < 0)
                 {
                     return false;
                 }
-                else if (val.Value == 0 && !defaultValueFromSetting)
+                else if (paramVal.Value == 0 && !defaultValueFromSetting)
                 {
                     return false;
                 }
