@@ -217,7 +217,7 @@ namespace DentalHelperLib
                 ViewerObject.VisualizeAnglesToAxisWithFalseColorsInTexture(
                     toObjs,
                     UserNormal,
-                    2,
+                    DistanceTextureId,
                     MinValue,
                     MaxValue,
                     DentalData.Config.ApplicationSettings.SpaceRulerSurfaceAngleMaxEdges,
@@ -241,14 +241,14 @@ namespace DentalHelperLib
                         {
                             // For bar targets in the signed case the scale runs from zero to
                             // MaxValue and MinValue is ignored.
-                            ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, 2, MaxValue, 0, 0, false, signedDistanceMode, 0, double.NaN, double.NaN, promiseThat1DTextureWasAlreadyCreated, false);
+                            ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, DistanceTextureId, MaxValue, 0, 0, false, signedDistanceMode, 0, double.NaN, double.NaN, promiseThat1DTextureWasAlreadyCreated, false);
                             visualized = true;
                         }
                         else
                         {
                             // The usual scale spans MaxValue - MinValue, offset by MinValue; for
                             // example Min 0.2 and Max 1.0 gives a span of 0.8 starting at 0.2.
-                            ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, 2, MaxValue - MinValue, 0, MinValue, true, signedDistanceMode, 0, double.NaN, double.NaN, promiseThat1DTextureWasAlreadyCreated);
+                            ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, DistanceTextureId, MaxValue - MinValue, 0, MinValue, true, signedDistanceMode, 0, double.NaN, double.NaN, promiseThat1DTextureWasAlreadyCreated);
                             visualized = true;
                         }
                     }
@@ -256,12 +256,12 @@ namespace DentalHelperLib
                     {
                         if (this.ModeUsesSignedDistance)
                         {
-                            ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, 2, MaxValue - MinValue, 0, MinValue, true, signedDistanceMode, 0, double.NaN, double.NaN, promiseThat1DTextureWasAlreadyCreated);
+                            ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, DistanceTextureId, MaxValue - MinValue, 0, MinValue, true, signedDistanceMode, 0, double.NaN, double.NaN, promiseThat1DTextureWasAlreadyCreated);
                             visualized = true;
                         }
                         else
                         {
-                            ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, 2, MaxValue - MinValue, 0, MinValue, true, signedDistanceMode, 0, double.NaN, double.NaN, promiseThat1DTextureWasAlreadyCreated);
+                            ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, DistanceTextureId, MaxValue - MinValue, 0, MinValue, true, signedDistanceMode, 0, double.NaN, double.NaN, promiseThat1DTextureWasAlreadyCreated);
                             visualized = true;
                         }
                     }
@@ -273,7 +273,7 @@ namespace DentalHelperLib
                     if (DistanceToAbutmentVisualizeFrom.Contains(part.PartType) || DistanceToAbutmentVisualizeTo.Contains(
                             part.PartType))
                     {
-                        ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, 2, MaxValue - MinValue, 0, MinValue, true, signedDistanceMode, double.NaN, double.NaN, double.NaN, promiseThat1DTextureWasAlreadyCreated);
+                        ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, DistanceTextureId, MaxValue - MinValue, 0, MinValue, true, signedDistanceMode, double.NaN, double.NaN, double.NaN, promiseThat1DTextureWasAlreadyCreated);
                         visualized = true;
                     }
                 }
@@ -283,12 +283,12 @@ namespace DentalHelperLib
                     {
                         // The signed surface case keeps the scale from zero and passes MinValue
                         // and MaxValue as extra limits.
-                        ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, 2, MaxValue, 0, 0, true, signedDistanceMode, MinValue, MinValue, MaxValue, promiseThat1DTextureWasAlreadyCreated, this.Inverted);
+                        ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, DistanceTextureId, MaxValue, 0, 0, true, signedDistanceMode, MinValue, MinValue, MaxValue, promiseThat1DTextureWasAlreadyCreated, this.Inverted);
                         visualized = true;
                     }
                     else
                     {
-                        ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, 2, MaxValue - MinValue, 0, MinValue, true, signedDistanceMode, double.NaN, double.NaN, double.NaN, promiseThat1DTextureWasAlreadyCreated, this.Inverted);
+                        ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, DistanceTextureId, MaxValue - MinValue, 0, MinValue, true, signedDistanceMode, double.NaN, double.NaN, double.NaN, promiseThat1DTextureWasAlreadyCreated, this.Inverted);
                         visualized = true;
                     }
                 }
@@ -296,12 +296,12 @@ namespace DentalHelperLib
                 {
                     if (ModeUsesSignedDistance)
                     {
-                        ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, 2, MaxValue - MinValue, 0, MinValue, true, signedDistanceMode, 0, double.NaN, double.NaN, promiseThat1DTextureWasAlreadyCreated);
+                        ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, DistanceTextureId, MaxValue - MinValue, 0, MinValue, true, signedDistanceMode, 0, double.NaN, double.NaN, promiseThat1DTextureWasAlreadyCreated);
                         visualized = true;
                     }
                     else
                     {
-                        ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, 2, MaxValue - MinValue, 0, MinValue, true, signedDistanceMode, 0, double.NaN, double.NaN, promiseThat1DTextureWasAlreadyCreated);
+                        ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, DistanceTextureId, MaxValue - MinValue, 0, MinValue, true, signedDistanceMode, 0, double.NaN, double.NaN, promiseThat1DTextureWasAlreadyCreated);
                         visualized = true;
                     }
                 }
@@ -321,7 +321,7 @@ namespace DentalHelperLib
                         ToothPart preparation = vObjs[0] as ToothPart;
                         if ((preparation != null) && (((ToothPartTypeCollection.OrthoReducedParts).Contains(preparation.PartType)) || (ToothPartTypeCollection.VirtualPreparations).Contains(preparation.PartType)))
                         {
-                            ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, 2, MaxValue, cliffDistance, MinValue, true, -102, 0, MinValue, MaxValue, promiseThat1DTextureWasAlreadyCreated, Inverted);
+                            ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, DistanceTextureId, MaxValue, cliffDistance, MinValue, true, -102, 0, MinValue, MaxValue, promiseThat1DTextureWasAlreadyCreated, Inverted);
                         }
                         else
                         {
@@ -334,7 +334,7 @@ namespace DentalHelperLib
                             }
                             if (double.IsNaN(cliffDistance) || cliffDistance <= 0)
                                 cliffDistance = 0;
-                            ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, 2, MaxValue, cliffDistance, MinValue, true, -103, 0, MinValue, MaxValue, promiseThat1DTextureWasAlreadyCreated, Inverted);
+                            ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, DistanceTextureId, MaxValue, cliffDistance, MinValue, true, -103, 0, MinValue, MaxValue, promiseThat1DTextureWasAlreadyCreated, Inverted);
                         }
                         visualized = true;
                     }
@@ -343,7 +343,7 @@ namespace DentalHelperLib
                     {
                         // Reduced parts and virtual preparations take the negated maximum as their
                         // limits; the unsigned flag here differs from the other branches.
-                        ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, 2, MaxValue - MinValue, 0, MinValue, false,
+                        ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, DistanceTextureId, MaxValue - MinValue, 0, MinValue, false,
                             signedDistanceMode, -MaxValue, -MaxValue, MinValue, promiseThat1DTextureWasAlreadyCreated, Inverted);
                         visualized = true;
                     }
@@ -354,17 +354,17 @@ namespace DentalHelperLib
                     // otherwise the default colour order is used.
                     if (DentalData.Config.ApplicationSettings.DistanceToAntagonistVisualizeThicknessAllowReverseColors && this.Inverted)
                     {
-                        ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, 2, MaxValue - MinValue, 0, MinValue, true, -300, double.NaN, double.NaN, double.NaN, promiseThat1DTextureWasAlreadyCreated, Inverted);
+                        ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, DistanceTextureId, MaxValue - MinValue, 0, MinValue, true, -300, double.NaN, double.NaN, double.NaN, promiseThat1DTextureWasAlreadyCreated, Inverted);
                     }
                     else
                     {
-                        ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, 2, MaxValue - MinValue, 0, MinValue, true, -300, double.NaN, double.NaN, double.NaN, promiseThat1DTextureWasAlreadyCreated);
+                        ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, DistanceTextureId, MaxValue - MinValue, 0, MinValue, true, -300, double.NaN, double.NaN, double.NaN, promiseThat1DTextureWasAlreadyCreated);
                     }
                     visualized = true;
                 }
                 else
                 {
-                    ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, 2, MaxValue - MinValue, 0, MinValue, true, signedDistanceMode, double.NaN, double.NaN, double.NaN, promiseThat1DTextureWasAlreadyCreated);
+                    ViewerObject.VisualizeDistancesWithFalseColorsInTexture(toObjs, vObjs, DistanceTextureId, MaxValue - MinValue, 0, MinValue, true, signedDistanceMode, double.NaN, double.NaN, double.NaN, promiseThat1DTextureWasAlreadyCreated);
                     visualized = true;
                 }
             }
@@ -401,8 +401,8 @@ namespace DentalHelperLib
                     // Texture slot 2 is the one filled by every visualize call above; switching
                     // the material mode shows it, and the custom area is copied into the second
                     // user area.
-                    viewerObject.SetTextureMaterialMode(2, TextureMaterialMode.VisualizeDistanceToAntagonistsMode);
-                    var diffTexture = viewerObject.GetTexture(2);
+                    viewerObject.SetTextureMaterialMode(DistanceTextureId, TextureMaterialMode.VisualizeDistanceToAntagonistsMode);
+                    var diffTexture = viewerObject.GetTexture(DistanceTextureId);
                     if (diffTexture != null)
                         diffTexture.CustomUserArea2 = diffTexture.CustomUserArea;
                 }
