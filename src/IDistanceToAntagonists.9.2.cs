@@ -259,19 +259,18 @@ namespace DentalHelperLib
                     {
                         totalbox.ExtendBy(p.BoundingBox);
                     }
-                    ABox3 t = totalbox;
                     // The image covers the parts' box plus the margin on each side of x and y, at
                     // the fixed resolution. Example: 12 mm extent plus 5 mm margin, divided by
                     // 0.025 mm, plus 1 gives 681 pixels.
-                    int image_w = (int)((t.Extends.x + DynamicRangeImageForceRecreateSize) / DynamicRangeImageResolution + 1);
-                    int image_h = (int)((t.Extends.y + DynamicRangeImageForceRecreateSize) / DynamicRangeImageResolution + 1);
+                    int image_w = (int)((totalbox.Extends.x + DynamicRangeImageForceRecreateSize) / DynamicRangeImageResolution + 1);
+                    int image_h = (int)((totalbox.Extends.y + DynamicRangeImageForceRecreateSize) / DynamicRangeImageResolution + 1);
 
                     if (this.ri != null)
                     {
                         // The existing image is reused until the new box outgrows the size at
                         // allocation by more than the margin on any axis. Smaller changes only
                         // clear and re-render into the same buffer.
-                        if (this.ri.IsDisposedViewerObject || t.Extends.x > (riBoxOnAlloc.Extends.x + DynamicRangeImageForceRecreateSize) || t.Extends.y > (riBoxOnAlloc.Extends.y + DynamicRangeImageForceRecreateSize) || t.Extends.z > (riBoxOnAlloc.Extends.z + DynamicRangeImageForceRecreateSize))
+                        if (this.ri.IsDisposedViewerObject || totalbox.Extends.x > (riBoxOnAlloc.Extends.x + DynamicRangeImageForceRecreateSize) || totalbox.Extends.y > (riBoxOnAlloc.Extends.y + DynamicRangeImageForceRecreateSize) || totalbox.Extends.z > (riBoxOnAlloc.Extends.z + DynamicRangeImageForceRecreateSize))
                         {
                             ri.Dispose();
                             this.ri = null;
@@ -285,8 +284,8 @@ namespace DentalHelperLib
 
                     if (this.ri == null)
                     {
-                        this.ri = new RangeImageObject(v, t.Extends.x + DynamicRangeImageForceRecreateSize, t.Extends.y + DynamicRangeImageForceRecreateSize, image_w, image_h);
-                        this.riBoxOnAlloc = t;
+                        this.ri = new RangeImageObject(v, totalbox.Extends.x + DynamicRangeImageForceRecreateSize, totalbox.Extends.y + DynamicRangeImageForceRecreateSize, image_w, image_h);
+                        this.riBoxOnAlloc = totalbox;
 
                         ri.SerializationDisabled = true;
                         IDistanceToAntagonists.ConfigureRangeImageGPUMode(ri, this.GPUAccelerationEnabled);
@@ -307,7 +306,7 @@ namespace DentalHelperLib
                         this.ri.MatrixToWorld *= Matrix4.Rotation(Vec3.AxisZ, -Vec3.AxisZ);
                     }
 
-                    this.ri.Location = t.Center;
+                    this.ri.Location = totalbox.Center;
                     // riBaseMatrix is the placement at render time. Later rigid jaw moves are
                     // applied on top of it, which only works while riJawTransformationMatrix
                     // records the jaw at this same moment.
