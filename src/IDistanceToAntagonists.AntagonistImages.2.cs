@@ -435,40 +435,40 @@ namespace DentalHelperLib {
 
                 bool debug = ApplicationSettings.DistanceToAntagonistDebugMode;
 
-                DeformableAntagonistImage q = null;
+                DeformableAntagonistImage deformableAntagonistImage = null;
                 lock (m_DeformableAntagonistImagesForToothNumbers) {
                     foreach (var t in forTheseTeeth)
-                        if (m_DeformableAntagonistImagesForToothNumbers.TryGetValue(t.ToothNumber, out q))
-                            if (q != null) {
+                        if (m_DeformableAntagonistImagesForToothNumbers.TryGetValue(t.ToothNumber, out deformableAntagonistImage))
+                            if (deformableAntagonistImage != null) {
                                 // An image is kept when only a lookup is wanted, or when it
                                 // matches the group exactly and is still alive. An image that
                                 // covers teeth outside the request is kept while it is alive.
-                                if (!createIfItDoesNotExist || q.Teeth.SequenceEqual(forTheseTeeth) && !q.IsDisposed)
+                                if (!createIfItDoesNotExist || deformableAntagonistImage.Teeth.SequenceEqual(forTheseTeeth) && !deformableAntagonistImage.IsDisposed)
                                     break;
-                                if (!q.Teeth.All(t => forTheseTeeth.Contains(t))) {
-                                    if (!q.IsDisposed)
+                                if (!deformableAntagonistImage.Teeth.All(t => forTheseTeeth.Contains(t))) {
+                                    if (!deformableAntagonistImage.IsDisposed)
                                         break;
                                 }
                                 else {
                                     // A stale image whose teeth all lie inside the request is
                                     // unregistered for every one of its teeth before being
                                     // disposed, so no entry points at a disposed object.
-                                    foreach (var dt in q.Teeth)
+                                    foreach (var dt in deformableAntagonistImage.Teeth)
                                         m_DeformableAntagonistImagesForToothNumbers[dt.ToothNumber] = null;
-                                    q.Dispose();
-                                    q = null;
+                                    deformableAntagonistImage.Dispose();
+                                    deformableAntagonistImage = null;
                                 }
                             }
                 }
                 // Adaptable images are never created in scan-data mode, and never when the group
                 // has no tooth parts to use.
-                if (q == null && createIfItDoesNotExist && !IsInDistanceToScanDataModeAndUsingRangeImage) {
+                if (deformableAntagonistImage == null && createIfItDoesNotExist && !IsInDistanceToScanDataModeAndUsingRangeImage) {
                     List<ToothPart> necessaryToothParts = DeformableAntagonistImage.GetNecessaryToothParts(forTheseTeeth);
                     if (necessaryToothParts != null && necessaryToothParts.Count > 0) {
-                        q = new DeformableAntagonistImage(this, forTheseTeeth);
+                        deformableAntagonistImage = new DeformableAntagonistImage(this, forTheseTeeth);
                         lock (m_DeformableAntagonistImagesForToothNumbers) {
                             foreach (var t in forTheseTeeth)
-                                m_DeformableAntagonistImagesForToothNumbers[t.ToothNumber] = q;
+                                m_DeformableAntagonistImagesForToothNumbers[t.ToothNumber] = deformableAntagonistImage;
                         }
                     }
                 }
@@ -493,26 +493,26 @@ namespace DentalHelperLib {
                     RangeImageObject r = forTheseTeethUpper ? m_NonDeformableAntagonistImageUpper : m_NonDeformableAntagonistImageLower;
                     if (r != null)
                         imgs.Add(r);
-                    if (q != null)
-                        imgs.Add(q);
+                    if (deformableAntagonistImage != null)
+                        imgs.Add(deformableAntagonistImage);
                 } else {
                     // A null result from UpdateIfNecessary means failure. The image is then
                     // unregistered and disposed, and only the fixed image is returned.
-                    bool? antagonistChanged = q == null ? null : q.UpdateIfNecessary();
-                    RangeImageObject rangeImage = q;
+                    bool? antagonistChanged = deformableAntagonistImage == null ? null : deformableAntagonistImage.UpdateIfNecessary();
+                    RangeImageObject rangeImage = deformableAntagonistImage;
                     if (antagonistChanged == null || rangeImage == null) {
                         // failure, should not happen
-                        if (q != null) {
+                        if (deformableAntagonistImage != null) {
                             lock (m_DeformableAntagonistImagesForToothNumbers) {
-                                foreach (var t in q.Teeth)
+                                foreach (var t in deformableAntagonistImage.Teeth)
                                     m_DeformableAntagonistImagesForToothNumbers[t.ToothNumber] = null;
                             }
-                            q.Dispose();
+                            deformableAntagonistImage.Dispose();
                         }
                         return imgs;
                     }
-                    if (q != null)
-                        imgs.Add(q);
+                    if (deformableAntagonistImage != null)
+                        imgs.Add(deformableAntagonistImage);
                     // Only a real change marks the group as changed, which avoids extra update
                     // rounds.
                     if (antagonistChanged != null && antagonistChanged == true) {
