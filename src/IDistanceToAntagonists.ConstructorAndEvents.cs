@@ -775,11 +775,11 @@ namespace DentalHelperLib
                 var leTeethAlsoInvolved = leTeeth;
                 if (e.EventRaisedForTheseTeeth != null && e.EventRaisedForTheseTeeth.Count > 0)
                 {
-                    var ate = e.EventRaisedForTheseTeeth.Where(t => !leTeeth.Contains(t)).ToList();
-                    if (ate.Count > 0)
+                    var additionalTeeth = e.EventRaisedForTheseTeeth.Where(t => !leTeeth.Contains(t)).ToList();
+                    if (additionalTeeth.Count > 0)
                     {
-                        leTeethAlsoInvolved.AddRange(ate);
-                        MarkAsChanged(ate, false);
+                        leTeethAlsoInvolved.AddRange(additionalTeeth);
+                        MarkAsChanged(additionalTeeth, false);
                     }
                 }
 
