@@ -479,9 +479,9 @@ namespace DentalHelperLib {
                     // nondeformable antagonist needed for fast image viewers is calculated
                     bool needTriggerUpdateInOppositeJaw = false;
                     lock (forTheseTeethUpper ? _GetStaticAntagonistImagesForJawUpperLock : _GetStaticAntagonistImagesForJawLowerLock) {
-                        var blub = GetStaticAntagonistImagesForJaw(jaw, forTheseTeethUpper, ref needTriggerUpdateInOppositeJaw);
-                        if (blub != null)
-                            imgs.Add(blub);
+                        var staticImage = GetStaticAntagonistImagesForJaw(jaw, forTheseTeethUpper, ref needTriggerUpdateInOppositeJaw);
+                        if (staticImage != null)
+                            imgs.Add(staticImage);
                     }
                     if (needTriggerUpdateInOppositeJaw)
                         MarkAsChangedJaw(forTheseTeethUpper, true);
