@@ -124,8 +124,8 @@ namespace DentalHelperLib
                 {
                     // EnableCancel decides whether the button is enabled again. With no helper or
                     // settings, it is enabled again by default.
-                    var ena = asyncHelper?.AsyncSettings?.EnableCancel;
-                    if (ena.GetValueOrDefault(true))
+                    var enableCancel = asyncHelper?.AsyncSettings?.EnableCancel;
+                    if (enableCancel.GetValueOrDefault(true))
                         this.btnAsyncCanel.IsEnabled = true;
                 }
                
