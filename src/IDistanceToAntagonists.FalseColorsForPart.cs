@@ -192,9 +192,9 @@ namespace DentalHelperLib
             // modes instead.
             int signedDistanceMode = GetSignedDistanceMode(Mode, part);
 
-            bool _debugIt7 = DentalData.Config.ApplicationSettings.DistanceToAntagonistDebugMode;
+            bool debugMode = DentalData.Config.ApplicationSettings.DistanceToAntagonistDebugMode;
             Stopwatch sw = null;
-            if (_debugIt7)
+            if (debugMode)
             {
                 sw = new Stopwatch();
                 sw.Start();
@@ -374,7 +374,7 @@ namespace DentalHelperLib
             {
                 sw.Stop();
             }
-            if (_debugIt7)
+            if (debugMode)
             {
                 // The per-run counter is raised with Interlocked, so concurrent passes still get
                 // distinct numbers in the trace.
