@@ -27,16 +27,16 @@ public static class BasicsHelper
             {
             // Math here resolves to the nested BasicsHelper.Math, not System.Math, so the vector
             // overload is used.
-            Vec3 test = Math.Clamp( v * 255, 0, 255 );
+            Vec3 clamped = Math.Clamp( v * 255, 0, 255 );
             // The int cast truncates after clamping, for example 0.5 * 255 = 127.5 gives 127.
-            return System.Drawing.Color.FromArgb( (int)test.x, (int)test.y, (int)test.z );
+            return System.Drawing.Color.FromArgb( (int)clamped.x, (int)clamped.y, (int)clamped.z );
             }
 
         public static System.Drawing.Color VecToColor(Vec4 v)
             {
-            Vec4 test = Math.Clamp( v * 255, 0, 255 );
+            Vec4 clamped = Math.Clamp( v * 255, 0, 255 );
             // Channel w is passed as alpha, the first argument of FromArgb.
-            return System.Drawing.Color.FromArgb( (int)test.w, (int)test.x, (int)test.y, (int)test.z );
+            return System.Drawing.Color.FromArgb( (int)clamped.w, (int)clamped.x, (int)clamped.y, (int)clamped.z );
             }
 
         }
