@@ -487,15 +487,15 @@ namespace ConstructionInfoFileXML
 		private void GetInsertionDirections(Jaw jaw, ToothPart toothPart, Matrix4 toothPartTransformation)
 		{
 			// Try to get from model
-			foreach (ToothPart temp in jaw.GetAllPartsByTypeOrderedByTypeList(ToothPartType.VOXELIZATIONINSERTIONDIRECTION))
+			foreach (ToothPart directionPart in jaw.GetAllPartsByTypeOrderedByTypeList(ToothPartType.VOXELIZATIONINSERTIONDIRECTION))
 			{
-				if (temp.IsLower ?? false)
+				if (directionPart.IsLower ?? false)
 				{
-					InsertionDirectionLowerJaw = temp.AxisOcclusal;
+					InsertionDirectionLowerJaw = directionPart.AxisOcclusal;
 				}
-				else if (temp.IsUpper ?? false)
+				else if (directionPart.IsUpper ?? false)
 				{
-					InsertionDirectionUpperJaw = temp.AxisOcclusal;
+					InsertionDirectionUpperJaw = directionPart.AxisOcclusal;
 				}
 			}
 			// Try to get from tooth
@@ -558,15 +558,15 @@ namespace ConstructionInfoFileXML
 		private void GetMarginLines(Jaw jaw, Matrix4 toothPartTransformation, ToothPart toothPartForStorage)
 		{
 			// Try to get from model
-			foreach (ToothPart temp in jaw.AllPartsOfType(DentalData.ToothPartType.BASEMODELSMARGINLINE))
+			foreach (ToothPart marginLinePart in jaw.AllPartsOfType(DentalData.ToothPartType.BASEMODELSMARGINLINE))
 			{
-				if (temp.IsUpper ?? false)
+				if (marginLinePart.IsUpper ?? false)
 				{
-					DentureBaseMarginLineUpper = new SplineCurveData(temp, "ProstheticBaseBoundary", toothPartTransformation);
+					DentureBaseMarginLineUpper = new SplineCurveData(marginLinePart, "ProstheticBaseBoundary", toothPartTransformation);
 				}
-				if (temp.IsLower ?? false)
+				if (marginLinePart.IsLower ?? false)
 				{
-					DentureBaseMarginLineLower = new SplineCurveData(temp, "ProstheticBaseBoundary", toothPartTransformation);
+					DentureBaseMarginLineLower = new SplineCurveData(marginLinePart, "ProstheticBaseBoundary", toothPartTransformation);
 				}
 			}
 			// Try to get from tooth
@@ -591,15 +591,15 @@ namespace ConstructionInfoFileXML
 		private void SetMarginLines(Jaw jawToAddTo, Matrix4 toothPartTransformationMatrix, ToothPart toothPartForStorage)
 		{
 			// Set if part present
-			foreach (ToothPart temp in jawToAddTo.AllPartsOfType(ToothPartType.BASEMODELSMARGINLINE))
+			foreach (ToothPart marginLinePart in jawToAddTo.AllPartsOfType(ToothPartType.BASEMODELSMARGINLINE))
 			{
-				if (temp.IsUpper ?? false)
+				if (marginLinePart.IsUpper ?? false)
 				{
-					DentureBaseMarginLineUpper?.SetMeshData(temp, "ProstheticBaseBoundary", toothPartTransformationMatrix);
+					DentureBaseMarginLineUpper?.SetMeshData(marginLinePart, "ProstheticBaseBoundary", toothPartTransformationMatrix);
 				}
-				if (temp.IsLower ?? false)
+				if (marginLinePart.IsLower ?? false)
 				{
-					DentureBaseMarginLineLower?.SetMeshData(temp, "ProstheticBaseBoundary", toothPartTransformationMatrix);
+					DentureBaseMarginLineLower?.SetMeshData(marginLinePart, "ProstheticBaseBoundary", toothPartTransformationMatrix);
 				}
 			}
 			// Set if data present
@@ -625,11 +625,11 @@ namespace ConstructionInfoFileXML
 			// The list returned by AllPartsOfType has the storage part appended to it; this
 			// assumes the call returns a list the caller may change.
 			toLoopThrough.Add(toothPartForStorage);
-			foreach (ToothPart temp in toLoopThrough)
+			foreach (ToothPart part in toLoopThrough)
 			{
-				SplineCurveData.ClearMetaData(temp, "ProstheticBaseBoundary");
-				SplineCurveData.ClearMetaData(temp, "ProstheticBaseBoundaryLower");
-				SplineCurveData.ClearMetaData(temp, "ProstheticBaseBoundaryUpper");
+				SplineCurveData.ClearMetaData(part, "ProstheticBaseBoundary");
+				SplineCurveData.ClearMetaData(part, "ProstheticBaseBoundaryLower");
+				SplineCurveData.ClearMetaData(part, "ProstheticBaseBoundaryUpper");
 			}
 		}
 
