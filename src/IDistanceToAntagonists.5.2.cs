@@ -363,12 +363,12 @@ namespace DentalHelperLib
 				{
 					// Existing antagonist images may be kept only when the mesh data is unchanged
 					// and just the transformation moved.
-					bool but = DentalData.Config.ApplicationSettings.DistanceToAntagonistFastUpdateOnAntagonistMovementPreserveInitialImages && !VertexPositionDataChanged && !TriangleIndexDataChanged;
-					if (but)
+					bool forceAlreadyUpdateNOW = DentalData.Config.ApplicationSettings.DistanceToAntagonistFastUpdateOnAntagonistMovementPreserveInitialImages && !VertexPositionDataChanged && !TriangleIndexDataChanged;
+					if (forceAlreadyUpdateNOW)
 					{
 						if (!part.IsLower.HasValue || part.IsDisposedViewerObject || part.TriangleCount==0)
 						{
-							but = false;
+							forceAlreadyUpdateNOW = false;
 						}
 						else
 						{
@@ -386,7 +386,7 @@ namespace DentalHelperLib
 									matrixRelToJawOld = Matrix4.Identity;
 								}
 							}
-							if (but)
+							if (forceAlreadyUpdateNOW)
 							{
 								var jawMatrix = part.CurrentJawTransformation;
 								var invJawMatrix = jawMatrix.isIdentity ? Matrix4.Identity : jawMatrix.Inverse();
@@ -403,16 +403,16 @@ namespace DentalHelperLib
 								}
 								if (!matrix.isAlmostEqual_SinglePrecision(matrixRelToJawOld))
 								{
-									but = false;
+									forceAlreadyUpdateNOW = false;
 								}
 								else
 								{
-									but = true;
+									forceAlreadyUpdateNOW = true;
 								}
 							}
 						}
 					}
-					if (but)
+					if (forceAlreadyUpdateNOW)
 					{
 						// A part known not to be lower marks the lower flags, and a part known not
 						// to be upper marks the upper flags. A part with an unknown jaw marks
