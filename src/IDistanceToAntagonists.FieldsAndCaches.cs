@@ -501,10 +501,10 @@ namespace DentalHelperLib
             }
             if (alsoCheckJawMovementTransformationMatrixChangedCase && rangeImage != null)
             {
-                var m = CalculateStaticAntagonistImagesForJawExistingImageNewMatrixToWorld(jaw, isUpper);
-                if (m.HasValue)
+                var newMatrixToWorld = CalculateStaticAntagonistImagesForJawExistingImageNewMatrixToWorld(jaw, isUpper);
+                if (newMatrixToWorld.HasValue)
                 {
-                    if (rangeImage.MatrixToWorld.isAlmostEqual_SinglePrecision(m.Value) == false)
+                    if (rangeImage.MatrixToWorld.isAlmostEqual_SinglePrecision(newMatrixToWorld.Value) == false)
                     {
                         return true;
                     }
@@ -568,8 +568,8 @@ namespace DentalHelperLib
                         if (thisTransformationMinusRangeImageRefTransformation.isNaN_Or_Infinity == false && thisTransformationMinusRangeImageRefTransformation.isZero == false &&
                             thisTransformationMinusRangeImageRefTransformation.isAlmostEqual_SinglePrecision(Matrix4.Identity) == false)
                         {
-                            var d = thisTransformationMinusRangeImageRefTransformation.MultDirMatrix(Vec3.AxisZ).CalculateInnerAngle(Vec3.AxisZ) * (180d / System.Math.PI);
-                            if (d > DentalData.Config.ApplicationSettings.DistanceToAntagonistFastUpdateOnAntagonistMovementPreserveInitialImagesMaxZAngle)
+                            var zAngleDegrees = thisTransformationMinusRangeImageRefTransformation.MultDirMatrix(Vec3.AxisZ).CalculateInnerAngle(Vec3.AxisZ) * (180d / System.Math.PI);
+                            if (zAngleDegrees > DentalData.Config.ApplicationSettings.DistanceToAntagonistFastUpdateOnAntagonistMovementPreserveInitialImagesMaxZAngle)
                             {
                                 return true;
                             }
