@@ -585,18 +585,18 @@ namespace DentalData
                                 Dictionary<string, Color> teethColor = jawToAddTo.smileDesignSettings.colors;
                                 // Colour keywords already on the jaw are never overwritten. Across
                                 // teeth, the first tooth that supplies a keyword wins.
-                                foreach (var o in ciColor)
+                                foreach (var colorEntry in ciColor)
                                 {
-                                    if (!string.IsNullOrWhiteSpace(o.Keyword) && !string.IsNullOrWhiteSpace(o.Color) && !teethColor.ContainsKey(o.Keyword))
+                                    if (!string.IsNullOrWhiteSpace(colorEntry.Keyword) && !string.IsNullOrWhiteSpace(colorEntry.Color) && !teethColor.ContainsKey(colorEntry.Keyword))
                                     {
                                         try
                                         {
                                             // could need color code an html notation
-                                            teethColor[o.Keyword] = ColorTranslator.FromHtml(o.Color);
+                                            teethColor[colorEntry.Keyword] = ColorTranslator.FromHtml(colorEntry.Color);
                                         }
                                         catch (Exception e)
                                         {
-                                            ErrorReporting.AddSessionEvent("SmileDesignColorParsingFailedWaring(Keyword=" + o.Keyword + "\", Color=" + o.Color + "\", Exception=" + DentalConfig.Utils.ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(e) + " )");
+                                            ErrorReporting.AddSessionEvent("SmileDesignColorParsingFailedWaring(Keyword=" + colorEntry.Keyword + "\", Color=" + colorEntry.Color + "\", Exception=" + DentalConfig.Utils.ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(e) + " )");
                                         }
                                     }
                                 }
