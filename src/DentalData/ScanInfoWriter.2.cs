@@ -264,34 +264,34 @@ namespace DentalData
                     {
                         if (tooth.ToothColorSmileDesignSpecified)
                         {
-                            var arr = tooth.ToothColorSmileDesign.SmileDesignColors;
-                            if (arr != null && arr.Count > 0)
+                            var ciColor = tooth.ToothColorSmileDesign.SmileDesignColors;
+                            if (ciColor != null && ciColor.Count > 0)
                             {
                                 if (jawToAddTo.smileDesignSettings == null)
                                     jawToAddTo.smileDesignSettings = new Jaw.SmileDesignSettings();
                                 if (jawToAddTo.smileDesignSettings.colors == null)
                                     jawToAddTo.smileDesignSettings.colors = new Dictionary<string, Color>();
 
-                                var dict = jawToAddTo.smileDesignSettings.colors;
+                                var teethColor = jawToAddTo.smileDesignSettings.colors;
 
-                                foreach (var kv in arr)
+                                foreach (var colorEntry in ciColor)
                                 {
                                     // Only the first colour per keyword is kept, across all teeth
                                     // and any colours already on the jaw. Later duplicates are
                                     // ignored.
-                                    if (!string.IsNullOrWhiteSpace(kv.Keyword) && !string.IsNullOrWhiteSpace(kv.Color)
-                                        && !dict.ContainsKey(kv.Keyword))
+                                    if (!string.IsNullOrWhiteSpace(colorEntry.Keyword) && !string.IsNullOrWhiteSpace(colorEntry.Color)
+                                        && !teethColor.ContainsKey(colorEntry.Keyword))
                                     {
                                         try
                                         {
                                             // Accepts HTML colour notation. A bad value throws, is
                                             // logged, and skips only that entry.
-                                            dict[kv.Keyword] = ColorTranslator.FromHtml(kv.Color);
+                                            teethColor[colorEntry.Keyword] = ColorTranslator.FromHtml(colorEntry.Color);
                                         }
                                         catch (Exception e)
                                         {
-                                            DentalConfig.ErrorReporting.AddSessionEvent("SmileDesignColorParsingFailedWaring(Keyword=" + kv.Keyword + "\", " +
-                                                "Color=" + kv.Color + "\", " +
+                                            DentalConfig.ErrorReporting.AddSessionEvent("SmileDesignColorParsingFailedWaring(Keyword=" + colorEntry.Keyword + "\", " +
+                                                "Color=" + colorEntry.Color + "\", " +
                                                 "Exception=" + ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(e) + " )");
                                         }
                                     }
