@@ -47,14 +47,14 @@ namespace DentalHelperLib
             string prefix = "UNDEFINED, ";
             foreach (var label in labels)
             {
-                var str = label.ToString();
-                if (str.StartsWith(prefix))
+                var name = label.ToString();
+                if (name.StartsWith(prefix))
                 {
-                    str = str.Substring(prefix.Length);
+                    name = name.Substring(prefix.Length);
                 }
 
                 ComboBoxItem item = new ComboBoxItem();
-                item.Content = str;
+                item.Content = name;
                 item.Tag = label;
                 LabelComboBox.Items.Add(item);
 
