@@ -259,19 +259,18 @@ namespace DentalHelperLib
                     {
                         totalbox.ExtendBy(p.BoundingBox);
                     }
-                    ABox3 t = totalbox;
                     // The image covers the parts' box plus the margin on each side of x and y, at
                     // the fixed resolution. Example: 12 mm extent plus 5 mm margin, divided by
                     // 0.025 mm, plus 1 gives 681 pixels.
-                    int image_w = (int)((t.Extends.x + DynamicRangeImageForceRecreateSize) / DynamicRangeImageResolution + 1);
-                    int image_h = (int)((t.Extends.y + DynamicRangeImageForceRecreateSize) / DynamicRangeImageResolution + 1);
+                    int image_w = (int)((totalbox.Extends.x + DynamicRangeImageForceRecreateSize) / DynamicRangeImageResolution + 1);
+                    int image_h = (int)((totalbox.Extends.y + DynamicRangeImageForceRecreateSize) / DynamicRangeImageResolution + 1);
 
                     if (this.ri != null)
                     {
                         // The existing image is reused until the new box outgrows the size at
                         // allocation by more than the margin on any axis. Smaller changes only
                         // clear and re-render into the same buffer.
-                        if (this.ri.IsDisposedViewerObject || t.Extends.x > (riBoxOnAlloc.Extends.x + DynamicRangeImageForceRecreateSize) || t.Extends.y > (riBoxOnAlloc.Extends.y + DynamicRangeImageForceRecreateSize) || t.Extends.z > (riBoxOnAlloc.Extends.z + DynamicRangeImageForceRecreateSize))
+                        if (this.ri.IsDisposedViewerObject || totalbox.Extends.x > (riBoxOnAlloc.Extends.x + DynamicRangeImageForceRecreateSize) || totalbox.Extends.y > (riBoxOnAlloc.Extends.y + DynamicRangeImageForceRecreateSize) || totalbox.Extends.z > (riBoxOnAlloc.Extends.z + DynamicRangeImageForceRecreateSize))
                         {
                             ri.Dispose();
                             this.ri = null;
@@ -285,8 +284,8 @@ namespace DentalHelperLib
 
                     if (this.ri == null)
                     {
-                        this.ri = new RangeImageObject(v, t.Extends.x + DynamicRangeImageForceRecreateSize, t.Extends.y + DynamicRangeImageForceRecreateSize, image_w, image_h);
-                        this.riBoxOnAlloc = t;
+                        this.ri = new RangeImageObject(v, totalbox.Extends.x + DynamicRangeImageForceRecreateSize, totalbox.Extends.y + DynamicRangeImageForceRecreateSize, image_w, image_h);
+                        this.riBoxOnAlloc = totalbox;
 
                         ri.SerializationDisabled = true;
                         IDistanceToAntagonists.ConfigureRangeImageGPUMode(ri, this.GPUAccelerationEnabled);
@@ -307,7 +306,7 @@ namespace DentalHelperLib
                         this.ri.MatrixToWorld *= Matrix4.Rotation(Vec3.AxisZ, -Vec3.AxisZ);
                     }
 
-                    this.ri.Location = t.Center;
+                    this.ri.Location = totalbox.Center;
                     // riBaseMatrix is the placement at render time. Later rigid jaw moves are
                     // applied on top of it, which only works while riJawTransformationMatrix
                     // records the jaw at this same moment.
@@ -462,7 +461,7 @@ namespace DentalHelperLib
                 Vec3 occlusal = ForThisTooth.AxisOcclusal;
 
                 if (occlusal.isNaN_Or_Infinity || occlusal.isZeroVector) return null;
-                ABox3 ret2 = ABox3.EmptyBox;
+                ABox3 box = ABox3.EmptyBox;
 
                 foreach (ToothPart part in ForThisTooth.Parts)
                 {
@@ -471,48 +470,48 @@ namespace DentalHelperLib
                     if (NonDeformableToothPartTypesInStaticImages.Contains(part.PartType)) continue;
                     if (part.Teeth.Count == 1 || (DeformableToothParts.Contains(part.PartType)) && (part.PartType != ToothPartType.PreparationOpenBottom && part.PartType != ToothPartType.Implant && part.PartType != ToothPartType.Implant_Unused1 && part.PartType != ToothPartType.Root_Unused3)) 
                     {
-                        ret2.ExtendBy(part.BoundingBox);
+                        box.ExtendBy(part.BoundingBox);
                     }
                 }
-                if (ret2.IsEmpty)
+                if (box.IsEmpty)
                 {
                     foreach (ToothPart part in ForThisTooth.Parts)
                     {
                         if (AlwaysIgnoreParts.Contains(part.PartType)) continue;
                         if (NonDeformableToothPartTypesInStaticImages.Contains(part.PartType)) continue;
-                        ret2.ExtendBy(part.BoundingBox);
+                        box.ExtendBy(part.BoundingBox);
                     }
                 }
-                if (ret2.IsEmpty) return null;
-                double toret = 5.0;
-                return ret2.GetExtendedAxisLengthOffset(toret);
+                if (box.IsEmpty) return null;
+                double displayPercentage = 5.0;
+                return box.GetExtendedAxisLengthOffset(displayPercentage);
             }
 
             /// <summary>
             /// Returns the union of the per-tooth boxes, or null when no tooth gives a non-empty
             /// box. Callers taking .Value must handle that null.
             /// </summary>
-            private static System.Nullable<ABox3> EstimateLargestToothBox(List<Tooth> ForTheseTeeth)
+            private static System.Nullable<ABox3> EstimateLargestToothBox(List<Tooth> forTheseTeeth)
             {
-                if (ForTheseTeeth == null || ForTheseTeeth.Count == 0) return null;
-                ABox3 ret2 = ABox3.EmptyBox;
-                foreach (Tooth curtooth in ForTheseTeeth)
+                if (forTheseTeeth == null || forTheseTeeth.Count == 0) return null;
+                ABox3 largestBox = ABox3.EmptyBox;
+                foreach (Tooth tooth in forTheseTeeth)
                 {
-                    ABox3? b = EstimateLargestToothBox(curtooth);
-                    if (b.HasValue)
+                    ABox3? toothBox = EstimateLargestToothBox(tooth);
+                    if (toothBox.HasValue)
                     {
-                        if (!b.Value.IsEmpty)
+                        if (!toothBox.Value.IsEmpty)
                         {
-                            if (ret2.IsEmpty) ret2 = b.Value;
-                            else ret2.ExtendBy(b.Value);
+                            if (largestBox.IsEmpty) largestBox = toothBox.Value;
+                            else largestBox.ExtendBy(toothBox.Value);
                         }
                     }
                 }
-                if (ret2.IsEmpty)
+                if (largestBox.IsEmpty)
                 {
                     return null;
                 }
-                return ret2;
+                return largestBox;
             }
 
 

@@ -224,14 +224,14 @@ namespace DentalHelperLib
                         // one group.
                         if (Viewer.CustomerID == 0)
                         {
-                            List<ToothList> listsAsCandidatesForUpdate2 = new();
+                            List<ToothList> checkedLists = new();
                             foreach (var t in newDict.Keys)
                             {
                                 var tl = newDict[t];
                                 Trace.Assert(tl.Contains(t), "tl.Contains(t)");
-                                if (!listsAsCandidatesForUpdate2.Contains(tl))
+                                if (!checkedLists.Contains(tl))
                                 {
-                                    listsAsCandidatesForUpdate2.Add(tl);
+                                    checkedLists.Add(tl);
                                 }
                                 foreach (var t2 in tl)
                                 {
@@ -239,9 +239,9 @@ namespace DentalHelperLib
                                 }
                             }
 
-                            foreach (var forTheseTeeth in listsAsCandidatesForUpdate2)
+                            foreach (var forTheseTeeth in checkedLists)
                             {
-                                Trace.Assert(!listsAsCandidatesForUpdate2.Any(lc =>
+                                Trace.Assert(!checkedLists.Any(lc =>
                                     !ReferenceEquals(lc, forTheseTeeth) && lc.TeethSharedWith(forTheseTeeth).Count > 0),
                                     "!listsAsCandidatesForUpdate.Any(lc =>\n" +
                                 "                                !ReferenceEquals(lc, forTheseTeeth) && lc.TeethSharedWith(forTheseTeeth).Count > 0)");
@@ -476,11 +476,11 @@ namespace DentalHelperLib
             // Parts that list the changed part as an additional dependency are marked as well.
             lock (_additionalPartsToRespectOnMeshChanging)
             {
-                foreach (var part2 in _additionalPartsToRespectOnMeshChanging.Keys)
+                foreach (var key in _additionalPartsToRespectOnMeshChanging.Keys)
                 {
-                    if (_additionalPartsToRespectOnMeshChanging[part2].Contains(part))
+                    if (_additionalPartsToRespectOnMeshChanging[key].Contains(part))
                     {
-                        MarkAsChanged(part2, false);
+                        MarkAsChanged(key, false);
                     }
                 }
             }
@@ -509,11 +509,11 @@ namespace DentalHelperLib
                 {
                     MarkAsChanged(part, false);
                 }
-                foreach (var part2 in _additionalPartsToRespectOnMeshChanging.Keys)
+                foreach (var key in _additionalPartsToRespectOnMeshChanging.Keys)
                 {
-                    if (_additionalPartsToRespectOnMeshChanging[part2].Contains(part))
+                    if (_additionalPartsToRespectOnMeshChanging[key].Contains(part))
                     {
-                        MarkAsChanged(part2, false);
+                        MarkAsChanged(key, false);
                     }
                 }
             }
@@ -653,11 +653,11 @@ namespace DentalHelperLib
                 var leTeethAlsoInvolved = leTeeth;
                 if (e.EventRaisedForTheseTeeth != null && e.EventRaisedForTheseTeeth.Count > 0)
                 {
-                    var ate = e.EventRaisedForTheseTeeth.Where(t => !leTeeth.Contains(t)).ToList();
-                    if (ate.Count > 0)
+                    var additionalTeeth = e.EventRaisedForTheseTeeth.Where(t => !leTeeth.Contains(t)).ToList();
+                    if (additionalTeeth.Count > 0)
                     {
-                        leTeethAlsoInvolved.AddRange(ate);
-                        MarkAsChanged(ate, false);
+                        leTeethAlsoInvolved.AddRange(additionalTeeth);
+                        MarkAsChanged(additionalTeeth, false);
                     }
                 }
 

@@ -264,34 +264,34 @@ namespace DentalData
                     {
                         if (tooth.ToothColorSmileDesignSpecified)
                         {
-                            var arr = tooth.ToothColorSmileDesign.SmileDesignColors;
-                            if (arr != null && arr.Count > 0)
+                            var ciColor = tooth.ToothColorSmileDesign.SmileDesignColors;
+                            if (ciColor != null && ciColor.Count > 0)
                             {
                                 if (jawToAddTo.smileDesignSettings == null)
                                     jawToAddTo.smileDesignSettings = new Jaw.SmileDesignSettings();
                                 if (jawToAddTo.smileDesignSettings.colors == null)
                                     jawToAddTo.smileDesignSettings.colors = new Dictionary<string, Color>();
 
-                                var dict = jawToAddTo.smileDesignSettings.colors;
+                                var teethColor = jawToAddTo.smileDesignSettings.colors;
 
-                                foreach (var kv in arr)
+                                foreach (var colorEntry in ciColor)
                                 {
                                     // Only the first colour per keyword is kept, across all teeth
                                     // and any colours already on the jaw. Later duplicates are
                                     // ignored.
-                                    if (!string.IsNullOrWhiteSpace(kv.Keyword) && !string.IsNullOrWhiteSpace(kv.Color)
-                                        && !dict.ContainsKey(kv.Keyword))
+                                    if (!string.IsNullOrWhiteSpace(colorEntry.Keyword) && !string.IsNullOrWhiteSpace(colorEntry.Color)
+                                        && !teethColor.ContainsKey(colorEntry.Keyword))
                                     {
                                         try
                                         {
                                             // Accepts HTML colour notation. A bad value throws, is
                                             // logged, and skips only that entry.
-                                            dict[kv.Keyword] = ColorTranslator.FromHtml(kv.Color);
+                                            teethColor[colorEntry.Keyword] = ColorTranslator.FromHtml(colorEntry.Color);
                                         }
                                         catch (Exception e)
                                         {
-                                            DentalConfig.ErrorReporting.AddSessionEvent("SmileDesignColorParsingFailedWaring(Keyword=" + kv.Keyword + "\", " +
-                                                "Color=" + kv.Color + "\", " +
+                                            DentalConfig.ErrorReporting.AddSessionEvent("SmileDesignColorParsingFailedWaring(Keyword=" + colorEntry.Keyword + "\", " +
+                                                "Color=" + colorEntry.Color + "\", " +
                                                 "Exception=" + ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(e) + " )");
                                         }
                                     }
@@ -331,15 +331,15 @@ namespace DentalData
 
                             if (!ident.isNaN_Or_Infinity && !ident.isZero)
                             {
-                                var list = myScanInfo.ScanFiles.Where(sf => sf.ToothNumbers != null && sf.ToothNumbers.Contains(t.ToothNumber) && sf.PartType == jawPart.PartType.ToString()).ToList();
+                                var matchScanFileList = myScanInfo.ScanFiles.Where(sf => sf.ToothNumbers != null && sf.ToothNumbers.Contains(t.ToothNumber) && sf.PartType == jawPart.PartType.ToString()).ToList();
                                 // A match must be unique. Several scan files covering the same
                                 // tooth and part type are treated as ambiguous and skipped.
-                                if (list.Count == 1)
+                                if (matchScanFileList.Count == 1)
                                 {
-                                    var x = list[0];
-                                    if (x != null && x.DirectionToFrontTeethDefined == true)
+                                    var scanFile = matchScanFileList[0];
+                                    if (scanFile != null && scanFile.DirectionToFrontTeethDefined == true)
                                     {
-                                        Vec3 axisN = x.DirectionToFrontTeeth ?? Vec3.Zero;
+                                        Vec3 axisN = scanFile.DirectionToFrontTeeth ?? Vec3.Zero;
                                         Vec3 axisNInScene = ident.MultDirMatrix(axisN);
 
                                         jawToAddTo.AxisNasal = axisNInScene;
@@ -522,10 +522,10 @@ namespace DentalData
                                     }
                                     else if (Config.ApplicationSettings.ImportScanInfo_AxisInsertionFallBackToAxis)
                                     {
-                                        Vec3 axis2 = mytooth.Axis;
-                                        if (!(axis2.isZeroVector || axis2.isNaN_Or_Infinity))
+                                        Vec3 fallbackAxis = mytooth.Axis;
+                                        if (!(fallbackAxis.isZeroVector || fallbackAxis.isNaN_Or_Infinity))
                                         {
-                                            axisRaw = axis2;
+                                            axisRaw = fallbackAxis;
                                             // The fallback axis is stored relative to
                                             // MatrixToScanDataFiles and optional per-tooth Z
                                             // rotation. Inverting that product and then applying
@@ -541,7 +541,7 @@ namespace DentalData
 
                                             invFile *= marginProjectFileToScene;
 
-                                            axis = invFile.MultDirMatrix(axis2);
+                                            axis = invFile.MultDirMatrix(fallbackAxis);
                                             axisFound = true;
                                         }
                                     }
@@ -995,21 +995,19 @@ namespace DentalData
             if (askUserToOverwrite == true)
             {
                 {
-                    var test1 = remainingParts;
-
-                    var test2 = new List<ToothPart>();
+                    var partsReallyToBeWritten = new List<ToothPart>();
 
                     string allExisting = "";
 
-                    foreach (var tp in test1)
+                    foreach (var tp in remainingParts)
                     {
-                        var temp = DentalProjectFileWriter.GetPreviouslyExportedExistingToothModelFileNamesInProjectDirForTooth(tp.Tooth, tp.PartType);
-                        if (temp != null && temp.Count > 0)
+                        var fileNamesFound = DentalProjectFileWriter.GetPreviouslyExportedExistingToothModelFileNamesInProjectDirForTooth(tp.Tooth, tp.PartType);
+                        if (fileNamesFound != null && fileNamesFound.Count > 0)
                         {
-                            allExisting += tp.Name + " (" + string.Join(", ", temp.Select(o => Path.GetFileName(o))) + ")";
+                            allExisting += tp.Name + " (" + string.Join(", ", fileNamesFound.Select(o => Path.GetFileName(o))) + ")";
                             if (allExisting.Length > 0)
                                 allExisting += Environment.NewLine;
-                            test2.Add(tp);
+                            partsReallyToBeWritten.Add(tp);
                         }
                     }
 
@@ -1036,7 +1034,7 @@ namespace DentalData
                         }
                         else
                         {
-                            var consolidatedPartList = ToothPart.GenerateUserConsolidatedReadableStringForListOfToothParts(test2, "," + Environment.NewLine);
+                            var consolidatedPartList = ToothPart.GenerateUserConsolidatedReadableStringForListOfToothParts(partsReallyToBeWritten, "," + Environment.NewLine);
 
                             var items = new List<MultiMessageBoxItemData>()
                             {
@@ -1114,10 +1112,10 @@ namespace DentalData
                 using (new HourGlassHolder())
                 {
                     string succMessage = null, listAllSaved = null;
-                    var temp = DentalProjectFileWriter.ExportToothModelsToProjectDir(jaw, false, ref succMessage, ref listAllSaved, partTypes: typesToUse, askUserToOverwrite: false, partsToConsider: remainingParts, allowClearCache: null);
+                    var kandidatesWichWereExportedSuccessfully = DentalProjectFileWriter.ExportToothModelsToProjectDir(jaw, false, ref succMessage, ref listAllSaved, partTypes: typesToUse, askUserToOverwrite: false, partsToConsider: remainingParts, allowClearCache: null);
                     // Treated as a failure when nothing was saved, an error message came back, or
                     // the saved list is empty.
-                    if (temp == null || temp.Count == 0 || !string.IsNullOrWhiteSpace(succMessage) || string.IsNullOrWhiteSpace(listAllSaved))
+                    if (kandidatesWichWereExportedSuccessfully == null || kandidatesWichWereExportedSuccessfully.Count == 0 || !string.IsNullOrWhiteSpace(succMessage) || string.IsNullOrWhiteSpace(listAllSaved))
                     {
                         // An error message is shown even when notifications are turned off.
                         if ((showNotificatioOrNull ?? Config.ApplicationSettings.SaveToothModelsAutomaticallyShowNotification) || !string.IsNullOrWhiteSpace(succMessage))
@@ -1131,11 +1129,11 @@ namespace DentalData
                     else
                     {
                         {
-                            var list = temp.Keys.ToList();
-                            ToothSorter.SortTeethAlongJaw(list);
+                            var partsReallyExported = kandidatesWichWereExportedSuccessfully.Keys.ToList();
+                            ToothSorter.SortTeethAlongJaw(partsReallyExported);
                             if (showNotificatioOrNull ?? Config.ApplicationSettings.SaveToothModelsAutomaticallyShowNotification)
                             {
-                                var partsString = ToothPart.GenerateUserConsolidatedReadableStringForListOfToothParts(list, "," + Environment.NewLine);
+                                var partsString = ToothPart.GenerateUserConsolidatedReadableStringForListOfToothParts(partsReallyExported, "," + Environment.NewLine);
 
                                 if (Config.ApplicationSettings.SaveToothModelsAutomaticallyShowNotificationAdvanced)
                                 {
@@ -1150,7 +1148,7 @@ namespace DentalData
                             {
                                 ExportScanInfoIfDesired(jaw, true);
                             }
-                            return list;
+                            return partsReallyExported;
                         }
                     }
                 }
