@@ -80,7 +80,9 @@ namespace DentalBaseDotNet
         public void SetRenderEffectAndRenderMaterialAndAllVisualPropertiesFrom(ViewerObject other) { }
         public static class TextureRegion
         {
-            public const int FIRST_USER = 16;
+            // The false-colour texture slot: the older copy of the antagonist-distance code passes 2
+            // where the built copy names FIRST_USER, next to its own DistanceTextureId = 2.
+            public const int FIRST_USER = 2;
         }
         public object Tag { get; set; }
         /// <summary>The opacity, negative when hidden.</summary>
