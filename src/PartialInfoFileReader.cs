@@ -422,7 +422,7 @@ namespace DentalHelperLib
                                 drillHoleToAdd.CurveBottom = importedToothInfo.MarginDrillHole;
                               }
                               drillHoleToAdd.Center = importedToothInfo.ScrewChannelStart.isNaN_Or_Infinity ? importedToothInfo.ScrewCenter : importedToothInfo.ScrewChannelStart;
-                              drillHoleToAdd.CenterOfBottom = importedToothInfo.ScrewChannelStart.isNaN_Or_Infinity ? drillHoleToAdd.CenterOfTop : importedToothInfo.ScrewChannelStart;
+                              drillHoleToAdd.CenterOfBottom = importedToothInfo.ScrewChannelStart.isNaN_Or_Infinity ? drillHoleToAdd.Center : importedToothInfo.ScrewChannelStart;
                               drillHoleToAdd.CenterOfTop = importedToothInfo.ScrewChannelEnd.isNaN_Or_Infinity ? drillHoleToAdd.Center : importedToothInfo.ScrewChannelEnd;
                               // The radius stays NaN unless a bottom curve gives a non-empty box.
                               // It is the mean of the first two box axis lengths: 2.0 and 2.4 give
