@@ -688,7 +688,7 @@ namespace DentalHelperLib
                 count += 2;
             }
 
-            return count;
+            return count - 2;
         }
 
         public void DoScrollStep(bool isLeftNerve, bool isStepForward = true, bool isBackStackUsed = true)

@@ -541,7 +541,7 @@ namespace DentalHelperLib
 
                 n += 2;
             }
-            return n;
+            return n - 2;
         }
 
         public void DoScrollStep(bool isLeftNerve, bool isStepForward= true, bool isBackStackUsed= true)
