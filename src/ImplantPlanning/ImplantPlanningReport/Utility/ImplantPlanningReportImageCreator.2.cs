@@ -358,10 +358,10 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
             Vec3 up = Jaw.ImplantPlanningData.JawAxisTop * 40.0;
             Vec3 x = dir.Cross(up).GetNormalized() * 30.0;
             Vec3 bottomLeft = implantInfo.ImplantCenter - (up + x) * 0.5;
-            // The series starts half its total length before the implant. With 5 images and step
-            // 1, the shift is 2.5 and the recorded offsets are −2.5, −1.5, −0.5, 0.5, 1.5. With 4
-            // images they are −2, −1, 0, 1.
-            double shiftInNumberOfIntervals = ((double)numberOfImages * stepSize) / 2.0;
+            // The series starts half the span from its first to its last slice before the implant.
+            // With 5 images and step 1, the shift is 2 and the recorded offsets are −2, −1, 0, 1,
+            // 2. With 4 images they are −1.5, −0.5, 0.5, 1.5.
+            double shiftInNumberOfIntervals = ((double)(numberOfImages - 1) * stepSize) / 2.0;
             x -= dir * shiftInNumberOfIntervals;
             bottomLeft -= dir * shiftInNumberOfIntervals;
             List<ViewerObject> visibleObjects = (from t in Jaw.AllPartsOfTypes(ToothPartTypeCollection.DrawnOnCrossSectionScreenshotInReport)

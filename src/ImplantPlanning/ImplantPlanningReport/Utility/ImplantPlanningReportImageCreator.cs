@@ -410,10 +410,10 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
             Vec3 x = dir.Cross(up).GetNormalized() * 30.0;
             Vec3 bottomLeft = implantInfo.ImplantCenter - (up + x) * 0.5;
 
-            // Half the total span, in world units and computed in floating point: 5 images at step
-            // 0.5 give 1.25. Both x and bottomLeft start that far back along dir and move forward
-            // by stepSize for each image.
-            double shiftInNumberOfIntervals = numberOfImages * stepSize / 2;
+            // Half the span from the first to the last image, in world units and computed in
+            // floating point: 5 images at step 0.5 give 1. Both x and bottomLeft start that far
+            // back along dir and move forward by stepSize for each image.
+            double shiftInNumberOfIntervals = (numberOfImages - 1) * stepSize / 2;
             x = x - dir * shiftInNumberOfIntervals;
             bottomLeft = bottomLeft - dir * shiftInNumberOfIntervals;
 
@@ -437,8 +437,8 @@ namespace DentalHelperLib.ImplantPlanning.ImplantPlanningReport.Utility
                     Brush borderColor = Brushes.Blue;
                     // The stored offset is -shiftInNumberOfIntervals. Red means before the center,
                     // green after it, and blue only an offset of exactly 0. With 5 images at step
-                    // 0.5 the offsets are -1.25, -0.75, -0.25, 0.25 and 0.75, so none is blue.
-                    // With 4 images at step 1 they are -2, -1, 0 and 1.
+                    // 0.5 the offsets are -1, -0.5, 0, 0.5 and 1, so the middle one is blue. With
+                    // 4 images at step 1 they are -1.5, -0.5, 0.5 and 1.5, so none is blue.
                     if (-shiftInNumberOfIntervals < 0)
                     {
                         borderColor = Brushes.Red;
