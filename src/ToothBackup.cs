@@ -48,7 +48,7 @@ namespace DentalHelperLib
                     m_preconditionedGingiva = tooth.PreconditionedGingiva;
 
                     // A copy, because Backup_AddPart may add types to it. A null collection means
-                    // parts of every type are backed up and may be removed on Undo.
+                    // parts of every type except ignored types are backed up and may be removed on Undo.
                     if (ModifyingToothPartTypes != null) m_ModifyingToothPartTypes = new ToothPartTypeCollection(ModifyingToothPartTypes);
                     else m_ModifyingToothPartTypes = null;
 
@@ -241,8 +241,8 @@ namespace DentalHelperLib
                     if (m_ModifyingToothPartTypes == null || m_ModifyingToothPartTypes.Contains(p.PartType))
                     {
                         // A part of a modifying type with no backup was added after the snapshot,
-                        // so it is removed.
-                        if (!m_PartBackups.ContainsKey(p)) partsToRemove.Add(p);
+                        // so it is removed. Parts of ignored types never get a backup and are kept.
+                        if (!m_PartBackups.ContainsKey(p) && !ToothPartTypeCollection.IgnoreInProcessorBackupPartTypes.Contains(p.PartType)) partsToRemove.Add(p);
                     }
                     else
                     {

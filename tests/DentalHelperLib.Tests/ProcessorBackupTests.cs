@@ -39,6 +39,30 @@ namespace DentalHelperLib.Tests
         }
 
         [Fact]
+        public void UndoKeepsAPartOfAnIgnoredTypeThatWasOnTheToothAtTheBackup()
+        {
+            var ignored = ToothPartTypeCollection.IgnoreInProcessorBackupPartTypes;
+            try
+            {
+                ToothPartTypeCollection.IgnoreInProcessorBackupPartTypes = new ToothPartTypeCollection(ToothPartType.MarkerToothSelectedOverlay);
+                var tooth = ToothWithCrown(out var crown, out _);
+                var marker = new ToothPart { PartType = ToothPartType.MarkerToothSelectedOverlay };
+                tooth.AddPart(marker);
+                var backup = new IProcessorBackup();
+                backup.AddBackup(tooth, null, new ConstructionParamCollection(), false, "CrownProcessor", false);
+
+                backup.Undo();
+
+                Assert.Contains(marker, tooth.Parts);
+                Assert.Contains(crown, tooth.Parts);
+            }
+            finally
+            {
+                ToothPartTypeCollection.IgnoreInProcessorBackupPartTypes = ignored;
+            }
+        }
+
+        [Fact]
         public void AConstructionParamAddedToABackupIsInTheBackup()
         {
             var tooth = ToothWithCrown(out _, out _);
