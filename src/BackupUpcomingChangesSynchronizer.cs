@@ -99,7 +99,7 @@ namespace DentalHelperLib
                         _PartsOnCreation = new HashSet<ViewerObject>(_viewer.ViewerObjects);
                         if(jaw is not null)
                         {
-                            _PartsOnCreation.Concat(jaw.AllParts);
+                            _PartsOnCreation.UnionWith(jaw.AllParts);
                         }
                     }
                 }
@@ -194,7 +194,7 @@ namespace DentalHelperLib
                     {
                         if (!_PartsOnCreation.Contains(vobj))
                         {
-                            if (vobj.IsDisposedViewerObject || vobj is ToothPart || !string.IsNullOrWhiteSpace(vobj.VisibilityGroupName) || (origWatching is not null && origWatching.Any((k) => k.Key == vobj)))
+                            if (vobj.IsDisposedViewerObject || (vobj is ToothPart && _deleteNewPartsOnUndo_restrictToTypes == null) || !string.IsNullOrWhiteSpace(vobj.VisibilityGroupName) || (origWatching is not null && origWatching.Any((k) => k.Key == vobj)))
                             {
                                 //do nothing in this case
                             }
