@@ -242,7 +242,8 @@ namespace DentalHelperLib
         }
         ~TemporaryRenderCopies()
         {
-            Dispose();
+            if (_jaw != null) _jaw.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(Dispose));
+            else Dispose();
         }
         public void Toggle(bool active)
         {

@@ -91,7 +91,8 @@ namespace DentalHelperLib
 
 		~TemporaryRenderCopies()
         {
-            this.Dispose();
+            if (_jaw != null) _jaw.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(this.Dispose));
+            else this.Dispose();
         }
 
 

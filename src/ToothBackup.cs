@@ -62,7 +62,8 @@ namespace DentalHelperLib
 
         ~ToothBackup()
         {
-            Dispose();
+            if (m_Tooth != null && m_Tooth.Jaw != null) m_Tooth.Jaw.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(Dispose));
+            else Dispose();
         }
 
         public void Dispose()

@@ -237,7 +237,8 @@ namespace DentalHelperLib
         //--------------------------------------------------------------------------
         ~ToothPartBackup()
         {
-            this.Dispose();
+            if (m_Part != null && m_Part.Jaw != null) m_Part.Jaw.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(this.Dispose));
+            else this.Dispose();
         }
         //--------------------------------------------------------------------------
         public void Dispose()
@@ -419,9 +420,10 @@ namespace DentalHelperLib
         //--------------------------------------------------------------------------
         public void Destroy()
         {
-            // Dispose and the finalizer both end here, and each call decrements once. The steps
-            // are trimmed only when the count reaches zero or below. After that m_Part is null, so
-            // later calls skip the trimming.
+            // Dispose and the finalizer both end here (the finalizer through a Dispose posted to
+            // the jaw's dispatcher when the part has a jaw), and each call decrements once. The
+            // steps are trimmed only when the count reaches zero or below. After that m_Part is
+            // null, so later calls skip the trimming.
             this.m_ReferenceCount--;
             if (this.m_ReferenceCount <= 0)
             {

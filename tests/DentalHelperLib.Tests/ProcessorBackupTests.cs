@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.Windows.Threading;
 using DentalData;
 using Xunit;
 
@@ -115,5 +118,23 @@ namespace DentalHelperLib.Tests
             backup.RemoveBackup(tooth22, true);
             Assert.Equal(0, bridge.Backup_GetCount());
         }
+
+        [Fact]
+        public void ADroppedPartBackupReleasesItsMeshStepOnTheJawsDispatcher()
+        {
+            var crown = new ToothPart { PartType = ToothPartType.CROWN, Jaw = new Jaw(Dispatcher.CurrentDispatcher) };
+            DropBackupOf(crown);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.Equal(1, crown.Backup_GetCount());
+
+            var frame = new DispatcherFrame();
+            crown.Jaw.Dispatcher.BeginInvoke(DispatcherPriority.ContextIdle, new Action(() => frame.Continue = false));
+            Dispatcher.PushFrame(frame);
+            Assert.Equal(0, crown.Backup_GetCount());
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void DropBackupOf(ToothPart part) { new ToothPartBackup(part); }
     }
 }
