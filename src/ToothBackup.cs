@@ -157,7 +157,7 @@ namespace DentalHelperLib
                 if (m_ModifyingToothPartTypes != null && !m_ModifyingToothPartTypes.Contains(part.PartType))
                 {
                     // Forcing widens the modifying types. The full Undo then also removes parts of
-                    // this type that have no backup.
+                    // this type that have no backup, unless the type is ignored.
                     if (forceEvenIfNotInModifyingToothPartTypes) m_ModifyingToothPartTypes.Add(part.PartType);
                     else return false;
                 }
